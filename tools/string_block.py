@@ -1,0 +1,121 @@
+#!/usr/bin/env python3
+"""Writes the placeholder string block (src/Resources/StringBytes.bin) and the accessors that the code
+calls but that stand nowhere (src/Resources/StringResources.Placeholders.cs).
+
+The real texts are not in the repository. Each entry of the block reads as its accessor's own name
+(padded with spaces to the entry's fixed length); an existing entry too short for its name reads as a
+distinct token of its length. Entries listed in tools/string_values.tsv (name, tab, value) hold the
+plainest value of the kind that the code parses there instead (an address on this machine, 0, a format).
+
+  python3 tools/string_block.py [NAMES_FILE]   NAMES_FILE: accessor names to add, one a line
+"""
+import os, re, sys
+
+ROOT = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
+RES = os.path.join(ROOT, "src", "Resources")
+GIVEN = ["StringResources.cs", "uqp.cs"]
+OUT_CS = os.path.join(RES, "StringResources.Placeholders.cs")
+OUT_BIN = os.path.join(RES, "StringBytes.bin")
+VALUES = os.path.join(ROOT, "tools", "string_values.tsv")
+ACCESSOR = re.compile(r"public static string (@?\w+)\(\)(?:\s*=>\s*|\s*\{[^}]*?return\s+)"
+                      r"StringCache\[(\d+)\]\s*\?\?\s*DecodeString\((\d+),\s*(\d+),\s*(\d+)\)", re.S)
+
+
+def accessors(path):
+    if not os.path.exists(path):
+        return []
+    return [(m.group(1).lstrip("@"), int(m.group(2)), int(m.group(4)), int(m.group(5)))
+            for m in ACCESSOR.finditer(open(path, encoding="utf-8").read())]
+
+
+def main():
+    given = [a for f in GIVEN for a in accessors(os.path.join(RES, f))]
+    added = {a[0]: a[1] for a in accessors(OUT_CS)}
+    known = {a[0] for a in given}
+    if len(sys.argv) > 1:
+        for name in open(sys.argv[1]).read().split():
+            if name not in known and name not in added:
+                added[name] = None
+    values = {}
+    if os.path.exists(VALUES):
+        for line in open(VALUES, encoding="utf-8").read().splitlines():
+            if "\t" in line and not line.startswith("#"):
+                k, v = line.split("\t", 1)
+                values[k] = v
+    used = {a[1] for a in given} | {s for s in added.values() if s is not None}
+    # A GetStringN or GetTextN keeps slot N; a named accessor (or a GetTextN whose N a GetStringN holds) takes a free slot.
+    for name in sorted(added, key=lambda n: (not re.match(r"GetString\d+$", n), n)):
+        if added[name] is None:
+            m = re.match(r"Get(?:String|Text)(\d+)$", name)
+            if m and int(m.group(1)) not in used:
+                added[name] = int(m.group(1))
+                used.add(added[name])
+    free = (s for s in range(max(used) + 1, 10 ** 6))
+    for name in sorted(added):
+        if added[name] is None:
+            added[name] = next(free)
+    block = bytearray()
+    tokens = {}
+
+    def token(length, seen=set()):
+        # A distinct filler for an entry shorter than its name: '~' and a counter, or one symbol.
+        if length == 0:
+            return ""
+        symbols = "~!#$%&*+-=?^|;:<>"
+        n = tokens.get(length, 0)
+        tokens[length] = n + 1
+        if length == 1:
+            return symbols[n]
+        digits, text = "0123456789abcdefghijklmnopqrstuvwxyz", ""
+        while True:
+            text = digits[n % 36] + text
+            n //= 36
+            if n == 0:
+                break
+        return ("~" + text).ljust(length, "~")
+
+    def put(offset, text, length):
+        data = text.encode("utf-8")
+        assert len(data) <= length, (text, length)
+        data += b" " * (length - len(data))
+        if len(block) < offset + length:
+            block.extend(b" " * (offset + length - len(block)))
+        block[offset:offset + length] = data
+
+    for name, slot, offset, length in given:
+        text = values.get(name, name)
+        put(offset, text if len(text.encode("utf-8")) <= length else token(length), length)
+    # New entries go into the free room after the first given run, then after the end of the block.
+    starts = sorted((a[2], a[2] + a[3]) for a in given)
+    cursor, limit = starts[0][1], None
+    for (s, e), (ns, ne) in zip(starts, starts[1:]):
+        if ns > e and limit is None and s < ns:
+            cursor, limit = e, ns
+            break
+    lines = []
+    for name in sorted(added, key=lambda n: added[n]):
+        data = values.get(name, name).encode("utf-8")
+        if limit is not None and cursor + len(data) > limit:
+            cursor, limit = max(len(block), starts[-1][1]), None
+        put(cursor, data.decode("utf-8"), len(data))
+        ident = ("@" + name) if name in KEYWORDS else name
+        lines.append(f"        public static string {ident}() => StringCache[{added[name]}] ?? DecodeString({added[name]}, {cursor}, {len(data)});")
+        cursor += len(data)
+    slots = max([a[1] for a in given] + list(added.values())) + 1
+    with open(OUT_BIN, "wb") as f:
+        f.write(bytes(block))
+    with open(OUT_CS, "w", encoding="utf-8", newline="\n") as f:
+        f.write("// Written by tools/string_block.py: the accessors that the code calls, in the form of the given ones.\n"
+                "// Their entries in StringBytes.bin are placeholders (see the README), not the program's texts.\n"
+                "namespace Resources\n{\n    internal partial class StringResources\n    {\n"
+                f"        internal const int SlotCount = {slots};\n\n" + "\n".join(lines) + "\n    }\n}\n")
+
+
+KEYWORDS = set("abstract as base bool break byte case catch char checked class const continue decimal default delegate do "
+               "double else enum event explicit extern false finally fixed float for foreach goto if implicit in int "
+               "interface internal is lock long namespace new null object operator out override params private "
+               "protected public readonly ref return sbyte sealed short sizeof stackalloc static string struct switch "
+               "this throw true try typeof uint ulong unchecked unsafe ushort using virtual void volatile while".split())
+
+if __name__ == "__main__":
+    main()
