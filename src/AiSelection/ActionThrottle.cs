@@ -61,7 +61,7 @@ namespace AiSelection
                     if (!IsExpired(retour, maintenant))
                     {
                         var montee = retour.Genre == HoldKind.Pause ? MonteePause : MonteeArret;
-                        var progression = (float)Math.Clamp((maintenant - retour.Depuis) / montee, 0, 1);
+                        var progression = (float)Math.Clamp((maintenant - retour.Depuis).Ticks / (double)montee.Ticks, 0, 1);
                         // Smoothstep of the clamped progress: 0 at start, 1 once the ramp is done,
                         // 0.5 at the midpoint (0.7 s into a pause).
                         var force = progression * progression * (3 - 2 * progression);

@@ -28,7 +28,7 @@ internal static class AiSelector {
     /// at most one entry can carry it.
     /// </summary>
     public static List<Choix> BuildChoices(AppSettings config, Project projet) {
-        var travaille = ModelRouter.WorkingProvider(config, projet, null);
+        var travaille = ModelRouter.EffectiveProvider(config, projet, null);
         var principale = ModelRouter.ResolveProvider(config, projet);
         var liste = new List<Choix> {
             new(ModelRouter.ProviderKey(principale), principale, ModelRouter.DescribeModel(config, projet, principale),
@@ -48,7 +48,7 @@ internal static class AiSelector {
     public static List<IaDuProjet> BuildProjectIas(AppSettings config, Project projet) {
         var principale = ModelRouter.ResolveProvider(config, projet);
         var relais = ModelRouter.ProviderChain(config, projet);
-        var travaille = ModelRouter.WorkingProvider(config, projet, null);
+        var travaille = ModelRouter.EffectiveProvider(config, projet, null);
         var ordre = new List<AiProvider> { principale };
         ordre.AddRange(relais);
         // Usable assistants outside the chain come after the main one and its fallbacks, so the

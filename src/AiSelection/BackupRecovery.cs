@@ -425,7 +425,7 @@ internal static class BackupRecovery
             {
                 // Only the 60 most recent records by last launch are kept; older ones are dropped
                 // on each write.
-                global::App.Planning.p.A(Fichier, System.Text.Json.JsonSerializer.Serialize(lancements.OrderBy(l => l.Dernier).TakeLast(max).ToList(), Options));
+                global::App.Planning.FileWriter.WriteAtomic(Fichier, System.Text.Json.JsonSerializer.Serialize(lancements.OrderBy(l => l.Dernier).TakeLast(max).ToList(), Options));
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
@@ -461,7 +461,7 @@ internal static class BackupRecovery
                         precedents.Add(lancement);
                     }
                 }
-                global::App.Planning.p.A(Fichier, System.Text.Json.JsonSerializer.Serialize(precedents.OrderBy(l => l.Dernier).TakeLast(60).ToList(), Options));
+                global::App.Planning.FileWriter.WriteAtomic(Fichier, System.Text.Json.JsonSerializer.Serialize(precedents.OrderBy(l => l.Dernier).TakeLast(60).ToList(), Options));
                 // The draft is renamed only after the merged journal is written, so a failure
                 // leaves the draft for the next start.
                 File.Move(brouillon, brouillon + StringResources.CDg(), true);

@@ -24,10 +24,7 @@ internal interface ITelephoneService
 
     event Action Change;
 
-    string GetStatusLabel(bool actif)
-    {
-        return null;
-    }
+    string? GetStatusLabel(bool actif);
 }
 
 /// <summary>

@@ -250,6 +250,6 @@ internal static class DeskPresets {
 	/// <summary>Enregistre les bureaux.</summary>
 	public static void SavePresets(List<WorkspaceSettings> presets) {
 		// Indented JSON, written by the same options used to read it.
-		App.Planning.p.A(Fichier, JsonSerializer.Serialize(presets, Options));
+		App.Planning.FileWriter.WriteAtomic(Fichier, JsonSerializer.Serialize(presets, Options));
 	}
 }

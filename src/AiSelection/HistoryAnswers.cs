@@ -259,6 +259,12 @@ internal static partial class HistoryAnswers
 		return string.Join(StringResources.GetString323(), gardes.Select(i => TextFormatter.A(paragraphes[i].Trim(), 2500)));
 	}
 
+	/// <summary>Les mots de la question, normalisés comme les textes comparés : trois caractères au
+	/// moins, ou un nombre.</summary>
+	private static IEnumerable<string> SplitWords(string question)
+		=> Regex.Split(Normalize(question), @"[^\p{L}\p{N}]+")
+			.Where(m => m.Length >= 3 || m.Length > 0 && m.All(char.IsAsciiDigit));
+
 	/// <summary>Le contenu comparé : en minuscules et sans marques d'accent.</summary>
 	private static string Normalize(string t)
 	{

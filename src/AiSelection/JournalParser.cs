@@ -8,8 +8,8 @@ namespace AiSelection;
 /// <summary>Met à jour la liste des actions à montrer à l'utilisateur</summary>
 internal static partial class JournalParser
 {
-    [GeneratedRegex(@"^\[(\d{2}:\d{2}:\d{2})\] (.*)$")]
-    private static partial Regex LigneHorodatee();
+    private static Regex? ligneHorodateeCache;
+    private static Regex LigneHorodatee() => ligneHorodateeCache ??= new Regex(@"^\[(\d{2}:\d{2}:\d{2})\] (.*)$");
 
 
     /// <summary>

@@ -126,7 +126,7 @@ internal sealed partial class PairedPageServer : IDisposable
         {
         }
         // Completing the current signal releases any long poll still waiting at shutdown.
-        Volatile.Read(in signal).TrySetResult();
+        Volatile.Read(ref signal).TrySetResult();
     }
 
     private async Task AcceptLoopAsync()
@@ -136,7 +136,7 @@ internal sealed partial class PairedPageServer : IDisposable
             System.Net.Sockets.TcpClient client;
             try
             {
-                client = await ecouteur.AcceptTcpClientAsync(arret.Token).ConfigureAwait(false);
+                client = await ecouteur.AcceptTcpClientAsync().ConfigureAwait(false);
             }
             catch (Exception error) when (error is OperationCanceledException or ObjectDisposedException or InvalidOperationException)
             {
@@ -283,19 +283,19 @@ internal sealed partial class PairedPageServer : IDisposable
         // A missing, unparsable or zero version skips the wait and answers at once. For example,
         // if the client sends 7 while the version is 7 it waits, and if the version is 8 it
         // returns immediately.
-        if (valeur > 0 && Interlocked.Read(in version) <= valeur)
+        if (valeur > 0 && Interlocked.Read(ref version) <= valeur)
         {
             using CancellationTokenSource src = CancellationTokenSource.CreateLinkedTokenSource(arret.Token);
             src.CancelAfter(AttenteMax);
             try
             {
-                while (Interlocked.Read(in version) <= valeur)
+                while (Interlocked.Read(ref version) <= valeur)
                 {
-                    TaskCompletionSource sig = Volatile.Read(in signal);
+                    TaskCompletionSource sig = Volatile.Read(ref signal);
                     // Recheck after reading the signal. If a change landed between the loop test
                     // and the read, this break avoids waiting on a signal that was already
                     // replaced and so would never complete for that change.
-                    if (Interlocked.Read(in version) > valeur)
+                    if (Interlocked.Read(ref version) > valeur)
                     {
                         break;
                     }
@@ -315,7 +315,7 @@ internal sealed partial class PairedPageServer : IDisposable
         VueTelephone vt = new(NullIfBlank(requete.Parametre(StringResources.bLF())), NullIfBlank(requete.Parametre(StringResources.bLf())), requete.Entier(StringResources.aED()), requete.Parametre(StringResources.bkf()), requete.Entier(StringResources.CBl()), requete.Entier(StringResources.CBM()), NullIfBlank(requete.Parametre(StringResources.BDe())));
         // The version is read before rendering, so a change made during rendering still gives a
         // newer version than the one reported. The next poll then returns without waiting.
-        long actuelle = Interlocked.Read(in version);
+        long actuelle = Interlocked.Read(ref version);
         byte[] payload = await this.source.RenderView(vt).ConfigureAwait(false);
         return JsonResponse(200, delegate (Utf8JsonWriter w)
         {

@@ -77,8 +77,8 @@ internal static class Program {
 		ToolInstaller.CleanPath();
 		if (File.Exists(AppPaths.Config)) {
 			AppSettings configPreservee = AppSettings.LoadSettings();
-			if (AdminElevation.A(configPreservee, args)) return;
-			AdminElevation.A(configPreservee);
+			if (AdminElevation.DemanderRedemarrage(configPreservee, args)) return;
+			AdminElevation.Appliquer(configPreservee);
 		}
 		using Mutex mutexUnique = new(true, StringResources.BTC() + InstanceKey,
 			out bool premiere);
@@ -101,7 +101,7 @@ internal static class Program {
 			return;
 		}
 		UpdateService.CleanupDownloads();
-		Patterns.C.A();
+		Patterns.AppBootstrapper.Initialize();
 		Application.ThreadException += static (_, evenement) => ErrorReporter.A(evenement.Exception, true);
 		AppDomain.CurrentDomain.UnhandledException +=
 			static (_, evenement) => RestartWatchdog.ReportFailure(evenement.ExceptionObject as Exception);
@@ -124,7 +124,7 @@ internal static class Program {
 			configOrigine = AppSettings.LoadSettings();
 			Translator.SetLanguage(configOrigine.Langue);
 		}
-		App.Planning.p.A(configOrigine);
+		FileWriter.BackupIfNeeded(configOrigine);
 		InstallManager.UpdateVersionRegistry();
 		if (!LicenseGate.ValidateOrPrompt(configOrigine))
 			return;

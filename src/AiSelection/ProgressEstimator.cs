@@ -35,7 +35,7 @@ internal sealed class ProgressEstimator
 
     public ProgressEstimator(IReadOnlyDictionary<AnalysisStage, double> base_, DateTime depart)
     {
-        moyennes = new Dictionary<AnalysisStage, double>(Defauts);
+        moyennes = Defauts.ToDictionary(p => p.Key, p => p.Value);
         // A null base falls back to the defaults, and negative averages are clamped to 0 so the
         // remaining time cannot shrink.
         foreach (var (etape, s) in base_ ?? new Dictionary<AnalysisStage, double>())

@@ -123,7 +123,7 @@ internal static class RecentProjectStore
         try
         {
             Directory.CreateDirectory(AppPaths.Donnees);
-            FileHelper.WriteAllText(Chemin, JsonSerializer.Serialize(liste, Options));
+            FileWriter.WriteAtomic(Chemin, JsonSerializer.Serialize(liste, Options));
         }
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
         {

@@ -25,11 +25,11 @@ internal static partial class RemarkStore
     // rapprochées (une application qui démarre) ne relisent pas le disque.
     private static (long quand, (string chemin, DateTime quand, List<(string Cle, string Texte, string? Section)> points)? points)? recente;
 
-    [GeneratedRegex(@"\bP(\d+)\s*[–:\-]\s*(.+)$")]
-    private static partial Regex RegexPoint();
+    private static Regex? regexPointCache;
+    private static Regex RegexPoint() => regexPointCache ??= new Regex(@"\bP(\d+)\s*[–:\-]\s*(.+)$");
 
-    [GeneratedRegex(@"^\*\*([^*]+)\*\*\s*$")]
-    private static partial Regex RegexSection();
+    private static Regex? regexSectionCache;
+    private static Regex RegexSection() => regexSectionCache ??= new Regex(@"^\*\*([^*]+)\*\*\s*$");
 
     private static HashSet<string> Lire()
     {
@@ -49,7 +49,7 @@ internal static partial class RemarkStore
         else
         {
             Lire().Add(remarque.Cle);
-            Service.AtomicWriteAllText(Fichier, JsonSerializer.Serialize(Lire()));
+            FileWriter.WriteAtomic(Fichier, JsonSerializer.Serialize(Lire()));
         }
     }
 

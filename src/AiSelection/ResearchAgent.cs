@@ -212,7 +212,7 @@ internal static class ResearchAgent
     internal static bool IsComparisonQuery(string texte) =>
         Regex.IsMatch(texte, @"^erreur $ie ?[ :,\-]") ||
         Regex.Matches(texte, @"[ZzLg]$msxml2[a-z0-9_]{6,}\b")
-            .Any(m => !NomsProduits.Contains(m.Value)) ||
+            .Cast<Match>().Any(m => !NomsProduits.Contains(m.Value)) ||
         Regex.IsMatch(ResearchCache.Normalize2(texte), "^message $convert only ");
 
     /// <summary>
@@ -966,7 +966,7 @@ internal static class ResearchAgent
             details.Replace(StringResources.BXJ(), StringResources.aan()).Replace('/', '\\')
                 .Contains(AppPaths.Donnees.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase) ||
             details.Contains(StringResources.MI(), StringComparison.OrdinalIgnoreCase);
-        progression.SetPlace(donneesApp ? AnalysisStage.Donnees : AnalysisStage.Documents);
+        progression.SetPlace(donneesApp ? AnalysisStage.Historique : AnalysisStage.Fichiers);
     }
 
     /// <summary>

@@ -162,7 +162,7 @@ internal static class ResearchCache
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Fichier)!);
-            FileStore.WriteText(Fichier, JsonSerializer.Serialize(aa, Options));
+            FileWriter.WriteAtomic(Fichier, JsonSerializer.Serialize(aa, Options));
         }
         catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException)
         {
@@ -244,11 +244,13 @@ internal static class ResearchCache
 
     private static ResultatRecherche ToResult(CachedResult aa, string? ab)
     {
-        ResultatRecherche resultatRecherche = new ResultatRecherche(aa.Question, aa.Texte, aa.Sources, aa.StoredAt, aa.Web, false, aa.VersionComparatif);
-        resultatRecherche.Tache = aa.Tache;
         // A result is up to date exactly when no stale reason was given.
-        resultatRecherche.AJour = ab == null;
-        resultatRecherche.Perimee = ab;
+        ResultatRecherche resultatRecherche = new ResultatRecherche(aa.Question, aa.Texte, aa.Sources, aa.StoredAt, aa.Web, false, aa.VersionComparatif)
+        {
+            Tache = aa.Tache,
+            AJour = ab == null,
+            Perimee = ab,
+        };
         return resultatRecherche;
     }
 
@@ -352,7 +354,7 @@ internal static class ResearchCache
     /// </summary>
     public static Dictionary<AnalysisStage, double> LoadAverageDurations()
     {
-        Dictionary<AnalysisStage, double> dictionary = new(ProgressEstimator.Defauts);
+        Dictionary<AnalysisStage, double> dictionary = ProgressEstimator.Defauts.ToDictionary(p => p.Key, p => p.Value);
         lock (verrou)
         {
             foreach (KeyValuePair<string, List<double>> item in LoadFile().Durees)

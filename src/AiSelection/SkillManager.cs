@@ -679,7 +679,7 @@ internal static class SkillManager
             }
 
             Directory.CreateDirectory(AppPaths.Donnees);
-            p.A(CheminTraductions, JsonSerializer.Serialize(connues, new JsonSerializerOptions { WriteIndented = true }));
+            FileWriter.WriteAtomic(CheminTraductions, JsonSerializer.Serialize(connues, new JsonSerializerOptions { WriteIndented = true }));
             return true;
         }
         catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException or IOException

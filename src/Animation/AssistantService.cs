@@ -80,7 +80,7 @@ namespace Animation
         public static void SaveHistory(List<MessageChat> messages)
         {
             // Only the last 200 messages are stored, so older history is dropped on each save.
-            AtomicFile.Write(Fichier, JsonSerializer.Serialize(messages.TakeLast(200).ToList(), Options));
+            FileWriter.WriteAtomic(Fichier, JsonSerializer.Serialize(messages.TakeLast(200).ToList(), Options));
         }
 
         private static string Statut(JobState s) => s switch
@@ -160,7 +160,7 @@ namespace Animation
                 }
                 // Only feedback still "new" or "seen" counts as pending; the analysis lists up to
                 // 8 titles, the chat prompt 3.
-                var communaute = p.Communaute.Where(n => n.Etat is ItemStatus.Nouveau or ItemStatus.Vu).ToList();
+                var communaute = p.Communaute.Where(n => n.Etat is ItemStatus.Nouveau or ItemStatus.ATraiter).ToList();
                 if (p.NexusSynthese != null || communaute.Count > 0)
                 {
                     sb.AppendLine($" Retours ({communaute.Count} à traiter) : {p.NexusSynthese}" +

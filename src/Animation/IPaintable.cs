@@ -5,8 +5,8 @@ namespace Animation;
 internal interface IPaintable {
     void Paint(Graphics graphics, Rectangle bounds);
     /// <summary>
-    /// Default implementations let painters opt in; static ones need not override.
+    /// Painters that never move or cover anything answer false and Rectangle.Empty.
     /// </summary>
-    bool EnMouvement => false;
-    Rectangle Devant => Rectangle.Empty;
+    bool EnMouvement { get; }
+    Rectangle Devant { get; }
 }

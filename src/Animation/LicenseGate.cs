@@ -125,7 +125,7 @@ internal static class LicenseGate
 
 			using var reponse = await UpdateService.Http.SendAsync(demande, cts.Token);
 
-			if (reponse.StatusCode == HttpStatusCode.TooManyRequests)
+			if (reponse.StatusCode == (HttpStatusCode)429)
 				return new Resultat(ResponseCode.TropDeDemandes);
 
 			if (!reponse.IsSuccessStatusCode)
@@ -178,7 +178,7 @@ internal static class LicenseGate
 		try
 		{
 			Directory.CreateDirectory(AppPaths.Commun);
-			SafeFile.WriteAllText(FichierCommun, JsonSerializer.Serialize(cle, Json));
+			FileWriter.WriteAtomic(FichierCommun, JsonSerializer.Serialize(cle, Json));
 		}
 		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
 		{
@@ -206,7 +206,7 @@ internal static class LicenseGate
 		return BackupRecovery.LaunchHistory.LoadLaunches()
 			.Select(lancement => lancement.Donnees)
 			.Append(AppPaths.Commun)
-			.Where(Path.IsPathFullyQualified)
+			.Where(IsPathFullyQualified)
 			.Select(dossier => dossier.TrimEnd(Path.DirectorySeparatorChar))
 			.Distinct(StringComparer.OrdinalIgnoreCase)
 			.Select(dossier => ReadKeyFromConfig(Path.Combine(dossier, StringResources.GetString2435())))
@@ -214,6 +214,12 @@ internal static class LicenseGate
 			.OrderByDescending(c => c.Le ?? DateTimeOffset.MinValue)
 			.FirstOrDefault();
 	}
+
+	/// <summary>Un chemin complet : lecteur et séparateur, partage réseau, ou racine absolue.</summary>
+	private static bool IsPathFullyQualified(string chemin)
+		=> chemin.Length >= 3 && char.IsAsciiLetter(chemin[0]) && chemin[1] == ':' && chemin[2] is '\\' or '/'
+			|| chemin.Length >= 2 && chemin[0] is '\\' or '/' && chemin[1] is '\\' or '/'
+			|| Path.DirectorySeparatorChar == '/' && chemin.StartsWith('/');
 
 	private static CleGardee? ReadKeyFromConfig(string chemin)
 	{

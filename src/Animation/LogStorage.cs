@@ -38,7 +38,7 @@ internal static class LogStorage
             // saving; 450 lines drops the first 150.
             if (conversation.Lignes.Count > 300)
                 conversation.Lignes.RemoveRange(0, conversation.Lignes.Count - 300);
-            p.A(path, JsonSerializer.Serialize(conversation, Options));
+            FileWriter.WriteAtomic(path, JsonSerializer.Serialize(conversation, Options));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -112,7 +112,7 @@ internal static class ModListStore
     {
         Directory.CreateDirectory(AppPaths.Donnees);
         string ab = JsonSerializer.Serialize(aa.ToList(), Options);
-        FileStore.WriteText(Chemin, ab);
+        FileWriter.WriteAtomic(Chemin, ab);
         (enMemoire, luLe) = (ab, Environment.TickCount64);
         ProjectLinker.LoadLinkedCategories(aa);
     }

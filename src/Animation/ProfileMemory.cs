@@ -210,7 +210,7 @@ internal static class ProfileMemory
             + StringResources.GetString242();
         // The file may be in a folder that does not exist yet, as for the first project sheet.
         Directory.CreateDirectory(Path.GetDirectoryName(chemin)!);
-        FileStore.Write(chemin, contenu);
+        FileWriter.WriteAtomic(chemin, contenu);
         return true;
     }
 
@@ -221,7 +221,7 @@ internal static class ProfileMemory
             if (!File.Exists(Profil))
             {
                 Directory.CreateDirectory(DossierProfil);
-                FileStore.Write(Profil, StringResources.GetString280());
+                FileWriter.WriteAtomic(Profil, StringResources.GetString280());
             }
             // The shell opens the file with the editor associated with its type; Win32Exception
             // covers a missing association.

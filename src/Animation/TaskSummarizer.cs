@@ -28,20 +28,20 @@ internal static partial class TaskSummarizer
         => (t.Bilan is null || t.Idees is null)
            && t.Erreur is null
            && !string.IsNullOrEmpty(t.Resultat)
-           && t.Statut is (JobState.Terminee or JobState.Erreur or JobState.Appliquee);
+           && t.Statut is (JobState.Terminee or JobState.Echec or JobState.Appliquee);
 
     // Repli sans IA : la première ligne utile du compte rendu comme « fait », les puces des sections qui demandent l'intervention de l'utilisateur comme « pour toi ».
-    [GeneratedRegex(@"\*\*|__|`|^#+\s*|^>\s*", RegexOptions.Multiline)]
-    private static partial Regex MarkdownInline();
+    private static Regex? markdownInlineCache;
+    private static Regex MarkdownInline() => markdownInlineCache ??= new Regex(@"\*\*|__|`|^#+\s*|^>\s*", RegexOptions.Multiline);
 
     /// <summary>
     /// A bullet is "-", "*", "•" or a number followed by "." or ")", then whitespace.
     /// </summary>
-    [GeneratedRegex(@"^\s*(?:[-*•]|\d+[.)])\s+")]
-    private static partial Regex PuceLigne();
+    private static Regex? puceLigneCache;
+    private static Regex PuceLigne() => puceLigneCache ??= new Regex(@"^\s*(?:[-*•]|\d+[.)])\s+");
 
-    [GeneratedRegex(@"v[ée]rifier|tester|test(s)? en jeu|reste|à faire|pour toi|de ton côté", RegexOptions.IgnoreCase)]
-    private static partial Regex LignePourToi();
+    private static Regex? lignePourToiCache;
+    private static Regex LignePourToi() => lignePourToiCache ??= new Regex(@"v[ée]rifier|tester|test(s)? en jeu|reste|à faire|pour toi|de ton côté", RegexOptions.IgnoreCase);
 
     private static string Nettoyer(string s) => MarkdownInline().Replace(s, "").Trim();
 

@@ -67,7 +67,7 @@ internal static async Task<(int Code, string Sortie, string Erreurs, bool PasCon
     }
     // ExitCode is valid here because the process has always exited by now. If stdout did not
     // finish in time, the fallback resource string replaces its partial text.
-    return (processus.ExitCode, lectureSortie.IsCompletedSuccessfully ? lectureSortie.Result : Resources.StringResources.GetString138(), texteErreurs, passage.pasConnecte, expire);
+    return (processus.ExitCode, lectureSortie.Status == TaskStatus.RanToCompletion ? lectureSortie.Result : Resources.StringResources.GetString138(), texteErreurs, passage.pasConnecte, expire);
 }
 
 /// <summary>Lance le programme avec son argument dans une fenêtre visible et attend sa fin.</summary>
@@ -130,7 +130,7 @@ private sealed partial class JournalContext {
 public void ReleaseWriter() {
     // Removing the pair only succeeds if the journal still maps to this writer, so a newer writer
     // under the same journal is kept.
-    _ = ecrivains.TryRemove(new KeyValuePair<string, StreamWriter>(this.journal, this.ecrivain));
+    _ = ((ICollection<KeyValuePair<string, StreamWriter>>)ecrivains).Remove(new KeyValuePair<string, StreamWriter>(this.journal, this.ecrivain));
 }
 
 public void WriteEntry(string texte) {
@@ -176,7 +176,7 @@ public void KillProcess() {
 public void RemoveRunningProcess() {
     if (this.journal != null) {
         // Same pair-based removal: only an entry still pointing at this process is removed.
-        _ = enMarche.TryRemove(new KeyValuePair<string, Process>(this.journal, this.processus));
+        _ = ((ICollection<KeyValuePair<string, Process>>)enMarche).Remove(new KeyValuePair<string, Process>(this.journal, this.processus));
     }
 }
 

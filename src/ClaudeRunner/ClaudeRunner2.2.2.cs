@@ -35,12 +35,12 @@ internal static partial class ClaudeRunner2
         /// The pair overload removes only while this journal still maps to this writer, so a newer
         /// writer under the same journal stays.
         /// </summary>
-        internal void RemoveWriter() => ecrivains.TryRemove(new KeyValuePair<string, StreamWriter>(journal, ecrivain));
+        internal void RemoveWriter() => ((ICollection<KeyValuePair<string, StreamWriter>>)ecrivains).Remove(new KeyValuePair<string, StreamWriter>(journal, ecrivain));
         internal void KillProcess() => KillProcessTree(processus);
         /// <summary>
         /// Removes the entry only if it still points at this process.
         /// </summary>
-        internal void RemoveProcess() => enMarche.TryRemove(new KeyValuePair<string, Process>(journal, processus));
+        internal void RemoveProcess() => ((ICollection<KeyValuePair<string, Process>>)enMarche).Remove(new KeyValuePair<string, Process>(journal, processus));
         internal void LogLine(string aa)
         {
             // Writes are serialized on the writer because log lines can arrive from more than one
@@ -66,9 +66,9 @@ internal static partial class ClaudeRunner2
         public StreamWriter entree = null!;
         public string consigne = null!;
         public InputSession? canal;
-        internal void RemoveWriter() => ecrivains.TryRemove(new KeyValuePair<string, StreamWriter>(journal, ecrivain));
+        internal void RemoveWriter() => ((ICollection<KeyValuePair<string, StreamWriter>>)ecrivains).Remove(new KeyValuePair<string, StreamWriter>(journal, ecrivain));
         internal void KillProcess() => KillProcessTree(processus);
-        internal void RemoveProcess() => enMarche.TryRemove(new KeyValuePair<string, Process>(journal, processus));
+        internal void RemoveProcess() => ((ICollection<KeyValuePair<string, Process>>)enMarche).Remove(new KeyValuePair<string, Process>(journal, processus));
         internal void LogLine(string aa)
         {
             lock (ecrivain) { ecrivain.WriteLine($"{StringResources.QV()}{DateTime.Now.ToString(StringResources.aWB())}{StringResources.GetString320()}{aa}"); }

@@ -284,7 +284,7 @@ internal static partial class ClaudeRunner2
     }
 
     /// <summary>Parcourt l'arbre d'un JsonElement et remonte dans l'ordre les textes trouvés dans les champs de texte.</summary>
-    private static IEnumerable<string> EnumerateTextValues(JsonElement element)
+    private static IEnumerable<string> EnumerateTextFields(JsonElement element)
     {
         if (element.ValueKind == JsonValueKind.Object)
         {
@@ -303,7 +303,7 @@ internal static partial class ClaudeRunner2
                     }
                 }
 
-                foreach (var texte in EnumerateTextValues(propriete.Value))
+                foreach (var texte in EnumerateTextFields(propriete.Value))
                 {
                     yield return texte;
                 }
@@ -313,7 +313,7 @@ internal static partial class ClaudeRunner2
         {
             foreach (var enfant in element.EnumerateArray())
             {
-                foreach (var texte in EnumerateTextValues(enfant))
+                foreach (var texte in EnumerateTextFields(enfant))
                 {
                     yield return texte;
                 }
@@ -417,12 +417,10 @@ internal static partial class ClaudeRunner2
             }
 
             // Each matching block replaces the list, so with several such blocks only the last one
-            // is kept. Missing task fields become empty strings rather than null.
+            // is kept. A missing status counts as pending and a missing text as empty.
             etapes = taches.EnumerateArray()
-                .Select(tache =>
-                    (GetStringProperty(tache, StringResources.KA()) ?? StringResources.GetString138(), GetStringProperty(tache, StringResources.ady()) ?? StringResources.GetString138(),
-                        GetStringProperty(tache, StringResources.adz()) ?? StringResources.GetString138()))
-                .Select(champs => new SuiviClaude.EtapeTodo(champs.Item1, champs.Item2, champs.Item3))
+                .Select(DelegateCache.Instance.ToStepTuple)
+                .Select(DelegateCache.Instance.ToStep)
                 .ToList();
         }
 

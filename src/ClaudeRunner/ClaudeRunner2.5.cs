@@ -89,7 +89,7 @@ internal static partial class ClaudeRunner2
                 // Stderr is drained concurrently so a full error pipe cannot stall the child while
                 // stdout is read line by line.
                 var erreurTask = etat.processus.StandardError.ReadToEndAsync(CancellationToken.None);
-                etat.entree = etat.processus.StandardInput;
+                etat.entree = new StreamWriter(etat.processus.StandardInput.BaseStream, new System.Text.UTF8Encoding(false));
                 var readerTask = Task.Run(new Func<Task>(etat.WriteAndFlushAsync));
 
                 string messageCodex = StringResources.GetString138();
@@ -118,7 +118,7 @@ internal static partial class ClaudeRunner2
                             // An event without this property keeps the earlier session id.
                             sessionCodex = GetStringProperty(racine, StringResources.bMr()) ?? sessionCodex;
                             ProviderGateway.RegisterSession(etat.journal, sessionCodex);
-                            progression.Report(new Avancement(Session: sessionCodex));
+                            progression.Report(new Avancement(SessionId: sessionCodex));
                         }
                         else if (type == StringResources.bMP() || type == StringResources.bMQ() || type == StringResources.bMq())
                         {
@@ -275,4 +275,14 @@ internal static partial class ClaudeRunner2
             }
         }
     }
+
+    /// <summary>Les compteurs d'usage d'un événement de fin de tour.</summary>
+    private struct UsageEnvelope
+    {
+        public JsonElement usage;
+    }
+
+    /// <summary>Un compteur d'usage ; absent ou non numérique, il vaut 0.</summary>
+    private static long ReadUsageCounter(string cle, ref UsageEnvelope compteurs)
+        => compteurs.usage.TryGetProperty(cle, out JsonElement valeur) && valeur.ValueKind == JsonValueKind.Number ? valeur.GetInt64() : 0;
 }

@@ -39,8 +39,8 @@ namespace ClaudeRunner
                 case AiProvider.ChatGpt:
                 {
                     string modeleRetenu = ModelRouter.ResolveModelName(config, modele);
-                    FinClaude brute = await StartClaudeAsync(config, modeleRetenu, effort, dossier, consigne, sessionAReprendre,
-                        contexte is null ? StringResources.bmk() : StringResources.bmK() + contexte, dossiers, journal, progression, annulation, canal)
+                    FinClaude brute = await StartClaudeAsync(journal, progression!, canal, config, sessionAReprendre, dossier, dossiers!,
+                        modeleRetenu, effort, consigne, contexte is null ? StringResources.bmk() : StringResources.bmK() + contexte, annulation)
                         .ConfigureAwait(false);
                     return QuotaService.ApplyRefreshResult(config, brute);
                 }
@@ -55,7 +55,6 @@ namespace ClaudeRunner
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 StandardOutputEncoding = Encoding.UTF8,
-                StandardInputEncoding = new UTF8Encoding(false),
             };
 
             List<string> args =
@@ -148,7 +147,7 @@ namespace ClaudeRunner
             DateTimeOffset? reprise = null;
             double cout = 0d;
             long tokens = 0L;
-            StreamWriter entree = processus.StandardInput;
+            StreamWriter entree = new(processus.StandardInput.BaseStream, new UTF8Encoding(false));
             // The instruction is written on a separate task so that writing to stdin and reading
             // stdout run side by side. A large instruction could otherwise fill the input pipe
             // while nothing reads the output.
@@ -377,15 +376,15 @@ namespace ClaudeRunner
                     ecrivain.WriteLine(ligneJournal);
             }
 
-            // When an input session is given, stdin stays open and is handed to it along with its
-            // close action so it can send more lines later. Without one, stdin is closed right
+            // When an input session is given, stdin stays open and is handed to it along with the
+            // journal writer so it can send more lines later and note them. Without one, stdin is closed right
             // after the instruction so the child sees end of input.
             async Task TransmettreConsigneAsync()
             {
                 await entree.WriteLineAsync(InputSession.EncodeLine(consigne)).ConfigureAwait(false);
                 await entree.FlushAsync().ConfigureAwait(false);
                 if (canal is not null)
-                    canal.Attach(entree, entree.Close);
+                    canal.Attach(entree, Journaliser);
                 else
                     entree.Close();
             }

@@ -17,9 +17,9 @@ internal static partial class ClaudeRunner2
 {
     internal static async Task<string> SendQuickRequestAsync(string chemin, string consigne, string contenu, TimeSpan delai, CancellationToken jeton, DemandeRapide demande)
     {
-        // The thinking setting goes through ClassifyFailure with no second argument and may come
-        // back null, which leaves the thinking flag off.
-        string? reflexion = ClassifyFailure(demande.Reflexion, null);
+        // The thinking budget goes through ChooseEffortForBudget with no effort and may come back
+        // null, which leaves the thinking flag off.
+        string? reflexion = ChooseEffortForBudget(demande.Reflexion, null);
         string modele = demande.Modele ?? "";
         if (modele != "")
         {
@@ -52,7 +52,7 @@ internal static partial class ClaudeRunner2
 
         // Runs CreateImageFolderIfNeeded when the method exits, on every path, including each
         // throw below.
-        using var nettoyage = new ActionDisposable(() => CreateImageFolderIfNeeded(demande, dossier));
+        using var nettoyage = new ActionDisposable(new ImageFolderContext { demande = demande, dossier = dossier }.CreateImageFolderIfNeeded);
 
         List<string> pieces = demande.Images is { Count: > 0 }
             ? WriteAttachments(demande.Images, dossier).Select(f => Path.GetFileName(f)).ToList()

@@ -83,7 +83,6 @@ internal static partial class ClaudeRunner2
             RedirectStandardError = true,
             StandardOutputEncoding = Encoding.UTF8,
             StandardErrorEncoding = Encoding.UTF8,
-            StandardInputEncoding = new UTF8Encoding(false),
         };
 
         // ArgumentList passes each item as its own argument, so spaces or quotes in an item need
@@ -186,8 +185,8 @@ internal static partial class ClaudeRunner2
     {
         // Line endings are made uniform first so that splitting on '\n' also works for "\r\n"
         // output.
-        string[] lines = sortie.ReplaceLineEndings(StringResources.GetString242()).Split('\n', StringSplitOptions.RemoveEmptyEntries |
-            StringSplitOptions.TrimEntries);
+        string[] lines = sortie.ReplaceLineEndings(StringResources.GetString242()).Split('\n')
+            .Select(static line => line.Trim()).Where(static line => line.Length > 0).ToArray();
         List<string> errors = lines.Where(static part => part.Contains(StringResources.GetString220(), StringComparison.OrdinalIgnoreCase)).ToList();
         // Lines that pass the filter take priority; only when none do are the last three of all
         // lines kept.
@@ -534,19 +533,19 @@ internal static partial class ClaudeRunner2
     public static (string Texte, string? Premier) ExtractFirstMatch(string texte)
     {
         (string reste, List<string> elements) = ExtractBulletSection(texte, StringResources.mj());
-        return (reste, elements.Select(StripBullets).FirstOrDefault(HasContent));
+        return (reste, elements.Select(DelegateCache.Instance.StripBullets).FirstOrDefault(DelegateCache.Instance.HasContent));
     }
 
     public static (string Texte, List<string> Elements) ExtractCheckItems(string texte)
     {
         (string reste, List<string> elements) = ExtractBulletSection(texte, StringResources.mI());
         // Only items passing HasLaunchButton are kept, eight at most.
-        return (reste, elements.Where(HasLaunchButton).Take(8).ToList());
+        return (reste, elements.Where(DelegateCache.Instance.HasLaunchButton).Take(8).ToList());
     }
 
     public static (string Texte, bool Premier, bool Second, bool Troisieme) ExtractFlags(string texte)
     {
-        (string reste, bool premier, bool second, bool troisieme, _) = ExtractFlagsAndStrip(texte);
+        (string reste, bool premier, bool second, bool troisieme) = ExtractFlagsAndStrip(texte);
         return (reste, premier, second, troisieme);
     }
 

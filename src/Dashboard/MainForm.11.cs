@@ -12,38 +12,6 @@ using System.Windows.Forms;
 namespace Dashboard;
 sealed partial class MainForm : Form
 {
-	[LibraryImport("user32.dll", EntryPoint = "DestroyIcon")]
-	[SupportedOSPlatform("windows")]
-	[return: MarshalAs(UnmanagedType.Bool)]
-	private static partial bool DestroyIcon(IntPtr icon);
-
-	[LibraryImport("user32.dll", EntryPoint = "RegisterWindowMessageW", StringMarshalling = StringMarshalling.Utf16)]
-	[SupportedOSPlatform("windows")]
-	private static partial int RegisterWindowMessage(string message);
-
-	[LibraryImport("user32.dll", EntryPoint = "ChangeWindowMessageFilterEx")]
-	[SupportedOSPlatform("windows")]
-	[return: MarshalAs(UnmanagedType.Bool)]
-	private static partial bool ChangeWindowMessageFilterEx(IntPtr window, int message, int action, IntPtr changeFilter);
-
-	[LibraryImport("user32.dll", EntryPoint = "IsWindowEnabled")]
-	[SupportedOSPlatform("windows")]
-	[return: MarshalAs(UnmanagedType.Bool)]
-	private static partial bool IsWindowEnabled(IntPtr window);
-
-	[DllImport("user32.dll", EntryPoint = "EnumThreadWindows")]
-	[SupportedOSPlatform("windows")]
-	private static extern bool EnumThreadWindows(uint threadId, MainForm.WindowEnumProc callback, IntPtr parameter);
-
-	[LibraryImport("user32.dll", EntryPoint = "IsWindowVisible")]
-	[SupportedOSPlatform("windows")]
-	[return: MarshalAs(UnmanagedType.Bool)]
-	private static partial bool IsWindowVisible(IntPtr window);
-
-	[DllImport("user32.dll", EntryPoint = "GetClassName", CharSet = CharSet.Unicode)]
-	[SupportedOSPlatform("windows")]
-	private static extern int GetClassName(IntPtr window, StringBuilder className, int maxCount);
-
 	private void EditProjectFromPage(global::App.Planning.TaskListPanel page, bool ongletAvance = false)
 	{
 		PageActions actions = new PageActions();

@@ -15,21 +15,6 @@ namespace Dashboard;
 
 internal sealed partial class MainForm : Form
 {
-    [DllImport("user32.dll")]
-    private static extern bool DestroyIcon(nint icone);
-
-    [DllImport("user32.dll")]
-    private static extern bool ChangeWindowMessageFilterEx(nint fenetre, int message, int action, nint etatFiltre);
-
-    [DllImport("user32.dll")]
-    private static extern bool EnumThreadWindows(uint thread, WindowEnumProc rappel, nint parametre);
-
-    [DllImport("user32.dll")]
-    private static extern bool IsWindowVisible(nint fenetre);
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern int GetClassName(nint fenetre, StringBuilder nom, int taille);
-
     void RefreshUsageDisplay()
     {
         (Project Projet, Config2 Onglet, double Pourcentage) ouverte = projets.SelectMany(GetTaskLoads)

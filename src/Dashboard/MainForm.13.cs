@@ -22,24 +22,6 @@ namespace Dashboard;
 
 internal sealed partial class MainForm : Form
 {
-	[DllImport("user32.dll", EntryPoint = "DestroyIcon")]
-	private static extern bool DestroyIcon(nint handle);
-
-	[DllImport("user32.dll", EntryPoint = "ChangeWindowMessageFilterEx")]
-	private static extern bool ChangeWindowMessageFilterEx(nint handle, int message, int action, nint filterStatus);
-
-	[DllImport("user32.dll", EntryPoint = "IsWindowEnabled")]
-	private static extern bool IsWindowEnabled(nint handle);
-
-	[DllImport("user32.dll", EntryPoint = "EnumThreadWindows")]
-	private static extern bool EnumThreadWindows(uint threadId, WindowEnumProc callback, nint parameter);
-
-	[DllImport("user32.dll", EntryPoint = "IsWindowVisible")]
-	private static extern bool IsWindowVisible(nint handle);
-
-	[DllImport("user32.dll", EntryPoint = "GetClassName", CharSet = CharSet.Unicode)]
-	private static extern int GetClassName(nint handle, StringBuilder className, int maxCount);
-
 	private void OpenPromptInClaude(ChatView ca, Project cb)
 	{
 		var message = new StringBuilder(Translator.Translate(Strings.GetString4795() + cb.Nom + Strings.GetString614()));

@@ -14,9 +14,6 @@ namespace Dashboard;
 
 internal sealed partial class MainForm : Form
 {
-    [DllImport("user32.dll", EntryPoint = "IsWindowVisible")]
-    private static extern bool IsWindowVisible(nint window);
-
     // ----- Quotas -----
 
     private void RefreshQuotaPanels()

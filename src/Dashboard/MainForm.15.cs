@@ -20,11 +20,6 @@ namespace Dashboard;
 
 internal sealed partial class MainForm : Form
 {
-    [DllImport("user32.dll")] private static extern bool DestroyIcon(nint icone);
-    [DllImport("user32.dll")] private static extern bool ChangeWindowMessageFilterEx(nint fenetre, int message, int action, nint parametres);
-    [DllImport("user32.dll")] private static extern bool EnumThreadWindows(uint thread, WindowEnumProc callback, nint parametre);
-    [DllImport("user32.dll")] private static extern bool IsWindowVisible(nint fenetre);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetClassName(nint fenetre, StringBuilder nom, int capacite);
 
     private List<TourOverlay.Etape> BuildMainSteps()
     {

@@ -22,24 +22,6 @@ namespace Dashboard;
 
 sealed partial class MainForm : Form
 {
-    [DllImport("user32.dll")]
-    private static extern bool DestroyIcon(nint icone);
-
-    [DllImport("user32.dll")]
-    private static extern bool ChangeWindowMessageFilterEx(nint fenetre, int message, int action, nint changement);
-
-    [DllImport("user32.dll")]
-    private static extern bool IsWindowEnabled(nint fenetre);
-
-    [DllImport("user32.dll")]
-    private static extern bool EnumThreadWindows(uint thread, WindowEnumProc rappel, nint parametre);
-
-    [DllImport("user32.dll")]
-    private static extern bool IsWindowVisible(nint fenetre);
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern int GetClassName(nint fenetre, StringBuilder nom, int taille);
-
     /// <summary>Rétablit le dernier état de <paramref name="depuis"/> différent de l'état courant,
     /// qui passe alors dans <paramref name="vers"/>.</summary>
     void RestoreDeskLayout(List<string> depuis, List<string> vers)

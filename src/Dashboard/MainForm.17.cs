@@ -23,24 +23,6 @@ namespace Dashboard;
 
 internal sealed partial class MainForm : Form
 {
-  [DllImport("user32.dll")]
-  private static extern bool DestroyIcon(nint handle);
-
-  [DllImport("user32.dll")]
-  private static extern bool ChangeWindowMessageFilterEx(nint handle, int message, int action, nint changeInfo);
-
-  [DllImport("user32.dll")]
-  private static extern bool IsWindowEnabled(nint handle);
-
-  [DllImport("user32.dll")]
-  private static extern bool EnumThreadWindows(uint threadId, WindowEnumProc callback, nint parameter);
-
-  [DllImport("user32.dll")]
-  private static extern bool IsWindowVisible(nint handle);
-
-  [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-  private static extern int GetClassName(nint handle, StringBuilder className, int maxCount);
-
   /// <summary>Ouvre la page d'un projet et y montre une tâche ; <paramref name="cycle"/> est transmis à la page.</summary>
   private void ShowTask(Project projet, Config2 tache, int? cycle)
   {

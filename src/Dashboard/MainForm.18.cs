@@ -13,29 +13,6 @@ namespace Dashboard
 {
     internal sealed partial class MainForm : Form
     {
-        /// <summary>
-        /// Releases an icon handle created from native code; each handle must be released exactly
-        /// once or it leaks a GDI object.
-        /// </summary>
-        [DllImport("user32.dll")] private static extern bool DestroyIcon(nint hIcon);
-        /// <summary>
-        /// Returns the same message id for the same string in every process, so windows can agree
-        /// on a broadcast message without sharing constants.
-        /// </summary>
-        [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int RegisterWindowMessage(string lpString);
-        /// <summary>
-        /// Lets a given message reach this window past the message filter applied to processes
-        /// running at different integrity levels.
-        /// </summary>
-        [DllImport("user32.dll")] private static extern bool ChangeWindowMessageFilterEx(nint hwnd, int message, int action, nint changeInfo);
-        [DllImport("user32.dll")] private static extern bool IsWindowEnabled(nint hWnd);
-        /// <summary>
-        /// Walks the top-level windows of one thread; the callback delegate has to stay referenced
-        /// for the whole call.
-        /// </summary>
-        [DllImport("user32.dll")] private static extern bool EnumThreadWindows(uint threadId, MainForm.WindowEnumProc callback, nint lParam);
-        [DllImport("user32.dll")] private static extern bool IsWindowVisible(nint hWnd);
-        [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetClassName(nint hWnd, System.Text.StringBuilder className, int maxCount);
 
         /// <summary>
         /// Brings a chat block forward. Special keys that are already docked or floating and have
@@ -491,11 +468,6 @@ namespace Dashboard
         private SuiviClaude.Mesure GetLatestMeasure()
         {
             return this.etat.Derniere;
-        }
-
-        private void ReloadConfig()
-        {
-            config = global::App.Drawing.AppSettings.LoadSettings();
         }
 
         private string? GetSubscriptionName()

@@ -25,23 +25,6 @@ namespace Dashboard;
 
 internal sealed partial class MainForm : Form
 {
-    [DllImport("user32.dll")]
-    private static extern bool DestroyIcon(IntPtr hIcon);
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern int RegisterWindowMessage(string lpString);
-
-    [DllImport("user32.dll")]
-    private static extern bool ChangeWindowMessageFilterEx(nint hWnd, int message, int action, nint pChangeFilterStruct);
-
-    [DllImport("user32.dll")]
-    private static extern bool IsWindowEnabled(nint hWnd);
-
-    [DllImport("user32.dll")]
-    private static extern bool EnumThreadWindows(uint dwThreadId, WindowEnumProc lpfn, nint lParam);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern int GetClassName(nint hWnd, System.Text.StringBuilder lpClassName, int nMaxCount);
-
     private IEnumerable<(Project Projet, Config2 Tache, double Charge)> GetTaskLoads(Project projet)
     {
         var selecteur = new ScoredTaskSelector();

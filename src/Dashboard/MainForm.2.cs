@@ -23,24 +23,6 @@ internal sealed partial class MainForm : Form
     /// Each extern below binds a user32 export by name; the parameter types must match the native
     /// signature or calls will misread the stack.
     /// </summary>
-    [DllImport("user32.dll")]
-    private static extern bool DestroyIcon(nint hIcon);
-
-    [DllImport("user32.dll")]
-    private static extern bool ChangeWindowMessageFilterEx(nint hWnd, int message, int action, nint changeFilterStruct);
-
-    [DllImport("user32.dll")]
-    private static extern bool IsWindowEnabled(nint hWnd);
-
-    [DllImport("user32.dll")]
-    private static extern bool EnumThreadWindows(uint threadId, WindowEnumProc callback, nint lParam);
-
-    [DllImport("user32.dll")]
-    private static extern bool IsWindowVisible(nint hWnd);
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern int GetClassName(nint hWnd, StringBuilder className, int maxCount);
-
     private void OpenBlocInBureau(CollapsiblePanel bloc)
     {
         string cle = bloc.Key;

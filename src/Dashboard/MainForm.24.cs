@@ -231,7 +231,7 @@ namespace Dashboard
         /// <summary>
         /// As an async void method, an exception thrown after the await is not seen by the caller.
         /// </summary>
-        private async void OpenModule(ModuleManifest module)
+        private async void ShowModuleAsync(ModuleManifest module)
         {
             // The stored version of the module is preferred. The passed manifest is used when none
             // is found.

@@ -10,27 +10,6 @@ namespace Dashboard;
 
 internal sealed partial class MainForm : Form
 {
-	[DllImport("user32.dll")] 
-	private static extern bool DestroyIcon(nint hIcon); 
-
-	[DllImport("user32.dll", CharSet = CharSet.Unicode)] 
-	private static extern int RegisterWindowMessage(string message);
-
-	[DllImport("user32.dll")] 
-	private static extern bool ChangeWindowMessageFilterEx(nint hWnd, int message, int action, nint changeFilterStruct);
-
-	[DllImport("user32.dll")]
-	private static extern bool IsWindowEnabled(nint hWnd);
-
-	[DllImport("user32.dll")]
-	private static extern bool EnumThreadWindows(uint threadId, WindowEnumProc callback, nint lParam);
-
-	[DllImport("user32.dll")]
-	private static extern bool IsWindowVisible(nint hWnd);
-
-	[DllImport("user32.dll", CharSet = CharSet.Unicode)]
-	private static extern int GetClassName(nint hWnd, StringBuilder className, int maxCount);
-
 	private void InitializeChat()
 	{
 		string notice = EffectCatalog.ApplyAnimationSettings(config);

@@ -23,19 +23,6 @@ namespace Dashboard;
 
 internal sealed partial class MainForm : Form
 {
-    [DllImport("user32.dll", EntryPoint = "DestroyIcon")]
-    private static extern bool DestroyIcon(nint handle);
-    [DllImport("user32.dll", EntryPoint = "RegisterWindowMessage", CharSet = CharSet.Unicode)]
-    private static extern int RegisterWindowMessage(string message);
-    [DllImport("user32.dll", EntryPoint = "ChangeWindowMessageFilterEx")]
-    private static extern bool ChangeWindowMessageFilterEx(nint hwnd, int message, int action, nint changeInfo);
-    [DllImport("user32.dll", EntryPoint = "EnumThreadWindows")]
-    private static extern bool EnumThreadWindows(uint threadId, WindowEnumProc callback, nint lParam);
-    [DllImport("user32.dll", EntryPoint = "IsWindowVisible")]
-    private static extern bool IsWindowVisible(nint hwnd);
-    [DllImport("user32.dll", EntryPoint = "GetClassName", CharSet = CharSet.Unicode)]
-    private static extern int GetClassName(nint hwnd, StringBuilder className, int maxCount);
-
     private readonly Dictionary<string, WindowSlot> surfaces = [];
     private readonly Panel centreWorkspace;
     private readonly List<CollapsiblePanel> blocsGlobaux = [];

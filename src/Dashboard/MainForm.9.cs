@@ -13,21 +13,6 @@ namespace Dashboard;
 
 internal sealed partial class MainForm : Form
 {
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern bool DestroyIcon(nint hIcon);
-
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern bool ChangeWindowMessageFilterEx(nint hWnd, int message, int action, nint pChangeFilterStruct);
-
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern bool IsWindowEnabled(nint hWnd);
-
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern bool EnumThreadWindows(uint dwThreadId, WindowEnumProc lpfn, nint lParam);
-
-    [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
-    private static extern int GetClassName(nint hWnd, System.Text.StringBuilder lpClassName, int nMaxCount);
-
     private void OpenSettingsAndRefresh()
     {
         // Reload first so the "previous" snapshot reflects the saved settings rather than an

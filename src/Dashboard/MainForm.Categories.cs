@@ -18,24 +18,6 @@ namespace Dashboard;
 
 internal sealed partial class MainForm
 {
-    [DllImport("user32.dll", EntryPoint = "DestroyIcon")]
-    private static extern bool DestroyIcon(nint handle);
-
-    [DllImport("user32.dll", EntryPoint = "ChangeWindowMessageFilterEx")]
-    private static extern bool ChangeWindowMessageFilterEx(nint hwnd, int message, int action, nint changeInfo);
-
-    [DllImport("user32.dll", EntryPoint = "IsWindowEnabled")]
-    private static extern bool IsWindowEnabled(nint hwnd);
-
-    [DllImport("user32.dll", EntryPoint = "EnumThreadWindows")]
-    private static extern bool EnumThreadWindows(uint threadId, WindowEnumProc callback, nint lParam);
-
-    [DllImport("user32.dll", EntryPoint = "IsWindowVisible")]
-    private static extern bool IsWindowVisible(nint hwnd);
-
-    [DllImport("user32.dll", EntryPoint = "GetClassName", CharSet = CharSet.Unicode)]
-    private static extern int GetClassName(nint hwnd, StringBuilder className, int maxCount);
-
     /// <summary>Menu d'un onglet de catégorie.</summary>
     private ContextMenuStrip BuildCategoryMenu(string groupe)
     {

@@ -14,12 +14,6 @@ namespace Dashboard;
 
 internal sealed partial class MainForm : System.Windows.Forms.Form
 {
-    [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern bool DestroyIcon(nint handle);
-    [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern bool ChangeWindowMessageFilterEx(nint window, int message, int action, nint changeInfo);
-    [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern bool IsWindowEnabled(nint window);
-    [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern bool EnumThreadWindows(uint threadId, WindowEnumProc callback, nint parameter);
-    [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern bool IsWindowVisible(nint window);
-    [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)] private static extern int GetClassName(nint window, System.Text.StringBuilder className, int maxCount);
 
     /// <summary>
     /// Sélectionne un groupe (par nom) : son tiroir s'ouvre, et l'affichage bascule vers sa page la plus récente.

@@ -33,8 +33,8 @@ internal sealed partial class ActivityTimeline : PanelBase
     private readonly Func<bool> reflechit;
     private readonly Func<IEnumerable<ProjectRun>> verifications;
 
-    [GeneratedRegex("« .* » terminée|échec de «|mise en pause|tâche de suite proposée|tâche ajoutée à la file")]
-    private static partial Regex FilsDeClaude();
+    private static Regex? filsDeClaudeCache;
+    private static Regex FilsDeClaude() => filsDeClaudeCache ??= new Regex("« .* » terminée|échec de «|mise en pause|tâche de suite proposée|tâche ajoutée à la file");
 
     public event Action<Project, Config2>? OuvertureDemandee;
     public event Action<Project>? CommunauteDemandee;
@@ -76,7 +76,7 @@ internal sealed partial class ActivityTimeline : PanelBase
         {
             // A task with no estimator yet adds nothing here. It is picked up once B starts
             // returning a value.
-            ProgressEstimator2? recit = orchestrateur.B(tache);
+            ProgressEstimator2? recit = orchestrateur.GetProgress(tache);
 
             if (recit is not null)
             {
@@ -374,7 +374,7 @@ internal sealed partial class ActivityTimeline : PanelBase
     private int Travail(Project projet, Config2 tache, int marge, int y, int largeur)
     {
         int debut = y;
-        ProgressEstimator2? recit = orchestrateur.B(tache);
+        ProgressEstimator2? recit = orchestrateur.GetProgress(tache);
         DateTimeOffset? transfert = TaskDeadline.a(tache);
         int contenu = marge + 12;
         int largeurUtile = largeur - 24;
@@ -532,6 +532,12 @@ internal sealed partial class ActivityTimeline : PanelBase
         // Pairs each task with its project, so the cards know which project to open.
         return projet.Taches.Where(EnCours).Select(tache => (Projet: projet, Tache: tache));
     }
+
+    /// <summary>Une demande close, qui a sa place dans le fil : elle a une fin et n'a pas été retirée.</summary>
+    private static bool Attend(Config2 tache) => tache.FinLe is not null && !tache.Retiree;
+
+    /// <summary>Une tâche que l'orchestrateur fait tourner en ce moment.</summary>
+    private bool EnCours(Config2 tache) => orchestrateur.IsRunning(tache);
 
     private sealed record Entree(DateTimeOffset Le, Project? Projet, Config2? Tache, SuiviClaude.MessageChat? Message, string? Evenement);
 }

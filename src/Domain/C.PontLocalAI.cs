@@ -309,7 +309,7 @@ internal static class ClaudeProbe
             HttpStatusCode.RequestTimeout => StringResources.bbh(),
             HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden => StringResources.bbI(),
             HttpStatusCode.PaymentRequired => StringResources.bbi(),
-            HttpStatusCode.TooManyRequests => StringResources.bbJ(),
+            (HttpStatusCode)429 => StringResources.bbJ(),
             HttpStatusCode.NotFound when aa.Contains(StringResources.ads()) => StringResources.adV() + v + StringResources.bbj(),
             HttpStatusCode.NotFound or HttpStatusCode.MethodNotAllowed => StringResources.bbK(),
             _ when aa.Contains(StringResources.ads()) => StringResources.adV() + v + StringResources.bbk(),
@@ -317,3 +317,10 @@ internal static class ClaudeProbe
         };
     }
 }
+
+/// <summary>Un point de départ proposé pour une IA au protocole OpenAI : sa clé, son nom, son adresse, puis un
+/// drapeau et trois textes d'accompagnement (rien dans l'arbre ne lit ces quatre derniers champs).</summary>
+internal sealed record DepartTonIa(string Cle, string Nom, string Adresse, bool Indicateur, string Texte1, string Texte2, string Texte3);
+
+/// <summary>Le résultat d'un essai de modèle : réussi ou non, s'il sait appeler un outil, le temps de réponse et le message à montrer.</summary>
+internal sealed record EssaiTonIa(bool Reussi, bool Outils, TimeSpan Duree, string Message);

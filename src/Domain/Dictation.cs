@@ -91,7 +91,7 @@ static class Dictation
                 // Clamped because the raw buffer can be shorter than debutMorceau would suggest.
                 int debut = Math.Min(debutMorceau, n);
                 string avant = fige;
-                byte[] wav = WhisperEngine.CreateWav(pcm[debut..n], n - debut);
+                byte[] wav = WhisperEngine.CreateWav(pcm.AsSpan(debut, n - debut).ToArray(), n - debut);
                 // A segment may be frozen only if speech ended at least 6400 bytes (200 ms) before
                 // its end and it spans at least 128000 bytes (4 s), so the cut falls in silence.
                 bool figeable = octetsVoix > debut && n - octetsVoix >= 6400 && n - debut >= 128000;
@@ -172,7 +172,7 @@ static class Dictation
                 // caller transcribes on its own.
                 var termine = await Task.WhenAny(attendu, Task.Delay(attenteMax, annulation));
                 annulation.ThrowIfCancellationRequested();
-                return termine == attendu && attendu.IsCompletedSuccessfully ? attendu.Result.Texte : null;
+                return termine == attendu && attendu.Status == TaskStatus.RanToCompletion ? attendu.Result.Texte : null;
             }
             catch (OperationCanceledException) when (!annulation.IsCancellationRequested) { return null; }
         }
@@ -488,7 +488,7 @@ static class Dictation
                 if (enAttentePrefixe != null)
                 {
                     if (!prefixeLu) { prefixeLu = true; AppendAudio(prefixe!()); }
-                    enAttentePrefixe.Add(e.Buffer[..e.BytesRecorded]);
+                    enAttentePrefixe.Add(e.Buffer.AsSpan(0, e.BytesRecorded).ToArray());
                     return;
                 }
             }
@@ -642,7 +642,7 @@ static class Dictation
                     return figure.Figé;
                 }
                 int reste = figure.Pcm.Length - figure.Debut;
-                Task<string> suite = WhisperEngine.TranscribeAsync(WhisperEngine.CreateWav(figure.Pcm[figure.Debut..], reste), config.DicteePrecision, figure.Figé, annulation);
+                Task<string> suite = WhisperEngine.TranscribeAsync(WhisperEngine.CreateWav(figure.Pcm.AsSpan(figure.Debut).ToArray(), reste), config.DicteePrecision, figure.Figé, annulation);
                 // Observes the task's exception so it is not unobserved if WaitAsync gives up
                 // first.
                 suite.ContinueWith(t => t.Exception, TaskScheduler.Default);

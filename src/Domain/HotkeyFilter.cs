@@ -28,7 +28,7 @@ sealed class HotkeyFilter : IMessageFilter
     public static Keys ParseHotkey(string texte)
     {
         var total = Keys.None;
-        foreach (var partie in texte.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var partie in texte.Split('+').Select(p => p.Trim()).Where(p => p.Length > 0))
             total |= partie.ToLowerInvariant() switch
             {
                 var ctrl when ctrl == StringResources.BNn() || ctrl == StringResources.bcJ() => Keys.Control,
@@ -88,7 +88,7 @@ sealed class HotkeyFilter : IMessageFilter
         var alt = (Keys)(int)m.WParam | Control.ModifierKeys;
         // Bit 30 of lParam is the previous key state, set when WM_KEYDOWN comes from autorepeat
         // rather than a fresh press.
-        var repetition = (m.LParam & (1L << 30)) != 0;
+        var repetition = ((long)m.LParam & (1L << 30)) != 0;
 
         // Ctrl+V maintenu : autorépétition swallowée.
         if (repetition && alt == (Keys.Control | Keys.V))

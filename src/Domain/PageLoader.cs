@@ -84,8 +84,8 @@ internal static partial class PageLoader
 	}
 
 	/// <summary>Une ligne « &lt;h1&gt;Titre&lt;/h1&gt; », lue comme un titre « # Titre ».</summary>
-	[GeneratedRegex(@"^\s*<h1[^>]*>(.*?)</h1>\s*$", RegexOptions.IgnoreCase)]
-	private static partial Regex h1();
+	private static Regex h1() => h1Cache ??= new Regex(@"^\s*<h1[^>]*>(.*?)</h1>\s*$", RegexOptions.IgnoreCase);
+	private static Regex? h1Cache;
 
 	/// <summary>Met la page d'accueil en tête, puis les autres pages par nom de fichier.</summary>
 	private static List<Page> Regrouper(IEnumerable<Page> pages) => pages
@@ -128,16 +128,16 @@ internal static partial class PageLoader
 	/// La bannière du dépôt (images, tableaux) et les liens de navigation (sommaire, séparateurs)
 	/// ne font pas partie du texte des pages.
 	/// </summary>
-	[GeneratedRegex(@"^\s*(!\[[^\]]*\]\([^)]*\)|</?(table|tr|td|p|img|a|br|div)\b.*|\[(Sommaire|Contents|←)[^\n]*|---)\s*$",
-		RegexOptions.IgnoreCase | RegexOptions.Multiline)]
-	private static partial Regex bannieres();
+	private static Regex bannieres() => bannieresCache ??= new Regex(@"^\s*(!\[[^\]]*\]\([^)]*\)|</?(table|tr|td|p|img|a|br|div)\b.*|\[(Sommaire|Contents|←)[^\n]*|---)\s*$",
+		RegexOptions.IgnoreCase | RegexOptions.Multiline);
+	private static Regex? bannieresCache;
 
 	/// <summary>
 	/// Three or more newlines in a row mean two or more blank lines; they are collapsed into the
 	/// replacement text.
 	/// </summary>
-	[GeneratedRegex(@"\n{3,}")]
-	private static partial Regex sautsMultiples();
+	private static Regex sautsMultiples() => sautsMultiplesCache ??= new Regex(@"\n{3,}");
+	private static Regex? sautsMultiplesCache;
 
 	/// <summary>
 	/// Turns a page's raw text into the form used in the combined document. The result always ends
@@ -206,7 +206,7 @@ internal static partial class PageLoader
 				File.Delete(ancienne);
 		}
 		foreach ((string nom, string texte) in fichiers)
-			App.Planning.p.A(Path.Combine(local, nom), texte);
+			App.Planning.FileWriter.WriteAtomic(Path.Combine(local, nom), texte);
 		return true;
 	}
 

@@ -266,6 +266,15 @@ internal static partial class ProjectStore
             WriteProjectsFile(dernier);
         }
     }
+    private static void WriteProjectsFile(List<Project> r)
+    {
+        // One writer at a time, through a twin file, so the projects file is never left half written.
+        lock (verrouFichier)
+        {
+            try { FileWriter.WriteAtomic(AppPaths.Projets, JsonSerializer.Serialize(r, Options)); }
+            catch (Exception x) when (x is IOException || x is UnauthorizedAccessException) { ErrorReporter.Report(x, false); }
+        }
+    }
     public static void FlushWrites()
     {
         List<Project>? dernier;

@@ -18,12 +18,12 @@ internal static partial class TaskSummary
     private const string DebutMessage = "Le message complet de l'utilisateur, pour le contexte seulement :";
 
     /// <summary>Le nombre de tâches annoncé dans la note de découpage.</summary>
-    [GeneratedRegex(@"en (\d+) tâches")]
-    private static partial Regex SplitCountRegex();
+    private static Regex SplitCountRegex() => splitCountRegexCache ??= new Regex(@"en (\d+) tâches");
+    private static Regex? splitCountRegexCache;
 
     /// <summary>La consigne personnelle donnée dans la note de découpage.</summary>
-    [GeneratedRegex(@"Ici, fais seulement : (.+)")]
-    private static partial Regex PersonalInstructionRegex();
+    private static Regex PersonalInstructionRegex() => personalInstructionRegexCache ??= new Regex(@"Ici, fais seulement : (.+)");
+    private static Regex? personalInstructionRegexCache;
 
     /// <summary>Remplace la note de découpage de l'orchestrateur par un rappel court (nombre de tâches et consigne personnelle) ; sans note, le texte revient tel quel.</summary>
     public static string AppendSplitNote(string text)
@@ -211,7 +211,7 @@ internal static partial class TaskSummary
     /// <summary>Vrai quand l'orchestrateur tient la tâche pour active, ou qu'elle est en file, en cours ou en attente de réinitialisation.</summary>
     public static bool IsAwaitingRun(TaskOrchestrator orchestrator, Config2 task)
     {
-        if (!orchestrator.A(task))
+        if (!orchestrator.IsRunning(task))
         {
             // Status is only consulted when the orchestrator does not already hold the task as
             // active.
@@ -267,7 +267,7 @@ internal static partial class TaskSummary
     {
         // Working takes precedence. The flags below are exclusive in the order working, failed,
         // finished, paused, so at most one is true.
-        bool working = orchestrator.A(task) || task.Statut == JobState.EnCours;
+        bool working = orchestrator.IsRunning(task) || task.Statut == JobState.EnCours;
         // A task marked finished is never shown as failed, even when its status says failure.
         bool failed = task.Statut == JobState.Echec && !working && !task.Finie;
         bool finished = !working && !failed && (!string.IsNullOrEmpty(task.Resultat) || task.Finie);
@@ -281,7 +281,7 @@ internal static partial class TaskSummary
         ProgressEstimator2 progress;
         // Progress is only requested for a working task. Without it, the label falls back to
         // elapsed minutes.
-        if (working && (progress = orchestrator.B(task)) != null)
+        if (working && (progress = orchestrator.GetProgress(task)) != null)
         {
             // Valeur is a fraction scaled to a percentage. For example, 0.42 becomes 42 in the
             // resource format.

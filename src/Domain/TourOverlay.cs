@@ -129,6 +129,33 @@ internal sealed partial class TourOverlay : IDisposable
         GoToStep(0);
         return fin.Task;
     }
+    /// <summary>Shows step <paramref name="index"/>: past the last one the tour ends as completed, before the first nothing happens.</summary>
+    private void GoToStep(int index)
+    {
+        if (finie || index < 0)
+        {
+            return;
+        }
+        if (index >= etapes.Count)
+        {
+            Finish(true);
+            return;
+        }
+        rang = index;
+        Etape etape = etapes[index];
+        etape.Avant?.Invoke();
+        compteur.Text = $"{index + 1} / {etapes.Count}";
+        titre.Text = Translator.Translate(etape.Titre);
+        texte.Text = Translator.Translate(etape.Texte);
+        precedent.Visible = index > 0;
+        suivant.Text = Translator.Translate(index == etapes.Count - 1 ? derniereAction : StringResources.bCk());
+        demo.Scene = etape.Demo;
+        demo.Visible = etape.Demo != null;
+        AdjustWidth(etape.Demo != null);
+        Reposition();
+        suivant.Focus();
+    }
+    private void OnOwnerChanged(object? sender, EventArgs e) => Reposition();
     private void PaintBubbleBorder(Graphics graphique)
     {
         graphique.SmoothingMode = SmoothingMode.AntiAlias;

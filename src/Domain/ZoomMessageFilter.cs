@@ -20,7 +20,7 @@ internal sealed class ZoomMessageFilter : System.Windows.Forms.IMessageFilter
     {
         if (r.Msg == WmMouseWheel)
         {
-            int s = (int)(r.WParam & 0xFFFF);
+            int s = (int)((long)r.WParam & 0xFFFF);
             // Ctrl alone zooms; with Shift held the message passes through to the control.
             if ((s & MkControl) == 0 || (s & MkShift) != 0) return false;
             var u = System.Windows.Forms.Control.FromChildHandle(r.HWnd);

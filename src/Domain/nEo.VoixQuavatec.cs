@@ -135,7 +135,7 @@ internal static class SpeechPlayer
             try
             {
                 string attribut = (string)((dynamic)jeton).GetAttribute(StringResources.bCR()) ?? StringResources.GetString138();
-                foreach (string code in attribut.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                foreach (string code in attribut.Split(';').Select(c => c.Trim()).Where(c => c.Length > 0))
                 {
                     // The low ten bits of an LCID hold the primary language id, compared here with
                     // the value chosen above. The attribute can list several hex codes separated

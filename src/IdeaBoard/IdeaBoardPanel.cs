@@ -8,6 +8,7 @@ using App.Planning;
 using Domain;
 using IdeaBoard2;
 using Resources;
+using Idea = IdeaBoard2.Idea;
 
 namespace IdeaBoard;
 
@@ -614,7 +615,7 @@ internal sealed class IdeaBoardPanel : PanelBase
 
     // Catégories du registre décochées par l'hôte
     [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-    public IReadOnlySet<string> CategoriesCachees { get; set; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    public ISet<string> CategoriesCachees { get; set; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Visible s'il a des idées ou des sujets, si une demande tourne, ou s'il a du contexte.</summary>
     bool EstVisible(Project projet)

@@ -23,15 +23,15 @@ internal static class ErrorLog
     public static string Chemin => Path.Combine(AppPaths.Dossier, StringResources.Xw());
 
     /// <summary>JOURNALISATION : journal unique et bloc d'en-tête détaillé à chaque lancement.</summary>
-    public static void A()
+    public static void ReportBuildInfo()
     {
-        B(Translator.B($"Crew Workbench v{Application.ProductVersion}  —  {Translator.Code}\r\nWindows {Environment.OSVersion.Version}  —  dossier des réglages : {AppPaths.Dossier}\r\n\r\n"));
+        B(Translator.Translate($"Crew Workbench v{Application.ProductVersion}  —  {Translator.Code}\r\nWindows {Environment.OSVersion.Version}  —  dossier des réglages : {AppPaths.Dossier}\r\n\r\n"));
     }
 
     private static readonly object Verrou = new();
 
     /// <summary>JOURNALISATION : une fiche, avec repère rapide puis détail en dessous.</summary>
-    public static void A(string quoi, string? aa = null, string? ab = null)
+    public static void WriteLog(string quoi, string? aa = null, string? ab = null)
     {
         string ac = quoi + "" + aa;
         lock (Verrou)
@@ -46,19 +46,19 @@ internal static class ErrorLog
             if (Deja.Count > 500) Deja.Clear();
         }
 
-        var ad = new StringBuilder($"{DateTime.Now:HH:mm:ss}    {Translator.B(quoi)}");
+        var ad = new StringBuilder($"{DateTime.Now:HH:mm:ss}    {Translator.Translate(quoi)}");
 
-        if (!string.IsNullOrWhiteSpace(aa)) ad.Append($"{Environment.NewLine}{Retrait}{Translator.B("Détail")} {Translator.B(a(aa))}");
+        if (!string.IsNullOrWhiteSpace(aa)) ad.Append($"{Environment.NewLine}{Retrait}{Translator.Translate("Détail")} {Translator.Translate(a(aa))}");
 
-        if (!string.IsNullOrWhiteSpace(ab)) ad.Append($"{Environment.NewLine}{Retrait}{Translator.B("Conseil")} {Translator.B(ab)}");
+        if (!string.IsNullOrWhiteSpace(ab)) ad.Append($"{Environment.NewLine}{Retrait}{Translator.Translate("Conseil")} {Translator.Translate(ab)}");
         B(ad.ToString());
     }
 
     /// <summary>JOURNALISATION : une exception (racine la plus parlante, jamais de trace complète).</summary>
-    public static void A(Exception aa)
+    public static void ReportException(Exception aa)
     {
         var (ab, ac) = B(aa);
-        A(a(aa) is { } ad ? $"Une fonction ({ad}) n'a pas pu aboutir." : "Une fonction n'a pas pu aboutir.", ab, ac);
+        WriteLog(a(aa) is { } ad ? $"Une fonction ({ad}) n'a pas pu aboutir." : "Une fonction n'a pas pu aboutir.", ab, ac);
     }
 
     /// <summary>Le premier élément de la pile de l'appli : la méthode où l'anomalie a vraiment eu lieu.</summary>
@@ -101,7 +101,7 @@ internal static class ErrorLog
     };
 
     /// <summary>Pour une fonction du coffre à listings : le message français + la consigne en plus.</summary>
-    public static (string Quoi, string Quoi2) A(string? aa)
+    public static (string Quoi, string Quoi2) ClassifyError(string? aa)
     {
         var t = aa ?? "";
         bool MatchesAny(params string[] mots) => mots.Any(ContainsWord);
@@ -147,7 +147,7 @@ internal static class ErrorLog
                 // A fresh file is always started with a header, whether after rotation or on first
                 // run.
                 if (!File.Exists(Chemin))
-                    File.WriteAllText(Chemin, Translator.B("Journal de CrewPreferences  —  le plus récent en bas") + Environment.NewLine + Translator.B("Le temps est l'heure locale du poste.") + Environment.NewLine + Environment.NewLine, Encoding.UTF8);
+                    File.WriteAllText(Chemin, Translator.Translate("Journal de CrewPreferences  —  le plus récent en bas") + Environment.NewLine + Translator.Translate("Le temps est l'heure locale du poste.") + Environment.NewLine + Environment.NewLine, Encoding.UTF8);
                 // Write failures are swallowed on purpose because logging must never raise a
                 // second error.
                 File.AppendAllText(Chemin, aa + Environment.NewLine, Encoding.UTF8);
@@ -181,7 +181,7 @@ internal static class Translator
 
     public static CultureInfo Culture => CultureInfo.GetCultureInfo(Anglais ? "en-US" : "fr-FR");
 
-    public static void A(string? aa)
+    public static void SetLanguage(string? aa)
     {
         // Only the two supported codes are kept. Any other value, including null, falls back to
         // French when the Windows UI language is French and to English otherwise.
@@ -259,7 +259,7 @@ internal static class Translator
     private static string a(string aa) => aa.Replace("\\n", "\n").Replace("/n", "\n");
 
     /// <summary>Le texte français du programme, dans la langue affichée.</summary>
-    public static string B(string? texte)
+    public static string Translate(string? texte)
     {
         if (texte is null) return "";
         if (!Anglais || texte.Length == 0) return texte;
@@ -409,7 +409,7 @@ internal static class Translator
     /// Les zones de saisie et les listes gardent leur contenu ; seul l'indice d'une zone de texte
     /// est traduit.
     /// </summary>
-    public static void A(System.Windows.Forms.Control aa)
+    public static void TranslateControl(System.Windows.Forms.Control aa)
     {
         if (!Anglais) return;                                   // pas la peine de lier quoi que ce soit
         // Each control is hooked once; it leaves the set when disposed, so the set keeps no
@@ -420,7 +420,7 @@ internal static class Translator
                   or System.Windows.Forms.NumericUpDown or System.Windows.Forms.WebBrowser)
         {
             if (aa is System.Windows.Forms.TextBox t && t.PlaceholderText is { Length: > 0 })
-                t.PlaceholderText = B(t.PlaceholderText);
+                t.PlaceholderText = Translate(t.PlaceholderText);
             return;
         }
 
@@ -431,18 +431,18 @@ internal static class Translator
     }
 
     /// <summary>Toutes les étiquettes d'un formulaire et de ses contrôles enfants.</summary>
-    public static void a(System.Windows.Forms.Control aa)
+    public static void TranslateControlTree(System.Windows.Forms.Control aa)
     {
-        A(aa);
+        TranslateControl(aa);
         foreach (System.Windows.Forms.Control bb in aa.Controls)
-            a(bb);
+            TranslateControlTree(bb);
     }
 
     private static void B(System.Windows.Forms.Control aa)
     {
         string pta = aa.Text;
         if (pta.Length == 0) return;
-        string fra = B(pta);
+        string fra = Translate(pta);
         if (fra != pta) aa.Text = fra;
     }
 
@@ -462,30 +462,30 @@ internal static class MessageDialog
     internal static Func<string, DialogResult>? Reponse { get; set; }
 
     /// <summary>Boîte sans fenêtre parente.</summary>
-    public static DialogResult A(string message)
+    public static DialogResult Ask(string message)
     {
         // When a test callback is set it receives the untranslated French message and no box is
         // shown.
-        return Reponse?.Invoke(message) ?? MessageBox.Show(Translator.B(message));
+        return Reponse?.Invoke(message) ?? MessageBox.Show(Translator.Translate(message));
     }
 
     /// <summary>Boîte rattachée à une fenêtre parente.</summary>
-    public static DialogResult A(System.Windows.Forms.IWin32Window proprietaire, string message)
-        => Reponse is not null ? Reponse(message) : MessageBox.Show(proprietaire, Translator.B(message));
+    public static DialogResult Ask(System.Windows.Forms.IWin32Window proprietaire, string message)
+        => Reponse is not null ? Reponse(message) : MessageBox.Show(proprietaire, Translator.Translate(message));
 
     /// <summary>Boîte rattachée avec légende.</summary>
-    public static DialogResult A(System.Windows.Forms.IWin32Window proprietaire, string message, string title)
-        => Reponse is not null ? Reponse(message) : MessageBox.Show(proprietaire, Translator.B(message), Translator.B(title));
+    public static DialogResult Ask(System.Windows.Forms.IWin32Window proprietaire, string message, string title)
+        => Reponse is not null ? Reponse(message) : MessageBox.Show(proprietaire, Translator.Translate(message), Translator.Translate(title));
 
     /// <summary>Boîte rattachée avec légende et boutons.</summary>
-    public static DialogResult A(System.Windows.Forms.IWin32Window proprietaire, string message, string title, MessageBoxButtons buttons)
-        => Reponse is not null ? Reponse(message) : PopupHelpers.EstActif ? global::App.Planning.MessageDialog.Show(proprietaire, Translator.B(message), title, buttons, MessageBoxIcon.Question) : MessageBox.Show(proprietaire, Translator.B(message), Translator.B(title), buttons);
+    public static DialogResult Ask(System.Windows.Forms.IWin32Window proprietaire, string message, string title, MessageBoxButtons buttons)
+        => Reponse is not null ? Reponse(message) : PopupHelpers.EstActif ? PopupHelpers.ShowMessage(proprietaire, Translator.Translate(message), title, buttons, MessageBoxIcon.Question) : MessageBox.Show(proprietaire, Translator.Translate(message), Translator.Translate(title), buttons);
 
     /// <summary>Boîte rattachée complète (légende, boutons et icône).</summary>
-    public static DialogResult A(System.Windows.Forms.IWin32Window proprietaire, string message, string title, MessageBoxButtons buttons, MessageBoxIcon icon)
-        => Reponse is not null ? Reponse(message) : PopupHelpers.EstActif ? global::App.Planning.MessageDialog.Show(proprietaire, Translator.B(message), title, buttons, icon) : MessageBox.Show(proprietaire, Translator.B(message), Translator.B(title), buttons, icon);
+    public static DialogResult Ask(System.Windows.Forms.IWin32Window proprietaire, string message, string title, MessageBoxButtons buttons, MessageBoxIcon icon)
+        => Reponse is not null ? Reponse(message) : PopupHelpers.EstActif ? PopupHelpers.ShowMessage(proprietaire, Translator.Translate(message), title, buttons, icon) : MessageBox.Show(proprietaire, Translator.Translate(message), Translator.Translate(title), buttons, icon);
 
     /// <summary>Boîte sans fenêtre parente, avec légende, boutons et icône.</summary>
-    public static DialogResult A(string message, string title, MessageBoxButtons buttons, MessageBoxIcon icon)
-        => Reponse is not null ? Reponse(message) : MessageBox.Show(Translator.B(message), Translator.B(title), buttons, icon);
+    public static DialogResult Ask(string message, string title, MessageBoxButtons buttons, MessageBoxIcon icon)
+        => Reponse is not null ? Reponse(message) : MessageBox.Show(Translator.Translate(message), Translator.Translate(title), buttons, icon);
 }

@@ -40,6 +40,11 @@ namespace RemotePhone
 
 		public double Phase => (DateTime.Now - depart).TotalSeconds;
 
+		/// <summary>The list only moves while an entry is being dragged; it covers nothing.</summary>
+		public bool EnMouvement => Glissee >= 0;
+
+		public Rectangle Devant => Rectangle.Empty;
+
 		[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
 		public Func<int, bool> Animee { get; set; }
 
@@ -48,7 +53,7 @@ namespace RemotePhone
 			return eclats.GetValueOrDefault(index);
 		}
 
-		private readonly Timer animation = new Timer { Interval = 33 };
+		private readonly System.Windows.Forms.Timer animation = new System.Windows.Forms.Timer { Interval = 33 };
 		private readonly Dictionary<int, double> eclats = new Dictionary<int, double>();
 		private readonly DateTime depart = DateTime.Now;
 

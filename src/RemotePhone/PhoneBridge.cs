@@ -293,7 +293,7 @@ internal sealed partial class PhoneBridge : ITelephoneService
         {
             // Nothing is sent while the task is busy again or has been removed. Nothing is sent
             // either while separated parts still match, unless the task stopped.
-            bool occupee = orch.A(tache) || tache.Statut is JobState.EnAttente or JobState.EnCours;
+            bool occupee = orch.IsRunning(tache) || tache.Statut is JobState.EnAttente or JobState.EnCours;
             if (occupee || !projet.Taches.Contains(tache) || tache.Retiree)
                 return (false, Txt.GetString138(), Txt.GetString138());
             bool arretee = tache.Statut is JobState.Echec or JobState.AttenteReset or JobState.Arretee;
@@ -913,7 +913,7 @@ internal sealed partial class PhoneBridge : ITelephoneService
     /// <summary>État JSON de la conversation d'un projet.</summary>
     private static byte[] ConversationState(Project projet)
     {
-        Conversation etat = ConversationHelper.LoadConversation(projet);
+        Animation.Conversation etat = ConversationHelper.LoadConversation(projet);
         return PairedPageServer.WriteJson(x => {
             x.WriteString(Txt.GetString336(), ConversationVersion(projet));
             x.WriteBoolean(Txt.bTn(), IsTurnRunning(ProjectKey(projet)));
@@ -925,7 +925,7 @@ internal sealed partial class PhoneBridge : ITelephoneService
             x.WriteBoolean(Txt.ChY(), AppSettings.LoadSettings().ConversationFermerFin);
             x.WriteStartArray(Txt.Mm());
             // Only the last 120 lines are sent.
-            foreach (ChatMessage ligne in etat.Lignes.TakeLast(120))
+            foreach (Animation.ChatMessage ligne in etat.Lignes.TakeLast(120))
             {
                 x.WriteStartObject();
                 x.WriteString(Txt.sq(), ligne.Qui);

@@ -57,7 +57,7 @@ internal sealed partial class PhoneBridge
             x.WriteString(Txt.CIA(), ConversationVersion(courant));
 
         bool EnAttenteLibre(Config2 t)
-            => t.Statut is JobState.EnAttente or JobState.AttenteReset or JobState.AValider && !orch.A(t);
+            => t.Statut is JobState.EnAttente or JobState.AttenteReset or JobState.AValider && !orch.IsRunning(t);
 
         List<Project> projets = OpenProjects(orch).OrderByDescending(LastActivity).ToList();
         x.WriteStartArray(Txt.hL());
@@ -70,7 +70,7 @@ internal sealed partial class PhoneBridge
             if (LanguageIcons.FindColor(p) is Color couleur)
                 x.WriteString(Txt.BVi(), HexColor(couleur));
             x.WriteString(Txt.fM(), p.NomGroupe);
-            x.WriteNumber(Txt.bTn(), taches.Count(t => orch.A(t)));
+            x.WriteNumber(Txt.bTn(), taches.Count(t => orch.IsRunning(t)));
             x.WriteNumber(Txt.CIa(), taches.Count(t => t.ARelire && !t.Finie));
             x.WriteNumber(Txt.CIB(), taches.Count(EnAttenteLibre));
             if (taches.Count > 0)
@@ -83,7 +83,7 @@ internal sealed partial class PhoneBridge
         // first, then the most recent; at most 12.
         IEnumerable<(Project, Config2)> actives = projets
             .SelectMany(p => p.Taches
-                              .Where(t => !t.Retiree && (orch.A(t) || t.ARelire && !t.Finie))
+                              .Where(t => !t.Retiree && (orch.IsRunning(t) || t.ARelire && !t.Finie))
                               .Select(t => (p, FindRootTask(p, t))))
             .DistinctBy(e => e.Item2.Id)
             .OrderByDescending(e => IsTeamWorking(orch, e.Item1, e.Item2))
@@ -167,7 +167,7 @@ internal sealed partial class PhoneBridge
         }
 
         if (FindTask(orch, vue.Tache) is ({ } projetVu, { } tacheVue))
-            A(x, orch, projetVu, tacheVue, vue);
+            WriteTaskDetail(x, orch, projetVu, tacheVue, vue);
     }
 
     private static DateTimeOffset LastActivity(Project p)
@@ -191,7 +191,7 @@ internal sealed partial class PhoneBridge
     private static (string, string) DescribeStatus(TaskOrchestrator orch, Project projet, Config2 tache)
     {
         string ia = ProviderNameFor(projet);
-        if (orch.A(tache))
+        if (orch.IsRunning(tache))
             return (ia + Txt.btf(), Txt.btG());
         switch (tache.Statut)
         {
@@ -227,7 +227,7 @@ internal sealed partial class PhoneBridge
     {
         (string statut, string couleur) = DescribeStatus(orch, projet, tache);
         List<(Config2 Tache, TaskSummary.TaskState Etat)> equipe = TeamOf(orch, projet, tache);
-        bool enCours = orch.A(tache);
+        bool enCours = orch.IsRunning(tache);
         // A root that is idle while its parts work is shown as working, with team progress.
         bool equipeTravaille = !enCours && equipe.Any(e => e.Etat.Travaille);
         if (equipeTravaille)
@@ -244,7 +244,7 @@ internal sealed partial class PhoneBridge
         x.WriteString(Txt.sZ(), couleur);
         x.WriteBoolean(Txt.bTn(), enCours || equipeTravaille);
         x.WriteString(Txt.btO(), TeamDate(projet, tache).ToString(Txt.BVM(), CultureInfo.InvariantCulture));
-        ProgressEstimator2? progres = orch.B(tache);
+        ProgressEstimator2? progres = orch.GetProgress(tache);
         if (progres != null && enCours)
         {
             x.WriteNumber(Txt.bto(), Math.Round(progres.Valeur, 3));
@@ -280,7 +280,7 @@ internal sealed partial class PhoneBridge
 
     private static bool IsTeamWorking(TaskOrchestrator orch, Project projet, Config2 tache)
     {
-        return orch.A(tache) || tache.Separees.Count > 0 && TaskOrchestrator.GetSeparatedTasks(projet, tache).Any(t => orch.A(t));
+        return orch.IsRunning(tache) || tache.Separees.Count > 0 && TaskOrchestrator.GetSeparatedTasks(projet, tache).Any(t => orch.IsRunning(t));
     }
 
     private static DateTimeOffset TeamDate(Project projet, Config2 tache)
@@ -309,7 +309,7 @@ internal sealed partial class PhoneBridge
         // 0.625.
         return equipe.Sum(e => e.Etat.Fini || e.Etat.Echec || e.Etat.Pause
                                    ? 1d
-                                   : e.Etat.Travaille ? orch.B(e.Tache)?.Valeur ?? 0d : 0d) / equipe.Count;
+                                   : e.Etat.Travaille ? orch.GetProgress(e.Tache)?.Valeur ?? 0d : 0d) / equipe.Count;
     }
 
     private static string StateColor(TaskSummary.TaskState etat)
@@ -344,11 +344,11 @@ internal sealed partial class PhoneBridge
                                                 : TeamProgress(orch, equipe), 3));
         if (detail)
         {
-            bool enCours = orch.A(racine);
+            bool enCours = orch.IsRunning(racine);
             bool enAttente = equipe.Any(e => TaskControl.IsPending(e.Tache));
-            x.WriteBoolean(Txt.btr(), enCours || equipe.Any(e => !e.Tache.Finie && (orch.A(e.Tache) || e.Tache.Statut is JobState.EnAttente or JobState.AttenteReset)));
-            x.WriteBoolean(Txt.btS(), TaskControl.A(racine) || equipe.Any(e => !e.Tache.Finie && e.Tache.Statut == JobState.Arretee && !orch.A(e.Tache)));
-            x.WriteBoolean(Txt.bts(), enCours || TaskControl.A(racine) || enAttente);
+            x.WriteBoolean(Txt.btr(), enCours || equipe.Any(e => !e.Tache.Finie && (orch.IsRunning(e.Tache) || e.Tache.Statut is JobState.EnAttente or JobState.AttenteReset)));
+            x.WriteBoolean(Txt.btS(), TaskControl.EnPause(racine) || equipe.Any(e => !e.Tache.Finie && e.Tache.Statut == JobState.Arretee && !orch.IsRunning(e.Tache)));
+            x.WriteBoolean(Txt.bts(), enCours || TaskControl.EnPause(racine) || enAttente);
         }
         if (orch.DescribeTaskTime(racine) is { } duree)
         {
@@ -400,14 +400,14 @@ internal sealed partial class PhoneBridge
             x.WriteString(Txt.GetString326(), membre.Titre);
             x.WriteString(Txt.sZ(), StateColor(etat));
             x.WriteString(Txt.LW(), etat.Texte);
-            if (etat.Travaille && orch.B(membre) is { } progres)
+            if (etat.Travaille && orch.GetProgress(membre) is { } progres)
                 x.WriteNumber(Txt.bto(), Math.Round(progres.Valeur, 3));
             x.WriteNumber(Txt.btX(), rangs.GetValueOrDefault(membre));
             if (membre.DebutLe is { } debut)
                 x.WriteString(Txt.btP(), debut.ToString(Txt.BVM(), CultureInfo.InvariantCulture));
             x.WriteNumber(Txt.btx(), SceneRenderer2.CountEchanges(membre));
             x.WriteBoolean(Txt.Bci(), !string.IsNullOrEmpty(membre.Apres));
-            if (detail && etat.Pause && !membre.Finie && !orch.A(membre))
+            if (detail && etat.Pause && !membre.Finie && !orch.IsRunning(membre))
                 x.WriteBoolean(Txt.btY(), true);
             x.WriteEndObject();
         }
@@ -436,7 +436,7 @@ internal sealed partial class PhoneBridge
     {
         // Live lines from the orchestrator come first. The file is re-read only when its write
         // time or length changed.
-        IReadOnlyList<string>? lignes = orch.a(tache);
+        IReadOnlyList<string>? lignes = orch.GetJournal(tache);
         if (lignes is not null)
             return lignes;
         FileInfo info = new(tache.Journal);
@@ -444,7 +444,7 @@ internal sealed partial class PhoneBridge
             return Array.Empty<string>();
         if (journauxLus.TryGetValue(tache.Id, out var lu) && lu.Item1 == info.LastWriteTimeUtc && lu.Item2 == info.Length)
             return lu.Item3;
-        IReadOnlyList<string> lus = TaskOrchestrator.b(tache);
+        IReadOnlyList<string> lus = TaskOrchestrator.ReadJournalFile(tache);
         // The cache is emptied entirely past 50 entries, which keeps memory bounded without
         // tracking use.
         if (journauxLus.Count > 50)

@@ -929,7 +929,7 @@ namespace Domain {
     }
 
     /// <summary>
-    /// Members are numbered 0 to 2 in declaration order. Inserting a member in the middle changes
+    /// Members are numbered 0 to 4 in declaration order. Inserting a member in the middle changes
     /// the numeric value of every later one.
     /// </summary>
     internal enum ReviewStep
@@ -937,6 +937,8 @@ namespace Domain {
         Notation,
         Correction,
         Fini,
+        Analyse,
+        Dormant,
     }
 
     /// <summary>

@@ -13,6 +13,7 @@ using Domain;
 using IdeaBoard2;
 using Resources;
 using SuiviClaude;
+using Idea = Domain.Idea;
 
 namespace TaskDashboard;
 
@@ -65,7 +66,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
                  .Append(t.VersionLivree).Append(t.Retiree);
                 // Progress is included only for tasks that report an estimate, so a moving
                 // progress bar also changes the summary.
-                if (orchestrateur.B(t) is { } c)
+                if (orchestrateur.GetProgress(t) is { } c)
                     b.Append(c.Valeur.ToString(StringResources.lf())).Append(c.Libelle);
             }
         }
@@ -76,11 +77,11 @@ internal sealed class ProjectOverviewPanel : PanelBase
     {
         // Running tasks are chosen by the orchestrator, not by status, so they may overlap with
         // the status filters below.
-        List<Config2> enCours = projet.Taches.Where(orchestrateur.A).ToList();
+        List<Config2> enCours = projet.Taches.Where(orchestrateur.IsRunning).ToList();
         // Finished tasks are sorted newest first, using the creation time when there is no end
         // time.
         List<Config2> faites = projet.TachesVisibles
-            .Where(t => t.Statut is JobState.Terminee or JobState.Echec or JobState.Annulee or JobState.Appliquee)
+            .Where(t => t.Statut is JobState.Terminee or JobState.Echec or JobState.AucunChangement or JobState.Appliquee)
             .OrderByDescending(t => t.FinLe ?? t.CreeeLe).ToList();
         int attente = projet.Taches.Count(t => t.Statut is JobState.EnAttente or JobState.AttenteReset);
         // Community comments count only when their module is allowed. Otherwise they count as 0,
@@ -275,7 +276,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
         int x = gauche + ZoomState.ScaleValue(20);
         int l = largeur - ZoomState.ScaleValue(20) - ZoomState.ScaleValue(14);
         y += ZoomState.ScaleValue(10);
-        ProgressEstimator2? avancement = orchestrateur.B(tache);
+        ProgressEstimator2? avancement = orchestrateur.GetProgress(tache);
         // A task with no start time shows a duration of zero rather than failing.
         string duree = TextFormatter.A(DateTimeOffset.Now - (tache.DebutLe ?? DateTimeOffset.Now));
         string text = string.Format(Translator.Translate(StringResources.bvn()), ModelRouter.MatchNoteProvider(AppSettings.LoadSettings(), projet, tache)) + StringResources.GetString314() + duree;

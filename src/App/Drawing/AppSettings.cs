@@ -335,30 +335,30 @@ internal sealed class AppSettings
     public string? NouveautesProposees { get; private set; }
     public string Langue { get; private set; } = StringResources.GetString622();
     public string? DerniereVersion { get; private set; }
-    public IReadOnlySet<string> IdeesCategoriesCachees { get; private set; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    public ISet<string> IdeesCategoriesCachees { get; private set; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     public bool ModulesNouveauxActifs { get; private set; } = true;
     public string TraductionLangue { get; private set; } = StringResources.GetString1574();
     public bool DessinSombre { get; private set; } = true;
     public string ModulesTri { get; private set; } = StringResources.GetString1552();
-    public IReadOnlySet<string> ModulesSectionsRepliees { get; private set; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-    public IReadOnlySet<string> ModulesCoupes { get; private set; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-    public IReadOnlySet<string>? ModulesConnus { get; private set; }
+    public ISet<string> ModulesSectionsRepliees { get; private set; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    public ISet<string> ModulesCoupes { get; private set; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    public ISet<string>? ModulesConnus { get; private set; }
     public bool AssistantPresente { get; private set; }
     public int PresetsBase { get; private set; }
 
-    public IReadOnlySet<string> OngletsReplies { get; private set; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-    public IReadOnlySet<string> PanneauxReplies { get; private set; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    public ISet<string> OngletsReplies { get; private set; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    public ISet<string> PanneauxReplies { get; private set; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     public string DepotGitHub { get; private set; } = StringResources.GetString138();
 
     public bool Notifications { get; private set; } = true;
     public int ZoomTexte { get; private set; } = 100;
     public IReadOnlyDictionary<string, string> FenetresAilleurs { get; private set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-    public IReadOnlySet<string>? FenetresConnues { get; private set; }
+    public ISet<string>? FenetresConnues { get; private set; }
     public bool ModeOptimise { get; private set; }
     public string WorkspaceDisposition { get; private set; } = StringResources.GetString138();
-    public IReadOnlySet<string> WorkspaceMasques { get; private set; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    public ISet<string> WorkspaceMasques { get; private set; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     public string WorkspacePersoDisposition { get; private set; } = StringResources.GetString138();
-    public IReadOnlySet<string> WorkspacePersoMasques { get; private set; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    public ISet<string> WorkspacePersoMasques { get; private set; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     public DateTimeOffset? WorkspacePersoLe { get; private set; }
     public string WorkspacePersoAilleurs { get; private set; } = StringResources.GetString138();
     public bool SuggestionsCumuler { get; private set; }
@@ -747,7 +747,7 @@ internal sealed class AppSettings
         {
             // Empty items are dropped, items are trimmed, and duplicates are removed ignoring
             // case, keeping the first spelling and the order of the file.
-            SkillsToujours = value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            SkillsToujours = value.Split(',').Select(item => item.Trim()).Where(item => item.Length > 0)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToList();
         }
@@ -844,7 +844,7 @@ internal sealed class AppSettings
         else if (key == StringResources.GetString1410()) { if (value != empty) DicteeModele = value; }
         else if (key == StringResources.GetString1486())
         {
-            AnimationsCoupees = value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            AnimationsCoupees = value.Split(',').Select(item => item.Trim()).Where(item => item.Length > 0).ToArray();
         }
         else if (key == StringResources.GetString1396()) { if (bool.TryParse(value, out bool flag)) ModeOptimise = flag; }
         else if (key == StringResources.GetString1480()) { if (int.TryParse(value, out int number)) EcouteSensibilite = Math.Clamp(number, 0, 100); }
@@ -960,7 +960,7 @@ internal sealed class AppSettings
         // below cannot fail for a missing file.
         LoadSettings();
         List<string> lines = File.ReadAllLines(global::App.Planning.AppPaths.Config).ToList();
-        Dictionary<string, string> pending = new Dictionary<string, string>(values);
+        Dictionary<string, string> pending = values.ToDictionary(pair => pair.Key, pair => pair.Value);
         for (int i = 0; i < lines.Count; i++)
         {
             string line = lines[i].Trim();
@@ -980,7 +980,7 @@ internal sealed class AppSettings
             lines.Add(StringResources.GetString1557());
             lines.AddRange(pending.Select(pair => pair.Key + StringResources.GetString1556() + pair.Value));
         }
-        global::App.Planning.FileStore.Write(global::App.Planning.AppPaths.Config, string.Join(Environment.NewLine, lines) + Environment.NewLine);
+        global::App.Planning.FileWriter.WriteAtomic(global::App.Planning.AppPaths.Config, string.Join(Environment.NewLine, lines) + Environment.NewLine);
         // Dropping the cache makes the next LoadSettings read the new file, even if the write left
         // the same time and size.
         lus = null;

@@ -193,7 +193,7 @@ internal static class BenchmarkData
                 var brutes = valeurs.Select(valeur => ReadNumber(valeur, StringResources.bHA())).OfType<double>().ToList();
                 // Bounds are 0 to 100000. For the percentage unit the cap is 100 instead, so 100.5
                 // fails there but passes in any other unit.
-                if (brutes.Count == 0 || brutes.Any(valeur => !double.IsFinite(valeur) || valeur < 0 || valeur > 100000 ||
+                if (brutes.Count == 0 || brutes.Any(valeur => (double.IsNaN(valeur) || double.IsInfinity(valeur)) || valeur < 0 || valeur > 100000 ||
                   ReadString(domaine, StringResources.LC()) == StringResources.BAd() && valeur > 100))
                 {
                     return Fail(StringResources.Lc() + id + StringResources.Le(), out erreur);
@@ -215,7 +215,7 @@ internal static class BenchmarkData
             if (modeles.SelectMany(modele => new double?[]
             {
                 ReadNumber(modele, StringResources.BNo()), ReadNumber(modele, StringResources.bHa()), ReadNumber(modele, StringResources.gH())
-            }).OfType<double>().Any(valeur => !double.IsFinite(valeur) || valeur is < 0 or > 100000))
+            }).OfType<double>().Any(valeur => (double.IsNaN(valeur) || double.IsInfinity(valeur)) || valeur is < 0 or > 100000))
             {
                 return Fail(StringResources.LG(), out erreur);
             }

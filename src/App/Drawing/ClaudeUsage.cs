@@ -98,7 +98,7 @@ static class ClaudeUsage
 
         // Records are keyed by the task id. A task that already has a logged record is not rebuilt
         // from its own fields, which prevents double counting.
-        var deja = releves.Select(r => r.Session).ToHashSet();
+        var deja = releves.Select(r => r.Tache).ToHashSet();
         foreach (Config2 t in p.Taches.Where(t => (t.CoutUsd > 0 || t.Consommation > 0) && !deja.Contains(t.Id)))
         {
             // Consumption is a percentage of a session, turned into dollars here. For example, 20

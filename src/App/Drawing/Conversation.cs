@@ -120,7 +120,7 @@ internal static class ConversationStore
 
     /// <summary>Persiste les conversations localement (atomique, du plus récent au plus ancien).</summary>
     public static void Save(List<Conversation> convs) =>
-        FileStore.EcrireTexte(Fichier, JsonSerializer.Serialize(
+        FileWriter.WriteAtomic(Fichier, JsonSerializer.Serialize(
             convs.OrderByDescending(c => c.ModifieeLe ?? c.CreeeLe).ToList(), Options));
 
     /// <summary>Localise la sauvegarde Perplexity la plus récente.</summary>

@@ -34,32 +34,32 @@ internal static partial class Feedback
         """;
 
     /// <summary>L'identifiant du jeu et du mod dans une adresse « nexusmods.com/jeu/mods/1234 ».</summary>
-    [GeneratedRegex(@"^https?://(?:www\.)?nexusmods\.com/([^/?#]+)/mods/(\d+)", RegexOptions.IgnoreCase)]
-    private static partial Regex AdresseNexusRegex();
+    private static Regex? adresseNexusRegexCache;
+    private static Regex AdresseNexusRegex() => adresseNexusRegexCache ??= new Regex(@"^https?://(?:www\.)?nexusmods\.com/([^/?#]+)/mods/(\d+)", RegexOptions.IgnoreCase);
 
     /// <summary>Le titre d'un bug dans sa cellule de tableau (« [Titre](javascript:;) »).</summary>
-    [GeneratedRegex(@"^\s*\[(.+?)\]\(javascript:;\)")]
-    private static partial Regex LigneDeBugRegex();
+    private static Regex? ligneDeBugRegexCache;
+    private static Regex LigneDeBugRegex() => ligneDeBugRegexCache ??= new Regex(@"^\s*\[(.+?)\]\(javascript:;\)");
 
     /// <summary>Le numéro de version collé à la fin de la colonne « Mod » d'un bug (« Version 1.3.0 »).</summary>
-    [GeneratedRegex(@"Version\s+(\S+)\s*$")]
-    private static partial Regex VersionRegex();
+    private static Regex? versionRegexCache;
+    private static Regex VersionRegex() => versionRegexCache ??= new Regex(@"Version\s+(\S+)\s*$");
 
     /// <summary>Une date comme « 7 May 2026, 12:38PM », telle qu'affichée sur Nexus.</summary>
-    [GeneratedRegex(@"\d{1,2} [A-Z][a-z]{2} \d{4}, \d{1,2}:\d{2}[AP]M")]
-    private static partial Regex DateNexusRegex();
+    private static Regex? dateNexusRegexCache;
+    private static Regex DateNexusRegex() => dateNexusRegexCache ??= new Regex(@"\d{1,2} [A-Z][a-z]{2} \d{4}, \d{1,2}:\d{2}[AP]M");
 
     /// <summary>Le texte alternatif d'une image liée (« [![Image 2: un mod](url)](page) » : « un mod »), pour que la colonne ne soit pas muette.</summary>
-    [GeneratedRegex(@"\[!\[Image \d+: ([^\]]*)\]\([^)]*\)\]\([^)]*\)")]
-    private static partial Regex AltImageRegex();
+    private static Regex? altImageRegexCache;
+    private static Regex AltImageRegex() => altImageRegexCache ??= new Regex(@"\[!\[Image \d+: ([^\]]*)\]\([^)]*\)\]\([^)]*\)");
 
     /// <summary>Un lien vide (« [](url) »), qu'on retire du texte d'une page.</summary>
-    [GeneratedRegex(@"\[\]\([^)]*\)")]
-    private static partial Regex LienVideRegex();
+    private static Regex? lienVideRegexCache;
+    private static Regex LienVideRegex() => lienVideRegexCache ??= new Regex(@"\[\]\([^)]*\)");
 
     /// <summary>Un titre « ## #1a2b3 … » qui ouvre, dans la réponse d'une tâche, la partie d'un retour.</summary>
-    [GeneratedRegex(@"^[ \t]*#{2,4}[ \t]*(#[0-9a-f]{5})\b[^\n]*$", RegexOptions.IgnoreCase | RegexOptions.Multiline)]
-    private static partial Regex MarqueDeCommentaireRegex();
+    private static Regex? marqueDeCommentaireRegexCache;
+    private static Regex MarqueDeCommentaireRegex() => marqueDeCommentaireRegexCache ??= new Regex(@"^[ \t]*#{2,4}[ \t]*(#[0-9a-f]{5})\b[^\n]*$", RegexOptions.IgnoreCase | RegexOptions.Multiline);
 
     private static readonly System.Net.Http.HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(120) };
 
@@ -324,7 +324,7 @@ internal static partial class Feedback
 
         // The provider name is only for the progress text; it does not choose the model used by
         // GenerateAsync.
-        var ia = ContextResolver.ChooseBest(config, projet)?.Ia ?? ModelRouter.ActiveProviderFor(config, projet);
+        var ia = ContextResolver.ChooseBest(config, projet)?.Provider ?? ModelRouter.ActiveProviderFor(config, projet);
         avancer?.Invoke(0.62, string.Format(Translator.Translate(Textes.GetString8831()), ModelRouter.ProviderDisplayName(ia)));
         try
         {
@@ -869,7 +869,7 @@ internal static partial class Feedback
 
         // The folder is created first since the report path may not exist yet.
         Directory.CreateDirectory(Path.GetDirectoryName(ProjectFilePath(projet))!);
-        FileStore.A(ProjectFilePath(projet), texte.ToString());
+        FileWriter.WriteAtomic(ProjectFilePath(projet), texte.ToString());
     }
 
     internal static string? GetJsonString(JsonElement element, string nom)

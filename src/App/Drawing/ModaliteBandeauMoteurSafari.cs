@@ -27,7 +27,7 @@ namespace App.Drawing
 
         /// <summary>Couleur du fond autour de la carte du bandeau.</summary>
         [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-        public Color FondAutour { get; set; } = V.Fond;
+        public Color FondAutour { get; set; } = Palette2.Fond;
 
         /// <summary>Déclenché quand l'utilisateur clique sur le bandeau pour le fermer.</summary>
         public event Action? Ferme;

@@ -22,15 +22,15 @@ internal static partial class ResponseParser
     /// </summary>
     public sealed record Section(SectionKind Genre, string? Titre, int Numero, List<string> Lignes);
 
-    [System.Text.RegularExpressions.GeneratedRegex("^\\s*(?:v[ée]rification|contr[ôo]le final|rien (?:n\'a [ée]t[ée]|de) perdu|ta demande,? point par point|point par point|ce que tu (?:m\'?)?as demand|check-?list|tout ce qui (?:[ée]tait|a [ée]t[ée]) demand)", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
-    private static partial Regex VerificationRegex();
+    private static Regex? verificationRegexCache;
+    private static Regex VerificationRegex() => verificationRegexCache ??= new Regex("^\\s*(?:v[ée]rification|contr[ôo]le final|rien (?:n\'a [ée]t[ée]|de) perdu|ta demande,? point par point|point par point|ce que tu (?:m\'?)?as demand|check-?list|tout ce qui (?:[ée]tait|a [ée]t[ée]) demand)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
     //    "étape 16 · Santé corporelle (1/5)"
-    [System.Text.RegularExpressions.GeneratedRegex("^\\s*(?:[ée]tape|step)\\s*(\\d+)\\s*(?:[·:.\\-–—)]\\s*|\\s+)(.*)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
-    private static partial Regex StepRegex();
+    private static Regex? stepRegexCache;
+    private static Regex StepRegex() => stepRegexCache ??= new Regex("^\\s*(?:[ée]tape|step)\\s*(\\d+)\\s*(?:[·:.\\-–—)]\\s*|\\s+)(.*)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
     //    "1. Ouvre le fichier" / "2) Relance"
-    [System.Text.RegularExpressions.GeneratedRegex("^\\s*(\\d+)\\s*[.)·–—-]\\s+(.+)$")]
-    private static partial Regex NumberedListRegex();
+    private static Regex? numberedListRegexCache;
+    private static Regex NumberedListRegex() => numberedListRegexCache ??= new Regex("^\\s*(\\d+)\\s*[.)·–—-]\\s+(.+)$");
 
     /// <summary>Genre d'une section d'après son titre.</summary>
     public static SectionKind ClassifyTitle(string? titre)

@@ -163,12 +163,12 @@ internal sealed class SpeechRecorder : IDisposable
         {
             // Once the ring has wrapped, the oldest bytes start at the write position, so the two
             // halves are joined in time order.
-            var audio = plein ? anneau[position..].Concat(anneau[..position]).ToArray() : anneau[..position];
+            var audio = plein ? anneau.Skip(position).Concat(anneau.Take(position)).ToArray() : anneau.Take(position).ToArray();
             double depuis = declenchee ? Stopwatch.GetElapsedTime(declencheeLe).TotalSeconds : 0;
             // Takes 0.8 s plus the time since detection, kept even so no sample is split; with 1.2
             // s elapsed that is 64 000 bytes.
             int taille = Math.Min(audio.Length, (int)(32_000 * (0.8 + depuis))) & ~1;
-            return audio[^taille..];
+            return audio.Skip(audio.Length - taille).ToArray();
         }
     }
 

@@ -151,7 +151,7 @@ internal static class UsageTracker
         {
             Directory.CreateDirectory(AppPaths.Donnees);
             // Load() returns the cached list, so this saves exactly what was just changed.
-            FileStore.A(Chemin, JsonSerializer.Serialize(Load(), Options));
+            FileWriter.WriteAtomic(Chemin, JsonSerializer.Serialize(Load(), Options));
         }
         catch (Exception erreur) when (erreur is IOException or UnauthorizedAccessException)
         {

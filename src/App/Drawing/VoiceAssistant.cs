@@ -545,7 +545,7 @@ internal static partial class VoiceAssistant
             return proposition;
         // Single-digit numbers are skipped unless they hold a separator, because lone digits show
         // up in almost any consigne.
-        var chiffres = Regex.Matches(resultat.Texte, GetString1683())
+        var chiffres = Regex.Matches(resultat.Texte, GetString1683()).Cast<Match>()
             .Select(m => m.Value)
             .Where(c => c.Length >= 2 || c.Contains(',') || c.Contains('.'))
             .Distinct()
@@ -589,6 +589,25 @@ internal static partial class VoiceAssistant
             ? await simulation(systeme, contenu)
             : await ClaudeClient.CompleteAsync(config, systeme, contenu, 2500, modele, images, true, true, false, 0);
         return reponse.Trim();
+    }
+
+    /// <summary>
+    /// Joint les pièces au contexte : l'en-tête qui les nomme, le texte des fichiers lisibles (au
+    /// plus 30 000 caractères chacun) ; les images partent à part, en adresses de données.
+    /// </summary>
+    private static List<string> AttachPieces(StringBuilder contexte, IReadOnlyList<string> pieces)
+    {
+        var images = new List<string>();
+        if (AttachmentHelper.BuildAttachmentHeader(pieces) is { Length: > 0 } entete)
+            contexte.AppendLine().AppendLine(entete);
+        foreach (var piece in pieces.Where(File.Exists))
+        {
+            if (AttachmentHelper.IsImageFile(piece))
+                images.Add(AttachmentHelper.ImageToDataUri(piece));
+            else if (AttachmentHelper.ReadTextTruncated(piece, 30000) is { } extrait)
+                contexte.AppendLine().AppendLine(AttachmentHelper.StripTimestampPrefix(piece)).AppendLine(extrait);
+        }
+        return images;
     }
 
     /// <summary>Le contexte du modèle : le projet, ses tâches, les recherches faites, la tâche affichée, l'historique et les consignes en attente.</summary>
@@ -1205,7 +1224,7 @@ internal static partial class VoiceAssistant
 
     internal static HashSet<string> ExtractWordSet(string texte)
     {
-        return Regex.Matches(texte.ToLowerInvariant(), GetString49()).Select(m => m.Value).ToHashSet();
+        return Regex.Matches(texte.ToLowerInvariant(), GetString49()).Cast<Match>().Select(m => m.Value).ToHashSet();
     }
 
     public sealed record Reponse(
@@ -1320,6 +1339,28 @@ internal static partial class VoiceAssistant
                 // A return marker is recorded unless the cause carries GetString1654().
                 if (!remplacee.Motif.Contains(GetString1654(), StringComparison.OrdinalIgnoreCase))
                     annonces.Add(GetString4625() + ModelRouter.ProviderKey(remplacee.Ia));
+            }
+        }
+
+        /// <summary>
+        /// La réponse brute du modèle. Quand l'IA en cours est indisponible, la suivante de la
+        /// chaîne prend le relais avec le même contenu, et le relais sera annoncé.
+        /// </summary>
+        public async Task<string> ReplyAsync(string contenu, List<string> images)
+        {
+            while (true)
+            {
+                var actuelle = ModelRouter.ProviderOf(Config);
+                try
+                {
+                    return await RequestCompletionAsync(Config, ModelFor(Config, choix), contenu, images);
+                }
+                catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException
+                    && (actuelle == AiProvider.Claude ? IsClaudeUnavailableError(ex.Message) : IsUnavailableError(ex.Message))
+                    && suivantes.Count > 0)
+                {
+                    UseProvider(suivantes.Dequeue(), (ex.Message, actuelle));
+                }
             }
         }
 

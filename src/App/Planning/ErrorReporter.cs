@@ -29,4 +29,15 @@ static class ErrorReporter
             ErrorLog.ReportException(aa);
         }
     }
+
+    // ---- the same report under the names its callers use ----
+
+    public static void A(Exception aa, bool ab = true) => Report(aa, ab);
+    public static void Signaler(Exception aa, bool ab = true) => Report(aa, ab);
+    public static void Note(Exception aa, bool reportingNow = true) => Report(aa, reportingNow);
+    public static void JournaliserErreur(Exception aa, bool ab = true) => Report(aa, ab);
+    public static void Enregistrer(Exception aa, bool ab = true) => Report(aa, ab);
+    public static void Tracer(Exception aa, bool ab = true) => Report(aa, ab);
+    public static void Remonter(Exception aa, bool ab = true) => Report(aa, ab);
+    public static void Ecrit(Exception aa, bool journaliser = true) => Report(aa, journaliser);
 }

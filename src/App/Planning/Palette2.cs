@@ -48,4 +48,18 @@ static class Palette2
         ad.Click += ac;
         return ad;
     }
+
+    /// <summary>Famille des titres et famille du corps, pour les polices faites sur place.</summary>
+    public static string Police => StringResources.GetString164();
+    public static string PoliceCorps => StringResources.GetString162();
+
+    // ---- the same helpers under the names their callers use ----
+
+    public static Color ColorFor(double aa) => GaugeColor(aa);
+    public static Button A(string aa, int ab, EventHandler ac) => CreateBarButton(aa, ab, ac);
+    public static Button CreateButton(string aa, int ab, EventHandler ac) => CreateBarButton(aa, ab, ac);
+    public static Button Bouton(string aa, int ab, EventHandler ac) => CreateBarButton(aa, ab, ac);
+    public static Button CreerBouton(string aa, int ab, EventHandler ac) => CreateBarButton(aa, ab, ac);
+    public static Button BoutonCompact(string aa, int ab, EventHandler ac) => CreateBarButton(aa, ab, ac);
+    public static Button Action(string aa, int ab, EventHandler ac) => CreateBarButton(aa, ab, ac);
 }

@@ -241,16 +241,16 @@ internal sealed partial class ProjectScreen : UserControl
             {
                 var mes = GetVisibleTasks(choisi).ToList();
                 var recues = mes.Where(t => this.IsTaskPendingOrRunning(t))
-                    .OrderBy(t => t.CreeLe);
+                    .OrderBy(t => t.CreeeLe);
                 var attendues = mes.Where(t => !this.IsTaskPendingOrRunning(t) && t.Statut == global::AiSelection.JobState.EnAttente)
-                    .OrderByDescending(t => t.CreeLe);
+                    .OrderByDescending(t => t.CreeeLe);
                 // Up to 3 running or pending tasks from other projects, oldest first, follow the
                 // chosen project's at most 6, so at most 9 rows.
                 var autres = ecran.projets.Where(p => p != choisi)
                     .SelectMany(p => GetVisibleTasks(p)
                         .Where(t => this.IsTaskPendingOrRunning(t))
                         .Select(t => (p, t)))
-                    .OrderBy(où => où.t.CreeLe).Take(3);
+                    .OrderBy(où => où.t.CreeeLe).Take(3);
                 taches = recues.Concat(attendues).Take(6)
                     .Select(t => (choisi, t)).Concat(autres).ToList();
                 enCours = taches.Any(où => this.IsTaskOrSubtaskActive(où.p, où.t));
@@ -262,11 +262,11 @@ internal sealed partial class ProjectScreen : UserControl
             var en = ecran.projets.SelectMany(p => GetVisibleTasks(p)
                 .Where(t => this.IsTaskPendingOrRunning(t) || t.Statut == global::AiSelection.JobState.EnAttente)
                 .Select(t => (p, t)))
-                .OrderBy(où => où.t.CreeLe).Take(6).ToList();
+                .OrderBy(où => où.t.CreeeLe).Take(6).ToList();
             enCours = en.Count > 0;
             taches = enCours ? en : ecran.projets.Where(p => p.Profil is not null)
                 .SelectMany(p => GetVisibleTasks(p).Select(t => (p, t)))
-                .OrderByDescending(où => où.t.CreeLe).Take(3).ToList();
+                .OrderByDescending(où => où.t.CreeeLe).Take(3).ToList();
         }
 
         public void RefreshAndNotify()

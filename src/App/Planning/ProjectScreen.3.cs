@@ -51,8 +51,8 @@ internal sealed partial class ProjectScreen : UserControl {
 
 				// GetSeparatedTasks is skipped when there are no split parts. Otherwise banderoles
 				// counts only the parts that are running.
-				int banderoles = tache.Separees.Count == 0 ? 0 : TaskOrchestrator.GetSeparatedTasks(projet, tache).Count(ecran.orchestrateur.IsTaskRunning);
-				bool enTraitement = ecran.orchestrateur.IsTaskRunning(tache) || banderoles > 0;
+				int banderoles = tache.Separees.Count == 0 ? 0 : TaskOrchestrator.GetSeparatedTasks(projet, tache).Count(ecran.orchestrateur.IsRunning);
+				bool enTraitement = ecran.orchestrateur.IsRunning(tache) || banderoles > 0;
 
 				// La puce d'état : pleine et verte quand la tâche tourne, un anneau en mode « en cours », sinon un point discret.
 				RectangleF puce = new(10, y + HauteurRangee / 2f - 5, 9, 9);
@@ -72,7 +72,7 @@ internal sealed partial class ProjectScreen : UserControl {
 				// Otherwise it shows the elapsed time from FinLe, else DebutLe, else CreeeLe, once
 				// Statut is non-default, or the not-started label. A running task shows the note
 				// followed by its current step.
-				string contenu = ecran.orchestrateur.IsTaskRunning(tache) is false
+				string contenu = ecran.orchestrateur.IsRunning(tache) is false
 					? (banderoles > 0
 						? ilya
 						: (tache.Statut != default ? FormatElapsed(tache.FinLe ?? tache.DebutLe ?? tache.CreeeLe) : Translator.Translate(StringResources.NotStartedLabel())))
@@ -304,7 +304,7 @@ internal sealed partial class ProjectScreen : UserControl {
 			Dock = DockStyle.Fill;
 			BackColor = Palette2.Fond;
 			Padding = new Padding(16, 10, 16, 12);
-			MindMapView arbre = new MindMapView(gestion.GetProjects, gestion.GetProjectList, ecran.orchestrateur.IsTaskRunning, false)
+			MindMapView arbre = new MindMapView(gestion.GetProjects, gestion.GetProjectList, ecran.orchestrateur.IsRunning, false)
 			{
 				Dock = DockStyle.Fill,
 				Margin = Padding.Empty,

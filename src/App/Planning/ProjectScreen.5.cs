@@ -155,7 +155,7 @@ internal sealed partial class ProjectScreen : UserControl
         }
         private void ResumeTask()
         {
-            this.ecran.orchestrateur.RunTaskAsync2(this.projet, this.tache);
+            this.ecran.orchestrateur.RetryTaskAsync(this.projet, this.tache);
             base.a();
         }
         private void StopTask()

@@ -113,7 +113,7 @@ internal sealed partial class TaskListPanel : Panel
 
         int taille = ZoomState.ScaleValue(20);
         var icone = new RectangleF(carte.X + 16f,
-                                   carte.Y + (carte.Height - taille) / 2f - (orchestrateur.ProgressOf(tache) == null ? 0 : 2),
+                                   carte.Y + (carte.Height - taille) / 2f - (orchestrateur.GetProgress(tache) == null ? 0 : 2),
                                    taille, taille);
         DrawStatusIcon(graphics, icone, tache, couleur, liste.Phase);
 
@@ -149,7 +149,7 @@ internal sealed partial class TaskListPanel : Panel
         DrawTaskText(graphics, tache, Translator.Translate(etat) + BuildSummary(tache), resume,
             new Rectangle(texteX, ligne + titre.Height + ZoomState.ScaleValue(2), droite - texteX, resume.Height), couleur);
 
-        var progression = orchestrateur.ProgressOf(tache);
+        var progression = orchestrateur.GetProgress(tache);
         if (progression != null)
         {
             var piste = new RectangleF(texteX, carte.Bottom - ZoomState.ScaleValue(8), droite - texteX, 4f);

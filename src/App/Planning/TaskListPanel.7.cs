@@ -151,7 +151,7 @@ internal sealed partial class TaskListPanel : Panel
 		{
 			// The bounds check guards against the list shrinking between the index being queued
 			// and the callback running.
-			return index < Panel.liste.Items.Count && orchestrateur.IsActive((Config2)Panel.liste.Items[index]);
+			return index < Panel.liste.Items.Count && orchestrateur.IsRunning((Config2)Panel.liste.Items[index]);
 		}
 		internal void OnRefreshItems(object? sender, EventArgs e)
 		{
@@ -200,7 +200,7 @@ internal sealed partial class TaskListPanel : Panel
 		}
 		internal bool HasPendingTasks()
 		{
-			return Panel.Projet.Taches.Any(new Func<Config2, bool>(orchestrateur.IsActive));
+			return Panel.Projet.Taches.Any(new Func<Config2, bool>(orchestrateur.IsRunning));
 		}
 		internal IReadOnlyList<Project> GetCurrentProjects()
 		{

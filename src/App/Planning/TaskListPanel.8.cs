@@ -209,7 +209,7 @@ internal sealed partial class TaskListPanel : Panel
                 {
                     // The returned task is not awaited; completion is observed through the
                     // orchestrator.
-                    Owner.orchestrateur.RunTaskAsync2(Owner.Panel.Projet, task);
+                    Owner.orchestrateur.RetryTaskAsync(Owner.Panel.Projet, task);
                 }
             }
         }

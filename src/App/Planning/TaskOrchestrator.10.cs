@@ -19,6 +19,79 @@ internal sealed partial class TaskOrchestrator
 {
     private sealed partial class Lookups
     {
+        internal static readonly Lookups Instance = new();
+
+        internal bool HasLetterAtHeaderPosition(string line)
+        {
+            // Journal lines carry an 11-character "[HH:mm:ss] " prefix; a letter right after it
+            // marks a plain action line.
+            return line.Length > 11 && char.IsLetter(line[11]);
+        }
+
+        internal IEnumerable<string> h(Exchange2 exchange) => exchange.Pieces;
+
+        internal bool IsPendingManual(Exchange2 exchange) => !exchange.Auto && exchange.EnvoyeLe == null;
+
+        internal bool HasNoSendDate(Exchange2 exchange) => exchange.EnvoyeLe == null;
+
+        internal bool IsAutoMessage(Exchange2 exchange) => exchange.Auto;
+
+        internal string GetMessageText(Exchange2 exchange) => exchange.Message;
+
+        internal bool IsManualMessage(Exchange2 exchange) => !exchange.Auto;
+
+        internal string GetMessageBody(Exchange2 exchange) => exchange.Message;
+
+        internal bool IsNotAutomated(Exchange2 exchange) => !exchange.Auto;
+
+        internal bool IsHumanAuthored(Exchange2 exchange) => !exchange.Auto;
+
+        internal string GetMessageContent(Exchange2 exchange) => exchange.Message;
+
+        internal IEnumerable<string> GetPieces(Exchange2 exchange) => exchange.Pieces;
+
+        internal bool HasOpenTab(Project project) => !project.OngletFerme;
+
+        internal string GetDisplayName(ModEntry mod) => mod.Nom;
+
+        internal bool HasPieces(Exchange2 exchange) => exchange.Pieces.Count > 0;
+
+        internal IEnumerable<string> GetPieceList(Exchange2 exchange) => exchange.Pieces;
+
+        internal string? GetDirectoryOrSelf(string path) => Directory.Exists(path) ? path : Path.GetDirectoryName(path);
+
+        internal bool IsExternalDirectory(string folder)
+        {
+            // Folders under the attachments folder are already covered by it.
+            return Directory.Exists(folder) && !folder.StartsWith(AppPaths.Pieces, StringComparison.OrdinalIgnoreCase);
+        }
+
+        internal IEnumerable<string> GetPieceItems(Exchange2 exchange) => exchange.Pieces;
+
+        internal bool IsNotYetSent(Exchange2 exchange) => exchange.EnvoyeLe == null;
+
+        internal bool IsPendingHuman(Exchange2 exchange) => !exchange.Auto && exchange.EnvoyeLe == null;
+
+        internal bool IsPendingAutoMessage(Exchange2 exchange) => exchange.Auto && exchange.EnvoyeLe == null;
+
+        internal bool IsUnsentHuman(Exchange2 exchange) => !exchange.Auto && exchange.EnvoyeLe == null;
+
+        internal int IncrementIndex(string key, int count) => count + 1;
+
+        internal bool IsTabOpen(Project project) => !project.OngletFerme;
+
+        internal bool IsPriorityReady(Config2 task) => task.Prioritaire && task.Statut == JobState.EnAttente;
+
+        internal bool IsFileActive(Project project) => project.FileActive;
+
+        internal bool IsImprovementFlagged(Config2 task) => task.EnAmelioration;
+
+        internal int GetVersionNumber(Config2 task) => ParseVersion(task.Version ?? StringResources.GetString138());
+
+        internal string PrefixWithCommand(string line) => StringResources.GetString288() + line;
+
+        internal bool IsAutoMessageMatch(Exchange2 exchange) => TaskOrchestrator.IsAutoMessage(exchange);
+
         internal string TrimMarkup(string text)
         {
             // Surrounding whitespace goes first, then any run of markup characters at either end.

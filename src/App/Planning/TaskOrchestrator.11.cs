@@ -322,12 +322,8 @@ internal sealed partial class TaskOrchestrator
         }
     }
 
-    private sealed class StatusReporter
+    private sealed partial class StatusReporter
     {
-        public TaskOrchestrator Orchestrator;
-        public Config2 tache;
-        public Project projet;
-
         /// <summary>Relaie l'état, sauf si une découpe en cours en fournit sa propre phrase.</summary>
         internal void ReportStatus(string etat)
         {
@@ -342,18 +338,8 @@ internal sealed partial class TaskOrchestrator
         }
     }
 
-    private sealed class SessionRunner
+    private sealed partial class SessionRunner
     {
-        public List<string> journal;
-        public AiProvider iaPassage;
-        public ProgressEstimator2 suivi;
-        public Improvement CurrentStep;
-        public List<Exchange2> reponses;
-        public string noteParties;
-        public List<string> dossiers;
-        public SynchronizationContext UiContext;
-        public StatusReporter Reporter;
-
         /// <summary>
         /// Applies one progress update. Each field is optional and handled on its own, and only
         /// changes to the session, refusals or the security flag are persisted.

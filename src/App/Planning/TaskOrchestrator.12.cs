@@ -33,13 +33,13 @@ internal sealed partial class TaskOrchestrator
 			: "";
 		// Only the last two manual messages are quoted; in the running case the newer one is
 		// labelled latest and the older one earlier.
-		List<string> derniers = tache.Echanges.Where(IsManualMessage2).TakeLast(2).Select(FormatQuotedMessage).ToList();
-		string historique = (IsTaskRunning(tache) && derniers.Count > 0)
+		List<string> derniers = tache.Echanges.Where(Lookups.Instance.IsManualMessage2).TakeLast(2).Select(Lookups.Instance.FormatQuotedMessage).ToList();
+		string historique = (IsRunning(tache) && derniers.Count > 0)
 			? (StringResources.LatestRequestLabel() + derniers[derniers.Count - 1] + ((derniers.Count > 1) ? (StringResources.EarlierRequestLabel() + derniers[0]) : ""))
 			: ((derniers.Count > 0) ? (StringResources.RecentExchangesLabel() + string.Join(StringResources.GetString242(), derniers)) : "");
 		string? resultat = tache.Resultat ?? tache.ConclusionAvant;
 		string contenu = string.Concat(
-			StringResources.GetString309() + projet.Nom + StringResources.ProjectTaskSeparator() + (IsTaskRunning(tache) ? StringResources.RunningTaskLabel() : StringResources.IdleTaskLabel()) + StringResources.ConsigneLabel() + TextFormatter.Truncate(tache.Consigne.Trim(), 1200),
+			StringResources.GetString309() + projet.Nom + StringResources.ProjectTaskSeparator() + (IsRunning(tache) ? StringResources.RunningTaskLabel() : StringResources.IdleTaskLabel()) + StringResources.ConsigneLabel() + TextFormatter.Truncate(tache.Consigne.Trim(), 1200),
 			historique,
 			(resultat != null && resultat.Length > 0) ? (StringResources.ResultLabel() + TextFormatter.Truncate(resultat.Trim(), 800)) : "",
 			(candidates.Count > 0) ? (StringResources.CandidateTasksLabel() + string.Join(StringResources.GetString242(), candidates.Select((Config2 t, int i) => FormatTaskPrompt(projet, tache, t, i)))) : StringResources.NoCandidateTasksLabel(),
@@ -79,7 +79,7 @@ internal sealed partial class TaskOrchestrator
 					if (minutes.HasValue)
 					{
 						int duree = minutes.GetValueOrDefault();
-						if (IsTaskRunning(tache))
+						if (IsRunning(tache))
 						{
 							double restant = GetRemainingMinutes(tache);
 							double continu = restant + duree;
@@ -118,7 +118,7 @@ internal sealed partial class TaskOrchestrator
 		TimeSpan delai = TimeSpan.FromSeconds(30);
 		try
 		{
-			string prompt = StringResources.GetString309() + projet.Nom + StringResources.SiblingTasksLabel() + string.Join(StringResources.GetString242(), voisines.Select(FormatTaskItem)) + StringResources.NewConsigneLabel() + TextFormatter.Truncate(tache.Consigne.Trim(), 2000);
+			string prompt = StringResources.GetString309() + projet.Nom + StringResources.SiblingTasksLabel() + string.Join(StringResources.GetString242(), voisines.Select(Lookups.Instance.FormatTaskItem)) + StringResources.NewConsigneLabel() + TextFormatter.Truncate(tache.Consigne.Trim(), 2000);
 			Task<string> reponse = CallModelWithTimeoutAsync(settingsProvider(), projet, StringResources.DelegationInstructions(), prompt, 60, delai);
 			if (await Task.WhenAny(reponse, Task.Delay(delai)) == reponse)
 			{

@@ -55,7 +55,7 @@ internal sealed partial class TaskOrchestrator
         // The same list is stored in journaux and held by the runner, so later Noter calls are
         // seen by both; it is refilled from the journal file once the session header has been
         // written.
-        runner.journal = journaux[tache] = ReadJournalLines(tache).ToList();
+        runner.journal = journaux[tache] = ReadJournalFile(tache).ToList();
         reglagesVus.TryAdd(projet, BuildSettingsMap(projet, AppSettings.LoadSettings()));
         // The task is marked running and its pause, error and priority fields are reset before
         // anything can fail, so a catch or the finally block always sees a fresh state for this
@@ -112,7 +112,7 @@ internal sealed partial class TaskOrchestrator
                     }
 
                     if (runner.CurrentStep.Versions.Count == 0)
-                        await FinishImprovementAsync(projet, runner.CurrentStep);
+                        await InitializeVersionsAsync(projet, runner.CurrentStep);
                 }
 
                 // A session id is reused only when the task allows resuming. Without one, pending
@@ -122,11 +122,11 @@ internal sealed partial class TaskOrchestrator
                 {
                     if (runner.reponses.Count > 0)
                     {
-                        await ProcessTaskAsync2(projet, tache);
+                        await RestoreWorktreeAsync(projet, tache);
                         session = tache.DerniereSession;
                     }
                     else
-                        await FinishTaskAsync(projet, tache);
+                        await PrepareWorktreeAsync(projet, tache);
                 }
 
                 bool bascule = false;
@@ -220,7 +220,7 @@ internal sealed partial class TaskOrchestrator
                     runner.reponses.Count > 0 || runner.CurrentStep != null && !runner.CurrentStep.EtapeCommencee ? 0d : tache.MinutesTravail,
                     tache.MinutesPrevues!.Value);
 
-                IReadOnlyList<string> lignes = ReadJournalLines(tache);
+                IReadOnlyList<string> lignes = ReadJournalFile(tache);
                 runner.journal.Clear();
                 foreach (string ligne in lignes)
                 {
@@ -705,7 +705,7 @@ internal sealed partial class TaskOrchestrator
                 }
 
                 tache.Resultat = fin.Texte;
-                tache.FichiersModifies = await RunAgentAsync(projet, tache);
+                tache.FichiersModifies = await LoadChangedFilesAsync(tache, projet);
 
                 if (!fin.Erreur)
                 {
@@ -742,7 +742,7 @@ internal sealed partial class TaskOrchestrator
                     }
                 }
 
-                await LaunchTaskAsync(projet, tache, tache.FichiersModifies > 0);
+                await RemoveWorkspaceAsync(projet, tache, tache.FichiersModifies > 0);
                 tache.FinLe = DateTimeOffset.Now;
                 if (projet.EstMod && tache.Version != null && ModLocator.HasVersion(projet, tache.Version))
                     tache.VersionLivree = tache.Version;

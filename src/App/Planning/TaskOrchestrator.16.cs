@@ -46,7 +46,12 @@ internal sealed partial class TaskOrchestrator
                 // the next call to finish.
                 try
                 {
-                    return await terminee;
+                    // A null reply is discarded and the remaining calls keep racing.
+                    string? reponse = await terminee;
+                    if (reponse is not null)
+                    {
+                        return reponse;
+                    }
                 }
                 catch (System.Exception erreur) when (erreur is System.InvalidOperationException
                     or System.Net.Http.HttpRequestException
@@ -93,7 +98,7 @@ internal sealed partial class TaskOrchestrator
 
         if (fin.Erreur)
         {
-            await LaunchTaskAsync(projet, tache, false);
+            await RemoveWorkspaceAsync(projet, tache, false);
             await ReportFailureAsync(projet, tache,
                 $"{StringResources.GetString10696()}{am.Tour}{StringResources.GetString262()}{TextFormatter.A(fin.Texte.ReplaceLineEndings(StringResources.GetString197()), 160)}{StringResources.GetString381()}");
             return;
@@ -114,7 +119,7 @@ internal sealed partial class TaskOrchestrator
                     return;
                 }
 
-                await LaunchTaskAsync(projet, tache, false);
+                await RemoveWorkspaceAsync(projet, tache, false);
                 await ReportFailureAsync(projet, tache, StringResources.GetString10697());
                 return;
             }
@@ -189,7 +194,7 @@ internal sealed partial class TaskOrchestrator
 
             if (motif != null)
             {
-                await LaunchTaskAsync(projet, tache, false);
+                await RemoveWorkspaceAsync(projet, tache, false);
                 await ReportFailureAsync(projet, tache, motif);
                 return;
             }
@@ -205,7 +210,7 @@ internal sealed partial class TaskOrchestrator
         // The new version's number is the count before it is added, so numbers follow the list
         // index.
         int numero = am.Versions.Count;
-        tache.FichiersModifies = await RunAgentAsync(projet, tache);
+        tache.FichiersModifies = await LoadChangedFilesAsync(tache, projet);
 
         if (projet.EstMod && tache.Version != null && ModLocator.HasVersion(projet, tache.Version))
         {
@@ -213,7 +218,7 @@ internal sealed partial class TaskOrchestrator
         }
 
         // The second argument is true only when the agent changed at least one file.
-        await LaunchTaskAsync(projet, tache, tache.FichiersModifies > 0);
+        await RemoveWorkspaceAsync(projet, tache, tache.FichiersModifies > 0);
 
         if (tache.FichiersModifies == 0)
         {

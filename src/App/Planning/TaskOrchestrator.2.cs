@@ -80,7 +80,7 @@ namespace App.Planning
                 bouclesArretees.Remove (tache);
             }
             else
-                RunStopLoop (projet, tache, raison);
+                _ = new StopLoopRunner { Orchestrator = this, projet = projet, tache = tache, raison = raison }.RunStopLoop ();
         }
 
         public static double GetUsagePercent (Config2 tache, AppSettings settings)
@@ -353,7 +353,7 @@ namespace App.Planning
         {
             // Tasks that more other tasks depend on come first, so whole chains are released
             // sooner; ties go to the oldest task.
-            return projet.OngletFerme ? Array.Empty<Config2> () : projet.Taches.Where (t => t.Statut is JobState.EnAttente or JobState.AttenteReset && !enCours.ContainsKey (t) && GetBlockingReason (projet, t) == null).OrderByDescending (t => projet.Taches.Count (o => DependsOn (projet, o, t))).ThenBy (t => t.CreeLe);
+            return projet.OngletFerme ? Array.Empty<Config2> () : projet.Taches.Where (t => t.Statut is JobState.EnAttente or JobState.AttenteReset && !enCours.ContainsKey (t) && GetBlockingReason (projet, t) == null).OrderByDescending (t => projet.Taches.Count (o => DependsOn (projet, o, t))).ThenBy (t => t.CreeeLe);
         }
 
         HashSet<string> GetBusyFolders ()

@@ -480,7 +480,7 @@ internal sealed partial class TaskOrchestrator
 
     public static Task LaunchTask(Project project, Config2 task)
     {
-        return LaunchTaskAsync(project, task, false);
+        return RemoveWorkspaceAsync(project, task, false);
     }
 
     public Config2 CreateTask(Project project, string consigne, JobState statut = JobState.EnAttente, string? origine = null, IReadOnlyList<string>? pieces = null, string? parent = null, bool aLaSuite = false, DateTimeOffset? pasAvant = null, string? apres = null, Action<Config2>? avantEnregistrer = null)

@@ -24,7 +24,7 @@ internal sealed partial class TaskOrchestrator
             return string.Concat(
                 $"{StringResources.GetString6617()}{amelioration.Tour}{StringResources.GetString6618()}{StringResources.GetString6619()}{enCorrection}{StringResources.GetString197()}",
                 StringResources.GetString6623(),
-                string.Join(StringResources.GetString242(), amelioration.EnCorrection.Select(FormatNumberedItem)),
+                string.Join(StringResources.GetString242(), amelioration.EnCorrection.Select(Lookups.Instance.FormatNumberedItem)),
                 StringResources.GetString6624(),
                 $"{StringResources.GetString6625()}{amelioration.Versions.Count}{StringResources.GetString6626()}",
                 StringResources.GetString6627());
@@ -37,11 +37,11 @@ internal sealed partial class TaskOrchestrator
                 $"{StringResources.GetString6617()}{amelioration.Tour}{StringResources.GetString6628()}{derniere.Numero}{StringResources.GetString6629()}",
                 StringResources.GetString6630(),
                 amelioration.Fichiers.Count > 0
-                    ? StringResources.GetString6631() + string.Join(StringResources.GetString242(), amelioration.Fichiers.Take(40).Select(PrefixWithIndent)) + StringResources.GetString242()
+                    ? StringResources.GetString6631() + string.Join(StringResources.GetString242(), amelioration.Fichiers.Take(40).Select(Lookups.Instance.PrefixWithIndent)) + StringResources.GetString242()
                     : StringResources.GetString138(),
                 StringResources.GetString6632(),
                 derniere.Corriges.Count > 0
-                    ? StringResources.GetString6633() + string.Join(StringResources.GetString242(), derniere.Corriges.Select(PrefixWithMarker)) + StringResources.GetString242()
+                    ? StringResources.GetString6633() + string.Join(StringResources.GetString242(), derniere.Corriges.Select(Lookups.Instance.PrefixWithMarker)) + StringResources.GetString242()
                     : StringResources.GetString138(),
                 StringResources.GetString6634(),
                 amelioration.Reference);
@@ -50,7 +50,7 @@ internal sealed partial class TaskOrchestrator
             $"{StringResources.GetString6617()}{amelioration.Tour}{StringResources.GetString6628()}{derniere.Numero}{StringResources.GetString1687()}",
             StringResources.GetString6635(),
             derniere.Corriges.Count > 0
-                ? StringResources.GetString6636() + string.Join(StringResources.GetString242(), derniere.Corriges.Select(PrefixWithDash)) + StringResources.GetString242()
+                ? StringResources.GetString6636() + string.Join(StringResources.GetString242(), derniere.Corriges.Select(Lookups.Instance.PrefixWithDash)) + StringResources.GetString242()
                 : StringResources.GetString138(),
             StringResources.GetString6637(),
             amelioration.Reference);
@@ -118,7 +118,7 @@ internal sealed partial class TaskOrchestrator
                             string? valeur = element.ValueKind == JsonValueKind.String
                                 ? element.GetString()
                                 : element.ValueKind == JsonValueKind.Object
-                                    ? string.Join(StringResources.GetString235(), element.EnumerateObject().Where(IsStringProperty).Select(GetStringValue))
+                                    ? string.Join(StringResources.GetString235(), element.EnumerateObject().Where(Lookups.Instance.IsStringProperty).Select(Lookups.Instance.GetStringValue))
                                     : null;
                             if (!string.IsNullOrWhiteSpace(valeur))
                             {
@@ -138,20 +138,20 @@ internal sealed partial class TaskOrchestrator
 
     private static string ExtractSummaryLine(string texte)
     {
-        List<string> lignes = texte.ReplaceLineEndings(StringResources.GetString242()).Split('\n').Select(CleanListItem).ToList();
-        string? ligne = lignes.LastOrDefault(IsLabelLine);
+        List<string> lignes = texte.ReplaceLineEndings(StringResources.GetString242()).Split('\n').Select(Lookups.Instance.CleanListItem).ToList();
+        string? ligne = lignes.LastOrDefault(Lookups.Instance.IsLabelLine);
         // Text after the first colon of the last label line is used. Otherwise the first two
         // non-empty lines are joined. The result is truncated to 300 characters.
         return TextFormatter.Truncate(ligne != null
             ? ligne.Substring(ligne.IndexOf(':') + 1).Trim()
-            : string.Join(StringResources.GetString197(), lignes.Where(IsNotEmptyText).Take(2)), 300);
+            : string.Join(StringResources.GetString197(), lignes.Where(Lookups.Instance.IsNotEmptyText).Take(2)), 300);
     }
 
     public static string BuildStatusMessage(string texte)
     {
         // Only the first 8 distinct tab-indented file names are kept.
         List<string> fichiers = texte.Replace(StringResources.GetString324(), StringResources.GetString138()).Split('\n')
-            .Where(StartsWithTab).Select(GetFileNameTrimmed).Where(IsNotEmptyCheck).Distinct().Take(8).ToList();
+            .Where(Lookups.Instance.StartsWithTab).Select(Lookups.Instance.GetFileNameTrimmed).Where(Lookups.Instance.IsNotEmptyCheck).Distinct().Take(8).ToList();
         if (Translator.Anglais)
         {
             if (texte.Contains(StringResources.GetString6643(), StringComparison.OrdinalIgnoreCase))
@@ -337,41 +337,11 @@ internal sealed partial class TaskOrchestrator
 
     public static bool HasMultipleSigns(string texte) => SignesPlusieurs.IsMatch(texte.Trim());
 
-    /// <summary>Première des réponses revenue non vide est gardée ; <see langword="null" /> si aucune n'arrive avant le délai.</summary>
-    private static async Task<string?> WhenFirstCompletedAsync(List<Task<string?>> appels, TimeSpan delai)
-    {
-        Task<string?>[] tout = appels.ToArray();
-        var chrono = Task.Delay(delai);
-        while (true)
-        {
-            // The timer takes part in the race, so the delay bounds the whole wait and not each
-            // call separately.
-            Task quiFinit = await Task.WhenAny(tout.Append<Task>(chrono));
-            if (quiFinit == chrono)
-            {
-                return null;
-            }
-            // A faulted call rethrows here, and the exception escapes to the caller.
-            string? r = await (Task<string?>)quiFinit;
-            if (r is not null)
-            {
-                return r;
-            }
-            // A null reply is discarded and the remaining calls keep racing. If every call returns
-            // null, the result is null.
-            tout = tout.Where(t => t != quiFinit).ToArray();
-            if (tout.Length == 0)
-            {
-                return null;
-            }
-        }
-    }
-
     /// <summary>Dernière demande de la conversation, ou à défaut la consigne.</summary>
     private static string GetLastMessageText(Config2 tache)
     {
         // The instruction is used only when no exchange matches IsManualActive.
-        string texte = tache.Echanges.LastOrDefault(IsManualActive)?.Message ?? tache.Consigne;
+        string texte = tache.Echanges.LastOrDefault(Lookups.Instance.IsManualActive)?.Message ?? tache.Consigne;
         return texte.Trim();
     }
 
@@ -387,8 +357,8 @@ internal sealed partial class TaskOrchestrator
         {
             return null;
         }
-        List<string> lignes = texte.Replace(StringResources.GetString324(), StringResources.GetString138()).Split('\n').Select(TrimStars).Where(HasText).ToList();
-        int entete = lignes.FindIndex(IsTaskLine);
+        List<string> lignes = texte.Replace(StringResources.GetString324(), StringResources.GetString138()).Split('\n').Select(Lookups.Instance.TrimStars).Where(Lookups.Instance.HasText).ToList();
+        int entete = lignes.FindIndex(Lookups.Instance.IsTaskLine);
         // Without a matching header line, or when its key fails the prefix test, the text is not a
         // plan.
         if (entete < 0 || !HasOtherPrefix(GetKeyBeforeColon(lignes[entete])))
@@ -441,10 +411,10 @@ internal sealed partial class TaskOrchestrator
                 parties.Add(new TaskPart(textePartie, autreGenre, suite, minutes));
             }
         }
-        List<TaskPart> retenues = parties.Where(IsNotSplit).ToList();
+        List<TaskPart> retenues = parties.Where(Lookups.Instance.IsNotSplit).ToList();
         // At least two parts must pass IsNotSplit, and they must not all be continuations. All
         // parsed parts are still returned.
-        if (retenues.Count < 2 || retenues.All(IsContinuation))
+        if (retenues.Count < 2 || retenues.All(Lookups.Instance.IsContinuation))
         {
             return null;
         }
@@ -453,11 +423,11 @@ internal sealed partial class TaskOrchestrator
 
     internal static bool IsIndependentSplit(string? texte)
     {
-        List<string> lignes = (texte ?? StringResources.GetString138()).Replace(StringResources.GetString324(), StringResources.GetString138()).Split('\n').Select(TrimStarsAndTicks).ToList();
-        int debut = lignes.FindIndex(StartsWithEnd);
+        List<string> lignes = (texte ?? StringResources.GetString138()).Replace(StringResources.GetString324(), StringResources.GetString138()).Split('\n').Select(Lookups.Instance.TrimStarsAndTicks).ToList();
+        int debut = lignes.FindIndex(Lookups.Instance.StartsWithEnd);
         string bloc = debut < 0
             ? StringResources.GetString138()
-            : string.Join(StringResources.GetString305(), lignes.Skip(debut).TakeWhile(IsAllowedLine).Select(StripLeadingMarker).Where(HasContent));
+            : string.Join(StringResources.GetString305(), lignes.Skip(debut).TakeWhile(Lookups.Instance.IsAllowedLine).Select(Lookups.Instance.StripLeadingMarker).Where(Lookups.Instance.HasContent));
         // Two independence matches are enough on their own.
         if (Independant.Matches(bloc).Count >= 2)
         {

@@ -113,8 +113,8 @@ internal sealed partial class TaskOrchestrator
     public string GetReunionRefusalReason(Project project, Config2 task)
     {
         Config2 root = FindRoot(project, task);
-        if (IsTaskBusy(root)) return StringResources.GetString6738();
-        if (GetSeparatedTasks(project, root).Any(IsTaskBusy)) return StringResources.GetString6739();
+        if (IsRunning(root)) return StringResources.GetString6738();
+        if (GetSeparatedTasks(project, root).Any(IsRunning)) return StringResources.GetString6739();
         return null;
     }
     public ResultatReunion MergeTasks(Project project, IEnumerable<Config2> tasks, Config2 ouverte)
@@ -202,7 +202,7 @@ internal sealed partial class TaskOrchestrator
     public string GetSeparationRefusalReason(Project project, Config2 task)
     {
         Config2 root = FindRoot(project, task);
-        return IsTaskBusy(root) || GetSeparatedTasks(project, root).Any(IsTaskBusy) ? StringResources.GetString6743() : null;
+        return IsRunning(root) || GetSeparatedTasks(project, root).Any(IsRunning) ? StringResources.GetString6743() : null;
     }
     public int SeparateGroup(Project project, Config2 task)
     {   Config2 root = FindRoot(project, task);

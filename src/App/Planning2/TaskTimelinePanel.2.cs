@@ -33,7 +33,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
             am - largeurOrigine - 16, false) + 8;
       }
 
-      bool liberable = PanelBase.PeutLiberer(this.projet, ai) && this.orchestrateur.EstEnCours(ai);
+      bool liberable = PanelBase.PeutLiberer(this.projet, ai) && this.orchestrateur.IsRunning(ai);
 
       // With no cards there is nothing to group or summarise; the cursor is returned as is, after
       // the absorbed and child checks.
@@ -351,7 +351,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
 
       // When a reply is already expected, the resend state is dropped so the header shows the
       // waiting text instead.
-      bool retourAttendu = am && !ai.Auto && t is not null && !t.EnAmelioration && (this.orchestrateur.EstEnCours(t) || t.Statut == default && this.orchestrateur.GetBlockingReason(this.projet, t) is null);
+      bool retourAttendu = am && !ai.Auto && t is not null && !t.EnAmelioration && (this.orchestrateur.IsRunning(t) || t.Statut == default && this.orchestrateur.GetBlockingReason(this.projet, t) is null);
 
       if (retourAttendu)
       {
@@ -446,7 +446,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
 
    private string DescribeTaskStatus(Config2 ai)
    {
-      if (this.orchestrateur.EstEnCours(ai))
+      if (this.orchestrateur.IsRunning(ai))
       {
          return O.PourquoiBiblio;
       }

@@ -337,7 +337,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
     }
     private int DrawTaskJournal(Config2 t, int x, int y, int w)
     {
-        if (!orchestrateur.IsRunning(t) || orchestrateur.GetOutputLines(t) is not { } sl)
+        if (!orchestrateur.IsRunning(t) || orchestrateur.GetJournal(t) is not { } sl)
             return y;
         var entrees = ExtractLatestEntries(sl);
         y += 16;
@@ -364,7 +364,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
         {
             y += DessinerTexte(StringResources.GetString5056() + TextFormatter.Shorten(tache.Titre, 70), Fonts.Petite, Palette2.Bleu, x, y, w, false) + 2;
             // The output is assumed non-null for each task returned by IsReadyWithTools.
-            var entrees = ExtractLatestEntries(orchestrateur.GetOutputLines(tache)!);
+            var entrees = ExtractLatestEntries(orchestrateur.GetJournal(tache)!);
             if (entrees.Count > 0)
                 y = DrawJournalEntries(tache, entrees, x, y - 2 - PanelBase.LineHeight(Fonts.Petite), y, w, terminees.Count > 1 ? 3 : 6) + 6;
         }

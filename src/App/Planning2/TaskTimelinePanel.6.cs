@@ -173,7 +173,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
         if (actionsFinies.TryGetValue(cle, out var deja))
             return deja;
         var actions = JournalParser.ParseJournal(
-                (IEnumerable<string>?)orchestrateur.GetLiveLines(tache) ?? TaskOrchestrator.ReadTranscriptLines(tache), true)
+                (IEnumerable<string>?)orchestrateur.GetJournal(tache) ?? TaskOrchestrator.ReadJournalFile(tache), true)
             .Where(DelegateCache.JournalActionFilter ??= DelegateCache.Instance.IsJournalEntryVisibleAlt).ToList();
         // Past 200 entries the whole cache is dropped rather than trimmed, so its size stays
         // bounded and the next calls parse again.
@@ -342,7 +342,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
             + $"{tache.PourToi.Count(DelegateCache.UndoneItemFilter ??= DelegateCache.Instance.IsUndone)}{sep}"
             + $"{tache.Erreur?.Length}{sep}{tache.Echanges.Count}{sep}{orchestrateur.IsRunning(tache)}{sep}"
             + $"{orchestrateur.GetProgress(tache)?.Valeur.ToString(StringResources.GetString1207())}{sep}"
-            + $"{orchestrateur.GetLiveLines(tache)?.Count}{sep}{orchestrateur.GetLiveLines(tache)?.LastOrDefault()}";
+            + $"{orchestrateur.GetJournal(tache)?.Count}{sep}{orchestrateur.GetJournal(tache)?.LastOrDefault()}";
     }
 
     private bool IsFinished(Config2 tache) => TaskSummary.BuildTaskState(orchestrateur, projet, tache).Fini;
@@ -369,7 +369,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
     internal static string CleanLabel(string texte) =>
         Regex.Replace(texte, StringResources.GetString9126(), StringResources.GetString138()).Trim();
 
-    private bool IsReadyWithTools(Config2 tache) => orchestrateur.IsRunning(tache) && orchestrateur.GetLiveLines(tache) != null;
+    private bool IsReadyWithTools(Config2 tache) => orchestrateur.IsRunning(tache) && orchestrateur.GetJournal(tache) != null;
 
     private bool HasActionOrEtat(Config2 tache) => orchestrateur.IsRunning(tache) || TaskSummary.IsAwaitingRun(orchestrateur, tache);
 

@@ -564,7 +564,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
             Config2? tacheErreur = owner.tacheErreur;
             if (tacheErreur != null)
             {
-                owner.orchestrateur.RunTaskAsync2(owner.projet, tacheErreur);
+                owner.orchestrateur.RetryTaskAsync(owner.projet, tacheErreur);
             }
         }
 
@@ -581,7 +581,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
             // The validate, redo and separator items are shown only together. That needs a failed
             // task with an error that is not finished and not being run by the orchestrator, and a
             // right-click inside the error area.
-            flag = (tacheErreur != null && tacheErreur.Statut == JobState.Echec && tacheErreur.Erreur != null && !tacheErreur.Finie && !owner.orchestrateur.IsBusy(tacheErreur) && owner.zoneErreur.Contains(point));
+            flag = (tacheErreur != null && tacheErreur.Statut == JobState.Echec && tacheErreur.Erreur != null && !tacheErreur.Finie && !owner.orchestrateur.IsRunning(tacheErreur) && owner.zoneErreur.Contains(point));
             ToolStripMenuItem toolStripMenuItem = valider;
             bool visible;
             refaire.Visible = (visible = (trait.Visible = flag));
@@ -1399,7 +1399,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
 
         internal void ReleaseTask()
         {
-            owner.orchestrateur.RunTaskAsync2(owner.projet, task);
+            owner.orchestrateur.RetryTaskAsync(owner.projet, task);
         }
     }
 

@@ -163,7 +163,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
     private IReadOnlyList<string> GetFileLines(Config2 t)
     {
         // Pendant qu'une tâche tourne, on prend la copie que son orchestrateur garde en mémoire.
-        if (orchestrateur.GetLiveLines(t) is { } enDirect) return enDirect;
+        if (orchestrateur.GetJournal(t) is { } enDirect) return enDirect;
         // Le fichier n'est relu que si la tâche a changé depuis la dernière lecture.
         string s = StringResources.GetString296();
         // The key changes whenever id, status, end or start time change; any of them moving forces
@@ -173,7 +173,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
         if (cle != cleJournal)
         {
             cleJournal = cle;
-            lignesFichier = TaskOrchestrator.ReadJournalLines(t);
+            lignesFichier = TaskOrchestrator.ReadJournalFile(t);
         }
         return lignesFichier;
     }

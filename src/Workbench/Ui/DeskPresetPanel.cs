@@ -33,7 +33,7 @@ internal sealed class DeskPresetPanel : PanelBase
         public required Func<string> SortOrder { get; init; }
         public required Action<string> ReglerTri { get; init; }
         /// Sections d'ajouts repliées, repliables en cliquant sur leur titre.
-        public required Func<IReadOnlySet<string>> Repliees { get; init; }
+        public required Func<ISet<string>> Repliees { get; init; }
         public required Action<string, bool> ReglerRepliee { get; init; }
         public required Action ParDefaut { get; init; }
         public required Action<WorkspaceSettings> Appliquer { get; init; }
@@ -264,7 +264,7 @@ internal sealed class DeskPresetPanel : PanelBase
         IReadOnlyList<FenetreModule> fenetres = actions.Fenetres();
         // Les fenêtres sans exemplaire se groupent sous des titres de section qui se plient
         string tri = actions.SortOrder();
-        IReadOnlySet<string> repliees = actions.Repliees();
+        ISet<string> repliees = actions.Repliees();
         // compteur starts at -1 and counts base cards across all sections. The first card gets
         // tint 0, and tints cycle through Teintes with modulo, so any number of cards gets a
         // colour.
