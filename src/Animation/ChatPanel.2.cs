@@ -13,7 +13,6 @@ using Resources;
 
 namespace Animation{
 sealed partial class ChatPanel:Panel{
- [DllImport("user32.dll",EntryPoint="SendMessageW")]static extern nint SendMessage(nint p0,int p1,nint p2,nint p3);
 void FitInputHeight(){
  if(ajustement||bottomPanel==null||barreSaisie==null)return;ajustement=true;
  // Recomputes the input panel height from the attachment strip height and the input bar height.
@@ -101,16 +100,16 @@ void SubmitPrompt(){
  bool reduite=consigneReduite,tenue=consigneTenue,question=questionEnvoi;
  // Clears the current proposal and then lets memory promote the next set-aside one, if there is
  // one. questionEnvoi records whether the next send is answering a follow-up question.
- memoire.Proposition=null;string? proposee2=memoire.b()?memoire.Proposition:null;if(proposee2!=null)revenueLe=DateTime.Now;questionEnvoi=proposee2!=null;proposition.Text=(proposee2??StringResources.GetString138()).ReplaceLineEndings(StringResources.Fp());if(proposee2!=null)SetLastUpdate(false);SetProposed(proposee2!=null);RefreshPendingBadge();
+ memoire.Proposition=null;string? proposee2=memoire.PromoteNextAside()?memoire.Proposition:null;if(proposee2!=null)revenueLe=DateTime.Now;questionEnvoi=proposee2!=null;proposition.Text=(proposee2??StringResources.GetString138()).ReplaceLineEndings(StringResources.Fp());if(proposee2!=null)SetLastUpdate(false);SetProposed(proposee2!=null);RefreshPendingBadge();
  PushRetraction(cadre,reduite,tenue,question);string attente=Translator.Translate(StringResources.GT());if(proposee2!=null)attente=VoiceAssistant.AddFollowUpQuestion(attente,proposee2);AddMessage(StringResources.Gt(),attente,proposee2);StartReading(attente,AppSettings.LoadSettings());}
 void PushRetraction(string cadre,bool reduite,bool tenue,bool question){
  retrait=new(cadre,reduite,tenue,question,DateTime.Now);AddEntry(new ChatMessage{Qui=StringResources.GU(),Texte=Translator.Translate(StringResources.Gu())+StringResources.GetString197()+VoiceAssistant.FirstSentenceTitle(cadre),Consigne=cadre});RefreshRetractionButton();}
 void RestoreRetraction(){
- var matcher=new FrameTextMatcher();var cadre=retrait;if(cadre==null||etape==ChatState.Reflexion)return;retrait=null;
+var cadre=retrait;if(cadre==null||etape==ChatState.Reflexion)return;retrait=null;
  // A retraction older than DelaiRetrait is dropped without restoring. A proposal that is still
  // pending is moved to the front of the set-aside list without duplicates, so restoring never
  // loses it.
- if(DateTime.Now-cadre.Timestamp>DelaiRetrait){RefreshRetractionButton();return;}matcher.duCadre=EnAttente;if(matcher.duCadre!=null){memoire.DeCote.RemoveAll(matcher.MatchesFrameText);memoire.DeCote.Insert(0,matcher.duCadre);}
+ if(DateTime.Now-cadre.Timestamp>DelaiRetrait){RefreshRetractionButton();return;}var duCadre=EnAttente;if(duCadre!=null){memoire.DeCote.RemoveAll(t=>t.Trim()==duCadre.Trim());memoire.DeCote.Insert(0,duCadre);}
  // The glide is stopped before the saved collapse and hold flags are written back, so SetProposed
  // lays out from the restored state and not from a glide that is still running.
  memoire.Proposition=cadre.Texte;questionEnvoi=cadre.Question;proposition.Text=cadre.Texte.ReplaceLineEndings(StringResources.Fp());glisseCadre.Stop();bool reduite=cadre.Reduite,tenue=cadre.Tenue;consigneReduite=reduite;consigneTenue=tenue;majLe=default;
@@ -128,7 +127,7 @@ void RefreshPendingBadge(){if(pastilleAttente.Nombre==memoire.DeCote.Count&&past
 void ApplyAnswer(VoiceAssistant.Reponse reponse,string attente){string? cadre=EnAttente;bool reduite=consigneReduite,tenue=consigneTenue,question=questionEnvoi;
  // An empty proposal is compared as the empty resource string, so a missing proposal and an empty
  // one count as equal.
- memoire.Proposition=cadre;memoire.A(reponse,attente);string nouvelle=memoire.Proposition?.Trim()??StringResources.GetString138();bool changee=nouvelle!=(cadre??StringResources.GetString138());
+ memoire.Proposition=cadre;memoire.ApplyReply(reponse,attente);string nouvelle=memoire.Proposition?.Trim()??StringResources.GetString138();bool changee=nouvelle!=(cadre??StringResources.GetString138());
  // The card is collapsed after the update only if it was collapsed before, a proposal already
  // existed, and the answer revised it in place rather than setting it aside.
  if(changee)proposition.Text=nouvelle.ReplaceLineEndings(StringResources.Fp());if(nouvelle!=StringResources.GetString138()&changee)SetLastUpdate(reduite&&cadre!=null&&reponse.Proposition!=null&&!reponse.DeCote);
@@ -140,7 +139,7 @@ void ApplyAnswer(VoiceAssistant.Reponse reponse,string attente){string? cadre=En
  if(reponse.Refus&&cadre!=null&&reponse.Proposition==null&&nouvelle!=cadre)PushRetraction(cadre,reduite,tenue,question);
  RefreshPendingBadge();}
 void RestoreLastProposition(){
- if(etape==ChatState.Reflexion||!memoire.a(EnAttente))return;questionEnvoi=false;proposition.Text=(memoire.Proposition??StringResources.GetString138()).ReplaceLineEndings(StringResources.Fp());SetLastUpdate(false);SetProposed(true);RefreshPendingBadge();Save();}
+ if(etape==ChatState.Reflexion||!memoire.PromoteAside(EnAttente))return;questionEnvoi=false;proposition.Text=(memoire.Proposition??StringResources.GetString138()).ReplaceLineEndings(StringResources.Fp());SetLastUpdate(false);SetProposed(true);RefreshPendingBadge();Save();}
 public void ShowAt(Control boutonOrigine){
  // Clicks are ignored while an open or close movement is running, so the panel state cannot flip
  // mid-animation.
@@ -235,7 +234,7 @@ internal (int Index,string Phrase)? HitTestLine(Point position)
 internal void ReadAloud(string? texte,int? index=null){
  // A second press while audio is playing stops the playback. How it stops depends on whether this
  // was a user reread and on the chat stage.
- if(SpeechPlayer.EnLecture){if(!this.relecture){if(etape==ChatState.Reponse||(etape==ChatState.Reflexion&&IsReadingPaused()))PrepareAsync();else if(etape==ChatState.Reflexion){StopVoiceWatch();SpeechPlayer.StopSpeech();this.voixCoupee=true;coupe=true;}else SpeechPlayer.StopSpeech();}
+ if(SpeechPlayer.EnLecture){if(!this.relecture){if(etape==ChatState.Reponse||(etape==ChatState.Reflexion&&IsReadingPaused()))ToggleListeningAsync();else if(etape==ChatState.Reflexion){StopVoiceWatch();SpeechPlayer.StopSpeech();this.voixCoupee=true;coupe=true;}else SpeechPlayer.StopSpeech();}
  else SpeechPlayer.StopSpeech();this.relecture=false;fil.Relu=-1;return;}
  if(string.IsNullOrWhiteSpace(texte))return;
  StopRestWatch();if(etape==ChatState.Ecoute&&Dictation.EnEnregistrement){coupe=true;
@@ -269,7 +268,7 @@ protected override void OnPaint(PaintEventArgs e){
  try{
   var xBouton=GetScreenAnchorX();
   float? pointeBouton=xBouton is null||!IsHandleCreated?null:xBouton.Value-this.PointToScreen(Point.Empty).X;
- V.A(e.Graphics,ContentBounds(Size),Rayon,.35f,255,pointeBouton,Queue);}
+ BubblePainter.Draw(e.Graphics,ContentBounds(Size),Rayon,.35f,255,pointeBouton,Queue);}
  catch(Exception ex)when(ex is ArgumentException or ExternalException){}}
 void PaintHeader(Graphics g){
  try{

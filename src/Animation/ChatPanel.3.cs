@@ -13,8 +13,6 @@ namespace Animation;
 
 internal sealed partial class ChatPanel : Panel
 {
-    [DllImport("user32.dll", EntryPoint = "SendMessageW")]
-    private static extern nint SendMessage(nint hWnd, int msg, nint wParam, nint lParam);
 
     private void ShowStatusLabel() => ResetReflection(Translator.Translate(StringResources.GetString717()));
 
@@ -291,6 +289,9 @@ internal sealed partial class ChatPanel : Panel
         lectureTour.Enqueue(simplifie[lectureTour.Donne.Length..]);
     }
 
+    /// <summary>The level of the voice being played, so the microphone can tell it from the user's.</summary>
+    private static float ReadOutputLevel() => SpeechPlayer.NiveauSortie;
+
     private void StartInterruptWatch()
     {
         AppSettings verdict = AppSettings.LoadSettings();
@@ -370,7 +371,7 @@ internal sealed partial class ChatPanel : Panel
         {
             return;
         }
-        SpeechRecorder? nouvelle = SpeechRecorder.CreateForConversation(verdict, ReadSecondaryLevel);
+        SpeechRecorder? nouvelle = SpeechRecorder.CreateForConversation(verdict, ReadOutputLevel);
         if (nouvelle == null)
         {
             return;

@@ -20,8 +20,6 @@ namespace Animation;
 
 internal sealed partial class ChatPanel : Panel
 {
-	[DllImport("user32.dll", EntryPoint = "SendMessageW")]
-	private static extern nint SendMessage(nint hWnd, int msg, nint wParam, nint lParam);
 
 	private static readonly TimeSpan DelaiRetrait = TimeSpan.FromSeconds(8.0);
 
@@ -470,21 +468,6 @@ internal sealed partial class ChatPanel : Panel
 		envoyer.Enabled = libre;
 	}
 
-	/// <summary>
-	/// Starts the send as a state machine on the calling thread; the returned task is not awaited
-	/// by callers here.
-	/// </summary>
-	private Task SubmitTextAsync(string message)
-	{
-		MessageSender stateMachine = default(MessageSender);
-		stateMachine.Owner = this;
-		stateMachine.message = message;
-		stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-		stateMachine.State = -1;
-		stateMachine.Builder.Start(ref stateMachine);
-		return stateMachine.Builder.Task;
-	}
-
 	private void BeginSearch(string quoi, string preliminaire)
 	{
 		// Only one search runs at a time; starting a new one cancels the previous one.
@@ -497,20 +480,6 @@ internal sealed partial class ChatPanel : Panel
 		jauge.Track(progression);
 		fil.ScrollToBottom();
 		RunSearchAsync(quoi, preliminaire, arret, progression);
-	}
-
-	private Task RunSearchAsync(string quoi, string preliminaire, CancellationTokenSource arret, ProgressEstimator progression)
-	{
-		SearchStateMachine stateMachine = default(SearchStateMachine);
-		stateMachine.Owner = this;
-		stateMachine.quoi = quoi;
-		stateMachine.preliminaire = preliminaire;
-		stateMachine.arret = arret;
-		stateMachine.progression = progression;
-		stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-		stateMachine.State = -1;
-		stateMachine.Builder.Start(ref stateMachine);
-		return stateMachine.Builder.Task;
 	}
 
 	private bool CancelSearch()
@@ -617,13 +586,10 @@ internal sealed partial class ChatPanel : Panel
 		}
 	}
 
-	private void SendQuestion(string consigne, string dit)
+	private void SendQuestion(string consigne, string? dit = null)
 	{
-		RequestRunner runner = new RequestRunner();
-		runner.Owner = this;
-		runner.consigne = consigne;
 		// Ignored while already thinking or when no launcher is set.
-		if (runner.consigne == null || lancer == null || etape == ChatState.Reflexion)
+		if (consigne == null || lancer == null || etape == ChatState.Reflexion)
 		{
 			return;
 		}
@@ -638,13 +604,13 @@ internal sealed partial class ChatPanel : Panel
 		etape = ChatState.Pret;
 		// Attachments are copied before composing, since RunRequest clears the pieces after a
 		// successful launch.
-		runner.enZone = saisie.Pieces.Chemins.ToList();
-		runner.aEnvoyer = ConversationHelper.ComposeInstruction(memoire, runner.consigne, runner.enZone);
+		List<string> enZone = saisie.Pieces.Chemins.ToList();
+		string aEnvoyer = ConversationHelper.ComposeInstruction(memoire, consigne, enZone);
 		// With queued asides the task is launched now and the next aside is promoted as the new
 		// suggestion.
 		if (memoire.DeCote.Count > 0)
 		{
-			Config2 lancee = RunRequest(runner.aEnvoyer, runner.enZone, runner.consigne, null);
+			Config2 lancee = RunRequest(aEnvoyer, enZone, consigne, null);
 			if (lancee == null)
 			{
 				return;
@@ -654,7 +620,7 @@ internal sealed partial class ChatPanel : Panel
 			string suivante = memoire.Proposition;
 			ShowProposition(suivante);
 			string reponse = VoiceAssistant.AddFollowUpQuestion(ValueOrPlaceholder(dit, TaskHelper.HasActivity(lancee)), suivante);
-			AddMessage(StringResources.GetString714(), FormatReplyTitle(lancee), runner.consigne);
+			AddMessage(StringResources.GetString714(), FormatReplyTitle(lancee), consigne);
 			AddMessage(StringResources.GetString662(), reponse, suivante);
 			StartReading(reponse, AppSettings.LoadSettings());
 			return;
@@ -670,21 +636,22 @@ internal sealed partial class ChatPanel : Panel
 		}
 		AddMessage(StringResources.GetString662(), texte, null);
 		StartReading(texte, reglages);
-		runner.lue = lectureTour;
+		SpeechPlayer.SpeechSession lue = lectureTour;
+		void Lancer() => RunRequest(aEnvoyer, enZone, consigne, lue);
 		// The run is posted instead of called so the spoken text starts first; BeginInvoke is used
 		// without a UI context, and a direct call without a handle.
 		WindowsFormsSynchronizationContext contexteUi = SynchronizationContext.Current as WindowsFormsSynchronizationContext;
 		if (contexteUi != null)
 		{
-			contexteUi.Post(runner.OnRequestCompleted, null);
+			contexteUi.Post(_ => Lancer(), null);
 		}
 		else if (IsHandleCreated)
 		{
-			BeginInvoke(new Action(runner.RunRequest));
+			BeginInvoke(new Action(Lancer));
 		}
 		else
 		{
-			runner.RunRequest();
+			Lancer();
 		}
 	}
 
@@ -773,8 +740,6 @@ internal sealed partial class ChatPanel : Panel
 			// No reading starts while the bubble is closing.
 			if (animation == null || !animation.Fermeture)
 			{
-				CompletionHandler suivi = new CompletionHandler();
-				suivi.Owner = this;
 				StopRestWatch();
 				etape = ChatState.Reponse;
 				lectureVue = false;
@@ -792,10 +757,17 @@ internal sealed partial class ChatPanel : Panel
 					lectureTour.Feed(texte);
 				}
 				StartInterruptWatch();
-				suivi.lue = lectureTour;
+				SpeechPlayer.SpeechSession lue = lectureTour;
 				// Completion is observed on the default scheduler; the handler must marshal back
 				// to the UI itself.
-				suivi.lue.Finished.ContinueWith(new Action<Task>(suivi.OnTaskDone), TaskScheduler.Default);
+				lue.Finished.ContinueWith(_ =>
+				{
+					if (IsHandleCreated && !IsDisposed)
+					{
+						try { BeginInvoke(new Action(() => OnReadingFinished(lue))); }
+						catch (InvalidOperationException) { }
+					}
+				}, TaskScheduler.Default);
 			}
 		}
 	}

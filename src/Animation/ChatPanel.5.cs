@@ -14,8 +14,6 @@ namespace Animation;
 
 internal sealed partial class ChatPanel : Panel
 {
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern nint SendMessage(nint handle, int message, nint wParam, nint lParam);
 
     private void OnPromptChanged(object sender, EventArgs e)
     {
@@ -63,7 +61,7 @@ internal sealed partial class ChatPanel : Panel
 
     private async void OnStartShutdownAsync(object sender, EventArgs e)
     {
-        await PrepareAsync();
+        await ToggleListeningAsync();
     }
 
     private void OnSubmitPrompt(object sender, EventArgs e)
@@ -285,7 +283,7 @@ internal sealed partial class ChatPanel : Panel
         {
             try
             {
-                BeginInvoke(delegate
+                BeginInvoke((Action)delegate
                 {
                     // Checked again on the UI thread because the panel may have closed, changed
                     // file, started thinking or begun an animation since the callback fired.
@@ -410,6 +408,20 @@ internal sealed partial class ChatPanel : Panel
     private sealed record Retrait(string Texte, bool Reduite, bool Tenue, bool Question, DateTime Timestamp);
 
     internal sealed record ChoixMenu(AiProvider Assistant, string Modele, string Name, string Detail, string Indisponible);
+
+    /// <summary>The movement being painted, passed by reference to the bounds helpers.</summary>
+    private struct HelperHolder
+    {
+        public BubbleAnimation Helper;
+    }
+
+    /// <summary>An easing curve and the shared position it is read at.</summary>
+    private struct CurveSample
+    {
+        public Func<double, double> courbe;
+
+        public double Position;
+    }
 
     internal sealed class BubbleAnimation
     {

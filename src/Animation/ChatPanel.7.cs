@@ -154,12 +154,12 @@ sealed partial class ChatPanel : Panel
             // These ambient values carry the turn's callbacks and cancellation into the client;
             // the finally block resets them so a later call never sees this turn's handlers.
             ClaudeClient.Partiel.Value = fragment => ShowPrompt( numeroTour, fragment );
-            ClaudeClient.Activite.Value = () => Scale( numeroTour );
+            ClaudeClient.Activite.Value = () => RecordTurnSignal( numeroTour );
             ClaudeClient.Arret.Value = cancellation.Token;
             VoiceAssistant.MisesDeCote.Value = memoire.DeCote.ToList();
             VoiceAssistant.Suivi.Value = memoire.GetTracking();
             VoiceAssistant.Envoyees.Value = memoire.GetRecentContext();
-            var tache = VoiceAssistant.A( reglages2, ia, modele, echanges, message, attenteCourante2, () => H( numeroTour ), pieces, true );
+            var tache = VoiceAssistant.ReplyAsync( reglages2, ia, modele, echanges, message, attenteCourante2, () => MarkSearching( numeroTour ), pieces, true );
             enRoute = tache;
             reponse = await tache;
         }
@@ -182,7 +182,7 @@ sealed partial class ChatPanel : Panel
             if ( !voixCoupee ) { etape = ChatState.Pret; }
             fil.Reflechit = false;
             fil.SetCurrentLine( null );
-            lectureTour?.A();
+            lectureTour?.Complete();
             AddMessage( Resources.StringResources.gt(), Translator.Translate( Resources.StringResources.HD() ) );
             return;
         }
@@ -245,7 +245,7 @@ sealed partial class ChatPanel : Panel
 
         ApplyAnswer( reponse, attenteCourante2 );
         questionEnvoi = propose && VoiceAssistant.IsSendQuestion( reponse.Texte );
-        if ( reponse.Fin && ( reglages2.ConversationFinAuto || reglages2.ConversationFermerFin ) )
+        if ( reponse.Ends && ( reglages2.ConversationFinAuto || reglages2.ConversationFermerFin ) )
         {
             ApplyVoiceSettings( reglages2 );
             UpdateCloseAfter( reglages2, message );
@@ -255,6 +255,12 @@ sealed partial class ChatPanel : Panel
         if ( reponse.Recherche is { } sujet2 ) { BeginSearch( sujet2, reponse.Texte ); }
         else if ( !Visible ) { DeliverReadyReply(); }
         }
+    }
+
+    /// <summary>A search started by this turn's reply counts as a sign of life for the watchdog.</summary>
+    private void MarkSearching( int tour )
+    {
+        if ( tour == tours ) { recherche = true; }
     }
 
     private IEnumerable<TranscriptView.Ligne> LinesOf( ChatMessage ligne )
@@ -272,7 +278,7 @@ sealed partial class ChatPanel : Panel
     {
         var (ia, modele) = contexte();
         var enCours = AppSettings.LoadSettings();
-        string? exemples = ResearchCache.A( modele );
+        string? exemples = ResearchCache.SerializeRun( modele );
         SuiviClaude.ResultatRecherche? resultat = null;
         VoiceAssistant.Reponse reponse;
         try
@@ -287,7 +293,7 @@ sealed partial class ChatPanel : Panel
             VoiceAssistant.MisesDeCote.Value = memoire.DeCote.ToList();
             VoiceAssistant.Suivi.Value = memoire.GetTracking();
             VoiceAssistant.Envoyees.Value = memoire.GetRecentContext();
-            reponse = await VoiceAssistant.A( enCours, ia, modele, GetPairs(), quoi, preliminaire, resultat, EnAttente );
+            reponse = await VoiceAssistant.PreliminaryReplyAsync( enCours, ia, modele, GetPairs(), quoi, preliminaire, resultat, EnAttente );
             // A cancel that arrives after the answer returned still discards it, so nothing is
             // cached for an abandoned search.
             arret.Token.ThrowIfCancellationRequested();

@@ -16,8 +16,6 @@ namespace Animation;
 
 internal sealed partial class ChatPanel : Panel
 {
-    [DllImport("user32.dll", EntryPoint = "SendMessageW")]
-    private static extern nint SendMessage(nint hWnd, int msg, nint wParam, nint lParam);
 
     internal List<ChoixMenu> BuildChoices(AppSettings settings, Project? projet)
     {
@@ -27,7 +25,7 @@ internal sealed partial class ChatPanel : Panel
         // so picking it clears any explicit model.
         if (settings.OpenRouter)
         {
-            foreach (AiProvider provider in ModelRouter.Toutes.Where(static provider => provider != AiProvider.Anthropic))
+            foreach (AiProvider provider in ModelRouter.Toutes.Where(static provider => provider != AiProvider.Claude))
                 foreach (ModeleIa model in ModelRouter.ModelsFor(provider))
                     choices.Add(model.IdJetons == StringResources.GetString679()
                         ? new ChoixMenu(provider, null, model.Nom, Translator.Translate(StringResources.GetString680()), null)
@@ -44,9 +42,9 @@ internal sealed partial class ChatPanel : Panel
             string defaut = ClaudeClient.ResolveProviderModel(ContextResolver.ResolveConfig(settings, projet, provider), StringResources.GetString679(), true).Item2;
             string droit = provider == pris[0] && projet != null ? Translator.Translate(StringResources.GetString681()) : Translator.Translate(StringResources.GetString680());
             string ou = ContextResolver.GetStatus(settings, provider);
-            // Model lists are fetched only for providers up to aAnthro without direct access.
+            // Model lists are fetched only for providers up to Gemini without direct access.
             // Every other provider shows just its resolved default model.
-            IReadOnlyList<ModeleIa> models = (provider <= AiProvider.aAnthro && !ModelRouter.HasAccess(settings, provider)) ? PlanResolver.GetAvailableModels(settings, provider) : [];
+            IReadOnlyList<ModeleIa> models = (provider <= AiProvider.Gemini && !ModelRouter.HasAccess(settings, provider)) ? PlanResolver.GetAvailableModels(settings, provider) : [];
             // The default model is always listed, either on its own when it is missing from the
             // fetched list or in its place within that list.
             if (!models.Any(x => x.Nom == defaut))
@@ -103,9 +101,9 @@ internal sealed partial class ChatPanel : Panel
             };
             // The loop variable is copied so each click handler keeps its own choice.
             ChoixMenu choisie = choice;
-            item.Click += (_, _) => OnChoiceChanged(choisie.Id == null && choisie.Assistant == parDefaut
+            item.Click += (_, _) => OnChoiceChanged(choisie.Modele == null && choisie.Assistant == parDefaut
                 ? null
-                : new VoiceAssistant.ChoixIa(choisie.Assistant, choisie.Id));
+                : new VoiceAssistant.ChoixIa(choisie.Assistant, choisie.Modele));
             menu.Items.Add(item);
         }
         // The menu items do not own their bitmaps, so they are freed together when the menu is
@@ -280,7 +278,7 @@ internal sealed partial class ChatPanel : Panel
         coque.Offset(bulle.Location);
         Control? lie = boutonLie;
         RectangleF bouton = lie != null
-            ? lie.RectangleToScreen(lie is LinkedButton linked ? linked.Corps : lie.ClientRectangle)
+            ? lie.RectangleToScreen(lie is GlowButton linked ? linked.Corps : lie.ClientRectangle)
             : new RectangleF(coque.Right - Scale(90), coque.Bottom + Scale(20), Scale(80), Scale(28));
         // Closing runs for 480 ms and opening for 640 ms. The thresholds in StepMovement and
         // PaintMovement are fractions of these durations.
@@ -364,7 +362,7 @@ internal sealed partial class ChatPanel : Panel
             Visible = false;
             Height = 0;
             veille.Stop();
-            (boutonLie as LinkedButton)?.Restore();
+            (boutonLie as GlowButton)?.Restore();
             SetReplacedVisible(false);
         }
         else
@@ -565,21 +563,6 @@ internal sealed partial class ChatPanel : Panel
     private void AppendLine(ChatMessage message)
     {
         foreach (Ligne ligne in LinesOf(message)) fil.AppendLine(ligne);
-    }
-
-    private IEnumerable<Ligne> LinesOf(ChatMessage message)
-    {
-        // Ignored errors, Mistral noise and messages that are empty once markers are removed
-        // produce no line.
-        if (message.Qui == StringResources.GetString715() &&
-            VoiceAssistant.IgnoredErrorRegex.IsMatch(message.Texte)) yield break;
-        if (message.Qui == StringResources.GetString663() && message.Ia == nameof(AiProvider.Mistral) &&
-            VoiceAssistant.MistralNoiseRegex.IsMatch(message.Texte)) yield break;
-        if ((message.Qui == StringResources.GetString663() || message.Qui == StringResources.GetString713() || message.Qui == StringResources.GetString714()) &&
-            VoiceAssistant.MarkerRegex.Replace(message.Texte, message.Qui == StringResources.GetString713() || message.Qui == StringResources.GetString714() ? StringResources.GetString670() : StringResources.GetString138()).Trim()
-                is var l && l.Length == 0)
-            yield break;
-        yield return ToLine(message);
     }
 
     private static string DefaultName() => VoiceAssistant.GetReplyContextForCurrentProject(AppSettings.LoadSettings()).Item2;

@@ -56,7 +56,7 @@ internal sealed partial class ChatPanel : Panel
 	private DateTime effaceeLe;
 	private bool enMouvement;
 	private BubbleAnimation mouvement;
-	private v surface;
+	private OverlaySurface surface;
 	private CancellationTokenSource rechercheEnCours;
 	private VoiceAssistant.Reponse reponsePrete;
 	private SpeechPlayer.SpeechSession lectureTour;
@@ -173,8 +173,6 @@ internal sealed partial class ChatPanel : Panel
 
 	public ChatPanel(Func<(Project fabrique, Config2 siege)> contexte, Func<string, Config2> lancer)
 	{
-		var colonnes = new ColumnVisibilityHelper();
-		colonnes.owner = this;
 		this.contexte = contexte;
 		this.lancer = lancer;
 		// With user painting and double buffering, the panel draws itself, and ResizeRedraw
@@ -190,14 +188,14 @@ internal sealed partial class ChatPanel : Panel
 		Padding = new Padding(Scale(18), Scale(14), Scale(18), Scale(22));
 
 		interieur.Dock = DockStyle.Fill;
-		interieur.BackColor = V.Fond;
+		interieur.BackColor = BubblePainter.Fond;
 		interieur.Visible = false;
 
 		AppSettings reglagesLus = AppSettings.LoadSettings();
 
 		entete.Dock = DockStyle.Top;
 		entete.Height = Scale(34);
-		entete.BackColor = V.Fond;
+		entete.BackColor = BubblePainter.Fond;
 		entete.Paint += OnPaint2;
 		entete.MouseMove += OnModelMouseMove;
 		entete.MouseLeave += OnModelMouseLeave;
@@ -221,11 +219,11 @@ internal sealed partial class ChatPanel : Panel
 			Dock = DockStyle.Right,
 			AutoSize = true,
 			WrapContents = false,
-			BackColor = V.Fond,
+			BackColor = BubblePainter.Fond,
 			Margin = Padding.Empty,
 			Padding = Padding.Empty
 		};
-		pastilleAttente.BackColor = V.Fond;
+		pastilleAttente.BackColor = BubblePainter.Fond;
 		pastilleAttente.Margin = new Padding(0, Scale(4), Scale(8), 0);
 		pastilleAttente.Click += OnHelpRequested;
 		bulles.SetToolTip(pastilleAttente, Translator.Translate(StringResources.GJ()));
@@ -235,12 +233,12 @@ internal sealed partial class ChatPanel : Panel
 		entete.Controls.Add(actionsEntete);
 
 		fil.Dock = DockStyle.Fill;
-		fil.BackColor = V.Fond;
+		fil.BackColor = BubblePainter.Fond;
 		fil.Accueil = string.Concat(Translator.Translate(StringResources.Gj()), StringResources.GetString274(), Translator.Translate(StringResources.GK()));
 
 		titreConsigne.Dock = DockStyle.Top;
 		titreConsigne.Height = Scale(26);
-		titreConsigne.BackColor = V.Fond;
+		titreConsigne.BackColor = BubblePainter.Fond;
 
 		proposition.Multiline = true;
 		proposition.ScrollBars = ScrollBars.Vertical;
@@ -270,17 +268,17 @@ internal sealed partial class ChatPanel : Panel
 		boutonsProposition.FlowDirection = FlowDirection.RightToLeft;
 		boutonsProposition.Padding = new Padding(0, Scale(6), 0, 0);
 		boutonsProposition.WrapContents = false;
-		boutonsProposition.BackColor = V.Fond;
+		boutonsProposition.BackColor = BubblePainter.Fond;
 		boutonsProposition.Controls.Add(refuserTache);
 		boutonsProposition.Controls.Add(lancerTache);
 
 		cadreProposition.Dock = DockStyle.Bottom;
 		cadreProposition.Height = Scale(150);
 		cadreProposition.Padding = new Padding(0, Scale(8), 0, Scale(2));
-		cadreProposition.BackColor = V.Fond;
+		cadreProposition.BackColor = BubblePainter.Fond;
 
 		resumeConsigne.Dock = DockStyle.Fill;
-		resumeConsigne.BackColor = V.Fond;
+		resumeConsigne.BackColor = BubblePainter.Fond;
 		resumeConsigne.MouseDown += OnRightMouseUp;
 		bulles.SetToolTip(resumeConsigne, Translator.Translate(StringResources.GM()));
 		titreConsigne.MouseDown += OnMouseDownHide;
@@ -344,31 +342,37 @@ internal sealed partial class ChatPanel : Panel
 			ColumnCount = 5,
 			RowCount = 1,
 			Margin = Padding.Empty,
-			BackColor = V.Fond
+			BackColor = BubblePainter.Fond
 		};
-		colonnes.ligne = barreSaisie;
-		colonnes.ligne.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, Scale(52)));
-		colonnes.ligne.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, Scale(40)));
-		colonnes.ligne.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, Scale(48)));
-		colonnes.ligne.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-		colonnes.ligne.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, Scale(44)));
-		colonnes.ligne.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
-		colonnes.ligne.Controls.Add(micro, 0, 0);
-		colonnes.ligne.Controls.Add(joindre, 1, 0);
-		colonnes.ligne.Controls.Add(generer, 2, 0);
-		colonnes.ligne.Controls.Add(DictationToolbar.WrapInTextFrame(saisie), 3, 0);
-		colonnes.ligne.Controls.Add(envoyer, 4, 0);
+		barreSaisie.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, Scale(52)));
+		barreSaisie.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, Scale(40)));
+		barreSaisie.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, Scale(48)));
+		barreSaisie.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+		barreSaisie.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, Scale(44)));
+		barreSaisie.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+		barreSaisie.Controls.Add(micro, 0, 0);
+		barreSaisie.Controls.Add(joindre, 1, 0);
+		barreSaisie.Controls.Add(generer, 2, 0);
+		barreSaisie.Controls.Add(DictationToolbar.WrapInTextFrame(saisie), 3, 0);
+		barreSaisie.Controls.Add(envoyer, 4, 0);
+		// The generate column takes no width while its module is cut.
+		void RefreshVisibility()
+		{
+			bool generation = ModuleRegistry.IsModuleAllowed(StringResources.GenerateToolKey());
+			generer.Visible = generation;
+			barreSaisie.ColumnStyles[2].Width = generation ? Scale(48) : 0;
+		}
 		// Column visibility is computed once now, then again on every module registry change. The
-		// subscription is dropped on dispose through OnDetachDevice.
-		colonnes.RefreshVisibility();
-		// This is a static event, and it holds the helper alive until Disposed runs.
-		ModuleRegistry.Change += colonnes.RefreshVisibility;
-		Disposed += colonnes.OnDetachDevice;
+		// subscription is dropped on dispose.
+		RefreshVisibility();
+		// This is a static event, and it holds the panel alive until Disposed runs.
+		ModuleRegistry.Change += RefreshVisibility;
+		Disposed += (_, _) => ModuleRegistry.Change -= RefreshVisibility;
 
 		etat.Dock = DockStyle.Fill;
 		etat.AutoSize = false;
 		etat.TextAlign = ContentAlignment.MiddleLeft;
-		etat.BackColor = V.Fond;
+		etat.BackColor = BubblePainter.Fond;
 		etat.Font = new Font(StringResources.GetString162(), 9f, FontStyle.Bold);
 		etat.Click += OnStageTick;
 
@@ -383,14 +387,14 @@ internal sealed partial class ChatPanel : Panel
 
 		veilleRapide.Dock = DockStyle.Right;
 		veilleRapide.Height = Scale(26);
-		veilleRapide.BackColor = V.Fond;
+		veilleRapide.BackColor = BubblePainter.Fond;
 		veilleRapide.Icone = StringResources.Gp();
 		veilleRapide.Text = Translator.Translate(StringResources.GQ());
 		veilleRapide.Click += OnConversationSwitch;
 
 		rouvreRapide.Dock = DockStyle.Right;
 		rouvreRapide.Height = Scale(26);
-		rouvreRapide.BackColor = V.Fond;
+		rouvreRapide.BackColor = BubblePainter.Fond;
 		rouvreRapide.Icone = StringResources.Gq();
 		rouvreRapide.Text = Translator.Translate(StringResources.GR());
 		rouvreRapide.Click += OnInstantSettingChanged;
@@ -399,19 +403,19 @@ internal sealed partial class ChatPanel : Panel
 
 		reglages.Dock = DockStyle.Right;
 		reglages.Width = Scale(28);
-		reglages.BackColor = V.Fond;
+		reglages.BackColor = BubblePainter.Fond;
 		reglages.Click += OnSessionReset;
 
 		var ligneEtat = new Panel
 		{
 			Dock = DockStyle.Top,
 			Height = Scale(26),
-			BackColor = V.Fond
+			BackColor = BubblePainter.Fond
 		};
 		ligneEtat.Controls.Add(etat);
 
 		lienAnnuler.Dock = DockStyle.Right;
-		lienAnnuler.BackColor = V.Fond;
+		lienAnnuler.BackColor = BubblePainter.Fond;
 		lienAnnuler.Margin = Padding.Empty;
 		lienAnnuler.Click += OnFocusRequested;
 		bulles.SetToolTip(lienAnnuler, Translator.Translate(StringResources.Gr()));
@@ -422,7 +426,7 @@ internal sealed partial class ChatPanel : Panel
 
 		temoin.Dock = DockStyle.Left;
 		temoin.Width = Scale(34);
-		temoin.BackColor = V.Fond;
+		temoin.BackColor = BubblePainter.Fond;
 		temoin.Niveau = ComputeLevel;
 		bulles.SetToolTip(temoin, Translator.Translate(StringResources.GS()));
 		ligneEtat.Controls.Add(temoin);
@@ -432,7 +436,7 @@ internal sealed partial class ChatPanel : Panel
 			Dock = DockStyle.Bottom,
 			Height = Scale(78),
 			Padding = new Padding(0, Scale(8), 0, 0),
-			BackColor = V.Fond
+			BackColor = BubblePainter.Fond
 		};
 		bottomPanel.Paint += OnPaintPanel;
 		minuterieFermeture.Tick += OnRestart;
@@ -440,13 +444,13 @@ internal sealed partial class ChatPanel : Panel
 		// The attachment strip sits above the input row, and any change in its contents refits the
 		// input height.
 		saisie.Pieces.Dock = DockStyle.Top;
-		saisie.Pieces.BackColor = V.Fond;
+		saisie.Pieces.BackColor = BubblePainter.Fond;
 		saisie.Pieces.Change += FitInputHeight;
 
 		bottomPanel.Resize += OnRefreshClick;
 		bottomPanel.Controls.Add(ligneEtat);
 		bottomPanel.Controls.Add(saisie.Pieces);
-		bottomPanel.Controls.Add(colonnes.ligne);
+		bottomPanel.Controls.Add(barreSaisie);
 
 		// The order of adding sets the docking: the header is added last so it docks first at the
 		// top, and the bottom block is placed before the proposal frame and the progress gauge.

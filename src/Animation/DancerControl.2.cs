@@ -10,8 +10,6 @@ using System.Windows.Forms;
 namespace Animation;
 
 internal sealed partial class DancerControl : Control {
-  [DllImport("user32.dll", EntryPoint = "SendMessageW")]
-  private static extern nint SendMessageW(nint hWnd, int msg, nint wParam, nint lParam);
 
   private void DrawFigure(Graphics graphics, CharacterFigure figure, float time, Color color,
                           Emblem emblem) {

@@ -2,8 +2,6 @@ namespace Animation;
 
 internal sealed partial class DancerControl : System.Windows.Forms.Control
 {
-    [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "SendMessageW")]
-    private static extern nint SendMessageW(nint hWnd, int msg, nint wParam, nint lParam);
 
     /// Livre ouvert dans la main : bloc de pages, couverture rouge, dorures,
     /// feuilles qui se tournent (tourne > 0) et signet qui ondule.

@@ -7,8 +7,6 @@ namespace Animation;
 
 internal sealed partial class DancerControl : Control
 {
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern nint SendMessageW(nint hWnd, int msg, nint wParam, nint lParam);
 
     private void DrawKickTrails(Graphics g, CharacterFigure figure, double temps)
     {

@@ -2,8 +2,6 @@ namespace Animation;
 
 internal sealed partial class DancerControl : System.Windows.Forms.Control
 {
-    [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "SendMessageW")]
-    private static extern System.IntPtr SendMessageW(System.IntPtr hwnd, int msg, System.IntPtr w, System.IntPtr l);
 
     private static readonly System.Drawing.Font PoliceNote = new(Resources.StringResources.fc(), 7f);
     private static readonly System.Drawing.Font PoliceMot = new(Resources.StringResources.GetString164(), 3.6f);

@@ -12,8 +12,6 @@ namespace Animation;
 
 internal sealed partial class DancerControl : Control
 {
-    [DllImport("user32.dll")]
-    static extern nint SendMessageW(nint h, int m, nint w, nint l);
 
     /// <summary>Le couvre-chef du visiteur — le sien, distinct de celui du personnage principal.</summary>
     private Emblem ChapeauVisiteur

@@ -11,8 +11,6 @@ namespace Animation;
 
 internal sealed partial class DancerControl : Control
 {
-    [DllImport("user32.dll", EntryPoint = "SendMessageW")]
-    private static extern nint SendMessageW(nint hWnd, int msg, nint wParam, nint lParam);
 
     private static void DrawEmber(Graphics g, PointF bout, float t, bool flamme)
     {

@@ -172,13 +172,16 @@ internal static partial class AccountService
                 statut.Octets = apercu.Octets.Length;
                 return statut;
             }
-            catch (ProviderException exception) when (exception.Genre is ErrorKind.QuotaAtteint or ErrorKind.AperçuIndisponible or ErrorKind.Autre) { premierEchec ??= exception; }
+            catch (ProviderException exception) when (exception.Genre is ErrorKind.Quota or ErrorKind.AperçuIndisponible or ErrorKind.Autre) { premierEchec ??= exception; }
         }
         // The problem is set only when every attempt failed. With no candidates at all, the report
         // has counts and no sample.
         if (premierEchec is not null) statut.Probleme = Translator.Translate(StringResources.GetString9198()) + StringResources.GetString197() + premierEchec.Message;
         return statut;
     }
+
+    /// <summary>Un fichier qu'on peut exporter pour éprouver l'accès : ni dossier ni élément de la corbeille.</summary>
+    private static bool IsSampleCandidate(FileEntry entree) => !entree.Dossier && !entree.Corbeille;
 
     /// <summary>Nombre suivi du libellé au singulier ou au pluriel, traduit.</summary>
     public static string FormatCount(int nombre, string singulier, string pluriel)
@@ -216,14 +219,14 @@ internal static partial class AccountService
         => ErrorLog.WriteLog(Redact(quoi), dossier is null ? null : Redact(dossier), detail);
 
     // Formes reconnaissables de jetons renvoyés par les fournisseurs.
-    [GeneratedRegex(@"\b(ya29\.[\w\-.]+|1//[\w\-]{10,}|EwB[\w\-+/=]{20,}|sl\.[\w\-]{20,})")]
-    private static partial Regex TokenRegex();
+    private static Regex? tokenRegexCache;
+    private static Regex TokenRegex() => tokenRegexCache ??= new Regex(@"\b(ya29\.[\w\-.]+|1//[\w\-]{10,}|EwB[\w\-+/=]{20,}|sl\.[\w\-]{20,})");
     // Paires JSON « "access_token": "…" » et semblables.
-    [GeneratedRegex("\"(access_token|refresh_token|id_token|client_secret|code_verifier|token)\"\\s*:\\s*\"[^\"]*\"", RegexOptions.IgnoreCase)]
-    private static partial Regex JsonSecretRegex();
+    private static Regex? jsonSecretRegexCache;
+    private static Regex JsonSecretRegex() => jsonSecretRegexCache ??= new Regex("\"(access_token|refresh_token|id_token|client_secret|code_verifier|token)\"\\s*:\\s*\"[^\"]*\"", RegexOptions.IgnoreCase);
     // En-têtes « Bearer … » et paramètres « access_token=… » et semblables.
-    [GeneratedRegex("(?i)\\b(Bearer\\s+)\\S+|\\b((?:access_token|refresh_token|client_secret|code|code_verifier|token)=)[^&\\s\"]+")]
-    private static partial Regex AssignmentSecretRegex();
+    private static Regex? assignmentSecretRegexCache;
+    private static Regex AssignmentSecretRegex() => assignmentSecretRegexCache ??= new Regex("(?i)\\b(Bearer\\s+)\\S+|\\b((?:access_token|refresh_token|client_secret|code|code_verifier|token)=)[^&\\s\"]+");
 
     /// <summary>
     /// Masque les jetons d'accès et de renouvellement des comptes connus, ainsi que les

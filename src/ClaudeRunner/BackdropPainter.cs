@@ -53,9 +53,9 @@ namespace ClaudeRunner
         private static readonly ConditionalWeakTable<Control, object> decores = new();
 
         /// <summary>Memo du repli : la premiere graine trouvee sous un cadre, ou 0 si aucune. Remis a zero a la pose d'une graine et quand la visibilite d'un porteur de graine change.</summary>
-        private static readonly ConditionalWeakTable<Control, StrongBox<int>> trouvees = new();
+        private static ConditionalWeakTable<Control, StrongBox<int>> trouvees = new();
 
-        private static void OnCacheCleared(object? sender, EventArgs e) { trouvees.Clear(); }
+        private static void OnCacheCleared(object? sender, EventArgs e) { trouvees = new(); }
 
         private static string? dernierEtat;
 
@@ -93,10 +93,10 @@ namespace ClaudeRunner
             // The handler is only attached the first time a control gets a seed. Reseeding must
             // not stack VisibleChanged handlers.
             if (!graines.TryGetValue(control, out _)) control.VisibleChanged += OnCacheCleared;
-            graines.AddOrUpdate(control, new StrongBox<int>(seed));
+            graines.Remove(control); graines.Add(control, new StrongBox<int>(seed));
             // A new seed can change what a fallback search would find, so every memoised result is
             // dropped.
-            trouvees.Clear();
+            trouvees = new();
         }
 
         /// <summary>
@@ -116,7 +116,7 @@ namespace ClaudeRunner
             var retenue = SearchSeedBelow(cadre);
             // A result of 0, meaning nothing was found, is also memoised, so the search is not
             // repeated on every paint.
-            trouvees.AddOrUpdate(cadre, new StrongBox<int>(retenue));
+            trouvees.Remove(cadre); trouvees.Add(cadre, new StrongBox<int>(retenue));
             return retenue;
         }
 
@@ -328,7 +328,7 @@ namespace ClaudeRunner
         /// </summary>
         public static void MarkDecorated(Control control)
         {
-            decores.AddOrUpdate(control, true);
+            decores.Remove(control); decores.Add(control, true);
         }
 
         [DllImport("user32.dll")]
@@ -349,7 +349,7 @@ namespace ClaudeRunner
 
         private static void AttachDecoration(Control control, bool peindre = true)
         {
-            decores.AddOrUpdate(control, true);
+            decores.Remove(control); decores.Add(control, true);
             EnableTransparency(control);
             if (peindre) control.Paint += (_, e) => DrawBackdrop(e.Graphics, control);
 

@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using App.Planning;
+using NAudio.CoreAudioApi;
 using NAudio.Wave;
 
 namespace ClaudeRunner;
@@ -79,6 +80,42 @@ internal static partial class BeatDetector
     }
 
     public static DateTimeOffset DebutLe { get; private set; }
+
+    /// <summary>
+    /// Ouvre l'écoute en boucle de la sortie audio et remet l'analyse à zéro ; une sortie audio
+    /// absente laisse l'écoute arrêtée.
+    /// </summary>
+    private static void Demarrer()
+    {
+        if (Actif) return;
+        lock (verrou)
+        {
+            Array.Clear(energies, 0, energies.Length);
+            Array.Clear(basses, 0, basses.Length);
+            rangEnergie = remplies = echantillons = 0;
+            accumule = accumuleBasses = niveau = passeBas1 = passeBas2 = 0;
+            nombreTemps = 0;
+            forceTemps = lisse = forceLisse = 0;
+            intervalles.Clear();
+            dernierTemps = dernierSon = lisseLe = DateTime.MinValue;
+        }
+        try
+        {
+            capture = new WasapiLoopbackCapture();
+            capture.DataAvailable += Recu;
+            capture.StartRecording();
+        }
+        catch (Exception exception) when (exception is COMException or InvalidOperationException or DllNotFoundException or PlatformNotSupportedException or TypeInitializationException)
+        {
+            ErrorReporter.Ecrit(exception, journaliser: false);
+            capture?.Dispose();
+            capture = null;
+            return;
+        }
+        Actif = true;
+        DebutLe = DateTimeOffset.Now;
+        Change?.Invoke();
+    }
 
     public static void Stop()
     {

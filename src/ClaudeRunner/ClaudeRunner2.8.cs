@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
 using App.Drawing;
+using AiSelection;
 using App.Planning;
 using IdeaBoard2;
 using Resources;

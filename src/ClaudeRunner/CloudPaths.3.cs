@@ -48,7 +48,7 @@ namespace ClaudeRunner
                 FileEntry dossier = racine;
                 // Every segment but the last is a folder, created on demand under the previous
                 // one, so missing folders appear on the way down.
-                foreach (string segment in segments[..^1])
+                foreach (string segment in new ArraySegment<string>(segments, 0, segments.Length - 1))
                     dossier = await CreateFolderAsync(compte, dossier.Id, segment, true, annulation);
 
                 // An address with no segments left after the write folder leaves this array empty
@@ -104,7 +104,7 @@ namespace ClaudeRunner
                 {
                     if (cible == Resources.StringResources.GetString138())
                         return global::IdeaBoard2.Translator.Translate(Resources.StringResources.CHl());
-                    FileEntry renomme = await compte.MoveItem(element.Id, cible, annulation);
+                    FileEntry renomme = await compte.RenameItem(element.Id, cible, annulation);
                     return Resources.StringResources.CHM() + espace.DisplayName + Resources.StringResources.GetString235() + element.Name + Resources.StringResources.Ll() + renomme.Name;
                 }
 
@@ -132,7 +132,7 @@ namespace ClaudeRunner
                 // root before anything is moved.
                 if (dossier == null || !dossier.Dossier || !await TryCopyItemAsync(compte, dossier, racine.Id, new Dictionary<string, FileEntry>(), annulation))
                     return Resources.StringResources.CHN() + Resources.StringResources.la() + Resources.StringResources.KR() + espace.Ecriture + Resources.StringResources.kC();
-                await compte.RenameItem(element.Id, dossier.Id, annulation);
+                await compte.MoveItem(element.Id, dossier.Id, annulation);
                 // The root folder is reported by the write-folder address rather than its item
                 // name.
                 return Resources.StringResources.CHn() + espace.DisplayName + Resources.StringResources.GetString235() + element.Name + Resources.StringResources.Ll() + ((dossier.Id == racine.Id) ? espace.Ecriture : dossier.Name);

@@ -26,9 +26,6 @@ namespace ClaudeRunner;
 /// </summary>
 internal static partial class CloudPaths
 {
-    [DllImport("kernel32.dll", EntryPoint = "GetShortPathName", CharSet = CharSet.Unicode)]
-    private static extern uint GetShortPathName(string chemin, StringBuilder tampon, uint taille);
-
     /// <summary>
     /// Le message qui explique pourquoi une commande visant un espace est refusée, ou <c>null</c>
     /// si rien ne s'y oppose.
@@ -71,8 +68,8 @@ internal static partial class CloudPaths
     }
 
     /// <summary>Découpe une ligne de commande en jetons : chaînes entre guillemets ou mots sans séparateur.</summary>
-    [GeneratedRegex("\"[^\"]*\"|'[^']*'|[^\\s;|&]+")]
-    private static partial Regex TokenRegex();
+    private static Regex? tokenRegexCache;
+    private static Regex TokenRegex() => tokenRegexCache ??= new Regex("\"[^\"]*\"|'[^']*'|[^\\s;|&]+");
 
     /// <summary>
     /// Vrai si une cible de la commande relève d'une règle ; pour une commande d'écriture, seule la
@@ -88,7 +85,7 @@ internal static partial class CloudPaths
         // is the destination.
         if (!WriteCommandRegex().IsMatch(chemin))
             return false;
-        var cibles = TokenRegex().Matches(chemin)
+        var cibles = TokenRegex().Matches(chemin).Cast<Match>()
             .Select(m => m.Value).Where(DelegateCache.SharedInstance.MatchesPattern).ToList();
         if (cibles.Count > 0)
             return MatchesAnyRule(cibles[^1], ref contexte);

@@ -71,11 +71,11 @@ internal static partial class CloudPaths
         return false;
     }
 
-    [GeneratedRegex("^([A-Za-z][A-Za-z0-9]+):(.*)$", RegexOptions.Singleline)]
-    private static partial Regex ProviderUrlRegex();
+    private static Regex? providerUrlRegexCache;
+    private static Regex ProviderUrlRegex() => providerUrlRegexCache ??= new Regex("^([A-Za-z][A-Za-z0-9]+):(.*)$", RegexOptions.Singleline);
 
-    [GeneratedRegex("^[\\w-]{20,}$")]
-    private static partial Regex LongIdRegex();
+    private static Regex? longIdRegexCache;
+    private static Regex LongIdRegex() => longIdRegexCache ??= new Regex("^[\\w-]{20,}$");
 
     /// <summary>
     /// Returns null when the text has no provider prefix or when no linked space matches it. The

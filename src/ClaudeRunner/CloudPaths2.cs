@@ -17,8 +17,6 @@ namespace ClaudeRunner
 {
     internal static partial class CloudPaths
     {
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
-        private static extern uint GetShortPathName(string laChaine, System.Text.StringBuilder resultat, uint capacite);
 
 
         public static List<SyncTarget> GetAuthorizedLinkedSpaces(Project projet)
@@ -369,17 +367,17 @@ namespace ClaudeRunner
         /// lookahead rejects one followed by a word character or dash. So "rm" matches on its own
         /// but not inside "xrm" or "rm-x".
         /// </summary>
-        [GeneratedRegex(@"(?<![\w.-])(rm|rmdir|del|erase|rd|unlink|shred|Remove-Item|ri|rmtree|os\.remove|\.Delete\()(?![\w-])", RegexOptions.IgnoreCase)]
-        private static partial Regex RemovalCommandRegex();
-        [GeneratedRegex(@"(?<![\w.-])(mv|move|Move-Item|mi|ren|rename|Rename-Item|rni|os\.rename|shutil\.move)(?![\w-])", RegexOptions.IgnoreCase)]
-        private static partial Regex MoveCommandRegex();
-        [GeneratedRegex(@"(?<![\w.-])(Set-Content|Add-Content|Out-File|New-Item|ni|mkdir|md|touch|tee|sed\s+-i|cp|copy|Copy-Item|cpi|xcopy|robocopy)(?![\w-])", RegexOptions.IgnoreCase)]
-        private static partial Regex WriteCommandRegex();
+        private static Regex? removalCommandRegexCache;
+        private static Regex RemovalCommandRegex() => removalCommandRegexCache ??= new Regex(@"(?<![\w.-])(rm|rmdir|del|erase|rd|unlink|shred|Remove-Item|ri|rmtree|os\.remove|\.Delete\()(?![\w-])", RegexOptions.IgnoreCase);
+        private static Regex? moveCommandRegexCache;
+        private static Regex MoveCommandRegex() => moveCommandRegexCache ??= new Regex(@"(?<![\w.-])(mv|move|Move-Item|mi|ren|rename|Rename-Item|rni|os\.rename|shutil\.move)(?![\w-])", RegexOptions.IgnoreCase);
+        private static Regex? writeCommandRegexCache;
+        private static Regex WriteCommandRegex() => writeCommandRegexCache ??= new Regex(@"(?<![\w.-])(Set-Content|Add-Content|Out-File|New-Item|ni|mkdir|md|touch|tee|sed\s+-i|cp|copy|Copy-Item|cpi|xcopy|robocopy)(?![\w-])", RegexOptions.IgnoreCase);
         /// <summary>
         /// A /c/-style drive prefix matches only when it is not preceded by a word character or a
         /// colon. This keeps a "://" sequence from matching.
         /// </summary>
-        [GeneratedRegex(@"(?<![\w:])/([a-zA-Z])/")]
-        private static partial Regex DriveLetterRegex();
+        private static Regex? driveLetterRegexCache;
+        private static Regex DriveLetterRegex() => driveLetterRegexCache ??= new Regex(@"(?<![\w:])/([a-zA-Z])/");
     }
 }

@@ -64,7 +64,7 @@ namespace ClaudeRunner
             catch (Exception ex) when (ex is IOException or JsonException) { return new(); }
         }
 
-        public void Save() => FileStore.Write(AppPaths.Etat, JsonSerializer.Serialize(this, Options));
+        public void Save() => FileWriter.WriteAtomic(AppPaths.Etat, JsonSerializer.Serialize(this, Options));
 
         /// <summary>Retient la mesure et l'ajoute à l'historique quand elle change.</summary>
         public void Record(SuiviClaude.Mesure mesure)

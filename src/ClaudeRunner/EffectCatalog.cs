@@ -85,7 +85,7 @@ internal static class EffectCatalog
     /// <summary>
     /// Empty until UpdateCutAnimations runs, so every effect may animate before the first load.
     /// </summary>
-    private static IReadOnlySet<string> coupees = new HashSet<string>();
+    private static HashSet<string> coupees = new HashSet<string>();
 
     /// <summary>True si l'effet peut animer (utilisateur ET auto : machine modeste / session à distance).</summary>
     public static bool IsAnimationAllowed(string cle) => !ModuleRegistry.Optimise && !coupees.Contains(cle);
@@ -137,7 +137,7 @@ internal static class EffectCatalog
     {
         var coeurs = Environment.ProcessorCount;
         // Converts bytes to GB, e.g. 8,589,934,592 bytes gives 8.0.
-        var ramGo = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024.0 * 1024.0 * 1024.0);
+        var ramGo = new Microsoft.VisualBasic.Devices.ComputerInfo().TotalPhysicalMemory / (1024.0 * 1024.0 * 1024.0);
         // Battery counts only when a battery exists and mains power is offline.
         var batterie = SystemInformation.PowerStatus is { } pw && pw.BatteryChargeStatus != BatteryChargeStatus.NoSystemBattery
                        && pw.PowerLineStatus == PowerLineStatus.Offline;

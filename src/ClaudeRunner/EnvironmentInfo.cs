@@ -31,6 +31,33 @@ namespace ClaudeRunner
             return vues;
         }
 
+        /// <summary>
+        /// The live environment of this machine: profile folders, environment variables, ready
+        /// drives with their volume labels, and the known sync processes that are running.
+        /// </summary>
+        public static EnvironmentInfo Detect()
+        {
+            var u = new EnvironmentInfo
+            {
+                Profil = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
+                Roaming = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                Local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                Processus = RunningKnownProcesses(),
+            };
+            foreach (System.Collections.DictionaryEntry variable in Environment.GetEnvironmentVariables())
+                u.Variables[(string)variable.Key] = (string?)variable.Value ?? StringResources.GetString138();
+            foreach (var lecteur in DriveInfo.GetDrives())
+            {
+                try
+                {
+                    if (lecteur.IsReady)
+                        u.Lecteurs.Add((lecteur.RootDirectory.FullName, lecteur.VolumeLabel));
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+            }
+            return u;
+        }
+
         public string Profil = StringResources.GetString138(), Roaming = StringResources.GetString138(), Local = StringResources.GetString138();
         public Dictionary<string, string> Variables = new(StringComparer.OrdinalIgnoreCase);
         public List<(string Sel, string Chemin)> Lecteurs = new();

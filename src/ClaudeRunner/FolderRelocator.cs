@@ -171,28 +171,21 @@ internal static class FolderRelocator
     /// </summary>
     private static bool HandleMissingFolder(string[] args) {
         Translator.SetLanguage(StringResources.fZ());
-        // The same button objects are reused on every page so the result can be compared by
-        // reference.
-        var btTransporter = new System.Windows.Forms.TaskDialogButton(Translator.Translate(StringResources.XQ()), true, true);
-        var btSoi = new System.Windows.Forms.TaskDialogButton(Translator.Translate(StringResources.Xq()), true, true);
-        var btQuitter = new System.Windows.Forms.TaskDialogButton(Translator.Translate(StringResources.GetString173()), true, true);
+        // The three choices are the message box's Retry (the folder may have been brought back),
+        // Ignore (go back to the origin folder) and Abort (quit); the text names them.
         // Retrying simply shows the dialog again; the loop ends once the folder reappears, and
         // false lets startup continue.
         while (!System.IO.Directory.Exists(AppPaths.Dossier)) {
             // Le dialogue se construit à chaque tour.
-            var page = new System.Windows.Forms.TaskDialogPage {
-                Caption = StringResources.GetString161(),
-                Heading = Translator.Translate(StringResources.XR()),
-                Text = Translator.Translate(StringResources.Xr() + AppPaths.Dossier + StringResources.XS() + StringResources.Xs()
-                    + AppPaths.Origine + StringResources.XT() + StringResources.Xt()),
-                Icon = System.Windows.Forms.TaskDialogIcon.Warning,
-            };
-            page.Buttons.Add(btTransporter);
-            page.Buttons.Add(btSoi);
-            page.Buttons.Add(btQuitter);
-            var rep = System.Windows.Forms.TaskDialog.ShowDialog(page, System.Windows.Forms.TaskDialogStartupLocation.CenterOwner);
-            if (rep == btQuitter) return true;
-            if (rep == btSoi) {
+            var rep = System.Windows.Forms.MessageBox.Show(
+                Translator.Translate(StringResources.XR()) + System.Environment.NewLine + System.Environment.NewLine
+                + Translator.Translate(StringResources.Xr() + AppPaths.Dossier + StringResources.XS() + StringResources.Xs()
+                    + AppPaths.Origine + StringResources.XT() + StringResources.Xt())
+                + System.Environment.NewLine + System.Environment.NewLine
+                + Translator.Translate(StringResources.XQ()) + " / " + Translator.Translate(StringResources.Xq()) + " / " + Translator.Translate(StringResources.GetString173()),
+                StringResources.GetString161(), System.Windows.Forms.MessageBoxButtons.AbortRetryIgnore, System.Windows.Forms.MessageBoxIcon.Warning);
+            if (rep == System.Windows.Forms.DialogResult.Abort) return true;
+            if (rep == System.Windows.Forms.DialogResult.Ignore) {
                 try {
                     // Deleting the location file at the origin makes the next start use the origin
                     // folder again.

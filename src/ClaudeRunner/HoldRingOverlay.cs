@@ -72,7 +72,7 @@ internal sealed class HoldRingOverlay : IDisposable
         // Nothing is drawn for the first 350 ms, so short clicks show no ring; progress then runs
         // from 0 to 1 over the remaining 2.65 s.
         if (ecoule < Avant) return;
-        float progression = (float)Math.Clamp((ecoule - Avant) / (Duree - Avant), 0, 1);
+        float progression = (float)Math.Clamp((ecoule - Avant).Ticks / (double)(Duree - Avant).Ticks, 0, 1);
         // Graphics state is saved and restored so antialiasing does not leak into the caller's
         // drawing.
         GraphicsState etat = graphique.Save();

@@ -110,58 +110,66 @@ namespace ClaudeRunner
             // Port 0 lets the system pick a free port, and binding to the loopback address keeps
             // the listener off other network interfaces. The chosen port is then read back to
             // build the redirect address.
-            using var ecoute = new TcpListener(IPAddress.Loopback, 0);
+            var ecoute = new TcpListener(IPAddress.Loopback, 0);
             ecoute.Start();
-            var adresseDeRetour = $"{StringResources.aZW()}{((IPEndPoint)ecoute.LocalEndpoint!).Port}{StringResources.IH()}";
-
-            if (!OuvrirNavigateur(BuildAuthorizationUrl(adresseDeRetour, etat, ComputeCodeChallenge(verifieur))))
-            {
-                throw new ProviderException(ErrorKind.Autre, Translator.Translate(StringResources.bkU()));
-            }
-
-            // The linked source ends the wait either when the caller cancels or when Attente runs
-            // out. The filter below uses the caller's token alone to tell the two apart.
-            using var limite = CancellationTokenSource.CreateLinkedTokenSource(annulation);
-            limite.CancelAfter(Attente);
-
-            Dictionary<string, string> retour;
             try
             {
-                retour = await ReceiveRedirectAsync(ecoute, limite.Token);
-            }
-            catch (OperationCanceledException) when (!annulation.IsCancellationRequested)
-            {
-                throw new ProviderException(ErrorKind.Autre,
-                    Translator.Translate(string.Concat(StringResources.bku(), NomFournisseur, StringResources.bkV())));
-            }
+                var adresseDeRetour = $"{StringResources.aZW()}{((IPEndPoint)ecoute.LocalEndpoint!).Port}{StringResources.IH()}";
 
-            if (retour.TryGetValue(StringResources.aDa(), out var erreur))
-            {
-                throw new ProviderException(ErrorKind.Refus, erreur == StringResources.bkv()
-                    ? Translator.Translate(string.Concat(StringResources.bkw(), NomFournisseur, StringResources.bkX()))
-                    : Translator.Translate(string.Concat(NomFournisseur, StringResources.bkW(), erreur, StringResources.kC())));
-            }
-            // The state sent in the consent URL must come back unchanged. A redirect without it,
-            // or with another value, is rejected before any code is exchanged.
-            if (!retour.TryGetValue(StringResources.aAJ(), out var etatRecu) || etatRecu != etat)
-            {
-                throw new ProviderException(ErrorKind.Refus, Translator.Translate(StringResources.bkx()));
-            }
-            if (!retour.TryGetValue(StringResources.GetString110(), out var code) || code == StringResources.GetString138())
-            {
-                throw new ProviderException(ErrorKind.Autre,
-                    Translator.Translate(string.Concat(NomFournisseur, StringResources.bkY())));
-            }
+                if (!OuvrirNavigateur(BuildAuthorizationUrl(adresseDeRetour, etat, ComputeCodeChallenge(verifieur))))
+                {
+                    throw new ProviderException(ErrorKind.Autre, Translator.Translate(StringResources.bkU()));
+                }
 
-            // The exchange gets the caller's token, not the linked one, so the five-minute wait no
-            // longer applies once the code has arrived.
-            return await PostTokenAsync(new Dictionary<string, string>
+                // The linked source ends the wait either when the caller cancels or when Attente runs
+                // out. The filter below uses the caller's token alone to tell the two apart.
+                using var limite = CancellationTokenSource.CreateLinkedTokenSource(annulation);
+                limite.CancelAfter(Attente);
+
+                Dictionary<string, string> retour;
+                try
+                {
+                    retour = await ReceiveRedirectAsync(ecoute, limite.Token);
+                }
+                catch (OperationCanceledException) when (!annulation.IsCancellationRequested)
+                {
+                    throw new ProviderException(ErrorKind.Autre,
+                        Translator.Translate(string.Concat(StringResources.bku(), NomFournisseur, StringResources.bkV())));
+                }
+
+                if (retour.TryGetValue(StringResources.aDa(), out var erreur))
+                {
+                    throw new ProviderException(ErrorKind.Refus, erreur == StringResources.bkv()
+                        ? Translator.Translate(string.Concat(StringResources.bkw(), NomFournisseur, StringResources.bkX()))
+                        : Translator.Translate(string.Concat(NomFournisseur, StringResources.bkW(), erreur, StringResources.kC())));
+                }
+                // The state sent in the consent URL must come back unchanged. A redirect without it,
+                // or with another value, is rejected before any code is exchanged.
+                if (!retour.TryGetValue(StringResources.aAJ(), out var etatRecu) || etatRecu != etat)
+                {
+                    throw new ProviderException(ErrorKind.Refus, Translator.Translate(StringResources.bkx()));
+                }
+                if (!retour.TryGetValue(StringResources.GetString110(), out var code) || code == StringResources.GetString138())
+                {
+                    throw new ProviderException(ErrorKind.Autre,
+                        Translator.Translate(string.Concat(NomFournisseur, StringResources.bkY())));
+                }
+
+                // The exchange gets the caller's token, not the linked one, so the five-minute wait no
+                // longer applies once the code has arrived.
+                return await PostTokenAsync(new Dictionary<string, string>
+                {
+                    [StringResources.aAQ()] = StringResources.bky(),
+                    [StringResources.GetString110()] = code,
+                    [StringResources.aAh()] = adresseDeRetour,
+                    [StringResources.bkZ()] = verifieur
+                }, annulation);
+            }
+            finally
             {
-                [StringResources.aAQ()] = StringResources.bky(),
-                [StringResources.GetString110()] = code,
-                [StringResources.aAh()] = adresseDeRetour,
-                [StringResources.bkZ()] = verifieur
-            }, annulation);
+                // The listener is not disposable here; stopping it frees the port on every path.
+                ecoute.Stop();
+            }
         }
 
         /// <summary>Attend une connexion du navigateur portant le code ou l'erreur sur l'adresse de retour et renvoie les parametres de la requete.</summary>
@@ -172,8 +180,8 @@ namespace ClaudeRunner
             // the next one.
             while (true)
             {
-                using var connexion = await ecoute.AcceptTcpClientAsync(annulation);
-                await using var flux = connexion.GetStream();
+                using var connexion = await ecoute.AcceptTcpClientAsync().WaitAsync(annulation);
+                using var flux = connexion.GetStream();
 
                 // The request is read into at most 16 KiB, and anything beyond that is ignored.
                 // Only the request line is used, so this is enough in practice.

@@ -14,10 +14,10 @@ internal static class Placement
     /// Entries are keyed weakly, so a form or menu that is collected drops its entry without any
     /// unsubscribe or cleanup step.
     /// </summary>
-    private static readonly ConditionalWeakTable<Form, object> vues = [];
-    private static readonly ConditionalWeakTable<ToolStripDropDown, object> suivis = [];
-    private static readonly ConditionalWeakTable<Form, object> fenetresSuivies = [];
-    private static readonly ConditionalWeakTable<ToolStripDropDown, StrongBox<Rectangle>> voulues = [];
+    private static readonly ConditionalWeakTable<Form, object> vues = new();
+    private static readonly ConditionalWeakTable<ToolStripDropDown, object> suivis = new();
+    private static readonly ConditionalWeakTable<Form, object> fenetresSuivies = new();
+    private static readonly ConditionalWeakTable<ToolStripDropDown, StrongBox<Rectangle>> voulues = new();
 
     /// <summary>Zone utile de l'écran qui contient le point.</summary>
     public static Rectangle GetWorkingAreaAt(Point point)
@@ -215,7 +215,7 @@ internal static class Placement
     {
         // The zone is remembered for KeepDropDownOnScreen when Opened fires. Closed removes it, so
         // a later Show without this method falls back to the cursor's screen.
-        voulues.AddOrUpdate(menu, new StrongBox<Rectangle>(zone));
+        voulues.Remove(menu); voulues.Add(menu, new StrongBox<Rectangle>(zone));
         menu.Show(position);
     }
 

@@ -857,4 +857,20 @@ internal static class SceneRenderer
 		public float OffsetX;
 		public float OffsetY;
 	}
+
+	/// <summary>Chemins arrondis des badges et des boutons de la scène ; l'appelant libère le chemin rendu.</summary>
+	private static class PathHelper
+	{
+		internal static GraphicsPath CreateRoundedRect(RectangleF zone, float rayon)
+		{
+			var chemin = new GraphicsPath();
+			float diametre = rayon * 2f;
+			chemin.AddArc(zone.X, zone.Y, diametre, diametre, 180f, 90f);
+			chemin.AddArc(zone.Right - diametre, zone.Y, diametre, diametre, 270f, 90f);
+			chemin.AddArc(zone.Right - diametre, zone.Bottom - diametre, diametre, diametre, 0f, 90f);
+			chemin.AddArc(zone.X, zone.Bottom - diametre, diametre, diametre, 90f, 90f);
+			chemin.CloseFigure();
+			return chemin;
+		}
+	}
 }

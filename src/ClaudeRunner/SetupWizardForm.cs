@@ -652,7 +652,7 @@ internal sealed class SetupWizardForm : Form
 		UpdateSteps();
 		try
 		{
-			await ToolInstaller.RunInstallScriptAsync(new DescendantSource<SuiviClaude.Outil>(new SuiviClaude.Outil(ModelRouter.ProviderTagline(fournisseur), StringResources.BSr(), false, ModelRouter.ProviderUrl(fournisseur), ModelRouter.ProviderSignupUrl(fournisseur), true, true)));
+			await ToolInstaller.RunInstallScriptAsync([new SuiviClaude.Outil(ModelRouter.ProviderTagline(fournisseur), StringResources.BSr(), false, ModelRouter.ProviderUrl(fournisseur), ModelRouter.ProviderSignupUrl(fournisseur), true, true)]);
 		}
 		catch (Exception ex) when (ex is Win32Exception || ex is InvalidOperationException || ex is IOException)
 		{
@@ -742,7 +742,7 @@ internal sealed class SetupWizardForm : Form
 		{
 			// No provider is passed, so the test runs against whatever the settings file now
 			// holds, which is the choice written just above.
-			t = await Task.Run(() => ModelRouter.A(AppSettings.LoadSettings(), default(AiProvider?)));
+			t = await Task.Run(() => ModelRouter.TestConnectionAsync(AppSettings.LoadSettings(), default(AiProvider?)));
 		}
 		catch (Exception ex) when (!(ex is OutOfMemoryException))
 		{

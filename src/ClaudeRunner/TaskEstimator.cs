@@ -98,7 +98,7 @@ internal static partial class TaskEstimator
         if (!passagesUniques.TryGetValue(tache.Id, out bool unique))
         {
             passagesUniques[tache.Id] = unique =
-                TaskOrchestrator.AgentesDuTemps(tache).Count(a => a.StartsWith(StringResources.PrefixeAgent1()) || a.StartsWith(StringResources.PrefixeAgent2())) <= 1;
+                TaskOrchestrator.ReadJournalFile(tache).Count(a => a.StartsWith(StringResources.PrefixeAgent1()) || a.StartsWith(StringResources.PrefixeAgent2())) <= 1;
         }
         return unique ? (fin - debut).TotalMinutes : null;
     }
@@ -108,7 +108,7 @@ internal static partial class TaskEstimator
         // Accents are stripped via FormD decomposition so "créé" and "cree" give the same word.
         string simple = new(texte.ToLowerInvariant().Normalize(System.Text.NormalizationForm.FormD)
             .Where(c => System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark).ToArray());
-        return MotDeLaConsigne().Matches(simple).Select(m => m.Value).ToHashSet();
+        return MotDeLaConsigne().Matches(simple).Cast<System.Text.RegularExpressions.Match>().Select(m => m.Value).ToHashSet();
     }
 
     /// <summary>
@@ -124,7 +124,7 @@ internal static partial class TaskEstimator
         HashSet<string> mots = MotsDuTexte(tache.Consigne);
 
         List<(double logDuree, double poids, double proxite)> exemples = projets
-            .SelectMany(p => p.Taches.Where(t => t != tache && t.Echanges.Count == 0 && (t.Statut is JobState.Completee or JobState.Livree or JobState.Appliquee))
+            .SelectMany(p => p.Taches.Where(t => t != tache && t.Echanges.Count == 0 && (t.Statut is JobState.Terminee or JobState.AValider or JobState.Appliquee))
                 .Select(t => (projet: p, tache: t, minutes: (double?)GetObservedMinutes(t))))
             .Where(e => e.minutes is > 0.3 and < 600)
             .Select(e =>
@@ -152,18 +152,18 @@ internal static partial class TaskEstimator
 
     // ---- Expressions régulières compilées à la génération ----
 
-    [GeneratedRegex(@"^(comment|pourquoi|c'?est quoi|c'?ets quoi|qu'?est-ce|est-ce que|où |quel|combien|explique|dis[- ]moi|fai[ts]?[- ]moi (la|une)|r[ée]sume|liste |[ée]tudie|analyse|regarde)|faisabilit[ée]|check ?list|tchek ?list")]
-    private static partial Regex DemandeCourte();
+    private static Regex? demandeCourteCache;
+    private static Regex DemandeCourte() => demandeCourteCache ??= new Regex(@"^(comment|pourquoi|c'?est quoi|c'?ets quoi|qu'?est-ce|est-ce que|où |quel|combien|explique|dis[- ]moi|fai[ts]?[- ]moi (la|une)|r[ée]sume|liste |[ée]tudie|analyse|regarde)|faisabilit[ée]|check ?list|tchek ?list");
 
-    [GeneratedRegex(@"\b(ajoute|rajoute|corrige|modifie|change|compile|compil|publie|importe|cr[ée]e|refai[st]|supprime|enl[èe]ve|impl[ée]mente|int[èe]gre|remplace|renomme|traduis|mets|met)\b")]
-    private static partial Regex MotAction();
+    private static Regex? motActionCache;
+    private static Regex MotAction() => motActionCache ??= new Regex(@"\b(ajoute|rajoute|corrige|modifie|change|compile|compil|publie|importe|cr[ée]e|refai[st]|supprime|enl[èe]ve|impl[ée]mente|int[èe]gre|remplace|renomme|traduis|mets|met)\b");
 
-    [GeneratedRegex(@"\b(syst[èe]me|refonte|refai[st]|r[ée][ée]cri|from scratch|nouveau mod|nouvelle fonctionnalit[ée]|plusieurs|enti[èe]rement|compl[èe]tement|tous les mods|migration)")]
-    private static partial Regex MotsDemandantLongueur();
+    private static Regex? motsDemandantLongueurCache;
+    private static Regex MotsDemandantLongueur() => motsDemandantLongueurCache ??= new Regex(@"\b(syst[èe]me|refonte|refai[st]|r[ée][ée]cri|from scratch|nouveau mod|nouvelle fonctionnalit[ée]|plusieurs|enti[èe]rement|compl[èe]tement|tous les mods|migration)");
 
-    [GeneratedRegex(@"\b(petit|petite|juste|seulement|typo|faute|orthographe|renomme)\b")]
-    private static partial Regex PetiteDemande();
+    private static Regex? petiteDemandeCache;
+    private static Regex PetiteDemande() => petiteDemandeCache ??= new Regex(@"\b(petit|petite|juste|seulement|typo|faute|orthographe|renomme)\b");
 
-    [GeneratedRegex(@"\p{L}{4,}")]
-    private static partial Regex MotDeLaConsigne();
+    private static Regex? motDeLaConsigneCache;
+    private static Regex MotDeLaConsigne() => motDeLaConsigneCache ??= new Regex(@"\p{L}{4,}");
 }

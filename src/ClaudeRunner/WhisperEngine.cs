@@ -101,13 +101,13 @@ namespace ClaudeRunner {
 					ii.CancelAfter(TimeSpan.FromMinutes(30));
 					using HttpResponseMessage jj = await UpdateService.Http.SendAsync(hh, HttpCompletionOption.ResponseHeadersRead, ii.Token);
 					if (!jj.IsSuccessStatusCode)
-						throw new HttpRequestException("Le serveur UTIL répond " + (int)jj.StatusCode, null, jj.StatusCode);
+						throw new HttpRequestException("Le serveur UTIL répond " + (int)jj.StatusCode);
 					// Without a Content-Length header, progress is measured against the expected
 					// model size.
 					long kk = jj.Content.Headers.ContentLength ?? dd;
 					using System.Security.Cryptography.IncrementalHash mm = System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA256);
-					await using (Stream ll = await jj.Content.ReadAsStreamAsync(ii.Token)) {
-						await using (FileStream nn = File.Create(gg)) {
+					using (Stream ll = await jj.Content.ReadAsStreamAsync(ii.Token)) {
+						using (FileStream nn = File.Create(gg)) {
 							byte[] oo = new byte[65536];
 							long pp = 0;
 							using (CancellationTokenSource rr = CancellationTokenSource.CreateLinkedTokenSource(ii.Token)) {
@@ -118,7 +118,7 @@ namespace ClaudeRunner {
 									// loop. A stall becomes a download error, while the caller's
 									// token or the 30-minute limit still surfaces as a
 									// cancellation.
-									try { qq = await ll.ReadAsync(oo, rr.Token); } catch (OperationCanceledException) when (!ii.IsCancellationRequested) { throw new HttpIOException(HttpRequestError.ResponseEnded, "Téléchargement du modèle de reconnaissance vocale interrompu par son délai d'attente."); }
+									try { qq = await ll.ReadAsync(oo, rr.Token); } catch (OperationCanceledException) when (!ii.IsCancellationRequested) { throw new IOException("Téléchargement du modèle de reconnaissance vocale interrompu par son délai d'attente."); }
 									if (qq == 0)
 										break;
 									await nn.WriteAsync(oo.AsMemory(0, qq), ii.Token);
@@ -130,7 +130,7 @@ namespace ClaudeRunner {
 								// A complete body of the wrong size or hash counts as an integrity
 								// error.
 								if (pp < kk)
-									throw new HttpIOException(HttpRequestError.ResponseEnded, "Téléchargement du modèle de reconnaissance vocale interrompu avant sa fin.");
+									throw new IOException("Téléchargement du modèle de reconnaissance vocale interrompu avant sa fin.");
 								if (pp != dd)
 									throw new ModelIntegrityException("Le modèle " + cb + " mesure " + pp + " octets au lieu de " + dd);
 								string ss = Convert.ToHexString(mm.GetHashAndReset());
@@ -293,7 +293,7 @@ namespace ClaudeRunner {
 		/// <summary>Retire les phrases répétées à la suite et un texte dit deux fois de suite en entier.</summary>
 		internal static string CollapseRepeats(string ra) {
 			MatchCollection rb = Regex.Matches(ra, StringResources.xg());
-			List<string> rc = rb.Select(aaj => aaj.Value.Trim()).Where(aaj => aaj != StringResources.GetString138()).ToList();
+			List<string> rc = rb.Cast<Match>().Select(aaj => aaj.Value.Trim()).Where(aaj => aaj != StringResources.GetString138()).ToList();
 			List<string> rd = [];
 			foreach (string re in rc)
 				if (rd.Count == 0 || NormalizeText(re).Length < 6 || NormalizeText(re) != NormalizeText(rd[^1]))
@@ -303,8 +303,8 @@ namespace ClaudeRunner {
 			string[] rg = rf.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 			// Text of at least 6 words and an even count whose halves match is cut to one half.
 			// For example, "a b c a b c" becomes "a b c".
-			if (rg.Length >= 6 && rg.Length % 2 == 0 && NormalizeText(string.Join(" ", rg[..(rg.Length / 2)])) == NormalizeText(string.Join(" ", rg[(rg.Length / 2)..])))
-				rf = string.Join(" ", rg[..(rg.Length / 2)]);
+			if (rg.Length >= 6 && rg.Length % 2 == 0 && NormalizeText(string.Join(" ", rg.Take(rg.Length / 2))) == NormalizeText(string.Join(" ", rg.Skip(rg.Length / 2))))
+				rf = string.Join(" ", rg.Take(rg.Length / 2));
 			return rf;
 		}
 		/// <summary>Vrai quand ce segment reconnu est un texte parasite à écarter.</summary>

@@ -425,7 +425,7 @@ internal sealed partial class MainForm
     }
 
     /// <summary>Rétablit les liens du projet avec les autres projets d'après la liste donnée.</summary>
-    private void SendFeedbackItems(Project projet, IReadOnlyList<string>? lies)
+    private void ApplyLinkedProjects(Project projet, IReadOnlyList<string>? lies)
     {
         if (lies == null) return;
         // Every other project is linked when its group is in the list and unlinked otherwise. A

@@ -108,8 +108,8 @@ static class PiperVoices
             using HttpResponseMessage reponse = await UpdateService.Http.SendAsync(requete, HttpCompletionOption.ResponseHeadersRead, delai.Token);
             if (!reponse.IsSuccessStatusCode) throw new InvalidOperationException($"{StringResources.CEs()}{(int)reponse.StatusCode}");
             if (reponse.Content.Headers.ContentLength is long longueur) taille?.Invoke(longueur);
-            await using Stream source = await reponse.Content.ReadAsStreamAsync(delai.Token);
-            await using FileStream fichier = File.Create(cible);
+            using Stream source = await reponse.Content.ReadAsStreamAsync(delai.Token);
+            using FileStream fichier = File.Create(cible);
             byte[] tampon = new byte[65536];
             long total = 0;
             int lu;
@@ -132,7 +132,7 @@ static class PiperVoices
     {
         JsonNode noeud = JsonNode.Parse(File.ReadAllText(chemin, Encoding.UTF8))!;
         if (noeud[StringResources.bcR()] is JsonObject table)
-            foreach (string cle in table.Select(e => e.Key).Where(k => k.EnumerateRunes().Count() > 1).ToList()) table.Remove(cle);
+            foreach (string cle in table.Select(e => e.Key).Where(k => k.Length - Enumerable.Range(0, Math.Max(0, k.Length - 1)).Count(i => char.IsSurrogatePair(k[i], k[i + 1])) > 1).ToList()) table.Remove(cle);
         File.WriteAllText(chemin, noeud.ToJsonString(), new UTF8Encoding(false));
     }
 
@@ -160,7 +160,6 @@ static class PiperVoices
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
-            StandardInputEncoding = new UTF8Encoding(false),
         };
         foreach (string argument in new[] { StringResources.BEJ(), VoiceModelPath(voix), StringResources.CEn(), StringResources.bSt(), StringResources.CEO(), voix.Locuteur.ToString(), StringResources.CEo(), echelle.ToString(CultureInfo.InvariantCulture) })
             info.ArgumentList.Add(argument);
@@ -177,9 +176,11 @@ static class PiperVoices
         {
             try
             {
+                // The text goes in as UTF-8 without a byte order mark.
+                using StreamWriter entree = new(piper.StandardInput.BaseStream, new UTF8Encoding(false));
                 foreach (string morceau in morceaux)
-                    await piper.StandardInput.WriteLineAsync(morceau.ReplaceLineEndings(StringResources.GetString197()));
-                piper.StandardInput.Close();
+                    await entree.WriteLineAsync(morceau.ReplaceLineEndings(StringResources.GetString197()));
+                entree.Close();
             }
             catch (Exception e) when (e is IOException or InvalidOperationException) { }
         }, CancellationToken.None);
@@ -190,7 +191,7 @@ static class PiperVoices
         while ((lu = await sortie.ReadAsync(tampon, CancellationToken.None)) > 0)
         {
             if (annulation.IsCancellationRequested) break;
-            sur(tampon[..lu]);
+            sur(tampon.AsSpan(0, lu).ToArray());
         }
         annulation.ThrowIfCancellationRequested();
         await piper.WaitForExitAsync(CancellationToken.None);

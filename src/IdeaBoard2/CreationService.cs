@@ -55,7 +55,7 @@ internal static partial class CreationService {
   /// <summary>Créations en cours.</summary>
   public static readonly List<ProgressWindow> EnCours = new();
 
-  public static readonly (string, string)[] Genres = {
+  public static readonly (string Nom, string Indication)[] Genres = {
     (StringResources.Bbu(), StringResources.BbV()),
     (StringResources.Bbv(), StringResources.BbW()),
     (StringResources.Bbw(), StringResources.BbX()),
@@ -108,8 +108,8 @@ internal static partial class CreationService {
   }
 
   /// <summary>Largeur et hauteur en pixels de la racine d'un document SVG.</summary>
-  [GeneratedRegex(@"<svg\b[^>]*?\bwidth\s*=\s*""(\d+)(?:px)?""[^>]*?\bheight\s*=\s*""(\d+)(?:px)?""", RegexOptions.IgnoreCase)]
-  private static partial Regex SvgSizeRegex();
+  private static Regex? svgSizeRegexCache;
+  private static Regex SvgSizeRegex() => svgSizeRegexCache ??= new Regex(@"<svg\b[^>]*?\bwidth\s*=\s*""(\d+)(?:px)?""[^>]*?\bheight\s*=\s*""(\d+)(?:px)?""", RegexOptions.IgnoreCase);
 
   /// <summary>
   /// Crée le dossier de la création : la date suivie du début de la demande.
@@ -322,7 +322,7 @@ internal static partial class CreationService {
     // When the fallback provider is Gemini or OpenAI, the agent's own error text is shown as is,
     // unless it is blank. Otherwise a generic message is used and the raw text is kept as the
     // inner exception.
-    bool messageDirect = repli is AiProvider.Gemini or AiProvider.OpenAi;
+    bool messageDirect = repli is AiProvider.Gemini or AiProvider.ChatGpt;
     string message;
     if (!fin.Limite) {
       message = fin.Coupure == StringResources.ado() ? nom + StringResources.bSF()

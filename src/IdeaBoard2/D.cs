@@ -278,7 +278,7 @@ internal static class Translator
             var avec = texte;
             foreach (var (fr, en) in Fragments)
                 if (avec.Contains(fr, StringComparison.Ordinal))
-                    avec = avec.Replace(fr, en, StringComparison.Ordinal);
+                    avec = avec.Replace(fr, en);
 
             if (AirFrancais.Matches(avec).Count < AirFrancais.Matches(resultat).Count)
                 resultat = avec;
@@ -373,7 +373,7 @@ internal static class Translator
         string u = aa;
         foreach (var (fr, en) in Fragments)
             if (u.Contains(fr, StringComparison.Ordinal))
-                u = u.Replace(fr, en, StringComparison.Ordinal);
+                u = u.Replace(fr, en);
         return u;
     }
 

@@ -306,7 +306,7 @@ internal sealed partial class GeneratorForm : System.Windows.Forms.Form
     /// The name "GPT Image 2" in hint texts is replaced by the selected provider's name, except for
     /// Codex, where the text is kept as is.
     /// </summary>
-    private string Invitation(string texte) => iaPrevue != AiProvider.Codex ? texte.Replace("GPT Image 2", ModelRouter.ProviderDisplayName(iaPrevue)) : texte;
+    private string Invitation(string texte) => iaPrevue != AiProvider.ChatGpt ? texte.Replace("GPT Image 2", ModelRouter.ProviderDisplayName(iaPrevue)) : texte;
 
     private string ApercuNote()
     {
@@ -314,7 +314,7 @@ internal sealed partial class GeneratorForm : System.Windows.Forms.Form
         var nom = ModelRouter.ProviderDisplayName(iaPrevue);
         // Codex without configured access still allows one-off choices; other providers without
         // access name the subscription they lack.
-        var connexion = iaPrevue == AiProvider.Codex && !ModelRouter.HasAccess(reglages, iaPrevue)
+        var connexion = iaPrevue == AiProvider.ChatGpt && !ModelRouter.HasAccess(reglages, iaPrevue)
             ? "Connexion ChatGPT active, sélecteur conservé : choix ponctuels réalisable."
             : ModelRouter.HasAccess(reglages, iaPrevue)
                 ? StringResources.GetString5655()
@@ -480,6 +480,63 @@ internal sealed partial class GeneratorForm : System.Windows.Forms.Form
         bouton.Padding = new System.Windows.Forms.Padding(6, 0, 6, 0);
         bouton.Margin = new System.Windows.Forms.Padding(0, 0, 6, 4);
         return bouton;
+    }
+
+    /// <summary>
+    /// Lance la création demandée : un nouveau dossier pour une première demande ou une nouvelle
+    /// suite, sinon une retouche du même dossier ; la fenêtre suit l'avancement jusqu'à la fin.
+    /// </summary>
+    private async System.Threading.Tasks.Task Generer()
+    {
+        string texte = demande.Text.Trim();
+        if (arret is not null || texte == "") { demande.Focus(); return; }
+        var fichiers = demande.Pieces.Chemins.ToList();
+        var requete = genre + StringResources.GetString235() + texte
+            + (fichiers.Count == 0 ? "" : StringResources.GetString274() + string.Join(StringResources.GetString242(), fichiers));
+        if (creation is null || nouvelleSuite) creation = CreationService.CreateWorkFolder(texte);
+        nouvelleSuite = false;
+        demande.Text = "";
+        demande.Pieces.Clear();
+        arret = new System.Threading.CancellationTokenSource();
+        debut = System.DateTime.Now;
+        derniereEtape = "";
+        travail = new ProgressWindow { Titre = texte, Genre = genre, Fenetre = this };
+        CreationService.StartRun(travail);
+        message.Text = "";
+        chrono.Start();
+        SynchroniserSelection();
+        Chrono();
+        string? annonce = null;
+        try
+        {
+            await CreationService.RunWithRetriesAsync(config(), creation, requete, CreationService.Formats[format].Item2, true,
+                etape => BeginInvoke(new Action(() => Relayeur(etape))), choix => BeginInvoke(new Action(() => ChoixRecu(choix))), arret.Token);
+            message.Text = creation.Message ?? "";
+            annonce = Translator.Translate(ModelRouter.ProviderDisplayName(iaPrevue)) + StringResources.GetString235() + texte;
+        }
+        catch (System.OperationCanceledException)
+        {
+            RestaurerDemande(texte, fichiers);
+        }
+        catch (System.Exception erreur) when (erreur is System.InvalidOperationException or System.IO.IOException or System.ComponentModel.Win32Exception)
+        {
+            etat.ForeColor = Palette2.Rouge;
+            etat.Text = Translator.Translate(erreur.Message);
+            RestaurerDemande(texte, fichiers);
+        }
+        finally
+        {
+            chrono.Stop();
+            arret?.Dispose();
+            arret = null;
+            CreationService.EndRun(travail!, annonce);
+            travail = null;
+            if (!IsDisposed)
+            {
+                Fichiers();
+                SynchroniserSelection();
+            }
+        }
     }
 
     private void Relayeur(string etape)

@@ -76,7 +76,7 @@ internal static class IdeaService
         }
     }
 
-    public static void SaveState() => FileWriter.Write(Fichier, JsonSerializer.Serialize(Etat, Options));
+    public static void SaveState() => FileWriter.WriteAtomic(Fichier, JsonSerializer.Serialize(Etat, Options));
 
     /// <summary>Les idées à étudier conservées pour un projet, retrouvées par son dossier.</summary>
     public static Folder? FindProject(Project projet) =>
@@ -128,7 +128,7 @@ internal static class IdeaService
             texte.AppendLine("Notes d'analyse du studio :").AppendLine(string.Join("\n", notes.Select(t => "- " + t)));
 
         // Only feedback that is new or not yet seen is included, and at most eight entries.
-        var retours = projet.Communaute.Where(c => c.Etat is ItemStatus.Nouveau or ItemStatus.Nonvu).Take(8).ToList();
+        var retours = projet.Communaute.Where(c => c.Etat is ItemStatus.Nouveau or ItemStatus.ATraiter).Take(8).ToList();
         if (projet.NexusSynthese != null || retours.Count > 0)
             texte.AppendLine("Bilan des tahyes NEXUS :").AppendLine(projet.NexusSynthese ?? "")
                 .AppendLine(string.Join("\n", retours.Select(c => "- " + c.Type + " — " + c.Titre)));

@@ -474,9 +474,9 @@ internal static partial class InstallManager
 			{
 				try
 				{
-					// The LinkTarget test still catches a link that Path.Exists does not report;
+					// The reparse-point test still catches a link that Path.Exists does not report;
 					// Directory.Delete without recursion removes only the link.
-					if ((Path.Exists(lien) || new DirectoryInfo(lien).LinkTarget != null)
+					if ((Path.Exists(lien) || new DirectoryInfo(lien).Attributes.HasFlag(FileAttributes.ReparsePoint))
 						&& File.GetAttributes(lien).HasFlag(FileAttributes.ReparsePoint))
 						Directory.Delete(lien);
 				}

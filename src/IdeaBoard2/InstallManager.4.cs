@@ -74,4 +74,31 @@ internal static partial class InstallManager
 		void Resolve(nint fenetre, uint options);
 		void SetPath([MarshalAs(UnmanagedType.LPWStr)] string chemin);
 	}
+
+	/// <summary>La classe COM du raccourci de l'interpréteur de commandes Windows.</summary>
+	[ComImport]
+	[Guid("00021401-0000-0000-C000-000000000046")]
+	private class ShellLink
+	{
+	}
+
+	/// <summary>
+	/// Copie l'exécutable vers sa cible par blocs, en annonçant la part copiée de 0 à 1 ; la cible
+	/// est remplacée si elle existe.
+	/// </summary>
+	private static async Task CopyWithProgressAsync(string source, string cible, IProgress<double> avancement)
+	{
+		using var lecture = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 81920, useAsync: true);
+		using var ecriture = new FileStream(cible, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true);
+		long total = Math.Max(1, lecture.Length);
+		long copie = 0;
+		var tampon = new byte[81920];
+		int lus;
+		while ((lus = await lecture.ReadAsync(tampon, 0, tampon.Length).ConfigureAwait(false)) > 0)
+		{
+			await ecriture.WriteAsync(tampon, 0, lus).ConfigureAwait(false);
+			copie += lus;
+			avancement.Report((double)copie / total);
+		}
+	}
 }

@@ -47,7 +47,7 @@ internal static class JsonFileStore
             Directory.CreateDirectory(AppPaths.Donnees);
             // The list is materialized before serializing, so the input sequence is enumerated
             // once and written as a JSON array.
-            DiskSafety.Write(Fichier, JsonSerializer.Serialize(transfers.ToList(), Options));
+            FileWriter.WriteAtomic(Fichier, JsonSerializer.Serialize(transfers.ToList(), Options));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { ErrorReporter.Note(ex, reportingNow: false); }
     }

@@ -56,7 +56,7 @@ internal static class HistoryBuilder
         var lignes = new List<HistoryLine>();
         // Computed once and shared by every exchange of the subject, so only the latest sent
         // exchange can show as in progress.
-        bool enRoute = n.A(r) || r.Statut == JobState.EnCours;
+        bool enRoute = n.IsRunning(r) || r.Statut == JobState.EnCours;
 
         // 1. Une ligne par échange qui n’est pas automatique.
         for (int i = 0; i < r.Echanges.Count; i++)
@@ -82,7 +82,7 @@ internal static class HistoryBuilder
                 Key = BuildItemKey(m, null), Timestamp = m.CreeeLe, Texte = FirstLine(m.Consigne),
                 Reunie = m, Message = m.Consigne, Pieces = m.Pieces
             });
-            bool encore = n.A(m) || m.Statut == JobState.EnCours;
+            bool encore = n.IsRunning(m) || m.Statut == JobState.EnCours;
             for (int i = 0; i < m.Echanges.Count; i++)
             {
                 var ex = m.Echanges[i];
@@ -202,7 +202,7 @@ internal static class HistoryBuilder
             // && binds tighter than ||, so a waiting task counts only with no blocking reason. A
             // task under improvement is never queued.
             bool enFile = !r.EnAmelioration &&
-                (n.A(r) || r.Statut == JobState.EnAttente && n.GetBlockingReason(p, r) == null);
+                (n.IsRunning(r) || r.Statut == JobState.EnAttente && n.GetBlockingReason(p, r) == null);
             return enFile
                 ? (Translator.Translate(StringResources.BDJ()), Palette2.Bleu)
                 : (Translator.Translate(StringResources.dC()), Palette2.Orange);

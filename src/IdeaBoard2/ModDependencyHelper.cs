@@ -8,11 +8,11 @@ internal static partial class ModDependencyHelper
 {
     public const string AutresMods = "Si un autre de mes mods doit changer pour que ton travail marche (par exemple une API qu'il partage avec celui-ci), ne le modifie pas : termine ton résumé par une partie « À faire dans les autres mods », avec une ligne par mod : « - <Nom du mod> : <ce qu'il faut changer> ».";
 
-    [GeneratedRegex("\\b(API|connecteur|connector|ConnectorModule|contrat|Parley\\\\API|module Parley)\\b", RegexOptions.IgnoreCase)]
-    private static partial Regex ConnectorKeywordRegex();
+    private static Regex? connectorKeywordRegexCache;
+    private static Regex ConnectorKeywordRegex() => connectorKeywordRegexCache ??= new Regex("\\b(API|connecteur|connector|ConnectorModule|contrat|Parley\\\\API|module Parley)\\b", RegexOptions.IgnoreCase);
 
-    [GeneratedRegex("Parley\\\\\\\\?API|GPTRDR2\\\\\\\\?API|ConnectorModule|Connector\\.(cpp|h)|_API_GUIDE", RegexOptions.IgnoreCase)]
-    private static partial Regex ConnectorReferenceRegex();
+    private static Regex? connectorReferenceRegexCache;
+    private static Regex ConnectorReferenceRegex() => connectorReferenceRegexCache ??= new Regex("Parley\\\\\\\\?API|GPTRDR2\\\\\\\\?API|ConnectorModule|Connector\\.(cpp|h)|_API_GUIDE", RegexOptions.IgnoreCase);
 
     public static bool IsHostProject(Project project)
     {

@@ -194,6 +194,34 @@ internal static class ProviderGateway
         }
     }
 
+    /// <summary>
+    /// Éprouve la clé OpenRouter : vrai avec le nom de la clé quand OpenRouter la reconnaît, sinon
+    /// faux avec la raison.
+    /// </summary>
+    public static async Task<(bool Connecte, string Detail)> ProbeConnectionAsync(AppSettings config, CancellationToken jeton = default)
+    {
+        if (config.OpenRouterCle == "")
+        {
+            return (false, StringResources.GetString3938() + ModelRouter.ProviderDisplayName(ModelRouter.ProviderOf(config)) + StringResources.GetString232());
+        }
+        try
+        {
+            using var reponse = await client.SendAsync(CreateRequest(config, "key"), jeton).ConfigureAwait(false);
+            if (!reponse.IsSuccessStatusCode)
+            {
+                return (false, "OpenRouter " + (int)reponse.StatusCode + " " + reponse.ReasonPhrase);
+            }
+            using var document = JsonDocument.Parse(await reponse.Content.ReadAsStringAsync(jeton).ConfigureAwait(false));
+            return (true, document.RootElement.TryGetProperty("data", out JsonElement data) && data.TryGetProperty("label", out JsonElement nom) && nom.ValueKind == JsonValueKind.String
+                ? nom.GetString() ?? "OpenRouter"
+                : "OpenRouter");
+        }
+        catch (Exception erreur) when (erreur is HttpRequestException or TaskCanceledException or JsonException or InvalidOperationException)
+        {
+            return (false, erreur.Message);
+        }
+    }
+
     /// <summary>Prix par jeton du modèle, tel qu'annoncé par OpenRouter (gardé en mémoire une fois lu).</summary>
     public static async Task<Prix?> FetchPriceAsync(string modele)
     {
@@ -416,11 +444,12 @@ internal static class ProviderGateway
 
         private async Task MonitorAsync()
         {
-            using var minuterie = new PeriodicTimer(TimeSpan.FromSeconds(5));
             try
             {
-                while (await minuterie.WaitForNextTickAsync(this.fin.Token).ConfigureAwait(false))
+                // One pass every 5 seconds until the session ends.
+                while (true)
                 {
+                    await Task.Delay(TimeSpan.FromSeconds(5), this.fin.Token).ConfigureAwait(false);
                     await this.RefreshAsync(this.fin.Token).ConfigureAwait(false);
                     // Arrete makes the stop and its log line happen once per session, even though
                     // later ticks still see the cost above the cap. A cap of 0 or less disables

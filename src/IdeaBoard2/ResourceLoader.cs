@@ -93,7 +93,7 @@ internal static class ResourceLoader
             {
                 // The data folder may not exist yet on first use.
                 Directory.CreateDirectory(Dossier);
-                FileWriter.Write(path, supplement);
+                FileWriter.WriteAtomic(path, supplement);
             }
             return path;
         }
@@ -138,7 +138,7 @@ internal static class ResourceLoader
         }
         // The whole file is written once, with new lines appended after the existing text and a
         // trailing line break.
-        FileWriter.Write(chemin, texte + StringResources.GetString242() + string.Join(StringResources.GetString242(),
+        FileWriter.WriteAtomic(chemin, texte + StringResources.GetString242() + string.Join(StringResources.GetString242(),
             voulus.Select(s => StringResources.GetString288() + s)) + StringResources.GetString242());
     }
 

@@ -206,8 +206,7 @@ namespace IdeaBoard2
       using FolderBrowserDialog folderBrowserDialog = new FolderBrowserDialog
       {
         Description = Translator.Translate(StringResources.FolderDialogDescription()),
-        UseDescriptionForTitle = true,
-        InitialDirectory = Directory.Exists(dossier.Text) ? dossier.Text : StringResources.GetString34()
+        SelectedPath = Directory.Exists(dossier.Text) ? dossier.Text : StringResources.GetString34()
       };
 
       if (folderBrowserDialog.ShowDialog(this) == DialogResult.OK)

@@ -60,7 +60,7 @@ internal sealed class TaskProgressBar : Control
         Dock = DockStyle.Bottom;
         Height = Dip(34);
         Visible = false;
-        BackColor = V.Fond;
+        BackColor = Palette2.Fond;
         horloge.Tick += OnClockTick;
         Disposed += ReleaseResources;
     }

@@ -665,7 +665,7 @@ internal sealed partial class TranscriptView : Control
 
         for (var lettre = 1; lettre < run.Texte.Length; lettre++)
         {
-            resultat[lettre] = TextRenderer.MeasureText(g, string.Concat(run.Texte.AsSpan(0, lettre), "i"), run.Police, Size.Empty, Drapeaux).Width - debut;
+            resultat[lettre] = TextRenderer.MeasureText(g, string.Concat(run.Texte.Substring(0, lettre), "i"), run.Police, Size.Empty, Drapeaux).Width - debut;
         }
         // The last edge is the run's measured width, so edges and Largeur agree at the end of the
         // line.
@@ -1173,6 +1173,14 @@ internal sealed partial class TranscriptView : Control
         {
             Cursor = curseur;
         }
+    }
+
+    /// <summary>Pose la sélection de l'ancre au curseur et redessine.</summary>
+    void SetSelection((int Message, int Position) debut, (int Message, int Position) fin)
+    {
+        ancre = debut;
+        curseur = fin;
+        Invalidate();
     }
 
     void ExtendSelection()

@@ -255,6 +255,7 @@ internal sealed partial class MindMapView : Control, IPaintable
             cote2, cote2);
 
         // Étiquettes de la barre, raccourcies quand la place manque.
+        var carte = new CardPaintContext { police = Fonts.Normale, owner = this, graphics = g };
         var etiqForme = Translator.Translate(StringResources.GetString2225());
         var etiqCarte = Translator.Translate(StringResources.GetString2226());
         var etiqAutre = Translator.Translate(StringResources.GetString8552());
@@ -262,40 +263,37 @@ internal sealed partial class MindMapView : Control, IPaintable
             ? StringResources.GetString8554() : StringResources.GetString8553());
         // If the full labels plus the zoom buttons and 40 scaled pixels of slack do not fit, the
         // expand and arrange buttons switch to their short labels.
-        if (MeasureLabel(etiqForme) + MeasureLabel(etiqCarte) + MeasureLabel(etiqAutre)
-            + (AgrandirDemande is null ? 0 : MeasureLabel(etiqAgrandir))
+        if (MeasureLabel(etiqForme, ref carte) + MeasureLabel(etiqCarte, ref carte) + MeasureLabel(etiqAutre, ref carte)
+            + (AgrandirDemande is null ? 0 : MeasureLabel(etiqAgrandir, ref carte))
             + 2 * cote2 + ZoomState.ScaleValue(40) > Width - ZoomState.ScaleValue(40))
         { etiqAgrandir = agrandi ? StringResources.GetString8556()
             : StringResources.GetString8555(); etiqAutre = StringResources.GetString8557(); }
         zoneAgrandir = AgrandirDemande is null ? Rectangle.Empty : new(
-            zoneMoins.X - ZoomState.ScaleValue(10) - MeasureLabel(etiqAgrandir), ecart,
-            MeasureLabel(etiqAgrandir), rayon);
+            zoneMoins.X - ZoomState.ScaleValue(10) - MeasureLabel(etiqAgrandir, ref carte), ecart,
+            MeasureLabel(etiqAgrandir, ref carte), rayon);
         zoneRanger = new(
             (zoneAgrandir.IsEmpty ? zoneMoins.X - ZoomState.ScaleValue(10)
-                : zoneAgrandir.X - ZoomState.ScaleValue(6)) - MeasureLabel(etiqAutre), ecart,
-            MeasureLabel(etiqAutre), rayon);
-        zoneCarte = new(zoneRanger.X - ZoomState.ScaleValue(10) - MeasureLabel(etiqCarte), ecart,
-            MeasureLabel(etiqCarte), rayon);
-        zoneListe = new(zoneCarte.X - MeasureLabel(etiqForme), ecart,
-            MeasureLabel(etiqForme), rayon);
+                : zoneAgrandir.X - ZoomState.ScaleValue(6)) - MeasureLabel(etiqAutre, ref carte), ecart,
+            MeasureLabel(etiqAutre, ref carte), rayon);
+        zoneCarte = new(zoneRanger.X - ZoomState.ScaleValue(10) - MeasureLabel(etiqCarte, ref carte), ecart,
+            MeasureLabel(etiqCarte, ref carte), rayon);
+        zoneListe = new(zoneCarte.X - MeasureLabel(etiqForme, ref carte), ecart,
+            MeasureLabel(etiqForme, ref carte), rayon);
         // The list and map buttons share one pill, so their union is filled before either is
         // drawn.
         zoneForme = Rectangle.Union(zoneListe, zoneCarte);
         using (var pbrush = new SolidBrush(Color.FromArgb(40, 40, 46)))
         using (var piste = CreateRoundedPath(zoneForme, rayon / 2))
             g.FillPath(pbrush, piste);
-        DrawCard(g, zoneListe, etiqForme,
-            StringResources.GetString1536(), StringResources.GetString8558(),
-            forme != StringResources.GetString1537());
-        DrawCard(g, zoneCarte, etiqCarte,
-            StringResources.GetString1537(), StringResources.GetString8559(),
-            forme == StringResources.GetString1537());
-        DrawCard(g, zoneRanger, etiqAutre,
-            StringResources.GetString584(), StringResources.GetString8560(),
-            false);
-        if (!zoneAgrandir.IsEmpty) DrawCard(g, zoneAgrandir,
+        DrawCard(zoneListe, etiqForme,
+            StringResources.GetString1536(), StringResources.GetString8558(), forme != StringResources.GetString1537(), ref carte);
+        DrawCard(zoneCarte, etiqCarte,
+            StringResources.GetString1537(), StringResources.GetString8559(), forme == StringResources.GetString1537(), ref carte);
+        DrawCard(zoneRanger, etiqAutre,
+            StringResources.GetString584(), StringResources.GetString8560(), false, ref carte);
+        if (!zoneAgrandir.IsEmpty) DrawCard(zoneAgrandir,
             etiqAgrandir, StringResources.GetString8550(),
-            agrandi ? StringResources.GetString8562() : StringResources.GetString8561(), false);
+            agrandi ? StringResources.GetString8562() : StringResources.GetString8561(), false, ref carte);
 
         foreach (var (disque, rouche, cle, etiquette)
             in new[] { (zoneMoins, StringResources.GetString2263(), StringResources.GetString8551(), Libre
@@ -393,7 +391,7 @@ internal sealed partial class MindMapView : Control, IPaintable
                     Palette2.Texte, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 // The redo button is a target with its own action, so OnMouseClick runs it before
                 // it looks at project or idea.
-                cibles.Add((bouton, p, null, () => Refaire(p)));
+                cibles.Add((bouton, p, null, () => RefaireDemande?.Invoke(p)));
                 y = bouton.Bottom + ZoomState.ScaleValue(8);
             }
             // In forest mode no add button is drawn, so nothing is added to y.
@@ -445,6 +443,40 @@ internal sealed partial class MindMapView : Control, IPaintable
         return y + (foret ? 0 : DrawAddButton(g, p, retrait, surfaceYMax,
             y, largeur));
     }
+
+    /// <summary>La carte : le nom du projet en tête, une tige au milieu, ses idées de part et d'autre à tour de rôle.</summary>
+    private int DrawRoot(Graphics g, Project p, int gauche, int y, int largeur) =>
+        DrawSpine(g, p, gauche, y, largeur, gauche + largeur / 2, true);
+
+    /// <summary>La rangée : le nom du projet en tête, ses idées l'une sous l'autre à droite d'une tige.</summary>
+    private int DrawProject(Graphics g, Project p, int gauche, int y, int largeur) =>
+        DrawSpine(g, p, gauche, y, largeur, gauche + ScaleValue(16f), false);
+
+    private int DrawSpine(Graphics g, Project p, int gauche, int y, int largeur, int tige, bool alterne)
+    {
+        var police = GetFont(StringResources.GetString164(), Math.Max(8f, 10.5f * zoom));
+        var fonte = GetFont(StringResources.GetString162(), Math.Max(7.5f, 9.5f * zoom));
+        int ligne = Math.Max(ScaleValue(22f), police.Height + ScaleValue(4f));
+        TextCapture.DrawText(g, p.Nom, police, new Rectangle(gauche, y, largeur, ligne), Palette2.Texte,
+            (alterne ? TextFormatFlags.HorizontalCenter : TextFormatFlags.Default) | TextFormatFlags.VerticalCenter
+            | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
+        cibles.Add((new Rectangle(gauche, y, largeur, ligne), p, null, null));
+        y += ligne + ScaleValue(4f);
+        int haut = y;
+        int place = (alterne ? largeur / 2 : largeur - (tige - gauche)) - ScaleValue(24f);
+        for (var i = 0; i < p.Arbre.Count; i++)
+        {
+            var idee = p.Arbre[i];
+            y = DrawNode(g, p, idee, alterne && i % 2 == 1 ? -1 : 1, tige, y, ligne, place, fonte, false, ouvertes.Contains(idee), 0);
+        }
+        using (var plume = new Pen(Color.FromArgb(120, 120, 128), Math.Max(1.2f, 1.5f * zoom)))
+            g.DrawLine(plume, tige, haut, tige, y);
+        return y + (foret ? 0 : DrawAddButton(g, p, gauche + ScaleValue(6f), y, y, largeur));
+    }
+
+    /// <summary>La dernière activité d'une idée : la fin, sinon le début, sinon la création de ses tâches.</summary>
+    private static DateTimeOffset? LatestActivity(Project projet, TaskNode idee) =>
+        TasksForIdea(projet, idee).Select(t => (DateTimeOffset?)(t.FinLe ?? t.DebutLe ?? t.CreeeLe)).Max();
 
     /// <summary>Les descendants sont-ils tous en attente ou terminés ?</summary>
     bool AllDescendantsDone(TaskNode vers) =>

@@ -47,7 +47,7 @@ internal sealed partial class MindMapView : Control, IPaintable
 			// 1.45 times at 200 ms and brings it back to 1 at 400 ms.
 			rayon *= 1f + 0.45f * (float)Math.Sin(Math.PI * (DateTime.Now - clic.Item2).TotalMilliseconds / 400.0);
 		}
-		this.DrawStatusMarker(graphics, colorName, centreY, milieu, rayon);
+		DrawStatusMarker(graphics, colorName, centreY, milieu, rayon);
 		// Halo sur le nœud courant le plus profond.
 		if (this.actuelles.Contains(n) && (n.Enfants.Count == 0 || !n.Enfants.Any(this.actuelles.Contains)))
 		{
@@ -83,7 +83,7 @@ internal sealed partial class MindMapView : Control, IPaintable
 	private int DrawAddButton(Graphics graphics, Project nav, int gauche, int depuisY, int haut, int largeurMax)
 	{
 		AddButtonClosure ajout = new AddButtonClosure();
-		ajout.Owner = this;
+		ajout.owner = this;
 		ajout.Projet = nav;
 		int lignePuce = Math.Max(this.ScaleValue(22f), Fonts.Normale.Height + this.ScaleValue(4f));
 		int milieu = haut + lignePuce / 2;
@@ -167,7 +167,7 @@ internal sealed partial class MindMapView : Control, IPaintable
 	private int DrawBranch(Graphics graphics, Project nav, TaskNode idee, int niveau, Color coul, int tigeX, int depuisY, int bord, int droite, out int basArbre)
 	{
 		NodeDrawState etat = new NodeDrawState();
-		etat.Owner = this;
+		etat.owner = this;
 		etat.idee = idee;
 		string colorName = this.GetNodeState(idee);
 		Color teinte = GetStateColor(colorName);
@@ -225,14 +225,14 @@ internal sealed partial class MindMapView : Control, IPaintable
 		{
 			multiplicateurRayon *= 1f + 0.45f * (float)Math.Sin(Math.PI * (DateTime.Now - clic.Item2).TotalMilliseconds / 400.0);
 		}
-		this.DrawStatusMarker(graphics, colorName, left, basArbre, multiplicateurRayon);
+		DrawStatusMarker(graphics, colorName, left, basArbre, multiplicateurRayon);
 		// Halo sur le nœud courant le plus profond.
 		if (this.actuelles.Contains(idee) && (idee.Enfants.Count == 0 || !idee.Enfants.Any(this.actuelles.Contains)))
 		{
 			this.halos.Add((new PointF(left, basArbre), multiplicateurRayon, teinte));
 		}
 		Color couleurLibelle = colorName == StringResources.GetString355() ? Palette2.TexteDiscret : ((niveau == 0) ? Palette2.Texte : Color.FromArgb(215, 215, 215));
-		int noms = ((idee.Enfants.Count == 0) ? this.TasksForIdea(nav, idee).Count : 0);
+		int noms = ((idee.Enfants.Count == 0) ? TasksForIdea(nav, idee).Count : 0);
 		string articles = ((noms <= 1) ? StringResources.GetString138() : (StringResources.GetString8587() + noms));
 		int enfantsLargeur = ((idee.Enfants.Count > 0) ? (this.MeasureIdeaLabel(idee, depliee) + this.ScaleValue(6f)) : 0);
 		Rectangle titreRect = new Rectangle(left + this.ScaleValue(9f), bord, Math.Max(30, largeur - compteurLargeur - enfantsLargeur), hauteur);
@@ -247,7 +247,7 @@ internal sealed partial class MindMapView : Control, IPaintable
 		if (passion != null)
 		{
 			ProjectBadgeState badgeEtat = new ProjectBadgeState();
-			badgeEtat.Node = etat;
+			badgeEtat.state = etat;
 			// The badge follows the title and card, but it is clamped so that it never goes past
 			// the right edge of the row.
 			System.Drawing.Rectangle badge = new(
@@ -337,7 +337,7 @@ internal sealed partial class MindMapView : Control, IPaintable
 	private TextBox CreateSearchBox()
 	{
 		SearchBoxBuilder builder = new SearchBoxBuilder();
-		builder.Owner = this;
+		builder.owner = this;
 		// The field and its timers are created only once. Later calls return the same field, and
 		// the builder made above is then simply discarded.
 		if (this.saisieRecherche is TextBox existant)
@@ -360,7 +360,7 @@ internal sealed partial class MindMapView : Control, IPaintable
 		};
 		builder.attente.Tick += builder.OnSearchTick;
 		builder.champ.TextChanged += builder.OnSearchTextChanged;
-		builder.champ.MouseDown += builder.OnSearchMouseDown;
+		builder.champ.MouseDown += builder.OnSearchClick;
 		builder.battement = new System.Windows.Forms.Timer
 		{
 			Interval = 33

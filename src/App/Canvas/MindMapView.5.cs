@@ -84,7 +84,7 @@ internal sealed partial class MindMapView : Control, IPaintable
     private void RunSearch()
     {
         SearchQuery requete;
-        requete.vue = this;
+        requete.owner = this;
         attenteRecherche?.Stop();
         // The text is normalised and split on spaces, dropping empty entries, so a blank or
         // spaces-only field gives zero words and no search is run.

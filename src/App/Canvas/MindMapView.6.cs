@@ -22,10 +22,10 @@ internal sealed partial class MindMapView : Control, IPaintable
         // The sparkle value blends the idle fill, border and text towards brighter colours; an
         // active card ignores it and uses fixed green tones.
         float eclat = GetSparkle(cle);
-        DrawRoundedRect(contexte.Graphics, zone,
+        DrawRoundedRect(contexte.graphics, zone,
             actif ? Color.FromArgb(46, 96, 56) : BlendColors(Color.FromArgb(46, 46, 52), Color.FromArgb(70, 70, 80), eclat),
             actif ? Color.FromArgb(160, Palette2.Vert) : Color.FromArgb(70 + (int)(60f * eclat), 120, 120, 132));
-        TextCapture.DrawText(contexte.Graphics, texte, contexte.police, zone,
+        TextCapture.DrawText(contexte.graphics, texte, contexte.police, zone,
             actif ? Color.White : BlendColors(Palette2.Texte, Color.White, eclat),
             TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
         // The tooltip for this card is stored under its key, overwriting any earlier text for the

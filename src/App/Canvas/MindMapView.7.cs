@@ -89,8 +89,8 @@ internal sealed partial class MindMapView : Control, IPaintable
 				// The parent's state is recomputed after every chip change: any active child makes
 				// the parent active, otherwise all children pending or done makes it done, and in
 				// any other mix the parent keeps its previous state rather than being reset.
-				ParentHolder.parent.Etat = ParentHolder.parent.Enfants.Any(IsActive) ? StringResources.GetString301()
-					: ParentHolder.parent.Enfants.All(IsPendingOrDone) ? StringResources.GetString295()
+				ParentHolder.parent.Etat = ParentHolder.parent.Enfants.Any(ParentHolder.Owner.IsActive) ? StringResources.GetString301()
+					: ParentHolder.parent.Enfants.All(ParentHolder.Owner.IsPendingOrDone) ? StringResources.GetString295()
 					: ParentHolder.parent.Etat;
 			}
 			// Notification comes last so listeners see both the idea's new state and the
@@ -671,7 +671,7 @@ internal sealed partial class MindMapView : Control, IPaintable
 		internal void DrawResume(TaskNode idee, int gauche)
 		{
 			ResumeLabelPainter resume = new ResumeLabelPainter();
-			resume.ewy = this;
+			resume.branch = this;
 			resume.idee = idee;
 			// Summaries appear only at detail level 2 or higher and only when the idea has summary
 			// text.

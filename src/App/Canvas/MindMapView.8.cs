@@ -599,4 +599,19 @@ internal sealed partial class MindMapView : Control, IPaintable
         public List<(TaskNode, List<TaskNode>, int)> trouvees;
         public int ordre;
     }
+
+    /// <summary>Une suite d'un seul élément : le nœud lui-même, là où il n'a pas d'enfant.</summary>
+    private sealed class DescendantSource<T>(T element) : IReadOnlyList<T>
+    {
+        public T this[int index] => index == 0 ? element : throw new ArgumentOutOfRangeException(nameof(index));
+
+        public int Count => 1;
+
+        public IEnumerator<T> GetEnumerator()
+        {
+            yield return element;
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
 }

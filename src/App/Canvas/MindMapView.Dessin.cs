@@ -292,7 +292,7 @@ internal sealed partial class MindMapView : Control, IPaintable
 			// first; only the path of the best one is marked current.
 			var (idée, chemin, _) = état.trouvees.OrderByDescending(recherche.MatchesTacheIdee)
 				.ThenByDescending(DelegateCache.Instance.CountChildrenList)
-				.ThenByDescending(DelegateCache.Instance.FormatCountLabel)
+				.ThenByDescending(DelegateCache.Instance.GetThirdItem)
 				.FirstOrDefault();
 			if (idée != null) actuelles.UnionWith(chemin);
 		}
@@ -384,8 +384,8 @@ internal sealed partial class MindMapView : Control, IPaintable
 				.Where(DelegateCache.Instance.IsAtLeastFourChars).ToHashSet()
 		};
 		return p.TachesVisibles.Select(score.ScoreTache)
-			.OrderByDescending(DelegateCache.Instance.CountChildrenList)
-			.ThenByDescending(DelegateCache.Instance.FormatCountLabel)
+			.OrderByDescending(DelegateCache.Instance.GetExchangeCount)
+			.ThenByDescending(DelegateCache.Instance.GetExchangeCloseDate)
 			.Select(DelegateCache.Instance.GetFirstExchange)
 			.FirstOrDefault();
 	}

@@ -123,7 +123,7 @@ internal sealed class StatusToggle : App.Drawing.HoverableControl
     }
     // The text fills whatever lies between 6 scaled pixels to the right of the pictogram and the
     // right edge of the frame.
-    TextRenderer.DrawText(e, Text, police, new((int)(pictogramme.Right + 6f * f), (int)cadre.Y, (int)(cadre.Right - pictogramme.Right - 6f * f), (int)hauteur), coulTexte, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+    TextRenderer.DrawText(e, Text, police, new Rectangle((int)(pictogramme.Right + 6f * f), (int)cadre.Y, (int)(cadre.Right - pictogramme.Right - 6f * f), (int)hauteur), coulTexte, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
     // The marker dot is 7 scaled pixels wide, drawn over the top-right corner of the frame and
     // overlapping its border.
     if (Nouveau) using (var pastille = new SolidBrush(Palette2.Bleu)) e.FillEllipse(pastille, cadre.Right - 7f * f, cadre.Y - 1f * f, 7f * f, 7f * f);

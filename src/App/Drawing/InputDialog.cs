@@ -1,7 +1,7 @@
 namespace App.Drawing;
 
 /// <summary>Boîte de saisie simple.</summary>
-internal static class InputDialog
+internal sealed partial class InputDialog : System.Windows.Forms.Form
 {
     /// <summary>
     /// Affiche une petite fenêtre de saisie. Retourne le texte, ou <c>null</c> si annulé

@@ -47,8 +47,8 @@ internal static partial class UpdateService
         Path.Combine(AppPaths.Dossier, "WorkbenchClaude.telechargement.old.exe")
     ];
 
-    [GeneratedRegex(@"(\d+)\.(\d+)(?:\.(\d+))?")]
-    private static partial Regex VersionRegex();
+    private static Regex? versionRegexCache;
+    private static Regex VersionRegex() => versionRegexCache ??= new Regex(@"(\d+)\.(\d+)(?:\.(\d+))?");
 
     private static HttpClient CreateHttpClient()
     {
@@ -85,7 +85,7 @@ internal static partial class UpdateService
         {
             return [];
         }
-        return source.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        return source.Split(';').Select(s => s.Trim()).Where(s => s.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
     }
 
     /// <summary>
@@ -342,8 +342,8 @@ internal static partial class UpdateService
                 reponse.EnsureSuccessStatusCode();
                 // ENTRETIEN : le total annoncé peut manquer ; la taille du manifeste le remplace.
                 long total = reponse.Content.Headers.ContentLength ?? publication.Taille;
-                await using Stream flux = await reponse.Content.ReadAsStreamAsync(annulation);
-                await using (FileStream fichier = File.Create(Telecharge))
+                using Stream flux = await reponse.Content.ReadAsStreamAsync(annulation);
+                using (FileStream fichier = File.Create(Telecharge))
                 {
                     byte[] bloc = new byte[81920];
                     long lu = 0;

@@ -119,6 +119,14 @@ internal static class AppPaths
 
     public static string BuildTempPath(params string[] sous) => Path.Combine([Path.GetTempPath(), StringResources.auc(), .. sous]);
 
+    // Path.IsPathFullyQualified is missing on net48: a drive with its separator, a UNC path, or a
+    // rooted path where the separator is '/'.
+    static bool IsPathFullyQualified(string chemin) =>
+        Path.DirectorySeparatorChar == '/'
+            ? chemin.StartsWith("/", StringComparison.Ordinal)
+            : chemin.Length >= 3 && chemin[1] == ':' && (chemin[2] == '\\' || chemin[2] == '/')
+              || chemin.StartsWith(@"\\", StringComparison.Ordinal) || chemin.StartsWith("//", StringComparison.Ordinal);
+
     static string? LireRenvoi()
     {
         try
@@ -126,7 +134,7 @@ internal static class AppPaths
             string pointer = Path.Combine(Origine, StringResources.XU());
             // Only a non-empty, fully qualified path is accepted; anything else, or a read error,
             // falls back to the origin.
-            if (!File.Exists(pointer) || File.ReadAllText(pointer).Trim() is not { Length: > 0 } racine || !Path.IsPathFullyQualified(racine))
+            if (!File.Exists(pointer) || File.ReadAllText(pointer).Trim() is not { Length: > 0 } racine || !IsPathFullyQualified(racine))
                 return null;
 
             return Path.GetFullPath(racine).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;

@@ -185,7 +185,7 @@ namespace App.Planning
                 var racine = controle; cible = fournisseur; controle.HandleCreated += (_, _) => Attach(racine); controle.HandleDestroyed += (_, _) => ReleaseHandle();
                 if (controle.IsHandleCreated) Attach(controle);
             }
-            void Attach(Control controle) { if (Handle != nint.Zero) ReleaseHandle(); AssignHandle(controle.Handle); SpellCheckTextBox.AllowFileDrop(controle.Handle); }
+            void Attach(Control controle) { if (Handle != IntPtr.Zero) ReleaseHandle(); AssignHandle(controle.Handle); SpellCheckTextBox.AllowFileDrop(controle.Handle); }
             /// <summary>
             /// Drops are ignored if the box is disposed; every other message goes to the base
             /// handler.

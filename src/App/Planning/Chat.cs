@@ -667,7 +667,7 @@ internal sealed class WorkTab
     {
         try
         {
-            FileWriter.A(Chemin, JsonSerializer.Serialize(new TabStore
+            FileWriter.WriteAtomic(Chemin, JsonSerializer.Serialize(new TabStore
             {
                 Actif = actif,
                 Onglets = onglets

@@ -24,9 +24,6 @@ namespace App.Planning;
 /// choisie, le détail de la tâche choisie et une saisie unique au bas.</summary>
 internal sealed partial class TaskListPanel : Panel
 {
-    [DllImport("user32.dll", EntryPoint = "SendMessage")]
-    private static extern nint SendMessage(nint hWnd, int msg, nint wParam, nint lParam);
-
     private Config2 Choisie => liste.SelectedItem as Config2;
 
     /// <summary>Ordonne les tâches visibles : une grosse tâche se place à la hauteur de sa

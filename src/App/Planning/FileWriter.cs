@@ -15,8 +15,8 @@ static partial class FileWriter
     /// <summary>
     /// Cherche un chemin commençant par une lettre de lecteur dans un texte.
     /// </summary>
-    [GeneratedRegex(@"[A-Za-z]:\\[^\r\n«»""<>|*?]*")]
-    private static partial Regex DrivePathPattern();
+    private static Regex? drivePathPatternCache;
+    private static Regex DrivePathPattern() => drivePathPatternCache ??= new Regex(@"[A-Za-z]:\\[^\r\n«»""<>|*?]*");
 
     /// <summary>
     /// Returns each existing folder once, compared case-insensitively, in order of first mention.

@@ -47,7 +47,7 @@ internal static class ModuleRegistry
    /// </summary>
    public static int Version { get; private set; }         // bumpe quand la config bascule
 
-   private static IReadOnlySet<string> coupes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+   private static ISet<string> coupes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
    public static bool Optimise { get; private set; }
 
    public static Action<string, bool> Regleur { get; set; }

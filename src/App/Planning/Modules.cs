@@ -73,7 +73,7 @@ internal static class ModuleStore
          { ErrorReporter.A(ex, false); }
       }
       // Sorted by creation time, so a hand-edited CreeLe changes the display order.
-      return liste.OrderBy(m => m.CreeeLe).ToList();
+      return liste.OrderBy(m => m.CreeLe).ToList();
    }
 
    public static ModuleManifest FindModule(string cle)
@@ -88,7 +88,7 @@ internal static class ModuleStore
    public static void SaveModule(ModuleManifest m)
    {
       Directory.CreateDirectory(m.Dossier);
-      p.A(Path.Combine(m.Dossier, "module.json"), JsonSerializer.Serialize(m, Options));
+      FileWriter.WriteAtomic(Path.Combine(m.Dossier, "module.json"), JsonSerializer.Serialize(m, Options));
    }
 
    // Cle dérivée du nom voulu (ou de la description) : minuscules sans accents.
@@ -185,7 +185,7 @@ internal static class ModuleStore
             ZipFileExtensions.CreateEntryFromFile(zip, fichier, nom.Replace('\\', '/'));
          }
          // Les logiciels partent avec la démarche : celui qui reçoit n'a alors plus rien à nous demander.
-         var fiche = new ModuleManifest { Key = m.Key, Name = m.Name, Description = m.Description, Api = m.Api, CreeLe = m.CreeeLe, Logiciels = m.Logiciels };
+         var fiche = new ModuleManifest { Key = m.Key, Name = m.Name, Description = m.Description, Api = m.Api, CreeLe = m.CreeLe, Logiciels = m.Logiciels };
          // The stream has to be disposed before the archive closes, which the nested usings
          // guarantee.
          using var flux = zip.CreateEntry("module.json").Open();

@@ -438,7 +438,7 @@ internal static class PlanResolver
         else if (vitessePond is < 0.5) notesPondérées.Add(Translator.Translate(StringResources.BHP()));
         if (indicePond is < 0.75) notesPondérées.Add(Translator.Translate(StringResources.BHp()));
 
-        string role = fiche != null ? BenchmarkData.FormatRange(fiche.Etage) : Translator.Translate(m.Role);
+        string role = fiche != null ? BenchmarkData.FormatRange(fiche) : Translator.Translate(m.Role);
         double? vitesse = fiche?.Vitesse;
         string? enThese = vitesse is { } vit2 ? Translator.Translate(vit2.ToString(StringResources.GetString236()) + StringResources.BHQ()) : null;
         string forcesPhrase = forces.Count == 0

@@ -3,7 +3,7 @@ namespace App.Planning;
 /// <summary>
 /// One proposed piece of a split request; Apres marks parts meant to run after the main set.
 /// </summary>
-internal sealed class TaskPart
+internal sealed record TaskPart
 {
     public string Texte { get; }
     public bool Apres { get; }

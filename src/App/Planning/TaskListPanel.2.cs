@@ -14,9 +14,6 @@ namespace App.Planning;
 
 internal sealed partial class TaskListPanel : Panel
 {
-    [DllImport("user32.dll", EntryPoint = "SendMessage")]
-    private static extern nint SendMessage(nint hWnd, int msg, nint wParam, nint lParam);
-
     private string GetProjectStatus()
     {
         int queued = Projet.Taches.Count(IsQueuedTask);

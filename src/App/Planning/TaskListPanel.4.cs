@@ -13,9 +13,6 @@ namespace App.Planning;
 
 internal sealed partial class TaskListPanel : Panel
 {
-    [DllImport("user32.dll", EntryPoint = "SendMessage")]
-    private static extern nint SendMessage(nint hWnd, int wMsg, nint wParam, nint lParam);
-
     private void DrawRow(Graphics graphics, DrawItemEventArgs args)
     {
         var tache = (Config2)liste.Items[args.Index];

@@ -32,9 +32,6 @@ namespace App.Planning
 
 		private static readonly Dictionary<string, int> decalagesHistorique = new Dictionary<string, int>();
 
-		[DllImport("user32.dll", EntryPoint = "SendMessage")]
-		private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
-
 		private string BuildTooltip(Config2 aa, int ab)
 		{
 			List<HistoryBuilder.HistoryLine> ac = GetRecentPassages(aa);

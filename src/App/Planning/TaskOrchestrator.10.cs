@@ -21,13 +21,6 @@ internal sealed partial class TaskOrchestrator
     {
         internal static readonly Lookups Instance = new();
 
-        internal bool HasLetterAtHeaderPosition(string line)
-        {
-            // Journal lines carry an 11-character "[HH:mm:ss] " prefix; a letter right after it
-            // marks a plain action line.
-            return line.Length > 11 && char.IsLetter(line[11]);
-        }
-
         internal IEnumerable<string> h(Exchange2 exchange) => exchange.Pieces;
 
         internal bool IsPendingManual(Exchange2 exchange) => !exchange.Auto && exchange.EnvoyeLe == null;
@@ -1087,7 +1080,7 @@ internal sealed partial class TaskOrchestrator
 
         internal Task<string> RunSimpleAi(AppSettings settings, AiProvider provider)
         {
-            return TaskOrchestrator.AskModelAsync(settings, consigne, contenu, delai, jeton);
+            return TaskOrchestrator.RunClaudeAsync(consigne, settings, contenu, delai, jeton);
         }
     }
 

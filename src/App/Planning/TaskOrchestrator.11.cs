@@ -98,11 +98,11 @@ internal sealed partial class TaskOrchestrator
         public Project projet;
 
         /// <summary>
-        /// Eligible means the task belongs to this project and A(projet, task) is false.
+        /// Eligible means the task belongs to this project and IsDone(task) is false.
         /// </summary>
         internal bool IsProjectTaskEligible(Config2 tacheCandidate)
         {
-            return projet.Taches.Contains(tacheCandidate) && !A(projet, tacheCandidate);
+            return projet.Taches.Contains(tacheCandidate) && !IsDone(tacheCandidate);
         }
     }
 
@@ -156,7 +156,7 @@ internal sealed partial class TaskOrchestrator
         internal string BuildTaskLabel(Config2 tacheCandidate)
         {
             return string.Concat(StringResources.uW(), TextFormatter.A(tacheCandidate.Titre, longueur), StringResources.fV(),
-                Orchestrator.A(tacheCandidate) ? StringResources.bXg() : StringResources.GetString138());
+                Orchestrator.IsRunning(tacheCandidate) ? StringResources.bXg() : StringResources.GetString138());
         }
 
         internal Config2 FindTaskByLabel(string id)
@@ -183,13 +183,13 @@ internal sealed partial class TaskOrchestrator
         /// <summary>Prête à partir : ni en cours, ni différée, ni bloquée, ni en découpe ; à faire, ou en attente d'un reset échu.</summary>
         internal bool IsReadyToRun(Config2 tacheCandidate)
         {
-            if (Orchestrator.enCours.ContainsKey(tacheCandidate) || C(tacheCandidate))
+            if (Orchestrator.enCours.ContainsKey(tacheCandidate) || IsDone(tacheCandidate))
                 return false;
             if (tacheCandidate.PasAvant > DateTimeOffset.Now)
                 return false;
             if (GetFirstBlocker(projet, tacheCandidate) != null || Orchestrator.enDecoupe.ContainsKey(tacheCandidate))
                 return false;
-            if (tacheCandidate.Statut == JobState.AFaire)
+            if (tacheCandidate.Statut == JobState.EnAttente)
                 return true;
             if (tacheCandidate.Statut == JobState.AttenteReset)
                 return tacheCandidate.RepriseApres <= DateTimeOffset.Now;
@@ -386,7 +386,7 @@ internal sealed partial class TaskOrchestrator
             // action removes at most one line.
             if (journal.Count > 1500)
             {
-                int index = journal.FindIndex(Lookups.Instance.HasLetterAtHeaderPosition);
+                int index = journal.FindIndex(IsLetterHeaderLine);
                 journal.RemoveAt(index >= 0 ? index : 0);
             }
 

@@ -16,7 +16,8 @@ internal sealed partial class TaskOrchestrator
 		Config2 racine = FindRoot(projet, tache);
 		// Candidates are at most the last 9 separated tasks plus the root, so the one-based
 		// numbers the model answers with stay within a short list.
-		List<Config2> candidates = GetSeparatedTasks(projet, racine).Where((Config2 t) => IsNotTask(tache, t)).TakeLast(9).ToList();
+		var constructeur = new TaskPromptBuilder { tache = tache, Planner = this, projet = projet };
+		List<Config2> candidates = GetSeparatedTasks(projet, racine).Where(constructeur.IsNotTask).TakeLast(9).ToList();
 		if (racine != tache)
 		{
 			// The root goes first so it is always number 1 when it differs from the current task.
@@ -42,7 +43,7 @@ internal sealed partial class TaskOrchestrator
 			StringResources.GetString309() + projet.Nom + StringResources.ProjectTaskSeparator() + (IsRunning(tache) ? StringResources.RunningTaskLabel() : StringResources.IdleTaskLabel()) + StringResources.ConsigneLabel() + TextFormatter.Truncate(tache.Consigne.Trim(), 1200),
 			historique,
 			(resultat != null && resultat.Length > 0) ? (StringResources.ResultLabel() + TextFormatter.Truncate(resultat.Trim(), 800)) : "",
-			(candidates.Count > 0) ? (StringResources.CandidateTasksLabel() + string.Join(StringResources.GetString242(), candidates.Select((Config2 t, int i) => FormatTaskPrompt(projet, tache, t, i)))) : StringResources.NoCandidateTasksLabel(),
+			(candidates.Count > 0) ? (StringResources.CandidateTasksLabel() + string.Join(StringResources.GetString242(), candidates.Select(constructeur.FormatTaskPrompt))) : StringResources.NoCandidateTasksLabel(),
 			StringResources.NewMessageLabel(),
 			TextFormatter.Truncate(message, 2000),
 			consigneCible);
@@ -54,7 +55,9 @@ internal sealed partial class TaskOrchestrator
 			// Two parallel requests race unless OpenRouter or ledger mode is on; the first answer
 			// wins and the other is cancelled.
 			int nombre = (conf.OpenRouter || Autonomy.IsLedgerMode(projet, conf)) ? 1 : 2;
-			string? reponse = await WhenFirstCompletedAsync(Enumerable.Range(0, nombre).Select((int index) => RequestConsigneAsync(projet, tache, conf, contenu, delai, index, abandon.Token)).ToList(), delai);
+			constructeur.contenu = contenu;
+			var demandeur = new ConsigneRequester { conf = conf, delai = delai, abandon = abandon, PromptBuilder = constructeur };
+			string? reponse = await WhenFirstCompletedAsync(Enumerable.Range(0, nombre).Select(demandeur.RequestConsigne).ToList()!, delai);
 			abandon.Cancel();
 			if (reponse != null)
 			{
@@ -166,7 +169,7 @@ internal sealed partial class TaskOrchestrator
 				flag = false;
 			}
 		}
-		if (flag && tache.Statut == TaskState.Pending && !enCours.ContainsKey(tache))
+		if (flag && tache.Statut == JobState.EnAttente && !enCours.ContainsKey(tache))
 		{
 			tache.ALaSuite = false;
 			LogAndNotify(projet, tache, "Après l'échec de " + voisines[0].Titre + ". Délégation OpenRouter déclenchée : " + ((text == "") ? "" : ("«" + text + "».")) + detail);

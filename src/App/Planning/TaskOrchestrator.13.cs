@@ -34,11 +34,11 @@ internal sealed partial class TaskOrchestrator
             {
                 query.contenu,
                 StringResources.SplitConversationHeader(),
-                IsFollowUp(conversation) ? StringResources.SplitReplyModeLabel() : StringResources.SplitTaskModeLabel(),
+                IsRunning(conversation) ? StringResources.SplitReplyModeLabel() : StringResources.SplitTaskModeLabel(),
                 StringResources.SplitInstructionHeader(),
                 TextFormatter.Truncate(conversation.Consigne.Trim(), 1000),
                 dernier != null && dernier.Length > 0 && dernier != message.Trim()
-                    ? string.Concat(StringResources.SplitLastMessagePrefix(), IsFollowUp(conversation) ? StringResources.SplitReplyLabel() : StringResources.SplitMessageLabel(), StringResources.LabelSeparator(), TextFormatter.Truncate(dernier, 600))
+                    ? string.Concat(StringResources.SplitLastMessagePrefix(), IsRunning(conversation) ? StringResources.SplitReplyLabel() : StringResources.SplitMessageLabel(), StringResources.LabelSeparator(), TextFormatter.Truncate(dernier, 600))
                     : StringResources.GetString138(),
                 resultat != null && resultat.Length > 0
                     ? string.Concat(StringResources.SplitResultHeader(), TextFormatter.Truncate(resultat.Trim(), 600))
@@ -176,7 +176,7 @@ internal sealed partial class TaskOrchestrator
         // The plan is applied only while the task is untouched: still in the project, not started,
         // not running, with no exchanges and the same instruction as when the request was sent.
         // Otherwise the answer is outdated.
-        if (plan != null && projects.Contains(projet) && projet.Taches.Contains(capture.tache) && !enCours.ContainsKey(capture.tache) && !capture.tache.Retiree && capture.tache.Statut == Statut.EnAttente && !capture.tache.DebutLe.HasValue && capture.tache.Echanges.Count == 0 && capture.tache.Consigne == consigne)
+        if (plan != null && projects.Contains(projet) && projet.Taches.Contains(capture.tache) && !enCours.ContainsKey(capture.tache) && !capture.tache.Retiree && capture.tache.Statut == JobState.EnAttente && !capture.tache.DebutLe.HasValue && capture.tache.Echanges.Count == 0 && capture.tache.Consigne == consigne)
         {
             try
             {

@@ -34,6 +34,27 @@ internal sealed partial class TaskOrchestrator
         public SynchronizationContext? UiContext;
     }
 
+    /// <summary>Signale le crédit au projet qui en a fixé une limite.</summary>
+    private static bool NeedsCreditNote(Project projet) => projet.LimiteCredit is > 0;
+
+    /// <summary>Fusionne dans le projet la branche d'une tâche qui a demandé à être appliquée ; faux si la fusion échoue.</summary>
+    private async Task<bool> RunTaskAsync3(Project projet, Config2 tache)
+    {
+        if (tache.Branche == null)
+            return false;
+        try
+        {
+            await MergeTaskBranchAsync(projet, tache, tache.Titre);
+        }
+        catch (InvalidOperationException ex)
+        {
+            ErrorReporter.Report(ex, false);
+            return false;
+        }
+        tache.Statut = JobState.Appliquee;
+        return true;
+    }
+
     /// <summary>
     /// Lance une session pour une tâche (ou un tour d'amélioration), puis range ce qu'elle a produit :
     /// réponse, coût, fichiers modifiés, limites de crédit, relances et statut final.
@@ -844,7 +865,7 @@ internal sealed partial class TaskOrchestrator
             {
                 annule = true;
             }
-            catch (Exception ex) when (IsTransientFailure(tache, ex))
+            catch (Exception ex) when (TryPauseAfterCopyError(tache, ex))
             {
                 ErrorReporter.Report(ex, false);
                 ErrorLog.WriteLog(LogTaskPrefix() + tache.Titre + LogTaskSeparator() + projet.Nom + LogTaskPausedEnd(),
@@ -945,7 +966,7 @@ internal sealed partial class TaskOrchestrator
             tache.Erreur = null;
             tache.Bilan = null;
             tache.Resultat = null;
-            tache.PourToi = new List<Idea>();
+            tache.PourToi = new();
             tache.Propositions = new List<string>();
             tache.Boutons = new List<string>();
             tache.Finie = false;

@@ -57,7 +57,7 @@ namespace App.Planning
                     // becomes a plain InvalidOperationException.
                     if (ex.Message.Contains(StringResources.byM(), StringComparison.Ordinal))
                     {
-                        List<string> fichiers = Regex.Matches(ex.Message, StringResources.bym())
+                        List<string> fichiers = Regex.Matches(ex.Message, StringResources.bym()).Cast<Match>()
                             .Select(Lookups.Instance.GetFileNameFromMatch)
                             .Distinct()
                             .ToList();
@@ -141,8 +141,7 @@ namespace App.Planning
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
-                StandardOutputEncoding = Encoding.UTF8,
-                StandardInputEncoding = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false)
+                StandardOutputEncoding = Encoding.UTF8
             };
             foreach (string argument in new string[]
             {
@@ -175,7 +174,11 @@ namespace App.Planning
                 // Standard error is drained before input is written, so the child cannot stall on
                 // a full error pipe.
                 Task<string> erreurs = processus.StandardError.ReadToEndAsync(annulation.Token);
-                await processus.StandardInput.WriteAsync(contenu);
+                // Input goes out as UTF-8 without a byte order mark.
+                using (var entree = new StreamWriter(processus.StandardInput.BaseStream, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false), 4096, true))
+                {
+                    await entree.WriteAsync(contenu);
+                }
                 // Closing input tells the child the content is complete. Without it, the child
                 // would wait for more.
                 processus.StandardInput.Close();

@@ -87,6 +87,37 @@ internal sealed partial class TaskOrchestrator
         }
     }
 
+    /// <summary>
+    /// Met l'amélioration en pause avec sa raison : la tâche reste dans la file, retenue par
+    /// IsImprovementHeld jusqu'à ResumeImprovement.
+    /// </summary>
+    private Task PauseTaskAsync(Project projet, Config2 tache, string raison)
+    {
+        Improvement am = tache.Amelioration!;
+        am.Pause = raison;
+        // The stop request is consumed by the pause, so a resumed loop runs its next round.
+        am.Stop = false;
+        tache.Statut = JobState.EnAttente;
+        ProjectStore.SaveProjects(projects);
+        Evenement?.Invoke(projet.Nom + StringResources.GetString235() + tache.Titre + StringResources.GetString235() + raison);
+        RefreshAll();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Termine la boucle d'amélioration de la tâche et en donne le motif.</summary>
+    private Task ReportFailureAsync(Project projet, Config2 tache, string motif)
+    {
+        Improvement am = tache.Amelioration!;
+        am.Etape = ReviewStep.Fini;
+        am.Fin = motif;
+        tache.Statut = JobState.Terminee;
+        tache.FinLe = System.DateTimeOffset.Now;
+        ProjectStore.SaveProjects(projects);
+        Evenement?.Invoke(projet.Nom + StringResources.GetString235() + tache.Titre + StringResources.GetString235() + motif);
+        RefreshAll();
+        return Task.CompletedTask;
+    }
+
     // Traite la fin d'un tour d'amélioration : notation de la version ou enregistrement d'une nouvelle version.
     private async System.Threading.Tasks.Task HandleImprovementEndAsync(Project projet, Config2 tache, Improvement am, SuiviClaude.FinClaude fin)
     {
@@ -231,7 +262,7 @@ internal sealed partial class TaskOrchestrator
         {
             try
             {
-                await SendMessageAsync(projet, tache,
+                await MergeTaskBranchAsync(projet, tache,
                     $"{StringResources.GetString10722()}{numero}{StringResources.GetString235()}{TextFormatter.A(string.Join(StringResources.GetString305(), am.EnCorrection), 200)}");
             }
             catch (System.InvalidOperationException erreur)

@@ -14,7 +14,7 @@ internal sealed partial class TaskOrchestrator
     internal static async Task PrepareWorktreeAsync(Project projet, Config2 tache)
     {
         await LaunchTask(projet, tache);
-        await CleanupProjectAsync(projet);
+        await CleanOrphanDirectoriesAsync(projet);
         if (projet.GitGereParApp)
         {
             // Committing first lets the HEAD read below include the project's current state, so
@@ -43,6 +43,23 @@ internal sealed partial class TaskOrchestrator
         Directory.CreateDirectory(Path.GetDirectoryName(tache.Espace));
         await AddWorktreeAsync(projet.Dossier, tache.Espace, tache.Branche, tache.BaseCommit);
         File.SetAttributes(tache.Espace, File.GetAttributes(tache.Espace) | FileAttributes.Hidden);
+    }
+
+    /// <summary>Ajoute la copie de travail : une nouvelle branche depuis la base, ou une branche existante.</summary>
+    private static Task AddWorktreeAsync(string depot, string chemin, string? branche, string? depart)
+    {
+        List<string> arguments = new() { StringResources.WorktreeCommand(), StringResources.WorktreeAdd() };
+        if (branche != null)
+        {
+            arguments.Add(StringResources.NewBranchOption());
+            arguments.Add(branche);
+        }
+        arguments.Add(chemin);
+        if (depart != null)
+        {
+            arguments.Add(depart);
+        }
+        return GitClient.RunGitAsync(depot, arguments.ToArray());
     }
 
     internal static async Task RestoreWorktreeAsync(Project projet, Config2 tache)
@@ -100,7 +117,7 @@ internal sealed partial class TaskOrchestrator
         tache.Statut = JobState.EnAttente;
         tache.Bilan = null;
         tache.Resultat = tache.Erreur = tache.BaseCommit = tache.Version = tache.VersionLivree = tache.RaisonPause = null;
-        tache.PourToi = new List<Idea>();
+        tache.PourToi = new();
         tache.Propositions = new List<string>();
         tache.Boutons = new List<string>();
         tache.Idees = null;

@@ -24,7 +24,7 @@ internal sealed partial class TaskOrchestrator
         if (task.EnAmelioration) {
             throw new InvalidOperationException(StringResources.bZn());
         }
-        if (project.Taches.Any(t => t.Statut == Z.EnCours || t.Statut == Z.EnAttente)) {
+        if (project.Taches.Any(t => t.Statut == JobState.EnCours || t.Statut == JobState.EnAttente)) {
             throw new InvalidOperationException(StringResources.bZO());
         }
         await RecordVersionAsync(project, amelioration, version);
@@ -190,7 +190,7 @@ internal sealed partial class TaskOrchestrator
     {
         // Pending work is committed first, so the diff against the base commit includes it.
         await GitClient.CommitAsync(task.Espace, StringResources.bZQ() + task.Id + StringResources.GetString235() + task.Titre);
-        List<string> list = (await GitClient.RunGitAsync(project.Dossier, StringResources.bSs(), StringResources.bZq(), task.BaseCommit, task.Branche)).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+        List<string> list = (await GitClient.RunGitAsync(project.Dossier, StringResources.bSs(), StringResources.bZq(), task.BaseCommit, task.Branche)).Split('\n').Select(ligne => ligne.Trim()).Where(ligne => ligne.Length > 0).ToList();
         // Cached per task id; the count returned is the number of non-blank trimmed lines in the
         // git output.
         DerniersFichiers[task.Id] = list;

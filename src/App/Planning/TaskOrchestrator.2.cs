@@ -108,7 +108,7 @@ namespace App.Planning
         {
             // Waiting means no improvement loop, no task source, and the marker missing from the
             // unsent messages, or from the instruction when there are none.
-            return !tache.EnAmelioration && HasNoTaskSource (tache, echanges) && !(echanges.Count > 0 ? echanges.Any (x => x.Texte.Contains (StringResources.GetString6478 (), StringComparison.Ordinal)) : tache.Consigne.Contains (StringResources.GetString6478 (), StringComparison.Ordinal));
+            return !tache.EnAmelioration && HasNoTaskSource (tache, echanges) && !(echanges.Count > 0 ? echanges.Any (x => x.Message.Contains (StringResources.GetString6478 (), StringComparison.Ordinal)) : tache.Consigne.Contains (StringResources.GetString6478 (), StringComparison.Ordinal));
         }
 
 
@@ -158,7 +158,7 @@ namespace App.Planning
         {
             // The sentinel and a blank value both give an empty list; entries are trimmed and
             // empty ones dropped, but duplicates are kept.
-            return HasNoPrerequisites (tache) || string.IsNullOrWhiteSpace (tache.Apres) ? [] : [.. tache.Apres.Split (',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)];
+            return HasNoPrerequisites (tache) || string.IsNullOrWhiteSpace (tache.Apres) ? [] : [.. tache.Apres.Split (',').Select (id => id.Trim ()).Where (id => id.Length > 0)];
         }
 
         /// <summary>Tâches dont dépend celle-ci (résolues via les identifiants référencés).</summary>
@@ -289,7 +289,7 @@ namespace App.Planning
             {
                 // Duplicates are removed before the self-reference check, so "a, a" is stored as
                 // "a".
-                List<string> list = [.. valeur.Split (',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Distinct ()];
+                List<string> list = [.. valeur.Split (',').Select (id => id.Trim ()).Where (id => id.Length > 0).Distinct ()];
                 if (list.Contains (tache.Id))
                     return StringResources.GetString6484 ();
 
@@ -324,7 +324,7 @@ namespace App.Planning
                 // A task that now has to wait loses its priority, since priority would bypass the
                 // dependency check in GetBlockingReason.
                 tache.Prioritaire = false;
-                var pauser = ShouldPause (tache);
+                var pauser = IsRunning (tache);
                 if (pauser)
                     StopTask (tache);
                 else if (tache.Statut == JobState.Arretee)
@@ -469,7 +469,7 @@ namespace App.Planning
             {
                 // It also yields to the next task another active queue would pick, when that task
                 // touches this folder, as long as this task touches no folders of its own.
-                var attendue = projects.Where (p => p != projet && p.FileActive).Select (SelectTask).FirstOrDefault (t => t != null && GetModifiedConcerns (t).Contains (projet.Dossier, StringComparer.OrdinalIgnoreCase));
+                var attendue = projects.Where (p => p != projet && p.FileActive).Select (GetNextTask).FirstOrDefault (t => t != null && GetModifiedConcerns (t).Contains (projet.Dossier, StringComparer.OrdinalIgnoreCase));
                 if (attendue != null)
                     return $"{StringResources.GetString2176 ()}{TextFormatter.Truncate (attendue.Titre, 60)}{StringResources.GetString1074 ()}{projects.FirstOrDefault (p => p.Taches.Contains (attendue))?.Nom}{StringResources.GetString6516 ()}";
             }

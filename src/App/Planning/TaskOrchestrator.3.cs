@@ -99,7 +99,7 @@ internal sealed partial class TaskOrchestrator
         var reserved = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (Project project in projects.Where(Lookups.Instance.IsFileActive))
         {
-            Config2? lead = GetLeadingTask(project);
+            Config2? lead = GetNextTask(project);
             if (lead != null && !enCours.ContainsKey(lead))
                 reserved.UnionWith(GetModifiedConcerns(lead));
         }

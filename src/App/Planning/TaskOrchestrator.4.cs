@@ -17,7 +17,8 @@ internal sealed partial class TaskOrchestrator
 		string parent = null, DateTimeOffset? gela = null, string apres = null)
 	{
 		var departTaches = settingsProvider().DepartTaches;
-		var modes = UsesModePrefixes(projet);
+		var filtre = new ImprovementFilter { Planner = this };
+		var modes = IsMultitask(projet);
 		// Without mode prefixes, the fZ start setting is not kept and falls back to oq.
 		if (!modes && departTaches == StringResources.fZ()) departTaches = StringResources.oq();
 		// La consigne peut déclencher le mode par préfixe explicite (Apart:, Suite:).
@@ -36,9 +37,9 @@ internal sealed partial class TaskOrchestrator
 		// freezes it, the project can split, at least one task is selectable, and it either
 		// follows on or would not be split anyway. Such a request is then chained with a fixed
 		// "after" value.
-		var livraison = modes && apres == null && !gela.HasValue && CanSplit(projet) && IsDelivery(consigne)
+		var livraison = modes && apres == null && !gela.HasValue && IsMultitaskActive(projet) && IsDelivery(consigne)
 			&& (departTaches == StringResources.oq() || !ShouldSplitReply(projet, consigne, null))
-			&& projet.Taches.Any(IsSelectable);
+			&& projet.Taches.Any(filtre.IsSelectable);
 		if (livraison)
 		{
 			apres = StringResources.wy();
@@ -55,11 +56,13 @@ internal sealed partial class TaskOrchestrator
 		// if it is a delivery.
 		var choix = modes && !decouper && mode != ApplyMode.Suite && departTaches != StringResources.oq() && !gela.HasValue && (apres == null || livraison)
 			? GetBlockLabel(projet, consigne, livraison) : null;
+		filtre.decouper = decouper;
+		filtre.choix = choix;
 		var tache = CreateTask(projet, consigne, JobState.EnAttente, null, pieces, parent, aAttendre, gela, apres,
-			decouper || choix != null ? new Action<Config2>(t => ApplyChoice(t, decouper, choix)) : null);
+			decouper || choix != null ? new Action<Config2>(filtre.ApplyChoice) : null);
 		if (decouper)
 		{
-			PlanAsync(projet, tache);
+			_ = SplitTaskAsync(projet, tache);
 		}
 		if (livraison)
 		{
@@ -243,7 +246,7 @@ internal sealed partial class TaskOrchestrator
 
 	private bool ShouldSplit(Project projet, Config2 tache, string texte)
 	{
-		if (CanSplit(projet) && !tache.EnAmelioration)
+		if (IsMultitaskActive(projet) && !tache.EnAmelioration)
 		{
 			// Only a task that has started or already has exchanges can split, and only for
 			// messages of at least 40 characters.
@@ -259,7 +262,7 @@ internal sealed partial class TaskOrchestrator
 		var parente = FindRoot(projet, tache);
 		// The original task, a root being improved, or text carrying an explicit prefix never
 		// allows a split.
-		if (parente == tache || parente.EnAmelioration || !CanSplit(projet) || ParseMode(texte).Item1 != ApplyMode.Auto) return false;
+		if (parente == tache || parente.EnAmelioration || !IsMultitaskActive(projet) || ParseMode(texte).Item1 != ApplyMode.Auto) return false;
 		return ShouldSplit(projet, parente, texte) || !HasFailureTail(tache);
 	}
 
@@ -284,7 +287,8 @@ internal sealed partial class TaskOrchestrator
 		var parente = FindRoot(projet, tache);
 		var separees = GetSeparatedTasks(projet, parente);
 		if (separees.Count == 0) return false;
-		return separees.Prepend(parente).Any(t => IsActiveOtherTask(projet, tache, t));
+		var filtre = new ActiveTaskFilter { tache = tache, Planner = this, projet = projet };
+		return separees.Prepend(parente).Any(filtre.IsActiveOtherTask);
 	}
 
 	/// <summary>Indication de statut des tâches séparées, à afficher pour la tâche. Null s'il n'y a
@@ -303,10 +307,12 @@ internal sealed partial class TaskOrchestrator
 		{
 			// The task being viewed counts as finished unless it failed, whatever state
 			// BuildTaskState computed.
-			etatActuel.Travaille = false;
-			etatActuel.Fini = tache.Statut != JobState.Echec;
-			etatActuel.Echec = tache.Statut == JobState.Echec;
-			etats[tache] = etatActuel;
+			etats[tache] = etatActuel with
+			{
+				Travaille = false,
+				Fini = tache.Statut != JobState.Echec,
+				Echec = tache.Statut == JobState.Echec,
+			};
 		}
 		return $"{projet.Nom}{StringResources.acc()}{TextFormatter.A(propre.Titre, 60)}{StringResources.BLK()}{TaskSummary.BuildSummary(separees, etats).Phrase}";
 	}

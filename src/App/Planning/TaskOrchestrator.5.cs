@@ -25,7 +25,7 @@ sealed partial class TaskOrchestrator
             if (dernier != null && dernier.Message.Trim() == bb && dernier.Pieces.Count == 0 &&
                 DateTimeOffset.Now - dernier.Timestamp < TimeSpan.FromMinutes(10)) return; // écho du même pi juste après l'avoir trié
         }
-        if (!bd && corrige == null && !be && Ouverte(az))
+        if (!bd && corrige == null && !be && Lookups.Instance.IsTabOpen(az))
         {
             var (duo, suite) = ParseMode(bb);
             // The split path needs a task that has already started or already has exchanges; a
@@ -55,7 +55,7 @@ sealed partial class TaskOrchestrator
         if (!bd && corrige == null && !be && IsSplitAllowed(az, ba, bb)) { dedans = ba; ba = FindRoot(az, ba); }
         // ShouldSplit is evaluated before TrySeparateTask, so a message that will be queued for
         // sorting is never also separated here.
-        if (!bd && corrige == null && !be && Ouverte(az) && !ShouldSplit(az, ba, bb) &&
+        if (!bd && corrige == null && !be && Lookups.Instance.IsTabOpen(az) && !ShouldSplit(az, ba, bb) &&
             TrySeparateTask(az, ba, bb, bc, true)) return;
         if (!bd && corrige == null && !be && ShouldSplit(az, ba, bb))
         {

@@ -330,7 +330,7 @@ internal sealed partial class TaskOrchestrator
         // Splitting needs all of these: the option on, a task limit of at least 2, a trimmed
         // message of at least 100 characters, a conversation not in improvement, and signs of
         // several requests.
-        return IsSplitEnabled(projet) && GetTaskLimit(projet) >= 2 && message.Trim().Length >= 100
+        return IsMultitaskActive(projet) && GetTaskLimit(projet) >= 2 && message.Trim().Length >= 100
             && (conversation is null || !conversation.EnAmelioration)
             && HasMultipleSigns(message);
     }
@@ -343,6 +343,13 @@ internal sealed partial class TaskOrchestrator
         // The instruction is used only when no exchange matches IsManualActive.
         string texte = tache.Echanges.LastOrDefault(Lookups.Instance.IsManualActive)?.Message ?? tache.Consigne;
         return texte.Trim();
+    }
+
+    /// <summary>Un appel au modèle : réponse simulée, OpenRouter ou fournisseur du projet, selon les réglages.</summary>
+    private static Task<string> CallModelAsync(AppSettings configuration, Project projet, string consigne, string contenu, int maxTokens, TimeSpan delai, CancellationToken jeton)
+    {
+        var appel = new AiCallRunner { conf = configuration, projet = projet, consigne = consigne, contenu = contenu, maxTokens = maxTokens, delai = delai, jeton = jeton };
+        return appel.RunAi();
     }
 
     private static Task<string> CallModelWithTimeoutAsync(AppSettings configuration, Project projet, string consigne, string contenu, int maxTokens, TimeSpan delai)

@@ -216,6 +216,21 @@ internal sealed partial class TaskOrchestrator
 
     private static string Appliquer => StringResources.GetString6712();
 
+    /// <summary>Crée une partie du découpage, rattachée à la tâche racine, avec sa durée prévue.</summary>
+    private Config2 CreateTask(Project projet, Config2 racine, string consigne, IReadOnlyList<string> pieces, string? apres, int? minutes)
+    {
+        Config2 partie = CreateTask(projet, consigne, JobState.EnAttente, null, pieces, racine.Id, false, null, apres);
+        // The 3 minutes match the fixed setup cost used for the first part.
+        if (minutes != null)
+            partie.MinutesPrevues = minutes.Value + 3d;
+        return partie;
+    }
+
+    /// <summary>Détail d'un découpage pour le journal : le libellé, l'estimation, puis la partie gardée ici.</summary>
+    private static string BuildEnsembleDetail(Project projet, WorkEstimate plan, string libelle, TaskPart? ici)
+        => libelle + DescribeEstimate(plan)
+            + (ici == null ? "" : StringResources.GetString262() + ici.Texte + StringResources.GetString381());
+
     /// <summary>
     /// True when the parallel estimate (max) beats the sequential one (min), which means splitting
     /// saves time. The argument order is reversed from the names on purpose.

@@ -75,7 +75,7 @@ internal sealed partial class TaskOrchestrator
     }
     private bool TrySeparateTask(Project project, Config2 task, string message, IReadOnlyList<string> pieces, bool on)
     {
-        if (!IsSplittingEnabled(project) || task.EnAmelioration || !IsDelivery(message)) return false;
+        if (!IsMultitaskActive(project) || task.EnAmelioration || !IsDelivery(message)) return false;
         Config2 root = FindRoot(project, task);
         List<Config2> separable = CollectSeparableTasks(project, root);
         // With `on` set, a task that would only separate itself is refused.
@@ -98,7 +98,7 @@ internal sealed partial class TaskOrchestrator
         && task.Amelioration == null && project.Taches.Contains(task) && FindRoot(project, task) == task;
     private static List<Config2> GetGroupMembers(Project project, Config2 root) => project.Taches.Where(
         t => !t.Retiree && t.Amelioration == null
-        && t.DependA == root && FindRoot(project, t) == t)
+        && DependsOn(project, t, root) && FindRoot(project, t) == t)
       .OrderBy(t => t.CreeeLe).ToList();
     public static Config2 FindGroupRoot(Project projet, Config2 ouverte)
     {

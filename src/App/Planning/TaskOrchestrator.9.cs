@@ -107,7 +107,7 @@ internal sealed partial class TaskOrchestrator
     private bool NeedsProcessing(Config2 tache) =>
         !IsDone(tache)
         && tache.Statut is not (JobState.Arretee or JobState.AValider)
-        && (IsActive(tache) || tache.Statut is JobState.Nouvelle or JobState.EnCours);
+        && (IsRunning(tache) || tache.Statut is JobState.Nouvelle or JobState.EnCours);
 
     /// <summary>Échec qui garde la liste des fichiers en cause.</summary>
     private sealed class DuplicateFileException : InvalidOperationException {

@@ -379,6 +379,21 @@ internal sealed partial class TaskOrchestrator
         return null;
     }
 
+    private static bool IsReadyToResume(Config2 tache)
+    {
+        // A suspended task is ready once its resume time has passed.
+        return tache.Statut == JobState.AttenteReset && (tache.RepriseApres == null || tache.RepriseApres <= DateTimeOffset.Now);
+    }
+
+    /// <summary>Un jeton d'abandon, avec un rafraîchissement chaque seconde tant qu'il n'est pas annulé.</summary>
+    private CancellationTokenSource RunWithCancellation()
+    {
+        var abandon = new CancellationTokenSource();
+        var boucle = new DelayLoop { jeton = abandon.Token, Planner = this };
+        _ = boucle.RunDelayLoop();
+        return abandon;
+    }
+
     private static bool IsImprovementHeld(Config2 tache)
     {
         // An improvement task is held while its improvement carries a pause, or while its module

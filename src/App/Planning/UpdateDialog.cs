@@ -3,6 +3,7 @@ namespace App.Planning;
 using System.IO;
 using IdeaBoard2;
 using Resources;
+using static App.Planning.Launcher;
 
 /// <summary>Fenêtre de mise à jour : liste les copies trouvées sur la machine avec leur version et leur état, et propose de mettre à jour celles qui sont cochées.
 /// Quand une liste imposée est fournie, elle est affichée telle quelle au lieu d'un nouveau scan et l'installation démarre à l'ouverture.</summary>
@@ -182,6 +183,37 @@ internal sealed partial class UpdateDialog : Form
 	private void AfficherEtat(string message) => AfficherEtat(message, Palette2.TexteDiscret);
 
 	private async void DemarrerImmediat(object? sender, EventArgs e) => await DemarrerInstallation();
+
+	/// <summary>Met à jour, l'une après l'autre, les copies cochées ; la barre et l'état suivent la copie en cours.</summary>
+	private async Task DemarrerInstallation()
+	{
+		if (enCours)
+			return;
+		List<Copie> cochees = [.. cases.Where(c => c.coche.Checked).Select(c => c.copie)];
+		if (cochees.Count == 0)
+		{
+			AfficherEtat(StringResources.AucuneCopieCochee(), Palette2.Orange);
+			return;
+		}
+		enCours = true;
+		mettreAJour.Enabled = autre.Enabled = false;
+		barre.Visible = true;
+		Progress<string> suivi = new(AfficherEtat);
+		Progress<double> avancement = new(AfficherProgression);
+		try
+		{
+			foreach (Copie copie in cochees)
+				await Launcher.InstallAsync(copie, suivi, avancement);
+			fini = true;
+			AfficherEtat(StringResources.CopieAJour(), Palette2.Vert);
+		}
+		finally
+		{
+			enCours = false;
+			autre.Enabled = true;
+			MettreAJourAffichage();
+		}
+	}
 
 	/// <summary>
 	/// The fraction is scaled to the bar's range of 0 to 1000, for example 0.25 gives 250. Values

@@ -200,7 +200,9 @@ internal static class VoiceModelManager
 
 	private static bool EstReseau(Exception erreur)
 	{
-		if (erreur is global::System.Net.Http.HttpRequestException or global::System.Net.Http.HttpIOException
+		// A broken download reads as an IOException around a SocketException, found through the
+		// inner exception below.
+		if (erreur is global::System.Net.Http.HttpRequestException
 			or global::System.Net.Sockets.SocketException or TimeoutException or OperationCanceledException)
 			return true;
 		return erreur.InnerException is { } interne && EstReseau(interne);

@@ -16,6 +16,7 @@ internal sealed class DriveProvider(ProviderAccount compte) : AuthorizedStore(co
 {
     private const string Champs = "id,name,mimeType,parents,size,modifiedTime,webViewLink,trashed";
     private const string Dossier = "application/vnd.google-apps.folder";
+    private static readonly HttpMethod Patch = new("PATCH");
     public override string RacineId => StringResources.aAS();
     protected override string NomFournisseur => StringResources.wq();
     protected override OAuthAuthorizer CreateTokenClient() => GoogleDriveProvider.CreateSettings();
@@ -78,7 +79,7 @@ internal sealed class DriveProvider(ProviderAccount compte) : AuthorizedStore(co
             HttpStatusCode.Unauthorized => new(ErrorKind.Compte, Translator.Translate(StringResources.Cgv())),
             HttpStatusCode.NotFound => new(ErrorKind.Introuvable, Translator.Translate(StringResources.CgW())),
             _ when raison == StringResources.Cgw() => new(ErrorKind.Quota, Translator.Translate(StringResources.CgX())),
-            _ when raison == StringResources.Cgx() || raison == StringResources.CgY() || raison == StringResources.Cgy() || statut == HttpStatusCode.TooManyRequests => new(ErrorKind.Quota, Translator.Translate(StringResources.CgZ())),
+            _ when raison == StringResources.Cgx() || raison == StringResources.CgY() || raison == StringResources.Cgy() || statut == (HttpStatusCode)429 => new(ErrorKind.Quota, Translator.Translate(StringResources.CgZ())),
             _ when raison == StringResources.Cgz() || raison == StringResources.CHA() => new(ErrorKind.Refus, GoogleDriveProvider.PorteeManquante),
             _ when raison == StringResources.CHa() || raison == StringResources.CHB() => new(ErrorKind.Refus, AccountStore.GetCredentials(StringResources.aaL()) is null ? Translator.Translate(StringResources.CHb()) : Translator.Translate(StringResources.CHC())),
             _ when raison == StringResources.CHc() => new(ErrorKind.Refus, Translator.Translate(StringResources.CHD())),
@@ -210,16 +211,16 @@ internal sealed class DriveProvider(ProviderAccount compte) : AuthorizedStore(co
         // alone.
         var adresse = GoogleDriveProvider.Api + StringResources.GetText11798() + Encode(id) + StringResources.GetText11804() + Encode(versDossierId) + StringResources.GetText11805() + Encode(string.Join(StringResources.PK(), element.Parents)) + StringResources.GetText11806() + Encode(StringResources.GetText11797());
         // The body is empty because the move is expressed entirely in the query parameters.
-        return ParseItem(await ReadResponse(await SendJson(HttpMethod.Patch, adresse, new JsonObject(), annulation), annulation));
+        return ParseItem(await ReadResponse(await SendJson(Patch, adresse, new JsonObject(), annulation), annulation));
     }
 
     /// <summary>
     /// Only the content is replaced; name and parents stay as they were.
     /// </summary>
-    public override async Task<FileEntry> UploadFileContent(string id, byte[] octets, string mime, CancellationToken annulation) => ParseItem(await ReadResponse(await SendAuthorized(() => new HttpRequestMessage(HttpMethod.Patch, GoogleDriveProvider.Envoi + StringResources.GetText11798() + Encode(id) + StringResources.GetText11799() + Encode(StringResources.GetText11797())) { Content = new ByteArrayContent(octets) { Headers = { ContentType = new MediaTypeHeaderValue(mime) } } }, annulation), annulation));
+    public override async Task<FileEntry> UploadFileContent(string id, byte[] octets, string mime, CancellationToken annulation) => ParseItem(await ReadResponse(await SendAuthorized(() => new HttpRequestMessage(Patch, GoogleDriveProvider.Envoi + StringResources.GetText11798() + Encode(id) + StringResources.GetText11799() + Encode(StringResources.GetText11797())) { Content = new ByteArrayContent(octets) { Headers = { ContentType = new MediaTypeHeaderValue(mime) } } }, annulation), annulation));
 
-    public override async Task<FileEntry> MoveItem(string id, string nom, CancellationToken annulation) => ParseItem(await ReadResponse(await SendJson(HttpMethod.Patch, GoogleDriveProvider.Api + StringResources.GetText11798() + Encode(id) + StringResources.GetText11824() + Encode(StringResources.GetText11797()), new JsonObject { [StringResources.St()] = nom }, annulation), annulation));
+    public override async Task<FileEntry> MoveItem(string id, string nom, CancellationToken annulation) => ParseItem(await ReadResponse(await SendJson(Patch, GoogleDriveProvider.Api + StringResources.GetText11798() + Encode(id) + StringResources.GetText11824() + Encode(StringResources.GetText11797()), new JsonObject { [StringResources.St()] = nom }, annulation), annulation));
 
     /// <summary>Mise à la corbeille, pas <c>DELETE</c> : l'opération reste réversible.</summary>
-    public override async Task DeleteItem(string id, CancellationToken annulation) => await ReadResponse(await SendJson(HttpMethod.Patch, GoogleDriveProvider.Api + StringResources.GetText11798() + Encode(id) + StringResources.GetText11802(), new JsonObject { [StringResources.Cgt()] = true }, annulation), annulation);
+    public override async Task DeleteItem(string id, CancellationToken annulation) => await ReadResponse(await SendJson(Patch, GoogleDriveProvider.Api + StringResources.GetText11798() + Encode(id) + StringResources.GetText11802(), new JsonObject { [StringResources.Cgt()] = true }, annulation), annulation);
 }

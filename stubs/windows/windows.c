@@ -1,0 +1,96 @@
+/*
+ * Stand-in for the Windows system libraries (user32, kernel32, gdi32, shell32, uxtheme, winmm) that the
+ * program calls through DllImport. Under Mono on Linux there is no Windows desktop behind the program's
+ * windows, so this plain stand-in answers as a desktop with no other window would: no window is found,
+ * no message is delivered, no hook is set, no sound device opens. Only the calls that need no window
+ * do their work here: window message names are registered, the current thread has its id, a short path
+ * is the path itself. Program.exe.config maps the DLL names onto this library (dllmap).
+ */
+#define _GNU_SOURCE
+#include <stdint.h>
+#include <string.h>
+#include <unistd.h>
+#include <sys/syscall.h>
+#include <pthread.h>
+
+typedef uint16_t wchar16;
+
+static size_t wlen(const wchar16 *s) { size_t n = 0; while (s && s[n]) n++; return n; }
+
+/* RegisterWindowMessage: the same name gives the same number, from 0xC000 up, as Windows numbers them. */
+#define MAX_NAMES 256
+static wchar16 *names[MAX_NAMES];
+static int name_count;
+static pthread_mutex_t names_lock = PTHREAD_MUTEX_INITIALIZER;
+
+int RegisterWindowMessage(const wchar16 *name)
+{
+    extern void *malloc(size_t);
+    if (!name || !name[0]) return 0;
+    size_t n = wlen(name);
+    int id = 0;
+    pthread_mutex_lock(&names_lock);
+    for (int i = 0; i < name_count && !id; i++)
+        if (wlen(names[i]) == n && memcmp(names[i], name, n * 2) == 0) id = 0xC000 + i;
+    if (!id && name_count < MAX_NAMES) {
+        wchar16 *copy = malloc((n + 1) * 2);
+        memcpy(copy, name, (n + 1) * 2);
+        names[name_count] = copy;
+        id = 0xC000 + name_count++;
+    }
+    pthread_mutex_unlock(&names_lock);
+    return id;
+}
+
+/* kernel32 */
+uint32_t GetCurrentThreadId(void) { return (uint32_t)syscall(SYS_gettid); }
+
+/* The short form of a path is the path itself on this file system. */
+uint32_t GetShortPathName(const wchar16 *path, wchar16 *buffer, uint32_t size)
+{
+    size_t n = wlen(path);
+    if (!path) return 0;
+    if (!buffer || size <= n) return (uint32_t)n + 1;
+    memcpy(buffer, path, (n + 1) * 2);
+    return (uint32_t)n;
+}
+
+/* user32: there is no other window to find, message or hook. */
+int PostMessage(intptr_t window, int message, intptr_t w, intptr_t l) { return 0; }
+intptr_t SendMessage(intptr_t window, int message, intptr_t w, intptr_t l) { return 0; }
+intptr_t SendMessageW(intptr_t window, int message, intptr_t w, intptr_t l) { return 0; }
+int AllowSetForegroundWindow(int process) { return 1; }
+int EnumWindows(void *callback, intptr_t parameter) { return 1; }
+int EnumThreadWindows(uint32_t thread, void *callback, intptr_t parameter) { return 1; }
+uint32_t GetWindowThreadProcessId(intptr_t window, uint32_t *process) { if (process) *process = 0; return 0; }
+intptr_t SetWindowsHookEx(int type, void *procedure, intptr_t instance, uint32_t thread) { return 0; }
+intptr_t CallNextHookEx(intptr_t hook, int code, intptr_t w, intptr_t l) { return 0; }
+int GetClassName(intptr_t window, wchar16 *name, int size) { if (name && size > 0) name[0] = 0; return 0; }
+int IsWindow(intptr_t window) { return 0; }
+int IsWindowEnabled(intptr_t window) { return 0; }
+int IsWindowVisible(intptr_t window) { return 0; }
+int RedrawWindow(intptr_t window, intptr_t rect, intptr_t region, uint32_t flags) { return 1; }
+void keybd_event(uint8_t key, uint8_t scan, uint32_t flags, uintptr_t info) { }
+intptr_t WindowFromPoint(int64_t point) { return 0; }
+int ReleaseCapture(void) { return 1; }
+intptr_t GetForegroundWindow(void) { return 0; }
+int DestroyIcon(intptr_t icon) { return 1; }
+int ChangeWindowMessageFilterEx(intptr_t window, int message, int action, intptr_t status) { return 1; }
+
+/* gdi32 */
+int DeleteObject(intptr_t object) { return 1; }
+
+/* uxtheme: no visual styles to set (S_OK); dark mode is not offered. */
+int SetWindowTheme(intptr_t window, const wchar16 *application, const wchar16 *list) { return 0; }
+int AllowDarkModeForWindow(intptr_t window, int allow) { return 0; }
+int SetPreferredAppMode(int mode) { return 0; }
+
+/* winmm: no sound device behind the media control interface (MCIERR_INVALID_DEVICE_NAME). */
+int mciSendString(const wchar16 *command, intptr_t answer, int size, intptr_t callback) { return 263; }
+
+/* shell32: no shell items here (E_NOTIMPL). */
+int SHCreateItemFromParsingName(const wchar16 *path, intptr_t context, void *iid, void **item)
+{
+    if (item) *item = 0;
+    return (int)0x80004001u;
+}

@@ -1,0 +1,126 @@
+using System.Globalization;
+using System.Text.Json;
+using System.Windows.Forms;
+using App.Drawing;
+using App.Planning;
+using Domain;
+using IdeaBoard;
+using RemotePhone;
+using Resources;
+using SuiviClaude;
+using Workbench.Ui;
+
+namespace Tests;
+
+/// <summary>
+/// The phone bridge's command path (uploads and photos sent from the phone), the idea board's
+/// contrast rule and the desk presets' copy keys.
+/// </summary>
+public class DashboardPartsTests
+{
+    static DashboardPartsTests()
+    {
+        // AppPaths picks its data folder from these variables; the uploads must land in a temp
+        // folder, never in the user's own.
+        string dossier = Path.Combine(Path.GetTempPath(), "dashparts-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dossier);
+        if (Environment.GetEnvironmentVariable("CREW_DATA_FOLDER") is not { Length: > 0 })
+            Environment.SetEnvironmentVariable("CREW_DATA_FOLDER", dossier);
+        if (Environment.GetEnvironmentVariable("CREW_LOCALAPPDATA") is not { Length: > 0 })
+            Environment.SetEnvironmentVariable("CREW_LOCALAPPDATA", dossier);
+    }
+
+    private static readonly Lazy<PhoneBridge> Pont = new(() =>
+    {
+        PhoneBridge.Start(new Control(), new TaskOrchestrator(new List<Project>(), () => new AppSettings(), () => ""), () => { }, _ => { });
+        return new PhoneBridge();
+    });
+
+    private static JsonElement Corps(Action<Utf8JsonWriter> ecrire)
+    {
+        using MemoryStream flux = new();
+        using (Utf8JsonWriter w = new(flux))
+        {
+            w.WriteStartObject();
+            ecrire(w);
+            w.WriteEndObject();
+        }
+        using JsonDocument doc = JsonDocument.Parse(flux.ToArray());
+        return doc.RootElement.Clone();
+    }
+
+    private static void Fichiers(Utf8JsonWriter w, string tableau, params (string Nom, byte[] Octets)[] fichiers)
+    {
+        w.WriteStartArray(tableau);
+        foreach ((string nom, byte[] octets) in fichiers)
+        {
+            w.WriteStartObject();
+            w.WriteString(StringResources.XW(), Convert.ToBase64String(octets));
+            w.WriteString(StringResources.Lb(), nom);
+            w.WriteEndObject();
+        }
+        w.WriteEndArray();
+    }
+
+    [Fact]
+    public async Task PhoneUploadIsStoredUnderTodaysPiecesWithACleanName()
+    {
+        ReponseTelephone r = await Pont.Value.SendCommand("fichiers", Corps(w => Fichiers(w, StringResources.IK(), ("../../note de chantier!.txt", [1, 2, 3]))));
+
+        Assert.True(r.Ok, r.Message);
+        Assert.Equal(StringResources.uW() + "note de chantier.txt" + StringResources.bUo(), r.Message);
+        string jour = Path.Combine(AppPaths.Pieces, DateTime.Now.ToString(StringResources.BRV(), CultureInfo.InvariantCulture));
+        Assert.Contains(Directory.GetFiles(jour), f => f.EndsWith("note de chantier.txt", StringComparison.Ordinal) && File.ReadAllBytes(f).SequenceEqual(new byte[] { 1, 2, 3 }));
+    }
+
+    [Theory]
+    [InlineData(0)]
+    [InlineData(11)]
+    public async Task PhoneUploadRefusesAnEmptyOrOversizedBatch(int nombre)
+    {
+        (string, byte[])[] fichiers = Enumerable.Range(0, nombre).Select(i => ($"f{i}.txt", new byte[] { 7 })).ToArray();
+
+        ReponseTelephone r = await Pont.Value.SendCommand("fichiers", Corps(w => Fichiers(w, StringResources.IK(), fichiers)));
+
+        Assert.False(r.Ok);
+        Assert.Equal(nombre == 0 ? StringResources.bUM() : "10" + StringResources.bUm(), r.Message);
+    }
+
+    [Theory]
+    [InlineData(1, "not an image", false)]
+    [InlineData(7, "\u0089PNG", true)]
+    public async Task PhoneTaskWithBadPhotosFailsBeforeAnyTaskIsAdded(int nombre, string debut, bool tropDePhotos)
+    {
+        byte[] octets = debut.Select(c => (byte)c).ToArray();
+        (string, byte[])[] photos = Enumerable.Range(0, nombre).Select(i => ($"p{i}", octets)).ToArray();
+
+        ReponseTelephone r = await Pont.Value.SendCommand("tache", Corps(w =>
+        {
+            w.WriteString("projet", "inconnu");
+            w.WriteString("texte", "refaire le menu");
+            Fichiers(w, StringResources.bUp(), photos);
+        }));
+
+        Assert.False(r.Ok);
+        Assert.Equal(tropDePhotos ? "6" + StringResources.bUQ() : StringResources.bUR(), r.Message);
+    }
+
+    [Theory]
+    [InlineData(0, 0.0)]
+    [InlineData(10, 0.003035)]
+    [InlineData(128, 0.215861)]
+    [InlineData(255, 1.0)]
+    public void IdeaBoardInkContrastUsesTheWcagLinearLight(int canal, double attendu)
+    {
+        Assert.Equal(attendu, IdeaBoardPanel.Linearize(canal), 5);
+    }
+
+    [Theory]
+    [InlineData("quota~3", "quota")]
+    [InlineData("quota", "quota")]
+    [InlineData("perso.x~a~b", "perso.x")]
+    public void DeskWindowCopiesShareTheirBaseKey(string cle, string baseAttendue)
+    {
+        Assert.Equal(baseAttendue, DeskPresetPanel.GetBaseName(cle));
+    }
+}
