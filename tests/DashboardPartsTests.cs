@@ -13,7 +13,7 @@ using Workbench.Ui;
 namespace Tests;
 
 /// <summary>
-/// The phone bridge's command path (uploads and photos sent from the phone), the idea board's
+/// The phone bridge's view and command path (uploads and photos sent from the phone), the idea board's
 /// contrast rule and the desk presets' copy keys.
 /// </summary>
 public class DashboardPartsTests
@@ -65,7 +65,7 @@ public class DashboardPartsTests
     [Fact]
     public async Task PhoneUploadIsStoredUnderTodaysPiecesWithACleanName()
     {
-        ReponseTelephone r = await Pont.Value.SendCommand("fichiers", Corps(w => Fichiers(w, StringResources.IK(), ("../../note de chantier!.txt", [1, 2, 3]))));
+        ReponseTelephone r = await Pont.Value.SendCommand("fichiers", Corps(w => Fichiers(w, StringResources.IK(), ("../../note de chantier!.txt", new byte[] { 1, 2, 3 }))));
 
         Assert.True(r.Ok, r.Message);
         Assert.Equal(StringResources.uW() + "note de chantier.txt" + StringResources.bUo(), r.Message);
@@ -103,6 +103,34 @@ public class DashboardPartsTests
 
         Assert.False(r.Ok);
         Assert.Equal(tropDePhotos ? "6" + StringResources.bUQ() : StringResources.bUR(), r.Message);
+    }
+
+    [Fact]
+    public async Task PhoneViewListsOpenProjectsAndTheirTasks()
+    {
+        using Form fenetre = new();
+        _ = fenetre.Handle;
+        Project projet = new() { Nom = "Atelier", Dossier = Path.Combine(Path.GetTempPath(), "atelier-" + Guid.NewGuid().ToString("N")) };
+        Config2 tache = new() { Consigne = "refaire le menu" };
+        projet.Taches.Add(tache);
+        Project ferme = new() { Nom = "Archive", Dossier = Path.Combine(Path.GetTempPath(), "archive-" + Guid.NewGuid().ToString("N")), OngletFerme = true };
+        PhoneBridge.Start(fenetre, new TaskOrchestrator(new List<Project> { projet, ferme }, () => new AppSettings(), () => ""), () => { }, _ => { });
+
+        // The view is built on the window's thread, so this thread pumps its messages meanwhile.
+        Task<byte[]> rendu = new PhoneBridge().RenderView(new VueTelephone(null, null, 0, null, 0, 0, null));
+        while (!rendu.IsCompleted)
+        {
+            Application.DoEvents();
+            Thread.Sleep(5);
+        }
+        using JsonDocument vue = JsonDocument.Parse(await rendu);
+
+        JsonElement projets = vue.RootElement.GetProperty(StringResources.hL());
+        Assert.Equal(new[] { "Atelier" }, projets.EnumerateArray().Select(p => p.GetProperty(StringResources.Lb()).GetString()));
+        JsonElement recente = Assert.Single(vue.RootElement.GetProperty(StringResources.GetText11653()).EnumerateArray());
+        Assert.Equal(tache.Id, recente.GetProperty(StringResources.jw()).GetString());
+        Assert.Equal(tache.Titre, recente.GetProperty(StringResources.GetString326()).GetString());
+        Assert.Equal(StringResources.btg(), recente.GetProperty(StringResources.btn()).GetString());
     }
 
     [Theory]

@@ -180,11 +180,12 @@ internal static class ApparenceNative {
 
     /// <summary>Remplace le losange de CheckBox.Flat par une coche naturelle et rectangulaire.</summary>
     public static void Observer(CheckBox coche) {
-        // TryAdd makes later calls for the same box return without adding handlers again. Boxes
-        // with a button look are left alone.
-        if (coche.Appearance != Appearance.Normal || !casesSombres.TryAdd(coche, new object())) {
+        // Registering the box makes later calls for the same box return without adding handlers
+        // again. Boxes with a button look are left alone.
+        if (coche.Appearance != Appearance.Normal || casesSombres.TryGetValue(coche, out _)) {
             return;
         }
+        casesSombres.Add(coche, new object());
 
         bool survol = false;
         coche.MouseEnter += (_, _) => { survol = true; coche.Invalidate(); };

@@ -180,6 +180,92 @@ internal sealed partial class PairedPageServer : IDisposable
         }
     }
 
+    /// <summary>
+    /// L'aiguillage d'une requête : la page et son manifeste, le jumelage par code, puis l'API
+    /// protégée par le jeton (vue en long-poll, commandes, fichier joué, abonnements Web Push).
+    /// </summary>
+    private async Task<Reponse> DispatchAsync(Requete requete)
+    {
+        string chemin = requete.Chemin;
+        bool lecture = requete.Methode is "GET" or "HEAD";
+        if (lecture && chemin == StringResources.PhonePageRoute())
+            return ResourceResponse(StringResources.PhonePageResource(), StringResources.PhonePageType(), page: true);
+        if (lecture && chemin == StringResources.PhoneWorkerRoute())
+            return new Reponse(200, StringResources.PhoneWorkerType(), Encoding.UTF8.GetBytes(PushService.ScriptService));
+        if (lecture && chemin == StringResources.PhoneManifestRoute())
+            return new Reponse(200, StringResources.BSD(), BuildPageManifest(CheckPageToken(requete.Parametre(StringResources.aWI()))));
+        if (lecture && chemin == StringResources.PhoneFileRoute())
+            return OriginalFileResponse(requete, requete.Parametre(StringResources.PhoneOriginalParameter()) != null);
+        if (requete.Methode == "POST" && chemin == StringResources.PhonePairRoute())
+        {
+            // The one-use code is the only way in without the token; a good code hands the token over.
+            string? code = ReadJsonString(requete.Corps, "code");
+            return TryConsumeCode(code)
+                ? JsonResponse(200, WriteTokenField)
+                : JsonResponse(401, w => w.WriteString(StringResources.gt(), StringResources.BSd()));
+        }
+
+        if (!IsAuthorized(requete))
+            return TextResponse(401, StringResources.BSd());
+        if (lecture && chemin == StringResources.PhoneViewRoute())
+            return await LongPollViewAsync(requete).ConfigureAwait(false);
+        if (requete.Methode == "POST" && chemin == StringResources.PhoneCommandRoute())
+            return await PhoneCommandAsync(requete).ConfigureAwait(false);
+        if (lecture && chemin == StringResources.PhonePushKeyRoute())
+            return JsonResponse(200, w => w.WriteString("key", PushService.GetPublicKey()));
+        if (requete.Methode == "POST" && chemin == StringResources.PhonePushSubscribeRoute())
+            return PushSubscription(requete, true);
+        if (requete.Methode == "POST" && chemin == StringResources.PhonePushUnsubscribeRoute())
+            return PushSubscription(requete, false);
+        return TextResponse(404, StringResources.BSE());
+    }
+
+    /// <summary>
+    /// Un abonnement Web Push tel que le navigateur le donne (endpoint, keys.p256dh, keys.auth, et
+    /// les types d'alerte choisis) : ajouté, ou retiré.
+    /// </summary>
+    private static Reponse PushSubscription(Requete requete, bool abonner)
+    {
+        try
+        {
+            using JsonDocument doc = JsonDocument.Parse(requete.Corps);
+            JsonElement racine = doc.RootElement;
+            string endpoint = racine.GetProperty("endpoint").GetString() ?? StringResources.GetString138();
+            if (!abonner)
+            {
+                PushService.Unsubscribe(endpoint);
+                return JsonResponse(200, w => w.WriteBoolean(StringResources.Se(), true));
+            }
+            JsonElement cles = racine.GetProperty("keys");
+            List<string>? types = racine.TryGetProperty("types", out JsonElement liste) && liste.ValueKind == JsonValueKind.Array
+                ? liste.EnumerateArray().Where(e => e.ValueKind == JsonValueKind.String).Select(e => e.GetString()!).ToList()
+                : null;
+            PushService.Subscribe(endpoint, cles.GetProperty("p256dh").GetString() ?? StringResources.GetString138(),
+                cles.GetProperty("auth").GetString() ?? StringResources.GetString138(),
+                requete.Entetes.GetValueOrDefault("Origin") ?? StringResources.GetString138(), types);
+            return JsonResponse(200, w => w.WriteBoolean(StringResources.Se(), true));
+        }
+        catch (Exception e) when (e is JsonException or KeyNotFoundException or InvalidOperationException or ArgumentException)
+        {
+            return JsonResponse(400, w => w.WriteString(StringResources.gt(), e.Message));
+        }
+    }
+
+    /// <summary>Une propriété texte d'un corps JSON, ou <c>null</c> si le corps ou la propriété manque.</summary>
+    private static string? ReadJsonString(byte[] corps, string nom)
+    {
+        try
+        {
+            using JsonDocument doc = JsonDocument.Parse(corps);
+            return doc.RootElement.ValueKind == JsonValueKind.Object && doc.RootElement.TryGetProperty(nom, out JsonElement valeur)
+                && valeur.ValueKind == JsonValueKind.String ? valeur.GetString() : null;
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+    }
+
     private static async Task<Requete?> ReadRequestAsync(System.Net.Sockets.NetworkStream flux, CancellationToken annulation)
     {
         byte[] source = new byte[TailleEntetesMax];

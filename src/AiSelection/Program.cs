@@ -154,7 +154,11 @@ internal static class Program {
 				Application.AddMessageFilter(new ZoomMessageFilter());
 				RestartWatchdog.Start2(args, AppSettings.LoadSettings);
 				Placement.RegisterIdleHandler();
-				Application.Run(new MainForm(args.Contains(StringResources.BTD())));
+				MainForm fenetre = new(args.Contains(StringResources.BTD()));
+				// Created after the first form, so the hook posts to the window thread's context; the
+				// native parts of every window made from here on follow the dark theme.
+				ApparenceNative.Initialiser();
+				Application.Run(fenetre);
 				break;
 		}
 	}

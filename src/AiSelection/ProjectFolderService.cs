@@ -100,8 +100,7 @@ internal static class ProjectFolderService
     {
         FolderBrowserDialog folderBrowserDialog = new FolderBrowserDialog();
         folderBrowserDialog.Description = Translator.Translate(StringResources.GetString7646() + projet.Nom + StringResources.GetString7647());
-        folderBrowserDialog.UseDescriptionForTitle = true;
-        folderBrowserDialog.InitialDirectory = (Path.GetDirectoryName(projet.Dossier) ?? StringResources.GetString138());
+        folderBrowserDialog.SelectedPath = (Path.GetDirectoryName(projet.Dossier) ?? StringResources.GetString138());
         using (FolderBrowserDialog folderBrowserDialog2 = folderBrowserDialog)
         {
             if (folderBrowserDialog2.ShowDialog(Form.ActiveForm) != DialogResult.OK)

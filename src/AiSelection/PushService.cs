@@ -3,6 +3,18 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
+using Org.BouncyCastle.Asn1.Sec;
+using Org.BouncyCastle.Asn1.X9;
+using Org.BouncyCastle.Crypto.Agreement;
+using Org.BouncyCastle.Crypto.Digests;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Modes;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Utilities;
 
 namespace AiSelection;
 
@@ -30,8 +42,7 @@ internal static class PushService
         // is made and saved at once, and GetPublicKey then changes for the page.
         if (donnees.Cle == "")
         {
-            using var ecdsa = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
-            donnees.Cle = Convert.ToBase64String(ecdsa.ExportECPrivateKey());
+            donnees.Cle = Convert.ToBase64String(P256.ExportPrivateKey(P256.NewKey()));
             Sauver();
         }
         return donnees;
@@ -47,24 +58,16 @@ internal static class PushService
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
     }
 
-    private static ECDsa ClePerso()
-    {
-        var ec = ECDsa.Create();
-        ec.ImportECPrivateKey(Convert.FromBase64String(Charger().Cle), out _);
-        return ec;
-    }
+    private static ECPrivateKeyParameters ClePerso() => P256.ImportPrivateKey(Convert.FromBase64String(Charger().Cle));
 
     /// <summary>Clé publique VAPID : à mettre dans pushManager.subscribe côté page.</summary>
     public static string GetPublicKey()
     {
         lock (verrou)
         {
-            using var ec = ClePerso();
-            var p = ec.ExportParameters(false);
-            byte[] x = p.Q.X!, y = p.Q.Y!;
-            // Prefix 0x04 marks an uncompressed point: 1 + 32 + 32 = 65 bytes, the form the page
-            // and the Authorization "k=" value expect.
-            return B64([0x04, .. x, .. y]);
+            // The uncompressed point 0x04‖X‖Y: 1 + 32 + 32 = 65 bytes, the form the page and the
+            // Authorization "k=" value expect.
+            return B64(P256.PublicKey(ClePerso()));
         }
     }
 
@@ -150,18 +153,12 @@ internal static class PushService
     /// <summary>Chiffrement aes128gcm du message vers la clé DH (RFC 8291).</summary>
     internal static byte[] EncryptPayload(byte[] message, byte[] cleNavigateur, byte[] grainAleatoire)
     {
-        using var ecserv = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
-        var pub = ecserv.ExportParameters(false);
-        byte[] cleServ = [0x04, .. pub.Q.X!, .. pub.Q.Y!];
+        var ecserv = P256.NewKey();
+        byte[] cleServ = P256.PublicKey(ecserv);
 
         // The browser key must be the 65-byte uncompressed point 0x04‖X‖Y; Subscribe checks that
         // length before storing it.
-        using var ecNav = ECDiffieHellman.Create(new ECParameters
-        {
-            Curve = ECCurve.NamedCurves.nistP256,
-            Q = new ECPoint { X = cleNavigateur[1..33], Y = cleNavigateur[33..65] },
-        });
-        var secret = ecserv.DeriveRawSecretAgreement(ecNav.PublicKey);
+        var secret = P256.RawAgreement(ecserv, cleNavigateur);
 
         // The subscription's auth secret salts the first extract, and the info binds the browser
         // key and then the server key in that order; swapping them gives a key the browser cannot
@@ -209,8 +206,7 @@ internal static class PushService
         string jwt;
         lock (verrou)
         {
-            using var ec = ClePerso();
-            jwt = CreateVapidJwt(cible.Scheme + "://" + cible.Authority, a.Origine, ec);
+            jwt = CreateVapidJwt(cible.Scheme + "://" + cible.Authority, a.Origine, ClePerso());
         }
 
         // TTL assez long pour tenir une nuit sans joignable (mode avion, nuit sans réseau) : livré au réveil, pas perdu.
@@ -226,7 +222,7 @@ internal static class PushService
         return (int)rep.StatusCode;
     }
 
-    internal static string CreateVapidJwt(string url, string audience, ECDsa ecdsa)
+    internal static string CreateVapidJwt(string url, string audience, ECPrivateKeyParameters ecdsa)
     {
         var en_tete = B64(Encoding.UTF8.GetBytes("{\"typ\":\"JWT\",\"alg\":\"ES256\"}"));
         var charge = B64(System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new
@@ -236,8 +232,8 @@ internal static class PushService
             sub = audience,
         }));
         var a_signer = Encoding.ASCII.GetBytes(en_tete + "." + charge);
-        // SignData on ECDsa yields the raw 64-byte r‖s form that ES256 in a JWT requires.
-        var signature = ecdsa.SignData(a_signer, HashAlgorithmName.SHA256);
+        // ES256 in a JWT takes the raw 64-byte r‖s form of the signature.
+        var signature = P256.Sign(ecdsa, a_signer);
         return en_tete + "." + charge + "." + B64(signature);
     }
 
@@ -251,6 +247,103 @@ internal static class PushService
         // Padding is restored to a multiple of 4: a 22-character string gets "==", an 88-character
         // one gets none.
         return Convert.FromBase64String(b + new string('=', (4 - b.Length % 4) % 4));
+    }
+
+    /// <summary>
+    /// La courbe P-256 des clés VAPID et du chiffrement des messages : clés (SEC1 pour la clé privée,
+    /// point non compressé pour la publique), accord ECDH brut et signature ES256.
+    /// </summary>
+    private static class P256
+    {
+        private static readonly ECDomainParameters Domaine = CreateDomain();
+
+        private static ECDomainParameters CreateDomain()
+        {
+            X9ECParameters x9 = Org.BouncyCastle.Asn1.X9.ECNamedCurveTable.GetByName("P-256");
+            return new ECDomainParameters(x9.Curve, x9.G, x9.N, x9.H, x9.GetSeed());
+        }
+
+        public static ECPrivateKeyParameters NewKey()
+        {
+            var generateur = new ECKeyPairGenerator();
+            generateur.Init(new ECKeyGenerationParameters(Domaine, new SecureRandom()));
+            return (ECPrivateKeyParameters)generateur.GenerateKeyPair().Private;
+        }
+
+        public static byte[] ExportPrivateKey(ECPrivateKeyParameters cle)
+            => PrivateKeyInfoFactory.CreatePrivateKeyInfo(cle).ParsePrivateKey().GetDerEncoded();
+
+        public static ECPrivateKeyParameters ImportPrivateKey(byte[] der)
+            => new(ECPrivateKeyStructure.GetInstance(der).GetKey(), Domaine);
+
+        public static byte[] PublicKey(ECPrivateKeyParameters cle) => Domaine.G.Multiply(cle.D).Normalize().GetEncoded(false);
+
+        public static byte[] RawAgreement(ECPrivateKeyParameters cle, byte[] autre)
+        {
+            var accord = new ECDHBasicAgreement();
+            accord.Init(cle);
+            return BigIntegers.AsUnsignedByteArray(32, accord.CalculateAgreement(new ECPublicKeyParameters(Domaine.Curve.DecodePoint(autre), Domaine)));
+        }
+
+        public static byte[] Sign(ECPrivateKeyParameters cle, byte[] donnees)
+        {
+            using var sha = SHA256.Create();
+            var signataire = new ECDsaSigner(new HMacDsaKCalculator(new Sha256Digest()));
+            signataire.Init(true, cle);
+            var rs = signataire.GenerateSignature(sha.ComputeHash(donnees));
+            return [.. BigIntegers.AsUnsignedByteArray(32, rs[0]), .. BigIntegers.AsUnsignedByteArray(32, rs[1])];
+        }
+    }
+
+    /// <summary>HKDF (RFC 5869) sur HMAC-SHA-256.</summary>
+    private static class HKDF
+    {
+        public static byte[] Extract(HashAlgorithmName _, byte[] ikm, byte[] salt)
+        {
+            using var hmac = new HMACSHA256(salt);
+            return hmac.ComputeHash(ikm);
+        }
+
+        public static byte[] Expand(HashAlgorithmName _, byte[] prk, int longueur, byte[] info)
+        {
+            using var hmac = new HMACSHA256(prk);
+            var sortie = new List<byte>(longueur);
+            byte[] bloc = [];
+            for (byte i = 1; sortie.Count < longueur; i++)
+            {
+                bloc = hmac.ComputeHash([.. bloc, .. info, i]);
+                sortie.AddRange(bloc);
+            }
+            return sortie.Take(longueur).ToArray();
+        }
+    }
+
+    /// <summary>AES-GCM : le texte chiffré et l'étiquette d'authentification à part.</summary>
+    private sealed class AesGcm : IDisposable
+    {
+        private readonly byte[] cle;
+        private readonly int tailleEtiquette;
+
+        public AesGcm(byte[] cle, int tailleEtiquette)
+        {
+            this.cle = cle;
+            this.tailleEtiquette = tailleEtiquette;
+        }
+
+        public void Encrypt(byte[] nonce, byte[] enClair, byte[] chiffre, byte[] etiquette)
+        {
+            var gcm = new GcmBlockCipher(new AesEngine());
+            gcm.Init(true, new AeadParameters(new KeyParameter(cle), tailleEtiquette * 8, nonce));
+            var sortie = new byte[gcm.GetOutputSize(enClair.Length)];
+            int n = gcm.ProcessBytes(enClair, 0, enClair.Length, sortie, 0);
+            gcm.DoFinal(sortie, n);
+            Array.Copy(sortie, 0, chiffre, 0, enClair.Length);
+            Array.Copy(sortie, enClair.Length, etiquette, 0, tailleEtiquette);
+        }
+
+        public void Dispose()
+        {
+        }
     }
 
     private sealed class PushStore

@@ -160,7 +160,7 @@ internal sealed class QuotaCard : Control
     /// ModelRouter.HasAccess returns true for the current settings.
     /// </summary>
     private bool IsWithoutQuota(AiProvider ia) {
-        return ia == AiProvider.Perso || (ia != AiProvider.Inconnue && this.config != null && ModelRouter.HasAccess(this.config, ia));
+        return ia == AiProvider.Perso || (Enum.IsDefined(typeof(AiProvider), ia) && this.config != null && ModelRouter.HasAccess(this.config, ia));
     }
 
     /// <summary>La date du relevé, telle qu&apos;on l&apos;écrit en bas du bloc.</summary>

@@ -398,6 +398,43 @@ internal static partial class QuotaService
 	/// <summary>
 	/// Mesure Gemini par la commande de statistiques du CLI.
 	/// </summary>
+	/// <summary>
+	/// Quota des IA à clé (GLM, Kimi) : lu au point de quota du fournisseur avec la clé enregistrée.
+	/// Une réponse illisible ou refusée donne un quota vide marqué comme repli, et le problème est
+	/// journalisé.
+	/// </summary>
+	private static async Task<QuotaIa> FetchProviderAsync(AppSettings config, AiProvider ia)
+	{
+		string message;
+		try
+		{
+			using HttpRequestMessage demande = new HttpRequestMessage(HttpMethod.Get,
+				ia == AiProvider.Kimi ? StringResources.KimiQuotaUrl() : StringResources.GlmQuotaUrl());
+			demande.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", ModelRouter.ProviderApiKey(config, ia));
+			using HttpResponseMessage reponse = await clientLabo.SendAsync(demande).ConfigureAwait(false);
+			string json = await reponse.Content.ReadAsStringAsync().ConfigureAwait(false);
+			if (reponse.IsSuccessStatusCode)
+			{
+				using JsonDocument document = JsonDocument.Parse(json);
+				QuotaIa? biens = ia == AiProvider.Kimi
+					? ParseLimitsQuota(document.RootElement, DateTimeOffset.Now)
+					: ParseClaudeQuota(document.RootElement, DateTimeOffset.Now);
+				if (biens is not null)
+				{
+					ReportProblem(null, ia);
+					return biens with { Assistant = ia };
+				}
+			}
+			message = (int)reponse.StatusCode + StringResources.GetString235() + TextFormatter.A(json.Trim(), 300);
+		}
+		catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException or UriFormatException or JsonException)
+		{
+			message = ex.Message;
+		}
+		ReportProblem(message, ia);
+		return new QuotaIa(ia, new List<FenetreQuota>(), null, null, null, message, false, null, StringResources.gt());
+	}
+
 	private static async Task<QuotaIa> FetchGeminiAsync(AppSettings config)
 	{
 		string? marque = HasAccountFlag() ? StringResources.CCL() : null;
@@ -486,7 +523,7 @@ internal static partial class QuotaService
 			try { processus.Kill(entireProcessTree: true); }
 			catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception or NotSupportedException)
 			{ }
-			return (sortie.IsCompletedSuccessfully ? sortie.Result : StringResources.GetString138(), null);
+			return (sortie.Status == TaskStatus.RanToCompletion ? sortie.Result : StringResources.GetString138(), null);
 		}
 	}
 
@@ -518,7 +555,6 @@ internal static partial class QuotaService
 			RedirectStandardError = true,
 			StandardOutputEncoding = System.Text.Encoding.UTF8,
 			StandardErrorEncoding = System.Text.Encoding.UTF8,
-			StandardInputEncoding = new System.Text.UTF8Encoding(false)
 		};
 		foreach (string argument in new[] { StringResources.bmY(), StringResources.bmy(), StringResources.CCE(), StringResources.bMh(), StringResources.Buh() })
 			info.ArgumentList.Add(argument);
@@ -532,7 +568,8 @@ internal static partial class QuotaService
 		try
 		{
 			string version = typeof(QuotaService).Assembly.GetName().Version?.ToString(3) ?? StringResources.CCe();
-			StreamWriter entree = processus.StandardInput;
+			// Requests go out as UTF-8 without a byte order mark.
+			StreamWriter entree = new StreamWriter(processus.StandardInput.BaseStream, new System.Text.UTF8Encoding(false));
 			// Two requests are exchanged line by line: the first waits for the reply with id 1,
 			// and only then is the second sent, whose result is the one returned.
 			await entree.WriteAsync(StringResources.CCF() + version + StringResources.CCf())
@@ -573,7 +610,7 @@ internal static partial class QuotaService
 		// Waits at most 1.5 s for the error stream, so a process that does not exit cannot block
 		// the report.
 		await Task.WhenAny(erreurs, Task.Delay(1500)).ConfigureAwait(false);
-		string? derniere = erreurs.IsCompletedSuccessfully
+		string? derniere = erreurs.Status == TaskStatus.RanToCompletion
 			? erreurs.Result.ReplaceLineEndings(StringResources.GetString242()).Split('\n').LastOrDefault(a => a.Trim() != StringResources.GetString138())
 			: null;
 		return StringResources.CCH() + (derniere is null ? StringResources.GetString138() : StringResources.GetString235() + TextFormatter.A(derniere.Trim(), 300));

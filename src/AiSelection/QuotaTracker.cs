@@ -150,7 +150,7 @@ static class QuotaTracker
 
     sealed record Epuisement(DateTimeOffset Jusqua, string Raison);
 
-    static public record Seuil(string Fenetre, double Pris, double Limite, DateTimeOffset? Recharge)
+    public record Seuil(string Fenetre, double Pris, double Limite, DateTimeOffset? Recharge)
     {
         public string Phrase(AiProvider epuise)
             => "" + ModelRouter.ProviderDisplayName(epuise) + " encore là, mais " + Limite.ToString("0.#") + " % de « " + Fenetre +

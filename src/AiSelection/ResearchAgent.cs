@@ -209,6 +209,87 @@ internal static class ResearchAgent
         return new ContextResolver.Choix(config, ModelRouter.ProviderOf(config), null);
     }
 
+    /// <summary>
+    /// La recherche demandée par l'assistant : d'abord le comparatif des IA quand la question en
+    /// parle, puis l'historique du projet (ses tâches et les échanges anciens de la conversation) ;
+    /// un juge dit si cela répond à la question. Sinon une IA en ligne de commande fouille les
+    /// données de l'application, le projet et ses espaces liés, et internet si le juge le demande.
+    /// Chaque recherche est journalisée avec sa trace.
+    /// </summary>
+    /// <param name="anciennes">Les échanges plus anciens de la conversation (qui, message).</param>
+    /// <param name="progression">L'avancement montré à l'utilisateur, ou <c>null</c>.</param>
+    public static async Task<ResultatRecherche> RunResearchAsync(AppSettings config, Project projet, string question,
+        IReadOnlyList<(string Projet, string Titre)> anciennes, ProgressEstimator progression, CancellationToken annulation)
+    {
+        TraceLog trace = new();
+        TraceLog.Courant.Value = trace;
+
+        (string Texte, List<string> Sources, int Version)? comparatif = BuildComparatifAnswer(question);
+        int? version = comparatif?.Version ?? LoadComparatifs().FirstOrDefault()?.Version;
+        trace.AddStep("comparatif");
+
+        progression?.AdvanceTo(AnalysisStage.Historique, DateTime.Now);
+        string historique = projet != null ? await HistoryAnswers.AnswerAsync(config, projet, question, anciennes) : null;
+        trace.AddStep("historique");
+        annulation.ThrowIfCancellationRequested();
+
+        progression?.AdvanceTo(AnalysisStage.Analyse, DateTime.Now);
+        string juge = ModelRouter.ProviderDisplayName(ModelRouter.ProviderOf(config));
+        JudgeResult verdict = null;
+        // The judge is asked only when the application itself already holds something to judge.
+        if (comparatif != null || historique != null)
+        {
+            StringBuilder contenu = new StringBuilder("Question : ").AppendLine(question);
+            if (comparatif is { } donnees)
+            {
+                contenu.AppendLine().AppendLine("Comparatif des IA (sources : " + string.Join(", ", donnees.Sources) + ") :").AppendLine(donnees.Texte);
+            }
+            if (historique != null)
+            {
+                contenu.AppendLine().AppendLine("Historique du projet « " + projet.Nom + " » :").AppendLine(historique);
+            }
+            string avis = Simulation != null
+                ? await Simulation(ConsigneJuger + Environment.NewLine + contenu, ModelRouter.ProviderKey(ModelRouter.ProviderOf(config)), annulation)
+                : await ContextResolver.GenerateAsync(config, ConsigneJuger, contenu.ToString(), 1500, projet);
+            verdict = ParseJudgement(avis);
+            trace.AddStep("jugement");
+            if (verdict is { Suffit: true })
+            {
+                return RecordResult(new ResultatRecherche(question, verdict.Trouve, verdict.Sources, DateTime.Now, false, verdict.Trouve == StringResources.GetString138(), version), trace, juge);
+            }
+        }
+        annulation.ThrowIfCancellationRequested();
+
+        progression?.AdvanceTo(AnalysisStage.Approfondie, DateTime.Now);
+        ContextResolver.Choix choix = ChooseAi(config, projet);
+        // No AI able to search: what the judge already found is all there is.
+        if (choix == null)
+        {
+            string connu = verdict?.Trouve ?? StringResources.GetString138();
+            return RecordResult(new ResultatRecherche(question, connu, verdict?.Sources ?? new List<string>(), DateTime.Now, false, connu == StringResources.GetString138(), version), trace, juge);
+        }
+
+        bool web = verdict?.Web ?? false;
+        StringBuilder demande = new StringBuilder(question);
+        if (verdict is { Manque.Length: > 0 })
+        {
+            demande.AppendLine().Append("À chercher : ").Append(verdict.Manque);
+        }
+        if (verdict is { Trouve.Length: > 0 })
+        {
+            demande.AppendLine().Append("Déjà trouvé dans l'application : ").Append(verdict.Trouve);
+        }
+        string texte = (Simulation != null
+            ? await Simulation(demande.ToString(), ModelRouter.ProviderKey(choix.Provider), annulation)
+            : await AskAssistantAsync(choix.Conf, choix.Provider, projet, demande.ToString(), web, progression, annulation)).Trim();
+        trace.MarkToolEnd();
+        trace.AddStep("recherche");
+
+        string ia = ModelRouter.ProviderDisplayName(choix.Provider);
+        List<string> sources = [.. verdict?.Sources ?? new List<string>(), ia];
+        return RecordResult(new ResultatRecherche(question, texte, sources, DateTime.Now, web, texte == StringResources.GetString138(), version), trace, ia);
+    }
+
     internal static bool IsComparisonQuery(string texte) =>
         Regex.IsMatch(texte, @"^erreur $ie ?[ :,\-]") ||
         Regex.Matches(texte, @"[ZzLg]$msxml2[a-z0-9_]{6,}\b")
@@ -1000,7 +1081,6 @@ internal static class ResearchAgent
             RedirectStandardError = true,
             StandardOutputEncoding = Encoding.UTF8,
             StandardErrorEncoding = Encoding.UTF8,
-            StandardInputEncoding = new UTF8Encoding(false)
         };
 
     private static async Task<(bool Termine, bool Arrete, int Code, string Erreurs)> RunProcessAsync(
@@ -1103,7 +1183,10 @@ internal static class ResearchAgent
                 // The whole request is written once, then input is closed so the agent sees end of
                 // input and starts; a process that already died only makes this write fail
                 // quietly.
-                await processus.StandardInput.WriteLineAsync(entree);
+                // The request goes out as UTF-8 without a byte order mark.
+                StreamWriter utf8 = new StreamWriter(processus.StandardInput.BaseStream, new UTF8Encoding(false));
+                await utf8.WriteLineAsync(entree);
+                await utf8.FlushAsync();
                 processus.StandardInput.Close();
             }
             catch (Exception e) when (e is IOException or ObjectDisposedException or InvalidOperationException)

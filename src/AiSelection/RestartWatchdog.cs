@@ -45,6 +45,26 @@ internal static partial class RestartWatchdog
     /// <summary>L'action qui relance le programme — remplaçable pour un essai.</summary>
     public static Action<string> Relancer { get; set; } = Appeler;
 
+    /// <summary>
+    /// Démarre une nouvelle copie du programme avec ces arguments, en lui disant d'attendre la fin de
+    /// celle-ci, puis termine celle-ci sans attendre le fil d'interface.
+    /// </summary>
+    private static void Appeler(string arguments)
+    {
+        try
+        {
+            Process.Start(new ProcessStartInfo(Environment.ProcessPath!,
+                arguments + StringResources.GetString296() + StringResources.GetString195() + StringResources.GetString296() + Environment.ProcessId)
+            { UseShellExecute = false });
+        }
+        catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException or IOException)
+        {
+            ErrorReporter.Report(e, false);
+            return;
+        }
+        Environment.Exit(1);
+    }
+
     /// <summary>Seuil de gel en millisecondes, réglable en secondes par une variable d'environnement.</summary>
     private static long Seuil => long.TryParse(Environment.GetEnvironmentVariable(StringResources.GetString8213()), out long secondes) && secondes > 0 ? secondes * 1000 : SeuilMs;
 

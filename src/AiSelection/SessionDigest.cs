@@ -186,9 +186,9 @@ internal static class SessionDigest
     }
 
     private static bool IsTeamIdle(global::App.Planning.TaskOrchestrator orchestrateur, global::Domain.Config2 equipe, System.Collections.Generic.List<global::Domain.Config2> groupe) =>
-        !orchestrateur.IsAiRunning(equipe) && orchestrateur.GetSortedMessages(equipe).Count == 0 && orchestrateur.DescribeTaskTime(equipe) is null
+        !orchestrateur.IsRunning(equipe) && orchestrateur.GetSortedMessages(equipe).Count == 0 && orchestrateur.DescribeTaskTime(equipe) is null
         && !equipe.Echanges.Any(e => !e.EnvoyeLe.HasValue)
-        && groupe.All(g => !orchestrateur.IsAiRunning(g) && !global::Domain.TaskSummary.IsAwaitingRun(orchestrateur, g));
+        && groupe.All(g => !orchestrateur.IsRunning(g) && !global::Domain.TaskSummary.IsAwaitingRun(orchestrateur, g));
 
     public static async System.Threading.Tasks.Task SummarizeAsync(global::App.Drawing.AppSettings config, global::App.Planning.TaskOrchestrator orchestrateur, global::Domain.Project projet, global::Domain.Config2 racine)
     {

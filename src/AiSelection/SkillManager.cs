@@ -417,8 +417,8 @@ internal static class SkillManager
                     // The download is capped at 2 minutes on top of any cancellation from the
                     // caller.
                     delai.CancelAfter(TimeSpan.FromMinutes(2));
-                    await using (var flux = await UpdateService.Http.GetStreamAsync(AdresseCatalogue, delai.Token))
-                    await using (var fichier = File.Create(archive))
+                    using (var flux = await UpdateService.Http.GetStreamAsync(AdresseCatalogue, delai.Token))
+                    using (var fichier = File.Create(archive))
                     {
                         await flux.CopyToAsync(fichier, delai.Token);
                     }

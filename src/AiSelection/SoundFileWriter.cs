@@ -8,7 +8,7 @@ namespace AiSelection;
 /// <summary>Lit un son sélectionné, ou le son intégré, avec un volume indépendant du volume Windows.</summary>
 internal static class SoundFileWriter {
     [DllImport("winmm.dll", CharSet = CharSet.Unicode)]
-    private static extern int mciSendString(string commande, IntPtr retour, int taille, IntPtr rappel);
+    private static extern int mciSendString(string commande, nint retour, int taille, nint rappel);
 
     private static string SonParDefaut() {
         // The built-in sound is extracted to the data folder once, and later calls reuse the file.

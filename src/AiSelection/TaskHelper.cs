@@ -12,7 +12,7 @@ internal static class TaskHelper
   /// withdrawn, and has started or has exchanges.
   /// </summary>
   public static bool IsCurrentTaskOpen(Project projet, Config2? ouverte) =>
-    ouverte != null && TaskOrchestrator.A(projet) && !ouverte.EnAmelioration && !ouverte.Retiree && projet.Taches.Contains(ouverte) && HasActivity(ouverte);
+    ouverte != null && TaskOrchestrator.IsMultitask(projet) && !ouverte.EnAmelioration && !ouverte.Retiree && projet.Taches.Contains(ouverte) && HasActivity(ouverte);
   
   
   public static Config2 StartOrResumeTask(TaskOrchestrator orchestrateur, Project projet, Config2 tache, string message, IReadOnlyList<string>? pieces = null)

@@ -228,10 +228,10 @@ internal static class ToolInstaller
 
     public static List<Outil> GetToolsFromModule(ModuleManifest module) =>
         ModuleStore.FindMentionedSoftware(module).Select(enregistreur => new Outil(
-            enregistreur.Name,
+            enregistreur.DisplayName,
             enregistreur.Reason ?? Translator.Translate(StringResources.Cbj() + module.Name + StringResources.CbK()),
             IsSoftwareInstalled(enregistreur),
-            enregistreur.Page ?? StringResources.Cbk() + Uri.EscapeDataString(enregistreur.Name + StringResources.CbL()),
+            enregistreur.Page ?? StringResources.Cbk() + Uri.EscapeDataString(enregistreur.DisplayName + StringResources.CbL()),
             enregistreur.Winget is { Length: > 0 } id && IdWingetValide.IsMatch(id) ? StringResources.Cbl() + id + StringResources.CbM() : null,
             false,
             true)).ToList();

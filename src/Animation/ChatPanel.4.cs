@@ -662,7 +662,7 @@ internal sealed partial class ChatPanel : Panel
 			Config2 result = lancer(aEnvoyer);
 			if (enZone.Count > 0 && !base.IsDisposed)
 			{
-				saisie.Pieces.Clear();
+				saisie.Pieces.ClearPaths();
 			}
 			return result;
 		}

@@ -61,7 +61,7 @@ sealed partial class ChatPanel : Panel
         // Attachments are copied before the input box is cleared, so they survive for this turn
         // only.
         var pieces = saisie.Pieces.Chemins.ToList();
-        saisie.Pieces.A();
+        saisie.Pieces.ClearPaths();
         var dernier = memoire.Lignes.LastOrDefault( c => c.Qui == Resources.StringResources.Gt() && c.Consigne is { Length: > 0 } );
         string? attenteCourante = dernier is { Qui: var i } && i == Resources.StringResources.Gt() ? dernier.Texte : null;
 

@@ -32,11 +32,11 @@ internal static partial class ChunkedDownloader {
             ReadOnlySpan<byte> donnees = image.AsSpan(bloc * Taille, (int)Math.Min(Taille, image.Length - bloc * (long)Taille));
             faibles[bloc] = HashFaible(donnees);
             // Only the first 16 bytes of each SHA-256 are stored, 16 bytes per block.
-            SHA256.HashData(donnees)[..16].CopyTo(forts.AsSpan(bloc * 16));
+            SHA256.HashData(donnees).AsSpan(0, 16).CopyTo(forts.AsSpan(bloc * 16));
         }
         File.WriteAllText(args[index + 2], JsonSerializer.Serialize(new {
             version = 1, taille = image.LongLength, bloc = Taille, sha256 = Convert.ToHexString(SHA256.HashData(image)),
-            faibles = Convert.ToBase64String(MemoryMarshal.AsBytes(faibles.AsSpan())), forts = Convert.ToBase64String(forts)
+            faibles = Convert.ToBase64String(MemoryMarshal.AsBytes(faibles.AsSpan()).ToArray()), forts = Convert.ToBase64String(forts)
         }));
         return true;
     }
@@ -89,7 +89,7 @@ internal static partial class ChunkedDownloader {
             return fin - debut;
         });
         avancement.Report((0, total));
-        await using FileStream sortie = new(cible, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
+        using FileStream sortie = new(cible, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
         sortie.SetLength(manifeste.Taille);
         // Blocks found in the old copy are written first, each at its target offset; the missing
         // ones are filled afterwards by the ranges, so order between the two passes does not
@@ -110,7 +110,7 @@ internal static partial class ChunkedDownloader {
             // the wrong place.
             if (intervalle == null || intervalle.From != debut || intervalle.To != fin) throw new InvalidDataException($"{Resources.StringResources.bFq()}{debut}{Resources.StringResources.BaA()}{fin}{Resources.StringResources.kC()}");
             sortie.Position = debut;
-            await using Stream flux = await reponse.Content.ReadAsStreamAsync(annulation);
+            using Stream flux = await reponse.Content.ReadAsStreamAsync(annulation);
             // Bytes beyond the requested end are rejected before writing, so a server ignoring the
             // range cannot overwrite later blocks.
             int lus; while ((lus = await flux.ReadAsync(tampon, annulation)) > 0) { if (sortie.Position + lus > fin + 1) throw new InvalidDataException(Resources.StringResources.bFR()); await sortie.WriteAsync(tampon.AsMemory(0, lus), annulation); recu += lus; avancement.Report((recu, total)); }
@@ -132,5 +132,49 @@ internal static partial class ChunkedDownloader {
     private static void CalculerRolling(ref RollingChecksumState etat) {
         etat.sum = etat.weightedSum = 0;
         for (int i = 0; i < etat.longueur; i++) { etat.sum += etat.ancien[etat.position + i]; etat.weightedSum += (uint)(etat.longueur - i) * etat.ancien[etat.position + i]; }
+    }
+    /// <summary>
+    /// Pour chaque bloc du manifeste, la position d'un bloc identique dans l'ancienne copie, ou -1.
+    /// La fenêtre glisse d'un octet à la fois sur l'ancienne copie ; la somme faible, passée par un
+    /// filtre de 2^BitsFiltre bits, ne laisse calculer le SHA-256 que pour un candidat.
+    /// </summary>
+    private static long[] A(byte[] ancien, Manifeste manifeste) {
+        long[] source = Enumerable.Repeat(-1L, manifeste.Nombre).ToArray();
+        int masque = (1 << BitsFiltre) - 1;
+        // Blocks are grouped by length (the last one may be shorter), then by weak hash.
+        foreach (var parLongueur in Enumerable.Range(0, manifeste.Nombre).GroupBy(manifeste.Longueur)) {
+            int longueur = parLongueur.Key;
+            if (longueur <= 0 || longueur > ancien.Length) continue;
+            var filtre = new System.Collections.BitArray(masque + 1);
+            var parFaible = new Dictionary<uint, List<int>>();
+            foreach (int bloc in parLongueur) {
+                uint faible = manifeste.Faibles[bloc];
+                if (!parFaible.TryGetValue(faible, out List<int>? liste)) parFaible[faible] = liste = [];
+                liste.Add(bloc);
+                filtre[(int)(faible & masque)] = true;
+            }
+            int restants = parFaible.Values.Sum(liste => liste.Count);
+            RollingChecksumState etat = new() { ancien = ancien, position = 0, longueur = longueur };
+            CalculerRolling(ref etat);
+            for (long position = 0; ; position++) {
+                uint faible = Combiner(etat.sum, etat.weightedSum);
+                if (filtre[(int)(faible & masque)] && parFaible.TryGetValue(faible, out List<int>? candidats)) {
+                    byte[]? fort = null;
+                    foreach (int bloc in candidats) {
+                        if (source[bloc] >= 0) continue;
+                        fort ??= SHA256.HashData(ancien.AsSpan((int)position, longueur));
+                        if (fort.AsSpan(0, 16).SequenceEqual(manifeste.Forts.AsSpan(bloc * 16, 16))) { source[bloc] = position; restants--; }
+                    }
+                    if (restants == 0) break;
+                }
+                if (position + longueur >= ancien.Length) break;
+                // Slide by one byte: drop the first byte, add the next one; the weighted sum loses
+                // longueur times the dropped byte and gains the new plain sum.
+                byte sortant = ancien[position], entrant = ancien[position + longueur];
+                etat.sum = etat.sum - sortant + entrant;
+                etat.weightedSum = etat.weightedSum - (uint)longueur * sortant + etat.sum;
+            }
+        }
+        return source;
     }
 }

@@ -71,6 +71,34 @@ namespace Animation
                 ? ContextResolver.GenerateAsync(config, StringResources.GetString219(), BuildUsageReport(state), 1500, ContextResolver.Affiche, null, false, null, null, true)
                 : CompleteAsync(config, StringResources.GetString219(), BuildUsageReport(state), 1500, claude: false);
 
+        /// <summary>
+        /// Une consigne, un contenu, une réponse. Avec OpenRouter (demandé par l'appel et réglé dans
+        /// les paramètres), le modèle OpenRouter répond ; s'il échoue, Claude Code prend le relais
+        /// quand <paramref name="claude"/> le permet. Sinon Claude Code répond, avec le moteur et le
+        /// modèle actifs. La mention de langue de l'interface est ajoutée à la consigne, sauf
+        /// <paramref name="sansLangue"/>.
+        /// </summary>
+        public static async Task<string> CompleteAsync(AppSettings config, string consigne, string contenu, int maxTokens,
+            string modele = null, IReadOnlyList<string> images = null, bool openRouter = true, bool claude = true,
+            bool sansLangue = false, int? reflexion = null)
+        {
+            if (!sansLangue && Translator.ConsigneIA is { } langue)
+                consigne += langue;
+            if (openRouter && config.OpenRouter)
+            {
+                try
+                {
+                    return await SendOpenRouterAsync(config, consigne, contenu, maxTokens, modele ?? config.OpenRouterModele, images);
+                }
+                catch (Exception ex) when (claude && !Arret.Value.IsCancellationRequested
+                    && ex is HttpRequestException or InvalidOperationException or TaskCanceledException or JsonException or KeyNotFoundException)
+                {
+                    ErrorReporter.Report(ex, false);
+                }
+            }
+            return await RunClaudeCodeAsync(config, consigne, contenu, ResolveActiveModel(config, modele ?? StringResources.GetString223()), images, reflexion);
+        }
+
         /// <summary>La famille d'un modèle, d'après son nom.</summary>
         private static string ModelFamily(string modele)
         {
@@ -152,7 +180,7 @@ namespace Animation
             {
                 WorkingDirectory = dossier, UseShellExecute = false, CreateNoWindow = true,
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-                StandardOutputEncoding = Encoding.UTF8, StandardInputEncoding = new UTF8Encoding(false),
+                StandardOutputEncoding = Encoding.UTF8,
             };
             // ArgumentList quotes each entry separately, so the instruction needs no escaping. The
             // empty string after --tools is passed as a real empty argument.
@@ -222,7 +250,10 @@ namespace Animation
                         // The whole input is one JSON line. Closing stdin tells the agent the
                         // input is complete; without it the agent would keep waiting and the read
                         // loop would hang until the timeout.
-                        await process.StandardInput.WriteLineAsync(message);
+                        // The line goes out as UTF-8 without a byte order mark.
+                        StreamWriter utf8 = new StreamWriter(process.StandardInput.BaseStream, new UTF8Encoding(false));
+                        await utf8.WriteLineAsync(message);
+                        await utf8.FlushAsync();
                         process.StandardInput.Close();
                         var texte = new StringBuilder();
                         Action activite = Activite.Value;

@@ -168,6 +168,42 @@ internal static partial class ContextResolver
     public static AppSettings ResolveEffectiveConfig(AppSettings config, Project? projet = null)
         => ChooseBest(config, projet)?.Conf ?? config;
 
+    /// <summary>
+    /// Runs the call on the first available provider in the choice order, with that provider's
+    /// configuration. A provider that answers that it is out of quota or unavailable is marked
+    /// exhausted and the next one is tried; any other failure ends the run. With no provider
+    /// available, the first reason is raised; a project that stops at its threshold raises the
+    /// recharge message instead.
+    /// </summary>
+    public static async Task<T> RunAsync<T>(AppSettings config, Project? projet, Func<AppSettings, AiProvider, Task<T>> appel, CancellationToken annulation)
+    {
+        var modeles = SortByRelevance(config, projet, GetChoices(config, projet));
+        if (modeles.Count == 0)
+        {
+            throw new InvalidOperationException(GetFirstStatus(config, projet));
+        }
+        if (BuildRechargeMessage(config, projet, modeles) is { } recharge)
+        {
+            throw new InvalidOperationException(recharge);
+        }
+
+        InvalidOperationException? derniere = null;
+        foreach (var ia in modeles)
+        {
+            annulation.ThrowIfCancellationRequested();
+            try
+            {
+                return await appel(ResolveConfig(config, projet, ia), ia);
+            }
+            catch (InvalidOperationException ex) when (QuotaTracker.IsQuotaMessage(ex.Message) || VoiceAssistant.IsUnavailableError(ex.Message))
+            {
+                QuotaTracker.MarkExhausted(ia, VoiceAssistant.ParseReminderTime(ex.Message), ex.Message);
+                derniere = ex;
+            }
+        }
+        throw derniere!;
+    }
+
     public static Task<string> GenerateAsync(AppSettings config, string consigne, string contenu, int maxTokens, Project? projet = null, string? modele = null, bool sansLangue = false, int? reflexion = null, IReadOnlyList<string>? images = null, bool openRouter = true)
         => RunAsync<string>(config, projet, (conf, ia) => ClaudeClient.CompleteAsync(conf, consigne, contenu, maxTokens, modele, images, openRouter, true, sansLangue, reflexion), default);
 

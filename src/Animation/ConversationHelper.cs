@@ -257,7 +257,7 @@ internal static class ConversationHelper
                 VoiceAssistant.MisesDeCote.Value = conversation.DeCote.ToList();
                 VoiceAssistant.Suivi.Value = conversation.GetTracking();
                 VoiceAssistant.Envoyees.Value = conversation.GetRecentContext();
-                reponse = await VoiceAssistant.AnswerAsync(
+                reponse = await VoiceAssistant.ReplyAsync(
                     AppSettings.LoadSettings(),
                     projet,
                     tache,

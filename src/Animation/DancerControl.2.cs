@@ -35,7 +35,7 @@ internal sealed partial class DancerControl : Control {
 
   private CharacterFigure ComputePose(Prop prop, float time, float phase, bool dancing = false) {
     Pulse pulse = new() { Time = time };
-    float ground = GroundY, wall = WallX, sinceEnd = pulse.Time - DureeRoutine[(int)prop];
+    float ground = Sol, wall = Mur, sinceEnd = pulse.Time - DureeRoutine[(int)prop];
     bool finished = sinceEnd >= 0f;
     float lean = dancing && finished ? Envelope(sinceEnd, 0.6f, 1.6f, 10.6f, 0.25f) : 0f;
     float nod = dancing && finished ? Envelope(sinceEnd, 13f, 0.08f, 0.25f, 0.4f) : 0f;
@@ -70,7 +70,7 @@ internal sealed partial class DancerControl : Control {
     float deviceUp = holdsDevice ? Envelope(pulse.Time, 0.2f, VersMur, routineLength - 2.8f, VersMur) : 0f;
     float reactionStart = GetActivityOffset(prop);
     bool advancedVideo = prop == Prop.Video &&
-                       SceneRenderer.IsAdvanced(PickFrameCount(prop));
+                       ClaudeRunner.SceneRenderer.IsAdvanced(PickFrameCount(prop));
     // Laugh bobs at 4π rad/s (two bounces a second) inside a 1.4 s window starting at the prop's
     // reaction offset; advanced video clips suppress it.
     float laugh = holdsDevice && !advancedVideo ? Math.Abs(MathF.Sin((pulse.Time - reactionStart) * MathF.PI * 4f)) *
@@ -99,9 +99,9 @@ internal sealed partial class DancerControl : Control {
     float exhale = smoking ? Souffles.Max(pulse.Rise)
                : vaping ? SoufflesVape.Max(pulse.Settle)
                     : 0f;
-    // Crouch lasts from just after GroundTime until Visse and releases over Remis − Visse,
+    // Crouch lasts from just after AuSol until Visse and releases over Remis − Visse,
     // matching the leg's trip to the ground in ComputeLegTargets.
-    float crouch = smoking ? Envelope(pulse.Time, GroundTime + 0.1f, 0.35f, Visse - GroundTime - 0.1f,
+    float crouch = smoking ? Envelope(pulse.Time, AuSol + 0.1f, 0.35f, Visse - AuSol - 0.1f,
                                       Remis - Visse) : 0f;
     // Grinding the stub: three full sine cycles per 1.2 s while the foot is planted, zero outside
     // [PiedPose, Visse).
@@ -181,7 +181,7 @@ internal sealed partial class DancerControl : Control {
       elbowA = Lerp(elbowA, new PointF(wall - 4.8f, ground - 23.5f), stretch);
       elbowB = Lerp(elbowB, new PointF(wall - 7.2f, ground - 23.5f), stretch);
     }
-    // Passing −1 keeps the second leg at rest, because −1 is before GroundTime in
+    // Passing −1 keeps the second leg at rest, because −1 is before AuSol in
     // ComputeLegTargets.
     var (kneeB, footB) = ComputeLegTargets(smoking ? pulse.Time : -1f, grind, hip);
     PointF kneeA = SolveElbow(hip, footA);
@@ -206,17 +206,17 @@ internal sealed partial class DancerControl : Control {
 
 
   private (PointF, PointF) ComputeLegTargets(float time, float wiggle, PointF hip) {
-    float ground = GroundY;
-    PointF rest = new(WallX - 10.9f, ground - Fondu);
+    float ground = Sol;
+    PointF rest = new(Mur - 10.9f, ground - Fondu);
     float buttX = MegotSolX + 2.6f;
     PointF lifted = new(buttX + 0.9f, ground - 6.2f), planted = new(buttX, ground - 0.25f);
     PointF foot;
     // Leg keyframes: rest, lift over 0.5 s, stamp down over 0.15 s with an accelerating square
     // curve, twist in place, then return over 0.45 s along a sine arc of height DureeRetour.
-    if (time < GroundTime || time >= Remis) {
+    if (time < AuSol || time >= Remis) {
       foot = rest;
     } else if (time < PiedLeve) {
-      foot = Lerp(rest, lifted, Smoothstep((time - GroundTime) / 0.5f));
+      foot = Lerp(rest, lifted, Smoothstep((time - AuSol) / 0.5f));
     } else if (time < PiedPose) {
       foot = Lerp(lifted, planted, MathF.Pow((time - PiedLeve) / 0.15f, 2f));
     } else if (time < Visse) {
@@ -266,7 +266,7 @@ internal sealed partial class DancerControl : Control {
     // shows symbols instead of the watch check.
     if (sinceEnd >= 0f) {
       if (prop == Prop.Cigarette && sinceEnd < 8f) {
-        DrawGlint(graphics, MegotSolX, GroundY,
+        DrawGlint(graphics, MegotSolX, Sol,
                   1f - Smoothstep(Math.Clamp((sinceEnd - 4f) / 4f, 0f, 1f)), phase, 1f);
       }
       if (dancing) {
@@ -431,7 +431,7 @@ internal sealed partial class DancerControl : Control {
     Progress2 progress = new() { Time = time };
     // Returns the first page-turn progress inside the unit range, or −1 when no turn is in
     // progress.
-    return PagesTournees.Select(progress.Elapsed).FirstOrDefault(Predicates.Instance.IsInUnitRange, -1f);
+    return PagesTournees.Select(progress.Elapsed).FirstOrDefault(p => p >= 0f && p <= 1f, -1f);
   }
 
 

@@ -10,7 +10,7 @@ internal sealed partial class DancerControl : Control
 
     private void DrawKickTrails(Graphics g, CharacterFigure figure, double temps)
     {
-        if (this.FindMove(this.pasActuel).Style != Tempo.GrosKick)
+        if (FindMove(this.pasActuel).Style != Tempo.GrosKick)
         {
             return;
         }

@@ -23,6 +23,44 @@ internal sealed partial class DancerControl : System.Windows.Forms.Control
     private static readonly System.Drawing.Font PoliceTitre = new(Resources.StringResources.GetString164(), 1.5f);
 
     private static readonly float[] Souffles = [3f, 6.9f, 9.5f, 12.1f];
+
+    /// <summary>The routine moment, read by the envelope of each timed gesture.</summary>
+    private struct Pulse
+    {
+        public float Time;
+
+        /// <summary>Smoke breathed out after a drag, from <paramref name="debut"/>.</summary>
+        public float Rise(float debut) => Envelope(Time, debut, 0.4f, 0.5f, 0.9f);
+
+        /// <summary>A vape exhale from <paramref name="debut"/>, as long as its 2.8 s cloud.</summary>
+        public float Settle(float debut) => Envelope(Time, debut, 0.3f, 1.4f, 1.1f);
+
+        /// <summary>The hand at the mouth for the 1.5 s before an exhale at <paramref name="debut"/>.</summary>
+        public float LateRise(float debut) => Envelope(Time, debut - 1.5f, 0.5f, 0.6f, 0.4f);
+
+        /// <summary>A page being turned from <paramref name="debut"/>.</summary>
+        public float Bump(float debut) => Envelope(Time, debut, 0.2f, 0.2f, 0.3f);
+    }
+
+    /// <summary>The routine moment, tested against the drag that comes before each exhale.</summary>
+    private struct Window
+    {
+        public float Time;
+
+        public bool IsWithin(float debut) => Time >= debut - 1.5f && Time < debut;
+    }
+
+    /// <summary>The routine moment, turned into the progress of a page turn.</summary>
+    private struct Progress2
+    {
+        public float Time;
+
+        /// <summary>0 when the turn starting at <paramref name="debut"/> begins, 1 after its 0.8 s.</summary>
+        public float Elapsed(float debut) => (Time - debut) / 0.8f;
+    }
+
+    /// <summary>Without the smoke effect, the routines with smoke are left out.</summary>
+    private static bool IsQuietProp(Prop prop) => prop is not (Prop.Cigarette or Prop.Vapoteuse);
     private static readonly System.Drawing.Font PoliceHeure = new(Resources.StringResources.GetString164(), 4.4f);
     private static readonly System.Drawing.Font PoliceZ = new(Resources.StringResources.fD(), 3.8f);
 

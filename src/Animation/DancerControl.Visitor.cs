@@ -56,7 +56,7 @@ internal sealed partial class DancerControl : Control
         // The visitor is drawn only between 3 s and VisiteParti. Outside that window, no bubbles
         // appear either.
         if (temps < 3f || temps >= VisiteParti) return;
-        float arretX = WallX - 27f;
+        float arretX = Mur - 27f;
 
         // Trois temps : il arrive (3–5 s), reste sur place (5–12 s), puis repart (12–14,2 s).
         float x; int sensToile; bool debout = true;
@@ -123,9 +123,9 @@ internal sealed partial class DancerControl : Control
         // Les bulles de la conversation : deux pour le visiteur, une pour le personnage principal.
         var t = ClampNeck(pos).Tete;
         DrawSpeechBubble(g, new PointF(t.X + 1.5f, t.Y - 4.5f), StringResources.Fx(), Envelope(temps, 5.2f, 0.25f, 1.5f, 0.25f), float.MaxValue);
-        // The main figure's bubble is kept left of the wall by passing WallX − 1 as the right
+        // The main figure's bubble is kept left of the wall by passing Mur − 1 as the right
         // limit.
-        DrawSpeechBubble(g, new PointF(personnage.Tete.X - 2f, personnage.Tete.Y - 4.5f), StringResources.FY(), Envelope(temps, 7.2f, 0.25f, 1.6f, 0.25f), WallX - 1f);
+        DrawSpeechBubble(g, new PointF(personnage.Tete.X - 2f, personnage.Tete.Y - 4.5f), StringResources.FY(), Envelope(temps, 7.2f, 0.25f, 1.6f, 0.25f), Mur - 1f);
         DrawSpeechBubble(g, new PointF(t.X + 1.5f, t.Y - 4.5f), StringResources.Fy(), Envelope(temps, 9.4f, 0.25f, 1.6f, 0.25f), float.MaxValue);
     }
 

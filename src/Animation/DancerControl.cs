@@ -101,9 +101,7 @@ internal sealed partial class DancerControl : Control
 
     public DancerControl(Func<bool> occupe, int graine)
     {
-        var handlers = new Handlers { occupe = occupe, Host = this };
-        var binding = new SettingsBinding();
-        this.occupe = handlers.occupe;
+        this.occupe = occupe;
         this.graine = graine;
         // Masking with int.MaxValue keeps the index non-negative for negative seeds.
         rangEncre = (graine & int.MaxValue) % PanelBase.CouleursBonshommes.Count;
@@ -116,24 +114,50 @@ internal sealed partial class DancerControl : Control
         for (long essai = 0; essai < 40 && chapeau.Modele < 0; essai++)
             chapeau = Emblems.GenerateEmblem(graine, essai);
         // Starts already away if the user is busy at creation.
-        etat = handlers.occupe() ? State.Absent : State.Attend;
-        minuterie.Tick += handlers.OnRefreshTick;
-        reveil.Tick += handlers.OnWakeTick;
-        VisibleChanged += handlers.OnMinuteTick;
+        etat = occupe() ? State.Absent : State.Attend;
+        minuterie.Tick += (_, _) => AdvanceFrame();
+        reveil.Tick += (_, _) => OnWakeTick();
+        VisibleChanged += (_, _) => ApplyAnimationSetting();
         // With animation disallowed, only the slow timer runs.
         if (EffectCatalog.IsAnimationAllowed(StringResources.Fu()))
             minuterie.Start();
         else
             veille.Start();
-        veille.Tick += handlers.OnStateTick;
-        binding.reglage = handlers.Refresh;
-        EffectCatalog.Change += binding.reglage;
-        Disposed += binding.Unsubscribe;
-        appuiLong = new HoldRingOverlay(this, handlers.IsNearAnchor);
+        veille.Tick += (_, _) => ApplyAnimationSetting();
+        EffectCatalog.Change += ApplyAnimationSetting;
+        Disposed += (_, _) => EffectCatalog.Change -= ApplyAnimationSetting;
+        appuiLong = new HoldRingOverlay(this, IsPointOnFigure);
         new ToolTip().SetToolTip(this, Translator.Translate(StringResources.FV()));
     }
 
     private float Temps => (float)horloge.Elapsed.TotalSeconds;
+
+    /// <summary>
+    /// Runs the frame timer while animation is allowed and the control is shown; otherwise only the
+    /// slow timer runs, while shown, to notice when animation is allowed again.
+    /// </summary>
+    private void ApplyAnimationSetting()
+    {
+        if (IsDisposed)
+            return;
+        bool anime = EffectCatalog.IsAnimationAllowed(StringResources.Fu());
+        minuterie.Enabled = anime && Visible;
+        veille.Enabled = !anime && Visible;
+        Invalidate();
+    }
+
+    /// <summary>
+    /// Fires once the covered control has stopped repainting in bursts: the copy of it is taken
+    /// again and the overlay shows once more.
+    /// </summary>
+    private void OnWakeTick()
+    {
+        reveil.Stop();
+        salves = 0;
+        fondPerime = true;
+        UpdateClipRegion();
+        Invalidate();
+    }
 
     [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
     public Control? Dessous
@@ -394,7 +418,7 @@ internal sealed partial class DancerControl : Control
             // control underneath instead of stopping here.
             if (!IsPointOnFigure(point))
             {
-                m.Result = -1;
+                m.Result = (nint)(-1);
                 return;
             }
         }
@@ -536,7 +560,7 @@ internal sealed partial class DancerControl : Control
 
     private static Prop[] Actives =>
         !EffectCatalog.IsAnimationAllowed(StringResources.Fv())
-            ? Toutes.Where(Predicates.Instance.IsActiveProp).ToArray()
+            ? Toutes.Where(IsQuietProp).ToArray()
             : Toutes;
 
     private static Prop RoutineAt(int rang) =>

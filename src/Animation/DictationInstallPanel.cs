@@ -2,6 +2,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using App.Drawing;
 using App.Planning;
+using IdeaBoard2;
 using Resources;
 
 namespace Animation;
@@ -53,7 +54,7 @@ internal sealed class DictationInstallPanel : Panel
         installer.Enabled = !enCours;
         jamais.Enabled = !enCours;
         avancement.Text = enCours && VoiceModelManager.Avancement is double part
-            ? Translator.Translate(StringResources.DictationPackageProgress()) + StringResources.GetString197() + Math.Round(part * 100) + "%"
+            ? Translator.Translate(StringResources.DictationPackageProgress()) + StringResources.GetString197() + part.ToString("P0")
             : StringResources.GetString138();
         suivi.Enabled = enCours && !IsDisposed;
     }

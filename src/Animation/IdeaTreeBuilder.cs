@@ -101,7 +101,7 @@ internal static class IdeaTreeBuilder
 
     private static HashSet<string> UsefulWords(string s) // les mots utiles (accents retirés, mots vides retirés)
       => [.. Regex.Matches(new([.. s.ToLowerInvariant().Normalize(NormalizationForm.FormD).Where(c => CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark)]), StringResources.GetString298())
-          .Select(m => m.Value).Where(m => !MotsVides.Contains(m))];
+          .Cast<Match>().Select(m => m.Value).Where(m => !MotsVides.Contains(m))];
 
     private static bool SameWords(string premier, string second, int accord = 2)
     {

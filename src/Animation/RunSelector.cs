@@ -61,7 +61,7 @@ internal static class RunSelector
         foreach (Config2 etape in etapes)
         {
             IEnumerable<string> lignes = etape.Boutons.AsEnumerable();
-            string resultat = App.Planning.F.a(etape.Resultat);
+            string resultat = ProjectScreen.FindPathInText(etape.Resultat);
             if (resultat != null)
             {
                 // The result text becomes one extra candidate line after the task's own buttons,

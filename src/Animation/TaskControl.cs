@@ -37,14 +37,14 @@ internal static class TaskControl
     /// </summary>
     public static void IsPaused(TaskOrchestrator orch, Config2 tache)
     {
-        // Throttle entries are combined only for tasks that are actually paused below, so the
+        // Throttle entries are paused only for tasks that are actually paused below, so the
         // condition mirrors both branches.
-        if (orch.EstActive(tache) || tache.Finie is false && tache.Statut is JobState.EnAttente or JobState.AttenteReset)
+        if (orch.IsRunning(tache) || tache.Finie is false && tache.Statut is JobState.EnAttente or JobState.AttenteReset)
         {
-            ActionThrottle.Combine(new DescendantSource<Config2>(tache));
+            ActionThrottle.PauseEntries(new DescendantSource<Config2>(tache));
         }
 
-        if (orch.EstActive(tache))
+        if (orch.IsRunning(tache))
         {
             orch.StopTask(tache);
         }
@@ -62,7 +62,7 @@ internal static class TaskControl
     {
         // Running or finished tasks are left alone; only idle unfinished tasks are reset and
         // queued again.
-        if (orch.EstActive(tache) || tache.Finie)
+        if (orch.IsRunning(tache) || tache.Finie)
         {
             return;
         }
@@ -82,9 +82,9 @@ internal static class TaskControl
 
         // The root is recorded as paused only when it was active, so resuming does not restart a
         // root that was never running.
-        if (orch.EstActive(racine))
+        if (orch.IsRunning(racine))
         {
-            ActionThrottle.Combine(new DescendantSource<Config2>(racine));
+            ActionThrottle.PauseEntries(new DescendantSource<Config2>(racine));
             chefsEnPause.Add(racine.Id);
             orch.StopTask(racine);
         }
@@ -93,13 +93,13 @@ internal static class TaskControl
     public static void ResumeTaskGroup(TaskOrchestrator orch, Project projet, Config2 racine, IEnumerable<Config2> parties)
     {
         ActionThrottle.Release(parties.Append(racine));
-        foreach (Config2 partie in parties.Where(t => !t.Finie && t.Statut == JobState.Arretee && !orch.EstActive(t)))
+        foreach (Config2 partie in parties.Where(t => !t.Finie && t.Statut == JobState.Arretee && !orch.IsRunning(t)))
         {
             orch.ResetTask(partie);
         }
 
         // Remove runs first so the paused mark is always cleared, even when the root is not reset.
-        if (chefsEnPause.Remove(racine.Id) && racine.Statut == JobState.Arretee && !orch.EstActive(racine))
+        if (chefsEnPause.Remove(racine.Id) && racine.Statut == JobState.Arretee && !orch.IsRunning(racine))
         {
             orch.ResetTask(racine);
         }
@@ -110,7 +110,7 @@ internal static class TaskControl
 
     public static async Task PromptTaskAsync(IWin32Window? fenetre, TaskOrchestrator orch, Project projet, Config2 tache)
     {
-        string question = (orch.EstActive(tache) ? StringResources.ConfirmStopActiveTask() : StringResources.ConfirmStopTask()) + StringResources.StopTaskFilesNotice();
+        string question = (orch.IsRunning(tache) ? StringResources.ConfirmStopActiveTask() : StringResources.ConfirmStopTask()) + StringResources.StopTaskFilesNotice();
         if (MessageDialog.Ask(fenetre, question, StringResources.GetString161(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
         {
             return;
@@ -123,7 +123,7 @@ internal static class TaskControl
     {
         // Only pending parts are stopped; finished parts are kept out of the prompt and the stop.
         List<Config2> tachesEligibles = [.. parties.Where(IsPending)];
-        bool racineEligible = orch.EstActive(racine) || EnPause(racine);
+        bool racineEligible = orch.IsRunning(racine) || EnPause(racine);
         // Nothing to stop: no pending part and a root that is neither running nor paused, so no
         // prompt is shown.
         if (tachesEligibles.Count == 0 && !racineEligible)
@@ -141,7 +141,7 @@ internal static class TaskControl
         // The root no longer counts as paused once the group is stopped, so a later resume will
         // not restart it.
         chefsEnPause.Remove(racine.Id);
-        if (orch.EstActive(racine))
+        if (orch.IsRunning(racine))
         {
             orch.StopTask(racine);
         }
@@ -154,7 +154,7 @@ internal static class TaskControl
         List<Config2> tachesEligibles = [.. parties.Where(IsPending)];
         ActionThrottle.StopEntries(tachesEligibles.Append(racine));
         chefsEnPause.Remove(racine.Id);
-        if (orch.EstActive(racine))
+        if (orch.IsRunning(racine))
         {
             orch.StopTask(racine);
         }
@@ -180,12 +180,12 @@ internal static class TaskControl
         orch.StopTask(tache);
         // Polls up to 50 times at 200 ms, about 10 seconds, for the task to leave the active
         // state.
-        for (int tentatives = 0; tentatives < 50 && orch.EstActive(tache); tentatives++)
+        for (int tentatives = 0; tentatives < 50 && orch.IsRunning(tache); tentatives++)
         {
             await Task.Delay(200).ConfigureAwait(true);
         }
 
-        if (orch.EstActive(tache))
+        if (orch.IsRunning(tache))
         {
             // Throttle entries are released so the still-running task is not left blocked after
             // the warning.
@@ -219,14 +219,14 @@ internal static class TaskControl
 
             // Waits up to about 10 seconds in total for every task to stop; review runs even if
             // some are still active.
-            for (int tentatives = 0; tentatives < 50 && taches.Any(orch.EstActive); tentatives++)
+            for (int tentatives = 0; tentatives < 50 && taches.Any(orch.IsRunning); tentatives++)
             {
                 await Task.Delay(200).ConfigureAwait(true);
             }
 
             foreach (Config2 tache in taches)
             {
-                await orch.ReviewTaskAsync(projet, tache).ConfigureAwait(true);
+                await orch.ResetTaskAsync(projet, tache).ConfigureAwait(true);
             }
         }
         catch (Exception ex)

@@ -49,7 +49,7 @@ internal sealed partial class DancerControl : Control
 
     private void DrawLegs(Graphics g, CharacterFigure pose, float t, float opacite)
     {
-        float sol = GroundY;
+        float sol = Sol;
         float megotX = MegotSolX;
 
         // The scene is a timeline: the butt flies in an arc with a spin, bounces, lies glowing, is
@@ -57,7 +57,7 @@ internal sealed partial class DancerControl : Control
         if (t < Tombe)
         {
             float k = (t - Jete) / (Tombe - Jete);
-            PointF depart = new(WallX - 12.5f, sol - 8.6f);
+            PointF depart = new(Mur - 12.5f, sol - 8.6f);
             DrawLimb(g,
                 depart.X + (megotX - depart.X) * k,
                 depart.Y + (sol - 0.8f - depart.Y) * k * k - 2.4f * MathF.Sin(k * MathF.PI),
@@ -65,9 +65,9 @@ internal sealed partial class DancerControl : Control
             return;
         }
 
-        if (t < GroundTime)
+        if (t < AuSol)
         {
-            float k = (t - Tombe) / (GroundTime - Tombe);
+            float k = (t - Tombe) / (AuSol - Tombe);
             DrawLimb(g, megotX, sol - 0.8f - 1.4f * MathF.Sin(k * MathF.PI), 320f + k * 40f);
             DrawParticles(g, new PointF(megotX - 2f, sol - 0.5f), t - Tombe, 4, 11);
             return;
@@ -208,7 +208,7 @@ internal sealed partial class DancerControl : Control
     {
         // The arm grows in over 0.25 s after the butt lands and shrinks over 0.25 s before Remis;
         // outside that it is not drawn.
-        float longueur = 2.9f * Math.Clamp((t - GroundTime) / 0.25f, 0f, 1f) * Math.Clamp((Remis - t) / 0.25f, 0f, 1f);
+        float longueur = 2.9f * Math.Clamp((t - AuSol) / 0.25f, 0f, 1f) * Math.Clamp((Remis - t) / 0.25f, 0f, 1f);
         if (longueur <= 0.1f)
         {
             return;
@@ -217,7 +217,7 @@ internal sealed partial class DancerControl : Control
         float angle = MathF.PI;
         if (t < PiedLeve)
         {
-            angle -= 0.35f * Smoothstep((t - GroundTime) / 0.5f);
+            angle -= 0.35f * Smoothstep((t - AuSol) / 0.5f);
         }
         else if (t < PiedPose)
         {
@@ -266,7 +266,7 @@ internal sealed partial class DancerControl : Control
     {
         float frequence = vif ? 21f : 18f;
         float balancement = vif ? 0.95f : 0.65f;
-        float sol = GroundY - Math.Abs((float)Math.Sin(t * frequence)) * (vif ? 2.4f : 1.6f);
+        float sol = Sol - Math.Abs((float)Math.Sin(t * frequence)) * (vif ? 2.4f : 1.6f);
         float pas = (float)Math.Sin(t * frequence) * balancement;
         PointF hanche = new(x, sol - 9f);
         PointF cou = new(x + sens * (vif ? 3.5f : 1.5f), sol - 18f);
@@ -307,7 +307,7 @@ internal sealed partial class DancerControl : Control
 
             float rayon = 1.5f + k * 3.5f;
             using var nuage = new SolidBrush(Color.FromArgb((int)(120f * (1f - k)), 150, 150, 160));
-            g.FillEllipse(nuage, x - 4f + i * 4 + k * 4f - rayon, GroundY - 1f - k * 3f - rayon, rayon * 2f, rayon * 2f);
+            g.FillEllipse(nuage, x - 4f + i * 4 + k * 4f - rayon, Sol - 1f - k * 3f - rayon, rayon * 2f, rayon * 2f);
         }
     }
 
@@ -320,15 +320,14 @@ internal sealed partial class DancerControl : Control
         };
         for (int i = 0; i < 3; i++)
         {
-            float y = GroundY - 8f - i * 5;
+            float y = Sol - 8f - i * 5;
             g.DrawLine(trait, x + 8f + i * 2, y, x + 18f + i * 4, y);
         }
     }
 
     private static Beat FindMove(Motion pas)
     {
-        var filtre = new MotionFilter { Motion = pas };
-        return Panoplie.First(filtre.Matches);
+        return Panoplie.First(b => b.Pas == pas);
     }
 
     private void ResetPhrase()
@@ -422,7 +421,7 @@ internal sealed partial class DancerControl : Control
 
         // The random source is seeded from the seed and the phrase count, so the same phrase
         // always makes the same choice.
-        choix.hasard = new Random(HashCode.Combine(graine, phrases));
+        choix.hasard = new Random(unchecked(graine * 397 ^ phrases));
         return candidats.OrderBy(choix.Cost).First().Pas;
     }
 
@@ -525,7 +524,7 @@ internal sealed partial class DancerControl : Control
         float portee = Math.Min(distance, membre.Length + longueurBas - 0.001f);
         membre.angle = MathF.Acos(Math.Clamp(
             (membre.Length * membre.Length + portee * portee - longueurBas * longueurBas) / (2f * membre.Length * portee), -1f, 1f));
-        membre.direction = MathF.Atan2(dy, dx);
+        membre.direction = (float)Math.Atan2(dy, dx);
         PointF plie = PointOnLimb(1f, ref membre);
         PointF inverse = PointOnLimb(-1f, ref membre);
         membre.milieu = new PointF((membre.Origin.X + cible.X) / 2f, (membre.Origin.Y + cible.Y) / 2f);
@@ -570,5 +569,23 @@ internal sealed partial class DancerControl : Control
             origine.Y - MathF.Cos(r) * longueur);
     }
 
-    private static float ArcCurve(float t) => MathF.Sin(3.1415927f * MathF.Pow(float.Clamp(t, 0f, 1f), 1.6f));
+    /// <summary>
+    /// Picks the next move: one of the wanted tempo other than the current move and close to it in
+    /// energy, the closest first, with a little seeded chance between close ones.
+    /// </summary>
+    private sealed class MoveChooser
+    {
+        public DancerControl Owner = null!;
+        public Beat actuel;
+        public Tempo voulu;
+        public Random hasard = null!;
+
+        public bool MatchesTempo(Beat b) => b.Style == voulu;
+
+        public bool IsCompatible(Beat b) => MatchesTempo(b) && b.Pas != actuel.Pas && Math.Abs(b.Energie - actuel.Energie) <= 3;
+
+        public double Cost(Beat b) => Math.Abs(b.Energie - actuel.Energie) + hasard.NextDouble() * 2;
+    }
+
+    private static float ArcCurve(float t) => MathF.Sin(3.1415927f * MathF.Pow(Math.Clamp(t, 0f, 1f), 1.6f));
 }

@@ -159,9 +159,15 @@ internal static partial class ClaudeRunner2
         string? raisonnement = ChooseEffortForBudget(demande.Reflexion, null) is { } effort ? NormalizeEffort(effort) : null;
         if (raisonnement is not null)
             arguments.AddRange([StringResources.bMj(), StringResources.bMm() + raisonnement]);
-        foreach (string image in images)
-            arguments.AddRange([StringResources.aEn(), image]);
         arguments.Add(StringResources.BaA());
+        // The attached images sit in the working folder; the request names them, as for Gemini.
+        if (images.Count > 0)
+        {
+            string pluriel = images.Count > 1 ? StringResources.GetString527() : "";
+            contenu = (contenu ?? StringResources.GetString138()) + StringResources.GetString274() + StringResources.GetString9468() + pluriel
+                + StringResources.GetString5236() + pluriel + StringResources.GetString9469()
+                + string.Join(StringResources.GetString366(), images.Select(Path.GetFileName)) + StringResources.GetString240() + StringResources.GetString9470();
+        }
 
         using var limite = CancellationTokenSource.CreateLinkedTokenSource(jeton);
         limite.CancelAfter(delai);
@@ -250,20 +256,17 @@ internal static partial class ClaudeRunner2
         await processus.WaitForExitAsync().ConfigureAwait(false);
     }
 
-    /// <summary>Les modèles que le compte Gemini propose, lus dans la sortie de l'agent ; null s'il ne répond pas.</summary>
-    internal static async Task<List<string>?> ListSessionFilesAsync(string chemin)
+    /// <summary>Les modèles que le compte Gemini propose, lus dans la sortie de l'agent ; vide s'il ne répond pas.</summary>
+    internal static async Task<List<string>> ListSessionFilesAsync(string chemin)
     {
         try
         {
             var (code, sortie, _, pasConnecte, expire) = await RunProcessAsync(chemin, TimeSpan.FromSeconds(30), "models").ConfigureAwait(false);
-            if (code != 0 || expire || pasConnecte)
-                return null;
-            List<string> modeles = ParseDistinctItems(sortie);
-            return modeles.Count > 0 ? modeles : null;
+            return code != 0 || expire || pasConnecte ? [] : ParseDistinctItems(sortie);
         }
         catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception or IOException)
         {
-            return null;
+            return [];
         }
     }
 }

@@ -144,13 +144,9 @@ internal static partial class CloudPaths
     private static bool SegmentMatches(string[] parts, string segment, int index) =>
         new SegmentComparer { segments = parts }.Matches(segment, index);
 
-    /// <summary>L'espace que nomme le préfixe d'une adresse : sa clé, ou à défaut son fournisseur.</summary>
-    private static bool MatchesKey(SpaceEntry espace, Match adresse)
-    {
-        string cle = adresse.Groups[1].Value;
-        return string.Equals(espace.MatchKey, cle, StringComparison.OrdinalIgnoreCase)
-            || (espace.MatchKey == StringResources.GetString138() && string.Equals(espace.Cloud, cle, StringComparison.OrdinalIgnoreCase));
-    }
+    /// <summary>L'espace que nomme le préfixe d'une adresse : sa clé, sans égard à la casse.</summary>
+    private static bool MatchesKey(SpaceEntry espace, Match adresse) =>
+        string.Equals(espace.MatchKey, adresse.Groups[1].Value, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Les noms qui remontent ou restent sur place dans un chemin.</summary>
     private static bool IsSpecialFolderName(string segment) => segment is "." or "..";

@@ -25,14 +25,20 @@ internal static partial class CloudPaths
     {
         if (args.Length < 2)
             return false;
+        // The tool speaks UTF-8 on both pipes, whatever the console's code page.
+        var utf8 = new UTF8Encoding(false);
         if (args[0] == StringResources.GetString2840())
         {
-            RunToolServer(args[1], Console.In, Console.Out);
+            using var entree = new StreamReader(Console.OpenStandardInput(), utf8);
+            using var sortie = new StreamWriter(Console.OpenStandardOutput(), utf8);
+            RunToolServer(args[1], entree, sortie);
             return true;
         }
         if (args[0] == StringResources.GetString2832().Trim())
         {
-            Environment.ExitCode = RunToolCheck(args[1], Console.In, Console.Error);
+            using var entree = new StreamReader(Console.OpenStandardInput(), utf8);
+            using var erreur = new StreamWriter(Console.OpenStandardError(), utf8);
+            Environment.ExitCode = RunToolCheck(args[1], entree, erreur);
             return true;
         }
         return false;

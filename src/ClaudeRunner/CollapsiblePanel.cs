@@ -293,6 +293,8 @@ internal sealed class CollapsiblePanel : Panel
     public Func<string>? TitreReplie { get; init; }
 
     public string Key { get; }
+    /// <summary>Le module dont le bloc montre la vue ; null pour les blocs du programme.</summary>
+    public string? Module { get; init; }
     public string DisplayName { get; }
     public Control Contenu { get; }
     public bool Remplit { get; }

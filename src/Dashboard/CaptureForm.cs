@@ -607,7 +607,7 @@ internal sealed class CaptureForm : System.Windows.Forms.Form
             string raison = reponse.StatusCode switch
             {
                 System.Net.HttpStatusCode.Forbidden => StringResources.GetString9885(),
-                System.Net.HttpStatusCode.TooManyRequests => StringResources.GetString9886(),
+                (System.Net.HttpStatusCode)429 => StringResources.GetString9886(),
                 System.Net.HttpStatusCode.RequestEntityTooLarge => StringResources.GetString9887(),
                 System.Net.HttpStatusCode.NotFound => StringResources.GetString9888(),
                 _ => $"{StringResources.GetString9889()}{(int)reponse.StatusCode}{StringResources.GetString1096()}",

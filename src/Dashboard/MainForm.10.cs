@@ -236,7 +236,7 @@ internal sealed partial class MainForm : Form
       bullesOnglets.SetToolTip(recherche, Translator.Translate(StringResources.asQ()));
 
       quotaMini.Click += actions.OnQuotaClick;
-      quotaMini.A(actions.GetLatestMesure, actions.GetConfig, null);
+      quotaMini.AttachPreview(actions.GetLatestMesure, actions.GetConfig, null);
 
       ongletCompte = CreateTab(GetStatusLabel(null), null, actions.OnRefreshClick, false, false);
       UpdateAccountTab();
@@ -253,7 +253,7 @@ internal sealed partial class MainForm : Form
 
       boutonMiseAJour.Click += actions.OnReloadClick;
 
-      basculeAffichage = new App.Planning.G(StringResources.asS(), StringResources.ass())
+      basculeAffichage = new ScreenToggle(StringResources.asS(), StringResources.ass())
       {
          Margin = new Padding(0, 0, 10, 4),
          Visible = config.Beta,

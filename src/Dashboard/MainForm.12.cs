@@ -178,7 +178,7 @@ internal sealed partial class MainForm : Form
         config = AppSettings.LoadSettings();
         List<(string, Func<Task>)> outils =
         [
-            (Texts.GetString4299(), AutoRefreshAsync),
+            (Texts.GetString4299(), RefreshUsageAsync),
             (Texts.GetString4300(), actions.RefreshAll),
         ];
         if (ModuleRegistry.IsModuleAllowed(Texts.GetString4544()))
@@ -216,7 +216,7 @@ internal sealed partial class MainForm : Form
         if (choix == null)
         {
             if (dialogue.MiseAJourDemandee)
-                RunStartupAsync(false);
+                _ = CheckForUpdateAsync(false);
             string? deplacement = dialogue.DeplacementDemande;
             if (deplacement != null)
             {

@@ -384,7 +384,7 @@ internal sealed partial class MainForm : Form
         // Update checks rerun on activation only after a first check has happened and at least ten
         // minutes have passed.
         if (miseAJourVerifieeLe != DateTimeOffset.MinValue && DateTimeOffset.Now - miseAJourVerifieeLe > TimeSpan.FromMinutes(10))
-            _ = RunStartupAsync(true);
+            _ = CheckForUpdateAsync(true);
     }
 
     private void ShowSettingsDialog(IWin32Window? proprietaire = null)
@@ -500,7 +500,7 @@ internal sealed partial class MainForm : Form
 
     private Control? FindBlockByName(string key)
     {
-        return GetVisibleControlOrNull(blocsGlobaux.FirstOrDefault((CollapsiblePanel bloc) => bloc.Cle == key));
+        return GetVisibleControlOrNull(blocsGlobaux.FirstOrDefault((CollapsiblePanel bloc) => bloc.Key == key));
     }
 
     // ----- Tours guidés -----

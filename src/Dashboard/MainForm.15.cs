@@ -212,7 +212,7 @@ internal sealed partial class MainForm : Form
             FlowLayoutPanel flowLayoutPanel = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0, 0, 0, 6) };
             flowLayoutPanel.Controls.AddRange(new Control[2] { v, v2 });
             CollapsiblePanel? blocQuota = null;
-            blocQuota = new CollapsiblePanel(cle, StringResources.aPQ(), flowLayoutPanel, silencieux: false, 0.0, s, titreFixe: true)
+            blocQuota = new CollapsiblePanel(cle, StringResources.aPQ(), flowLayoutPanel, remplit: false, 0.0, s, aCoteReplie: true)
             {
                 TitreReplie = () => StringResources.aPx() + StringResources.aVt(),
                 LargeurAuContenu = true,
@@ -238,28 +238,28 @@ internal sealed partial class MainForm : Form
                 projetsVues.Remove((vueProjets, s2));
             };
             exécuterAprèsAjout = RefreshStatus;
-            blocCree = new CollapsiblePanel(cle, StringResources.arC(), vueProjets, silencieux: true, 1.0, s2, false);
+            blocCree = new CollapsiblePanel(cle, StringResources.arC(), vueProjets, remplit: true, 1.0, s2, false);
         }
         else if (cleBase == StringResources.MK())
         {
             var historique = CreateHistoryPanel();
             nettoyer = ((PanelBase)historique).a;
             exécuterAprèsAjout = ((PanelBase)historique).a;
-            blocCree = new CollapsiblePanel(cle, StringResources.arc(), historique, silencieux: true, 0.42, null, false);
+            blocCree = new CollapsiblePanel(cle, StringResources.arc(), historique, remplit: true, 0.42, null, false);
         }
         else if (cleBase == StringResources.Jp())
         {
             ChatView vueChat = new ChatView();
             ApplyPreset(vueChat);
-            blocCree = new CollapsiblePanel(cle, StringResources.aqJ(), vueChat, silencieux: true, 1.0, null, false);
+            blocCree = new CollapsiblePanel(cle, StringResources.aqJ(), vueChat, remplit: true, 1.0, null, false);
         }
         else if (cleBase == StringResources.aqp())
         {
-            blocCree = new CollapsiblePanel(cle, StringResources.arE(), BuildSheetPanel(), silencieux: true, 1.0, null, false);
+            blocCree = new CollapsiblePanel(cle, StringResources.arE(), BuildSheetPanel(), remplit: true, 1.0, null, false);
         }
         else if (cleBase == StringResources.aqQ())
         {
-            blocCree = new CollapsiblePanel(cle, StringResources.are(), new ActivityPanel(() => GetProjects()), silencieux: true, 0.5, null, false);
+            blocCree = new CollapsiblePanel(cle, StringResources.are(), new ActivityPanel(() => GetProjects()), remplit: true, 0.5, null, false);
         }
         else if (cleBase == StringResources.aqi())
         {
@@ -267,7 +267,7 @@ internal sealed partial class MainForm : Form
             {
                 CategoriesCachees = bulles.CategoriesCachees
             };
-            copieOuvertures.TriDemande += LindauDacc;
+            copieOuvertures.TriDemande += projet => _ = ActualiserBullesAsync(projet);
             copieOuvertures.PrecisionDemandee += (document, confiance) => _ = ProcessIdeaAsync(document, confiance);
             copieOuvertures.ConsigneChoisie += SendToProjectPage;
             copieOuvertures.EtudeDemandee += (document, sens) => _ = HandleSubjectAsync(document, sens);
@@ -278,7 +278,7 @@ internal sealed partial class MainForm : Form
             copieMinuterieOuvertures.Start();
             nettoyer = copieMinuterieOuvertures.Dispose;
             exécuterAprèsAjout = ((PanelBase)copieOuvertures).a;
-            blocCree = new CollapsiblePanel(cle, StringResources.arD(), copieOuvertures, silencieux: true, 0.58, null, false);
+            blocCree = new CollapsiblePanel(cle, StringResources.arD(), copieOuvertures, remplit: true, 0.58, null, false);
         }
         else if (cleBase == StringResources.aqP())
         {
@@ -331,7 +331,7 @@ internal sealed partial class MainForm : Form
             paneauChat.Controls.Add(epingles, 0, 0);
             paneauChat.Controls.Add(saisie.Pieces, 0, 1);
             paneauChat.Controls.Add(commandes, 0, 2);
-            blocCree = new CollapsiblePanel(cle, StringResources.ard(), paneauChat, silencieux: false, 0.0, null, false)
+            blocCree = new CollapsiblePanel(cle, StringResources.ard(), paneauChat, remplit: false, 0.0, null, false)
             {
                 HauteurReglable = true,
             };

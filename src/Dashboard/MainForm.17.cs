@@ -193,7 +193,7 @@ internal sealed partial class MainForm : Form
   /// <summary>Prépare l'écran simplifié, sa surface et son bureau, puis l'affiche si la configuration le demande.</summary>
   private void InitSimpleScreen()
   {
-    ecranSimple = new SimpleScreen(projets, orchestrateur, FindProjectAsync, GetQuotaMiniState, GetCurrentProjectKey, GetLastMeasure, GetConfigForDisplay)
+    ecranSimple = new SimpleScreen(projets, orchestrateur, CreateProjectFromIdeaAsync, GetQuotaMiniState, GetCurrentProjectKey, GetLastMeasure, GetConfigForDisplay)
     {
       Visible = false,
       SigneCompte = GetCurrentProjectStyle,
@@ -282,7 +282,7 @@ internal sealed partial class MainForm : Form
     });
     // RunShutdownAsync only runs for a plain switch. Switches that have a continuation skip it.
     if (ensuite == null)
-      RunShutdownAsync(simple);
+      _ = ShowVisitAsync(simple);
   }
 
   /// <summary>Affiche ou masque l'écran simplifié et, si <paramref name="persister"/>, enregistre le mode choisi dans la configuration.</summary>

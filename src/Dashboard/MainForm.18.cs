@@ -259,7 +259,7 @@ namespace Dashboard
 
         private void OnBackgroundRequested(object sender, EventArgs e)
         {
-            this.RunBackgroundAsync();
+            _ = this.CheckConnectionsAsync();
         }
 
         private void DisposeConnectionWatch(object sender, EventArgs e)

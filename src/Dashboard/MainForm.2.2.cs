@@ -202,16 +202,16 @@ internal sealed partial class MainForm
         ContextMenuStrip menu = new();
         if (fenetres.ContainsKey(bloc))
         {
-            menu.Items.Add(StringResources.CloseFloatingWindow(), null, (_, _) => PinChat(bloc.Cle));
+            menu.Items.Add(StringResources.CloseFloatingWindow(), null, (_, _) => PinChat(bloc.Key));
         }
         else
         {
-            menu.Items.Add(StringResources.MoveToFloatingWindow(), null, (_, _) => OpenChatDetached(bloc.Cle));
+            menu.Items.Add(StringResources.MoveToFloatingWindow(), null, (_, _) => OpenChatDetached(bloc.Key));
         }
 
         if (bloc.Projet == null)
         {
-            menu.Items.Add(StringResources.LeaveProjects(), null, (_, _) => OpenChatAtDefaultBounds(bloc.Cle));
+            menu.Items.Add(StringResources.LeaveProjects(), null, (_, _) => OpenChatAtDefaultBounds(bloc.Key));
         }
 
         ToolStripMenuItem deplacer = new(StringResources.MoveTo());
@@ -256,7 +256,7 @@ internal sealed partial class MainForm
             menu.Items.Add(deplacer);
         }
 
-        if (bloc.Cle == StringResources.HomeKey() && ModuleRegistry.IsModuleAllowed(StringResources.CopyMessageFeature()) && messages.Count > 0)
+        if (bloc.Key == StringResources.HomeKey() && ModuleRegistry.IsModuleAllowed(StringResources.CopyMessageFeature()) && messages.Count > 0)
         {
             menu.Items.Add(StringResources.CopyTruncatedMessage(), null, (_, _) => CopyToClipboard(messages[0]));
         }
@@ -275,7 +275,7 @@ internal sealed partial class MainForm
             }
         }
 
-        if (IsSpecialKey(StripInstanceSuffix(bloc.Cle)) && !IsModuleHidden(bloc.Cle))
+        if (IsSpecialKey(StripInstanceSuffix(bloc.Key)) && !IsModuleHidden(bloc.Key))
         {
             menu.Items.Add(StringResources.ConfigureModule(), null, (_, _) => OpenModulesDrawer());
         }

@@ -406,7 +406,7 @@ internal sealed partial class MainForm : Form
             ModuleManifest module = ModuleStore.FindModule(StripInstanceSuffix(bloc.Key));
             if (module != null)
             {
-                RefreshModuleAsync(module);
+                _ = VerifyModuleAsync(module);
             }
         }
         // Usage time is keyed by the key without instance suffix, so all instances of one module

@@ -116,7 +116,7 @@ sealed partial class MainForm : Form
 
 		internal Task LoadProjectsAsync()
 		{
-			return Owner.RunPromptAsync(Owner.projets, StringResources.GetString9740(), false);
+			return Owner.ShowToolsAsync(Owner.projets, false, StringResources.GetString9740());
 		}
 
 		internal Task ShowAboutDialog()

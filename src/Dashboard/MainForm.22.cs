@@ -55,7 +55,7 @@ namespace Dashboard
                 // second Enter during processing finds an empty box and returns early.
                 saisie.Clear();
                 saisie.Pieces.A();
-                await Owner.Owner.Owner.ProcessQueueAsync();
+                await Owner.Owner.Owner.SubmitChatAsync();
             }
         }
 

@@ -118,7 +118,7 @@ internal sealed partial class MainForm : Form {
 
             // Stops here when pending work is not cleared, before any version data is saved or the
             // tour is shown.
-            if (!await CheckPendingWorkAsync()) return;
+            if (!await WaitForBlockingWindowsAsync()) return;
 
             Version? version = UpdateService.Actuelle;
 
@@ -163,7 +163,7 @@ internal sealed partial class MainForm : Form {
 
         try {
 
-            await RunPromptAsync(projets, StringResources.bQm(), true);
+            await ShowToolsAsync(projets, true, StringResources.bQm());
 
             await RunAsyncOperation();
 

@@ -106,7 +106,7 @@ internal sealed partial class MainForm : Form
         {
             // The tour is abandoned when the pending-work check fails. The `finally` block still
             // clears the flag.
-            if (!await CheckPendingWorkAsync()) return;
+            if (!await WaitForBlockingWindowsAsync()) return;
 
             ShowAndActivate();
             NavigateToPage(pageWorkspace);
@@ -144,7 +144,7 @@ internal sealed partial class MainForm : Form
         {
             // Visibility is checked again because the simple screen may have been hidden during
             // the await.
-            if (!await CheckPendingWorkAsync() || ecranSimple is not { Visible: true }) return;
+            if (!await WaitForBlockingWindowsAsync() || ecranSimple is not { Visible: true }) return;
 
             ShowAndActivate();
             await Task.Delay(150);

@@ -135,11 +135,11 @@ internal sealed partial class MainForm
         List<FenetreModule> modules = [];
         // Visible blocs keep their current order. Hidden ones (with index −1) sort last, and
         // project blocs come before the others when ranks are equal.
-        List<string> ordre = blocsGlobaux.Where(b => b.Visible).Select(b => b.Cle).ToList();
+        List<string> ordre = blocsGlobaux.Where(b => b.Visible).Select(b => b.Key).ToList();
         IOrderedEnumerable<CollapsiblePanel> tries = blocsGlobaux
             .OrderBy(b =>
             {
-                int rang = ordre.IndexOf(b.Cle);
+                int rang = ordre.IndexOf(b.Key);
                 return rang < 0 ? int.MaxValue : rang;
             })
             .ThenBy(b => b.Projet != null ? 0 : 1);
@@ -168,14 +168,14 @@ internal sealed partial class MainForm
                 lieu = null;
             }
 
-            string cle = StripInstanceSuffix(bloc.Cle);
+            string cle = StripInstanceSuffix(bloc.Key);
             bool copie = HasInstanceSuffix(bloc);
             ModuleManifest? perso = cle.StartsWith(StringResources.PersonalPrefix(), StringComparison.OrdinalIgnoreCase) ? ModuleStore.FindModule(cle) : null;
             string origine = bloc.Projet != null ? StringResources.GetString276() : cle.StartsWith(StringResources.PersonalPrefix(), StringComparison.OrdinalIgnoreCase) ? StringResources.PersonalLabel() : StringResources.BuiltInLabel();
             DateTimeOffset? creeLe = utilises.TryGetValue(cle, out DateTimeOffset memoire) ? memoire : perso?.CreeLe;
             // Instance copies get the silent description and no manifest, so they cannot be edited
             // as personal modules.
-            modules.Add(new FenetreModule(bloc.Cle, BuildBlocTitle(bloc), copie ? StringResources.SilentDescription() : GetBlocTitle(bloc, perso), NormalizeSection(bloc.Cle), portee, lieu, copie ? null : perso, IsSpecialKey(cle), copie, origine, creeLe));
+            modules.Add(new FenetreModule(bloc.Key, BuildBlocTitle(bloc), copie ? StringResources.SilentDescription() : GetBlocTitle(bloc, perso), NormalizeSection(bloc.Key), portee, lieu, copie ? null : perso, IsSpecialKey(cle), copie, origine, creeLe));
         }
 
         return modules;
@@ -183,7 +183,7 @@ internal sealed partial class MainForm
 
     private static string GetBlocTitle(CollapsiblePanel bloc, ModuleManifest? perso)
     {
-        string cle = StripInstanceSuffix(bloc.Cle);
+        string cle = StripInstanceSuffix(bloc.Key);
         if (cle == StringResources.GetString329())
         {
             return StringResources.ModuleDescription1();
@@ -216,7 +216,7 @@ internal sealed partial class MainForm
             return perso.Description;
         }
 
-        string? section = NormalizeSection(bloc.Cle);
+        string? section = NormalizeSection(bloc.Key);
         if (section == null)
         {
             return StringResources.GetString138();

@@ -36,7 +36,7 @@ internal sealed partial class MainForm
             ShowComparatifBandeau(rapport);
         }
 
-        Resize += OnBandeauResize;
+        Resize += OnComparatifBandeauLayout;
     }
 
     private void ShowComparatifBandeau(AiBenchmarkSync.BenchmarkReport rapport)

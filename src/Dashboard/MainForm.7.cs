@@ -25,14 +25,14 @@ internal sealed partial class MainForm : Form
 	private void BindControlEvents()
 	{
 		bullesOnglets.SetToolTip(boutonConnexion, Translator.Translate(StringResources.aRY()));
-		boutonConnexion.Click += c;
+		boutonConnexion.Click += OnSettingsClick;
 		WriteGate.Change += ScheduleProjectRefresh;
 		// Polls the connection state every 4000 ms, so the button can lag a real change by up to
 		// four seconds.
 		veilleConnexions.Interval = 4000;
-		veilleConnexions.Tick += D;
+		veilleConnexions.Tick += async (_, _) => await CheckConnectionsAsync();
 		veilleConnexions.Start();
-		base.Disposed += d;
+		base.Disposed += DisposeConnectionWatch;
 	}
 	private void RefreshConnectionButton()
 	{

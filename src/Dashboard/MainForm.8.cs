@@ -136,7 +136,7 @@ internal sealed partial class MainForm : Form
         {
             // Read and archive-format failures are shown to the user and end the attempt before
             // any question is asked.
-            version = UpdateService.ExtractUpdate(dialogue.FileName);
+            version = UpdateService.PrepareInstaller(dialogue.FileName);
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
         {
@@ -259,7 +259,7 @@ internal sealed partial class MainForm : Form
     {
         ProjectForm? existante = fenetresCommunaute.FirstOrDefault(f => f.ConcerneProjet(projet));
         if (existante is not null) { existante.Activate(); return; }
-        ProjectForm fenetre = new(projet, StartMonitoringAsync, SendFeedbackItem, SendFeedbackItems, RefreshProject, p => veillesEnCours.GetValueOrDefault(p), () => ResolveConfig(projet));
+        ProjectForm fenetre = new(projet, VerifyProjectAsync, SendFeedbackItem, SendFeedbackItems, RefreshProject, p => veillesEnCours.GetValueOrDefault(p), () => ResolveConfig(projet));
         // Removal on close lets the next request create a fresh window.
         fenetre.FormClosed += (_, _) => fenetresCommunaute.Remove(fenetre);
         fenetresCommunaute.Add(fenetre);
@@ -485,7 +485,7 @@ internal sealed partial class MainForm : Form
         {
             if (FindLimitWindow() is null)
             {
-                PingAsync();
+                _ = RefreshUsageAsync();
             }
         }
         orchestrateur.DispatchReadyTasks();
@@ -518,7 +518,7 @@ internal sealed partial class MainForm : Form
         // pause.
         if (raison == StringResources.ado())
         {
-            _ = HandleReconnectAsync();
+            _ = RefreshAccountAsync();
         }
     }
 }

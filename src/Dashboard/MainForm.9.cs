@@ -27,7 +27,7 @@ internal sealed partial class MainForm : Form
         using (var dialogue = new AiProvidersForm(OnProvidersChanged, project, orchestrateur.RefreshAll))
         {
             dialogue.ShowDialog(this);
-            RunBackgroundAsync();
+            _ = CheckConnectionsAsync();
             WriteGate.RaiseChanged();
             if (dialogue.ProjetModifie && project != null)
             {
@@ -68,7 +68,7 @@ internal sealed partial class MainForm : Form
             // The quota page reconnect is started only when Claude lacks access and either no
             // provider is set or some project depends on Claude.
             if (ShouldOpenQuotaPage())
-                HandleReconnectAsync();
+                _ = RefreshAccountAsync();
             UpdateQuotaDisplay();
             RefreshStatus();
             orchestrateur.DispatchReadyTasks();

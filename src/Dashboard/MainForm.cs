@@ -113,9 +113,9 @@ internal sealed partial class MainForm : Form
     private const int MaxAnnulations = 40;
     private string? avantAction;
     private System.Windows.Forms.Timer? retourMemos;
-    private App.Planning.F? ecranSimple;
+    private SimpleScreen? ecranSimple;
     private WindowSlot? surfaceSimple;
-    private App.Planning.G? basculeAffichage;
+    private ScreenToggle? basculeAffichage;
     private Control? boutonRecherche;
     private Animation.SearchForm? fenetreArbres;
 

@@ -58,7 +58,7 @@ internal abstract class PanelBase : Panel
     private Point? debutSelection;
     private Rectangle selection;
 
-    private sealed record Zone(Rectangle Rect, Action? Action, string? Aide, string? Menu);
+    private sealed record Zone(Rectangle Rect, Action? Action, string? Aide, Action? Droit);
 
     protected PanelBase()
     {
@@ -249,7 +249,7 @@ internal abstract class PanelBase : Panel
             g.FillPath(pinceau, chemin);
         }, position?.Rang);
 
-    private void Remplir(Rectangle zone, Color couleur, int rayon, int? position) =>
+    protected void Remplir(Rectangle zone, Color couleur, int rayon, int? position) =>
         Ajouter(g =>
         {
             using var pinceau = new SolidBrush(couleur);
@@ -331,7 +331,7 @@ internal abstract class PanelBase : Panel
     // ---- puces et liens ----
 
     /// <summary>Une puce de texte à (x, y) ; rend sa largeur. Avec <paramref name="pleine"/> le fond est la couleur même.</summary>
-    protected int A(string texte, Color couleur, int x, int y, bool pleine, Color? fond)
+    protected int A(string texte, Color couleur, int x, int y, bool pleine, Color? fond = null)
     {
         texte = Translator.Translate(texte);
         int largeur = A(texte, Fonts.PetiteGras) + 16;
@@ -393,9 +393,23 @@ internal abstract class PanelBase : Panel
     /// <summary>Une zone cliquable.</summary>
     protected void A(Rectangle zone, Action action) => A(zone, action, null, null);
 
-    /// <summary>Une zone cliquable avec sa bulle d'aide et, au clic droit, un menu d'une entrée.</summary>
-    protected void A(Rectangle zone, Action? action, string? aide, string? menu) =>
-        zones.Add(new Zone(zone, action, aide is null ? null : Translator.Translate(aide), menu is null ? null : Translator.Translate(menu)));
+    /// <summary>Une zone cliquable avec sa bulle d'aide.</summary>
+    protected void A(Rectangle zone, Action? action, string? aide) => A(zone, action, aide, null);
+
+    /// <summary>Une zone cliquable avec sa bulle d'aide et ce que fait un clic droit.</summary>
+    protected void A(Rectangle zone, Action? action, string? aide, Action? clicDroit) =>
+        zones.Add(new Zone(zone, action, aide is null ? null : Translator.Translate(aide), clicDroit));
+
+    /// <summary>Un menu d'une entrée ouvert par un clic droit sur la zone.</summary>
+    private void Menu(Rectangle zone, string entree, Action action) =>
+        A(zone, null, null, () =>
+        {
+            var menu = new ContextMenuStrip();
+            menu.Items.Add(Translator.Translate(entree), null, delegate { action(); });
+            menu.Closed += delegate { BeginInvoke(new Action(menu.Dispose)); };
+            var ou = PointToClient(Cursor.Position);
+            if (!PopupHelpers.TryShowContextMenu(menu, Cursor.Position, true)) menu.Show(this, ou);
+        });
 
     /// <summary>Une carte qu'on peut glisser par sa clé (voir <see cref="OnWindowDrag"/>).</summary>
     protected void A(Rectangle zone, string cle) => glissables.Add((zone, cle));
@@ -408,9 +422,11 @@ internal abstract class PanelBase : Panel
 
     private Point Contenu(Point client) => new(client.X - AutoScrollPosition.X, client.Y - AutoScrollPosition.Y);
 
-    private Zone? ZoneA(Point client)
+    private Zone? ZoneA(Point client, bool droit = false)
     {
         var p = Contenu(client);
+        for (int i = zones.Count - 1; i >= 0; i--)
+            if (zones[i].Rect.Contains(p) && (droit ? zones[i].Droit : zones[i].Action) is not null) return zones[i];
         for (int i = zones.Count - 1; i >= 0; i--)
             if (zones[i].Rect.Contains(p)) return zones[i];
         return null;
@@ -421,12 +437,9 @@ internal abstract class PanelBase : Panel
         base.OnMouseDown(e);
         var p = Contenu(e.Location);
         selection = Rectangle.Empty;
-        if (e.Button == MouseButtons.Right && ZoneA(e.Location) is { Menu: { } entree, Action: { } faire })
+        if (e.Button == MouseButtons.Right && ZoneA(e.Location, true) is { Droit: { } clicDroit })
         {
-            var menu = new ContextMenuStrip();
-            menu.Items.Add(entree, null, delegate { faire(); });
-            menu.Closed += delegate { BeginInvoke(new Action(menu.Dispose)); };
-            if (!PopupHelpers.TryShowContextMenu(menu, PointToScreen(e.Location), true)) menu.Show(this, e.Location);
+            clicDroit();
             return;
         }
         if (e.Button != MouseButtons.Left) return;
@@ -593,7 +606,10 @@ internal abstract class PanelBase : Panel
     /// Coupe un texte en lignes qui tiennent dans la largeur, aux espaces quand c'est possible.
     /// Chaque ligne garde ses espaces de fin, de sorte que leur suite redonne le texte.
     /// </summary>
-    public static List<(string Ligne, int Largeur)> WrapLines(string texte, Font police, int largeur)
+    public static List<(string Ligne, int Largeur)> WrapLines(string texte, Font police, int largeur) => A(texte, police, largeur);
+
+    /// <inheritdoc cref="WrapLines"/>
+    public static List<(string Ligne, int Largeur)> A(string texte, Font police, int largeur)
     {
         var lignes = new List<(string, int)>();
         int debut = 0;
@@ -647,12 +663,12 @@ internal abstract class PanelBase : Panel
     protected void Cadre(Rectangle zone, Color couleur, float epaisseur, int rayon) => A(zone, couleur, epaisseur, rayon);
     protected void TracerLigne(int x, int y, int largeur, Color couleur) => A(x, y, largeur, couleur);
 
-    protected void ZoneClic(Rectangle zone, Action action, string? aide = null, string? menu = null) => A(zone, action, aide, menu);
+    protected void ZoneClic(Rectangle zone, Action action, string? aide = null, Action? clicDroit = null) => A(zone, action, aide, clicDroit);
     protected void AddClickZone(Rectangle zone, Action action) => A(zone, action, null, null);
     protected void ZoneCliquable(Rectangle zone, Action action) => A(zone, action, null, null);
-    protected void Cliquable(Rectangle zone, Action action, string? aide = null, string? menu = null) => A(zone, action, aide, menu);
+    protected void Cliquable(Rectangle zone, Action action, string? aide = null, Action? clicDroit = null) => A(zone, action, aide, clicDroit);
     protected void Infobulle(Rectangle zone, string aide, Action? action) => A(zone, action, aide, null);
-    protected void ZoneMenu(Rectangle zone, string menu, Action action) => A(zone, action, null, menu);
+    protected void ZoneMenu(Rectangle zone, string entree, Action action) => Menu(zone, entree, action);
 
     protected int Hyperlien(string texte, int droite, int y, Action action, Color? couleur) => A(texte, droite, y, action, couleur);
     protected int DrawLink(string texte, int droite, int y, Action action, Color? couleur) => A(texte, droite, y, action, couleur);
@@ -680,4 +696,31 @@ internal abstract class PanelBase : Panel
     protected void RebuildContent() => b();
     protected void DefilerVers(int y) => a(y);
     protected void ScrollToBottom() => a(int.MaxValue);
+
+    /// <summary>Repose le contenu tout de suite (pour la fenêtre qui montre le panneau).</summary>
+    public void RefreshContent() => a();
+
+    // ---- recherche ----
+
+    /// <summary>
+    /// Le texte en minuscules et sans accents, caractère pour caractère : il garde sa longueur, de
+    /// sorte qu'une position trouvée dedans vaut dans le texte d'origine.
+    /// </summary>
+    public static string Sans(string texte)
+    {
+        var sortie = new char[texte.Length];
+        for (int i = 0; i < texte.Length; i++)
+        {
+            string decompose = texte[i].ToString().Normalize(System.Text.NormalizationForm.FormD);
+            sortie[i] = char.ToLowerInvariant(decompose.Length > 0 ? decompose[0] : texte[i]);
+        }
+        return new string(sortie);
+    }
+
+    /// <summary>Forme de comparaison d'une saisie de filtre : sans espaces autour, minuscules, sans accents.</summary>
+    public static string F(string? texte) => Sans((texte ?? "").Trim());
+
+    /// <summary>Le temps qui reste au départ animé de la tâche racine <paramref name="id"/>, s'il y en a un.</summary>
+    public static TimeSpan? G(string id) =>
+        App.Drawing.SceneRenderer2.GetRemainingSoloTime(id) is double secondes ? TimeSpan.FromSeconds(Math.Max(0, secondes)) : null;
 }

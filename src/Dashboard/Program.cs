@@ -42,7 +42,7 @@ sealed partial class MainForm : Form
                 // taken from the same ordering the listing action returns; an index out of range
                 // throws.
                 var projet = ouverts[arguments[0].GetInt32()];
-                var tache = orchestrateur.CreateTask(projet, arguments[1].GetString()!, MaitreState.EnAttente);
+                var tache = orchestrateur.CreateTask(projet, arguments[1].GetString()!, JobState.EnAttente);
                 LogEvent(StringResources.GetString9814() + module.Name + StringResources.GetString9815() + projet.Nom + StringResources.GetString9816() + tache.Titre + StringResources.GetString294());
                 return new { created = tache.Titre };
             case var case3 when case3 == StringResources.GetString9813():
@@ -174,14 +174,14 @@ sealed partial class MainForm : Form
         config = AppSettings.LoadSettings(); ModuleRegistry.ApplyConfig(config);
         PageLoader.DownloadDocsAsync(config, StringResources.GetString9836());
         if (config.SkillsAuto) SkillManager.UpdateCatalogAsync(default);
-        RunStartupChecksAsync();
+        _ = CheckProvidersAbsentAsync();
         ShowAlerts(etat.CheckThresholds(config.SeuilsAlerte));
         if (etat.Actif && ShouldRefreshUsage())
         {
             // Whether to log the five-hour window is decided before the ping, since the ping may
             // change the state this check reads.
             var compterLesCinqHeures = ShouldPingActivation();
-            await PingAsync();
+            await RefreshUsageAsync();
             if (compterLesCinqHeures)
             {
                 var cinqHeures = etat.Derniere?.CinqHeures;
@@ -189,12 +189,12 @@ sealed partial class MainForm : Form
             }
         }
         // Account data older than five minutes triggers a reconnect.
-        if (DateTimeOffset.Now - compteLuLe > TimeSpan.FromMinutes(5)) await HandleReconnectAsync();
+        if (DateTimeOffset.Now - compteLuLe > TimeSpan.FromMinutes(5)) await RefreshAccountAsync();
         ApplyPauseExpiry(); RefreshUsageDisplay();
         foreach (var e in QuotaService.Barre.Append(ModelRouter.ProviderOf(config)))
             QuotaService.RefreshQuota(config, e, false);
         // Update checks run at most every fifteen minutes.
-        if (DateTimeOffset.Now - miseAJourVerifieeLe > TimeSpan.FromMinutes(15)) RunStartupAsync(true);
+        if (DateTimeOffset.Now - miseAJourVerifieeLe > TimeSpan.FromMinutes(15)) _ = CheckForUpdateAsync(true);
         orchestrateur.DispatchReadyTasks();
         ScheduleReset(); ProcessCommunityItems(); SaveHistoryAsync(); WaitForBackgroundTasks(); UpdateQuotaDisplay();
         RefreshStatus();
@@ -206,7 +206,7 @@ sealed partial class MainForm : Form
         var intervalle = TimeSpan.FromHours(config.NexusIntervalleHeures);
         foreach (var projet in ouverts.Where(p => p.Nexus && p.ControlesActifs).ToList())
             if (!projet.NexusVerifieLe.HasValue || DateTimeOffset.Now - projet.NexusVerifieLe.Value >= intervalle)
-                await StartMonitoringAsync(projet);
+                await VerifyProjectAsync(projet);
     }
 
     private async Task ActualiserBullesAsync(Project projet)

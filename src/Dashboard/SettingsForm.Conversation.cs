@@ -294,7 +294,7 @@ internal sealed partial class SettingsForm : Form
                 // generic text.
                 if (ex is InvalidOperationException)
                     texte = Translator.Translate(StringResources.CHv() + ex.Message);
-                else if (ex is HttpRequestException { StatusCode: HttpStatusCode.Forbidden or HttpStatusCode.TooManyRequests })
+                else if (ex is HttpRequestException { StatusCode: HttpStatusCode.Forbidden or (HttpStatusCode)429 })
                     texte = Translator.Translate(StringResources.CHW());
                 else
                     texte = Translator.Translate(StringResources.CHw());

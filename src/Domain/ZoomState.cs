@@ -54,7 +54,7 @@ internal static class ZoomState
             try
             {
                 global::App.Drawing.AppSettings.SaveOverrides(new System.Collections.Generic.Dictionary<string, string>
-                    { [""] = Pourcentage.ToString() });
+                    { [global::Resources.StringResources.GetString1442()] = Pourcentage.ToString() });
             }
             // Fonctionnalité non essentielle : ne jamais casser l'interface.
             catch (System.Exception r) when (r is System.IO.IOException or System.UnauthorizedAccessException)

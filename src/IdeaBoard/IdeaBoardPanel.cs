@@ -161,7 +161,9 @@ internal sealed class IdeaBoardPanel : PanelBase
     }
 
     /// <summary>Clé d'état : message, catégories, choix retenus, ce qui s'exécute et le contenu des projets.</summary>
-    protected override string GetStateKey()
+    protected override string A() => GetStateKey();
+
+    private string GetStateKey()
     {
         // The context flags are refreshed here, so a change in context alters the key and the
         // visibility together.
@@ -242,6 +244,9 @@ internal sealed class IdeaBoardPanel : PanelBase
         return zonesIdees.Where(z => z.Rect.IntersectsWith(vue)).Select(z => (z.Projet, z.Sujet, z.Idee)).Distinct().ToList();
     }
 
+    /// <summary>Les entrées visibles, que l'hôte envoie d'elles-mêmes quand on s'attarde sur la zone des idées.</summary>
+    public List<(Project Projet, Topic? Sujet, Idea? Idee)> PendingIdeas() => GetVisibleEntries();
+
     /// <summary>Efface le message et ramène la vue sur le projet choisi.</summary>
     public void ResetSelection()
     {
@@ -251,6 +256,18 @@ internal sealed class IdeaBoardPanel : PanelBase
         a();
     }
 
+    /// <summary>Un sujet vient d'être soumis : la vue revient au projet choisi, sans l'ancien message.</summary>
+    public void MarkBusy() => ResetSelection();
+
+    /// <summary>Repose le panneau (catégories masquées changées, idées générées, relecture de la copie).</summary>
+    public void Rebuild() => RefreshContent();
+
+    /// <inheritdoc cref="Rebuild"/>
+    public void RefreshPanel() => RefreshContent();
+
+    /// <inheritdoc cref="Rebuild"/>
+    public void LireMaintenant() => RefreshContent();
+
     #endregion
 
     #region Dessin
@@ -258,7 +275,9 @@ internal sealed class IdeaBoardPanel : PanelBase
     /// <summary>Cible du prochain défilement : 2 vise le projet choisi, 3 l'idée retenue, -1 rien.</summary>
     int defilerVers = -1;
 
-    protected override int ArrangeContent(int largeur)
+    protected override int A(int largeur) => ArrangeContent(largeur);
+
+    private int ArrangeContent(int largeur)
     {
         // 10 px margin on each side.
         var Large = largeur - 20;

@@ -342,7 +342,7 @@ internal sealed partial class GeneratorForm : System.Windows.Forms.Form
         // than later.
         using (dessin)
         {
-            demande.Pieces.Add([() => AttachmentHelper.SaveCapture(dessin, "référence collée")]);
+            demande.Pieces.AddPaths([() => AttachmentHelper.SaveCapture(dessin, "référence collée")]);
         }
         demande.Focus();
     }
@@ -353,7 +353,7 @@ internal sealed partial class GeneratorForm : System.Windows.Forms.Form
         // The request typed by the user is never overwritten; the saved request is put back only
         // into an empty box.
         if (demande.Text == "") demande.Text = consigne;
-        if (fichiers.Count > 0) demande.Pieces.Add(fichiers.Select<string, Func<string>>(f => () => f));
+        if (fichiers.Count > 0) demande.Pieces.AddPaths(fichiers.Select<string, Func<string>>(f => () => f));
         var abandonnee = creation;
         // The workspace folder is deleted only when it has no session and no deliverables, so a
         // generation that produced nothing leaves no empty folder behind. A folder that cannot be
@@ -451,7 +451,7 @@ internal sealed partial class GeneratorForm : System.Windows.Forms.Form
         if (chemins.Count == 0 || cible.IsDisposed) return;
         // Each checked file is prepared with a 25 MiB (26,214,400 bytes) limit only when the
         // target box takes it, since the attachment is added as a deferred function.
-        cible.Pieces.Add(chemins.Select<string, Func<string>>(f => () => AttachmentHelper.PrepareAttachment(f, 25L * 1024 * 1024)));
+        cible.Pieces.AddPaths(chemins.Select<string, Func<string>>(f => () => AttachmentHelper.PrepareAttachment(f, 25L * 1024 * 1024)));
         etat.ForeColor = Palette2.Vert;
         etat.Text = Translator.Translate("Deux pièces prêtes") + " : " + string.Join(" & ", chemins.Select(System.IO.Path.GetFileName)) + ".";
     }
@@ -496,7 +496,7 @@ internal sealed partial class GeneratorForm : System.Windows.Forms.Form
         if (creation is null || nouvelleSuite) creation = CreationService.CreateWorkFolder(texte);
         nouvelleSuite = false;
         demande.Text = "";
-        demande.Pieces.Clear();
+        demande.Pieces.ClearPaths();
         arret = new System.Threading.CancellationTokenSource();
         debut = System.DateTime.Now;
         derniereEtape = "";

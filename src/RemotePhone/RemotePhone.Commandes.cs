@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text.Json;
 using AiSelection;
 using Animation;
+using App.Drawing;
 using App.Planning;
 using Domain;
 using IdeaBoard2;
@@ -17,8 +18,14 @@ internal sealed partial class PhoneBridge
     // -----------------------------------------------------------------------------------------
 
     /// <summary>
-    /// Exécute une commande du téléphone : le corps de la demande porte ses paramètres (projet,
-    /// tâche, texte, photos, dépôts...).
+    /// Exécute une commande du téléphone ; le corps de la demande porte ses paramètres :
+    /// <c>tache</c> (projet, texte, photos, dépôts) ajoute et lance une tâche ;
+    /// <c>conversation</c> (action, projet, tache, message, consigne) mène la conversation du projet ;
+    /// <c>chat</c> / <c>libre</c> (texte, voix, modele pour le libre, photos, dépôts) et
+    /// <c>chat-effacer</c> / <c>libre-effacer</c> pour les deux chats ; <c>fichiers</c> dépose des
+    /// fichiers ; <c>dictee</c> (audio : WAV en base64) transcrit ; <c>ia</c> (projet, cle),
+    /// <c>effort</c> (projet, effort), <c>multitache</c> (projet, actif) et <c>depart</c> (cle)
+    /// règlent l'IA, l'effort, le multitâche et le mode de départ.
     /// </summary>
     public async Task<ReponseTelephone> SendCommand(string commande, JsonElement parametres)
     {
@@ -70,7 +77,7 @@ internal sealed partial class PhoneBridge
                         ? new ReponseTelephone(true, Txt.GetString138(), null, null)
                         : new ReponseTelephone(false, Texte("cle"), null, null);
                 default:
-                    return new ReponseTelephone(false, "Commande inconnue : " + commande, null, null);
+                    return new ReponseTelephone(false, Txt.PhoneUnknownCommand() + commande, null, null);
             }
         } catch (Exception ex) when (ex is InvalidOperationException or FormatException or IOException or UnauthorizedAccessException or TimeoutException)
         {
@@ -102,19 +109,17 @@ internal sealed partial class PhoneBridge
     }
 
     /// <summary>Applique un réglage à un projet ouvert, sur le fil de l'interface.</summary>
-    private async Task<ReponseTelephone> OnProjectAsync(TaskOrchestrator orch, string cleProjet, Func<Project, ReponseTelephone> regler)
+    private static Task<ReponseTelephone> OnProjectAsync(TaskOrchestrator orch, string cleProjet, Func<Project, ReponseTelephone> regler)
     {
-        ReponseTelephone reponse = await OnUi(() =>
+        return OnUi(() =>
         {
             Project? projet = OpenProjects(orch).FirstOrDefault(p => ProjectKey(p) == cleProjet);
             if (projet is null)
                 return new ReponseTelephone(false, Txt.GetText11670(), null, null);
-            ReponseTelephone r = regler(projet);
+            ReponseTelephone reponse = regler(projet);
             rafraichir?.Invoke();
-            return r;
-        }).ConfigureAwait(false);
-        Change?.Invoke();
-        return reponse;
+            return reponse;
+        });
     }
 
     /// <summary>

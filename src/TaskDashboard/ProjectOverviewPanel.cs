@@ -50,7 +50,9 @@ internal sealed class ProjectOverviewPanel : PanelBase
     public event Action<Project, Config2?>? OuvertureDemandee;
     public event Action<Project>? CommunauteDemandee;
     public event Action? ProjetsModifies;
-    protected override string BuildSummaryText()
+    protected override string A() => BuildSummaryText();
+
+    private string BuildSummaryText()
     {
         // The text combines the current time with every value that changes what is painted:
         // status, review flag, summary length, open points, delivered version, progress. Any value
@@ -143,7 +145,9 @@ internal sealed class ProjectOverviewPanel : PanelBase
         return new Fiche(projet, enCours, faites, points, faites.Count(t => t.ARelire), faites.Sum(t => t.PourToi.Count(p => !p.Fait)), actions, attente, latest);
     }
 
-    protected override int ComputeContentHeight(int largeur)
+    protected override int A(int largeur) => ComputeContentHeight(largeur);
+
+    private int ComputeContentHeight(int largeur)
     {
         int y = 4;
         int l = largeur - 4;

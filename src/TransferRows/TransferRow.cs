@@ -27,7 +27,7 @@ namespace TransferRows
         public static int Hauteur
             => PanelBase.HauteurTransfert + ZoomState.ScaleValue(36);
 
-        protected override string BuildText()
+        protected override string A()
         {
             ProjectRun t = verification;
             return t == null
@@ -35,7 +35,7 @@ namespace TransferRows
                 : $"{t.Valeur:0.000}{StringResources.GetString296()}{t.Etape}{StringResources.GetString296()}{t.EndedAt}{StringResources.GetString296()}{DateTime.Now:HH:mm:ss}";
         }
 
-        protected override int ComputeHeight(int n)
+        protected override int A(int n)
         {
             ProjectRun r = verification;
             if (r == null)

@@ -182,10 +182,8 @@ internal sealed partial class MindMapView : Control, IPaintable
                 DrawRoundedRect(g, indice.Item3,
                     Color.FromArgb((int)(70f * eclat), Palette2.Bleu),
                     Color.FromArgb((int)(170f * eclat), Palette2.Bleu));
-                using var pinceau = new SolidBrush(
-                    Color.FromArgb((int)(255f * eclat), Palette2.Texte));
-                TextCapture.DrawText(g, indice.Item4, Fonts.Petite, pinceau,
-                    indice.Item3, AuCentre);
+                TextCapture.DrawText(g, indice.Item4, Fonts.Petite, indice.Item3,
+                    Color.FromArgb((int)(255f * eclat), Palette2.Texte), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             }
         }
         g.Restore(etat);

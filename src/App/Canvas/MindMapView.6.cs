@@ -306,7 +306,7 @@ internal sealed partial class MindMapView : Control, IPaintable
                 return;
             }
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            using (GraphicsPath contour = MindMapView.CreateRoundedPath(new Rectangle(0, 0, Width - 1, Height - 1), ZoomState.ScaleValue(8)))
+            using (GraphicsPath contour = CreateRoundedPath(new Rectangle(0, 0, Width - 1, Height - 1), ZoomState.ScaleValue(8)))
             {
                 using (var fond = new SolidBrush(MindMapView.FondListe))
                 {

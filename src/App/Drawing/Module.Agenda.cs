@@ -43,6 +43,22 @@ internal static partial class SceneRenderer2
 
     private sealed partial class BeaconAnimator
     {
+        /// <summary>L'instant à montrer, sur la même échelle que <see cref="Time"/>.</summary>
+        public double tau;
+        /// <summary>Facteur de durée de chaque segment (1 : vitesse normale).</summary>
+        public double vitesse = 1.0;
+        public Snapshot[] balises = Array.Empty<Snapshot>();
+        /// <summary>Position du poseur à la fin du dernier segment.</summary>
+        public float x;
+        /// <summary>Fin du dernier segment sur la ligne du temps.</summary>
+        public double Time;
+        /// <summary>L'image retenue : celle du segment que tau traverse, null tant qu'aucun ne l'a été.</summary>
+        public ImageBalisage? Sign;
+
+        /// <summary>Fige l'image du segment en cours, avec une copie des balises à cet instant.</summary>
+        internal void Configure(float position, PoseKind pose, int sens, float? vise, double phase) =>
+            Sign = new ImageBalisage(position, pose, sens, vise, phase, balises.Select(SelectorCache.Instance.CloneBeacon).ToArray(), false);
+
         /// <summary>
         /// A segment is animated only when no Sign is set and tau falls before the end of this
         /// segment on the Time timeline. Otherwise the segment only advances Time.
@@ -213,12 +229,30 @@ internal static partial class SceneRenderer2
         Tire,
         Tient,
         Debout,
+        Annonce,
+        ArretNet,
+        ArretNetAvecChoc,
+        Bousculee,
+        Chariot,
+        Course,
+        Doux,
+        Ecrit,
+        EnMonte,
+        Immobile,
+        Lit,
+        Marche,
+        Reflechit,
+        Silex,
+        Yeux,
     }
 
     public enum SceneStyle
     {
         Chantier,
         Atelier,
+        Poste,
+        Compact,
+        Opération,
     }
 
     private enum BuildPhase
@@ -234,6 +268,7 @@ internal static partial class SceneRenderer2
         Tache,
         Demande,
         Message,
+        Requete,
     }
 
     private static class LabelSource
@@ -299,6 +334,10 @@ internal static partial class SceneRenderer2
         Debout,
         Court,
         Assis,
+        Chef,
+        Montre,
+        Plein,
+        Marche,
     }
 
     public enum Equipment
@@ -314,6 +353,7 @@ internal static partial class SceneRenderer2
         Tend,
         Attend,
         Salue,
+        Debout,
     }
 
     private struct Schedule

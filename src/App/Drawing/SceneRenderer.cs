@@ -22,6 +22,9 @@ internal static class SceneRenderer
     /// </summary>
     private static Holiday? Fete => coupe ? null : SeasonalTheme.Actuel;
 
+    /// <summary>Une fête du calendrier est en cours et ses décors ne sont pas coupés.</summary>
+    public static bool EnFete => Fete is not null;
+
     /// <summary>
     /// Un rendu ne doit pas pouvoir mourir ici : en cas d’erreur GDI+, la décoration se coupe pour le
     /// reste de la session et le journal garde la trace.

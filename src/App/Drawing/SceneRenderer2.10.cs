@@ -589,7 +589,7 @@ internal static partial class SceneRenderer2
             }
             // During the posture phase the foreman points at whichever post is still changing, or
             // waits when none is.
-            return new(restX, target.HasValue ? PoseKind.EnMonte : PoseKind.Attente, 1, false, target, false, fill, fade);
+            return new(restX, target.HasValue ? PoseKind.EnMonte : PoseKind.Attend, 1, false, target, false, fill, fade);
         }
         // Each step starts with a walk lasting 55% of the step, and the post then fills during the
         // rest of the step.

@@ -272,7 +272,7 @@ internal static partial class SceneRenderer2
         }
         // Draws the desk behind the figure and the keyboard in front of it, so the figure sits
         // between them.
-        DrawIcon(g, x, y, taille, couleur, orientation * Math.PI / 4d, pose, new CrossingState(graine).HatFor(4), null, 1);
+        DrawIconWithBrush(g, x, y, taille, couleur, orientation * Math.PI / 4d, pose, new CrossingState(graine).HatFor(4), null, 1);
         if (bureau && pose == PoseKind.Tape)
         {
             using var clavier = new Pen(Color.FromArgb(200, 202, 212), Math.Max(1.2f, 1.4f * k)) { StartCap = LineCap.Round, EndCap = LineCap.Round };
@@ -369,7 +369,7 @@ internal static partial class SceneRenderer2
         // The same list instance is diffed only once. Later calls with that list just return the
         // tracker.
         if (listesVues.TryGetValue(taches, out _)) return suivi;
-        listesVues.AddOrUpdate(taches, suivi);
+        listesVues.Add(taches, suivi);
         bool tri = taches.Any(SelectorCache.Instance.HasSort);
         // For a new team, every current task is recorded as already seen, so the first display
         // announces nothing.

@@ -21,17 +21,20 @@ internal static partial class SceneRenderer2
         public float Slack => Largeur - HauteurDossierProjet;
     }
 
-    public readonly record struct TaskState(
-        string Name, double Avance, bool Travaille, bool Fini, bool Echec, bool Apres)
+    public record struct TaskState(
+        string Nom, double Avance, bool Travaille, bool Fini, bool Echec, bool Apres)
     {
-        public DateTimeOffset? Debut { get; init; }
-        public string? Id { get; init; }
-        public string? Equipe { get; init; }
-        public int Demandes { get; init; }
-        public bool Sorted { get; init; }
-        public double? Reste { get; init; }
-        public bool Pause { get; init; }
-        public bool Resume { get; init; }
+        public DateTimeOffset? Debut { get; set; }
+        public string? Id { get; set; }
+        public string? Equipe { get; set; }
+        public int Demandes { get; set; }
+        public bool Tri { get; set; }
+        public double? Reste { get; set; }
+        public bool Pause { get; set; }
+        public bool Resume { get; set; }
+        public readonly bool IsActive => Travaille;
+        public readonly bool IsBusy => Travaille && !Pause;
+        public readonly bool IsEnded => Fini || Echec;
     }
 
     private readonly record struct Bay(

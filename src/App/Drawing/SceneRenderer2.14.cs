@@ -96,12 +96,12 @@ internal static partial class SceneRenderer2
         }
     }
 
-    private readonly partial struct CrossingState : IEquatable<CrossingState>
+    private readonly partial record struct CrossingState : IEquatable<CrossingState>
     {
         /// <summary>
         /// Equality compares only index; no other field takes part.
         /// </summary>
-        public bool Equals(CrossingState other) => EqualityComparer<int>.Default.Equals(index, other.index);
+        public bool Equals(CrossingState other) => EqualityComparer<int>.Default.Equals(Index, other.Index);
 
         public void ReadIndex(out int value) => value = Index;
     }

@@ -315,7 +315,7 @@ internal static partial class SceneRenderer2
         if (state.Fini)
             progress = 1;
         else if (state.Travaille)
-            progress = orchestrator.GetProgressEstimator(task) is ProgressEstimator2 estimator ? estimator.Valeur : task.MinutesPrevues is > 0 and var planned ? Math.Min(0.95, TaskEstimator.GetTotalWorkTime(task).TotalMinutes / planned) : 0;
+            progress = orchestrator.GetProgress(task) is ProgressEstimator2 estimator ? estimator.Valeur : task.MinutesPrevues is > 0 and var planned ? Math.Min(0.95, TaskEstimator.GetTotalWorkTime(task).TotalMinutes / planned) : 0;
         else
             progress = state.Echec ? 0.5 : 0;
         Config2 root = TaskOrchestrator.FindRoot(project, task);
@@ -325,7 +325,7 @@ internal static partial class SceneRenderer2
         else if (!state.Travaille)
             remaining = task.MinutesPrevues;
         else
-            remaining = orchestrator.GetProgressEstimator(task) is ProgressEstimator2 current ? (double?)current.MinutesRestantes : task.MinutesPrevues is > 0 and var left ? left - TaskEstimator.GetTotalWorkTime(task).TotalMinutes : null;
+            remaining = orchestrator.GetProgress(task) is ProgressEstimator2 current ? (double?)current.MinutesRestantes : task.MinutesPrevues is > 0 and var left ? left - TaskEstimator.GetTotalWorkTime(task).TotalMinutes : null;
         TaskState card = new(TaskSummary.TaskTitle(task), Math.Clamp(progress, 0, 1), state.Travaille, state.Fini, state.Echec, task.Apres?.Length > 0);
         card.Debut = task.DebutLe;
         card.Id = task.Id;

@@ -567,7 +567,7 @@ internal static partial class SceneRenderer2
             }
             else if (!item.Fini)
             {
-                DrawIconWithBrush(g, left + width / 2f, ground, HauteurDossierProjet, Discret, time, item.Apres ? PoseKind.Attente : PoseKind.Repos, crossing.HatFor(4), null, 1);
+                DrawIconWithBrush(g, left + width / 2f, ground, HauteurDossierProjet, Discret, time, item.Apres ? PoseKind.Attend : PoseKind.Repos, crossing.HatFor(4), null, 1);
                 if (Animations)
                 {
                     DrawLabel(g, left + width / 2f + 8f, ground - 34,

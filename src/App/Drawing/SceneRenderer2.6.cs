@@ -20,7 +20,7 @@ internal static partial class SceneRenderer2
         progression = etat == BuildPhase.Fini ? 1d : Math.Clamp(progression, 0d, 1d);
         var x2 = x + larg;
         var xm = x + larg / 2f;
-        float sol = baie.Sol;
+        float sol = baie.Floor;
         q.bottom = sol - 3f;
         var hauteurMaison = Math.Max(12f, q.bottom - baie.Haut - 2f);
         // Each storey has at least three rows, and the house always has two storeys. For example,

@@ -54,10 +54,8 @@ internal static partial class SceneRenderer2
             DrawSafely(aj, () => DrawGauge(aj, new System.Drawing.RectangleF(chef.X, chef.Y + 3f, chef.Width, 4f), ap, cb, ap < 0.999, false, ao, 1f));
             System.Drawing.Graphics aj2 = aj;
             System.Drawing.RectangleF aj3 = new System.Drawing.RectangleF(chef.X, chef.Y + 7f, chef.Width, 13f);
-            System.Runtime.CompilerServices.DefaultInterpolatedStringHandler defaultInterpolatedStringHandler = new System.Runtime.CompilerServices.DefaultInterpolatedStringHandler(2, 1);
-            defaultInterpolatedStringHandler.AppendFormatted(ap * 100d, global::Resources.StringResources.GetString236());
-            defaultInterpolatedStringHandler.AppendLiteral(global::Resources.StringResources.dj());
-            DrawLabelPair(aj2, aj3, defaultInterpolatedStringHandler.ToStringAndClear(), cb, global::IdeaBoard2.Translator.Translate(global::Resources.StringResources.hz()), Discret, 1f);
+            string pourcent = (ap * 100d).ToString(global::Resources.StringResources.GetString236()) + global::Resources.StringResources.dj();
+            DrawLabelPair(aj2, aj3, pourcent, cb, global::IdeaBoard2.Translator.Translate(global::Resources.StringResources.hz()), Discret, 1f);
         }
         for (int i = 0; i < equipe.Count; i++)
         {
@@ -82,10 +80,8 @@ internal static partial class SceneRenderer2
                 {
                     System.Drawing.Graphics aj4 = aj;
                     System.Drawing.RectangleF aj5 = new System.Drawing.RectangleF(barre.Right + 2f, yMet, 28f, 12f);
-                    System.Runtime.CompilerServices.DefaultInterpolatedStringHandler defaultInterpolatedStringHandler = new System.Runtime.CompilerServices.DefaultInterpolatedStringHandler(2, 1);
-                    defaultInterpolatedStringHandler.AppendFormatted(GetProgress(o) * 100d, global::Resources.StringResources.GetString236());
-                    defaultInterpolatedStringHandler.AppendLiteral(global::Resources.StringResources.dj());
-                    DrawLabelPair(aj4, aj5, defaultInterpolatedStringHandler.ToStringAndClear(), ItemColor(o), global::Resources.StringResources.GetString138(), Discret, presence);
+                    string pourcent = (GetProgress(o) * 100d).ToString(global::Resources.StringResources.GetString236()) + global::Resources.StringResources.dj();
+                    DrawLabelPair(aj4, aj5, pourcent, ItemColor(o), global::Resources.StringResources.GetString138(), Discret, presence);
                 }
                 // In bars mode the status line is never drawn, only the gauge and percentage.
                 continue;
@@ -110,10 +106,8 @@ internal static partial class SceneRenderer2
     {
         string pct;
         string item;
-        System.Runtime.CompilerServices.DefaultInterpolatedStringHandler defaultInterpolatedStringHandler = new System.Runtime.CompilerServices.DefaultInterpolatedStringHandler(2, 1);
-        defaultInterpolatedStringHandler.AppendFormatted(GetProgress(o) * 100.0, global::Resources.StringResources.GetString236());
-        defaultInterpolatedStringHandler.AppendLiteral(global::Resources.StringResources.dj());
-        pct = defaultInterpolatedStringHandler.ToStringAndClear();
+        string pourcent = (GetProgress(o) * 100.0).ToString(global::Resources.StringResources.GetString236()) + global::Resources.StringResources.dj();
+        pct = pourcent;
         // Fini is checked before Echec, so a task flagged both reads as finished.
         if (o.Fini)
         {

@@ -233,7 +233,7 @@ namespace App.Drawing {
                 // Each member's start time is moved back by 1.7 s per index so neighbouring panels
                 // are out of step. When PanelBase.A returns false, a plain progress bar is drawn
                 // instead.
-                if (!PanelBase.A(aj, dans_, chef_.Avance, GetStartTime(chef_).AddSeconds(-i * 1.7), FondEcran, encres_)) DrawProgressBar(aj, dans_, chef_.Avance);
+                if (!PanelBase.A(aj, dans_, chef_.Avance, GetStartTime(chef_).AddSeconds(-i * 1.7), FondEcran, encres_)) DrawProgressBar(aj, dans_, chef_.Avance, Temps);
                 // The frame and name fade in as the zoom goes from 0.55 to 0.9. For example, zoom
                 // 0.725 gives alpha 0.5.
                 if (zoom__ > 0.55f) { float alpha = (float)Math.Clamp((zoom__ - 0.55) / 0.35, 0, 1);
@@ -337,7 +337,7 @@ namespace App.Drawing {
         /// Graphics state is restored before every return, because the clip was narrowed to the
         /// rounded rectangle.
         /// </summary>
-        private static void DrawSceneLayers(Graphics aj, Rectangle ak, double al, double am, DateTimeOffset an) { var zv = aj.Save(); using (var corne = CreateRoundedPath(ak, 8)) aj.SetClip(corne, CombineMode.Intersect); if (al >= DsDebutFin) { var zd = new Rectangle(0, 0, ak.Width, ak.Height); EnsureBitmap(ref imageDepartFin, zd); using (var v = Graphics.FromImage(imageDepartFin)) { v.SmoothingMode = SmoothingMode.AntiAlias; using (var dos = new SolidBrush(FondEcran)) v.FillRectangle(dos, zd); PanelBase.A(v, zd, am, an, FondEcran, null); } DrawBlurredImage(aj, ak, imageDepartFin!, Math.Clamp((al - DsDebutFin) / DsFin, 0, 1)); aj.Restore(zv); return; }
+        private static void DrawSceneLayers(Graphics aj, Rectangle ak, double al, double am, DateTimeOffset an) { var zv = aj.Save(); using (var corne = CreateRoundedPath(ak, 8)) aj.SetClip(corne, CombineMode.Intersect); if (al >= DsDebutFin) { var zd = new Rectangle(0, 0, ak.Width, ak.Height); EnsureBitmap(ref imageDepartFin, zd); using (var v = Graphics.FromImage(imageDepartFin)) { v.SmoothingMode = SmoothingMode.AntiAlias; using (var dos = new SolidBrush(FondEcran)) v.FillRectangle(dos, zd); PanelBase.A(v, zd, am, an, FondEcran, null); } DrawBlurredPanel(aj, ak, imageDepartFin!, Math.Clamp((al - DsDebutFin) / DsFin, 0, 1)); aj.Restore(zv); return; }
             // With no zoom yet, the runner scene is drawn untransformed.
             float d = (float)Ease(Math.Clamp((al - DsDebutZoom) / DsZoom, 0, 1)); if (d <= 0) { DrawRunnerScene(aj, ak, al, true); aj.Restore(zv); return; }
             var dz = ComputeProgressBarLayout(ak).dossier;

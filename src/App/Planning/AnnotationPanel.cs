@@ -225,7 +225,7 @@ sealed class AnnotationPanel : UserControl
 			ScheduleFill();
 			if (!Visible || affichee || !IsHandleCreated) return;
 			affichee = true;
-			BeginInvoke(delegate { Toile.Focus(); });
+			BeginInvoke((Action)delegate { Toile.Focus(); });
 		};
 	}
 
@@ -236,7 +236,7 @@ sealed class AnnotationPanel : UserControl
 		// visible.
 		if (remplissagePrevu || !IsHandleCreated || !Visible || FindForm() is not { Visible: true }) return;
 		remplissagePrevu = true;
-		BeginInvoke(delegate
+		BeginInvoke((Action)delegate
 		{
 			// Cleared before the size check so a later event can schedule again even if this run
 			// does nothing.

@@ -40,7 +40,7 @@ namespace App.Planning
                     ErrorReporter.A(ex, false);
                     // The log entry is not awaited, so the dialog below appears without waiting
                     // for the write.
-                    _ = global::IdeaBoard2.ErrorLog.WriteLog(StringResources.CAf() + tache.Titre + StringResources.KR() + Projet.Nom + StringResources.di(), ex.Message,
+                    global::IdeaBoard2.ErrorLog.WriteLog(StringResources.CAf() + tache.Titre + StringResources.KR() + Projet.Nom + StringResources.di(), ex.Message,
                         ex.Message.Contains(StringResources.Blv(), StringComparison.OrdinalIgnoreCase) || ex.Message.Contains(StringResources.CAG(), StringComparison.OrdinalIgnoreCase)
                             ? StringResources.CAg() : StringResources.bDv());
                     _ = global::IdeaBoard2.MessageDialog.Ask(FindForm(), ex.Message, StringResources.GetString161(), MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -61,37 +61,37 @@ namespace App.Planning
         /// </summary>
         private async Task RunImprovementAsync()
         {
-            Config2? boucle = Projet.Taches.FirstOrDefault(IsImprovement);
+            Config2? boucle = Projet.Taches.FirstOrDefault(DelegateCache.Instance.IsImprovement);
             if (boucle != null)
             {
                 if (boucle.Amelioration.Pause != null)
                 {
                     var menu = new ContextMenuStrip();
-                    menu.Items.Add(StringResources.CAH(), null, (s, e) => orchestrateur.O(Projet, boucle));
+                    menu.Items.Add(StringResources.CAH(), null, (s, e) => orchestrateur.ResumeImprovement(Projet, boucle));
                     // Routed through ApplyToTaskAsync so a failure shows the wait cursor, the log
                     // entry and the warning dialog rather than escaping the async handler.
-                    menu.Items.Add(StringResources.CAh(), null, async (s, e) => await ApplyToTaskAsync(boucle, t => orchestrateur.lit(Projet, t)));
+                    menu.Items.Add(StringResources.CAh(), null, async (s, e) => await ApplyToTaskAsync(boucle, t => orchestrateur.RetryTaskAsync(Projet, t)));
                     // Disposal is deferred with BeginInvoke so the menu is not disposed inside its
                     // own Closed event; by then an item's Click handler has already started.
                     menu.Closed += (s, e) => BeginInvoke(new Action(menu.Dispose));
                     global::ClaudeRunner.Placement.ShowDropDownRelative(menu, boutonAmelioration, new Point(0, boutonAmelioration.Height), false, false);
                     return;
                 }
-                await ApplyToTaskAsync(boucle, t => orchestrateur.lit(Projet, t));
+                await ApplyToTaskAsync(boucle, t => orchestrateur.RetryTaskAsync(Projet, t));
                 return;
             }
 
             if (!global::Dashboard.AutomationHelper.IsAutoImprovementOn(Projet))
             {
                 global::Dashboard.AutomationHelper.EnableAutoImprovement(Projet);
-                orchestrateur.C();
+                orchestrateur.RefreshAll();
                 RebuildTaskList(blocage);
                 return;
             }
 
             // Auto-improvement is already on and no loop task exists yet, so only the view is
             // refreshed.
-            await RefreshAsync();
+            RebuildTaskList(blocage);
         }
     }
 }

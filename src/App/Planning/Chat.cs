@@ -47,9 +47,9 @@ internal sealed partial class ProjectScreen : UserControl
 
             orchestrateur.i(tache);
             int num = 0;
-            // Waits at most 50 × 200 ms, about 10 seconds, while orchestrateur.A(tache) stays
+            // Waits at most 50 × 200 ms, about 10 seconds, while orchestrateur.IsRunning(tache) stays
             // true, then carries on regardless.
-            while (num < 50 && orchestrateur.A(tache))
+            while (num < 50 && orchestrateur.IsRunning(tache))
             {
                 await Task.Delay(200);
                 num++;
@@ -101,7 +101,7 @@ internal sealed partial class ProjectScreen : UserControl
 
         string str = StringResources.bwo() + ((tache.Statut == JobState.Terminee)
             ? StringResources.bwQ()
-            : (orchestrateur.A(tache) ? StringResources.bwp() : StringResources.bwP()));
+            : (orchestrateur.IsRunning(tache) ? StringResources.bwp() : StringResources.bwP()));
         if (MessageDialog.Ask(this.FindForm(), Translator.Translate(str), StringResources.GetString161(),
                 MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
         {
@@ -110,7 +110,7 @@ internal sealed partial class ProjectScreen : UserControl
 
         orchestrateur.i(tache);
         int num2 = 0;
-        while (num2 < 50 && orchestrateur.A(tache))
+        while (num2 < 50 && orchestrateur.IsRunning(tache))
         {
             await Task.Delay(200);
             num2++;

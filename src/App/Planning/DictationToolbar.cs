@@ -79,7 +79,7 @@ internal sealed class DictationToolbar : FlowLayoutPanel
             if (ouvrir.ShowDialog(bouton.FindForm()) != DialogResult.OK) return;
             // Each file becomes a deferred preparation, so nothing is read until the attachment is
             // used; 26214400 bytes is 25 × 1024 × 1024.
-            aa.Pieces.AddRange(ouvrir.FileNames.Select<string, Func<string>>(fichier => () =>
+            aa.Pieces.AddPaths(ouvrir.FileNames.Select<string, Func<string>>(fichier => () =>
                 AttachmentHelper.PrepareAttachment(fichier, 26214400L)).ToList());
             aa.Focus();
         };
@@ -216,7 +216,7 @@ internal sealed class DictationToolbar : FlowLayoutPanel
             // block, not later.
             using (dessin)
             {
-                Cible.Pieces.AddRange([() => AttachmentHelper.SaveCapture(dessin,
+                Cible.Pieces.AddPaths([() => AttachmentHelper.SaveCapture(dessin,
                     StringResources.CaptureFileName())]);
             }
             Cible.Focus();

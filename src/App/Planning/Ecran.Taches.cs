@@ -135,7 +135,7 @@ internal sealed partial class TaskListPanel : Panel
         // the branch flag.
         partDe = relatif;
         brancheDemandee = true;
-        UpdateActionButtons();
+        RefreshActions();
     }
 
     private void PrepareNewTask()
@@ -143,10 +143,10 @@ internal sealed partial class TaskListPanel : Panel
         // Without a selection, the previous starting task is kept.
         partDe = Choisie ?? partDe;
         brancheDemandee = false;
-        GetSubtitleOffset(false);
+        EndEditing(false);
         modeNouvelle = true;
         liste.ClearSelected();
-        UpdateActionButtons();
+        RefreshActions();
         BlocDemande?.Invoke(BlocDialogue);
         nouvelle.Focus();
     }
@@ -312,12 +312,12 @@ internal sealed partial class TaskListPanel : Panel
             }
         }
 
-        // With nothing selected and not in new-task mode, the first task matching orchestrateur.A
+        // With nothing selected and not in new-task mode, the first task matching orchestrateur.IsRunning
         // is chosen, or else the last task in grouped order. A small task is replaced by its root
         // when the root is shown.
         if (liste.SelectedIndex < 0 && liste.Items.Count > 0 && !modeNouvelle)
         {
-            var apercu = filOrdonne.FirstOrDefault(orchestrateur.A) ?? visibles[visibles.Count - 1];
+            var apercu = filOrdonne.FirstOrDefault(orchestrateur.IsRunning) ?? visibles[visibles.Count - 1];
             var mereApercu = TaskOrchestrator.FindRoot(Projet, apercu);
             if (mereApercu != apercu && filOrdonne.Contains(mereApercu))
             {
@@ -331,7 +331,7 @@ internal sealed partial class TaskListPanel : Panel
         UpdateAutoButton();
         RefreshViewState();
         var mots = Projet.Taches.Any(t => t.n);
-        var motCompleter = Projet.Taches.Any(t => t.Statut == JobState.Succes);
+        var motCompleter = Projet.Taches.Any(t => t.Statut == JobState.Terminee);
         var label = motCompleter ? StringResources.BoO() : mots ? StringResources.Bon() : StringResources.vP();
         // The text is compared after translation, so the button is only reset when the displayed
         // wording would change.
@@ -405,7 +405,7 @@ internal sealed partial class TaskListPanel : Panel
         }
 
         etatFile.Text = GetProjectStatus();
-        UpdateActionButtons();
+        RefreshActions();
     }
 
     /// <summary>Montre la vue choisie et recolore les onglets : l'onglet de cette vue prend
@@ -466,7 +466,7 @@ internal sealed partial class TaskListPanel : Panel
             IdeaTreeBuilder.UpdateProjectAsync(Projet, config(), orchestrateur.RefreshAll, false);
         }
 
-        vueCommunaute.a();
+        vueCommunaute.RefreshContent();
         ajusterAttente?.Invoke();
     }
 

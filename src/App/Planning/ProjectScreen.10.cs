@@ -138,7 +138,7 @@ internal sealed partial class ProjectScreen : UserControl
                 if (!avant && cible.Automatique && Owner.onglets[Owner.actif] is { } onglet && onglet.TacheId is string id)
                 {
                     finie = cible.Taches.FirstOrDefault(t => t.Id == id);
-                    relancer = finie != null && (finie.Statut is JobState.Terminee or JobState.Echouee or JobState.Appliquee);
+                    relancer = finie != null && (finie.Statut is JobState.Terminee or JobState.Echec or JobState.Appliquee);
                 }
                 // A running task, or one without a failure tail, is not resubmitted. After a
                 // Submit the general RefreshAll is skipped.

@@ -219,7 +219,7 @@ internal sealed partial class ProjectScreen : UserControl
         }
 
         private bool IsTaskPendingOrRunning(global::Domain.Config2 aa)
-            => this.ecran.orchestrateur.A(aa) || aa.Statut == global::AiSelection.JobState.EnAttente;
+            => this.ecran.orchestrateur.IsRunning(aa) || aa.Statut == global::AiSelection.JobState.EnAttente;
 
         private bool IsTaskOrSubtaskActive(global::Domain.Project aa, global::Domain.Config2 ab)
             => this.IsTaskPendingOrRunning(ab) || ab.Separees.Count > 0

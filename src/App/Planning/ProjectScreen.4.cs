@@ -78,7 +78,7 @@ internal sealed partial class ProjectScreen : UserControl
         private static string JoinPieces(IReadOnlyList<string> pieces) =>
             pieces.Count == 0 ? StringResources.GetString138() : StringResources.bvY() + AttachmentHelper.JoinFileNames(pieces);
 
-        protected override int ComputeHeight(int largeurChat)
+        protected override int A(int largeurChat)
         {
             int Y = 18;
 
@@ -151,7 +151,7 @@ internal sealed partial class ProjectScreen : UserControl
             }
 
             string consigne = ecran.orchestrateur.DescribeTaskTime(tache);
-            bool travail = PanelBase.a(projet, tache) && ecran.orchestrateur.A(tache);
+            bool travail = PanelBase.a(projet, tache) && ecran.orchestrateur.IsRunning(tache);
             bool plan = passes.Any(IsRunnable);
             bool arretee = (travail || plan) && PanelBase.A(ecran.orchestrateur, projet, tache, passes);
             DepartVu depart = A(ecran.orchestrateur, tache, passes, consigne is not null && !arretee && !travail && !plan, arretee);
@@ -172,7 +172,7 @@ internal sealed partial class ProjectScreen : UserControl
                 A(string.Format(Translator.Translate(StringResources.bWa()), ModelRouter.MatchNoteProvider(AppSettings.LoadSettings(), projet, tache)), Fonts.Gras, ProjectScreen.VertClair, 16, Y + 16 + HauteurTransfert, largeurChat - 32);
                 Y += carte.Height + 12;
                 if (tache.Resultat is { Length: > 0 } resultat && !fini)
-                    Y += DrawPartieSections(resultat, StringResources.bAf() + tache.Id + StringResources.bAG(), Y, largeurChat, tache.Statut is JobState.Terminee or JobState.Validee or JobState.Appliquee, 0);
+                    Y += DrawPartieSections(resultat, StringResources.bAf() + tache.Id + StringResources.bAG(), Y, largeurChat, tache.Statut is JobState.Terminee or JobState.AucunChangement or JobState.Appliquee, 0);
             }
             else if (EnCours && pauseDemandee.HasValue)
             {
@@ -261,7 +261,7 @@ internal sealed partial class ProjectScreen : UserControl
                 Y += carte.Height + 12;
             }
             else if (tache.Resultat is { Length: > 0 } resultat)
-                Y += DrawPartieSections(resultat, StringResources.bAf() + tache.Id + StringResources.bAG(), Y, largeurChat, tache.Statut is JobState.Terminee or JobState.Validee or JobState.Appliquee, 0);
+                Y += DrawPartieSections(resultat, StringResources.bAf() + tache.Id + StringResources.bAG(), Y, largeurChat, tache.Statut is JobState.Terminee or JobState.AucunChangement or JobState.Appliquee, 0);
             else if (tache.Erreur is { Length: > 0 } erreur && tache.Statut == JobState.Echec)
             {
                 Y += DrawBubble(TextNormalizer.Normalize(erreur), false, Y, largeurChat, StringResources.bvx(), Palette2.Rouge);

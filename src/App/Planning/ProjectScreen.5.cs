@@ -26,8 +26,8 @@ internal sealed partial class ProjectScreen : UserControl
                 return cached;
             }
             // Two entry types are always dropped, and a third only when its text holds the marker.
-            // The source falls back to TaskOrchestrator.b when the orchestrator returns null.
-            List<SuiviClaude.EntreeJournal> entries = JournalParser.ParseJournal(ecran.orchestrateur.a(task) ?? TaskOrchestrator.b(task), true).Where((SuiviClaude.EntreeJournal entry) => !(entry.Type == StringResources.gs() || entry.Type == StringResources.BtD()) && !(entry.Type == StringResources.KA() && entry.Texte.Contains(StringResources.aEo()))).ToList<SuiviClaude.EntreeJournal>();
+            // The source falls back to the journal file when the orchestrator returns null.
+            List<SuiviClaude.EntreeJournal> entries = JournalParser.ParseJournal(ecran.orchestrateur.GetJournal(task) ?? TaskOrchestrator.ReadJournalFile(task), true).Where((SuiviClaude.EntreeJournal entry) => !(entry.Type == StringResources.gs() || entry.Type == StringResources.BtD()) && !(entry.Type == StringResources.KA() && entry.Texte.Contains(StringResources.aEo()))).ToList<SuiviClaude.EntreeJournal>();
             // Past 200 keys the whole cache is emptied, since older keys for the same task stay
             // behind after each status change.
             if (this.actionsFinies.Count > 200)
@@ -56,7 +56,7 @@ internal sealed partial class ProjectScreen : UserControl
                 "|",
                 task.Echanges.Count.ToString(),
                 "|",
-                this.ecran.orchestrateur.A(task).ToString(),
+                this.ecran.orchestrateur.IsRunning(task).ToString(),
                 "|",
                 this.ecran.orchestrateur.B(task)?.Libelle,
                 "|",
@@ -72,7 +72,7 @@ internal sealed partial class ProjectScreen : UserControl
         /// </summary>
         private bool IsReadingAvailable(Config2 task)
         {
-            return this.ecran.orchestrateur.A(task) && this.ecran.orchestrateur.a(task) != null;
+            return this.ecran.orchestrateur.IsRunning(task) && this.ecran.orchestrateur.a(task) != null;
         }
         private void OnReadingTick(object sender, EventArgs e)
         {

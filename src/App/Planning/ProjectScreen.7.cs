@@ -25,7 +25,7 @@ internal sealed partial class ProjectScreen : UserControl
             }
             UpdateStatusText();
             feed.a();
-            bool enCours = ecran.orchestrateur.A(tache);
+            bool enCours = ecran.orchestrateur.IsRunning(tache);
             // A result path is offered only once the task is no longer running.
             string resultat = (enCours ? null : FindPathInText(tache.Resultat));
             string lanceur = Path.Combine(projet.Dossier, StringResources.bCJ());
@@ -254,7 +254,7 @@ internal sealed partial class ProjectScreen : UserControl
             feed.a();
             (potard?.Tag as Action)?.Invoke();
             (boutonIa?.Tag as Action)?.Invoke();
-            bool enCours = ecran.orchestrateur.A(tache);
+            bool enCours = ecran.orchestrateur.IsRunning(tache);
             etat.ForeColor = (enCours ? ProjectScreen.VertClair : Palette2.TexteDiscret);
             string fournisseur = ModelRouter.MatchNoteProvider(AppSettings.LoadSettings(), projet, tache);
             // Running overrides the stored status in the badge. AValider has no case here and

@@ -131,7 +131,7 @@ namespace App.Planning
                         {
                             // Settings reach the orchestrator only when the dialog returns OK; the
                             // chips are refreshed either way.
-                            Actions.ecran.orchestrateur.A(Actions.projet, form.Reference, form.Seuil, form.ToursMax, form.Budget, null, true);
+                            Actions.ecran.orchestrateur.IsRunning(Actions.projet, form.Reference, form.Seuil, form.ToursMax, form.Budget, null, true);
                         }
                         RefreshSpeechBars();
                     }

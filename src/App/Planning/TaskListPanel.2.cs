@@ -14,6 +14,12 @@ namespace App.Planning;
 
 internal sealed partial class TaskListPanel : Panel
 {
+    private static bool IsQueuedTask(Config2 tache) => !tache.Retiree && tache.Statut is JobState.EnAttente or JobState.AttenteReset;
+
+    private static bool IsImprovingTask(Config2 tache) => tache.EnAmelioration;
+
+    private static bool IsFinishedTask(Config2 tache) => tache.FinLe.HasValue && tache.Statut is not (JobState.EnAttente or JobState.EnCours or JobState.AttenteReset);
+
     private string GetProjectStatus()
     {
         int queued = Projet.Taches.Count(IsQueuedTask);
@@ -251,7 +257,7 @@ internal sealed partial class TaskListPanel : Panel
         RebuildTaskList(blocage);
         if (select)
             liste.SelectedItem = task;
-        UpdateActionButtons();
+        RefreshActions();
     }
 
     private void MoveTask(int from, int to)
@@ -332,7 +338,7 @@ internal sealed partial class TaskListPanel : Panel
             else if (team.All(state.IsUpcoming))
                 group = ThreadGroupKey.Ensuite;
             else
-                group = ThreadGroupKey.Termine;
+                group = ThreadGroupKey.Avant;
 
             foreach (Config2 member in team)
                 state.groupes[member] = group;
@@ -370,7 +376,7 @@ internal sealed partial class TaskListPanel : Panel
 
     private bool IsCollapsedBehind(Config2 task)
     {
-        if (groupesFil.GetValueOrDefault(task) == ThreadGroupKey.Termine)
+        if (groupesFil.GetValueOrDefault(task) == ThreadGroupKey.Avant)
             return false;
 
         // Outside the done group, only a child row whose task is idle and no longer waiting,

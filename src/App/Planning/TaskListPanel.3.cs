@@ -335,7 +335,7 @@ internal sealed partial class TaskListPanel : Panel
         // behind the node.
         using (var efface = new SolidBrush(Palette2.FondBloc))
             graphics.FillEllipse(efface, zoneNoeud - taille / 2f - 2, yNoeud - taille / 2f - 2, taille + 4, taille + 4);
-        DrawArrowMarker(graphics, new RectangleF(zoneNoeud - taille / 2f, yNoeud - taille / 2f, taille, taille), t, couleur, liste.Phase);
+        DrawStatusIcon(graphics, new RectangleF(zoneNoeud - taille / 2f, yNoeud - taille / 2f, taille, taille), t, couleur, liste.Phase);
 
         // -------------------------------------------------- la flèche de fin de ligne
 
@@ -366,7 +366,7 @@ internal sealed partial class TaskListPanel : Panel
 
         var gras = Fonts.A(StringResources.GetString162(), 9.5f, FontStyle.Regular);
         var fin = Fonts.A(StringResources.GetString162(), 8f, FontStyle.Regular);
-        string quand = GetRelativeTime(t);
+        string quand = GetAgeLabel(t);
         // An empty relative time takes no width, so the title can use the whole line.
         int largeurQuand = quand == StringResources.GetString138() ? 0
             : TextRenderer.MeasureText(graphics, quand, fin, new Size(int.MaxValue, int.MaxValue),
@@ -428,7 +428,7 @@ internal sealed partial class TaskListPanel : Panel
         // The list can raise DrawItem with index -1 or a stale index while its items change.
         if (e.Index < 0 || e.Index >= liste.Items.Count) return;
         using BufferedGraphics tampon = BufferedGraphicsManager.Current.Allocate(e.Graphics, e.Bounds);
-        PaintItem(tampon.Graphics, e);
+        DrawRow(tampon.Graphics, e);
         // The row is composed off-screen and copied in one step.
         tampon.Render(e.Graphics);
     }

@@ -358,7 +358,7 @@ internal sealed partial class TaskListPanel : Panel
             this.boutonArreter.Text = Translator.Translate(StringResources.StopButton());
         }
         this.boutonReprendre.Visible = tache != null
-            && tache.Statut is JobState.Interrompue or JobState.Suspendue or JobState.AValider;
+            && tache.Statut is JobState.Arretee or JobState.AttenteReset or JobState.AValider;
         this.boutonReprendre.Text = tache != null && tache.Statut == JobState.AValider
             ? StringResources.ValidateButton() : StringResources.ResumeButton();
         this.boutonVoir.Visible = this.config().BoutonsTacheRares && tache != null && tache.Branche != null
@@ -439,7 +439,7 @@ internal sealed partial class TaskListPanel : Panel
     }
 
     private static bool IsEditable(Config2 tache)
-        => tache.Statut is JobState.EnAttente or JobState.Interrompue or JobState.Suspendue or JobState.AValider;
+        => tache.Statut is JobState.EnAttente or JobState.Arretee or JobState.AttenteReset or JobState.AValider;
 
     /// <summary>
     /// A task counts as unstarted only if it never got a start time and has no exchanges, even if
@@ -548,5 +548,48 @@ internal sealed partial class TaskListPanel : Panel
             return;
         }
         SubmitCorrection(Choisie);
+    }
+
+    /// <summary>Le menu « … » de la tâche choisie à son ouverture : relancer, modifier ou reprendre, continuer sur claude.ai, retirer.</summary>
+    private sealed class ContextMenuHandler2
+    {
+        public TaskListPanel Owner = null!;
+        public Config2? tache;
+        public ContextMenuStrip menu = null!;
+
+        internal async void OnMenuOpening(object? sender, EventArgs e)
+        {
+            if (tache != null)
+                await Owner.ApplyToTaskAsync(tache, Owner.ConfirmRestartAsync);
+        }
+
+        internal void OnRefreshClick(object? sender, EventArgs e)
+        {
+            // The edit works on the chosen task, so the one the menu was opened for is selected
+            // again first.
+            if (tache == null)
+                return;
+            Owner.liste.SelectedItem = tache;
+            Owner.EditChosenTask();
+        }
+
+        internal void OnContinueClicked(object? sender, EventArgs e)
+        {
+            if (tache != null)
+                Owner.ContinuerSurClaudeAiDemande?.Invoke(Owner.Projet, tache);
+        }
+
+        internal async void OnSelectAsync(object? sender, EventArgs e)
+        {
+            if (tache == null)
+                return;
+            await Owner.ApplyToTaskAsync(tache, t => Owner.orchestrateur.RemoveTaskAsync(Owner.Projet, t));
+        }
+
+        internal void OnMenuClosed(object? sender, ToolStripDropDownClosedEventArgs e)
+        {
+            // Disposal waits until the click handler of the chosen item has started.
+            Owner.BeginInvoke(new Action(menu.Dispose));
+        }
     }
 }

@@ -55,10 +55,10 @@ internal sealed partial class TaskListPanel : Panel
 		var escaladee = receveur is null && orchestrateur.IsSplitAllowed(Projet, suivante, texte) ? TaskOrchestrator.FindRoot(Projet, suivante) : suivante;
 		orchestrateur.Submit(Projet, suivante, texte, pieces, false, receveur, false);
 		nouvelle.Clear();
-		nouvelle.Pieces.A();
+		nouvelle.Pieces.ClearPaths();
 		RebuildTaskList(blocage);
 		liste.SelectedItem = escaladee;
-		detail.e();
+		detail.ScrollToEnd();
 	}
 
 	/// <summary>Ajoute un élément cliqué dans les rapports à la consigne du nouveau bloc.</summary>
@@ -87,10 +87,10 @@ internal sealed partial class TaskListPanel : Panel
 
 		if (enModification is { } modifiee)
 		{
-			if (!IsEditable(modifiee) || orchestrateur.A(modifiee))
+			if (!IsEditable(modifiee) || orchestrateur.IsRunning(modifiee))
 			{
 				IdeaBoard2.MessageDialog.Ask(FindForm()!, StringResources.Bpj(), StringResources.GetString161(), MessageBoxButtons.OK, MessageBoxIcon.Information);
-				GetSubtitleOffset(false);
+				EndEditing(false);
 				return;
 			}
 			modifiee.Consigne = texte.Trim();
@@ -100,26 +100,26 @@ internal sealed partial class TaskListPanel : Panel
 			// Only attachments the task does not already have are added, so repeated saves do not
 			// duplicate them.
 			modifiee.Pieces.AddRange(pieces.Where(model => !modifiee.Pieces.Contains(model)));
-			GetSubtitleOffset(true);
-			nouvelle.Pieces.A();
+			EndEditing(true);
+			nouvelle.Pieces.ClearPaths();
 			orchestrateur.RefreshAll();
 			RebuildTaskList(blocage);
 			liste.SelectedItem = modifiee;
 			return;
 		}
 
-		GetSubtitleOffset(false);
+		EndEditing(false);
 		orchestrateur.EnableQueue(Projet);
 		// The anchor is kept only if it is still among the visible tasks; otherwise the new task
 		// has no parent.
 		var ancrage = partDe is { } p && Projet.TachesVisibles.Contains(p) ? p : null;
 		var tache = orchestrateur.AddTask(Projet, texte, pieces, ancrage?.Id, departUnique.Heure, ApresValide);
-		departUnique.A();
+		departUnique.Reset();
 		RefreshStartLabel();
 		partDe = null;
 		brancheDemandee = false;
 		nouvelle.Clear();
-		nouvelle.Pieces.A();
+		nouvelle.Pieces.ClearPaths();
 		modeNouvelle = false;
 		RebuildTaskList(blocage);
 		// A new task may be hidden under its root in the list, so the root is selected instead, or
@@ -129,7 +129,7 @@ internal sealed partial class TaskListPanel : Panel
 			liste.SelectedItem = visible;
 		else if (liste.Items.Count > 0)
 			liste.SelectedIndex = 0;
-		detail.e();
+		detail.ScrollToEnd();
 	}
 
 	/// <summary>Met <paramref name="texte"/> à la suite de la tâche choisie quand elle est ouverte ;
@@ -146,12 +146,12 @@ internal sealed partial class TaskListPanel : Panel
 			RebuildTaskList(blocage);
 			if (liste.Items.Contains(tache))
 				liste.SelectedItem = tache;
-			detail.e();
+			detail.ScrollToEnd();
 			return tache;
 		}
 		orchestrateur.EnableQueue(Projet);
 		var ailleurs = orchestrateur.AddTask(Projet, texte.Trim(), pieces, null, departUnique.Heure, ApresValide);
-		departUnique.A();
+		departUnique.Reset();
 		RefreshStartLabel();
 		if (enModification == null)
 			modeNouvelle = false;
@@ -160,7 +160,7 @@ internal sealed partial class TaskListPanel : Panel
 		var apres = liste.Items.Contains(ailleurs) ? ailleurs : TaskOrchestrator.FindRoot(Projet, ailleurs);
 		if (enModification == null && liste.Items.Contains(apres))
 			liste.SelectedItem = apres;
-		detail.e();
+		detail.ScrollToEnd();
 		return ailleurs;
 	}
 
@@ -170,7 +170,7 @@ internal sealed partial class TaskListPanel : Panel
 	}
 
 	public void AddPieces(IEnumerable<string> dossiers) =>
-		nouvelle.Pieces.A(dossiers.Select(dossier => (Func<string>)(() => dossier)));
+		nouvelle.Pieces.AddPaths(dossiers.Select(dossier => (Func<string>)(() => dossier)));
 
 	private string GetProjectTitle() =>
 		AutomationHelper.GetTaskLabel(Projet);
@@ -283,11 +283,11 @@ internal sealed partial class TaskListPanel : Panel
 			choisie = Choisie;
 			// Only a task waiting for validation or user input, or one already applied, is
 			// relaunched.
-			relancer = choisie is { Statut: JobState.EnAttenteValidation or JobState.AttenteInfoUtilisateur or JobState.Appliquee };
+			relancer = choisie is { Statut: JobState.AValider or JobState.AucunChangement or JobState.Appliquee };
 		}
-		// The relaunch also requires the task not to be flagged by orchestrateur.A and to end in a
+		// The relaunch also requires the task not to be flagged by orchestrateur.IsRunning and to end in a
 		// failure.
-		if (relancer && !orchestrateur.A(choisie!) && TaskOrchestrator.HasFailureTail(choisie!))
+		if (relancer && !orchestrateur.IsRunning(choisie!) && TaskOrchestrator.HasFailureTail(choisie!))
 		{
 			orchestrateur.Submit(Projet, choisie!, StringResources.Bpn(), Array.Empty<string>(), true, null, false);
 			RebuildTaskList(blocage);
@@ -299,7 +299,7 @@ internal sealed partial class TaskListPanel : Panel
 
 	/// <summary>Une tâche peut être retirée si elle n'est ni déjà retirée, ni en cours de travail, ni à valider.</summary>
 	private bool CanRetire(Config2 tache) =>
-		!tache.Retiree && !tache.EnAmelioration && !orchestrateur.A(tache)
+		!tache.Retiree && !tache.EnAmelioration && !orchestrateur.IsRunning(tache)
 		&& tache.Statut is not (JobState.EnAttente or JobState.EnCours or JobState.AttenteReset or JobState.AValider);
 
 	private void RetireTasks(IReadOnlyList<Config2> taches)
@@ -327,7 +327,7 @@ internal sealed partial class TaskListPanel : Panel
 		}
 		// Tasks awaiting validation are counted separately so the confirmation can warn about
 		// them.
-		var aRevoir = visibles.Count(task => task.Statut == JobState.EnAttenteValidation);
+		var aRevoir = visibles.Count(task => task.Statut == JobState.AValider);
 		var message = $"{StringResources.Bpo()}{TextFormatter.A(visibles.Count, StringResources.aNv())}{StringResources.BpP()}{Projet.Nom}{StringResources.aTy()}"
 		              + (aRevoir > 0 ? StringResources.GetString274() + TextFormatter.A(aRevoir, StringResources.aNv()) + StringResources.Bpp() : StringResources.GetString138())
 		              + StringResources.BpQ();
@@ -383,7 +383,7 @@ internal sealed partial class TaskListPanel : Panel
 		var (couleur, statut) = GetStatusBadge(tache) ?? GetTaskStatusStyle(tache);
 		var texte = new StringBuilder();
 		texte.Append(tache.Titre).Append('\u001F').Append((int)tache.Statut).Append(tache.Finie ? 'f' : '-').Append(IsTeamExpanded(tache) ? 'd' : '-')
-			.Append(couleur.ToArgb()).Append('\u001F').Append(statut).Append(BuildSummary(tache)).Append('\u001F').Append(GetRelativeTime(tache))
+			.Append(couleur.ToArgb()).Append('\u001F').Append(statut).Append(BuildSummary(tache)).Append('\u001F').Append(GetAgeLabel(tache))
 			.Append('\u001F').Append(GetOriginLabel(tache)).Append('\u001F').Append(tache.Echanges.Count(echange => !TaskOrchestrator.IsAutoMessage(echange)));
 		if (IsChainStart(filCourant, index))
 			texte.Append('\u001F').Append(GetTimeLabel(filCourant, GetGroupAt(filCourant, index)));
@@ -414,9 +414,9 @@ internal sealed partial class TaskListPanel : Panel
 			if (top.Top >= hauteur) break; // le reste est invisible
 			var tache = (Config2)liste.Items[index];
 			vues.Add(tache);
-			// Tasks for which orchestrateur.A is true get no cached fingerprint, so they never
+			// Tasks for which orchestrateur.IsRunning is true get no cached fingerprint, so they never
 			// count as unchanged here.
-			if (orchestrateur.A(tache))
+			if (orchestrateur.IsRunning(tache))
 			{
 				empreintes.Remove(tache);
 				continue;

@@ -322,7 +322,7 @@ namespace App.Planning
 			if (r != null)
 			{
 				ShowTask(r);
-				UpdateActionButtons();
+				RefreshActions();
 			}
 			string a = BuildMergeMessage(b);
 			handler.reunie = b.Racine;
@@ -397,7 +397,7 @@ namespace App.Planning
 			}
 			int num = orchestrateur.SeparateGroup(Projet, aa);
 			RebuildTaskList(blocage);
-			UpdateActionButtons();
+			RefreshActions();
 			// A count of zero or less shows no confirmation tooltip. The list and buttons are
 			// still rebuilt.
 			if (num <= 0)

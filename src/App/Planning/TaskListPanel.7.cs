@@ -22,6 +22,8 @@ internal sealed partial class TaskListPanel : Panel
 {
 	private sealed partial class DelegateCache
 	{
+		internal static readonly DelegateCache Instance = new();
+
 		internal Func<string> CreateTextSupplier(string chemin)
 		{
 			return new Func<string>(new FileContentLoader { FilePath = chemin }.ReadFileContent);
@@ -196,7 +198,7 @@ internal sealed partial class TaskListPanel : Panel
 			{
 				Panel.petiteOuverte = null;
 			}
-			Panel.UpdateActionButtons();
+			Panel.RefreshActions();
 		}
 		internal bool HasPendingTasks()
 		{
@@ -353,7 +355,7 @@ internal sealed partial class TaskListPanel : Panel
 			{
 				return (StringResources.GetString138(), new List<Suggestion>());
 			}
-			return SuggestionSource.GetSuggestions(Panel.Projet, config());
+			return SuggestionSource.SuggestionsPour(Panel.Projet, config());
 		}
 		internal void ApplySuggestion(Suggestion suggestion)
 		{
@@ -439,15 +441,15 @@ internal sealed partial class TaskListPanel : Panel
 		}
 		internal async void OnValidateRequested(object? sender, EventArgs e)
 		{
-			await Panel.ForEachTaskAsync(new Func<Config2, Task>(Panel.ProcessTaskAsync));
+			await Panel.ForEachTaskAsync(new Func<Config2, Task>(Panel.ShowSummaryAsync));
 		}
 		internal async void OnApplyRequested(object? sender, EventArgs e)
 		{
-			await Panel.ForEachTaskAsync(new Func<Config2, Task>(Panel.ConfirmTaskAsync));
+			await Panel.ForEachTaskAsync(new Func<Config2, Task>(Panel.ApplyChangesAsync));
 		}
 		internal void OnFinishRequested(object? sender, EventArgs e)
 		{
-			Panel.GetDefaultStatusStyle();
+			Panel.ShowTaskMenu();
 		}
 		internal void OnPatchRequested(object? sender, EventArgs e)
 		{
@@ -534,7 +536,7 @@ internal sealed partial class TaskListPanel : Panel
 			{
 				// Each attachment is wrapped in a lazy loader, so the file is read only when its
 				// content is requested.
-				Panel.nouvelle.Pieces.AddRange(pieces.Select(chemin => new Func<string>(new FileContentLoader { FilePath = chemin }.ReadFileContent)));
+				Panel.nouvelle.Pieces.AddPaths(pieces.Select(chemin => new Func<string>(new FileContentLoader { FilePath = chemin }.ReadFileContent)));
 			}
 			Panel.bandeau.Text = Translator.Translate(StringResources.GetString10824());
 			Panel.bandeau.Visible = true;
@@ -579,18 +581,18 @@ internal sealed partial class TaskListPanel : Panel
 			if (e.KeyCode == Keys.Enter && !e.Shift)
 			{
 				e.SuppressKeyPress = true;
-				Panel.OnSelectionChanged();
+				Panel.Submit();
 				return;
 			}
 			if (e.KeyCode == Keys.Escape && Panel.bandeau.Visible)
 			{
 				e.SuppressKeyPress = true;
-				Panel.GetSubtitleOffset(true);
+				Panel.EndEditing(true);
 			}
 		}
 		internal void OnSubmitClicked(object? sender, EventArgs e)
 		{
-			Panel.OnSelectionChanged();
+			Panel.Submit();
 		}
 		internal void OnCumulerChanged(object? sender, EventArgs e)
 		{
@@ -623,6 +625,43 @@ internal sealed partial class TaskListPanel : Panel
 			public AsyncVoidMethodBuilder Builder;
 			public PanelHandlers Owner;
 			private TaskAwaiter Awaiter;
+
+			// Runs RunImprovementAsync for the improvement button, as the async void handler would.
+			public void MoveNext()
+			{
+				try
+				{
+					TaskAwaiter attente;
+					if (State != 0)
+					{
+						attente = Owner.Panel.RunImprovementAsync().GetAwaiter();
+						if (!attente.IsCompleted)
+						{
+							State = 0;
+							Awaiter = attente;
+							Builder.AwaitUnsafeOnCompleted(ref Awaiter, ref this);
+							return;
+						}
+					}
+					else
+					{
+						attente = Awaiter;
+						Awaiter = default;
+						State = -1;
+					}
+					attente.GetResult();
+				}
+				catch (Exception ex)
+				{
+					State = -2;
+					Builder.SetException(ex);
+					return;
+				}
+				State = -2;
+				Builder.SetResult();
+			}
+
+			public void SetStateMachine(IAsyncStateMachine machine) => Builder.SetStateMachine(machine);
 		}
 	}
 }

@@ -229,7 +229,7 @@ internal sealed partial class TaskListPanel : Panel
             }
             Owner.orchestrateur.RefreshAll();
             Owner.Panel.RebuildTaskList(Owner.Panel.blocage);
-            Owner.Panel.UpdateActionButtons();
+            Owner.Panel.RefreshActions();
         }
 
         internal void OnPostponeClick(object sender, EventArgs e)
@@ -282,7 +282,7 @@ internal sealed partial class TaskListPanel : Panel
                 partirApres.Text = TaskListing.BuildProjectSummary(Owner.Panel.Projet, sousLeClic, 30);
             }
             effacer.Enabled = Owner.Panel.Projet.TachesVisibles.Any(task => Owner.Panel.CanRetire(task));
-            int hiddenCount = Owner.Panel.Projet.Taches.Count(DelegateCache.Instance.IsHidden);
+            int hiddenCount = Owner.Panel.Projet.Taches.Count(DelegateCache.Instance.IsRetired);
             reafficher.Visible = hiddenCount > 0;
             reafficher.Text = Translator.Translate($"{StringResources.GetString4505()}{hiddenCount}{StringResources.GetString381()}");
         }
@@ -648,7 +648,7 @@ internal sealed partial class TaskListPanel : Panel
 
         internal void ShowDetailForSelection()
         {
-            Owner.detail.ShowWord(mot, true);
+            Owner.detail.AfficherRecherche(mot, true);
         }
     }
 
@@ -785,4 +785,199 @@ internal sealed partial class TaskListPanel : Panel
             return task != Builder.tache && tetes.Contains(task);
         }
     }
+
+    /// <summary>Range chaque tâche du fil : en cours maintenant, à venir ensuite, ou passée.</summary>
+    private sealed class GroupingState
+    {
+        public TaskListPanel Owner;
+        public bool rienNeTourne;
+        public Config2? derniereFinie;
+        public Dictionary<Config2, ThreadGroupKey> groupes;
+
+        internal bool IsWaitingOrReset(Config2 task)
+        {
+            return task.Statut is JobState.EnAttente or JobState.AttenteReset;
+        }
+
+        internal ThreadGroupKey ClassifyTask(Config2 task)
+        {
+            if (Owner.orchestrateur.IsRunning(task) || task.Statut == JobState.EnCours)
+                return ThreadGroupKey.Maintenant;
+            if (IsWaitingOrReset(task))
+                return ThreadGroupKey.Ensuite;
+            // With nothing left waiting, the last finished task stays in the current group so the
+            // thread still shows where it stands.
+            return rienNeTourne && ReferenceEquals(task, derniereFinie) ? ThreadGroupKey.Maintenant : ThreadGroupKey.Avant;
+        }
+
+        internal bool IsCurrentGroup(Config2 task)
+        {
+            return groupes.GetValueOrDefault(task) == ThreadGroupKey.Maintenant;
+        }
+
+        internal bool IsNext(Config2 task)
+        {
+            return groupes.GetValueOrDefault(task) == ThreadGroupKey.Ensuite;
+        }
+
+        internal bool IsNotNext(Config2 task)
+        {
+            return !IsNext(task);
+        }
+
+        internal bool IsUpcoming(Config2 task)
+        {
+            return IsNext(task);
+        }
+    }
+
+    private sealed class VisibleTasksState
+    {
+        public TaskListPanel Owner;
+        public HashSet<Config2> visibles;
+    }
+
+    private sealed class VisibilityFilter2
+    {
+        public VisibleTasksState State;
+        public Config2 ExcludedTask;
+
+        internal bool IsVisibleUnfiltered(Config2 task)
+        {
+            return task != ExcludedTask && State.visibles.Contains(task);
+        }
+    }
+
+    private sealed class CurrentTaskFilter
+    {
+        public Config2 Task;
+
+        internal bool IsNotCurrent(Config2 task)
+        {
+            return task != Task;
+        }
+    }
+
+    private sealed class OtherActiveFilter
+    {
+        public Config2 ExcludedTask;
+
+        internal bool IsOtherActive(Config2 task)
+        {
+            return task != ExcludedTask && !TaskOrchestrator.IsDone(task);
+        }
+    }
+
+    private sealed class SiblingActiveFilter
+    {
+        public Config2 ExcludedTask;
+
+        internal bool IsOtherActive(Config2 task)
+        {
+            return task != ExcludedTask && !TaskOrchestrator.IsDone(task);
+        }
+    }
+
+    private sealed class TaskIdMatcher
+    {
+        public Config2 tache;
+
+        internal bool MatchesTaskId(CommunityPost post)
+        {
+            return post.TacheId == tache.Id;
+        }
+    }
+
+    private sealed class FileContentLoader
+    {
+        public string FilePath;
+
+        internal string ReadFileContent()
+        {
+            return File.ReadAllText(FilePath);
+        }
+    }
+
+    private sealed partial class DelegateCache
+    {
+        internal bool HasPieces(Exchange2 echange)
+        {
+            return echange.Pieces.Count > 0;
+        }
+
+        internal bool IsShownLine(HistoryBuilder.HistoryLine ligne)
+        {
+            // A message still waiting to be sorted is not listed as a passage yet.
+            return !ligne.IsSortPending;
+        }
+
+        internal DateTimeOffset GetPostOrder(CommunityPost post)
+        {
+            return post.VuLe;
+        }
+    }
+
+    /// <summary>Le menu d'un passage de la liste : relancer une petite tâche, ou ouvrir le passage.</summary>
+    private sealed class PassageActionHandler
+    {
+        public TaskListPanel Owner;
+        public Config2 grosse;
+        public HistoryBuilder.HistoryLine passage;
+        public ContextMenuStrip menu;
+
+        internal void OnPassageClick(object sender, EventArgs e)
+        {
+            Owner.ShowTask(grosse);
+            Owner.detail.RefreshTask(grosse, passage.Key);
+        }
+
+        internal void OnMenuClosed(object sender, ToolStripDropDownClosedEventArgs e)
+        {
+            Owner.BeginInvoke(new Action(menu.Dispose));
+        }
+    }
+
+    private sealed class PassageRetryHandler
+    {
+        public PassageActionHandler Parent;
+        public Config2 petite;
+
+        internal void OnRetryClick(object sender, EventArgs e)
+        {
+            if (!Parent.Owner.orchestrateur.IsRunning(petite))
+                _ = Parent.Owner.orchestrateur.RetryTaskAsync(Parent.Owner.Projet, petite);
+        }
+    }
+
+    /// <summary>La réunion que le menu du bouton « réunir » propose de défaire.</summary>
+    private sealed class CancelableTaskHandler
+    {
+        public TaskListPanel Owner;
+        public Config2? annulable;
+
+        internal bool HasRecord(Config2 task)
+        {
+            return TaskOrchestrator.GetLastMergeDate(Owner.Projet, task) != null;
+        }
+
+        internal void OnCancel()
+        {
+            if (annulable != null)
+                Owner.ShowDeleteOutcome(annulable);
+        }
+    }
+
+    /// <summary>La tâche qui vient de recevoir une réunion, pour la défaire depuis son bilan.</summary>
+    private sealed class PendingTaskHandler
+    {
+        public TaskListPanel Owner;
+        public Config2? reunie;
+
+        internal void OnReunie()
+        {
+            if (reunie != null)
+                Owner.ShowDeleteOutcome(reunie);
+        }
+    }
 }
+

@@ -25,17 +25,17 @@ await Task.Yield();
 using ImprovementForm dlg=new(Projet,GetProjectTitle(),config(),ResetOrchestrator);
 // On cancel the subtitle is restored to the blocked state; on OK it is cleared first and set again
 // after the task is created.
-if(dlg.ShowDialog(FindForm())!=DialogResult.OK){GetSubtitleOffset(blocage);return;}
-GetSubtitleOffset(false);
+if(dlg.ShowDialog(FindForm())!=DialogResult.OK){RebuildTaskList(blocage);return;}
+EndEditing(false);
 Config2 t=orchestrateur.CreateImprovementTask(Projet,dlg.Reference,dlg.Seuil,dlg.ToursMax,dlg.Budget,null,true);
-modeNouvelle=false;GetSubtitleOffset(blocage);liste.SelectedItem=t;
+modeNouvelle=false;RebuildTaskList(blocage);liste.SelectedItem=t;
 }
 async Task ConfirmRestartAsync(Config2 tache)
 {
 string cH;
 cH=tache.Statut==JobState.Terminee?StringResources.CAj():StringResources.CAJ();
 if(MessageDialog.Ask(FindForm(),cH,StringResources.GetString161(),MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return;
-await orchestrateur.ReviewTaskAsync(Projet,tache);
+await orchestrateur.ResetTaskAsync(Projet,tache);
 }
 async Task ShowSummaryAsync(Config2 tache)
 {

@@ -562,7 +562,7 @@ internal sealed partial class TaskListPanel : Panel
         else if (brouillon.ModeNouvelle)
         {
             liste.ClearSelected();
-            UpdateActionButtons();
+            RefreshActions();
         }
         nouvelle.Text = brouillon.Texte;
         // The caret is placed at the end of the restored text.
@@ -576,7 +576,7 @@ internal sealed partial class TaskListPanel : Panel
         }
         if (brouillon.Pieces.Count > 0)
         {
-            nouvelle.Pieces.Add(brouillon.Pieces.Select(DelegateCache.Instance.CreateTextSupplier));
+            nouvelle.Pieces.AddPaths(brouillon.Pieces.Select(DelegateCache.Instance.CreateTextSupplier));
         }
     }
 }

@@ -1,3 +1,4 @@
+using AiSelection;
 using Animation;
 using Domain;
 using Resources;

@@ -1,3 +1,4 @@
+using AiSelection;
 using Animation;
 using App.Drawing;
 using Domain;

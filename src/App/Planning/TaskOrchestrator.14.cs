@@ -37,8 +37,8 @@ internal sealed partial class TaskOrchestrator
     /// <summary>Signale le crédit au projet qui en a fixé une limite.</summary>
     private static bool NeedsCreditNote(Project projet) => projet.LimiteCredit is > 0;
 
-    /// <summary>Fusionne dans le projet la branche d'une tâche qui a demandé à être appliquée ; faux si la fusion échoue.</summary>
-    private async Task<bool> RunTaskAsync3(Project projet, Config2 tache)
+    /// <summary>Applique au projet ce que la tâche a produit dans sa branche ; faux si la fusion échoue.</summary>
+    internal async Task<bool> ContinueTaskAsync(Project projet, Config2 tache)
     {
         if (tache.Branche == null)
             return false;
@@ -52,7 +52,16 @@ internal sealed partial class TaskOrchestrator
             return false;
         }
         tache.Statut = JobState.Appliquee;
+        RefreshAll();
         return true;
+    }
+
+    /// <summary>Les changements de la branche de la tâche depuis sa base, en texte de diff ; vide sans branche.</summary>
+    internal static async Task<string> SummarizeAsync(Project projet, Config2 tache)
+    {
+        if (tache.BaseCommit == null || tache.Branche == null)
+            return GetString138();
+        return await GitClient.RunGitAsync(projet.Dossier, bSs(), tache.BaseCommit, tache.Branche);
     }
 
     /// <summary>
@@ -791,7 +800,7 @@ internal sealed partial class TaskOrchestrator
                             UndeliveredFolderStart() + Path.Combine(projet.DossierLivraison ?? GetString138(), tache.Version ?? GetString138()) + UndeliveredFolderEnd(),
                             UndeliveredHint());
 
-                    bool applique = appliquerDemandes.Remove(tache) && await RunTaskAsync3(projet, tache);
+                    bool applique = appliquerDemandes.Remove(tache) && await ContinueTaskAsync(projet, tache);
                     reporter.ReportStatus(!applique
                         ? projet.Nom + EventTaskOpen() + tache.Titre + EventFilesChanged() + TextFormatter.CountLabel(tache.FichiersModifies, FileWord())
                             + EventFilesSeparator() + version + GetString232()

@@ -1,3 +1,4 @@
+using AiSelection;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,7 +14,7 @@ internal sealed partial class TaskOrchestrator
 {
     public enum ApplyMode { Auto, Suite, APart }
 
-    private async Task ApplyVersionAsync(
+    internal async Task ApplyVersionAsync(
       Project project,
       Config2 task,
       Attempt version) {
@@ -35,7 +36,7 @@ internal sealed partial class TaskOrchestrator
         this.RefreshAll();
     }
 
-    private async Task RemoveTaskAsync(
+    internal async Task RemoveTaskAsync(
       Project project,
       Config2 task) {
         await LaunchTask(project, task);

@@ -49,7 +49,7 @@ namespace App.Planning
                             task.Resultat ??= pending[0].CompteRenduAvant;
                             // A task that modified files still goes to validation; with no changes
                             // it is abandoned.
-                            task.Statut = task.FichiersModifies > 0 ? JobState.EnAttenteValidation : JobState.Abandonnee;
+                            task.Statut = task.FichiersModifies > 0 ? JobState.AValider : JobState.AucunChangement;
                             task.FinLe ??= DateTimeOffset.Now;
                             task.MinutesPrevues = null;
                             changed = true;
@@ -135,9 +135,8 @@ namespace App.Planning
                 return true;
 
             JobState statut = tache.Statut;
-            // Relies on the enum order: every state from validation through delivered, plus
-            // applied, counts as done.
-            return statut is >= JobState.EnAttenteValidation and <= JobState.Livree or JobState.Appliquee;
+            // Awaiting validation and applied both count as done.
+            return statut is JobState.AValider or JobState.Appliquee;
         }
 
         /// <summary>Tâche dont dépend celle-ci ("Après") ; la première tâche amont si "Après"
@@ -412,7 +411,7 @@ namespace App.Planning
                 return globalBlock;
 
             if (tache.Statut == JobState.AttenteReset && tache.RepriseApres is { } delai && delai > DateTimeOffset.Now)
-                return StringResources.GetString6497 () + TextFormatter.FormatDelay (delai) + StringResources.GetString6498 ();
+                return StringResources.GetString6497 () + TextFormatter.FormatDelay (delai - DateTimeOffset.Now) + StringResources.GetString6498 ();
 
             if (!projet.FileActive && !tache.Prioritaire)
                 return StringResources.GetString6499 ();
@@ -423,7 +422,7 @@ namespace App.Planning
 
             var running = enCours.Keys.Where (projet.Taches.Contains).ToList ();
             if (!tache.Prioritaire && tache.PasAvant is { } notBefore && notBefore > DateTimeOffset.Now)
-                return $"{StringResources.GetString6500 ()}{(notBefore.ToLocalTime ().Date == DateTime.Today ? StringResources.GetString1960 () : $"{StringResources.GetString6501 ()}{notBefore.ToLocalTime ().ToString (StringResources.GetString315 ())}{StringResources.GetString6502 ()}")}{StringResources.GetString197 ()}{TextFormatter.FormatDelay (notBefore)}{StringResources.GetString6503 ()}";
+                return $"{StringResources.GetString6500 ()}{(notBefore.ToLocalTime ().Date == DateTime.Today ? StringResources.GetString1960 () : $"{StringResources.GetString6501 ()}{notBefore.ToLocalTime ().ToString (StringResources.GetString315 ())}{StringResources.GetString6502 ()}")}{StringResources.GetString197 ()}{TextFormatter.FormatDelay (notBefore - DateTimeOffset.Now)}{StringResources.GetString6503 ()}";
 
             // Dependencies are checked after the not-before date, so a delayed task shows its date
             // even while it also waits on others.

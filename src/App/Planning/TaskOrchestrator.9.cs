@@ -25,7 +25,7 @@ internal sealed partial class TaskOrchestrator
     /// <summary>Tâche qui a des éléments concernés, n'est pas en cours et peut être envoyée.</summary>
     private bool IsReadyToSend(Config2 tache) =>
         tache.Concernes.Count > 0 && !enCours.ContainsKey(tache)
-        && tache.Statut is JobState.Nouvelle or JobState.AValider;
+        && tache.Statut is JobState.EnAttente or JobState.AValider;
 
     /// <summary>
     /// Tasks under improvement stay excluded even when their status is waiting.
@@ -107,7 +107,7 @@ internal sealed partial class TaskOrchestrator
     private bool NeedsProcessing(Config2 tache) =>
         !IsDone(tache)
         && tache.Statut is not (JobState.Arretee or JobState.AValider)
-        && (IsRunning(tache) || tache.Statut is JobState.Nouvelle or JobState.EnCours);
+        && (IsRunning(tache) || tache.Statut is JobState.EnAttente or JobState.EnCours);
 
     /// <summary>Échec qui garde la liste des fichiers en cause.</summary>
     private sealed class DuplicateFileException : InvalidOperationException {

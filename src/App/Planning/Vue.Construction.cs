@@ -293,7 +293,7 @@ namespace App.Planning
             };
             menu.AddToConstruction(colonneTaches);
             colonneTaches.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-            vueArbre = new MindMapView(rappels.GetCurrentProjects, rappels.GetAllProjects, orchestrateur.A, false)
+            vueArbre = new MindMapView(rappels.GetCurrentProjects, rappels.GetAllProjects, orchestrateur.IsRunning, false)
             {
                 Dock = DockStyle.Fill,
                 Margin = Padding.Empty
@@ -390,7 +390,7 @@ namespace App.Planning
             Disposed += menu.OnHandleDestroyed;
 
             var menuAttente = new ContextMenuStrip();
-            menuAttente.Items.Add(new ToolStripMenuItem(Translator.Translate(StringResources.BOz()), null, DelegateCache.mdi.A));
+            menuAttente.Items.Add(new ToolStripMenuItem(Translator.Translate(StringResources.BOz()), null, (_, _) => ApplyFigureSetting(false)));
             attente.ContextMenuStrip = menuAttente;
             // The same extra items are added to the list, tree and community menus so all three
             // views offer them.

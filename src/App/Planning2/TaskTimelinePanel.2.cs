@@ -27,7 +27,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
       if (origine != null && origine != ai)
       {
          string texteOrigine = Translator.Translate("Conséquence du travail terminé sur " + TextFormatter.Truncate(origine.Titre, 60) + " — course sans rendu propre.");
-         int largeurOrigine = Hyperlien("Aller à la tâche parente", ak + am - 4, al + 18, () => this.OuvrirTache?.Invoke(origine), Palette2.Bleu);
+         int largeurOrigine = Hyperlien("Aller à la tâche parente", ak + am - 4, al + 18, () => this.OuvrirDemande?.Invoke(origine), Palette2.Bleu);
 
          return al + 18 + Dessiner(texteOrigine, Fonts.Petite, Palette2.Bleu, ak, al + 18,
             am - largeurOrigine - 16, false) + 8;
@@ -90,7 +90,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
             // The view record is kept only when an active member position exists; otherwise it is
             // cleared so an old position is not reused.
             this.releveVue = position.HasValue ? (rendues, aj.Count, position) : null;
-            al = this.DessinerBilan(rendues, alignees, t => this.OuvrirTache?.Invoke(t), ak, al, am, largeur) + (int)Math.Round(10d * largeur);
+            al = this.DessinerBilan(rendues, alignees, t => this.OuvrirDemande?.Invoke(t), ak, al, am, largeur) + (int)Math.Round(10d * largeur);
 
             return this.DrawTaskBlock(ai, aj, couleurParCarte, ak, al, am, position);
       }
@@ -272,12 +272,12 @@ internal sealed partial class TaskTimelinePanel : PanelBase
       Rectangle surface = new(al, debut + 2, an, am - debut - 2);
       this.Teindre(surface, t, bilan.Pause);
 
-      this.Infobulle(surface, "↑ Revenir à la tête du passage", () => this.OuvrirTache?.Invoke(t));
+      this.Infobulle(surface, "↑ Revenir à la tête du passage", () => this.OuvrirDemande?.Invoke(t));
       // A folded row is clickable as a whole and stops here; the messages and result appear only
       // when unfolded.
       if (!depliee)
       {
-         this.Cliquable(surface, () => this.OuvrirTache?.Invoke(t));
+         this.Cliquable(surface, () => this.OuvrirDemande?.Invoke(t));
 
          return am;
       }
@@ -293,7 +293,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
         am, an - 40, false) + 2;
       }
 
-      this.Cliquable(new Rectangle(al, debut + 2, an, am - debut - 2), () => this.OuvrirTache?.Invoke(t));
+      this.Cliquable(new Rectangle(al, debut + 2, an, am - debut - 2), () => this.OuvrirDemande?.Invoke(t));
       if (bilan.Fini)
       {
          am = this.DrawTextLine(t.Resultat, al + 26, am + 6, an - 40) + 4;
@@ -315,7 +315,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
          // else falls back to a text line.
          if (AttachmentHelper.IsImageFile(piece) && File.Exists(piece) && this.DessinerApercu(zoneImage, piece))
          {
-            Cliquable(zoneImage, () => this.Ouvrir?.Invoke(piece), Translator.Translate(O.Grandir), null);
+            Cliquable(zoneImage, new PieceAction { piece = piece, owner = this }.ShowPiece, Translator.Translate(O.Grandir), null);
             Dessiner(AttachmentHelper.StripTimestampPrefix(piece), Fonts.Petite, Palette2.TexteDiscret, zoneImage.Right + 10, ak + 26, al - zoneImage.Width - 40, true);
             ak += zoneImage.Height;
          }
@@ -323,7 +323,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
          {
             // The open link is offered only when the file exists; the link width is then kept free
             // on the right of the text.
-            int hauteurOuvrir = File.Exists(piece) ? Hyperlien(O.Ouvrir, aj + al - 12, ak, () => this.Ouvrir?.Invoke(piece), null) : 0;
+            int hauteurOuvrir = File.Exists(piece) ? Hyperlien(O.Ouvrir, aj + al - 12, ak, new PieceAction { piece = piece, owner = this }.ShowPiece, null) : 0;
 
             ak += Dessiner(O.Piece + AttachmentHelper.StripTimestampPrefix(piece) + (File.Exists(piece) ? O.Vide : O.Manquant), Fonts.Petite, Palette2.TexteDiscret, aj + 12, ak, al - 24 - hauteurOuvrir - 10, true);
          }
@@ -391,7 +391,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
 
       if (modifiable)
       {
-         Hyperlien(Translator.Translate("corrigé"), aj + al, ak - 2, () => this.TexteAChiffrer?.Invoke(t!, ai), null);
+         Hyperlien(Translator.Translate("corrigé"), aj + al, ak - 2, () => this.ModificationDemandee?.Invoke(t!, ai), null);
       }
 
       if (renvoi)
@@ -438,7 +438,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
       {
          // The tooltip area reaches back up over the header, so its height adds the header height
          // and gap.
-         this.Infobulle(new Rectangle(aj, deb - hauteur - 6, al, ak - deb + hauteur + 6), O.PourquoiLien, () => this.TexteAChiffrer?.Invoke(t!, ai));
+         this.Infobulle(new Rectangle(aj, deb - hauteur - 6, al, ak - deb + hauteur + 6), O.PourquoiLien, () => this.ModificationDemandee?.Invoke(t!, ai));
       }
 
       return ak;
@@ -507,5 +507,5 @@ internal sealed partial class TaskTimelinePanel : PanelBase
       ak, al - gauche - 12, true);
    }
 
-   private int DrawTextLine(string ai, int aj, int ak, int al) => this.DessinerTexte(ai, aj, ak, al);
+   private int DrawTextLine(string ai, int aj, int ak, int al) => this.DessinerTexte(ai, Fonts.Normale, Palette2.Texte, aj, ak, al, true);
 }

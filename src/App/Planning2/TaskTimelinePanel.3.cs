@@ -198,7 +198,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
 				string text3 = text2;
 				// Shows the first line of at most three distinct refusals. When the list is empty,
 				// the parenthesized detail is left out.
-				string text4 = string.Join(StringResources.GetString366(), tache.Refus.Select(FirstLineOf).Distinct().Take(3));
+				string text4 = string.Join(StringResources.GetString366(), tache.Refus.Select(DelegateCache.Instance.FirstLineOf).Distinct().Take(3));
 				y += DrawText(StringResources.GetString9041() + text3 + ((text4 == StringResources.GetString138()) ? StringResources.GetString138() : (StringResources.GetString262() + text4 + StringResources.GetString381())) + StringResources.GetString9042(), Fonts.Petite, Palette2.Orange, x, y, largeur, true) + 6;
 				string text5 = ((count > 1) ? $"{StringResources.GetString9043()}{count}{StringResources.GetString9044()}" : StringResources.GetString9045());
 				int largeurDebloquer = Math.Min(largeur, PanelBase.MeasureWidth(text5, Fonts.Gras) + 28);
@@ -393,8 +393,8 @@ internal sealed partial class TaskTimelinePanel : PanelBase
 		}
 	}
 
-	[GeneratedRegex("^\\[\\d{2}:\\d{2}:\\d{2}\\] (?:Write|Edit|MultiEdit|NotebookEdit) (.+)$")]
-	private static partial Regex ExpressionEdition();
+	private static Regex? expressionEditionCache;
+	private static Regex ExpressionEdition() => expressionEditionCache ??= new Regex("^\\[\\d{2}:\\d{2}:\\d{2}\\] (?:Write|Edit|MultiEdit|NotebookEdit) (.+)$");
 
 	/// <summary>
 	/// Pairs each retained product text with the exchange whose normalized message equals it,

@@ -12,6 +12,7 @@ using App.Planning;
 using ClaudeRunner;
 using Domain;
 using IdeaBoard2;
+using Idea = Domain.Idea;
 using Resources;
 
 namespace App.Planning2;
@@ -67,7 +68,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
                 y += HauteurScene + 2;
                 Rectangle grab = new(x + w / 2 - 40, y, 80, 12);
                 RoundRect(new(grab.X + 26, grab.Y + 4, 28, 4), Color.FromArgb(105, 105, 115), 2, null);
-                Glissoire(grab, RedimensionnerScene, ReinitialiserHauteur, () => ForceAndRefresh(t), StringResources.GetString9053());
+                Glissoire(grab, RedimensionnerScene, ReinitialiserHauteur, new ForceAction { owner = this, task = t }.ForceAndRefresh, StringResources.GetString9053());
                 y += 18;
             }
 
@@ -115,7 +116,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
                 {
                     string texte = StringResources.GetString9056();
                     int largeur = DessinerPuce(texte, Palette2.Vert, xAction, yAction, false, null);
-                    Cliquable(new(xAction, yAction, largeur, PanelBase.HauteurPuce), () => RaiseForcage(t), StringResources.GetString9057(), null);
+                    Cliquable(new(xAction, yAction, largeur, PanelBase.HauteurPuce), new ForceAction { owner = this, task = t }.RaiseForcage, StringResources.GetString9057(), null);
                     xAction += largeur + 8;
                     siAction = true;
                 }
@@ -124,7 +125,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
                 {
                     string texte = StringResources.GetString6945();
                     int largeur = DessinerPuce(texte, Palette2.Bleu, xAction, yAction, false, null);
-                    Cliquable(new(xAction, yAction, largeur, PanelBase.HauteurPuce), () => RaiseFileDemandee(t), StringResources.GetString9058(), null);
+                    Cliquable(new(xAction, yAction, largeur, PanelBase.HauteurPuce), new ForceAction { owner = this, task = t }.RaiseFileDemandee, StringResources.GetString9058(), null);
                     siAction = true;
                 }
 
@@ -142,7 +143,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
             if (t.Statut == JobState.Echec)
             {
                 int largeurRetour = DessinerPuce(StringResources.GetString9059(), Palette2.Vert, x, y + 6, false, null);
-                Cliquable(new(x, y + 6, largeurRetour, PanelBase.HauteurPuce), () => ReleaseTask(t), StringResources.GetString9060(), null);
+                Cliquable(new(x, y + 6, largeurRetour, PanelBase.HauteurPuce), new ForceAction { owner = this, task = t }.ReleaseTask, StringResources.GetString9060(), null);
                 y += PanelBase.HauteurPuce + 10;
             }
         }
@@ -169,7 +170,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
             foreach (Idea point in t.PourToi)
             {
                 DessinerCase(new(x, y + ZoomState.ScaleValue(3), ZoomState.ScaleValue(13), ZoomState.ScaleValue(13)), point.Fait, Palette2.Vert,
-                    () => TogglePoint(point));
+                    new PointToggle { point = point, owner = new ForceAction { owner = this, task = t } }.TogglePoint);
                 y += DessinerTexte(point.Texte, Fonts.Normale, point.Fait ? Palette2.TexteDiscret : Palette2.Texte,
                     x + ZoomState.ScaleValue(22), y, w - ZoomState.ScaleValue(22), true) + 5;
             }
@@ -177,7 +178,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
 
         // The && binds inside the last or-pattern alternative, so the error check applies to
         // Validee only, while the other conditions apply to all three states.
-        if (t.Statut is JobState.EnCours or JobState.Appliquee or JobState.Validee && t.Erreur == null
+        if (t.Statut is JobState.EnCours or JobState.Appliquee or JobState.AucunChangement && t.Erreur == null
             && !orchestrateur.IsRunning(t) && !siPortionProjet)
             y = DessinerDossier(t, x, y, w);
         y = DrawSessionSafely(t, x, y, w);
@@ -283,7 +284,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
         }
         Rectangle rec = new(x, yDepart, w, y - yDepart + 6);
         RoundRect(rec, Color.FromArgb(36, 38, 43), Bord, brancheY);
-        RemplirRectangle(new(x, yDepart + 8, 3, rec.Height - 16), Color.FromArgb(150, Palette2.Vert));
+        FillRect(new(x, yDepart + 8, 3, rec.Height - 16), Color.FromArgb(150, Palette2.Vert));
         // Replié, le bloc est cliquable en entier ; déplié, seule sa ligne de titre l'est, hors du lien.
         if (replie)
         {
@@ -468,7 +469,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
         // BeginInvoke needs a window handle; without one the request is dropped, and with one the
         // scroll is deferred to the UI thread.
         if (!IsHandleCreated) return;
-        BeginInvoke(new Action(() => ScrollToTask(t, cle)));
+        BeginInvoke(new Action(new RefreshContext { owner = this, task = t, key = cle }.ScrollToTask));
     }
     #endregion
     #region Texte

@@ -32,7 +32,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
                         deplies.ExceptWith(cles);
                     else
                         deplies.UnionWith(cles);
-                    Recalculer();
+                    RecomputeLayout();
                     Redessiner();
                 },
                 Palette2.TexteDiscret);
@@ -55,7 +55,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
                 // The same key works as a toggle: removing it when present, adding it when absent.
                 if (!deplies.Remove(StringResources.GetString9082()))
                     deplies.Add(StringResources.GetString9082());
-                Recalculer();
+                RecomputeLayout();
                 Redessiner();
             });
             y += ht + 8;
@@ -81,7 +81,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
         var largeurDuree = Largeur(StringResources.GetString9087(), Fonts.Petite) + 12;
         // Le point est plein tant que le passage est encore en cours.
         var enCours = ligne.IsSortPending || ligne.Echange is { EnvoyeLe: null };
-        Pastille(new Rectangle(x + 6, y + hLieu / 2 - 3, 6, 6), ligne.Couleur, enCours);
+        Teindre(new Rectangle(x + 6, y + hLieu / 2 - 3, 6, 6), ligne.Couleur, !enCours);
         TexteLigne(ligne.Numero.ToString(), Fonts.PetiteGras, Palette2.TexteDiscret, x + 18, y + 2, largeurEquipe, false);
         TexteLigne(ligne.IsSortPending ? Translator.Translate(StringResources.GetString9088()) : HistoryBuilder.FormatLocalDate(ligne.Timestamp),
             Fonts.Petite, Palette2.TexteDiscret, x + 18 + largeurEquipe, y + 2, largeurDuree, false);
@@ -129,7 +129,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
                 {
                     if (!deplies.Remove(cle))
                         deplies.Add(cle);
-                    Recalculer();
+                    RecomputeLayout();
                     Redessiner();
                 },
                 Palette2.TexteDiscret);
@@ -143,7 +143,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
         var echange = ligne.Echange;
         // Automatic and replaced exchanges cannot be edited, so they get no context menu.
         if (echange is not null && !echange.Auto && !echange.Remplace)
-            ZoneMenu(rangee, StringResources.GetString9001(), () => ModifierMessage(t, echange));
+            ZoneMenu(rangee, StringResources.GetString9001(), new ExchangeActions { owner = this, task = t, echange = echange }.RaiseModification);
         return y;
 
         int LargeurColonne(bool avecPliage) =>
@@ -162,7 +162,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
                 deplies.Add(StringResources.GetString8961() + groupe[0].Id);
         // Layout is recomputed before the lookup so the team positions are current. The caller
         // only offers this when the line has at least one team, so index 0 exists.
-        Recalculer();
+        RecomputeLayout();
         Redessiner();
         if (positionsEquipes.TryGetValue(ligne.Equipes[0][0].Id, out var y))
             ScrollToPosition(y - 8);
@@ -227,7 +227,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
         {
             var modifiable = echange;
             jointe += TexteIcone(StringResources.GetString8998(), x + l - 4 - jointe, y - 1,
-                () => ModifierMessage(t, modifiable), Palette2.Bleu) + 12;
+                new ModificationRequest { owner = this, task = t, modifiable = modifiable }.RequestModifiable, Palette2.Bleu) + 12;
         }
         var largeurChapeau = Largeur(chapeau, Fonts.PetiteGras) + 4;
         TexteLigne(chapeau, Fonts.PetiteGras, auto ? Palette2.Vert : Color.FromArgb(140, 175, 235),
@@ -258,11 +258,11 @@ internal sealed partial class TaskTimelinePanel : PanelBase
         {
             if (!deplies.Remove(cle))
                 deplies.Add(cle);
-            Recalculer();
+            RecomputeLayout();
             Redessiner();
         });
         if (echange is { Auto: false, Remplace: false })
-            ZoneMenu(new Rectangle(x, bas, l, y - bas), StringResources.GetString9001(), () => ModifierMessage(t, echange));
+            ZoneMenu(new Rectangle(x, bas, l, y - bas), StringResources.GetString9001(), new ExchangeActions { owner = this, task = t, echange = echange }.RaiseModification);
         return y + 4;
     }
 
@@ -329,12 +329,13 @@ internal sealed partial class TaskTimelinePanel : PanelBase
         if (menu is null || menu.Tag as string == StringResources.GetString715())
             return;
         menu.Tag = StringResources.GetString715();
-        var valider = new ToolStripMenuItem(Translator.Translate(StringResources.GetString9110()), null, (_, _) => OnValidateClick())
+        var gestes = new ErrorMenuHandlers { owner = this };
+        var valider = new ToolStripMenuItem(Translator.Translate(StringResources.GetString9110()), null, gestes.OnValidateClick)
         {
             ForeColor = Palette2.Vert,
             ToolTipText = Translator.Translate(StringResources.GetString9111()),
         };
-        var refaire = new ToolStripMenuItem(Translator.Translate(StringResources.GetString6903()), null, (_, _) => OnRedoClick())
+        var refaire = new ToolStripMenuItem(Translator.Translate(StringResources.GetString6903()), null, gestes.OnRedoClick)
         {
             ForeColor = Palette2.Orange,
             ToolTipText = Translator.Translate(StringResources.GetString9112()),
@@ -345,7 +346,10 @@ internal sealed partial class TaskTimelinePanel : PanelBase
         menu.Items.Insert(0, trait);
         menu.Items.Insert(0, refaire);
         menu.Items.Insert(0, valider);
-        menu.Opening += (_, args) => OnMenuOpening(args, valider, refaire, trait);
+        gestes.valider = valider;
+        gestes.refaire = refaire;
+        gestes.trait = trait;
+        menu.Opening += gestes.OnMenuOpening;
     }
 
     /// <summary>Les livrables récents d'un dossier : la valeur connue est rendue tout de suite,
@@ -398,8 +402,8 @@ internal sealed partial class TaskTimelinePanel : PanelBase
         // Bundle files sort ahead of other searchable files before the cut to three, and each
         // group keeps its newest-first order.
         var lancables = fichiers
-            .Where(f => IsSearchableFile(f.Chemin))
-            .OrderByDescending(f => IsBundleFile(f.Chemin))
+            .Where(f => DelegateCache.Instance.IsSearchableFile(f))
+            .OrderByDescending(f => DelegateCache.Instance.IsBundleFile(f))
             .Take(3)
             .Select(f => Path.GetFileName(f.Chemin))
             .ToList();
@@ -477,7 +481,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
             Fonts.Normale, Palette2.Texte, x + 12, y, l - 24, true);
         y = DrawPieceList(t.Pieces, x, y, l);
         y += 10;
-        Boite(new Rectangle(x, haut, l, y - haut), Color.FromArgb(34, Palette2.Bleu), 6, null);
+        RoundRect(new Rectangle(x, haut, l, y - haut), Color.FromArgb(34, Palette2.Bleu), 6, null);
         var choix = TaskOrchestrator.BuildChoiceLabel(t);
         if (choix is not null)
             y += 6 + TexteLigne(choix, Fonts.Petite, t.ChoixMultitache ? Palette2.Bleu : TexteDetail, x + 12, y + 6, l - 24, false);
@@ -497,7 +501,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
         {
             y += 14;
             y += TexteLigne(StringResources.GetString8952(), Fonts.Section, Palette2.TexteDiscret, x, y, l, true) + 6;
-            if (resume is null && SessionDigest.FilterNewTurns(t, taches, nouveaux))
+            if (resume is null && SessionDigest.FilterNewTurns(t, groupes, nouveaux))
                 y += TexteLigne(StringResources.GetString9113(), Fonts.Petite, Palette2.Bleu, x, y, l, true) + 8;
             y = DrawTextLine(resume ?? tours[^1].Item2, x, y, l) + 10;
         }

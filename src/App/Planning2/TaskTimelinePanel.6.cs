@@ -11,6 +11,7 @@ using Animation;
 using App.Planning;
 using Domain;
 using IdeaBoard2;
+using Idea = Domain.Idea;
 using Resources;
 using SuiviClaude;
 
@@ -447,6 +448,8 @@ internal sealed partial class TaskTimelinePanel : PanelBase
         internal char ItemStatusChar(Idea idee) => idee.Fait ? '1' : '0';
 
         internal bool IsNotSent(Exchange2 echange) => !echange.EnvoyeLe.HasValue;
+
+        internal bool IsOutgoing(Exchange2 echange) => echange.EnvoyeLe.HasValue;
 
         internal bool IsUndone(Idea idee) => !idee.Fait;
     }

@@ -15,6 +15,7 @@ using App.Drawing;
 using App.Planning;
 using Domain;
 using IdeaBoard2;
+using Idea = Domain.Idea;
 using Resources;
 
 namespace App.Planning2;
@@ -530,8 +531,8 @@ internal sealed partial class TaskTimelinePanel : PanelBase
 
         internal void RaiseIntention()
         {
-            // aPart selects APart, and every other case AConstruire.
-            owner.IntentionDemandee?.Invoke((!aPart ? TaskOrchestrator.ApplyMode.AConstruire : TaskOrchestrator.ApplyMode.APart));
+            // aPart selects APart, and every other case Suite.
+            owner.IntentionDemandee?.Invoke((!aPart ? TaskOrchestrator.ApplyMode.Suite : TaskOrchestrator.ApplyMode.APart));
         }
     }
 
@@ -647,9 +648,9 @@ internal sealed partial class TaskTimelinePanel : PanelBase
             // Result is read only after a successful completion, so a faulted or cancelled scan
             // never rethrows here. It records the previously known lists with the current time
             // instead.
-            panneau.produits[starter.key!] = (DateTime.Now, finished.IsCompletedSuccessfully ? finished.Result : starter.connus);
+            panneau.produits[starter.key!] = (DateTime.Now, finished.Status == TaskStatus.RanToCompletion ? finished.Result : starter.connus);
             // The panel is rebuilt only when the scanned names differ from those already shown.
-            if (finished.IsCompletedSuccessfully && !TaskTimelinePanel.SameProductNames(starter.connus, finished.Result))
+            if (finished.Status == TaskStatus.RanToCompletion && !TaskTimelinePanel.SameProductNames(starter.connus, finished.Result))
             {
                 panneau.RebuildContent();
                 panneau.RefreshView();

@@ -34,6 +34,10 @@ internal sealed partial class TaskTimelinePanel : PanelBase
     private (IReadOnlyList<SceneRenderer2.TaskState> Echanges, int Affichees, int? ApercuMasque)? releveVue;
     private readonly HashSet<string> deplies = new();
     private bool pourquoiOuvert;
+    /// <summary>Le bilan gardé pour la prochaine pose : ses cartes alignées et son échelle.</summary>
+    private (List<Config2> Alignees, double Position)? retenue;
+    /// <summary>Vrai pendant la pose d'un bloc de tâche sans bilan au-dessus.</summary>
+    private bool partieSeule;
 
     /// <summary>Clé : tâche + butée, pour refournir la copie déjà lue.</summary>
     private readonly Dictionary<string, (DateTime À, (List<string> Journal, List<string> Résultat) Copie)> produits = new();
@@ -155,7 +159,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
             tache = t;
             Entete.SetTask(t);
             SuivreLeBas = t is not null;
-            if (t is null) { ClearView(); } else { ScrollToBottom(); }
+            if (t is null) { ResetPositions(); } else { ScrollToBottom(); }
         }
         base.RefreshLayout();
     }
@@ -178,7 +182,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
         return lignesFichier;
     }
 
-    protected override string BuildDetailText()
+    protected override string A()
     {
         Config2? t = tache;
         if (t is null)
@@ -270,6 +274,32 @@ internal sealed partial class TaskTimelinePanel : PanelBase
             y += hauteur + 10;
         }
         return y + 8;
+    }
+
+    /// <summary>
+    /// Pose le fil : sans tâche ouverte, l'accueil et ses suggestions ; sinon la fiche détaillée
+    /// de la tâche, avec ses équipes et les tâches réunies en elle.
+    /// </summary>
+    protected override int A(int largeur)
+    {
+        const int marge = 16;
+        Config2? t = tache;
+        if (t is null)
+            return LayoutSections(marge, marge, largeur - 2 * marge);
+        (Color couleur, string titre) = apparence(t);
+        return DrawDetailPanel(t, TaskOrchestrator.GetSeparatedTasks(projet, t), TaskOrchestrator.CollectGroupMembers(projet, t),
+            couleur, titre, marge, marge, largeur - 2 * marge);
+    }
+
+    private TaskSummary.TaskState CouleurCarte(Config2 t) => TaskSummary.BuildTaskState(orchestrateur, projet, t);
+
+    private SceneRenderer2.TaskState PhaseDe(Config2 t) => SceneRenderer2.CreateTaskState(orchestrateur, projet, t);
+
+    /// <summary>Après un envoi : le fil suit de nouveau le bas et y descend.</summary>
+    public void ScrollToEnd()
+    {
+        SuivreLeBas = true;
+        ScrollToBottom();
     }
 
     public void RequestRefresh(Config2 t, int? message)

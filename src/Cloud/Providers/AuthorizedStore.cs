@@ -38,9 +38,9 @@ internal abstract class AuthorizedStore : IAccountService
 
     public abstract Task<FileEntry> UploadFileContent(string id, byte[] contenu, string mime, CancellationToken annulation);
 
-    public abstract Task<FileEntry> RenameItem(string id, string versDossierId, CancellationToken annulation);
+    public abstract Task<FileEntry> MoveItem(string id, string versDossierId, CancellationToken annulation);
 
-    public abstract Task<FileEntry> MoveItem(string id, string nom, CancellationToken annulation);
+    public abstract Task<FileEntry> RenameItem(string id, string nom, CancellationToken annulation);
 
     public abstract Task DeleteItem(string id, CancellationToken annulation);
 

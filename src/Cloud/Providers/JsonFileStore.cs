@@ -221,13 +221,13 @@ internal sealed class JsonFileStore : IAccountService
     /// <summary>
     /// This replaces all parents with the single given folder and leaves the name unchanged.
     /// </summary>
-    public Task<FileEntry> RenameItem(string id, string versDossierId, CancellationToken annulation) =>
+    public Task<FileEntry> MoveItem(string id, string versDossierId, CancellationToken annulation) =>
         Task.FromResult(JsonFileStore.VersElement(this.MettreAJour(id, o => o[StringResources.bke()] = new JsonArray(versDossierId))));
 
     /// <summary>
     /// This sets the name and leaves the parents unchanged.
     /// </summary>
-    public Task<FileEntry> MoveItem(string id, string nom, CancellationToken annulation) =>
+    public Task<FileEntry> RenameItem(string id, string nom, CancellationToken annulation) =>
         Task.FromResult(JsonFileStore.VersElement(this.MettreAJour(id, o => o[StringResources.Lb()] = nom)));
 
     public Task DeleteItem(string id, CancellationToken annulation)

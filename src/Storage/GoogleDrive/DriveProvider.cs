@@ -202,7 +202,7 @@ internal sealed class DriveProvider(ProviderAccount compte) : AuthorizedStore(co
 
     public override async Task<FileEntry> CreateFolder(string parentId, string nom, CancellationToken annulation) => ParseItem(await ReadResponse(await SendJson(HttpMethod.Post, GoogleDriveProvider.Api + StringResources.GetText11803() + Encode(StringResources.GetText11797()), new JsonObject { [StringResources.St()] = nom, [StringResources.CgS()] = StringResources.bkE(), [StringResources.bke()] = new JsonArray(parentId) }, annulation), annulation));
 
-    public override async Task<FileEntry> RenameItem(string id, string versDossierId, CancellationToken annulation)
+    public override async Task<FileEntry> MoveItem(string id, string versDossierId, CancellationToken annulation)
     {
         // The current parents are read first so the move can remove all of them while adding the
         // target; a missing item surfaces as Introuvable instead of null.
@@ -219,7 +219,7 @@ internal sealed class DriveProvider(ProviderAccount compte) : AuthorizedStore(co
     /// </summary>
     public override async Task<FileEntry> UploadFileContent(string id, byte[] octets, string mime, CancellationToken annulation) => ParseItem(await ReadResponse(await SendAuthorized(() => new HttpRequestMessage(Patch, GoogleDriveProvider.Envoi + StringResources.GetText11798() + Encode(id) + StringResources.GetText11799() + Encode(StringResources.GetText11797())) { Content = new ByteArrayContent(octets) { Headers = { ContentType = new MediaTypeHeaderValue(mime) } } }, annulation), annulation));
 
-    public override async Task<FileEntry> MoveItem(string id, string nom, CancellationToken annulation) => ParseItem(await ReadResponse(await SendJson(Patch, GoogleDriveProvider.Api + StringResources.GetText11798() + Encode(id) + StringResources.GetText11824() + Encode(StringResources.GetText11797()), new JsonObject { [StringResources.St()] = nom }, annulation), annulation));
+    public override async Task<FileEntry> RenameItem(string id, string nom, CancellationToken annulation) => ParseItem(await ReadResponse(await SendJson(Patch, GoogleDriveProvider.Api + StringResources.GetText11798() + Encode(id) + StringResources.GetText11824() + Encode(StringResources.GetText11797()), new JsonObject { [StringResources.St()] = nom }, annulation), annulation));
 
     /// <summary>Mise à la corbeille, pas <c>DELETE</c> : l'opération reste réversible.</summary>
     public override async Task DeleteItem(string id, CancellationToken annulation) => await ReadResponse(await SendJson(Patch, GoogleDriveProvider.Api + StringResources.GetText11798() + Encode(id) + StringResources.GetText11802(), new JsonObject { [StringResources.Cgt()] = true }, annulation), annulation);

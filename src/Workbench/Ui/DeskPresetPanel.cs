@@ -131,7 +131,9 @@ internal sealed class DeskPresetPanel : PanelBase
         return Normalize(recherche).Split(' ', StringSplitOptions.RemoveEmptyEntries).All(bidule.Contains);
     }
 
-    protected override string ComputeStateKey()
+    protected override string A() => ComputeStateKey();
+
+    private string ComputeStateKey()
     {
         (string page, string bureau, bool surProjet) = actions.Contexte();
         // The state key must change whenever anything drawn changes: context, preset names, search
@@ -178,7 +180,9 @@ internal sealed class DeskPresetPanel : PanelBase
     protected override void OnWindowDrop(string ai, Point aj) => actions.Lacher(ai, aj);
 
     /// Rangée à deux ou trois colonnes, décidée par la largeur du panneau.
-    protected override int LayoutContent(int ai)
+    protected override int A(int ai) => LayoutContent(ai);
+
+    private int LayoutContent(int ai)
     {
         int contenu = ai - 32, X = 10;
         (string page, string bureau, bool surProjet) = actions.Contexte();
@@ -723,6 +727,15 @@ internal sealed class DeskPresetPanel : PanelBase
         b();
         a();
     }
+
+    /// <summary>Repose le panneau : les fenêtres, les bureaux ou les modules de l'hôte ont changé.</summary>
+    public void RefreshWindows() => RefreshContent();
+
+    /// <inheritdoc cref="RefreshWindows"/>
+    public void Rafraichir() => RefreshContent();
+
+    /// <inheritdoc cref="RefreshWindows"/>
+    public void RefreshPanel() => RefreshContent();
 
     private void ShowMenu(ContextMenuStrip ai)
     {

@@ -1,0 +1,263 @@
+#!/usr/bin/env python3
+"""Stand-in for the AI coding command-line tool (Claude Code) that the program runs through the
+setting `ClaudeExe` (`AppSettings.ResolveClaudeExe()`).
+
+It takes the arguments and the standard input the program gives it and answers in the formats the
+program's own parsers read:
+  - the task runner (ClaudeRunner2.ExecuterAsync) and the research agent: stream-json lines whose
+    keys and flags are the program's hidden-string accessors, which in this build read as their
+    own names (jx, arK, adA, ...; see the README); input is one JSON line per user message
+    ({"message":{"role":"user","content":...}}), read until the input closes; each turn also
+    reports the 5-hour window's use (the rate-limit event ClaudeUsageReader reads), grown by the
+    tokens of the session;
+  - the one-shot helper (TaskOrchestrator.15): the same flags, output format `byQ`, a single JSON
+    object holding the result; the content comes as plain text on the input;
+  - ClaudeClient: the tool's public flags (-p, --output-format stream-json|json|text,
+    --input-format stream-json, --include-partial-messages) with the public keys (type, result,
+    usage, ...);
+  - `--version`.
+The answer is computed from the input: it restates the request, counts what it received and lists
+the files it was pointed at; nothing is canned. Session ids are derived from the request, or kept
+when a session is resumed. Exit code 0 on success, 2 on unreadable input.
+"""
+import hashlib
+import json
+import os
+import re
+import sys
+import time
+import uuid
+
+HERE = os.path.dirname(os.path.abspath(__file__))
+VALUES = os.path.join(HERE, "..", "tools", "string_values.tsv")
+WINDOW_TOKENS = 200_000
+
+
+def load_overrides():
+    """Accessors whose placeholder is a parsed value instead of the accessor's name."""
+    values = {}
+    try:
+        with open(VALUES, encoding="utf-8") as f:
+            for line in f:
+                if "\t" in line and not line.startswith("#"):
+                    k, v = line.rstrip("\n").split("\t", 1)
+                    values[k] = v
+    except OSError:
+        pass
+    return values
+
+
+OVERRIDES = load_overrides()
+
+
+def V(name):
+    """The text of an accessor in this build: its own name, unless string_values.tsv sets it."""
+    return OVERRIDES.get(name, name)
+
+
+def value_after(args, *flags):
+    for flag in flags:
+        if flag in args:
+            i = args.index(flag)
+            if i + 1 < len(args):
+                return args[i + 1]
+    return None
+
+
+def text_of_content(content):
+    """The text of a user message content: a string, or the text blocks of a list."""
+    if isinstance(content, str):
+        return content
+    parts = []
+    images = 0
+    if isinstance(content, list):
+        for block in content:
+            if isinstance(block, dict):
+                if isinstance(block.get("text"), str):
+                    parts.append(block["text"])
+                elif block.get("type") == "image":
+                    images += 1
+    text = "\n".join(parts)
+    if images:
+        text += "\n[%d image(s)]" % images
+    return text
+
+
+def read_stream_messages(stream):
+    """Each input line is a JSON user message; a line that is not JSON counts as plain text."""
+    for line in stream:
+        line = line.strip()
+        if not line:
+            continue
+        try:
+            obj = json.loads(line)
+        except ValueError:
+            yield line
+            continue
+        message = obj.get("message", obj) if isinstance(obj, dict) else obj
+        if isinstance(message, dict):
+            yield text_of_content(message.get("content", ""))
+        else:
+            yield str(message)
+
+
+def words(text):
+    return re.findall(r"\w+", text, re.UNICODE)
+
+
+def compose_answer(prompt, content, folders, turn):
+    """The reply: the request restated, what was received, and the folders it may read."""
+    request = " ".join((prompt or "").split())
+    first = request[:200] + ("…" if len(request) > 200 else "")
+    lines = []
+    if turn > 1:
+        lines.append("Message %d reçu." % turn)
+    lines.append("Demande : %s" % (first or "(vide)"))
+    body = content or ""
+    if body.strip():
+        body_words = words(body)
+        lines.append("Contenu reçu : %d ligne(s), %d mot(s), %d caractère(s)."
+                     % (len(body.splitlines()) or 1, len(body_words), len(body)))
+        common = sorted({w.lower() for w in words(request) if len(w) > 3} & {w.lower() for w in body_words})
+        if common:
+            lines.append("Mots de la demande présents dans le contenu : %s." % ", ".join(common[:12]))
+    if folders:
+        lines.append("Dossiers accessibles : %s." % ", ".join(folders))
+    cwd_entries = []
+    try:
+        cwd_entries = sorted(e for e in os.listdir(os.getcwd()) if not e.startswith("."))
+    except OSError:
+        pass
+    lines.append("Dossier de travail : %s (%d élément(s))." % (os.getcwd(), len(cwd_entries)))
+    return "\n".join(lines)
+
+
+def session_for(prompt, resumed):
+    if resumed:
+        return resumed
+    return str(uuid.uuid5(uuid.NAMESPACE_URL, "claude-stub:" + hashlib.sha256((prompt or "").encode("utf-8")).hexdigest()))
+
+
+def emit(obj):
+    sys.stdout.write(json.dumps(obj, ensure_ascii=False) + "\n")
+    sys.stdout.flush()
+
+
+def cost(tokens_in, tokens_out):
+    return round((tokens_in * 3 + tokens_out * 15) / 1_000_000, 6)
+
+
+def run_hidden(args):
+    """The program's own flags (placeholders of its hidden strings)."""
+    output = value_after(args, V("BFy"))
+    stream_input = value_after(args, V("BXA")) == V("BFZ")
+    model = value_after(args, V("BEJ")) or "stub"
+    permission = value_after(args, V("BXa")) or "default"
+    resumed = value_after(args, V("bml"))
+    folders = [args[i + 1] for i, a in enumerate(args[:-1]) if a == V("BXc")]
+    # The one-shot helper and the research agent put the request right after the `Bfb` flag.
+    request_arg = value_after(args, V("Bfb"))
+    system = value_after(args, V("bmL"))
+
+    if output == V("BFZ"):
+        session = None
+        turn = 0
+        spent = [0, 0]
+        messages = read_stream_messages(sys.stdin) if stream_input else iter([sys.stdin.read()])
+        for text in messages:
+            turn += 1
+            prompt = "\n".join(p for p in (request_arg, text if stream_input else None) if p)
+            content = "" if stream_input else text
+            session = session or session_for((system or "") + prompt, resumed)
+            if turn == 1:
+                emit({V("jx"): V("bdH"), V("bmn"): V("bLo"), V("bLZ"): session, V("bmO"): permission,
+                      "model": model, "cwd": os.getcwd()})
+            answer = compose_answer(prompt, content, folders, turn)
+            t_in, t_out = len(words(prompt + " " + content)), len(words(answer))
+            usage = {V("BEs"): t_in, V("Bfo"): 0, V("BfP"): 0, V("BEt"): t_out}
+            # The 5-hour window's share grows with the tokens of this session, over a window of
+            # WINDOW_TOKENS; it resets five hours after the session's first message.
+            spent[0] += t_in + t_out
+            if turn == 1:
+                spent[1] = int(time.time()) + 5 * 3600
+            emit({V("jx"): V("bmm"), V("bmr"): {"status": "allowed" if spent[0] < WINDOW_TOKENS else "rejected",
+                                                  "rateLimitType": "five_hour", V("Bfd"): spent[1],
+                                                  "utilization": round(min(1.0, spent[0] / WINDOW_TOKENS), 4)}})
+            emit({V("jx"): V("arK"), V("bLZ"): session,
+                  V("KA"): {V("jw"): model, V("SW"): [{V("jx"): V("Sv"), V("Sv"): answer}], V("BER"): usage}})
+            emit({V("jx"): V("adA"), V("bmn"): "success", V("adA"): answer, V("bdd"): False,
+                  V("bms"): cost(t_in, t_out), V("bLZ"): session, V("BER"): usage})
+        if turn == 0:
+            sys.stderr.write("no input message\n")
+            return 2
+        return 0
+
+    content = sys.stdin.read()
+    prompt = request_arg or ""
+    answer = compose_answer(prompt, content, folders, 1)
+    if output == V("byQ"):
+        t_in, t_out = len(words(prompt + " " + content)), len(words(answer))
+        emit({V("jx"): V("adA"), V("bdd"): False, V("adA"): answer, V("bms"): cost(t_in, t_out),
+              V("bLZ"): session_for(prompt, resumed)})
+    else:
+        sys.stdout.write(answer + "\n")
+    return 0
+
+
+def run_public(args):
+    """The tool's public flags, as ClaudeClient passes them."""
+    output = value_after(args, "--output-format") or "text"
+    stream_input = value_after(args, "--input-format") == "stream-json"
+    partial = "--include-partial-messages" in args
+    model = value_after(args, "--model") or "stub"
+    resumed = value_after(args, "--resume", "-r")
+    folders = [args[i + 1] for i, a in enumerate(args[:-1]) if a == "--add-dir"]
+    takes_value = {"--model", "--input-format", "--output-format", "--tools", "--settings", "--resume", "-r",
+                   "--add-dir", "--permission-mode", "--append-system-prompt", "--system-prompt", "--allowedTools",
+                   "--disallowedTools", "--mcp-config", "--agents", "--max-turns"}
+    positional = [a for i, a in enumerate(args) if not a.startswith("-") and (i == 0 or args[i - 1] not in takes_value)]
+    prompt = positional[-1] if positional else ""
+
+    texts = list(read_stream_messages(sys.stdin)) if stream_input else [sys.stdin.read()]
+    content = "\n".join(t for t in texts if t)
+    session = session_for(prompt + content, resumed)
+    answer = compose_answer(prompt, content, folders, 1)
+    t_in, t_out = len(words(prompt + " " + content)), len(words(answer))
+    usage = {"input_tokens": t_in, "output_tokens": t_out, "cache_read_input_tokens": 0,
+             "cache_creation_input_tokens": 0}
+    result = {"type": "result", "subtype": "success", "is_error": False, "result": answer,
+              "session_id": session, "total_cost_usd": cost(t_in, t_out), "usage": usage}
+    if output == "stream-json":
+        emit({"type": "system", "subtype": "init", "session_id": session, "model": model, "cwd": os.getcwd()})
+        if partial:
+            for piece in re.findall(r"\S+\s*", answer):
+                emit({"type": "stream_event", "event": {"type": "content_block_delta",
+                                                          "delta": {"type": "text_delta", "text": piece}}})
+        emit({"type": "assistant", "session_id": session,
+              "message": {"model": model, "role": "assistant", "content": [{"type": "text", "text": answer}],
+                          "usage": usage}})
+        emit(result)
+    elif output == "json":
+        emit(result)
+    else:
+        sys.stdout.write(answer + "\n")
+    return 0
+
+
+def main(argv):
+    args = argv[1:]
+    try:
+        sys.stdin.reconfigure(encoding="utf-8")
+        sys.stdout.reconfigure(encoding="utf-8")
+    except AttributeError:
+        pass
+    if args[:1] in (["--version"], ["-v"]):
+        sys.stdout.write("2.0.0 (Claude Code stand-in)\n")
+        return 0
+    if V("BFy") in args or V("BFY") in args:
+        return run_hidden(args)
+    return run_public(args)
+
+
+if __name__ == "__main__":
+    sys.exit(main(sys.argv))

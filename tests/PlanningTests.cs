@@ -1,0 +1,160 @@
+using AiSelection;
+using App.Drawing;
+using App.Planning;
+using Domain;
+using Resources;
+
+namespace Tests;
+
+/// <summary>
+/// The task orchestrator's queue and dependency rules, the split estimate, and the atomic file
+/// write the stores rest on.
+/// </summary>
+public class PlanningTests
+{
+    static PlanningTests()
+    {
+        // AppPaths picks its data folder from these variables; projects saved by the orchestrator
+        // must land in a temp folder, never in the user's own.
+        string dossier = Path.Combine(Path.GetTempPath(), "planning-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dossier);
+        if (Environment.GetEnvironmentVariable("CREW_DATA_FOLDER") is not { Length: > 0 })
+            Environment.SetEnvironmentVariable("CREW_DATA_FOLDER", dossier);
+        if (Environment.GetEnvironmentVariable("CREW_LOCALAPPDATA") is not { Length: > 0 })
+            Environment.SetEnvironmentVariable("CREW_LOCALAPPDATA", dossier);
+    }
+
+    // The quota blocker keeps DispatchReadyTasks from starting any session during a test.
+    private static TaskOrchestrator Orchestrateur(Project projet) =>
+        new(new List<Project> { projet }, () => new AppSettings(), () => "bloque");
+
+    private static Project Projet(params Config2[] taches) => new()
+    {
+        Nom = "essai",
+        Dossier = Path.GetTempPath(),
+        Multitache = false,
+        Taches = taches.ToList(),
+    };
+
+    [Fact]
+    public void AddTaskQueuesTheTrimmedInstructionAsWaiting()
+    {
+        Project projet = Projet();
+        TaskOrchestrator orchestrateur = Orchestrateur(projet);
+
+        Config2 tache = orchestrateur.AddTask(projet, "  corriger le menu  ");
+
+        Assert.Same(tache, Assert.Single(projet.Taches));
+        Assert.Equal("corriger le menu", tache.Consigne);
+        Assert.Equal(JobState.EnAttente, tache.Statut);
+        Assert.False(orchestrateur.IsRunning(tache));
+    }
+
+    [Fact]
+    public void SetPrerequisitesRefusesTheTaskItself()
+    {
+        Config2 tache = new();
+        Project projet = Projet(tache);
+
+        string? refus = Orchestrateur(projet).SetPrerequisites(projet, tache, " " + tache.Id + " ");
+
+        Assert.Equal(StringResources.GetString6484(), refus);
+        Assert.Null(tache.Apres);
+    }
+
+    [Fact]
+    public void WouldCreateCycleSeesAnIndirectLoopAndRestoresTheLink()
+    {
+        Config2 a = new(), b = new(), c = new();
+        Project projet = Projet(a, b, c);
+        a.Apres = b.Id;
+        b.Apres = c.Id;
+
+        Assert.True(TaskOrchestrator.WouldCreateCycle(projet, c, a));
+        Assert.False(TaskOrchestrator.WouldCreateCycle(projet, a, c));
+        Assert.True(TaskOrchestrator.WouldCreateCycle(projet, a, a));
+        // The temporary link is undone, whatever the answer.
+        Assert.Null(c.Apres);
+        Assert.Equal(b.Id, a.Apres);
+    }
+
+    [Fact]
+    public void AFinishedPrerequisiteNoLongerBlocks()
+    {
+        Config2 avant = new(), apres = new();
+        Project projet = Projet(avant, apres);
+        apres.Apres = avant.Id + ", inconnue";
+
+        Assert.Same(avant, TaskOrchestrator.GetFirstBlocker(projet, apres));
+        Assert.True(TaskOrchestrator.DependsOn(projet, apres, avant));
+
+        avant.Finie = true;
+
+        Assert.Null(TaskOrchestrator.GetFirstBlocker(projet, apres));
+        Assert.False(TaskOrchestrator.DependsOn(projet, apres, avant));
+    }
+
+    [Theory]
+    [InlineData(JobState.AValider, true)]
+    [InlineData(JobState.Appliquee, true)]
+    [InlineData(JobState.EnAttente, false)]
+    [InlineData(JobState.Echec, false)]
+    public void IsDoneCountsValidationAndAppliedStates(JobState statut, bool fait)
+    {
+        Assert.Equal(fait, TaskOrchestrator.IsDone(new Config2 { Statut = statut }));
+        Assert.True(TaskOrchestrator.IsDone(new Config2 { Statut = statut, Retiree = true }));
+    }
+
+    [Theory]
+    [InlineData("v7", 7)]
+    [InlineData("V12", 12)]
+    [InlineData("vX", 0)]
+    public void ParseVersionReadsTheNumberAfterTheLetter(string version, int numero)
+    {
+        Assert.Equal(numero, TaskOrchestrator.ParseVersion(version));
+    }
+
+    [Fact]
+    public void EstimateRangeComparesSequentialAndParallelWork()
+    {
+        List<TaskPart> parties = [new("un", false, false, 10), new("deux", false, false, 8), new("trois", false, false, 6)];
+
+        Assert.Equal((27d, 14d), TaskOrchestrator.EstimateRange(parties, null!));
+        // An "after" part adds its minutes to both bounds and 3 more of setup to the parallel one.
+        Assert.Equal((32d, 22d), TaskOrchestrator.EstimateRange(parties, new TaskPart("fin", true, false, 5)));
+    }
+
+    [Fact]
+    public void SplitIntoPartsMergesTheShortestPartsDownToTheLimit()
+    {
+        List<TaskPart> parties = Enumerable.Range(1, 6).Select(i => new TaskPart("partie " + i, false, false, 5 + i)).ToList();
+
+        WorkEstimate? plan = TaskOrchestrator.SplitIntoParts(new WorkEstimate("", parties), 4);
+
+        Assert.NotNull(plan);
+        Assert.Equal(4, plan!.Ensemble.Count);
+        Assert.Equal(parties.Sum(p => p.Minutes), plan.Ensemble.Sum(p => p.Minutes));
+    }
+
+    [Fact]
+    public void SplitIntoPartsKeepsTheTaskWholeWithoutEveryEstimate()
+    {
+        string? raison = null;
+        List<TaskPart> parties = [new("un", false, false, 10), new("deux", false, false)];
+
+        Assert.Null(TaskOrchestrator.SplitIntoParts(new WorkEstimate("", parties), 4, null!, false, r => raison = r));
+        Assert.Equal(StringResources.GetString6727(), raison);
+    }
+
+    [Fact]
+    public void WriteAtomicReplacesTheWholeFile()
+    {
+        string chemin = Path.Combine(Path.GetTempPath(), "planning-tests-" + Guid.NewGuid().ToString("N"), "projets.json");
+
+        FileWriter.WriteAtomic(chemin, "premier contenu, plus long");
+        FileWriter.WriteAtomic(chemin, "second");
+
+        Assert.Equal("second", File.ReadAllText(chemin));
+        Assert.Equal(new[] { chemin }, Directory.GetFiles(Path.GetDirectoryName(chemin)!));
+    }
+}
