@@ -185,7 +185,7 @@ public class DomainTests
         Assert.Equal(genre, DriveProvider.BuildHttpError((HttpStatusCode)statut, "<html>").Genre.ToString());
     }
 
-    // ----- Improvement cycle (job 25) -----
+    // ----- Improvement loops (job 29) -----
 
     [Fact]
     public void ImprovementKeepsTheBestRatedVersionAndStopsCountingPastItsRounds()
@@ -223,6 +223,43 @@ public class DomainTests
         var analyse = Dashboard.ProjectAnalyzer.Analyse(new Project { Nom = "p", Description = description, NexusUrl = nexus }, "");
 
         Assert.Equal((public_, public_ ? Dashboard.ProjectAnalyzer.ScorePublic : Dashboard.ProjectAnalyzer.ScorePrive), (analyse.Public, analyse.Score));
+    }
+
+    // ----- Quota tracking and displays (jobs 37 and 39) -----
+
+    [Theory]
+    [InlineData(300, "GetString4524", "GetString2321")]
+    [InlineData(1440, "GetString7464", "GetString7465")]
+    [InlineData(10080, "GetString3479", "GetString2322")]
+    [InlineData(43200, "GetString7466", "GetString7466")]
+    [InlineData(4320, "3+GetString7468", "3+GetString7469")]
+    [InlineData(200, "3+GetString7467", "3+GetString6827")]
+    [InlineData(0, "GetString7443", "GetString7443")]
+    public void QuotaWindowsAreNamedAfterTheirLength(int minutes, string nom, string court)
+    {
+        static string Texte(string modele)
+        {
+            string[] parties = modele.Split('+');
+            string accessor = parties[^1];
+            string valeur = (string)typeof(StringResources).GetMethod(accessor, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)!.Invoke(null, null)!;
+            return parties.Length == 2 ? parties[0] + valeur : valeur;
+        }
+
+        Assert.Equal((Texte(nom), Texte(court)), SuiviClaude.FenetreQuota.Noms(minutes));
+    }
+
+    [Fact]
+    public void QuotaReadsZeroOncePastItsResetAndStaysReachedOnlyUntilIt()
+    {
+        DateTimeOffset maintenant = DateTimeOffset.Now;
+        SuiviClaude.QuotaIa quota = new(AiProvider.Claude, [
+            SuiviClaude.FenetreQuota.Create(300, 95, maintenant.AddMinutes(-1)),
+            SuiviClaude.FenetreQuota.Create(10080, 40, maintenant.AddDays(2)),
+        ], LastUpdate: maintenant.AddHours(-1), Atteint: true);
+
+        Assert.Equal(40, quota.PlusHaut);
+        Assert.True(quota.EstAtteint);
+        Assert.False((quota with { LastUpdate = maintenant.AddHours(-6) }).EstAtteint);
     }
 
     // ----- Task split note (job 26) -----

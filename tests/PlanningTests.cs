@@ -157,4 +157,51 @@ public class PlanningTests
         Assert.Equal("second", File.ReadAllText(chemin));
         Assert.Equal(new[] { chemin }, Directory.GetFiles(Path.GetDirectoryName(chemin)!));
     }
+
+    [Fact]
+    public void CreateModuleDerivesAnAccentFreeKeyAndNumbersTwins()
+    {
+        string nom = "Été Nord " + Guid.NewGuid().ToString("N").Substring(0, 6);
+        string attendu = StringResources.aqq() + nom.Substring(0, 8).Replace("Été", "ete").ToLowerInvariant().Replace(' ', '-');
+
+        ModuleManifest premier = ModuleStore.CreateModule(nom, "description");
+        ModuleManifest second = ModuleStore.CreateModule(nom, "description");
+
+        Assert.StartsWith(attendu, premier.Key);
+        Assert.Equal(premier.Key + " 2", second.Key);
+        Assert.Equal(nom, premier.Name);
+        Assert.True(File.Exists(Path.Combine(premier.Dossier, "module.json")));
+    }
+
+    [Fact]
+    public void AnExportedModuleComesBackUnderANewNameWithItsFiles()
+    {
+        ModuleManifest module = ModuleStore.CreateModule("partage " + Guid.NewGuid().ToString("N").Substring(0, 6), "à partager");
+        File.WriteAllText(Path.Combine(module.Dossier, StringResources.BJw()), "<html></html>");
+        Directory.CreateDirectory(Path.Combine(module.Dossier, "donnees"));
+        File.WriteAllText(Path.Combine(module.Dossier, "donnees", "liste.txt"), "un");
+        string zip = Path.Combine(Path.GetTempPath(), "planning-tests-" + Guid.NewGuid().ToString("N") + ".zip");
+
+        ModuleStore.ExportModule(module, zip);
+        ModuleManifest importe = ModuleStore.ImportModule(zip);
+
+        Assert.NotEqual(module.Key, importe.Key);
+        Assert.StartsWith(module.Name, importe.Name);
+        Assert.NotEqual(module.Name, importe.Name);
+        Assert.Equal("à partager", importe.Description);
+        Assert.Equal("un", File.ReadAllText(Path.Combine(importe.Dossier, "donnees", "liste.txt")));
+    }
+
+    [Fact]
+    public void ImportRefusesAZipWithoutItsDescriptionPage()
+    {
+        ModuleManifest module = ModuleStore.CreateModule("incomplet " + Guid.NewGuid().ToString("N").Substring(0, 6), "sans page");
+        string zip = Path.Combine(Path.GetTempPath(), "planning-tests-" + Guid.NewGuid().ToString("N") + ".zip");
+        ModuleStore.ExportModule(module, zip);
+        int avant = ModuleStore.GetAllModules().Count;
+
+        Assert.Throws<InvalidDataException>(() => ModuleStore.ImportModule(zip));
+        Assert.Equal(avant, ModuleStore.GetAllModules().Count);
+    }
 }
+

@@ -34,7 +34,7 @@ internal sealed partial class MainForm : Form
             portrait.mesure = etat.Derniere;
             // The threshold is the lowest limit among open projects that have a formula. With
             // none, it falls back to the general credit limit.
-            portrait.seuil = ouverts.Where(p => p.AFormule).Select(M).DefaultIfEmpty(config.CreditLimitFor(null)).Min();
+            portrait.seuil = ouverts.Where(p => p.AFormule).Select(GetCreditLimit).DefaultIfEmpty(config.CreditLimitFor(null)).Min();
 
             // When a Claude project is open, the threshold also drops to the smaller of the
             // general limit and the effective saving threshold, never rising above what the
@@ -459,7 +459,7 @@ internal sealed partial class MainForm : Form
             Triangle = true,
             Deplacable = true,
             Groupe = GetGroupColor(souris.owner.groupe),
-            Linked = GetPagesInGroup(souris.owner.groupe).Any(E),
+            Linked = GetPagesInGroup(souris.owner.groupe).Any(HasRelatedProjects),
             AutoSize = true,
             AutoSizeMode = AutoSizeMode.GrowAndShrink,
             MinimumSize = new Size(0, 30),

@@ -479,11 +479,11 @@ sealed partial class MainForm : Form
 		{
 			ancre = control;
 		}
-		global::App.Planning.SwitcherForm val = global::App.Planning.SwitcherForm.ShowPopup(ancre, GetSwitcherProjects, IsProjectActive, projet, !toutAfficher, texte, false);
+		global::App.Planning.SwitcherForm val = global::App.Planning.SwitcherForm.ShowPopup(ancre, GetProjectsSnapshot, HasRunningTask, projet, !toutAfficher, texte, false);
 		val.ProjetChoisi += SelectProjectPage;
 		val.PassageChoisi += OpenPassage;
 		val.NouveauProjet += ScheduleLayoutRefresh;
-		val.NouvelleCategorie += ScheduleStatusUpdate;
+		val.NouvelleCategorie += ScheduleAddCategory;
 	}
 
 	private void OpenSearchWindow(global::Domain.Project projet, string texte, bool toutAfficher = false)
@@ -493,8 +493,8 @@ sealed partial class MainForm : Form
 		// are attached once per instance.
 		if (obj == null || ((System.Windows.Forms.Control)obj).IsDisposed)
 		{
-			fenetreRecherche = new global::AiSelection.SearchForm(GetSearchProjects);
-			fenetreRecherche.PassageChoisi += OpenPassageFromSearch;
+			fenetreRecherche = new global::AiSelection.SearchForm(GetAllProjects);
+			fenetreRecherche.PassageChoisi += OpenPassage;
 			fenetreRecherche.ProjetChoisi += SearchAndSelectProject;
 		}
 		fenetreRecherche.OpenFor(projet, texte, toutAfficher);

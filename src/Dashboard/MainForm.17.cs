@@ -380,7 +380,7 @@ internal sealed partial class MainForm : Form
   private void RestoreConsumingTask(object sender, EventArgs e)
   {
     if (tacheConsommation is { } consommation)
-      RefreshProjectUsage(consommation.Item1, null);
+      ShowUsageBureau(consommation.Item1, null);
   }
 
   private void OnReloadRequested(object sender, EventArgs e) => AnimateDrawer();

@@ -415,7 +415,7 @@ namespace Dashboard
 
         private void NotifyProject(global::Domain.Project projet)
         {
-            this.NotifyProjectAsync(projet);
+            _ = this.ActualiserBullesAsync(projet);
         }
 
         private void OnIdeaChosen(global::Domain.Project projet, global::IdeaBoard2.Idea idee)
@@ -482,12 +482,12 @@ namespace Dashboard
 
         private void OpenProviderFor(global::Domain.Project projet)
         {
-            this.A(projet, (global::IdeaBoard2.AiProvider?)null);
+            this.ShowUsageBureau(projet, (global::IdeaBoard2.AiProvider?)null);
         }
 
         private void OpenProviderDefault()
         {
-            this.A((global::Domain.Project?)null, (global::IdeaBoard2.AiProvider?)null);
+            this.ShowUsageBureau((global::Domain.Project?)null, (global::IdeaBoard2.AiProvider?)null);
         }
 
         private void ApplyModuleDemand(string section, bool value)

@@ -38,7 +38,7 @@ internal sealed partial class MainForm : Form
     /// looked at when Item3 is null.
     /// </summary>
     private Task SendTo(System.ValueTuple<Project, Topic, Idea> v)
-        => v.Item3 is null ? (v.Item2 is null ? this.NotifyProjectAsync(v.Item1) : this.HandleSubjectAsync(v.Item1, v.Item2)) : this.ProcessIdeaAsync(v.Item1, v.Item3);
+        => v.Item3 is null ? (v.Item2 is null ? this.ActualiserBullesAsync(v.Item1) : this.HandleSubjectAsync(v.Item1, v.Item2)) : this.ProcessIdeaAsync(v.Item1, v.Item3);
 
     internal static string BuildStatusText(string nom, SuiviClaude.Fenetre? fenetre)
     {
@@ -432,7 +432,7 @@ internal sealed partial class MainForm : Form
 
     private void ResetProjectSelection()
     {
-        this.SelectProject((Project?)null, (AiProvider?)null);
+        this.ShowUsageBureau((Project?)null, (AiProvider?)null);
     }
 
     private void ShowProjectMenu(Project projet)

@@ -760,7 +760,7 @@ sealed partial class MainForm : Form
 
 		internal void HandleProject(Project projet)
 		{
-			Owner.NotifyProjectAsync(projet);
+			_ = Owner.ActualiserBullesAsync(projet);
 		}
 
 		internal void ApplyProjectChange(Project projet, Idea idee)

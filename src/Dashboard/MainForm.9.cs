@@ -24,7 +24,7 @@ internal sealed partial class MainForm : Form
         var previous = (config.FournisseurIa, ModelRouter.HasAccessToCurrent(config));
 
         var project = GetCurrentProject();
-        using (var dialogue = new AiProvidersForm(OnProvidersChanged, project, orchestrateur.RefreshAll))
+        using (var dialogue = new AiProvidersForm(ShowAccountDialog, project, orchestrateur.RefreshAll))
         {
             dialogue.ShowDialog(this);
             _ = CheckConnectionsAsync();
@@ -103,7 +103,7 @@ internal sealed partial class MainForm : Form
     {
         if (bloqueParMiseAJour)
             return StringResources.GetString4605();
-        var modes = projets.Where(IsTrackedProject).Select(DependsOnAccount).Distinct().ToList();
+        var modes = projets.Where(IsClaudeProject).Select(UsesClaudeFallback).Distinct().ToList();
         // With no tracked projects the status follows whether Claude is unavailable. With exactly
         // one mode it follows that mode. When projects disagree there is no single shared status,
         // so null is returned.
@@ -473,6 +473,6 @@ internal sealed partial class MainForm : Form
 
     private bool HasOpenProjects()
     {
-        return ouverts.Any(IsProjectOpen);
+        return ouverts.Any(UsesClaudeFallback);
     }
 }

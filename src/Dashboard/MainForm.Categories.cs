@@ -375,25 +375,25 @@ internal sealed partial class MainForm
     /// <summary>Crée la page d'un projet, cachée, et la branche sur la fenêtre.</summary>
     private TaskListPanel CreateProjectPage(Project projet)
     {
-        TaskListPanel page = new TaskListPanel(projet, orchestrateur, CurrentSettings, GetVeilleForProject)
+        TaskListPanel page = new TaskListPanel(projet, orchestrateur, CurrentConfig, GetVeilleForProject)
         {
             Visible = false
         };
-        page.ReglagesDemandes += ShowPageSettings;
-        page.RechercheDemandee += SearchFromPage;
-        page.SkillsDemandes += ShowPageSkills;
+        page.ReglagesDemandes += OnEditProjectPage;
+        page.RechercheDemandee += OnSearchRequested;
+        page.SkillsDemandes += ShowSkills;
         page.CommunauteDemandee += OpenProjectCommunity;
-        page.TacheCommunauteDemandee += ShareTaskToCommunity;
-        page.ProjetDemande += ShowProjectTask;
+        page.TacheCommunauteDemandee += OnFeedbackFromPage;
+        page.ProjetDemande += ShowTaskFromList;
         page.ArbreGrandDemande += OpenTreeWindow;
         page.PatchDemande += ApplyCorrection;
         page.ContinuerSurClaudeAiDemande += ContinueOnClaudeAi;
         WireBlocEvents(page.BlocTaches);
         WireBlocEvents(page.BlocDialogue);
-        page.BlocDemande += OnBlocRequested;
+        page.BlocDemande += EnsureBlocShown;
         // Page and surface layouts are kept in step by following the centre area's size and
         // position.
-        page.Centre.SizeChanged += OnPageCenterResized; page.Centre.Move += OnPageCenterMoved;
+        page.Centre.SizeChanged += OnMemoLayoutChanged; page.Centre.Move += OnMemoVisibilityChanged;
         pages.Controls.Add(page);
         return page;
     }

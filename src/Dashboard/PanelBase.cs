@@ -151,17 +151,17 @@ internal abstract class PanelBase : Panel
     }
 
     /// <summary>Redessine tout de suite (l'empreinte est relue).</summary>
-    protected void a()
+    public void a()
     {
         empreinte = A();
         Poser();
     }
 
     /// <summary>Oublie l'empreinte : la prochaine relecture repose le contenu même inchangé.</summary>
-    protected void b() => empreinte = null;
+    public void b() => empreinte = null;
 
     /// <summary>Fait défiler jusqu'à cette hauteur du contenu.</summary>
-    protected void a(int y)
+    public void a(int y)
     {
         if (!AutoScroll) return;
         AutoScrollPosition = new Point(0, Math.Max(0, Math.Min(y, hauteurContenu - ClientSize.Height)));
@@ -723,4 +723,16 @@ internal abstract class PanelBase : Panel
     /// <summary>Le temps qui reste au départ animé de la tâche racine <paramref name="id"/>, s'il y en a un.</summary>
     public static TimeSpan? G(string id) =>
         App.Drawing.SceneRenderer2.GetRemainingSoloTime(id) is double secondes ? TimeSpan.FromSeconds(Math.Max(0, secondes)) : null;
+
+    // ---- tâches ----
+
+    /// <summary>La tâche peut être libérée : elle appartient au projet et n'est pas finie.</summary>
+    public static bool PeutLiberer(Domain.Project projet, Domain.Config2 tache) => !tache.Finie && projet.Taches.Contains(tache);
+
+    /// <inheritdoc cref="PeutLiberer"/>
+    public static bool a(Domain.Project projet, Domain.Config2 tache) => PeutLiberer(projet, tache);
+
+    /// <summary>Le bilan d'équipe se montre au-dessus des cartes quand l'une d'elles, ou la tâche, travaille.</summary>
+    public static bool AfficheBilan(TaskOrchestrator orchestrateur, Domain.Project projet, Domain.Config2 tache, IReadOnlyCollection<Domain.Config2> cartes) =>
+        cartes.Count > 0 && (orchestrateur.IsRunning(tache) || cartes.Any(orchestrateur.IsRunning));
 }

@@ -1,3 +1,4 @@
+using IdeaBoard2;
 using SuiviClaude;
 
 namespace App.Planning;

@@ -158,6 +158,32 @@ internal static partial class PageLoader
 	#endregion
 
 	/// <summary>
+	/// Met à jour les pages locales depuis le dossier <paramref name="enLigne"/> du dépôt, dans la langue de
+	/// l'interface, au plus une fois par <see cref="Intervalle"/> ; un échec laisse les pages telles quelles.
+	/// </summary>
+	public static async Task DownloadDocsAsync(AppSettings config, string enLigne, CancellationToken annulation = default)
+	{
+		string? depot = UpdateService.GetPrimaryUrl(config);
+		DateTimeOffset maintenant = DateTimeOffset.Now;
+		// Called on every status tick: one try per interval in memory, and the date marker keeps
+		// the pace across restarts.
+		if (depot == null || maintenant - derniereTentative < Intervalle) return;
+		derniereTentative = maintenant;
+		try
+		{
+			if (File.Exists(Marque) && maintenant - File.GetLastWriteTime(Marque) < Intervalle) return;
+			bool recues = Anglais
+				? await Recuperer(depot, enLigne + "/" + StringResources.GetString339(), Path.Combine(Dossier, StringResources.GetString339()), annulation)
+				: await Recuperer(depot, enLigne, Dossier, annulation);
+			if (recues) File.WriteAllText(Marque, maintenant.ToString("o"));
+		}
+		catch (Exception e) when (e is HttpRequestException or IOException or UnauthorizedAccessException or JsonException or TaskCanceledException or InvalidOperationException)
+		{
+			ErrorReporter.A(e, false);
+		}
+	}
+
+	/// <summary>
 	/// Télécharge les pages Markdown d'un dossier du dépôt en ligne dans le dossier local, en supprimant les pages
 	/// locales qui n'y figurent plus. Faux si le dossier est introuvable ou vide.
 	/// </summary>

@@ -1,4 +1,6 @@
-namespace App.Planning;
+using App.Planning;
+
+namespace Domain;
 
 /// <summary>
 /// Le texte dessiné dans les vues peintes à la main, par GDI (le même rendu que les contrôles

@@ -93,7 +93,7 @@ internal sealed partial class TaskListPanel : Panel
 		}
 		internal void OnAutoModeClick(object? sender, EventArgs e)
 		{
-			EffortDialog.ShowNear(Panel.boutonAuto, Panel.Projet, config, new Action<int>(Panel.ApplyAutomaticChange), new Action(OnAutoDone));
+			EffortDialog.ShowNear(Panel.boutonAuto, Panel.Projet, config(), new Action<int>(Panel.ApplyAutomaticChange), new Action(OnAutoDone));
 		}
 		internal void OnAutoDone()
 		{

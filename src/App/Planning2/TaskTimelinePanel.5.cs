@@ -501,7 +501,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
         {
             y += 14;
             y += TexteLigne(StringResources.GetString8952(), Fonts.Section, Palette2.TexteDiscret, x, y, l, true) + 6;
-            if (resume is null && SessionDigest.FilterNewTurns(t, groupes, nouveaux))
+            if (resume is null && SessionDigest.ShouldSummarize(t, taches, nouveaux))
                 y += TexteLigne(StringResources.GetString9113(), Fonts.Petite, Palette2.Bleu, x, y, l, true) + 8;
             y = DrawTextLine(resume ?? tours[^1].Item2, x, y, l) + 10;
         }
