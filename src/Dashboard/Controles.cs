@@ -236,6 +236,38 @@ internal sealed partial class FolderPickerDialog : Form
 
     private void Quitter(object? sender, EventArgs e) => Choisir();
 
+    /// <summary>Lit les sous-dossiers du dossier courant (hors corbeille) et les affiche, avec le
+    /// chemin parcouru ; une erreur du service s'affiche en rouge et laisse la liste vide.</summary>
+    private async void ChargerAsync()
+    {
+        _ou.Text = _chemin.Count == 0 ? Translator.Translate(StringResources.GetString3623()) : Relatif();
+        _etat.ForeColor = Palette2.TexteDiscret;
+        _etat.Text = "…";
+        _monter.Enabled = _chemin.Count > 0;
+        _choisir.Enabled = _chemin.Count > 0;
+        _liste.Enabled = false;
+        // Same 40-second limit as folder creation.
+        using var jeton = new CancellationTokenSource(TimeSpan.FromSeconds(40));
+        try
+        {
+            _dossiers = (await _espace.GetItem(IdCourant, jeton.Token))
+                .Where(d => d.Dossier && !d.Corbeille).OrderBy(d => d.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
+            _etat.Text = string.Empty;
+        }
+        catch (Exception ex) when (ex is ProviderException || ex is OperationCanceledException)
+        {
+            _dossiers = new();
+            _etat.Text = ex is ProviderException te ? te.Message : Translator.Translate(StringResources.GetString9646());
+            _etat.ForeColor = Palette2.Rouge;
+        }
+        if (IsDisposed) return;
+        _liste.BeginUpdate();
+        _liste.Items.Clear();
+        foreach (FileEntry dossier in _dossiers) _liste.Items.Add(dossier.Name);
+        _liste.EndUpdate();
+        _liste.Enabled = true;
+    }
+
     private void Toucher(object? sender, KeyEventArgs e)
     {
         // Enter opens the highlighted folder, the same as a double click. It does not confirm the

@@ -381,7 +381,7 @@ internal sealed partial class MainForm : Form
         CollapsiblePanel? panneauExistant = blocsGlobaux.FirstOrDefault(bloc => bloc.Key == cleDeBase);
         // A new instance is created when no panel has this key, or when the existing one is
         // already placed on a desk or held in a separate window. Only a free panel is reused.
-        CollapsiblePanel? panneau = panneauExistant is null || FindPlacement(panneauExistant).HasValue || fenetres.ContainsKey(panneauExistant)
+        CollapsiblePanel? panneau = panneauExistant is null || FindBureauFor(panneauExistant).HasValue || fenetres.ContainsKey(panneauExistant)
             ? CreateBloc(CreateUniqueKey(cleDeBase))
             : panneauExistant;
         if (panneau is not null)
@@ -397,7 +397,7 @@ internal sealed partial class MainForm : Form
         // Restorable means a special, non-project, non-hidden panel that currently has a place on
         // a desk or in a window.
         return bloc.Projet is null && IsSpecialKey(StripInstanceSuffix(bloc.Key)) && !IsModuleHidden(bloc.Key)
-            && (FindPlacement(bloc).HasValue || fenetres.ContainsKey(bloc));
+            && (FindBureauFor(bloc).HasValue || fenetres.ContainsKey(bloc));
     }
 
     private void ShowBloc2(CollapsiblePanel bloc)
@@ -490,7 +490,7 @@ internal sealed partial class MainForm : Form
             // only takes an unused panel that is unplaced or already on this surface.
             CollapsiblePanel? value = IsSpecialKey(text)
                 ? list.FirstOrDefault(bloc => !pris.Contains(bloc)) ?? CreateBloc(CreateUniqueKey(text))
-                : list.FirstOrDefault(bloc => !pris.Contains(bloc) && (FindPlacement(bloc) is not { } place || place.Item1 == surface));
+                : list.FirstOrDefault(bloc => !pris.Contains(bloc) && (FindBureauFor(bloc) is not { } place || place.Item1 == surface));
             if (value is null)
             {
                 if (!IsSpecialKey(text))
@@ -498,7 +498,7 @@ internal sealed partial class MainForm : Form
                     // Nothing is assigned here. The event only reports where the panel of that
                     // name is currently placed.
                     CollapsiblePanel? existant = list.FirstOrDefault();
-                    if (existant is not null && FindPlacement(existant) is { } placement)
+                    if (existant is not null && FindBureauFor(existant) is { } placement)
                     {
                         LogEvent($"{StringResources.uW()}{Translator.Translate(existant.DisplayName)}{StringResources.aVs()}{BureauWindowTitle(placement.Item1, placement.Item2)}{StringResources.aVT()}");
                     }

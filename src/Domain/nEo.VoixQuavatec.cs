@@ -388,10 +388,10 @@ internal static class SpeechPlayer
 
     /// <summary>Synthèse premium en flux : rend le nombre d'octets de voix transmis.</summary>
     private static async Task<long> synthesePremiumAsync(string texte, AppSettings config, Action<byte[]> sur,
-        CancellationToken annulation, int? vitesse = null)
+        CancellationToken annulation, int? vitesse = null, string? cle = null)
     {
         using var requete = new HttpRequestMessage(HttpMethod.Post, StringResources.bdG());
-        requete.Headers.Authorization = new AuthenticationHeaderValue(StringResources.BEO(), config.OpenRouterCle);
+        requete.Headers.Authorization = new AuthenticationHeaderValue(StringResources.BEO(), cle ?? config.OpenRouterCle);
         requete.Content = JsonContent.Create(new
         {
             model = config.VoixPremiumModele,
@@ -485,6 +485,22 @@ internal static class SpeechPlayer
         // when playback stops on an empty buffer.
         if (parle) sur(new byte[12000]);
         return transmis;
+    }
+
+    /// <summary>Essaie une clé sur un mot de la voix premium, avant de l'enregistrer : valide si de la voix revient.</summary>
+    public static async Task<(bool Valide, string Message)> TestPremiumAccess(string cle)
+    {
+        AppSettings config = AppSettings.LoadSettings();
+        using var annulation = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        try
+        {
+            long octets = await synthesePremiumAsync("Bonjour.", config, _ => { }, annulation.Token, null, cle.Trim());
+            return octets > 0 ? (true, "Clé valide : la voix premium répond.") : (false, "La clé est acceptée, mais aucune voix n'est revenue.");
+        }
+        catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException or JsonException or FormatException or OperationCanceledException)
+        {
+            return (false, ex.Message);
+        }
     }
 
     private static string consigneVitesse(int vitesse) => vitesse switch

@@ -65,7 +65,7 @@ internal static class ErrorLog
     private static string? a(Exception aa)
     {
         var ab = typeof(ErrorLog).Assembly;
-        foreach (var ak in new StackTrace(aa).GetFrames())
+        foreach (var ak in new StackTrace(aa).GetFrames() ?? [])
         {
             var ae = ak.GetMethod();
             if (ae?.DeclaringType is not { } af || af.Assembly != ab) continue;

@@ -261,7 +261,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
       {
          am = this.DessinerChargement(new DescendantSource<Config2>(t), al + 26, am, an - 56);
 
-         this.DessinerProgression(new Rectangle(al + 26, am + 2, an - 60,
+         this.DrawScene(new Rectangle(al + 26, am + 2, an - 60,
         PanelBase.HauteurTransfert), t.Id, SceneRenderer2.Progression(this.orchestrateur, this.projet, t).Avance, t.DebutLe, false);
 
          am += PanelBase.HauteurTransfert + 4;
@@ -313,7 +313,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
 
          // The preview is used only for an existing image file that actually rendered; anything
          // else falls back to a text line.
-         if (AttachmentHelper.IsImageFile(piece) && File.Exists(piece) && this.DessinerApercu(zoneImage, piece))
+         if (AttachmentHelper.IsImageFile(piece) && File.Exists(piece) && this.a(zoneImage, piece))
          {
             Cliquable(zoneImage, new PieceAction { piece = piece, owner = this }.ShowPiece, Translator.Translate(O.Grandir), null);
             Dessiner(AttachmentHelper.StripTimestampPrefix(piece), Fonts.Petite, Palette2.TexteDiscret, zoneImage.Right + 10, ak + 26, al - zoneImage.Width - 40, true);
