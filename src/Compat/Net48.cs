@@ -10,6 +10,7 @@ namespace System
         public static float Abs(float x) => Math.Abs(x);
         public static float Acos(float x) => (float)Math.Acos(x);
         public static float Atan(float x) => (float)Math.Atan(x);
+        public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static float Cos(float x) => (float)Math.Cos(x);
         public static float Exp(float x) => (float)Math.Exp(x);
         public static float Max(float x, float y) => Math.Max(x, y);

@@ -55,14 +55,14 @@ internal sealed partial class MainForm : Form
         bool dejaPlein = FindLimitWindow() != null;
         ApplyUsageMeasure(mesure);
         UsageLimits.RecordAll(config);
-        etat.Enregistrer(mesure);
+        etat.Record(mesure);
         // A measure that arrives means the connection is working, so the connection pause and the
         // outage counter are cleared together.
         pauseConnexion = null;
         coupures = 0;
 
-        List<string> retablies = etat.VerifierSeuils(config.SeuilsAlerte);
-        if (config.ConserverCompte) etat.ConserverCompte(etat.Compte);
+        List<string> retablies = etat.CollectAlerts(config.SeuilsAlerte);
+        if (config.ConserverCompte) etat.StoreAccount(etat.Compte);
         // A reset is added only when no limit window existed before the measure and one exists
         // after it, so repeated measures inside the same window never add it twice.
         if (!dejaPlein && FindLimitWindow() is { } retablie) retablies.Add(FormatResetText(retablie));
@@ -71,7 +71,7 @@ internal sealed partial class MainForm : Form
         ShowModulesBalloon(retablies);
         // State is saved only after the thresholds, the kept account and the reset text have all
         // been applied, so one save holds the whole measure.
-        etat.Sauvegarder();
+        etat.Save();
         UpdateQuotaDisplay();
         ScheduleReset();
     }
@@ -168,7 +168,7 @@ internal sealed partial class MainForm : Form
     void ToggleTracking()
     {
         etat.Actif = !etat.Actif;
-        etat.Sauvegarder();
+        etat.Save();
         UpdateQuotaDisplay();
     }
 
@@ -273,7 +273,7 @@ internal sealed partial class MainForm : Form
         if (etat.Actif != choix.SuiviActif)
         {
             etat.Actif = choix.SuiviActif;
-            etat.Sauvegarder();
+            etat.Save();
         }
         if (IsAutoStartEnabled() != choix.Demarrage)
             SetAutoStart(choix.Demarrage);

@@ -280,7 +280,7 @@ internal sealed partial class MainForm : Form
 				if (entree.Consigne?.StartsWith(Strings.GetString4812(), StringComparison.Ordinal) ?? false)
 				{
 					entree.Consigne = consigne;
-					ModListStore.LoadOrCreateMods(entrees);
+					ModListStore.Save(entrees);
 				}
 			}
 
@@ -288,7 +288,7 @@ internal sealed partial class MainForm : Form
 		}
 
 		entrees.Add(new ModEntry { Nom = Strings.GetString4683(), Consigne = consigne });
-		ModListStore.LoadOrCreateMods(entrees);
+		ModListStore.Save(entrees);
 	}
 
 	private void ShowLauncher()

@@ -360,7 +360,7 @@ internal sealed partial class MainForm : Form
         // Réduction ou restauration de la fenêtre.
         if (message.Msg == 0x0005)
         {
-            FreezeMonitor.SetMinimized(message.WParam == 1);
+            FreezeMonitor.SetMinimized((long)message.WParam == 1);
             return;
         }
 
@@ -368,13 +368,13 @@ internal sealed partial class MainForm : Form
         if (message.Msg == 0x0018)
         {
             // A hide message, or a show while minimized, both count as minimized for the monitor.
-            FreezeMonitor.SetMinimized(message.WParam == 0 || WindowState == FormWindowState.Minimized);
+            FreezeMonitor.SetMinimized((long)message.WParam == 0 || WindowState == FormWindowState.Minimized);
             return;
         }
 
         // Application passée en arrière-plan ou revenue au premier plan.
         if (message.Msg == 0x001C)
-            FreezeMonitor.SetInBackground(message.WParam == 0);
+            FreezeMonitor.SetInBackground((long)message.WParam == 0);
     }
 
     protected override void OnActivated(EventArgs proprietes)

@@ -259,7 +259,7 @@ internal sealed partial class MainForm : Form
         }
         else if (cleBase == StringResources.aqQ())
         {
-            blocCree = new CollapsiblePanel(cle, StringResources.are(), new ActivityPanel(() => GetProjects()), remplit: true, 0.5, null, false);
+            blocCree = new CollapsiblePanel(cle, StringResources.are(), new ActivityPanel(() => projets), remplit: true, 0.5, null, false);
         }
         else if (cleBase == StringResources.aqi())
         {

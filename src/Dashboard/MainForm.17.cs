@@ -40,7 +40,7 @@ internal sealed partial class MainForm : Form
   /// <summary>Fenêtre des arbres de projets — réactive la fenêtre déjà ouverte s'il y en a une.</summary>
   private void OpenTreeWindow()
   {
-    SearchForm existante = fenetreArbres;
+    Animation.SearchForm existante = fenetreArbres;
     // The field still points at the form after it closes, so IsDisposed decides whether a new
     // window is built.
     if (existante != null && !existante.IsDisposed)
@@ -59,7 +59,7 @@ internal sealed partial class MainForm : Form
     vue.RefaireDemande += projet => ShowProjectStatus(projet);
     Action<Project> rafraichir = _ => vue.Invalidate();
     IdeaTreeBuilder.Change += rafraichir;
-    fenetreArbres = new SearchForm(vue);
+    fenetreArbres = new Animation.SearchForm(vue);
     // The handler is removed when the window closes. IdeaTreeBuilder.Change is static, so
     // otherwise it would keep the view alive and keep invalidating a disposed control.
     fenetreArbres.FormClosed += (_, _) => IdeaTreeBuilder.Change -= rafraichir;

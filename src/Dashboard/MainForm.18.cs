@@ -171,7 +171,7 @@ namespace Dashboard
             config = global::App.Drawing.AppSettings.LoadSettings();
         }
 
-        private IReadOnlySet<string> GetCollapsedModuleSections()
+        private ISet<string> GetCollapsedModuleSections()
         {
             return config.ModulesSectionsRepliees;
         }

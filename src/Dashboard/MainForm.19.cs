@@ -20,6 +20,7 @@ using SuiviClaude;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
+using Idea = IdeaBoard2.Idea;
 
 namespace Dashboard;
 
@@ -74,7 +75,7 @@ internal sealed partial class MainForm : Form
     }
 
     private bool IsCurrentBlock(CollapsiblePanel bloc)
-        => this.StripInstanceSuffix(bloc.Key) == StringResources.GetString4451() && this.IsBlocVisible(bloc);
+        => StripInstanceSuffix(bloc.Key) == StringResources.GetString4451() && this.IsBlocVisible(bloc);
 
     private AppSettings GetConfig2()
         => config;
@@ -96,7 +97,7 @@ internal sealed partial class MainForm : Form
     }
 
     private bool IsActiveBlock(CollapsiblePanel bloc)
-        => this.StripInstanceSuffix(bloc.Key) == StringResources.GetString967() && this.IsBlocVisible(bloc);
+        => StripInstanceSuffix(bloc.Key) == StringResources.GetString967() && this.IsBlocVisible(bloc);
 
     private void ResumeBlock(CollapsiblePanel bloc)
     {
@@ -226,27 +227,27 @@ internal sealed partial class MainForm : Form
         this.NavigateToPage(pageWorkspace);
     }
 
-    private Control? GetWorkspaceTabControl() => this.GetVisibleControlOrNull(ongletWorkspace);
+    private Control? GetWorkspaceTabControl() => GetVisibleControlOrNull(ongletWorkspace);
 
-    private Control? GetTabBarControl() => this.GetVisibleControlOrNull(bandeOnglets);
+    private Control? GetTabBarControl() => GetVisibleControlOrNull(bandeOnglets);
 
-    private Control? GetSubBarControl() => this.GetVisibleControlOrNull(bandeSous);
+    private Control? GetSubBarControl() => GetVisibleControlOrNull(bandeSous);
 
     private Control? GetHomeScreenControl() => this.FindBlockByName(StringResources.GetString802());
 
     private Control? GetAccountScreenControl() => this.FindBlockByName(StringResources.GetString4450());
 
-    private Control? GetQuotaMiniControl() => this.GetVisibleControlOrNull(quotaMini);
+    private Control? GetQuotaMiniControl() => GetVisibleControlOrNull(quotaMini);
 
-    private Control? GetModulesButtonControl() => this.GetVisibleControlOrNull(boutonModules);
+    private Control? GetModulesButtonControl() => GetVisibleControlOrNull(boutonModules);
 
-    private Control? GetOptionsTabControl() => this.GetVisibleControlOrNull(ongletOptions);
+    private Control? GetOptionsTabControl() => GetVisibleControlOrNull(ongletOptions);
 
     private Control? GetDisplayToggleControl()
     {
         var bascule = basculeAffichage;
         // The toggle is only offered when it exists and is already visible.
-        return this.GetVisibleControlOrNull(bascule is not null && bascule.Visible ? basculeAffichage : null);
+        return GetVisibleControlOrNull(bascule is not null && bascule.Visible ? basculeAffichage : null);
     }
 
     private Control? FindScreenControl(string nom) => ecranSimple?.FindControl(nom);
@@ -293,7 +294,7 @@ internal sealed partial class MainForm : Form
     /// Only instance copies of a block, not placed on any desk or window, may be opened.
     /// </summary>
     private bool CanOpenBlock(CollapsiblePanel bloc)
-        => this.HasInstanceSuffix(bloc) && !this.FindBureauFor(bloc).HasValue && !this.fenetres.ContainsKey(bloc);
+        => HasInstanceSuffix(bloc) && !this.FindBureauFor(bloc).HasValue && !this.fenetres.ContainsKey(bloc);
 
     private void OnChangeApplied(PinnedNote note)
     {

@@ -392,7 +392,7 @@ internal sealed partial class MainForm : Form
             if (category != null)
             {
                 category.LierProjets = !category.LierProjets;
-                ModListStore.LoadOrCreateMods(categories);
+                ModListStore.Save(categories);
                 owner.RebuildTabs();
                 owner.LogEvent((category.LierProjets ? StringResources.GetString9738() : StringResources.GetString4722()) + groupe + (category.LierProjets ? StringResources.GetString9739() : StringResources.GetString9737()));
             }

@@ -15,6 +15,7 @@ using IdeaBoard;
 using Resources;
 using Tache = Domain.Config2;
 using SuiviClaude;
+using Idea = IdeaBoard2.Idea;
 
 
 namespace Dashboard;
@@ -103,7 +104,7 @@ sealed partial class MainForm : Form
 	{
 		public MainForm Owner;
 		public bool complet;
-		public IReadOnlySet<string> coupesAvant;
+		public ISet<string> coupesAvant;
 		public Action ReloadAction;
 		public Action RefreshAction;
 		public Action RestartAction;

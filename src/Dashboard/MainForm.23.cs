@@ -13,6 +13,7 @@ using ClaudeRunner;
 using Domain;
 using IdeaBoard2;
 using Resources;
+using Idea = IdeaBoard2.Idea;
 
 namespace Dashboard;
 

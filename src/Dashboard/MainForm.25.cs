@@ -87,7 +87,7 @@ internal sealed partial class MainForm : Form
         {
             string? cle = config.LicenceCle;
             LicenseGate.Resultat resultat = await LicenseGate.CheckKeyAsync(cle);
-            if (resultat.Reponse == LicenseGate.ResponseCode.Valid)
+            if (resultat.Reponse == LicenseGate.ResponseCode.Acceptee)
             {
                 LicenseGate.SaveValidatedKey(cle, resultat);
                 config = AppSettings.LoadSettings();
@@ -95,7 +95,7 @@ internal sealed partial class MainForm : Form
             }
             // Only a definite Invalid or Expired answer prompts the user; any other code leaves
             // the stored key untouched until the next attempt.
-            if (resultat.Reponse is not (LicenseGate.ResponseCode.Invalid or LicenseGate.ResponseCode.Expired)) return;
+            if (resultat.Reponse is not (LicenseGate.ResponseCode.CleInconnue or LicenseGate.ResponseCode.AbonnementInactif)) return;
             Notify(StringResources.GetString9839() + LicenseGate.DescribeResult(resultat));
             ShowAndActivate();
             using InputDialog dialog = new(cle, LicenseGate.DescribeResult(resultat), true);

@@ -95,7 +95,7 @@ internal sealed partial class MainForm
             bureau.Nom = UniqueBureauName(surface, grappes[i].Nom);
             // Saved keys are mapped to the chosen blocs' actual keys before the layout is applied,
             // because instances may carry suffixes.
-            string montre = DockLayoutPanel.RenameKeys(grappes[i].Disposition, cle => choix.TryGetValue(cle, out CollapsiblePanel? choisi) ? choisi.Cle : cle);
+            string montre = DockLayoutPanel.RenameKeys(grappes[i].Disposition, cle => choix.TryGetValue(cle, out CollapsiblePanel? choisi) ? choisi.Key : cle);
             foreach (string cle in DockLayoutPanel.ExtractKeys(montre))
             {
                 CollapsiblePanel? bloc = FindBlock(surface, cle);
@@ -138,7 +138,7 @@ internal sealed partial class MainForm
         }
 
         // The layout uses the renamed keys, so it points to the blocs actually kept.
-        bureau.Disposition.ApplyLayout(DockLayoutPanel.RenameKeys(disposition, cle => choix.TryGetValue(cle, out CollapsiblePanel? choisi) ? choisi.Cle : cle), CollectBlockNames(bureau.Disposition));
+        bureau.Disposition.ApplyLayout(DockLayoutPanel.RenameKeys(disposition, cle => choix.TryGetValue(cle, out CollapsiblePanel? choisi) ? choisi.Key : cle), CollectBlockNames(bureau.Disposition));
         ActivateBureau(surface, surface.Actif, true);
     }
 }

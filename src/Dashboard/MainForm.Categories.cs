@@ -54,7 +54,7 @@ internal sealed partial class MainForm
         ModEntry? categorie = ModListStore.FindByName(categories, groupe);
         if (categorie == null) return;
         categorie.Couleur = cle;
-        ModListStore.LoadOrCreateMods(categories);
+        ModListStore.Save(categories);
         RebuildTabs();
     }
 
@@ -80,7 +80,7 @@ internal sealed partial class MainForm
             Consigne = saisie.Value.Consigne, Guide = saisie.Value.Guide, Couleur = saisie.Value.Couleur,
             LierProjets = saisie.Value.LierProjets
         });
-        ModListStore.LoadOrCreateMods(categories);
+        ModListStore.Save(categories);
         RebuildTabs();
         LogEvent(StringResources.aTt() + saisie.Value.Nom + StringResources.aTU());
     }
@@ -126,7 +126,7 @@ internal sealed partial class MainForm
         // entry.
         foreach (Project projet in rangés) projet.Groupe = destination;
         if (rangés.Count > 0) ProjectStore.SaveProjects(projets);
-        ModListStore.LoadOrCreateMods(categories.Where(autre => autre.Nom != groupe));
+        ModListStore.Save(categories.Where(autre => autre.Nom != groupe));
         RebuildTabs(); RefreshCategoryButton();
         LogEvent(rangés.Count > 0
             ? StringResources.aTt() + groupe + StringResources.aTZ() + destination + StringResources.GetString294()
@@ -159,7 +159,7 @@ internal sealed partial class MainForm
         categorie.Guide = saisie.Value.Guide;
         categorie.Couleur = saisie.Value.Couleur;
         categorie.LierProjets = saisie.Value.LierProjets;
-        ModListStore.LoadOrCreateMods(categories);
+        ModListStore.Save(categories);
         // The group and the kind are copied onto every project page of the category, since
         // projects store the category by name. Skipping this would leave them under the old name
         // after a rename.
@@ -418,7 +418,7 @@ internal sealed partial class MainForm
             Guide = choix.GroupeModRdr2 ? StringResources.hj() : StringResources.hL(),
             LierProjets = choix.LierCategorie
         });
-        ModListStore.LoadOrCreateMods(categories);
+        ModListStore.Save(categories);
         // A newly created category always starts with its tab expanded.
         if (config.OngletsReplies.Contains(choix.Groupe))
             SaveRepliedTabs(config.OngletsReplies.Where(nom => nom != choix.Groupe));

@@ -119,12 +119,20 @@ internal sealed partial class MainForm : Form
     private Control? boutonRecherche;
     private Animation.SearchForm? fenetreArbres;
 
+    /// <summary>
+    /// Releases an icon handle created through unmanaged code; the managed Icon wrapper does not
+    /// free it.
+    /// </summary>
     [DllImport("user32.dll")]
     private static extern bool DestroyIcon(nint handle);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern int RegisterWindowMessage(string message);
 
+    /// <summary>
+    /// Lets a message through the window's message filter, so a process with lower integrity can
+    /// still reach this window.
+    /// </summary>
     [DllImport("user32.dll")]
     private static extern bool ChangeWindowMessageFilterEx(nint handle, int message, int action, nint filterStatus);
 
@@ -215,7 +223,7 @@ internal sealed partial class MainForm : Form
     private static bool MatchesProject(CollapsiblePanel bloc, WindowSlot s) => bloc.Projet is null || s.Page?.Projet == bloc.Projet;
 
     /// <summary>Clés des blocs d'un bureau retenues pour sa disposition.</summary>
-    private IReadOnlySet<string> CollectBlockNames(DockLayoutPanel disposition) =>
+    private ISet<string> CollectBlockNames(DockLayoutPanel disposition) =>
         disposition.Blocs.Select(b => b.Key).Where(IsModuleHidden).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Réapplique la disposition courante d'un bureau.</summary>

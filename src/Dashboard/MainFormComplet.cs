@@ -214,7 +214,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
             // then the group list is saved.
             target = new ModEntry { Nom = groupName, ModRdr2 = isMod, Guide = isMod ? StringResources.GetString799() : StringResources.GetString802(), Consigne = isMod ? StringResources.GetString800() : null };
             mods.Add(target);
-            ModListStore.LoadOrCreateMods(mods);
+            ModListStore.Save(mods);
         }
         var previousGroup = project.NomGroupe;
         // The previous group is kept before the assignment so the log can name both groups.
@@ -412,7 +412,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
         // A next group that is missing from the stored list falls back to appending instead of
         // inserting at -1.
         mods.Insert(position < 0 ? mods.Count : position, moved);
-        ModListStore.LoadOrCreateMods(mods);
+        ModListStore.Save(mods);
         RebuildTabs();
     }
 

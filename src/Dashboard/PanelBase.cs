@@ -67,7 +67,8 @@ internal abstract class PanelBase : Panel
         BackColor = Palette2.Fond;
         ForeColor = Palette2.Texte;
         veille.Tick += delegate { if (Visible) Relire(); };
-        anime.Tick += delegate { if (Visible && animations) Poser(); };
+        // Animated marks read the clock while painting, so a repaint is enough to move them.
+        anime.Tick += delegate { if (Visible && animations) Invalidate(); };
         Disposed += delegate { veille.Dispose(); anime.Dispose(); bulle.Dispose(); };
     }
 
@@ -133,7 +134,7 @@ internal abstract class PanelBase : Panel
         if (IsDisposed) return;
         int largeur = ClientSize.Width;
         if (largeur <= 0) return;
-        bool enBas = SuivreLeBas || -AutoScrollPosition.Y + ClientSize.Height >= hauteurContenu - 4 && hauteurContenu > 0 && SuivreLeBas;
+        bool enBas = SuivreLeBas;
         ordres.Clear();
         zones.Clear();
         textes.Clear();

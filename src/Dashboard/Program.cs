@@ -175,7 +175,7 @@ sealed partial class MainForm : Form
         PageLoader.DownloadDocsAsync(config, StringResources.GetString9836());
         if (config.SkillsAuto) SkillManager.UpdateCatalogAsync(default);
         _ = CheckProvidersAbsentAsync();
-        ShowAlerts(etat.CheckThresholds(config.SeuilsAlerte));
+        ShowModulesBalloon(etat.CollectAlerts(config.SeuilsAlerte));
         if (etat.Actif && ShouldRefreshUsage())
         {
             // Whether to log the five-hour window is decided before the ping, since the ping may

@@ -30,20 +30,20 @@ namespace Dashboard
             public int index;
             public Workspace bureau;
             public PillButton bouton;
-            public SurfaceActivator activator;
+            public SurfaceActivator parent;
 
             internal void SelectBureauByKeyboard(object sender, EventArgs e)
             {
                 // The flag is set before selecting, so the selection is treated as
                 // keyboard-driven.
-                activator.mainForm.bureauxAuClavier = true;
-                activator.mainForm.SelectBureauAt(index);
+                parent.mainForm.bureauxAuClavier = true;
+                parent.mainForm.SelectBureauAt(index);
             }
 
             internal void OpenBureauOnMiddleClick(object sender, MouseEventArgs e)
             {
                 // Despite the name, only the right button opens the desk menu.
-                if (e.Button == MouseButtons.Right) activator.mainForm.ShowBureauMenu(activator.surface3, bureau, bouton);
+                if (e.Button == MouseButtons.Right) parent.mainForm.ShowBureauMenu(parent.surface3, bureau, bouton);
             }
         }
 
