@@ -15,7 +15,10 @@ program's own parsers read:
   - ClaudeClient: the tool's public flags (-p, --output-format stream-json|json|text,
     --input-format stream-json, --include-partial-messages) with the public keys (type, result,
     usage, ...);
-  - `--version`.
+  - `--version`;
+  - `auth status --json`, `auth login`, `auth logout` (Dashboard/ClaudeCli.cs): the sign-in is a plain
+    stand-in, a state file in the stand-in's own folder (`CLAUDE_STANDIN_HOME`, else ~/.claude-standin)
+    that login writes for the current user and logout removes.
 The answer is computed from the input: it restates the request, counts what it received and lists
 the files it was pointed at; nothing is canned. Session ids are derived from the request, or kept
 when a session is resumed. Exit code 0 on success, 2 on unreadable input.
@@ -244,6 +247,30 @@ def run_public(args):
     return 0
 
 
+def run_auth(args):
+    home = os.environ.get("CLAUDE_STANDIN_HOME") or os.path.join(os.path.expanduser("~"), ".claude-standin")
+    state = os.path.join(home, "account.json")
+    action = args[1] if len(args) > 1 else "status"
+    if action == "login":
+        os.makedirs(home, exist_ok=True)
+        user = os.environ.get("USER") or os.environ.get("USERNAME") or "user"
+        with open(state, "w", encoding="utf-8") as f:
+            json.dump({"loggedIn": True, "email": user + "@localhost"}, f)
+        sys.stdout.write("Signed in as " + user + "@localhost\n")
+        return 0
+    if action == "logout":
+        if os.path.exists(state):
+            os.remove(state)
+        return 0
+    try:
+        with open(state, encoding="utf-8") as f:
+            account = json.load(f)
+    except (OSError, ValueError):
+        account = {"loggedIn": False}
+    emit(account)
+    return 0 if account.get("loggedIn") else 1
+
+
 def main(argv):
     args = argv[1:]
     try:
@@ -254,6 +281,8 @@ def main(argv):
     if args[:1] in (["--version"], ["-v"]):
         sys.stdout.write("2.0.0 (Claude Code stand-in)\n")
         return 0
+    if args[:1] == ["auth"]:
+        return run_auth(args)
     if V("BFy") in args or V("BFY") in args:
         return run_hidden(args)
     return run_public(args)

@@ -25,7 +25,7 @@ internal sealed class ColorIndicator : Control
     private bool secondaire;
 
     [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-    public AiProvider Kind
+    public AiProvider Ia
     {
         get => ia;
         set
@@ -37,7 +37,7 @@ internal sealed class ColorIndicator : Control
     }
 
         /// <summary>
-        /// The Claude color is only the initial value; Couleur changes it independently of Kind.
+        /// The Claude color is only the initial value; Couleur changes it independently of Ia.
         /// </summary>
         private Color couleur = BenchmarkData.ProviderColor(AiProvider.Claude);
 

@@ -612,4 +612,31 @@ static class Autonomy
     /// recent-requests summary.
     /// </summary>
     private static readonly string[] Cles = [Str.GetString517(), Str.GetString278(), Str.GetString518(), Str.GetString519(), Str.GetString520()];
+
+
+    /// <summary>
+    /// Le cran d'une demande en autonomie automatique : l'IA classe la demande (et la consigne qu'elle
+    /// prolonge) de 0 à 4, sans dépasser le cran que conseille l'état du quota, et en donne la raison.
+    /// Rend -2 avec la raison de l'échec quand le classement n'a pas pu se faire.
+    /// </summary>
+    public static async System.Threading.Tasks.Task<(int Niveau, string Raison)> RouteRequestAsync(Project project, string request, AppSettings config, IEnumerable<Project> projects, Mesure mesure, string previous)
+    {
+        (int plafond, _, string explication) = BuildUsageAdvice(project, projects, mesure);
+        string contenu = previous == null ? request : previous + Str.GetString274() + request;
+        try
+        {
+            string reponse = await ContextResolver.GenerateAsync(config, Str.RoutingInstruction(), contenu, 200, project);
+            System.Text.RegularExpressions.Match chiffre = System.Text.RegularExpressions.Regex.Match(reponse ?? "", "[0-4]");
+            if (!chiffre.Success)
+                return (-2, explication);
+            // Open bar stays reachable only when the quota advice is already "to the end".
+            int niveau = Math.Min(int.Parse(chiffre.Value), plafond == JusquAuBout ? OpenBar : plafond);
+            string raison = reponse!.Substring(chiffre.Index + 1).Trim(' ', '-', ':', '.', '\r', '\n');
+            return (niveau, raison.Length > 0 ? raison : explication);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or System.Threading.Tasks.TaskCanceledException or InvalidOperationException or IOException)
+        {
+            return (-2, ex.Message);
+        }
+    }
 }

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using Animation;
+using App.Drawing;
 using App.Planning;
 
 namespace Dashboard;
@@ -130,6 +131,21 @@ internal sealed partial class MainForm : Form
         public Point ecran;
 
         internal bool IsHeaderAtPoint(PillButton onglet) => onglet.Tag is EnteteGroupe && onglet.RectangleToScreen(onglet.ClientRectangle).Contains(ecran);
+    }
+
+    /// <summary>Nouvelle lecture des IA marquées absentes (<see cref="CheckProvidersAbsentAsync"/>).</summary>
+    private sealed class AbsenceChecker
+    {
+        public AppSettings conf;
+        public bool[] absentes;
+
+        internal bool IsAbsent(IdeaBoard2.AiProvider ia) => WriteGate.IsAbsent(ia);
+
+        /// <summary>Relit l'état de l'outil : absent tant qu'il demande l'attention de l'utilisateur.</summary>
+        internal async System.Threading.Tasks.Task<bool> CheckAbsentAsync(IdeaBoard2.AiProvider ia)
+            => NeedsIaAttention(ia, await IdeaBoard2.ModelRouter.GetProviderStatusAsync(conf, ia));
+
+        internal (IdeaBoard2.AiProvider, bool) PairWithAbsence(IdeaBoard2.AiProvider ia, int rang) => (ia, absentes[rang]);
     }
 
     /// <summary>Fenêtres de quota dont on attend le reset : actives et arrivées au seuil.</summary>

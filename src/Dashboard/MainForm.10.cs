@@ -253,7 +253,7 @@ internal sealed partial class MainForm : Form
 
       boutonMiseAJour.Click += actions.OnReloadClick;
 
-      basculeAffichage = new ScreenToggle(StringResources.asS(), StringResources.ass())
+      basculeAffichage = new ExpandButton(StringResources.asS(), StringResources.ass())
       {
          Margin = new Padding(0, 0, 10, 4),
          Visible = config.Beta,

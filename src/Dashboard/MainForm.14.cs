@@ -20,7 +20,7 @@ internal sealed partial class MainForm : Form
     {
         var selection = QuotaService.ListProviders(config, projets);
         var autres = selection
-            .Where(IsSecondaryProvider)
+            .Where(fournisseur => fournisseur != AiProvider.Claude)
             .ToList();
 
         // The primary gauges stay visible when no secondary provider is selected, so the panel is

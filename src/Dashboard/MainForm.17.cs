@@ -193,7 +193,7 @@ internal sealed partial class MainForm : Form
   /// <summary>Prépare l'écran simplifié, sa surface et son bureau, puis l'affiche si la configuration le demande.</summary>
   private void InitSimpleScreen()
   {
-    ecranSimple = new SimpleScreen(projets, orchestrateur, CreateProjectFromIdeaAsync, GetQuotaMiniState, GetCurrentProjectKey, GetLastMeasure, GetConfigForDisplay)
+    ecranSimple = new ProjectScreen(projets, orchestrateur, CreateProjectFromIdeaAsync, GetQuotaMiniState, GetCurrentProjectKey, GetLastMeasure, GetConfigForDisplay)
     {
       Visible = false,
       SigneCompte = GetCurrentProjectStyle,

@@ -307,7 +307,7 @@ internal sealed partial class MainForm : Form
     private bool ShouldOpenQuotaPage()
     {
         return !ModelRouter.HasAccess(config, AiProvider.Claude) && (ModelRouter.ProviderOf(config) == default ||
-                                                                     projets.Any(DependsOnClaude));
+                                                                     projets.Any(UsesClaudeFallback));
     }
 
     private bool HasOpenClaudeProjects()
@@ -376,7 +376,7 @@ internal sealed partial class MainForm : Form
             {
                 // Snapshot the tasks so the list is not enumerated while tasks are being
                 // suspended.
-                foreach (var task in project.Taches.Where(CanSuspendForSession).ToList())
+                foreach (var task in project.Taches.Where(CanRunAiNow).ToList())
                     orchestrateur.SuspendTask(task, session.Item2 + MargeReset, null);
                 continue;
             }
@@ -396,7 +396,7 @@ internal sealed partial class MainForm : Form
             // Projects not falling back to Claude are suspended with the current time, not held
             // until the window reset.
             var immediate = !ModelRouter.IsClaudeFallback(config, project);
-            foreach (var task in project.Taches.Where(CanSuspendForCredit).ToList())
+            foreach (var task in project.Taches.Where(CanRunAiTask).ToList())
                 orchestrateur.SuspendTask(task, immediate ? DateTimeOffset.Now : window.Reset + MargeReset, null);
         }
     }
@@ -432,7 +432,7 @@ internal sealed partial class MainForm : Form
             });
             config = AppSettings.LoadSettings();
             var count = 0;
-            foreach (var project in projets.Where(HasActiveQueue))
+            foreach (var project in projets.Where(project => project.FileActive))
             {
                 project.FileActive = false;
                 foreach (var task in project.Taches.Where(orchestrateur.CanSuspend).ToList())
@@ -454,7 +454,7 @@ internal sealed partial class MainForm : Form
 
         // Snapshot the matching projects, since each one's PauseLe and queue state are changed
         // inside the loop.
-        foreach (var project in projets.Where(IsPauseDue).ToList())
+        foreach (var project in projets.Where(project => project.PauseLe is { } le && le <= DateTimeOffset.Now).ToList())
         {
             project.PauseLe = null;
             project.FileActive = false;

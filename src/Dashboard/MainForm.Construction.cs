@@ -167,7 +167,8 @@ internal sealed partial class MainForm : Form
             blocChat.SizeChanged += OnChatSizeChanged;
         }
 
-        foreach (Project projet in ouverts)
+        // Every project gets its page, closed tabs included: their pages stay listed in the page menu.
+        foreach (Project projet in projets.ToList())
             AddProjectPage(projet);
         LoadBureaux();
         HookFormEvents();

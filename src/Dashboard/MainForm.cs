@@ -113,9 +113,9 @@ internal sealed partial class MainForm : Form
     private const int MaxAnnulations = 40;
     private string? avantAction;
     private System.Windows.Forms.Timer? retourMemos;
-    private SimpleScreen? ecranSimple;
+    private ProjectScreen? ecranSimple;
     private WindowSlot? surfaceSimple;
-    private ScreenToggle? basculeAffichage;
+    private ExpandButton? basculeAffichage;
     private Control? boutonRecherche;
     private Animation.SearchForm? fenetreArbres;
 

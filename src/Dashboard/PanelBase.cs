@@ -84,6 +84,9 @@ internal abstract class PanelBase : Panel
     /// <summary>Hauteur du contenu à la dernière pose.</summary>
     public int HauteurContenu => hauteurContenu;
 
+    /// <summary>Les textes posés à la dernière pose, avec leur place dans le contenu (pour y chercher).</summary>
+    public IReadOnlyList<(Rectangle Zone, string Texte)> Textes => textes;
+
     /// <summary>Le texte dessiné que la souris a sélectionné en glissant, ou null.</summary>
     public string? Selection { get; private set; }
 

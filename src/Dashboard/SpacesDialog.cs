@@ -300,7 +300,7 @@ internal sealed class SpacesDialog : Form
         encadre.Controls.Add(cible);
         // A reconnect button is offered when the token has expired, the provider is unavailable,
         // or the account is gone.
-        if (etat is ConnectionState.JetonExpire or ConnectionState.Indisponible || compte == null)
+        if (etat is ConnectionState.JetonExpire or ConnectionState.Erreur || compte == null)
         {
             Button reconnecter = Palette2.A(Translator.Translate(StringResources.aIx()), 0, delegate { ConnectionForm.Open(this); Remplir(false); });
             reconnecter.AutoSize = true; reconnecter.Padding = new Padding(8, 0, 8, 0);

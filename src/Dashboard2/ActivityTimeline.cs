@@ -84,7 +84,7 @@ internal sealed partial class ActivityTimeline : PanelBase
             }
 
             // Only whether a deadline exists matters here, not its value.
-            if (TaskDeadline.a(tache) is DateTimeOffset)
+            if (TaskDeadline.GetDeadline(tache) is DateTimeOffset)
             {
                 signature.Append('#').Append(tache.Id).Append(StringResources.GetString1742());
             }
@@ -375,7 +375,7 @@ internal sealed partial class ActivityTimeline : PanelBase
     {
         int debut = y;
         ProgressEstimator2? recit = orchestrateur.GetProgress(tache);
-        DateTimeOffset? transfert = TaskDeadline.a(tache);
+        DateTimeOffset? transfert = TaskDeadline.GetDeadline(tache);
         int contenu = marge + 12;
         int largeurUtile = largeur - 24;
         y += 10;

@@ -4,7 +4,7 @@ namespace Resources
 {
     internal partial class StringResources
     {
-        internal const int SlotCount = 16856;
+        internal const int SlotCount = 16859;
 
         public static string GetString354() => StringCache[354] ?? DecodeString(354, 12828, 12);
         public static string GetString355() => StringCache[355] ?? DecodeString(355, 12840, 12);
@@ -8493,5 +8493,8 @@ namespace Resources
         public static string ProofreadLanguageSpanishAi() => StringCache[16853] ?? DecodeString(16853, 84670, 26);
         public static string TranslateInstruction() => StringCache[16854] ?? DecodeString(16854, 84696, 20);
         public static string SearchNoMatch() => StringCache[16855] ?? DecodeString(16855, 84716, 13);
+        public static string RoutingInstruction() => StringCache[16856] ?? DecodeString(16856, 84729, 18);
+        public static string SubjectCheckPrompt() => StringCache[16857] ?? DecodeString(16857, 84747, 18);
+        public static string SubjectSectionHeader() => StringCache[16858] ?? DecodeString(16858, 84765, 20);
     }
 }

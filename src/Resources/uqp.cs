@@ -1017,7 +1017,7 @@ namespace ClaudeRunner {
     }
 
     /// <summary>
-    /// Reseau is 0, so a default ErrorKind reads as Reseau. Autre is the last member, numbered 5.
+    /// Reseau is 0, so a default ErrorKind reads as Reseau. Autre is numbered 5.
     /// </summary>
     internal enum ErrorKind
     {
@@ -1027,6 +1027,8 @@ namespace ClaudeRunner {
         Introuvable,
         Quota,
         Autre,
+        Delai,
+        AperçuIndisponible,
     }
 
     /// <summary>

@@ -216,10 +216,10 @@ internal sealed partial class ProjectScreen : UserControl
             // The text box gets CRLF line endings whatever the stored text uses.
             this.reponse.Text = resumed.Item1.ReplaceLineEndings("\r\n");
             // Old attachments are cleared first so they do not mix with the resumed ones.
-            this.reponse.Pieces.A();
+            this.reponse.Pieces.ClearPaths();
             if (resumed.Item2.Count > 0)
             {
-                this.reponse.Pieces.A(resumed.Item2.Select((string piece) => () => piece));
+                this.reponse.Pieces.AddPaths(resumed.Item2.Select((string piece) => () => piece));
             }
             // The task is marked when editing the instruction. The exchange is marked only when it
             // is not replaced, and otherwise nothing is.
@@ -241,7 +241,7 @@ internal sealed partial class ProjectScreen : UserControl
                 {
                     this.ecran.orchestrateur.ResumeTask(this.projet, this.tache, previous.GetValueOrDefault());
                     this.reponse.Clear();
-                    this.reponse.Pieces.A();
+                    this.reponse.Pieces.ClearPaths();
                 }
             }
             this.repris = null;

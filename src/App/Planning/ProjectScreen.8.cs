@@ -393,7 +393,7 @@ namespace App.Planning
 
             private sealed class ButtonFactory
             {
-                public List<ChatPanel.BoutonClaude> boutons;
+                public List<SuiviClaude.BoutonClaude> boutons;
 
                 public MessagePanel Owner;
 
@@ -401,7 +401,7 @@ namespace App.Planning
 
                 public string resultat;
 
-                internal bool IsNewButton(ChatPanel.BoutonClaude button)
+                internal bool IsNewButton(SuiviClaude.BoutonClaude button)
                 {
                     ButtonMatcher matcher = new ButtonMatcher();
                     matcher.Button = button;
@@ -445,7 +445,7 @@ namespace App.Planning
             {
                 public string chemin;
 
-                internal bool MatchesPath(ChatPanel.BoutonClaude button)
+                internal bool MatchesPath(SuiviClaude.BoutonClaude button)
                 {
                     string type = button.Type;
                     // Only the two path types match. Trailing backslashes are trimmed and case is
@@ -462,9 +462,9 @@ namespace App.Planning
 
             private sealed class ButtonMatcher
             {
-                public ChatPanel.BoutonClaude Button;
+                public SuiviClaude.BoutonClaude Button;
 
-                internal bool MatchesButton(ChatPanel.BoutonClaude button)
+                internal bool MatchesButton(SuiviClaude.BoutonClaude button)
                 {
                     return RunSelector.BuildButtonKey(button).Equals(RunSelector.BuildButtonKey(Button), StringComparison.OrdinalIgnoreCase);
                 }
@@ -545,7 +545,7 @@ namespace App.Planning
 
             private sealed class CopyHandler
             {
-                public ChatPanel.BoutonClaude Button;
+                public SuiviClaude.BoutonClaude Button;
 
                 public Button cree;
 
@@ -581,9 +581,9 @@ namespace App.Planning
 
             private static class DelegateCache
             {
-                public static Func<string, ChatPanel.BoutonClaude> ParseButton;
+                public static Func<string, SuiviClaude.BoutonClaude> ParseButton;
 
-                public static Func<ChatPanel.BoutonClaude, string> ValueSelector;
+                public static Func<SuiviClaude.BoutonClaude, string> ValueSelector;
             }
         }
 

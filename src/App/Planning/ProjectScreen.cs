@@ -421,7 +421,7 @@ sealed partial class ProjectScreen : UserControl
             return;
         }
 
-        sources.saisie.Pieces.A(dialogue.FileNames.Select(sources.CreateTextSource));
+        sources.saisie.Pieces.AddPaths(dialogue.FileNames.Select(sources.CreateTextSource));
         sources.saisie.Focus();
     }
 
@@ -433,7 +433,7 @@ sealed partial class ProjectScreen : UserControl
         // The shared object holds the state that the event handlers below read and update.
         var suivi = new PiecesHeightSync { saisie = saisie, grandir = grandir, hauteur = hauteur };
         suivi.cadre = new CardPanel { Couleur = Palette2.FondBloc, Bord = Palette2.Gris, Padding = new Padding(14, 12, 8, 8), Height = suivi.hauteur };
-        var trombone = new IconButton(IconButton.IconKind.Trombone) { Text = StringResources.GetString6282(), Size = new Size(40, 40), BackColor = Palette2.FondBloc, Margin = new Padding(6, 0, 0, 0), Anchor = AnchorStyles.Top | AnchorStyles.Right };
+        var trombone = new IconButton(IconButton.Glyph.Trombone) { Text = StringResources.GetString6282(), Size = new Size(40, 40), BackColor = Palette2.FondBloc, Margin = new Padding(6, 0, 0, 0), Anchor = AnchorStyles.Top | AnchorStyles.Right };
         trombone.Click += suivi.OnInputResized;
         suivi.pieces = suivi.saisie.Pieces;
         suivi.pieces.BackColor = Palette2.FondBloc;

@@ -262,7 +262,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
          am = this.DessinerChargement(new DescendantSource<Config2>(t), al + 26, am, an - 56);
 
          this.DrawScene(new Rectangle(al + 26, am + 2, an - 60,
-        PanelBase.HauteurTransfert), t.Id, SceneRenderer2.Progression(this.orchestrateur, this.projet, t).Avance, t.DebutLe, false);
+        PanelBase.HauteurTransfert), t.Id, SceneRenderer2.ToTaskState(this.orchestrateur, this.projet, t).Avance, t.DebutLe, false);
 
          am += PanelBase.HauteurTransfert + 4;
       }

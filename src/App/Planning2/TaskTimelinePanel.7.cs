@@ -1100,7 +1100,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
 
         internal SceneRenderer2.TaskState GetDisplayItem(Config2 tache)
         {
-            return SceneRenderer2.CreateTaskState(owner.orchestrateur, owner.projet, tache);
+            return SceneRenderer2.ToTaskState(owner.orchestrateur, owner.projet, tache);
         }
 
         internal void RaiseOpenFor(Config2 tache)

@@ -293,7 +293,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
 
     private TaskSummary.TaskState CouleurCarte(Config2 t) => TaskSummary.BuildTaskState(orchestrateur, projet, t);
 
-    private SceneRenderer2.TaskState PhaseDe(Config2 t) => SceneRenderer2.CreateTaskState(orchestrateur, projet, t);
+    private SceneRenderer2.TaskState PhaseDe(Config2 t) => SceneRenderer2.ToTaskState(orchestrateur, projet, t);
 
     /// <summary>Après un envoi : le fil suit de nouveau le bas et y descend.</summary>
     public void ScrollToEnd()
