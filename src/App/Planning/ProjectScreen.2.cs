@@ -284,9 +284,9 @@ internal sealed partial class ProjectScreen : UserControl
             var ab = DateTimeOffset.Now - aa;
             // Each unit is truncated, so 90 minutes shows as 1 hour and 47 hours as 1 day.
             return global::IdeaBoard2.Translator.Translate(ab.TotalMinutes < 1 ? global::Resources.StringResources.BPw()
-                : ab.TotalHours < 1 ? $"{global::Resources.StringResources.QG()}{(int)ab.TotalMinutes}{global::Resources.StringResources.Wc()}"
-                : ab.TotalDays < 1 ? $"{global::Resources.StringResources.QG()}{(int)ab.TotalHours}{global::Resources.StringResources.Bnh()}"
-                : $"{global::Resources.StringResources.QG()}{(int)ab.TotalDays}{global::Resources.StringResources.Btq()}");
+                : ab.TotalHours < 1 ? $"{(global::Resources.StringResources.QG())}{(int)ab.TotalMinutes}{(global::Resources.StringResources.Wc())}"
+                : ab.TotalDays < 1 ? $"{(global::Resources.StringResources.QG())}{(int)ab.TotalHours}{(global::Resources.StringResources.Bnh())}"
+                : $"{(global::Resources.StringResources.QG())}{(int)ab.TotalDays}{(global::Resources.StringResources.Btq())}");
         }
 
         /// <summary>
