@@ -6,7 +6,7 @@ The real texts are not in the repository. Each entry of the block reads as its a
 (padded with spaces to the entry's fixed length); an existing entry too short for its name reads as a
 distinct token of its length. Entries listed in tools/string_values.tsv (name, tab, value) hold the
 plainest value of the kind that the code parses there instead (an address on this machine, 0, a format,
-a line break written \n).
+a line break written \\n).
 
   python3 tools/string_block.py [NAMES_FILE]   NAMES_FILE: accessor names to add, one a line
 """
@@ -42,8 +42,8 @@ def main():
         for line in open(VALUES, encoding="utf-8").read().splitlines():
             if "\t" in line and not line.startswith("#"):
                 k, v = line.split("\t", 1)
-                # \n, \t and \\ stand for a line break, a tab and a backslash.
-                values[k] = re.sub(r"\\([nt\\])", lambda m: {"n": "\n", "t": "\t", "\\": "\\"}[m.group(1)], v)
+                # \r, \n, \t and \\ stand for a carriage return, a line break, a tab and a backslash.
+                values[k] = re.sub(r"\\([rnt\\])", lambda m: {"r": "\r", "n": "\n", "t": "\t", "\\": "\\"}[m.group(1)], v)
     used = {a[1] for a in given} | {s for s in added.values() if s is not None}
     # A GetStringN or GetTextN keeps slot N; a named accessor (or a GetTextN whose N a GetStringN holds) takes a free slot.
     for name in sorted(added, key=lambda n: (not re.match(r"GetString\d+$", n), n)):

@@ -403,7 +403,7 @@ internal static partial class QuotaService
 	/// Une réponse illisible ou refusée donne un quota vide marqué comme repli, et le problème est
 	/// journalisé.
 	/// </summary>
-	private static async Task<QuotaIa> FetchProviderAsync(AppSettings config, AiProvider ia)
+	internal static async Task<QuotaIa> FetchProviderAsync(AppSettings config, AiProvider ia)
 	{
 		string message;
 		try

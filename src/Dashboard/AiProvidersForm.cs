@@ -933,7 +933,7 @@ internal sealed class AiProvidersForm : Form
         (bool Reussi, string Message, TimeSpan Duree) test;
         try
         {
-            test = await Task.Run(() => ModelRouter.A(config, (AiProvider?)ligne.Fournisseur));
+            test = await ModelRouter.TestConnectionAsync(config, (AiProvider?)ligne.Fournisseur);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {

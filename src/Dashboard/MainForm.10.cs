@@ -381,7 +381,7 @@ internal sealed partial class MainForm : Form
             choix.parentMenu = menuPages;
             choix.page = page;
 
-            bool enCours = choix.page.Projet.Taches.Any(orchestrateur.A);
+            bool enCours = choix.page.Projet.Taches.Any(orchestrateur.IsRunning);
             var entree = new ToolStripMenuItem(choix.page.Projet.Nom + (enCours ? StringResources.asv() : StringResources.GetString138()))
             {
                Checked = choix.page == pageVisible,

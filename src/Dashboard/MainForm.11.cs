@@ -80,7 +80,7 @@ sealed partial class MainForm : Form
 		actions.page.Projet.Couleur = choisi.Couleur;
 		if (actions.page.Projet.PauseLe != choisi.PauseLe && choisi.PauseLe.HasValue)
 		{
-			LogEvent($"{global::Resources.StringResources.GetString4645()}{actions.page.Projet.Nom}{global::Resources.StringResources.GetString4736()}{global::App.Planning.TextFormatter.Format(choisi.PauseLe.GetValueOrDefault())}{global::Resources.StringResources.GetString4737()}");
+			LogEvent($"{(global::Resources.StringResources.GetString4645())}{actions.page.Projet.Nom}{(global::Resources.StringResources.GetString4736())}{(global::App.Planning.TextFormatter.Format(choisi.PauseLe.GetValueOrDefault()))}{(global::Resources.StringResources.GetString4737())}");
 		}
 		actions.page.Projet.PauseLe = choisi.PauseLe;
 		// The summary is built and logged only when linked spaces are newly enabled, not when they
@@ -209,7 +209,7 @@ sealed partial class MainForm : Form
 		{
 			RebuildBureauButtons();
 		}
-		LogEvent($"{global::Resources.StringResources.GetString606()}{global::App.Planning.TextFormatter.Format(list.Count, global::Resources.StringResources.GetString276())}{global::Resources.StringResources.GetString4750()}{copie.Dossier}{global::Resources.StringResources.GetString413()}{string.Join(global::Resources.StringResources.GetString366(), list.Select(DelegateCache.Instance.ProjectLogName))}{global::Resources.StringResources.GetString232()}");
+		LogEvent($"{(global::Resources.StringResources.GetString606())}{(global::App.Planning.TextFormatter.Format(list.Count, global::Resources.StringResources.GetString276()))}{(global::Resources.StringResources.GetString4750())}{copie.Dossier}{(global::Resources.StringResources.GetString413())}{string.Join(global::Resources.StringResources.GetString366(), list.Select(DelegateCache.Instance.ProjectLogName))}{(global::Resources.StringResources.GetString232())}");
 		if (!silencieux)
 		{
 			global::IdeaBoard2.MessageDialog.Ask(owner, global::App.Planning.TextFormatter.Format(list.Count, global::Resources.StringResources.GetString276()) + global::Resources.StringResources.GetString4751() + string.Join(global::Resources.StringResources.GetString366(), list.Select(DelegateCache.Instance.ProjectDisplayName)) + global::Resources.StringResources.GetString232(), global::Resources.StringResources.GetString161());

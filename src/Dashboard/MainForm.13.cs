@@ -34,7 +34,7 @@ internal sealed partial class MainForm : Form
 
 		// Only the last five finished tasks are quoted, taken in list order, to keep the prompt
 		// short.
-		var dernieres = cb.Taches.Where(x => x.Faite).TakeLast(5).ToList();
+		var dernieres = cb.Taches.Where(x => x.Finie).TakeLast(5).ToList();
 		if (dernieres.Count > 0)
 		{
 			message.Append(Translator.Translate(Strings.GetString4797())).Append('\n');
@@ -438,7 +438,7 @@ internal sealed partial class MainForm : Form
 			+ (ca?.Timestamp is { } vu
 				? Strings.GetString242() + Translator.Translate(Strings.GetString4822()) + Strings.GetString197() + vu.ToLocalTime().ToString(Strings.GetString570())
 				: Strings.GetString138());
-		quotaMini.RefreshBar();
+		quotaMini.RefreshPreview();
 		RefreshUsageDisplay();
 		UpdateTrayIcon();
 	}
@@ -480,10 +480,10 @@ internal sealed partial class MainForm : Form
 
 		var parts = QuotaService.BuildPartsBarre(config, chips, etat.Derniere, config.CreditLimitFor(null));
 		QuotaService.PartsBarre = parts;
-		// With parts to show, the label counts the windows; otherwise it falls back to the summary
+		// With parts to show, the label is the parts' text; otherwise it falls back to the summary
 		// of the active provider.
 		var (label, couleur) = parts.Count > 0
-			? (QuotaService.CountWindowsByLabel(parts), Palette2.Texte)
+			? (QuotaService.PartsText(parts), Palette2.Texte)
 			: QuotaService.GetProviderSummary(config, an, etat.Derniere, config.CreditLimitFor(null));
 
 		// Text and colour are assigned only on change to avoid needless repaints.

@@ -296,8 +296,9 @@ internal sealed partial class MainForm : Form
             };
             saisie.Pieces.Dock = DockStyle.Fill;
             WriteGate.BindTextBox(saisie);
-            saisie.KeyDown += AucygneFalconProbleme;
-            var envoyer = DictationToolbar.CreateSendButton(saisie, StringResources.Wu(), GraylingSignature);
+            ChatInputContext envoi = new ChatInputContext { saisie = saisie, Owner = new QuotaBlocContext { Owner = new BlocCreationContext { BlockKey = cle, Owner = this } } };
+            saisie.KeyDown += envoi.OnKeyDownAsync;
+            var envoyer = DictationToolbar.CreateSendButton(saisie, StringResources.Wu(), envoi.OnClickAsync);
             envoyer.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             envoyer.Margin = new Padding(8, 0, 0, 0);
             envoyer.Size = new Size(ZoomState.ScaleValue(44), ZoomState.ScaleValue(44));
@@ -312,7 +313,7 @@ internal sealed partial class MainForm : Form
             commandes.Controls.Add(joindre, 0, 0);
             commandes.Controls.Add(DictationToolbar.WrapInTextFrame(saisie), 1, 0);
             commandes.Controls.Add(envoyer, 2, 0);
-            DictationToolbar epingles = new DictationToolbar(saisie, () => config, autoriserTransparence: false)
+            DictationToolbar epingles = new DictationToolbar(saisie, () => config, false)
             {
                 Anchor = AnchorStyles.Top | AnchorStyles.Left,
                 Margin = new Padding(40, 0, 0, 6),
@@ -528,7 +529,7 @@ internal sealed partial class MainForm : Form
             {
                 Actif = item.Actif,
                 Version = 2,
-                Bureaux = item.Bureaux.Select(A).ToList()
+                Bureaux = item.Bureaux.Select(ToSavedDesktop).ToList()
             };
         }
 

@@ -534,7 +534,7 @@ sealed partial class MainForm : Form
     }
 
     /// <summary>Le pourcentage de quota à afficher pour Claude.</summary>
-    string? GetClaudeQuota() => BuildQuotaAlert(Math.Min(config.SeuilPourProjet(null), config.SeuilEconomieEffectif), StringResources.GetString138(), null);
+    string? GetClaudeQuota() => BuildQuotaAlert(Math.Min(config.CreditLimitFor(null), config.SeuilEconomieEffectif), StringResources.GetString138(), null);
     /// <summary>La prochaine recharge de quota Claude.</summary>
     DateTimeOffset? GetClaudeRechargeTime() => UsageWindows.GetWindowRows(etat.Derniere)
         .Select(ligne => ligne.Item2)
@@ -550,7 +550,7 @@ sealed partial class MainForm : Form
         else if (pageVisible is not TaskListPanel p) (projet, tache) = (null, null);
         else (projet, tache) = (p.Projet, p.TacheOuverte);
         // With no project shown, the most recently active open project that has tasks is used.
-        if (projet == null) projet = ouverts.Where(o => o.Taches.Count > 0).OrderByDescending(o => o.DerniereActivite).FirstOrDefault();
+        if (projet == null) projet = ouverts.Where(o => o.Taches.Count > 0).OrderByDescending(o => o.Taches.Max(t => t.FinLe ?? t.DebutLe ?? t.CreeeLe)).FirstOrDefault();
         // A merge is attempted only when the orchestrator finds a group root; otherwise the event
         // is only logged.
         if (projet == null || TaskOrchestrator.FindGroupRoot(projet, tache) == null)

@@ -48,13 +48,13 @@ internal sealed partial class MainForm : Form
       fenetreArbres.Activate();
       return;
     }
-    MindMapView vue = new MindMapView(() => projets, () => [ProjetLifeIALocal], orchestrateur.IsRunning, true)
+    MindMapView vue = new MindMapView(() => projets, () => projets, orchestrateur.IsRunning, true)
       { Dock = DockStyle.Fill };
     vue.TacheChoisie += ShowTask;
-    // When the chosen task is the project's Reunion itself, the merged task is shown in its place.
-    vue.ReunieChoisie += (projet, tache, reunie, cycle) => ShowTask(projet, tache == projet.Reunion ? reunie : tache, cycle);
+    // When the chosen task is the group's owner itself, the merged task is shown in its place.
+    vue.ReunieChoisie += (projet, tache, reunie, cycle) => ShowTask(projet, tache == TaskOrchestrator.FindGroupOwner(projet, reunie) ? reunie : tache, cycle);
     vue.ProjetDemande += (projet, tache) => FocusTaskPage(projet, tache);
-    vue.BrancheDemandee += (projet, tache) => ShowTask(projet, tache ?? projet.Reunion, null);
+    vue.BrancheDemandee += (projet, tache) => ShowTask(projet, tache, null);
     vue.NouvelleTacheDemandee += projet => SelectProjectPage(projet);
     vue.RefaireDemande += projet => ShowProjectStatus(projet);
     Action<Project> rafraichir = _ => vue.Invalidate();
@@ -126,8 +126,8 @@ internal sealed partial class MainForm : Form
     // 25 log lines, taken from the orchestrator when it has them and from the task's stored log
     // otherwise.
     foreach (Project projet in projets.Where(p => p.Taches.Count > 0))
-      foreach (Config2 tache in projet.Taches.Where(t => t.Statut == JobState.Terminee && t.AMaintenant >= depuis))
-        WriteLogBlock($"{(orchestrateur.IsRunning(tache) ? StringResources.GetString2222() : tache.Statut.ToString())} — {tache.Titre}  (id '{tache.Id}')", (orchestrateur.GetLog(tache) ?? TaskOrchestrator.ReadLog(tache)).TakeLast(25));
+      foreach (Config2 tache in projet.Taches.Where(t => t.Statut == JobState.Terminee && t.FinLe >= depuis))
+        WriteLogBlock($"{(orchestrateur.IsRunning(tache) ? StringResources.GetString2222() : tache.Statut.ToString())} — {tache.Titre}  (id '{tache.Id}')", (orchestrateur.GetJournal(tache) ?? TaskOrchestrator.ReadJournalFile(tache)).TakeLast(25));
     return texte.ToString();
 
     void WriteLogBlock(string titre, IEnumerable<string> lignes)
@@ -163,7 +163,7 @@ internal sealed partial class MainForm : Form
       {
         rapport.AppendLine();
         rapport.AppendLine($"{projet.Nom} — {tache.Statut} — {tache.Titre}  (id '{tache.Id}')");
-        ProgressEstimator2 mesure = orchestrateur.GetConsumption(tache);
+        ProgressEstimator2 mesure = orchestrateur.GetProgress(tache);
         if (mesure != null)
           rapport.AppendLine($"  consommé : {mesure.Libelle} = {mesure.Valeur.ToString(StringResources.GetString751())}");
         // The stage line is omitted when the reason is null or empty.
@@ -172,7 +172,7 @@ internal sealed partial class MainForm : Form
           rapport.AppendLine($"  Stade de la tâche : {texte}");
         // An empty list is used when the orchestrator has no log for the task. Here, unlike the
         // activity log, the stored log is not read.
-        foreach (string line in (orchestrateur.GetLog(tache) ?? System.Array.Empty<string>()).TakeLast(8))
+        foreach (string line in (orchestrateur.GetJournal(tache) ?? System.Array.Empty<string>()).TakeLast(8))
           rapport.AppendLine("  " + line);
       }
     rapport.AppendLine();
@@ -317,7 +317,7 @@ internal sealed partial class MainForm : Form
     // Only the first line is used. Words of at least 3 characters from letters, digits, underscore
     // or hyphen are kept, MotsVides entries are dropped, and at most three words are capitalised.
     // For example, "fix the login-page\nmore" gives "Fix The Login-page".
-    List<string> mots = (from m in Regex.Matches(texte.Split(new char[1] { '\n' }, 2)[0], "[A-Za-z0-9_\\-]{3,}")
+    List<string> mots = (from Match m in Regex.Matches(texte.Split(new char[1] { '\n' }, 2)[0], "[A-Za-z0-9_\\-]{3,}")
                        select m.Value into v
                        where !MainForm.MotsVides.Contains(v)
                        select v).Take(3).Select(v => char.ToUpperInvariant(v[0]) + v[1..]).ToList();

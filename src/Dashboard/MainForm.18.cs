@@ -274,7 +274,7 @@ namespace Dashboard
 
         private bool ConfirmDeleteTask(global::Domain.Project projet, global::Domain.Config2 tache, string detail)
         {
-            string message = $"{global::Resources.StringResources.aWu()}{global::App.Planning.TextFormatter.A(tache.Titre, 80)}{global::Resources.StringResources.KR()}{projet.Nom}{global::Resources.StringResources.aWV()}{detail}{global::Resources.StringResources.Ql()}";
+            string message = $"{(global::Resources.StringResources.aWu())}{(global::App.Planning.TextFormatter.A(tache.Titre, 80))}{(global::Resources.StringResources.KR())}{projet.Nom}{(global::Resources.StringResources.aWV())}{detail}{(global::Resources.StringResources.Ql())}";
             return global::IdeaBoard2.MessageDialog.Ask(this, message + global::Resources.StringResources.aWv(), global::Resources.StringResources.aWW(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
         }
 
@@ -345,7 +345,7 @@ namespace Dashboard
             global::IdeaBoard2.UsageLimits.RecordAll(config);
             this.UpdateQuotaDisplay();
             this.NotifyThresholdChanges();
-            if (this.ouverts.Any<global::Domain.Project>(x => x.SessionEnCours))
+            if (this.ouverts.Any<global::Domain.Project>(x => x.Taches.Any(this.orchestrateur.IsRunning)))
             {
                 this.orchestrateur.DispatchReadyTasks();
                 this.RefreshStatus();
@@ -381,7 +381,7 @@ namespace Dashboard
 
         private bool HasActiveTask(global::Domain.Project projet)
         {
-            return projet.Taches.Any<global::Domain.Config2>(this.orchestrateur.A);
+            return projet.Taches.Any<global::Domain.Config2>(this.orchestrateur.IsRunning);
         }
 
         /// <summary>
@@ -545,7 +545,7 @@ namespace Dashboard
 
         private void ShowMessageBox(string message)
         {
-            global::Domain.TooltipOverlay.Show(Form.ActiveForm ?? this, message);
+            global::IdeaBoard2.MessageDialog.Ask(Form.ActiveForm ?? this, message);
         }
 
         private global::App.Drawing.AppSettings ReadConfig()
@@ -590,7 +590,7 @@ namespace Dashboard
             {
                 return global::Resources.StringResources.aWx();
             }
-            return $"{fenetre.Pourcentage.ToString(global::Resources.StringResources.GetString236())}{global::Resources.StringResources.dj()}";
+            return $"{fenetre.Pourcentage.ToString(global::Resources.StringResources.GetString236())}{(global::Resources.StringResources.dj())}";
         }
 
         private bool UsesClaudeFallback(global::Domain.Project projet)
@@ -604,7 +604,7 @@ namespace Dashboard
         /// </summary>
         private bool IsClaudeProject(global::Domain.Project projet)
         {
-            return (!projet.OngletFerme || projet.Taches.Any<global::Domain.Config2>(orchestrateur.A)) && global::IdeaBoard2.ModelRouter.FullProviderChain(config, projet).Contains(global::IdeaBoard2.AiProvider.Claude);
+            return (!projet.OngletFerme || projet.Taches.Any<global::Domain.Config2>(orchestrateur.IsRunning)) && global::IdeaBoard2.ModelRouter.FullProviderChain(config, projet).Contains(global::IdeaBoard2.AiProvider.Claude);
         }
 
         /// <summary>
@@ -615,19 +615,19 @@ namespace Dashboard
         {
             if (global::IdeaBoard2.ModelRouter.ResolveProvider(config, projet) == default)
             {
-                return global::IdeaBoard2.ModelRouter.A(config, projet, (global::IdeaBoard2.AiProvider?)null) != default;
+                return global::IdeaBoard2.ModelRouter.EffectiveProvider(config, projet, (global::IdeaBoard2.AiProvider?)null) != default;
             }
             return false;
         }
 
         private bool CanRunAiNow(global::Domain.Config2 tache)
         {
-            return orchestrateur.A(tache) && orchestrateur.CanRunAi(tache);
+            return orchestrateur.IsRunning(tache) && orchestrateur.CanRunAi(tache);
         }
 
         private bool CanRunAiTask(global::Domain.Config2 tache)
         {
-            return orchestrateur.A(tache) && orchestrateur.CanRunAi(tache);
+            return orchestrateur.IsRunning(tache) && orchestrateur.CanRunAi(tache);
         }
 
         private double GetCreditLimit(global::Domain.Project projet)
@@ -650,8 +650,8 @@ namespace Dashboard
 
         private bool IsCategoryOpen(global::Animation.ModEntry categorie)
         {
-            // A category counts as open when any open project shares its location or its name.
-            return ouverts.Any((global::Domain.Project p) => p.Emplacement == categorie.Emplacement || p.Nom == categorie.Nom);
+            // A category counts as open when any open project belongs to it or shares its name.
+            return ouverts.Any((global::Domain.Project p) => p.NomGroupe == categorie.Nom || p.Nom == categorie.Nom);
         }
 
         private bool IsCategoryVisible(global::Animation.ModEntry categorie)
@@ -666,7 +666,7 @@ namespace Dashboard
 
         private bool PanelHasActiveTask(global::App.Planning.TaskListPanel page)
         {
-            return page.Projet.Taches.Any<global::Domain.Config2>(orchestrateur.A);
+            return page.Projet.Taches.Any<global::Domain.Config2>(orchestrateur.IsRunning);
         }
 
         private global::App.Drawing.AppSettings LoadedConfig()
@@ -706,7 +706,7 @@ namespace Dashboard
             if (global::App.Planning.ModuleRegistry.IsModuleAllowed(global::Resources.StringResources.Jp()))
             {
                 this.ShowBloc(global::Resources.StringResources.Jp());
-                GetActivePage().A(url);
+                GetActivePage().NavigateTo(url);
                 return;
             }
             Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
@@ -751,7 +751,7 @@ namespace Dashboard
         /// </summary>
         private bool IsClosedIdlePage(global::App.Planning.TaskListPanel page)
         {
-            return page.Projet.OngletFerme && !page.Projet.Taches.Any(this.orchestrateur.A);
+            return page.Projet.OngletFerme && !page.Projet.Taches.Any(this.orchestrateur.IsRunning);
         }
 
         /// <summary>
@@ -770,7 +770,7 @@ namespace Dashboard
 
         private bool HasRunningTask(global::Domain.Project projet)
         {
-            return projet.Taches.Any<global::Domain.Config2>(this.orchestrateur.A);
+            return projet.Taches.Any<global::Domain.Config2>(this.orchestrateur.IsRunning);
         }
 
         /// <summary>

@@ -70,7 +70,7 @@ internal sealed partial class MainForm : Form
         // The bitmap is disposed after pasting, so the caller must not use it afterwards.
         using (image)
         {
-            ((AnnotationPanel)bloc.Contenu).Toile.Paste(image, Point.Empty);
+            ((AnnotationPanel)bloc.Contenu).Toile.PasteImage(image, Point.Empty);
         }
     }
 
@@ -124,7 +124,7 @@ internal sealed partial class MainForm : Form
     {
         var fichier = AttachmentHelper.SaveTextToTemp(texte, StringResources.GetString5041());
         // The temp file is written once, and the source closure only returns that path.
-        this.saisieChat.Pieces.Add(new DescendantSource<Func<string>>(() => fichier));
+        this.saisieChat.Pieces.AddPaths(new DescendantSource<Func<string>>(() => fichier));
         ((Control)this.saisieChat).Text = Translator.Translate(StringResources.GetString5042()) + StringResources.GetString5043() + nom + StringResources.GetString4469() + Translator.Translate(StringResources.GetString5044()) + StringResources.GetString197();
         this.ShowBloc(StringResources.GetString4544());
         ((TextBoxBase)this.saisieChat).SelectionStart = ((TextBoxBase)this.saisieChat).TextLength;
@@ -145,7 +145,7 @@ internal sealed partial class MainForm : Form
     private void SelectProjectPage(string texte)
     {
         this.ShowBloc(StringResources.GetString967());
-        this.GetActivePage().Reload(texte);
+        this.GetActivePage().NavigateTo(texte);
     }
 
     private void AttachFile(string chemin)
@@ -153,7 +153,7 @@ internal sealed partial class MainForm : Form
         var fichier = chemin;
         // Here the temp file is written lazily each time the source is evaluated, unlike in
         // InsertChatText.
-        saisieChat.Pieces.Add(new DescendantSource<Func<string>>(() => AttachmentHelper.SaveTextToTemp(fichier, StringResources.GetString5041())));
+        saisieChat.Pieces.AddPaths(new DescendantSource<Func<string>>(() => AttachmentHelper.SaveTextToTemp(fichier, StringResources.GetString5041())));
         this.LogEvent(StringResources.GetString2176() + Path.GetFileName(fichier) + StringResources.GetString5045());
     }
 

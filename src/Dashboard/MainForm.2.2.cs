@@ -264,7 +264,7 @@ internal sealed partial class MainForm
         Project? projetDuBloc = bloc.Projet;
         if (projetDuBloc != null)
         {
-            TaskListPanel? pageDuBloc = pagesProjets.FirstOrDefault(p => ReferenceEquals(p.BlocProjet, projetDuBloc));
+            TaskListPanel? pageDuBloc = pagesProjets.FirstOrDefault(p => ReferenceEquals(p.Projet, projetDuBloc));
             if (pageDuBloc != null && ReferenceEquals(bloc, pageDuBloc.BlocTaches))
             {
                 menu.Items.Add(StringResources.PreviewInitialExport(), null, (_, _) => pageDuBloc.StartNewTask());

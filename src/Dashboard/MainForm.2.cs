@@ -52,7 +52,7 @@ internal sealed partial class MainForm : Form
         try
         {
             Directory.CreateDirectory(AppPaths.Donnees);
-            FileStore.WriteText(FichierBureaux, JsonSerializer.Serialize(BuildState(), OptionsBureaux));
+            FileWriter.WriteAtomic(FichierBureaux, JsonSerializer.Serialize(BuildState(), OptionsBureaux));
         }
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
         {
@@ -193,7 +193,7 @@ internal sealed partial class MainForm : Form
         {
             return;
         }
-        FileStore.Backup(StringResources.GetString4460());
+        FileWriter.Backup(StringResources.GetString4460());
         filter.projet = filter.page.Projet;
         // Tracks whether the visible page is one being replaced, so navigation can move to the new
         // page after the old ones are gone.
@@ -848,7 +848,7 @@ internal sealed partial class MainForm : Form
         item.Tag = StringResources.GetString4476();
         bullesOnglets.SetToolTip(item, Translator.Translate(StringResources.GetString4477()));
         list.Add(item);
-        bandeSous.SetSection(StringResources.GetString4478(), Palette2.Vert, list);
+        bandeSous.SetDesks(StringResources.GetString4478(), Palette2.Vert, list);
         boutonModules.Actif = TiroirOuvert;
         RefreshTitle();
     }

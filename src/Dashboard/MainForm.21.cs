@@ -41,9 +41,9 @@ sealed partial class MainForm : Form
 			// One task is created per entry, in the order the analysis returned them.
 			foreach ((Project projet, string consigne) in seuls)
 			{
-				owner.orchestrateur.I(projet);
+				owner.orchestrateur.EnableQueue(projet);
 
-				Tache tache = owner.orchestrateur.A(projet, consigne, this.pieces);
+				Tache tache = owner.orchestrateur.AddTask(projet, consigne, this.pieces);
 
 				// Empty when there are no concerned projects, so the block is just the name and
 				// title with no trailing line breaks.
@@ -605,7 +605,7 @@ sealed partial class MainForm : Form
 				projet.Nom,
 				projet.Dossier,
 				projet.NomGroupe,
-				EnCours = projet.Taches.Count(Owner.orchestrateur.A),
+				EnCours = projet.Taches.Count(Owner.orchestrateur.IsRunning),
 				Terminees = projet.Taches.Count(DelegateCache.Instance.IsFinished),
 				EnErreur = projet.Taches.Count(DelegateCache.Instance.IsInError),
 				Passages = projet.Taches.Sum(DelegateCache.Instance.CountPassages),

@@ -46,15 +46,15 @@ namespace Dashboard
                 Owner.Owner.Owner.saisieChat.Text = saisie.Text;
                 // The main input's attachments are reset first, so only this box's files are
                 // carried over and none are left from an earlier send.
-                Owner.Owner.Owner.saisieChat.Pieces.A();
+                Owner.Owner.Owner.saisieChat.Pieces.ClearPaths();
                 // The paths are copied into a list before the local attachments are cleared, so
                 // the lambdas below do not read a collection that has been emptied.
                 var chemins = saisie.Pieces.Chemins.ToList();
-                if (chemins.Count > 0) Owner.Owner.Owner.saisieChat.Pieces.A(chemins.Select<string, Func<string>>(chemin => () => chemin));
+                if (chemins.Count > 0) Owner.Owner.Owner.saisieChat.Pieces.AddPaths(chemins.Select<string, Func<string>>(chemin => () => chemin));
                 // Both the text and the attachments are cleared before awaiting the queue, so a
                 // second Enter during processing finds an empty box and returns early.
                 saisie.Clear();
-                saisie.Pieces.A();
+                saisie.Pieces.ClearPaths();
                 await Owner.Owner.Owner.SubmitChatAsync();
             }
         }

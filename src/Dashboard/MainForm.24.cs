@@ -213,7 +213,7 @@ namespace Dashboard
         private async Task ProcessPageAsync(TaskListPanel page)
         {
             // Closing is refused while any task of the project is busy.
-            if (page.Projet.Taches.Any(orchestrateur.IsBusy))
+            if (page.Projet.Taches.Any(orchestrateur.IsRunning))
             {
                 MessageDialog.Ask(this, StringResources.ProjectBusyMessage(), StringResources.AppTitle());
                 return;

@@ -111,11 +111,11 @@ internal sealed partial class MainForm : Form
     {
         // Each module key is checked once per session; a repeat request returns at once.
         if (!logicielsVerifies.Add(module.Key)) return;
-        List<Outil> outils = await Task.Run(() => K.K.B(module.Key));
-        List<string> manquants = outils.Where((Outil o) => o.MessageInformel is not null).Select((Outil o) => o.Nom).ToList();
+        List<Outil> outils = await Task.Run(() => ToolInstaller.GetToolsFromModule(module));
+        List<string> manquants = outils.Where((Outil o) => !o.Present).Select((Outil o) => o.Nom).ToList();
         if (manquants == null || manquants.Count <= 0 || IsDisposed) return;
         LogEvent(StringResources.GetString9840() + module.Name + StringResources.GetString9841() + string.Join(StringResources.GetString366(), manquants) + StringResources.GetString232());
-        using ToolStatusForm dialog = new(outils, () => K.K.B(module.Key), StringResources.GetString9842() + module.Name + StringResources.GetString9843(), false);
+        using ToolStatusForm dialog = new(outils, () => ToolInstaller.GetToolsFromModule(module), StringResources.GetString9842() + module.Name + StringResources.GetString9843(), false);
         dialog.ShowDialog(this);
     }
 
@@ -166,13 +166,13 @@ internal sealed partial class MainForm : Form
         // The settings are captured once so the background listing and the dialog's refresh both
         // use the same configuration even if config is replaced meanwhile.
         AppSettings conf = config;
-        List<Outil> outils = await Task.Run(() => K.K.C(pour, conf));
-        List<string>? manquants = outils.Where((Outil o) => o.MessageInformel is not null).Select((Outil o) => o.Nom).ToList();
+        List<Outil> outils = await Task.Run(() => ToolInstaller.BuildTools(conf, pour));
+        List<string>? manquants = outils.Where((Outil o) => !o.Present).Select((Outil o) => o.Nom).ToList();
         if (manquants?.Count > 0)
             ErrorLog.WriteLog(StringResources.GetString9851() + string.Join(StringResources.GetString366(), manquants), StringResources.GetString9852(), StringResources.GetString9853());
         // With seulementSiManque, the dialog opens only when at least one tool reports a message.
-        if (seulementSiManque && !outils.Any((Outil o) => o.MessageInformel is not null)) return;
-        using ToolStatusForm dialog = new(outils, () => K.K.C(pour, conf), introduction, false);
+        if (seulementSiManque && !outils.Any((Outil o) => !o.Present)) return;
+        using ToolStatusForm dialog = new(outils, () => ToolInstaller.BuildTools(conf, pour), introduction, false);
         dialog.ShowDialog(this);
     }
 

@@ -62,7 +62,7 @@ internal sealed partial class MainForm
         RecordUndoState(false);
 
         // Blocs are chosen from all groups at once, so one bloc is never claimed by two bureaux.
-        Dictionary<string, CollapsiblePanel> choix = ChooseBlocs(surface, grappes.SelectMany(g => g.Modules).ToList(), b => MatchesProject(b, surface));
+        Dictionary<string, CollapsiblePanel> choix = ChooseBlocs(surface, grappes.SelectMany(g => DockLayoutPanel.ExtractKeys(g.Disposition)).ToList(), b => MatchesProject(b, surface));
         HashSet<CollapsiblePanel> gardees = choix.Values.ToHashSet();
         // Every bloc that was not chosen is removed before bureaux are trimmed, so none is
         // disposed with a trimmed host.

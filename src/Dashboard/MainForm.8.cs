@@ -229,7 +229,7 @@ internal sealed partial class MainForm : Form
     private void ApplyCorrection(Project projet, Config2 tache, CommunityPost eleve)
     {
         eleve.Etat = ItemStatus.Corrige;
-        AnswerDialog.ShowAnswerDialog(ActiveForm ?? this, projet, eleve, tache, Config);
+        AnswerDialog.ShowAnswerDialog(ActiveForm ?? this, projet, eleve, tache, GetConfig);
         RefreshProject(projet);
         LogEvent(StringResources.arr() + projet.Nom + StringResources.acc() + eleve.Titre + StringResources.arS() + (eleve.ReponduLe.HasValue ? StringResources.ars() : StringResources.BR()) + StringResources.CM());
     }
@@ -257,7 +257,7 @@ internal sealed partial class MainForm : Form
     /// </summary>
     private void OpenCommunityWindow(Project projet)
     {
-        ProjectForm? existante = fenetresCommunaute.FirstOrDefault(f => f.ConcerneProjet(projet));
+        ProjectForm? existante = fenetresCommunaute.FirstOrDefault(f => f.Projet == projet);
         if (existante is not null) { existante.Activate(); return; }
         ProjectForm fenetre = new(projet, VerifyProjectAsync, SendFeedbackItem, SendFeedbackItems, RefreshProject, p => veillesEnCours.GetValueOrDefault(p), () => ResolveConfig(projet));
         // Removal on close lets the next request create a fresh window.
@@ -325,7 +325,7 @@ internal sealed partial class MainForm : Form
     private AppSettings ResolveConfig(Project? projet)
     {
         projet ??= GetCurrentProject();
-        return projet is null ? config : ModelRouter.ModelForProvider(config, projet, default);
+        return projet is null ? config : ModelRouter.ConfigFor(config, projet, default);
     }
 
     private (AiProvider Fournisseur, Color Couleur) GetProviderColor(Project? projet = null)
@@ -439,7 +439,7 @@ internal sealed partial class MainForm : Form
         {
             if (!nouveau.Connecte)
             {
-                FileWriter.a(StringResources.aSB());
+                FileWriter.Backup(StringResources.aSB());
                 message = StringResources.aSb();
             }
             else if (courant == precedent)
@@ -448,7 +448,7 @@ internal sealed partial class MainForm : Form
             }
             else
             {
-                FileWriter.a(StringResources.aSD());
+                FileWriter.Backup(StringResources.aSD());
                 etat.StoreAccount(precedent);
                 etat.RestoreAccount(courant);
                 etat.Compte = courant;
@@ -511,7 +511,7 @@ internal sealed partial class MainForm : Form
         // Logged only on the first loss of a streak.
         if (coupures == 1)
         {
-            FileWriter.a(StringResources.aSh());
+            FileWriter.Backup(StringResources.aSh());
         }
         Notify(raisonConnexion + StringResources.aSI() + TextFormatter.A(pauseConnexion.Value) + StringResources.CM());
         // A reconnect attempt starts only for this one reason; other losses just wait out the

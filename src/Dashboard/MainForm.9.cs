@@ -181,7 +181,7 @@ internal sealed partial class MainForm : Form
         // a threshold message.
         if (!project.ContinuerAuSeuil && project.BasculeSession == null && project.BasculeSemaine == null)
             return null;
-        var provider = ModelRouter.CurrentProviderFor(config, project, null);
+        var provider = ModelRouter.EffectiveProvider(config, project, null);
         if (QuotaTracker.IsExhausted(config, provider) || QuotaTracker.FindThreshold(config, project, provider) is not { } threshold)
             return null;
         QuotaService.RefreshQuota(config, provider, false);
@@ -207,7 +207,7 @@ internal sealed partial class MainForm : Form
             }
 
             var fallback = ModelRouter.ResolveProvider(config, project);
-            var active = ModelRouter.CurrentProviderFor(config, project, null);
+            var active = ModelRouter.EffectiveProvider(config, project, null);
             var state = StringResources.GetString138();
             var message = StringResources.GetString138();
             if (BuildThresholdMessage(config, project) != null &&
@@ -225,7 +225,7 @@ internal sealed partial class MainForm : Form
             {
                 state = StringResources.GetString4625() + ModelRouter.ProviderKey(active);
                 message = StringResources.GetString2176() + project.Nom + StringResources.GetString413() +
-                          ModelRouter.DescribeFallback(config, project, active)
+                          ModelRouter.DescribeFallbackReason(config, project, active)
                           + StringResources.GetString232();
             }
 

@@ -295,7 +295,7 @@ internal sealed partial class MainForm
             {
                 string nom = entete.Nom;
                 bool travaille = GetPagesInGroup(nom).Where(page => !page.Projet.OngletFerme).ToList()
-                    .Any(page => page.Projet.Taches.Any(orchestrateur.A));
+                    .Any(page => page.Projet.Taches.Any(orchestrateur.IsRunning));
                 onglet.Travaille = travaille;
                 if (onglet.Text != nom) onglet.Text = nom;
             }
@@ -303,7 +303,7 @@ internal sealed partial class MainForm
             {
                 onglet.Actif = onglet.Tag is Control page && page == pageVisible;
                 if (onglet.Tag is not TaskListPanel bureau) continue;
-                bool actif = bureau.Projet.Taches.Any(orchestrateur.A);
+                bool actif = bureau.Projet.Taches.Any(orchestrateur.IsRunning);
                 int attente = bureau.Projet.Taches.Count(tache => tache.Statut == Project.S.AReplanifier);
                 string complément = IsSpecialGroup(bureau.Projet.NomGroupe) ? StringResources.asy() : StringResources.GetString138();
                 onglet.Travaille = actif;
@@ -333,7 +333,7 @@ internal sealed partial class MainForm
             int origine = ordre.IndexOf(pageVisible), cible = ordre.IndexOf(page);
             // A page that has no tab falls back to a fade. Moving to a later tab slides left and
             // moving to an earlier one slides right.
-            DrawerCommand sens = origine < 0 || cible < 0 ? DrawerCommand.Fondu : cible > origine ? DrawerCommand.Gauche : DrawerCommand.Droite;
+            DrawerCommand sens = origine < 0 || cible < 0 ? DrawerCommand.Aucun : cible > origine ? DrawerCommand.VersLaGauche : DrawerCommand.VersLaDroite;
             // ActivatePage runs as the transition callback, so pageVisible still holds the old
             // page until the animation swaps it.
             TransitionOverlay.PlayTransition(pages, sens, () => ActivatePage(page), 0); return;
@@ -365,7 +365,7 @@ internal sealed partial class MainForm
         if (page is TaskListPanel)
         {
             PillButton? onglet = bandeSous.Onglets.FirstOrDefault(candidat => ReferenceEquals(candidat.Tag, page));
-            if (onglet != null) bandeSous.a(onglet);
+            if (onglet != null) bandeSous.EnsureVisible(onglet);
         }
         UpdateLockState();
         RefreshMemoVisibility();

@@ -53,7 +53,7 @@ internal sealed partial class MainForm : Form
         if (!ShouldOpenQuotaPage())
         {
             Notify(StringResources.ClaudeUnavailableStart() + ModelRouter.ProviderDisplayName(ModelRouter.ProviderOf(config)) + StringResources.ClaudeUnavailableEnd());
-            orchestrateur.Flush();
+            orchestrateur.DispatchReadyTasks();
             RefreshStatus();
             ScheduleReset();
             return;
@@ -84,7 +84,7 @@ internal sealed partial class MainForm : Form
                 echecsControle = 0; prochainEssai = null; var cinqHeures = mesure.CinqHeures; var ch = cinqHeures != null ? (cinqHeures.Pourcentage.ToString(StringResources.GetString236()) + StringResources.PercentSign()) : StringResources.UnknownPercent();
                 var septJours = mesure.SeptJours; var lt = septJours != null ? (septJours.Pourcentage.ToString(StringResources.GetString236()) + StringResources.PercentSign()) : StringResources.UnknownPercent();
                 Notify(StringResources.UsageStatusStart() + ch + StringResources.UsageStatusMiddle() + lt + StringResources.UsageStatusEnd());
-                orchestrateur.Flush();
+                orchestrateur.DispatchReadyTasks();
             }
         }
         catch (Exception ex)
@@ -114,8 +114,8 @@ internal sealed partial class MainForm : Form
         // If the page fails to load, the module stays created and listed, but no request is
         // posted.
         if (page == null) return;
-        orchestrateur.Post(page.Projet, StringResources.ModuleRequestPrefix() + demande, JobState.EnAttente, null, null, null, false, null, null, null);
-        orchestrateur.Flush();
+        orchestrateur.CreateTask(page.Projet, StringResources.ModuleRequestPrefix() + demande, JobState.EnAttente, null, null, null, false, null, null, null);
+        orchestrateur.DispatchReadyTasks();
         NavigateToPage(page);
         LogEvent(StringResources.ModuleCreatedStart() + module.Name + StringResources.ModuleCreatedEnd());
         ((PanelBase)pageModules).RefreshContent();

@@ -34,7 +34,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
         var recents = RecentProjectStore.Load(projets);
         var mostRecent = pages.OrderBy(candidate =>
             {
-                var rank = recents.IndexOf(candidate.Projet);
+                var rank = recents.FindIndex(new ProjectDossierMatcher { Page = candidate }.MatchesDossier);
                 // Projects missing from the recent list sort last; OrderBy is stable, so ties keep
                 // the group's own order.
                 return rank < 0 ? int.MaxValue : rank;
@@ -62,7 +62,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
         var group = categorieOuverte;
         if (group == null)
         {
-            bandeSous.A((string?)null, Palette2.Bleu, (Func<Drawing.Rectangle?>?)null, Array.Empty<PillButton>());
+            bandeSous.SetTabs((string?)null, Palette2.Bleu, (Func<Drawing.Rectangle?>?)null, Array.Empty<PillButton>());
             RefreshTabs();
             return;
         }
@@ -116,7 +116,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
                 tabs.Add(tab);
             }
             // The add tab shows a different label when the group has no open tab.
-            var addTab = CreateTab(tabs.Count == 0 ? StringResources.GetString4668() : StringResources.GetString4095(), null, (WinForms.EventHandler)((sender, e) => AddCategory(group)), false, false);
+            var addTab = CreateTab(tabs.Count == 0 ? StringResources.GetString4668() : StringResources.GetString4095(), null, (EventHandler)((sender, e) => AddCategory(group)), false, false);
             addTab.Tag = new AjoutGroupe(group);
             addTab.Groupe = color;
             bullesOnglets.SetToolTip(addTab, Translator.Translate(StringResources.GetString4682() + group + StringResources.GetString614()));
@@ -124,7 +124,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
         }
         // The bounds are passed as a function so the strip reads the header's current position
         // each time rather than a fixed one.
-        bandeSous.A(group, color, () => FindGroupTab(group)?.Bounds, tabs);
+        bandeSous.SetTabs(group, color, () => FindGroupTab(group)?.Bounds, tabs);
         RefreshTabs();
     }
 
@@ -338,7 +338,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
             return;
         }
         if (tab.Tag is not TaskListPanel page) return;
-        bandeSous.A(tab, screenPoint);
+        bandeSous.DragTab(tab, screenPoint);
         var hovered = FindTabAt2(screenPoint);
         // Only a group header other than the project's current group lights up as a drop target
         // while dragging.
@@ -351,7 +351,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
     /// </summary>
     private void DropPage(TaskListPanel page, Drawing.Point screenPoint)
     {
-        bandeSous.a();
+        bandeSous.ReleaseTab();
         foreach (var tab in barreOnglets.Controls.OfType<PillButton>()) tab.Actif = false;
         var project = page.Projet;
         var target = FindTabAt2(screenPoint);
@@ -370,7 +370,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
                 RebuildTabs2();
                 return;
             }
-            bandeSous.A(page, () => FindGroupTab(group)?.Bounds);
+            bandeSous.SetTabTarget(page, () => FindGroupTab(group)?.Bounds);
             FindGroupTab(group)?.StartRipple();
             // The return value is ignored here because the name match and the kind check were
             // already done above.

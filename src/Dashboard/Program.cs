@@ -59,7 +59,7 @@ sealed partial class MainForm : Form
                 var store = LoadData();
                 // With no second argument the key is set to a JSON null rather than removed.
                 store[arguments[0].GetString()!] = arguments.Length > 1 ? JsonNode.Parse(arguments[1].GetRawText()) : null;
-                FileStore.WriteText(donnees!, store.ToJsonString(new() { WriteIndented = true })); return true;
+                FileWriter.WriteAtomic(donnees!, store.ToJsonString(new() { WriteIndented = true })); return true;
             case var case7 when case7 == StringResources.GetString3224():
                 var m1 = etat.Derniere; return m1 is null ? null : new
                 {

@@ -68,7 +68,7 @@ namespace Dashboard
             {
                 // The final argument is true when the project has no tree yet, or has no unseen
                 // tasks.
-                IdeaTreeBuilder.UpdateProjectAsync(projet, mainForm.config, mainForm.orchestrateur.C, projet.Arbre.Count == 0 || IdeaTreeBuilder.GetUnseenTasks(projet).Count == 0);
+                IdeaTreeBuilder.UpdateProjectAsync(projet, mainForm.config, mainForm.orchestrateur.RefreshAll, projet.Arbre.Count == 0 || IdeaTreeBuilder.GetUnseenTasks(projet).Count == 0);
             }
 
             internal void InvalidateProject(Project projet)
@@ -149,7 +149,7 @@ namespace Dashboard
             {
                 // A task the orchestrator still reports on counts as recent whatever its finish
                 // time.
-                if (mainForm.orchestrateur.A(tache)) return true;
+                if (mainForm.orchestrateur.IsRunning(tache)) return true;
                 // The finish time is converted to local time before it is compared with the local
                 // cut-off.
                 return tache.FinLe.HasValue && tache.FinLe.Value.LocalDateTime >= depuis;

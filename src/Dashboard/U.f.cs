@@ -41,7 +41,7 @@ namespace Dashboard
             {
                 return autre != page
                     && SameGroup(autre.Projet.Dossier, projet.Dossier)
-                    && !autre.Projet.Taches.Any(new Func<Config2, bool>(mainForm.orchestrateur.A));
+                    && !autre.Projet.Taches.Any(new Func<Config2, bool>(mainForm.orchestrateur.IsRunning));
             }
 
             internal bool IsTacheUnused(Config2 tache)
@@ -60,7 +60,7 @@ namespace Dashboard
             internal bool IsRunningUnassigned(Config2 tache)
             {
                 // Covers tasks still marked as running that the orchestrator does not track.
-                return tache.Statut == JobState.EnCours && !mainForm.orchestrateur.A(tache);
+                return tache.Statut == JobState.EnCours && !mainForm.orchestrateur.IsRunning(tache);
             }
         }
 

@@ -86,7 +86,7 @@ internal static partial class InstallManager
 	/// Copie l'exécutable vers sa cible par blocs, en annonçant la part copiée de 0 à 1 ; la cible
 	/// est remplacée si elle existe.
 	/// </summary>
-	private static async Task CopyWithProgressAsync(string source, string cible, IProgress<double> avancement)
+	internal static async Task CopyWithProgressAsync(string source, string cible, IProgress<double> avancement)
 	{
 		using var lecture = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 81920, useAsync: true);
 		using var ecriture = new FileStream(cible, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true);

@@ -22,7 +22,8 @@ internal sealed partial class ProjectScreen : UserControl
     {
         Principal,
         Secondaire,
-        Ouvrir
+        Ouvrir,
+        Accent
     }
 
     private async Task LoadTaskAsync(Project projet, Config2 tache)
@@ -45,7 +46,7 @@ internal sealed partial class ProjectScreen : UserControl
                 return;
             }
 
-            orchestrateur.i(tache);
+            orchestrateur.StopTask(tache);
             int num = 0;
             // Waits at most 50 × 200 ms, about 10 seconds, while orchestrateur.IsRunning(tache) stays
             // true, then carries on regardless.
@@ -94,7 +95,7 @@ internal sealed partial class ProjectScreen : UserControl
                 tache.Statut = JobState.Terminee;
             }
 
-            orchestrateur.C();
+            orchestrateur.RefreshAll();
             CurrentView?.a();
             return;
         }
@@ -108,7 +109,7 @@ internal sealed partial class ProjectScreen : UserControl
             return;
         }
 
-        orchestrateur.i(tache);
+        orchestrateur.StopTask(tache);
         int num2 = 0;
         while (num2 < 50 && orchestrateur.IsRunning(tache))
         {
@@ -116,7 +117,7 @@ internal sealed partial class ProjectScreen : UserControl
             num2++;
         }
 
-        await orchestrateur.m(projet, tache);
+        await orchestrateur.RemoveTaskAsync(projet, tache);
         // Tabs bound to the task stay open but lose TacheId and Dossier, so the tab count and
         // active index are unchanged.
         foreach (WorkTab item in onglets.Where(ij => ij.TacheId == tache.Id))

@@ -161,7 +161,7 @@ internal sealed partial class ProjectScreen : UserControl
             {
                 // The consumption dialog reuses the same apply and completion callbacks as the
                 // model picker.
-                EffortDialog.ShowNear(GetTarget(), cible, Owner.config, ApplyAutomation, CompleteRefresh);
+                EffortDialog.ShowNear(GetTarget(), cible, Owner.config(), ApplyAutomation, CompleteRefresh);
             }
 
             ModelPickerForm.Show(GetTarget(), cible, Owner.config, ApplyAutomation, OpenConsumption, CompleteRefresh);
@@ -184,7 +184,7 @@ internal sealed partial class ProjectScreen : UserControl
 
         internal Func<string> CreateTextSource(string chemin)
         {
-            return () => AttachmentHelper.ReadTextTruncated(chemin, saisie.TailleMaxPieces);
+            return () => AttachmentHelper.PrepareAttachment(chemin, saisie.TailleMaxPieces);
         }
     }
 
@@ -541,7 +541,7 @@ internal sealed partial class ProjectScreen : UserControl
     }
 
     /// <summary>Le bouton du compte, la connexion et la place laissée au quota et au logo dans la barre du haut.</summary>
-    private sealed class AccountLayoutUpdater
+    private sealed partial class AccountLayoutUpdater
     {
         public PillButton compte;
         public global::Animation.StatusBadge connexion;

@@ -231,7 +231,7 @@ internal sealed partial class ProjectScreen : UserControl
             // among the parts are listed.
             var parties = aa.Taches.SelectMany(t => t.Separees).ToHashSet();
             if (parties.Count == 0) return aa.Taches;
-            return aa.Taches.Where(t => parties.Contains(t.Uid));
+            return aa.Taches.Where(t => parties.Contains(t.Id));
         }
 
         private void RefreshTasks()

@@ -76,7 +76,7 @@ internal sealed partial class ProjectScreen : UserControl {
 					? (banderoles > 0
 						? ilya
 						: (tache.Statut != default ? FormatElapsed(tache.FinLe ?? tache.DebutLe ?? tache.CreeeLe) : Translator.Translate(StringResources.NotStartedLabel())))
-					: (ilya + StringResources.GetString197() + Translator.Translate(ecran.orchestrateur.CurrentStep(tache)?.Libelle)).Trim();
+					: (ilya + StringResources.GetString197() + Translator.Translate(ecran.orchestrateur.GetProgress(tache)?.Libelle)).Trim();
 				if (banderoles > 0) {
 					contenu += Translator.Translate(StringResources.SplitCountPrefix() + banderoles + StringResources.SplitCountSuffix());
 				}
@@ -182,7 +182,7 @@ internal sealed partial class ProjectScreen : UserControl {
 			};
 			MouseUp += delegate (object? sender, MouseEventArgs args) {
 				if (args.Button is MouseButtons.Right) {
-					VoiceDialog.ShowModal(FindForm());
+					VoiceSettingsForm.OpenModal(FindForm());
 				}
 			};
 		}

@@ -153,7 +153,7 @@ internal sealed partial class ProjectScreen : UserControl
             string consigne = ecran.orchestrateur.DescribeTaskTime(tache);
             bool travail = PanelBase.a(projet, tache) && ecran.orchestrateur.IsRunning(tache);
             bool plan = passes.Any(IsRunnable);
-            bool arretee = (travail || plan) && PanelBase.A(ecran.orchestrateur, projet, tache, passes);
+            bool arretee = (travail || plan) && IsStopRequested(passes);
             DepartVu depart = A(ecran.orchestrateur, tache, passes, consigne is not null && !arretee && !travail && !plan, arretee);
             // && binds tighter than ||. The transfer strip is hidden when the task is stopped,
             // when there is a time description and no work, or when there is a departure view.
@@ -176,7 +176,7 @@ internal sealed partial class ProjectScreen : UserControl
             }
             else if (EnCours && pauseDemandee.HasValue)
             {
-                ProgressEstimator2 progres = ecran.orchestrateur.B(tache);
+                ProgressEstimator2 progres = ecran.orchestrateur.GetProgress(tache);
                 Rectangle carte = new Rectangle(0, Y, largeurChat, 78);
                 A(carte, ProjectScreen.FondCarte, 14);
                 A(carte, Palette2.Orange, 1.4f, 14);
@@ -192,7 +192,7 @@ internal sealed partial class ProjectScreen : UserControl
             }
             else if (EnCours || tache.Statut == JobState.EnAttente && tache.DebutLe is null)
             {
-                ProgressEstimator2 progres = ecran.orchestrateur.B(tache);
+                ProgressEstimator2 progres = ecran.orchestrateur.GetProgress(tache);
                 double minutes = TaskEstimator.GetTotalWorkTime(tache).TotalMinutes;
                 // Progress falls back in this order: the estimator's value, then elapsed over
                 // planned minutes capped at 0.95, then 0.04. The cap keeps an estimate from
@@ -223,7 +223,7 @@ internal sealed partial class ProjectScreen : UserControl
                 // Buttons are laid out right to left. Each call returns the new left edge, and the
                 // status text gets the space up to that edge minus 24, never less than 80.
                 int gauche = A(StringResources.bWb() + Translator.Translate(StringResources.Pv()), largeurChat - 16, ligne - 4, Palette2.Rouge, ReopenTask);
-                bool relance = PanelBase.A(projet, tache);
+                bool relance = CanRestart();
                 if (relance)
                     gauche = A(StringResources.bWe() + Translator.Translate(StringResources.bWF()), gauche, ligne - 4, Palette2.Rouge, RefreshView);
                 if (EnCours)
@@ -237,7 +237,7 @@ internal sealed partial class ProjectScreen : UserControl
                     A(TextFormatter.A(action, 140), Fonts.Petite, Palette2.TexteDiscret, 16, ligne + 2, largeur);
                 Y += carte.Height + 12;
 
-                if (EnCours && ecran.orchestrateur.a(tache) is not null)
+                if (EnCours && ecran.orchestrateur.GetJournal(tache) is not null)
                     Y = DrawTaskList([tache], Y - 12, largeurChat, false) + 4;
             }
             else if (tache.Statut == JobState.Arretee && tache.Resultat is not { Length: > 0 })
@@ -246,7 +246,7 @@ internal sealed partial class ProjectScreen : UserControl
                 A(carte, ProjectScreen.FondCarte, 14);
                 A(carte, Palette2.Orange, 1, 14);
                 int gauche = A(StringResources.bWb() + Translator.Translate(StringResources.Pv()), largeurChat - 16, Y + 16, Palette2.Rouge, OpenTaskView);
-                if (PanelBase.A(projet, tache))
+                if (CanRestart())
                     gauche = A(StringResources.bWe() + Translator.Translate(StringResources.bWF()), gauche, Y + 16, Palette2.Rouge, RefreshBoard);
                 gauche = A(StringResources.fS() + Translator.Translate(StringResources.bvN()), gauche, Y + 16, Palette2.Vert, StartProjectTask);
                 A(Translator.Translate(StringResources.bWG()), Fonts.Gras, Palette2.Orange, 16, Y + 22, Math.Max(80, gauche - 24));
@@ -283,7 +283,7 @@ internal sealed partial class ProjectScreen : UserControl
             }
 
             if (consigne is not null)
-                Y = arretee ? A(consigne, 0, Y, largeurChat, true) : travail || plan ? A(consigne, 0, Y, largeurChat, false) : base.A(consigne, 0, Y, largeurChat);
+                Y = arretee ? A(consigne, 0, Y, largeurChat, true) : travail || plan ? A(consigne, 0, Y, largeurChat, false) : A(consigne, 0, Y, largeurChat, null);
             else if (depart is not null)
                 Y = A(ecran.orchestrateur, depart, 0, Y, largeurChat);
 
@@ -294,7 +294,7 @@ internal sealed partial class ProjectScreen : UserControl
             if (!A(passes, consigne is not null && !arretee && !travail && !plan || depart is not null))
             {
                 Y = DrawTaskList(passes, Y, largeurChat, true);
-                Y = DrawGroup(passes, Y, largeurChat);
+                Y = DrawGroups(passes, Y, largeurChat);
             }
 
             return DrawIntentionChoice(Y, largeurChat) + 8;
@@ -328,9 +328,9 @@ internal sealed partial class ProjectScreen : UserControl
 
                 // The summary appears once any subtask is done. Its last flag is true only when
                 // all of them have ended.
-                if (rôles.Values.Any(i => i.Faite))
+                if (rôles.Values.Any(i => i.Fini))
                 {
-                    Y += 4 + DrawPartieSections(SessionReport.BuildResumeText(tache, équipe, rôles), $"{StringResources.bAf()}{équipe[0].Id}{StringResources.bAg()}", Y + 4, largeurChat, rôles.Values.All(r => r.Terminee), 0);
+                    Y += 4 + DrawPartieSections(SessionReport.BuildResumeText(tache, équipe, rôles), $"{StringResources.bAf()}{équipe[0].Id}{StringResources.bAg()}", Y + 4, largeurChat, rôles.Values.All(r => r.Fini || r.Echec), 0);
                 }
             }
 
@@ -347,7 +347,7 @@ internal sealed partial class ProjectScreen : UserControl
             if (raison.Length == 0)
                 return Y;
 
-            HistoryLine preparation = historique?.ParEquipe.GetValueOrDefault(ordre[0].Id);
+            HistoryBuilder.HistoryLine preparation = historique?.ParEquipe.GetValueOrDefault(ordre[0].Id);
             string titre = StringResources.GetString138();
             // Three cases: a preparation line without an exchange is drawn as an entry; a missing
             // preparation whose instruction does not match the task is drawn from the instruction;

@@ -58,13 +58,13 @@ internal sealed partial class ProjectScreen : UserControl
                 "|",
                 this.ecran.orchestrateur.IsRunning(task).ToString(),
                 "|",
-                this.ecran.orchestrateur.B(task)?.Libelle,
+                this.ecran.orchestrateur.GetProgress(task)?.Libelle,
                 "|",
-                this.ecran.orchestrateur.B(task)?.Valeur.ToString(StringResources.lf()),
+                this.ecran.orchestrateur.GetProgress(task)?.Valeur.ToString(StringResources.lf()),
                 "|",
-                this.ecran.orchestrateur.a(task)?.Count.ToString(),
+                this.ecran.orchestrateur.GetJournal(task)?.Count.ToString(),
                 "|",
-                this.ecran.orchestrateur.a(task)?.LastOrDefault<string>()
+                this.ecran.orchestrateur.GetJournal(task)?.LastOrDefault<string>()
             });
         }
         /// <summary>
@@ -72,7 +72,7 @@ internal sealed partial class ProjectScreen : UserControl
         /// </summary>
         private bool IsReadingAvailable(Config2 task)
         {
-            return this.ecran.orchestrateur.IsRunning(task) && this.ecran.orchestrateur.a(task) != null;
+            return this.ecran.orchestrateur.IsRunning(task) && this.ecran.orchestrateur.GetJournal(task) != null;
         }
         private void OnReadingTick(object sender, EventArgs e)
         {
@@ -186,20 +186,20 @@ internal sealed partial class ProjectScreen : UserControl
         private readonly Config2 tache;
         private readonly TaskDetailView feed;
         private Control boutonIa;
-        private readonly Label titleLabel;
-        private readonly Label etat;
-        private readonly TableLayoutPanel zoneBoutons;
-        private readonly Label legende;
-        private readonly FlowLayoutPanel repondre;
-        private readonly FlowLayoutPanel outils;
-        private readonly ToolTip bulles;
+        private readonly Label titleLabel = new() { AutoSize = true, ForeColor = Color.White, BackColor = Palette2.Fond, Font = new Font(StringResources.GetString164(), 15f) };
+        private readonly Label etat = new() { AutoSize = true, BackColor = Palette2.Fond, Font = new Font(StringResources.GetString162(), 9.5f), Margin = new Padding(0, 2, 0, 4) };
+        private readonly TableLayoutPanel zoneBoutons = new() { AutoSize = true, ColumnCount = 1, BackColor = Palette2.Fond, Margin = Padding.Empty };
+        private readonly Label legende = new() { AutoSize = true, Text = IdeaBoard2.Translator.Translate(StringResources.bWw()), ForeColor = Palette2.TexteDiscret, BackColor = Palette2.Fond, Font = new Font(StringResources.GetString162(), 9f) };
+        private readonly FlowLayoutPanel repondre = new() { AutoSize = true, WrapContents = true, BackColor = Palette2.Fond, Dock = DockStyle.Fill };
+        private readonly FlowLayoutPanel outils = new() { AutoSize = true, WrapContents = true, BackColor = Palette2.Fond, Dock = DockStyle.Fill };
+        private readonly ToolTip bulles = global::IdeaBoard2.PopupHelpers.CreateTooltip();
         private readonly SpellCheckTextBox reponse;
         private readonly Control potard;
         private readonly Control arreter;
-        private readonly StatusBadge pastilleEtat;
+        private readonly StatusBadge pastilleEtat = new();
         private bool toutesReponses;
         private string signature;
-        private readonly Label bandeau;
+        private readonly Label bandeau = new() { Dock = DockStyle.Bottom, Height = 26, Visible = false, Cursor = Cursors.Hand, TextAlign = ContentAlignment.MiddleLeft, ForeColor = Palette2.Orange, BackColor = Palette2.FondBloc, Text = IdeaBoard2.Translator.Translate(StringResources.EditButtonTip()) };
         private (string reponse, IReadOnlyList<string> pieces, Exchange2 echange, bool remplace)? repris;
         private SearchBox barreRecherche;
         private void BeginEdit(Exchange2 exchange, bool fromInstruction = false)
@@ -219,7 +219,7 @@ internal sealed partial class ProjectScreen : UserControl
             this.reponse.Pieces.ClearPaths();
             if (resumed.Item2.Count > 0)
             {
-                this.reponse.Pieces.AddPaths(resumed.Item2.Select((string piece) => () => piece));
+                this.reponse.Pieces.AddPaths(resumed.Item2.Select((string piece) => (Func<string>)(() => piece)));
             }
             // The task is marked when editing the instruction. The exchange is marked only when it
             // is not replaced, and otherwise nothing is.

@@ -306,15 +306,15 @@ internal sealed partial class ProjectScreen : UserControl
             // cleared and nothing is submitted. The comparison ignores surrounding whitespace.
             if (reprise != null && reprise.Message.Trim() == texte.Trim() && pieces.Count == 0)
             {
-                FinishReplay(true);
+                EndEdit(true);
                 return;
             }
             // The replay state is dropped, but the local copy still goes with the message, so an
             // edited replay is sent together with the exchange it came from.
             repris = null;
-            FinishReplay(false);
+            EndEdit(false);
             reponse.Clear();
-            reponse.Pieces.Clear();
+            reponse.Pieces.ClearPaths();
             ecran.SubmitMessage(projet, tache, texte, pieces, reprise);
             feed.ScrollToEnd();
         }

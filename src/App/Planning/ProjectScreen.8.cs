@@ -38,7 +38,7 @@ namespace App.Planning
                 internal Config2 ResolveTask(string text)
                 {
                     Config2 result = ecran.CreateTask(projet, text);
-                    Card.feed.e();
+                    Card.feed.a();
                     return result;
                 }
 
@@ -100,7 +100,7 @@ namespace App.Planning
 
                 internal void RefreshAll()
                 {
-                    Actions.ecran.orchestrateur.C();
+                    Actions.ecran.orchestrateur.RefreshAll();
                     RefreshSpeechBars();
                     (Actions.Card.potard?.Tag as Action)?.Invoke();
                 }
@@ -126,12 +126,12 @@ namespace App.Planning
                     }
                     else
                     {
-                        using ImprovementForm form = new ImprovementForm(Actions.projet, AutomationHelper.GetTaskLabel(Actions.projet), Actions.ecran.config(), Actions.ecran.orchestrateur.C);
+                        using ImprovementForm form = new ImprovementForm(Actions.projet, AutomationHelper.GetTaskLabel(Actions.projet), Actions.ecran.config(), Actions.ecran.orchestrateur.RefreshAll);
                         if (form.ShowDialog(Actions.Card.FindForm()) == DialogResult.OK)
                         {
                             // Settings reach the orchestrator only when the dialog returns OK; the
                             // chips are refreshed either way.
-                            Actions.ecran.orchestrateur.IsRunning(Actions.projet, form.Reference, form.Seuil, form.ToursMax, form.Budget, null, true);
+                            Actions.ecran.orchestrateur.CreateImprovementTask(Actions.projet, form.Reference, form.Seuil, form.ToursMax, form.Budget, null, true);
                         }
                         RefreshSpeechBars();
                     }
@@ -532,7 +532,7 @@ namespace App.Planning
                     appliquer.Enabled = false;
                     try
                     {
-                        await Owner.Owner.ecran.orchestrateur.N(Owner.Owner.projet, Owner.Owner.tache);
+                        await Owner.Owner.ecran.orchestrateur.ContinueTaskAsync(Owner.Owner.projet, Owner.Owner.tache);
                     }
                     catch (InvalidOperationException ex)
                     {
@@ -797,19 +797,19 @@ namespace App.Planning
 
                 if (flag)
                 {
-                    cartes.b();
+                    cartes.UpdateSignature();
                 }
 
                 if (list2.Count > 0)
                 {
                     // Each card keeps its own signature field, passed by ref, so the two cards
                     // track their last content independently.
-                    RefreshIfChanged(carteIa, list2[0], conf, ref signatureIa);
+                    RefreshCard(carteIa, list2[0], conf, ref signatureIa);
                 }
 
                 if (list2.Count > 1)
                 {
-                    RefreshIfChanged(carteIa2, list2[1], conf, ref signatureIa2);
+                    RefreshCard(carteIa2, list2[1], conf, ref signatureIa2);
                 }
             }
         }

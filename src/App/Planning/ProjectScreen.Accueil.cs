@@ -8,6 +8,7 @@ using AiSelection;
 using Animation;
 using App.Canvas;
 using App.Drawing;
+using ClaudeRunner;
 using Domain;
 using IdeaBoard2;
 using Resources;
@@ -398,11 +399,11 @@ internal sealed partial class ProjectScreen : UserControl
 
         internal bool HasLinesOrTitle(Partie partie) => partie.Lignes.Count > 0 || partie.Titre != null;
 
-        internal void ShowText(string texte) => new TextViewerForm(texte).Show();
+        internal void ShowText(string texte) => new TextViewerForm(StringResources.GetString161(), texte).Show();
     }
 
-    /// <summary>Le texte d'une ligne de réponse, sans le gras ni le code en ligne du markdown.</summary>
-    private static string NormalizeText(string texte) => TaskTimelinePanelText.Normalize(texte);
+    /// <summary>Le texte d'une ligne de réponse, espaces insécables et blancs répétés ramenés à un espace.</summary>
+    private static string NormalizeText(string texte) => App.Planning2.TaskTimelinePanel.NormalizeText(texte);
 
     /// <summary>Vrai quand la ligne est un élément de liste (puce ou numéro).</summary>
     private static bool MatchesPattern(string ligne) => Regex.IsMatch(ligne, StringResources.GetString6286());
@@ -463,22 +464,43 @@ internal sealed partial class ProjectScreen : UserControl
         }
     }
 
-    /// <summary>Redessine l'arbre quand les idées de son projet changent.</summary>
-    private sealed class TreeRefresher
+    private sealed partial class ProjectPanel : Panel
     {
-        public ProjectPanel.ProjectPanelHandlersAccess handlers;
-        public MindMapView arbre;
-
-        internal void InvalidateTree(Project projet)
+        /// <summary>Redessine l'arbre quand les idées de son projet changent.</summary>
+        private sealed class TreeRefresher
         {
-            if (arbre.IsDisposed || !arbre.IsHandleCreated)
-                return;
-            arbre.BeginInvoke(new Action(arbre.Invalidate));
+            public ProjectPanelHandlers handlers;
+            public MindMapView arbre;
+
+            internal void InvalidateTree(Project projet)
+            {
+                if (arbre.IsDisposed || !arbre.IsHandleCreated || !ReferenceEquals(projet, handlers.projet))
+                    return;
+                arbre.BeginInvoke(new Action(arbre.Invalidate));
+            }
+
+            internal void Unsubscribe(object? sender, EventArgs e)
+            {
+                IdeaTreeBuilder.Change -= InvalidateTree;
+            }
         }
 
-        internal void Unsubscribe(object? sender, EventArgs e)
+        private sealed partial class ProjectPanelHandlers
         {
-            IdeaTreeBuilder.Change -= InvalidateTree;
+            /// <summary>Nouvelle tâche demandée depuis l'arbre : une tâche en attente s'ouvre pour le projet.</summary>
+            internal void RefreshScreen(Project choisi) => ecran.StartNewTask(choisi);
+
+            /// <summary>Une idée de l'arbre sans tâche devient une tâche, ouverte aussitôt.</summary>
+            internal void ApplyTaskTitle(Project choisi, TaskNode idee)
+            {
+                Config2 tache = ecran.CreateTask(choisi, idee.Titre.Length > 0 ? idee.Titre : idee.Court);
+                ecran.OpenTask(choisi, tache);
+            }
+
+            /// <summary>« Refaire » : la fiche du projet s'ouvre pour revoir ses réglages.</summary>
+            internal void OpenTaskDialog(Project choisi) => ecran.ShowProjectDialog(choisi);
+
+            internal void RefreshOnEvent(object? sender, EventArgs e) => ecran.ClimbTree();
         }
     }
 }

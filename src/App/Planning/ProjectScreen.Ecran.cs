@@ -469,7 +469,7 @@ internal sealed partial class ProjectScreen : UserControl
     private FlowLayoutPanel CreateActionRow(bool avecReunir, Func<Project> projetVu)
     {
         var rangee = new FlowLayoutPanel { AutoSize = true, WrapContents = false, BackColor = Palette2.Fond, Margin = Padding.Empty };
-        var suivi = new MergeButtonController { Owner = this, projetVu = projetVu, interrupteur = new MultitaskToggle(projetVu) };
+        var suivi = new MergeButtonController { Owner = this, projetVu = projetVu, interrupteur = new MultitaskToggle { ProjetVu = projetVu } };
         suivi.depart = new OptionPicker(config) { Margin = new Padding(4, 0, 0, 0) };
         suivi.depart.Click += suivi.OnStartClick;
         rangee.Controls.Add(suivi.interrupteur);

@@ -63,7 +63,7 @@ sealed partial class ProjectScreen : UserControl
     /// <summary>
     /// Enregistre une nouvelle tâche pour <paramref name="projet"/> et lance la file du projet.
     /// </summary>
-    private Config2 CreateTask(Project projet, string idee, IReadOnlyList<string> pieces)
+    private Config2 CreateTask(Project projet, string idee, IReadOnlyList<string>? pieces = null)
     {
         // Same order as StartNewTask: enable the queue, add the task, then dispatch so it can
         // start without waiting for another trigger.
