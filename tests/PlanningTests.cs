@@ -203,5 +203,38 @@ public class PlanningTests
         Assert.Throws<InvalidDataException>(() => ModuleStore.ImportModule(zip));
         Assert.Equal(avant, ModuleStore.GetAllModules().Count);
     }
-}
 
+    [Fact]
+    public void TheSimpleScreenTabsComeBackWithTheActiveOne()
+    {
+        WorkTab.Save([new WorkTab { Dossier = Path.GetTempPath(), TacheId = "t1" }, new WorkTab()], 1);
+
+        List<WorkTab> relus = WorkTab.Load();
+
+        Assert.Equal(2, relus.Count);
+        Assert.Equal("t1", relus[0].TacheId);
+        Assert.Null(relus[1].TacheId);
+        Assert.Equal(1, WorkTab.ActifEnregistre);
+    }
+
+    [Fact]
+    public void TheSimpleScreenShowsAnOpenedTaskInOneTabUntilReset()
+    {
+        Config2 tache = new() { Consigne = "écrire le guide" };
+        Project projet = Projet(tache);
+        using var ecran = new ProjectScreen([projet], Orchestrateur(projet), _ => Task.FromResult<Project?>(null),
+            () => ("quota", System.Drawing.Color.Empty), () => "compte", () => null, () => new AppSettings());
+
+        ecran.MontrerReunion(projet, tache);
+        ecran.MontrerReunion(projet, tache);
+
+        Assert.Same(projet, ecran.Affichee.Item1);
+        Assert.Same(tache, ecran.Affichee.Item2);
+        Assert.Same(projet, ecran.ProjetCourant);
+        Assert.Single(WorkTab.Load(), onglet => onglet.TacheId == tache.Id);
+
+        ecran.ResetView();
+
+        Assert.Null(ecran.Affichee.Item2);
+    }
+}

@@ -133,4 +133,28 @@ internal sealed class ReportForm : Form
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         { return new DescendantSource<string>(global::Resources.StringResources.FQ() + e.Message + global::Resources.StringResources.di()); }
     }
+
+    /// <summary>
+    /// Le petit bouton d'aide d'une barre d'outils : il ouvre ce rapport sur les dernières lignes du
+    /// journal, avec le dossier et le journal à portée de clic.
+    /// </summary>
+    public static Button CreateHelpButton()
+    {
+        var bouton = new Button
+        {
+            Text = "?",
+            FlatStyle = FlatStyle.Flat,
+            BackColor = Palette2.Barre,
+            ForeColor = Palette2.TexteDiscret,
+            Cursor = Cursors.Hand,
+            TabStop = false,
+        };
+        bouton.FlatAppearance.BorderColor = Palette2.Piste;
+        bouton.Click += (_, _) =>
+        {
+            using var rapport = new ReportForm(() => string.Join(global::Resources.StringResources.GetString242(), ReadLastLines(ErrorLog.Chemin, 80)));
+            rapport.ShowDialog(bouton.FindForm());
+        };
+        return bouton;
+    }
 }

@@ -22,6 +22,32 @@ internal static class TaskbarProgress
         dernier = null;
     }
 
+    /// <summary>
+    /// Shows the indeterminate (scrolling) state on the window's taskbar button while work runs,
+    /// and clears it when idle. A repeat of the last state is skipped. Where the native taskbar
+    /// object is not available (another system), nothing is shown.
+    /// </summary>
+    public static void SetBusy(Form fenetre, bool occupe)
+    {
+        if (dernier == occupe || !fenetre.IsHandleCreated) return;
+        dernier = occupe;
+        try
+        {
+            if (barre == null)
+            {
+                Type? type = Type.GetTypeFromCLSID(new Guid("56FDF344-FD6D-11d0-958A-006097C9A090"));
+                if (type == null) return;
+                barre = (INativeTaskbar)Activator.CreateInstance(type)!;
+                barre.InitializeTaskbar();
+            }
+            barre.SetProgressState(fenetre.Handle, occupe ? Defilement : SansProgression);
+        }
+        catch (Exception ex) when (ex is COMException or InvalidCastException or NotSupportedException or TypeLoadException or MissingMethodException)
+        {
+            barre = null;
+        }
+    }
+
     [ComImport, Guid("ea1afb91-9e28-4b86-90e9-9e9f8a5eefaf"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     private interface INativeTaskbar
     {

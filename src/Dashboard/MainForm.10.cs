@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
+using AiSelection;
 using Animation;
 using App.Drawing;
 using App.Planning;
@@ -32,9 +33,9 @@ internal sealed partial class MainForm : Form
          {
             var portrait = new ResetWindowFilter();
             portrait.mesure = etat.Derniere;
-            // The threshold is the lowest limit among open projects that have a formula. With
+            // The threshold is the lowest limit among open projects that have their own credit limit. With
             // none, it falls back to the general credit limit.
-            portrait.seuil = ouverts.Where(p => p.AFormule).Select(GetCreditLimit).DefaultIfEmpty(config.CreditLimitFor(null)).Min();
+            portrait.seuil = ouverts.Where(p => p.LimiteCredit.HasValue).Select(GetCreditLimit).DefaultIfEmpty(config.CreditLimitFor(null)).Min();
 
             // When a Claude project is open, the threshold also drops to the smaller of the
             // general limit and the effective saving threshold, never rising above what the
@@ -263,7 +264,7 @@ internal sealed partial class MainForm : Form
 
       boutonRecherche = recherche;
 
-      var bascule = new ExpandableToggle();
+      var bascule = new SegmentedToggle();
       bullesOnglets.SetToolTip(bascule, Translator.Translate(StringResources.ast()));
 
       // The order here sets the left-to-right order of the right-hand toolbar controls.

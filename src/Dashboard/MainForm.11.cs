@@ -482,7 +482,7 @@ sealed partial class MainForm : Form
 		global::App.Planning.SwitcherForm val = global::App.Planning.SwitcherForm.ShowPopup(ancre, GetProjectsSnapshot, HasRunningTask, projet, !toutAfficher, texte, false);
 		val.ProjetChoisi += SelectProjectPage;
 		val.PassageChoisi += OpenPassage;
-		val.NouveauProjet += ScheduleLayoutRefresh;
+		val.NouveauProjet += ScheduleNewProject;
 		val.NouvelleCategorie += ScheduleAddCategory;
 	}
 

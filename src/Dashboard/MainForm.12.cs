@@ -245,7 +245,7 @@ internal sealed partial class MainForm : Form
         config = AppSettings.LoadSettings();
         // The cache is reset after the reload so it cannot keep values derived from the previous
         // settings.
-        RuntimeCache.Reset();
+        ClaudeCli.Reset();
         SceneRenderer2.SetTeamScenes(config);
         ApplyListeningSettings();
         foreach (SuiviClaude.Module module in ModuleRegistry.Integres.Where(actions.IsChangedModule))

@@ -453,7 +453,7 @@ namespace Dashboard
 
         private IEnumerable<global::Domain.Project> GetOpenProjects()
         {
-            return this.projets.Where((global::Domain.Project p) => !p.IsSystem);
+            return this.projets.Where((global::Domain.Project p) => !p.GitGereParApp);
         }
 
         /// <summary>
@@ -462,7 +462,7 @@ namespace Dashboard
         /// </summary>
         private IEnumerable<global::Domain.Project> GetActiveProjects()
         {
-            return this.projets.Where((global::Domain.Project p) => p.IsSystem || p.Nom == global::Resources.StringResources.KK());
+            return this.projets.Where((global::Domain.Project p) => p.GitGereParApp || p.Nom == global::Resources.StringResources.KK());
         }
 
         private SuiviClaude.Mesure GetLatestMeasure()
@@ -803,7 +803,7 @@ namespace Dashboard
         /// </summary>
         private void SchedulePublish()
         {
-            base.BeginInvoke(new Action(this.PublishStatus));
+            base.BeginInvoke(new Action(this.RefreshStatus));
         }
 
         private void ScheduleAddCategory()

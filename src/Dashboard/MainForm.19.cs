@@ -195,14 +195,14 @@ internal sealed partial class MainForm : Form
 
     private void ScheduleRefresh()
     {
-        // Posting defers the save until the current message finishes, and allows calls from other
+        // Posting defers the news until the current message finishes, and allows calls from other
         // threads.
         this.BeginInvoke(new Action(this.RefreshDisplay));
     }
 
     private void RefreshDisplay()
     {
-        this.SaveStateAsync(false);
+        _ = this.ShowReleaseNotesAsync(false);
     }
 
     private void ReloadConfig()
@@ -662,6 +662,11 @@ internal sealed partial class MainForm : Form
                 // The action is cached so repeated calls reuse one delegate. A second BeginInvoke
                 // pushes dispatch behind any messages queued after the click.
                 this.Owner.form.BeginInvoke(this.pendingAction ??= new Action(this.Dispatch));
+            }
+
+            internal void Dispatch()
+            {
+                this.Owner.form.ShowContextMenu(this.cible, this.ecran);
             }
         }
     }

@@ -258,7 +258,7 @@ internal sealed partial class MainForm
 
         if (bloc.Key == StringResources.HomeKey() && ModuleRegistry.IsModuleAllowed(StringResources.CopyMessageFeature()) && messages.Count > 0)
         {
-            menu.Items.Add(StringResources.CopyTruncatedMessage(), null, (_, _) => CopyToClipboard(messages[0]));
+            menu.Items.Add(StringResources.CopyTruncatedMessage(), null, (_, _) => CopyToClipboard(messages[0].Texte));
         }
 
         Project? projetDuBloc = bloc.Projet;

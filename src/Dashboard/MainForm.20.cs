@@ -862,7 +862,7 @@ internal sealed partial class MainForm : Form
         public Workspace disposition;
         internal void DropAtPoint(Point point)
         {
-            owner.ShowBureauMenu(source, disposition, point);
+            if (owner.FindTabAt(point) is { } onglet) owner.ShowBureauMenu(source, disposition, onglet);
         }
 
         internal void ShowFloating()

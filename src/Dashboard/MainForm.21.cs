@@ -112,7 +112,7 @@ sealed partial class MainForm : Form
 
 		internal Task RefreshAll()
 		{
-			return Owner.SynchronizeAsync(true);
+			return Owner.WaitForBackgroundTasks();
 		}
 
 		internal Task LoadProjectsAsync()
@@ -197,7 +197,7 @@ sealed partial class MainForm : Form
 
 		internal void RefreshWorkspace()
 		{
-			Owner.SaveStateAsync(false);
+			_ = Owner.ShowReleaseNotesAsync(false);
 		}
 
 		internal Task ShowHistory()
@@ -229,7 +229,7 @@ sealed partial class MainForm : Form
 
 		internal void ClearWorkspace()
 		{
-			Owner.RunBackgroundWorkAsync();
+			_ = Owner.ChooseVersionAndInstallAsync();
 		}
 
 		internal Task ShowProjectsView()

@@ -166,7 +166,7 @@ internal sealed partial class MainForm : Form {
 
             await ShowToolsAsync(projets, true, StringResources.bQm());
 
-            await RunAsyncOperation();
+            await RunIntroductionAsync();
 
             // The default group opens only when no project is open and the simple screen is not
             // showing.

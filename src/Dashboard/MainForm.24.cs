@@ -42,9 +42,9 @@ namespace Dashboard
                 return;
             }
             ShowUpdateAvailable(publication);
-            // State is reloaded only after a check the user asked for.
+            // The install is offered at once only after a check the user asked for.
             if (!auDemarrage)
-                await LoadStateAsync();
+                await OfferUpdateAsync();
         }
 
         #endregion
@@ -163,7 +163,7 @@ namespace Dashboard
                         if (ModuleRegistry.IsModuleAllowed(StringResources.SummariesModuleName()))
                             await TaskSummarizer.SummarizeAsync(config, projet, tache);
                         else
-                            TaskSummarizer.ParseReport(tache);
+                            TaskSummarizer.Remplir(tache);
                         ProjectStore.SaveProjects(projets);
                         RefreshStatus();
                     }

@@ -71,9 +71,9 @@ internal sealed partial class MainForm : Form
         if (vSujet == UpdateNotifier.NoticeLevel.Nouveautes)
         {
             LogEvent(string.Concat(StringResources.bqn(), vAvant, StringResources.bqO()));
-            // Short pause before saving state after logging the release-news event.
+            // Short pause after logging the release-news event, before the news open.
             await Task.Delay(600);
-            await SaveStateAsync(true);
+            await ShowReleaseNotesAsync(true);
             return;        // jamais de visite par-dessus les nouveautés
         }
 

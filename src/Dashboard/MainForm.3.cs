@@ -159,7 +159,7 @@ internal sealed partial class MainForm
             }
             else if (FindBureauFor(bloc) is { } place)
             {
-                portee = ReferenceEquals(place.Item2, courante.BureauActif) ? ShareScope.BureauActif : ShareScope.AutreBureau;
+                portee = ReferenceEquals(place.Item2, courante.BureauActif) ? ShareScope.Ici : ShareScope.AutreBureau;
                 lieu = BureauWindowTitle(place.Item1, place.Item2);
             }
             else

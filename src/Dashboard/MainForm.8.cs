@@ -179,10 +179,10 @@ internal sealed partial class MainForm : Form
     }
 
     /// <summary>
-    /// Both syncs start together; the task completes when both finish and faults if either one
-    /// faults.
+    /// Summaries and reports start together; the task completes when both finish and faults if
+    /// either one faults.
     /// </summary>
-    private Task WaitForBackgroundTasks() => Task.WhenAll(SyncCommunityAsync(), SyncTasksAsync());
+    private Task WaitForBackgroundTasks() => Task.WhenAll(GenerateResumesAsync(), GenerateReportsAsync());
 
     private void FocusTaskPage(Project projet, Config2? tache)
     {

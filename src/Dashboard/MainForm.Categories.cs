@@ -165,7 +165,7 @@ internal sealed partial class MainForm
         // after a rename.
         foreach (TaskListPanel page in pages)
         {
-            page.Projet.Groupe = saisie.Value.Nom; page.Projet.Categorie = saisie.Value.ModRdr2 ? ChangeKind.ModRdr2 : ChangeKind.Projet;
+            page.Projet.Groupe = saisie.Value.Nom; page.Projet.Categorie = saisie.Value.ModRdr2 ? ChangeKind.Mod : ChangeKind.Autre;
         }
         ProjectStore.SaveProjects(projets);
         // A collapsed tab keeps its collapsed state under the new name.
@@ -278,7 +278,7 @@ internal sealed partial class MainForm
         {
             // The wheel scrolls horizontally the strip that holds the tab. AutoScrollPosition
             // reads back negative, so it is negated before the delta is applied.
-            ScrollableControl déroulable = onglet.Cadre ? (ScrollableControl)BarreChantiers : barreOnglets;
+            ScrollableControl déroulable = onglet.Cadre ? (ScrollableControl)bandeSous : barreOnglets;
             Point position = déroulable.AutoScrollPosition;
             déroulable.AutoScrollPosition = new Point(-position.X - molette.Delta, -position.Y);
         };
@@ -304,7 +304,7 @@ internal sealed partial class MainForm
                 onglet.Actif = onglet.Tag is Control page && page == pageVisible;
                 if (onglet.Tag is not TaskListPanel bureau) continue;
                 bool actif = bureau.Projet.Taches.Any(orchestrateur.IsRunning);
-                int attente = bureau.Projet.Taches.Count(tache => tache.Statut == Project.S.AReplanifier);
+                int attente = bureau.Projet.Taches.Count(tache => tache.Statut == JobState.AttenteReset);
                 string complément = IsSpecialGroup(bureau.Projet.NomGroupe) ? StringResources.asy() : StringResources.GetString138();
                 onglet.Travaille = actif;
                 onglet.Suffixe = attente > 0 ? StringResources.YJ() + attente + StringResources.di() : StringResources.GetString138();

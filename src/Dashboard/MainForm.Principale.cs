@@ -70,8 +70,8 @@ internal sealed partial class MainForm : Form
             if (mesure.Bloque)
             {
                 var bloque = UsageWindows.GetWindowRows(mesure).Select(x => x.Item2)
-                    .Where(f => f.Bloque && f.Reset.HasValue)
-                    .Select(f => f.Reset!.Value).DefaultIfEmpty().Max();
+                    .Where(f => f is { Bloque: true } && f.Reinitialisation.HasValue)
+                    .Select(f => f!.Reinitialisation!.Value).DefaultIfEmpty().Max();
                 // When no blocked window reports a future reset time, Max falls back to the
                 // default DateTimeOffset, so no retry time is passed. Otherwise the retry waits
                 // for the latest reset plus MargeReset.
@@ -219,7 +219,7 @@ internal sealed partial class MainForm : Form
         if (envoi.texte == StringResources.GetString138())
             envoi.texte = StringResources.DefaultChatText();
         saisieChat.Clear();
-        saisieChat.Pieces.Clear();
+        saisieChat.Pieces.ClearPaths();
         config = AppSettings.LoadSettings();
         // The history is copied before the new user message is added, so it holds only earlier
         // messages.

@@ -445,6 +445,9 @@ internal sealed partial class MainForm : Form
     {
         LayoutState initial = new();
         var fenetresAilleurs = config.FenetresAilleurs;
+        // The entries can only name blocks this form knows.
+        var modulesPanneaux = blocsGlobaux.Select(b => b.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var modulesFenetres = modulesPanneaux;
         // Settings entries whose value names a panel module become desks of their own, and they
         // are hidden from the main work desk.
         var aFenetre = fenetresAilleurs.Where(paire => modulesPanneaux.Contains(paire.Value))

@@ -30,12 +30,12 @@ sealed partial class MainForm : Form
             case var @case when @case == StringResources.GetString663():
                 return await ContextResolver.GenerateAsync(config, arguments[0].GetString()!, arguments[1].GetString()!, 2000, GetCurrentProject(), null, false, null, null, true);
             case var case1 when case1 == StringResources.GetString802():
-                return ouverts.Select(p => new
+                return ouverts.Select((p, index) => new
                 {
-                    id = p.Id,
+                    id = index,
                     nom = p.Nom,
-                    language = p.Language.ToString(),
-                    enCours = bullesBus.ProjetEstOccupe(p.Id)
+                    language = p.Categorie.ToString(),
+                    enCours = p.Taches.Any(orchestrateur.IsRunning)
                 }).ToList();
             case var case2 when case2 == StringResources.GetString9812():
                 // The project is addressed by its index in the open list, so the index must be
@@ -49,7 +49,7 @@ sealed partial class MainForm : Form
                 LogEvent(StringResources.GetString9814() + module.Name + StringResources.GetString235() + TextFormatter.Shorten(arguments[0].GetString(), 300));
                 return true;
             case var case4 when case4 == StringResources.GetString329():
-                var taches = ouverts[arguments[0].GetInt32()].Taches.Select(t => new { titre = t.Titre, etat = t.Etat.ToString(), lu = t.LuLe, fini = t.TermineLe }).ToList();
+                var taches = ouverts[arguments[0].GetInt32()].Taches.Select(t => new { titre = t.Titre, etat = t.Statut.ToString(), lu = t.RappelEfface, fini = t.FinLe }).ToList();
                 return taches;
             case var case5 when case5 == StringResources.GetString2979():
                 // The value is deep-cloned so the caller never holds a node still attached to the
@@ -89,7 +89,7 @@ sealed partial class MainForm : Form
         // The snapshot is only dereferenced inside the loop, which yields a row only when a window
         // exists, so m is non-null there.
         foreach (var (nom, f, extra) in UsageWindows.GetWindowRows(m)) if (f is not null) limites.Add(StringResources.GetString233() + nom + StringResources.GetString235() + f.Pourcentage.ToString(StringResources.GetString387()) + StringResources.GetString9820() + TextFormatter.Format(m!.Timestamp) + StringResources.GetString9821() + TextFormatter.Format(f.Reset) + (f.Reset > DateTimeOffset.Now ? StringResources.GetString9763() + TextFormatter.Format(f.Reset - DateTimeOffset.Now) + StringResources.GetString232() : StringResources.GetString9822()));
-        var enCours = ouverts.Sum(p => orchestrateur.OccupationCloudeTokens(p.Id));
+        var enCours = orchestrateur.NombreEnCours;
         // The attempt number shown is the next one, hence the count plus one.
         limites.Add(StringResources.GetString9823() + enCours + StringResources.GetString9824() + TextFormatter.Format(prochainEssai.Value) + StringResources.GetString9825() + (echecsControle + 1) + StringResources.GetString1096());
         var detail = string.Join(StringResources.GetString242(), limites);
@@ -116,10 +116,10 @@ sealed partial class MainForm : Form
 
     private async void SupprimerModuleAsync(ModuleManifest module)
     {
-        var projetLie = pagesProjets.FirstOrDefault(p => p.Module?.Name == module.Name);
+        var projetLie = pagesProjets.FirstOrDefault(p => p.Projet.Dossier == module.Dossier);
         // A project still holding external tasks cannot be removed; the user is told and nothing
         // is changed.
-        if (projetLie is not null && projetLie.Projet.Taches.Any(orchestrateur.Externe))
+        if (projetLie is not null && projetLie.Projet.Taches.Any(orchestrateur.IsRunning))
         {
             MessageDialog.Ask(this, StringResources.GetString4709() + module.Name + StringResources.GetString9829(), StringResources.GetString4683());
             return;
@@ -196,7 +196,7 @@ sealed partial class MainForm : Form
         // Update checks run at most every fifteen minutes.
         if (DateTimeOffset.Now - miseAJourVerifieeLe > TimeSpan.FromMinutes(15)) _ = CheckForUpdateAsync(true);
         orchestrateur.DispatchReadyTasks();
-        ScheduleReset(); ProcessCommunityItems(); SaveHistoryAsync(); WaitForBackgroundTasks(); UpdateQuotaDisplay();
+        ScheduleReset(); ProcessCommunityItems(); FileWriter.BackupIfNeeded(config); WaitForBackgroundTasks(); UpdateQuotaDisplay();
         RefreshStatus();
     }
 
@@ -204,7 +204,7 @@ sealed partial class MainForm : Form
     {
         if (!ModuleRegistry.IsModuleAllowed(StringResources.GetString6205())) return;
         var intervalle = TimeSpan.FromHours(config.NexusIntervalleHeures);
-        foreach (var projet in ouverts.Where(p => p.Nexus && p.ControlesActifs).ToList())
+        foreach (var projet in ouverts.Where(Feedback.HasNexusUrl).ToList())
             if (!projet.NexusVerifieLe.HasValue || DateTimeOffset.Now - projet.NexusVerifieLe.Value >= intervalle)
                 await VerifyProjectAsync(projet);
     }

@@ -3,7 +3,7 @@ using Resources;
 namespace Dashboard;
 
 /// <summary>Fenêtre flottante, coordonnées absolues.</summary>
-internal sealed class WindowBounds
+internal sealed record WindowBounds
 {
     public string Cle { get; set; } = StringResources.GetString138();
     /// <summary>

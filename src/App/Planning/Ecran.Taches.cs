@@ -330,7 +330,7 @@ internal sealed partial class TaskListPanel : Panel
         sceneVerification.SetItem(verificationDe(Projet));
         UpdateAutoButton();
         RefreshViewState();
-        var mots = Projet.Taches.Any(t => t.n);
+        var mots = Projet.Taches.Any(t => t.EnAmelioration);
         var motCompleter = Projet.Taches.Any(t => t.Statut == JobState.Terminee);
         var label = motCompleter ? StringResources.BoO() : mots ? StringResources.Bon() : StringResources.vP();
         // The text is compared after translation, so the button is only reset when the displayed

@@ -274,7 +274,7 @@ internal static class PlanResolver
         }
 
         var exclus = ExcludedModels(ab, GetTier(ab));
-        return new B<ModeleIa>(list.Where(m => !exclus.Contains(m.Court)).ToList());
+        return list.Where(m => !exclus.Contains(m.Court)).ToList().AsReadOnly();
     }
 
     /// <summary>Court des modèles dont le compte ne dispose pas, selon le forfait.</summary>

@@ -189,7 +189,7 @@ internal sealed partial class ProjectScreen : UserControl
         private readonly Label titleLabel = new() { AutoSize = true, ForeColor = Color.White, BackColor = Palette2.Fond, Font = new Font(StringResources.GetString164(), 15f) };
         private readonly Label etat = new() { AutoSize = true, BackColor = Palette2.Fond, Font = new Font(StringResources.GetString162(), 9.5f), Margin = new Padding(0, 2, 0, 4) };
         private readonly TableLayoutPanel zoneBoutons = new() { AutoSize = true, ColumnCount = 1, BackColor = Palette2.Fond, Margin = Padding.Empty };
-        private readonly Label legende = new() { AutoSize = true, Text = IdeaBoard2.Translator.Translate(StringResources.bWw()), ForeColor = Palette2.TexteDiscret, BackColor = Palette2.Fond, Font = new Font(StringResources.GetString162(), 9f) };
+        private readonly Label legende = new() { AutoSize = true, Text = IdeaBoard2.Translator.Translate(StringResources.ReplyChoicesLegend()), ForeColor = Palette2.TexteDiscret, BackColor = Palette2.Fond, Font = new Font(StringResources.GetString162(), 9f) };
         private readonly FlowLayoutPanel repondre = new() { AutoSize = true, WrapContents = true, BackColor = Palette2.Fond, Dock = DockStyle.Fill };
         private readonly FlowLayoutPanel outils = new() { AutoSize = true, WrapContents = true, BackColor = Palette2.Fond, Dock = DockStyle.Fill };
         private readonly ToolTip bulles = global::IdeaBoard2.PopupHelpers.CreateTooltip();
@@ -199,7 +199,7 @@ internal sealed partial class ProjectScreen : UserControl
         private readonly StatusBadge pastilleEtat = new();
         private bool toutesReponses;
         private string signature;
-        private readonly Label bandeau = new() { Dock = DockStyle.Bottom, Height = 26, Visible = false, Cursor = Cursors.Hand, TextAlign = ContentAlignment.MiddleLeft, ForeColor = Palette2.Orange, BackColor = Palette2.FondBloc, Text = IdeaBoard2.Translator.Translate(StringResources.EditButtonTip()) };
+        private readonly Label bandeau = new() { Dock = DockStyle.Bottom, Height = 26, Visible = false, Cursor = Cursors.Hand, TextAlign = ContentAlignment.MiddleLeft, ForeColor = Palette2.Orange, BackColor = Palette2.FondBloc, Text = IdeaBoard2.Translator.Translate(StringResources.EditBannerText()) };
         private (string reponse, IReadOnlyList<string> pieces, Exchange2 echange, bool remplace)? repris;
         private SearchBox barreRecherche;
         private void BeginEdit(Exchange2 exchange, bool fromInstruction = false)

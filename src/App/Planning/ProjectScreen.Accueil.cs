@@ -46,13 +46,13 @@ internal sealed partial class ProjectScreen : UserControl
             categories.HauteurChangee += () => categories.Height = categories.Hauteur;
             categories.NouveauChoisi += () => Choose(null);
             categories.ProjetChoisi += Choose;
-            ecran.cibles[StringResources.GetString663()] = categories;
 
             taches = new TaskListPanel(ecran) { Dock = DockStyle.Top, Projet = choisi };
+            taches.RefreshAndNotify();
             taches.Height = taches.Hauteur;
             taches.HauteurChangee += () => taches.Height = taches.Hauteur;
 
-            saisie = CreateInputBox(Translator.Translate(StringResources.ReplyPlaceholder()), 3);
+            saisie = CreateInputBox(Translator.Translate(StringResources.IdeaPlaceholder()), 3);
             saisie.Text = ecran.ideeEnAttente;
             CardPanel cadre = CreateInputFrame(saisie, 110, null, ecran.config);
             cadre.Dock = DockStyle.Fill;
@@ -61,14 +61,12 @@ internal sealed partial class ProjectScreen : UserControl
             envoyer.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             envoyer.Margin = new Padding(10, 0, 0, 0);
             saisie.KeyDown += OnInputKeyDown;
-            ecran.cibles[StringResources.GetString3224()] = saisie;
 
             autonomie = ecran.CreateProjectPicker(() => Choisi!, false);
             ia = ecran.CreateRefreshButton(() => Choisi!, 30);
             var outils = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = false, BackColor = Palette2.Fond, Padding = new Padding(0, 6, 0, 6) };
             outils.Controls.Add(autonomie);
             outils.Controls.Add(ia);
-            ecran.cibles[StringResources.GetString5051()] = autonomie;
 
             var bas = new TableLayoutPanel { Dock = DockStyle.Top, Height = 130, ColumnCount = 2, BackColor = Palette2.Fond, Margin = Padding.Empty };
             bas.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));

@@ -109,7 +109,7 @@ internal sealed partial class ProjectScreen : UserControl
         haut.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         haut.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
         haut.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        var logo = new Label { Text = StringResources.GetString4997(), AutoSize = true, ForeColor = VertClair, Font = new Font(StringResources.GetString164(), 12f), Anchor = AnchorStyles.Left, Margin = new Padding(0, 0, 12, 0) };
+        var logo = new Label { Text = Translator.Translate(StringResources.GetString4997()), AutoSize = true, ForeColor = VertClair, Font = new Font(StringResources.GetString164(), 12f), Anchor = AnchorStyles.Left, Margin = new Padding(0, 0, 12, 0) };
         barreOnglets = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, BackColor = Palette2.Barre, Margin = Padding.Empty };
         var droite = new FlowLayoutPanel { AutoSize = true, WrapContents = false, BackColor = Palette2.Barre, Anchor = AnchorStyles.Right, Margin = Padding.Empty };
         quotaEnBref = new PartStrip { Margin = new Padding(0, 8, 10, 0), Cursor = Cursors.Hand };
@@ -119,8 +119,8 @@ internal sealed partial class ProjectScreen : UserControl
         var connexion = new global::Animation.StatusBadge { Margin = new Padding(0, 4, 8, 0), Visible = false };
         connexion.Click += gestion.OnCompteRequested;
         Button options = CreateTextButton(StringResources.asq(), gestion.OnOptionsRequested);
-        Button complete = CreateTextButton(StringResources.GetString4954(), gestion.OnVersionRequested);
-        cibles[StringResources.GetString5053()] = complete;
+        var complete = new ExpandButton(StringResources.BIL(), StringResources.FullViewButtonText()) { Margin = new Padding(0, 2, 0, 0) };
+        complete.Click += gestion.OnVersionRequested;
         droite.Controls.AddRange(new Control[] { quotaEnBref, compte, connexion, options, complete });
         haut.Controls.Add(logo, 0, 0);
         haut.Controls.Add(barreOnglets, 1, 0);
@@ -164,6 +164,7 @@ internal sealed partial class ProjectScreen : UserControl
         minuterie.Dispose();
         fonduAstuce.Dispose();
         bulles.Dispose();
+        vueConsommation?.Dispose();
     }
 
     // ---- ce que montre l'écran ----
@@ -255,9 +256,8 @@ internal sealed partial class ProjectScreen : UserControl
             onglet.MouseUp += (_, e) => { if (e.Button == MouseButtons.Middle) selection.OnSelectDeferred(); };
             barreOnglets.Controls.Add(onglet);
         }
-        var nouveau = new PillButton { Text = StringResources.GetString6283(), AutoSize = true, Margin = new Padding(0, 2, 4, 0) };
-        nouveau.Click += (_, _) => OpenNewTab();
-        bulles.SetToolTip(nouveau, StringResources.GetString6284());
+        Button nouveau = CreateIconButton(OpenNewTab);
+        nouveau.Margin = new Padding(0, 2, 4, 0);
         barreOnglets.Controls.Add(nouveau);
         barreOnglets.ResumeLayout();
         BalanceTabWidths();
@@ -336,8 +336,6 @@ internal sealed partial class ProjectScreen : UserControl
         consommation = actifConsommation;
         if (actifConsommation)
             claudeAi = false;
-        else
-            QuotaDemande?.Invoke();
         ShowContent(actifConsommation ? DrawerCommand.TiroirOuvre : DrawerCommand.TiroirFerme);
     }
 
@@ -353,7 +351,7 @@ internal sealed partial class ProjectScreen : UserControl
 
     private void ShowTip()
     {
-        string[] astuces = [StringResources.GetString6284(), StringResources.GetString6282(), StringResources.GetString5315()];
+        string[] astuces = StringResources.SimpleScreenTips().Split('\n');
         rangAstuce = (rangAstuce + 1) % astuces.Length;
         string texte = Translator.Translate(astuces[rangAstuce]);
         var place = new TabFitChecker { droite = Width, finOnglets = 0, Owner = this };
@@ -403,7 +401,8 @@ internal sealed partial class ProjectScreen : UserControl
     public void RefreshState()
     {
         quotaEnBref.Invalidate();
-        accueil?.RefreshContent();
+        if (accueil is { IsDisposed: false } vueAccueil)
+            vueAccueil.RefreshContent();
         CurrentView?.UpdateStatusText();
         vueConsommation?.InvalidateCanvas();
     }
@@ -413,7 +412,8 @@ internal sealed partial class ProjectScreen : UserControl
     {
         if (IsDisposed)
             return;
-        accueil?.RefreshContent();
+        if (accueil is { IsDisposed: false } vueAccueil)
+            vueAccueil.RefreshContent();
         CurrentView?.RefreshCard();
         RebuildTabBar();
     }
@@ -476,7 +476,7 @@ internal sealed partial class ProjectScreen : UserControl
         rangee.Controls.Add(suivi.depart);
         if (avecReunir)
         {
-            suivi.reunir = new ActionChip(StringResources.Bia(), StringResources.aYF(), Palette2.Bleu, () => OpenTaskMerge(projetVu()), false) { BackColor = Palette2.Fond };
+            suivi.reunir = new ActionChip(StringResources.Bia(), StringResources.aYF(), Palette2.Bleu, MultitaskToggle.RequestMerge, false) { BackColor = Palette2.Fond };
             suivi.largeurReunir = suivi.reunir.Width;
             rangee.Controls.Add(suivi.reunir);
         }
@@ -486,12 +486,5 @@ internal sealed partial class ProjectScreen : UserControl
         rangee.Disposed += suivi.OnDetach;
         suivi.Refresh();
         return rangee;
-    }
-
-    /// <summary>Demande à la fenêtre principale le menu du projet, où se trouve la réunion de ses tâches.</summary>
-    private void OpenTaskMerge(Project? projet)
-    {
-        if (projet != null)
-            ProjetDemande?.Invoke(projet);
     }
 }

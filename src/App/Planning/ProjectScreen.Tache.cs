@@ -482,7 +482,8 @@ internal sealed partial class ProjectScreen : UserControl
         /// <summary>Rafraîchit les cartes de quota et redessine le panneau.</summary>
         public void InvalidateCanvas()
         {
-            if (IsDisposed)
+            // The view is kept while hidden; it is only refreshed while shown.
+            if (IsDisposed || Parent == null)
                 return;
             RefreshCards();
             Invalidate(true);

@@ -40,8 +40,8 @@ internal sealed partial class TaskListPanel : Panel
 
     private TableLayoutPanel barreChef;
 
-    public CollapsiblePanel BlocTaches { get; } = new();
-    public CollapsiblePanel BlocDialogue { get; } = new();
+    public CollapsiblePanel BlocTaches { get; }
+    public CollapsiblePanel BlocDialogue { get; }
 
     public Panel Centre { get; }
 

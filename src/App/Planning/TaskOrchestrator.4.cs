@@ -139,7 +139,7 @@ internal sealed partial class TaskOrchestrator
 				var pieces = new List<string>();
 				// Attachments whose files were deleted since are dropped silently.
 				pieces.AddRange(retire.Pieces.Where(File.Exists));
-				return (retire.Message, new Patterns.B<string>(pieces), retourne, true);
+				return (retire.Message, pieces.AsReadOnly(), retourne, true);
 			}
 		}
 		// Version sans réponse = l'original lui-même.
@@ -195,7 +195,7 @@ internal sealed partial class TaskOrchestrator
 		// position at the end.
 		toutes.AddRange(anciennes.Where(p => !pieces.Contains(p)));
 		toutes.AddRange(pieces);
-		Submit(projet, tache, message, new Patterns.B<string>(toutes), false, retourne, false);
+		Submit(projet, tache, message, toutes.AsReadOnly(), false, retourne, false);
 		return true;
 	}
 

@@ -342,7 +342,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
          this.positionsMessages[index] = ak;
       }
 
-      HistoryBuilder.HistoryLine? candidate = this.historique?.Lignes.FirstOrDefault(x => x.Sortie is { } s && ReferenceEquals(s.Message, ai));
+      HistoryBuilder.HistoryLine? candidate = this.historique?.Lignes.FirstOrDefault(x => ReferenceEquals(x.Echange, ai));
 
       if (candidate is not null)
       {

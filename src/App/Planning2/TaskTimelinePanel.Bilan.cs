@@ -126,4 +126,50 @@ internal sealed partial class TaskTimelinePanel : PanelBase
       }
       return y;
    }
+
+   /// <summary>
+   /// Le cadre d'une carte dans la couleur que lui donne l'apparence du panneau ; pointillé orange
+   /// quand la carte est en pause.
+   /// </summary>
+   private void Teindre(Rectangle zone, Config2 t, bool pause)
+   {
+      (Color couleur, string _) = this.apparence(t);
+      this.Bord(zone, pause ? Palette2.Orange : Color.FromArgb(90, couleur), 1f, 8);
+   }
+
+   /// <summary>Les poignées posées à la dernière pose : par clé, ce qu'elles font en glissant et au lâcher.</summary>
+   private readonly Dictionary<string, (Action<int> Glisser, Action Lacher)> glissoires = new();
+   private int? departGlisse;
+
+   /// <summary>
+   /// Une poignée à tirer verticalement : <paramref name="glisser"/> reçoit le décalage depuis le début du
+   /// geste, <paramref name="lacher"/> le termine ; le clic droit lance <paramref name="forcer"/>.
+   /// </summary>
+   private void Glissoire(Rectangle zone, Action<int> glisser, Action lacher, Action forcer, string aide)
+   {
+      string cle = O.Passage + aide;
+      this.glissoires[cle] = (glisser, lacher);
+      this.A(zone, cle);
+      this.A(zone, null, aide, forcer);
+   }
+
+   protected override void OnWindowDrag(string cle, Point ecran)
+   {
+      if (!this.glissoires.TryGetValue(cle, out var poignee))
+      {
+         return;
+      }
+      this.departGlisse ??= ecran.Y;
+      poignee.Glisser(ecran.Y - this.departGlisse.Value);
+   }
+
+   protected override void OnWindowDrop(string cle, Point ecran)
+   {
+      if (!this.glissoires.TryGetValue(cle, out var poignee))
+      {
+         return;
+      }
+      this.departGlisse = null;
+      poignee.Lacher();
+   }
 }

@@ -1,0 +1,10 @@
+using System.Drawing;
+using App.Planning;
+
+namespace Animation;
+
+/// <summary>The accent colour that the task page's undo button takes.</summary>
+internal static class r
+{
+    public static readonly Color Accent = Palette2.Bleu;
+}
