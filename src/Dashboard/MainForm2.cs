@@ -312,6 +312,28 @@ internal sealed partial class MainForm2 : Form
         }));
     }
 
+    /// <summary>
+    /// Waits, at most about five seconds, until the bridge's local port no longer accepts
+    /// connections, so the switch is enabled again only once the bridge is really down.
+    /// </summary>
+    private static async Task WaitForStopAsync()
+    {
+        int port = PhoneBridge.Port;
+        for (var i = 0; i < 20; i++)
+        {
+            using var client = new System.Net.Sockets.TcpClient();
+            try
+            {
+                await client.ConnectAsync(System.Net.IPAddress.Loopback, port);
+            }
+            catch (System.Net.Sockets.SocketException)
+            {
+                return;
+            }
+            await Task.Delay(250);
+        }
+    }
+
     private async Task ToggleAsync()
     {
         // The switch stays disabled across the whole start or stop so a second click cannot

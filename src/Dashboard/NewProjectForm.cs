@@ -175,7 +175,7 @@ internal sealed class NewProjectForm : Form
 
     private static string Empty(TextBox champ) => champ.Text.Trim().Length == 0 ? null! : champ.Text.Trim();
 
-    private static TableLayoutPanel AddTab(TabControl onglets, string titre)
+    internal static TableLayoutPanel AddTab(TabControl onglets, string titre)
     {
         var page = new TabPage(titre) { BackColor = Palette2.Fond, ForeColor = Palette2.Texte, Padding = new Padding(10) };
         var grille = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, AutoScroll = true };
@@ -186,14 +186,14 @@ internal sealed class NewProjectForm : Form
         return grille;
     }
 
-    private static void AddRow(TableLayoutPanel grille, string intitule, Control controle)
+    internal static void AddRow(TableLayoutPanel grille, string intitule, Control controle)
     {
         grille.Controls.Add(new Label { Text = Translator.Translate(intitule), AutoSize = true, Anchor = AnchorStyles.Left, Margin = new Padding(0, 7, 8, 4) });
         controle.Margin = new Padding(0, 3, 0, 3);
         grille.Controls.Add(controle);
     }
 
-    private static TextBox AddText(TableLayoutPanel grille, string intitule, string valeur, int hauteur = 0)
+    internal static TextBox AddText(TableLayoutPanel grille, string intitule, string valeur, int hauteur = 0)
     {
         var champ = new TextBox
         {
@@ -205,7 +205,7 @@ internal sealed class NewProjectForm : Form
         return champ;
     }
 
-    private static CheckBox AddCheck(TableLayoutPanel grille, string texte, bool valeur)
+    internal static CheckBox AddCheck(TableLayoutPanel grille, string texte, bool valeur)
     {
         var caseACocher = new CheckBox { Text = Translator.Translate(texte), Checked = valeur, AutoSize = true, Margin = new Padding(0, 4, 0, 4) };
         grille.Controls.Add(new Label());
@@ -213,7 +213,7 @@ internal sealed class NewProjectForm : Form
         return caseACocher;
     }
 
-    private static Button CreateButton(string texte, Action clic)
+    internal static Button CreateButton(string texte, Action clic)
     {
         var bouton = new Button { Text = texte, AutoSize = true, MinimumSize = new Size(100, 30), FlatStyle = FlatStyle.Flat, Margin = new Padding(6, 0, 0, 0) };
         bouton.Click += (_, _) => clic();

@@ -1,0 +1,62 @@
+using System.Text.Json;
+using App.Planning;
+using Microsoft.Web.WebView2.WinForms;
+using Resources;
+
+namespace Dashboard;
+
+/// <summary>
+/// The block of a personal module: its page (index.html in the module folder) shown in a web
+/// view, reloaded when the page file changes, with a link that asks for the module to be
+/// reworked. <see cref="Commande"/> carries the module's calls to the host (InvokeModuleAsync).
+/// </summary>
+internal sealed class WorkbenchView : UserControl
+{
+    private readonly WebView2 vue = new() { Dock = DockStyle.Fill };
+    private DateTime? pageLue;
+
+    public ModuleManifest Module { get; }
+
+    /// <summary>Runs one call of the module's page on the host: the action's name and its arguments.</summary>
+    public Func<ModuleManifest, string, JsonElement[], Task<object?>> Commande { get; }
+
+    /// <summary>The user asks for the module to be reworked.</summary>
+    public event Action<WorkbenchView>? RetoucheDemandee;
+
+    public WorkbenchView(ModuleManifest module, Func<ModuleManifest, string, JsonElement[], Task<object?>> commande)
+    {
+        Module = module;
+        Commande = commande;
+        BackColor = Palette2.Fond;
+        vue.DefaultBackgroundColor = Palette2.Fond;
+        var retoucher = new LinkLabel
+        {
+            Dock = DockStyle.Top,
+            Height = 22,
+            TextAlign = ContentAlignment.MiddleRight,
+            Text = Translator.Translate(StringResources.bzq()),
+            LinkColor = Palette2.Bleu,
+            BackColor = Palette2.FondBloc,
+        };
+        retoucher.LinkClicked += (_, _) => RetoucheDemandee?.Invoke(this);
+        Controls.Add(vue);
+        Controls.Add(retoucher);
+        HandleCreated += async (_, _) =>
+        {
+            await vue.EnsureCoreWebView2Async();
+            RefreshIfChanged();
+        };
+    }
+
+    private string Page => Path.Combine(Module.Dossier, StringResources.BJw());
+
+    /// <summary>Loads the module's page when it was never shown or when its file was written since.</summary>
+    public void RefreshIfChanged()
+    {
+        if (vue.CoreWebView2 is not { } coeur) return;
+        DateTime? ecrite = File.Exists(Page) ? File.GetLastWriteTimeUtc(Page) : null;
+        if (pageLue.HasValue && ecrite == pageLue) return;
+        pageLue = ecrite;
+        coeur.Navigate(new Uri(Page).AbsoluteUri);
+    }
+}
