@@ -134,6 +134,13 @@ internal sealed class ReportForm : Form
         { return new DescendantSource<string>(global::Resources.StringResources.FQ() + e.Message + global::Resources.StringResources.di()); }
     }
 
+    /// <summary>Ouvre ce rapport sur les dernières lignes du journal, au-dessus de la fenêtre active.</summary>
+    public static void ShowThirdReport()
+    {
+        using var rapport = new ReportForm(() => string.Join(global::Resources.StringResources.GetString242(), ReadLastLines(ErrorLog.Chemin, 80)));
+        rapport.ShowDialog(Form.ActiveForm);
+    }
+
     /// <summary>
     /// Le petit bouton d'aide d'une barre d'outils : il ouvre ce rapport sur les dernières lignes du
     /// journal, avec le dossier et le journal à portée de clic.

@@ -403,10 +403,10 @@ internal sealed class AiProvidersForm : Form
         // show the plain detail text.
         ModeleIa? leger = ligne.Jetons ? null : PlanResolver.ResolveModel(config, ia, actuel?.Id);
         string detail = Translator.Translate(StringResources.GetString3927() + chat + StringResources.GetString3928()) + StringResources.GetString197() + (leger is null ? Translator.Translate(StringResources.GetString3929()) : Translator.Translate(StringResources.GetString3930() + leger.Nom + StringResources.GetString3931()));
-        App.Drawing.d menu = new App.Drawing.d(Translator.Translate(StringResources.GetString3932() + chat), resume, detail, new Patterns.B<FicheModele>([.. permis.Select(modele => PlanResolver.BuildModelCard(ia, modele, permis))]), ligne.Modeles.Index, AiSelector.ColorOf(ia), ligne.Modeles.SelectIndex);
+        App.Drawing.ModelMenuForm menu = new App.Drawing.ModelMenuForm(Translator.Translate(StringResources.GetString3932() + chat), resume, detail, permis.Select(modele => PlanResolver.BuildModelCard(ia, modele, permis)).ToList(), ligne.Modeles.Index, AiSelector.ColorOf(ia), ligne.Modeles.SelectIndex);
         // The menu disposes itself when it closes, because nothing else keeps a reference to it.
         menu.FormClosed += (_, _) => menu.Dispose();
-        menu.A(ligne.Modeles);
+        menu.ShowUnder(ligne.Modeles);
     }
 
     private void OnLineExpanded(AiStatusBar ligne)

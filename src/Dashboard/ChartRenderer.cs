@@ -81,7 +81,7 @@ internal static class ChartRenderer
             // The percentage is drawn only if it fits inside the slice with 6 px to spare.
             // Otherwise the slice stays unlabelled.
             if (mesure.Width + 6 < largeur)
-                TextCapture.A(e, pourcentage, policeParts, Brushes.White,
+                e.DrawString(pourcentage, policeParts, Brushes.White,
                     x + (largeur - mesure.Width) / 2,
                     rectangle.Top + (rectangle.Height - mesure.Height) / 2);
             x += largeur;
@@ -102,7 +102,7 @@ internal static class ChartRenderer
                 if (taille.Width + 10 < droite)
                 {
                     using var pinceau = new SolidBrush(Palette2.TexteDiscret);
-                    TextCapture.A(e, texte, policeLibre, pinceau,
+                    e.DrawString(texte, policeLibre, pinceau,
                         x + (droite - taille.Width) / 2,
                         rectangle.Top + (rectangle.Height - taille.Height) / 2);
                 }
@@ -153,7 +153,7 @@ internal static class ChartRenderer
             using (var pinceau = new SolidBrush(couleur))
                 e.FillEllipse(pinceau, start, top + hauteur / 2 - 5, 10, 10);
             using (var pinceau = new SolidBrush(marque ? Palette2.Texte : Palette2.TexteDiscret))
-                TextCapture.A(e, texte, police, pinceau, start + 14, top);
+                e.DrawString(texte, police, pinceau, start + 14, top);
             start += largeur;
         }
         // The returned top is below the last legend line, with 2 px of spacing.

@@ -23,6 +23,10 @@ internal sealed class DelegateCache
 
     public static Func<EffectCatalog.Groupe, IEnumerable<string>>? FeatureKeys;
     public static Func<EffectCatalog.Effet, string>? EffectKey;
+    public static Func<KeyValuePair<string, string>, (string, string)>? EntryToPair;
+
+    /// <summary>Une entrée du dictionnaire des phrases, en paire (entendu, voulu).</summary>
+    public (string, string) ToPair(KeyValuePair<string, string> entree) => (entree.Key, entree.Value);
 
     // ---- onglets, pages et groupes ----
 

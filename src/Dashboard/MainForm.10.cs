@@ -132,6 +132,7 @@ internal sealed partial class MainForm : Form
       if (!Visible || pageVisible is not Control page)
          return;
 
+      // A page whose scenes are still playing holds the music open.
       bool verrouille = PanelBase.A(page);
       bool auRepos = orchestrateur.NombreEnCours == 0 && veillesEnCours.Count == 0;
       // The gate stays open while the page is locked. Otherwise it opens only when nothing is

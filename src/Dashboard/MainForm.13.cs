@@ -110,7 +110,7 @@ internal sealed partial class MainForm : Form
 		WorkbenchView cb = new WorkbenchView(ca, InvokeModuleAsync);
 		cb.RetoucheDemandee += RefreshModule;
 
-		return new CollapsiblePanel(cle ?? ca.Key, ca.Name, cb, true, 1d, null, false);
+		return new CollapsiblePanel(cle ?? ca.Key, ca.Name, cb, true, 1d, null, false) { Module = ca.Name };
 	}
 
 	private CollapsiblePanel? FindBloc2(string ca)

@@ -314,9 +314,10 @@ internal sealed partial class MainForm2 : Form
 
     /// <summary>
     /// Waits, at most about five seconds, until the bridge's local port no longer accepts
-    /// connections, so the switch is enabled again only once the bridge is really down.
+    /// connections, so the switch is enabled again only once the bridge is really down. The
+    /// bridge also runs it at start-up when the phone is off.
     /// </summary>
-    private static async Task WaitForStopAsync()
+    internal static async Task WaitForStopAsync()
     {
         int port = PhoneBridge.Port;
         for (var i = 0; i < 20; i++)

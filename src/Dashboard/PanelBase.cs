@@ -515,6 +515,9 @@ internal abstract class PanelBase : Panel
     /// La bande d'un transfert : une piste, la part faite aux encres données et un reflet qui
     /// avance depuis <paramref name="debut"/>. Faux quand la zone est trop petite pour la dessiner.
     /// </summary>
+    /// <summary>Vrai quand le contrôle est un panneau dont une scène ou une barre s'anime en ce moment.</summary>
+    public static bool A(Control page) => page is PanelBase { animations: true };
+
     public static bool A(Graphics g, RectangleF zone, double avance, DateTimeOffset debut, Color fond, Color[]? encres)
     {
         if (zone.Width < 24 || zone.Height < 4) return false;
@@ -735,6 +738,16 @@ internal abstract class PanelBase : Panel
 
     /// <inheritdoc cref="PeutLiberer"/>
     public static bool a(Domain.Project projet, Domain.Config2 tache) => PeutLiberer(projet, tache);
+
+    /// <summary>
+    /// L'alignement d'une tâche sur son référentiel se montre tant qu'elle est dans une boucle
+    /// d'amélioration : chaque version y reçoit une note sur 100.
+    /// </summary>
+    public static bool ShowsAlignment(Domain.Project projet, Domain.Config2 tache) => tache.Amelioration is not null;
+
+    /// <summary>La tâche est alignée (certifiée) quand sa meilleure note atteint le seuil de sa boucle.</summary>
+    public static bool AlignmentState(TaskOrchestrator orchestrateur, Domain.Config2 tache) =>
+        tache.Amelioration is { } boucle && boucle.Meilleure?.Score is int note && note >= boucle.Seuil;
 
     /// <summary>Le bilan d'équipe se montre au-dessus des cartes quand l'une d'elles, ou la tâche, travaille.</summary>
     public static bool AfficheBilan(TaskOrchestrator orchestrateur, Domain.Project projet, Domain.Config2 tache, IReadOnlyCollection<Domain.Config2> cartes) =>

@@ -1,4 +1,5 @@
 using App.Community;
+using CommunityPanel = App.Community.CommunityPanel;
 using App.Drawing;
 using App.Planning;
 using Domain;
@@ -57,7 +58,7 @@ internal sealed class ProjectForm : Form
         scene.ShowItem(analyse);
         // The panel is busy only while a run exists and has not ended.
         panneau.Analyse = analyse != null && !analyse.EndedAt.HasValue;
-        ((PanelBase)panneau).a();
+        panneau.a();
     }
 
     private async Task VerifierAsync()

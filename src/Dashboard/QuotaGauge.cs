@@ -171,6 +171,14 @@ namespace Dashboard {
             }
         }
 
+        /// <summary>The provider's name, then the five-hour and the weekly rows: cap, usage taken and provider limit.</summary>
+        void DrawGauge(Graphics g) {
+            g.SmoothingMode = SmoothingMode.AntiAlias;
+            TextRenderer.DrawText(g, ModelRouter.ProviderDisplayName(priorite), PoliceTitre, new Point((int)Px(18f), (int)Px(8f)), Palette2.Texte, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+            DrawRow(g, 0, SuiviClaude.FenetreQuota.Noms(300).Nom, session, prisSession ?? 0d, limiteSession, null);
+            DrawRow(g, 1, SuiviClaude.FenetreQuota.Noms(10080).Nom, semaine, prisSemaine ?? 0d, limiteSemaine, null);
+        }
+
         void DrawRow(Graphics g, int i, string titre, double? mesure, double reel, double? attendu, double? prevu) {
             float num = RowY(i);
             // A row counts as enabled when its cap has a value; the local name hides the field of

@@ -5,6 +5,7 @@ using IdeaBoard2;
 using SuiviClaude;
 using System.Globalization;
 using System.Text;
+using Resources;
 
 namespace Dashboard;
 
@@ -84,7 +85,7 @@ internal sealed partial class SettingsForm : Form
     {
         // An empty or all-space query gives no words. It leaves the search page only if it was
         // showing, so typing spaces on a normal tab does not switch tabs.
-        string[] mots = RemoveAccents(recherche.Text).Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        string[] mots = RemoveAccents(recherche.Text).Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(m => m.Trim()).Where(m => m.Length > 0).ToArray();
         if (mots.Length == 0)
         {
             // If no tab was ever shown, the first registered tab is used. This assumes at least
@@ -169,7 +170,7 @@ internal sealed partial class SettingsForm : Form
 
     void AddNote(string texte)
     {
-        var note = new Label { Text = Translator.Translate(texte), AutoSize = true, MaximumSize = new(700, 0), ForeColor = Palette2.TexteDiscret, Font = new("Bahnschrift", 9), Margin = new(0, 0, 0, 10), Tag = FabriquantRecit.Separateur };
+        var note = new Label { Text = Translator.Translate(texte), AutoSize = true, MaximumSize = new(700, 0), ForeColor = Palette2.TexteDiscret, Font = new("Bahnschrift", 9), Margin = new(0, 0, 0, 10), Tag = nameof(AddNote) };
         grille.Controls.Add(note);
         grille.SetColumnSpan(note, 2);
     }
@@ -227,7 +228,7 @@ internal sealed partial class SettingsForm : Form
         }
         else
         {
-            using var dialogue = new FolderBrowserDialog { Description = Translator.Translate("Dossier visé pour « Crew Workbench »"), UseDescriptionForTitle = true, ShowNewFolderButton = true };
+            using var dialogue = new FolderBrowserDialog { Description = Translator.Translate("Dossier visé pour « Crew Workbench »"), ShowNewFolderButton = true };
             // A cancelled dialog or an empty selection leaves things unchanged.
             if (dialogue.ShowDialog(this) != DialogResult.OK || dialogue.SelectedPath == "") return;
             cible = FolderRelocator.ResolveFolderPath(dialogue.SelectedPath);
@@ -360,7 +361,7 @@ internal sealed partial class SettingsForm : Form
     {
         var caseACocher = new PriorityToggle();
         ConfigureCheckBox(caseACocher, texte, valeur);
-        valeurs[cle] = () => caseACocher.Checked ? "oui" : "non";
+        valeurs[cle] = () => caseACocher.Checked ? StringResources.GetString217() : StringResources.GetString216();
         return caseACocher;
     }
 
@@ -370,6 +371,9 @@ internal sealed partial class SettingsForm : Form
         // snapshot.
         var avant = valeurs.ToDictionary(p => p.Key, p => p.Value());
         string erreur = null;
+        // The execution-folder rules apply only when the window shows those fields.
+        if (avant.ContainsKey("delai"))
+        {
         // A comma is accepted as the decimal separator, and zero or negative values are refused.
         // For example, "1,5" is read as 1.5.
         if (!double.TryParse(avant["delai"].Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double cheminement) || cheminement <= 0d)
@@ -387,9 +391,12 @@ internal sealed partial class SettingsForm : Form
         avant["delai"] = avant["delai"].Replace(',', '.');
         if (avant["dossier-execution"].Contains("Program Files", StringComparison.OrdinalIgnoreCase) && avant["reparation-invites"] == "non"
             && MessageDialog.Ask(this, "Ce dossier peut empêcher le lancement. Enregistrer quand même ?", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
+        }
         // choix is set only here. A window closed any other way leaves it as it was, and
         // ShowOptions returns that.
         choix = new(avant, suivi.Checked, demarrage.Checked);
+        if (enregistrerSeul) AppSettings.SaveOverrides(avant);
+        DialogResult = DialogResult.OK;
         Close();
     }
 }

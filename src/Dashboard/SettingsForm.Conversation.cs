@@ -67,7 +67,7 @@ internal sealed partial class SettingsForm : Form
 
         internal void ApplyGeneralVolume(object sender, EventArgs e)
         {
-            SoundFileWriter.A(Owner.config.SonFichier, volumeGeneral.Value);
+            SoundFileWriter.Lire(Owner.config.SonFichier, volumeGeneral.Value);
         }
 
         internal void ApplyAudioSettings()
@@ -290,11 +290,12 @@ internal sealed partial class SettingsForm : Form
                     return;
                 string texte;
                 // The order matters. InvalidOperationException shows its own message, and only
-                // HTTP 403 or 429 get the rate-limit text. Every other caught failure gets the
+                // HTTP 403 or 429 (read from the message, where .NET Framework names the status) get
+                // the rate-limit text. Every other caught failure gets the
                 // generic text.
                 if (ex is InvalidOperationException)
                     texte = Translator.Translate(StringResources.CHv() + ex.Message);
-                else if (ex is HttpRequestException { StatusCode: HttpStatusCode.Forbidden or (HttpStatusCode)429 })
+                else if (ex is HttpRequestException && (ex.Message.Contains(((int)HttpStatusCode.Forbidden).ToString()) || ex.Message.Contains("429")))
                     texte = Translator.Translate(StringResources.CHW());
                 else
                     texte = Translator.Translate(StringResources.CHw());

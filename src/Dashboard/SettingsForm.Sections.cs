@@ -230,8 +230,8 @@ internal sealed partial class SettingsForm : Form
         AddCard(StringResources.GetString4406());
         // The global quota ranges from 0 to 500 and the per-project quota from 0 to 200, both
         // moving in steps of 1.
-        rapport.@global = AddNumericField(StringResources.GetString1389(), StringResources.GetString4407(), rapport.config.QuotaGlobalSessions, 0, 500, 1);
-        rapport.parProjet = AddNumericField(StringResources.GetString1390(), StringResources.GetString4408(), rapport.config.QuotaProjetSessions, 0, 200, 1);
+        rapport.@global = AddNumericField(StringResources.GetString1389(), StringResources.GetString4407(), (decimal)rapport.config.QuotaGlobalSessions, 0, 500, 1);
+        rapport.parProjet = AddNumericField(StringResources.GetString1390(), StringResources.GetString4408(), (decimal)rapport.config.QuotaProjetSessions, 0, 200, 1);
         rapport.etat = new Label
         {
             Text = Translator.Translate(StringResources.GetString4409()),

@@ -1,5 +1,6 @@
 using AiSelection;
 using Domain;
+using IdeaBoard2;
 using Resources;
 using SuiviClaude;
 

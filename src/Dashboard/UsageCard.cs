@@ -88,7 +88,7 @@ internal sealed class UsageCard : Panel
         // The remaining share is floored at zero. For example, 112% used displays 0 remaining
         // rather than -12.
         ShowValues($"{toujoursOk.ToString(StringResources.GetString236())}{StringResources.awL()}",
-          Palette2.A(toujoursOk), toujoursOk,
+          Palette2.ColorFor(toujoursOk), toujoursOk,
           $"{StringResources.awl()}{TextFormatter.A(fenetre.Reset)}{StringResources.ahb()}{TextFormatter.A(fenetre.Reset - DateTimeOffset.Now)}{StringResources.di()}",
           $"{Math.Max(0d, 100d - toujoursOk).ToString(StringResources.GetString236())}{StringResources.awM()}");
 

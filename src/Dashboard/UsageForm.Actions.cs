@@ -27,7 +27,7 @@ sealed partial class UsageForm
 			avisEnCours = true;
 			// The advisor is chosen again for each request, keeping the previous one as a
 			// fallback.
-			conseiller = ContextResolver.ChooseBest(config, projet)?.Assistant ?? conseiller;
+			conseiller = ContextResolver.ChooseBest(config, projet)?.Provider ?? conseiller;
 			contenu.a();
 			try
 			{

@@ -377,7 +377,7 @@ sealed partial class UsageForm
 			if (!form.TousLesProjets)
 			{
 				// Project usage since the start of the quota week.
-				double semaine = ClaudeUsage.LoadAllRecords(form.tous.Where(r => r.Le.LocalDateTime >= ClaudeUsage.DebutQuota), form.config);
+				double semaine = ClaudeUsage.SessionsFromRecords(form.tous.Where(r => r.Le.LocalDateTime >= ClaudeUsage.DebutQuota), form.config);
 				y += DrawCapLine(Translator.Translate(StringResources.Bvl()), semaine, ClaudeUsage.GetQuotaSessions(form.projet, form.reglages), false, x, y, largeurBloc);
 				y += Px(12);
 			}

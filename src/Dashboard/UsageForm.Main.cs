@@ -132,7 +132,7 @@ sealed partial class UsageForm : Form
 	{
 		this.projet = projet; this.config = config;
 		// The advisor is the best context choice, or else the provider active for the project.
-		conseiller = ContextResolver.ChooseBest(config, projet)?.Assistant ?? ModelRouter.ActiveProviderFor(config, projet);
+		conseiller = ContextResolver.ChooseBest(config, projet)?.Provider ?? ModelRouter.ActiveProviderFor(config, projet);
 		reglages = config;
 		tous = releves ?? ClaudeUsage.ReadProjectRecords(projet, config);
 		Text = Translator.Translate(StringResources.aII()) + StringResources.GetString314() + projet.Nom;
@@ -190,10 +190,10 @@ sealed partial class UsageForm : Form
 	private string AdviceKey() => $"{projet.Nom}{StringResources.GetString296()}{periode}{StringResources.GetString296()}{montres.Count}";
 	static private Color ColorForModel(string modele) => Couleurs.TryGetValue(modele, out Color couleur) ? couleur : Palette2.Gris;
 	/// <summary>
-	/// The extended task table appears when any record is on the Autre quota or the active provider
-	/// has access.
+	/// The extended task table appears when any record is of a model outside the Claude families
+	/// or the active provider has access.
 	/// </summary>
-	private bool HasExtendedUsage() => montres.Any(r => r.S == Quota.Autre) || ModelRouter.HasAccess(config, ModelRouter.ActiveProviderFor(config, projet));
+	private bool HasExtendedUsage() => montres.Any(r => ClaudeUsage.GetModelFamily(r.Modele) is not ("opus" or "sonnet" or "haiku")) || ModelRouter.HasAccess(config, ModelRouter.ActiveProviderFor(config, projet));
 
 	/// <summary>
 	/// This key is part of the content key, so changing a cap redraws the panel.
@@ -206,7 +206,7 @@ sealed partial class UsageForm : Form
 		DateTime debut = ClaudeUsage.DebutQuota;
 		// In all-projects mode the total is the records since the quota start. Otherwise it is the
 		// sum of each project's used sessions.
-		semaineTous = TousLesProjets ? ClaudeUsage.LoadAllRecords(tous.Where(r => r.Le.LocalDateTime >= debut), config) : AllProjects().Sum(p => ClaudeUsage.GetProjectSessionsUsed(p, config));
+		semaineTous = TousLesProjets ? ClaudeUsage.SessionsFromRecords(tous.Where(r => r.Le.LocalDateTime >= debut), config) : AllProjects().Sum(p => ClaudeUsage.GetProjectSessionsUsed(p, config));
 		return semaineTous.Value;
 	}
 

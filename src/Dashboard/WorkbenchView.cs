@@ -1,5 +1,6 @@
 using System.Text.Json;
 using App.Planning;
+using IdeaBoard2;
 using Microsoft.Web.WebView2.WinForms;
 using Resources;
 

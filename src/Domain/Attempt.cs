@@ -54,4 +54,6 @@ internal sealed class Exchange2
 
     public string? Corrige { get; set; }
     public DateTimeOffset? EnvoyeLe { get; set; }
+    public string? Emetteur { get; set; }
+    public string? Statut { get; set; }
 }

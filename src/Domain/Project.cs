@@ -36,6 +36,7 @@ internal sealed class Project
     public IEnumerable<Config2> TachesVisibles => Taches.Where(t => !t.Retiree);
     public ChangeKind Categorie { get; set; }
     public string? Description { get; set; }
+    public string? Profil { get; set; }
     public string? Groupe { get; set; }
     [JsonIgnore]
     public string NomGroupe => !string.IsNullOrWhiteSpace(Groupe) ? Groupe.Trim() : Categorie == ChangeKind.Mod ? "Mods de jeux" : GroupeProjets;

@@ -311,7 +311,7 @@ internal static partial class UpdateService
     }
 
     /// <summary>Télécharge la publication vers Nouveau ; vrai si le téléchargement par blocs a abouti.</summary>
-    private static async Task<bool> DownloadPublicationAsync(Publication publication, IProgress<(long Recu, long Total)> avancement, CancellationToken annulation)
+    internal static async Task<bool> DownloadPublicationAsync(Publication publication, IProgress<(long Recu, long Total)> avancement, CancellationToken annulation)
     {
         // Efface les restes d'un téléchargement précédent.
         DeleteFile(Telecharge);

@@ -116,7 +116,7 @@ internal sealed partial class TaskOrchestrator
                 // A preferred provider is passed only when the task has a recorded session
                 // provider and can either resume or has a last session; otherwise the router picks
                 // freely.
-                reglages = await ModelRouter.PrepareSettingsAsync(reglages, projet,
+                reglages = await ModelRouter.ResolveConfigAsync(reglages, projet,
                     iaSession == null || !tache.PeutReprendre && tache.DerniereSession == null ? null : (AiProvider?)ModelRouter.ProviderFromName(iaSession));
 
                 runner.iaPassage = ModelRouter.ProviderOf(reglages);
@@ -182,7 +182,7 @@ internal sealed partial class TaskOrchestrator
                 // so the user does not get two provider messages.
                 if (!bascule)
                 {
-                    string? avis = ModelRouter.ProviderNotice(settingsProvider(), projet, runner.iaPassage);
+                    string? avis = ModelRouter.DescribeFallbackReason(settingsProvider(), projet, runner.iaPassage);
                     if (avis != null)
                     {
                         File.AppendAllText(tache.Journal, Horodatage() + ProviderNoticePrefix() + avis + Environment.NewLine);
@@ -415,7 +415,7 @@ internal sealed partial class TaskOrchestrator
                     ModDependencyHelper.BuildOtherModsMessage(projet, tache, ouverts),
                     runner.CurrentStep == null ? ContextResolver.BuildSubjectSection(projet, tache) : null,
                     ProjectLinker.BuildLinkSummary(projet, ouverts),
-                    CloudPaths.BuildReport(projet, !(ModelRouter.FallbackProvider(reglages, ModelRouter.ProviderOf(reglages)) is AiProvider.Codex or AiProvider.Gemini), null),
+                    CloudPaths.BuildReport(projet, !(ModelRouter.FallbackProvider(reglages, ModelRouter.ProviderOf(reglages)) is AiProvider.ChatGpt or AiProvider.Gemini), null),
                     BuildGroupGuide(projet, reglages.EconomiserCredit ? projet.Nom + GetString242() + tache.Consigne : null),
                     BuildResumeNote(projet),
                     ProjectFolderService.BuildTooltip(projet, tache, ModListStore.LoadOrCreateMods(projects).Select(Lookups.Instance.GetDisplayName).ToList()),
@@ -647,7 +647,7 @@ internal sealed partial class TaskOrchestrator
                 // priority and no reset time instead of waiting for the reset.
                 if (fin.Limite)
                 {
-                    AiProvider suivant = ModelRouter.PickProvider(settingsProvider(), projet, null);
+                    AiProvider suivant = ModelRouter.EffectiveProvider(settingsProvider(), projet, null);
                     if (suivant != runner.iaPassage)
                     {
                         tache.Statut = JobState.EnAttente;

@@ -90,11 +90,11 @@ internal sealed partial class TaskTimelinePanel : PanelBase
 		{
 			bool estMeilleure = version.Numero == amelioration.Active;
 			// Only finished tasks offer a switch button, and never for the active version.
-			// Clicking it sets Active and calls Act.
+			// Clicking it sets Active and asks for the return to that version.
 			int largeurBouton = ((!estMeilleure && !tache.EnAmelioration) ? DrawLinkButton(StringResources.GetString9022(), x + largeur, y, delegate
 			{
 				amelioration.Active = version.Numero;
-				amelioration.Act();
+				RetourVersionDemande?.Invoke(tache, version);
 			}) + 12 : 0);
 			string text = ((version.Score.HasValue ? $"{version.Score}{StringResources.GetString9024()}{version.Fonctionnalites}{StringResources.GetString9025()}{version.Design}{StringResources.GetString9026()}" : StringResources.GetString9023()) + (estMeilleure ? StringResources.GetString9027() : StringResources.GetString138()) + ((version == meilleure2) ? StringResources.GetString9028() : StringResources.GetString138()));
 			y += DrawText(StringResources.GetString6318() + version.Numero + StringResources.GetString314() + text, Fonts.Gras, estMeilleure ? Palette2.Vert : Palette2.Texte, x, y, largeur - largeurBouton, true) + 1;
@@ -283,7 +283,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
 			DrawText(text, Fonts.Gras, Palette2.Texte, x + 14, y + 7, largeurBouton - 20, false);
 			AddClickZone(rectangle, delegate
 			{
-				this.PropositionChoisie?.Invoke(bouton.Action);
+				new BoutonContexte { button = bouton, owner = this }.RunButtonAction();
 			});
 			x += largeurBouton + 8;
 		}

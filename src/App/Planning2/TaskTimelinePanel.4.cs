@@ -218,7 +218,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
     private int DrawResultSummary(Config2 t, int sans, int x, int y, int w)
     {
         var portions = t.Echanges
-            .Where(e => e.Type == SuiviClaude.TypeEchange.Initial).OrderBy(e => e.Date).Select(e => e.Portion)
+            .Where(e => !e.Remplace).OrderBy(e => e.Timestamp).Select(e => e.CompteRenduAvant)
             .Append(t.Erreur == null ? t.Resultat : null)
             .Where(v => !string.IsNullOrWhiteSpace(v)).Select(v => FirstMeaningfulLine(v!)).Where(v => v.Length > 0).ToList();
         // With no summaries and no count of missing ones, nothing is drawn and y is unchanged.
@@ -332,7 +332,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
     {
         var entrees = JournalParser.ParseJournal(sortie, false);
         // On coupe avant la dernière réponse si elle existe.
-        int derniere = entrees.FindLastIndex(e => e.Type == SuiviClaude.TypeEchange.Reponse);
+        int derniere = entrees.FindLastIndex(e => e.Type == StringResources.gs());
         int debut = derniere >= 0 ? derniere + 1 : 0;
         return entrees.Skip(debut).Where(e => e.Texte.Length > 0).ToList();
     }

@@ -920,7 +920,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
             // The header shows the exchange after message, only when that index lies within
             // Echanges.
             if (message is int k && (n = k + 1) < task.Echanges.Count && n >= 0)
-                owner.Entete.ShowExchange(task.Echanges[n]);
+                owner.Entete.SelectPassage(task.Echanges[n]);
         }
     }
 
@@ -1039,7 +1039,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
 
         internal void ShowPass()
         {
-            journal.owner.Entete.ShowExchange(passe);
+            journal.owner.Entete.SelectPassage(passe);
         }
     }
 

@@ -197,7 +197,7 @@ internal sealed class TaskDetailPanel : PanelBase
             y = DessinerPassages(tc, passages, 16, y, l) + 8;
 
         // Trait de séparation avec l'historique
-        DessinerTrait(16, y - 1, l, Palette2.Piste);
+        TracerLigne(16, y - 1, l, Palette2.Piste);
 
         // Si la hauteur voulue diffère de la hauteur réellement rendue, on la redemande
         // au panneau, jamais pendant le rendu lui-même.
@@ -389,7 +389,7 @@ internal sealed class TaskDetailPanel : PanelBase
             string? exemplaire = p.Texte ?? p.Conclusion;
             if (exemplaire is not null)
             {
-                List<(string Segment, bool Gras)> affiche = Couper(exemplaire, Fonts.Petite, largeurTexte);
+                List<(string Segment, int Largeur)> affiche = WrapLines(exemplaire, Fonts.Petite, largeurTexte);
                 int lignes = Math.Max(1, hauteurVolet / hLigne2);
                 for (int i = 0; i < Math.Min(lignes, affiche.Count); i++)
                 {
@@ -462,12 +462,12 @@ internal sealed class TaskDetailPanel : PanelBase
                 () =>
                 {
                     tire = false;
-                    AppSettings.SaveOverrides(new Dictionary<string, string> { [StringResources.CleVoletHauteur()] = hauteurTexte.ToString() });
+                    AppSettings.SaveOverrides(new Dictionary<string, string> { [StringResources.GetString1408()] = hauteurTexte.ToString() });
                 },
                 () =>
                 {
                     hauteurTexte = 0;
-                    AppSettings.SaveOverrides(new Dictionary<string, string> { [StringResources.CleVoletHauteur()] = StringResources.GetString236() });
+                    AppSettings.SaveOverrides(new Dictionary<string, string> { [StringResources.GetString1408()] = StringResources.GetString236() });
                     Invalider();
                 },
                 StringResources.InfobullePoignee());
@@ -779,6 +779,36 @@ internal sealed class TaskDetailPanel : PanelBase
         // est écoulé : le survol est re-vérifié.
         if (IsDisposed || ouvert || !zoneLigne.Contains(PointToClient(Cursor.Position)) || apercuTexte.Trim() == "") return;
         MontrerApercu();
+    }
+
+    /// <summary>Les poignées posées à la dernière pose : par clé, ce qu'elles font en glissant et au lâcher.</summary>
+    private readonly Dictionary<string, (Action<int> Glisser, Action Lacher)> glissoires = new();
+    private int? departGlisse;
+
+    /// <summary>
+    /// Une poignée à tirer verticalement : <paramref name="glisser"/> reçoit le décalage depuis le début du
+    /// geste, <paramref name="lacher"/> le termine ; le clic droit lance <paramref name="forcer"/>.
+    /// </summary>
+    private void ZoneGlisser(Rectangle zone, Action<int> glisser, Action lacher, Action forcer, string aide)
+    {
+        string cle = O.Passage + aide;
+        glissoires[cle] = (glisser, lacher);
+        A(zone, cle);
+        A(zone, null, aide, forcer);
+    }
+
+    protected override void OnWindowDrag(string cle, Point ecran)
+    {
+        if (!glissoires.TryGetValue(cle, out var poignee)) return;
+        departGlisse ??= ecran.Y;
+        poignee.Glisser(ecran.Y - departGlisse.Value);
+    }
+
+    protected override void OnWindowDrop(string cle, Point ecran)
+    {
+        if (!glissoires.TryGetValue(cle, out var poignee)) return;
+        departGlisse = null;
+        poignee.Lacher();
     }
 
     private void Liberer(object? ai, EventArgs aj)
