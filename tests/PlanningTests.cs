@@ -95,12 +95,13 @@ public class PlanningTests
     }
 
     [Theory]
-    [InlineData(JobState.AValider, true)]
-    [InlineData(JobState.Appliquee, true)]
-    [InlineData(JobState.EnAttente, false)]
-    [InlineData(JobState.Echec, false)]
-    public void IsDoneCountsValidationAndAppliedStates(JobState statut, bool fait)
+    [InlineData(nameof(JobState.AValider), true)]
+    [InlineData(nameof(JobState.Appliquee), true)]
+    [InlineData(nameof(JobState.EnAttente), false)]
+    [InlineData(nameof(JobState.Echec), false)]
+    public void IsDoneCountsValidationAndAppliedStates(string nom, bool fait)
     {
+        var statut = (JobState)Enum.Parse(typeof(JobState), nom);
         Assert.Equal(fait, TaskOrchestrator.IsDone(new Config2 { Statut = statut }));
         Assert.True(TaskOrchestrator.IsDone(new Config2 { Statut = statut, Retiree = true }));
     }

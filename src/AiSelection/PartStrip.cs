@@ -37,7 +37,7 @@ sealed class PartStrip : Label
             pastilles = value;
             // The margin is one 10 px step per dot plus 3, scaled by DPI. For example, 3 dots at
             // 144 dpi give (3*10+3)*1.5 = 49.5, which rounds to 50. No dots means no margin.
-            var marge = pastilles.Length == 0 ? 0 : (int)Math.Round((pastilles.Length * 10 + 3) * DeviceDpi / 96f);
+            var marge = pastilles.Length == 0 ? 0 : (int)Math.Round((pastilles.Length * 10 + 3) * this.ScreenDpi / 96f);
             Padding = new Padding(marge, Padding.Top, Padding.Right, Padding.Bottom);
             Invalidate();
         }
@@ -63,7 +63,7 @@ sealed class PartStrip : Label
         {
             var g = e.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            var k = DeviceDpi / 96f;
+            var k = this.ScreenDpi / 96f;
             var diametre = 7 * k;
             var centreY = Padding.Top + Fonts.HauteurFente(Font) / 2f;
 
@@ -104,7 +104,7 @@ sealed class PartStrip : Label
     }
 
     private const int Diametre = 7;
-    private float K => DeviceDpi / 96f;
+    private float K => this.ScreenDpi / 96f;
 
     /// <summary>Faut-il la hauteur d'un cadre ? Seulement si une part appartient à un cadre.</summary>
     private bool AvecCadres => parts.Any(p => p.Cadre >= 0);

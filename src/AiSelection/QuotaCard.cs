@@ -111,7 +111,7 @@ internal sealed class QuotaCard : Control
     }
 
     /// <summary>Des pixels à 96 ppp, à la résolution de l&apos;écran.</summary>
-    private int Px(int valeur) => (int)Math.Round(valeur * this.DeviceDpi / 96F);
+    private int Px(int valeur) => (int)Math.Round(valeur * this.ScreenDpi / 96F);
 
     /// <summary>La hauteur d&apos;une ligne dans cette police.</summary>
     private static int LineHeight(Font police) => Fonts.LineHeight(police);
@@ -387,7 +387,7 @@ internal sealed class QuotaCard : Control
             if (lueur > 0) {
                 // The glow's alpha goes up to 210 and follows the intensity. The pen width grows
                 // with the screen dpi but never falls below 1.5.
-                using (var crayon = new Pen(Color.FromArgb((int)(210 * lueur), teinte), Math.Max(1.5F, 2 * this.DeviceDpi / 96F))) {
+                using (var crayon = new Pen(Color.FromArgb((int)(210 * lueur), teinte), Math.Max(1.5F, 2 * this.ScreenDpi / 96F))) {
                     using (var contourLueur = PathHelper.CreateRoundedRect(new RectangleF(1, 1, this.Width - 3, this.Height - 3), 8)) {
                         g.DrawPath(crayon, contourLueur);
                     }

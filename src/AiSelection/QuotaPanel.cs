@@ -56,7 +56,7 @@ internal sealed class QuotaPanel : Control
     /// Scales a 96 DPI length to the current DPI. For example, at 144 DPI, Px(14) = 14 * 144 / 96 =
     /// 21.
     /// </summary>
-    private int Px(int valeur) => (int)Math.Round((double)(valeur * DeviceDpi / 96f));
+    private int Px(int valeur) => (int)Math.Round((double)(valeur * this.ScreenDpi / 96f));
 
     private static int HauteurLigne(Font police) => Fonts.LineHeight(police);
 

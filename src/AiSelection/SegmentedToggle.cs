@@ -29,14 +29,14 @@ internal sealed class SegmentedToggle : Control
             | ControlStyles.ResizeRedraw, true);
         Cursor = Cursors.Hand;
         // The size is computed once here and again when the handle exists and when the DPI
-        // changes, since DeviceDpi can differ once the control is parented.
+        // changes, since this.ScreenDpi can differ once the control is parented.
         Calculer();
     }
 
     private int Echelle(int valeur)
     {
         // Scales a 96-DPI logical value to the current DPI: at 144 DPI, 10 becomes 15.
-        return (int)System.Math.Round((double)(valeur * base.DeviceDpi / 96f));
+        return (int)System.Math.Round((double)(valeur * this.ScreenDpi / 96f));
     }
 
     private void Calculer()

@@ -91,7 +91,7 @@ internal sealed class AnnouncementToast : Control
     /// <summary>
     /// Sizes are in 96-dpi units; at 144 dpi, 16 becomes 24 pixels.
     /// </summary>
-    private float Echelle(float valeur) => valeur * DeviceDpi / 96f;
+    private float Echelle(float valeur) => valeur * this.ScreenDpi / 96f;
 
     public string Titre => StringResources.GetTitlePrefix()
         + Translator.Translate(StringResources.GetTitleKey())

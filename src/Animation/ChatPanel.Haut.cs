@@ -82,7 +82,7 @@ internal sealed partial class ChatPanel : Panel
             previous = choice.Assistant;
             // The icon is 16 px at 96 DPI and scales with the device DPI, never going below 16.
             // For example, at 144 DPI it is 24 px.
-            var size = (int)Math.Max(16, Math.Round(16 * DeviceDpi / 96f));
+            var size = (int)Math.Max(16, Math.Round(16 * this.ScreenDpi / 96f));
             var bitmap = new Bitmap(size, size);
             using (Graphics graphics = Graphics.FromImage(bitmap))
             {

@@ -356,7 +356,7 @@ internal sealed class SetupWizardForm : Form
 	{
 		// The disposition flag breaks the loop where setting AutoScrollMinSize changes the zone's
 		// client size, which calls Relayout again. The handle check skips work before the form
-		// exists, because DeviceDpi and sizes are not final yet.
+		// exists, because this.ScreenDpi and sizes are not final yet.
 		if (!base.IsHandleCreated || disposition)
 		{
 			return;
@@ -366,7 +366,7 @@ internal sealed class SetupWizardForm : Form
 		{
 			// Sizes are written for 96 DPI and scaled. At 144 DPI k is 1.5, so Scale(104) gives a
 			// 156-pixel header.
-			float k = base.DeviceDpi / 96f;
+			float k = this.ScreenDpi / 96f;
 			int Scale(float dip) => (int)Math.Round(dip * k);
 			entete.Height = Scale(104f);
 			barre.Height = Scale(66f);
@@ -432,7 +432,7 @@ internal sealed class SetupWizardForm : Form
 	private void PaintHeader(Graphics g)
 	{
 		g.SmoothingMode = SmoothingMode.AntiAlias;
-		float k = base.DeviceDpi / 96f;
+		float k = this.ScreenDpi / 96f;
 		int Scale(float dip) => (int)Math.Round(dip * k);
 		int num = Scale(28f);
 		int num2 = entete.Width - 2 * num;

@@ -217,7 +217,7 @@ internal sealed class ProviderTile : Control
         graphics.Clear(BackColor);
         // Layout values are in 96-dpi pixels, scaled by the control's DPI. At 144 dpi echelle is
         // 1.5, so the 24-px emblem is drawn at 36 px.
-        float echelle = (float)base.DeviceDpi / 96f;
+        float echelle = (float)this.ScreenDpi / 96f;
         ProviderIcons2.DrawIcon(graphics, Fournisseur, new RectangleF(2f * echelle, 8f * echelle, 24f * echelle, 24f * echelle), SetupWizardForm.GetProviderColor(Fournisseur));
         // The name starts at x = 36, just past the emblem, which ends at 26.
         TextRenderer.DrawText(graphics, ModelRouter.ProviderDisplayName(Fournisseur), PoliceNom, new Rectangle((int)(36f * echelle), 0, base.Width - (int)(36f * echelle), (int)(26f * echelle)), Color.White, TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix);
@@ -297,7 +297,7 @@ internal sealed class SubscriptionCard : Control
         // blend in. Palette2.Fond is used before the card has a parent.
         graphics.Clear(base.Parent?.BackColor ?? Palette2.Fond);
         graphics.SmoothingMode = SmoothingMode.AntiAlias;
-        float k = (float)base.DeviceDpi / 96f;
+        float k = (float)this.ScreenDpi / 96f;
         int Px(float valeur) => (int)Math.Round(valeur * k);
         // A selected card gets a 2-px DPI-scaled border; otherwise the border is 1 px and not
         // scaled.

@@ -29,3 +29,26 @@ namespace System
         }
     }
 }
+
+namespace System.Windows.Forms
+{
+    internal static class ControlDpi
+    {
+        private static int? ecran;
+
+        extension(Control control)
+        {
+            /// <summary>
+            /// The DPI that Control.ScreenDpi gives on .NET Framework 4.7 and later, which Mono's Windows
+            /// Forms lacks: the screen's, read once.
+            /// </summary>
+            public int ScreenDpi => ecran ??= ReadScreenDpi();
+        }
+
+        private static int ReadScreenDpi()
+        {
+            using Drawing.Graphics g = Drawing.Graphics.FromHwnd(IntPtr.Zero);
+            return (int)g.DpiX;
+        }
+    }
+}

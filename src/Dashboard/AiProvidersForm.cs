@@ -1094,7 +1094,7 @@ internal sealed class AiProvidersForm : Form
         disposition = true;
         try
         {
-            float k = this.DeviceDpi / 96.0f;
+            float k = this.ScreenDpi / 96.0f;
             int ecart = 0;
             int Px(float valeur) => (int)Math.Round(valeur * k);
             // ecart is captured by reference, so HauteurLigne uses the 8 px gap assigned below,
@@ -1165,7 +1165,7 @@ internal sealed class AiProvidersForm : Form
 
     private void PaintHeader(Graphics graphics)
     {
-        float k = this.DeviceDpi / 96.0f;
+        float k = this.ScreenDpi / 96.0f;
         int Px(float valeur) => (int)Math.Round(valeur * k);
         int marge = Px(24.0f);
         TextRenderer.DrawText(graphics, Translator.Translate(StringResources.GetString2335()), PoliceTitre, new Rectangle(marge, Px(14.0f), entete.Width - 2 * marge, Px(34.0f)), Color.White, TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix);

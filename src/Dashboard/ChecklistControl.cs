@@ -64,7 +64,7 @@ internal sealed class ChecklistControl : Control
     /// Les marges et tailles ci-dessous sont posées en pixels *au* 96 DPI.
     /// L'échelle remet tout en proportion sur tout écran.
     /// </summary>
-    private float Echelle(float v) => v * DeviceDpi / 96f;
+    private float Echelle(float v) => v * this.ScreenDpi / 96f;
 
     /// <summary>Hauteur nécessaire pour afficher toutes les lignes.</summary>
     public int HauteurContenu => (int)Math.Ceiling(Echelle(4f) + Lignes.Count * Echelle(64f) + Echelle(4f));

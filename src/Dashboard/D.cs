@@ -119,7 +119,7 @@ internal sealed class UsagePopup : Form
     titreClaude.Visible = Rs && (Ro.Count > 0 || QuotaService.Barre.Count >= 2);
     // Other cards match the width of the two Claude bars; without them, 470 px at 96 DPI scaled to
     // the current DPI.
-    var Rr = Rs ? cinq.Width * 2 + cinq.Margin.Right : (int)Math.Round(470 * DeviceDpi / 96f);
+    var Rr = Rs ? cinq.Width * 2 + cinq.Margin.Right : (int)Math.Round(470 * this.ScreenDpi / 96f);
     // Surplus cards are removed from the end and disposed; the rest are reused in order.
     while (autres.Controls.Count > Ro.Count) {var Resto = autres.Controls;var Avatar = Resto[Resto.Count - 1];autres.Controls.Remove(Avatar);Avatar.Dispose();}
     for (int Ordinal = 0;Ordinal < Ro.Count;Ordinal++)

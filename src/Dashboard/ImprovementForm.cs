@@ -278,7 +278,7 @@ internal sealed class ImprovementForm : Form
             // 1075 px at 120 DPI. It is capped 20 px short of the working area. Folding goes back
             // to the height captured in Shown.
             Height = Math.Min(plage.Height - 20,
-                avance.Visible ? (int)(860 * DeviceDpi / 96F) : hauteurSimple);
+                avance.Visible ? (int)(860 * this.ScreenDpi / 96F) : hauteurSimple);
             // Moves the window up if the new height would push its bottom edge off the screen, but
             // never above the top of the working area.
             Top = Math.Max(plage.Top, Math.Min(Top, plage.Bottom - Height));

@@ -105,7 +105,7 @@ internal sealed partial class MainForm : Form
     // The Windows line states which of the two screens is showing at the time of the report.
     return $"{UpdateService.NomActuel} — {(Translator.Anglais ? StringResources.GetString339() : StringResources.GetString1551())}\nWindows {(ecranSimple is { Visible: true } ? StringResources.GetString4954() : StringResources.GetString4953())}\n\n"
       + $"Windows : {Environment.OSVersion.VersionString} ; .NET {Environment.Version} ; {Environment.ProcessorCount} cœurs ; {Environment.WorkingSet / 1024 / 1024} Mo de mémoire vive\n"
-      + $"Écran principal : {ecran.Bounds.Width}×{ecran.Bounds.Height} px ; facteur d'affichage {DeviceDpi} ; fenêtre {Width}×{Height} px\n"
+      + $"Écran principal : {ecran.Bounds.Width}×{ecran.Bounds.Height} px ; facteur d'affichage {this.ScreenDpi} ; fenêtre {Width}×{Height} px\n"
       + $"Réglage serré : {config.ModeOptimise} ; Modèle des tâches (Claude) : {config.ModeleTaches}/{config.EffortTaches} ; local réduit : {config.ModeLeger}\n\n"
       + $"Projets : {projets.Count} ; tâches lancées : {orchestrateur.NombreEnCours}";
   }

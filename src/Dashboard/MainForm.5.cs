@@ -65,7 +65,7 @@ internal sealed partial class MainForm
             return;
         }
 
-        float echelle = DeviceDpi / 96f;
+        float echelle = this.ScreenDpi / 96f;
         // Up to 720 DPI-scaled pixels, minus a 40 px margin. Below 260 px the banner is hidden
         // instead of being squeezed; at 144 DPI the scale is 1.5, giving 1080 max and 390 min.
         int largeur = Math.Min((int)(720f * echelle), ClientSize.Width - (int)(40f * echelle));

@@ -65,7 +65,7 @@ namespace Dashboard {
         /// Layout is written in 96 DPI units and scaled to the control's current DPI, so at 144
         /// DPI, 30 becomes 45.
         /// </summary>
-        float Px(float pix) => pix * DeviceDpi / 96f;
+        float Px(float pix) => pix * this.ScreenDpi / 96f;
 
         float RowY(int i) => Px(36f) + i * Px(30f);
 

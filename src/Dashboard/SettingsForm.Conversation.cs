@@ -126,7 +126,7 @@ internal sealed partial class SettingsForm : Form
             g.SmoothingMode = SmoothingMode.AntiAlias;
             // Sizes are given for 96 DPI and scaled by the panel's DPI. At 144 DPI the factor is
             // 1.5, so the 24-pixel icon slot becomes 36 pixels.
-            float echelle = champ.DeviceDpi / 96f;
+            float echelle = champ.ScreenDpi / 96f;
             // The half-pixel inset and the reduced width and height keep the antialiased outline
             // inside the panel. The corner radius of half the height makes the ends fully round.
             using (GraphicsPath chemin = EffortDialog.RoundedPath(new RectangleF(0.5f, 0.5f, champ.Width - 1.5f, champ.Height - 1.5f), champ.Height / 2f))

@@ -550,7 +550,7 @@ internal sealed partial class SettingsForm : Form
         {
             Graphics g = e.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            float echelle = DeviceDpi / 96f;
+            float echelle = this.ScreenDpi / 96f;
             // The half-pixel inset and the 1.5 reduction keep the antialiased border inside the
             // control bounds; the corner radius of 12 follows the monitor DPI, becoming 18 at 144
             // DPI.

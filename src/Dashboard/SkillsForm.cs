@@ -961,7 +961,7 @@ sealed class SkillsForm : Form
             minuterie.Tick += OnTick;
         }
 
-        // Curseur et hauteur une fois la fenêtre créée : DeviceDpi n'est juste qu'alors.
+        // Curseur et hauteur une fois la fenêtre créée : this.ScreenDpi n'est juste qu'alors.
         protected override void OnHandleCreated(EventArgs e)
         {
             base.OnHandleCreated(e);
@@ -969,7 +969,7 @@ sealed class SkillsForm : Form
             position = Allume ? 1 : 0;
             // Height is rescaled to the monitor's DPI. For example, at 144 DPI the tile is 68 ×
             // 1.5 = 102 px high.
-            Height = (int)(68 * DeviceDpi / 96f);
+            Height = (int)(68 * this.ScreenDpi / 96f);
         }
 
         protected override void OnMouseEnter(EventArgs e)
@@ -1032,7 +1032,7 @@ sealed class SkillsForm : Form
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
-            float hdpi = DeviceDpi / 96f;
+            float hdpi = this.ScreenDpi / 96f;
             // Clearing with the parent's color makes the rounded corners blend into the page.
             g.Clear(Parent?.BackColor ?? Palette2.Fond);
             g.SmoothingMode = SmoothingMode.AntiAlias;
@@ -1210,11 +1210,11 @@ sealed class SkillsForm : Form
             minuterie.Tick += OnTick;
         }
 
-        // Hauteur une fois la fenêtre créée : DeviceDpi n'est juste qu'alors.
+        // Hauteur une fois la fenêtre créée : this.ScreenDpi n'est juste qu'alors.
         protected override void OnHandleCreated(EventArgs e)
         {
             base.OnHandleCreated(e);
-            Height = (int)(170 * DeviceDpi / 96f);
+            Height = (int)(170 * this.ScreenDpi / 96f);
         }
 
         /// <summary>À l'arrivée d'un skill : le rectangle s'illumine puis revient.</summary>
@@ -1250,7 +1250,7 @@ sealed class SkillsForm : Form
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
-            float hdpi = DeviceDpi / 96f;
+            float hdpi = this.ScreenDpi / 96f;
             g.Clear(Parent?.BackColor ?? Palette2.Fond);
             g.SmoothingMode = SmoothingMode.AntiAlias;
 

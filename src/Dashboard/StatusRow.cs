@@ -134,7 +134,7 @@ internal sealed class StatusRow : Control
 
     private void PlacerControles()
     {
-        float k = (float)base.DeviceDpi / 96f;
+        float k = (float)this.ScreenDpi / 96f;
         int Px(float valeur) => (int)Math.Round(valeur * k);
         // The button is right-aligned, 150 px wide, near the top of the row.
         Bouton.Bounds = new Rectangle(base.Width - Px(150f), Px(2f), Px(150f), Px(34f));
@@ -146,7 +146,7 @@ internal sealed class StatusRow : Control
         Graphics graphics = e.Graphics;
         graphics.Clear(BackColor);
         graphics.SmoothingMode = SmoothingMode.AntiAlias;
-        float k = (float)base.DeviceDpi / 96f;
+        float k = (float)this.ScreenDpi / 96f;
         int Px(float valeur) => (int)Math.Round(valeur * k);
         PointF centre = new PointF(16f * k, 19f * k);
         float rayon = 13f * k;

@@ -154,7 +154,7 @@ sealed partial class UsageForm : Form
 	/// Scales a 96 DPI pixel value by the screen DPI and the zoom factor. For example, 500 at 144
 	/// DPI with zoom 1 gives 750.
 	/// </summary>
-	private int Px(int valeur) => (int)Math.Round(valeur * DeviceDpi / 96f * ZoomState.Facteur);
+	private int Px(int valeur) => (int)Math.Round(valeur * this.ScreenDpi / 96f * ZoomState.Facteur);
 	protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
 	{
 		// Left and Right step through the tabs, clamped to 0–2.

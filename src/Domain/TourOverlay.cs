@@ -179,7 +179,7 @@ internal sealed partial class TourOverlay : IDisposable
     }
     private void AdjustWidth(bool avecDemo)
     {
-        float echelle = bulle.DeviceDpi / 96f;
+        float echelle = bulle.ScreenDpi / 96f;
         Size client = proprietaire.ClientSize;
         int largeur = (int)(LargeurBulle * echelle);
         if (avecDemo)

@@ -84,7 +84,7 @@ internal sealed class MultitaskToggle : Control
         Cursor = Cursors.Hand;
         // Width is content plus 24 logical pixels of padding, scaled by DPI: at 144 DPI that
         // padding is 36 pixels. Height stays a fixed 32.
-        Size = new Size(MeasureContent() + (int)(24 * DeviceDpi / 96f), 32);
+        Size = new Size(MeasureContent() + (int)(24 * this.ScreenDpi / 96f), 32);
         Margin = new Padding(0, 0, 6, 4);
         AccessibleName = Translator.Translate(StringResources.Ig());
         AccessibleRole = AccessibleRole.CheckButton;
@@ -104,7 +104,7 @@ internal sealed class MultitaskToggle : Control
     /// </summary>
     private int MeasureContent(bool withoutState = false)
     {
-        var scale = DeviceDpi / 96f;
+        var scale = this.ScreenDpi / 96f;
         if (withoutState)
         {
             return (int)(16f * scale) + TextRenderer.MeasureText(Translator.Translate(StringResources.Ig()), Font).Width;
@@ -116,7 +116,7 @@ internal sealed class MultitaskToggle : Control
     }
 
     /// <summary>La largeur du bouton dans chacun de ses états.</summary>
-    public int CalculateWidth(bool withoutState) => MeasureContent(withoutState) + (int)(24 * DeviceDpi / 96f);
+    public int CalculateWidth(bool withoutState) => MeasureContent(withoutState) + (int)(24 * this.ScreenDpi / 96f);
 
     [System.ComponentModel.DesignerSerializationVisibility(
         System.ComponentModel.DesignerSerializationVisibility.Hidden)]
@@ -240,7 +240,7 @@ internal sealed class MultitaskToggle : Control
             g.Clear(Parent?.BackColor is { A: 255 } parentColor ? parentColor : Palette2.Barre);
         }
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        var scale = DeviceDpi / 96f;
+        var scale = this.ScreenDpi / 96f;
         // Half-pixel inset keeps the one-pixel border on whole pixels under anti-aliasing.
         var bounds = new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f);
         // Corner arc diameter is capped at 16 and at the smaller side; under 1 pixel nothing is

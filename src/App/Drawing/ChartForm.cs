@@ -178,7 +178,7 @@ internal sealed class ChartForm:Form
 		disposition=true;
 		try
 		{
-			var scale=base.DeviceDpi/96f;
+			var scale=this.ScreenDpi/96f;
 			int headerHeight=ScaleValue(76f,scale);
 			int choiceHeight=ScaleValue(46f,scale);
 			int barHeight=ScaleValue(62f,scale);
@@ -211,7 +211,7 @@ internal sealed class ChartForm:Form
 
 	private void DrawHeader(Graphics graphics)
 	{
-		float scale=base.DeviceDpi/96f;
+		float scale=this.ScreenDpi/96f;
 		int margin=ScaleValue(24f,scale);
 		TextRenderer.DrawText(graphics,Translator.Translate(StringResources.MC()),PoliceTitre,new Rectangle(margin,ScaleValue(12f,scale),entete.Width-2*margin,ScaleValue(34f,scale)),Color.White,TextFormatFlags.Left|TextFormatFlags.VerticalCenter|TextFormatFlags.SingleLine|TextFormatFlags.NoPrefix);
 		// Both a null data set and an unset date come out as DateTime.MinValue, and both show the

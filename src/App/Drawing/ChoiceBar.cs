@@ -70,7 +70,7 @@ internal sealed class ChoiceBar : Control
 
     // Les marges et les hauteurs de ligne suivent le DPI du contrôle, pour que le clic reste
     // aligné sur ce que l'on voit.
-    private float Echelle(float valeur) => valeur * DeviceDpi / 96f;
+    private float Echelle(float valeur) => valeur * this.ScreenDpi / 96f;
 
     public int HauteurVoulue
     {
@@ -198,7 +198,7 @@ internal sealed class ChoiceBar : Control
             // The help hit zone is 3 scaled px larger than the icon on each side, to make it
             // easier to click.
             zoneAide = Rectangle.Round(RectangleF.Inflate(aide, Echelle(3), Echelle(3)));
-            BenchmarkData.DrawStatusDot(gfx, aide, sous == 2, DeviceDpi / 96f);
+            BenchmarkData.DrawStatusDot(gfx, aide, sous == 2, this.ScreenDpi / 96f);
 
             var bascule = Translator.Translate(replie ? StringResources.GetString1255() : StringResources.GetString1254()) + (replie ? StringResources.GetString1257() : StringResources.GetString1256());
             var largeurBascule = TextRenderer.MeasureText(gfx, bascule, PoliceLien, Size.Empty, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding).Width;

@@ -87,7 +87,7 @@ internal sealed class DropDownControl : Control
 	/// <summary>
 	/// Scales a 96-dpi logical size to the control's current DPI; 14 becomes 21 at 144 dpi.
 	/// </summary>
-	private float Echelle(float valeurRelative) => valeurRelative * DeviceDpi / 96f;
+	private float Echelle(float valeurRelative) => valeurRelative * this.ScreenDpi / 96f;
 
 	/// <summary>
 	/// An Index outside Elements falls back to Autre, then to a translated default label, so a

@@ -54,7 +54,7 @@ internal sealed class ScenarioChart : Control
         set { vue = Math.Max(0, Math.Min(2, value)); Invalidate(); }
     }
 
-    private float Echelle => DeviceDpi / 96f;
+    private float Echelle => this.ScreenDpi / 96f;
     private int Px(float valeur) => (int)Math.Round(valeur * Echelle);
 
     private IEnumerable<AiProvider> Fournisseurs => choisi is { } ia ? new[] { ia } : BenchmarkData.Toutes;

@@ -202,7 +202,7 @@ sealed class RoundedButton : Button
     {
         // The fields are nested in sub-tuples to group them. Boxing into an object still compares
         // them field by field through Equals.
-        var ab = (Text, Font, Padding, AutoSize, AutoSizeMode, FlatStyle, FlatAppearance.BorderSize, (Image, TextAlign, ImageAlign, TextImageRelation, MinimumSize, MaximumSize, (DeviceDpi, UseCompatibleTextRendering, AutoEllipsis)));
+        var ab = (Text, Font, Padding, AutoSize, AutoSizeMode, FlatStyle, FlatAppearance.BorderSize, (Image, TextAlign, ImageAlign, TextImageRelation, MinimumSize, MaximumSize, (this.ScreenDpi, UseCompatibleTextRendering, AutoEllipsis)));
         // On the first call the fingerprint is null, so the cache starts empty.
         if (!ab.Equals(empreinte))
         {
