@@ -33,20 +33,23 @@ import uuid
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 VALUES = os.path.join(HERE, "..", "tools", "string_values.tsv")
+# Names that differ only in case from another accessor's read as a token (tools/string_block.py).
+TOKENS = os.path.join(HERE, "..", "tools", "string_tokens.tsv")
 WINDOW_TOKENS = 200_000
 
 
 def load_overrides():
     """Accessors whose placeholder is a parsed value instead of the accessor's name."""
     values = {}
-    try:
-        with open(VALUES, encoding="utf-8") as f:
-            for line in f:
-                if "\t" in line and not line.startswith("#"):
-                    k, v = line.rstrip("\n").split("\t", 1)
-                    values[k] = v
-    except OSError:
-        pass
+    for path in (VALUES, TOKENS):
+        try:
+            with open(path, encoding="utf-8") as f:
+                for line in f:
+                    if "\t" in line and not line.startswith("#"):
+                        k, v = line.rstrip("\n").split("\t", 1)
+                        values[k] = v
+        except OSError:
+            pass
     return values
 
 

@@ -152,6 +152,7 @@ internal static class Program {
 					return;
 				ZoomState.SetPercentage(configurationConnexion.ZoomTexte);
 				Application.AddMessageFilter(new ZoomMessageFilter());
+				Application.AddMessageFilter(new HotkeyFilter(AppSettings.LoadSettings));
 				RestartWatchdog.Start2(args, AppSettings.LoadSettings);
 				Placement.RegisterIdleHandler();
 				MainForm fenetre = new(args.Contains(StringResources.BTD()));

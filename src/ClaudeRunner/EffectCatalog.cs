@@ -139,8 +139,17 @@ internal static class EffectCatalog
         // Converts bytes to GB, e.g. 8,589,934,592 bytes gives 8.0.
         var ramGo = new Microsoft.VisualBasic.Devices.ComputerInfo().TotalPhysicalMemory / (1024.0 * 1024.0 * 1024.0);
         // Battery counts only when a battery exists and mains power is offline.
-        var batterie = SystemInformation.PowerStatus is { } pw && pw.BatteryChargeStatus != BatteryChargeStatus.NoSystemBattery
+        bool batterie;
+        try
+        {
+            batterie = SystemInformation.PowerStatus is { } pw && pw.BatteryChargeStatus != BatteryChargeStatus.NoSystemBattery
                        && pw.PowerLineStatus == PowerLineStatus.Offline;
+        }
+        catch (NotImplementedException)
+        {
+            // Mono's Windows Forms can't report power on some platforms: counted as mains power.
+            batterie = false;
+        }
         var distant = SystemInformation.TerminalServerSession;
         // With no primary screen, 1920x1080 is assumed, which is not treated as a small screen.
         var ecran = Screen.PrimaryScreen?.Bounds.Size ?? new Size(1920, 1080);

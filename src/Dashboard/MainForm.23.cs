@@ -161,6 +161,8 @@ internal sealed partial class MainForm : Form {
 
         base.OnShown(e);
         FreezeMonitor.StartMonitor();
+        // The phone remote listens once the window is up, when its setting says so.
+        RemotePhone.PhoneBridge.Start(this, orchestrateur, RefreshProjects, LogEvent);
 
         try {
 
