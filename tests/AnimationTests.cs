@@ -20,17 +20,7 @@ namespace Tests;
 /// </summary>
 public class AnimationTests
 {
-    static AnimationTests()
-    {
-        // AppPaths picks its data folder from these variables; research logs and quota marks must
-        // land in a temp folder, never in the user's own.
-        string dossier = Path.Combine(Path.GetTempPath(), "animation-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dossier);
-        if (Environment.GetEnvironmentVariable("CREW_DATA_FOLDER") is not { Length: > 0 })
-            Environment.SetEnvironmentVariable("CREW_DATA_FOLDER", dossier);
-        if (Environment.GetEnvironmentVariable("CREW_LOCALAPPDATA") is not { Length: > 0 })
-            Environment.SetEnvironmentVariable("CREW_LOCALAPPDATA", dossier);
-    }
+    static AnimationTests() => TestData.UseTempFolder();
 
     // ── Licence (job 9) ──
 
@@ -333,21 +323,6 @@ public class AnimationTests
 
     // ── AI calls through the command-line tool (jobs 34 and 36) ──
 
-    private static AppSettings ConfigWithTool()
-    {
-        for (var dossier = new DirectoryInfo(AppContext.BaseDirectory); dossier != null; dossier = dossier.Parent)
-        {
-            string chemin = Path.Combine(dossier.FullName, "stubs", "claude-stub.py");
-            if (File.Exists(chemin))
-            {
-                var config = new AppSettings();
-                typeof(AppSettings).GetProperty(nameof(AppSettings.ClaudeExe)).SetValue(config, chemin);
-                return config;
-            }
-        }
-        throw new FileNotFoundException("stubs/claude-stub.py");
-    }
-
     [Fact]
     public async Task ClaudeCodeAnswerStreamsAndEndsWithTheResult()
     {
@@ -355,7 +330,7 @@ public class AnimationTests
         ClaudeClient.Partiel.Value = texte => morceaux.Add(texte);
         try
         {
-            string reponse = await ClaudeClient.CompleteAsync(ConfigWithTool(), "Résume ce compte rendu", "le menu est refait", 200,
+            string reponse = await ClaudeClient.CompleteAsync(TestData.ConfigWithTool(), "Résume ce compte rendu", "le menu est refait", 200,
                 null, null, false, true, true, null);
             Assert.Contains("Résume ce compte rendu", reponse);
             // Each partial carries the whole text so far, and the last one is the final answer.

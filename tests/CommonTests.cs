@@ -12,17 +12,7 @@ namespace Tests;
 /// </summary>
 public class CommonTests
 {
-    static CommonTests()
-    {
-        // AppPaths picks its data folder from these variables once; everything must land in a temp
-        // folder, never in the user's own.
-        string dossier = Path.Combine(Path.GetTempPath(), "common-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dossier);
-        if (Environment.GetEnvironmentVariable("CREW_DATA_FOLDER") is not { Length: > 0 })
-            Environment.SetEnvironmentVariable("CREW_DATA_FOLDER", dossier);
-        if (Environment.GetEnvironmentVariable("CREW_LOCALAPPDATA") is not { Length: > 0 })
-            Environment.SetEnvironmentVariable("CREW_LOCALAPPDATA", dossier);
-    }
+    static CommonTests() => TestData.UseTempFolder();
 
     private static string Unique(string debut) => debut + " " + Guid.NewGuid().ToString("N");
 

@@ -18,17 +18,7 @@ namespace Tests;
 /// </summary>
 public class DashboardPartsTests
 {
-    static DashboardPartsTests()
-    {
-        // AppPaths picks its data folder from these variables; the uploads must land in a temp
-        // folder, never in the user's own.
-        string dossier = Path.Combine(Path.GetTempPath(), "dashparts-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dossier);
-        if (Environment.GetEnvironmentVariable("CREW_DATA_FOLDER") is not { Length: > 0 })
-            Environment.SetEnvironmentVariable("CREW_DATA_FOLDER", dossier);
-        if (Environment.GetEnvironmentVariable("CREW_LOCALAPPDATA") is not { Length: > 0 })
-            Environment.SetEnvironmentVariable("CREW_LOCALAPPDATA", dossier);
-    }
+    static DashboardPartsTests() => TestData.UseTempFolder();
 
     private static readonly Lazy<PhoneBridge> Pont = new(() =>
     {

@@ -13,17 +13,7 @@ namespace Tests;
 /// </summary>
 public class DashboardTests
 {
-    static DashboardTests()
-    {
-        // AppPaths picks its data folder from these variables once; settings and the dictionary
-        // must land in a temp folder, never in the user's own.
-        string dossier = Path.Combine(Path.GetTempPath(), "dashboard-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dossier);
-        if (Environment.GetEnvironmentVariable("CREW_DATA_FOLDER") is not { Length: > 0 })
-            Environment.SetEnvironmentVariable("CREW_DATA_FOLDER", dossier);
-        if (Environment.GetEnvironmentVariable("CREW_LOCALAPPDATA") is not { Length: > 0 })
-            Environment.SetEnvironmentVariable("CREW_LOCALAPPDATA", dossier);
-    }
+    static DashboardTests() => TestData.UseTempFolder();
 
     private static readonly Version Installee = new(2, 4, 1);
 

@@ -20,16 +20,7 @@ namespace Tests;
 /// </summary>
 public class DomainTests
 {
-    static DomainTests()
-    {
-        // AppPaths picks its data folder from these variables once; everything must land in a temp
-        // folder, never in the user's own.
-        string dossier = NewFolder("domain-tests-");
-        if (Environment.GetEnvironmentVariable("CREW_DATA_FOLDER") is not { Length: > 0 })
-            Environment.SetEnvironmentVariable("CREW_DATA_FOLDER", dossier);
-        if (Environment.GetEnvironmentVariable("CREW_LOCALAPPDATA") is not { Length: > 0 })
-            Environment.SetEnvironmentVariable("CREW_LOCALAPPDATA", dossier);
-    }
+    static DomainTests() => TestData.UseTempFolder();
 
     private static string NewFolder(string prefixe)
     {

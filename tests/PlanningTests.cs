@@ -12,17 +12,7 @@ namespace Tests;
 /// </summary>
 public class PlanningTests
 {
-    static PlanningTests()
-    {
-        // AppPaths picks its data folder from these variables; projects saved by the orchestrator
-        // must land in a temp folder, never in the user's own.
-        string dossier = Path.Combine(Path.GetTempPath(), "planning-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dossier);
-        if (Environment.GetEnvironmentVariable("CREW_DATA_FOLDER") is not { Length: > 0 })
-            Environment.SetEnvironmentVariable("CREW_DATA_FOLDER", dossier);
-        if (Environment.GetEnvironmentVariable("CREW_LOCALAPPDATA") is not { Length: > 0 })
-            Environment.SetEnvironmentVariable("CREW_LOCALAPPDATA", dossier);
-    }
+    static PlanningTests() => TestData.UseTempFolder();
 
     // The quota blocker keeps DispatchReadyTasks from starting any session during a test.
     private static TaskOrchestrator Orchestrateur(Project projet) =>

@@ -15,39 +15,12 @@ namespace Tests;
 /// </summary>
 public class RunnerTests
 {
-    static RunnerTests()
-    {
-        // AppPaths picks its data folder from these variables; nothing may land in the user's own.
-        string dossier = Path.Combine(Path.GetTempPath(), "runner-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dossier);
-        if (Environment.GetEnvironmentVariable("CREW_DATA_FOLDER") is not { Length: > 0 })
-            Environment.SetEnvironmentVariable("CREW_DATA_FOLDER", dossier);
-        if (Environment.GetEnvironmentVariable("CREW_LOCALAPPDATA") is not { Length: > 0 })
-            Environment.SetEnvironmentVariable("CREW_LOCALAPPDATA", dossier);
-    }
+    static RunnerTests() => TestData.UseTempFolder();
 
     private sealed class Releve : IProgress<Avancement>
     {
         public readonly List<Avancement> Recus = new();
         public void Report(Avancement value) { lock (Recus) Recus.Add(value); }
-    }
-
-    private static string StubPath()
-    {
-        for (var dossier = new DirectoryInfo(AppContext.BaseDirectory); dossier != null; dossier = dossier.Parent)
-        {
-            string chemin = Path.Combine(dossier.FullName, "stubs", "claude-stub.py");
-            if (File.Exists(chemin))
-                return chemin;
-        }
-        throw new FileNotFoundException("stubs/claude-stub.py");
-    }
-
-    private static AppSettings ConfigWithTool()
-    {
-        var config = new AppSettings();
-        typeof(AppSettings).GetProperty(nameof(AppSettings.ClaudeExe))!.SetValue(config, StubPath());
-        return config;
     }
 
     [Fact]
@@ -58,7 +31,7 @@ public class RunnerTests
         string journal = Path.Combine(dossier, "journal", "tache.log");
         var releve = new Releve();
 
-        FinClaude fin = await ClaudeRunner2.ExecuterAsync(dossier, "Ajoute un bouton Exporter", ConfigWithTool(),
+        FinClaude fin = await ClaudeRunner2.ExecuterAsync(dossier, "Ajoute un bouton Exporter", TestData.ConfigWithTool(),
             StringResources.GetString138(), StringResources.GetString138(), releve, journal, CancellationToken.None, new List<string>());
 
         Assert.False(fin.Erreur, fin.Texte);
@@ -76,7 +49,7 @@ public class RunnerTests
         string dossier = Path.Combine(Path.GetTempPath(), "runner-resume-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dossier);
 
-        FinClaude fin = await ClaudeRunner2.ExecuterAsync(dossier, "Continue", ConfigWithTool(),
+        FinClaude fin = await ClaudeRunner2.ExecuterAsync(dossier, "Continue", TestData.ConfigWithTool(),
             StringResources.GetString138(), StringResources.GetString138(), new Releve(), Path.Combine(dossier, "j.log"),
             CancellationToken.None, new List<string>(), sessionAReprendre: "session-42");
 

@@ -18,6 +18,7 @@ GIVEN = ["StringResources.cs", "uqp.cs"]
 OUT_CS = os.path.join(RES, "StringResources.Placeholders.cs")
 OUT_BIN = os.path.join(RES, "StringBytes.bin")
 VALUES = os.path.join(ROOT, "tools", "string_values.tsv")
+TOKENS = os.path.join(ROOT, "tools", "string_tokens.tsv")
 ACCESSOR = re.compile(r"public static string (@?\w+)\(\)(?:\s*=>\s*|\s*\{[^}]*?return\s+)"
                       r"StringCache\[(\d+)\]\s*\?\?\s*DecodeString\((\d+),\s*(\d+),\s*(\d+)\)", re.S)
 
@@ -84,9 +85,22 @@ def main():
             block.extend(b" " * (offset + length - len(block)))
         block[offset:offset + length] = data
 
-    for name, slot, offset, length in given:
+    folded, twins = {}, {}
+
+    def text_for(name, length):
+        # Names that differ only in case (aqP, aqp) would make equal keys where the code compares
+        # ignoring case: the later one reads as a distinct token of its length (listed in TOKENS).
         text = values.get(name, name)
-        put(offset, text if len(text.encode("utf-8")) <= length else token(length), length)
+        if len(text.encode("utf-8")) > length:
+            return token(length)
+        if name not in values and folded.get(name.lower(), name) != name:
+            twins[name] = token(length)
+            return twins[name]
+        folded[text.lower()] = name
+        return text
+
+    for name, slot, offset, length in given:
+        put(offset, text_for(name, length), length)
     # New entries go into the free room after the first given run, then after the end of the block.
     starts = sorted((a[2], a[2] + a[3]) for a in given)
     cursor, limit = starts[0][1], None
@@ -96,7 +110,7 @@ def main():
             break
     lines = []
     for name in sorted(added, key=lambda n: added[n]):
-        data = values.get(name, name).encode("utf-8")
+        data = text_for(name, len(values.get(name, name).encode("utf-8"))).encode("utf-8")
         if limit is not None and cursor + len(data) > limit:
             cursor, limit = max(len(block), starts[-1][1]), None
         put(cursor, data.decode("utf-8"), len(data))
@@ -104,6 +118,8 @@ def main():
         lines.append(f"        public static string {ident}() => StringCache[{added[name]}] ?? DecodeString({added[name]}, {cursor}, {len(data)});")
         cursor += len(data)
     slots = max([a[1] for a in given] + list(added.values())) + 1
+    with open(TOKENS, "w", encoding="utf-8", newline="\n") as f:
+        f.write("".join(f"{k}\t{v}\n" for k, v in twins.items()))
     with open(OUT_BIN, "wb") as f:
         f.write(bytes(block))
     with open(OUT_CS, "w", encoding="utf-8", newline="\n") as f:

@@ -1,0 +1,44 @@
+namespace Tests;
+
+/// <summary>
+/// What the test classes share. AppPaths picks its data folder from CREW_DATA_FOLDER and
+/// CREW_LOCALAPPDATA once: whatever the tests save must land in a temp folder, never in the user's
+/// own. .ci/run sets both; a run without it gets a fresh folder here.
+/// </summary>
+internal static class TestData
+{
+    private static readonly string Dossier = Prepare();
+
+    public static string UseTempFolder() => Dossier;
+
+    /// <summary>The path of a stand-in in stubs/, found by walking up from the tests' folder.</summary>
+    public static string Stub(string nom)
+    {
+        for (var dossier = new DirectoryInfo(AppContext.BaseDirectory); dossier != null; dossier = dossier.Parent)
+        {
+            string chemin = Path.Combine(dossier.FullName, "stubs", nom);
+            if (File.Exists(chemin))
+                return chemin;
+        }
+        throw new FileNotFoundException("stubs/" + nom);
+    }
+
+    /// <summary>Settings whose AI command-line tool is the stand-in (the setting ClaudeExe).</summary>
+    public static App.Drawing.AppSettings ConfigWithTool()
+    {
+        var config = new App.Drawing.AppSettings();
+        typeof(App.Drawing.AppSettings).GetProperty(nameof(App.Drawing.AppSettings.ClaudeExe)).SetValue(config, Stub("claude-stub.py"));
+        return config;
+    }
+
+    private static string Prepare()
+    {
+        string dossier = Path.Combine(Path.GetTempPath(), "tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dossier);
+        if (Environment.GetEnvironmentVariable("CREW_DATA_FOLDER") is not { Length: > 0 })
+            Environment.SetEnvironmentVariable("CREW_DATA_FOLDER", dossier);
+        if (Environment.GetEnvironmentVariable("CREW_LOCALAPPDATA") is not { Length: > 0 })
+            Environment.SetEnvironmentVariable("CREW_LOCALAPPDATA", dossier);
+        return dossier;
+    }
+}
