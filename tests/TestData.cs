@@ -1,3 +1,5 @@
+[assembly: Xunit.TestCollectionOrderer("Tests.StartFirst", "Tests")]
+
 namespace Tests;
 
 /// <summary>
@@ -41,4 +43,14 @@ internal static class TestData
             Environment.SetEnvironmentVariable("CREW_LOCALAPPDATA", dossier);
         return dossier;
     }
+}
+
+/// <summary>
+/// The test classes run in a fixed order, the start of the program first: it opens the main window
+/// and runs a task on a data folder that no other test has written to yet.
+/// </summary>
+public sealed class StartFirst : Xunit.ITestCollectionOrderer
+{
+    public IEnumerable<Xunit.Abstractions.ITestCollection> OrderTestCollections(IEnumerable<Xunit.Abstractions.ITestCollection> collections) =>
+        collections.OrderBy(c => c.DisplayName.Contains(nameof(StartTests)) ? 0 : 1).ThenBy(c => c.DisplayName, StringComparer.Ordinal);
 }
