@@ -18,9 +18,12 @@ program's own parsers read:
   - `--version`;
   - `auth status --json`, `auth login`, `auth logout` (Dashboard/ClaudeCli.cs): the sign-in is a plain
     stand-in, a state file in the stand-in's own folder (`CLAUDE_STANDIN_HOME`, else ~/.claude-standin)
-    that login writes for the current user and logout removes.
+    that login writes for the current user, with a plan (the first that the program knows), and
+    logout removes.
 The answer is computed from the input: it restates the request, counts what it received and lists
-the files it was pointed at; nothing is canned. Session ids are derived from the request, or kept
+the files it was pointed at; nothing is canned. A task run that may write (the task runner's
+stream-json run, not limited to reading tools) also makes a change in its working folder, as a coding
+tool does: it adds the request to the file CHANGES.md there. Session ids are derived from the request, or kept
 when a session is resumed. Exit code 0 on success, 2 on unreadable input.
 """
 import hashlib
@@ -138,6 +141,14 @@ def compose_answer(prompt, content, folders, turn):
     return "\n".join(lines)
 
 
+def write_change(request):
+    """The change a coding tool makes for a request: the request added to CHANGES.md in the working folder."""
+    first = " ".join((request or "").split())[:200] or "(vide)"
+    with open(os.path.join(os.getcwd(), "CHANGES.md"), "a", encoding="utf-8") as f:
+        f.write("- " + first + "\n")
+    return "Fichier modifié : CHANGES.md."
+
+
 def session_for(prompt, resumed):
     if resumed:
         return resumed
@@ -179,6 +190,8 @@ def run_hidden(args):
                 emit({V("jx"): V("bdH"), V("bmn"): V("bLo"), V("bLZ"): session, V("bmO"): permission,
                       "model": model, "cwd": os.getcwd()})
             answer = compose_answer(prompt, content, folders, turn)
+            if V("BfA") not in args:
+                answer += "\n" + write_change(prompt)
             t_in, t_out = len(words(prompt + " " + content)), len(words(answer))
             usage = {V("BEs"): t_in, V("Bfo"): 0, V("BfP"): 0, V("BEt"): t_out}
             # The 5-hour window's share grows with the tokens of this session, over a window of
@@ -258,7 +271,7 @@ def run_auth(args):
         os.makedirs(home, exist_ok=True)
         user = os.environ.get("USER") or os.environ.get("USERNAME") or "user"
         with open(state, "w", encoding="utf-8") as f:
-            json.dump({"loggedIn": True, "email": user + "@localhost"}, f)
+            json.dump({"loggedIn": True, "email": user + "@localhost", "subscriptionType": V("GetString508")}, f)
         sys.stdout.write("Signed in as " + user + "@localhost\n")
         return 0
     if action == "logout":

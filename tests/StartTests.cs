@@ -78,13 +78,17 @@ public class StartTests
         Assert.True(fini.Task == await Task.WhenAny(fini.Task, Task.Delay(90000)), "statut " + tache.Statut + " " + tache.Erreur);
         Assert.Same(tache, fini.Task.Result);
         // The tool's session was read from its answer (kept as the last one once the copy is cleaned
-        // up); the stand-in edits no file, so the task ends without changes (a tool that edits ends
-        // it awaiting review or applied).
-        Assert.Contains(tache.Statut, new[] { JobState.AucunChangement, JobState.AValider, JobState.Terminee, JobState.Appliquee });
+        // up); the tool changed a file in the task's copy, so the task ends with its branch kept, and
+        // applying it merges that branch into the project.
+        Assert.Equal(JobState.Terminee, tache.Statut);
+        Assert.Equal(1, tache.FichiersModifies);
         Assert.NotNull(tache.SessionId ?? tache.DerniereSession);
-        // The run's last saves land before the other tests read the shared projects file.
         while (orchestrateur.IsRunning(tache))
             await Task.Delay(50);
+        Assert.True(await orchestrateur.ContinueTaskAsync(projet, tache));
+        Assert.Equal(JobState.Appliquee, tache.Statut);
+        Assert.Contains("ajoute un menu", File.ReadAllText(Path.Combine(dossier, "CHANGES.md")));
+        // The run's last saves land before the other tests read the shared projects file.
         ProjectStore.FlushWrites();
     }
 

@@ -26,8 +26,8 @@ internal sealed class InputSession
     /// newlines so a message always stays on a single line.
     /// </summary>
     public static string EncodeLine(string texte) =>
-        "{\u0022message\u0022:{\u0022role\u0022:\u0022user\u0022,\u0022content\u0022:"
-        + JsonEncodedText.Encode(texte) + "}}";
+        "{\u0022message\u0022:{\u0022role\u0022:\u0022user\u0022,\u0022content\u0022:\u0022"
+        + JsonEncodedText.Encode(texte) + "\u0022}}";
 
     public event Action? Ouvert;
 

@@ -1,0 +1,74 @@
+using App.Drawing;
+using App.Planning;
+using Domain;
+using IdeaBoard2;
+using AiSelection;
+using SuiviClaude;
+
+namespace Tests;
+
+/// <summary>
+/// Jobs that rest on the AI tool's answers: signing in opens writing (job 12), and applying a task's
+/// branch (job 27).
+/// </summary>
+public class ToolJobsTests
+{
+    static ToolJobsTests() => TestData.UseTempFolder();
+
+    [Fact]
+    public async Task SignedInAccountWithItsPlanOpensWriting()
+    {
+        Directory.CreateDirectory(AppPaths.Dossier);
+        AppSettings config = TestData.ConfigWithTool();
+        await ClaudeCli.LoginAsync(config, null);
+        EtatCompte compte = await ClaudeCli.GetAccountStatusAsync(config);
+        WriteGate.UpdateFromAccount(compte);
+        Assert.True(compte.Connecte);
+        Assert.False(WriteGate.SansAbonnement);
+        Assert.False(WriteGate.Deconnecte);
+    }
+
+    /// <summary>
+    /// Two tasks that changed the same lines from the same base: the first applies, the second's
+    /// merge clashes, is undone, and names the file that clashed.
+    /// </summary>
+    [Fact]
+    public async Task ClashingTaskIsNotAppliedAndNamesItsFile()
+    {
+        Directory.CreateDirectory(AppPaths.Dossier);
+        string dossier = Path.Combine(Path.GetTempPath(), "fusion-projet-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dossier);
+        await GitClient.InitializeRepositoryAsync(dossier);
+        var projet = new Project { Nom = Path.GetFileName(dossier), Dossier = dossier, GitGereParApp = true, Categorie = ChangeKind.Autre };
+        var orchestrateur = new TaskOrchestrator(new List<Project> { projet }, TestData.ConfigWithTool, () => null!);
+        // One after the other (with no window thread here, two runs at once would share its state
+        // across threads); the first is not applied yet, so both start from the same commit.
+        Config2 premiere = await RunAsync(orchestrateur, projet, "ajoute un titre");
+        Config2 seconde = await RunAsync(orchestrateur, projet, "ajoute un pied de page");
+        Assert.Equal(premiere.BaseCommit, seconde.BaseCommit);
+
+        Assert.True(await orchestrateur.ContinueTaskAsync(projet, premiere));
+        var clash = await Assert.ThrowsAnyAsync<InvalidOperationException>(() => TaskOrchestrator.MergeTaskBranchAsync(projet, seconde, seconde.Titre));
+        Assert.Equal(new[] { "CHANGES.md" }, (IEnumerable<string>)clash.GetType().GetProperty("Fichiers").GetValue(clash));
+        // The clash was undone: the project holds the first task's change alone, and no merge is pending.
+        Assert.False(File.Exists(Path.Combine(dossier, ".git", "MERGE_HEAD")));
+        Assert.DoesNotContain("pied de page", File.ReadAllText(Path.Combine(dossier, "CHANGES.md")));
+        Assert.False(await orchestrateur.ContinueTaskAsync(projet, seconde));
+        Assert.NotEqual(JobState.Appliquee, seconde.Statut);
+    }
+
+    private static async Task<Config2> RunAsync(TaskOrchestrator orchestrateur, Project projet, string demande)
+    {
+        var fini = new TaskCompletionSource<Config2>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Action<Project, Config2> finie = (_, t) => fini.TrySetResult(t);
+        orchestrateur.TacheFinie += finie;
+        Config2 tache = orchestrateur.AddTask(projet, demande);
+        await Task.Run(orchestrateur.DispatchReadyTasks);
+        Assert.True(fini.Task == await Task.WhenAny(fini.Task, Task.Delay(90000)), tache.Statut + " " + tache.Erreur);
+        orchestrateur.TacheFinie -= finie;
+        while (orchestrateur.IsRunning(tache))
+            await Task.Delay(50);
+        Assert.Equal(JobState.Terminee, tache.Statut);
+        return tache;
+    }
+}
