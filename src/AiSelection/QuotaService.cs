@@ -396,9 +396,6 @@ internal static partial class QuotaService
 	}
 
 	/// <summary>
-	/// Mesure Gemini par la commande de statistiques du CLI.
-	/// </summary>
-	/// <summary>
 	/// Quota des IA à clé (GLM, Kimi) : lu au point de quota du fournisseur avec la clé enregistrée.
 	/// Une réponse illisible ou refusée donne un quota vide marqué comme repli, et le problème est
 	/// journalisé.
@@ -435,6 +432,9 @@ internal static partial class QuotaService
 		return new QuotaIa(ia, new List<FenetreQuota>(), null, null, null, message, false, null, StringResources.gt());
 	}
 
+	/// <summary>
+	/// Mesure Gemini par la commande de statistiques du CLI.
+	/// </summary>
 	private static async Task<QuotaIa> FetchGeminiAsync(AppSettings config)
 	{
 		string? marque = HasAccountFlag() ? StringResources.CCL() : null;

@@ -302,6 +302,13 @@ internal sealed partial class TaskTimelinePanel : PanelBase
       return am + 10;
    }
 
+   /// <summary>Ouvre une pièce jointe : une image s'agrandit dans l'aperçu, tout autre fichier s'ouvre dans son application.</summary>
+   private Action<string> Ouvrir => piece =>
+   {
+      if (AttachmentHelper.IsImageFile(piece)) ImagePreview.ShowPreview(FindForm(), piece);
+      else OuvrirChemin(piece);
+   };
+
    private int DrawPieceList(IReadOnlyList<string> ai, int aj, int ak, int al)
    {
       using IEnumerator<string> enumerator = ai.GetEnumerator();
@@ -315,7 +322,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
          // else falls back to a text line.
          if (AttachmentHelper.IsImageFile(piece) && File.Exists(piece) && this.a(zoneImage, piece))
          {
-            Cliquable(zoneImage, new PieceAction { piece = piece, owner = this }.ShowPiece, Translator.Translate(O.Grandir), null);
+            Cliquable(zoneImage, () => this.Ouvrir?.Invoke(piece), Translator.Translate(O.Grandir), null);
             Dessiner(AttachmentHelper.StripTimestampPrefix(piece), Fonts.Petite, Palette2.TexteDiscret, zoneImage.Right + 10, ak + 26, al - zoneImage.Width - 40, true);
             ak += zoneImage.Height;
          }
@@ -323,7 +330,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
          {
             // The open link is offered only when the file exists; the link width is then kept free
             // on the right of the text.
-            int hauteurOuvrir = File.Exists(piece) ? Hyperlien(O.Ouvrir, aj + al - 12, ak, new PieceAction { piece = piece, owner = this }.ShowPiece, null) : 0;
+            int hauteurOuvrir = File.Exists(piece) ? Hyperlien(O.Ouvrir, aj + al - 12, ak, () => this.Ouvrir?.Invoke(piece), null) : 0;
 
             ak += Dessiner(O.Piece + AttachmentHelper.StripTimestampPrefix(piece) + (File.Exists(piece) ? O.Vide : O.Manquant), Fonts.Petite, Palette2.TexteDiscret, aj + 12, ak, al - 24 - hauteurOuvrir - 10, true);
          }
