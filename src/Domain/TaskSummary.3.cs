@@ -23,6 +23,9 @@ internal static partial class TaskSummary
 
         private readonly bool pause;
 
+        /// <summary>Aucun état : aucun drapeau levé et pas de libellé, comme default(TaskState).</summary>
+        public static readonly TaskState Aucun = default;
+
         /// <summary>
         /// Pause defaults to false, so existing three-flag callers build a non-paused state.
         /// default(TaskState) has every flag false and a null label.

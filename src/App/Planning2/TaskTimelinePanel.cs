@@ -338,9 +338,9 @@ internal sealed partial class TaskTimelinePanel : PanelBase
 
             var résumés = equipe.ToDictionary(x => x, GetEtat);
             if (ouvert) foreach (Config2 z in equipe) gauche = DrawTaskRow(z, résumés[z], indentation + 8, gauche, droite - 16);
-            // The summary line is written only when at least one member is working, finished,
-            // failed or paused.
-            if (résumés.Values.Any(x => x.Travaille || x.Fini || x.Echec || x.Pause))
+            // The summary line is written only when at least one member has a state other than
+            // Aucun.
+            if (résumés.Values.Any(x => x != TaskSummary.TaskState.Aucun))
                 gauche = DrawTextLine(SessionReport.BuildResumeText(t!, equipe, résumés), indentation, gauche + 6, droite) + 4;
         }
         return gauche;
