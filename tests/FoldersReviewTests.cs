@@ -21,37 +21,11 @@ public class FoldersReviewTests
         Directory.CreateDirectory(Path.GetDirectoryName(AppPaths.Config)!);
     }
 
-    private static string Dossier(string nom)
-    {
-        string dossier = Path.Combine(TestData.UseTempFolder(), nom + "-" + Guid.NewGuid().ToString("N").Substring(0, 6));
-        Directory.CreateDirectory(dossier);
-        return dossier;
-    }
-
-    /// <summary>The task's detail as the project page makes it, shown, with the task chosen; pumps
-    /// the window until <paramref name="pret"/> holds (the product search runs in the background).</summary>
-    private static void Montrer(Project projet, Config2 tache, Action<TaskTimelinePanel> suite, Func<TaskTimelinePanel, bool> pret)
-    {
-        var orchestrateur = new TaskOrchestrator(new List<Project> { projet }, () => new AppSettings(), () => "bloque");
-        using var fenetre = new Form { ClientSize = new Size(900, 3000), ShowInTaskbar = false };
-        var detail = new TaskTimelinePanel(projet, orchestrateur, _ => (Color.Gray, "tâche")) { Dock = DockStyle.Fill };
-        // Placed as the project page places them: the detail, then its header.
-        fenetre.Controls.Add(detail);
-        fenetre.Controls.Add(detail.Entete);
-        fenetre.Show();
-        detail.SetTask(tache);
-        for (int i = 0; i < 200 && !pret(detail); i++)
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
-        suite(detail);
-    }
-
     [Fact]
     public void AppliedTaskListsOnlyFilesWrittenSinceTheLastTypedMessage()
     {
-        string dossier = Dossier("produits");
+        string dossier = Path.Combine(TestData.UseTempFolder(), "produits-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dossier);
         string ext = StringResources.GetString6125();
         DateTimeOffset maintenant = DateTimeOffset.Now;
         var tache = new Config2 { Consigne = "essai", Statut = JobState.Appliquee, DebutLe = maintenant.AddHours(-3) };
@@ -65,9 +39,21 @@ public class FoldersReviewTests
         File.SetLastWriteTime(ancien, maintenant.AddHours(-2).LocalDateTime);
         File.SetLastWriteTime(nouveau, maintenant.AddMinutes(-10).LocalDateTime);
 
-        List<string> textes = new();
-        Montrer(projet, tache, detail => textes = detail.Textes.Select(t => t.Texte).ToList(),
-            detail => detail.Textes.Any(t => t.Texte.EndsWith("apres" + ext)));
+        // The task's detail as the project page places it (the detail, then its header), shown with
+        // the task chosen; the product search runs in the background.
+        var orchestrateur = new TaskOrchestrator(new List<Project> { projet }, () => new AppSettings(), () => "bloque");
+        using var fenetre = new Form { ClientSize = new Size(900, 3000), ShowInTaskbar = false };
+        var detail = new TaskTimelinePanel(projet, orchestrateur, _ => (Color.Gray, "tâche")) { Dock = DockStyle.Fill };
+        fenetre.Controls.Add(detail);
+        fenetre.Controls.Add(detail.Entete);
+        fenetre.Show();
+        detail.SetTask(tache);
+        for (int i = 0; i < 200 && !detail.Textes.Any(t => t.Texte.EndsWith("apres" + ext)); i++)
+        {
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+        List<string> textes = detail.Textes.Select(t => t.Texte).ToList();
 
         Assert.Contains(textes, t => t.EndsWith("apres" + ext));
         Assert.DoesNotContain(textes, t => t.EndsWith("avant" + ext));
