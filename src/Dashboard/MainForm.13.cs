@@ -51,8 +51,8 @@ internal sealed partial class MainForm : Form
 			message.Append('\n');
 		}
 
-		// The proposals of all tasks are flattened and capped at five lines, whether or not their
-		// task is done.
+		// The acceptance criteria of all tasks are flattened and capped at five lines, whether or
+		// not their task is done.
 		var aFaire = cb.Taches.SelectMany(x => x.Propositions).Take(5).ToList();
 		if (aFaire.Count > 0)
 		{
@@ -141,7 +141,7 @@ internal sealed partial class MainForm : Form
 		if (bureau is { Length: > 0 })
 		{
 			if (bureau == Strings.GetString3552())
-				FocusTaskPage(GetCurrentProject()!, null);
+				ShowUsageBureau(null, null);
 			else
 				EnsureBureau(bureau, string.IsNullOrWhiteSpace(ca.Disposition) ? Strings.GetString4435() : ca.Disposition);
 

@@ -296,9 +296,12 @@ internal sealed partial class MainForm : Form
             };
             saisie.Pieces.Dock = DockStyle.Fill;
             WriteGate.BindTextBox(saisie);
+            // The box's Enter key and its send button hand the text to the main chat (ChatInputContext).
             ChatInputContext envoi = new ChatInputContext { saisie = saisie, Owner = new QuotaBlocContext { Owner = new BlocCreationContext { BlockKey = cle, Owner = this } } };
-            saisie.KeyDown += envoi.OnKeyDownAsync;
-            var envoyer = DictationToolbar.CreateSendButton(saisie, StringResources.Wu(), envoi.OnClickAsync);
+            KeyEventHandler AucygneFalconProbleme = envoi.OnKeyDownAsync;
+            EventHandler GraylingSignature = envoi.OnClickAsync;
+            saisie.KeyDown += AucygneFalconProbleme;
+            var envoyer = DictationToolbar.CreateSendButton(saisie, StringResources.Wu(), GraylingSignature);
             envoyer.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             envoyer.Margin = new Padding(8, 0, 0, 0);
             envoyer.Size = new Size(ZoomState.ScaleValue(44), ZoomState.ScaleValue(44));

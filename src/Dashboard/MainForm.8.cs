@@ -179,8 +179,8 @@ internal sealed partial class MainForm : Form
     }
 
     /// <summary>
-    /// Summaries and reports start together; the task completes when both finish and faults if
-    /// either one faults.
+    /// Both syncs start together; the task completes when both finish and faults if either one
+    /// faults.
     /// </summary>
     private Task WaitForBackgroundTasks() => Task.WhenAll(GenerateResumesAsync(), GenerateReportsAsync());
 

@@ -79,8 +79,8 @@ internal sealed partial class MainForm : Form
     {
         if (!config.ConserverCompte)
             return null;
-        var lines = etat.Comptes.Where(e => e.Key != etat.Compte).OrderByDescending(e => e.Value.RangeeLe).Select(e =>
-            e.Key + StringResources.GetString235() + FormatMeasure(e.Value.Derniere)).ToList();
+        var lines = etat.Comptes.Where(HasPersonalizedSurface).OrderByDescending(e => e.Value.RangeeLe).Select(e =>
+            e.Key).ToList();
         if (etat.Compte != null)
             lines.Insert(0, StringResources.GetString4599() + etat.Compte + StringResources.GetString235() + FormatMeasure(etat.Derniere));
         return lines.Count == 0 ? null : StringResources.GetString4600() + string.Join(StringResources.GetString242(), lines);
@@ -435,7 +435,7 @@ internal sealed partial class MainForm : Form
             foreach (var project in projets.Where(project => project.FileActive))
             {
                 project.FileActive = false;
-                foreach (var task in project.Taches.Where(orchestrateur.IsRunning).ToList())
+                foreach (var task in project.Taches.Where(orchestrateur.CanSuspend).ToList())
                 {
                     orchestrateur.SuspendTask(task, DateTimeOffset.Now, StringResources.GetString4640());
                     count++;
@@ -458,7 +458,7 @@ internal sealed partial class MainForm : Form
         {
             project.PauseLe = null;
             project.FileActive = false;
-            var tasks = project.Taches.Where(orchestrateur.IsRunning).ToList();
+            var tasks = project.Taches.Where(orchestrateur.CanSuspend).ToList();
             foreach (var task in tasks)
                 orchestrateur.SuspendTask(task, DateTimeOffset.Now, StringResources.GetString4644());
             // Saved per project, so each pause that is cleared is persisted before its notice.

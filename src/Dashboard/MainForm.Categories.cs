@@ -333,7 +333,7 @@ internal sealed partial class MainForm
             int origine = ordre.IndexOf(pageVisible), cible = ordre.IndexOf(page);
             // A page that has no tab falls back to a fade. Moving to a later tab slides left and
             // moving to an earlier one slides right.
-            DrawerCommand sens = origine < 0 || cible < 0 ? DrawerCommand.Aucun : cible > origine ? DrawerCommand.VersLaGauche : DrawerCommand.VersLaDroite;
+            DrawerCommand sens = origine < 0 || cible < 0 ? DrawerCommand.Fondu : cible > origine ? DrawerCommand.VersLaGauche : DrawerCommand.VersLaDroite;
             // ActivatePage runs as the transition callback, so pageVisible still holds the old
             // page until the animation swaps it.
             TransitionOverlay.PlayTransition(pages, sens, () => ActivatePage(page), 0); return;

@@ -969,6 +969,7 @@ namespace Domain {
         Fermer,
         TiroirOuvre,
         TiroirFerme,
+        Fondu,
     }
 }
 namespace ClaudeRunner {
