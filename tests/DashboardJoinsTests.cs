@@ -11,7 +11,7 @@ namespace Tests;
 /// <summary>
 /// Jobs of the main window whose calls were joined again to the members the first commit names:
 /// the account list of the sign-in dialog (job 12), a preset that names the usage desk (job 15),
-/// and a project pause that comes due (job 38). Each goes through the window the program creates.
+/// the second chat box (job 34) and a project pause that comes due (job 38). Each goes through the window the program creates.
 /// </summary>
 public class DashboardJoinsTests
 {
@@ -93,6 +93,27 @@ public class DashboardJoinsTests
             }
         });
     }
+
+    [Fact]
+    public void SecondChatBoxEnterHandsItsTextToTheMainChat()
+    {
+        WithMainWindow(fenetre =>
+        {
+            // A chat is still answering, so the main input keeps the text until it ends.
+            typeof(MainForm).GetField("chatEnCours", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(fenetre, true);
+            using var bloc = (CollapsiblePanel)Call(fenetre, "CreateBloc", StringResources.aqP() + "~9");
+            SpellCheckTextBox saisie = Descendants(bloc).OfType<SpellCheckTextBox>().First();
+            saisie.Text = "relis le plan";
+
+            typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(saisie, new object[] { new KeyEventArgs(Keys.Enter) });
+
+            Assert.Equal("", saisie.Text);
+            Assert.Equal("relis le plan", Field<SpellCheckTextBox>(fenetre, "saisieChat").Text);
+        });
+    }
+
+    private static IEnumerable<Control> Descendants(Control parent) =>
+        parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
 
     /// <summary>The main window as the program creates it; its thread's context is given back after.</summary>
     private static void WithMainWindow(Action<MainForm> test)
