@@ -8,21 +8,46 @@ so the gate shows its key dialog and lets nothing through.  It never makes,
 stores or accepts a key.  GET requests (the gate's reachability probe before it
 opens a page of the site) get a short page saying that no key is accepted.
 
+It also takes the support requests that Dashboard/CaptureForm.cs posts to <site>/support
+(a multipart form) and keeps each one as a folder under FOLDER (third argument, default
+./support-requests): its text fields as .txt files, its screenshots under their file names.  The
+answer gives the number of requests kept so far (under GetString9884, the key the form reads).
+That path checks no key and gives none.
+
 The reason text is the entry LicenseGate compares with for "unknown key"
 (StringResources.GetString8457()); in the placeholder string block each entry
 reads as its accessor's own name.  Pass another text as second argument if the
 block changes.
 
-Usage: python3 licence_server_refuse_all.py [PORT] [REASON]   (default 47950)
+Usage: python3 licence_server_refuse_all.py [PORT] [REASON] [FOLDER]   (default 47950)
 The build names the site in an AssemblyMetadata attribute, e.g.
 http://127.0.0.1:47950/licence
 """
+import email.parser
+import email.policy
 import json
+import os
+import re
 import sys
+import time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 PORT = int(sys.argv[1]) if len(sys.argv) > 1 else 47950
-REASON_UNKNOWN_KEY = sys.argv[2] if len(sys.argv) > 2 else "GetString8457"
+REASON_UNKNOWN_KEY = sys.argv[2] if len(sys.argv) > 2 and sys.argv[2] else "GetString8457"
+SUPPORT = os.path.abspath(sys.argv[3] if len(sys.argv) > 3 else "support-requests")
+
+
+def keep_support_request(content_type, raw):
+    """Keeps one multipart support request in a new folder; returns how many are kept."""
+    message = email.parser.BytesParser(policy=email.policy.HTTP).parsebytes(
+        b"Content-Type: " + content_type.encode("latin-1") + b"\r\n\r\n" + raw)
+    folder = os.path.join(SUPPORT, "%d" % time.time_ns())
+    os.makedirs(folder)
+    for part in message.iter_parts():
+        name = part.get_filename() or (part.get_param("name", header="content-disposition") or "part") + ".txt"
+        with open(os.path.join(folder, re.sub(r"[^A-Za-z0-9._-]", "_", name)), "wb") as f:
+            f.write(part.get_payload(decode=True) or b"")
+    return len(os.listdir(SUPPORT))
 
 
 class RefuseAll(BaseHTTPRequestHandler):
@@ -37,6 +62,10 @@ class RefuseAll(BaseHTTPRequestHandler):
     def do_POST(self):
         length = int(self.headers.get("Content-Length") or 0)
         raw = self.rfile.read(length) if length > 0 else b""
+        if self.path.rstrip("/").endswith("/support"):
+            kept = keep_support_request(self.headers.get("Content-Type") or "", raw)
+            self.log_message("support request %d kept in %s", kept, SUPPORT)
+            return self._send(200, json.dumps({"GetString9884": kept}), "application/json; charset=utf-8")
         try:
             asked = json.loads(raw or b"{}")
         except ValueError:
