@@ -35,6 +35,8 @@ public class HostJobsTests : IDisposable
     {
         if (!serveur.HasExited)
             serveur.Kill();
+        // The next test's stand-in takes the same port.
+        serveur.WaitForExit();
         serveur.Dispose();
     }
 
@@ -50,6 +52,8 @@ public class HostJobsTests : IDisposable
             try { using var sonde = new TcpClient("127.0.0.1", port); break; }
             catch (SocketException) { Thread.Sleep(100); }
         }
+        // A stand-in that could not take its port (another one holds it) has ended.
+        Assert.False(processus.HasExited, stub + " could not listen on port " + port);
         return processus;
     }
 
@@ -69,6 +73,8 @@ public class HostJobsTests : IDisposable
     {
         Fichier("drive/Notes/idea.txt", "an idea");
         Fichier("drive/readme.txt", "hello drive");
+        // The API address the build names (a test of DomainTests points it at its own server).
+        GoogleDriveProvider.Api = StringResources.bkq();
         AccountStore.SetCredentials(GoogleDriveProvider.Instance.ProviderId, "test" + StringResources.bkN(), "secret");
         // The browser step: the consent page of the stand-in sends the browser on to the loopback listener.
         OAuthAuthorizer.OuvrirNavigateur = adresse =>
@@ -155,7 +161,8 @@ public class HostJobsTests : IDisposable
         try
         {
             Assert.True(await AiBenchmarkSync.UpdateAsync(AiBenchmarkSync.Adresse));
-            Assert.Equal(1000, BenchmarkData.GetData().Version);
+            // The copy kept for the window (which the window's thread then reads in).
+            Assert.Equal(1000, AiBenchmarkSync.LoadCache().Version);
             Assert.Equal(1000, AiBenchmarkSync.ParseReport().Version);
         }
         finally
@@ -185,6 +192,7 @@ public class HostJobsTests : IDisposable
         {
             if (!licence.HasExited)
                 licence.Kill();
+            licence.WaitForExit();
         }
     }
 }
