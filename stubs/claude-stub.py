@@ -21,7 +21,10 @@ program's own parsers read:
     that login writes for the current user, with a plan (the first that the program knows), and
     logout removes.
 The answer is computed from the input: it restates the request, counts what it received and lists
-the files it was pointed at; nothing is canned. A task run that may write (the task runner's
+the files it was pointed at; nothing is canned. Where the request shows the JSON object it wants
+back (a template such as {"titre":"…","items":[{"texte":"…"}]}), the answer is that object filled
+from the content: one array entry per line of the content, each "…" the text of that line, a
+"a|b" choice its first word, other values as the template gives them. A task run that may write (the task runner's
 stream-json run, not limited to reading tools) also makes a change in its working folder, as a coding
 tool does: it adds the request to the file CHANGES.md there. Session ids are derived from the request, or kept
 when a session is resumed. Exit code 0 on success, 2 on unreadable input.
@@ -114,8 +117,44 @@ def words(text):
     return re.findall(r"\w+", text, re.UNICODE)
 
 
+def json_template(text):
+    """The first JSON object written in a text, as a request shows the answer it wants; or None."""
+    decoder = json.JSONDecoder()
+    for i, c in enumerate(text or ""):
+        if c == "{":
+            try:
+                obj, _ = decoder.raw_decode(text, i)
+            except ValueError:
+                continue
+            if isinstance(obj, dict) and obj:
+                return obj
+    return None
+
+
+def fill(template, lines, line):
+    """The template filled: arrays get one entry per line, "…" the line's text, "a|b" its first choice."""
+    if isinstance(template, dict):
+        return {k: fill(v, lines, line) for k, v in template.items()}
+    if isinstance(template, list):
+        if not template:
+            return []
+        return [fill(template[0], lines, l) for l in lines[:8]]
+    if isinstance(template, str):
+        if "…" in template:
+            return line[:200]
+        if "|" in template and " " not in template:
+            return template.split("|")[0]
+    return template
+
+
 def compose_answer(prompt, content, folders, turn):
     """The reply: the request restated, what was received, and the folders it may read."""
+    template = json_template(prompt) or json_template(content)
+    if template is not None:
+        lines = [" ".join(l.split()) for l in ((content or "") if content and content.strip() else (prompt or "")).splitlines()]
+        lines = [l for l in lines if len(words(l)) >= 3 and json_template(l) is None]
+        return json.dumps(fill(template, lines, "%d ligne(s) reçue(s) : %s" % (len(lines), lines[0] if lines else "")),
+                          ensure_ascii=False)
     request = " ".join((prompt or "").split())
     first = request[:200] + ("…" if len(request) > 200 else "")
     lines = []

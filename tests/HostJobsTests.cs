@@ -135,9 +135,11 @@ public class HostJobsTests : IDisposable
 
         await Feedback.AnalyseCommunityAsync(projet, TestData.ConfigWithTool());
 
-        // The page that the reader holds is read; the one it doesn't hold is reported by name.
+        // The page that the reader holds is read and analysed into the project's feedback; the one
+        // it doesn't hold is reported by name.
         Assert.DoesNotContain(StringResources.GetString8824(), projet.NexusErreur ?? "");
         Assert.Contains("Gone", projet.NexusErreur);
+        Assert.Contains(projet.Communaute, p => p.Titre.Contains("The export button does nothing"));
     }
 
     [Fact]
