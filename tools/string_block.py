@@ -3,14 +3,16 @@
 calls but that stand nowhere (src/Resources/StringResources.Placeholders.cs).
 
 The real texts are not in the repository. Each entry of the block reads as its accessor's own name
-(padded with spaces to the entry's fixed length); an existing entry too short for its name reads as a
+(padded with '_' to the entry's fixed length); an existing entry too short for its name reads as a
 distinct token of its length. Entries listed in tools/string_values.tsv (name, tab, value) hold the
 plainest value of the kind that the code parses there instead (an address on this machine, 0, a format,
-a line break written \\n).
+a line break written \\n), or the literal of the code that they must meet; entries listed in
+tools/string_joins.tsv (name, tab, other name or "{a}{b}") read as the text of the entry they must meet.
+The phone page gets the texts of the accessors it names.
 
   python3 tools/string_block.py [NAMES_FILE]   NAMES_FILE: accessor names to add, one a line
 """
-import os, re, sys
+import json, os, re, sys
 
 ROOT = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
 RES = os.path.join(ROOT, "src", "Resources")
@@ -19,6 +21,9 @@ OUT_CS = os.path.join(RES, "StringResources.Placeholders.cs")
 OUT_BIN = os.path.join(RES, "StringBytes.bin")
 VALUES = os.path.join(ROOT, "tools", "string_values.tsv")
 TOKENS = os.path.join(ROOT, "tools", "string_tokens.tsv")
+JOINS = os.path.join(ROOT, "tools", "string_joins.tsv")
+# The phone page names routes and JSON keys as "text" /*Accessor*/: the accessor's text is written there.
+PAGE = os.path.join(ROOT, "src", "AiSelection", "PhonePage.html")
 ACCESSOR = re.compile(r"public static string (@?\w+)\(\)(?:\s*=>\s*|\s*\{[^}]*?return\s+)"
                       r"StringCache\[(\d+)\]\s*\?\?\s*DecodeString\((\d+),\s*(\d+),\s*(\d+)\)", re.S)
 
@@ -45,6 +50,12 @@ def main():
                 k, v = line.split("\t", 1)
                 # \r, \n, \t and \\ stand for a carriage return, a line break, a tab and a backslash.
                 values[k] = re.sub(r"\\([rnt\\])", lambda m: {"r": "\r", "n": "\n", "t": "\t", "\\": "\\"}[m.group(1)], v)
+    joins = {}
+    if os.path.exists(JOINS):
+        for line in open(JOINS, encoding="utf-8").read().splitlines():
+            if "\t" in line and not line.startswith("#"):
+                k, v = line.split("\t", 1)
+                joins[k] = v
     used = {a[1] for a in given} | {s for s in added.values() if s is not None}
     # A GetStringN or GetTextN keeps slot N; a named accessor (or a GetTextN whose N a GetStringN holds) takes a free slot.
     for name in sorted(added, key=lambda n: (not re.match(r"GetString\d+$", n), n)):
@@ -60,47 +71,91 @@ def main():
     block = bytearray()
     tokens = {}
 
-    def token(length, seen=set()):
-        # A distinct filler for an entry shorter than its name: '~' and a counter, or one symbol.
+    # Every text the block holds as a name or a value, in lower case: a token is none of them.
+    taken = {n.lower() for n in [a[0] for a in given] + list(added)} | {v.lower() for v in values.values()}
+
+    def token(length):
+        # A distinct filler for an entry shorter than its name: lower-case letters and digits only, so
+        # no separator that the code parses ('~', '|', ':', ...) is in it; a digit first (no accessor
+        # name starts with one), then letters without 'e' (so it never reads as a number). An entry of
+        # one character takes a symbol that the code never splits or searches on.
         if length == 0:
             return ""
-        symbols = "~!#$%&*+-=?^|;:<>"
         n = tokens.get(length, 0)
-        tokens[length] = n + 1
-        if length == 1:
-            return symbols[n]
-        digits, text = "0123456789abcdefghijklmnopqrstuvwxyz", ""
         while True:
-            text = digits[n % 36] + text
-            n //= 36
-            if n == 0:
+            if length == 1:
+                text = "^`!$&+<>@'[]"[n]
+            else:
+                assert n < 9 * 25 ** (length - 1), length
+                text, rest = "123456789"[n % 9], n // 9
+                for _ in range(length - 1):
+                    text += "abcdfghijklmnopqrstuvwxyz"[rest % 25]
+                    rest //= 25
+            n += 1
+            if text not in taken:
                 break
-        return ("~" + text).ljust(length, "~")
+        tokens[length] = n
+        taken.add(text)
+        return text
 
-    def put(offset, text, length):
+    def put(offset, text, length, pad=b" "):
         data = text.encode("utf-8")
         assert len(data) <= length, (text, length)
-        data += b" " * (length - len(data))
+        data += pad * (length - len(data))
         if len(block) < offset + length:
             block.extend(b" " * (offset + length - len(block)))
         block[offset:offset + length] = data
 
-    folded, twins = {}, {}
+    # A value holds its text for itself: a name that is the same ignoring case reads as a token.
+    folded, twins = {v.lower(): k for k, v in values.items()}, {}
 
-    def text_for(name, length):
+    def text_for(name, length, free=False):
         # Names that differ only in case (aqP, aqp) would make equal keys where the code compares
-        # ignoring case: the later one reads as a distinct token of its length (listed in TOKENS).
+        # ignoring case: the later one reads as a distinct token of its length (listed in TOKENS),
+        # at least 3 long where the entry's length is free (new entries).
         text = values.get(name, name)
         if len(text.encode("utf-8")) > length:
             return token(length)
         if name not in values and folded.get(name.lower(), name) != name:
-            twins[name] = token(length)
+            twins[name] = token(max(length, 3) if free else length)
             return twins[name]
         folded[text.lower()] = name
         return text
 
+    texts = {}
     for name, slot, offset, length in given:
-        put(offset, text_for(name, length), length)
+        # A name is padded with '_' (a trailing space would stay in a key or a variable name that the
+        # code trims on the other side); a parsed value with spaces, which its parsers skip.
+        texts[name] = text_for(name, length).encode("utf-8").ljust(length, b" " if name in values else b"_")
+    for name in sorted(added, key=lambda n: added[n]):
+        texts[name] = text_for(name, len(values.get(name, name).encode("utf-8")), True).encode("utf-8")
+
+    def joined(name, seen=()):
+        # A join reads as another entry's whole text ("aqq"), or as a text made of some ("{a}{b}").
+        assert name not in seen, seen
+        template = joins[name] if "{" in joins[name] or not re.fullmatch(r"\w+", joins[name]) else "{" + joins[name] + "}"
+
+        def part(m):
+            assert m.group(1) in texts, (name, m.group(1))
+            return (joined(m.group(1), seen + (name,)) if m.group(1) in joins else texts[m.group(1)]).decode("utf-8")
+        return re.sub(r"\{(\w+)\}", part, template).encode("utf-8")
+
+    # An entry that names what another entry names reads as that one's whole text (JOINS).
+    for name in joins:
+        assert name in texts and (name in added or len(joined(name)) == len(texts[name])), name
+        texts[name] = joined(name)
+    # Every entry stays distinct, ignoring case, from all but the values and joins that must meet it;
+    # a value is none of the names.
+    seen = {}
+    for name, data in texts.items():
+        if name not in values and name not in joins:
+            assert data.lower() not in seen, (name, seen.get(data.lower()))
+            seen[data.lower()] = name
+    for name, data in texts.items():
+        if name in values and name not in joins and data:
+            assert seen.get(data.lower(), name) == name, (name, seen[data.lower()])
+    for name, slot, offset, length in given:
+        put(offset, texts[name].decode("utf-8"), length)
     # New entries go into the free room after the first given run, then after the end of the block.
     starts = sorted((a[2], a[2] + a[3]) for a in given)
     cursor, limit = starts[0][1], None
@@ -110,7 +165,7 @@ def main():
             break
     lines = []
     for name in sorted(added, key=lambda n: added[n]):
-        data = text_for(name, len(values.get(name, name).encode("utf-8"))).encode("utf-8")
+        data = texts[name]
         if limit is not None and cursor + len(data) > limit:
             cursor, limit = max(len(block), starts[-1][1]), None
         put(cursor, data.decode("utf-8"), len(data))
@@ -120,6 +175,11 @@ def main():
     slots = max([a[1] for a in given] + list(added.values())) + 1
     with open(TOKENS, "w", encoding="utf-8", newline="\n") as f:
         f.write("".join(f"{k}\t{v}\n" for k, v in twins.items()))
+        f.write("".join(f"{k}\t{texts[k].decode('utf-8')}\n" for k in joins))
+    page = open(PAGE, encoding="utf-8").read()
+    page = re.sub(r'"(?:[^"\\]|\\.)*" /\*(\w+)\*/', lambda m: json.dumps(texts[m.group(1)].decode("utf-8"), ensure_ascii=False) + " /*" + m.group(1) + "*/", page)
+    with open(PAGE, "w", encoding="utf-8", newline="\n") as f:
+        f.write(page)
     with open(OUT_BIN, "wb") as f:
         f.write(bytes(block))
     with open(OUT_CS, "w", encoding="utf-8", newline="\n") as f:
