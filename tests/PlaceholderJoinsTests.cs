@@ -256,4 +256,69 @@ public class PlaceholderJoinsTests : IDisposable
         Assert.Equal("chat", telephone.Commande);
         Assert.True(JsonDocument.Parse(await commande.Content.ReadAsStringAsync()).RootElement.GetProperty(k["ok"]).GetBoolean());
     }
+
+    // ── Desks of the main window (jobs 15, 39, 45, 47, 48, 65) ──
+
+    private static object? Member(object o, string nom, params object?[] args)
+    {
+        const BindingFlags tous = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
+        if (o.GetType().GetField(nom, tous) is { } champ)
+            return champ.GetValue(o);
+        return o.GetType().GetMethods(tous).First(m => m.Name == nom && m.GetParameters().Length == args.Length).Invoke(o, args);
+    }
+
+    private static void WithMainWindow(Action<MainForm, WindowSlot> essai)
+    {
+        SynchronizationContext? avant = SynchronizationContext.Current;
+        try
+        {
+            using var fenetre = new MainForm(false);
+            essai(fenetre, (WindowSlot)Member(fenetre, "surfaceWorkspace")!);
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(avant);
+        }
+    }
+
+    private static List<string> Keys(Workspace bureau) => bureau.Disposition.Blocs.Select(b => b.Key).ToList();
+
+    [Fact]
+    public void DrawerPanelsGoOnADeskAndAModuleIsListedAsPersonal()
+    {
+        ModuleManifest module = ModuleStore.CreateModule("tiroir " + Guid.NewGuid().ToString("N").Substring(0, 6), "module du tiroir");
+        WithMainWindow((fenetre, s) =>
+        {
+            foreach (string cle in new[] { StringResources.aqi(), StringResources.aqp(), StringResources.aqp(), module.Key })
+                Member(fenetre, "OpenBloc", cle, s, s.BureauActif, null);
+            // A panel already placed elsewhere comes as a copy: its key, '~', its number.
+            List<string> cles = Keys(s.BureauActif).Select(c => c.Split('~')[0]).ToList();
+            Assert.Contains(StringResources.aqi(), cles);
+            Assert.True(cles.Count(c => c == StringResources.aqp()) >= 2);
+            Assert.Contains(module.Key, cles);
+
+            var fenetres = (IReadOnlyList<FenetreModule>)Member(fenetre, "GetModuleWindows")!;
+            Assert.Equal(StringResources.om(), fenetres.First(f => f.Cle.Split('~')[0] == module.Key).Section);
+            Assert.Equal(StringResources.aRs(), fenetres.First(f => f.Cle.Split('~')[0] == StringResources.aqi()).Section);
+        });
+    }
+
+    [Fact]
+    public void UsageDeskAndTheFirstWorkDeskHoldTheirBlocks()
+    {
+        WithMainWindow((fenetre, s) =>
+        {
+            var globaux = ((List<CollapsiblePanel>)Member(fenetre, "blocsGlobaux")!).Select(b => b.Key).ToList();
+            object etat = Member(fenetre, "BuildDefaultState")!;
+            var travail = ((System.Collections.IDictionary)etat.GetType().GetProperty("Surfaces")!.GetValue(etat)!)[StringResources.aql()]!;
+            string disposition = ((List<SavedDesktop>)travail.GetType().GetProperty("Bureaux")!.GetValue(travail)!)[0].Disposition;
+            Assert.NotEmpty(DockLayoutPanel.ExtractKeys(disposition));
+            Assert.All(DockLayoutPanel.ExtractKeys(disposition), cle => Assert.Contains(cle, globaux));
+
+            Member(fenetre, "ShowUsageBureau", null, null);
+            Workspace usage = s.Bureaux.Single(b => b.Nom == StringResources.GetString3552());
+            Assert.Contains(usage.Disposition.Blocs, DelegateCache.Instance.IsActivityBlock);
+            Assert.Contains(usage.Disposition.Blocs, DelegateCache.Instance.IsProviderBlock);
+        });
+    }
 }
