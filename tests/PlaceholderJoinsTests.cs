@@ -139,6 +139,15 @@ public class PlaceholderJoinsTests : IDisposable
         Assert.Equal(UpdateService.Actuelle.ToString(3), UpdateService.GetFileVersion(typeof(AiSelection.Program).Assembly.Location)?.ToString(3));
     }
 
+    // ── A module's export (job 47) ──
+
+    [Fact]
+    public void ProgramNamedInAModuleDescriptionGoesWithItsExport()
+    {
+        ModuleManifest module = ModuleStore.CreateModule("logiciels " + Guid.NewGuid().ToString("N").Substring(0, 6), "Convertit les vidéos avec FFmpeg, puis les range.");
+        Assert.Equal(["FFmpeg"], ModuleStore.FindMentionedSoftware(module).Select(l => l.DisplayName));
+    }
+
     // ── Restart after a crash (job 13) ──
 
     [Fact]
