@@ -348,11 +348,18 @@ namespace App.Planning
             return GetRunnableTasks (projet).FirstOrDefault ();
         }
 
-        IEnumerable<Config2> GetRunnableTasks (Project projet)
+        /// <summary>Tâche que la file de ce projet prendrait ensuite, sans qu'elle cède elle-même
+        /// le pas aux autres files (ce qui renverrait à celle qui la demande).</summary>
+        Config2? SelectTask (Project projet)
+        {
+            return GetRunnableTasks (projet, false).FirstOrDefault ();
+        }
+
+        IEnumerable<Config2> GetRunnableTasks (Project projet, bool cede = true)
         {
             // Tasks that more other tasks depend on come first, so whole chains are released
             // sooner; ties go to the oldest task.
-            return projet.OngletFerme ? Array.Empty<Config2> () : projet.Taches.Where (t => t.Statut is JobState.EnAttente or JobState.AttenteReset && !enCours.ContainsKey (t) && GetBlockingReason (projet, t) == null).OrderByDescending (t => projet.Taches.Count (o => DependsOn (projet, o, t))).ThenBy (t => t.CreeeLe);
+            return projet.OngletFerme ? Array.Empty<Config2> () : projet.Taches.Where (t => t.Statut is JobState.EnAttente or JobState.AttenteReset && !enCours.ContainsKey (t) && GetBlockingReason (projet, t, cede) == null).OrderByDescending (t => projet.Taches.Count (o => DependsOn (projet, o, t))).ThenBy (t => t.CreeeLe);
         }
 
         HashSet<string> GetBusyFolders ()
@@ -385,7 +392,7 @@ namespace App.Planning
 
         /// <summary>Raison pour laquelle la tâche ne démarre pas encore (null si rien ne la
         /// retient).</summary>
-        public string? GetBlockingReason (Project projet, Config2 tache)
+        public string? GetBlockingReason (Project projet, Config2 tache, bool cede = true)
         {
             // Only waiting tasks that are not running get a reason; anything else returns null,
             // which must not be read as ready.
@@ -464,11 +471,11 @@ namespace App.Planning
                     return $"{StringResources.GetString2176 ()}{TextFormatter.Truncate (lectrice.Titre, 60)}{StringResources.GetString1074 ()}{projects.FirstOrDefault (p => p.Taches.Contains (lectrice))?.Nom}{StringResources.GetString6515 ()}";
             }
 
-            if (!tache.Prioritaire && running.Count == 0 && GetModifiedConcerns (tache).Count == 0)
+            if (!tache.Prioritaire && cede && running.Count == 0 && GetModifiedConcerns (tache).Count == 0)
             {
                 // It also yields to the next task another active queue would pick, when that task
                 // touches this folder, as long as this task touches no folders of its own.
-                var attendue = projects.Where (p => p != projet && p.FileActive).Select (GetNextTask).FirstOrDefault (t => t != null && GetModifiedConcerns (t).Contains (projet.Dossier, StringComparer.OrdinalIgnoreCase));
+                var attendue = projects.Where (p => p != projet && p.FileActive).Select (SelectTask).FirstOrDefault (t => t != null && GetModifiedConcerns (t).Contains (projet.Dossier, StringComparer.OrdinalIgnoreCase));
                 if (attendue != null)
                     return $"{StringResources.GetString2176 ()}{TextFormatter.Truncate (attendue.Titre, 60)}{StringResources.GetString1074 ()}{projects.FirstOrDefault (p => p.Taches.Contains (attendue))?.Nom}{StringResources.GetString6516 ()}";
             }

@@ -99,7 +99,7 @@ internal sealed partial class TaskOrchestrator
         var reserved = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (Project project in projects.Where(Lookups.Instance.IsFileActive))
         {
-            Config2? lead = GetNextTask(project);
+            Config2? lead = GetLeadingTask(project);
             if (lead != null && !enCours.ContainsKey(lead))
                 reserved.UnionWith(GetModifiedConcerns(lead));
         }
@@ -155,6 +155,14 @@ internal sealed partial class TaskOrchestrator
                 _ = RunTaskAsync(project, next);
             }
         }
+    }
+
+    /// <summary>Tête de la file du projet, dans l'ordre où elle part : sa première tâche en attente
+    /// ou en cours, qu'elle soit retenue ou non.</summary>
+    private Config2? GetLeadingTask(Project project)
+    {
+        return project.OngletFerme ? null : project.Taches.Where(t => enCours.ContainsKey(t) || t.Statut is JobState.EnAttente or JobState.AttenteReset)
+            .OrderByDescending(t => project.Taches.Count(o => DependsOn(project, o, t))).ThenBy(t => t.CreeeLe).FirstOrDefault();
     }
 
     public void SuspendTask(Config2 task, DateTimeOffset until, string? raison = null)
