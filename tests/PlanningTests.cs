@@ -1,7 +1,10 @@
+using System.Reflection;
 using AiSelection;
 using App.Drawing;
 using App.Planning;
+using Dashboard;
 using Domain;
+using IdeaBoard2;
 using Resources;
 
 namespace Tests;
@@ -227,5 +230,100 @@ public class PlanningTests
         ecran.ResetView();
 
         Assert.Null(ecran.Affichee.Item2);
+    }
+
+    [Fact]
+    public void AQueueYieldsToTheTaskAnotherQueueWouldPickWithoutAskingBack()
+    {
+        // Two plain queues, each with one waiting task: asking one for its reason asks the other
+        // queue what it would pick next, which must not ask the first one back.
+        Config2 a = new() { Consigne = "a" }, b = new() { Consigne = "b" };
+        Project pa = new() { Nom = "a", Dossier = Path.Combine(Path.GetTempPath(), "queue-a"), Taches = [a] };
+        Project pb = new() { Nom = "b", Dossier = Path.Combine(Path.GetTempPath(), "queue-b"), Taches = [b] };
+        var orchestrateur = new TaskOrchestrator(new List<Project> { pa, pb }, () => new AppSettings(), () => null!);
+
+        Assert.Null(orchestrateur.GetBlockingReason(pa, a));
+        Assert.Null(orchestrateur.GetBlockingReason(pb, b));
+
+        // Once b's project is a mod whose next task changes a's folder, a's task waits for it.
+        (pb.Categorie, pb.NomMod, pb.DossierLivraison) = (ChangeKind.Mod, "mod-b", Path.GetTempPath());
+        b.Concernes = [pa.Dossier];
+        Assert.Contains(pb.Nom, orchestrateur.GetBlockingReason(pa, a));
+        Assert.Null(orchestrateur.GetBlockingReason(pb, b));
+    }
+
+    [Fact]
+    public async Task TwoProjectPagesOpenWithTheirWaitingTasksAndSendAddsOne()
+    {
+        var projets = new List<Project>();
+        foreach (string nom in new[] { "page-un", "page-deux" })
+        {
+            string dossier = Path.Combine(Path.GetTempPath(), nom + "-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dossier);
+            await GitClient.InitializeRepositoryAsync(dossier);
+            projets.Add(new Project { Nom = nom, Dossier = dossier, GitGereParApp = true, Categorie = ChangeKind.Autre,
+                Taches = [new Config2 { Consigne = "en attente " + nom }] });
+        }
+        ProjectStore.SaveProjects(projets);
+        ProjectStore.FlushWrites();
+        SynchronizationContext? avant = SynchronizationContext.Current;
+        var fenetre = new MainForm(false);
+        try
+        {
+            fenetre.Show();
+            Pump(400);
+            var pages = ((List<TaskListPanel>)Champ(fenetre, "pagesProjets")).ToList();
+            Assert.Equal(2, pages.Count);
+            foreach (TaskListPanel page in pages)
+            {
+                // The page menu's entry shows the page.
+                typeof(MainForm).GetMethod("NavigateToPage", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(fenetre, [page]);
+                Pump(400);
+                var liste = (ListBox)page.ListeDesTaches;
+                Assert.True(liste.Visible && liste.Height > 0, "list bounds " + liste.Bounds);
+                Assert.Contains(page.Projet.Taches[0], liste.Items.Cast<object>());
+                liste.SelectedIndex = 0;
+                Pump(100);
+                Assert.IsType<Config2>(liste.SelectedItem);
+
+                int nombre = page.Projet.Taches.Count;
+                page.StartNewTask();
+                page.ZoneNouvelle.Text = "nouvelle tâche";
+                ((Button)Champ(page, "boutonEnvoyer")).PerformClick();
+                Pump(200);
+                Assert.Equal(nombre + 1, page.Projet.Taches.Count);
+            }
+            // The tasks the window started end before the next tests read the projects file.
+            var orchestrateur = (TaskOrchestrator)Champ(fenetre, "orchestrateur");
+            for (int i = 0; i < 1200 && projets.SelectMany(p => p.Taches).Any(orchestrateur.IsRunning); i++)
+                Pump(50);
+        }
+        finally
+        {
+            fenetre.Close();
+            fenetre.Dispose();
+            ProjectStore.FlushWrites();
+            SynchronizationContext.SetSynchronizationContext(avant);
+        }
+    }
+
+    private static object Champ(object o, string nom)
+    {
+        for (Type? t = o.GetType(); t != null; t = t.BaseType)
+            if (t.GetField(nom, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public) is { } f)
+                return f.GetValue(o)!;
+        throw new MissingFieldException(o.GetType().Name, nom);
+    }
+
+    /// <summary>Runs the window thread for a while, closing the dialogs the window opens on its own.</summary>
+    private static void Pump(int ms)
+    {
+        for (var fin = DateTime.Now.AddMilliseconds(ms); DateTime.Now < fin;)
+        {
+            foreach (Form dialogue in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                dialogue.Close();
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
     }
 }
