@@ -90,6 +90,7 @@ public class PlanningTests
     [Theory]
     [InlineData(nameof(JobState.AValider), true)]
     [InlineData(nameof(JobState.Appliquee), true)]
+    [InlineData(nameof(JobState.Livree), true)]
     [InlineData(nameof(JobState.EnAttente), false)]
     [InlineData(nameof(JobState.Echec), false)]
     public void IsDoneCountsValidationAndAppliedStates(string nom, bool fait)
@@ -97,6 +98,43 @@ public class PlanningTests
         var statut = (JobState)Enum.Parse(typeof(JobState), nom);
         Assert.Equal(fait, TaskOrchestrator.IsDone(new Config2 { Statut = statut }));
         Assert.True(TaskOrchestrator.IsDone(new Config2 { Statut = statut, Retiree = true }));
+    }
+
+    [Fact]
+    public void AWaitingTaskLeftWithOnlyAutomaticMessagesIsAbandonedWithoutChanges()
+    {
+        Config2 tache = new() { Consigne = "relancer", Echanges = [new Exchange2 { Auto = true, Message = StringResources.GetString6543() + " suite" }] };
+        Project projet = Projet(tache);
+
+        // The dispatch first brings the projects up to date; the quota blocker then starts nothing.
+        Orchestrateur(projet).DispatchReadyTasks();
+
+        Assert.Equal(JobState.Abandonnee, tache.Statut);
+        Assert.Empty(tache.Echanges);
+        Assert.NotNull(tache.FinLe);
+    }
+
+    [Fact]
+    public async Task RestartingAnEndedTaskPutsItBackInTheQueueWithoutItsResult()
+    {
+        Config2 tache = new() { Consigne = "corriger", Statut = JobState.Terminee, Resultat = "fait", Echanges = [new Exchange2 { Message = "encore" }] };
+        Project projet = Projet(tache);
+
+        await Orchestrateur(projet).ReviewTaskAsync(projet, tache);
+
+        Assert.Equal(JobState.EnAttente, tache.Statut);
+        Assert.Null(tache.Resultat);
+        Assert.Empty(tache.Echanges);
+    }
+
+    [Fact]
+    public void AMergedPartIsSeenAsCleanedWhenItBecomesATask()
+    {
+        List<TaskPart> parties = Enumerable.Range(1, 5).Select(i => new TaskPart("partie " + i, false, false, i)).ToList();
+        TaskPart fusionnee = TaskOrchestrator.SplitIntoParts(new WorkEstimate("", parties), 4)!.Ensemble.Single(p => p.Texte.Contains(" + "));
+
+        Assert.True(TaskOrchestrator.HasNoTaskSource(new Config2 { Consigne = fusionnee.Texte }, []));
+        Assert.False(TaskOrchestrator.HasNoTaskSource(new Config2 { Consigne = "partie 5" }, []));
     }
 
     [Theory]

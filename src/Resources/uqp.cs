@@ -1134,7 +1134,7 @@ namespace AiSelection {
 
     /// <summary>
     /// EnAttente is 0, so a newly created job with a default state reads as waiting. Members are
-    /// numbered 0 to 8 in declaration order.
+    /// numbered 0 to 13 in declaration order.
     /// </summary>
     internal enum JobState
     {
@@ -1147,5 +1147,10 @@ namespace AiSelection {
         Arretee,
         Appliquee,
         AValider,
+        Validee,
+        Livree,
+        Refusee,
+        Abandonnee,
+        AttenteInfoUtilisateur,
     }
 }

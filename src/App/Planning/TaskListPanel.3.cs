@@ -30,7 +30,7 @@ internal sealed partial class TaskListPanel : Panel
 
         var vus = recettages.Select(r => TaskSummary.BuildTaskState(orchestrateur, Projet, r)).ToList();
         int limites = vus.Count(r => r.Travaille);
-        // With no split task still working, the badge only shows once the task is done, and never
+        // With no split task at its limit, the badge only shows once the task is done, and never
         // for a failed task that is not yet finished.
         if (limites == 0 && (!TaskOrchestrator.IsDone(t) || t.Statut == JobState.Echec && !t.Finie))
             return null;
@@ -38,8 +38,9 @@ internal sealed partial class TaskListPanel : Panel
         int reussis = vus.Count(r => r.Fini);
         int echoues = vus.Count(r => r.Echec);
         int renforces = vus.Count(r => r.Pause);
-        // Whatever is neither finished, working, failed nor paused counts as simple (waiting). For
-        // example, 5 reviews with 2 finished, 1 working, 1 failed and 0 paused leave 1 simple.
+        // Whatever is neither passed, at its limit, failed nor reinforced counts as simple. For
+        // example, 5 reviews with 2 passed, 1 at its limit, 1 failed and 0 reinforced leave 1
+        // simple.
         int simples = vus.Count - reussis - limites - echoues - renforces;
 
         string Partie(int nombre, string libelle)
@@ -47,7 +48,7 @@ internal sealed partial class TaskListPanel : Panel
 
         string texte = StringResources.awG() + vus.Count + StringResources.GetString197()
             + Translator.Translate(vus.Count > 1 ? StringResources.BDk() : StringResources.BDK());
-        // A review counts as resolved only when every review finished or is paused; one failure
+        // A review counts as resolved only when every review passed or was reinforced; one failure
         // rules this out.
         bool resume = reussis + renforces == vus.Count && echoues == 0;
         string detail;

@@ -35,7 +35,7 @@ async Task ConfirmRestartAsync(Config2 tache)
 string cH;
 cH=tache.Statut==JobState.Terminee?StringResources.CAj():StringResources.CAJ();
 if(MessageDialog.Ask(FindForm(),cH,StringResources.GetString161(),MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return;
-await orchestrateur.ResetTaskAsync(Projet,tache);
+await orchestrateur.ReviewTaskAsync(Projet,tache);
 }
 async Task ShowSummaryAsync(Config2 tache)
 {

@@ -20,6 +20,10 @@ namespace App.Planning;
 
 internal sealed partial class TaskOrchestrator
 {
+    /// <summary>The message answers a task that has already run (a reply within it), rather than
+    /// adding to a task that has not started yet.</summary>
+    private static bool IsFollowUp(Config2 conversation) => conversation.DebutLe.HasValue;
+
     private async Task<WorkEstimate> RequestAsync(Project projet, string message, Config2 conversation, TimeSpan? limite, Action<string> avis, Action<string> entiere)
     {
         ConsigneQueryRunner query = new ConsigneQueryRunner();
@@ -35,11 +39,11 @@ internal sealed partial class TaskOrchestrator
             {
                 query.contenu,
                 StringResources.SplitConversationHeader(),
-                IsRunning(conversation) ? StringResources.SplitReplyModeLabel() : StringResources.SplitTaskModeLabel(),
+                IsFollowUp(conversation) ? StringResources.SplitReplyModeLabel() : StringResources.SplitTaskModeLabel(),
                 StringResources.SplitInstructionHeader(),
                 TextFormatter.Truncate(conversation.Consigne.Trim(), 1000),
                 dernier != null && dernier.Length > 0 && dernier != message.Trim()
-                    ? string.Concat(StringResources.SplitLastMessagePrefix(), IsRunning(conversation) ? StringResources.SplitReplyLabel() : StringResources.SplitMessageLabel(), StringResources.LabelSeparator(), TextFormatter.Truncate(dernier, 600))
+                    ? string.Concat(StringResources.SplitLastMessagePrefix(), IsFollowUp(conversation) ? StringResources.SplitReplyLabel() : StringResources.SplitMessageLabel(), StringResources.LabelSeparator(), TextFormatter.Truncate(dernier, 600))
                     : StringResources.GetString138(),
                 resultat != null && resultat.Length > 0
                     ? string.Concat(StringResources.SplitResultHeader(), TextFormatter.Truncate(resultat.Trim(), 600))

@@ -46,12 +46,7 @@ internal sealed partial class TaskOrchestrator
                 // the next call to finish.
                 try
                 {
-                    // A null reply is discarded and the remaining calls keep racing.
-                    string? reponse = await terminee;
-                    if (reponse is not null)
-                    {
-                        return reponse;
-                    }
+                    return await terminee;
                 }
                 catch (System.Exception erreur) when (erreur is System.InvalidOperationException
                     or System.Net.Http.HttpRequestException

@@ -49,7 +49,7 @@ namespace App.Planning
                             task.Resultat ??= pending[0].CompteRenduAvant;
                             // A task that modified files still goes to validation; with no changes
                             // it is abandoned.
-                            task.Statut = task.FichiersModifies > 0 ? JobState.AValider : JobState.AucunChangement;
+                            task.Statut = task.FichiersModifies > 0 ? JobState.AValider : JobState.Abandonnee;
                             task.FinLe ??= DateTimeOffset.Now;
                             task.MinutesPrevues = null;
                             changed = true;
@@ -135,8 +135,9 @@ namespace App.Planning
                 return true;
 
             JobState statut = tache.Statut;
-            // Awaiting validation and applied both count as done.
-            return statut is JobState.AValider or JobState.Appliquee;
+            // Relies on the enum order: every state from validation through delivered, plus
+            // applied, counts as done.
+            return statut is >= JobState.AValider and <= JobState.Livree or JobState.Appliquee;
         }
 
         /// <summary>Tâche dont dépend celle-ci ("Après") ; la première tâche amont si "Après"
@@ -323,7 +324,7 @@ namespace App.Planning
                 // A task that now has to wait loses its priority, since priority would bypass the
                 // dependency check in GetBlockingReason.
                 tache.Prioritaire = false;
-                var pauser = IsRunning (tache);
+                var pauser = ShouldPause (tache);
                 if (pauser)
                     StopTask (tache);
                 else if (tache.Statut == JobState.Arretee)
@@ -341,6 +342,12 @@ namespace App.Planning
             // link can free tasks right away.
             DispatchReadyTasks ();
             return null;
+        }
+
+        /// <summary>Une tâche qui doit maintenant attendre est mise en pause si elle tourne.</summary>
+        bool ShouldPause (Config2 tache)
+        {
+            return enCours.ContainsKey (tache);
         }
 
         Config2? GetNextTask (Project projet)

@@ -348,7 +348,7 @@ internal sealed partial class TaskOrchestrator
     {
         return jonctions.Count > 0
             ? jonctions.Any(j => j.Statut == "em" || j.Statut == "ready")
-            : tache.Consigne.Contains("(épurée,", StringComparison.Ordinal);
+            : tache.Consigne.Contains("(épurée)", StringComparison.Ordinal);
     }
 
     public static bool IsDelivery(string consigne) => Livraison.IsMatch(consigne);

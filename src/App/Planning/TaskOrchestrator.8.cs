@@ -98,7 +98,7 @@ internal sealed partial class TaskOrchestrator
         && task.Amelioration == null && project.Taches.Contains(task) && FindRoot(project, task) == task;
     private static List<Config2> GetGroupMembers(Project project, Config2 root) => project.Taches.Where(
         t => !t.Retiree && t.Amelioration == null
-        && DependsOn(project, t, root) && FindRoot(project, t) == t)
+        && GetFirstBlocker(project, t) == root && FindRoot(project, t) == t)
       .OrderBy(t => t.CreeeLe).ToList();
     public static Config2 FindGroupRoot(Project projet, Config2 ouverte)
     {
