@@ -137,9 +137,9 @@ internal sealed partial class TaskOrchestrator
     }
 
     /// <summary>
-    /// Reprend une tâche arrêtée ou finie pour un nouveau passage, comme le demandent le menu
-    /// « relancer » de la page et l'arrêt d'un groupe : son espace, son résultat, ses échanges et
-    /// son journal sont effacés et elle revient en attente.
+    /// Reprend une tâche arrêtée ou finie pour un nouveau passage (menu « relancer » de la page,
+    /// arrêt de tâches) : son espace, son résultat, ses échanges et son journal sont effacés et
+    /// elle revient en attente.
     /// </summary>
     internal Task ReviewTaskAsync(Project projet, Config2 tache) => ResetTaskAsync(projet, tache);
 

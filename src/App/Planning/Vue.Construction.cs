@@ -589,6 +589,7 @@ namespace App.Planning
             menu.droite.RowStyles.Add(new RowStyle(SizeType.AutoSize));
 
             var zoneDetail = new Panel { Dock = DockStyle.Fill, Margin = Padding.Empty };
+            detail.Dock = DockStyle.Fill;
             zoneDetail.Controls.Add(detail);
             // The header is added after the detail; docked controls lay out in reverse z-order, so
             // this order decides which one takes the edge.
