@@ -293,6 +293,7 @@ public class PlanningTests
     [Fact]
     public async Task TwoProjectPagesOpenWithTheirWaitingTasksAndSendAddsOne()
     {
+        Directory.CreateDirectory(AppPaths.Dossier);
         var projets = new List<Project>();
         foreach (string nom in new[] { "page-un", "page-deux" })
         {
@@ -306,6 +307,14 @@ public class PlanningTests
         ProjectStore.FlushWrites();
         SynchronizationContext? avant = SynchronizationContext.Current;
         var fenetre = new MainForm(false);
+        // The dialogs the window opens on its own (and a close confirmation) are closed as they come up.
+        using var fermeDialogues = new System.Windows.Forms.Timer { Interval = 50 };
+        fermeDialogues.Tick += (_, _) =>
+        {
+            foreach (Form dialogue in Application.OpenForms.Cast<Form>().Where(f => f != fenetre && f.Modal).ToList())
+                dialogue.Close();
+        };
+        fermeDialogues.Start();
         try
         {
             fenetre.Show();
@@ -353,13 +362,11 @@ public class PlanningTests
         throw new MissingFieldException(o.GetType().Name, nom);
     }
 
-    /// <summary>Runs the window thread for a while, closing the dialogs the window opens on its own.</summary>
+    /// <summary>Runs the window thread for a while.</summary>
     private static void Pump(int ms)
     {
         for (var fin = DateTime.Now.AddMilliseconds(ms); DateTime.Now < fin;)
         {
-            foreach (Form dialogue in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
-                dialogue.Close();
             Application.DoEvents();
             Thread.Sleep(10);
         }
