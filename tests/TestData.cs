@@ -41,6 +41,9 @@ internal static class TestData
             Environment.SetEnvironmentVariable("CREW_DATA_FOLDER", dossier);
         if (Environment.GetEnvironmentVariable("CREW_LOCALAPPDATA") is not { Length: > 0 })
             Environment.SetEnvironmentVariable("CREW_LOCALAPPDATA", dossier);
+        // The skills catalogue is read from this machine, where nothing serves it: no test reaches an outside host.
+        if (Environment.GetEnvironmentVariable("CREWMON_SKILLS_URL") is not { Length: > 0 })
+            Environment.SetEnvironmentVariable("CREWMON_SKILLS_URL", "http://127.0.0.1:9/skills.zip");
         return dossier;
     }
 }

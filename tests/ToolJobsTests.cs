@@ -39,7 +39,9 @@ public class ToolJobsTests
         string dossier = Path.Combine(Path.GetTempPath(), "fusion-projet-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dossier);
         await GitClient.InitializeRepositoryAsync(dossier);
-        var projet = new Project { Nom = Path.GetFileName(dossier), Dossier = dossier, GitGereParApp = true, Categorie = ChangeKind.Autre };
+        // No skills are chosen for these tasks: the runs don't wait on the skills catalogue that the
+        // windows of other tests may still be refreshing.
+        var projet = new Project { Nom = Path.GetFileName(dossier), Dossier = dossier, GitGereParApp = true, Categorie = ChangeKind.Autre, SkillsAuto = false };
         var orchestrateur = new TaskOrchestrator(new List<Project> { projet }, TestData.ConfigWithTool, () => null!);
         // One after the other (with no window thread here, two runs at once would share its state
         // across threads); the first is not applied yet, so both start from the same commit.
@@ -64,7 +66,7 @@ public class ToolJobsTests
         orchestrateur.TacheFinie += finie;
         Config2 tache = orchestrateur.AddTask(projet, demande);
         await Task.Run(orchestrateur.DispatchReadyTasks);
-        Assert.True(fini.Task == await Task.WhenAny(fini.Task, Task.Delay(90000)), tache.Statut + " " + tache.Erreur);
+        Assert.True(fini.Task == await Task.WhenAny(fini.Task, Task.Delay(90000)), demande + " " + tache.Statut + " " + tache.Erreur);
         orchestrateur.TacheFinie -= finie;
         while (orchestrateur.IsRunning(tache))
             await Task.Delay(50);

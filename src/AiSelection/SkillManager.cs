@@ -20,8 +20,10 @@ internal static class SkillManager
 {
     public const string Design = "frontend-design";
 
-    private const string AdresseCatalogue =
-        "https://codeload.github.com/anthropics/skills/zip/refs/heads/main";
+    // The variable points the catalogue at another site (a stand-in on this machine).
+    private static string AdresseCatalogue => Environment.GetEnvironmentVariable("CREWMON_SKILLS_URL") is { Length: > 0 } adresse
+        ? adresse
+        : "https://codeload.github.com/anthropics/skills/zip/refs/heads/main";
 
     private const string ConsigneUtiles =
         "Tu prépares une tâche de Claude Code. Une seule question : pour cette demande, un des skills de la liste la ferait-il mieux ou plus efficacement (documents Word, PDF, Excel, PowerPoint, design d'interface, art, tests web, serveurs MCP, création de skill, marque, méthodes de l'utilisateur…) ? Réponds sur une seule ligne, sans rien d'autre : les noms exacts des skills qui aident vraiment (3 au plus), séparés par des virgules, ou « aucun » : une correction de bug, une question ou un changement qui n'est pas dans leur domaine n'en demande aucun.";

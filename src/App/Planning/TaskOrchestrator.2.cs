@@ -49,7 +49,7 @@ namespace App.Planning
                             task.Resultat ??= pending[0].CompteRenduAvant;
                             // A task that modified files still goes to validation; with no changes
                             // it is abandoned.
-                            task.Statut = task.FichiersModifies > 0 ? JobState.AValider : JobState.AucunChangement;
+                            task.Statut = task.FichiersModifies > 0 ? JobState.AValider : JobState.Abandonnee;
                             task.FinLe ??= DateTimeOffset.Now;
                             task.MinutesPrevues = null;
                             changed = true;
@@ -135,8 +135,9 @@ namespace App.Planning
                 return true;
 
             JobState statut = tache.Statut;
-            // Awaiting validation and applied both count as done.
-            return statut is JobState.AValider or JobState.Appliquee;
+            // Relies on the enum order: every state from validation through delivered, plus
+            // applied, counts as done.
+            return statut is >= JobState.AValider and <= JobState.Livree or JobState.Appliquee;
         }
 
         /// <summary>Tâche dont dépend celle-ci ("Après") ; la première tâche amont si "Après"
@@ -323,7 +324,7 @@ namespace App.Planning
                 // A task that now has to wait loses its priority, since priority would bypass the
                 // dependency check in GetBlockingReason.
                 tache.Prioritaire = false;
-                var pauser = IsRunning (tache);
+                var pauser = ShouldPause (tache);
                 if (pauser)
                     StopTask (tache);
                 else if (tache.Statut == JobState.Arretee)
@@ -343,16 +344,29 @@ namespace App.Planning
             return null;
         }
 
+        /// <summary>Une tâche qui doit maintenant attendre est mise en pause si elle tourne.</summary>
+        bool ShouldPause (Config2 tache)
+        {
+            return enCours.ContainsKey (tache);
+        }
+
         Config2? GetNextTask (Project projet)
         {
             return GetRunnableTasks (projet).FirstOrDefault ();
         }
 
-        IEnumerable<Config2> GetRunnableTasks (Project projet)
+        /// <summary>Tâche que la file de ce projet prendrait ensuite, sans qu'elle cède elle-même
+        /// le pas aux autres files (ce qui renverrait à celle qui la demande).</summary>
+        Config2? SelectTask (Project projet)
+        {
+            return GetRunnableTasks (projet, false).FirstOrDefault ();
+        }
+
+        IEnumerable<Config2> GetRunnableTasks (Project projet, bool cede = true)
         {
             // Tasks that more other tasks depend on come first, so whole chains are released
             // sooner; ties go to the oldest task.
-            return projet.OngletFerme ? Array.Empty<Config2> () : projet.Taches.Where (t => t.Statut is JobState.EnAttente or JobState.AttenteReset && !enCours.ContainsKey (t) && GetBlockingReason (projet, t) == null).OrderByDescending (t => projet.Taches.Count (o => DependsOn (projet, o, t))).ThenBy (t => t.CreeeLe);
+            return projet.OngletFerme ? Array.Empty<Config2> () : projet.Taches.Where (t => t.Statut is JobState.EnAttente or JobState.AttenteReset && !enCours.ContainsKey (t) && GetBlockingReason (projet, t, cede) == null).OrderByDescending (t => projet.Taches.Count (o => DependsOn (projet, o, t))).ThenBy (t => t.CreeeLe);
         }
 
         HashSet<string> GetBusyFolders ()
@@ -385,7 +399,7 @@ namespace App.Planning
 
         /// <summary>Raison pour laquelle la tâche ne démarre pas encore (null si rien ne la
         /// retient).</summary>
-        public string? GetBlockingReason (Project projet, Config2 tache)
+        public string? GetBlockingReason (Project projet, Config2 tache, bool cede = true)
         {
             // Only waiting tasks that are not running get a reason; anything else returns null,
             // which must not be read as ready.
@@ -464,11 +478,11 @@ namespace App.Planning
                     return $"{StringResources.GetString2176 ()}{TextFormatter.Truncate (lectrice.Titre, 60)}{StringResources.GetString1074 ()}{projects.FirstOrDefault (p => p.Taches.Contains (lectrice))?.Nom}{StringResources.GetString6515 ()}";
             }
 
-            if (!tache.Prioritaire && running.Count == 0 && GetModifiedConcerns (tache).Count == 0)
+            if (!tache.Prioritaire && cede && running.Count == 0 && GetModifiedConcerns (tache).Count == 0)
             {
                 // It also yields to the next task another active queue would pick, when that task
                 // touches this folder, as long as this task touches no folders of its own.
-                var attendue = projects.Where (p => p != projet && p.FileActive).Select (GetNextTask).FirstOrDefault (t => t != null && GetModifiedConcerns (t).Contains (projet.Dossier, StringComparer.OrdinalIgnoreCase));
+                var attendue = projects.Where (p => p != projet && p.FileActive).Select (SelectTask).FirstOrDefault (t => t != null && GetModifiedConcerns (t).Contains (projet.Dossier, StringComparer.OrdinalIgnoreCase));
                 if (attendue != null)
                     return $"{StringResources.GetString2176 ()}{TextFormatter.Truncate (attendue.Titre, 60)}{StringResources.GetString1074 ()}{projects.FirstOrDefault (p => p.Taches.Contains (attendue))?.Nom}{StringResources.GetString6516 ()}";
             }
