@@ -69,7 +69,7 @@ public class AnimationTests
 
         Assert.Equal(new ActionThrottle.Impulse(ActionThrottle.HoldKind.Pause, 0.3f, true), ActionThrottle.Combine([pause, null, faible]));
         Assert.Null(ActionThrottle.Combine([pause, arret]));
-        Assert.Null(ActionThrottle.Combine([null]));
+        Assert.Null(ActionThrottle.Combine([(ActionThrottle.Impulse?)null]));
     }
 
     // ── Conversation (job 52) ──

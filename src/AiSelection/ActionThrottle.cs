@@ -19,6 +19,12 @@ namespace AiSelection
 
         public static void StopEntries(IEnumerable<Config2> entrees) => Hold(entrees, HoldKind.Arret);
 
+        /// <summary>
+        /// Combines a pause hold into the entries' current holds: an entry already held keeps its
+        /// hold and start time, so a pause never weakens a stop nor restarts the easing.
+        /// </summary>
+        public static void Combine(IEnumerable<Config2> entrees) => Hold(entrees, HoldKind.Pause);
+
         public static void Release(IEnumerable<Config2> entrees)
         {
             lock (verrou)

@@ -431,7 +431,7 @@ internal sealed partial class DancerControl : Control {
     Progress2 progress = new() { Time = time };
     // Returns the first page-turn progress inside the unit range, or −1 when no turn is in
     // progress.
-    return PagesTournees.Select(progress.Elapsed).FirstOrDefault(p => p >= 0f && p <= 1f, -1f);
+    return PagesTournees.Select(progress.Elapsed).FirstOrDefault(Predicates.Instance.IsInUnitRange, -1f);
   }
 
 

@@ -59,8 +59,17 @@ internal sealed partial class DancerControl : System.Windows.Forms.Control
         public float Elapsed(float debut) => (Time - debut) / 0.8f;
     }
 
-    /// <summary>Without the smoke effect, the routines with smoke are left out.</summary>
-    private static bool IsQuietProp(Prop prop) => prop is not (Prop.Cigarette or Prop.Vapoteuse);
+    /// <summary>The filters the routines are picked and timed with.</summary>
+    private sealed class Predicates
+    {
+        public static readonly Predicates Instance = new();
+
+        /// <summary>Without the smoke effect, the routines with smoke are left out.</summary>
+        public bool IsActiveProp(Prop prop) => prop is not (Prop.Cigarette or Prop.Vapoteuse);
+
+        /// <summary>A page-turn progress that lies within its 0–1 range.</summary>
+        public bool IsInUnitRange(float progression) => progression >= 0f && progression <= 1f;
+    }
     private static readonly System.Drawing.Font PoliceHeure = new(Resources.StringResources.GetString164(), 4.4f);
     private static readonly System.Drawing.Font PoliceZ = new(Resources.StringResources.fD(), 3.8f);
 

@@ -560,7 +560,7 @@ internal sealed partial class DancerControl : Control
 
     private static Prop[] Actives =>
         !EffectCatalog.IsAnimationAllowed(StringResources.Fv())
-            ? Toutes.Where(IsQuietProp).ToArray()
+            ? Toutes.Where(Predicates.Instance.IsActiveProp).ToArray()
             : Toutes;
 
     private static Prop RoutineAt(int rang) =>

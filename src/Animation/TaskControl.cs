@@ -37,11 +37,11 @@ internal static class TaskControl
     /// </summary>
     public static void IsPaused(TaskOrchestrator orch, Config2 tache)
     {
-        // Throttle entries are paused only for tasks that are actually paused below, so the
+        // Throttle entries are combined only for tasks that are actually paused below, so the
         // condition mirrors both branches.
         if (orch.IsRunning(tache) || tache.Finie is false && tache.Statut is JobState.EnAttente or JobState.AttenteReset)
         {
-            ActionThrottle.PauseEntries(new DescendantSource<Config2>(tache));
+            ActionThrottle.Combine(new DescendantSource<Config2>(tache));
         }
 
         if (orch.IsRunning(tache))
@@ -84,7 +84,7 @@ internal static class TaskControl
         // root that was never running.
         if (orch.IsRunning(racine))
         {
-            ActionThrottle.PauseEntries(new DescendantSource<Config2>(racine));
+            ActionThrottle.Combine(new DescendantSource<Config2>(racine));
             chefsEnPause.Add(racine.Id);
             orch.StopTask(racine);
         }

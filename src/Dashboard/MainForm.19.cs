@@ -195,14 +195,14 @@ internal sealed partial class MainForm : Form
 
     private void ScheduleRefresh()
     {
-        // Posting defers the news until the current message finishes, and allows calls from other
+        // Posting defers the save until the current message finishes, and allows calls from other
         // threads.
         this.BeginInvoke(new Action(this.RefreshDisplay));
     }
 
     private void RefreshDisplay()
     {
-        _ = this.ShowReleaseNotesAsync(false);
+        this.SaveStateAsync(false);
     }
 
     private void ReloadConfig()

@@ -197,7 +197,7 @@ sealed partial class MainForm : Form
 
 		internal void RefreshWorkspace()
 		{
-			_ = Owner.ShowReleaseNotesAsync(false);
+			Owner.SaveStateAsync(false);
 		}
 
 		internal Task ShowHistory()

@@ -71,9 +71,9 @@ internal sealed partial class MainForm : Form
         if (vSujet == UpdateNotifier.NoticeLevel.Nouveautes)
         {
             LogEvent(string.Concat(StringResources.bqn(), vAvant, StringResources.bqO()));
-            // Short pause after logging the release-news event, before the news open.
+            // Short pause before saving state after logging the release-news event.
             await Task.Delay(600);
-            await ShowReleaseNotesAsync(true);
+            await SaveStateAsync(true);
             return;        // jamais de visite par-dessus les nouveautés
         }
 

@@ -105,7 +105,7 @@ internal sealed partial class MainForm : Form
     /// nouveautés disparaît), puis les notes de sa publication sont montrées quand la source des
     /// mises à jour les donne.
     /// </summary>
-    private async Task ShowReleaseNotesAsync(bool auto)
+    private async Task SaveStateAsync(bool auto)
     {
         Version actuelle = UpdateService.Actuelle;
         AppSettings.SaveOverrides(UpdateNotifier.BuildVersionOnlyData(actuelle));

@@ -170,7 +170,7 @@ internal sealed partial class SettingsForm : Form
 
     void AddNote(string texte)
     {
-        var note = new Label { Text = Translator.Translate(texte), AutoSize = true, MaximumSize = new(700, 0), ForeColor = Palette2.TexteDiscret, Font = new("Bahnschrift", 9), Margin = new(0, 0, 0, 10), Tag = nameof(AddNote) };
+        var note = new Label { Text = Translator.Translate(texte), AutoSize = true, MaximumSize = new(700, 0), ForeColor = Palette2.TexteDiscret, Font = new("Bahnschrift", 9), Margin = new(0, 0, 0, 10), Tag = FabriquantRecit.Separateur };
         grille.Controls.Add(note);
         grille.SetColumnSpan(note, 2);
     }
