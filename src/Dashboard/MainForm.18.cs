@@ -545,7 +545,7 @@ namespace Dashboard
 
         private void ShowMessageBox(string message)
         {
-            global::IdeaBoard2.MessageDialog.Ask(Form.ActiveForm ?? this, message);
+            global::Domain.TooltipOverlay.Show(Form.ActiveForm ?? this, message);
         }
 
         private global::App.Drawing.AppSettings ReadConfig()

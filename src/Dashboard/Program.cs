@@ -196,8 +196,18 @@ sealed partial class MainForm : Form
         // Update checks run at most every fifteen minutes.
         if (DateTimeOffset.Now - miseAJourVerifieeLe > TimeSpan.FromMinutes(15)) _ = CheckForUpdateAsync(true);
         orchestrateur.DispatchReadyTasks();
-        ScheduleReset(); ProcessCommunityItems(); FileWriter.BackupIfNeeded(config); WaitForBackgroundTasks(); UpdateQuotaDisplay();
+        ScheduleReset(); ProcessCommunityItems(); SaveHistoryAsync(); WaitForBackgroundTasks(); UpdateQuotaDisplay();
         RefreshStatus();
+    }
+
+    /// <summary>
+    /// Keeps the dated copies of the data files: a new copy once the last one is a day old (or the
+    /// version changed), made off the window thread.
+    /// </summary>
+    private Task SaveHistoryAsync()
+    {
+        AppSettings conf = config;
+        return Task.Run(() => FileWriter.BackupIfNeeded(conf));
     }
 
     private async Task Nexus()
