@@ -226,7 +226,7 @@ internal static class TaskControl
 
             foreach (Config2 tache in taches)
             {
-                await orch.ResetTaskAsync(projet, tache).ConfigureAwait(true);
+                await orch.ReviewTaskAsync(projet, tache).ConfigureAwait(true);
             }
         }
         catch (Exception ex)

@@ -136,6 +136,13 @@ internal sealed partial class TaskOrchestrator
         RefreshAll();
     }
 
+    /// <summary>
+    /// Reprend une tâche arrêtée ou finie pour un nouveau passage (menu « relancer » de la page,
+    /// arrêt de tâches) : son espace, son résultat, ses échanges et son journal sont effacés et
+    /// elle revient en attente.
+    /// </summary>
+    internal Task ReviewTaskAsync(Project projet, Config2 tache) => ResetTaskAsync(projet, tache);
+
     internal async Task RetryTaskAsync(Project projet, Config2 tache)
     {
         // LaunchTask is called again only when no files were changed, so earlier edits are kept.
