@@ -195,6 +195,8 @@ internal static partial class InstallManager
 
     public static bool IsAdministrator()
     {
+        // Under Mono, root is a process's plain state (no split token as under UAC), not an elevation to drop.
+        if (Type.GetType("Mono.Runtime") is not null) return false;
         using var identite = WindowsIdentity.GetCurrent();
         return new WindowsPrincipal(identite).IsInRole(WindowsBuiltInRole.Administrator);
     }

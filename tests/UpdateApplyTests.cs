@@ -1,0 +1,33 @@
+using System.Diagnostics;
+using App.Planning;
+using Resources;
+
+namespace Tests;
+
+/// <summary>Job 3: a downloaded update, started as the restart starts it, replaces the program.</summary>
+public class UpdateApplyTests
+{
+    [Fact]
+    public void DownloadedUpdateCopiesItselfOverTheProgram()
+    {
+        // The download in the data folder (with the Windows stand-in's map beside it; its other
+        // libraries from the build folder), and the installed program it is to replace.
+        string bin = Path.GetDirectoryName(typeof(UpdateService).Assembly.Location);
+        string dossier = Path.Combine(TestData.UseTempFolder(), "maj-" + Guid.NewGuid().ToString("N"));
+        string nouveau = Path.Combine(dossier, "Workbench.nouveau.exe"), cible = Path.Combine(dossier, "app", StringResources.aBh());
+        Directory.CreateDirectory(Path.GetDirectoryName(cible));
+        File.Copy(Path.Combine(bin, "Program.exe"), nouveau);
+        File.Copy(Path.Combine(bin, "Program.exe.config"), nouveau + ".config");
+        File.Copy(Path.Combine(bin, "libwindows-standin.so"), Path.Combine(dossier, "libwindows-standin.so"));
+        File.WriteAllText(cible, "old version");
+
+        // As UpdateService.RestartApplication starts it: --mise-a-jour <pid of the old one, ended> <program>.
+        var info = new ProcessStartInfo(nouveau, $"--mise-a-jour {int.MaxValue} \"{cible}\"") { UseShellExecute = false, RedirectStandardError = true };
+        info.EnvironmentVariables["MONO_PATH"] = bin;
+        using (Process miseAJour = Process.Start(info))
+            Assert.True(miseAJour.WaitForExit(60000));
+
+        // The program is now the downloaded exe, not the runtime that runs it.
+        Assert.Equal(File.ReadAllBytes(nouveau), File.ReadAllBytes(cible));
+    }
+}
