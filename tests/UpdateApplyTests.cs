@@ -21,13 +21,16 @@ public class UpdateApplyTests
         File.Copy(Path.Combine(bin, "libwindows-standin.so"), Path.Combine(dossier, "libwindows-standin.so"));
         File.WriteAllText(cible, "old version");
 
-        // As UpdateService.RestartApplication starts it: --mise-a-jour <pid of the old one, ended> <program>.
-        var info = new ProcessStartInfo(nouveau, $"--mise-a-jour {int.MaxValue} \"{cible}\"") { UseShellExecute = false, RedirectStandardError = true };
+        // As UpdateService.RestartApplication starts it: --mise-a-jour <pid of the running one> <program>.
+        using Process ancienne = Process.Start("sleep", "3");
+        var info = new ProcessStartInfo(nouveau, $"--mise-a-jour {ancienne.Id} \"{cible}\"") { UseShellExecute = false, RedirectStandardError = true };
         info.EnvironmentVariables["MONO_PATH"] = bin;
         using (Process miseAJour = Process.Start(info))
             Assert.True(miseAJour.WaitForExit(60000));
 
-        // The program is now the downloaded exe, not the runtime that runs it.
+        // It waited for the running one to end, and the program is now the downloaded exe, not the
+        // runtime that runs it.
+        Assert.True(ancienne.HasExited);
         Assert.Equal(File.ReadAllBytes(nouveau), File.ReadAllBytes(cible));
     }
 }

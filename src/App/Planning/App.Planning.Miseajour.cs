@@ -607,7 +607,8 @@ internal static partial class UpdateService
         try
         {
             using Process processus = Process.GetProcessById(pid);
-            _ = processus.WaitForExit(60_000);
+            // Mono's WaitForExit returns at once for a process it didn't start; HasExited follows it there too.
+            _ = SpinWait.SpinUntil(() => processus.HasExited, 60_000);
         }
         catch (ArgumentException)
         {
