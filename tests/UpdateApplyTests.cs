@@ -8,7 +8,7 @@ namespace Tests;
 public class UpdateApplyTests
 {
     [Fact]
-    public void DownloadedUpdateCopiesItselfOverTheProgram()
+    public void DownloadedUpdateWaitsReplacesTheProgramAndRelaunchesIt()
     {
         // The download in the data folder (with the Windows stand-in's map beside it; its other
         // libraries from the build folder), and the installed program it is to replace.
@@ -26,7 +26,11 @@ public class UpdateApplyTests
         var info = new ProcessStartInfo(nouveau, $"--mise-a-jour {ancienne.Id} \"{cible}\"") { UseShellExecute = false, RedirectStandardError = true };
         info.EnvironmentVariables["MONO_PATH"] = bin;
         using (Process miseAJour = Process.Start(info))
+        {
             Assert.True(miseAJour.WaitForExit(60000));
+            // Its relaunch of the program went through (as root too, where Mono reports an administrator).
+            Assert.Equal(0, miseAJour.ExitCode);
+        }
 
         // It waited for the running one to end, and the program is now the downloaded exe, not the
         // runtime that runs it.
