@@ -42,7 +42,7 @@ internal static class TaskbarProgress
             }
             barre.SetProgressState(fenetre.Handle, occupe ? Defilement : SansProgression);
         }
-        catch (Exception ex) when (ex is COMException or InvalidCastException or NotSupportedException or TypeLoadException or MissingMethodException)
+        catch (Exception ex) when (ex is COMException or InvalidCastException or NotSupportedException or TypeLoadException or MissingMethodException or System.Reflection.TargetInvocationException)
         {
             barre = null;
         }

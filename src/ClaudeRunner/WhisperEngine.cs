@@ -175,7 +175,7 @@ namespace ClaudeRunner {
 				File.Move(ag + ".tmp", ag, true);
 			}
 			// The loader is aimed at this folder, and only the CPU runtime is tried.
-			Whisper.net.LibraryLoader.RuntimeOptions.LibraryPath = Path.Combine(aa, "BIBLIOTHEQUES");
+			Whisper.net.LibraryLoader.RuntimeOptions.LibraryPath = Path.Combine(ab, "BIBLIOTHEQUES");
 			Whisper.net.LibraryLoader.RuntimeOptions.RuntimeLibraryOrder = [RuntimeLibrary.Cpu];
 		}
 		/// <summary>Fabrique du modèle actif, partagée par le processus et recréée seulement quand le

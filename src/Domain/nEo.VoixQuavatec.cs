@@ -56,7 +56,7 @@ internal static class SpeechPlayer
             if (type is null) return null;
             moteur = Activator.CreateInstance(type);
         }
-        catch (COMException ex) { ErrorReporter.A(ex, false); }
+        catch (Exception ex) when (ex is COMException or NotImplementedException) { ErrorReporter.A(ex, false); }
         return moteur;
     }
 

@@ -322,7 +322,7 @@ namespace IdeaBoard2
         DialogResult = DialogResult.OK;
         Close();
       }
-      catch (Exception ex2) when (ex2 is IOException || ex2 is UnauthorizedAccessException || ex2 is InvalidOperationException || ex2 is COMException)
+      catch (Exception ex2) when (ex2 is IOException || ex2 is UnauthorizedAccessException || ex2 is InvalidOperationException || ex2 is COMException || ex2 is DllNotFoundException)
       {
         ErrorReporter.Report(ex2, false);
         enCours = false;

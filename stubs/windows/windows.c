@@ -4,7 +4,8 @@
  * windows, so this plain stand-in answers as a desktop with no other window would: no window is found,
  * no message is delivered, no hook is set, no sound device opens. Only the calls that need no window
  * do their work here: window message names are registered, the current thread has its id, a short path
- * is the path itself. Program.exe.config maps the DLL names onto this library (dllmap).
+ * is the path itself. Program.exe.config maps the DLL names onto this library (dllmap), and
+ * NAudio.WinMM.dll.config maps NAudio's winmm.dll the same way.
  */
 #define _GNU_SOURCE
 #include <stdint.h>
@@ -67,7 +68,8 @@ intptr_t SetWindowsHookEx(int type, void *procedure, intptr_t instance, uint32_t
 intptr_t CallNextHookEx(intptr_t hook, int code, intptr_t w, intptr_t l) { return 0; }
 int GetClassName(intptr_t window, wchar16 *name, int size) { if (name && size > 0) name[0] = 0; return 0; }
 int IsWindow(intptr_t window) { return 0; }
-int IsWindowEnabled(intptr_t window) { return 0; }
+/* The program's own windows are Mono's; none is disabled through this library, so one that exists is enabled. */
+int IsWindowEnabled(intptr_t window) { return window != 0; }
 int IsWindowVisible(intptr_t window) { return 0; }
 int RedrawWindow(intptr_t window, intptr_t rect, intptr_t region, uint32_t flags) { return 1; }
 void keybd_event(uint8_t key, uint8_t scan, uint32_t flags, uintptr_t info) { }
@@ -87,6 +89,12 @@ int SetPreferredAppMode(int mode) { return 0; }
 
 /* winmm: no sound device behind the media control interface (MCIERR_INVALID_DEVICE_NAME). */
 int mciSendString(const wchar16 *command, intptr_t answer, int size, intptr_t callback) { return 263; }
+/* winmm as NAudio calls it (mapped by NAudio.WinMM.dll.config): no wave device to count or open
+ * (MMSYSERR_BADDEVICEID). */
+int waveInGetNumDevs(void) { return 0; }
+int waveOutGetNumDevs(void) { return 0; }
+int waveInOpen(intptr_t *wave, intptr_t device, void *format, intptr_t callback, intptr_t instance, int flags) { if (wave) *wave = 0; return 2; }
+int waveOutOpen(intptr_t *wave, intptr_t device, void *format, intptr_t callback, intptr_t instance, int flags) { if (wave) *wave = 0; return 2; }
 
 /* shell32: no shell items here (E_NOTIMPL). */
 int SHCreateItemFromParsingName(const wchar16 *path, intptr_t context, void *iid, void **item)

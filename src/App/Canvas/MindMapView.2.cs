@@ -157,9 +157,7 @@ namespace App.Canvas
                         y = DrawTreeNode(g, projet, marge, y, largeur - 2 * marge) + (foret ? ScaleValue(14f) : 0);
                     using (var sortie = System.Drawing.Graphics.FromImage(image))
                     {
-                        var hdc = sortie.GetHdc();
-                        try { tampon.Render(hdc); }
-                        finally { sortie.ReleaseHdc(hdc); }
+                        tampon.Render(sortie);
                     }
                 }
                 // The old image is disposed only when it is a different object, because the reused
