@@ -89,12 +89,14 @@ int SetPreferredAppMode(int mode) { return 0; }
 
 /* winmm: no sound device behind the media control interface (MCIERR_INVALID_DEVICE_NAME). */
 int mciSendString(const wchar16 *command, intptr_t answer, int size, intptr_t callback) { return 263; }
-/* winmm as NAudio calls it (mapped by NAudio.WinMM.dll.config): no wave device to count or open
- * (MMSYSERR_BADDEVICEID). */
+/* winmm as NAudio calls it (mapped by NAudio.WinMM.dll.config): no wave device to count, open or set
+ * the volume of (MMSYSERR_BADDEVICEID). */
 int waveInGetNumDevs(void) { return 0; }
 int waveOutGetNumDevs(void) { return 0; }
 int waveInOpen(intptr_t *wave, intptr_t device, void *format, intptr_t callback, intptr_t instance, int flags) { if (wave) *wave = 0; return 2; }
 int waveOutOpen(intptr_t *wave, intptr_t device, void *format, intptr_t callback, intptr_t instance, int flags) { if (wave) *wave = 0; return 2; }
+int waveOutSetVolume(intptr_t wave, uint32_t volume) { return 2; }
+int waveOutGetVolume(intptr_t wave, uint32_t *volume) { if (volume) *volume = 0; return 2; }
 
 /* shell32: no shell items here (E_NOTIMPL). */
 int SHCreateItemFromParsingName(const wchar16 *path, intptr_t context, void *iid, void **item)
