@@ -17,8 +17,8 @@ internal static partial class ClaudeRunner2
         internal void KillProcess() => KillProcessTree(processus);
         internal async Task SendPromptAsync()
         {
-            // Prompt and content go out in one write, as UTF-8 without a byte order mark. Standard
-            // input is closed in finally so the child sees end of input even when the write fails.
+            // Prompt and content go out in one write. Standard input is closed in finally so the
+            // child sees end of input even when the write fails.
             var entree = new StreamWriter(processus.StandardInput.BaseStream, new System.Text.UTF8Encoding(false));
             try { await entree.WriteAsync(consigne + StringResources.CHO() + contenu).ConfigureAwait(false); await entree.FlushAsync().ConfigureAwait(false); } catch (Exception aa) when (aa is IOException or ObjectDisposedException or InvalidOperationException) { }
             finally { try { entree.Close(); } catch (Exception ab) when (ab is IOException or ObjectDisposedException) { } }

@@ -124,7 +124,7 @@ internal static class SceneRenderer
 		{
 			// Badge de lecture.
 			using (var badgeBrush = new SolidBrush(WithAlpha(Color.FromArgb(230, 33, 33), opacity)))
-			using (var badgePath = ProviderIcons2.CreateRoundedPath(new RectangleF(bounds.X + 0.5f, bounds.Y + 0.5f, 2.6f, 1.8f), 0.5f))
+			using (var badgePath = PathHelper.CreateRoundedRect(new RectangleF(bounds.X + 0.5f, bounds.Y + 0.5f, 2.6f, 1.8f), 0.5f))
 				g.FillPath(badgeBrush, badgePath);
 			using (var playBrush = new SolidBrush(WithAlpha(Color.White, opacity)))
 				g.FillPolygon(playBrush,
@@ -175,7 +175,7 @@ internal static class SceneRenderer
 		// after 7 s the button turns gray, its text changes and the bell rings.
 		bool subscribing = elapsed > 6f && elapsed < 8.5f;
 		var button = new RectangleF(bounds.Right - 8.2f, bounds.Bottom - 2.8f, 7.4f, 1.9f);
-		using (var buttonPath = ProviderIcons2.CreateRoundedPath(button, 0.6f))
+		using (var buttonPath = PathHelper.CreateRoundedRect(button, 0.6f))
 		using (var buttonBrush = new SolidBrush(WithAlpha(
 			subscribing && elapsed > 7f ? Color.FromArgb(120, 120, 120) : Color.FromArgb(230, 33, 33), opacity)))
 			g.FillPath(buttonBrush, buttonPath);

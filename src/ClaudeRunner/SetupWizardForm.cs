@@ -356,7 +356,7 @@ internal sealed class SetupWizardForm : Form
 	{
 		// The disposition flag breaks the loop where setting AutoScrollMinSize changes the zone's
 		// client size, which calls Relayout again. The handle check skips work before the form
-		// exists, because this.ScreenDpi and sizes are not final yet.
+		// exists, because DeviceDpi and sizes are not final yet.
 		if (!base.IsHandleCreated || disposition)
 		{
 			return;
