@@ -142,6 +142,8 @@ public class MonoHostTests
         AvecFenetre(fenetre =>
         {
             var etat = Lire(fenetre, "etat");
+            // The taskbar state is forgotten, so the read shows it again as the first read of a start does.
+            Animation.TaskbarProgress.Reset();
             Task lecture = fenetre.RefreshUsageAsync();
             Assert.True(Pomper(() => lecture.IsCompleted, 60000));
             Assert.False((bool)Lire(fenetre, "actualisationEnCours"));
