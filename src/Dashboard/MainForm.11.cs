@@ -270,6 +270,21 @@ sealed partial class MainForm : Form
 		return false;
 	}
 
+	/// <summary>
+	/// Stamps the attempt that ShouldRefreshUsage spaces out; when ShouldPingActivation holds, first sends
+	/// the tool a tiny request that starts the five-hour window; then re-measures the usage.
+	/// </summary>
+	private async Task PingAsync()
+	{
+		derniereTentative = DateTimeOffset.Now;
+		if (ShouldPingActivation())
+		{
+			try { await global::ClaudeRunner.ClaudeRunner2.RunProcessAsync(config.ResolveClaudeExe(), TimeSpan.FromSeconds(90), "-p", "--no-session-persistence", "ping"); }
+			catch (Exception ex) { global::App.Planning.ErrorReporter.Report(ex, false); }
+		}
+		await RefreshUsageAsync();
+	}
+
 	private bool ShouldRefreshUsage()
 	{
 		// A null account counts as connected. Only an account known to be disconnected stops the

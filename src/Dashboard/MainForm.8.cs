@@ -485,7 +485,7 @@ internal sealed partial class MainForm : Form
         {
             if (FindLimitWindow() is null)
             {
-                _ = RefreshUsageAsync();
+                PingAsync();
             }
         }
         orchestrateur.DispatchReadyTasks();

@@ -181,7 +181,7 @@ sealed partial class MainForm : Form
             // Whether to log the five-hour window is decided before the ping, since the ping may
             // change the state this check reads.
             var compterLesCinqHeures = ShouldPingActivation();
-            await RefreshUsageAsync();
+            await PingAsync();
             if (compterLesCinqHeures)
             {
                 var cinqHeures = etat.Derniere?.CinqHeures;

@@ -244,8 +244,14 @@ internal sealed class IdeaBoardPanel : PanelBase
         return zonesIdees.Where(z => z.Rect.IntersectsWith(vue)).Select(z => (z.Projet, z.Sujet, z.Idee)).Distinct().ToList();
     }
 
-    /// <summary>Les entrées visibles, que l'hôte envoie d'elles-mêmes quand on s'attarde sur la zone des idées.</summary>
-    public List<(Project Projet, Topic? Sujet, Idea? Idee)> PendingIdeas() => GetVisibleEntries();
+    /// <summary>Les entrées visibles pas encore envoyées, que l'hôte envoie d'elles-mêmes quand on s'attarde
+    /// sur la zone des idées : projet ou sujet sans idées, idée sans sous-idées complètes, hors demandes en cours.</summary>
+    public List<(Project Projet, Topic? Sujet, Idea? Idee)> PendingIdeas() => GetVisibleEntries().Where(e => e switch
+    {
+        (_, _, { } idee) => !IdeaService.EnCours.Contains(idee.Id) && (idee.Sous == null || idee.Sous.Any(i => i.Pour == null)),
+        (_, { } sujet, _) => !IdeaService.EnCours.Contains(sujet.Id) && sujet.Idees.Count == 0,
+        _ => !IdeaService.EnCours.Contains(e.Projet.Dossier) && IdeaService.FindProject(e.Projet)?.Idees is not [_, ..],
+    }).ToList();
 
     /// <summary>Efface le message et ramène la vue sur le projet choisi.</summary>
     public void ResetSelection()
