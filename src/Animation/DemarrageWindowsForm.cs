@@ -168,7 +168,7 @@ internal sealed class ElevationDialog : Form
 
             AppSettings.SaveOverrides(new Dictionary<string, string>
             {
-                [StringResources.GetString215()] = autoriser ? StringResources.GetString216() : StringResources.GetString217()
+                [StringResources.GetString215()] = autoriser ? StringResources.GetString217() : StringResources.GetString216()
             });
             // The choice is already saved here, so this only informs the user that the current
             // process is not running elevated. It does not undo anything.

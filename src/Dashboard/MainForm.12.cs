@@ -191,6 +191,7 @@ internal sealed partial class MainForm : Form
             (Texts.GetString4120(), actions.OpenHelpLink),
             (Texts.GetString4125(), actions.ShowLicenceDialog),
             (Texts.GetString4781(), actions.ShowSettingsDialog),
+            (ElevationDialog.GetPromptText(config), actions.ShowElevationDialog),
             (Texts.GetString4116(), actions.CloseAndRestart),
             (Texts.GetString4118(), actions.CloseAndRefresh),
             (Texts.GetString4145(), DelegateCache.Instance.StaticMenuActionAsync),

@@ -173,6 +173,12 @@ sealed partial class MainForm : Form
 			return Task.CompletedTask;
 		}
 
+		internal Task ShowElevationDialog()
+		{
+			ElevationDialog.Show(Form.ActiveForm ?? Owner);
+			return Task.CompletedTask;
+		}
+
 		internal Task CloseAndRestart()
 		{
 			(Form.ActiveForm as SettingsForm)?.Close();
