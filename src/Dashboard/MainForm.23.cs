@@ -166,6 +166,12 @@ internal sealed partial class MainForm : Form {
 
         try {
 
+            // The copy accepted at launch (BackupRecovery.ProcessLaunch) is taken over now that the
+            // projects are loaded; the notices of an automatic restart or an update follow.
+            if (AiSelection.BackupRecovery.AReprendre is { } copie) ImportCopies(copie, this, true);
+            if (AiSelection.RestartWatchdog.Redemarree is { } relance) Notify(relance + " a redémarré automatiquement.");
+            if (UpdateService.VientDEtreInstallee) Notify("Mise à jour installée : version " + UpdateService.NomActuel);
+
             await ShowToolsAsync(projets, true, StringResources.bQm());
 
             await RunIntroductionAsync();

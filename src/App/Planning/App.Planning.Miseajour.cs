@@ -527,7 +527,7 @@ internal static partial class UpdateService
         }
         else
         {
-            Process.Start(new ProcessStartInfo(source, remplace ? $"{StringResources.GetString195()} {Environment.ProcessId}" : StringResources.GetString138())
+            Process.Start(new ProcessStartInfo(source, remplace ? $"--mise-a-jour-remplacee {Environment.ProcessId}" : StringResources.GetString138())
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,
