@@ -221,7 +221,7 @@ internal static partial class ProjectStore
             // Backup folders are tried from the most recently written to the oldest.
             foreach (var dossier in Directory.GetDirectories(AppPaths.Sauvegardes).OrderByDescending(Directory.GetLastWriteTime))
             {
-                var fichier = Path.Combine(dossier, "parametres/Projets.json");
+                var fichier = Path.Combine(dossier, Path.GetFileName(AppPaths.Projets));
                 try
                 {
                     if (!File.Exists(fichier)) continue;
