@@ -94,6 +94,25 @@ internal sealed partial class MainForm : Form
          icone.ShowBalloonTip(10000, Translator.Translate(StringResources.ask()), Translator.Translate(message), ToolTipIcon.Info);
    }
 
+   /// <summary>Une tâche vient de finir (sur le fil du moteur) : le son de fin (son_fin_tache), et
+   /// pour la secousse de fin (vibration_fin_tache) la musique, au rythme de laquelle la fenêtre
+   /// tremble.</summary>
+   private void OnTaskFinished(Project projet, Config2 tache)
+   {
+      // BeginInvoke needs a handle: an end before the handle exists or after disposal is dropped.
+      if (!IsHandleCreated || IsDisposed)
+         return;
+
+      BeginInvoke(new Action(() =>
+      {
+         config = AppSettings.LoadSettings();
+         if (config.SonFinTache)
+            SoundFileWriter.Lire(config.SonFichier, config.VolumeSons);
+         if (config.VibrationFinTache)
+            PlayMusic(false);
+      }));
+   }
+
    private void PlayMusic(bool inverse)
    {
       // Asking again for the direction already playing stops the music instead of restarting it.

@@ -95,6 +95,8 @@ internal sealed partial class MainForm : Form
         resumeTaches = new Label { AutoSize = true };
         blocCinqHeures = new UsageCard(StringResources.arA(), UsageWindows.CinqHeures, 380);
         blocSeptJours = new UsageCard(StringResources.aIm(), UsageWindows.SeptJours, 380);
+        // A click on any usage card opens the usage desk, as the toolbar's quota gauge does.
+        UsageCard.ConsommationDemandee = OpenProviderDefault;
 
         // ----- Panneaux principaux -----
         workspace = CreateProjectsPanel();
@@ -106,6 +108,10 @@ internal sealed partial class MainForm : Form
         bulles.EtudeDemandee += OnTopicChosen;
         bulles.MouseMove += OnIdeasMouseMove;
         zoneIdees = [bulles];
+        // The categories button, beside the modules button of the bottom strip: which categories
+        // the idea board shows (RefreshCategoryButton gives its text after each tab rebuild).
+        boutonCategories = CreateTabButton(StringResources.ata(), OnCategoryMenuClick);
+        bandeSous.Droite.Controls.Add(boutonCategories);
         tremblement = new WindowShaker(this);
 
         // ----- Zone de notification -----
@@ -179,6 +185,7 @@ internal sealed partial class MainForm : Form
 
         // ----- Suivi des changements -----
         orchestrateur.Change += ScheduleTrayIconUpdate;
+        orchestrateur.TacheFinie += OnTaskFinished;
         BeatDetector.Change += UpdateActivityIndicator;
         QuotaService.Change += ScheduleUsageRefresh;
 
