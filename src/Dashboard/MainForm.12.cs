@@ -198,6 +198,8 @@ internal sealed partial class MainForm : Form
             (Texts.GetString4328(), actions.ExportReport),
             (Texts.GetString4147(), actions.ShowOptions),
         ]);
+        // The tasks' permission mode, shown by its plain label.
+        outils.Add((PermissionModeDialog.GetModeText(config.PermissionsTaches), actions.ChoosePermissionMode));
         if (config.Beta)
             outils.AddRange([(Texts.GetString4347(), actions.CloseAndClear)]);
         outils.Add((Texts.GetString548(), actions.ShowProjectsView));

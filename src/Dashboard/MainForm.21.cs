@@ -218,6 +218,20 @@ sealed partial class MainForm : Form
 			return Task.CompletedTask;
 		}
 
+		/// <summary>
+		/// Opens the permission mode choice over the settings window; a chosen mode is saved under
+		/// the key LoadSettings reads it from, and the settings are reloaded.
+		/// </summary>
+		internal Task ChoosePermissionMode()
+		{
+			if (PermissionModeDialog.ShowDialog(Form.ActiveForm ?? Owner, Owner.config.PermissionsTaches) is { } mode)
+			{
+				AppSettings.SaveOverrides(new Dictionary<string, string> { [StringResources.GetString1482()] = mode });
+				Owner.config = AppSettings.LoadSettings();
+			}
+			return Task.CompletedTask;
+		}
+
 		internal Task CloseAndClear()
 		{
 			(Form.ActiveForm as SettingsForm)?.Close();
