@@ -138,7 +138,7 @@ sealed partial class UsageForm : Form
 		Text = Translator.Translate(StringResources.aII()) + StringResources.GetString314() + projet.Nom;
 		Icon = Palette2.Icone; FormBorderStyle = FormBorderStyle.None; ShowInTaskbar = false; StartPosition = FormStartPosition.Manual; BackColor = Color.FromArgb(78, 78, 86); ForeColor = Palette2.Texte; KeyPreview = true;
 		Padding = new(1);
-		Controls.Add(contenu = new(this));
+		Controls.Add(contenu = new(this) { Dock = DockStyle.Fill });
 		// The 500 × 420 size is scaled for DPI and zoom. ecran is provisional here; Open
 		// overwrites it with the anchor's screen.
 		ecran = Screen.FromPoint(Cursor.Position).WorkingArea; ClientSize = new(Px(500), Px(420));
