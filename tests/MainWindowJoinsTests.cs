@@ -1,0 +1,176 @@
+using System.Reflection;
+using AiSelection;
+using Animation;
+using App.Drawing;
+using App.Planning;
+using Dashboard;
+using Domain;
+using Resources;
+
+namespace Tests;
+
+/// <summary>
+/// Parts of the main window that nothing created, opened or read, and two slips (issue 17): the
+/// categories button (job 23), a click on a usage card (job 39), the end of a task (job 54), the
+/// permission mode of the tasks (job 44), the usage report's size (job 40) and the connection poll
+/// (job 37). Each goes through the window the program creates.
+/// </summary>
+public class MainWindowJoinsTests
+{
+    static MainWindowJoinsTests() => TestData.UseTempFolder();
+
+    [Fact]
+    public void ClosingAProjectPageRefreshesTheCategoriesButtonAndLogsIt()
+    {
+        WithMainWindow(fenetre =>
+        {
+            List<Project> projets = Field<List<Project>>(fenetre, "projets");
+            Project projet = new() { Nom = "fermer-" + Guid.NewGuid().ToString("N"), Dossier = Path.Combine(Path.GetTempPath(), "fermer-" + Guid.NewGuid().ToString("N")) };
+            projets.Add(projet);
+            try
+            {
+                Call(fenetre, "AddProjectPage", projet);
+                Call(fenetre, "ClosePage", Field<List<TaskListPanel>>(fenetre, "pagesProjets").Last());
+
+                Assert.True(projet.OngletFerme);
+                Assert.Equal(StringResources.GetString4711() + projet.Nom + StringResources.GetString4712(), Field<List<(DateTime qui, string texte)>>(fenetre, "evenements")[0].texte);
+                Assert.Equal(StringResources.ata(), Field<Button>(fenetre, "boutonCategories").Text);
+            }
+            finally
+            {
+                projets.Remove(projet);
+                ProjectStore.SaveProjects(projets);
+                ProjectStore.FlushWrites();
+            }
+        });
+    }
+
+    [Fact]
+    public void ClickOnAUsageCardOpensTheUsageDesk()
+    {
+        WithMainWindow(fenetre =>
+        {
+            WindowSlot surface = Field<WindowSlot>(fenetre, "surfaceWorkspace");
+            surface.Bureaux.RemoveAll(b => b.Nom == StringResources.GetString3552());
+            UsageCard carte = Descendants(Field<Control>(fenetre, "blocQuota")).OfType<UsageCard>().First();
+
+            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(carte, new object[] { EventArgs.Empty });
+
+            Assert.Contains(surface.Bureaux, b => b.Nom == StringResources.GetString3552());
+        });
+    }
+
+    [Fact]
+    public void EndOfATaskPlaysTheEndSoundAndStartsTheMusic()
+    {
+        WithMainWindow(fenetre =>
+        {
+            _ = fenetre.Handle;
+            string son = Path.Combine(AppPaths.Donnees, StringResources.bav());
+            File.Delete(son);
+            TaskOrchestrator orchestrateur = Field<TaskOrchestrator>(fenetre, "orchestrateur");
+            var tacheFinie = Field<Action<Project, Config2>>(orchestrateur, "TacheFinie");
+
+            tacheFinie(new Project { Nom = "fin" }, new Config2 { Consigne = "finir" });
+            for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(20); }
+
+            // The built-in end sound was taken out to be played; the music folder has no track here.
+            Assert.True(File.Exists(son));
+            Assert.Equal(StringResources.asl() + AppSettings.LoadSettings().DossierMusique + StringResources.GetString294(), Field<List<(DateTime qui, string texte)>>(fenetre, "evenements")[0].texte);
+        });
+    }
+
+    [Fact]
+    public void PermissionModeChosenInTheOptionsIsSavedForTheTasks()
+    {
+        WithMainWindow(fenetre =>
+        {
+            string actuel = AppSettings.LoadSettings().PermissionsTaches;
+            string voulu = actuel == StringResources.GetString4414() ? StringResources.GetString4413() : StringResources.GetString4414();
+            bool demande = false;
+            using var dialogues = new System.Windows.Forms.Timer { Interval = 50 };
+            dialogues.Tick += (_, _) =>
+            {
+                // The permission cards come in the order auto, 4413, 4414; a double-click chooses and confirms.
+                if (Application.OpenForms.OfType<PermissionModeDialog>().FirstOrDefault() is { } choix)
+                {
+                    Control carte = Descendants(choix).OfType<ChoiceCard>().ElementAt(voulu == StringResources.GetString4413() ? 1 : 2);
+                    typeof(Control).GetMethod("OnDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(carte, new object[] { EventArgs.Empty });
+                }
+                else if (Application.OpenForms.OfType<SettingsForm>().FirstOrDefault(f => f.Visible) is { } options)
+                {
+                    Button? bouton = demande ? null : Descendants(options).OfType<Button>().FirstOrDefault(b => b.Text == PermissionModeDialog.GetModeText(actuel));
+                    demande = true;
+                    if (bouton is null) options.Close(); else options.BeginInvoke(new Action(bouton.PerformClick));
+                }
+            };
+            dialogues.Start();
+
+            try
+            {
+                // The toolbar's Options tab, clicked.
+                typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(Field<Button>(fenetre, "ongletOptions"), new object[] { EventArgs.Empty });
+
+                Assert.Equal(voulu, AppSettings.LoadSettings().PermissionsTaches);
+                Assert.Equal(voulu, Field<AppSettings>(fenetre, "config").PermissionsTaches);
+            }
+            finally { AppSettings.SaveOverrides(new Dictionary<string, string> { [StringResources.GetString1482()] = actuel }); }
+        });
+    }
+
+    [Fact]
+    public void UsageReportContentFillsItsWindow()
+    {
+        WithMainWindow(fenetre =>
+        {
+            UsageForm.OpenForAll(AppSettings.LoadSettings(), fenetre);
+            using UsageForm rapport = Application.OpenForms.OfType<UsageForm>().First();
+            Control contenu = Field<Control>(rapport, "contenu");
+
+            Assert.Equal(rapport.ClientSize.Width - rapport.Padding.Horizontal, contenu.Width);
+            Assert.Equal(rapport.ClientSize.Height - rapport.Padding.Vertical, contenu.Height);
+        });
+    }
+
+    [Fact]
+    public void WithNoAiReachableTheConnectionsArePolledEveryTwentyMinutes()
+    {
+        WithMainWindow(fenetre =>
+        {
+            WriteGate.SimuleAucuneIa = true;
+            try
+            {
+                Assert.True(((Task)Call(fenetre, "CheckConnectionsAsync")).IsCompleted);
+                Assert.Equal(1200000, Field<System.Windows.Forms.Timer>(fenetre, "veilleConnexions").Interval);
+            }
+            finally { WriteGate.ClearSimulationAsync(); }
+        });
+    }
+
+    private static IEnumerable<Control> Descendants(Control parent) =>
+        parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
+
+    /// <summary>The main window as the program creates it; its thread's context is given back after.</summary>
+    private static void WithMainWindow(Action<MainForm> test)
+    {
+        Directory.CreateDirectory(AppPaths.Dossier);
+        SynchronizationContext? avant = SynchronizationContext.Current;
+        try
+        {
+            using var fenetre = new MainForm(false);
+            test(fenetre);
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(avant);
+        }
+    }
+
+    private static T Field<T>(object objet, string nom) =>
+        (T)objet.GetType().GetField(nom, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(objet)!;
+
+    private static object Call(object objet, string nom, params object[] arguments) =>
+        objet.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic)
+            .Single(m => m.Name == nom && m.GetParameters().Select(p => p.ParameterType).SequenceEqual(arguments.Select(a => a.GetType())))
+            .Invoke(objet, arguments)!;
+}
