@@ -1,10 +1,13 @@
 // Stand-in for the WebView2 browser control (packages Microsoft.Web.WebView2.Core and
 // Microsoft.Web.WebView2.WinForms), which needs the Edge engine and does not run under Mono.
-// Only the members that the program calls (App/Drawing/ChatView.cs) are here. Navigate fetches
-// http/https addresses with HttpClient and shows the received text in a read-only box; the
-// navigation events are raised as the real control raises them. Pages run no script, so no popup
-// or download is ever started.
+// Only the members that the program calls (App/Drawing/ChatView.cs, Dashboard/WorkbenchView.cs) are
+// here. Navigate fetches http/https addresses with HttpClient and shows the received text in a
+// read-only box; the navigation events are raised as the real control raises them. Pages run no
+// script, so no popup or download is ever started, and no page posts a web message: PostFromPage
+// raises WebMessageReceived as the real control does when its page posts one, and what the host
+// posts back with PostWebMessageAsJson is kept in PostedWebMessages.
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Net.Http;
@@ -68,6 +71,12 @@ namespace Microsoft.Web.WebView2.Core
         public CoreWebView2DownloadOperation DownloadOperation { get; } = new();
     }
 
+    public sealed class CoreWebView2WebMessageReceivedEventArgs : EventArgs
+    {
+        internal CoreWebView2WebMessageReceivedEventArgs(string webMessageAsJson) => WebMessageAsJson = webMessageAsJson;
+        public string WebMessageAsJson { get; }
+    }
+
     public sealed class CoreWebView2
     {
         private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
@@ -81,6 +90,15 @@ namespace Microsoft.Web.WebView2.Core
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs>? NavigationCompleted;
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs>? NewWindowRequested;
         public event EventHandler<CoreWebView2DownloadStartingEventArgs>? DownloadStarting;
+        public event EventHandler<CoreWebView2WebMessageReceivedEventArgs>? WebMessageReceived;
+
+        /// <summary>What the host posted to the page, oldest first (the page has no script to read it).</summary>
+        public List<string> PostedWebMessages { get; } = new();
+
+        public void PostWebMessageAsJson(string webMessageAsJson) => PostedWebMessages.Add(webMessageAsJson);
+
+        /// <summary>The page's window.chrome.webview.postMessage: raises WebMessageReceived with the message as JSON.</summary>
+        public void PostFromPage(string webMessageAsJson) => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(webMessageAsJson));
 
         public void Navigate(string uri) => _ = NavigateAsync(uri);
 
@@ -141,14 +159,20 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public CoreWebView2? CoreWebView2 { get; private set; }
 
+        public event EventHandler<CoreWebView2WebMessageReceivedEventArgs>? WebMessageReceived;
+
         public Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
         {
-            CoreWebView2 ??= new CoreWebView2(texte =>
+            if (CoreWebView2 is null)
             {
-                if (IsDisposed) return;
-                if (InvokeRequired) BeginInvoke(new Action(() => page.Text = texte));
-                else page.Text = texte;
-            });
+                CoreWebView2 = new CoreWebView2(texte =>
+                {
+                    if (IsDisposed) return;
+                    if (InvokeRequired) BeginInvoke(new Action(() => page.Text = texte));
+                    else page.Text = texte;
+                });
+                CoreWebView2.WebMessageReceived += (_, e) => WebMessageReceived?.Invoke(this, e);
+            }
             return Task.CompletedTask;
         }
     }

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using App.Planning;
 using IdeaBoard2;
+using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Resources;
 
@@ -40,6 +41,7 @@ internal sealed class WorkbenchView : UserControl
             BackColor = Palette2.FondBloc,
         };
         retoucher.LinkClicked += (_, _) => RetoucheDemandee?.Invoke(this);
+        vue.WebMessageReceived += OnWebMessageReceived;
         Controls.Add(vue);
         Controls.Add(retoucher);
         HandleCreated += async (_, _) =>
@@ -48,6 +50,19 @@ internal sealed class WorkbenchView : UserControl
             RefreshIfChanged();
         };
     }
+
+    /// <summary>A call posted by the page ({ id, action, args }) runs through <see cref="Commande"/>; its
+    /// result ({ id, result }), or the message of its error ({ id, error }), is posted back as JSON.</summary>
+    private async void OnWebMessageReceived(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
+    {
+        var appel = JsonSerializer.Deserialize<Appel>(e.WebMessageAsJson)!;
+        object reponse;
+        try { reponse = new { appel.id, result = await Commande(Module, appel.action, appel.args ?? []) }; }
+        catch (Exception ex) { reponse = new { appel.id, error = ex.Message }; }
+        vue.CoreWebView2?.PostWebMessageAsJson(JsonSerializer.Serialize(reponse));
+    }
+
+    private sealed record Appel(JsonElement id, string action, JsonElement[]? args);
 
     private string Page => Path.Combine(Module.Dossier, StringResources.BJw());
 
