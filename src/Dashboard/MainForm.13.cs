@@ -235,7 +235,7 @@ internal sealed partial class MainForm : Form
 		}
 
 		var catalogue = new PromptForm();
-		catalogue.Pret += SendChatMessageAsync;
+		catalogue.Pret += demande => _ = CreateModulePageAsync(Strings.GetString138(), demande);
 		catalogue.Show(this);
 	}
 
