@@ -278,7 +278,9 @@ internal sealed partial class MainForm : Form
             copieMinuterieOuvertures.Start();
             nettoyer = copieMinuterieOuvertures.Dispose;
             exécuterAprèsAjout = ((PanelBase)copieOuvertures).a;
-            blocCree = new CollapsiblePanel(cle, StringResources.arD(), copieOuvertures, remplit: true, 0.58, null, false);
+            // The subject bar sits beside the board's title, as the quota and project blocks' labels do.
+            UpdateSubjectPlaceholder();
+            blocCree = new CollapsiblePanel(cle, StringResources.arD(), copieOuvertures, remplit: true, 0.58, barreSujet, false);
         }
         else if (cleBase == StringResources.aqP())
         {

@@ -90,6 +90,13 @@ internal sealed partial class MainForm : Form
         boutonEnvoyer = new Button { Text = StringResources.SendLabel() };
         boutonEnvoyer.Click += async (_, _) => await SubmitChatAsync();
         barreSujet = new TextBox();
+        // Enter adds the bar's subject ("project: text") and has the AI study it.
+        barreSujet.KeyDown += async (_, e) =>
+        {
+            if (e.KeyCode != Keys.Enter) return;
+            e.SuppressKeyPress = true;
+            await SubmitSubjectAsync();
+        };
         pageClaudeAi = new ChatView();
         statut = new Label { AutoSize = true };
         resumeTaches = new Label { AutoSize = true };
