@@ -513,6 +513,12 @@ internal sealed partial class TaskListPanel : Panel
 
         internal void OnViewSelected(object sender, EventArgs e)
         {
+            // The tree's tab, clicked while the tree already shows, asks for the big tree of every project.
+            if (vue == 0 && VueChoisie == 0)
+            {
+                Owner.Panel.ArbreGrandDemande?.Invoke();
+                return;
+            }
             if (vue == 2)
             {
                 // Opening the community view records the project it was opened for.
