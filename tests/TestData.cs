@@ -44,6 +44,8 @@ internal static class TestData
         // The skills catalogue is read from this machine, where nothing serves it: no test reaches an outside host.
         if (Environment.GetEnvironmentVariable("CREWMON_SKILLS_URL") is not { Length: > 0 })
             Environment.SetEnvironmentVariable("CREWMON_SKILLS_URL", "http://127.0.0.1:9/skills.zip");
+        // Installs go to a test folder that stands for the desktop, the Start menu and the install key; read once.
+        Environment.SetEnvironmentVariable(Resources.StringResources.GetString5805(), Path.Combine(dossier, "installation"));
         return dossier;
     }
 }
