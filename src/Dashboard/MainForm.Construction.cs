@@ -201,6 +201,7 @@ internal sealed partial class MainForm : Form
             config = AppSettings.LoadSettings();
             var analyse = new ClaudeAnalysisRunner { owner = this, claude = config.IaAnalyse == StringResources.GetString1209() };
             await RunWithAnnouncementAsync(null, analyse.RunAnalysis);
+            await RunWithAnnouncementAsync(null, () => AssistantService.RunAnalysisAsync(config, ouverts, etat));
         }
         finally { analyseEnCours = false; }
     }
