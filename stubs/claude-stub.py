@@ -9,7 +9,8 @@ program's own parsers read:
     own names (jx, arK, adA, ...; see the README); input is one JSON line per user message
     ({"message":{"role":"user","content":...}}), read until the input closes; each turn also
     reports the 5-hour window's use (the rate-limit event ClaudeUsageReader reads), grown by the
-    tokens of the session;
+    tokens of the session; with a spending limit (`MaxBudgetOption`), the turn whose cost passes it
+    ends the run with the budget result (`bmX`);
   - the one-shot helper (TaskOrchestrator.15): the same flags, output format `byQ`, a single JSON
     object holding the result; the content comes as plain text on the input;
   - ClaudeClient: the tool's public flags (-p, --output-format stream-json|json|text,
@@ -214,11 +215,14 @@ def run_hidden(args):
     # The one-shot helper and the research agent put the request right after the `Bfb` flag.
     request_arg = value_after(args, V("Bfb"))
     system = value_after(args, V("bmL"))
+    # The task's spending limit (dollars): once the session's cost passes it, the run ends there.
+    budget = value_after(args, V("MaxBudgetOption"))
 
     if output == V("BFZ"):
         session = None
         turn = 0
         spent = [0, 0]
+        spent_usd = 0.0
         messages = read_stream_messages(sys.stdin) if stream_input else iter([sys.stdin.read()])
         for text in messages:
             turn += 1
@@ -243,8 +247,12 @@ def run_hidden(args):
                                                   "utilization": round(min(1.0, spent[0] / WINDOW_TOKENS), 4)}})
             emit({V("jx"): V("arK"), V("bLZ"): session,
                   V("KA"): {V("jw"): model, V("SW"): [{V("jx"): V("Sv"), V("Sv"): answer}], V("BER"): usage}})
-            emit({V("jx"): V("adA"), V("bmn"): "success", V("adA"): answer, V("bdd"): False,
+            spent_usd += cost(t_in, t_out)
+            over = budget is not None and spent_usd > float(budget)
+            emit({V("jx"): V("adA"), V("bmn"): V("bmX") if over else "success", V("adA"): answer, V("bdd"): over,
                   V("bms"): cost(t_in, t_out), V("bLZ"): session, V("BER"): usage})
+            if over:
+                break
         if turn == 0:
             sys.stderr.write("no input message\n")
             return 2

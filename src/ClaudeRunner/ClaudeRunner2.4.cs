@@ -36,13 +36,13 @@ namespace ClaudeRunner
             // Without access to the current model's tracked subscription, the job runs directly
             // with no log folder and no spend tracking.
             if (!ModelRouter.HasAccessToCurrent(config))
-                return await ExecuterAsync(dossier, consigne, config, modele, effort, progression, journal, annulation, dossiers, sessionAReprendre, agents, contexte, espaces, canal).ConfigureAwait(false);
+                return await ExecuterAsync(dossier, consigne, config, modele, effort, progression, journal, annulation, dossiers, sessionAReprendre, agents, contexte, espaces, canal, budget).ConfigureAwait(false);
 
             // The tracker is started on the journal path, so its folder is created first. The path
             // must have a directory part, or the null-forgiving operator hides a null argument.
             Directory.CreateDirectory(Path.GetDirectoryName(journal)!);
             using var suivi = await ProviderGateway.SpendTracker.StartAsync(config, journal).ConfigureAwait(false);
-            var fin = await ExecuterAsync(dossier, consigne, config, modele, effort, progression, journal, annulation, dossiers, sessionAReprendre, agents, contexte, espaces, canal).ConfigureAwait(false);
+            var fin = await ExecuterAsync(dossier, consigne, config, modele, effort, progression, journal, annulation, dossiers, sessionAReprendre, agents, contexte, espaces, canal, budget).ConfigureAwait(false);
             // The outcome returned is the one the tracker gives back on closing, not the raw
             // result. If the job throws, StopAsync is skipped and only Dispose runs.
             return await suivi.StopAsync(fin).ConfigureAwait(false);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -22,7 +23,7 @@ namespace ClaudeRunner
         public static async Task<FinClaude> ExecuterAsync(string dossier, string consigne, AppSettings config,
             string modele, string effort, IProgress<Avancement>? progression, string journal,
             CancellationToken annulation, IReadOnlyList<string>? dossiers = null, string? sessionAReprendre = null,
-            string? agents = null, string? contexte = null, string? espaces = null, InputSession? canal = null)
+            string? agents = null, string? contexte = null, string? espaces = null, InputSession? canal = null, double? budget = null)
         {
             // Fournisseur non Claude Code : sa propre boucle, même contrat pour l'appelant.
             switch (ModelRouter.FallbackProvider(config, ModelRouter.ProviderOf(config)))
@@ -76,6 +77,8 @@ namespace ClaudeRunner
                 args.AddRange([StringResources.BEj(), effort]);
             if (sessionAReprendre is not null)
                 args.AddRange([StringResources.bml(), sessionAReprendre]);
+            if (budget is not null)
+                args.AddRange([StringResources.MaxBudgetOption(), budget.Value.ToString(CultureInfo.InvariantCulture)]);
 
             List<string> profils = new();
             // The lightweight profiles are added only when no agent profile was passed explicitly.

@@ -4,7 +4,7 @@ namespace Resources
 {
     internal partial class StringResources
     {
-        internal const int SlotCount = 16868;
+        internal const int SlotCount = 16869;
 
         public static string GetString354() => StringCache[354] ?? DecodeString(354, 12828, 12);
         public static string GetString355() => StringCache[355] ?? DecodeString(355, 12840, 12);
@@ -8509,5 +8509,6 @@ namespace Resources
         public static string ReplyChoicesLegend() => StringCache[16865] ?? DecodeString(16865, 86371, 18);
         public static string SimpleScreenTips() => StringCache[16866] ?? DecodeString(16866, 86389, 16);
         public static string aWu() => StringCache[16867] ?? DecodeString(16867, 86405, 3);
+        public static string MaxBudgetOption() => StringCache[16868] ?? DecodeString(16868, 86408, 15);
     }
 }
