@@ -285,8 +285,8 @@ public class AnimationTests
 
         Assert.Equal(401, (await Send(port, "GET", StringResources.PhoneViewRoute())).Code);
 
-        // The token follows the 7-character scheme word of the authorization header.
-        string entete = StringResources.BSc().PadRight(7, 'x') + jeton;
+        // The token follows the scheme word of the authorization header.
+        string entete = StringResources.BSc() + " " + jeton;
         var vue = await Send(port, "GET", StringResources.PhoneViewRoute(), autorisation: entete);
         Assert.Equal(200, vue.Code);
         using (JsonDocument doc = JsonDocument.Parse(vue.Corps))

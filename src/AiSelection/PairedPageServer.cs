@@ -359,7 +359,7 @@ internal sealed partial class PairedPageServer : IDisposable
         {
             return false;
         }
-        return CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(header[7..].Trim()), this.jeton);
+        return CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(header[StringResources.BSc().Length..].Trim()), this.jeton);
     }
 
     private async Task<Reponse> LongPollViewAsync(Requete requete)

@@ -95,7 +95,7 @@ internal static class MusicPlayer
             {
                 sortie = joueur;
                 source = lecteur;
-                piste = Path.GetFileNameWithoutExtension(fichier);
+                piste = fichier;
                 dossierCourant = dossier;
                 volumeCourant = volume;
                 Inverse = inverse;
@@ -112,7 +112,7 @@ internal static class MusicPlayer
                 if (suivante) Play(dossier, volumeCourant, inverse);
             };
             if (!porteFermee) joueur.Play();
-            return piste;
+            return Path.GetFileNameWithoutExtension(fichier);
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException or FormatException or System.Runtime.InteropServices.COMException or NAudio.MmException or DllNotFoundException or EntryPointNotFoundException)
         {
@@ -187,7 +187,7 @@ internal static class MusicPlayer
         lock (Verrou) return sortie is not null && !porteFermee && quand >= debut;
     }
 
-    /// <summary>Le nom de la piste qui joue, pour l'état montré au téléphone ; vide sans musique active.</summary>
+    /// <summary>Le chemin de la piste qui joue, pour le fichier servi au téléphone ; vide sans musique active.</summary>
     public static string GetResourcePath(bool actif)
     {
         lock (Verrou) return actif && piste is not null ? piste : "";
