@@ -620,12 +620,12 @@ namespace Dashboard
             return false;
         }
 
-        private bool CanRunAiNow(global::Domain.Config2 tache)
+        private bool CanSuspendForSession(global::Domain.Config2 tache)
         {
             return orchestrateur.IsRunning(tache) && orchestrateur.CanRunAi(tache);
         }
 
-        private bool CanRunAiTask(global::Domain.Config2 tache)
+        private bool CanSuspendForCredit(global::Domain.Config2 tache)
         {
             return orchestrateur.IsRunning(tache) && orchestrateur.CanRunAi(tache);
         }

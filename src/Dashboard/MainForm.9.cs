@@ -376,7 +376,7 @@ internal sealed partial class MainForm : Form
             {
                 // Snapshot the tasks so the list is not enumerated while tasks are being
                 // suspended.
-                foreach (var task in project.Taches.Where(CanRunAiNow).ToList())
+                foreach (var task in project.Taches.Where(CanSuspendForSession).ToList())
                     orchestrateur.SuspendTask(task, session.Item2 + MargeReset, null);
                 continue;
             }
@@ -396,7 +396,7 @@ internal sealed partial class MainForm : Form
             // Projects not falling back to Claude are suspended with the current time, not held
             // until the window reset.
             var immediate = !ModelRouter.IsClaudeFallback(config, project);
-            foreach (var task in project.Taches.Where(CanRunAiTask).ToList())
+            foreach (var task in project.Taches.Where(CanSuspendForCredit).ToList())
                 orchestrateur.SuspendTask(task, immediate ? DateTimeOffset.Now : window.Reset + MargeReset, null);
         }
     }
