@@ -79,6 +79,10 @@ public class ModuleJoinsTests
     public void SubjectBarBesideTheIdeaBoardAddsTheTopicOnEnterAndStudiesIt()
     {
         AppSettings.SaveOverrides(new Dictionary<string, string> { [StringResources.GetString1365()] = TestData.Stub("claude-stub.py") });
+        // The tool is signed in, as it must be for a study (a window that read it signed out closed
+        // writing to it): the gate takes the account as a window reads it.
+        ClaudeCli.LoginAsync(AppSettings.LoadSettings(), null).GetAwaiter().GetResult();
+        WriteGate.UpdateFromAccount(ClaudeCli.GetAccountStatusAsync(AppSettings.LoadSettings()).GetAwaiter().GetResult());
         WithMainWindow(fenetre =>
         {
             Project projet = new() { Nom = "atelier" + Guid.NewGuid().ToString("N").Substring(0, 6), Dossier = Path.Combine(Path.GetTempPath(), "sujet-" + Guid.NewGuid().ToString("N")) };
@@ -132,11 +136,18 @@ public class ModuleJoinsTests
 
     private const BindingFlags Flags = BindingFlags.Instance | BindingFlags.NonPublic;
 
-    /// <summary>The main window as the program creates it; its thread's context is given back after.</summary>
+    /// <summary>
+    /// The main window as the program creates it, its awaits resuming on this thread as on the program's
+    /// one window thread (Mono's window context posts to the thread that first made one, which may be an
+    /// earlier test's); its thread's context is given back after.
+    /// </summary>
     private static void WithMainWindow(Action<MainForm> test)
     {
         Directory.CreateDirectory(AppPaths.Dossier);
         SynchronizationContext? avant = SynchronizationContext.Current;
+        bool installe = WindowsFormsSynchronizationContext.AutoInstall;
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        SynchronizationContext.SetSynchronizationContext(new SurCeFil());
         try
         {
             using var fenetre = new MainForm(false);
@@ -144,8 +155,18 @@ public class ModuleJoinsTests
         }
         finally
         {
+            WindowsFormsSynchronizationContext.AutoInstall = installe;
             SynchronizationContext.SetSynchronizationContext(avant);
         }
+    }
+
+    /// <summary>Posts to a control made on this thread, run when Pump lets the thread's messages through.</summary>
+    private sealed class SurCeFil : SynchronizationContext
+    {
+        private readonly Control cible = new();
+        public SurCeFil() => cible.CreateControl();
+        public override void Post(SendOrPostCallback d, object state) => cible.BeginInvoke(d, state);
+        public override SynchronizationContext CreateCopy() => this;
     }
 
     private static void Pump(int ms)
