@@ -140,7 +140,7 @@ public class MainWindowJoinsTests
             WriteGate.SimuleAucuneIa = true;
             try
             {
-                Assert.True(((Task)Call(fenetre, "CheckConnectionsAsync")).IsCompleted);
+                Assert.True(((Task)Call(fenetre, "RunBackgroundAsync")).IsCompleted);
                 Assert.Equal(1200000, Field<System.Windows.Forms.Timer>(fenetre, "veilleConnexions").Interval);
             }
             finally { WriteGate.ClearSimulationAsync(); }

@@ -282,7 +282,7 @@ internal sealed partial class MainForm : Form
     });
     // RunShutdownAsync only runs for a plain switch. Switches that have a continuation skip it.
     if (ensuite == null)
-      _ = ShowVisitAsync(simple);
+      RunShutdownAsync(simple);
   }
 
   /// <summary>Affiche ou masque l'écran simplifié et, si <paramref name="persister"/>, enregistre le mode choisi dans la configuration.</summary>

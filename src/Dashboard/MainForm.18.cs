@@ -259,7 +259,7 @@ namespace Dashboard
 
         private void OnBackgroundRequested(object sender, EventArgs e)
         {
-            _ = this.CheckConnectionsAsync();
+            this.RunBackgroundAsync();
         }
 
         private void DisposeConnectionWatch(object sender, EventArgs e)
@@ -650,7 +650,7 @@ namespace Dashboard
 
         private bool IsCategoryOpen(global::Animation.ModEntry categorie)
         {
-            // A category counts as open when any open project belongs to it or shares its name.
+            // A category counts as open when any open project shares its location or its name.
             return ouverts.Any((global::Domain.Project p) => p.NomGroupe == categorie.Nom || p.Nom == categorie.Nom);
         }
 

@@ -249,7 +249,7 @@ sealed partial class MainForm : Form
 
 		internal void ClearWorkspace()
 		{
-			_ = Owner.ChooseVersionAndInstallAsync();
+			Owner.RunBackgroundWorkAsync();
 		}
 
 		internal Task ShowProjectsView()

@@ -119,7 +119,7 @@ internal sealed partial class MainForm : Form {
 
             // Stops here when pending work is not cleared, before any version data is saved or the
             // tour is shown.
-            if (!await WaitForBlockingWindowsAsync()) return;
+            if (!await CheckPendingWorkAsync()) return;
 
             Version? version = UpdateService.Actuelle;
 
@@ -174,7 +174,7 @@ internal sealed partial class MainForm : Form {
 
             await ShowToolsAsync(projets, true, StringResources.bQm());
 
-            await RunIntroductionAsync();
+            await RunAsyncOperation();
 
             // The default group opens only when no project is open and the simple screen is not
             // showing.
@@ -219,7 +219,7 @@ internal sealed partial class MainForm : Form {
         Quit();
     }
 
-    internal async Task ChooseVersionAndInstallAsync() {
+    internal async Task RunBackgroundWorkAsync() {
 
         UpdateService.Publication choisie;
 

@@ -57,7 +57,7 @@ internal sealed partial class MainForm : Form
         config = AppSettings.LoadSettings();
     }
 
-    private async Task CheckConnectionsAsync()
+    private async Task RunBackgroundAsync()
     {
         if (connexionsEnLecture) return;
         connexionsEnLecture = true;
@@ -176,7 +176,7 @@ internal sealed partial class MainForm : Form
         dialog.ShowDialog(this);
     }
 
-    private async Task ShowVisitAsync(bool simple = false)
+    private async Task RunShutdownAsync(bool simple = false)
     {
         if (simple ? config.VisiteSimpleVue : config.VisiteVue) return;
         // A short 800 ms pause before the tour starts.

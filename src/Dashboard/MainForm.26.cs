@@ -16,7 +16,7 @@ internal sealed partial class MainForm : Form
     /// Au démarrage : nouveautés de version, visite pour les débutants ou notification,
     /// selon ce que l'utilisateur a déjà vu.
     /// </summary>
-    private async Task RunIntroductionAsync()
+    private async Task RunAsyncOperation()
     {
         var version = UpdateService.Actuelle;
         var vAvant = version.ToString(3);
@@ -106,7 +106,7 @@ internal sealed partial class MainForm : Form
         {
             // The tour is abandoned when the pending-work check fails. The `finally` block still
             // clears the flag.
-            if (!await WaitForBlockingWindowsAsync()) return;
+            if (!await CheckPendingWorkAsync()) return;
 
             ShowAndActivate();
             NavigateToPage(pageWorkspace);
@@ -144,7 +144,7 @@ internal sealed partial class MainForm : Form
         {
             // Visibility is checked again because the simple screen may have been hidden during
             // the await.
-            if (!await WaitForBlockingWindowsAsync() || ecranSimple is not { Visible: true }) return;
+            if (!await CheckPendingWorkAsync() || ecranSimple is not { Visible: true }) return;
 
             ShowAndActivate();
             await Task.Delay(150);

@@ -30,7 +30,7 @@ internal sealed partial class MainForm : Form
 		// Polls the connection state every 4000 ms, so the button can lag a real change by up to
 		// four seconds.
 		veilleConnexions.Interval = 4000;
-		veilleConnexions.Tick += async (_, _) => await CheckConnectionsAsync();
+		veilleConnexions.Tick += async (_, _) => await RunBackgroundAsync();
 		veilleConnexions.Start();
 		base.Disposed += DisposeConnectionWatch;
 	}

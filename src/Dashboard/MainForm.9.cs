@@ -27,7 +27,7 @@ internal sealed partial class MainForm : Form
         using (var dialogue = new AiProvidersForm(ShowAccountDialog, project, orchestrateur.RefreshAll))
         {
             dialogue.ShowDialog(this);
-            _ = CheckConnectionsAsync();
+            RunBackgroundAsync();
             WriteGate.RaiseChanged();
             if (dialogue.ProjetModifie && project != null)
             {

@@ -19,7 +19,7 @@ internal sealed partial class MainForm : Form
     /// Polls every Largeur milliseconds until no other window blocks. Returns false if the form was
     /// disposed or is quitting, so callers can abandon their work.
     /// </summary>
-    private async Task<bool> WaitForBlockingWindowsAsync()
+    private async Task<bool> CheckPendingWorkAsync()
     {
         while (!IsDisposed && !quitter && IsAnotherWindowBlocking())
             await Task.Delay(Largeur);
