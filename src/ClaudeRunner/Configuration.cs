@@ -92,7 +92,7 @@ namespace ClaudeRunner
             : $"{fenetre.Pourcentage.ToString(TextFormatter.Fr)}{StringResources.GetString3082()}{fenetre.Reset.ToLocalTime().ToString(StringResources.GetString3083())}";
 
         /// <summary>Annonce les seuils franchis dans le cycle en cours, une seule fois par cycle.</summary>
-        public List<string> CollectAlerts(int[] seuils)
+        public List<string> CheckThresholds(int[] seuils)
         {
             var annonces = new List<string>();
             // Derniere must be set before this call.

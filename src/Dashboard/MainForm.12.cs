@@ -61,7 +61,7 @@ internal sealed partial class MainForm : Form
         pauseConnexion = null;
         coupures = 0;
 
-        List<string> retablies = etat.CollectAlerts(config.SeuilsAlerte);
+        List<string> retablies = etat.CheckThresholds(config.SeuilsAlerte);
         if (config.ConserverCompte) etat.StoreAccount(etat.Compte);
         // A reset is added only when no limit window existed before the measure and one exists
         // after it, so repeated measures inside the same window never add it twice.

@@ -175,7 +175,7 @@ sealed partial class MainForm : Form
         PageLoader.DownloadDocsAsync(config, StringResources.GetString9836());
         if (config.SkillsAuto) SkillManager.UpdateCatalogAsync(default);
         _ = CheckProvidersAbsentAsync();
-        ShowModulesBalloon(etat.CollectAlerts(config.SeuilsAlerte));
+        ShowAlerts(etat.CheckThresholds(config.SeuilsAlerte));
         if (etat.Actif && ShouldRefreshUsage())
         {
             // Whether to log the five-hour window is decided before the ping, since the ping may
@@ -199,6 +199,9 @@ sealed partial class MainForm : Form
         ScheduleReset(); ProcessCommunityItems(); SaveHistoryAsync(); WaitForBackgroundTasks(); UpdateQuotaDisplay();
         RefreshStatus();
     }
+
+    /// <summary>Shows the threshold alerts in the tray balloon, as a new measure does.</summary>
+    private void ShowAlerts(List<string> alertes) => ShowModulesBalloon(alertes);
 
     /// <summary>
     /// Keeps the dated copies of the data files: a new copy once the last one is a day old (or the
