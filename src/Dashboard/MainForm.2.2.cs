@@ -58,7 +58,10 @@ internal sealed partial class MainForm
         ActivateBureau(surface, surface.Bureaux.Count - 1, true);
     }
 
-    private void ShowBureauMenu(WindowSlot surface, Workspace bureau, Control ancrage)
+    /// <summary>The bureau menu at a point of the screen, over the bureau's layout.</summary>
+    private void ShowBureauMenu(WindowSlot surface, Workspace bureau, Point ecran) => ShowBureauMenu(surface, bureau, bureau.Disposition, bureau.Disposition.PointToClient(ecran));
+
+    private void ShowBureauMenu(WindowSlot surface, Workspace bureau, Control ancrage, Point? position = null)
     {
         ContextMenuStrip menu = new();
         // The index is looked up when the item is clicked rather than captured here, since the
@@ -89,7 +92,7 @@ internal sealed partial class MainForm
         // Disposal is deferred until after the Closed event, because the menu is still in use
         // while it raises the event.
         menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
-        Placement.ShowDropDownRelative(menu, ancrage, new Point(0, ancrage.Height), false, false);
+        Placement.ShowDropDownRelative(menu, ancrage, position ?? new Point(0, ancrage.Height), false, false);
     }
 
     private void RenameBureau(WindowSlot surface, Workspace bureau)

@@ -862,7 +862,7 @@ internal sealed partial class MainForm : Form
         public Workspace disposition;
         internal void DropAtPoint(Point point)
         {
-            if (owner.FindTabAt(point) is { } onglet) owner.ShowBureauMenu(source, disposition, onglet);
+            owner.ShowBureauMenu(source, disposition, point);
         }
 
         internal void ShowFloating()
