@@ -96,6 +96,10 @@ internal static class RecentProjectStore
             .ToList();
     }
 
+    /// <summary>Place du projet dans la liste des récents, retrouvé par son dossier ; -1 s'il n'y est pas.</summary>
+    public static int IndexOf(this List<RecentProject> liste, Project projet)
+        => liste.FindIndex(r => ProjectStore.NormalizePath(r.Dossier) == ProjectStore.NormalizePath(projet.Dossier));
+
     public static void Record(Project projet, IEnumerable<Project> projets)
     {
         List<RecentProject> list = Load(projets);

@@ -34,7 +34,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
         var recents = RecentProjectStore.Load(projets);
         var mostRecent = pages.OrderBy(candidate =>
             {
-                var rank = recents.FindIndex(new ProjectDossierMatcher { Page = candidate }.MatchesDossier);
+                var rank = recents.IndexOf(candidate.Projet);
                 // Projects missing from the recent list sort last; OrderBy is stable, so ties keep
                 // the group's own order.
                 return rank < 0 ? int.MaxValue : rank;
