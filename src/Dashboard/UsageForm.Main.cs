@@ -190,8 +190,8 @@ sealed partial class UsageForm : Form
 	private string AdviceKey() => $"{projet.Nom}{StringResources.GetString296()}{periode}{StringResources.GetString296()}{montres.Count}";
 	static private Color ColorForModel(string modele) => Couleurs.TryGetValue(modele, out Color couleur) ? couleur : Palette2.Gris;
 	/// <summary>
-	/// The extended task table appears when any record is of a model outside the Claude families
-	/// or the active provider has access.
+	/// The extended task table appears when any record is on the Autre quota or the active provider
+	/// has access.
 	/// </summary>
 	private bool HasExtendedUsage() => montres.Any(r => ClaudeUsage.GetModelFamily(r.Modele) is not ("opus" or "sonnet" or "haiku")) || ModelRouter.HasAccess(config, ModelRouter.ActiveProviderFor(config, projet));
 
