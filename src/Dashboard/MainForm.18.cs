@@ -593,7 +593,7 @@ namespace Dashboard
             return $"{fenetre.Pourcentage.ToString(global::Resources.StringResources.GetString236())}{(global::Resources.StringResources.dj())}";
         }
 
-        private bool UsesClaudeFallback(global::Domain.Project projet)
+        private bool DependsOnAccount(global::Domain.Project projet)
         {
             return global::IdeaBoard2.ModelRouter.IsClaudeFallback(config, projet);
         }
@@ -602,7 +602,7 @@ namespace Dashboard
         /// Closed tabs are counted only while they still have a task accepted by the orchestrator.
         /// The provider chain must include Claude.
         /// </summary>
-        private bool IsClaudeProject(global::Domain.Project projet)
+        private bool IsTrackedProject(global::Domain.Project projet)
         {
             return (!projet.OngletFerme || projet.Taches.Any<global::Domain.Config2>(orchestrateur.IsRunning)) && global::IdeaBoard2.ModelRouter.FullProviderChain(config, projet).Contains(global::IdeaBoard2.AiProvider.Claude);
         }

@@ -103,7 +103,7 @@ internal sealed partial class MainForm : Form
     {
         if (bloqueParMiseAJour)
             return StringResources.GetString4605();
-        var modes = projets.Where(IsClaudeProject).Select(UsesClaudeFallback).Distinct().ToList();
+        var modes = projets.Where(IsTrackedProject).Select(DependsOnAccount).Distinct().ToList();
         // With no tracked projects the status follows whether Claude is unavailable. With exactly
         // one mode it follows that mode. When projects disagree there is no single shared status,
         // so null is returned.
@@ -307,7 +307,7 @@ internal sealed partial class MainForm : Form
     private bool ShouldOpenQuotaPage()
     {
         return !ModelRouter.HasAccess(config, AiProvider.Claude) && (ModelRouter.ProviderOf(config) == default ||
-                                                                     projets.Any(UsesClaudeFallback));
+                                                                     projets.Any(DependsOnClaude));
     }
 
     private bool HasOpenClaudeProjects()
@@ -473,6 +473,18 @@ internal sealed partial class MainForm : Form
 
     private bool HasOpenProjects()
     {
-        return ouverts.Any(UsesClaudeFallback);
+        return ouverts.Any(IsProjectOpen);
+    }
+
+    /// <summary>The project's answering AI is Claude.</summary>
+    private bool DependsOnClaude(Project projet)
+    {
+        return ModelRouter.ActiveProviderFor(config, projet) == AiProvider.Claude;
+    }
+
+    /// <summary>A closed tab still counts as open while the orchestrator runs one of its tasks.</summary>
+    private bool IsProjectOpen(Project projet)
+    {
+        return !projet.OngletFerme || HasActiveTask(projet);
     }
 }
