@@ -234,7 +234,7 @@ internal (int Index,string Phrase)? HitTestLine(Point position)
 internal void ReadAloud(string? texte,int? index=null){
  // A second press while audio is playing stops the playback. How it stops depends on whether this
  // was a user reread and on the chat stage.
- if(SpeechPlayer.EnLecture){if(!this.relecture){if(etape==ChatState.Reponse||(etape==ChatState.Reflexion&&IsReadingPaused()))ToggleListeningAsync();else if(etape==ChatState.Reflexion){StopVoiceWatch();SpeechPlayer.StopSpeech();this.voixCoupee=true;coupe=true;}else SpeechPlayer.StopSpeech();}
+ if(SpeechPlayer.EnLecture){if(!this.relecture){if(etape==ChatState.Reponse||(etape==ChatState.Reflexion&&IsReadingPaused()))PrepareAsync();else if(etape==ChatState.Reflexion){StopVoiceWatch();SpeechPlayer.StopSpeech();this.voixCoupee=true;coupe=true;}else SpeechPlayer.StopSpeech();}
  else SpeechPlayer.StopSpeech();this.relecture=false;fil.Relu=-1;return;}
  if(string.IsNullOrWhiteSpace(texte))return;
  StopRestWatch();if(etape==ChatState.Ecoute&&Dictation.EnEnregistrement){coupe=true;

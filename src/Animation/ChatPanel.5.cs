@@ -61,7 +61,7 @@ internal sealed partial class ChatPanel : Panel
 
     private async void OnStartShutdownAsync(object sender, EventArgs e)
     {
-        await ToggleListeningAsync();
+        await PrepareAsync();
     }
 
     private void OnSubmitPrompt(object sender, EventArgs e)

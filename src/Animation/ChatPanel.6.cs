@@ -14,7 +14,7 @@ namespace Animation
 {
     internal sealed partial class ChatPanel : Panel
     {
-        private async Task ToggleListeningAsync()
+        private async Task PrepareAsync()
         {
             HideCard();
             switch (etape)

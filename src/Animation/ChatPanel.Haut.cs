@@ -42,7 +42,7 @@ internal sealed partial class ChatPanel : Panel
             string defaut = ClaudeClient.ResolveProviderModel(ContextResolver.ResolveConfig(settings, projet, provider), StringResources.GetString679(), true).Item2;
             string droit = provider == pris[0] && projet != null ? Translator.Translate(StringResources.GetString681()) : Translator.Translate(StringResources.GetString680());
             string ou = ContextResolver.GetStatus(settings, provider);
-            // Model lists are fetched only for providers up to Gemini without direct access.
+            // Model lists are fetched only for providers up to aAnthro without direct access.
             // Every other provider shows just its resolved default model.
             IReadOnlyList<ModeleIa> models = (provider <= AiProvider.Gemini && !ModelRouter.HasAccess(settings, provider)) ? PlanResolver.GetAvailableModels(settings, provider) : [];
             // The default model is always listed, either on its own when it is missing from the

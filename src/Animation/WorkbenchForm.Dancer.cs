@@ -421,7 +421,7 @@ internal sealed partial class DancerControl : Control
 
         // The random source is seeded from the seed and the phrase count, so the same phrase
         // always makes the same choice.
-        choix.hasard = new Random(unchecked(graine * 397 ^ phrases));
+        choix.hasard = new Random(HashCode.Combine(graine, phrases));
         return candidats.OrderBy(choix.Cost).First().Pas;
     }
 

@@ -450,7 +450,7 @@ internal sealed partial class TaskListPanel : Panel
            && !tache.DebutLe.HasValue
            && tache.Echanges.Count == 0;
 
-    private void ShowTaskMenu()
+    private void GetDefaultStatusStyle()
     {
         // The handler holds the task chosen when the menu opened, so its actions apply to that
         // task even if the selection changes.
@@ -538,7 +538,7 @@ internal sealed partial class TaskListPanel : Panel
         RefreshActions();
     }
 
-    private void Submit()
+    private void OnSelectionChanged()
     {
         // While editing, or with nothing selected, the text is saved as a task. Otherwise it is
         // sent as a correction to the selected task.

@@ -441,15 +441,15 @@ internal sealed partial class TaskListPanel : Panel
 		}
 		internal async void OnValidateRequested(object? sender, EventArgs e)
 		{
-			await Panel.ForEachTaskAsync(new Func<Config2, Task>(Panel.ShowSummaryAsync));
+			await Panel.ForEachTaskAsync(new Func<Config2, Task>(Panel.ProcessTaskAsync));
 		}
 		internal async void OnApplyRequested(object? sender, EventArgs e)
 		{
-			await Panel.ForEachTaskAsync(new Func<Config2, Task>(Panel.ApplyChangesAsync));
+			await Panel.ForEachTaskAsync(new Func<Config2, Task>(Panel.ConfirmTaskAsync));
 		}
 		internal void OnFinishRequested(object? sender, EventArgs e)
 		{
-			Panel.ShowTaskMenu();
+			Panel.GetDefaultStatusStyle();
 		}
 		internal void OnPatchRequested(object? sender, EventArgs e)
 		{
@@ -581,7 +581,7 @@ internal sealed partial class TaskListPanel : Panel
 			if (e.KeyCode == Keys.Enter && !e.Shift)
 			{
 				e.SuppressKeyPress = true;
-				Panel.Submit();
+				Panel.OnSelectionChanged();
 				return;
 			}
 			if (e.KeyCode == Keys.Escape && Panel.bandeau.Visible)
@@ -592,7 +592,7 @@ internal sealed partial class TaskListPanel : Panel
 		}
 		internal void OnSubmitClicked(object? sender, EventArgs e)
 		{
-			Panel.Submit();
+			Panel.OnSelectionChanged();
 		}
 		internal void OnCumulerChanged(object? sender, EventArgs e)
 		{

@@ -11,7 +11,7 @@ namespace App.Planning;
 sealed partial class TaskListPanel:Panel
 {
 enum ThreadGroupKey{Avant,Maintenant,Ensuite}
-async Task ApplyChangesAsync(Config2 tache)
+async Task ConfirmTaskAsync(Config2 tache)
 {
 string cH;
 cH=StringResources.CAI()+TextFormatter.A(tache.FichiersModifies,StringResources.fI())+StringResources.CAi();
@@ -37,7 +37,7 @@ cH=tache.Statut==JobState.Terminee?StringResources.CAj():StringResources.CAJ();
 if(MessageDialog.Ask(FindForm(),cH,StringResources.GetString161(),MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return;
 await orchestrateur.ReviewTaskAsync(Projet,tache);
 }
-async Task ShowSummaryAsync(Config2 tache)
+async Task ProcessTaskAsync(Config2 tache)
 {
 string r=await TaskOrchestrator.SummarizeAsync(Projet,tache);
 new TextViewerForm2(Projet.Nom+StringResources.KY()+tache.Titre,r).Show(FindForm());
