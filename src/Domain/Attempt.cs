@@ -47,6 +47,11 @@ internal sealed class Exchange2
     /// Set when the message was sent while the task was working.
     /// </summary>
     public bool PendantTravail { get; set; }
+    /// <summary>
+    /// Progress recorded on this exchange; only an exchange at 0 can be taken back
+    /// (ProjectScreen.LoadTaskAsync).
+    /// </summary>
+    public int Progression { get; set; }
 
     public string? CompteRenduAvant { get; set; }
 

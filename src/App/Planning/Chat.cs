@@ -28,9 +28,9 @@ internal sealed partial class ProjectScreen : UserControl
 
     private async Task LoadTaskAsync(Project projet, Config2 tache)
     {
-        // Only a typed (not automatic) exchange can be taken back; with none, the task is reset and
+        // Only an exchange with Progression 0 can be taken back; with none, the task is reset and
         // its tabs unbound instead.
-        Exchange2? dernier = tache.Echanges.LastOrDefault(ij => ij is { Auto: false });
+        Exchange2? dernier = tache.Echanges.LastOrDefault(ij => ij is { Progression: 0 });
         if (dernier != null)
         {
             string extrait = TextFormatter.A(
