@@ -117,7 +117,7 @@ sealed partial class MainForm : Form
 
 		internal Task LoadProjectsAsync()
 		{
-			return Owner.ShowToolsAsync(Owner.projets, false, StringResources.GetString9740());
+			return Owner.RunPromptAsync(Owner.projets, StringResources.GetString9740(), false);
 		}
 
 		internal Task ShowAboutDialog()

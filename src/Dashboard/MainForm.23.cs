@@ -172,7 +172,7 @@ internal sealed partial class MainForm : Form {
             if (AiSelection.RestartWatchdog.Redemarree is { } relance) Notify(relance + " a redémarré automatiquement.");
             if (UpdateService.VientDEtreInstallee) Notify("Mise à jour installée : version " + UpdateService.NomActuel);
 
-            await ShowToolsAsync(projets, true, StringResources.bQm());
+            await RunPromptAsync(projets, StringResources.bQm(), true);
 
             await RunAsyncOperation();
 
@@ -188,7 +188,7 @@ internal sealed partial class MainForm : Form {
         }
     }
 
-    internal async Task OfferUpdateAsync() {
+    internal async Task LoadStateAsync() {
 
         // With no available publication, the startup tour runs instead of the install dialog.
         if (miseAJourDisponible is not UpdateService.Publication publication) {

@@ -42,9 +42,9 @@ namespace Dashboard
                 return;
             }
             ShowUpdateAvailable(publication);
-            // The install is offered at once only after a check the user asked for.
+            // State is reloaded only after a check the user asked for.
             if (!auDemarrage)
-                await OfferUpdateAsync();
+                await LoadStateAsync();
         }
 
         #endregion

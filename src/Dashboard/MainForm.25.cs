@@ -161,7 +161,7 @@ internal sealed partial class MainForm : Form
         RefreshCommunityWindows();
     }
 
-    private async Task ShowToolsAsync(IReadOnlyList<Project> pour, bool seulementSiManque = false, string? introduction = null)
+    private async Task RunPromptAsync(IReadOnlyList<Project> pour, string? introduction = null, bool seulementSiManque = false)
     {
         // The settings are captured once so the background listing and the dialog's refresh both
         // use the same configuration even if config is replaced meanwhile.

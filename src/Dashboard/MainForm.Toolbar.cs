@@ -73,7 +73,7 @@ internal sealed partial class MainForm : Form
         /// <summary>Le badge de mise à jour propose d'installer la version annoncée.</summary>
         internal async void OnReloadClick(object sender, EventArgs e)
         {
-            try { await window.OfferUpdateAsync(); }
+            try { await window.LoadStateAsync(); }
             catch (Exception ex) { ErrorReporter.Report(ex, true); }
         }
 
