@@ -1080,7 +1080,7 @@ internal sealed partial class TaskOrchestrator
 
         internal Task<string> RunSimpleAi(AppSettings settings, AiProvider provider)
         {
-            return TaskOrchestrator.RunClaudeAsync(consigne, settings, contenu, delai, jeton);
+            return TaskOrchestrator.AskModelAsync(settings, consigne, contenu, delai, jeton);
         }
     }
 

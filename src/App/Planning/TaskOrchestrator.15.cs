@@ -108,7 +108,7 @@ namespace App.Planning
             return fichiers;
         }
 
-        private static async Task<string> RunClaudeAsync(string consigne, AppSettings config, string contenu, TimeSpan delai, CancellationToken jeton)
+        private static async Task<string> AskModelAsync(AppSettings config, string consigne, string contenu, TimeSpan delai, CancellationToken jeton)
         {
             string consigneIa = Translator.ConsigneIA;
             if (consigneIa != null)
