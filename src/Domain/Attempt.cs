@@ -60,7 +60,7 @@ internal sealed class Exchange2
     public string? Corrige { get; set; }
     public DateTimeOffset? EnvoyeLe { get; set; }
     /// <summary>
-    /// Who sent the message. Every exchange is made by the task's Submit, from the project page, so
+    /// Who sent the message. Every exchange is sent from the project page (its send, OnSelectionChanged), so
     /// that sender is the default, the one the thread's file check reads (TaskTimelinePanel.DateReference).
     /// </summary>
     public string? Emetteur { get; set; } = StringResources.GetString2060();
