@@ -10,6 +10,8 @@ using IdeaBoard2;
 using SuiviClaude;
 using Idea = IdeaBoard2.Idea;
 
+using static Tests.TestData;
+
 namespace Tests;
 
 /// <summary>
@@ -103,9 +105,6 @@ public class IdeaBoardTests
         typeof(MainForm).GetField("compteLuLe", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(fenetre, DateTimeOffset.Now);
         Assert.True(((Task)typeof(MainForm).GetMethod("Rythme", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(fenetre, null)!).Wait(TimeSpan.FromMinutes(3)));
     }
-
-    private static T Field<T>(object objet, string nom) =>
-        (T)objet.GetType().GetField(nom, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(objet)!;
 
     private static Project NewProject() => new() { Nom = "idees-" + Guid.NewGuid().ToString("N"), Dossier = Path.Combine(Path.GetTempPath(), "idees-" + Guid.NewGuid().ToString("N")) };
 }

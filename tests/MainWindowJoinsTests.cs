@@ -7,6 +7,8 @@ using Dashboard;
 using Domain;
 using Resources;
 
+using static Tests.TestData;
+
 namespace Tests;
 
 /// <summary>
@@ -146,31 +148,4 @@ public class MainWindowJoinsTests
             finally { WriteGate.ClearSimulationAsync(); }
         });
     }
-
-    private static IEnumerable<Control> Descendants(Control parent) =>
-        parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
-
-    /// <summary>The main window as the program creates it; its thread's context is given back after.</summary>
-    private static void WithMainWindow(Action<MainForm> test)
-    {
-        Directory.CreateDirectory(AppPaths.Dossier);
-        SynchronizationContext? avant = SynchronizationContext.Current;
-        try
-        {
-            using var fenetre = new MainForm(false);
-            test(fenetre);
-        }
-        finally
-        {
-            SynchronizationContext.SetSynchronizationContext(avant);
-        }
-    }
-
-    private static T Field<T>(object objet, string nom) =>
-        (T)objet.GetType().GetField(nom, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(objet)!;
-
-    private static object Call(object objet, string nom, params object[] arguments) =>
-        objet.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic)
-            .Single(m => m.Name == nom && m.GetParameters().Select(p => p.ParameterType).SequenceEqual(arguments.Select(a => a.GetType())))
-            .Invoke(objet, arguments)!;
 }

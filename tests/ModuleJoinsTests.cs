@@ -10,6 +10,8 @@ using Microsoft.Web.WebView2.WinForms;
 using Resources;
 using Workbench.Ui;
 
+using static Tests.TestData;
+
 namespace Tests;
 
 /// <summary>
@@ -168,16 +170,4 @@ public class ModuleJoinsTests
         public override void Post(SendOrPostCallback d, object state) => cible.BeginInvoke(d, state);
         public override SynchronizationContext CreateCopy() => this;
     }
-
-    private static void Pump(int ms)
-    {
-        for (var fin = DateTime.Now.AddMilliseconds(ms); DateTime.Now < fin;)
-        {
-            Application.DoEvents();
-            Thread.Sleep(5);
-        }
-    }
-
-    private static T Field<T>(object objet, string nom) =>
-        (T)objet.GetType().GetField(nom, Flags)!.GetValue(objet)!;
 }

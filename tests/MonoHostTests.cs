@@ -58,13 +58,7 @@ public class MonoHostTests
         SurCeFil(() =>
         {
             using var fenetre = new MainForm(false);
-            using var fermeDialogues = new System.Windows.Forms.Timer { Interval = 50 };
-            fermeDialogues.Tick += (_, _) =>
-            {
-                foreach (Form dialogue in Application.OpenForms.Cast<Form>().Where(f => f != fenetre && f.Modal).ToList())
-                    dialogue.Close();
-            };
-            fermeDialogues.Start();
+            using var fermeDialogues = TestData.CloseDialogsOver(fenetre);
             fenetre.Show();
             Pomper(() => false, 500);
             essai(fenetre);

@@ -7,6 +7,8 @@ using Domain;
 using IdeaBoard2;
 using Resources;
 
+using static Tests.TestData;
+
 namespace Tests;
 
 /// <summary>
@@ -308,13 +310,7 @@ public class PlanningTests
         SynchronizationContext? avant = SynchronizationContext.Current;
         var fenetre = new MainForm(false);
         // The dialogs the window opens on its own (and a close confirmation) are closed as they come up.
-        using var fermeDialogues = new System.Windows.Forms.Timer { Interval = 50 };
-        fermeDialogues.Tick += (_, _) =>
-        {
-            foreach (Form dialogue in Application.OpenForms.Cast<Form>().Where(f => f != fenetre && f.Modal).ToList())
-                dialogue.Close();
-        };
-        fermeDialogues.Start();
+        using var fermeDialogues = CloseDialogsOver(fenetre);
         try
         {
             fenetre.Show();
@@ -360,15 +356,5 @@ public class PlanningTests
             if (t.GetField(nom, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public) is { } f)
                 return f.GetValue(o)!;
         throw new MissingFieldException(o.GetType().Name, nom);
-    }
-
-    /// <summary>Runs the window thread for a while.</summary>
-    private static void Pump(int ms)
-    {
-        for (var fin = DateTime.Now.AddMilliseconds(ms); DateTime.Now < fin;)
-        {
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
     }
 }

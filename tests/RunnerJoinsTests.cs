@@ -10,6 +10,8 @@ using IdeaBoard2;
 using Resources;
 using SuiviClaude;
 
+using static Tests.TestData;
+
 namespace Tests;
 
 /// <summary>
@@ -96,13 +98,7 @@ public class RunnerJoinsTests
         SynchronizationContext? contexte = SynchronizationContext.Current;
         var fenetre = new MainForm(false);
         // The dialogs the window opens on its own are closed as they come up.
-        using var fermeDialogues = new System.Windows.Forms.Timer { Interval = 50 };
-        fermeDialogues.Tick += (_, _) =>
-        {
-            foreach (Form dialogue in Application.OpenForms.Cast<Form>().Where(f => f != fenetre && f.Modal).ToList())
-                dialogue.Close();
-        };
-        fermeDialogues.Start();
+        using var fermeDialogues = CloseDialogsOver(fenetre);
         try
         {
             // Shown as Main shows it: its pages are created when they are shown.
@@ -134,15 +130,6 @@ public class RunnerJoinsTests
         return args.Length == 0 && o.GetType().GetField(nom, tous) is { } champ
             ? champ.GetValue(o)
             : o.GetType().GetMethods(tous).First(m => m.Name == nom && m.GetParameters().Length == args.Length).Invoke(o, args);
-    }
-
-    private static void Pump(int ms)
-    {
-        for (var fin = DateTime.Now.AddMilliseconds(ms); DateTime.Now < fin;)
-        {
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
     }
 
     /// <summary>One GET written as the phone's page sends it; the answer's code (0 for an empty reply) and bytes.</summary>

@@ -8,6 +8,8 @@ using Dashboard;
 using Domain;
 using Resources;
 
+using static Tests.TestData;
+
 namespace Tests;
 
 /// <summary>
@@ -130,9 +132,6 @@ public class StartJoinsTests
     private static void Click(Control controle) =>
         typeof(Control).GetMethod("OnClick", Prive)!.Invoke(controle, [EventArgs.Empty]);
 
-    private static IEnumerable<Control> Descendants(Control parent) =>
-        parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
-
     /// <summary>The main window as Main creates it; shown, its start's dialogs are closed as they come up.</summary>
     private static void WithMainWindow(bool montrer, Action<MainForm> test)
     {
@@ -140,15 +139,9 @@ public class StartJoinsTests
         try
         {
             using var fenetre = new MainForm(false);
-            using var fermeDialogues = new System.Windows.Forms.Timer { Interval = 50 };
-            fermeDialogues.Tick += (_, _) =>
-            {
-                foreach (Form dialogue in Application.OpenForms.Cast<Form>().Where(f => f != fenetre && f.Modal).ToList())
-                    dialogue.Close();
-            };
+            using var fermeDialogues = montrer ? CloseDialogsOver(fenetre) : null;
             if (montrer)
             {
-                fermeDialogues.Start();
                 fenetre.Show();
                 for (int i = 0; i < 10; i++)
                 {

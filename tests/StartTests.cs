@@ -113,13 +113,7 @@ public class StartTests
         using var fenetre = new MainForm(false);
         // Once shown, the window opens its dialogs (missing tools, tour) modally: they are closed as
         // they come up, so the loop below goes on.
-        using var fermeDialogues = new System.Windows.Forms.Timer { Interval = 50 };
-        fermeDialogues.Tick += (_, _) =>
-        {
-            foreach (Form dialogue in Application.OpenForms.Cast<Form>().Where(f => f != fenetre && f.Modal).ToList())
-                dialogue.Close();
-        };
-        fermeDialogues.Start();
+        using var fermeDialogues = TestData.CloseDialogsOver(fenetre);
         fenetre.Show();
         for (int i = 0; i < 20; i++)
         {

@@ -33,6 +33,56 @@ internal static class TestData
         return config;
     }
 
+    /// <summary>The main window as the program creates it; its thread's context is given back after.</summary>
+    public static void WithMainWindow(Action<Dashboard.MainForm> test)
+    {
+        Directory.CreateDirectory(App.Planning.AppPaths.Dossier);
+        SynchronizationContext? avant = SynchronizationContext.Current;
+        try
+        {
+            using var fenetre = new Dashboard.MainForm(false);
+            test(fenetre);
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(avant);
+        }
+    }
+
+    /// <summary>A started timer that closes the modal dialogs a window opens on its own, as they come up.</summary>
+    public static System.Windows.Forms.Timer CloseDialogsOver(Form fenetre)
+    {
+        var fermeDialogues = new System.Windows.Forms.Timer { Interval = 50 };
+        fermeDialogues.Tick += (_, _) =>
+        {
+            foreach (Form dialogue in Application.OpenForms.Cast<Form>().Where(f => f != fenetre && f.Modal).ToList())
+                dialogue.Close();
+        };
+        fermeDialogues.Start();
+        return fermeDialogues;
+    }
+
+    /// <summary>Runs the window thread for a while.</summary>
+    public static void Pump(int ms)
+    {
+        for (var fin = DateTime.Now.AddMilliseconds(ms); DateTime.Now < fin;)
+        {
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+
+    public static IEnumerable<Control> Descendants(Control parent) =>
+        parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
+
+    public static T Field<T>(object objet, string nom) =>
+        (T)objet.GetType().GetField(nom, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(objet)!;
+
+    public static object Call(object objet, string nom, params object[] arguments) =>
+        objet.GetType().GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+            .Single(m => m.Name == nom && m.GetParameters().Select(p => p.ParameterType).SequenceEqual(arguments.Select(a => a.GetType())))
+            .Invoke(objet, arguments)!;
+
     private static string Prepare()
     {
         string dossier = Path.Combine(Path.GetTempPath(), "tests-" + Guid.NewGuid().ToString("N"));
