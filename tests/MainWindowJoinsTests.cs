@@ -15,7 +15,8 @@ namespace Tests;
 /// Parts of the main window that nothing created, opened or read, and two slips (issue 17): the
 /// categories button (job 23), a click on a usage card (job 39), the end of a task (job 54), the
 /// permission mode of the tasks (job 44), the usage report's size (job 40) and the connection poll
-/// (job 37). Each goes through the window the program creates.
+/// (job 37); and (issue 22) the project tabs and arrows of a project page (job 14), the engine's
+/// events (jobs 16, 20, 27) and its cuts (jobs 27, 38). Each goes through the window the program creates.
 /// </summary>
 public class MainWindowJoinsTests
 {
@@ -146,6 +147,83 @@ public class MainWindowJoinsTests
                 Assert.Equal(1200000, Field<System.Windows.Forms.Timer>(fenetre, "veilleConnexions").Interval);
             }
             finally { WriteGate.ClearSimulationAsync(); }
+        });
+    }
+
+    [Fact]
+    public void OnAProjectPageItsCategoryTabsShowAndTabOrArrowSwitchesProject()
+    {
+        WithMainWindow(fenetre =>
+        {
+            using var fermeDialogues = CloseDialogsOver(fenetre);
+            fenetre.Show();
+            List<Project> projets = Field<List<Project>>(fenetre, "projets");
+            string groupe = "onglets-" + Guid.NewGuid().ToString("N");
+            List<Project> deux = new[] { "un", "deux" }.Select(nom => new Project { Nom = nom + "-" + groupe, Groupe = groupe, Dossier = Path.Combine(Path.GetTempPath(), nom + "-" + groupe) }).ToList();
+            projets.AddRange(deux);
+            try
+            {
+                deux.ForEach(projet => Call(fenetre, "AddProjectPage", projet));
+                List<TaskListPanel> pages = Field<List<TaskListPanel>>(fenetre, "pagesProjets").Where(page => deux.Contains(page.Projet)).ToList();
+                typeof(MainForm).GetMethod("NavigateToPage", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(fenetre, new object[] { pages[0] });
+                Pump(1500);
+                PillButton Onglet(TaskListPanel page) => Field<SlidingTabPanel>(fenetre, "bandeSous").Onglets.Single(o => o.Tag == page);
+
+                // The category's tabs show above the project page; a click on the other tab opens its project.
+                Assert.True(Onglet(pages[0]).Visible && Onglet(pages[1]).Visible);
+                typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(Onglet(pages[1]), new object[] { EventArgs.Empty });
+                Pump(1500);
+                Assert.Same(pages[1], Field<Control>(fenetre, "pageVisible"));
+
+                // A button-down on a project tab (as the window's message loop filters it), then Left.
+                var clic = Message.Create(Onglet(pages[1]).Handle, 0x201, IntPtr.Zero, IntPtr.Zero);
+                Application.FilterMessage(ref clic);
+                fenetre.ActiveControl = Onglet(pages[1]);
+                var touche = Message.Create(Onglet(pages[1]).Handle, 0x100, (IntPtr)(int)Keys.Left, IntPtr.Zero);
+                object[] arguments = { touche, Keys.Left };
+                Assert.True((bool)typeof(MainForm).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(fenetre, arguments));
+                Pump(1500);
+                Assert.Same(pages[0], Field<Control>(fenetre, "pageVisible"));
+            }
+            finally
+            {
+                projets.RemoveAll(deux.Contains);
+                ProjectStore.SaveProjects(projets);
+                ProjectStore.FlushWrites();
+            }
+        });
+    }
+
+    [Fact]
+    public void AnEventOfTheEngineOnItsThreadReachesTheEventLog()
+    {
+        WithMainWindow(fenetre =>
+        {
+            _ = fenetre.Handle;
+            TaskOrchestrator orchestrateur = Field<TaskOrchestrator>(fenetre, "orchestrateur");
+            string message = "projet : tâche finie " + Guid.NewGuid().ToString("N");
+
+            Task.Run(() => Field<Action<string>>(orchestrateur, "Evenement")(message)).Wait();
+            Pump(200);
+
+            Assert.Equal(message, Field<List<(DateTime qui, string texte)>>(fenetre, "evenements")[0].texte);
+        });
+    }
+
+    [Fact]
+    public void ACutOfTheEngineOnItsThreadStartsTheWaitAfterALostConnection()
+    {
+        WithMainWindow(fenetre =>
+        {
+            _ = fenetre.Handle;
+            TaskOrchestrator orchestrateur = Field<TaskOrchestrator>(fenetre, "orchestrateur");
+
+            Task.Run(() => Field<Action<string>>(orchestrateur, "Coupure")(StringResources.ado())).Wait();
+            Pump(200);
+
+            Assert.Equal(StringResources.aSH(), Field<string>(fenetre, "raisonConnexion"));
+            Assert.True(Field<DateTimeOffset?>(fenetre, "pauseConnexion") > DateTimeOffset.Now);
+            Assert.StartsWith(StringResources.aSH(), Field<List<(DateTime qui, string texte)>>(fenetre, "evenements")[0].texte);
         });
     }
 }

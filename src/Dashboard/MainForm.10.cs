@@ -113,6 +113,25 @@ internal sealed partial class MainForm : Form
       }));
    }
 
+   /// <summary>Un événement du moteur (départ, fin, échec, découpe, reprise), sur son fil : au journal,
+   /// et en bulle quand les notifications sont actives, sur le fil de la fenêtre.</summary>
+   private void OnEngineEvent(string message)
+   {
+      if (!IsHandleCreated || IsDisposed)
+         return;
+
+      BeginInvoke(new Action(() => Notify(message)));
+   }
+
+   /// <summary>Une tâche mise en pause par une coupure (sur le fil du moteur) : l'attente après une perte de connexion.</summary>
+   private void OnEngineCut(string raison)
+   {
+      if (!IsHandleCreated || IsDisposed)
+         return;
+
+      BeginInvoke(new Action(() => HandleConnectionLoss(raison)));
+   }
+
    private void PlayMusic(bool inverse)
    {
       // Asking again for the direction already playing stops the music instead of restarting it.

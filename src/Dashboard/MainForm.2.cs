@@ -797,6 +797,7 @@ internal sealed partial class MainForm : Form
         bandeSous.Droite.Controls.Add(consommation);
         bandeSous.Droite.Controls.Add(boutonModules);
         Application.AddMessageFilter(new BureauKeyboardFilter(this));
+        Application.AddMessageFilter(new ProjectKeyboardFilter(this));
     }
 
     private PillButton CreateTabButton(string text, EventHandler onClick)

@@ -70,8 +70,8 @@ internal sealed partial class MainForm : Form
         pageWorkspace.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
         pageWorkspace.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         pageWorkspace.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
-        bandeSous.Dock = DockStyle.Fill;
-        pageWorkspace.Controls.Add(bandeSous, 0, 0);
+        // The strip of desks and project tabs stays above the pages: every page but the shown one is hidden.
+        bandeSous.Dock = DockStyle.Top;
         pageWorkspace.Controls.Add(centreWorkspace, 0, 1);
         pages.Controls.Add(pageWorkspace);
         pageVisible = pageWorkspace;
@@ -156,6 +156,7 @@ internal sealed partial class MainForm : Form
         veilleConnexions = new System.Windows.Forms.Timer();
 
         Controls.Add(corps);
+        Controls.Add(bandeSous);
         Controls.Add(bandeau);
 
         // ----- Surface de l'espace de travail, tiroir des modules et blocs -----
@@ -193,6 +194,8 @@ internal sealed partial class MainForm : Form
         // ----- Suivi des changements -----
         orchestrateur.Change += ScheduleTrayIconUpdate;
         orchestrateur.TacheFinie += OnTaskFinished;
+        orchestrateur.Evenement += OnEngineEvent;
+        orchestrateur.Coupure += OnEngineCut;
         BeatDetector.Change += UpdateActivityIndicator;
         QuotaService.Change += ScheduleUsageRefresh;
 
