@@ -1135,7 +1135,7 @@ namespace AiSelection {
 
     /// <summary>
     /// EnAttente is 0, so a newly created job with a default state reads as waiting. Members are
-    /// numbered 0 to 14 in declaration order.
+    /// numbered 0 to 10 in declaration order.
     /// </summary>
     internal enum JobState
     {
@@ -1148,11 +1148,7 @@ namespace AiSelection {
         Arretee,
         Appliquee,
         AValider,
-        Validee,
         Livree,
-        Refusee,
         Abandonnee,
-        AttenteInfoUtilisateur,
-        Annulee,
     }
 }

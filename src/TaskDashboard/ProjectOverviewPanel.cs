@@ -83,7 +83,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
         // Finished tasks are sorted newest first, using the creation time when there is no end
         // time.
         List<Config2> faites = projet.TachesVisibles
-            .Where(t => t.Statut is JobState.Terminee or JobState.Echec or JobState.Annulee or JobState.Appliquee)
+            .Where(t => t.Statut is JobState.Terminee or JobState.Echec or JobState.AucunChangement or JobState.Appliquee)
             .OrderByDescending(t => t.FinLe ?? t.CreeeLe).ToList();
         int attente = projet.Taches.Count(t => t.Statut is JobState.EnAttente or JobState.AttenteReset);
         // Community comments count only when their module is allowed. Otherwise they count as 0,

@@ -172,7 +172,7 @@ internal sealed partial class ProjectScreen : UserControl
                 A(string.Format(Translator.Translate(StringResources.bWa()), ModelRouter.MatchNoteProvider(AppSettings.LoadSettings(), projet, tache)), Fonts.Gras, ProjectScreen.VertClair, 16, Y + 16 + HauteurTransfert, largeurChat - 32);
                 Y += carte.Height + 12;
                 if (tache.Resultat is { Length: > 0 } resultat && !fini)
-                    Y += DrawPartieSections(resultat, StringResources.bAf() + tache.Id + StringResources.bAG(), Y, largeurChat, tache.Statut is JobState.Terminee or JobState.Validee or JobState.Appliquee, 0);
+                    Y += DrawPartieSections(resultat, StringResources.bAf() + tache.Id + StringResources.bAG(), Y, largeurChat, tache.Statut is JobState.Terminee or JobState.AucunChangement or JobState.Appliquee, 0);
             }
             else if (EnCours && pauseDemandee.HasValue)
             {
@@ -261,7 +261,7 @@ internal sealed partial class ProjectScreen : UserControl
                 Y += carte.Height + 12;
             }
             else if (tache.Resultat is { Length: > 0 } resultat)
-                Y += DrawPartieSections(resultat, StringResources.bAf() + tache.Id + StringResources.bAG(), Y, largeurChat, tache.Statut is JobState.Terminee or JobState.Validee or JobState.Appliquee, 0);
+                Y += DrawPartieSections(resultat, StringResources.bAf() + tache.Id + StringResources.bAG(), Y, largeurChat, tache.Statut is JobState.Terminee or JobState.AucunChangement or JobState.Appliquee, 0);
             else if (tache.Erreur is { Length: > 0 } erreur && tache.Statut == JobState.Echec)
             {
                 Y += DrawBubble(TextNormalizer.Normalize(erreur), false, Y, largeurChat, StringResources.bvx(), Palette2.Rouge);

@@ -283,7 +283,7 @@ internal sealed partial class TaskListPanel : Panel
 			choisie = Choisie;
 			// Only a task waiting for validation or user input, or one already applied, is
 			// relaunched.
-			relancer = choisie is { Statut: JobState.AValider or JobState.AttenteInfoUtilisateur or JobState.Appliquee };
+			relancer = choisie is { Statut: JobState.AValider or JobState.AucunChangement or JobState.Appliquee };
 		}
 		// The relaunch also requires the task not to be flagged by orchestrateur.IsRunning and to end in a
 		// failure.

@@ -49,7 +49,7 @@ namespace App.Planning
                             task.Resultat ??= pending[0].CompteRenduAvant;
                             // A task that modified files still goes to validation; with no changes
                             // it is abandoned.
-                            task.Statut = task.FichiersModifies > 0 ? JobState.AValider : JobState.Abandonnee;
+                            task.Statut = task.FichiersModifies > 0 ? JobState.AValider : JobState.AucunChangement;
                             task.FinLe ??= DateTimeOffset.Now;
                             task.MinutesPrevues = null;
                             changed = true;

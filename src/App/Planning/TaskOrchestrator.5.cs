@@ -85,7 +85,7 @@ sealed partial class TaskOrchestrator
         else
         {
             // Terminée : le travail redémarre avec le même texte.
-            bool poursuit = ba.Statut is JobState.Terminee or JobState.Echec or JobState.Refusee or JobState.Appliquee;
+            bool poursuit = ba.Statut is JobState.Terminee or JobState.Echec or JobState.AucunChangement or JobState.Appliquee;
             var pi = new Exchange2
             {
                 Message = bb,
