@@ -25,10 +25,14 @@ The answer is computed from the input: it restates the request, counts what it r
 the files it was pointed at; nothing is canned. Where the request shows the JSON object it wants
 back (a template such as {"titre":"…","items":[{"texte":"…"}]}), the answer is that object filled
 from the content: one array entry per line of the content, each "…" the text of that line, a
-"a|b" choice its first word, other values as the template gives them. A task run that may write (the task runner's
-stream-json run, not limited to reading tools) also makes a change in its working folder, as a coding
-tool does: it adds the request to the file CHANGES.md there. Session ids are derived from the request, or kept
-when a session is resumed. Exit code 0 on success, 2 on unreadable input.
+"a|b" choice its first word, a "<…>" value the name the line gives among those the request lists
+after a word of the placeholder (« projet de la liste »: the names written Projet « … »), the entry
+left out when the line gives none, other values as the template gives them. Where the content holds
+the template itself, its lines are those under its last heading ("… :") that the prompt names. A
+task run that may write (the task runner's stream-json run, not limited to reading tools) also makes
+a change in its working folder, as a coding tool does: it adds the request to the file CHANGES.md
+there. Session ids are derived from the request, or kept when a session is resumed.
+Exit code 0 on success, 2 on unreadable input.
 """
 import hashlib
 import json
@@ -132,15 +136,42 @@ def json_template(text):
     return None
 
 
-def fill(template, lines, line):
-    """The template filled: arrays get one entry per line, "…" the line's text, "a|b" its first choice."""
+UNNAMED = object()  # a "<…>" value that the line does not name: its entry is left out
+
+
+def named(placeholder, request, line):
+    """The name the line gives among those the request writes « … » after a word of the placeholder."""
+    asked = {w.lower() for w in words(placeholder) if len(w) > 3}
+    listed = {n.strip() for w, n in re.findall(r"(\w+)\s*«([^«»]+)»", request) if w.lower() in asked}
+    found = [(m.start(), -len(n), n) for n in listed
+             for m in [re.search(r"(?<!\w)" + re.escape(n) + r"(?!\w)", line, re.IGNORECASE)] if m]
+    return min(found)[2] if found else UNNAMED
+
+
+def matter(text, prompt):
+    """The lines under the last heading ("… :") of a text that the prompt names; else all its lines."""
+    lines = text.splitlines()
+    asked = {w.lower() for w in words(prompt) if len(w) > 3}
+    heads = [i for i, l in enumerate(lines) if l.rstrip().endswith(":") and asked & {w.lower() for w in words(l)}]
+    if not heads:
+        return lines
+    rest = lines[heads[-1] + 1:]
+    return rest[:next((i for i, l in enumerate(rest) if l.rstrip().endswith(":")), len(rest))]
+
+
+def fill(template, lines, line, request=""):
+    """The template filled: arrays get one entry per line, "…" the line's text, "a|b" its first choice,
+    "<…>" the listed name the line gives (UNNAMED if none)."""
     if isinstance(template, dict):
-        return {k: fill(v, lines, line) for k, v in template.items()}
+        filled = {k: fill(v, lines, line, request) for k, v in template.items()}
+        return UNNAMED if any(v is UNNAMED for v in filled.values()) else filled
     if isinstance(template, list):
         if not template:
             return []
-        return [fill(template[0], lines, l) for l in lines[:8]]
+        return [e for e in (fill(template[0], lines, l, request) for l in lines) if e is not UNNAMED][:8]
     if isinstance(template, str):
+        if template[:1] == "<" and template[-1:] == ">":
+            return named(template, request, line)
         if "…" in template:
             return line[:200]
         if "|" in template and " " not in template:
@@ -152,10 +183,13 @@ def compose_answer(prompt, content, folders, turn):
     """The reply: the request restated, what was received, and the folders it may read."""
     template = json_template(prompt) or json_template(content)
     if template is not None:
-        lines = [" ".join(l.split()) for l in ((content or "") if content and content.strip() else (prompt or "")).splitlines()]
+        source = (content or "") if content and content.strip() else (prompt or "")
+        lines = source.splitlines() if json_template(prompt) else matter(source, prompt or "")
+        lines = [" ".join(l.split()) for l in lines]
         lines = [l for l in lines if len(words(l)) >= 3 and json_template(l) is None]
-        return json.dumps(fill(template, lines, "%d ligne(s) reçue(s) : %s" % (len(lines), lines[0] if lines else "")),
-                          ensure_ascii=False)
+        filled = fill(template, lines, "%d ligne(s) reçue(s) : %s" % (len(lines), lines[0] if lines else ""),
+                      (prompt or "") + "\n" + (content or ""))
+        return json.dumps(template if filled is UNNAMED else filled, ensure_ascii=False)
     request = " ".join((prompt or "").split())
     first = request[:200] + ("…" if len(request) > 200 else "")
     lines = []

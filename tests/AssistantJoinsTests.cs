@@ -4,6 +4,7 @@ using AiSelection;
 using Animation;
 using App.Drawing;
 using App.Planning;
+using ClaudeRunner;
 using Dashboard;
 using Domain;
 using Resources;
@@ -13,7 +14,8 @@ namespace Tests;
 
 /// <summary>
 /// Calls put back under the names the first commit gives them: pausing a task (job 25), the news
-/// saved as seen (job 21), the settings' notes (job 43) and the timer's dated copies (job 37).
+/// saved as seen (job 21), the settings' notes (job 43) and the timer's dated copies (job 37); and
+/// the pilot chat's tasks (job 34) with the stand-in as the AI tool.
 /// </summary>
 public class AssistantJoinsTests
 {
@@ -106,6 +108,26 @@ public class AssistantJoinsTests
                 Directory.Delete(AppPaths.Sauvegardes, true);
                 Directory.Move(ecartees, AppPaths.Sauvegardes);
             }
+        }
+    }
+
+    [Fact]
+    public async Task PilotChatMakesATaskInTheProjectTheMessageNames()
+    {
+        var avant = ContextResolver.ConnecteeSimulee;
+        ContextResolver.ConnecteeSimulee = _ => true;
+        try
+        {
+            Project alpha = new() { Nom = "Alpha" }, beta = new() { Nom = "Beta" };
+            var nomme = await AssistantService.SendChatMessageAsync(TestData.ConfigWithTool(), "Alpha : ajoute un mode sombre", [], [], [alpha, beta], new MonitorState());
+            Assert.Equal(alpha, Assert.Single(nomme.Taches).Projet);
+
+            var aucun = await AssistantService.SendChatMessageAsync(TestData.ConfigWithTool(), "Quelle heure est-il à Paris ?", [], [], [alpha, beta], new MonitorState());
+            Assert.Empty(aucun.Taches);
+        }
+        finally
+        {
+            ContextResolver.ConnecteeSimulee = avant;
         }
     }
 }
