@@ -350,6 +350,95 @@ public class PlanningTests
         }
     }
 
+    // A reply in the format the split prompt asks for: the works, the decision, one line per part
+    // with its minutes, the part that waits for the others last.
+    private const string ReponseDecoupe = "travaux : menu de l'accueil, indépendant ; tableau des scores, indépendant\n"
+        + "decoupe : deux écrans différents\n- [15 min] Refais le menu de l'accueil avec trois boutons\n"
+        + "- [15 min] Ajoute le tableau des scores avec le classement\n- apres : [5 min] Change la version et exporte";
+
+    private const string DeuxDemandes = "Deux choses sur le jeu :\n1. refais le menu de l'accueil avec trois boutons\n"
+        + "2. ajoute un tableau des scores avec le classement des joueurs";
+
+    private static Project ProjetMultitache()
+    {
+        Project projet = Projet();
+        projet.Multitache = true;
+        return projet;
+    }
+
+    /// <summary>Adds the task as a page or the pilot chat does, the model answering through the hook, and waits for the split decision.</summary>
+    private static async Task<Project> AjouteAvecAvis(string consigne, Func<string, string> avis, List<string>? demandes = null)
+    {
+        Directory.CreateDirectory(AppPaths.Dossier);
+        Project projet = ProjetMultitache();
+        TaskOrchestrator orchestrateur = Orchestrateur(projet);
+        TaskOrchestrator.AvisSimule = (_, contenu, _) => { demandes?.Add(contenu); return Task.FromResult(avis(contenu)); };
+        try
+        {
+            Config2 tache = orchestrateur.AddTask(projet, consigne);
+            for (int i = 0; i < 200 && orchestrateur.GetSplitElapsedSeconds(tache) != null; i++)
+                await Task.Delay(50);
+            Assert.Null(orchestrateur.GetSplitElapsedSeconds(tache));
+            return projet;
+        }
+        finally
+        {
+            TaskOrchestrator.AvisSimule = null;
+        }
+    }
+
+    [Fact]
+    public async Task ALongInstructionIsQueuedAndSplitWhenItAsksForSeveralWorks()
+    {
+        var demandes = new List<string>();
+
+        // One long request is queued whole, without asking the model.
+        Project seule = await AjouteAvecAvis("Corrige le bouton d'envoi de la page d'accueil qui ne réagit plus quand on clique dessus depuis la dernière mise à jour du jeu", _ => ReponseDecoupe, demandes);
+        Assert.Equal(JobState.EnAttente, Assert.Single(seule.Taches).Statut);
+        Assert.Empty(demandes);
+
+        // Two numbered requests: the model is asked, and the task becomes its parts.
+        Project projet = await AjouteAvecAvis(DeuxDemandes, _ => ReponseDecoupe, demandes);
+        Assert.Contains(demandes, d => d.Contains("tableau des scores"));
+        Assert.Equal(3, projet.Taches.Count);
+        Assert.StartsWith(DeuxDemandes, projet.Taches[0].Consigne);
+        Assert.Contains("Ajoute le tableau des scores", projet.Taches[1].Consigne);
+        Assert.Null(projet.Taches[1].Apres);
+        // The part that waits for the others starts after both.
+        Assert.Contains("Change la version", projet.Taches[2].Consigne);
+        Assert.Contains(projet.Taches[0].Id, projet.Taches[2].Apres);
+        Assert.Contains(projet.Taches[1].Id, projet.Taches[2].Apres);
+    }
+
+    [Fact]
+    public void TheSplitReplyIsReadIntoPartsWithTheirMinutesAndKinds()
+    {
+        WorkEstimate plan = TaskOrchestrator.ParsePlan(ReponseDecoupe, false)!;
+        Assert.Equal(new int?[] { 15, 15, 5 }, plan.Parties.Select(p => p.Minutes));
+        Assert.Equal(new[] { false, false, true }, plan.Parties.Select(p => p.Apres));
+        Assert.EndsWith("Refais le menu de l'accueil avec trois boutons", plan.Parties[0].Texte);
+
+        // In a conversation a "suite :" part stays in it; a numbered line is a part too.
+        const string conversation = "travaux : la dictée, indépendant ; le réglage de la voix, indépendant\ndecoupe : deux fonctions\n"
+            + "1. suite : [5 min] Corrige la dictée qui coupe les phrases\n2. [10 min] Ajoute un réglage de la voix";
+        Assert.Equal(new[] { true, false }, TaskOrchestrator.ParsePlan(conversation, true)!.Parties.Select(p => p.Suite));
+        Assert.Equal(new[] { false, false }, TaskOrchestrator.ParsePlan(conversation, false)!.Parties.Select(p => p.Suite));
+
+        Assert.Null(TaskOrchestrator.ParsePlan("travaux : couleur du titre ; taille du titre\nentier : même écran d'accueil", false));
+    }
+
+    [Theory]
+    [InlineData("travaux : menu de l'accueil (même app que les scores) ; tableau des scores\nentier : tout est lié", true)]
+    [InlineData("travaux : menu de l'accueil, indépendant ; tableau des scores, indépendant\nentier : une seule demande", true)]
+    [InlineData("travaux : couleur du titre ; taille du titre\nentier : même écran d'accueil", false)]
+    public async Task AFalseReasonToKeepTheMessageWholeIsAskedAgain(string reponse, bool decoupee)
+    {
+        // Asked again, the model answers with the split.
+        Project projet = await AjouteAvecAvis(DeuxDemandes, contenu => contenu.Contains(StringResources.SplitRetryPrefix()) ? ReponseDecoupe : reponse);
+
+        Assert.Equal(decoupee ? 3 : 1, projet.Taches.Count);
+    }
+
     private static object Champ(object o, string nom)
     {
         for (Type? t = o.GetType(); t != null; t = t.BaseType)
