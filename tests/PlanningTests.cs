@@ -111,7 +111,7 @@ public class PlanningTests
         // The dispatch first brings the projects up to date; the quota blocker then starts nothing.
         Orchestrateur(projet).DispatchReadyTasks();
 
-        Assert.Equal(JobState.Abandonnee, tache.Statut);
+        Assert.Equal(JobState.AucunChangement, tache.Statut);
         Assert.Empty(tache.Echanges);
         Assert.NotNull(tache.FinLe);
     }

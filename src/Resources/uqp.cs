@@ -1135,7 +1135,7 @@ namespace AiSelection {
 
     /// <summary>
     /// EnAttente is 0, so a newly created job with a default state reads as waiting. Members are
-    /// numbered 0 to 10 in declaration order.
+    /// numbered 0 to 8 in declaration order.
     /// </summary>
     internal enum JobState
     {
@@ -1149,6 +1149,5 @@ namespace AiSelection {
         Appliquee,
         AValider,
         Livree,
-        Abandonnee,
     }
 }
