@@ -330,4 +330,16 @@ public class PlaceholderJoinsTests : IDisposable
             Assert.Contains(usage.Disposition.Blocs, DelegateCache.Instance.IsProviderBlock);
         });
     }
+
+    // ── Usage report: the global cap (job 40) ──
+
+    [Fact]
+    public void GlobalCapChosenInTheUsageReportIsReadBack()
+    {
+        UsageForm.OpenForAll(AppSettings.LoadSettings());
+        using UsageForm rapport = Application.OpenForms.OfType<UsageForm>().First();
+        // What the cap menu's "10" entry does.
+        typeof(UsageForm).GetMethod("SetQuota", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(rapport, [true, (double?)10]);
+        Assert.Equal(10d, AppSettings.LoadSettings().QuotaGlobalSessions);
+    }
 }
