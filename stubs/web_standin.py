@@ -56,17 +56,23 @@ def version_key(name):
     return tuple(int(n) for n in re.findall(r"\d+", name)) or (0,)
 
 
-# ----- Drive: a file's id is its path under FOLDER/drive, the drive itself is "root" -----
+# ----- Drive: a file's id is its path under FOLDER/drive in hexadecimal, padded with zeros to 20
+# characters at least (Drive's ids are long words, which the program tells from paths); the drive
+# itself is "root" -----
 
 def path_of(item_id):
     if item_id in ("", "root"):
         return DRIVE
-    full = os.path.normpath(os.path.join(DRIVE, item_id))
+    try:
+        relative = bytes.fromhex(item_id.lstrip("0")).decode("utf-8")
+    except ValueError:
+        return None
+    full = os.path.normpath(os.path.join(DRIVE, relative))
     return full if full.startswith(DRIVE + os.sep) else None
 
 
 def id_of(path):
-    return "root" if path == DRIVE else os.path.relpath(path, DRIVE).replace(os.sep, "/")
+    return "root" if path == DRIVE else os.path.relpath(path, DRIVE).replace(os.sep, "/").encode("utf-8").hex().rjust(20, "0")
 
 
 def item(path):
