@@ -383,4 +383,22 @@ public class PlaceholderJoinsTests : IDisposable
             serveur.WaitForExit();
         }
     }
+
+    // ── Improvement loop: the score of a version (job 29) ──
+
+    [Fact]
+    public async Task ScoreInTheFormTheRetryAsksIsTheVersionsScore()
+    {
+        // A loop whose version 0 is being scored (it is not queued: nothing here runs the AI tool).
+        var am = new Improvement { Reference = "une page d'accueil claire", ToursMax = 2, Budget = 0, Versions = [new Attempt { Numero = 0 }] };
+        var boucle = new Config2 { Amelioration = am };
+        var projet = new Project { Nom = "amelioration", Dossier = TempFolder("amelioration"), Taches = [boucle] };
+        var orchestrateur = new TaskOrchestrator(new List<Project> { projet }, TestData.ConfigWithTool, () => null!);
+        // The AI tool's reply to the retry: the block that the code's retry note shows, filled.
+        var reponse = new FinClaude("```json\n{\"fonctionnalites\": 45, \"design\": 30, \"problemes\": [\"le titre manque\"]}\n```", false, false, null, 0, "session");
+        await (Task)typeof(TaskOrchestrator).GetMethod("HandleImprovementEndAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(orchestrateur, [projet, boucle, am, reponse])!;
+        Assert.Equal(75, am.Versions[0].Score);
+        Assert.Equal(ReviewStep.Correction, am.Etape);
+        Assert.Equal(["le titre manque"], am.EnCorrection);
+    }
 }
