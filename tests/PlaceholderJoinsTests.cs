@@ -330,4 +330,75 @@ public class PlaceholderJoinsTests : IDisposable
             Assert.Contains(usage.Disposition.Blocs, DelegateCache.Instance.IsProviderBlock);
         });
     }
+
+    // ── Usage report: the global cap (job 40) ──
+
+    [Fact]
+    public void GlobalCapChosenInTheUsageReportIsReadBack()
+    {
+        UsageForm.OpenForAll(AppSettings.LoadSettings());
+        using UsageForm rapport = Application.OpenForms.OfType<UsageForm>().First();
+        // What the cap menu's "10" entry does.
+        typeof(UsageForm).GetMethod("SetQuota", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(rapport, [true, (double?)10]);
+        Assert.Equal(10d, AppSettings.LoadSettings().QuotaGlobalSessions);
+    }
+
+    // ── The AI tool in a linked Drive space (job 58) ──
+
+    [Fact]
+    public async Task ToolWritesInALinkedDriveSpaceThenReadsAndDeletesWhatItsSearchFinds()
+    {
+        string web = TempFolder("web");
+        Directory.CreateDirectory(Path.Combine(web, "drive"));
+        using var serveur = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3", $"\"{TestData.Stub("web_standin.py")}\" 47970 \"{web}\"") { UseShellExecute = false, RedirectStandardError = true })!;
+        serveur.BeginErrorReadLine();
+        try
+        {
+            for (int essai = 0; essai < 50; essai++)
+            {
+                try { using var sonde = new TcpClient("127.0.0.1", 47970); break; }
+                catch (SocketException) { Thread.Sleep(100); }
+            }
+            Cloud.Providers.GoogleDriveProvider.Api = StringResources.bkq();
+            AccountStore.SetCredentials(Cloud.Providers.GoogleDriveProvider.Instance.ProviderId, "x" + StringResources.bkN(), "s");
+            OAuthAuthorizer.OuvrirNavigateur = adresse => { _ = Task.Run(() => new HttpClient().GetAsync(adresse)); return true; };
+            ProviderAccount compte = await AccountService.AddAccountAsync(Cloud.Providers.GoogleDriveProvider.Instance, CancellationToken.None);
+            var projet = new Project { Nom = "espace58", Dossier = TempFolder("projet58"), EspacesLiesAutorises = true };
+            projet.EspacesLies.Add(await CloudPaths.OpenProjectAsync(compte, projet.Nom, CancellationToken.None));
+            List<SpaceEntry> espaces = CloudPaths.LoadSpaceEntries(CloudPaths.WriteRulesFile(projet));
+
+            // The tool's calls as the program's tool server runs them: a write into the space's write
+            // folder, a search, then the address that the search prints.
+            string Outil(string nom, string adresse) => CloudPaths.CallTool(espaces, nom, p => p == "adresse" ? adresse : p == "requete" ? "note" : "bonjour");
+            Outil("ecrire", espaces[0].MatchKey + StringResources.GetString297() + "note.txt");
+            string ligne = Outil("chercher", "").Split('\n').First(l => l.Contains("note.txt"));
+            string trouvee = ligne.Split(new[] { " | " }, StringSplitOptions.None)[2];
+            Assert.Contains("bonjour", Outil("lire", trouvee));
+            Outil("supprimer", trouvee);
+            Assert.Empty(Directory.GetFiles(Path.Combine(web, "drive"), "note.txt", SearchOption.AllDirectories));
+        }
+        finally
+        {
+            serveur.Kill();
+            serveur.WaitForExit();
+        }
+    }
+
+    // ── Improvement loop: the score of a version (job 29) ──
+
+    [Fact]
+    public async Task ScoreInTheFormTheRetryAsksIsTheVersionsScore()
+    {
+        // A loop whose version 0 is being scored (it is not queued: nothing here runs the AI tool).
+        var am = new Improvement { Reference = "une page d'accueil claire", ToursMax = 2, Budget = 0, Versions = [new Attempt { Numero = 0 }] };
+        var boucle = new Config2 { Amelioration = am };
+        var projet = new Project { Nom = "amelioration", Dossier = TempFolder("amelioration"), Taches = [boucle] };
+        var orchestrateur = new TaskOrchestrator(new List<Project> { projet }, TestData.ConfigWithTool, () => null!);
+        // The AI tool's reply to the retry: the block that the code's retry note shows, filled.
+        var reponse = new FinClaude("```json\n{\"fonctionnalites\": 45, \"design\": 30, \"problemes\": [\"le titre manque\"]}\n```", false, false, null, 0, "session");
+        await (Task)typeof(TaskOrchestrator).GetMethod("HandleImprovementEndAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(orchestrateur, [projet, boucle, am, reponse])!;
+        Assert.Equal(75, am.Versions[0].Score);
+        Assert.Equal(ReviewStep.Correction, am.Etape);
+        Assert.Equal(["le titre manque"], am.EnCorrection);
+    }
 }
