@@ -1,8 +1,10 @@
 using System.Globalization;
 using System.Text.Json;
 using System.Windows.Forms;
+using AiSelection;
 using App.Drawing;
 using App.Planning;
+using Dashboard;
 using Domain;
 using IdeaBoard;
 using RemotePhone;
@@ -121,6 +123,42 @@ public class DashboardPartsTests
         Assert.Equal(tache.Id, recente.GetProperty(StringResources.jw()).GetString());
         Assert.Equal(tache.Titre, recente.GetProperty(StringResources.GetString326()).GetString());
         Assert.Equal(StringResources.btg(), recente.GetProperty(StringResources.btn()).GetString());
+    }
+
+    [Fact]
+    public void AllProjectsUsageReportReadsTheWindowsProjectsAndAProjectCapIsSaved()
+    {
+        TestData.WithMainWindow(fenetre =>
+        {
+            List<Project> projets = TestData.Field<List<Project>>(fenetre, "projets");
+            Project projet = new() { Nom = "rapport-" + Guid.NewGuid().ToString("N"), Dossier = Path.Combine(Path.GetTempPath(), "rapport-" + Guid.NewGuid().ToString("N")), FileActive = false };
+            Config2 tache = new() { Consigne = "refaire le menu", CoutUsd = 12, FinLe = DateTimeOffset.Now, Statut = JobState.Terminee, Ia = "sonnet" };
+            projet.Taches.Add(tache);
+            projets.Add(projet);
+            try
+            {
+                // The report Options opens: every project's records, its shares and its cost summary.
+                UsageForm.OpenForAll(AppSettings.LoadSettings());
+                using (UsageForm tous = Application.OpenForms.OfType<UsageForm>().Single())
+                {
+                    Assert.Contains(TestData.Field<List<Releve>>(tous, "tous"), r => r.Tache == tache.Id);
+                    Assert.Contains(TestData.Field<List<(Project, double, double)>>(tous, "parProjet"), x => x.Item1 == projet);
+                }
+
+                // The project's own report: the cap chosen in its menu is saved with the projects.
+                UsageForm.Open(projet, AppSettings.LoadSettings());
+                using (UsageForm sien = Application.OpenForms.OfType<UsageForm>().Single())
+                    typeof(UsageForm).GetMethod("SetQuota", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(sien, [false, (double?)5]);
+                ProjectStore.FlushWrites();
+                Assert.Equal(5, ProjectStore.LoadProjects().Single(p => p.Dossier == projet.Dossier).QuotaSessions);
+            }
+            finally
+            {
+                projets.Remove(projet);
+                ProjectStore.SaveProjects(projets);
+                ProjectStore.FlushWrites();
+            }
+        });
     }
 
     [Theory]

@@ -42,6 +42,9 @@ internal sealed partial class MainForm : Form
         // Shared hooks: the latest quota measure, and a settings reload after a save made elsewhere.
         EffortDialog.Mesure = GetLatestMeasure;
         EffortDialog.Recharger = ReloadConfig;
+        // The usage report and the folder service read and save the window's own project list.
+        ProjectFolderService.Projets = () => projets;
+        ProjectFolderService.Enregistrer = () => ProjectStore.SaveProjects(projets);
 
         Text = UpdateService.NomActuel;
         Icon = Palette2.Icone;

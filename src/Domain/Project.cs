@@ -365,5 +365,5 @@ internal static class UsageStatistics
     /// r is a percentage of one session. Example: 50 with a session cost of 2.0 gives 1.0.
     /// </summary>
     public static double GetPercentCost(double r, global::App.Drawing.AppSettings s) => r / 100 * GetSessionCost(s);
-    public static string FormatCostSummary(global::App.Drawing.AppSettings r) => string.Format(Translator.Translate("~/Math. Cette session consomme {0} % d'absence moyenne: ce rapport s'établit à f{w1Ts{L~l|/%-+\""), global::Animation.Autonomy.PickFormula(r).PrixMois.ToString(global::Resources.StringResources.GetString236()), GetMonthlySessions().ToString(global::Resources.StringResources.GetString236()), GetWeeklySessions().ToString(global::Resources.StringResources.GetString236()));
+    public static string FormatCostSummary(global::App.Drawing.AppSettings r) => string.Format(Translator.Translate("~/Math. Cette session consomme {0} % d'absence moyenne: ce rapport s'établit à f{{w1Ts{{L~l|/%-+\""), global::Animation.Autonomy.PickFormula(r).PrixMois.ToString(global::Resources.StringResources.GetString236()), GetMonthlySessions().ToString(global::Resources.StringResources.GetString236()), GetWeeklySessions().ToString(global::Resources.StringResources.GetString236()));
 }
