@@ -99,6 +99,34 @@ public class IdeaBoardTests
         }
     }
 
+    [Fact]
+    public void ShownBoardIsTheIdeaZoneAndShowsTheMessageOfASubjectWithNoProject()
+    {
+        WithMainWindow(fenetre =>
+        {
+            using var fermeDialogues = CloseDialogsOver(fenetre);
+            fenetre.Show();
+            // The user adds the idea board to the desk from the modules drawer.
+            List<IdeaBoardPanel> avant = Descendants(fenetre).OfType<IdeaBoardPanel>().ToList();
+            Call(fenetre, "OpenChatOnSurface", Resources.StringResources.aqi());
+            IdeaBoardPanel tableau = Descendants(fenetre).OfType<IdeaBoardPanel>().Except(avant).Single();
+            Assert.Contains(tableau, Field<Control[]>(fenetre, "zoneIdees"));
+            // The pointer moving over it is a stay in the idea zone.
+            typeof(Control).GetMethod("OnMouseMove", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(tableau, [new MouseEventArgs(MouseButtons.None, 0, 10, 10, 0)]);
+            Assert.True(Field<bool>(fenetre, "dansZoneIdees"));
+
+            // A subject naming no open project: its message shows on the board on the desk.
+            Field<TextBox>(fenetre, "barreSujet").Text = "rien de connu " + Guid.NewGuid().ToString("N");
+            Assert.True(((Task)Call(fenetre, "SubmitSubjectAsync")).IsCompleted);
+            Pump(1500);
+            Assert.Equal(Resources.StringResources.bQj(), tableau.Message);
+
+            // Closed, the board leaves the idea zone.
+            Call(fenetre, "RemoveBloc", (CollapsiblePanel)tableau.Parent);
+            Assert.DoesNotContain(tableau, Field<Control[]>(fenetre, "zoneIdees"));
+        });
+    }
+
     /// <summary>One 30-second tick, with the account read just now.</summary>
     private static void Tick(MainForm fenetre)
     {

@@ -271,12 +271,16 @@ internal sealed partial class MainForm : Form
             copieOuvertures.PrecisionDemandee += (document, confiance) => _ = ProcessIdeaAsync(document, confiance);
             copieOuvertures.ConsigneChoisie += SendToProjectPage;
             copieOuvertures.EtudeDemandee += (document, sens) => _ = HandleSubjectAsync(document, sens);
+            // The shown copy is the idea zone whose hovering sends the pending ideas.
+            copieOuvertures.MouseMove += OnIdeasMouseMove;
+            zoneIdees = [.. zoneIdees!, copieOuvertures];
             // Each copy reads every second on its own timer. The cleanup disposes the timer when
             // the panel is removed, otherwise it would keep ticking.
+            // Each tick takes the main board's message and hidden categories (BubbleUpdater).
             System.Windows.Forms.Timer copieMinuterieOuvertures = new System.Windows.Forms.Timer { Interval = 1000 };
-            copieMinuterieOuvertures.Tick += delegate { copieOuvertures.LireMaintenant(); };
+            copieMinuterieOuvertures.Tick += new BubbleUpdater { copie = copieOuvertures, Owner = new QuotaBlocContext { Owner = new BlocCreationContext { Owner = this } } }.OnTick;
             copieMinuterieOuvertures.Start();
-            nettoyer = copieMinuterieOuvertures.Dispose;
+            nettoyer = delegate { copieMinuterieOuvertures.Dispose(); zoneIdees = [.. zoneIdees!.Where(z => z != copieOuvertures)]; };
             exécuterAprèsAjout = ((PanelBase)copieOuvertures).a;
             // The subject bar sits beside the board's title, as the quota and project blocks' labels do.
             UpdateSubjectPlaceholder();

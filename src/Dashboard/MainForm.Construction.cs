@@ -116,8 +116,8 @@ internal sealed partial class MainForm : Form
         bulles.PrecisionDemandee += OnIdeaChosen;
         bulles.ConsigneChoisie += SendToProjectPage;
         bulles.EtudeDemandee += OnTopicChosen;
-        bulles.MouseMove += OnIdeasMouseMove;
-        zoneIdees = [bulles];
+        // The idea zone is the boards placed on the desks (CreateBloc adds each copy shown).
+        zoneIdees = [];
         // The categories button, beside the modules button of the bottom strip: which categories
         // the idea board shows (RefreshCategoryButton gives its text after each tab rebuild).
         boutonCategories = CreateTabButton(StringResources.ata(), OnCategoryMenuClick);

@@ -12,6 +12,7 @@ using Animation;
 using App.Drawing;
 using App.Planning;
 using Domain;
+using IdeaBoard;
 using IdeaBoard2;
 using Resources;
 
@@ -111,7 +112,7 @@ sealed partial class MainForm : Form
         if (!(dansZoneIdees && !ideesEnCours && IsMainWindowActive() && ++secondesIdees >= 180)) return;
         secondesIdees = 0; ideesEnCours = true;
         // The flag is cleared in finally so a failed send does not block all later batches.
-        try { await Task.WhenAll(bulles.PendingIdeas().Select(x => SendTo(x))); } finally { ideesEnCours = false; }
+        try { await Task.WhenAll(zoneIdees!.OfType<IdeaBoardPanel>().Where(z => z.Visible).SelectMany(z => z.PendingIdeas()).Distinct().Select(x => SendTo(x))); } finally { ideesEnCours = false; }
     }
 
     private async void SupprimerModuleAsync(ModuleManifest module)

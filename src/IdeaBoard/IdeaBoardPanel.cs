@@ -271,9 +271,6 @@ internal sealed class IdeaBoardPanel : PanelBase
     /// <inheritdoc cref="Rebuild"/>
     public void RefreshPanel() => RefreshContent();
 
-    /// <inheritdoc cref="Rebuild"/>
-    public void LireMaintenant() => RefreshContent();
-
     #endregion
 
     #region Dessin
