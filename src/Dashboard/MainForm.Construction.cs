@@ -42,6 +42,9 @@ internal sealed partial class MainForm : Form
         // Shared hooks: the latest quota measure, and a settings reload after a save made elsewhere.
         EffortDialog.Mesure = GetLatestMeasure;
         EffortDialog.Recharger = ReloadConfig;
+        // The usage report and the folder service read and save the window's own project list.
+        ProjectFolderService.Projets = () => projets;
+        ProjectFolderService.Enregistrer = () => ProjectStore.SaveProjects(projets);
 
         Text = UpdateService.NomActuel;
         Icon = Palette2.Icone;
@@ -113,8 +116,8 @@ internal sealed partial class MainForm : Form
         bulles.PrecisionDemandee += OnIdeaChosen;
         bulles.ConsigneChoisie += SendToProjectPage;
         bulles.EtudeDemandee += OnTopicChosen;
-        bulles.MouseMove += OnIdeasMouseMove;
-        zoneIdees = [bulles];
+        // The idea zone is the boards placed on the desks (CreateBloc adds each copy shown).
+        zoneIdees = [];
         // The categories button, beside the modules button of the bottom strip: which categories
         // the idea board shows (RefreshCategoryButton gives its text after each tab rebuild).
         boutonCategories = CreateTabButton(StringResources.ata(), OnCategoryMenuClick);
