@@ -68,11 +68,9 @@ public class HostJobsTests : IDisposable
     private static void Set(object objet, string propriete, object valeur)
         => objet.GetType().GetProperty(propriete).SetValue(objet, valeur);
 
-    [Fact]
-    public async Task DriveAccountSignsInWithPkceAndItsFilesAreListedAndWritten()
+    /// <summary>A Drive account added through the stand-in's sign-in, as the account window adds it.</summary>
+    private static Task<ProviderAccount> SignInToDriveAsync()
     {
-        Fichier("drive/Notes/idea.txt", "an idea");
-        Fichier("drive/readme.txt", "hello drive");
         // The API address the build names (a test of DomainTests points it at its own server).
         GoogleDriveProvider.Api = StringResources.bkq();
         AccountStore.SetCredentials(GoogleDriveProvider.Instance.ProviderId, "test" + StringResources.bkN(), "secret");
@@ -82,8 +80,15 @@ public class HostJobsTests : IDisposable
             _ = Task.Run(async () => { using var navigateur = new HttpClient(); await navigateur.GetAsync(adresse); });
             return true;
         };
+        return AccountService.AddAccountAsync(GoogleDriveProvider.Instance, CancellationToken.None);
+    }
 
-        var compte = await AccountService.AddAccountAsync(GoogleDriveProvider.Instance, CancellationToken.None);
+    [Fact]
+    public async Task DriveAccountSignsInWithPkceAndItsFilesAreListedAndWritten()
+    {
+        Fichier("drive/Notes/idea.txt", "an idea");
+        Fichier("drive/readme.txt", "hello drive");
+        var compte = await SignInToDriveAsync();
         Assert.EndsWith("@127.0.0.1", compte.Email);
         Assert.Contains(AccountStore.LoadAccounts(), c => c.AccountId == compte.AccountId);
 
@@ -97,6 +102,27 @@ public class HostJobsTests : IDisposable
         Assert.Equal("done", File.ReadAllText(Path.Combine(dossier, "drive", "Reports", "week.txt")));
         Assert.Equal("done", Encoding.UTF8.GetString((await espace.ExportItem(envoye, null, CancellationToken.None)).Octets));
         Assert.Equal(["idea.txt"], (await espace.SearchItems(["idea"], false, 10, CancellationToken.None)).Select(f => f.Name));
+    }
+
+    [Fact]
+    public async Task ToolWritesInALinkedDriveSpaceThenReadsAndDeletesWhatItsSearchFinds()
+    {
+        Directory.CreateDirectory(Path.Combine(dossier, "drive"));
+        ProviderAccount compte = await SignInToDriveAsync();
+        var projet = new Project { Nom = "espace58", Dossier = Path.Combine(dossier, "projet58"), EspacesLiesAutorises = true };
+        Directory.CreateDirectory(projet.Dossier);
+        projet.EspacesLies.Add(await CloudPaths.OpenProjectAsync(compte, projet.Nom, CancellationToken.None));
+        List<SpaceEntry> espaces = CloudPaths.LoadSpaceEntries(CloudPaths.WriteRulesFile(projet));
+
+        // The tool's calls as the program's tool server runs them (job 58): a write into the space's
+        // write folder, a search, then the address that the search prints.
+        string Outil(string nom, string adresse) => CloudPaths.CallTool(espaces, nom, p => p == "adresse" ? adresse : p == "requete" ? "note" : "bonjour");
+        Outil("ecrire", espaces[0].MatchKey + StringResources.GetString297() + "note.txt");
+        string ligne = Outil("chercher", "").Split('\n').First(l => l.Contains("note.txt"));
+        string trouvee = ligne.Split(new[] { " | " }, StringSplitOptions.None)[2];
+        Assert.Contains("bonjour", Outil("lire", trouvee));
+        Outil("supprimer", trouvee);
+        Assert.Empty(Directory.GetFiles(Path.Combine(dossier, "drive"), "note.txt", SearchOption.AllDirectories));
     }
 
     [Fact]

@@ -343,47 +343,6 @@ public class PlaceholderJoinsTests : IDisposable
         Assert.Equal(10d, AppSettings.LoadSettings().QuotaGlobalSessions);
     }
 
-    // ── The AI tool in a linked Drive space (job 58) ──
-
-    [Fact]
-    public async Task ToolWritesInALinkedDriveSpaceThenReadsAndDeletesWhatItsSearchFinds()
-    {
-        string web = TempFolder("web");
-        Directory.CreateDirectory(Path.Combine(web, "drive"));
-        using var serveur = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3", $"\"{TestData.Stub("web_standin.py")}\" 47970 \"{web}\"") { UseShellExecute = false, RedirectStandardError = true })!;
-        serveur.BeginErrorReadLine();
-        try
-        {
-            for (int essai = 0; essai < 50; essai++)
-            {
-                try { using var sonde = new TcpClient("127.0.0.1", 47970); break; }
-                catch (SocketException) { Thread.Sleep(100); }
-            }
-            Cloud.Providers.GoogleDriveProvider.Api = StringResources.bkq();
-            AccountStore.SetCredentials(Cloud.Providers.GoogleDriveProvider.Instance.ProviderId, "x" + StringResources.bkN(), "s");
-            OAuthAuthorizer.OuvrirNavigateur = adresse => { _ = Task.Run(() => new HttpClient().GetAsync(adresse)); return true; };
-            ProviderAccount compte = await AccountService.AddAccountAsync(Cloud.Providers.GoogleDriveProvider.Instance, CancellationToken.None);
-            var projet = new Project { Nom = "espace58", Dossier = TempFolder("projet58"), EspacesLiesAutorises = true };
-            projet.EspacesLies.Add(await CloudPaths.OpenProjectAsync(compte, projet.Nom, CancellationToken.None));
-            List<SpaceEntry> espaces = CloudPaths.LoadSpaceEntries(CloudPaths.WriteRulesFile(projet));
-
-            // The tool's calls as the program's tool server runs them: a write into the space's write
-            // folder, a search, then the address that the search prints.
-            string Outil(string nom, string adresse) => CloudPaths.CallTool(espaces, nom, p => p == "adresse" ? adresse : p == "requete" ? "note" : "bonjour");
-            Outil("ecrire", espaces[0].MatchKey + StringResources.GetString297() + "note.txt");
-            string ligne = Outil("chercher", "").Split('\n').First(l => l.Contains("note.txt"));
-            string trouvee = ligne.Split(new[] { " | " }, StringSplitOptions.None)[2];
-            Assert.Contains("bonjour", Outil("lire", trouvee));
-            Outil("supprimer", trouvee);
-            Assert.Empty(Directory.GetFiles(Path.Combine(web, "drive"), "note.txt", SearchOption.AllDirectories));
-        }
-        finally
-        {
-            serveur.Kill();
-            serveur.WaitForExit();
-        }
-    }
-
     // ── Improvement loop: the score of a version (job 29) ──
 
     [Fact]
