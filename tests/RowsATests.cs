@@ -57,10 +57,10 @@ public class RowsATests
         var projet = new Project { Nom = Path.GetFileName(dossier), Dossier = dossier, GitGereParApp = true, Categorie = ChangeKind.Autre, SkillsAuto = false };
         var orchestrateur = new TaskOrchestrator(new List<Project> { projet }, TestData.ConfigWithTool, () => null!);
         Config2 tache = null!;
-        await RunAsync(orchestrateur, projet, () => tache = orchestrateur.AddTask(projet, "relis le titre"));
+        await TestData.RunToEndAsync(orchestrateur, projet, () => tache = orchestrateur.AddTask(projet, "relis le titre"), 60000);
         Assert.Equal(JobState.AucunChangement, tache.Statut);
 
-        await RunAsync(orchestrateur, projet, () => orchestrateur.Submit(projet, tache, "ajoute un sous-titre", []));
+        await TestData.RunToEndAsync(orchestrateur, projet, () => orchestrateur.Submit(projet, tache, "ajoute un sous-titre", []), 60000);
 
         Assert.NotNull(Assert.Single(tache.Echanges).EnvoyeLe);
         Assert.Contains("ajoute un sous-titre", tache.Resultat);
@@ -147,19 +147,6 @@ public class RowsATests
         Assert.Contains(apercu.Textes, t => t.Texte.StartsWith("Relu."));
         Assert.Contains(detail.Textes, t => t.Texte.EndsWith(dossier));
         Assert.Contains(TestData.Descendants(ecran).OfType<PanelBase>().SelectMany(p => p.Textes), t => t.Texte == "le pied de page");
-    }
-
-    private static async Task RunAsync(TaskOrchestrator orchestrateur, Project projet, Action envoi)
-    {
-        var fini = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        Action<Project, Config2> finie = (_, _) => fini.TrySetResult(true);
-        orchestrateur.TacheFinie += finie;
-        envoi();
-        await Task.Run(orchestrateur.DispatchReadyTasks);
-        Assert.True(fini.Task == await Task.WhenAny(fini.Task, Task.Delay(60000)), string.Join(", ", projet.Taches.Select(t => t.Statut)));
-        orchestrateur.TacheFinie -= finie;
-        while (projet.Taches.Any(orchestrateur.IsRunning))
-            await Task.Delay(50);
     }
 
     private static FieldInfo Info(object objet, string nom) =>

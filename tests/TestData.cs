@@ -72,6 +72,23 @@ internal static class TestData
         }
     }
 
+    /// <summary>
+    /// Hands the engine a task (added or sent a message) through <paramref name="envoi"/>, dispatches
+    /// it from the thread pool (no window thread pumps here) and waits until the run has ended.
+    /// </summary>
+    public static async Task RunToEndAsync(App.Planning.TaskOrchestrator orchestrateur, Domain.Project projet, Action envoi, int ms)
+    {
+        var fini = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Action<Domain.Project, Domain.Config2> finie = (_, _) => fini.TrySetResult(true);
+        orchestrateur.TacheFinie += finie;
+        envoi();
+        await Task.Run(orchestrateur.DispatchReadyTasks);
+        Assert.True(fini.Task == await Task.WhenAny(fini.Task, Task.Delay(ms)), string.Join(", ", projet.Taches.Select(t => t.Statut + " " + t.Erreur)));
+        orchestrateur.TacheFinie -= finie;
+        while (projet.Taches.Any(orchestrateur.IsRunning))
+            await Task.Delay(50);
+    }
+
     public static IEnumerable<Control> Descendants(Control parent) =>
         parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
 

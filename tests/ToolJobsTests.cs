@@ -61,15 +61,8 @@ public class ToolJobsTests
 
     private static async Task<Config2> RunAsync(TaskOrchestrator orchestrateur, Project projet, string demande)
     {
-        var fini = new TaskCompletionSource<Config2>(TaskCreationOptions.RunContinuationsAsynchronously);
-        Action<Project, Config2> finie = (_, t) => fini.TrySetResult(t);
-        orchestrateur.TacheFinie += finie;
-        Config2 tache = orchestrateur.AddTask(projet, demande);
-        await Task.Run(orchestrateur.DispatchReadyTasks);
-        Assert.True(fini.Task == await Task.WhenAny(fini.Task, Task.Delay(90000)), demande + " " + tache.Statut + " " + tache.Erreur);
-        orchestrateur.TacheFinie -= finie;
-        while (orchestrateur.IsRunning(tache))
-            await Task.Delay(50);
+        Config2 tache = null!;
+        await TestData.RunToEndAsync(orchestrateur, projet, () => tache = orchestrateur.AddTask(projet, demande), 90000);
         Assert.Equal(JobState.Terminee, tache.Statut);
         return tache;
     }
