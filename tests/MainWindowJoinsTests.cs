@@ -184,6 +184,12 @@ public class MainWindowJoinsTests
                 Assert.True((bool)typeof(MainForm).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(fenetre, arguments));
                 Pump(1500);
                 Assert.Same(pages[0], Field<Control>(fenetre, "pageVisible"));
+
+                // Right twice: to the last project tab, then it stays there (the category's add tab is no project).
+                for (int i = 0; i < 2; i++)
+                    Assert.True((bool)typeof(MainForm).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(fenetre, new object[] { touche, Keys.Right }));
+                Pump(1500);
+                Assert.Same(pages[1], Field<Control>(fenetre, "pageVisible"));
             }
             finally
             {

@@ -246,7 +246,7 @@ internal sealed partial class MainForm
     /// <summary>Page précédente (-1) ou suivante (+1) parmi les onglets de la bande du bas.</summary>
     private void SelectAdjacentTab(int sens)
     {
-        List<PillButton> onglets = bandeSous.Onglets.Where(onglet => onglet.Visible).ToList();
+        List<PillButton> onglets = bandeSous.Onglets.Where(onglet => onglet.Visible && onglet.Tag is TaskListPanel).ToList();
         int position = onglets.FindIndex(onglet => (TaskListPanel)onglet.Tag! == pageVisible);
         int cible = position + sens;
         // A position of -1 means the visible page has no visible tab in the bottom strip; nothing
