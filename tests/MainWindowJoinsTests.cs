@@ -218,11 +218,18 @@ public class MainWindowJoinsTests
             _ = fenetre.Handle;
             TaskOrchestrator orchestrateur = Field<TaskOrchestrator>(fenetre, "orchestrateur");
 
-            Task.Run(() => Field<Action<string>>(orchestrateur, "Coupure")(StringResources.ado())).Wait();
-            Pump(200);
+            // The pause is read on the engine's thread as soon as the handler returns, before the engine
+            // dispatches the ready tasks again; the window thread pumps meanwhile.
+            Task<DateTimeOffset?> coupure = Task.Run(() =>
+            {
+                Field<Action<string>>(orchestrateur, "Coupure")(StringResources.ado());
+                return Field<DateTimeOffset?>(fenetre, "pauseConnexion");
+            });
+            while (!coupure.IsCompleted)
+                Pump(10);
 
+            Assert.True(coupure.Result > DateTimeOffset.Now);
             Assert.Equal(StringResources.aSH(), Field<string>(fenetre, "raisonConnexion"));
-            Assert.True(Field<DateTimeOffset?>(fenetre, "pauseConnexion") > DateTimeOffset.Now);
             Assert.StartsWith(StringResources.aSH(), Field<List<(DateTime qui, string texte)>>(fenetre, "evenements")[0].texte);
         });
     }

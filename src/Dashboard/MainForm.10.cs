@@ -129,7 +129,7 @@ internal sealed partial class MainForm : Form
       if (!IsHandleCreated || IsDisposed)
          return;
 
-      BeginInvoke(new Action(() => HandleConnectionLoss(raison)));
+      Invoke(new Action(() => HandleConnectionLoss(raison)));
    }
 
    private void PlayMusic(bool inverse)
