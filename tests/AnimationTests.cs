@@ -129,7 +129,7 @@ public class AnimationTests
 
     private static (string Manifeste, byte[] Neuf, string Dossier) BuildImage()
     {
-        string dossier = Path.Combine(Path.GetTempPath(), "blocs-" + Guid.NewGuid().ToString("N"));
+        string dossier = Path.Combine(TestData.UseTempFolder(), "blocs-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dossier);
         byte[] neuf = new byte[200_000];
         new Random(7).NextBytes(neuf);

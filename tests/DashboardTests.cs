@@ -87,7 +87,7 @@ public class DashboardTests
     {
         string connu = Unique("kit"), nouveau = Unique("gite");
         PhraseStore.TryAddEntry(connu, "Git", out _);
-        string fichier = Path.Combine(Path.GetTempPath(), Unique("phrases-") + ".json");
+        string fichier = Path.Combine(TestData.UseTempFolder(), Unique("phrases-") + ".json");
         File.WriteAllText(fichier, JsonSerializer.Serialize(new Dictionary<string, string>
         {
             [connu] = "GitHub",     // changed

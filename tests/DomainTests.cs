@@ -24,7 +24,7 @@ public class DomainTests
 
     private static string NewFolder(string prefixe)
     {
-        string dossier = Path.Combine(Path.GetTempPath(), prefixe + Guid.NewGuid().ToString("N"));
+        string dossier = Path.Combine(TestData.UseTempFolder(), prefixe + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dossier);
         return dossier;
     }

@@ -113,7 +113,7 @@ public class DrawingTests
 
     private static string Export(params Dictionary<string, object>[] conversations)
     {
-        string chemin = Path.Combine(Path.GetTempPath(), "drawing-tests-export-" + Guid.NewGuid().ToString("N") + ".json");
+        string chemin = Path.Combine(TestData.UseTempFolder(), "drawing-tests-export-" + Guid.NewGuid().ToString("N") + ".json");
         File.WriteAllText(chemin, JsonSerializer.Serialize(conversations));
         return chemin;
     }

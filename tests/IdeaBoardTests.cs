@@ -61,7 +61,7 @@ public class IdeaBoardTests
     public void TickPingsTheToolOnlyWhenNoFiveHourWindowIsActive()
     {
         // The tool setting points at a wrapper of the stand-in that notes each call's arguments.
-        string dossier = Path.Combine(Path.GetTempPath(), "ping-" + Guid.NewGuid().ToString("N"));
+        string dossier = Path.Combine(TestData.UseTempFolder(), "ping-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dossier);
         string journal = Path.Combine(dossier, "appels.txt"), outil = Path.Combine(dossier, "claude");
         File.WriteAllText(outil, "#!/bin/sh\necho \"$*\" >> '" + journal + "'\nexec '" + TestData.Stub("claude-stub.py") + "' \"$@\"\n");

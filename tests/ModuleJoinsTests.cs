@@ -87,7 +87,7 @@ public class ModuleJoinsTests
         WriteGate.UpdateFromAccount(ClaudeCli.GetAccountStatusAsync(AppSettings.LoadSettings()).GetAwaiter().GetResult());
         WithMainWindow(fenetre =>
         {
-            Project projet = new() { Nom = "atelier" + Guid.NewGuid().ToString("N").Substring(0, 6), Dossier = Path.Combine(Path.GetTempPath(), "sujet-" + Guid.NewGuid().ToString("N")) };
+            Project projet = new() { Nom = "atelier" + Guid.NewGuid().ToString("N").Substring(0, 6), Dossier = Path.Combine(TestData.UseTempFolder(), "sujet-" + Guid.NewGuid().ToString("N")) };
             Directory.CreateDirectory(projet.Dossier);
             Field<List<Project>>(fenetre, "projets").Add(projet);
             var bloc = (CollapsiblePanel)typeof(MainForm).GetMethod("CreateBloc", Flags, null, [typeof(string)], null)!.Invoke(fenetre, [StringResources.aqi() + StringResources.aVS() + "9"]);

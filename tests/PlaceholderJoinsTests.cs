@@ -28,8 +28,11 @@ public class PlaceholderJoinsTests : IDisposable
 
     private readonly string? reglages = File.Exists(AppPaths.Config) ? File.ReadAllText(AppPaths.Config) : null;
 
+    private readonly List<string> dossiers = [];
+
     public void Dispose()
     {
+        dossiers.Where(Directory.Exists).ToList().ForEach(d => Directory.Delete(d, true));
         if (reglages == null)
             return;
         File.WriteAllText(AppPaths.Config, reglages);
@@ -39,10 +42,11 @@ public class PlaceholderJoinsTests : IDisposable
     private static object? CallStatic(Type type, string methode, params object?[] args) =>
         type.GetMethod(methode, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static)!.Invoke(null, args);
 
-    private static string TempFolder(string nom)
+    private string TempFolder(string nom)
     {
         string dossier = Path.Combine(Path.GetTempPath(), nom + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
         Directory.CreateDirectory(dossier);
+        dossiers.Add(dossier);
         return dossier;
     }
 

@@ -92,7 +92,6 @@ public class PlanningTests
     [Theory]
     [InlineData(nameof(JobState.AValider), true)]
     [InlineData(nameof(JobState.Appliquee), true)]
-    [InlineData(nameof(JobState.Livree), true)]
     [InlineData(nameof(JobState.EnAttente), false)]
     [InlineData(nameof(JobState.Echec), false)]
     public void IsDoneCountsValidationAndAppliedStates(string nom, bool fait)
@@ -183,7 +182,7 @@ public class PlanningTests
     [Fact]
     public void WriteAtomicReplacesTheWholeFile()
     {
-        string chemin = Path.Combine(Path.GetTempPath(), "planning-tests-" + Guid.NewGuid().ToString("N"), "projets.json");
+        string chemin = Path.Combine(TestData.UseTempFolder(), "planning-tests-" + Guid.NewGuid().ToString("N"), "projets.json");
 
         FileWriter.WriteAtomic(chemin, "premier contenu, plus long");
         FileWriter.WriteAtomic(chemin, "second");
@@ -214,7 +213,7 @@ public class PlanningTests
         File.WriteAllText(Path.Combine(module.Dossier, StringResources.BJw()), "<html></html>");
         Directory.CreateDirectory(Path.Combine(module.Dossier, "donnees"));
         File.WriteAllText(Path.Combine(module.Dossier, "donnees", "liste.txt"), "un");
-        string zip = Path.Combine(Path.GetTempPath(), "planning-tests-" + Guid.NewGuid().ToString("N") + ".zip");
+        string zip = Path.Combine(TestData.UseTempFolder(), "planning-tests-" + Guid.NewGuid().ToString("N") + ".zip");
 
         ModuleStore.ExportModule(module, zip);
         ModuleManifest importe = ModuleStore.ImportModule(zip);
@@ -230,7 +229,7 @@ public class PlanningTests
     public void ImportRefusesAZipWithoutItsDescriptionPage()
     {
         ModuleManifest module = ModuleStore.CreateModule("incomplet " + Guid.NewGuid().ToString("N").Substring(0, 6), "sans page");
-        string zip = Path.Combine(Path.GetTempPath(), "planning-tests-" + Guid.NewGuid().ToString("N") + ".zip");
+        string zip = Path.Combine(TestData.UseTempFolder(), "planning-tests-" + Guid.NewGuid().ToString("N") + ".zip");
         ModuleStore.ExportModule(module, zip);
         int avant = ModuleStore.GetAllModules().Count;
 
@@ -299,7 +298,7 @@ public class PlanningTests
         var projets = new List<Project>();
         foreach (string nom in new[] { "page-un", "page-deux" })
         {
-            string dossier = Path.Combine(Path.GetTempPath(), nom + "-" + Guid.NewGuid().ToString("N"));
+            string dossier = Path.Combine(TestData.UseTempFolder(), nom + "-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dossier);
             await GitClient.InitializeRepositoryAsync(dossier);
             projets.Add(new Project { Nom = nom, Dossier = dossier, GitGereParApp = true, Categorie = ChangeKind.Autre,

@@ -52,7 +52,7 @@ public class RunnerJoinsTests
     [Fact]
     public async Task TaskRunEndsAtItsSpendingLimit()
     {
-        string dossier = Path.Combine(Path.GetTempPath(), "runner-budget-" + Guid.NewGuid().ToString("N"));
+        string dossier = Path.Combine(TestData.UseTempFolder(), "runner-budget-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dossier);
 
         FinClaude fin = await ClaudeRunner2.RunAgent(TestData.ConfigWithTool(), StringResources.GetString138(), StringResources.GetString138(),
@@ -70,7 +70,7 @@ public class RunnerJoinsTests
         ecoute.Start();
         int port = ((System.Net.IPEndPoint)ecoute.LocalEndpoint).Port;
         ecoute.Stop();
-        string piste = Path.Combine(Path.GetTempPath(), "piste-" + Guid.NewGuid().ToString("N") + ".wav");
+        string piste = Path.Combine(TestData.UseTempFolder(), "piste-" + Guid.NewGuid().ToString("N") + ".wav");
         File.WriteAllBytes(piste, [1, 2, 3, 4]);
         // The track as Play records it (its file); with no sound device here, Play itself stops before.
         FieldInfo courante = typeof(MusicPlayer).GetField("piste", BindingFlags.Static | BindingFlags.NonPublic)!;

@@ -26,7 +26,7 @@ public class RunnerTests
     [Fact]
     public async Task TaskRunReadsTheToolStreamIntoItsOutcome()
     {
-        string dossier = Path.Combine(Path.GetTempPath(), "runner-task-" + Guid.NewGuid().ToString("N"));
+        string dossier = Path.Combine(TestData.UseTempFolder(), "runner-task-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dossier);
         string journal = Path.Combine(dossier, "journal", "tache.log");
         var releve = new Releve();
@@ -46,7 +46,7 @@ public class RunnerTests
     [Fact]
     public async Task ResumedTaskKeepsItsSession()
     {
-        string dossier = Path.Combine(Path.GetTempPath(), "runner-resume-" + Guid.NewGuid().ToString("N"));
+        string dossier = Path.Combine(TestData.UseTempFolder(), "runner-resume-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dossier);
 
         FinClaude fin = await ClaudeRunner2.ExecuterAsync(dossier, "Continue", TestData.ConfigWithTool(),

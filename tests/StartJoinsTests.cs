@@ -88,6 +88,7 @@ public class StartJoinsTests
         finally
         {
             BackupRecovery.AReprendre = null;
+            Directory.Delete(ailleurs, true);
         }
     }
 

@@ -59,7 +59,7 @@ public class StartTests
         Assert.Equal(TestData.Stub("claude-stub.py"), AppSettings.LoadSettings().ClaudeExe);
 
         // A project is created the way the main window creates one: its folder, a git repository, then the entry.
-        string dossier = Path.Combine(Path.GetTempPath(), "start-projet-" + Guid.NewGuid().ToString("N"));
+        string dossier = Path.Combine(TestData.UseTempFolder(), "start-projet-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dossier);
         File.WriteAllText(Path.Combine(dossier, "idee.txt"), "un menu" + Environment.NewLine);
         await GitClient.InitializeRepositoryAsync(dossier);

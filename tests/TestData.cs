@@ -113,6 +113,10 @@ internal static class TestData
             Environment.SetEnvironmentVariable("CREWMON_SKILLS_URL", "http://127.0.0.1:9/skills.zip");
         // Installs go to a test folder that stands for the desktop, the Start menu and the install key; read once.
         Environment.SetEnvironmentVariable(Resources.StringResources.GetString5805(), Path.Combine(dossier, "installation"));
+        // The folder goes when the run ends, with the folders and files the tests made in it.
+        EventHandler fin = (_, _) => { try { Directory.Delete(dossier, true); } catch (IOException) { } };
+        AppDomain.CurrentDomain.DomainUnload += fin;
+        AppDomain.CurrentDomain.ProcessExit += fin;
         return dossier;
     }
 }

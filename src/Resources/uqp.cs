@@ -1148,6 +1148,5 @@ namespace AiSelection {
         Arretee,
         Appliquee,
         AValider,
-        Livree,
     }
 }

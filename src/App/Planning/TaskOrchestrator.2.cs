@@ -137,7 +137,7 @@ namespace App.Planning
             JobState statut = tache.Statut;
             // Relies on the enum order: every state from validation through delivered, plus
             // applied, counts as done.
-            return statut is >= JobState.AValider and <= JobState.Livree or JobState.Appliquee;
+            return statut is >= JobState.AValider and <= JobState.AValider or JobState.Appliquee;
         }
 
         /// <summary>Tâche dont dépend celle-ci ("Après") ; la première tâche amont si "Après"

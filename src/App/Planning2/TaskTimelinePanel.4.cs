@@ -177,7 +177,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
         }
 
         // The && binds inside the last or-pattern alternative, so the error check applies to
-        // Validee only, while the other conditions apply to all three states.
+        // AucunChangement only, while the other conditions apply to all three states.
         if (t.Statut is JobState.EnCours or JobState.Appliquee or JobState.AucunChangement && t.Erreur == null
             && !orchestrateur.IsRunning(t) && !siPortionProjet)
             y = DessinerDossier(t, x, y, w);
