@@ -3,13 +3,14 @@ using App.Planning;
 using Domain;
 using IdeaBoard2;
 using AiSelection;
+using Animation;
 using SuiviClaude;
 
 namespace Tests;
 
 /// <summary>
-/// Jobs that rest on the AI tool's answers: signing in opens writing (job 12), and applying a task's
-/// branch (job 27).
+/// Jobs that rest on the AI tool's answers: signing in opens writing (job 12), applying a task's
+/// branch (job 27), and a project made on a folder that is not yet a repository (job 23).
 /// </summary>
 public class ToolJobsTests
 {
@@ -57,6 +58,62 @@ public class ToolJobsTests
         Assert.DoesNotContain("pied de page", File.ReadAllText(Path.Combine(dossier, "CHANGES.md")));
         Assert.False(await orchestrateur.ContinueTaskAsync(projet, seconde));
         Assert.NotEqual(JobState.Appliquee, seconde.Statut);
+    }
+
+    /// <summary>
+    /// A project made on a chosen folder that is not a git repository gets one, as a new folder does,
+    /// and its first task runs; a folder that is a repository keeps its history (jobs 23 and 27).
+    /// </summary>
+    [Fact]
+    public async Task ProjectOnAPlainFolderRunsItsFirstTaskAndARepositoryKeepsItsHistory()
+    {
+        Directory.CreateDirectory(AppPaths.Dossier);
+        string simple = Path.Combine(Path.GetTempPath(), "simple-projet-" + Guid.NewGuid().ToString("N"));
+        string depot = Path.Combine(Path.GetTempPath(), "depot-projet-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(simple);
+        File.WriteAllText(Path.Combine(simple, "notes.txt"), "un menu" + Environment.NewLine);
+        await GitClient.InitializeRepositoryAsync(depot);
+        File.WriteAllText(Path.Combine(depot, "notes.txt"), "pas encore enregistré" + Environment.NewLine);
+        string head = await GitClient.RunGitAsync(depot, "rev-parse", "HEAD");
+        Project projet = null!;
+        try
+        {
+            TestData.WithMainWindow(fenetre =>
+            {
+                using var fermeDialogues = TestData.CloseDialogsOver(fenetre);
+                List<Project> projets = TestData.Field<List<Project>>(fenetre, "projets");
+                object barre = Activator.CreateInstance(typeof(Dashboard.MainForm).GetNestedType("ToolbarHandlers", System.Reflection.BindingFlags.NonPublic)!)!;
+                barre.GetType().GetField("window")!.SetValue(barre, fenetre);
+                string groupe = ModListStore.GetDefaultName((List<ModEntry>)TestData.Call(fenetre, "GetProjects"));
+                Project Creer(string dossier)
+                {
+                    var choix = new ChoixProjet(ChangeKind.Autre, false, false, dossier, Path.GetFileName(dossier), "", groupe, false, null!, null!, null!, null!, null!, null!);
+                    var creation = (Task<Project?>)TestData.Call(barre, "CreateProjectAsync", choix);
+                    while (!creation.IsCompleted)
+                        TestData.Pump(50);
+                    return creation.Result!;
+                }
+                try
+                {
+                    projet = Creer(simple);
+                    Creer(depot);
+                }
+                finally
+                {
+                    projets.RemoveAll(p => p.Dossier == simple || p.Dossier == depot);
+                    ProjectStore.SaveProjects(projets);
+                    ProjectStore.FlushWrites();
+                }
+            });
+            Assert.Equal(head, await GitClient.RunGitAsync(depot, "rev-parse", "HEAD"));
+            projet.SkillsAuto = false;
+            await RunAsync(new TaskOrchestrator(new List<Project> { projet }, TestData.ConfigWithTool, () => null!), projet, "ajoute un menu");
+        }
+        finally
+        {
+            Directory.Delete(simple, true);
+            Directory.Delete(depot, true);
+        }
     }
 
     private static async Task<Config2> RunAsync(TaskOrchestrator orchestrateur, Project projet, string demande)

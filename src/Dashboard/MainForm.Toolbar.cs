@@ -115,7 +115,10 @@ internal sealed partial class MainForm : Form
             // A project folder is registered once: choosing a folder already known opens that project.
             if (window.projets.FirstOrDefault(p => SameGroup(p.Dossier, dossier)) is { } existant)
                 return existant;
-            if (choix.CreerDossier)
+            // A chosen folder that is not yet a repository is made one, and managed, as a new folder is;
+            // an existing repository and its history are left as they are.
+            bool depotCree = choix.CreerDossier || !await GitClient.IsRepositoryAsync(dossier);
+            if (depotCree)
             {
                 Directory.CreateDirectory(dossier);
                 await GitClient.InitializeRepositoryAsync(dossier);
@@ -126,7 +129,7 @@ internal sealed partial class MainForm : Form
                 Nom = choix.Nom,
                 Description = choix.Description,
                 Dossier = dossier,
-                GitGereParApp = choix.CreerDossier,
+                GitGereParApp = depotCree,
                 Categorie = choix.Categorie,
                 Groupe = choix.Groupe,
                 NomMod = choix.NomMod,
