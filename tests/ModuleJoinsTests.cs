@@ -26,7 +26,7 @@ public class ModuleJoinsTests
     [Fact]
     public void ModulePageCallRunsOnTheHostAndItsResultIsPostedBack()
     {
-        WithMainWindow(fenetre =>
+        TestData.WithMainWindowOnItsThread(fenetre =>
         {
             var module = new ModuleManifest { Key = StringResources.aqq() + "journal", Name = "journal" };
             var bloc = (CollapsiblePanel)typeof(MainForm).GetMethod("CreateBloc", Flags, null, [typeof(ModuleManifest), typeof(string)], null)!.Invoke(fenetre, [module, null]);
@@ -45,7 +45,7 @@ public class ModuleJoinsTests
     [Fact]
     public void CreateCardMakesTheModuleWithItsPageAndTask()
     {
-        WithMainWindow(fenetre =>
+        TestData.WithMainWindowOnItsThread(fenetre =>
         {
             string demande = "un minuteur " + Guid.NewGuid().ToString("N").Substring(0, 6);
             Field<DeskPresetPanel.PanelActions>(Field<DeskPresetPanel>(fenetre, "pageModules"), "actions").Creer();
@@ -85,7 +85,7 @@ public class ModuleJoinsTests
         // writing to it): the gate takes the account as a window reads it.
         ClaudeCli.LoginAsync(AppSettings.LoadSettings(), null).GetAwaiter().GetResult();
         WriteGate.UpdateFromAccount(ClaudeCli.GetAccountStatusAsync(AppSettings.LoadSettings()).GetAwaiter().GetResult());
-        WithMainWindow(fenetre =>
+        TestData.WithMainWindowOnItsThread(fenetre =>
         {
             Project projet = new() { Nom = "atelier" + Guid.NewGuid().ToString("N").Substring(0, 6), Dossier = Path.Combine(TestData.UseTempFolder(), "sujet-" + Guid.NewGuid().ToString("N")) };
             Directory.CreateDirectory(projet.Dossier);
@@ -112,7 +112,7 @@ public class ModuleJoinsTests
     [Fact]
     public void TreeTabClickedWhileTheTreeShowsOpensTheBigTree()
     {
-        WithMainWindow(fenetre =>
+        TestData.WithMainWindowOnItsThread(fenetre =>
         {
             Project projet = new() { Nom = "arbre", Dossier = Path.Combine(Path.GetTempPath(), "arbre-" + Guid.NewGuid().ToString("N")) };
             using var page = (TaskListPanel)typeof(MainForm).GetMethod("CreateProjectPage", Flags)!.Invoke(fenetre, [projet]);
@@ -137,37 +137,4 @@ public class ModuleJoinsTests
     }
 
     private const BindingFlags Flags = BindingFlags.Instance | BindingFlags.NonPublic;
-
-    /// <summary>
-    /// The main window as the program creates it, its awaits resuming on this thread as on the program's
-    /// one window thread (Mono's window context posts to the thread that first made one, which may be an
-    /// earlier test's); its thread's context is given back after.
-    /// </summary>
-    private static void WithMainWindow(Action<MainForm> test)
-    {
-        Directory.CreateDirectory(AppPaths.Dossier);
-        SynchronizationContext? avant = SynchronizationContext.Current;
-        bool installe = WindowsFormsSynchronizationContext.AutoInstall;
-        WindowsFormsSynchronizationContext.AutoInstall = false;
-        SynchronizationContext.SetSynchronizationContext(new SurCeFil());
-        try
-        {
-            using var fenetre = new MainForm(false);
-            test(fenetre);
-        }
-        finally
-        {
-            WindowsFormsSynchronizationContext.AutoInstall = installe;
-            SynchronizationContext.SetSynchronizationContext(avant);
-        }
-    }
-
-    /// <summary>Posts to a control made on this thread, run when Pump lets the thread's messages through.</summary>
-    private sealed class SurCeFil : SynchronizationContext
-    {
-        private readonly Control cible = new();
-        public SurCeFil() => cible.CreateControl();
-        public override void Post(SendOrPostCallback d, object state) => cible.BeginInvoke(d, state);
-        public override SynchronizationContext CreateCopy() => this;
-    }
 }

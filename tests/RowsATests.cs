@@ -49,7 +49,7 @@ public class RowsATests
     public async Task AFollowUpToATaskThatEndedWithNoChangeRuns()
     {
         Directory.CreateDirectory(AppPaths.Dossier);
-        string dossier = Path.Combine(Path.GetTempPath(), "sans-changement-" + Guid.NewGuid().ToString("N"));
+        string dossier = Path.Combine(TestData.UseTempFolder(), "sans-changement-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dossier);
         // The stand-in writes CHANGES.md, which this project ignores: its runs change no file.
         File.WriteAllText(Path.Combine(dossier, ".gitignore"), "CHANGES.md\n");

@@ -49,6 +49,39 @@ internal static class TestData
         }
     }
 
+    /// <summary>
+    /// The main window as the program creates it, its awaits resuming on this thread as on the program's
+    /// one window thread (Mono's window context posts to the thread that first made one, which may be an
+    /// earlier test's); its thread's context is given back after.
+    /// </summary>
+    public static void WithMainWindowOnItsThread(Action<Dashboard.MainForm> test)
+    {
+        Directory.CreateDirectory(App.Planning.AppPaths.Dossier);
+        SynchronizationContext? avant = SynchronizationContext.Current;
+        bool installe = WindowsFormsSynchronizationContext.AutoInstall;
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        SynchronizationContext.SetSynchronizationContext(new SurCeFil());
+        try
+        {
+            using var fenetre = new Dashboard.MainForm(false);
+            test(fenetre);
+        }
+        finally
+        {
+            WindowsFormsSynchronizationContext.AutoInstall = installe;
+            SynchronizationContext.SetSynchronizationContext(avant);
+        }
+    }
+
+    /// <summary>Posts to a control made on this thread, run when Pump lets the thread's messages through.</summary>
+    private sealed class SurCeFil : SynchronizationContext
+    {
+        private readonly Control cible = new();
+        public SurCeFil() => cible.CreateControl();
+        public override void Post(SendOrPostCallback d, object state) => cible.BeginInvoke(d, state);
+        public override SynchronizationContext CreateCopy() => this;
+    }
+
     /// <summary>A started timer that closes the modal dialogs a window opens on its own, as they come up.</summary>
     public static System.Windows.Forms.Timer CloseDialogsOver(Form fenetre)
     {

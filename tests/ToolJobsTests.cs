@@ -37,7 +37,7 @@ public class ToolJobsTests
     public async Task ClashingTaskIsNotAppliedAndNamesItsFile()
     {
         Directory.CreateDirectory(AppPaths.Dossier);
-        string dossier = Path.Combine(Path.GetTempPath(), "fusion-projet-" + Guid.NewGuid().ToString("N"));
+        string dossier = Path.Combine(TestData.UseTempFolder(), "fusion-projet-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dossier);
         await GitClient.InitializeRepositoryAsync(dossier);
         // No skills are chosen for these tasks: the runs don't wait on the skills catalogue that the
@@ -68,8 +68,8 @@ public class ToolJobsTests
     public async Task ProjectOnAPlainFolderRunsItsFirstTaskAndARepositoryKeepsItsHistory()
     {
         Directory.CreateDirectory(AppPaths.Dossier);
-        string simple = Path.Combine(Path.GetTempPath(), "simple-projet-" + Guid.NewGuid().ToString("N"));
-        string depot = Path.Combine(Path.GetTempPath(), "depot-projet-" + Guid.NewGuid().ToString("N"));
+        string simple = Path.Combine(TestData.UseTempFolder(), "simple-projet-" + Guid.NewGuid().ToString("N"));
+        string depot = Path.Combine(TestData.UseTempFolder(), "depot-projet-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(simple);
         File.WriteAllText(Path.Combine(simple, "notes.txt"), "un menu" + Environment.NewLine);
         await GitClient.InitializeRepositoryAsync(depot);
@@ -78,7 +78,7 @@ public class ToolJobsTests
         Project projet = null!;
         try
         {
-            TestData.WithMainWindow(fenetre =>
+            TestData.WithMainWindowOnItsThread(fenetre =>
             {
                 using var fermeDialogues = TestData.CloseDialogsOver(fenetre);
                 List<Project> projets = TestData.Field<List<Project>>(fenetre, "projets");
