@@ -56,15 +56,13 @@ internal static class TestData
     /// </summary>
     public static void WithMainWindowOnItsThread(Action<Dashboard.MainForm> test)
     {
-        Directory.CreateDirectory(App.Planning.AppPaths.Dossier);
         SynchronizationContext? avant = SynchronizationContext.Current;
         bool installe = WindowsFormsSynchronizationContext.AutoInstall;
         WindowsFormsSynchronizationContext.AutoInstall = false;
         SynchronizationContext.SetSynchronizationContext(new SurCeFil());
         try
         {
-            using var fenetre = new Dashboard.MainForm(false);
-            test(fenetre);
+            WithMainWindow(test);
         }
         finally
         {
