@@ -146,7 +146,7 @@ internal sealed class AttachmentPanel : FlowLayoutPanel
             int val = control.ClientSize.Width - control.Padding.Horizontal - base.Margin.Horizontal;
             // A proposed width of 1 or less counts as unconstrained and is replaced by the parent
             // width, never below 1.
-            if (val > proposedSize.Width || proposedSize.Width <= 1)
+            if (val < proposedSize.Width || proposedSize.Width <= 1)
             {
                 proposedSize = new Size(Math.Max(1, val), proposedSize.Height);
             }
