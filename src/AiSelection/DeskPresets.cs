@@ -200,7 +200,7 @@ internal static class DeskPresets {
 							if (!RetiresSerie4.Contains(nom, StringComparer.OrdinalIgnoreCase))
 								retires.Add(RefaitsSerie4.FirstOrDefault(n => n.Equals(nom, StringComparison.OrdinalIgnoreCase))
 									is { } refait
-									? faits.First(preset => preset.Nom == refait)
+									? faits.FirstOrDefault(preset => preset.Nom == refait) ?? ancien
 									: ancien);
 						}
 						// The aII() base desk is always present after this stage, even when the
