@@ -67,8 +67,8 @@ internal static partial class HistoryAnswers
 				false, 0, null, true))
 			.Trim();
 
-		// An empty reply, or one starting with that phrase, is treated as no answer.
-		return r == "" || r.StartsWith("je ne sais pas", StringComparison.OrdinalIgnoreCase)
+		// An empty reply, the RIEN marker, or one starting with that phrase, is treated as no answer.
+		return r == "" || r.TrimEnd('.', ' ') == "RIEN" || r.StartsWith("je ne sais pas", StringComparison.OrdinalIgnoreCase)
 			? null
 			: r;
 	}
