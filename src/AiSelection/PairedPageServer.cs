@@ -388,6 +388,7 @@ internal sealed partial class PairedPageServer : IDisposable
                     // A timeout cancels only this wait, and the catch below swallows it so the
                     // current view is still returned. A shutdown cancel is not caught and
                     // propagates.
+                    src.Token.ThrowIfCancellationRequested();
                     await sig.Task.WaitAsync(src.Token).ConfigureAwait(false);
                 }
                 // The short pause lets a burst of changes settle into a single response. It stops
