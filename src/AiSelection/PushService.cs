@@ -141,7 +141,9 @@ internal static class PushService
         lock (verrou) cibles = Charger().Abonnements.Where(a => (a.Types ?? TypesParDefaut.ToList()).Contains(type)).ToList();
         foreach (var a in cibles)
         {
-            var code = await Push(a, message).ConfigureAwait(false);
+            int code;
+            try { code = await Push(a, message).ConfigureAwait(false); }
+            catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { continue; }
             // 404 and 410 mean the push service has dropped the subscription; any other status,
             // including errors, keeps it.
             if (code is 404 or 410) Unsubscribe(a.Endpoint);
