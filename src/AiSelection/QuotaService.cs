@@ -1158,10 +1158,10 @@ internal static partial class QuotaService
 			Charger();
 			QuotaIa? existant = derniers.GetValueOrDefault(q.Assistant);
 
-			// A fallback result never replaces cached windows or credits; only its message is
-			// taken.
+			// A fallback result never replaces cached windows, credits or a reached limit; only
+			// its message is taken.
 			if (q.Source == StringResources.gt() && existant is not null
-				&& (existant.Fenetres.Count > 0 || existant.Credits is not null))
+				&& (existant.Fenetres.Count > 0 || existant.Credits is not null || existant.Atteint))
 				derniers[q.Assistant] = existant with { Message = q.Message };
 			else
 			{
