@@ -153,8 +153,8 @@ static class QuotaTracker
     public record Seuil(string Fenetre, double Pris, double Limite, DateTimeOffset? Recharge)
     {
         public string Phrase(AiProvider epuise)
-            => "" + ModelRouter.ProviderDisplayName(epuise) + " encore là, mais " + Limite.ToString("0.#") + " % de « " + Fenetre +
-               " » (seuil " + Pris.ToString("0.#") + " %)";
+            => "" + ModelRouter.ProviderDisplayName(epuise) + " encore là, mais " + Pris.ToString("0.#") + " % de « " + Fenetre +
+               " » (seuil " + Limite.ToString("0.#") + " %)";
 
         public string Court
             => Fenetre.StartsWith("5h", StringComparison.Ordinal) ? "5h" : "plus de";
