@@ -203,7 +203,7 @@ internal static class SessionDigest
         string texte;
         try
         {
-            texte = (await global::Animation.ContextResolver.GenerateAsync(config, "assistance au développement", BuildPrompt(projet, racine, groupes, tour, debut), 4000,
+            texte = (await global::Animation.ContextResolver.GenerateAsync(config, Consigne, BuildPrompt(projet, racine, groupes, tour, debut), 4000,
                 projet, "Claude Opus 4.8 (actif)", false, Reflexion, null, true)).Trim();
             // A reply wrapped in a code fence loses its backticks.
             if (texte.StartsWith("```", StringComparison.Ordinal)) texte = texte.Trim('`').Trim();
