@@ -202,6 +202,10 @@ internal static class SkillManager
                 || !string.Equals(Path.GetDirectoryName(complet), racine, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException(StringResources.baD());
 
+            // A skill that already is its own installed copy is left as it is.
+            if (string.Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(dossierSkill)), complet, StringComparison.OrdinalIgnoreCase))
+                return skill.Nom;
+
             // Any existing copy is removed first, so files dropped from the new version do not
             // linger, because Copier only adds and overwrites.
             if (Directory.Exists(dossier))
