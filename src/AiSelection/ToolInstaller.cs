@@ -337,11 +337,16 @@ internal static class ToolInstaller
             {
                 ps.ArgumentList.Add(arg);
             }
-            // Without a redirect loop or timeout on ReadToEnd, this read blocks until the child
-            // closes its output; the 10-second wait below only bounds the exit after that.
+            // The output is read in the background while the exit is awaited for up to 10
+            // seconds; a query that has not finished by then is stopped and counts as absent.
             using var process = System.Diagnostics.Process.Start(ps)!;
-            string flux = process.StandardOutput.ReadToEnd();
-            process.WaitForExit(10000);
+            Task<string> lecture = process.StandardOutput.ReadToEndAsync();
+            if (!process.WaitForExit(10000))
+            {
+                process.Kill(true);
+                return false;
+            }
+            string flux = lecture.Result;
             // The tool counts as available only when the query printed something; empty or
             // whitespace-only output means absent.
             return flux.Trim() != StringResources.GetString138();
