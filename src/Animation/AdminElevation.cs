@@ -76,8 +76,8 @@ internal static class AdminElevation
             if (code == 0 && Environment.ProcessPath is string chemin && sortie.Contains(StringResources.GetString174(), StringComparison.Ordinal))
             {
                 string? cheminTache = CheminExecutableTache(sortie);
-                // Paths are compared after dropping non-ASCII characters and ignoring case.
-                return cheminTache is not null && NormaliserSecurite(cheminTache).Equals(NormaliserSecurite(chemin), StringComparison.OrdinalIgnoreCase);
+                // Paths are compared in full, ignoring case.
+                return cheminTache is not null && cheminTache.Equals(chemin, StringComparison.OrdinalIgnoreCase);
             }
             return false;
         }
