@@ -367,7 +367,7 @@ internal static class IdeaTreeBuilder
             // Above 30 user exchanges, everything but the first nine and last eight is cut
             // shorter, 70 and 60 characters instead of 180 and 140.
             bool serie = echanges.Count(x => !x.Auto) > 30; // une longue discussion se rassemble plus sèchement
-            for (int i = Math.Min(deja, echanges.Count); i < echanges.Count; i++)
+            for (int i = Math.Min(t.Echanges.Take(deja).Count(x => !x.Remplace), echanges.Count); i < echanges.Count; i++)
             {
                 if (echanges[i].Auto) continue;
                 bool suite = serie && i > 8 && i < echanges.Count - 8; // le milieu d'une longue discussion
