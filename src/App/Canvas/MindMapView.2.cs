@@ -213,7 +213,7 @@ namespace App.Canvas
             // The screen point is converted to unscaled image coordinates before being compared
             // with the targets.
             var dans = new System.Drawing.PointF((p.X - ViewX) / echelle, (p.Y - ViewY) / echelle);
-            return cibles.Where(y => y.Item4 == null)
+            return cibles.Where(y => y.Item4 == null && ((System.Drawing.RectangleF)y.Item1).Contains(dans))
                          .OrderBy(y => (long)y.Item1.Width * y.Item1.Height)
                          .ThenBy(y => (dans.X - (y.Item1.X + y.Item1.Width / 2f)) * (dans.X - (y.Item1.X + y.Item1.Width / 2f))
                              + (dans.Y - (y.Item1.Y + y.Item1.Height / 2f)) * (dans.Y - (y.Item1.Y + y.Item1.Height / 2f)))
