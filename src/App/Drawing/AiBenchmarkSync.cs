@@ -315,7 +315,8 @@ internal static partial class AiBenchmarkSync
     /// <summary>Lit le comparatif : requête HTTP bornée à 20 s et 1 Mo, sinon lecture d'un fichier local.</summary>
     private static async Task<string> Telecharger(string adresse)
     {
-        if (!adresse.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
+        if (!adresse.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
+            && !adresse.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
         {
             return await File.ReadAllTextAsync(adresse, Encoding.UTF8);
         }
