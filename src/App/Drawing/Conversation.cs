@@ -165,7 +165,9 @@ internal static class ConversationStore
         else json = File.ReadAllText(chemin);
 
         var importees = Parser(json);
-        var locales = Load();
+        var locales = File.Exists(Fichier)
+            ? JsonSerializer.Deserialize<List<Conversation>>(File.ReadAllText(Fichier), Options) ?? new List<Conversation>()
+            : new List<Conversation>();
         int nb = 0, mises = 0, preservees = 0;
         foreach (var c in importees)
         {
