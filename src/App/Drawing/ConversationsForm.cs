@@ -108,11 +108,11 @@ foreach (var m in choisie.Messages) { lecture.SelectionFont = normal; lecture.Se
 }
 
 /// <summary>Bascule entre lecture et édition de la conversation choisie.</summary>
-private void Modifier() { var c = Choisie; if (c == null) return; if (edition.Visible) Enregistrer(); else { edition.Text = c.ToText(); edition.Visible = true; lecture.Visible = false; boutonModifier.Text=Translator.Translate("Enregistrer la conversation"); edition.Focus(); } }
+private void Modifier() { var c = Choisie; if (c == null) return; if (edition.Visible) Enregistrer(); else { edition.Text = c.ToText(); edition.Tag = c; edition.Visible = true; lecture.Visible = false; boutonModifier.Text=Translator.Translate("Enregistrer la conversation"); edition.Focus(); } }
 
 	/// <summary>Enregistre la modif. en cours dans la conversation choisie (ou l'abandonne si rien n'a changé) ; remet l'affichage en lecture.</summary>
 	private void Enregistrer()
-{ if (!edition.Visible) return; var choisie = Choisie; if (choisie != null && edition.Text != choisie.ToText()) { choisie.ParseText(edition.Text); ConversationStore.Save(conversations); } edition.Visible = false; lecture.Visible = true; boutonModifier.Text=Translator.Translate("Modifier…"); liste.Invalidate(); if (Choisie != null) { var ligne = liste.SelectedIndex; liste.SelectedIndex = -1; liste.SelectedIndex = ligne; } }
+{ if (!edition.Visible) return; if (edition.Tag is Conversation choisie && edition.Text != choisie.ToText()) { choisie.ParseText(edition.Text); ConversationStore.Save(conversations); } edition.Tag = null; edition.Visible = false; lecture.Visible = true; boutonModifier.Text=Translator.Translate("Modifier…"); liste.Invalidate(); if (Choisie != null) { var ligne = liste.SelectedIndex; liste.SelectedIndex = -1; liste.SelectedIndex = ligne; } }
 	/// <summary>Propose les projets où placer la conversation choisie.</summary>
 	private void MenuProjets()
 { if (Choisie is not { } conv) return; var menu = new ContextMenuStrip();  foreach (var (libelle, creer) in actions.Projets()) menu.Items.Add(libelle, null, (_, _) => creer(conv.Titre, conv.ToText())); if (menu.Items.Count == 0) menu.Items.Add(new ToolStripMenuItem("Aucun projet trouvé.")   { Enabled = false }); menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose)); Placement.ShowDropDownRelative(menu, boutonTache, new Point(0, boutonTache.Height), false, false); }
