@@ -348,7 +348,7 @@ internal static partial class Feedback
             if (rubriques.Count > 0)
                 projet.RubriquesCommunaute = rubriques;
         }
-        catch (InvalidOperationException x)
+        catch (Exception x) when (x is InvalidOperationException or JsonException)
         {
             erreurs.Add(Textes.GetString8833() + x.Message + (HasNexusUrl(projet) ? Textes.GetString8834() : ""));
         }
