@@ -116,7 +116,7 @@ internal static partial class ResponseParser
             // Without markers, a line is taken as a heading only if it is at most 60 characters,
             // is not a list item, table row or quote, does not end with a period, and either ends
             // with a colon or comes just before a list item.
-            var titreBrut = chevron is { Success: true } ? chevron.Groups[1].Value : fleche is { Success: true } ? fleche.Groups[1].Value : !avecMarqueurs && !LooksLikeListItem(nette) && nette.Length <= 60 && !nette.EndsWith('.') && !nette.StartsWith('|') && !nette.StartsWith('>') && (nette.EndsWith(':') || LooksLikeListItem(suivante)) ? nette : null;
+            var titreBrut = chevron is { Success: true } ? chevron.Groups[1].Value : fleche is { Success: true } ? fleche.Groups[1].Value : !avecMarqueurs && !LooksLikeListItem(nette) && nette.Length is > 0 and <= 60 && !nette.EndsWith('.') && !nette.StartsWith('|') && !nette.StartsWith('>') && (nette.EndsWith(':') || LooksLikeListItem(suivante)) ? nette : null;
             if (titreBrut is not null)
             {
                 var titre = CleanHeading(titreBrut).TrimEnd(':', ' ', '\u00A0');
