@@ -76,9 +76,10 @@ internal static class UsageTracker
         }
         catch (Exception erreur) when (erreur is IOException or JsonException or UnauthorizedAccessException)
         {
-            // A read or parse failure is reported without being fatal, and tracking restarts from
-            // an empty list.
+            // A read or parse failure is reported without being fatal. An uncached empty list is
+            // returned so the file is read again on the next call and is not overwritten.
             ErrorReporter.A(erreur, false);
+            return [];
         }
 
         return prises ??= [];
@@ -147,6 +148,11 @@ internal static class UsageTracker
 
     private static void Save()
     {
+        if (prises is null)
+        {
+            return;
+        }
+
         try
         {
             Directory.CreateDirectory(AppPaths.Donnees);
