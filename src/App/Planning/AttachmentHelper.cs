@@ -114,7 +114,7 @@ namespace App.Planning
         public static string ImageToDataUri(string chemin)
         {
             Image image;
-            try { using (var flux = File.OpenRead(chemin)) image = Image.FromStream(flux); }
+            try { using (var flux = File.OpenRead(chemin)) using (var source = Image.FromStream(flux)) image = new Bitmap(source); }
             catch (ArgumentException) { var extension = Path.GetExtension(chemin).TrimStart('.').ToLowerInvariant(); return "" /* clé I18n D.z.0B4 */ + (extension is "" /* clé I18n D.z.0B5 */ ? "" /* clé I18n D.z.0B6 */ : extension) + "" /* clé I18n D.z.0B7 */ + Convert.ToBase64String(File.ReadAllBytes(chemin)); }
             using (image)
             {
