@@ -17,9 +17,9 @@ internal sealed partial class ProjectScreen : UserControl
     {
         private List<SuiviClaude.EntreeJournal> GetFinishedActions(Config2 task)
         {
-            // Any change in id, status, end time or exchange count makes a new key, so the journal
-            // is parsed again.
-            string key = task.Id + "|" + task.Statut + "|" + task.FinLe + "|" + task.Echanges.Count;
+            // Any change in id, status, end time, exchange count or journal line count makes a new
+            // key, so the journal is parsed again.
+            string key = task.Id + "|" + task.Statut + "|" + task.FinLe + "|" + task.Echanges.Count + "|" + ecran.orchestrateur.GetJournal(task)?.Count;
             List<SuiviClaude.EntreeJournal> cached;
             if (this.actionsFinies.TryGetValue(key, out cached))
             {

@@ -167,10 +167,10 @@ internal sealed partial class TaskTimelinePanel : PanelBase
     private List<EntreeJournal> FinishedActionsOf(Config2 tache)
     {
         string sep = StringResources.GetString296();
-        // The cache key combines id, status, finish time and exchange count, so a new exchange or
-        // a status change parses the journal again, while a redraw with none of these changed
-        // reuses the stored list.
-        string cle = $"{tache.Id}{sep}{tache.Statut}{sep}{tache.FinLe}{sep}{tache.Echanges.Count}";
+        // The cache key combines id, status, finish time, exchange count and journal line count,
+        // so a new exchange, a new journal line or a status change parses the journal again, while
+        // a redraw with none of these changed reuses the stored list.
+        string cle = $"{tache.Id}{sep}{tache.Statut}{sep}{tache.FinLe}{sep}{tache.Echanges.Count}{sep}{orchestrateur.GetJournal(tache)?.Count}";
         if (actionsFinies.TryGetValue(cle, out var deja))
             return deja;
         var actions = JournalParser.ParseJournal(
