@@ -67,7 +67,7 @@ internal sealed partial class ProjectScreen : UserControl
             liste.AddRange(buttons);
             // The signature covers every input that changes the rebuilt controls. When it matches
             // the last one, the costly dispose-and-rebuild below is skipped.
-            string cle = $"{tache.Statut}{StringResources.GetString296()}{enCours}{StringResources.GetString296()}{string.Join(StringResources.GG(), tache.Propositions)}{StringResources.GetString296()}{string.Join(StringResources.GG(), btnspro)}{StringResources.GetString296()}{string.Join(StringResources.GG(), liste2.Select((BoutonClaude item) => item.Valeur))}{StringResources.GetString296()}{string.Join(StringResources.GG(), buttons.Select(RunSelector.BuildButtonKey))}{StringResources.GetString296()}{resultat}{StringResources.GetString296()}{File.Exists(lanceur)}";
+            string cle = $"{tache.Statut}{StringResources.GetString296()}{enCours}{StringResources.GetString296()}{string.Join(StringResources.GG(), tache.Propositions)}{StringResources.GetString296()}{string.Join(StringResources.GG(), btnspro)}{StringResources.GetString296()}{string.Join(StringResources.GG(), liste2.Select((BoutonClaude item) => item.Valeur))}{StringResources.GetString296()}{string.Join(StringResources.GG(), buttons.Select(RunSelector.BuildButtonKey))}{StringResources.GetString296()}{resultat}{StringResources.GetString296()}{File.Exists(lanceur)}{StringResources.GetString296()}{toutesReponses}";
             if (cle == signature)
             {
                 return;
