@@ -57,7 +57,7 @@ internal sealed partial class TaskOrchestrator
         {
             // The reply suffix is added only when splitting a reply to an existing conversation,
             // matching the reply or task label in the content above.
-            query.consigne = string.Concat(StringResources.SplitSystemPrompt(), conversation == null ? StringResources.GetString138() : StringResources.SplitReplySystemSuffix());
+            query.consigne = string.Concat(StringResources.SplitSystemPrompt(), conversation == null || !IsFollowUp(conversation) ? StringResources.GetString138() : StringResources.SplitReplySystemSuffix());
             query.conf = settingsProvider();
             query.delai = limite ?? (conversation == null ? LimiteDecoupe : LimiteDecoupeReponse);
             // Two parallel attempts race for the first usable answer; with OpenRouter or in ledger
