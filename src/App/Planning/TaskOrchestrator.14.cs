@@ -261,9 +261,9 @@ internal sealed partial class TaskOrchestrator
                         runner.suivi.RecordAction(ligne.Substring(11));
                 }
 
-                // The line count taken here is used later to tell whether the session wrote
-                // anything, which decides whether a cut-off run can be replayed as if it never
-                // started.
+                // The line count, taken again just before launch, is used later to tell whether the
+                // session wrote anything, which decides whether a cut-off run can be replayed as if
+                // it never started.
                 int lignesAuDepart = runner.journal.Count;
                 Progress<SuiviClaude.Avancement> avancement = new(runner.ApplyProgress);
 
@@ -520,6 +520,7 @@ internal sealed partial class TaskOrchestrator
                     Noter(commande);
 
                 string? systeme = consigneSysteme == GetString138() ? null : consigneSysteme;
+                lignesAuDepart = runner.journal.Count;
 
                 SuiviClaude.FinClaude fin = await ClaudeRunner2.RunAgent(reglages, modele, effort, tache.Espace, invite, session, systeme,
                     runner.dossiers, tache.Journal, avancement, annulation.Token, budget, runner.OpenChannel(), consigneReprise, regles);
