@@ -17,19 +17,18 @@ namespace App.Planning
             var changed = false;
             foreach (var project in projects)
             {
-                // Mod projects are skipped; only for the others is the set of related open
-                // projects recomputed from each ready task's instruction. Only a change in count
-                // is detected, so a swap to a different set of the same size keeps the old list.
-                if (!project.EstMod)
-                    foreach (var task in project.Taches.Where (IsReadyToSend).ToList ())
+                // For every project, the set of related open projects is recomputed from each
+                // ready task's instruction. Only a change in count is detected, so a swap to a
+                // different set of the same size keeps the old list.
+                foreach (var task in project.Taches.Where (IsReadyToSend).ToList ())
+                {
+                    var concernes = ModDependencyHelper.GetRelatedProjects (project, task.Consigne, ouverts);
+                    if (concernes.Count != task.Concernes.Count)
                     {
-                        var concernes = ModDependencyHelper.GetRelatedProjects (project, task.Consigne, ouverts);
-                        if (concernes.Count != task.Concernes.Count)
-                        {
-                            task.Concernes = concernes;
-                            changed = true;
-                        }
+                        task.Concernes = concernes;
+                        changed = true;
                     }
+                }
 
                 if (!ModuleRegistry.IsModuleAllowed (StringResources.GetString3447 ()))
                     foreach (var task in project.Taches.Where (t => t.EnAmelioration).ToList ())
