@@ -369,7 +369,7 @@ internal sealed partial class TaskOrchestrator
             string avant = consigne[..nom.Index].TrimEnd();
             // A name preceded by sentence-ending punctuation, a newline, or nothing at all is
             // treated as the start of a sentence.
-            bool debut = avant.Length == 0 || "!?.\u2026\n".Contains(avant[^1]);
+            bool debut = avant.Length == 0 || "!?.\u2026\n".Contains(avant[^1]) || consigne[avant.Length..nom.Index].Contains('\n');
             // Names shorter than 4 characters, words listed as not being places, and places
             // already joined are all ignored.
             if (v.Length < 4 || debut || PasUnLieu.Contains(v) || deja.Contains(v))
