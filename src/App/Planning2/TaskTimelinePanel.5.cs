@@ -248,7 +248,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
         y += Hauteur(Fonts.PetiteGras) + 2;
         if (deplie)
         {
-            y += 4 + TexteLigne(titre, Fonts.Normale, TexteDetail, x + 12, y + 4, l - 24, false);
+            y += 4 + TexteLigne(texte, Fonts.Normale, TexteDetail, x + 12, y + 4, l - 24);
             if (echange?.Pieces is { Count: > 0 })
                 y = DrawPieceList(echange.Pieces, x, y, l);
             y += 4;
