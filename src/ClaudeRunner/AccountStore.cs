@@ -70,7 +70,13 @@ internal static class AccountStore
         lock (verrou) { if (modif == luLe) return; }
         // The disk read happens outside the lock, so readers of the in-memory copy are not held up
         // by decryption.
-        var (comptes, secrets) = LireFichier();
+        List<ProviderAccount> comptes; JsonObject secrets;
+        try { (comptes, secrets) = LireFichier(); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // A transient read error keeps the copy already in memory; the next call reads again.
+            return;
+        }
         lock (verrou)
         {
             enMemoire = comptes;
@@ -94,9 +100,9 @@ internal static class AccountStore
             // attached to a new root later in Écrire.
             return (comptes, blocClients?.DeepClone() as JsonObject ?? []);
         }
-        catch (Exception ex) when (ex is CryptographicException or JsonException or IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is CryptographicException or JsonException)
         {
-            // An unreadable, undecryptable or malformed file is treated as empty. The next save
+            // An undecryptable or malformed file is treated as empty. The next save
             // then replaces it with only the new content.
             AccountService.Log(StringResources.aAF(), ex.GetType().Name, StringResources.aAf());
             return ([], []);
