@@ -40,7 +40,7 @@ namespace ClaudeRunner
                 case AiProvider.ChatGpt:
                 {
                     string modeleRetenu = ModelRouter.ResolveModelName(config, modele);
-                    FinClaude brute = await StartClaudeAsync(journal, progression!, canal, config, sessionAReprendre, dossier, dossiers!,
+                    FinClaude brute = await StartClaudeAsync(journal, progression ?? new Progress<Avancement>(), canal, config, sessionAReprendre, dossier, dossiers ?? Array.Empty<string>(),
                         modeleRetenu, effort, consigne, contexte is null ? StringResources.bmk() : StringResources.bmK() + contexte, annulation)
                         .ConfigureAwait(false);
                     return QuotaService.ApplyRefreshResult(config, brute);
@@ -67,7 +67,7 @@ namespace ClaudeRunner
                 StringResources.BXb(), StringResources.BXC(),
                 StringResources.bmL(), contexte is null ? StringResources.bmk() : StringResources.bmK() + contexte,
             ];
-            foreach (string dossierAdditionnel in dossiers)
+            foreach (string dossierAdditionnel in dossiers ?? Array.Empty<string>())
                 args.AddRange([StringResources.BXc(), dossierAdditionnel]);
 
             if (modele != StringResources.GetString138())
@@ -179,7 +179,7 @@ namespace ClaudeRunner
                         if (GetStringProperty(racine, StringResources.bmn()) == StringResources.bLo())
                         {
                             session = GetStringProperty(racine, StringResources.bLZ()) ?? session;
-                            progression.Report(new Avancement(null, null, session, null, null));
+                            progression?.Report(new Avancement(null, null, session, null, null));
                             string? mode = GetStringProperty(racine, StringResources.bmO());
                             if (mode is not null && !mode.Equals(config.PermissionsTaches, StringComparison.OrdinalIgnoreCase))
                             {
@@ -205,7 +205,7 @@ namespace ClaudeRunner
                                 : racine.TryGetProperty(StringResources.acH(), out JsonElement detail)
                                     ? nomOutil + StringResources.GetString235() + ExtractDetailText(detail, 1500)
                                     : outilsVus.Values.LastOrDefault(vu => vu.StartsWith(nomOutil, StringComparison.Ordinal)) ?? nomOutil;
-                            progression.Report(new Avancement(null, null, null, null, libelle));
+                            progression?.Report(new Avancement(null, null, null, null, libelle));
                         }
                     }
                     else if (type == StringResources.bmm())
@@ -214,7 +214,7 @@ namespace ClaudeRunner
                         {
                             JsonElement infoLimite = racine.GetProperty(StringResources.bmr());
                             Mesure mesure = ClaudeUsageReader.ParseUsage(infoLimite, false);
-                            progression.Report(new Avancement(null, mesure, null, null, null));
+                            progression?.Report(new Avancement(null, mesure, null, null, null));
                             // Only the first blocking rate-limit event sets the resume time and
                             // writes the log line. Later events still update the displayed
                             // measure.
@@ -283,7 +283,7 @@ namespace ClaudeRunner
                             outilsVus[idVu] = libelleVu;
                         List<EtapeTodo>? etapes = ParseTodoSteps(racine);
                         if (etapes is not null)
-                            progression.Report(new Avancement(null, null, null, etapes, null));
+                            progression?.Report(new Avancement(null, null, null, etapes, null));
                     }
                     else if (type == StringResources.bmN())
                     {
