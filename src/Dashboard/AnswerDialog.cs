@@ -324,6 +324,9 @@ namespace Dashboard {
         try {
           string? ab = await Feedback.PostFeedbackNoteAsync(
             config(), projet, probleme, texte.Text, tache);
+          if (IsDisposed) {
+            return;
+          }
           // An empty answer leaves the current text untouched instead of wiping the draft.
           if (!string.IsNullOrWhiteSpace(ab)) {
             texte.SelectAll();
@@ -332,14 +335,19 @@ namespace Dashboard {
           }
         } catch (Exception ex) when (ex is InvalidOperationException
           or HttpRequestException or TaskCanceledException) {
+          if (IsDisposed) {
+            return;
+          }
           MessageDialog.Ask(this, string.Format(
             Translator.Translate(StringResources.GetString9592()), ia)
             + ex.Message, StringResources.GetString161(), MessageBoxButtons.OK,
             MessageBoxIcon.Information);
         }
       } finally {
-        completer.Text = aa;
-        completer.Enabled = true;
+        if (!IsDisposed) {
+          completer.Text = aa;
+          completer.Enabled = true;
+        }
       }
     }
 
