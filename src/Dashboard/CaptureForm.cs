@@ -102,7 +102,7 @@ internal sealed class CaptureForm : System.Windows.Forms.Form
             Margin = System.Windows.Forms.Padding.Empty,
         };
         galerie.Controls.AddRange([capturer, ajouter, billet]);
-        capturer.Visible = false;
+        capturer.Visible = option;
 
         foreach (int x in Durees)
             minutes.Items.Add(Translator.Translate($"{x}{StringResources.GetString4967()}"));
