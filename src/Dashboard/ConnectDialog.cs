@@ -132,6 +132,10 @@ private static readonly Color Orange = Color.FromArgb(217, 119, 87);
             if (ModuleRegistry.Optimise) { Invalidate(); await Task.Delay(900); if (!IsDisposed) DialogResult = DialogResult.OK; }
             else animation.Start();
         }
+        catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception)
+        {
+            if (!IsDisposed) MettreAJourEtat(StringResources.ClaudeInvalide() + ex.Message);
+        }
         finally
         {
             lecture = false;

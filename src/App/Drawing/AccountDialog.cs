@@ -63,7 +63,9 @@ sealed class AccountDialog : Form
     connecter.Enabled = deconnecter.Enabled = false;
     // Three outcomes: connected with its label, not connected, or the query error wrapped in its
     // message.
-    actuel = await ClaudeCli.GetAccountStatusAsync(config()); etat.Text = actuel.Connecte ? StringResources.bHS() + actuel.Libelle : actuel.Erreur is null ? StringResources.bHr() : StringResources.bHq() + actuel.Erreur + StringResources.bHR(); etat.ForeColor = actuel.Connecte ? Palette2.Vert : Palette2.Orange;
+    try { actuel = await ClaudeCli.GetAccountStatusAsync(config()); }
+    catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception) { actuel = new EtatCompte(false, null, null, "", ex.Message); }
+    etat.Text = actuel.Connecte ? StringResources.bHS() + actuel.Libelle : actuel.Erreur is null ? StringResources.bHr() : StringResources.bHq() + actuel.Erreur + StringResources.bHR(); etat.ForeColor = actuel.Connecte ? Palette2.Vert : Palette2.Orange;
     // memoire may return null; the label is hidden whenever it holds the same text as the
     // placeholder resource.
     comptes.Text = memoire() ?? StringResources.GetString138(); comptes.Visible = comptes.Text != StringResources.GetString138();
