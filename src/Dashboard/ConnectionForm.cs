@@ -515,8 +515,8 @@ internal sealed class ConnectionForm : W.Form
         if (enCours != null) return;
         enCours = fournisseur.ProviderId;
         problemes.Remove(fournisseur.ProviderId);
-        // Only the slot and refresh are guarded here; exception types not caught by VerifierCompte
-        // escape this async void method.
+        // Only the slot, refresh and cancellation are guarded here; other exception types not
+        // caught by VerifierCompte escape this async void method.
         try
         {
             // Verification from the link is capped at 60 seconds; on timeout the cancellation is
@@ -524,6 +524,9 @@ internal sealed class ConnectionForm : W.Form
             // closing.
             using var annulation = new CancellationTokenSource(TimeSpan.FromSeconds(60));
             await VerifierCompte(fournisseur, compte, annulation.Token);
+        }
+        catch (OperationCanceledException)
+        {
         }
         finally
         {
@@ -638,6 +641,19 @@ internal sealed class ConnectionForm : W.Form
             // The stored verification is dropped only after a successful removal, so a reused
             // account identifier never shows stale results.
             Verifications.Remove(compte.AccountId);
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (ProviderException exception)
+        {
+            problemes[compte.Fournisseur] = exception.Message;
+        }
+        catch (Exception exception) when (
+            exception is IOException or System.Net.Http.HttpRequestException
+                or System.Net.Sockets.SocketException or JsonException)
+        {
+            problemes[compte.Fournisseur] = Translator.Translate(StringResources.boj());
         }
         finally
         {
