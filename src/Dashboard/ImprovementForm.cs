@@ -305,6 +305,7 @@ internal sealed class ImprovementForm : Form
         analyser.MinimumSize = new Size(0, 34);
         analyser.Padding = new Padding(10, 0, 10, 0);
         analyser.Margin = new Padding(0, 4, 0, 2);
+        Ajouter(section, analyser);
         var texteAuto = new FlowLayoutPanel
         {
             AutoSize = true,
