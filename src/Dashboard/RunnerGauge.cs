@@ -54,7 +54,7 @@ namespace Dashboard
             Visible = v != null;
             Height = ZoomState.ScaleValue(175);
             // The timer runs only while a job is shown, so a hidden gauge costs no repaints.
-            minuterie.Enabled = Visible;
+            minuterie.Enabled = v != null;
             Invalidate();
         }
 
