@@ -178,7 +178,7 @@ sealed partial class UsageForm
 						string libelle = titreTache.Trim() == StringResources.GetString138() ? Translator.Translate(StringResources.bOx()) : QuoteFitting(titreTache.Trim(), Fonts.Normale, largeurTitre - Px(4));
 						base.A(libelle, Fonts.Normale, Color.FromArgb(200, 204, 210), x, y + Px(3), largeurTitre, false);
 						DrawRightAligned(montant, Fonts.Normale, Palette2.Texte, xCout, y + Px(3));
-						if (jetons is { } valeurJetons) DrawRightAligned(ProviderGateway.FormatCost(valeurJetons), Fonts.Normale, Color.White, xJetons, y + Px(3));
+						if (detail && jetons is { } valeurJetons) DrawRightAligned(ProviderGateway.FormatCost(valeurJetons), Fonts.Normale, Color.White, xJetons, y + Px(3));
 						y += pas;
 					}
 				}
