@@ -47,7 +47,11 @@ static class PiperVoices
             Task? encours = preparation;
             if (encours is { IsFaulted: false, IsCanceled: false } && voixPreparee == r.Chemin) return encours;
             voixPreparee = r.Chemin;
-            return preparation = Task.Run(() => PrepareCoreAsync(r));
+            return preparation = Task.Run(async () =>
+            {
+                if (encours != null) { try { await encours; } catch (Exception) { } }
+                await PrepareCoreAsync(r);
+            });
         }
     }
 
