@@ -150,7 +150,7 @@ internal static partial class ProjectStore
     private static bool lectureRatee;
     private static readonly object verrouEcriture = new();
     private static readonly object verrouFichier = new();
-    private static List<Project>? aEcrire;
+    private static string? aEcrire;
     private static Task? ecrivain;
     public static List<Project> LoadProjects()
     {
@@ -251,7 +251,7 @@ internal static partial class ProjectStore
         {
             // Only the latest list is kept. Saves requested while a write is running replace each
             // other, and only the last one reaches disk.
-            aEcrire = r;
+            aEcrire = JsonSerializer.Serialize(r, Options);
             if (ecrivain == null || ecrivain.IsCompleted)
                 ecrivain = Task.Run(DrainWrites);
         }
@@ -260,25 +260,25 @@ internal static partial class ProjectStore
     {
         while (true)
         {
-            List<Project>? dernier;
+            string? dernier;
             // The writer clears itself inside the same lock that SaveProjects uses, so a save
             // arriving at that moment either gets drained here or starts a new task.
             lock (verrouEcriture) { dernier = aEcrire; aEcrire = null; if (dernier == null) { ecrivain = null; break; } }
             WriteProjectsFile(dernier);
         }
     }
-    private static void WriteProjectsFile(List<Project> r)
+    private static void WriteProjectsFile(string r)
     {
         // One writer at a time, through a twin file, so the projects file is never left half written.
         lock (verrouFichier)
         {
-            try { FileWriter.WriteAtomic(AppPaths.Projets, JsonSerializer.Serialize(r, Options)); }
+            try { FileWriter.WriteAtomic(AppPaths.Projets, r); }
             catch (Exception x) when (x is IOException || x is UnauthorizedAccessException) { ErrorReporter.Report(x, false); }
         }
     }
     public static void FlushWrites()
     {
-        List<Project>? dernier;
+        string? dernier;
         lock (verrouEcriture) { dernier = aEcrire; aEcrire = null; }
         if (dernier != null) WriteProjectsFile(dernier);
         // This empty lock waits until any thread holding verrouFichier lets go, so a write already
