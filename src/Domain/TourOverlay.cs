@@ -168,9 +168,9 @@ internal sealed partial class TourOverlay : IDisposable
     /// <summary>La bulle suit la taille du contenu.</summary>
     private void FitBubble(Control contenu)
     {
-        // The bubble's height follows the text column. The companion strip adds its fixed width on
+        // The bubble's height follows the text column. The companion strip adds its scaled width on
         // the left.
-        bulle.ClientSize = new(contenu.Width + LargeurCompagnon, contenu.Height);
+        bulle.ClientSize = new(contenu.Right, contenu.Height);
         using GraphicsPath region = RoundedRectangle(new(0, 0, bulle.Width, bulle.Height), Ecart);
         // The old Region is disposed before it is replaced, for the same reason as the veil's.
         bulle.Region?.Dispose();
