@@ -293,7 +293,7 @@ internal static partial class CreationService {
     try {
       fin = await ClaudeRunner2.RunAgent(config, config.ModeleTaches, StringResources.EQ(), creation.Dossier, demande, creation.Session, consigne, [AppPaths.Pieces], journal, avancement, delai.Token, null, null, null, null);
     } catch (OperationCanceledException) when (!arret.IsCancellationRequested) {
-      throw new InvalidOperationException(nom + StringResources.bSb());
+      throw new GenerationException(nom + StringResources.bSb());
     } catch (Win32Exception e) {
       throw new GenerationException(StringResources.bSC() + nom + StringResources.bSc(), e);
     }
