@@ -92,6 +92,7 @@ internal static partial class ModDependencyHelper
 
     public static List<string> GetRelatedProjects(Project project, string? instruction, IReadOnlyList<Project> projects)
     {
+        instruction ??= string.Empty;
         var list = projects.Where(MentionsOtherProject).ToList();
         // Connector keywords only pull in extra projects when the current project is a mod; the
         // host then brings in every other mod that uses the API, and any other mod brings in the
