@@ -64,6 +64,7 @@ internal sealed class MultitaskToggle : Control
     private bool survol;
     private bool appui;
     private bool sansEtat;
+    private ToolTip bulle;
 
     /// <summary>Demande de réunir les tâches du projet.</summary>
     public static event Action RassemblerDemande;
@@ -159,7 +160,8 @@ internal sealed class MultitaskToggle : Control
 
     private void UpdateTooltip()
     {
-        PopupHelpers.CreateTooltip().SetToolTip(this, Translator.Translate(Actif
+        bulle ??= PopupHelpers.CreateTooltip();
+        bulle.SetToolTip(this, Translator.Translate(Actif
             ? StringResources.BEC()
             : StringResources.BEb()));
     }
@@ -169,6 +171,8 @@ internal sealed class MultitaskToggle : Control
         if (disposing)
         {
             Change -= OnMultitaskChanged;
+            bulle?.Dispose();
+            bulle = null;
         }
 
         base.Dispose(disposing);
