@@ -1059,6 +1059,7 @@ internal sealed partial class TranscriptView : Control
                 {
                     ScrollTo((int)((e.Y - pouce.Height / 2.0) / Math.Max(1, Height - pouce.Height) * Max));
                 }
+                decalageDepart = decalage;
                 Capture = true;
                 return;
             }
