@@ -55,7 +55,8 @@ internal sealed partial class PhoneBridge
             for (int i = 2; File.Exists(fic); i++)
                 fic = Path.Combine(dossier, DateTime.Now.ToString(Txt.BRv()) + Txt.jQ() + baseFic + Txt.jQ() + i + ext);
             File.WriteAllBytes(fic, octets);
-            depots.Add(new Depot(Convert.ToHexString(RandomNumberGenerator.GetBytes(4)).ToLowerInvariant(),
+            lock (depots)
+                depots.Add(new Depot(Convert.ToHexString(RandomNumberGenerator.GetBytes(4)).ToLowerInvariant(),
                                  baseFic + ext,
                                  fic,
                                  octets.Length,
@@ -63,8 +64,11 @@ internal sealed partial class PhoneBridge
             pieces.Add(baseFic + ext);
         }
         // Only the 40 latest deposits are kept. Files dropped from the list stay on disk.
-        if (depots.Count > 40)
-            depots.RemoveRange(0, depots.Count - 40);
+        lock (depots)
+        {
+            if (depots.Count > 40)
+                depots.RemoveRange(0, depots.Count - 40);
+        }
         return new ReponseTelephone(true,
                                     pieces.Count == 1
                                         ? Txt.uW() + pieces[0] + Txt.bUo()
@@ -83,7 +87,9 @@ internal sealed partial class PhoneBridge
         {
             // Unknown identifiers and files that have since been deleted are skipped without
             // error.
-            Depot? depot = depots.FirstOrDefault(d => d.Id == id.GetString());
+            Depot? depot;
+            lock (depots)
+                depot = depots.FirstOrDefault(d => d.Id == id.GetString());
             if (depot is not null && File.Exists(depot.Chemin))
                 images.Add(depot.Chemin);
         }
