@@ -11,7 +11,7 @@ program's own parsers read:
     reports the 5-hour window's use (the rate-limit event ClaudeUsageReader reads), grown by the
     tokens of the session; with a spending limit (`MaxBudgetOption`), the turn whose cost passes it
     ends the run with the budget result (`bmX`);
-  - the one-shot helper (TaskOrchestrator.15): the same flags, output format `byQ`, a single JSON
+  - the one-shot helper (TaskOrchestrator.BranchMerge): the same flags, output format `byQ`, a single JSON
     object holding the result; the content comes as plain text on the input;
   - ClaudeClient: the tool's public flags (-p, --output-format stream-json|json|text,
     --input-format stream-json, --include-partial-messages) with the public keys (type, result,
