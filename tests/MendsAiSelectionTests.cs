@@ -45,6 +45,8 @@ public class MendsAiSelectionTests : IDisposable
         List<WorkspaceSettings> lus = DeskPresets.LoadPresets();
 
         Assert.Contains(lus, b => b.Nom == StringResources.aII());
+        // The upgraded series is read back, so the next start does not upgrade again.
+        Assert.Equal(7, AppSettings.LoadSettings().PresetsBase);
     }
 
     [Fact]
