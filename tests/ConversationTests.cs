@@ -8,9 +8,9 @@ namespace Tests;
 /// Faults mended in the drawing group: the conversation library's import and edit, and the idea
 /// tree's review of new exchanges.
 /// </summary>
-public class MendsDrawingTests
+public class ConversationTests
 {
-    static MendsDrawingTests() => TestData.UseTempFolder();
+    static ConversationTests() => TestData.UseTempFolder();
 
     private const BindingFlags Prive = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic;
 
@@ -20,7 +20,7 @@ public class MendsDrawingTests
     public void ImportLeavesAnUnreadableLibraryAsItWas()
     {
         string avant = File.Exists(Store) ? File.ReadAllText(Store) : null;
-        string export = Path.Combine(TestData.UseTempFolder(), "mends-export-" + Guid.NewGuid().ToString("N") + ".json");
+        string export = Path.Combine(TestData.UseTempFolder(), "export-" + Guid.NewGuid().ToString("N") + ".json");
         File.WriteAllText(export, "[]");
         try
         {

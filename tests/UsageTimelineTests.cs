@@ -14,9 +14,9 @@ namespace Tests;
 /// Planning mends (issue 29): the usage history kept when its first read fails, and an unfolded
 /// message shown whole in the task's detail.
 /// </summary>
-public class MendsPlanningTests
+public class UsageTimelineTests
 {
-    static MendsPlanningTests() => TestData.UseTempFolder();
+    static UsageTimelineTests() => TestData.UseTempFolder();
 
     [Fact]
     public void AMeasurementAfterAFailedFirstReadKeepsTheStoredUsage()

@@ -12,9 +12,9 @@ namespace Tests;
 /// The account store, the task runner and the dashboard dialogs, each on a fault that once lost data,
 /// stopped a run or left a job out of reach.
 /// </summary>
-public class MendsDashboardTests
+public class ClaudeRunnerDashboardTests
 {
-    static MendsDashboardTests()
+    static ClaudeRunnerDashboardTests()
     {
         TestData.UseTempFolder();
         Directory.CreateDirectory(App.Planning.AppPaths.Dossier);

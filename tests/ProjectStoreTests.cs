@@ -6,9 +6,9 @@ namespace Tests;
 /// <summary>
 /// Mended faults of the data model: a queued save of the projects file.
 /// </summary>
-public class MendsDomainTests
+public class ProjectStoreTests
 {
-    static MendsDomainTests() => TestData.UseTempFolder();
+    static ProjectStoreTests() => TestData.UseTempFolder();
 
     [Fact]
     public void QueuedSaveWritesTheProjectsAsTheyWereWhenSaved()

@@ -9,9 +9,9 @@ namespace Tests;
 /// The desks file upgraded from an older series, a skill installed again from its own installed
 /// copy, and a phone notification sent while a subscribed push service is unreachable. The settings and desks files are put back after each test.
 /// </summary>
-public class MendsAiSelectionTests : IDisposable
+public class AiSelectionTests : IDisposable
 {
-    static MendsAiSelectionTests() => TestData.UseTempFolder();
+    static AiSelectionTests() => TestData.UseTempFolder();
 
     private readonly string? reglages = File.Exists(AppPaths.Config) ? File.ReadAllText(AppPaths.Config) : null;
 
@@ -19,7 +19,7 @@ public class MendsAiSelectionTests : IDisposable
 
     private readonly string? bureaux = File.Exists(FichierBureaux) ? File.ReadAllText(FichierBureaux) : null;
 
-    private readonly string dossier = Path.Combine(Path.GetTempPath(), "mends-ai-" + Guid.NewGuid().ToString("N"));
+    private readonly string dossier = Path.Combine(Path.GetTempPath(), "skills-" + Guid.NewGuid().ToString("N"));
 
     public void Dispose()
     {
