@@ -140,7 +140,7 @@ internal sealed partial class MindMapView : Control, IPaintable
 	{
 		public DateTime maintenant;
 
-		internal bool IsWithinDoubleClick(DateTime moment)
+		internal bool IsOlderThanDoubleClick(DateTime moment)
 			=> (maintenant - moment).TotalMilliseconds > 600d;
 	}
 

@@ -228,7 +228,7 @@ internal sealed partial class MindMapView : Control, IPaintable
 		}
 		// Only forward notches inside the double-click window are kept; three of them in that
 		// window switch on the fast gesture.
-		cransArriere.RemoveAll(fenêtre.IsWithinDoubleClick);
+		cransArriere.RemoveAll(fenêtre.IsOlderThanDoubleClick);
 		cransArriere.Add(fenêtre.maintenant);
 		if (cransArriere.Count >= 3) gesteRapide = true;
 	}
