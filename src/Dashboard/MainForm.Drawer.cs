@@ -72,7 +72,7 @@ internal sealed partial class MainForm
             if (animationTiroir.Tag == null)
             {
                 animationTiroir.Tag = true;
-                animationTiroir.Tick += OnReloadRequested;
+                animationTiroir.Tick += OnDrawerAnimationTick;
             }
 
             horlogeTiroir.Restart();

@@ -383,7 +383,7 @@ internal sealed partial class MainForm : Form
       ShowUsageBureau(consommation.Item1, null);
   }
 
-  private void OnReloadRequested(object sender, EventArgs e) => AnimateDrawer();
+  private void OnDrawerAnimationTick(object sender, EventArgs e) => AnimateDrawer();
 
   /// <summary>La surface courante, le nom de son bureau actif et la présence d'une page.</summary>
   private (string Surface, string Bureau, bool Copiable) GetCurrentSurfaceInfo() => (SurfaceCourante.Nom, BureauDisplayName(SurfaceCourante, SurfaceCourante.BureauActif), SurfaceCourante.Page is not null);
