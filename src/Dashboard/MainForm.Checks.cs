@@ -64,11 +64,11 @@ internal sealed partial class MainForm : Form
         try
         {
             // A simulated absence of AI skips the network check entirely.
-            bool disponible = WriteGate.SimuleAucuneIa || await Task.Run(() => VerifyIaAsync());
+            bool aucuneIa = WriteGate.SimuleAucuneIa || await Task.Run(() => VerifyIaAsync());
             if (IsDisposed) return;
-            WriteGate.SetNoAi(disponible);
+            WriteGate.SetNoAi(aucuneIa);
             // Reachable service is polled every 2 minutes; otherwise every 20 minutes.
-            veilleConnexions.Interval = disponible ? 1200000 : 120000;
+            veilleConnexions.Interval = aucuneIa ? 1200000 : 120000;
         }
         catch (Exception ex) { ErrorReporter.Report(ex, false); }
         finally { connexionsEnLecture = false; }
