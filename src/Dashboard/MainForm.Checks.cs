@@ -64,7 +64,7 @@ internal sealed partial class MainForm : Form
         try
         {
             // A simulated absence of AI skips the network check entirely.
-            bool aucuneIa = WriteGate.SimuleAucuneIa || await Task.Run(() => VerifyIaAsync());
+            bool aucuneIa = WriteGate.SimuleAucuneIa || await Task.Run(() => IsNoIaReachableAsync());
             if (IsDisposed) return;
             WriteGate.SetNoAi(aucuneIa);
             // Reachable service is polled every 2 minutes; otherwise every 20 minutes.

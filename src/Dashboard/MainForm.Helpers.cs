@@ -38,7 +38,7 @@ internal sealed partial class MainForm : Form
     /// Vrai quand aucune IA n'est joignable : aucune des IA utilisables n'a son outil installé
     /// et son compte connecté.
     /// </summary>
-    private async Task<bool> VerifyIaAsync()
+    private async Task<bool> IsNoIaReachableAsync()
     {
         AppSettings conf = config;
         foreach (AiProvider ia in ModelRouter.AvailableProviders(conf))
