@@ -221,7 +221,7 @@ namespace App.Planning
 		{
 			// Returns an empty rectangle, meaning no button, for rows outside filCourant, rows
 			// that are not paused while running, and rows collapsed behind another.
-			if (ab < 0 || ab >= filCourant.Count || !IsRunningPaused(ac) || IsCollapsedBehind(ac)) return Rectangle.Empty;
+			if (ab < 0 || ab >= filCourant.Count || !IsRunningPaused(ac) || IsFullCard(ac)) return Rectangle.Empty;
 			int num = aa.Y + (IsChainStart(filCourant, ab) ? HauteurEnTete : 0);
 			int num2 = aa.Bottom - GetHistoryHeight(ac);
 			// Vertically centred between the row top, below the chain header when the row starts a

@@ -705,7 +705,7 @@ internal sealed partial class TaskListPanel : Panel
             return string.Concat(
                 task.Id,
                 ((int)Owner.groupesFil[task]).ToString(),
-                Owner.IsCollapsedBehind(task) ? StringResources.GetString7748() : StringResources.GetString350(),
+                Owner.IsFullCard(task) ? StringResources.GetString7748() : StringResources.GetString350(),
                 Owner.chefsFil.ContainsKey(task) ? StringResources.GetString5920() : StringResources.GetString138(),
                 Owner.GetHistoryLabel(task));
         }

@@ -35,7 +35,7 @@ internal sealed partial class TaskListPanel : Panel
 
         graphics.SmoothingMode = SmoothingMode.AntiAlias;
         var fil = TachesDuFil;
-        if (!IsCollapsedBehind(tache))
+        if (!IsFullCard(tache))
         {
             DrawItem(graphics, args, tache, fil);
             return;

@@ -111,7 +111,7 @@ internal sealed partial class TaskListPanel : Panel
         if (i < 0 || i >= liste.Count) return ZoomState.ScaleValue(60);
         // A row collapsed behind other rows is 20 units taller than a normal row, before the
         // header and history are added.
-        return (IsCollapsedBehind(liste[i]) ? ZoomState.ScaleValue(62) : ZoomState.ScaleValue(42))
+        return (IsFullCard(liste[i]) ? ZoomState.ScaleValue(62) : ZoomState.ScaleValue(42))
             + (IsChainStart(liste, i) ? HauteurEnTete : 0)
             + GetHistoryHeight(liste[i]);
     }
@@ -138,7 +138,7 @@ internal sealed partial class TaskListPanel : Panel
             if (vu.Add(cle)) debutsFil.Add(i); // le premier bloc de chaque tâche représentée
             // Thread heads count only when they are collapsed behind, so an expanded head does not
             // add to its group's count.
-            if (!chefsFil.ContainsKey(tâches[i]) || IsCollapsedBehind(tâches[i]))
+            if (!chefsFil.ContainsKey(tâches[i]) || IsFullCard(tâches[i]))
                 nombresFil[cle] = nombresFil.GetValueOrDefault(cle) + 1;
         }
 

@@ -374,7 +374,7 @@ internal sealed partial class TaskListPanel : Panel
         }
     }
 
-    private bool IsCollapsedBehind(Config2 task)
+    private bool IsFullCard(Config2 task)
     {
         if (groupesFil.GetValueOrDefault(task) == ThreadGroupKey.Avant)
             return false;
