@@ -201,7 +201,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
     private bool HasVisibleContent(Config2 tache) => orchestrateur.IsRunning(tache)
         || orchestrateur.GetSortedMessages(tache).Count > 0
         || orchestrateur.DescribeTaskTime(tache) != null
-        || TaskOrchestrator.GetSeparatedTasks(projet, tache).Any(IsEtatTerminal);
+        || TaskOrchestrator.GetSeparatedTasks(projet, tache).Any(IsAwaitingRun);
 
     private int DrawIfVisible(Config2 tache, int esp, int sig, int fin)
     {
@@ -376,7 +376,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
 
     private TaskSummary.TaskState ResolveEtat(Config2 tache) => TaskSummary.BuildTaskState(orchestrateur, projet, tache);
 
-    private bool IsEtatTerminal(Config2 tache) => TaskSummary.IsAwaitingRun(orchestrateur, tache);
+    private bool IsAwaitingRun(Config2 tache) => TaskSummary.IsAwaitingRun(orchestrateur, tache);
 
     private void RedrawCurrent() => ToggleExpanded(StringResources.GetString9121());
 
