@@ -16,12 +16,12 @@ internal static partial class SceneRenderer2
         bool barres = false;
         if (an == SceneStyle.Compact)
         {
-            (float largeur, float centre, float[] decoupe) recette = LayoutColumns(al, equipe);
-            float centre2 = recette.centre;
+            (float debut, float pas, float[] decoupe) recette = LayoutColumns(al, equipe);
+            float largeurColonne = recette.pas;
             float[] decoupe2 = recette.decoupe;
             // In Compact, each cell is inset 6px on both sides of its column, and everyone stays
             // on level 0 with their own weight.
-            for (int i = 0; i < equipe.Count; i++) ligne[i] = (new System.Drawing.RectangleF(decoupe2[i] + 6f, y, centre2 - 12f, 20f), 0, (float)GetWeight(equipe[i]));
+            for (int i = 0; i < equipe.Count; i++) ligne[i] = (new System.Drawing.RectangleF(decoupe2[i] + 6f, y, largeurColonne - 12f, 20f), 0, (float)GetWeight(equipe[i]));
         }
         else
         {
