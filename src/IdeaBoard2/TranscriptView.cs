@@ -1052,7 +1052,6 @@ internal sealed partial class TranscriptView : Control
             if (!pouce.IsEmpty && e.X >= Width - Scale(12))
             {
                 saisiePouce = e.Y;
-                decalageDepart = decalage;
                 // Clicking the track outside the thumb jumps to center the thumb on the click,
                 // then dragging continues from there.
                 if (!pouce.Contains(pouce.X, e.Y))
