@@ -103,8 +103,6 @@ internal static class AdminElevation
         return null;
     }
 
-    private static string NormaliserSecurite(string chemin) => string.Concat(chemin.Where(c => c < 128));
-
     public static bool RegisterElevationTask()
     {
         string? chemin = Environment.ProcessPath;
