@@ -44,7 +44,7 @@ internal sealed class ChartForm:Form
 		ChartForm current = ouverte;
 		// Only one window is kept. A disposed or missing one is replaced, otherwise the open
 		// window is retargeted and brought forward.
-		if((object)current==null || current.IsDisposed)
+		if(current==null || current.IsDisposed)
 		{
 			ouverte=new ChartForm(provider);
 			ouverte.FormClosed += delegate

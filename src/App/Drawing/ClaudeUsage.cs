@@ -53,7 +53,7 @@ static class ClaudeUsage
                 GetModelFamily(modele),
                 pourcentage,
                 t.ContexteFin,
-                plafond ? (double?)pourcentage : null));
+                plafond ? pourcentage : null));
             // The lock serialises appends from this process so two writers cannot interleave lines
             // in the shared file.
             lock (Verrou)

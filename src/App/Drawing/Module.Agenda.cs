@@ -17,7 +17,7 @@ internal static partial class SceneRenderer2
         {
             // The stake appears only after the halfway point of the reading pose, and stays null
             // before that.
-            Worker.Piquets[piquet] = step > 0.5 ? 1.0 : (double?)null;
+            Worker.Piquets[piquet] = step > 0.5 ? 1.0 : null;
         }
 
         internal void UpdateHammerStroke(double step)

@@ -29,7 +29,7 @@ internal static partial class SceneRenderer2
         // The stack grows from 0 to 11 with progress. It reaches 12 only when the whole crew is
         // finished, so an = 1 alone never shows a full stack.
         int at = aq ? 12 : Math.Min(11, (int)(an * 12.0));
-        PointF au = new PointF(@as.Right - 16f, @as.Y - 4f - (float)at * 2.2f);
+        PointF au = new PointF(@as.Right - 16f, @as.Y - 4f - at * 2.2f);
         double? av = null;
         for (int bf = 0; bf < ao.equipe.Count && Animations; bf++)
         {
@@ -39,7 +39,7 @@ internal static partial class SceneRenderer2
                 // Same phase formula as DrawWalker. The window 1.3 to 2.3 is where that walker's
                 // card is in flight. av holds the offset of the last working worker inside the
                 // window, and stays null when no one is in it.
-                double bg = (am + (double)bf * 1.7) % 5.0;
+                double bg = (am + bf * 1.7) % 5.0;
                 // A later worker in the window overwrites an earlier one.
                 if (bg >= 1.3 && bg < 2.3) { av = bg - 1.3; }
             }
@@ -61,11 +61,11 @@ internal static partial class SceneRenderer2
         DrawDeskStand(aj, @as);
         DrawDesk(aj, ak, ap, @as, am);
         // bl % 2 shifts alternate sheets by one pixel, giving the stack a ragged edge.
-        for (int bl = 0; bl < at; bl++) { using SolidBrush bm = new SolidBrush(Color.FromArgb(235, 235, 240)); aj.FillRectangle(bm, @as.Right - 25f + (float)(bl % 2), @as.Y - 3f - (float)bl * 2.2f, 18f, 2f); }
+        for (int bl = 0; bl < at; bl++) { using SolidBrush bm = new SolidBrush(Color.FromArgb(235, 235, 240)); aj.FillRectangle(bm, @as.Right - 25f + bl % 2, @as.Y - 3f - bl * 2.2f, 18f, 2f); }
         bool bd = HasFinishedRail(ao.equipe);
         if ((bd || aq) && at > 0)
         {
-            RectangleF bn = new RectangleF(@as.Right - 25f, @as.Y - 1f - (float)at * 2.2f, 19f, (float)at * 2.2f + 1f);
+            RectangleF bn = new RectangleF(@as.Right - 25f, @as.Y - 1f - at * 2.2f, 19f, at * 2.2f + 1f);
             DrawProgressGauge(aj, bn, bd ? ao.equipe.Where(SelectorCache.Instance.IsAfterAndWorking).Average(SelectorCache.Instance.Advance) : 1.0, aq);
             if (bd) { DrawLabel(aj, ak.X + LigneSobre, ap - 96, Translator.Translate(StringResources.GetString827()), Palette2.Orange); }
         }
@@ -109,14 +109,14 @@ internal static partial class SceneRenderer2
                     if (ar.HasValue)
                     {
                         double cc = ar ?? 1.0;
-                        DrawWalker(aj, cu + 2f, br + 8f, LargeurDossierProjet, bx, bo, bv.HatFor(5), (float)ak.X, cc);
+                        DrawWalker(aj, cu + 2f, br + 8f, LargeurDossierProjet, bx, bo, bv.HatFor(5), ak.X, cc);
                     }
                 }
                 else if (by < 1.0)
                 {
                     // Arriving workers walk in from 16 px left of the scene to their seat, eased
                     // by arrival progress.
-                    DrawIconWithBrush(aj, Lerp((float)ak.X - 16f, cu, (float)Ease(by)), br + 8f, LargeurDossierProjet, bx, am * 14.0 + (double)bo, PoseKind.Court, bv.HatFor(5), null, 1);
+                    DrawIconWithBrush(aj, Lerp(ak.X - 16f, cu, (float)Ease(by)), br + 8f, LargeurDossierProjet, bx, am * 14.0 + bo, PoseKind.Court, bv.HatFor(5), null, 1);
                 }
                 else
                 {
@@ -125,7 +125,7 @@ internal static partial class SceneRenderer2
                     float dr = br + 8f;
                     float ds = LargeurDossierProjet;
                     Color dt = bx;
-                    double du = am * 9.0 + (double)bo;
+                    double du = am * 9.0 + bo;
                     PoseKind dv = bw;
                     Emblem dw = bv.HatFor(5);
                     // A finished worker is mirrored (-1) only while the finished rail is shown.
@@ -154,7 +154,7 @@ internal static partial class SceneRenderer2
         // 1/1.8. Below 0.12 the card rises, up to 1.0 it flies, and up to 1.25 it fades out.
         // Nothing is drawn for raw phases from 2.25 to 5. For example, am = 0 and an = 1 give
         // 1.7/1.8 ≈ 0.94, which is late in the flight.
-        double ao = (am + (double)an * 1.7) % 5.0 / 1.8;
+        double ao = (am + an * 1.7) % 5.0 / 1.8;
         if (ao < 0.12)
         {
             float ap = (float)(ao / 0.12);
@@ -215,7 +215,7 @@ internal static partial class SceneRenderer2
             int ar = Math.Clamp(aq.laneZone.lane.Places, 2, Math.Max(2, (aq.laneZone.zone.Width - 120) / 70));
             aq.debut = aq.laneZone.zone.X + 100f;
             // Columns share the width between a 100 px left start and a 14 px right margin.
-            aq.laneZone.largeur = (aq.laneZone.zone.Right - 14 - aq.debut) / (float)ar;
+            aq.laneZone.largeur = (aq.laneZone.zone.Right - 14 - aq.debut) / ar;
             am = Enumerable.Range(0, ar).Select(aq.CenterOfColumn).ToArray();
         }
         int ao = am.Length;
@@ -381,7 +381,7 @@ internal static partial class SceneRenderer2
                     for (int bh = -1; bh <= 1; bh += 2)
                     {
                         float bi = 1.2f + 2.2f * be;
-                        aj.FillEllipse(bg, az.X + (float)bh * (2f + 5f * be) - bi, az.Y - 1f - 3f * be - bi, bi * 2f, bi * 2f);
+                        aj.FillEllipse(bg, az.X + bh * (2f + 5f * be) - bi, az.Y - 1f - 3f * be - bi, bi * 2f, bi * 2f);
                     }
                 }
             }

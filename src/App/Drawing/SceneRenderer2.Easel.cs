@@ -173,13 +173,13 @@ internal static partial class SceneRenderer2
             // Time runs in 7 s cycles. Only every third cycle (cycle % 3 == 1) shows a marker
             // stroke, starting 1.4 s into the cycle.
             long cycle = (long)Math.Floor(time / 7.0);
-            double inCycle = time - (double)cycle * 7.0;
+            double inCycle = time - cycle * 7.0;
             if (cycle % 3 == 1 && inCycle >= 1.4)
             {
                 float walkerX = SmoothLoop(x, time, spread);
                 int direction = ((walkerX < board.X + board.Width / 2f) ? 1 : (-1));
                 bool compact = style == SceneStyle.Atelier;
-                PointF strokeStart = ((style == SceneStyle.Atelier) ? new PointF(walkerX + (float)(direction * 11), board.Bottom - 4.5f) : new PointF(walkerX + (float)(direction * 12), board.Bottom - 5f));
+                PointF strokeStart = ((style == SceneStyle.Atelier) ? new PointF(walkerX + direction * 11, board.Bottom - 4.5f) : new PointF(walkerX + direction * 12, board.Bottom - 5f));
                 Color color = (compact ? MarqueurBleu : Craie);
                 // The stroke is drawn over 3.2 s (1.4 to 4.6 s into the cycle), then fades out
                 // over 1.4 s (4.6 to 6.0 s).
@@ -196,7 +196,7 @@ internal static partial class SceneRenderer2
                 {
                     // The tip travels 8 px in the stroke's direction, matching the 8 px span of
                     // the wave line, with a small vertical wobble.
-                    PointF markerTip = new PointF(strokeStart.X + (float)(direction * 8) * (float)stroke, strokeStart.Y + (float)Math.Sin(stroke * 17.0) * 1.2f);
+                    PointF markerTip = new PointF(strokeStart.X + direction * 8 * (float)stroke, strokeStart.Y + (float)Math.Sin(stroke * 17.0) * 1.2f);
                     DrawNeedle(g, walkerX, groundY, 38f, time, emblem, markerTip, color);
                     return;
                 }
@@ -218,7 +218,7 @@ internal static partial class SceneRenderer2
         for (int i = 0; i < points.Length; i++)
         {
             // Nine points one pixel apart horizontally, so the finished wave spans 8 px.
-            points[i] = new PointF(origin.X + (float)(direction * i), origin.Y + (float)Math.Sin(i * 1.5) * 1.2f);
+            points[i] = new PointF(origin.X + direction * i, origin.Y + (float)Math.Sin(i * 1.5) * 1.2f);
         }
 
         using Pen pen = new Pen(Color.FromArgb((int)(240.0 * opacity), color), 1.8f)
@@ -263,8 +263,8 @@ internal static partial class SceneRenderer2
             g.FillEllipse(brush, tip.X - 1.2f, tip.Y - 1.2f, 2.4f, 2.4f);
         }
 
-        DrawPlank(g, new PointF(hand.X - (float)facing * scale, hand.Y + 3f * scale), scale, facing);
-        g.DrawLine(armPen, hand, new PointF(hand.X + (float)facing * 1.5f * scale, hand.Y + 5f * scale));
+        DrawPlank(g, new PointF(hand.X - facing * scale, hand.Y + 3f * scale), scale, facing);
+        g.DrawLine(armPen, hand, new PointF(hand.X + facing * 1.5f * scale, hand.Y + 5f * scale));
     }
 
     private static void DrawBoardFrame(Graphics g, Rectangle bounds, float groundY, IReadOnlyList<TaskState> tasks, double time, double progress)
@@ -387,8 +387,8 @@ internal static partial class SceneRenderer2
         float baseY = area.Bottom - 8f;
         float wallHeight = Math.Min(18f, area.Height - 22f);
         // Columns are at most 11 px wide and shrink to fit, keeping 11 px of margin on each side.
-        float columnWidth = Math.Min(11f, (area.Width - 22f) / (float)columns);
-        float width = columnWidth * (float)columns;
+        float columnWidth = Math.Min(11f, (area.Width - 22f) / columns);
+        float width = columnWidth * columns;
         float left = area.X + (area.Width - width) / 2f;
         float topY = baseY - wallHeight;
         float roofY = topY - 8f;
@@ -439,13 +439,13 @@ internal static partial class SceneRenderer2
         // zero here.
         for (int i = 1; i < columns; i++)
         {
-            double wall = NormalizeClamped(progress, 0.25 + (double)(i - 1) * 0.15 / (double)(columns - 1), 0.25 + (double)i * 0.15 / (double)(columns - 1));
+            double wall = NormalizeClamped(progress, 0.25 + (i - 1) * 0.15 / (columns - 1), 0.25 + i * 0.15 / (columns - 1));
             if (wall <= 0.0)
             {
                 break;
             }
 
-            float wallX = left + (float)i * columnWidth;
+            float wallX = left + i * columnWidth;
             tip = DrawPartialPolyline(g, linePen, [
                 new PointF(wallX, topY),
                 new PointF(wallX, baseY)
@@ -456,13 +456,13 @@ internal static partial class SceneRenderer2
         // 0.55 band.
         for (int j = 1; j <= 2; j++)
         {
-            double floor = NormalizeClamped(progress, 0.4 + (double)(j - 1) * 0.075, 0.4 + (double)j * 0.075);
+            double floor = NormalizeClamped(progress, 0.4 + (j - 1) * 0.075, 0.4 + j * 0.075);
             if (floor <= 0.0)
             {
                 break;
             }
 
-            float floorY = baseY - wallHeight * (float)j / 3f;
+            float floorY = baseY - wallHeight * j / 3f;
             tip = DrawPartialPolyline(g, linePen, [
                 new PointF(left, floorY),
                 new PointF(left + width, floorY)
@@ -477,15 +477,15 @@ internal static partial class SceneRenderer2
             for (int k = 0; k < windowCount; k++)
             {
                 // Windows appear in order, so the first one not yet due ends the loop.
-                if (progress < 0.55 + (double)(k + 1) * 0.25 / (double)windowCount)
+                if (progress < 0.55 + (k + 1) * 0.25 / windowCount)
                 {
                     break;
                 }
 
                 int column = k % columns;
                 int row = k / columns;
-                float windowX = left + ((float)column + 0.5f) * columnWidth;
-                float windowY = baseY - wallHeight * ((float)row + 0.5f) / 3f;
+                float windowX = left + (column + 0.5f) * columnWidth;
+                float windowY = baseY - wallHeight * (row + 0.5f) / 3f;
                 g.FillRectangle(windowBrush, windowX - 1.6f, windowY - 1.6f, 3.2f, 3.2f);
             }
         }
@@ -585,11 +585,11 @@ internal static partial class SceneRenderer2
 
             // Each wisp rises over about 2.4 s (1 / 0.42) and then starts again; the second wisp
             // is offset by half that period.
-            double rise = ((time == 0.0) ? 0.3 : ((time * 0.42 + (double)i * 0.5) % 1.0));
+            double rise = ((time == 0.0) ? 0.3 : ((time * 0.42 + i * 0.5) % 1.0));
             PointF[] points = new PointF[6];
             for (int j = 0; j < points.Length; j++)
             {
-                points[j] = new PointF(x + (float)Math.Sin((double)j * 0.9 + time * 2.2 + (double)i * 2.0) * 1.5f, y - (float)rise * 7f - (float)j * 1.8f);
+                points[j] = new PointF(x + (float)Math.Sin(j * 0.9 + time * 2.2 + i * 2.0) * 1.5f, y - (float)rise * 7f - j * 1.8f);
             }
 
             using Pen pen = new Pen(Color.FromArgb((int)(160.0 * (1.0 - rise)), 236, 236, 242), 1.3f)

@@ -93,7 +93,7 @@ internal static partial class SceneRenderer2
         bool dessine = true;
         if (t < 1.8)
             DrawIconWithBrush(g, x, y, 34f, Texte, echelle, t >= 1d ? PoseKind.Montre : PoseKind.Debout, embleme,
-                              t >= 1d ? x - 20f : (float?)null, -1);
+                              t >= 1d ? x - 20f : null, -1);
         else if (t < Lecture)
             DrawMessenger(g, x, y, 34f, echelle, embleme, 1);
         else

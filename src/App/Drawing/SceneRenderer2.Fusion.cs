@@ -260,7 +260,7 @@ namespace App.Drawing
 				{
 					if (zoomPath != null)
 					{
-						((IDisposable)zoomPath).Dispose();
+						zoomPath.Dispose();
 					}
 				}
 			}
@@ -268,7 +268,7 @@ namespace App.Drawing
 			{
 				if (framePath != null)
 				{
-					((IDisposable)framePath).Dispose();
+					framePath.Dispose();
 				}
 			}
 		}

@@ -39,7 +39,7 @@ internal static partial class SceneRenderer2
         // This is the left edge of the first cell that will actually be drawn, meaning weight
         // above zero. If no cell qualifies, DefaultIfEmpty returns ak.Right, so the lead cell can
         // use its full width.
-        float zone = System.Linq.Enumerable.Min(System.Linq.Enumerable.DefaultIfEmpty(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(ligne, new System.Func<(System.Drawing.RectangleF, int, float), bool>(SelectorCache.Instance.HasPositiveWeight)), new System.Func<(System.Drawing.RectangleF, int, float), float>(SelectorCache.Instance.LeftOf)), (float)ak.Right));
+        float zone = System.Linq.Enumerable.Min(System.Linq.Enumerable.DefaultIfEmpty(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(ligne, new System.Func<(System.Drawing.RectangleF, int, float), bool>(SelectorCache.Instance.HasPositiveWeight)), new System.Func<(System.Drawing.RectangleF, int, float), float>(SelectorCache.Instance.LeftOf)), ak.Right));
         // The lead cell spans from X+14 to whichever is smaller: X+110, or 16px before the first
         // visible cell. For example, with ak.X = 0 and zone = 80 it ends at 64, giving a width of
         // 50.

@@ -48,7 +48,7 @@ internal static partial class SceneRenderer2 {
 	/// Seconds from the monotonic tick counter, so wall-clock changes cannot make elapsed time jump
 	/// or go negative.
 	/// </summary>
-	private static double Horloge => (double)Environment.TickCount64 / 1000.0;
+	private static double Horloge => Environment.TickCount64 / 1000.0;
 
 	private static Transition GetWalkState(string key, double progress, int width) {
 		RecencyFilter filter = new RecencyFilter();
@@ -64,7 +64,7 @@ internal static partial class SceneRenderer2 {
 		bool thinking = key.StartsWith(StringResources.hw(), StringComparison.Ordinal);
 		// A state is restarted when it has not been drawn recently: after 3 s for thinking keys
 		// and 20 s for others, so a task shown again later starts its estimate afresh.
-		if (!suivisPreparatifs.TryGetValue(key, out Transition state) || filter.maintenant - state.Vu > (double)(thinking ? 3 : 20)) {
+		if (!suivisPreparatifs.TryGetValue(key, out Transition state) || filter.maintenant - state.Vu > (thinking ? 3 : 20)) {
 			state = (suivisPreparatifs[key] = new Transition
 			{
 				Depart = filter.maintenant,
@@ -114,15 +114,15 @@ internal static partial class SceneRenderer2 {
 		using (LinearGradientBrush brush = new LinearGradientBrush(bounds, Ciel, Fond, LinearGradientMode.Vertical)) {
 			g.FillRectangle(brush, bounds);
 		}
-		float ground = (float)bounds.Bottom - 14f;
+		float ground = bounds.Bottom - 14f;
 		if (style == SceneStyle.Atelier) {
 			using (SolidBrush brush2 = new SolidBrush(Color.FromArgb(40, 38, 36))) {
-				g.FillRectangle(brush2, bounds.X, ground - 6f, bounds.Width, (float)bounds.Bottom - ground + 6f);
+				g.FillRectangle(brush2, bounds.X, ground - 6f, bounds.Width, bounds.Bottom - ground + 6f);
 			}
 		}
 		else {
 			using (SolidBrush brush3 = new SolidBrush(Color.FromArgb(44, 42, 40))) {
-				g.FillRectangle(brush3, bounds.X, ground, bounds.Width, (float)bounds.Bottom - ground);
+				g.FillRectangle(brush3, bounds.X, ground, bounds.Width, bounds.Bottom - ground);
 			}
 			using Pen pen = new Pen(Trait, 1.5f);
 			g.DrawLine(pen, bounds.X, ground, bounds.Right, ground);
@@ -132,8 +132,8 @@ internal static partial class SceneRenderer2 {
 		// beyond 120 px of margin. Otherwise it is one slot per 110 px beyond 150 px, within 2..5.
 		// Example: width 500 gives (500-150)/110 = 3 slots.
 		int slotCount = (columns.HasValue ? Math.Clamp(columns.Value, 2, Math.Max(2, (bounds.Width - 120) / 70)) : Math.Clamp((bounds.Width - 150) / 110, 2, 5));
-		grid.debut = (float)bounds.X + 100f;
-		grid.largeur = ((float)bounds.Right - 14f - grid.debut) / (float)slotCount;
+		grid.debut = bounds.X + 100f;
+		grid.largeur = (bounds.Right - 14f - grid.debut) / slotCount;
 		bool thinking = walk != null && walk.Reflexion && !columns.HasValue;
 		// In thinking mode progress is held below the 0.03 start threshold, so the worker stays at
 		// rest and no slot is drawn.
@@ -149,11 +149,11 @@ internal static partial class SceneRenderer2 {
 		int usable = slots.Count;
 		// Progress from 0.03 to 0.92 is spread across the usable slots. Example: 3 slots at
 		// progress 0.5 gives (0.47/0.89)*3 ≈ 1.58, so slot order 1 at about 65%.
-		double advance = Math.Clamp((progress - 0.03) / 0.89, 0.0, 1.0) * (double)usable;
+		double advance = Math.Clamp((progress - 0.03) / 0.89, 0.0, 1.0) * usable;
 		int current = ((progress < 0.03) ? (-1) : ((progress >= 0.92) ? usable : Math.Min(usable - 1, (int)advance)));
 		// Dividing by 0.9 lets a slot finish in the first 90% of its share, leaving a pause before
 		// the worker moves on.
-		double currentProgress = ((current >= 0 && current < usable) ? Math.Clamp((advance - (double)current) / 0.9, 0.0, 1.0) : 0.0);
+		double currentProgress = ((current >= 0 && current < usable) ? Math.Clamp((advance - current) / 0.9, 0.0, 1.0) : 0.0);
 		// -1 means resting before work starts; slotCount means past the last slot, the wrap-up
 		// phase.
 		int target = ((current < 0) ? (-1) : ((current >= usable) ? slotCount : slots[current]));
@@ -166,16 +166,16 @@ internal static partial class SceneRenderer2 {
 				DrawLamp(g, grid.SlotCenter(slot), grid.largeur, ground, slotProgress, time, slot);
 			}
 			else {
-				DrawStepMarks(g, grid.SlotCenter(slot), grid.largeur, ground, (float)bounds.Y, slotProgress, time, slot);
+				DrawStepMarks(g, grid.SlotCenter(slot), grid.largeur, ground, bounds.Y, slotProgress, time, slot);
 			}
 			if (order < 0) {
 				DrawCaption(g, grid.SlotCenter(slot), grid.largeur, ground, style);
 			}
 		}
 		if (style == SceneStyle.Poste) {
-			DrawPointer(g, (float)(bounds.X + 22), ground);
+			DrawPointer(g, bounds.X + 22, ground);
 		}
-		float restX = (float)bounds.X + 48f;
+		float restX = bounds.X + 48f;
 		float deskWidth = grid.largeur - 22f;
 		float? markX = null;
 		int facing = 1;
@@ -222,14 +222,14 @@ internal static partial class SceneRenderer2 {
 				x = stakeX - facing * 9;
 				// Alternates hammering and standing, with the phase offset per slot so neighbours
 				// do not move in step.
-				pose = (((time + (double)target * 2.3) % 7.0 < 1.6) ? PoseKind.Marteau : PoseKind.Debout);
+				pose = (((time + target * 2.3) % 7.0 < 1.6) ? PoseKind.Marteau : PoseKind.Debout);
 			}
 		}
 		Emblem emblem = ((style == SceneStyle.Atelier) ? MelonDuChef : ToIconBrush(Casque));
 		bool walking = false;
 		if (walk != null && Animations) {
 			double now = Horloge;
-			float offset = x - (float)bounds.X;
+			float offset = x - bounds.X;
 			// The first frame only records the position, with no walk; MarcheLe at negative
 			// infinity keeps the walk inactive.
 			if (!walk.Vers.HasValue) {
@@ -248,12 +248,12 @@ internal static partial class SceneRenderer2 {
 			}
 			if (walk.IsActive(now)) {
 				walking = true;
-				float walkerX = (float)bounds.X + walk.ValueAt(now);
+				float walkerX = bounds.X + walk.ValueAt(now);
 				int direction = ((walk.Vers.Value >= walk.fromValue.Value) ? 1 : (-1));
 				DrawIconWithBrush(g, walkerX, ground, 34f, Texte, time * 14.0, PoseKind.Chariot, emblem, null, direction);
 				if (style == SceneStyle.Atelier && target < slotCount) {
 					using SolidBrush brush4 = new SolidBrush(DossierFace);
-					g.FillRectangle(brush4, walkerX + (float)(direction * 6) - 4f, ground - 19f, 8f, 5f);
+					g.FillRectangle(brush4, walkerX + direction * 6 - 4f, ground - 19f, 8f, 5f);
 				}
 			}
 		}
@@ -320,7 +320,7 @@ internal static partial class SceneRenderer2 {
 				break;
 			}
 			// The current stake starts 5 px taller and sinks to 7 px as its quarter completes.
-			double rise = (isCurrent ? (1.0 - (progress * 4.0 - (double)placed)) : 0.0);
+			double rise = (isCurrent ? (1.0 - (progress * 4.0 - placed)) : 0.0);
 			float stakeHeight = 7f + 5f * (float)rise;
 			PointF corner = corners[j];
 			using (Pen stakePen = new Pen(Color.FromArgb(210, 180, 140), 1.8f)) {
@@ -384,7 +384,7 @@ internal static partial class SceneRenderer2 {
 			using SolidBrush cursor = new SolidBrush(Color.FromArgb((int)(220.0 * glow), Palette2.Texte));
 			// At full progress the cursor blinks at 1 Hz, offset by index; before that it stays
 			// lit.
-			if ((int)(time * 2.0 + (double)index) % 2 == 0 || progress < 1.0) {
+			if ((int)(time * 2.0 + index) % 2 == 0 || progress < 1.0) {
 				g.FillRectangle(cursor, display.X + 3f, display.Bottom - 5f, 4f, 2f);
 			}
 		}
@@ -407,8 +407,8 @@ internal static partial class SceneRenderer2 {
 		Color shownColour = colour ?? Texte;
 		// Each figure runs a 3.6 s cycle, offset 1.3 s per index: 1 s of walking, then standing
 		// work for the rest.
-		double cycle = Math.Floor((time + (double)wave.Index2 * 1.3) / 3.6);
-		double phase = time + (double)wave.Index2 * 1.3 - cycle * 3.6;
+		double cycle = Math.Floor((time + wave.Index2 * 1.3) / 3.6);
+		double phase = time + wave.Index2 * 1.3 - cycle * 3.6;
 		wave.amplitude = Math.Max(0f, wave.Length / 2f - 10f);
 		float from = WobbleX(cycle - 1.0, ref wave);
 		float to = WobbleX(cycle, ref wave);
@@ -426,8 +426,8 @@ internal static partial class SceneRenderer2 {
 		if (Animations && impact < 0.25) {
 			using Pen pen = new Pen(Color.FromArgb(200, 255, 220, 150), 1.1f);
 			for (int i = 0; i < 3; i++) {
-				double angle = -Math.PI / 2.0 + (double)(i - 1) * 0.7;
-				float tipX = to + (float)(direction * 8) * size / 22f;
+				double angle = -Math.PI / 2.0 + (i - 1) * 0.7;
+				float tipX = to + direction * 8 * size / 22f;
 				g.DrawLine(pen, tipX, ground - 1f, tipX + (float)Math.Cos(angle) * 4f, ground - 1f + (float)Math.Sin(angle) * 4f);
 			}
 		}
@@ -450,7 +450,7 @@ internal static partial class SceneRenderer2 {
 		if (finished && count > 1) {
 			// Average advance is scaled to count-1 gaps between columns. Example: 4 items at 0.5
 			// average give 1.5, so one segment full and the next half drawn.
-			double advance = working.Average(SelectorCache.Instance.AdvanceAlso) * (double)(count - 1);
+			double advance = working.Average(SelectorCache.Instance.AdvanceAlso) * (count - 1);
 			using (Pen pen = new Pen(Casque, 3f)
 			{
 				StartCap = LineCap.Round,
@@ -459,7 +459,7 @@ internal static partial class SceneRenderer2 {
 			})
 			using (Pen pen2 = new Pen(Color.FromArgb(150, 120, 90, 10), 1f)) {
 				for (int i = 0; i < count - 1; i++) {
-					double segment = Math.Clamp(advance - (double)i, 0.0, 1.0);
+					double segment = Math.Clamp(advance - i, 0.0, 1.0);
 					if (segment <= 0.01) {
 						break;
 					}
@@ -473,18 +473,18 @@ internal static partial class SceneRenderer2 {
 						continue;
 					}
 					for (int j = 0; j < 6; j++) {
-						double spark = (time * 3.0 + (double)j * 0.37) % 1.0;
-						double angle = -Math.PI / 2.0 + Math.Sin((double)j * 1.7) * 1.2;
+						double spark = (time * 3.0 + j * 0.37) % 1.0;
+						double angle = -Math.PI / 2.0 + Math.Sin(j * 1.7) * 1.2;
 						float distance = (float)spark * 9f;
 						using SolidBrush brush = new SolidBrush(Color.FromArgb((int)(255.0 * (1.0 - spark)), 255, 210, 90));
 						g.FillEllipse(brush, tip.X + (float)Math.Cos(angle) * distance - 1f, tip.Y + (float)Math.Sin(angle) * distance + (float)(spark * spark * 6.0) - 1f, 2f, 2f);
 					}
 				}
-				DrawLabel(g, column.gauche + 4f, Math.Max((float)(bounds.Y + 2), column.facade.Faite - 18f), Translator.Translate(StringResources.hx()), Palette2.Orange);
+				DrawLabel(g, column.gauche + 4f, Math.Max(bounds.Y + 2, column.facade.Faite - 18f), Translator.Translate(StringResources.hx()), Palette2.Orange);
 			}
 		}
 		if (showMarker) {
-			DrawMarker(g, column.facade, railHeight, column.gauche + 2f, column.gauche + (float)count * column.colonne - 2f, count, time, GetRemainingWait(items));
+			DrawMarker(g, column.facade, railHeight, column.gauche + 2f, column.gauche + count * column.colonne - 2f, count, time, GetRemainingWait(items));
 		}
 	}
 

@@ -325,7 +325,7 @@ internal static partial class SceneRenderer2
         else if (!state.Travaille)
             remaining = task.MinutesPrevues;
         else
-            remaining = orchestrator.GetProgress(task) is ProgressEstimator2 current ? (double?)current.MinutesRestantes : task.MinutesPrevues is > 0 and var left ? left - TaskEstimator.GetTotalWorkTime(task).TotalMinutes : null;
+            remaining = orchestrator.GetProgress(task) is ProgressEstimator2 current ? current.MinutesRestantes : task.MinutesPrevues is > 0 and var left ? left - TaskEstimator.GetTotalWorkTime(task).TotalMinutes : null;
         TaskState card = new(TaskSummary.TaskTitle(task), Math.Clamp(progress, 0, 1), state.Travaille, state.Fini, state.Echec, task.Apres?.Length > 0);
         card.Debut = task.DebutLe;
         card.Id = task.Id;
