@@ -31,12 +31,12 @@ namespace Dashboard
             {
                 // Opens by base key on the active desktop of the current surface, so the block
                 // already shown elsewhere stays where it is.
-                this.OpenBloc(StripInstanceSuffix(bloc.Key), SurfaceCourante, SurfaceCourante.BureauActif, (string?)null);
+                this.OpenBloc(StripInstanceSuffix(bloc.Key), SurfaceCourante, SurfaceCourante.BureauActif, null);
                 return;
             }
             // The final argument asks for the block to be shown once it is placed; a null anchor
             // leaves the choice of position to PlaceBloc.
-            this.PlaceBloc(bloc, SurfaceCourante, SurfaceCourante.BureauActif, (string?)null, (global::ClaudeRunner.DockLayoutPanel.Anchor?)null, true);
+            this.PlaceBloc(bloc, SurfaceCourante, SurfaceCourante.BureauActif, null, null, true);
         }
 
         /// <summary>
@@ -60,7 +60,7 @@ namespace Dashboard
             global::ClaudeRunner.CollapsiblePanel bloc = this.FindBloc(key);
             if (bloc != null)
             {
-                this.PlaceBlocInNewBureau(bloc, (string?)null);
+                this.PlaceBlocInNewBureau(bloc, null);
             }
         }
 
@@ -73,7 +73,7 @@ namespace Dashboard
             global::ClaudeRunner.CollapsiblePanel bloc = this.FindBloc(key);
             if (bloc != null)
             {
-                this.OpenWindow(bloc, (Rectangle?)null, true);
+                this.OpenWindow(bloc, null, true);
             }
         }
 
@@ -92,7 +92,7 @@ namespace Dashboard
 
         private void OpenChatOnSurface(string key)
         {
-            this.OpenBloc(key, SurfaceCourante, SurfaceCourante.BureauActif, (string?)null);
+            this.OpenBloc(key, SurfaceCourante, SurfaceCourante.BureauActif, null);
         }
 
         /// <summary>
@@ -125,7 +125,7 @@ namespace Dashboard
                 if (this.tiroirModules.RectangleToScreen(this.tiroirModules.ClientRectangle).Contains(screenPoint))
                 {
                     global::IdeaBoard2.Tooltip.Hide2();
-                    this.UpdateTabsActive((global::App.Planning.PillButton?)null);
+                    this.UpdateTabsActive(null);
                     SurfaceCourante.BureauActif.Disposition.HideAnchors();
                     return;
                 }
@@ -141,7 +141,7 @@ namespace Dashboard
         private void ConfirmSurfaceRemoval()
         {
             WindowSlot surface = SurfaceCourante;
-            if (global::IdeaBoard2.MessageDialog.Ask((IWin32Window)this, global::Resources.StringResources.aWs() + surface.Nom + global::Resources.StringResources.aWT(), global::Resources.StringResources.GetString161(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+            if (global::IdeaBoard2.MessageDialog.Ask(this, global::Resources.StringResources.aWs() + surface.Nom + global::Resources.StringResources.aWT(), global::Resources.StringResources.GetString161(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
             {
                 return;
             }
@@ -153,7 +153,7 @@ namespace Dashboard
 
         private void ClearCurrentSelection()
         {
-            this.OpenModule((global::App.Planning.ModuleManifest?)null);
+            this.OpenModule(null);
         }
 
         private string GetModulesSortOrder()
@@ -482,12 +482,12 @@ namespace Dashboard
 
         private void OpenProviderFor(global::Domain.Project projet)
         {
-            this.ShowUsageBureau(projet, (global::IdeaBoard2.AiProvider?)null);
+            this.ShowUsageBureau(projet, null);
         }
 
         private void OpenProviderDefault()
         {
-            this.ShowUsageBureau((global::Domain.Project?)null, (global::IdeaBoard2.AiProvider?)null);
+            this.ShowUsageBureau(null, null);
         }
 
         private void ApplyModuleDemand(string section, bool value)
@@ -615,7 +615,7 @@ namespace Dashboard
         {
             if (global::IdeaBoard2.ModelRouter.ResolveProvider(config, projet) == default)
             {
-                return global::IdeaBoard2.ModelRouter.EffectiveProvider(config, projet, (global::IdeaBoard2.AiProvider?)null) != default;
+                return global::IdeaBoard2.ModelRouter.EffectiveProvider(config, projet, null) != default;
             }
             return false;
         }
@@ -719,7 +719,7 @@ namespace Dashboard
 
         private void ShowTaskFromList(global::Domain.Project projet, global::Domain.Config2 tache)
         {
-            this.ShowTask(projet, tache, (int?)null);
+            this.ShowTask(projet, tache, null);
         }
 
         private void CopyTaskReport(global::Domain.Project projet, global::Domain.Config2 tache)

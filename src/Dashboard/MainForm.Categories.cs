@@ -278,7 +278,7 @@ internal sealed partial class MainForm
         {
             // The wheel scrolls horizontally the strip that holds the tab. AutoScrollPosition
             // reads back negative, so it is negated before the delta is applied.
-            ScrollableControl déroulable = onglet.Cadre ? (ScrollableControl)bandeSous : barreOnglets;
+            ScrollableControl déroulable = onglet.Cadre ? bandeSous : barreOnglets;
             Point position = déroulable.AutoScrollPosition;
             déroulable.AutoScrollPosition = new Point(-position.X - molette.Delta, -position.Y);
         };
@@ -329,7 +329,7 @@ internal sealed partial class MainForm
             // The workspace page is put in front so that it counts as the leftmost position. Tabs
             // are taken in bar order, then bottom-strip order, and the slide direction comes from
             // comparing the two indexes.
-            List<object> ordre = GetAllTabs().Select(bouton => (object)bouton.Tag!).Prepend(pageWorkspace).ToList();
+            List<object> ordre = GetAllTabs().Select(bouton => bouton.Tag!).Prepend(pageWorkspace).ToList();
             int origine = ordre.IndexOf(pageVisible), cible = ordre.IndexOf(page);
             // A page that has no tab falls back to a fade. Moving to a later tab slides left and
             // moving to an earlier one slides right.
@@ -359,7 +359,7 @@ internal sealed partial class MainForm
         {
             categorieOuverte = categorie; RebuildTabs2();
         }
-        if (bureauxCharges) { RebuildBureauButtons(); ((PanelBase)pageModules).a(); }
+        if (bureauxCharges) { RebuildBureauButtons(); pageModules.a(); }
         RefreshStatus();
         EnsureTabVisible();
         if (page is TaskListPanel)

@@ -848,7 +848,7 @@ sealed partial class MainForm : Form
 			}
 			copie.CategoriesCachees = Owner.Owner.Owner.bulles.CategoriesCachees;
 			copie.Message = Owner.Owner.Owner.bulles.Message;
-			((PanelBase)copie).RefreshContent();
+			copie.RefreshContent();
 		}
 	}
 

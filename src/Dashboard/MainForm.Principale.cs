@@ -118,7 +118,7 @@ internal sealed partial class MainForm : Form
         orchestrateur.DispatchReadyTasks();
         NavigateToPage(page);
         LogEvent(StringResources.ModuleCreatedStart() + module.Name + StringResources.ModuleCreatedEnd());
-        ((PanelBase)pageModules).RefreshContent();
+        pageModules.RefreshContent();
     }
 
     private async Task<Project?> CreateProjectFromIdeaAsync(string idee)

@@ -125,10 +125,10 @@ internal sealed partial class MainForm : Form
         var fichier = AttachmentHelper.SaveTextToTemp(texte, StringResources.GetString5041());
         // The temp file is written once, and the source closure only returns that path.
         this.saisieChat.Pieces.AddPaths(new DescendantSource<Func<string>>(() => fichier));
-        ((Control)this.saisieChat).Text = Translator.Translate(StringResources.GetString5042()) + StringResources.GetString5043() + nom + StringResources.GetString4469() + Translator.Translate(StringResources.GetString5044()) + StringResources.GetString197();
+        this.saisieChat.Text = Translator.Translate(StringResources.GetString5042()) + StringResources.GetString5043() + nom + StringResources.GetString4469() + Translator.Translate(StringResources.GetString5044()) + StringResources.GetString197();
         this.ShowBloc(StringResources.GetString4544());
-        ((TextBoxBase)this.saisieChat).SelectionStart = ((TextBoxBase)this.saisieChat).TextLength;
-        ((Control)this.saisieChat).Focus();
+        this.saisieChat.SelectionStart = this.saisieChat.TextLength;
+        this.saisieChat.Focus();
     }
 
     private IReadOnlyList<(string Nom, Action<string, string> Demander)> GetPageEntries()
@@ -209,7 +209,7 @@ internal sealed partial class MainForm : Form
     {
         // Version overrides are saved before reloading, so the freshly loaded settings include
         // them.
-        AppSettings.SaveOverrides((IReadOnlyDictionary<string, string>)UpdateNotifier.BuildVersionOnlyData(UpdateService.Actuelle));
+        AppSettings.SaveOverrides(UpdateNotifier.BuildVersionOnlyData(UpdateService.Actuelle));
         config = AppSettings.LoadSettings();
         this.HideNotification();
     }
@@ -408,7 +408,7 @@ internal sealed partial class MainForm : Form
     {
         // The bar is updated first so the returned text and colour are current.
         this.UpdateQuotaBar();
-        return (((Control)quotaMini).Text, ((Control)quotaMini).ForeColor);
+        return (quotaMini.Text, quotaMini.ForeColor);
     }
 
     private string GetCurrentProjectKey() => this.GetStatusLabel(ecranSimple?.ProjetCourant).Trim();
@@ -433,7 +433,7 @@ internal sealed partial class MainForm : Form
 
     private void ResetProjectSelection()
     {
-        this.ShowUsageBureau((Project?)null, (AiProvider?)null);
+        this.ShowUsageBureau(null, null);
     }
 
     private void ShowProjectMenu(Project projet)
@@ -456,13 +456,13 @@ internal sealed partial class MainForm : Form
         TaskListPanel? page = pagesProjets.FirstOrDefault(recherche.IsPageOfProjectInit);
         if (page is not null)
         {
-            Placement.ShowDropDownAt((ToolStripDropDown)this.BuildPageMenu(page), point);
+            Placement.ShowDropDownAt(this.BuildPageMenu(page), point);
         }
     }
 
     private void ShowTabMenu(string nom, Point point)
     {
-        Placement.ShowDropDownAt((ToolStripDropDown)this.BuildCategoryMenu(nom), point);
+        Placement.ShowDropDownAt(this.BuildCategoryMenu(nom), point);
     }
 
     private bool IsSimpleScreenShown()

@@ -270,7 +270,7 @@ internal sealed partial class MainForm : Form
         {
             bureau.Disposition.Visible = bureau == surface.BureauActif;
         }
-        ((Control)surface.Page ?? (surface == surfaceWorkspace ? (Control)pageWorkspace : surface.Hote)).Invalidate();
+        ((Control)surface.Page ?? (surface == surfaceWorkspace ? pageWorkspace : surface.Hote)).Invalidate();
         if (surface == SurfaceCourante || surface == surfaceWorkspace)
         {
             RebuildBureauButtons();
@@ -714,7 +714,7 @@ internal sealed partial class MainForm : Form
                 text2 = text2 + StringResources.GetString933() + Translator.Translate(StringResources.GetString4468() + BureauWindowTitle(current.Value.Item1, current.Value.Item2) + StringResources.GetString4469());
             }
         }
-        Tooltip.Show3((text2 == null) ? text3 : (text3 + StringResources.GetString4470() + text2), screenPoint, (tab == null && flag) ? disposition.WindowAnchorsBounds() : (Rectangle?)null);
+        Tooltip.Show3((text2 == null) ? text3 : (text3 + StringResources.GetString4470() + text2), screenPoint, (tab == null && flag) ? disposition.WindowAnchorsBounds() : null);
     }
 
     /// <summary>

@@ -89,7 +89,7 @@ internal sealed partial class MainForm : Form
             ChoixProjet? choix = fiche.ShowForResult(window);
             if (fiche.OptionsDemandees)
             {
-                window.BeginInvoke((Action)window.ShowOptionsDialog);
+                window.BeginInvoke(window.ShowOptionsDialog);
                 return;
             }
             if (choix == null)

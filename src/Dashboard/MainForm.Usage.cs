@@ -25,17 +25,17 @@ sealed partial class MainForm : Form
 		// closed.
 		if (form.RetraitDemande)
 		{
-			base.BeginInvoke((Action)actions.DeletePage);
+			base.BeginInvoke(actions.DeletePage);
 			return;
 		}
 		if (form.RechargementDemande)
 		{
-			base.BeginInvoke((Action)actions.ShowPage);
+			base.BeginInvoke(actions.ShowPage);
 			return;
 		}
 		if (form.OptionsDemandees)
 		{
-			base.BeginInvoke((Action)ShowOptionsDialog);
+			base.BeginInvoke(ShowOptionsDialog);
 			return;
 		}
 		SuiviClaude.ChoixProjet choisi;
@@ -100,7 +100,7 @@ sealed partial class MainForm : Form
 		global::AiSelection.RecentProjectStore.Record(actions.page.Projet, projets);
 		if (actions.page.Projet.BuildInstructions() != anciennesConsignes)
 		{
-			string message = ((actions.page.Projet.BuildInstructions() != null) ? (global::Resources.StringResources.GetString4738() + actions.page.Projet.Nom + global::Resources.StringResources.GetString4739() + string.Join(global::Resources.StringResources.GetString4740(), actions.page.Projet.ConsignesTypes.Select(DelegateCache.Instance.FormatInstructionType).Concat((!string.IsNullOrWhiteSpace(actions.page.Projet.Consigne)) ? new global::Patterns.DescendantSource<string>(global::Resources.StringResources.GetString4741()) : (IEnumerable<string>)Array.Empty<string>())) + global::Resources.StringResources.GetString1096()) : (global::Resources.StringResources.GetString4742() + actions.page.Projet.Nom + global::Resources.StringResources.GetString4743()));
+			string message = ((actions.page.Projet.BuildInstructions() != null) ? (global::Resources.StringResources.GetString4738() + actions.page.Projet.Nom + global::Resources.StringResources.GetString4739() + string.Join(global::Resources.StringResources.GetString4740(), actions.page.Projet.ConsignesTypes.Select(DelegateCache.Instance.FormatInstructionType).Concat((!string.IsNullOrWhiteSpace(actions.page.Projet.Consigne)) ? new global::Patterns.DescendantSource<string>(global::Resources.StringResources.GetString4741()) : Array.Empty<string>())) + global::Resources.StringResources.GetString1096()) : (global::Resources.StringResources.GetString4742() + actions.page.Projet.Nom + global::Resources.StringResources.GetString4743()));
 			LogEvent(message);
 		}
 		// The page is rebuilt rather than refreshed. The new page takes the old one's slot in
@@ -506,14 +506,14 @@ sealed partial class MainForm : Form
 		global::AiSelection.SearchForm obj = fenetreRecherche;
 		// A single search window is reused and recreated only after disposal, so event handlers
 		// are attached once per instance.
-		if (obj == null || ((System.Windows.Forms.Control)obj).IsDisposed)
+		if (obj == null || obj.IsDisposed)
 		{
 			fenetreRecherche = new global::AiSelection.SearchForm(GetAllProjects);
 			fenetreRecherche.PassageChoisi += OpenPassage;
 			fenetreRecherche.ProjetChoisi += SearchAndSelectProject;
 		}
 		fenetreRecherche.OpenFor(projet, texte, toutAfficher);
-		if (!((System.Windows.Forms.Control)fenetreRecherche).Visible)
+		if (!fenetreRecherche.Visible)
 		{
 			fenetreRecherche.Show(this);
 		}

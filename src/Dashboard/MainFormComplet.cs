@@ -62,7 +62,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
         var group = categorieOuverte;
         if (group == null)
         {
-            bandeSous.SetTabs((string?)null, Palette2.Bleu, (Func<Drawing.Rectangle?>?)null, Array.Empty<PillButton>());
+            bandeSous.SetTabs(null, Palette2.Bleu, null, Array.Empty<PillButton>());
             RefreshTabs();
             return;
         }
@@ -116,7 +116,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
                 tabs.Add(tab);
             }
             // The add tab shows a different label when the group has no open tab.
-            var addTab = CreateTab(tabs.Count == 0 ? StringResources.GetString4668() : StringResources.GetString4095(), null, (EventHandler)((sender, e) => AddCategory(group)), false, false);
+            var addTab = CreateTab(tabs.Count == 0 ? StringResources.GetString4668() : StringResources.GetString4095(), null, (sender, e) => AddCategory(group), false, false);
             addTab.Tag = new AjoutGroupe(group);
             addTab.Groupe = color;
             bullesOnglets.SetToolTip(addTab, Translator.Translate(StringResources.GetString4682() + group + StringResources.GetString614()));

@@ -203,7 +203,7 @@ internal sealed class SpacesDialog : Form
         void Connecter(object sender, EventArgs e) { ConnectionForm.Open(this); Remplir(false); }
         // Only accounts whose provider is known and available, and that no space of this project
         // already uses, get a link button.
-        List<ProviderAccount> comptes = AccountService.GetAccounts((string?)null).Where(Libre).ToList();
+        List<ProviderAccount> comptes = AccountService.GetAccounts(null).Where(Libre).ToList();
 
         contenu.Controls.Add(Libelle(Translator.Translate(StringResources.aIr()), Palette2.TexteDiscret, 9.0F, true));
         Control.ControlCollection controles = contenu.Controls; controles[controles.Count - 1].Margin = new Padding(0, 8, 0, 4);

@@ -134,7 +134,7 @@ internal sealed class StatusRow : Control
 
     private void PlacerControles()
     {
-        float k = (float)this.ScreenDpi / 96f;
+        float k = this.ScreenDpi / 96f;
         int Px(float valeur) => (int)Math.Round(valeur * k);
         // The button is right-aligned, 150 px wide, near the top of the row.
         Bouton.Bounds = new Rectangle(base.Width - Px(150f), Px(2f), Px(150f), Px(34f));
@@ -146,7 +146,7 @@ internal sealed class StatusRow : Control
         Graphics graphics = e.Graphics;
         graphics.Clear(BackColor);
         graphics.SmoothingMode = SmoothingMode.AntiAlias;
-        float k = (float)this.ScreenDpi / 96f;
+        float k = this.ScreenDpi / 96f;
         int Px(float valeur) => (int)Math.Round(valeur * k);
         PointF centre = new PointF(16f * k, 19f * k);
         float rayon = 13f * k;
@@ -155,7 +155,7 @@ internal sealed class StatusRow : Control
             using Pen pen = new Pen((Etat == TaskState.Faite) ? Color.FromArgb(46, 96, 52) : Palette2.Piste, 2f * k);
             // The connector starts 5 px below the circle and runs 2 px past the bottom of the row,
             // so it joins the next row's bullet without a gap.
-            graphics.DrawLine(pen, centre.X, centre.Y + rayon + 5f * k, centre.X, (float)base.Height + 2f * k);
+            graphics.DrawLine(pen, centre.X, centre.Y + rayon + 5f * k, centre.X, base.Height + 2f * k);
         }
         // Puce numerotee
         Color color = Etat switch

@@ -258,7 +258,7 @@ sealed partial class UsageForm
 			if (y != HauteurVoulue)
 			{
 				HauteurVoulue = y;
-				if (IsHandleCreated) BeginInvoke((Action)ApplyHeight);
+				if (IsHandleCreated) BeginInvoke(ApplyHeight);
 			}
 			return y;
 		}
