@@ -38,7 +38,7 @@ internal sealed class QuotaPanel : Control
     public void SetData(IReadOnlyList<AiProvider> ias, Mesure claude, AppSettings reglages)
     {
         config = reglages;
-        seuilRouge = reglages.CreditLimitFor((Project?)null);
+        seuilRouge = reglages.CreditLimitFor(null);
         lignes = ias.Select(ia => (Ia: ia, Quota: QuotaService.GetSingleQuota(reglages, ia, claude))).ToList();
         // Measure with the same layout code that paints, so the control's height always matches
         // what OnPaint will draw.
@@ -142,7 +142,7 @@ internal sealed class QuotaPanel : Control
             if (g != null)
             {
                 using SolidBrush pinceau = new(couleur);
-                g.FillEllipse(pinceau, (float)x0, y + (hNom - pastille) / 2f, (float)pastille, (float)pastille);
+                g.FillEllipse(pinceau, x0, y + (hNom - pastille) / 2f, pastille, pastille);
             }
 
             int xNom = x0 + pastille + Px(7);
@@ -273,7 +273,7 @@ internal sealed class QuotaPanel : Control
         // The fill is clamped to 100% and is at least as wide as the bar is tall, so the rounded
         // ends stay whole. For example, with a 5 px high, 100 px wide bar, 2% gives 2 px, which is
         // raised to 5 px.
-        float largeur = Math.Max((float)zone.Height, (float)(zone.Width * Math.Min(100d, pourcent) / 100d));
+        float largeur = Math.Max(zone.Height, (float)(zone.Width * Math.Min(100d, pourcent) / 100d));
         using SolidBrush pinceau = new(couleur);
         using GraphicsPath barre = PathHelper.CreateRoundedRect(
             new RectangleF(zone.X, zone.Y, largeur - 0.5f, zone.Height - 0.5f), rayon);

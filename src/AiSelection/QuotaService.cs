@@ -785,7 +785,7 @@ internal static partial class QuotaService
 				// With a positive limit, the percentage is recomputed from a direct amount or from
 				// limit minus the remaining value. For example, a limit of 200 with 50 left gives
 				// 75 %.
-				double? part = ReadNumber(b, StringResources.BUy()) ?? (ReadNumber(b, StringResources.BUZ()) is { } mesure ? limite - mesure : (double?)null);
+				double? part = ReadNumber(b, StringResources.BUy()) ?? (ReadNumber(b, StringResources.BUZ()) is { } mesure ? limite - mesure : null);
 				if (part is { } composant)
 					utilise = Math.Round(100 * composant / limite, 1);
 			}
@@ -819,7 +819,7 @@ internal static partial class QuotaService
 					// values are rejected just above.
 					Ajouter(longueur, 100 * Math.Min(1, utilise),
 						texte != null && DateTimeOffset.TryParse(texte, CultureInfo.InvariantCulture,
-							DateTimeStyles.AssumeUniversal, out DateTimeOffset repart) ? repart : (DateTimeOffset?)null);
+							DateTimeStyles.AssumeUniversal, out DateTimeOffset repart) ? repart : null);
 				}
 
 		if (element.TryGetProperty(StringResources.BUw(), out JsonElement usages) && usages.ValueKind == JsonValueKind.Array)
@@ -853,14 +853,14 @@ internal static partial class QuotaService
 
 		double? LireNombre(JsonElement quota, string nom)
 			=> ReadNumber(quota, nom) ?? (ReadString(quota, nom) is { } texte
-				&& double.TryParse(texte, NumberStyles.Float, CultureInfo.InvariantCulture, out double nombre) ? nombre : (double?)null);
+				&& double.TryParse(texte, NumberStyles.Float, CultureInfo.InvariantCulture, out double nombre) ? nombre : null);
 
 		void AjouterQuota(JsonElement quota, int duree)
 		{
 			if (quota.ValueKind != JsonValueKind.Object) return;
 			double? limite = LireNombre(quota, StringResources.BVq());
 			double? consomme = LireNombre(quota, StringResources.BVR())
-				?? (limite is { } total && LireNombre(quota, StringResources.BUZ()) is { } reste ? total - reste : (double?)null);
+				?? (limite is { } total && LireNombre(quota, StringResources.BUZ()) is { } reste ? total - reste : null);
 			// Both a positive limit and a consumed amount are required; consumed can be derived as
 			// limit minus remainder.
 			if (limite is not > 0 || consomme is null) return;
@@ -993,7 +993,7 @@ internal static partial class QuotaService
 					? (int)Math.Round(duree) : null;
 				DateTimeOffset? recharge = ReadNumber(fenetre, Nom(StringResources.Bfd(), StringResources.Bun())) is { } reset
 					? DateTimeOffset.FromUnixTimeSeconds((long)reset)
-					: ReadNumber(fenetre, StringResources.BuO()) is { } secondes ? maintenant + TimeSpan.FromSeconds(secondes) : (DateTimeOffset?)null;
+					: ReadNumber(fenetre, StringResources.BuO()) is { } secondes ? maintenant + TimeSpan.FromSeconds(secondes) : null;
 				fenetres.Add(FenetreQuota.Create(minutes, used, recharge));
 			}
 
@@ -1002,7 +1002,7 @@ internal static partial class QuotaService
 			&& ReadNumber(credits, Nom(StringResources.Bup(), StringResources.BuQ())) is { } solde
 			&& !fenetres.Any(f => f.Minutes >= 40000 && f.Minutes <= 46000))
 			fenetres.Add(FenetreQuota.Create(30 * 24 * 60, Math.Max(0, 100 - solde),
-				ReadNumber(credits, Nom(StringResources.Bfd(), StringResources.Bun())) is { } reset2 ? DateTimeOffset.FromUnixTimeSeconds((long)reset2) : (DateTimeOffset?)null));
+				ReadNumber(credits, Nom(StringResources.Bfd(), StringResources.Bun())) is { } reset2 ? DateTimeOffset.FromUnixTimeSeconds((long)reset2) : null));
 
 		fenetres = fenetres.OrderBy(a => a.Minutes > 0 ? a.Minutes : int.MaxValue).ToList();
 		string? localisationCredits = null;

@@ -419,13 +419,13 @@ internal static class ResearchCache
         int num2 = Math.Min(aa.Count, ab.Count);
         // Rejects a match unless at least two keywords are shared (when both sets have more than
         // one) and at least half of the smaller set is shared; 1 of 3 fails, 2 of 4 passes.
-        if (num == 0 || (num < 2 && num2 > 1) || (double)num < (double)num2 / 2.0)
+        if (num == 0 || (num < 2 && num2 > 1) || num < num2 / 2.0)
         {
             return 0.0;
         }
         // Score is the shared-keyword ratio plus the shared count, so more shared words always
         // win: 3 shared of max 4 gives 0.75 + 3 = 3.75, beating 2 shared of max 2 at 1 + 2 = 3.
-        return (double)num / (double)Math.Max(aa.Count, ab.Count) + (double)num;
+        return num / (double)Math.Max(aa.Count, ab.Count) + num;
     }
 
     public static string Normalize2(string aa)

@@ -29,7 +29,7 @@ internal static class SessionDigest
         // origin gets its own "#0", "#1", … suffix in send order.
         var rendus = (from echange in racine.Echanges
                       where echange.EnvoyeLe.HasValue && !string.IsNullOrWhiteSpace(echange.CompteRenduAvant)
-                      select (aLe: (System.DateTimeOffset)echange.EnvoyeLe!.Value, texte: echange.CompteRenduAvant, origine: global::Resources.StringResources.bAf() + racine.Id + "#" + (numero++),
+                      select (aLe: echange.EnvoyeLe!.Value, texte: echange.CompteRenduAvant, origine: global::Resources.StringResources.bAf() + racine.Id + "#" + (numero++),
                        aRelire: false)).ToList();
         // The root's own result counts as a reply only when it is non-empty and has no error. With
         // no end time it is dated now, so it sorts last.
@@ -141,7 +141,7 @@ internal static class SessionDigest
         // As soon as one group still needs its own resume, the answer is true without checking the
         // key.
         if (!groupes.All(g => SessionReport.ShouldSkipResume(racine, g, etats))) return true;
-        return ShouldSummarize(racine, equipes, FilterNewTurns(racine, groupes, BuildTurns(racine, groupes, (System.Collections.Generic.IReadOnlyDictionary<global::Domain.Config2, global::Domain.TaskSummary.TaskState>)etats)));
+        return ShouldSummarize(racine, equipes, FilterNewTurns(racine, groupes, BuildTurns(racine, groupes, etats)));
     }
 
     // Le résumé déjà écrit pour le tour en cours ; null s'il n'y en a pas.
@@ -248,7 +248,7 @@ internal static class SessionDigest
             dialogue.Append("Demande de l'utilisateur : ").Append(global::App.Planning.TextFormatter.A(global::Domain.TaskSummary.AppendSplitNote(racine.Consigne.Trim()), 3000)).Append('\n');
         var messages = (from m in racine.Echanges
                         where m.EnvoyeLe.HasValue && m.EnvoyeLe >= debut
-                        select (le: (System.DateTimeOffset)m.EnvoyeLe.Value, message: global::Domain.TaskSummary.AppendSplitNote(m.Message.Trim())))
+                        select (le: m.EnvoyeLe.Value, message: global::Domain.TaskSummary.AppendSplitNote(m.Message.Trim())))
                        .Concat(CollectGroupInstructions(racine, groupes, debut))
                        .OrderBy(m => m.le).Select(m => m.message).Where(m => m.Length > 0).ToList();
         if (messages.Count > 0)

@@ -461,7 +461,7 @@ internal sealed class SettingsPanel : Control
                     // Cases share the width left after 4-px gaps, in floating point; each left
                     // edge and width is rounded separately, so neighbours can differ by one pixel.
                     // With 5 cases and 332 px: (332 − 16) / 5 = 63.2 each.
-                    float largeurCase = (float)(droite - gauche - ecart * (nombre - 1)) / (float)nombre;
+                    float largeurCase = (droite - gauche - ecart * (nombre - 1)) / (float)nombre;
                     item.Cases = Enumerable.Range(0, nombre)
                         .Select(rang => new Rectangle((int)Math.Round((double)(gauche + rang * (largeurCase + ecart))), haut, (int)Math.Round((double)largeurCase), Px(HauteurCase)))
                         .ToArray();
@@ -557,7 +557,7 @@ internal sealed class SettingsPanel : Control
             }
         }
         // Index −1 marks "nothing hit", distinct from index 0 of a real row.
-        return ((SettingRow?)null, -1);
+        return (null, -1);
     }
 
     private int ValueFromX(SettingRow ligne, int x)
@@ -567,7 +567,7 @@ internal sealed class SettingsPanel : Control
         int fin = ligne.Piste.Right - ZoomState.ScaleValue(7);
         // Position along the track maps to 0..100; Max(1, …) avoids a division by zero on a
         // degenerate track. Halfway between the ends gives 50.
-        return (int)Math.Round((double)(Math.Clamp((float)(x - debut) / (float)Math.Max(1, fin - debut), 0f, 1f) * 100f));
+        return (int)Math.Round((double)(Math.Clamp((x - debut) / (float)Math.Max(1, fin - debut), 0f, 1f) * 100f));
     }
 
     protected override void OnMouseMove(MouseEventArgs e)
@@ -718,7 +718,7 @@ internal sealed class SettingsPanel : Control
             float dpi = Dpi;
             using (Pen pen = new Pen(BordFond, 1f))
             {
-                using GraphicsPath graphicsPath = ProviderIcons2.CreateRoundedPath(new RectangleF(0.5f, 0.5f, (float)base.Width - 1.5f, (float)base.Height - 1.5f), 12f * dpi);
+                using GraphicsPath graphicsPath = ProviderIcons2.CreateRoundedPath(new RectangleF(0.5f, 0.5f, base.Width - 1.5f, base.Height - 1.5f), 12f * dpi);
                 graphics.DrawPath(pen, graphicsPath);
             }
             foreach (var (section, titre, rectangle) in cartes)
@@ -731,11 +731,11 @@ internal sealed class SettingsPanel : Control
                     using Pen pen2 = new Pen(BordCarte, 1f);
                     graphics.DrawPath(pen2, path);
                 }
-                zone = new RectangleF((float)rectangle.X + 14f * dpi, (float)rectangle.Y + 10f * dpi, 16f * dpi, 16f * dpi);
+                zone = new RectangleF(rectangle.X + 14f * dpi, rectangle.Y + 10f * dpi, 16f * dpi, 16f * dpi);
                 DrawRowIcon(graphics, section, zone, VertClair, dpi);
                 TextRenderer.DrawText(graphics, titre, policeSection, new Rectangle((int)(zone.Right + 8f * dpi), rectangle.Y + (int)(6f * dpi), rectangle.Width, (int)(24f * dpi)), TitreSection, TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
                 using Pen pen3 = new Pen(BordCarte, 1f);
-                graphics.DrawLine(pen3, (float)rectangle.X + 14f * dpi, (float)rectangle.Y + 30f * dpi, (float)rectangle.Right - 14f * dpi, (float)rectangle.Y + 30f * dpi);
+                graphics.DrawLine(pen3, rectangle.X + 14f * dpi, rectangle.Y + 30f * dpi, rectangle.Right - 14f * dpi, rectangle.Y + 30f * dpi);
             }
             foreach (SettingRow ligne in lignes)
             {
@@ -764,9 +764,9 @@ internal sealed class SettingsPanel : Control
         }
         if (ligne.Genre == RowKind.Lien)
         {
-            DrawRowIcon(graphics, StringResources.ByF(), new RectangleF((float)ligne.Zone.X + 14f * dpi, (float)ligne.Zone.Y + ((float)ligne.Zone.Height - 16f * dpi) / 2f, 16f * dpi, 16f * dpi), survole ? Texte : Aide, dpi);
+            DrawRowIcon(graphics, StringResources.ByF(), new RectangleF(ligne.Zone.X + 14f * dpi, ligne.Zone.Y + (ligne.Zone.Height - 16f * dpi) / 2f, 16f * dpi, 16f * dpi), survole ? Texte : Aide, dpi);
             TextRenderer.DrawText(graphics, ligne.Titre, police, ligne.ZoneTitre, survole ? Texte : TitreSection, flags | TextFormatFlags.VerticalCenter);
-            PointF pointe = new PointF((float)ligne.Zone.Right - 14f * dpi - 4f * dpi, (float)ligne.Zone.Y + (float)ligne.Zone.Height / 2f);
+            PointF pointe = new PointF(ligne.Zone.Right - 14f * dpi - 4f * dpi, ligne.Zone.Y + ligne.Zone.Height / 2f);
             using Pen p = new Pen(survole ? Texte : Aide, 1.6f * dpi)
             {
                 StartCap = LineCap.Round,
@@ -789,7 +789,7 @@ internal sealed class SettingsPanel : Control
                 float pill = (float)ligne.ZoneTitre.X + width + 8f * dpi;
                 // The badge is given the space left between the title end and the title area edge
                 // as its maximum width.
-                BadgeRenderer.DrawBadge(graphics, policePastille, Translator.Translate(StringResources.GY()), pill, (float)ligne.ZoneTitre.Y + (float)ligne.ZoneTitre.Height / 2f + 1f * dpi, BadgeRenderer.FondMaj, Color.White, (float)ligne.ZoneTitre.Right - pill);
+                BadgeRenderer.DrawBadge(graphics, policePastille, Translator.Translate(StringResources.GY()), pill, ligne.ZoneTitre.Y + ligne.ZoneTitre.Height / 2f + 1f * dpi, BadgeRenderer.FondMaj, Color.White, ligne.ZoneTitre.Right - pill);
             }
             string? aide = ligne.Aide;
             if (aide != null)
@@ -808,7 +808,7 @@ internal sealed class SettingsPanel : Control
                         bool choisie = rang == ligne.Valeur;
                         // Hover on a case is shown only when the row is enabled.
                         bool caseSurvolee = survole && survol.Index == rang && ligne.Actif;
-                        using (GraphicsPath path2 = ProviderIcons2.CreateRoundedPath(new RectangleF((float)zona.X + 0.5f, (float)zona.Y + 0.5f, zona.Width - 1, zona.Height - 1), 8f * dpi))
+                        using (GraphicsPath path2 = ProviderIcons2.CreateRoundedPath(new RectangleF(zona.X + 0.5f, zona.Y + 0.5f, zona.Width - 1, zona.Height - 1), 8f * dpi))
                         {
                             using SolidBrush brush2 = new SolidBrush(choisie ? Dim(VertFonce, ligne.Actif) : (caseSurvolee ? CaseSurvol : CaseFond));
                             graphics.FillPath(brush2, path2);
@@ -845,9 +845,9 @@ internal sealed class SettingsPanel : Control
     private void DrawSlider(Graphics graphics, SettingRow ligne, bool actif, float dpi)
     {
         Rectangle piste = ligne.Piste;
-        float cy = (float)piste.Y + (float)piste.Height / 2f;
-        float debut = (float)piste.Left + 7f * dpi;
-        float fin = (float)piste.Right - 7f * dpi;
+        float cy = piste.Y + piste.Height / 2f;
+        float debut = piste.Left + 7f * dpi;
+        float fin = piste.Right - 7f * dpi;
         float position = debut + (fin - debut) * ligne.Valeur / 100f;
         float s = 4f * dpi;
         using (GraphicsPath path = ProviderIcons2.CreateRoundedPath(new RectangleF(debut - s / 2f, cy - s / 2f, fin - debut + s, s), s / 2f))
@@ -862,7 +862,7 @@ internal sealed class SettingsPanel : Control
             using SolidBrush brush2 = new SolidBrush((ligne.Valeur == 0) ? Eteint : Vert);
             graphics.FillPath(brush2, path2);
         }
-        float rayon = (float)(actif ? 8 : 7) * dpi;
+        float rayon = (actif ? 8 : 7) * dpi;
         using (SolidBrush brush3 = new SolidBrush(Color.White))
         {
             graphics.FillEllipse(brush3, position - rayon, cy - rayon, rayon * 2f, rayon * 2f);
@@ -927,7 +927,7 @@ internal sealed class SettingsPanel : Control
             {
                 // 32 points with radius changes every two make 8 teeth; the half-step offset
                 // centres each tooth.
-                double angle = ((double)rang - 0.5) * Math.PI * 2.0 / (double)points.Length;
+                double angle = (rang - 0.5) * Math.PI * 2.0 / points.Length;
                 int reste = rang % 4;
                 float rayon = ((reste == 0 || reste == 1) ? rayonExterieur : rayonInterieur);
                 points[rang] = new PointF(cx + (float)Math.Cos(angle) * rayon, cy + (float)Math.Sin(angle) * rayon);
