@@ -210,7 +210,7 @@ internal static partial class UpdateService
         {
             try
             {
-                return (Liste: await FetchVersionsAsync(cible.Adresse, cible.Source, cible.Liste, annulation), Erreur: (Exception)null);
+                return (Liste: await FetchVersionsAsync(cible.Adresse, cible.Source, cible.Liste, annulation), Erreur: null);
             }
             catch (Exception erreur) when (erreur is HttpRequestException or OperationCanceledException or JsonException)
             {
@@ -257,7 +257,7 @@ internal static partial class UpdateService
                 {
                     continue;
                 }
-                DateTimeOffset? le = partie.TryGetProperty("publishedAt", out JsonElement publiee) && publiee.ValueKind == JsonValueKind.String && DateTimeOffset.TryParse(publiee.GetString(), out DateTimeOffset date) ? date : (DateTimeOffset?)null;
+                DateTimeOffset? le = partie.TryGetProperty("publishedAt", out JsonElement publiee) && publiee.ValueKind == JsonValueKind.String && DateTimeOffset.TryParse(publiee.GetString(), out DateTimeOffset date) ? date : null;
                 versions.Add(new VersionPubliee(publication, le, source));
             }
             catch (InvalidOperationException)

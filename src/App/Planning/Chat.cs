@@ -210,8 +210,8 @@ internal sealed class TaskProgress : Control
 
         RectangleF[] array = new RectangleF[2]
         {
-            new RectangleF(3f, 3f, (float)(Milieu - 4), (float)(Height - 7)),
-            new RectangleF((float)(Milieu + 1), 3f, (float)(Width - Milieu - 5), (float)(Height - 7))
+            new RectangleF(3f, 3f, Milieu - 4, Height - 7),
+            new RectangleF(Milieu + 1, 3f, Width - Milieu - 5, Height - 7)
         };
         for (int i = 0; i < 2; i++)
         {
@@ -493,8 +493,8 @@ internal sealed class ExpandButton : Control
                 {
                     for (int j = 0; j < 3; j++)
                     {
-                        graphics.FillRectangle(brush, centerX - num3 / 2f + (float)j * (num + num2),
-                            centerY - num3 / 2f + (float)i * (num + num2), num, num);
+                        graphics.FillRectangle(brush, centerX - num3 / 2f + j * (num + num2),
+                            centerY - num3 / 2f + i * (num + num2), num, num);
                     }
                 }
             }

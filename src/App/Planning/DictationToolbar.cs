@@ -464,7 +464,7 @@ internal sealed class DictationToolbar : FlowLayoutPanel
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add(StringResources.CustomLanguageItem(), null!, async (_, _) =>
         {
-            Form? fen = ((Control) this).FindForm();
+            Form? fen = this.FindForm();
             string? mesConsignes = InputDialog.ShowInputDialog(fen, StringResources.GetText11758(),
                 StringResources.GetText11759(),
                 StringResources.GetString138(), false, false);

@@ -223,7 +223,7 @@ internal sealed partial class ProjectScreen : UserControl
             }
             // The task is marked when editing the instruction. The exchange is marked only when it
             // is not replaced, and otherwise nothing is.
-            this.feed.EnModification = (fromInstruction ? this.tache : ((object)((!resumed.Item4) ? resumed.Item3 : null)));
+            this.feed.EnModification = (fromInstruction ? this.tache : ((!resumed.Item4) ? resumed.Item3 : null));
             this.bandeau.Visible = true;
             this.reponse.Focus();
             // The caret goes to the end of the restored text.

@@ -74,7 +74,7 @@ namespace App.Planning
 			// Skips all invalidation and tooltip work when neither the hovered row, the history
 			// line under the cursor nor the hovered finish button has changed. Without this check
 			// every mouse move would repaint rows and reset the tooltip.
-			if ((object)ac == (object)grosseSurvolee && ae == passageSurvole && (object)ad == (object)finirSurvole) return;
+			if (ac == grosseSurvolee && ae == passageSurvole && ad == finirSurvole) return;
 			// The previously hovered rows are invalidated before the fields change, so their
 			// highlight is erased. The newly hovered rows are invalidated afterwards, so they
 			// paint with the new state.
@@ -242,7 +242,7 @@ namespace App.Planning
 		{
 			Rectangle af = GetButtonBounds(ab.Bounds, ab.Index, ac);
 			if (af.IsEmpty) return ad;
-			bool survole = (object)finirSurvole == (object)ac;
+			bool survole = finirSurvole == ac;
 			using (GraphicsPath ag = CreateRoundedPath(af, af.Height / 2f))
 			{
 				using (SolidBrush ah = new SolidBrush(Color.FromArgb(survole ? 70 : 26, Palette2.Vert)))
@@ -448,12 +448,12 @@ namespace App.Planning
 		{
 			// Linear blend per channel with ac from 0 (aa) to 1 (ab). Alpha is dropped, and ac
 			// outside 0–1 can give channel values that FromArgb rejects.
-			return Color.FromArgb((int)((double)(int)aa.R + (double)((int)ab.R - (int)aa.R) * ac), (int)((double)(int)aa.G + (double)((int)ab.G - (int)aa.G) * ac), (int)((double)(int)aa.B + (double)((int)ab.B - (int)aa.B) * ac));
+			return Color.FromArgb((int)(aa.R + (ab.R - aa.R) * ac), (int)(aa.G + (ab.G - aa.G) * ac), (int)(aa.B + (ab.B - aa.B) * ac));
 		}
 
 		internal static Color MixColors(Color aa, Color ab, double ac)
 		{
-			return Color.FromArgb((int)((double)(int)aa.R + (double)((int)ab.R - (int)aa.R) * ac), (int)((double)(int)aa.G + (double)((int)ab.G - (int)aa.G) * ac), (int)((double)(int)aa.B + (double)((int)ab.B - (int)aa.B) * ac));
+			return Color.FromArgb((int)(aa.R + (ab.R - aa.R) * ac), (int)(aa.G + (ab.G - aa.G) * ac), (int)(aa.B + (ab.B - aa.B) * ac));
 		}
 		#endregion
 
@@ -496,7 +496,7 @@ namespace App.Planning
 		{
 			// Only roots qualify: not removed, not an improvement of another task, and their own
 			// root.
-			return !aa.Retiree && aa.Amelioration == null && (object)TaskOrchestrator.FindRoot(Projet, aa) == (object)aa;
+			return !aa.Retiree && aa.Amelioration == null && TaskOrchestrator.FindRoot(Projet, aa) == aa;
 		}
 
 		public sealed record Brouillon(string Texte, List<string> Pieces, Config2 Ouverte, bool ModeNouvelle, Config2 EnModification, string Bandeau);

@@ -89,13 +89,13 @@ internal sealed partial class TaskOrchestrator
         string gardee = null;
         // Streamed text is buffered in gardee and written to the task's journal only when the
         // second callback flushes it, so partial fragments are not logged piece by piece.
-        Task<WorkEstimate> demande = intactParses ? this.RequestAsync(project, message, aPartDemande ? null : task, new TimeSpan?(), (Action<string?>)(texte => gardee += texte), (Action<string?>)(texte =>
+        Task<WorkEstimate> demande = intactParses ? this.RequestAsync(project, message, aPartDemande ? null : task, new TimeSpan?(), texte => gardee += texte, texte =>
         {
             if (gardee == null)
                 return;
             this.AppendJournal(task, gardee);
             gardee = null;
-        })) : Task.FromResult<WorkEstimate>(null);
+        }) : Task.FromResult<WorkEstimate>(null);
         CancellationTokenSource cancellationTokenSource = intactParses ? this.RunWithCancellation() : null;
         WorkEstimate respirationEffectuee = null;
         bool chargerEssai;

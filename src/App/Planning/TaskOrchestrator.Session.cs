@@ -117,7 +117,7 @@ internal sealed partial class TaskOrchestrator
                 // provider and can either resume or has a last session; otherwise the router picks
                 // freely.
                 reglages = await ModelRouter.ResolveConfigAsync(reglages, projet,
-                    iaSession == null || !tache.PeutReprendre && tache.DerniereSession == null ? null : (AiProvider?)ModelRouter.ProviderFromName(iaSession));
+                    iaSession == null || !tache.PeutReprendre && tache.DerniereSession == null ? null : ModelRouter.ProviderFromName(iaSession));
 
                 runner.iaPassage = ModelRouter.ProviderOf(reglages);
                 iasEnCours[tache] = (runner.iaPassage, ModelRouter.HasAccess(reglages, runner.iaPassage));
