@@ -554,7 +554,7 @@ static class Autonomy
         // several, the hour is shared between them, rounded to 5 and kept between 15 and 60, e.g.
         // 3 projects give 100/3/5 ≈ 6.7, rounded to 35.
         double? pace = activeProjects < 2
-            ? (rank > Autonomy.Guide ? null : (double?)30)
+            ? (rank > Autonomy.Guide ? null : 30)
             : Math.Clamp(Math.Round(100.0 / activeProjects / 5) * 5, 15, 60);
 
         if (pace is double minutes)

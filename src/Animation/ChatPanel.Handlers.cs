@@ -315,7 +315,7 @@ internal sealed partial class ChatPanel : Panel
         {
             try
             {
-                BeginInvoke((Action)UpdateStatusView);
+                BeginInvoke(UpdateStatusView);
             }
             catch (InvalidOperationException)
             {

@@ -41,7 +41,7 @@ int ComputeInputBarHeight(int filleuls){int mini=Scale(44);int lignes=Math.Min(C
 /// When every line fits on screen but the control has scrolled down, it scrolls back to the first
 /// line so no blank gap stays at the top. It then brings the caret into view.
 /// </summary>
-void ScrollInputToCaret(){if(!saisie.IsHandleCreated||saisie.TextLength==0)return;int ecran=Math.Max(1,saisie.ClientSize.Height/HauteurLigne);int premiere=(int)SendMessage(saisie.Handle,EmPremiereVisible,0,0);if(premiere>0&&CountInputLines()<=ecran)SendMessage(saisie.Handle,EmDefiler,0,(nint)(-premiere));SendMessage(saisie.Handle,EmCurseurEnVue,0,0);}
+void ScrollInputToCaret(){if(!saisie.IsHandleCreated||saisie.TextLength==0)return;int ecran=Math.Max(1,saisie.ClientSize.Height/HauteurLigne);int premiere=(int)SendMessage(saisie.Handle,EmPremiereVisible,0,0);if(premiere>0&&CountInputLines()<=ecran)SendMessage(saisie.Handle,EmDefiler,0,-premiere);SendMessage(saisie.Handle,EmCurseurEnVue,0,0);}
 void SetProposed(bool proposee){
  // Withdrawing the proposal resets the collapse, hold and update state. The panel height is
  // recomputed only while no open or close movement runs, so an animated height is left alone.

@@ -283,7 +283,7 @@ internal sealed partial class ChatPanel : Panel
 		TimeSpan duree = (reflexion ? (DateTime.Now - reflexionDepuis) : (transcription ? (DateTime.Now - transcriptionVue.Value) : TimeSpan.Zero));
 		// Thresholds before showing the elapsed time: 0 s while researching, 3 s while thinking, 2
 		// s while transcribing.
-		bool longue = duree > TimeSpan.FromSeconds((reflexion ? ((long)(recherche ? 0 : 3)) : 2L));
+		bool longue = duree > TimeSpan.FromSeconds((reflexion ? (recherche ? 0 : 3) : 2L));
 		bool attente = IsWaitingForUser();
 		string dureeTexte = ((!longue) ? StringResources.GetString138() : (StringResources.GetString197() + duree.TotalSeconds.ToString(StringResources.GetString236()) + StringResources.GetString746() + Translator.Translate(reflexion ? StringResources.GetString748() : StringResources.GetString747())));
 		string suffixeMode = ((veilleRepos != null) ? (StringResources.GetString314() + Translator.Translate(StringResources.GetString731())) : (instantanee.Checked && !coupe) ? (StringResources.GetString314() + Translator.Translate(StringResources.GetString749())) : StringResources.GetString138());
@@ -565,7 +565,7 @@ internal sealed partial class ChatPanel : Panel
 			RecordTurnSignal(tours);
 		}
 		// Without any signal for BlocageMax (60 s) the thinking state is treated as stuck.
-		if ((double)(Environment.TickCount64 - Volatile.Read(ref signeLe)) > BlocageMax.TotalMilliseconds)
+		if (Environment.TickCount64 - Volatile.Read(ref signeLe) > BlocageMax.TotalMilliseconds)
 		{
 			HandleReflectionTimeout();
 		}

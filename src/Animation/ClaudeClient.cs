@@ -333,8 +333,8 @@ namespace Animation
         {
             // Sans image, le contenu reste une chaîne.
             object user = images != null && images.Count > 0
-                ? (object)(new object[] { new { type = "text", text = contenu } }.Concat(
-                    images.Select(x => (object)new { type = "image_url", image_url = new { url = x } })).ToArray())
+                ? new object[] { new { type = "text", text = contenu } }.Concat(
+                    images.Select(x => (object)new { type = "image_url", image_url = new { url = x } })).ToArray()
                 : contenu;
             using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, "https://openrouter.ai/api/v1/chat/completions");
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", config.OpenRouterCle);

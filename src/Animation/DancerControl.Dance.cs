@@ -268,7 +268,7 @@ internal sealed partial class DancerControl : Control
         using SolidBrush brosse = new SolidBrush(Color.FromArgb((int)(255f * (1f - phase / VersDanse)), 150, 200, 255));
         // Every third beat uses a different glyph, and the note drifts outward and upward as it
         // fades.
-        g.DrawString((battement % 3 == 0L) ? Resources.StringResources.GetString576() : Resources.StringResources.GetString575(), PoliceNote, brosse, figure.Hanche.X + (float)(cote * 12) - 3f + (float)cote * phase * 5f, figure.Tete.Y - 10f - phase * 9f);
+        g.DrawString((battement % 3 == 0L) ? Resources.StringResources.GetString576() : Resources.StringResources.GetString575(), PoliceNote, brosse, figure.Hanche.X + cote * 12 - 3f + cote * phase * 5f, figure.Tete.Y - 10f - phase * 9f);
     }
 
     protected override void Dispose(bool disposing)
