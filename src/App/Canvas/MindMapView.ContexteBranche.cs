@@ -55,11 +55,11 @@ internal sealed partial class MindMapView : Control, IPaintable
             dessins.Add(ligne.DrawNode);
             // The whole row becomes a hit target with no action. The external badge adds its own
             // target with an action after this one.
-            Planning.cibles.Add((ligne.zone, Projet, ligne.idee, (Action)null));
+            Planning.cibles.Add((ligne.zone, Projet, ligne.idee, null));
             if (ligne.idee.Enfants.Count > 0)
                 dessins.Add(Planning.BuildIdeaCard(Graphics, Projet, ligne.idee, ouverte, ligne.zone.Right + Planning.ScaleValue(2f), ligne.yl, ligne.h, false).Item2);
             if (ligne.externe != null)
-                Planning.cibles.Add((ligne.zoneExterne, Projet, ligne.idee, (Action)ligne.RequestProject));
+                Planning.cibles.Add((ligne.zoneExterne, Projet, ligne.idee, ligne.RequestProject));
             // Top is advanced before the summary is drawn, so the summary sits below the row.
             Top += ligne.h;
             DrawResume(ligne.idee, Left + Planning.ScaleValue(24f));

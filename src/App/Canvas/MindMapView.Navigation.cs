@@ -34,7 +34,7 @@ namespace App.Canvas
         private System.Drawing.Point ScreenToCanvas(System.Drawing.Point p) =>
             p.Y < Haut
                 ? new System.Drawing.Point(-99999, -99999)
-                : new System.Drawing.Point((int)((p.X - ViewX) / echelle), (int)((p.Y - Haut - ViewY) / (float)echelle));
+                : new System.Drawing.Point((int)((p.X - ViewX) / echelle), (int)((p.Y - Haut - ViewY) / echelle));
 
         /// <summary>
         /// Bornes du décalage de la vue. Hors vue libre, seul le défilement vertical
@@ -243,7 +243,7 @@ namespace App.Canvas
             placeAncre = null;
             // Outside free view the horizontal offset is always zero.
             var x = Libre ? ou.X - centre.X * echelle : 0f;
-            var y = ou.Y - centre.Y * (float)echelle;
+            var y = ou.Y - centre.Y * echelle;
             if (ancreAuMilieu && global::ClaudeRunner.EffectCatalog.IsAnimationAllowed(global::Resources.StringResources.SmoothAnimationKey()))
             {
                 vueVisee = new System.Drawing.PointF(x, y);
@@ -277,7 +277,7 @@ namespace App.Canvas
                     var cible = cibles.FirstOrDefault(y => y.Item3 == regardee).Item1;
                     if (!cible.IsEmpty)
                         point = new System.Drawing.PointF(ViewX + (cible.X + cible.Width / 2f) * echelle,
-                            ViewY + (cible.Y + cible.Height / 2f) * (float)echelle);
+                            ViewY + (cible.Y + cible.Height / 2f) * echelle);
                 }
             }
             float avant = zoom * echelle;
@@ -313,7 +313,7 @@ namespace App.Canvas
                 var apres = System.DateTime.Now - fonduLe;
                 if (apres.TotalMilliseconds > DureeFondu)
                 {
-                    ((System.Drawing.Image)fondu).Dispose();
+                    fondu.Dispose();
                     fondu = null;
                 }
                 RepaintView();
@@ -623,7 +623,7 @@ namespace App.Canvas
             // A hit target with an Item4 reports its rectangle. An idea reports itself, and a
             // project-level target reports its project.
             object cible = touchee.Item4 == null
-                ? (touchee.Item3 == null ? (object)touchee.Item2 : touchee.Item3)
+                ? (touchee.Item3 == null ? touchee.Item2 : touchee.Item3)
                 : touchee.Item1;
             return (cible, touchee.Item3, touchee.Item2, null);
         }
