@@ -155,7 +155,7 @@ internal static class SeasonalTheme {
 		int brasse = (melange ^ (int)((uint)melange >> 13)) * 1540483477;
 		// Keeping the low 24 bits and dividing by 2^24 gives a value in [0, 1), never reaching 1;
 		// 24 bits fit a float's mantissa exactly.
-		return (float)(uint)((brasse ^ (int)((uint)brasse >> 15)) & 0xFFFFFF) / 16777216f;
+		return (uint)((brasse ^ (int)((uint)brasse >> 15)) & 0xFFFFFF) / 16777216f;
 	}
 
 	/// <summary>

@@ -217,7 +217,7 @@ internal sealed class ProviderTile : Control
         graphics.Clear(BackColor);
         // Layout values are in 96-dpi pixels, scaled by the control's DPI. At 144 dpi echelle is
         // 1.5, so the 24-px emblem is drawn at 36 px.
-        float echelle = (float)this.ScreenDpi / 96f;
+        float echelle = this.ScreenDpi / 96f;
         ProviderIcons2.DrawIcon(graphics, Fournisseur, new RectangleF(2f * echelle, 8f * echelle, 24f * echelle, 24f * echelle), SetupWizardForm.GetProviderColor(Fournisseur));
         // The name starts at x = 36, just past the emblem, which ends at 26.
         TextRenderer.DrawText(graphics, ModelRouter.ProviderDisplayName(Fournisseur), PoliceNom, new Rectangle((int)(36f * echelle), 0, base.Width - (int)(36f * echelle), (int)(26f * echelle)), Color.White, TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix);
@@ -297,14 +297,14 @@ internal sealed class SubscriptionCard : Control
         // blend in. Palette2.Fond is used before the card has a parent.
         graphics.Clear(base.Parent?.BackColor ?? Palette2.Fond);
         graphics.SmoothingMode = SmoothingMode.AntiAlias;
-        float k = (float)this.ScreenDpi / 96f;
+        float k = this.ScreenDpi / 96f;
         int Px(float valeur) => (int)Math.Round(valeur * k);
         // A selected card gets a 2-px DPI-scaled border; otherwise the border is 1 px and not
         // scaled.
         float epaisseur = (Choisie ? (2f * k) : 1f);
         // The outline is inset by half the pen width plus 0.5 so the stroke is not clipped at the
         // control's edges.
-        using (GraphicsPath graphicsPath = ProviderIcons2.CreateRoundedPath(new RectangleF(epaisseur / 2f + 0.5f, epaisseur / 2f + 0.5f, (float)base.Width - epaisseur - 1.5f, (float)base.Height - epaisseur - 1.5f), 10f * k))
+        using (GraphicsPath graphicsPath = ProviderIcons2.CreateRoundedPath(new RectangleF(epaisseur / 2f + 0.5f, epaisseur / 2f + 0.5f, base.Width - epaisseur - 1.5f, base.Height - epaisseur - 1.5f), 10f * k))
         {
             using SolidBrush pinceau = new SolidBrush(survol ? FondSurvol : Fond);
             graphics.FillPath(pinceau, graphicsPath);
@@ -324,7 +324,7 @@ internal sealed class SubscriptionCard : Control
         if (Choisie)
         {
             // The badge centre is 24 px from the right and 25 px down, level with the name line.
-            ProviderIcons2.DrawBadge(graphics, new PointF((float)(base.Width - Px(24f)), (float)Px(25f)), 10f * k, Color.FromArgb(56, 142, 60));
+            ProviderIcons2.DrawBadge(graphics, new PointF(base.Width - Px(24f), Px(25f)), 10f * k, Color.FromArgb(56, 142, 60));
         }
     }
 }

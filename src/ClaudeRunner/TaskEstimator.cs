@@ -125,7 +125,7 @@ internal static partial class TaskEstimator
 
         List<(double logDuree, double poids, double proxite)> exemples = projets
             .SelectMany(p => p.Taches.Where(t => t != tache && t.Echanges.Count == 0 && (t.Statut is JobState.Terminee or JobState.AValider or JobState.Appliquee))
-                .Select(t => (projet: p, tache: t, minutes: (double?)GetObservedMinutes(t))))
+                .Select(t => (projet: p, tache: t, minutes: GetObservedMinutes(t))))
             .Where(e => e.minutes is > 0.3 and < 600)
             .Select(e =>
             {
