@@ -379,7 +379,7 @@ internal static partial class InstallManager
 				{
 					// Declining the elevation prompt raises Win32Exception; the user is told, and
 					// nothing is removed.
-					MessageDialog.Ask((IWin32Window?)null, Textes.GetString5797(), Textes.GetString161());
+					MessageDialog.Ask(null, Textes.GetString5797(), Textes.GetString161());
 					return;
 				}
 			}
@@ -499,7 +499,7 @@ internal static partial class InstallManager
 		}
 
 		// When data is kept, the message names the folder where it stays.
-		MessageDialog.Ask((IWin32Window?)null, effacerDonnees ? Textes.GetString5800() : Textes.GetString5798() + donnees + Textes.GetString5799(), Textes.GetString161());
+		MessageDialog.Ask(null, effacerDonnees ? Textes.GetString5800() : Textes.GetString5798() + donnees + Textes.GetString5799(), Textes.GetString161());
 
 		// L'exécutable ne peut pas s'effacer lui-même pendant qu'il tourne : une commande cachée s'en charge après sa sortie.
 		var commande = Textes.GetString5801();

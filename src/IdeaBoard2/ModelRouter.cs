@@ -1643,7 +1643,7 @@ internal static class ModelRouter
             AiProvider valueOrDefault = ia.GetValueOrDefault();
             // When testing a given provider, the settings are adjusted as if it were the one
             // answering. The project is passed as null.
-            config = ContextResolver.ResolveConfig(config, (Project)null, valueOrDefault);
+            config = ContextResolver.ResolveConfig(config, null, valueOrDefault);
         }
         try
         {

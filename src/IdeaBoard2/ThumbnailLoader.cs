@@ -132,7 +132,7 @@ namespace IdeaBoard2
         for (int index1 = 0; index1 < bitmap2.Height && !flag; index1 += num1)
         {
           for (int index2 = 0; index2 < bitmap2.Width && !flag; index2 += num2)
-            flag = bitmap2.GetPixel(index2, index1).A > (byte) 0;
+            flag = bitmap2.GetPixel(index2, index1).A > 0;
         }
         if (flag)
           return bitmap2;
