@@ -142,7 +142,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
         {
             if (videPrevu) return;
             videPrevu = true;
-            BeginInvoke((Action)ScheduleClearAsync);
+            BeginInvoke(ScheduleClearAsync);
             return;
         }
         // Any non-deferred call cancels a pending clear, so a task set meanwhile wins.
@@ -306,12 +306,12 @@ internal sealed partial class TaskTimelinePanel : PanelBase
     {
         // Without a handle BeginInvoke would throw, so refreshes before creation are dropped.
         if (!IsHandleCreated) return;
-        BeginInvoke((Action)(() =>
+        BeginInvoke(() =>
         {
             Invalidate();
             GetFileLines(t);
             if (message is { } m && positionsMessages.TryGetValue(m, out int y)) ScrollToPosition(y - ClientSize.Height + 24);
-        }));
+        });
     }
 
     private int LayoutGroup(Config2? t, List<Config2> membres, int indentation, int gauche, int droite)
