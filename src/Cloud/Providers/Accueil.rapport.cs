@@ -204,11 +204,11 @@ internal sealed class TaskDetailPanel : PanelBase
         if (y != hauteurVoulue)
         {
             hauteurVoulue = y;
-            BeginInvoke((Action)(() =>
+            BeginInvoke(() =>
             {
                 if (!IsDisposed)
                     Height = hauteurVoulue;
-            }));
+            });
         }
         return y;
     }
@@ -545,7 +545,7 @@ internal sealed class TaskDetailPanel : PanelBase
             return (texte, couleurs.Item1, couleurs.Item2, (Action)(() => CliquerBouton(b)));
         }).ToList();
         Exchange2? vise = apercuVise;
-        apercu.ShowAt((Control)this, RectangleToScreen(new Rectangle(zonePasses.X, zoneLigne.Y, zonePasses.Width, zoneLigne.Height)), apercuTexte, boutons, () => { EclairerCourant(); PassageVise?.Invoke(vise!); },
+        apercu.ShowAt(this, RectangleToScreen(new Rectangle(zonePasses.X, zoneLigne.Y, zonePasses.Width, zoneLigne.Height)), apercuTexte, boutons, () => { EclairerCourant(); PassageVise?.Invoke(vise!); },
             Translator.Translate(StringResources.TitreApercu()));
     }
 
