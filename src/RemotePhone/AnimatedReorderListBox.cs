@@ -188,7 +188,7 @@ namespace RemotePhone
 		{
 			if (disposing)
 			{
-				((Component)animation).Dispose();
+				animation.Dispose();
 			}
 			base.Dispose(disposing);
 		}

@@ -1037,7 +1037,7 @@ internal sealed partial class PhoneBridge : ITelephoneService
         }
         try
         {
-            fenetreUi.BeginInvoke((Action)(() => {
+            fenetreUi.BeginInvoke(() => {
                 try
                 {
                     resultat.SetResult(travail());
@@ -1045,7 +1045,7 @@ internal sealed partial class PhoneBridge : ITelephoneService
                 {
                     resultat.SetException(ex);
                 }
-            }));
+            });
         } catch (InvalidOperationException ex)
         {
             resultat.TrySetException(ex);
