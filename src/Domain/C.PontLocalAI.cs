@@ -293,7 +293,7 @@ internal static class ClaudeProbe
         {
             // Status 0 marks "no HTTP answer at all" (refused connection, DNS failure), which
             // DescribeFailure turns into a hint about whether the local server is running.
-            return ((HttpStatusCode)0, null, exception.Message);
+            return (0, null, exception.Message);
         }
     }
 

@@ -212,7 +212,7 @@ internal sealed partial class TourOverlay : IDisposable
         // Keeps the scene's aspect ratio (ScenePanel.Toile) at the text width, then caps it so the
         // bubble leaves 300 px (scaled) of window height, but never below 150 px. The floor wins
         // over the cap, so a short window can still overflow.
-        int hauteur = (int)(largeurTexte * ScenePanel.Toile.Height / ScenePanel.Toile.Width);
+        int hauteur = largeurTexte * ScenePanel.Toile.Height / ScenePanel.Toile.Width;
         hauteur = Math.Max((int)(150 * echelle), Math.Min(hauteur, client.Height - (int)(300 * echelle)));
         demo.Size = new(largeurTexte, hauteur);
     }
