@@ -108,7 +108,7 @@ internal sealed class AttachmentPanel : FlowLayoutPanel
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is InvalidOperationException || ex is ExternalException)
             {
-                ErrorReporter.A(ex, true);
+                ErrorReporter.Report(ex, true);
                 values.Add(ex.Message);
             }
         }

@@ -218,7 +218,7 @@ internal static class BackupRecovery
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            ErrorReporter.A(ex, false);
+            ErrorReporter.Report(ex, false);
             MessageBox.Show(Translator.Translate(StringResources.Bzy() + ex.Message + StringResources.BzZ()), StringResources.GetString161(), MessageBoxButtons.OK, MessageBoxIcon.Warning);
             // Returns true even after a failed copy, because part of the data may already have
             // been overwritten and a restart is still needed.
@@ -281,7 +281,7 @@ internal static class BackupRecovery
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                ErrorReporter.A(ex, false);
+                ErrorReporter.Report(ex, false);
             }
         }
         return adoptes;
@@ -429,7 +429,7 @@ internal static class BackupRecovery
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                ErrorReporter.A(ex, false); // le démarrage ne s'arrête pas pour un journal
+                ErrorReporter.Report(ex, false); // le démarrage ne s'arrête pas pour un journal
             }
             return precedent;
         }
@@ -468,7 +468,7 @@ internal static class BackupRecovery
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
             {
-                ErrorReporter.A(ex, false);
+                ErrorReporter.Report(ex, false);
             }
         }
     }

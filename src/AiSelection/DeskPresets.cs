@@ -142,7 +142,7 @@ internal static class DeskPresets {
 		} catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException) {
 			// A file that can't be read or parsed leaves the series number as it is, so the next
 			// start tries the upgrade again.
-			ErrorReporter.A(ex, false);
+			ErrorReporter.Report(ex, false);
 			return DefaultPresets();
 		}
 		// Sur une série reconnue, le fichier est pris tel quel.
@@ -238,7 +238,7 @@ internal static class DeskPresets {
 			} catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) {
 				// On a copy or save failure the upgraded list is still returned for this session,
 				// but the series is not raised.
-				ErrorReporter.A(ex, false);
+				ErrorReporter.Report(ex, false);
 				return enregistres;
 			}
 		}

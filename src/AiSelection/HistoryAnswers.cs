@@ -191,7 +191,7 @@ internal static partial class HistoryAnswers
 				catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
 				{
 					// Une session illisible ne bloque pas la recherche : les tâches comptent déjà.
-					ErrorReporter.A(ex, false);
+					ErrorReporter.Report(ex, false);
 				}
 		}
 

@@ -102,7 +102,7 @@ internal static class Program {
 		}
 		UpdateService.CleanupDownloads();
 		Patterns.AppBootstrapper.Initialize();
-		Application.ThreadException += static (_, evenement) => ErrorReporter.A(evenement.Exception, true);
+		Application.ThreadException += static (_, evenement) => ErrorReporter.Report(evenement.Exception, true);
 		AppDomain.CurrentDomain.UnhandledException +=
 			static (_, evenement) => RestartWatchdog.ReportFailure(evenement.ExceptionObject as Exception);
 		ToolStripManager.Renderer = new DarkMenuRenderer();

@@ -310,7 +310,7 @@ internal static partial class QuotaService
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.A(ex, false);
+				ErrorReporter.Report(ex, false);
 				ReportProblem(ex.Message, ia);
 			}
 			finally
@@ -1114,7 +1114,7 @@ internal static partial class QuotaService
 		}
 		catch (Exception ex)
 		{
-			ErrorReporter.A(ex, true);
+			ErrorReporter.Report(ex, true);
 		}
 		return sec;
 	}
@@ -1189,7 +1189,7 @@ internal static partial class QuotaService
 		}
 		catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException or NotSupportedException)
 		{
-			ErrorReporter.A(ex, false);
+			ErrorReporter.Report(ex, false);
 		}
 	}
 
@@ -1203,7 +1203,7 @@ internal static partial class QuotaService
 		}
 		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException)
 		{
-			ErrorReporter.A(ex, false);
+			ErrorReporter.Report(ex, false);
 		}
 	}
 
@@ -1232,7 +1232,7 @@ internal static partial class QuotaService
 		}
 		catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException or IOException)
 		{
-			ErrorReporter.A(ex, false);
+			ErrorReporter.Report(ex, false);
 			ErrorLog.WriteLog(StringResources.BVF() + ModelRouter.ProviderDisplayName(ia) + StringResources.BVf(), ex.Message, null);
 		}
 	}
@@ -1382,7 +1382,7 @@ internal static partial class QuotaService
 		}
 		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
 		{
-			ErrorReporter.A(ex, true);
+			ErrorReporter.Report(ex, true);
 		}
 		Change?.Invoke();
 	}

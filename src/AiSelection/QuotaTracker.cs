@@ -35,7 +35,7 @@ static class QuotaTracker
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
         {
-            ErrorReporter.A(ex, false);
+            ErrorReporter.Report(ex, false);
         }
 
         return epuisees;
@@ -52,7 +52,7 @@ static class QuotaTracker
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            ErrorReporter.A(ex, false);
+            ErrorReporter.Report(ex, false);
         }
     }
 

@@ -146,7 +146,7 @@ internal static class RankingEngine
         {
             if (File.Exists(Fichier)) retenus = JsonSerializer.Deserialize<Dictionary<string, CachedChoice>>(File.ReadAllText(Fichier));
         }
-        catch (Exception ex_erreur) when (ex_erreur is IOException || ex_erreur is UnauthorizedAccessException || ex_erreur is JsonException) { ErrorReporter.A(ex_erreur, false); }
+        catch (Exception ex_erreur) when (ex_erreur is IOException || ex_erreur is UnauthorizedAccessException || ex_erreur is JsonException) { ErrorReporter.Report(ex_erreur, false); }
         // A missing, unreadable or null-deserialized file becomes an empty dictionary, so callers
         // never get null.
         return retenus ??= new();
@@ -177,7 +177,7 @@ internal static class RankingEngine
                 // retenus is non-null here because LoadChoices was just called.
                 File.WriteAllText(Fichier, JsonSerializer.Serialize(retenus));
             }
-            catch (Exception ex_erreur) when (ex_erreur is IOException || ex_erreur is UnauthorizedAccessException) { ErrorReporter.A(ex_erreur, false); }
+            catch (Exception ex_erreur) when (ex_erreur is IOException || ex_erreur is UnauthorizedAccessException) { ErrorReporter.Report(ex_erreur, false); }
         }
     }
 

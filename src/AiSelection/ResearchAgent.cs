@@ -160,7 +160,7 @@ internal static class ResearchAgent
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            ErrorReporter.A(e, false);
+            ErrorReporter.Report(e, false);
         }
     }
 
@@ -327,7 +327,7 @@ internal static class ResearchAgent
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            ErrorReporter.A(e, false);
+            ErrorReporter.Report(e, false);
         }
 
         return resultat;
@@ -429,7 +429,7 @@ internal static class ResearchAgent
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
-                ErrorReporter.A(e, false);
+                ErrorReporter.Report(e, false);
             }
         }
 
@@ -1239,7 +1239,7 @@ internal static class ResearchAgent
                 // A cancellation from the caller propagates; only the internal time limit is
                 // turned into a logged timeout and an empty, not-finished result.
                 annulation.ThrowIfCancellationRequested();
-                ErrorReporter.A(
+                ErrorReporter.Report(
                     new TimeoutException(StringResources.CcQ() + outil + StringResources.Ccq() + DureeMax.TotalMinutes + StringResources.CcR()),
                     false);
                 return (false, false, -1, StringResources.GetString138());
@@ -1320,7 +1320,7 @@ internal static class ResearchAgent
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
-                ErrorReporter.A(e, false);
+                ErrorReporter.Report(e, false);
             }
         }
 
@@ -1497,7 +1497,7 @@ internal static class ResearchAgent
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            ErrorReporter.A(e, false);
+            ErrorReporter.Report(e, false);
         }
 
         // The whole answer is capped at 9000 characters.

@@ -216,7 +216,7 @@ internal static class SessionDigest
         {
             // Only these failure types are reported and replaced. Any other exception leaves the
             // method without storing anything.
-            global::App.Planning.ErrorReporter.A(e, true);
+            global::App.Planning.ErrorReporter.Report(e, true);
             // The fallback is stored under the key like a real summary, so the same turn is not
             // sent again.
             texte = global::Resources.StringResources.GetString138();

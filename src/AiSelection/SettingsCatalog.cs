@@ -117,7 +117,7 @@ internal static class SettingsCatalog
     try { return s.Lire(e); }
     catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or IndexOutOfRangeException or IOException)
     {
-      ErrorReporter.A(ex, false);
+      ErrorReporter.Report(ex, false);
       return StringResources.GetString138();
     }
   }
@@ -135,7 +135,7 @@ internal static class SettingsCatalog
     }
     catch (Exception ex) when (ex is not OutOfMemoryException)
     {
-      ErrorReporter.A(ex, false);
+      ErrorReporter.Report(ex, false);
       // If the device list cannot be read, the microphone is shown by its one-based position;
       // index 0 is shown as 1.
       return StringResources.ByM() + (e.DicteeMicro + 1);

@@ -117,7 +117,7 @@ internal static class SkillManager
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                ErrorReporter.A(ex, false);
+                ErrorReporter.Report(ex, false);
             }
         }
     }
@@ -386,7 +386,7 @@ internal static class SkillManager
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            ErrorReporter.A(ex, false);
+            ErrorReporter.Report(ex, false);
             return false;
         }
     }
@@ -450,7 +450,7 @@ internal static class SkillManager
             catch (Exception ex) when (ex is HttpRequestException or IOException or UnauthorizedAccessException
                                            or InvalidDataException or OperationCanceledException)
             {
-                ErrorReporter.A(ex, false);
+                ErrorReporter.Report(ex, false);
             }
         }
         finally
@@ -529,7 +529,7 @@ internal static class SkillManager
         catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException or IOException
                                        or TaskCanceledException or Win32Exception)
         {
-            ErrorReporter.A(ex, false);
+            ErrorReporter.Report(ex, false);
             return (new List<string>(), new List<string>());
         }
 
@@ -569,7 +569,7 @@ internal static class SkillManager
                     }
                     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                     {
-                        ErrorReporter.A(ex, false);
+                        ErrorReporter.Report(ex, false);
                     }
                 }
             }
@@ -692,7 +692,7 @@ internal static class SkillManager
                                        or TaskCanceledException or JsonException or Win32Exception
                                        or UnauthorizedAccessException)
         {
-            ErrorReporter.A(ex, false);
+            ErrorReporter.Report(ex, false);
             return false;
         }
         finally

@@ -100,7 +100,7 @@ internal static class ToolInstaller
         }
         catch (Exception e) when (e is System.Security.SecurityException or UnauthorizedAccessException or System.IO.IOException)
         {
-            ErrorReporter.A(e, false);
+            ErrorReporter.Report(e, false);
         }
     }
 

@@ -173,7 +173,7 @@ namespace AiSelection
       catch (System.Exception ex) when (ex is System.ComponentModel.Win32Exception
                                            or System.InvalidOperationException)
       {
-        global::App.Planning.ErrorReporter.A(ex, true);
+        global::App.Planning.ErrorReporter.Report(ex, true);
       }
 
       // Reset before the disposed check so the flag is never left set.

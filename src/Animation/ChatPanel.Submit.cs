@@ -177,7 +177,7 @@ sealed partial class ChatPanel : Panel
         }
         catch ( Exception ex ) when ( ex is InvalidOperationException or HttpRequestException or TaskCanceledException or IOException or JsonException )
         {
-            ErrorReporter.A( ex, true );
+            ErrorReporter.Report( ex, true );
             if ( IsDisposed ) { return; }
             if ( !voixCoupee ) { etape = ChatState.Pret; }
             fil.Reflechit = false;
@@ -310,7 +310,7 @@ sealed partial class ChatPanel : Panel
         }
         catch ( Exception ex ) when ( ex is InvalidOperationException or HttpRequestException or TaskCanceledException or IOException or JsonException )
         {
-            ErrorReporter.A( ex, true );
+            ErrorReporter.Report( ex, true );
             progression.Abandon(); reponse = new VoiceAssistant.Reponse( Translator.Translate( Resources.StringResources.bff() ), null, false, false, false, null, null, false, false );
         }
         finally

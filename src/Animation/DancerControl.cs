@@ -375,7 +375,7 @@ internal sealed partial class DancerControl : Control
         }
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or ExternalException)
         {
-            ErrorReporter.A(ex, false);
+            ErrorReporter.Report(ex, false);
         }
         finally
         {

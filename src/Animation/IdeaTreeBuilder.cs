@@ -251,7 +251,7 @@ internal static class IdeaTreeBuilder
         catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException or IOException
             or TaskCanceledException or JsonException or System.ComponentModel.Win32Exception)
         {
-            ErrorReporter.A(ex, false); // réseau, processus ou réponse malformée
+            ErrorReporter.Report(ex, false); // réseau, processus ou réponse malformée
         }
         finally
         {

@@ -25,7 +25,7 @@ internal static class LogStorage
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
-            ErrorReporter.A(ex, false);
+            ErrorReporter.Report(ex, false);
         }
         return new Conversation();
     }
@@ -42,7 +42,7 @@ internal static class LogStorage
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            ErrorReporter.A(ex, false);
+            ErrorReporter.Report(ex, false);
         }
     }
 }

@@ -112,7 +112,7 @@ internal sealed class ReportForm : Form
         // reported, not thrown.
         try { Process.Start(new ProcessStartInfo(dossier) { UseShellExecute = true }); }
         catch (Exception e) when (e is System.ComponentModel.Win32Exception or FileNotFoundException)
-        { ErrorReporter.A(e, false); }
+        { ErrorReporter.Report(e, false); }
     }
 
     /// <summary>Les N dernières lignes du journal.</summary>

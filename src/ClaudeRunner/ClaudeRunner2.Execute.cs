@@ -98,7 +98,7 @@ namespace ClaudeRunner
                 try { args.AddRange(CloudPaths.WriteConfigFiles(espaces)); }
                 catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
                 {
-                    ErrorReporter.A(exception, false);
+                    ErrorReporter.Report(exception, false);
                 }
             }
             if (TextBuffer.Actif)

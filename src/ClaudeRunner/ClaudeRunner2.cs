@@ -422,7 +422,7 @@ internal static partial class ClaudeRunner2
             }
             catch (FormatException ex)
             {
-                ErrorReporter.A(ex, false);
+                ErrorReporter.Report(ex, false);
             }
         }
 

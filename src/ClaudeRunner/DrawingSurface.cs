@@ -599,7 +599,7 @@ internal sealed class DrawingSurface : Control {
 			try {
 				Clipboard.SetImage(image);
 			} catch (System.Runtime.InteropServices.ExternalException ex) {
-				ErrorReporter.A(ex, true);
+				ErrorReporter.Report(ex, true);
 				return;
 			}
 		// The selection is deleted only after the clipboard write succeeds, so a failed cut leaves
@@ -620,7 +620,7 @@ internal sealed class DrawingSurface : Control {
 					.Select(LoadImageFile)
 					.FirstOrDefault(image => image is not null);
 		} catch (System.Runtime.InteropServices.ExternalException ex) {
-			ErrorReporter.A(ex, true);
+			ErrorReporter.Report(ex, true);
 		}
 		if (image is null)
 			return;

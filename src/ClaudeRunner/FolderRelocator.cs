@@ -137,7 +137,7 @@ internal static class FolderRelocator
             // not retried at every start.
             System.IO.File.Delete(requestFile);
         } catch (System.Exception error) when (error is System.IO.IOException or System.UnauthorizedAccessException) {
-            ErrorReporter.A(error, false);
+            ErrorReporter.Report(error, false);
             return false;
         }
         if (target == StringResources.GetString138()) return false;
@@ -280,7 +280,7 @@ internal static class FolderRelocator
                     System.IO.Directory.Delete(oldPath, true);
                 }
             } catch (System.Exception deleteError) when (deleteError is System.IO.IOException or System.UnauthorizedAccessException) {
-                ErrorReporter.A(deleteError, false);
+                ErrorReporter.Report(deleteError, false);
             }
         }
         try {

@@ -63,7 +63,7 @@ internal sealed class ProgressDialog : System.Windows.Forms.Form
                 // copy.
                 await System.Threading.Tasks.Task.Run(() => FolderRelocator.MoveElements(source, destination, avancement));
             } catch (System.Exception error) when (error is System.IO.IOException or System.UnauthorizedAccessException or System.ArgumentException or System.NotSupportedException) {
-                ErrorReporter.A(error, false);
+                ErrorReporter.Report(error, false);
                 // Erreur stays null on success; the caller reads it after the dialog closes to
                 // decide whether to restart.
                 Erreur = error.Message;

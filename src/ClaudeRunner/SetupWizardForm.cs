@@ -610,7 +610,7 @@ internal sealed class SetupWizardForm : Form
 		}
 		catch (Exception ex) when (ex is InvalidOperationException or Win32Exception or IOException or UnauthorizedAccessException or OperationCanceledException)
 		{
-			ErrorReporter.A(ex, !erreurNotee);
+			ErrorReporter.Report(ex, !erreurNotee);
 			erreurNotee = true;
 			// On a read failure the state falls back to "installed if an executable is found,
 			// never connected". The connection step then stays open instead of showing a stale
@@ -656,7 +656,7 @@ internal sealed class SetupWizardForm : Form
 		}
 		catch (Exception ex) when (ex is Win32Exception || ex is InvalidOperationException || ex is IOException)
 		{
-			ErrorReporter.A(ex, true);
+			ErrorReporter.Report(ex, true);
 			souciOutil = StringResources.bNl();
 		}
 		// The path is cleaned whether or not the script failed, so the next read finds a freshly
@@ -697,7 +697,7 @@ internal sealed class SetupWizardForm : Form
 		}
 		catch (Exception ex) when (ex is Win32Exception || ex is InvalidOperationException || ex is IOException)
 		{
-			ErrorReporter.A(ex, true);
+			ErrorReporter.Report(ex, true);
 			if (gen == generation)
 			{
 				souciConnexion = StringResources.bNI();
@@ -746,7 +746,7 @@ internal sealed class SetupWizardForm : Form
 		}
 		catch (Exception ex) when (!(ex is OutOfMemoryException))
 		{
-			ErrorReporter.A(ex, true);
+			ErrorReporter.Report(ex, true);
 			t = (Ok: false, Detail: StringResources.KF(), Temps: TimeSpan.Zero);
 		}
 		// The test result is applied only if the form is still open and the choice has not changed
@@ -765,7 +765,7 @@ internal sealed class SetupWizardForm : Form
 			{
 				if (t.Detail == StringResources.GetString138())
 				{
-					ErrorReporter.A(new InvalidOperationException(StringResources.bNJ() + nomEssai + StringResources.bNj()), true);
+					ErrorReporter.Report(new InvalidOperationException(StringResources.bNJ() + nomEssai + StringResources.bNj()), true);
 				}
 				resultatEssai = ((t.Detail == StringResources.bNK()) ? Translator.Translate(nomEssai + StringResources.bNL()) : Translator.Translate(nomEssai + StringResources.bNk()));
 			}
@@ -809,7 +809,7 @@ internal sealed class SetupWizardForm : Form
 			}
 			catch (Exception ex) when (ex is InvalidOperationException || ex is Win32Exception || ex is IOException || ex is OperationCanceledException)
 			{
-				ErrorReporter.A(ex, true);
+				ErrorReporter.Report(ex, true);
 			}
 			attenteBarre = null;
 			if (base.IsDisposed)
@@ -845,7 +845,7 @@ internal sealed class SetupWizardForm : Form
 		}
 		catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
 		{
-			ErrorReporter.A(ex, true);
+			ErrorReporter.Report(ex, true);
 			if (!base.IsDisposed)
 			{
 				MessageDialog.Ask(this, StringResources.afV(), StringResources.GetString161());
@@ -892,7 +892,7 @@ internal sealed class SetupWizardForm : Form
 		}
 		catch (Exception ex) when (ex is Win32Exception || ex is InvalidOperationException)
 		{
-			ErrorReporter.A(ex, true);
+			ErrorReporter.Report(ex, true);
 		}
 	}
 

@@ -506,7 +506,7 @@ internal sealed class AiProvidersForm : Form
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            ErrorReporter.A(ex, false);
+            ErrorReporter.Report(ex, false);
         }
         return null;
     }
@@ -555,7 +555,7 @@ internal sealed class AiProvidersForm : Form
         }
         catch (Exception ex) when (ex is InvalidOperationException or Win32Exception or IOException or UnauthorizedAccessException or OperationCanceledException)
         {
-            ErrorReporter.A(ex, false);
+            ErrorReporter.Report(ex, false);
             // A failed probe becomes "not installed, not connected" with a fixed detail text, so
             // the line still renders.
             etat = new EtatIa(false, false, null, StringResources.GetString9665());
@@ -833,7 +833,7 @@ internal sealed class AiProvidersForm : Form
             }
             catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or IOException)
             {
-                ErrorReporter.A(ex, true);
+                ErrorReporter.Report(ex, true);
             }
             // The PATH is cleaned and the state is reset even when the install failed, so the
             // refresh reports the real result.
@@ -869,7 +869,7 @@ internal sealed class AiProvidersForm : Form
                 }
                 catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or IOException)
                 {
-                    ErrorReporter.A(ex, true);
+                    ErrorReporter.Report(ex, true);
                     ligne.Resultat = null;
                 }
                 if (!this.IsDisposed)
@@ -937,7 +937,7 @@ internal sealed class AiProvidersForm : Form
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            ErrorReporter.A(ex, true);
+            ErrorReporter.Report(ex, true);
             test = (false, StringResources.GetString1050(), TimeSpan.Zero);
         }
         string? cout = null;
@@ -988,7 +988,7 @@ internal sealed class AiProvidersForm : Form
             }
             catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
             {
-                ErrorReporter.A(ex, false);
+                ErrorReporter.Report(ex, false);
             }
             cle = InputDialog.ShowInputDialog(this, Translator.Translate(StringResources.GetString9658()), Translator.Translate(StringResources.GetString9659()), StringResources.GetString138(), false, false)?.Trim();
             if (string.IsNullOrEmpty(cle))
@@ -1021,7 +1021,7 @@ internal sealed class AiProvidersForm : Form
         }
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
         {
-            ErrorReporter.A(ex, false);
+            ErrorReporter.Report(ex, false);
         }
         string? cle = InputDialog.ShowInputDialog(this, Translator.Translate(StringResources.GetString9660() + ModelRouter.ProviderDisplayName(fournisseur)), Translator.Translate(fournisseur == AiProvider.Glm ? StringResources.GetString9662() : StringResources.GetString9661()), StringResources.GetString138(), false, false)?.Trim();
         if (string.IsNullOrEmpty(cle) || !TrySave(new Dictionary<string, string> { [StringResources.GetString9663() + ModelRouter.ProviderKey(fournisseur)] = cle }))
@@ -1072,7 +1072,7 @@ internal sealed class AiProvidersForm : Form
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            ErrorReporter.A(ex, true);
+            ErrorReporter.Report(ex, true);
             if (!this.IsDisposed)
             {
                 MessageDialog.Ask(this, StringResources.GetString3318(), StringResources.GetString161());

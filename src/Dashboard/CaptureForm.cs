@@ -271,7 +271,7 @@ internal sealed class CaptureForm : System.Windows.Forms.Form
             ex is System.ComponentModel.Win32Exception or System.ArgumentException
             or System.Runtime.InteropServices.ExternalException)
         {
-            ErrorReporter.A(ex, false);
+            ErrorReporter.Report(ex, false);
             AfficherEtat(StringResources.GetString9868(), Palette2.Orange);
         }
         finally
@@ -394,7 +394,7 @@ internal sealed class CaptureForm : System.Windows.Forms.Form
             ex is System.IO.IOException or System.UnauthorizedAccessException
             or System.Runtime.InteropServices.ExternalException)
         {
-            ErrorReporter.A(ex, false);
+            ErrorReporter.Report(ex, false);
         }
     }
 
@@ -620,7 +620,7 @@ internal sealed class CaptureForm : System.Windows.Forms.Form
             or System.Text.Json.JsonException
             or System.InvalidOperationException)
         {
-            ErrorReporter.A(ex, false);
+            ErrorReporter.Report(ex, false);
             return (null, Translator.Translate(StringResources.GetString9890()));
         }
     }
@@ -657,7 +657,7 @@ internal sealed class CaptureForm : System.Windows.Forms.Form
         catch (System.Exception ex) when (
             ex is System.IO.IOException or System.UnauthorizedAccessException)
         {
-            ErrorReporter.A(ex, false);
+            ErrorReporter.Report(ex, false);
             return null;
         }
     }

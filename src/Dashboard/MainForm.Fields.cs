@@ -239,7 +239,7 @@ internal sealed partial class MainForm : Form
         // Saves the whole project list, not just this project.
         ProjectStore.SaveProjects(projets);
         // A failed report write is reported but does not stop the windows from refreshing.
-        try { Feedback.WriteProjectReport(projet); } catch (IOException ex) { ErrorReporter.A(ex, true); } catch (UnauthorizedAccessException ex) { ErrorReporter.A(ex, true); }
+        try { Feedback.WriteProjectReport(projet); } catch (IOException ex) { ErrorReporter.Report(ex, true); } catch (UnauthorizedAccessException ex) { ErrorReporter.Report(ex, true); }
         RefreshCommunityWindows();
     }
 

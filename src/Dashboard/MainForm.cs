@@ -378,7 +378,7 @@ internal sealed partial class MainForm : Form
         // A failure to write the presets is reported and does not stop start-up.
         try { DeskPresets.SavePresets(applications); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        { ErrorReporter.A(ex, false); }
+        { ErrorReporter.Report(ex, false); }
         pageModules.Reload();
     }
 
@@ -435,7 +435,7 @@ internal sealed partial class MainForm : Form
                 return JsonSerializer.Deserialize<LayoutState>(File.ReadAllText(FichierBureaux), OptionsBureaux);
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
-        { ErrorReporter.A(ex, false); }
+        { ErrorReporter.Report(ex, false); }
         return null;
     }
 

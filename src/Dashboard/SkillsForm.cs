@@ -644,7 +644,7 @@ sealed class SkillsForm : Form
             }
             catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
             {
-                ErrorReporter.A(ex, false);
+                ErrorReporter.Report(ex, false);
             }
         };
     }

@@ -106,7 +106,7 @@ internal sealed class SpacesDialog : Form
         // The folder is created first so opening a write folder that does not exist yet still
         // works; file system and shell errors are reported, not thrown.
         try { Directory.CreateDirectory(chemin); Process.Start(new ProcessStartInfo(chemin) { UseShellExecute = true }); }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or Win32Exception) { ErrorReporter.A(ex, false); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or Win32Exception) { ErrorReporter.Report(ex, false); }
     }
 
     /// <summary>Ouvre un lien internet dans le navigateur par défaut.</summary>
@@ -116,7 +116,7 @@ internal sealed class SpacesDialog : Form
         // The returned process may be null; it is disposed right away, since only the launch
         // matters.
         try { using Process? processus = Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
-        catch (Exception ex) when (ex is Win32Exception or InvalidOperationException) { ErrorReporter.A(ex, false); }
+        catch (Exception ex) when (ex is Win32Exception or InvalidOperationException) { ErrorReporter.Report(ex, false); }
     }
 
     /// <summary>Réécrit la grille : espaces liés (avec leur état réel), espaces détectés non liés, message

@@ -39,7 +39,7 @@ sealed partial class UsageForm
 				// An empty answer is not cached, so the request button shows again.
 				if (avis != StringResources.GetString138()) Avis[cle] = avis;
 			}
-			catch (Exception erreurAvis) { ErrorReporter.A(erreurAvis, true); }
+			catch (Exception erreurAvis) { ErrorReporter.Report(erreurAvis, true); }
 			finally { avisEnCours = false; if (!IsDisposed) contenu.a(); }
 		}
 	}

@@ -70,7 +70,7 @@ sealed partial class UsageForm
 		}
 		catch (Exception erreur) when (erreur is IOException || erreur is UnauthorizedAccessException)
 		{
-			ErrorReporter.A(erreur, true);
+			ErrorReporter.Report(erreur, true);
 		}
 		if (!IsDisposed) contenu.a();
 	}

@@ -43,7 +43,7 @@ internal sealed class WelcomeForm : Form
         ouvrir.ForeColor = Color.White; ouvrir.Height = 40; ouvrir.Margin = new Padding(0, 0, 10, 0);
         // The link opens through the shell. A failure is passed to the error reporter instead of
         // escaping the click handler.
-        var local = Palette2.A(Translator.Translate(StringResources.ahM()), 190, delegate { try { Process.Start(new ProcessStartInfo(StringResources.bNz()) { UseShellExecute = true }); } catch (Exception ex) { ErrorReporter.A(ex, true); } });
+        var local = Palette2.A(Translator.Translate(StringResources.ahM()), 190, delegate { try { Process.Start(new ProcessStartInfo(StringResources.bNz()) { UseShellExecute = true }); } catch (Exception ex) { ErrorReporter.Report(ex, true); } });
         local.Height = 40; local.Margin = System.Windows.Forms.Padding.Empty;
         var actions = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = System.Windows.Forms.Padding.Empty };
         actions.Controls.AddRange([ouvrir, local]);

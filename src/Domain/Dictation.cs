@@ -110,7 +110,7 @@ static class Dictation
                 {
                     if (t.IsFaulted)
                     {
-                        if (t.Exception?.InnerException is not OperationCanceledException) ErrorReporter.A(t.Exception!.InnerException!, false);
+                        if (t.Exception?.InnerException is not OperationCanceledException) ErrorReporter.Report(t.Exception!.InnerException!, false);
                         return;
                     }
                     if (t.IsCanceled) return;
@@ -267,7 +267,7 @@ static class Dictation
             }
             catch (Exception e) when (config.DicteeMoteur == StringResources.mz())
             {
-                ErrorReporter.A(e, false);
+                ErrorReporter.Report(e, false);
                 if (!zone.IsDisposed) MessageDialog.Ask(zone.FindForm(), StringResources.CEH(), StringResources.CEe(), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
@@ -376,7 +376,7 @@ static class Dictation
         // loaded.
         if (!CanUsePartials(config) || !WhisperEngine.IsFactoryLoaded(config.DicteePrecision) || pcm.Length < 3200) return null;
         try { return await WhisperEngine.TranscribeAsync(WhisperEngine.CreateWav(pcm, pcm.Length), config.DicteePrecision, default, true); }
-        catch (Exception e) when (e is InvalidOperationException or IOException or OperationCanceledException or HttpRequestException) { ErrorReporter.A(e, false); return null; }
+        catch (Exception e) when (e is InvalidOperationException or IOException or OperationCanceledException or HttpRequestException) { ErrorReporter.Report(e, false); return null; }
     }
     public static void SetConversationDelay(string delai) => delaiEnCours = delai;
     static async Task<bool> OpenMicrophone(AppSettings config, TextBoxBase zone, bool auto, TimeSpan? silenceVoulu = null, TimeSpan? sansVoix = null, bool rapide = false, DateTime? muetJusqua = null, Func<byte[]>? prefixe = null, Action<string?>? provisoire = null)
@@ -512,7 +512,7 @@ static class Dictation
         }
         catch (MmException e)
         {
-            ErrorReporter.A(e, false);
+            ErrorReporter.Report(e, false);
             micro.Dispose();
             if (enregistreur == micro)
             {
@@ -533,7 +533,7 @@ static class Dictation
     {
         if (!EnEnregistrement || EnTraitement) return;
         try { enregistreur?.StopRecording(); }
-        catch (MmException e) { ErrorReporter.A(e, false); }
+        catch (MmException e) { ErrorReporter.Report(e, false); }
         enregistreur?.Dispose(); enregistreur = null;
         ecrivain?.Dispose(); ecrivain = null; flux?.Dispose(); flux = null;
         DernierEcarte = null;
@@ -594,7 +594,7 @@ static class Dictation
         // Waits for the start to finish so stop does not race it; start errors were handled there.
         try { await ouverture; } catch (MmException) { }
         try { enregistreur?.StopRecording(); }
-        catch (MmException e) { ErrorReporter.A(e, false); }
+        catch (MmException e) { ErrorReporter.Report(e, false); }
         enregistreur?.Dispose(); enregistreur = null;
         NiveauMicro = 0;
         PlayClosingCue();

@@ -59,7 +59,7 @@ internal static partial class PageLoader
 		{
 			// A read failure is reported, and the method then falls through to the embedded pages
 			// rather than returning nothing.
-			ErrorReporter.A(e, false);
+			ErrorReporter.Report(e, false);
 		}
 		// Pas de pages dans le dossier : les pages embarquées, du même assemblage, sous le préfixe de la langue.
 		Assembly assemblage = typeof(PageLoader).Assembly;
@@ -179,7 +179,7 @@ internal static partial class PageLoader
 		}
 		catch (Exception e) when (e is HttpRequestException or IOException or UnauthorizedAccessException or JsonException or TaskCanceledException or InvalidOperationException)
 		{
-			ErrorReporter.A(e, false);
+			ErrorReporter.Report(e, false);
 		}
 	}
 

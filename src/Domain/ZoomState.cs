@@ -61,7 +61,7 @@ internal static class ZoomState
             {
                 // Only I/O and access errors are caught; any other exception from the save
                 // propagates out of the Tick handler.
-                global::App.Planning.ErrorReporter.A(r, true);
+                global::App.Planning.ErrorReporter.Report(r, true);
             }
         };
     }

@@ -56,7 +56,7 @@ internal static class SpeechPlayer
             if (type is null) return null;
             moteur = Activator.CreateInstance(type);
         }
-        catch (Exception ex) when (ex is COMException or NotImplementedException) { ErrorReporter.A(ex, false); }
+        catch (Exception ex) when (ex is COMException or NotImplementedException) { ErrorReporter.Report(ex, false); }
         return moteur;
     }
 
@@ -89,7 +89,7 @@ internal static class SpeechPlayer
         }
         catch (COMException ex) when (ex.HResult == unchecked((int)0x80045039)) { }
         catch (Exception ex) when (ex is COMException or RuntimeBinderException)
-        { ErrorReporter.A(ex, false); }
+        { ErrorReporter.Report(ex, false); }
 
         // Les voix OneCore ne figurent pas dans la catégorie SAPI classique :
         // on les lit dans leur propre catégorie de jetons.
@@ -104,7 +104,7 @@ internal static class SpeechPlayer
             }
         }
         catch (Exception ex) when (ex is COMException or RuntimeBinderException)
-        { ErrorReporter.A(ex, false); }
+        { ErrorReporter.Report(ex, false); }
         return jetons;
     }
 
@@ -261,7 +261,7 @@ internal static class SpeechPlayer
             or IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception
             or JsonException or InvalidDataException or NAudio.MmException)
         {
-            ErrorReporter.A(ex, false);
+            ErrorReporter.Report(ex, false);
             // The Windows engine is used as a fallback only if it is allowed and the user has not
             // stopped playback.
             if (secours && !annulation.IsCancellationRequested) lireMoteurVocal(CleanText(texte), config);
@@ -345,7 +345,7 @@ internal static class SpeechPlayer
         catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException
             or JsonException or FormatException or NAudio.MmException)
         {
-            ErrorReporter.A(ex, false);
+            ErrorReporter.Report(ex, false);
             if (secours && !annulation.IsCancellationRequested) lireMoteurVocal(CleanText(texte), config);
             // The error message goes back to SpeakAsync callers. Fire-and-forget callers drop it.
             return ex.Message;
@@ -851,7 +851,7 @@ internal static class SpeechPlayer
                 catch (OperationCanceledException) { }
                 catch (Exception ex) when (ex is InvalidOperationException or COMException
                     or RuntimeBinderException or NAudio.MmException or IOException)
-                { ErrorReporter.A(ex, false); }
+                { ErrorReporter.Report(ex, false); }
             }
             finally
             {
@@ -895,7 +895,7 @@ internal static class SpeechPlayer
                     or IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception
                     or JsonException or InvalidDataException)
                 {
-                    ErrorReporter.A(ex, false);
+                    ErrorReporter.Report(ex, false);
                     secours = true;
                 }
             }
@@ -920,7 +920,7 @@ internal static class SpeechPlayer
                     catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException
                         or JsonException or FormatException)
                     {
-                        ErrorReporter.A(ex, false);
+                        ErrorReporter.Report(ex, false);
                         secours = true;
                     }
                 }

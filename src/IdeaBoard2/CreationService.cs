@@ -168,7 +168,7 @@ internal static partial class CreationService {
       try {
         correction = await AskAgentAsync(config, creation, consigne, string.Format(StringResources.bry(), apercu), etape, arret);
       } catch (GenerationException e) when (!arret.IsCancellationRequested) {
-        ErrorReporter.A(e, false);
+        ErrorReporter.Report(e, false);
         creation.Message = reponse + StringResources.GetString274() + Translator.Translate(StringResources.brZ()) + Translator.Translate(e.Message);
         return;
       }
@@ -228,7 +228,7 @@ internal static partial class CreationService {
         await RunCreationAsync(choix.Conf, creation, demande, taille, verifier, etape, arret, null, StringResources.bSa());
         return;
       } catch (GenerationException e) when (!arret.IsCancellationRequested) {
-        ErrorReporter.A(e, false);
+        ErrorReporter.Report(e, false);
         premiereErreur ??= e;
         // At most two providers are tried: the first choice and one fallback. When both fail, the
         // first error is rethrown, not the fallback's.
@@ -400,7 +400,7 @@ internal static partial class CreationService {
         // for the new render. A failed delete is reported and the render still goes ahead.
         File.Delete(apercu);
       } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) {
-        ErrorReporter.A(e, false);
+        ErrorReporter.Report(e, false);
       }
 
       Size format = taille;
@@ -449,7 +449,7 @@ internal static partial class CreationService {
           }
         }
       } catch (Win32Exception e) {
-        ErrorReporter.A(e, true);
+        ErrorReporter.Report(e, true);
         return;
       } finally {
         try {

@@ -252,7 +252,7 @@ internal static class Translator
             Modeles.Sort((a, b) => b.Longueur.CompareTo(a.Longueur));
             Fragments.Sort((a, b) => b.French.Length.CompareTo(a.French.Length));   // le fragment le plus long d'abord
         }
-        catch (Exception ex) when (ex is IOException or ArgumentException) { ErrorReporter.A(ex, true); }
+        catch (Exception ex) when (ex is IOException or ArgumentException) { ErrorReporter.Report(ex, true); }
     }
 
     /// <summary>Le retour à la ligne écrit dans la table (« \n » ou « /n ») devient un vrai retour à la ligne.</summary>

@@ -1684,7 +1684,7 @@ internal static class ModelRouter
         catch (Exception ex) when (ex is InvalidOperationException
             or OperationCanceledException or Win32Exception or IOException)
         {
-            ErrorReporter.A(ex, true);
+            ErrorReporter.Report(ex, true);
             return (
                 Reussie: false,
                 Message: ex is OperationCanceledException

@@ -66,7 +66,7 @@ internal static class OpenRouterLinks
                 }
                 catch (Win32Exception ex)
                 {
-                    ErrorReporter.A(ex, false);
+                    ErrorReporter.Report(ex, false);
                 }
             }
         }

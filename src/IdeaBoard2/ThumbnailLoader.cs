@@ -161,7 +161,7 @@ namespace IdeaBoard2
         {
           // Expected load failures are reported, and the task still completes with null so
           // awaiting callers never hang.
-          ErrorReporter.A(ex, false);
+          ErrorReporter.Report(ex, false);
           this.Completion.SetResult(null);
         }
       }

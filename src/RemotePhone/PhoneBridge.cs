@@ -867,7 +867,7 @@ internal sealed partial class PhoneBridge : ITelephoneService
         _ = tour.ContinueWith(t => {
             Exception? erreur = t.Exception?.GetBaseException();
             if (erreur is not null)
-                ErrorReporter.A(erreur, true);
+                ErrorReporter.Report(erreur, true);
             Change?.Invoke();
         }, TaskScheduler.Default);
         Change?.Invoke();
@@ -994,7 +994,7 @@ internal sealed partial class PhoneBridge : ITelephoneService
             return new ReponseTelephone(true, texte, null, null);
         } catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            ErrorReporter.A(ex, true);
+            ErrorReporter.Report(ex, true);
             return new ReponseTelephone(false, Txt.GetText11747(), null, null);
         }
     }

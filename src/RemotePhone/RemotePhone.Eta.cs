@@ -41,7 +41,7 @@ internal sealed partial class PhoneBridge
             modele = ModelRouter.ModelLabel(config, projet);
         } catch (Exception ex) when (ex is IOException or InvalidOperationException or ArgumentException)
         {
-            ErrorReporter.A(ex, false);
+            ErrorReporter.Report(ex, false);
             return;
         }
         x.WriteStartObject(Txt.Gt());
@@ -111,7 +111,7 @@ internal sealed partial class PhoneBridge
                                .ToList();
         } catch (Exception ex) when (ex is IOException or InvalidOperationException or ArgumentException)
         {
-            ErrorReporter.A(ex, false);
+            ErrorReporter.Report(ex, false);
             return;
         }
         x.WriteStartArray(Txt.bTY());
@@ -171,7 +171,7 @@ internal sealed partial class PhoneBridge
                      && Autonomy.ModelNameFor(projet, config, null).Contains(Txt.GetString223(), StringComparison.OrdinalIgnoreCase);
         } catch (Exception ex) when (ex is IOException or InvalidOperationException or ArgumentException)
         {
-            ErrorReporter.A(ex, false);
+            ErrorReporter.Report(ex, false);
             return;
         }
         x.WriteStartObject(Txt.adX());

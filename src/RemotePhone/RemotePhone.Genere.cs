@@ -39,7 +39,7 @@ internal sealed partial class PhoneBridge
             QuotaService.WriteQuotasJson(x, AppSettings.LoadSettings(), ProjectFolderService.Projets?.Invoke() ?? Array.Empty<Project>());
         } catch (Exception ex) when (ex is IOException or InvalidOperationException or ArgumentException)
         {
-            ErrorReporter.A(ex, false);
+            ErrorReporter.Report(ex, false);
         }
         WriteDepots(x);
         WriteChat(x);

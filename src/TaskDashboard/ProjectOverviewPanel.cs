@@ -457,7 +457,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
             }
             catch (ExternalException ex)
             {
-                ErrorReporter.A(ex, false);
+                ErrorReporter.Report(ex, false);
             }
         }
         else

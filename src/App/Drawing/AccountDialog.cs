@@ -83,7 +83,7 @@ sealed class AccountDialog : Form
     // A failed login is reported and shown in the help label, but the status is still refreshed
     // below.
     try { await ClaudeCli.LoginAsync(config(), null); aide.Text = StringResources.GetString138(); }
-    catch (Exception ex) { ErrorReporter.A(ex, true); aide.Text = StringResources.bHn() + ex.Message; }
+    catch (Exception ex) { ErrorReporter.Report(ex, true); aide.Text = StringResources.bHn() + ex.Message; }
     await Refresh();
     // Notify only when the status query succeeded and the connected flag or the email differs from
     // before; a failed query never counts as a change.
@@ -99,7 +99,7 @@ sealed class AccountDialog : Form
     if (MessageDialog.Ask(this, question, Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
     connecter.Enabled = deconnecter.Enabled = false;
     try { await ClaudeCli.EnsureLoggedInAsync(config()); aide.Text = StringResources.GetString138(); }
-    catch (Exception ex) { ErrorReporter.A(ex, true); aide.Text = ex.Message; }
+    catch (Exception ex) { ErrorReporter.Report(ex, true); aide.Text = ex.Message; }
     // Unlike Connect, this notifies whenever the status read succeeds, even if the account is
     // unchanged.
     await Refresh(); if (actuel is { Erreur: null }) compteChange(actuel);

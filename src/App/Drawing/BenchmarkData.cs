@@ -90,13 +90,13 @@ internal static class BenchmarkData
             var lues = ParseData(lecteur.ReadToEnd(), out var erreur);
             if (lues is null)
             {
-                ErrorReporter.A(new InvalidDataException(StringResources.kx() + erreur), true);
+                ErrorReporter.Report(new InvalidDataException(StringResources.kx() + erreur), true);
             }
             return lues;
         }
         catch (IOException e)
         {
-            ErrorReporter.A(e, true);
+            ErrorReporter.Report(e, true);
             return null;
         }
     }
@@ -496,7 +496,7 @@ internal static class BenchmarkData
         }
         catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException)
         {
-            ErrorReporter.A(e, false);
+            ErrorReporter.Report(e, false);
         }
     }
     //

@@ -496,7 +496,7 @@ sealed class ChatView : UserControl
         }
         catch (Win32Exception ex)
         {
-            ErrorReporter.A(ex, true);
+            ErrorReporter.Report(ex, true);
         }
     }
 

@@ -346,7 +346,7 @@ internal sealed class ChoiceBar : Control
         }
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
         {
-            ErrorReporter.A(ex, false);
+            ErrorReporter.Report(ex, false);
         }
     }
 }

@@ -61,7 +61,7 @@ static class ClaudeUsage
         }
         catch (Exception e)
         {
-            ErrorReporter.A(e, true);
+            ErrorReporter.Report(e, true);
         }
     }
 
@@ -93,7 +93,7 @@ static class ClaudeUsage
         }
         catch (IOException e)
         {
-            ErrorReporter.A(e, true);
+            ErrorReporter.Report(e, true);
         }
 
         // Records are keyed by the task id. A task that already has a logged record is not rebuilt

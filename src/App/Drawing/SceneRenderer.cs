@@ -47,7 +47,7 @@ internal static class SceneRenderer
             coupe = true;
             // The false argument is passed unchanged on each caught error; this class never reads
             // the flag back.
-            ErrorReporter.A(ex, false);
+            ErrorReporter.Report(ex, false);
         }
         finally
         {

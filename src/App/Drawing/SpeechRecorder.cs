@@ -104,7 +104,7 @@ internal sealed class SpeechRecorder : IDisposable
                     }
                     catch (NAudio.MmException ex)
                     {
-                        ErrorReporter.A(ex, false);
+                        ErrorReporter.Report(ex, false);
                     }
             }
         });

@@ -78,7 +78,7 @@ internal static class UsageTracker
         {
             // A read or parse failure is reported without being fatal. An uncached empty list is
             // returned so the file is read again on the next call and is not overwritten.
-            ErrorReporter.A(erreur, false);
+            ErrorReporter.Report(erreur, false);
             return [];
         }
 
@@ -161,7 +161,7 @@ internal static class UsageTracker
         }
         catch (Exception erreur) when (erreur is IOException or UnauthorizedAccessException)
         {
-            ErrorReporter.A(erreur, false);
+            ErrorReporter.Report(erreur, false);
         }
     }
 

@@ -356,7 +356,7 @@ sealed class AnnotationPanel : UserControl
 		}
 		catch (ExternalException fiasco)
 		{
-			ErrorReporter.A(fiasco, true);
+			ErrorReporter.Report(fiasco, true);
 		}
 	}
 

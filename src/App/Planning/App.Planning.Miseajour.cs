@@ -330,7 +330,7 @@ internal static partial class UpdateService
             catch (Exception erreur) when (erreur is HttpRequestException or InvalidDataException or IOException or JsonException or FormatException or KeyNotFoundException or InvalidOperationException)
             {
                 // Échec par blocs : le téléchargement complet prend le relais.
-                ErrorReporter.A(erreur, false);
+                ErrorReporter.Report(erreur, false);
             }
             DeleteFile(Telecharge);
             DeleteFile(Nouveau);

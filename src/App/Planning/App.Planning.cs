@@ -37,7 +37,7 @@ namespace App.Planning
                 }
                 catch (Exception ex)
                 {
-                    ErrorReporter.A(ex, false);
+                    ErrorReporter.Report(ex, false);
                     // The log entry is not awaited, so the dialog below appears without waiting
                     // for the write.
                     global::IdeaBoard2.ErrorLog.WriteLog(StringResources.CAf() + tache.Titre + StringResources.KR() + Projet.Nom + StringResources.di(), ex.Message,

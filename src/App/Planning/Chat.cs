@@ -655,7 +655,7 @@ internal sealed class WorkTab
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
-            ErrorReporter.A(ex, false);
+            ErrorReporter.Report(ex, false);
         }
 
         return new List<WorkTab>();
@@ -676,7 +676,7 @@ internal sealed class WorkTab
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            ErrorReporter.A(ex, false);
+            ErrorReporter.Report(ex, false);
         }
     }
 }

@@ -32,7 +32,6 @@ static class ErrorReporter
 
     // ---- the same report under the names its callers use ----
 
-    public static void A(Exception aa, bool ab = true) => Report(aa, ab);
     public static void Signaler(Exception aa, bool ab = true) => Report(aa, ab);
     public static void Note(Exception aa, bool reportingNow = true) => Report(aa, reportingNow);
     public static void JournaliserErreur(Exception aa, bool ab = true) => Report(aa, ab);

@@ -70,7 +70,7 @@ internal static class ModuleStore
             liste.Add(m);
          }
          catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
-         { ErrorReporter.A(ex, false); }
+         { ErrorReporter.Report(ex, false); }
       }
       // Sorted by creation time, so a hand-edited CreeLe changes the display order.
       return liste.OrderBy(m => m.CreeLe).ToList();

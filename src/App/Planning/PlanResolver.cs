@@ -58,7 +58,7 @@ internal static class PlanResolver
         }
         catch (Exception aa) when (aa is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
         {
-            ErrorReporter.A(aa, false);
+            ErrorReporter.Report(aa, false);
         }
         // Setting lus here to an empty dictionary stops a failed or absent file from being retried
         // on every call.
@@ -78,7 +78,7 @@ internal static class PlanResolver
         }
         catch (Exception aa) when (aa is IOException or UnauthorizedAccessException)
         {
-            ErrorReporter.A(aa, false);
+            ErrorReporter.Report(aa, false);
         }
     }
 

@@ -574,7 +574,7 @@ namespace App.Planning
                     }
                     catch (ExternalException ex)
                     {
-                        ErrorReporter.A(ex, false);
+                        ErrorReporter.Report(ex, false);
                     }
                 }
             }

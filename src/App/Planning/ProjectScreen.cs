@@ -590,7 +590,7 @@ sealed partial class ProjectScreen : UserControl
         }
         catch (Exception erreur) when (erreur is Win32Exception or FileNotFoundException)
         {
-            ErrorReporter.A(erreur, false);
+            ErrorReporter.Report(erreur, false);
         }
     }
 

@@ -109,7 +109,7 @@ internal sealed partial class TaskOrchestrator
             }
             catch (Exception ex)
             {
-                ErrorReporter.A(ex, false);
+                ErrorReporter.Report(ex, false);
             }
             // A root task with no separated tasks that got an estimate skips waiting for its
             // execution result and is treated as not loaded.
@@ -125,7 +125,7 @@ internal sealed partial class TaskOrchestrator
                 }
                 catch (Exception ex)
                 {
-                    ErrorReporter.A(ex, false);
+                    ErrorReporter.Report(ex, false);
                     chargerEssai = false;
                     chargerMessage = StringResources.GetString138();
                     aProvoque = null;

@@ -337,7 +337,7 @@ internal sealed partial class TaskOrchestrator
 		catch (IOException eo)
 		{
 			// A failed file write is reported but does not stop the caller.
-			ErrorReporter.A(eo, false);
+			ErrorReporter.Report(eo, false);
 		}
 	}
 

@@ -77,7 +77,7 @@ internal static class VoiceModelManager
 		}
 		catch (Exception erreur) when (erreur is global::System.ComponentModel.Win32Exception or InvalidOperationException)
 		{
-			ErrorReporter.A(erreur, true);
+			ErrorReporter.Report(erreur, true);
 		}
 	}
 
