@@ -84,7 +84,7 @@ public class DashboardJoinsTests
                 // The notice counts only the task this pause suspended.
                 var evenements = Field<List<(DateTime qui, string texte)>>(fenetre, "evenements");
                 Assert.Equal(StringResources.GetString4645() + projet.Nom + StringResources.GetString4646() + StringResources.GetString262()
-                    + TextFormatter.A(1, StringResources.GetString4099()) + StringResources.GetString4647() + StringResources.GetString4648(), evenements[0].texte);
+                    + TextFormatter.FormatCount(1, StringResources.GetString4099()) + StringResources.GetString4647() + StringResources.GetString4648(), evenements[0].texte);
             }
             finally
             {

@@ -167,7 +167,7 @@ internal sealed class AttachmentPanel : FlowLayoutPanel
         {
             LinkLabel lien = new LinkLabel
             {
-                Text = string.Concat(AttachmentHelper.IsImageFile(chemin) ? StringResources.BrP() : StringResources.fI(), StringResources.GetString314(), TextFormatter.A(AttachmentHelper.StripTimestampPrefix(chemin), 40)),
+                Text = string.Concat(AttachmentHelper.IsImageFile(chemin) ? StringResources.BrP() : StringResources.fI(), StringResources.GetString314(), TextFormatter.Truncate(AttachmentHelper.StripTimestampPrefix(chemin), 40)),
                 AutoSize = true,
                 LinkColor = Palette2.Texte,
                 ActiveLinkColor = Palette2.Bleu,
@@ -186,7 +186,7 @@ internal sealed class AttachmentPanel : FlowLayoutPanel
                 apercu.Disposed += (_, _) => apercu.Image?.Dispose();
                 // When there is a thumbnail, the link drops the type prefix and shows only the
                 // shortened name.
-                lien.Text = TextFormatter.A(AttachmentHelper.StripTimestampPrefix(chemin), 40);
+                lien.Text = TextFormatter.Truncate(AttachmentHelper.StripTimestampPrefix(chemin), 40);
             }
 
             Button retirer = new Button

@@ -183,7 +183,7 @@ internal static class BackupRecovery
             return false;
         }
         if (MessageBox.Show(
-            Translator.Translate($"{StringResources.Bzq()}{vive.Version}{StringResources.BzR()}{vive.Dernier:dd/MM/yyyy HH:mm}{StringResources.Bzu()}{vive.Exe}{StringResources.GetString274()}{StringResources.BzV()}{TextFormatter.A(copie.Projets, StringResources.GetString276())}{StringResources.Bzv()}{copie.Le:dd/MM/yyyy HH:mm}{StringResources.BzW()}{copie.Dossier}{StringResources.Bzw()}" + StringResources.BzX()),
+            Translator.Translate($"{StringResources.Bzq()}{vive.Version}{StringResources.BzR()}{vive.Dernier:dd/MM/yyyy HH:mm}{StringResources.Bzu()}{vive.Exe}{StringResources.GetString274()}{StringResources.BzV()}{TextFormatter.FormatCount(copie.Projets, StringResources.GetString276())}{StringResources.Bzv()}{copie.Le:dd/MM/yyyy HH:mm}{StringResources.BzW()}{copie.Dossier}{StringResources.Bzw()}" + StringResources.BzX()),
             StringResources.GetString161(), MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
         {
             // The choice is only recorded here; the restart flag stays false and the copy is
@@ -201,7 +201,7 @@ internal static class BackupRecovery
         {
             return false;
         }
-        string message = $"{StringResources.Bzx()}{copie.Dossier}{StringResources.GetString242()}{TextFormatter.A(copie.Projets, StringResources.GetString276())}{StringResources.Bzv()}{copie.Le:dd/MM/yyyy HH:mm}{StringResources.Ql()}";
+        string message = $"{StringResources.Bzx()}{copie.Dossier}{StringResources.GetString242()}{TextFormatter.FormatCount(copie.Projets, StringResources.GetString276())}{StringResources.Bzv()}{copie.Le:dd/MM/yyyy HH:mm}{StringResources.Ql()}";
         if (MessageBox.Show(Translator.Translate(message + StringResources.BzY()), StringResources.GetString161(), MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
         {
             return false;
@@ -370,7 +370,7 @@ internal static class BackupRecovery
 
     public sealed record Copie(string Dossier, int Projets, DateTime Le)
     {
-        public string Texte => Translator.Translate($"{Dossier}{StringResources.sk()}{TextFormatter.A(Projets, StringResources.GetString276())}{StringResources.Bzv()}{Le:dd/MM/yyyy HH:mm}");
+        public string Texte => Translator.Translate($"{Dossier}{StringResources.sk()}{TextFormatter.FormatCount(Projets, StringResources.GetString276())}{StringResources.Bzv()}{Le:dd/MM/yyyy HH:mm}");
     }
 
     public static class LaunchHistory

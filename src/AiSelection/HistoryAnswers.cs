@@ -122,7 +122,7 @@ internal static partial class HistoryAnswers
 			sb.AppendLine(StringResources.BYA());
 			foreach (var (s, _) in chronologie)
 				sb.AppendLine($"{FormatDate(s.Date, StringResources.hf())}{s.Etat}{StringResources.Bwx()}{s.Titre}{StringResources.dy()}"
-					+ TextFormatter.A(s.Texte.Replace("CONSIGNE : ", "").ReplaceLineEndings(StringResources.GetString197()), 220));
+					+ TextFormatter.Truncate(s.Texte.Replace("CONSIGNE : ", "").ReplaceLineEndings(StringResources.GetString197()), 220));
 			sb.AppendLine();
 		}
 
@@ -185,7 +185,7 @@ internal static partial class HistoryAnswers
 				try
 				{
 					foreach (var fichier in Directory.EnumerateFiles(dosSession, "*.md"))
-						c.Add(new Source("session de la tâche « " + TextFormatter.A(t.Titre, 60) + " »",
+						c.Add(new Source("session de la tâche « " + TextFormatter.Truncate(t.Titre, 60) + " »",
 							Path.GetFileNameWithoutExtension(fichier), File.ReadAllText(fichier), File.GetLastWriteTime(fichier)));
 				}
 				catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -245,7 +245,7 @@ internal static partial class HistoryAnswers
 
 		foreach (var (i, _) in choisis)
 		{
-			var extrait = TextFormatter.A(paragraphes[i].Trim(), 2500);
+			var extrait = TextFormatter.Truncate(paragraphes[i].Trim(), 2500);
 			// The best paragraph is always kept even if it alone exceeds max. After that, the
 			// first paragraph that doesn't fit stops the selection, and smaller later ones are not
 			// tried.
@@ -256,7 +256,7 @@ internal static partial class HistoryAnswers
 		}
 
 		// The SortedSet returns the kept paragraphs in text order, not in score order.
-		return string.Join(StringResources.GetString323(), gardes.Select(i => TextFormatter.A(paragraphes[i].Trim(), 2500)));
+		return string.Join(StringResources.GetString323(), gardes.Select(i => TextFormatter.Truncate(paragraphes[i].Trim(), 2500)));
 	}
 
 	/// <summary>Les mots de la question, normalisés comme les textes comparés : trois caractères au

@@ -272,7 +272,7 @@ internal sealed class TraceLog
             // The name and start time are kept by id until CloseReading removes them.
             if (id is not null) enCours[id] = (nom, total.Elapsed);
             // Lines are capped at 40 and arguments shortened to keep the display bounded.
-            if (Lectures.Count < 40) Lectures.Add($"{DepuisOutil():0.0} s  {nom}  {TextFormatter.A(arguments.ReplaceLineEndings(" "), 160)}");
+            if (Lectures.Count < 40) Lectures.Add($"{DepuisOutil():0.0} s  {nom}  {TextFormatter.Truncate(arguments.ReplaceLineEndings(" "), 160)}");
         }
     }
 

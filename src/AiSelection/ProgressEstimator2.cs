@@ -69,7 +69,7 @@ internal sealed class ProgressEstimator2
 
     
     /// <summary>Duree écoulée en texte affiché</summary>
-    public string PasseEtReste => $"{TextFormatter.A(Ecoule)}" + S.GetString197() + (Translator.Anglais ? S.ID() : S.Ic()) + S.GetString314() + Reste;
+    public string PasseEtReste => $"{TextFormatter.FormatDuration(Ecoule)}" + S.GetString197() + (Translator.Anglais ? S.ID() : S.Ic()) + S.GetString314() + Reste;
 
     /// <summary>Estimation du reste en minutes. Peut être négative si ça dépasse</summary>
     public double MinutesRestantes => DureePrevueCorrigee() - Ecoule.TotalMinutes;

@@ -205,7 +205,7 @@ internal static partial class QuotaService
 		// reset time added when it is known.
 		if (q.EstAtteint && !q.AvecPourcentages)
 			return (string.Format(Translator.Translate(StringResources.BUd()), plan)
-				+ (q.AtteintJusqua is { } repart ? StringResources.GetString314() + TextFormatter.A(repart) : StringResources.GetString138()),
+				+ (q.AtteintJusqua is { } repart ? StringResources.GetString314() + TextFormatter.FormatTimestamp(repart) : StringResources.GetString138()),
 				Palette2.Rouge);
 		if (ia == AiProvider.Gemini && !q.AvecPourcentages)
 			return (plan + StringResources.GetString314() + Translator.Translate(PendingLabel(q)), Palette2.TexteDiscret);
@@ -251,7 +251,7 @@ internal static partial class QuotaService
 	public static string FormatResetTime(DateTimeOffset repart)
 		=> repart <= DateTimeOffset.Now
 			? Translator.Translate(StringResources.BUh())
-			: Translator.Translate(StringResources.BUH()) + StringResources.GetString197() + TextFormatter.A(repart - DateTimeOffset.Now);
+			: Translator.Translate(StringResources.BUH()) + StringResources.GetString197() + TextFormatter.FormatDuration(repart - DateTimeOffset.Now);
 
 	/// <summary>
 	/// Ne relance une lecture que si la dernière tentative est assez ancienne et
@@ -333,7 +333,7 @@ internal static partial class QuotaService
 			dernierProbleme = probleme;
 		}
 		if (probleme != null)
-			ErrorLog.WriteLog(StringResources.amD() + ModelRouter.ProviderDisplayName(ia) + StringResources.BUI(), TextFormatter.A(probleme.ReplaceLineEndings(StringResources.GetString197()), 400),
+			ErrorLog.WriteLog(StringResources.amD() + ModelRouter.ProviderDisplayName(ia) + StringResources.BUI(), TextFormatter.Truncate(probleme.ReplaceLineEndings(StringResources.GetString197()), 400),
 				ia switch
 				{
 					AiProvider.Gemini => StringResources.BUi(),
@@ -368,7 +368,7 @@ internal static partial class QuotaService
 
 						return biens;
 					}
-					probleme = StringResources.CCi() + TextFormatter.A(sortie, 300);
+					probleme = StringResources.CCi() + TextFormatter.Truncate(sortie, 300);
 				}
 				else probleme = erreur ?? StringResources.CCJ();
 			}
@@ -422,7 +422,7 @@ internal static partial class QuotaService
 					return biens with { Assistant = ia };
 				}
 			}
-			message = (int)reponse.StatusCode + StringResources.GetString235() + TextFormatter.A(json.Trim(), 300);
+			message = (int)reponse.StatusCode + StringResources.GetString235() + TextFormatter.Truncate(json.Trim(), 300);
 		}
 		catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException or UriFormatException or JsonException)
 		{
@@ -466,10 +466,10 @@ internal static partial class QuotaService
 					// on failure.
 					return biens with { Credits = marque };
 				}
-				message = StringResources.CCM() + sortie_code + StringResources.aCw() + TextFormatter.A(json, 300);
+				message = StringResources.CCM() + sortie_code + StringResources.aCw() + TextFormatter.Truncate(json, 300);
 			}
 			else message = sortie_code is { } code
-				? StringResources.CCm() + code + StringResources.GetString235() + TextFormatter.A(sortie.Trim(), 300)
+				? StringResources.CCm() + code + StringResources.GetString235() + TextFormatter.Truncate(sortie.Trim(), 300)
 				: StringResources.CCN() + DelaiAgy.TotalSeconds.ToString(StringResources.GetString236()) + StringResources.CCn();
 		}
 		catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException or IOException or JsonException)
@@ -613,7 +613,7 @@ internal static partial class QuotaService
 		string? derniere = erreurs.Status == TaskStatus.RanToCompletion
 			? erreurs.Result.ReplaceLineEndings(StringResources.GetString242()).Split('\n').LastOrDefault(a => a.Trim() != StringResources.GetString138())
 			: null;
-		return StringResources.CCH() + (derniere is null ? StringResources.GetString138() : StringResources.GetString235() + TextFormatter.A(derniere.Trim(), 300));
+		return StringResources.CCH() + (derniere is null ? StringResources.GetString138() : StringResources.GetString235() + TextFormatter.Truncate(derniere.Trim(), 300));
 	}
 
 	private static async Task<(string? sortie, string? erreur, bool fin)> ReadResponseAsync(StreamReader sortie, int id, CancellationToken jeton)
@@ -1482,7 +1482,7 @@ internal static partial class QuotaService
 		QuotaIa q = GetSingleQuota(config, ia, claude);
 		if (ia != AiProvider.Claude && q.EstAtteint && !q.AvecPourcentages)
 			return [(Translator.Translate(StringResources.alG()) + (q.AtteintJusqua is { } repart
-				? StringResources.GetString314() + TextFormatter.A(repart) : StringResources.GetString138()), Palette2.Rouge, 0)];
+				? StringResources.GetString314() + TextFormatter.FormatTimestamp(repart) : StringResources.GetString138()), Palette2.Rouge, 0)];
 		if (ia == AiProvider.Gemini && !q.AvecPourcentages)
 			return [(Translator.Translate(PendingLabel(q)), Palette2.TexteDiscret, 0)];
 

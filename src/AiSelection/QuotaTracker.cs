@@ -118,7 +118,7 @@ static class QuotaTracker
             // A new mark replaces any earlier one for the same provider, and the recovery time is
             // appended to the reason shown.
             Load()[ModelRouter.ProviderKey(epuise)] = new Epuisement(quand,
-                raison + " — " + TextFormatter.A(quand));
+                raison + " — " + TextFormatter.FormatTimestamp(quand));
             Save();
         }
 

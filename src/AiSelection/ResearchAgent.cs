@@ -317,7 +317,7 @@ internal static class ResearchAgent
                 + (resultat.Web ? StringResources.Bww() : StringResources.GetString138())
                 + (resultat.Rien ? StringResources.BwX() : StringResources.GetString138())
                 + StringResources.Bwx()
-                + TextFormatter.A(resultat.Question, 160)
+                + TextFormatter.Truncate(resultat.Question, 160)
                 + StringResources.BLK()
                 + string.Join(StringResources.GetString305(), resultat.Sources)
                 + StringResources.BwY()
@@ -1010,7 +1010,7 @@ internal static class ResearchAgent
 
         ErrorLog.WriteLog(
             StringResources.BXg() + nom + StringResources.BXH(),
-            TextFormatter.A(detail.ReplaceLineEndings(StringResources.GetString197()).Trim(), 600),
+            TextFormatter.Truncate(detail.ReplaceLineEndings(StringResources.GetString197()).Trim(), 600),
             message);
         return new InvalidOperationException(message);
     }
@@ -1492,7 +1492,7 @@ internal static class ResearchAgent
             {
                 texte.AppendLine()
                     .AppendLine(StringResources.BXu())
-                    .AppendLine(TextFormatter.A(File.ReadAllText(fichierHebdo, Encoding.UTF8).Trim(), 1500));
+                    .AppendLine(TextFormatter.Truncate(File.ReadAllText(fichierHebdo, Encoding.UTF8).Trim(), 1500));
             }
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
@@ -1501,7 +1501,7 @@ internal static class ResearchAgent
         }
 
         // The whole answer is capped at 9000 characters.
-        return (TextFormatter.A(texte.ToString().Trim(), 9000), sources, dernier.Version);
+        return (TextFormatter.Truncate(texte.ToString().Trim(), 9000), sources, dernier.Version);
     }
 
     internal static string FormatComparatifDate(BenchmarkData.DataSet comparatif) =>

@@ -116,7 +116,7 @@ internal sealed class SearchForm : Form
         partout = projet is null || partout;
         ceProjet.Visible = projet is not null;
         if (projet is not null)
-            ceProjet.Text = Translator.Translate(StringResources.ahc()) + TextFormatter.A(projet.Nom, 30);
+            ceProjet.Text = Translator.Translate(StringResources.ahc()) + TextFormatter.Truncate(projet.Nom, 30);
         ChoisirPortee(partout);
         if (valeur is not null)
             saisie.Text = valeur;

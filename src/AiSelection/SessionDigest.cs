@@ -245,7 +245,7 @@ internal static class SessionDigest
         // The original request is included, capped at 3000 characters, only when the turn is the
         // whole conversation.
         if (debut == System.DateTimeOffset.MinValue)
-            dialogue.Append("Demande de l'utilisateur : ").Append(global::App.Planning.TextFormatter.A(global::Domain.TaskSummary.AppendSplitNote(racine.Consigne.Trim()), 3000)).Append('\n');
+            dialogue.Append("Demande de l'utilisateur : ").Append(global::App.Planning.TextFormatter.Truncate(global::Domain.TaskSummary.AppendSplitNote(racine.Consigne.Trim()), 3000)).Append('\n');
         var messages = (from m in racine.Echanges
                         where m.EnvoyeLe.HasValue && m.EnvoyeLe >= debut
                         select (le: m.EnvoyeLe.Value, message: global::Domain.TaskSummary.AppendSplitNote(m.Message.Trim())))
@@ -258,7 +258,7 @@ internal static class SessionDigest
             // messages each gets 600; with 20 each still gets 400.
             int budget = Math.Max(400, 6000 / messages.Count);
             for (int i = 0; i < messages.Count; i++)
-                dialogue.Append("Message ").Append(i + 1).Append(" : ").Append(global::App.Planning.TextFormatter.A(messages[i], budget)).Append('\n');
+                dialogue.Append("Message ").Append(i + 1).Append(" : ").Append(global::App.Planning.TextFormatter.Truncate(messages[i], budget)).Append('\n');
         }
         // The replies share about 40000 characters, each getting 1200 to 6000. Three replies get
         // 6000 each; fifteen get 2666 each. Since at most fifteen are sent, the 1200 floor is
@@ -266,7 +266,7 @@ internal static class SessionDigest
         int meme = Math.Clamp(40000 / tour.Count, 1200, 6000);
         for (int i = 0; i < tour.Count; i++)
             dialogue.Append("« Réponse ").Append(i + 1).Append(i == tour.Count - 1 ? " (la dernière reçue ici, peut-être seulement en partie) »" : global::Resources.StringResources.GetString138()).Append('\n')
-                .Append(global::App.Planning.TextFormatter.A(tour[i].texte.Trim(), meme)).Append('\n');
+                .Append(global::App.Planning.TextFormatter.Truncate(tour[i].texte.Trim(), meme)).Append('\n');
         return dialogue.ToString();
     }
 }

@@ -505,13 +505,13 @@ internal static class SkillManager
         // The request is shortened to 1500 characters and each description to 110, to keep the
         // question to the model small.
         var invite = StringResources.CDx()
-            + TextFormatter.A(demande.Trim(), 1500)
+            + TextFormatter.Truncate(demande.Trim(), 1500)
             + StringResources.CDY()
             + string.Join(
                 StringResources.GetString242(),
                 installes.Concat(duCatalogue).Select(s =>
                     StringResources.GetString288() + s.Nom + StringResources.GetString235()
-                    + TextFormatter.A(GetLocalizedDescription(s), 110)));
+                    + TextFormatter.Truncate(GetLocalizedDescription(s), 110)));
 
         string ligne;
         try
@@ -659,7 +659,7 @@ internal static class SkillManager
             var langue = Translator.Anglais ? StringResources.Uz() : StringResources.ua();
             var consigne = StringResources.bgj() + langue + StringResources.Cda();
             var donnees = JsonSerializer.Serialize(
-                aTraduire.ToDictionary(s => s.Nom, s => TextFormatter.A(s.Description, 600)));
+                aTraduire.ToDictionary(s => s.Nom, s => TextFormatter.Truncate(s.Description, 600)));
             var reponse = await ContextResolver.GenerateAsync(
                 config, consigne, donnees, 6000, ContextResolver.Affiche, null, true, null, null, true);
 

@@ -301,7 +301,7 @@ void RefreshHeaderLabel(){
  var (eclaire,reprise)=contexte();var modeleActuel=VoiceAssistant.PrepareReplyForProject(AppSettings.LoadSettings(),eclaire);
  // The tooltip and repaint are refreshed only when the model actually changed.
  if(modeleActuel!=modele){modele=modeleActuel;bulles.SetToolTip(entete,Translator.Translate(StringResources.Gy())+StringResources.GetString197()+modeleActuel.Item2+StringResources.GetString240()+Translator.Translate(StringResources.GZ()));entete.Invalidate();}
- string texteActuel=eclaire==null?Translator.Translate(StringResources.gB()):Translator.Translate(StringResources.Gz())+StringResources.gA()+eclaire.Nom+StringResources.fV()+(reprise==null?StringResources.GetString138():Translator.Translate(StringResources.ga())+StringResources.gA()+TextFormatter.A(reprise.Titre,60)+StringResources.fV());
+ string texteActuel=eclaire==null?Translator.Translate(StringResources.gB()):Translator.Translate(StringResources.Gz())+StringResources.gA()+eclaire.Nom+StringResources.fV()+(reprise==null?StringResources.GetString138():Translator.Translate(StringResources.ga())+StringResources.gA()+TextFormatter.Truncate(reprise.Titre,60)+StringResources.fV());
  if(texteActuel==memoireTexte)return;memoireTexte=texteActuel;entete.Invalidate();}
 void SetModelHover(bool pointe){entete.Cursor=pointe?Cursors.Hand:Cursors.Default;if(pointe==survolModele)return;survolModele=pointe;entete.Invalidate();}
 }

@@ -438,8 +438,8 @@ namespace Animation
                 else
                     lignes.Add(StringResources.GetString233() + nom + StringResources.GetString235()
                         + fenetre.Pourcentage.ToString(StringResources.GetString236()) + StringResources.GetString237()
-                        + TextFormatter.A(derniere.Timestamp) + StringResources.GetString238() + StringResources.GetString239()
-                        + TextFormatter.A(fenetre.Reset) + StringResources.GetString240()
+                        + TextFormatter.FormatTimestamp(derniere.Timestamp) + StringResources.GetString238() + StringResources.GetString239()
+                        + TextFormatter.FormatTimestamp(fenetre.Reset) + StringResources.GetString240()
                         + UsageCalculator.BuildDisplay(fenetre, duree, derniere.Timestamp).Item1 + StringResources.GetString232());
             }
             if (File.Exists(AppPaths.Historique))

@@ -74,7 +74,7 @@ internal static class IdeaTreeBuilder
                 ? cols[2].ToLowerInvariant().Replace(' ', '_') : StringResources.GetString295();
             // The message reference points to the last exchange of the task, the one being
             // streamed.
-            PlaceIdea(p, cols[0], new() { Court = TextFormatter.A(cols[1], 28), Titre = TextFormatter.A(cols[1], 70), Resume = cols.Length > 3 ? TextFormatter.A(cols[3], 220) : StringResources.GetString138(), Etat = etat, Taches = [t.Id], Messages = [t.Id + StringResources.GetString297() + (t.Echanges.Count - 1)] });
+            PlaceIdea(p, cols[0], new() { Court = TextFormatter.Truncate(cols[1], 28), Titre = TextFormatter.Truncate(cols[1], 70), Resume = cols.Length > 3 ? TextFormatter.Truncate(cols[3], 220) : StringResources.GetString138(), Etat = etat, Taches = [t.Id], Messages = [t.Id + StringResources.GetString297() + (t.Echanges.Count - 1)] });
             n++;
         }
         if (n == 0) return false;
@@ -192,7 +192,7 @@ internal static class IdeaTreeBuilder
         // if both fail is a new branch created, taking the idea's state and summary.
         var branche = p.Arbre.FirstOrDefault(j => Compact(j.Titre) == Compact(nomBranche) || Compact(j.Court) == Compact(nomBranche))
                       ?? p.Arbre.FirstOrDefault(j => SameWords(j.Titre, nomBranche, 2)); // "Titre : détail" rattache à sa branche
-        branche ??= new TaskNode { Court = TextFormatter.A(nomBranche, 28), Titre = TextFormatter.A(nomBranche, 70), Etat = idee.Etat, Resume = idee.Resume };
+        branche ??= new TaskNode { Court = TextFormatter.Truncate(nomBranche, 28), Titre = TextFormatter.Truncate(nomBranche, 70), Etat = idee.Etat, Resume = idee.Resume };
         if (!p.Arbre.Contains(branche)) p.Arbre.Add(branche);
         var meme = branche.Enfants.FirstOrDefault(j => Compact(j.Titre) == Compact(idee.Titre) || Compact(j.Court) == Compact(idee.Court))
                    ?? branche.Enfants.FirstOrDefault(j => SameWords(j.Titre, idee.Titre, 3)); // reprise du même thème
@@ -348,7 +348,7 @@ internal static class IdeaTreeBuilder
     private static string BuildPrompt(Project projet, List<Config2> taches, bool complet) // les tâches du projet, dans l'ordre
     {
         var s = new StringBuilder(StringResources.GetString309() + projet.Nom + StringResources.GetString242());
-        if (projet.Description is { Length: > 0 } resume) s.AppendLine(StringResources.GetString310() + TextFormatter.A(resume.Trim(), 400));
+        if (projet.Description is { Length: > 0 } resume) s.AppendLine(StringResources.GetString310() + TextFormatter.Truncate(resume.Trim(), 400));
         if (!complet) // un simple ajout : l'arbre actuel d'abord, pour y rattacher le nouveau
         {
             s.AppendLine(StringResources.GetString311());
@@ -362,7 +362,7 @@ internal static class IdeaTreeBuilder
             // For a task already partly seen, the instruction is skipped and the exchange loop
             // starts at the seen count, so only new exchanges are sent.
             var deja = complet ? 0 : projet.ArbreVus.GetValueOrDefault(t.Id); // déjà relue : seuls les nouveaux échanges suivent
-            if (deja == 0) s.AppendLine(StringResources.GetString317() + t.Id + StringResources.GetString318() + TextFormatter.A(t.Consigne.Trim().ReplaceLineEndings(StringResources.GetString197()), 350));
+            if (deja == 0) s.AppendLine(StringResources.GetString317() + t.Id + StringResources.GetString318() + TextFormatter.Truncate(t.Consigne.Trim().ReplaceLineEndings(StringResources.GetString197()), 350));
             var echanges = t.Echanges.Where(x => !x.Remplace).ToList();
             // Above 30 user exchanges, everything but the first nine and last eight is cut
             // shorter, 70 and 60 characters instead of 180 and 140.
@@ -374,14 +374,14 @@ internal static class IdeaTreeBuilder
                 // The index is taken in the full exchange list, including replaced ones, so the
                 // references the model returns match the stored messages.
                 s.AppendLine(StringResources.GetString319() + t.Id + StringResources.GetString297() + t.Echanges.IndexOf(echanges[i])
-                             + StringResources.GetString320() + TextFormatter.A(echanges[i].Message.Trim().ReplaceLineEndings(StringResources.GetString197()), suite ? 70 : 180));
+                             + StringResources.GetString320() + TextFormatter.Truncate(echanges[i].Message.Trim().ReplaceLineEndings(StringResources.GetString197()), suite ? 70 : 180));
                 // The report for an exchange is the one stored before the next exchange; the last
                 // one uses the task result.
                 var rendu = i + 1 < echanges.Count ? echanges[i + 1].CompteRenduAvant : t.Resultat;
                 if (rendu is { Length: > 0 } r)
-                    s.AppendLine(StringResources.GetString321() + TextFormatter.A(Summarize(r), suite ? 60 : 140)); // ce que Claude a fait ensuite
+                    s.AppendLine(StringResources.GetString321() + TextFormatter.Truncate(Summarize(r), suite ? 60 : 140)); // ce que Claude a fait ensuite
             }
-            if ((t.Bilan ?? t.Erreur ?? t.Resultat) is { Length: > 0 } rappel) s.AppendLine(StringResources.GetString322() + TextFormatter.A(rappel.Trim().ReplaceLineEndings(StringResources.GetString197()), 320));
+            if ((t.Bilan ?? t.Erreur ?? t.Resultat) is { Length: > 0 } rappel) s.AppendLine(StringResources.GetString322() + TextFormatter.Truncate(rappel.Trim().ReplaceLineEndings(StringResources.GetString197()), 320));
         }
         var texte = s.ToString();
         // Over 40000 characters, the middle is dropped and the first and last 20000 are kept
@@ -406,9 +406,9 @@ internal static class IdeaTreeBuilder
             if (e.ValueKind != JsonValueKind.Object) continue;
             var idee = new TaskNode
             {
-                Court = TextFormatter.A(Texte(StringResources.GetString325()), 28),
-                Titre = TextFormatter.A(Texte(StringResources.GetString326()), 70),
-                Resume = TextFormatter.A(Texte(StringResources.GetString327()), 220),
+                Court = TextFormatter.Truncate(Texte(StringResources.GetString325()), 28),
+                Titre = TextFormatter.Truncate(Texte(StringResources.GetString326()), 70),
+                Resume = TextFormatter.Truncate(Texte(StringResources.GetString327()), 220),
                 Etat = Etats.Contains(Texte(StringResources.GetString328())) ? Texte(StringResources.GetString328()) : StringResources.GetString295(),
                 Taches = e.TryGetProperty(StringResources.GetString329(), out var taches) && taches.ValueKind == JsonValueKind.Array
                     ? taches.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString()!.TrimStart('#')).Distinct().Where(connues.Contains).ToList() : new(),
@@ -417,7 +417,7 @@ internal static class IdeaTreeBuilder
                         .Where(s => s.Split(':') is [var t, var n] && connues.Contains(t) && int.TryParse(n, out _)).Distinct().Take(20).ToList() : new(),
             };
             if (idee.Titre == StringResources.GetString138()) idee.Titre = idee.Court;
-            if (idee.Court == StringResources.GetString138()) idee.Court = TextFormatter.A(idee.Titre, 28);
+            if (idee.Court == StringResources.GetString138()) idee.Court = TextFormatter.Truncate(idee.Titre, 28);
             // An idea with neither title nor short label is dropped after the two fallbacks above.
             if (idee.Titre == StringResources.GetString138()) continue;
             // Recursion stops at level 2, so a full tree has at most three levels.

@@ -144,7 +144,7 @@ internal sealed class VersionPickerForm : Form
         if (IsDisposed) return;
         etat.Text = liste.Count == 0
             ? global::Resources.StringResources.bFG()
-            : TextFormatter.A(liste.Count, global::Resources.StringResources.MM()) + global::Resources.StringResources.bFf()
+            : TextFormatter.FormatCount(liste.Count, global::Resources.StringResources.MM()) + global::Resources.StringResources.bFf()
                 + (liste.Count > 1 ? global::Resources.StringResources.Fd() : global::Resources.StringResources.GetString138()) + global::Resources.StringResources.GetString232();
 
         // Layout is suspended while all blocks are added, so the panel is laid out once instead of
@@ -219,7 +219,7 @@ internal sealed class VersionPickerForm : Form
                 {
                     v.Le?.ToLocalTime().ToString(global::Resources.StringResources.FK()),
                     v.Source,
-                    TextFormatter.A(message, 110),
+                    TextFormatter.Truncate(message, 110),
                 }
                 .Where(s => !string.IsNullOrEmpty(s))),
             AutoSize = true,

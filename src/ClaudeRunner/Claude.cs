@@ -111,7 +111,7 @@ private static IEnumerable<string> EnumerateTextValues(JsonElement racine) {
                     }
                 }
             }
-            yield return string.Concat(GetStringProperty(element, Resources.StringResources.St()), Resources.StringResources.GetString197(), TextFormatter.A(detail, 100)).Trim();
+            yield return string.Concat(GetStringProperty(element, Resources.StringResources.St()), Resources.StringResources.GetString197(), TextFormatter.Truncate(detail, 100)).Trim();
         }
         else if (type == Resources.StringResources.Sv()) {
             var texte = GetStringProperty(element, Resources.StringResources.Sv());
@@ -119,7 +119,7 @@ private static IEnumerable<string> EnumerateTextValues(JsonElement racine) {
                 ? null
                 : ExtractNumberedList(ExtractBulletList(Diagnostics(ExtractFlags(texte).Item1).Item1).Item1).Item1.Trim();
             if (!string.IsNullOrEmpty(nettoye)) {
-                yield return string.Concat(Resources.StringResources.BTf(), TextFormatter.A(nettoye.ReplaceLineEndings(Resources.StringResources.GetString197()), 4000));
+                yield return string.Concat(Resources.StringResources.BTf(), TextFormatter.Truncate(nettoye.ReplaceLineEndings(Resources.StringResources.GetString197()), 4000));
             }
         }
     }
@@ -208,7 +208,7 @@ public async Task PumpErrorsAsync() {
         }
         else if (this.noter != null &&
                  Regex.IsMatch(erreur, Resources.StringResources.CHr(), RegexOptions.IgnoreCase)) {
-            this.noter(Resources.StringResources.CHS() + TextFormatter.A(erreur.Trim(), 300) + Resources.StringResources.CHs());
+            this.noter(Resources.StringResources.CHS() + TextFormatter.Truncate(erreur.Trim(), 300) + Resources.StringResources.CHs());
         }
     }
 }

@@ -385,12 +385,12 @@ internal static partial class ClaudeRunner2
             var valeur = GetStringProperty(element, cle);
             if (valeur is { Length: > 0 })
             {
-                return TextFormatter.A(valeur.Trim(), longueur);
+                return TextFormatter.Truncate(valeur.Trim(), longueur);
             }
         }
 
         // With no known field, the raw JSON is shown so the entry is never blank.
-        return TextFormatter.A(element.GetRawText(), longueur);
+        return TextFormatter.Truncate(element.GetRawText(), longueur);
     }
 
     /// <summary>Lit le tableau de tâches d'un message ; renvoie null si aucun tableau n'est reconnu.</summary>

@@ -50,7 +50,7 @@ internal static partial class ClaudeRunner2
             progression.Report(new SuiviClaude.Avancement(aa, null, null, null, null));
         }
         internal void WriteLogLine(string aa)
-        { lock (ecrivain) { ecrivain.WriteLine(StringResources.blE() + TextFormatter.A(aa.ReplaceLineEndings(StringResources.GetString197()), 2000)); } }
+        { lock (ecrivain) { ecrivain.WriteLine(StringResources.blE() + TextFormatter.Truncate(aa.ReplaceLineEndings(StringResources.GetString197()), 2000)); } }
         internal async Task WriteAndFlushAsync()
         {
             try { await entree.WriteAsync(message).ConfigureAwait(false); await entree.FlushAsync().ConfigureAwait(false); }

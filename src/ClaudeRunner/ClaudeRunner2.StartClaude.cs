@@ -142,7 +142,7 @@ internal static partial class ClaudeRunner2
                                 // and capped at 4000 characters.
                                 string texte = ExtractNumberedList(ExtractBulletList(Diagnostics(ExtractFlags(messageCodex).Item1).Item1).Item1).Item1.Trim();
                                 if (texte != StringResources.GetString138())
-                                    etat.LogLine(StringResources.BTf() + TextFormatter.A(texte.ReplaceLineEndings(StringResources.bu()), 4000));
+                                    etat.LogLine(StringResources.BTf() + TextFormatter.Truncate(texte.ReplaceLineEndings(StringResources.bu()), 4000));
                             }
                             else if (typeItem == StringResources.bMt())
                             {
@@ -156,7 +156,7 @@ internal static partial class ClaudeRunner2
                             else if (typeItem == StringResources.bMU())
                             {
                                 if (etapesRecues.Add(etatItem + StringResources.bMw()))
-                                    etat.LogLine((StringResources.bMX() + TextFormatter.A(ReadResultText(item), 100)).Trim());
+                                    etat.LogLine((StringResources.bMX() + TextFormatter.Truncate(ReadResultText(item), 100)).Trim());
                             }
                             else if (typeItem == StringResources.bMu())
                             {
@@ -174,7 +174,7 @@ internal static partial class ClaudeRunner2
                             else if (typeItem == StringResources.bMV())
                             {
                                 if (modeItem == StringResources.adL())
-                                    etat.LogLine((StringResources.bmD() + TextFormatter.A((GetStringProperty(item, StringResources.bmd()) ?? StringResources.GetString138()).ReplaceLineEndings(StringResources.bu()), 100)).Trim());
+                                    etat.LogLine((StringResources.bmD() + TextFormatter.Truncate((GetStringProperty(item, StringResources.bmd()) ?? StringResources.GetString138()).ReplaceLineEndings(StringResources.bu()), 100)).Trim());
                             }
                             else if (typeItem == StringResources.bMv())
                             {

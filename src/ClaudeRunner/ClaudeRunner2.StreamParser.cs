@@ -57,12 +57,12 @@ internal static partial class ClaudeRunner2
                 // The error flag is set for an object, or for a string other than the default
                 // string.
                 bool ar = al.TryGetProperty(StringResources.aDa(), out JsonElement @as) && (@as.ValueKind is JsonValueKind.Object or JsonValueKind.String) && !(@as.ValueKind == JsonValueKind.String && @as.GetString() == StringResources.GetString138());
-                OnMessage?.Invoke((an + StringResources.GetString197() + TextFormatter.A(ExtractGeminiDetail(ao), 100)).Trim() + (ar ? StringResources.bLU() : StringResources.GetString138()));
+                OnMessage?.Invoke((an + StringResources.GetString197() + TextFormatter.Truncate(ExtractGeminiDetail(ao), 100)).Trim() + (ar ? StringResources.bLU() : StringResources.GetString138()));
             }
             else if ((ad.Contains(StringResources.bLu()) || aa.TryGetProperty(StringResources.bLV(), out JsonElement at)) && af && notees.Add(ab))
             {
                 JsonElement ax = aa.TryGetProperty(StringResources.bLV(), out JsonElement ay) ? ay : aa;
-                OnMessage?.Invoke(StringResources.bLv() + TextFormatter.A(GetStringProperty(ax, StringResources.acK()) ?? GetStringProperty(ax, StringResources.St()) ?? GetStringProperty(ax, StringResources.bkk()) ?? StringResources.GetString138(), 100));
+                OnMessage?.Invoke(StringResources.bLv() + TextFormatter.Truncate(GetStringProperty(ax, StringResources.acK()) ?? GetStringProperty(ax, StringResources.St()) ?? GetStringProperty(ax, StringResources.bkk()) ?? StringResources.GetString138(), 100));
             }
         }
         private void FlushBuffer(long aa)
@@ -80,7 +80,7 @@ internal static partial class ClaudeRunner2
             {
                 // Line endings are replaced so the message stays on one line, then it is cut to
                 // 4000 characters.
-                OnMessage?.Invoke(StringResources.BTf() + TextFormatter.A(ac.ReplaceLineEndings(StringResources.GetString197()), 4000));
+                OnMessage?.Invoke(StringResources.BTf() + TextFormatter.Truncate(ac.ReplaceLineEndings(StringResources.GetString197()), 4000));
             }
         }
         private void ProcessResult(JsonElement aa)

@@ -29,7 +29,7 @@ namespace ClaudeRunner
             {
                 // A suffix is added only when the resume time falls on a later local calendar day
                 // than today.
-                return global::IdeaBoard2.Translator.Translate(Resources.StringResources.sS()) + Resources.StringResources.GetString197() + global::App.Planning.TextFormatter.A(heure) + (heure.ToLocalTime().Date > DateTime.Today ? Resources.StringResources.GetString197() + global::IdeaBoard2.Translator.Translate(Resources.StringResources.XA()) : Resources.StringResources.GetString138());
+                return global::IdeaBoard2.Translator.Translate(Resources.StringResources.sS()) + Resources.StringResources.GetString197() + global::App.Planning.TextFormatter.FormatTimestamp(heure) + (heure.ToLocalTime().Date > DateTime.Today ? Resources.StringResources.GetString197() + global::IdeaBoard2.Translator.Translate(Resources.StringResources.XA()) : Resources.StringResources.GetString138());
             }
 
             if (Apres == Resources.StringResources.wy())
@@ -39,7 +39,7 @@ namespace ClaudeRunner
 
             // TitreApres may be null while Apres is set; it is then formatted as empty text, cut
             // to 30 characters.
-            return Apres is null ? Resources.StringResources.GetString138() : global::IdeaBoard2.Translator.Translate(Resources.StringResources.wZ()) + global::App.Planning.TextFormatter.A(TitreApres ?? Resources.StringResources.GetString138(), 30) + Resources.StringResources.fV();
+            return Apres is null ? Resources.StringResources.GetString138() : global::IdeaBoard2.Translator.Translate(Resources.StringResources.wZ()) + global::App.Planning.TextFormatter.Truncate(TitreApres ?? Resources.StringResources.GetString138(), 30) + Resources.StringResources.fV();
         }
     }
 }

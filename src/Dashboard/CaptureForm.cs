@@ -371,7 +371,7 @@ internal sealed class CaptureForm : System.Windows.Forms.Form
         vignette.Controls.Add(retirer);
         vignette.Controls.Add(cadre);
         vignettes.Controls.Add(vignette);
-        AfficherEtat(TextFormatter.A(captures.Count, StringResources.GetString5235())
+        AfficherEtat(TextFormatter.FormatCount(captures.Count, StringResources.GetString5235())
             + StringResources.GetString5236()
             + (captures.Count > 1 ? StringResources.GetString527() : StringResources.GetString138())
             + StringResources.GetString232(), Palette2.TexteDiscret);

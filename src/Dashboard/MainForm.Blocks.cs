@@ -91,7 +91,7 @@ internal sealed partial class MainForm : Form
             // The window is brought forward before the question so the dialog has a visible owner
             // even if the form was hidden.
             ShowAndActivate();
-            string message = TextFormatter.A(orchestrateur.NombreEnCours, StringResources.aNv()) + StringResources.aVr();
+            string message = TextFormatter.FormatCount(orchestrateur.NombreEnCours, StringResources.aNv()) + StringResources.aVr();
             if (MessageDialog.Ask(this, message, StringResources.GetString161(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
             {
                 e.Cancel = true;

@@ -274,7 +274,7 @@ namespace Dashboard
 
         private bool ConfirmDeleteTask(global::Domain.Project projet, global::Domain.Config2 tache, string detail)
         {
-            string message = $"{(global::Resources.StringResources.aWu())}{(global::App.Planning.TextFormatter.A(tache.Titre, 80))}{(global::Resources.StringResources.KR())}{projet.Nom}{(global::Resources.StringResources.aWV())}{detail}{(global::Resources.StringResources.Ql())}";
+            string message = $"{(global::Resources.StringResources.aWu())}{(global::App.Planning.TextFormatter.Truncate(tache.Titre, 80))}{(global::Resources.StringResources.KR())}{projet.Nom}{(global::Resources.StringResources.aWV())}{detail}{(global::Resources.StringResources.Ql())}";
             return global::IdeaBoard2.MessageDialog.Ask(this, message + global::Resources.StringResources.aWv(), global::Resources.StringResources.aWW(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
         }
 

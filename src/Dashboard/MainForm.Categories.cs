@@ -116,7 +116,7 @@ internal sealed partial class MainForm
             return;
         }
         string question = rangés.Count != 0
-            ? StringResources.aTw() + groupe + StringResources.aTX() + TextFormatter.A(rangés.Count, StringResources.GetString276()) +
+            ? StringResources.aTw() + groupe + StringResources.aTX() + TextFormatter.FormatCount(rangés.Count, StringResources.GetString276()) +
               StringResources.aTx() + destination + StringResources.aTY()
             : StringResources.aTw() + groupe + StringResources.aTy();
         DialogResult confirmation = MessageDialog.Ask(this, question, StringResources.GetString161(), MessageBoxButtons.YesNo, MessageBoxIcon.Question);

@@ -455,7 +455,7 @@ internal sealed partial class MainForm : Form
                 Mesure? derniere = etat.Derniere;
                 message = derniere is null
                     ? StringResources.aSd() + nouveau.Libelle + StringResources.aSE()
-                    : StringResources.aSd() + nouveau.Libelle + StringResources.aSe() + TextFormatter.A(derniere.Timestamp) + StringResources.aSF();
+                    : StringResources.aSd() + nouveau.Libelle + StringResources.aSe() + TextFormatter.FormatTimestamp(derniere.Timestamp) + StringResources.aSF();
             }
         }
         else
@@ -513,7 +513,7 @@ internal sealed partial class MainForm : Form
         {
             FileWriter.Backup(StringResources.aSh());
         }
-        Notify(raisonConnexion + StringResources.aSI() + TextFormatter.A(pauseConnexion.Value) + StringResources.CM());
+        Notify(raisonConnexion + StringResources.aSI() + TextFormatter.FormatTimestamp(pauseConnexion.Value) + StringResources.CM());
         // A reconnect attempt starts only for this one reason; other losses just wait out the
         // pause.
         if (raison == StringResources.ado())

@@ -123,7 +123,7 @@ internal sealed partial class MainForm : Form
             // Only a pause still in the future is reported. An expired pause falls through to
             // null, or to the quota checks on the account path.
             if (pause is { } until && until > DateTimeOffset.Now)
-                return raisonConnexion + StringResources.GetString4606() + TextFormatter.A(until);
+                return raisonConnexion + StringResources.GetString4606() + TextFormatter.FormatTimestamp(until);
             return null;
         }
 
@@ -133,7 +133,7 @@ internal sealed partial class MainForm : Form
             return config.ConserverCompte ? StringResources.GetString4609() : StringResources.GetString4608();
         var pauseUntil = pauseConnexion;
         if (pauseUntil is { } resume && resume > DateTimeOffset.Now)
-            return raisonConnexion + StringResources.GetString4606() + TextFormatter.A(resume);
+            return raisonConnexion + StringResources.GetString4606() + TextFormatter.FormatTimestamp(resume);
         var threshold = config.CreditLimitFor(null);
         // A limit of 99.5 or more counts as no limit, so the prefix naming the percentage is added
         // only below it.
@@ -186,7 +186,7 @@ internal sealed partial class MainForm : Form
             return null;
         QuotaService.RefreshQuota(config, provider, false);
         var recharge = threshold.Recharge != null
-            ? StringResources.GetString4615() + TextFormatter.A(threshold.Recharge.Value)
+            ? StringResources.GetString4615() + TextFormatter.FormatTimestamp(threshold.Recharge.Value)
             : StringResources.GetString4614();
         // The wording depends on whether the project has more than one provider in its chain to
         // fall back on.
@@ -215,7 +215,7 @@ internal sealed partial class MainForm : Form
             {
                 state = StringResources.GetString4619() + ModelRouter.ProviderKey(active);
                 var recharge = threshold.Recharge != null
-                    ? StringResources.GetString4623() + TextFormatter.A(threshold.Recharge.Value)
+                    ? StringResources.GetString4623() + TextFormatter.FormatTimestamp(threshold.Recharge.Value)
                     : StringResources.GetString4622();
                 message = threshold.Phrase(active) + StringResources.GetString4620() + project.Nom + StringResources.GetString4621() +
                           recharge + StringResources.GetString4624();
@@ -253,7 +253,7 @@ internal sealed partial class MainForm : Form
             : StringResources.GetString4627() + share.ToString(StringResources.GetString236()) + StringResources.GetString4628() +
               limit.ToString(StringResources.GetString236()) +
               StringResources.GetString4629() +
-              TextFormatter.A(session.Item2);
+              TextFormatter.FormatTimestamp(session.Item2);
     }
 
     private string GetWeeklyQuotaMessage(Project project)
@@ -270,7 +270,7 @@ internal sealed partial class MainForm : Form
             : StringResources.GetString4630() + share.ToString(StringResources.GetString236()) + StringResources.GetString4628() +
               limit.ToString(StringResources.GetString236()) +
               StringResources.GetString4631() +
-              TextFormatter.A(week.Item2);
+              TextFormatter.FormatTimestamp(week.Item2);
     }
 
     private string GetCreditQuotaMessage(Project project)
@@ -290,7 +290,7 @@ internal sealed partial class MainForm : Form
                      StringResources.GetString4633() +
                      Translator.Translate(window.Nom) + StringResources.GetString381();
         var recharge = window.Recharge != null
-            ? StringResources.GetString4615() + TextFormatter.A(window.Recharge.Value)
+            ? StringResources.GetString4615() + TextFormatter.FormatTimestamp(window.Recharge.Value)
             : StringResources.GetString4614();
         return head + detail + recharge;
     }
@@ -352,12 +352,12 @@ internal sealed partial class MainForm : Form
             if (fenetre.Reset + MargeReset > DateTimeOffset.Now)
                 return debut + StringResources.GetString3471() + label + StringResources.GetString4632() +
                        fenetre.Pourcentage.ToString(StringResources.GetString236()) +
-                       StringResources.GetString4638() + TextFormatter.A(fenetre.Reset);
+                       StringResources.GetString4638() + TextFormatter.FormatTimestamp(fenetre.Reset);
             // The reset has passed, but the measure was taken before reset plus margin. The stored
             // percentage is therefore stale, and a waiting message is shown instead of a usage
             // alert.
             if (mesure.Timestamp < fenetre.Reset + MargeReset)
-                return StringResources.GetString4639() + TextFormatter.A(fenetre.Reset);
+                return StringResources.GetString4639() + TextFormatter.FormatTimestamp(fenetre.Reset);
         }
 
         return null;
@@ -447,7 +447,7 @@ internal sealed partial class MainForm : Form
             ProjectStore.SaveProjects(projets);
             Notify(StringResources.GetString4641() +
                    (count > 0
-                       ? StringResources.GetString262() + TextFormatter.A(count, StringResources.GetString4099()) + StringResources.GetString4642()
+                       ? StringResources.GetString262() + TextFormatter.FormatCount(count, StringResources.GetString4099()) + StringResources.GetString4642()
                        : StringResources.GetString138()) +
                    StringResources.GetString4643());
         }
@@ -465,7 +465,7 @@ internal sealed partial class MainForm : Form
             ProjectStore.SaveProjects(projets);
             Notify(StringResources.GetString4645() + project.Nom + StringResources.GetString4646() +
                    (tasks.Count > 0
-                       ? StringResources.GetString262() + TextFormatter.A(tasks.Count, StringResources.GetString4099()) + StringResources.GetString4647()
+                       ? StringResources.GetString262() + TextFormatter.FormatCount(tasks.Count, StringResources.GetString4099()) + StringResources.GetString4647()
                        : StringResources.GetString138()) +
                    StringResources.GetString4648());
         }

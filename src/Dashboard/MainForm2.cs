@@ -443,7 +443,7 @@ internal sealed partial class MainForm2 : Form
                     else
                     {
                         detail.Text = Translator.Translate(StringResources.GetString9921()) +
-                                      TextFormatter.A((nullable?.Item2 ?? StringResources.GetString9922()).Trim()
+                                      TextFormatter.Truncate((nullable?.Item2 ?? StringResources.GetString9922()).Trim()
                                                           .ReplaceLineEndings(StringResources.GetString197()), 240);
                         ShowStep(Step.Probleme);
                     }

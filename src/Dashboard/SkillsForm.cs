@@ -832,7 +832,7 @@ sealed class SkillsForm : Form
         string demande = StringResources.GetString4800() + Uri.EscapeDataString(StringResources.GetString5296()
             + projet.Nom
             + StringResources.GetString614()
-            + (string.IsNullOrWhiteSpace(projet.Description) ? StringResources.GetString138() : StringResources.GetString262() + TextFormatter.A(projet.Description.Trim(), 300) + StringResources.GetString381())
+            + (string.IsNullOrWhiteSpace(projet.Description) ? StringResources.GetString138() : StringResources.GetString262() + TextFormatter.Truncate(projet.Description.Trim(), 300) + StringResources.GetString381())
             + StringResources.GetString5297());
 
         pageCreer.Controls.Add(GreenTile(StringResources.GetString2328(), StringResources.GetString5298(), StringResources.GetString5299(), StringResources.GetString5300(), () =>

@@ -28,7 +28,7 @@ internal static class UsageCalculator
             if (maintenant + avantVide < fenetre.Reset) epuisement = avantVide;
         }
         string texte = epuisement is { } reste
-            ? Translator.Translate("À ce rythme, épuisé dans ") + TextFormatter.A(reste)
+            ? Translator.Translate("À ce rythme, épuisé dans ") + TextFormatter.FormatDuration(reste)
             : Translator.Translate("Rythme : ") + rythme.ToString("0") + " %";
         return (texte, epuisement is null ? null : "!", epuisement, rythme);
     }

@@ -89,7 +89,7 @@ internal sealed class UsageCard : Panel
         // rather than -12.
         ShowValues($"{toujoursOk.ToString(StringResources.GetString236())}{StringResources.awL()}",
           Palette2.ColorFor(toujoursOk), toujoursOk,
-          $"{StringResources.awl()}{TextFormatter.A(fenetre.Reset)}{StringResources.ahb()}{TextFormatter.A(fenetre.Reset - DateTimeOffset.Now)}{StringResources.di()}",
+          $"{StringResources.awl()}{TextFormatter.FormatTimestamp(fenetre.Reset)}{StringResources.ahb()}{TextFormatter.FormatDuration(fenetre.Reset - DateTimeOffset.Now)}{StringResources.di()}",
           $"{Math.Max(0d, 100d - toujoursOk).ToString(StringResources.GetString236())}{StringResources.awM()}");
 
         // Reste estimé depuis %, reset et durée.

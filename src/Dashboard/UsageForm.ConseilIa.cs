@@ -72,7 +72,7 @@ sealed partial class UsageForm
 			A(fermer, form.Close);
 			DrawCentered(StringResources.GetString250(), Fonts.Gras, Palette2.TexteDiscret, fermer);
 			// The subtitle is cut to 40 characters.
-			string sousTitre = TextFormatter.A(StringResources.uW() + form.projet.Nom + StringResources.fV(), 40);
+			string sousTitre = TextFormatter.Truncate(StringResources.uW() + form.projet.Nom + StringResources.fV(), 40);
 			int xSousTitre = marge + Px(26) + PanelBase.A(titre, Fonts.Entete) + Px(10);
 			// The subtitle stops 8 px before the close button, with a minimum width of 10.
 			base.A(sousTitre, Fonts.Petite, Palette2.TexteDiscret, xSousTitre, y + hauteurEntete - PanelBase.A(Fonts.Petite) - Px(2), Math.Max(10, fermer.X - Px(8) - xSousTitre), false);
@@ -301,7 +301,7 @@ sealed partial class UsageForm
 				else
 				{
 					string limite = quota.AtteintJusqua is { } jusqua
-						? string.Format(Translator.Translate(StringResources.Btl()), TextFormatter.A(jusqua))
+						? string.Format(Translator.Translate(StringResources.Btl()), TextFormatter.FormatTimestamp(jusqua))
 						: string.Format(Translator.Translate(StringResources.BtL()), (quota.LastUpdate ?? DateTimeOffset.Now).ToLocalTime().ToString(StringResources.FZ()));
 					hauteur = base.A(limite, Fonts.Gras, Palette2.Rouge, x, y, largeurBloc, false);
 				}
@@ -338,7 +338,7 @@ sealed partial class UsageForm
 					y += base.A(Translator.Translate(StringResources.BtN()) + StringResources.GetString235() + Translator.Translate(credits), Fonts.Normale, Palette2.Texte, x, y, largeurBloc, false)
 					      + Px(6);
 				if (quota.EstAtteint && quota.AtteintJusqua is { } jusqua)
-					y += base.A(string.Format(Translator.Translate(StringResources.Btn()), TextFormatter.A(jusqua)), Fonts.Gras, Palette2.Rouge, x, y, largeurBloc, false)
+					y += base.A(string.Format(Translator.Translate(StringResources.Btn()), TextFormatter.FormatTimestamp(jusqua)), Fonts.Gras, Palette2.Rouge, x, y, largeurBloc, false)
 					      + Px(6);
 				// The message is shown only when the status is not up to date.
 				if (quota.Message is { } message && !aJour)
@@ -350,7 +350,7 @@ sealed partial class UsageForm
 			// and shown as a relative time.
 			string releve = quota.AvecPourcentages && quota.LastUpdate is { } le
 				? quota.Etat != FileStatus.AJour
-					? Translator.Translate(StringResources.BtJ()) + StringResources.GetString314() + string.Format(Translator.Translate(StringResources.Btj()), TextFormatter.A(le))
+					? Translator.Translate(StringResources.BtJ()) + StringResources.GetString314() + string.Format(Translator.Translate(StringResources.Btj()), TextFormatter.FormatTimestamp(le))
 					: string.Format(Translator.Translate(StringResources.Btj()), le.ToLocalTime().ToString(StringResources.FZ()))
 				: StringResources.GetString138();
 			if (releve != StringResources.GetString138()) base.A(releve, Fonts.Petite, Palette2.TexteDiscret, x, y, Math.Max(10, largeurBloc - largeurCommande - Px(12)), false);
@@ -432,7 +432,7 @@ sealed partial class UsageForm
 			{
 				int taille = Px(8);
 				base.A(new Rectangle(x, y + ((pas - taille) / 2), taille, taille), quota > 0 ? ClaudeUsage.ColorForUsage(utilise / quota) : Palette2.Gris, false);
-				base.A(TextFormatter.A(p.Nom, 36), Fonts.Petite, Palette2.Texte, x + Px(16), y + Px(3), largeur * 3 / 5, false);
+				base.A(TextFormatter.Truncate(p.Nom, 36), Fonts.Petite, Palette2.Texte, x + Px(16), y + Px(3), largeur * 3 / 5, false);
 				string montant = quota > 0 ? ClaudeUsage.FormatNumber(utilise) + StringResources.ED() + ClaudeUsage.FormatNumber(quota) : ClaudeUsage.FormatNumber(utilise);
 				DrawRightAligned(montant, Fonts.PetiteGras, Palette2.TexteDiscret, x + largeur, y + Px(3));
 				y += pas;

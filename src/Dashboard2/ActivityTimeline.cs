@@ -197,7 +197,7 @@ internal sealed partial class ActivityTimeline : PanelBase
 
         if (enCours.Count == 0 && suspendus > 0)
         {
-            y += A(TextFormatter.A(suspendus, StringResources.GetText4099()) + " dans les projets"
+            y += A(TextFormatter.FormatCount(suspendus, StringResources.GetText4099()) + " dans les projets"
                       + (blocage() is { } motif ? $" — {motif}" + StringResources.GetString381() : "") + ", elles repartiront à leur heure.",
                       Fonts.Petite, Palette2.Orange, marge + ZoomState.ScaleValue(60), y, largeur - ZoomState.ScaleValue(60), true) + 10;
         }
@@ -383,7 +383,7 @@ internal sealed partial class ActivityTimeline : PanelBase
         // Once a deadline exists, the response has arrived, and the progress percentage gives way
         // to that text.
         string temps = transfert is null
-            ? $"{(recit?.Valeur ?? 0) * 100:0}{StringResources.GetText5046()}{recit?.PasseEtReste ?? TextFormatter.A(TaskEstimator.GetTotalWorkTime(tache)) + StringResources.GetText6984()}"
+            ? $"{(recit?.Valeur ?? 0) * 100:0}{StringResources.GetText5046()}{recit?.PasseEtReste ?? TextFormatter.FormatDuration(TaskEstimator.GetTotalWorkTime(tache)) + StringResources.GetText6984()}"
             : "Réponse reçue";
         int dureeLargeur = PanelBase.A(temps, Fonts.PetiteGras) + 4;
         A(temps, Fonts.PetiteGras, Palette2.Bleu, contenu + largeurUtile - dureeLargeur, y + 1, dureeLargeur, true);
@@ -414,7 +414,7 @@ internal sealed partial class ActivityTimeline : PanelBase
 
         if (recit?.DerniereAction is string action)
         {
-            y += A(TextFormatter.A(JournalParser.DescribeCommand(action).ReplaceLineEndings("\n"), 140), Fonts.Petite, Palette2.TexteDiscret, contenu, y, largeurUtile, true);
+            y += A(TextFormatter.Truncate(JournalParser.DescribeCommand(action).ReplaceLineEndings("\n"), 140), Fonts.Petite, Palette2.TexteDiscret, contenu, y, largeurUtile, true);
         }
 
         y += 10;
@@ -438,7 +438,7 @@ internal sealed partial class ActivityTimeline : PanelBase
 
         // While the check is running, the percentage and elapsed time are shown. After EndedAt,
         // the response text replaces them.
-        string temps = verification.EndedAt is null ? $"{verification.Valeur * 100:0}{StringResources.GetText9594()}{TextFormatter.A(DateTimeOffset.Now - verification.Debut)}"
+        string temps = verification.EndedAt is null ? $"{verification.Valeur * 100:0}{StringResources.GetText9594()}{TextFormatter.FormatDuration(DateTimeOffset.Now - verification.Debut)}"
             : "Réponse reçue";
         int dureeLargeur = PanelBase.A(temps, Fonts.PetiteGras) + 4;
         A(temps, Fonts.PetiteGras, Palette2.Vert, contenu + largeurUtile - dureeLargeur, y + 1, dureeLargeur, true);
@@ -473,7 +473,7 @@ internal sealed partial class ActivityTimeline : PanelBase
         // Local time, the same clock as creation.Debut. Under a minute the display is in seconds;
         // beyond that it switches to the formatted duration.
         TimeSpan dure = DateTime.Now - creation.Debut;
-        string temps = "Réponse en cours · " + (dure.TotalSeconds < 60 ? $"{(int)dure.TotalSeconds} s" : TextFormatter.A(dure));
+        string temps = "Réponse en cours · " + (dure.TotalSeconds < 60 ? $"{(int)dure.TotalSeconds} s" : TextFormatter.FormatDuration(dure));
         int dureeLargeur = PanelBase.A(Translator.Translate(temps), Fonts.PetiteGras) + 4;
         A(temps, Fonts.PetiteGras, Palette2.Orange, contenu + largeurUtile - dureeLargeur, y + 1, dureeLargeur, true);
 
@@ -492,7 +492,7 @@ internal sealed partial class ActivityTimeline : PanelBase
         // An empty step adds no line and no height.
         if (creation.Etape != "")
         {
-            y += A(TextFormatter.A(creation.Etape.ReplaceLineEndings("\n"), 140), Fonts.Petite, Palette2.TexteDiscret, contenu, y, largeurUtile, true);
+            y += A(TextFormatter.Truncate(creation.Etape.ReplaceLineEndings("\n"), 140), Fonts.Petite, Palette2.TexteDiscret, contenu, y, largeurUtile, true);
         }
 
         y += 10;

@@ -222,12 +222,12 @@ internal static class ClaudeProbe
         if (code != System.Net.HttpStatusCode.OK)
         {
             string explication = DescribeFailure(code, corps, adr, modele.Trim(), nom);
-            ErrorLog.WriteLog(StringResources.CdD() + adr + StringResources.Cdd(), TextFormatter.A($"{(int)code}{StringResources.GetString197()}{corps}".ReplaceLineEndings(StringResources.GetString197()), 600), explication);
+            ErrorLog.WriteLog(StringResources.CdD() + adr + StringResources.Cdd(), TextFormatter.Truncate($"{(int)code}{StringResources.GetString197()}{corps}".ReplaceLineEndings(StringResources.GetString197()), 600), explication);
             return new(false, false, duree, explication);
         }
         if (texte == null)
         {
-            ErrorLog.WriteLog(StringResources.CdE() + adr, TextFormatter.A(corps.ReplaceLineEndings(StringResources.GetString197()), 600), null);
+            ErrorLog.WriteLog(StringResources.CdE() + adr, TextFormatter.Truncate(corps.ReplaceLineEndings(StringResources.GetString197()), 600), null);
             return new(false, false, duree, StringResources.Cde());
         }
 

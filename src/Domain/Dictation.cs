@@ -285,7 +285,7 @@ static class Dictation
             if (config.DicteeFiltreBruit && IsNoise(texte, voixEntendue))
             {
                 DernierEcarte = texte.Trim();
-                ErrorLog.WriteLog(StringResources.CEi(), StringResources.uW() + TextFormatter.A(texte.Trim(), 120) + StringResources.CEJ() + voixEntendue.TotalSeconds.ToString(StringResources.pl()) + StringResources.CEj(), null);
+                ErrorLog.WriteLog(StringResources.CEi(), StringResources.uW() + TextFormatter.Truncate(texte.Trim(), 120) + StringResources.CEJ() + voixEntendue.TotalSeconds.ToString(StringResources.pl()) + StringResources.CEj(), null);
                 return;
             }
             if (SpeechTextRules.IsIncompleteToken(texte))
@@ -670,7 +670,7 @@ static class Dictation
         using var reponse = await UpdateService.Http.SendAsync(requete, delai.Token);
         string corps = await reponse.Content.ReadAsStringAsync(delai.Token);
         if (!reponse.IsSuccessStatusCode)
-            throw new InvalidOperationException(StringResources.Cdy() + (int)reponse.StatusCode + StringResources.GetString235() + TextFormatter.A(corps, 200));
+            throw new InvalidOperationException(StringResources.Cdy() + (int)reponse.StatusCode + StringResources.GetString235() + TextFormatter.Truncate(corps, 200));
         using var document = JsonDocument.Parse(corps);
         // Takes the first choice's message content; an empty or null value becomes empty text.
         return document.RootElement.GetProperty(StringResources.bdJ())[0].GetProperty(StringResources.KA()).GetProperty(StringResources.SW()).GetString() ?? StringResources.GetString138();

@@ -86,7 +86,7 @@ internal static partial class TaskSummary
         int noteIndex = consigne.IndexOf(StringResources.bcY(), StringComparison.Ordinal);
         // The pattern replacement flattens the text onto one line before it is capped at 260
         // characters.
-        return TextFormatter.A(Regex.Replace((((noteIndex < 0) ? consigne : consigne.Substring(0, noteIndex)).Trim()), StringResources.hh(), StringResources.GetString197()), 260);
+        return TextFormatter.Truncate(Regex.Replace((((noteIndex < 0) ? consigne : consigne.Substring(0, noteIndex)).Trim()), StringResources.hh(), StringResources.GetString197()), 260);
     }
 
     /// <summary>Un titre court : la première ligne qui suit le marqueur de corps quand elle est assez longue, sinon la consigne raccourcie.</summary>
@@ -102,12 +102,12 @@ internal static partial class TaskSummary
             // falls back to the short title.
             if (firstLine.Trim().Length >= 8)
             {
-                return TextFormatter.a(firstLine, 30);
+                return TextFormatter.Truncate(firstLine, 30);
             }
         }
 
         // Both title paths are capped at the same 30-character width.
-        return TextFormatter.a(ShortTitle(task), 30);
+        return TextFormatter.Truncate(ShortTitle(task), 30);
     }
 
     /// <summary>Le texte qui suit le dernier marqueur de message dans la consigne, sans ses guillemets. Null quand la consigne n'a pas ce marqueur ou que le texte est vide.</summary>
@@ -356,7 +356,7 @@ internal static partial class TaskSummary
         }
 
         // The reason is translated first, then capped at 110 characters.
-        return TextFormatter.A(Translator.Translate(reason), 110);
+        return TextFormatter.Truncate(Translator.Translate(reason), 110);
     }
 
     /// <summary>La phrase de tête du résumé : le décompte des tâches, le temps travaillé, et jusqu'à cinq points encore à traiter par l'utilisateur parmi les tâches finies.</summary>
@@ -511,7 +511,7 @@ internal static partial class TaskSummary
         // result or no such line yields an empty string.
         string input = (task.Resultat ?? StringResources.GetString138()).ReplaceLineEndings(StringResources.GetString242()).Split('\n').FirstOrDefault((string line) => line.Trim() != StringResources.GetString138() && !line.TrimStart().StartsWith('#') && !line.TrimStart().StartsWith('|')) ?? StringResources.GetString138();
         // The resource pattern strips characters before the line is trimmed and capped at 280.
-        return TextFormatter.A(Regex.Replace(input, StringResources.bDK(), StringResources.GetString138()).Trim(), 280);
+        return TextFormatter.Truncate(Regex.Replace(input, StringResources.bDK(), StringResources.GetString138()).Trim(), 280);
     }
 
     /// <summary>Les dix dernières tâches liées à celle-ci, une ligne chacune avec son titre et son état.</summary>
@@ -529,8 +529,8 @@ internal static partial class TaskSummary
             TaskState state = BuildTaskState(orchestrator, project, t);
             // A task's state is recomputed per line. Error text is put onto one line and capped at
             // 200.
-            string outcome = state.Fini ? StringResources.Ced() + ResultSummary(t) : state.Echec ? StringResources.CeD() + TextFormatter.A((t.Erreur ?? StringResources.GetString138()).ReplaceLineEndings(StringResources.GetString197()), 200) : state.Travaille ? StringResources.dc() : t.Statut == JobState.Arretee ? StringResources.dR() : StringResources.Cec();
-            return $"{StringResources.pH()}{TextFormatter.A(ShortTitle(t), 160)}{StringResources.KR()}{outcome}{StringResources.di()}";
+            string outcome = state.Fini ? StringResources.Ced() + ResultSummary(t) : state.Echec ? StringResources.CeD() + TextFormatter.Truncate((t.Erreur ?? StringResources.GetString138()).ReplaceLineEndings(StringResources.GetString197()), 200) : state.Travaille ? StringResources.dc() : t.Statut == JobState.Arretee ? StringResources.dR() : StringResources.Cec();
+            return $"{StringResources.pH()}{TextFormatter.Truncate(ShortTitle(t), 160)}{StringResources.KR()}{outcome}{StringResources.di()}";
         });
         return StringResources.bDk() + string.Join(StringResources.GetString242(), lines);
     }

@@ -410,7 +410,7 @@ internal static class SpeechPlayer
         {
             object code = (int)reponse.StatusCode;
             string corps = await reponse.Content.ReadAsStringAsync(annulation);
-            throw new InvalidOperationException(string.Format(StringResources.Cdu(), code, TextFormatter.A(corps, 200)));
+            throw new InvalidOperationException(string.Format(StringResources.Cdu(), code, TextFormatter.Truncate(corps, 200)));
         }
 
         long transmis = 0;

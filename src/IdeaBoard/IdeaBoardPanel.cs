@@ -357,7 +357,7 @@ internal sealed class IdeaBoardPanel : PanelBase
         // At most four idea chips. The loop stops once a new row would pass the bubble's bottom.
         foreach (var idee in idees.Take(4))
         {
-            var texte = TextFormatter.A(idee.Titre, 26);
+            var texte = TextFormatter.Truncate(idee.Titre, 26);
             var largeur = PanelBase.A(texte, Fonts.PetiteGras) + 16;
             // The first chip on a row never wraps, so an over-wide chip still gets a place.
             if (x > rect.X + 12 && x + largeur > rect.Right - 10)
@@ -437,7 +437,7 @@ internal sealed class IdeaBoardPanel : PanelBase
         y += TexteCentre(p.Nom.ToUpperInvariant(), Fonts.Geante, n.Principale, x + 50, y, l - 100) + 2;
         y += TexteCentre(sujet == null
             ? dossier?.Idees is [_, ..]
-                ? StringResources.bfl() + TextFormatter.A(dossier.CreatedAt) + StringResources.bfM()
+                ? StringResources.bfl() + TextFormatter.FormatTimestamp(dossier.CreatedAt) + StringResources.bfM()
                 : StringResources.bfL()
             : StringResources.bfm() + sujet.Titre + StringResources.bfN(), Fonts.Petite, n.Douce, x + 50, y, l - 100) + 10;
         // Une puce par sujet, plus une pour toutes les idées
@@ -446,7 +446,7 @@ internal sealed class IdeaBoardPanel : PanelBase
             var px = x + 16;
             Puce(StringResources.bfn(), sujet == null, () => ChoisirSujet(p, null));
             foreach (var s in dossier.Sujets)
-                Puce(TextFormatter.A(s.Titre, 34), ReferenceEquals(s, sujet), () => ChoisirSujet(p, s));
+                Puce(TextFormatter.Truncate(s.Titre, 34), ReferenceEquals(s, sujet), () => ChoisirSujet(p, s));
 
             y += PanelBase.HauteurPuce + 12;
 

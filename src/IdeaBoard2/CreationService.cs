@@ -120,7 +120,7 @@ internal static partial class CreationService {
     string titre = string.Concat(string.Join(StringResources.jQ(), demande.Split(' ', StringSplitOptions.RemoveEmptyEntries).Take(4)).Select(static lettre => char.IsLetterOrDigit(lettre) || lettre == '_' ? lettre : '_'));
     // The title is cut to 40 characters and any trailing ellipsis from the cut is removed, so the
     // folder name ends cleanly.
-    string dossier = Path.Combine(AppPaths.Donnees, StringResources.BbS(), $"{DateTime.Now.ToString(StringResources.Bbs())}{StringResources.jQ()}{TextFormatter.A(titre, 40).TrimEnd('…')}");
+    string dossier = Path.Combine(AppPaths.Donnees, StringResources.BbS(), $"{DateTime.Now.ToString(StringResources.Bbs())}{StringResources.jQ()}{TextFormatter.Truncate(titre, 40).TrimEnd('…')}");
     Directory.CreateDirectory(dossier);
     return new WorkspaceState { Dossier = dossier };
   }
@@ -282,7 +282,7 @@ internal static partial class CreationService {
     Progress<Avancement> avancement = new(a => {
       string? action = a.Action;
       if (!string.IsNullOrEmpty(action))
-        etape(TextFormatter.A(action.TrimStart('»', ' ').ReplaceLineEndings(StringResources.GetString197()), 80));
+        etape(TextFormatter.Truncate(action.TrimStart('»', ' ').ReplaceLineEndings(StringResources.GetString197()), 80));
     });
     using CancellationTokenSource delai = CancellationTokenSource.CreateLinkedTokenSource(arret);
     // The agent gets at most 20 minutes. The linked source also cancels when the user stops the
@@ -332,7 +332,7 @@ internal static partial class CreationService {
     } else {
       DateTimeOffset? reprise = QuotaTracker.GetExhaustedUntil(provider);
       string quand = reprise.HasValue
-          ? StringResources.bSf() + TextFormatter.A(reprise.Value) + StringResources.kC()
+          ? StringResources.bSf() + TextFormatter.FormatTimestamp(reprise.Value) + StringResources.kC()
           : StringResources.GetString232();
       message = nom + StringResources.BXG() + quand;
     }

@@ -125,7 +125,7 @@ internal static class ErrorLog
     /// <summary>
     /// Cuts to 400 characters on one line so a huge server message cannot bloat the log.
     /// </summary>
-    private static string a(string aa) => TextFormatter.A(aa.ReplaceLineEndings(" ").Trim(), 400);
+    private static string a(string aa) => TextFormatter.Truncate(aa.ReplaceLineEndings(" ").Trim(), 400);
 
     private static void B(string aa)
     {

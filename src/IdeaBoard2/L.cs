@@ -19,7 +19,7 @@ internal static class HistoryBuilder
     {
         var proprio = TaskOrchestrator.FindGroupOwner(p, r);
         if (proprio == null) return null;
-        string titre = TextFormatter.A(proprio.Titre, longueur);
+        string titre = TextFormatter.Truncate(proprio.Titre, longueur);
         string texte = TaskOrchestrator.GetLastMergeDate(p, r) is DateTimeOffset le
             ? Translator.Translate(StringResources.BDc()
                 + le.ToLocalTime().ToString(StringResources.GetString315())

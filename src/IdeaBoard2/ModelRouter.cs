@@ -464,7 +464,7 @@ internal static class ModelRouter
     {
         DateTimeOffset? recharge = QuotaTracker.GetRechargeTime(config, ia);
         string text2 = recharge.HasValue
-            ? StringResources.GetString5455() + TextFormatter.A(recharge.GetValueOrDefault())
+            ? StringResources.GetString5455() + TextFormatter.FormatTimestamp(recharge.GetValueOrDefault())
             : StringResources.GetString138();
         return ProviderDisplayName(ia)
             + StringResources.GetString5456()

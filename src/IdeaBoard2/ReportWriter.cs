@@ -174,7 +174,7 @@ internal static class ReportWriter
         }
         // The two-digit counter prefix keeps names unique and ordered even when two titles reduce
         // to the same text.
-        return $"{Rang:00}-{TextFormatter.A(Nom.Trim('-'), 40).TrimEnd('…')}.md";
+        return $"{Rang:00}-{TextFormatter.Truncate(Nom.Trim('-'), 40).TrimEnd('…')}.md";
     }
 
     /// <summary>Range l'historique de la tâche en rubriques dans son dossier, et renvoie la consigne qui les présente à la prochaine étape.</summary>
@@ -254,12 +254,12 @@ internal static class ReportWriter
         StringBuilder Contexte = new();
         Contexte.Append($"Avant de répondre à la demande récente qui suit, consulte le fichier d'index « index.md » et liste-toi toi-même les rubriques qui y correspondent (elles sont maintenant moins lourdes, tu peux donc les ouvrir seul). Ne retiens pas, du contenu des rubriques, ce que tu estimes peu utile à ton travail immédiat ; ne cherche jamais dans les fichiers Crew Workbench.md du dossier « {Dossier} ».\n\n");
         // The instruction is cut to 4 000 characters to bound the prompt size.
-        Contexte.Append($"Consigne de la demande : {TextFormatter.A(Tache.Consigne.Trim(), 4000)}\n\n");
+        Contexte.Append($"Consigne de la demande : {TextFormatter.Truncate(Tache.Consigne.Trim(), 4000)}\n\n");
         Contexte.Append($"Ces fichiers sont les rubriques de l'historique de cette tâche ; le panneau les compte dans une section « Rubriques » des suggestions.\n\n{(Index.Length == 0 ? "(Aucune rubrique pour l'instant.)" : Index.ToString())}\n");
         if (Reveil.Count > 0)
         {
             // Each quoted passage is cut to 9 000 characters, including its heading and report.
-            Contexte.Append("\nScènes du réveil de la tâche, à laisser sous la rubrique concernée :\n").Append(string.Concat(Reveil.Select(P => TextFormatter.A(FormatPassage(P), 9000) + "\n")));
+            Contexte.Append("\nScènes du réveil de la tâche, à laisser sous la rubrique concernée :\n").Append(string.Concat(Reveil.Select(P => TextFormatter.Truncate(FormatPassage(P), 9000) + "\n")));
         }
 
         Contexte.Append($"\n\nDemande à traiter : {Reprise}");

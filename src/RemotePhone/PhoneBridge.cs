@@ -539,7 +539,7 @@ internal sealed partial class PhoneBridge : ITelephoneService
         {
             x.WriteStartObject();
             x.WriteString(Txt.bTO(), o.Role);
-            x.WriteString(Txt.LW(), TextFormatter.A(o.Texte, 20000));
+            x.WriteString(Txt.LW(), TextFormatter.Truncate(o.Texte, 20000));
             x.WriteString(Txt.GetString336(), o.Le.ToString(Txt.BVM(), CultureInfo.InvariantCulture));
             x.WriteEndObject();
         }
@@ -661,7 +661,7 @@ internal sealed partial class PhoneBridge : ITelephoneService
         {
             x.WriteStartObject();
             x.WriteString(Txt.bTO(), o.Role);
-            x.WriteString(Txt.LW(), TextFormatter.A(o.Texte, 30000));
+            x.WriteString(Txt.LW(), TextFormatter.Truncate(o.Texte, 30000));
             x.WriteString(Txt.GetString336(), o.Le.ToString(Txt.BVM(), CultureInfo.InvariantCulture));
             x.WriteEndObject();
         }

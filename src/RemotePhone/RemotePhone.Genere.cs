@@ -367,7 +367,7 @@ internal sealed partial class PhoneBridge
             foreach (Config2 t in groupes[i].Item2)
                 rangs[t] = i;
             x.WriteStartObject();
-            x.WriteString(Txt.KA(), TextFormatter.A(consigne, 600));
+            x.WriteString(Txt.KA(), TextFormatter.Truncate(consigne, 600));
             x.WriteString(Txt.GetString336(), premiere.CreeeLe.ToString(Txt.BVM(), CultureInfo.InvariantCulture));
             // Marks the group whose normalized instruction matches the root's own.
             x.WriteBoolean(Txt.BiA(), NormalizeInstruction(racine.Consigne) == NormalizeInstruction(consigne));
@@ -385,7 +385,7 @@ internal sealed partial class PhoneBridge
                 IEnumerable<string> resumes = TaskSummary.GroupByTimeWindow(membres)
                                                          .Select(g => SessionReport.BuildResumeText(racine, g, etats))
                                                          .Where(s => s.Trim() != Txt.GetString138());
-                x.WriteString(Txt.btv(), TextFormatter.A(string.Join(Txt.GetString274(), resumes).Trim(), 20000));
+                x.WriteString(Txt.btv(), TextFormatter.Truncate(string.Join(Txt.GetString274(), resumes).Trim(), 20000));
             }
             x.WriteStartArray(Txt.btW());
             foreach (string pourToi in point.PourToi)

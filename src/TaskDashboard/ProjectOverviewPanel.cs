@@ -99,7 +99,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
         }
         foreach (Config2 tache in faites.Where(t => t.ARelire))
         {
-            points.Add(new ElementAFaire(StringResources.CAk() + tache.Titre + StringResources.KR() + TextFormatter.A(tache.FichiersModifies, StringResources.fI())
+            points.Add(new ElementAFaire(StringResources.CAk() + tache.Titre + StringResources.KR() + TextFormatter.FormatCount(tache.FichiersModifies, StringResources.fI())
                 + ((tache.VersionLivree == null) ? StringResources.GetString138() : (StringResources.dB() + tache.VersionLivree)) + StringResources.di(),
                 Palette2.Orange, StringResources.ayY(), () => OuvertureDemandee?.Invoke(projet, tache), () => OuvertureDemandee?.Invoke(projet, tache)));
         }
@@ -131,12 +131,12 @@ internal sealed class ProjectOverviewPanel : PanelBase
         // will pick them up by itself.
         if (!projet.FileActive && attente > 0)
         {
-            points.Add(new ElementAFaire(StringResources.CAm() + TextFormatter.A(attente, StringResources.aNv()) + StringResources.BPV(),
+            points.Add(new ElementAFaire(StringResources.CAm() + TextFormatter.FormatCount(attente, StringResources.aNv()) + StringResources.BPV(),
                 Palette2.Orange, StringResources.ayY(), () => OuvertureDemandee?.Invoke(projet, null), () => OuvertureDemandee?.Invoke(projet, null)));
         }
         if (actions > 0)
         {
-            points.Add(new ElementAFaire(StringResources.CAN() + TextFormatter.A(actions, StringResources.Gq()) + StringResources.CAn(),
+            points.Add(new ElementAFaire(StringResources.CAN() + TextFormatter.FormatCount(actions, StringResources.Gq()) + StringResources.CAn(),
                 Palette2.Bleu, StringResources.CAO(), () => CommunauteDemandee?.Invoke(projet), () => CommunauteDemandee?.Invoke(projet)));
         }
         // With no tasks, DefaultIfEmpty keeps Max from throwing and gives MinValue as the last
@@ -282,7 +282,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
         y += ZoomState.ScaleValue(10);
         ProgressEstimator2? avancement = orchestrateur.GetProgress(tache);
         // A task with no start time shows a duration of zero rather than failing.
-        string duree = TextFormatter.A(DateTimeOffset.Now - (tache.DebutLe ?? DateTimeOffset.Now));
+        string duree = TextFormatter.FormatDuration(DateTimeOffset.Now - (tache.DebutLe ?? DateTimeOffset.Now));
         string text = string.Format(Translator.Translate(StringResources.bvn()), ModelRouter.MatchNoteProvider(AppSettings.LoadSettings(), projet, tache)) + StringResources.GetString314() + duree;
         int largeurTemps = TextRenderer.MeasureText(text, Fonts.Petite).Width + 4;
         A(text, Fonts.Petite, Palette2.Bleu, x + l - largeurTemps, y + 3, largeurTemps, false);
@@ -319,7 +319,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
             JobState.Appliquee => (Palette2.Vert, StringResources.CAY()),
             _ => (Palette2.TexteDiscret, StringResources.CAy()),
         };
-        string lieu = Translator.Translate(text) + ((tache.FinLe is { } fin) ? (StringResources.iy() + TextFormatter.A(fin)) : StringResources.GetString138());
+        string lieu = Translator.Translate(text) + ((tache.FinLe is { } fin) ? (StringResources.iy() + TextFormatter.FormatTimestamp(fin)) : StringResources.GetString138());
         int largeurStatut = TextRenderer.MeasureText(lieu, Fonts.Petite).Width + 4;
         A(lieu, Fonts.Petite, color, x + l - largeurStatut, y + 3, largeurStatut, false);
         // The project name takes at most half of the width left after the status text, so the
@@ -335,7 +335,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
         {
             // Summaries and raw results are drawn on one line. Other texts (error, origin) may
             // wrap. All of them are cut to 300 characters.
-            y += A(TextFormatter.A(text2.ReplaceLineEndings(StringResources.GetString197()), 300), Fonts.Normale, PanelBase.TexteDetail, x, y, l, tache.Bilan == null && tache.Resultat == null) + ZoomState.ScaleValue(8);
+            y += A(TextFormatter.Truncate(text2.ReplaceLineEndings(StringResources.GetString197()), 300), Fonts.Normale, PanelBase.TexteDetail, x, y, l, tache.Bilan == null && tache.Resultat == null) + ZoomState.ScaleValue(8);
         }
         // Button entries that cannot be read or are not usable are dropped, and at most 4 are
         // kept.
@@ -407,7 +407,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
 
         void DrawActionButton(string libelle, Color fond, Color cadre, Action clic)
         {
-            libelle = TextFormatter.A(libelle, 42);
+            libelle = TextFormatter.Truncate(libelle, 42);
             // The width is capped so that a button never overlaps the open link on the right.
             int largeurBouton = Math.Min(l - largeurLien - 12, PanelBase.A(libelle, Fonts.Petite) + ZoomState.ScaleValue(24));
             // The button wraps to a new row only when it is not first on its row. This way a

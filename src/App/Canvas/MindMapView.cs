@@ -181,7 +181,7 @@ internal sealed partial class MindMapView : Control, IPaintable
         Config2? proprietaire = TaskOrchestrator.FindGroupOwner(projet, tache);
         if (proprietaire != null)
         {
-            result += StringResources.GetString314() + Translator.Translate(StringResources.bdq() + TextFormatter.A(proprietaire.Titre, 40) + StringResources.fV());
+            result += StringResources.GetString314() + Translator.Translate(StringResources.bdq() + TextFormatter.Truncate(proprietaire.Titre, 40) + StringResources.fV());
         }
         return result;
     }

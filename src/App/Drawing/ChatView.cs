@@ -197,7 +197,7 @@ sealed class ChatView : UserControl
             {
                 etat.ForeColor = r.IsSuccess ? Palette2.TexteDiscret : Palette2.Orange;
                 etat.Text = r.IsSuccess
-                    ? TextFormatter.A(coeur.Source, 90)
+                    ? TextFormatter.Truncate(coeur.Source, 90)
                     : Translator.Translate(StringResources.bgd())
                       + StringResources.GetString262() + r.WebErrorStatus + StringResources.bgE()
                       + Translator.Translate(StringResources.bge());
@@ -340,7 +340,7 @@ sealed class ChatView : UserControl
         if (daccord)
         {
             boutonRecus.Teinte = Palette2.Vert;
-            boutonRecus.Text = StringResources.JS() + TextFormatter.A(Path.GetFileName(dernierRecu ?? StringResources.GetString138()), 28) + StringResources.Js();
+            boutonRecus.Text = StringResources.JS() + TextFormatter.Truncate(Path.GetFileName(dernierRecu ?? StringResources.GetString138()), 28) + StringResources.Js();
             eclat.Stop();
             eclat.Start();
         }
@@ -403,7 +403,7 @@ sealed class ChatView : UserControl
         foreach (var fichier in fichiers)
         {
             var item = new ToolStripMenuItem(
-                TextFormatter.A(fichier.Name, 44) + StringResources.Jv()
+                TextFormatter.Truncate(fichier.Name, 44) + StringResources.Jv()
                 + fichier.LastWriteTime.ToString(StringResources.JW(), Translator.Culture))
             { Tag = DarkMenuRenderer.TelQuel };
             item.Font = fichier.FullName == dernierRecu

@@ -282,7 +282,7 @@ internal static partial class Feedback
             var (bugs, illisibles) = LireBugs(pageBugs);
             lus.AddRange(bugs.Select(b => (b, false)));
             if (illisibles > 0)
-                erreurs.Add(TextFormatter.A(illisibles, Textes.GetString8818()) + Textes.GetString8819() + (illisibles > 1 ? Textes.GetString527() : "") + Textes.GetString8820());
+                erreurs.Add(TextFormatter.FormatCount(illisibles, Textes.GetString8818()) + Textes.GetString8819() + (illisibles > 1 ? Textes.GetString527() : "") + Textes.GetString8820());
             demande.AppendLine($"{Textes.GetString8821()}{LigneApresMarque(pagePosts) ?? Textes.GetString382()}{Textes.GetString232()}").AppendLine();
             demande.AppendLine(Textes.GetString8822());
             foreach (var bug in bugs)
@@ -308,7 +308,7 @@ internal static partial class Feedback
             {
                 var texte = await LirePage(pages[i].Url, _ => true);
                 demande.AppendLine($"{Textes.GetString8826()}{i + 1}{Textes.GetString235()}{pages[i].Nom}{Textes.GetString262()}{pages[i].Url}{Textes.GetString8827()}")
-                    .AppendLine(TextFormatter.A(LienVideRegex().Replace(AltImageRegex().Replace(texte, Textes.GetString1025()), ""), parPage))
+                    .AppendLine(TextFormatter.Truncate(LienVideRegex().Replace(AltImageRegex().Replace(texte, Textes.GetString1025()), ""), parPage))
                     .AppendLine();
             }
             catch (Exception x) when (x is HttpRequestException or TaskCanceledException or InvalidOperationException)
@@ -456,7 +456,7 @@ internal static partial class Feedback
         // author name written above the first comment's date is kept; LastIndexOf returning -1
         // gives 0, the whole text.
         var debut = texte.LastIndexOf('\n', Math.Max(0, date.Index - 400)) + 1;
-        return TextFormatter.A(LienVideRegex().Replace(AltImageRegex().Replace(texte[debut..], Textes.GetString1025()), ""), max);
+        return TextFormatter.Truncate(LienVideRegex().Replace(AltImageRegex().Replace(texte[debut..], Textes.GetString1025()), ""), max);
     }
 
     /// <summary>
@@ -521,8 +521,8 @@ internal static partial class Feedback
                     Rubrique = rubrique is { Length: > 0 } ? rubrique : null,
                     Titre = GetJsonString(c, "titre") ?? Textes.GetString1038(),
                     Resume = GetJsonString(c, "resume"),
-                    Extrait = extrait is { Length: > 0 } ? TextFormatter.A(extrait, 240) : null,
-                    Message = message is { Length: > 0 } ? TextFormatter.A(message, 1500) : null,
+                    Extrait = extrait is { Length: > 0 } ? TextFormatter.Truncate(extrait, 240) : null,
+                    Message = message is { Length: > 0 } ? TextFormatter.Truncate(message, 1500) : null,
                     Lien = lien,
                     Auteur = auteur,
                     Date = date,
@@ -809,7 +809,7 @@ internal static partial class Feedback
         {
             texte.AppendLine().AppendLine($"{Textes.GetString1095()}{tache.Titre}{Textes.GetString1074()}{tache.Statut}{Textes.GetString1096()}");
             if (tache.Resultat is { } resultat)
-                texte.AppendLine(Textes.GetString1097() + TextFormatter.A(resultat.ReplaceLineEndings(Textes.GetString197()), 1500));
+                texte.AppendLine(Textes.GetString1097() + TextFormatter.Truncate(resultat.ReplaceLineEndings(Textes.GetString197()), 1500));
             if (FindReplyForProblem(tache, p) is { } reponse)
                 texte.AppendLine($"{Textes.GetString1098()}{reponse}");
         }

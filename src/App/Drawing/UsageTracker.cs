@@ -261,7 +261,7 @@ internal static class UsageTracker
 
         if (Session is (double Pourcentage, DateTimeOffset Reset) && Reset > DateTimeOffset.Now)
         {
-            lignes.Add($"sessionCours🔥 de la fenêtre {Pourcentage:N0} %, reset {TextFormatter.A(Reset)}{StringResources.GetString305()}"
+            lignes.Add($"sessionCours🔥 de la fenêtre {Pourcentage:N0} %, reset {TextFormatter.FormatTimestamp(Reset)}{StringResources.GetString305()}"
                 + string.Join(", ", GetBreakdown().Select(r =>
                     $"{(r.Dossier == StringResources.GetString138() ? StringResources.GetOffTaskLabel() : r.Nom)}{StringResources.GetString197()}{r.Points:N0}{StringResources.GetPointsUnit()}")));
         }

@@ -146,7 +146,7 @@ internal sealed class ActivityPanel : Panel
         // future.
         if (UsageTracker.Session is { } courante && courante.Item2 > DateTimeOffset.Now)
         {
-            string attente = Translator.Translate(courante.Item1.ToString(StringResources.GetString236()) + "m · reprise dans " + TextFormatter.A(courante.Item2) + " (" + TextFormatter.A(courante.Item2 - DateTimeOffset.Now) + ")");
+            string attente = Translator.Translate(courante.Item1.ToString(StringResources.GetString236()) + "m · reprise dans " + TextFormatter.FormatTimestamp(courante.Item2) + " (" + TextFormatter.FormatDuration(courante.Item2 - DateTimeOffset.Now) + ")");
             SizeF taille = g.MeasureString(attente, petit);
             Texte(g, attente, petit, Palette2.TexteDiscret, largeur - 12 - taille.Width, y + 2);
         }
@@ -234,7 +234,7 @@ internal sealed class ActivityPanel : Panel
                 g.FillEllipse(pastille, 12, y + 5, 10, 10);
             }
 
-            string titre = TextFormatter.A(ChartRenderer.ResolveDossierLabel(dossier, nom), 28);
+            string titre = TextFormatter.Truncate(ChartRenderer.ResolveDossierLabel(dossier, nom), 28);
             Texte(g, titre, enSurbrillance ? petitGras : petit, Palette2.Texte, 28, y + 1);
             // The bar starts after a label column that takes 40% of the width but never more than
             // 190.
@@ -335,7 +335,7 @@ internal sealed class ActivityPanel : Panel
                 // beside the value. If nothing fits, the length-8 version is kept.
                 for (int taillePixels = 50; taillePixels >= 8; taillePixels -= 6)
                 {
-                    ligneHistorique = date + " · " + (session.Titre is { } titre ? "« " + TextFormatter.A(titre, taillePixels) + " »" : Translator.Translate("AvecImages"));
+                    ligneHistorique = date + " · " + (session.Titre is { } titre ? "« " + TextFormatter.Truncate(titre, taillePixels) + " »" : Translator.Translate("AvecImages"));
                     if (g.MeasureString(ligneHistorique, petit).Width < marge - taille_.Width - 12)
                     {
                         break;

@@ -33,7 +33,7 @@ internal sealed partial class ProjectScreen : UserControl
         Exchange2? dernier = tache.Echanges.LastOrDefault(ij => ij is { Progression: 0 });
         if (dernier != null)
         {
-            string extrait = TextFormatter.A(
+            string extrait = TextFormatter.Truncate(
                 dernier.Message.Trim().Replace(StringResources.GetString324(), StringResources.GetString197())
                     .Replace(StringResources.GetString242(), StringResources.GetString197()),
                 80);

@@ -100,12 +100,12 @@ internal static class ModuleStore
          .Normalize(System.Text.NormalizationForm.FormD).Where(IsSlugChar)).Trim().Replace(' ', '-');
       // Capped at 28 characters; the trailing ellipsis or dash the cut can leave is trimmed so the
       // folder name stays clean.
-      baseCle = TextFormatter.A(baseCle == "" ? StringResources.BJW() : baseCle, 28).TrimEnd('…', '-');
+      baseCle = TextFormatter.Truncate(baseCle == "" ? StringResources.BJW() : baseCle, 28).TrimEnd('…', '-');
       string cle = StringResources.aqq() + baseCle; int i = 2;
       while (Directory.Exists(Path.Combine(Racine, cle))) cle = StringResources.aqq() + baseCle + " " + (i++);
       var m = new ModuleManifest { Key = cle };
       // Without a chosen name, the display name is the description cut to 30 characters.
-      m.Name = nomVoulu.Trim() != "" ? nomVoulu.Trim() : TextFormatter.A(description.Trim(), 30);
+      m.Name = nomVoulu.Trim() != "" ? nomVoulu.Trim() : TextFormatter.Truncate(description.Trim(), 30);
       m.Description = description.Trim();
       SaveModule(m);
       return m;

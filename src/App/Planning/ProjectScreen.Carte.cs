@@ -107,7 +107,7 @@ internal sealed partial class ProjectScreen : UserControl
                     {
                         Label choix = new Label
                         {
-                            Text = (vert ? StringResources.aEq() : StringResources.bWv()) + TextFormatter.A(description, 90),
+                            Text = (vert ? StringResources.aEq() : StringResources.bWv()) + TextFormatter.Truncate(description, 90),
                             AutoSize = true,
                             Cursor = Cursors.Hand,
                             BackColor = Palette2.Fond,
@@ -209,7 +209,7 @@ internal sealed partial class ProjectScreen : UserControl
             if (resultat != null && (!lanceurExiste || !Regex.IsMatch(resultat, StringResources.Ge(), RegexOptions.IgnoreCase)) && doublons.Add(resultat.TrimEnd('\\')))
             {
                 bool estPaquet = Regex.IsMatch(resultat, StringResources.Ge(), RegexOptions.IgnoreCase);
-                Button ouvrir = CreateStyledButton(TextFormatter.A(((estPaquet ? (StringResources.bWz() + Path.GetFileNameWithoutExtension(resultat)) : ((File.Exists(resultat) ? StringResources.bWZ() : StringResources.bWy()) + Path.GetFileName(resultat.TrimEnd('\\'))))), 44), (estPaquet ? StartupMode.Principal : StartupMode.Secondaire), delegate
+                Button ouvrir = CreateStyledButton(TextFormatter.Truncate(((estPaquet ? (StringResources.bWz() + Path.GetFileNameWithoutExtension(resultat)) : ((File.Exists(resultat) ? StringResources.bWZ() : StringResources.bWy()) + Path.GetFileName(resultat.TrimEnd('\\'))))), 44), (estPaquet ? StartupMode.Principal : StartupMode.Secondaire), delegate
                 {
                     OpenPath(resultat);
                 });
@@ -229,7 +229,7 @@ internal sealed partial class ProjectScreen : UserControl
                     }
                     BoutonClaude placement = outil;
                     Button cree = null;
-                    cree = CreateStyledButton(TextFormatter.A(placement.Texte, 48), (placement.Type == StringResources.ff()) ? StartupMode.Accent : StartupMode.Secondaire, delegate
+                    cree = CreateStyledButton(TextFormatter.Truncate(placement.Texte, 48), (placement.Type == StringResources.ff()) ? StartupMode.Accent : StartupMode.Secondaire, delegate
                     {
                         OnCopyClicked(placement, cree);
                     });

@@ -234,7 +234,7 @@ internal sealed partial class ProjectScreen : UserControl
                 int largeur = Math.Max(80, gauche - 24);
                 ligne += A(etat, Fonts.Gras, ProjectScreen.VertClair, 16, ligne, largeur);
                 if (progres?.DerniereAction is { Length: > 0 } action)
-                    A(TextFormatter.A(action, 140), Fonts.Petite, Palette2.TexteDiscret, 16, ligne + 2, largeur);
+                    A(TextFormatter.Truncate(action, 140), Fonts.Petite, Palette2.TexteDiscret, 16, ligne + 2, largeur);
                 Y += carte.Height + 12;
 
                 if (EnCours && ecran.orchestrateur.GetJournal(tache) is not null)

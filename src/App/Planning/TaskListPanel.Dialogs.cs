@@ -14,7 +14,7 @@ enum ThreadGroupKey{Avant,Maintenant,Ensuite}
 async Task ConfirmTaskAsync(Config2 tache)
 {
 string cH;
-cH=StringResources.CAI()+TextFormatter.A(tache.FichiersModifies,StringResources.fI())+StringResources.CAi();
+cH=StringResources.CAI()+TextFormatter.FormatCount(tache.FichiersModifies,StringResources.fI())+StringResources.CAi();
 if(MessageDialog.Ask(FindForm(),cH,StringResources.GetString161(),MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return;
 await orchestrateur.ContinueTaskAsync(Projet,tache);
 }

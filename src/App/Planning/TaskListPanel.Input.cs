@@ -328,8 +328,8 @@ internal sealed partial class TaskListPanel : Panel
 		// Tasks awaiting validation are counted separately so the confirmation can warn about
 		// them.
 		var aRevoir = visibles.Count(task => task.Statut == JobState.AValider);
-		var message = $"{StringResources.Bpo()}{TextFormatter.A(visibles.Count, StringResources.aNv())}{StringResources.BpP()}{Projet.Nom}{StringResources.aTy()}"
-		              + (aRevoir > 0 ? StringResources.GetString274() + TextFormatter.A(aRevoir, StringResources.aNv()) + StringResources.Bpp() : StringResources.GetString138())
+		var message = $"{StringResources.Bpo()}{TextFormatter.FormatCount(visibles.Count, StringResources.aNv())}{StringResources.BpP()}{Projet.Nom}{StringResources.aTy()}"
+		              + (aRevoir > 0 ? StringResources.GetString274() + TextFormatter.FormatCount(aRevoir, StringResources.aNv()) + StringResources.Bpp() : StringResources.GetString138())
 		              + StringResources.BpQ();
 		if (IdeaBoard2.MessageDialog.Ask(FindForm()!, message, StringResources.GetString161(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
 			return;

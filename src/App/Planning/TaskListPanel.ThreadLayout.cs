@@ -184,7 +184,7 @@ internal sealed partial class TaskListPanel : Panel
         var venue = origine.Separees.Contains(t.Id)
             ? Translator.Translate(StringResources.BPS())
             : Translator.Translate(StringResources.BPr());
-        return venue + TextFormatter.A(origine.Titre, 28) + StringResources.fV();
+        return venue + TextFormatter.Truncate(origine.Titre, 28) + StringResources.fV();
     }
 
     /// <summary>
@@ -374,7 +374,7 @@ internal sealed partial class TaskListPanel : Panel
         // Automatic messages are not counted as exchanges.
         int echanges = t.Echanges.Count(x => !TaskOrchestrator.IsAutoMessage(x));
         string detail = Translator.Translate(notation) + BuildSummary(t)
-            + (echanges > 0 ? StringResources.GetString314() + TextFormatter.A(echanges, StringResources.BPv()) : StringResources.GetString138());
+            + (echanges > 0 ? StringResources.GetString314() + TextFormatter.FormatCount(echanges, StringResources.BPv()) : StringResources.GetString138());
 
         int yTitre = (int)(bloc.Y + (bloc.Height - gras.Height - fin.Height) / 2f);
         // The title width is floored at 0 so a narrow row never yields a negative rectangle.

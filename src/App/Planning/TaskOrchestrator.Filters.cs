@@ -155,7 +155,7 @@ internal sealed partial class TaskOrchestrator
 
         internal string BuildTaskLabel(Config2 tacheCandidate)
         {
-            return string.Concat(StringResources.uW(), TextFormatter.A(tacheCandidate.Titre, longueur), StringResources.fV(),
+            return string.Concat(StringResources.uW(), TextFormatter.Truncate(tacheCandidate.Titre, longueur), StringResources.fV(),
                 Orchestrator.IsRunning(tacheCandidate) ? StringResources.bXg() : StringResources.GetString138());
         }
 

@@ -126,7 +126,7 @@ internal sealed partial class TaskOrchestrator
         {
             await RemoveWorkspaceAsync(projet, tache, false);
             await ReportFailureAsync(projet, tache,
-                $"{StringResources.GetString10696()}{am.Tour}{StringResources.GetString262()}{TextFormatter.A(fin.Texte.ReplaceLineEndings(StringResources.GetString197()), 160)}{StringResources.GetString381()}");
+                $"{StringResources.GetString10696()}{am.Tour}{StringResources.GetString262()}{TextFormatter.Truncate(fin.Texte.ReplaceLineEndings(StringResources.GetString197()), 160)}{StringResources.GetString381()}");
             return;
         }
 
@@ -179,7 +179,7 @@ internal sealed partial class TaskOrchestrator
             }
 
             Evenement?.Invoke(
-                $"{projet.Nom}{StringResources.GetString10705()}{version.Numero}{StringResources.GetString10706()}{version.Score}{StringResources.GetString10707()}{StringResources.GetString10708()}{fonctionnalites}{StringResources.GetString10709()}{design}{StringResources.GetString10710()}{TextFormatter.A(problemes.Count, StringResources.GetString833())}{StringResources.GetString1096()}");
+                $"{projet.Nom}{StringResources.GetString10705()}{version.Numero}{StringResources.GetString10706()}{version.Score}{StringResources.GetString10707()}{StringResources.GetString10708()}{fonctionnalites}{StringResources.GetString10709()}{design}{StringResources.GetString10710()}{TextFormatter.FormatCount(problemes.Count, StringResources.GetString833())}{StringResources.GetString1096()}");
 
             // The order of the checks sets which reason is reported when several apply. An
             // explicit stop comes first, and the budget is checked only when nothing else has
@@ -199,7 +199,7 @@ internal sealed partial class TaskOrchestrator
             }
             else if (!am.SansLimite && am.Versions.Count - 1 >= am.ToursMax)
             {
-                motif = TextFormatter.A(am.ToursMax, StringResources.GetString3373()) + StringResources.GetString10715();
+                motif = TextFormatter.FormatCount(am.ToursMax, StringResources.GetString3373()) + StringResources.GetString10715();
             }
             else if (am.SansLimite && am.Versions.Count - 1 >= ToursPlafond)
             {
@@ -258,7 +258,7 @@ internal sealed partial class TaskOrchestrator
             try
             {
                 await MergeTaskBranchAsync(projet, tache,
-                    $"{StringResources.GetString10722()}{numero}{StringResources.GetString235()}{TextFormatter.A(string.Join(StringResources.GetString305(), am.EnCorrection), 200)}");
+                    $"{StringResources.GetString10722()}{numero}{StringResources.GetString235()}{TextFormatter.Truncate(string.Join(StringResources.GetString305(), am.EnCorrection), 200)}");
             }
             catch (System.InvalidOperationException erreur)
             {
@@ -292,7 +292,7 @@ internal sealed partial class TaskOrchestrator
         tache.Version = null;
 
         Evenement?.Invoke(
-            $"{projet.Nom}{StringResources.GetString10725()}{numero}{StringResources.GetString10726()}{TextFormatter.A(tache.FichiersModifies, StringResources.GetString588())}{StringResources.GetString2957()}{TextFormatter.A(changements, 140)}");
+            $"{projet.Nom}{StringResources.GetString10725()}{numero}{StringResources.GetString10726()}{TextFormatter.FormatCount(tache.FichiersModifies, StringResources.GetString588())}{StringResources.GetString2957()}{TextFormatter.Truncate(changements, 140)}");
 
         // The version is kept even when the run stops here, and the reason says which version was
         // saved last.

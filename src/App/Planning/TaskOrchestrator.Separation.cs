@@ -66,7 +66,7 @@ internal sealed partial class TaskOrchestrator
 		}
 		if (livraison)
 		{
-			Evenement?.Invoke($"{StringResources.BKt()}{projet.Nom}{StringResources.acc()}{TextFormatter.A(tache.Titre, 60)}{StringResources.BLH()}");
+			Evenement?.Invoke($"{StringResources.BKt()}{projet.Nom}{StringResources.acc()}{TextFormatter.Truncate(tache.Titre, 60)}{StringResources.BLH()}");
 		}
 		if (aPart)
 		{
@@ -84,14 +84,14 @@ internal sealed partial class TaskOrchestrator
 	{
 		foreach (var (autre, demande) in ModDependencyHelper.ParseOtherModRequests(tache.Resultat, projet, ouverts))
 		{
-			var texte = $"{StringResources.BLh()}{tache.Titre}{StringResources.BLI()}{projet.Nom}{StringResources.GetString262()}{projet.Dossier}{StringResources.aWV()}{demande}{StringResources.GetString274()}{StringResources.BLi()}{TextFormatter.A(tache.Resultat ?? StringResources.GetString138(), 3000)}";
+			var texte = $"{StringResources.BLh()}{tache.Titre}{StringResources.BLI()}{projet.Nom}{StringResources.GetString262()}{projet.Dossier}{StringResources.aWV()}{demande}{StringResources.GetString274()}{StringResources.BLi()}{TextFormatter.Truncate(tache.Resultat ?? StringResources.GetString138(), 3000)}";
 			var creee = CreateTask(autre, texte, JobState.AValider, projet.Nom + StringResources.GetString314() + tache.Id, null, null, false, null, null, null);
 			// The source folder is added once, compared case-insensitively.
 			if (!creee.Concernes.Contains(projet.Dossier, StringComparer.OrdinalIgnoreCase))
 			{
 				creee.Concernes.Add(projet.Dossier);
 			}
-			Evenement?.Invoke($"{projet.Nom}{StringResources.Ll()}{autre.Nom}{StringResources.BLJ()}{TextFormatter.A(demande, 80)}{StringResources.GetString273()}");
+			Evenement?.Invoke($"{projet.Nom}{StringResources.Ll()}{autre.Nom}{StringResources.BLJ()}{TextFormatter.Truncate(demande, 80)}{StringResources.GetString273()}");
 		}
 	}
 
@@ -162,7 +162,7 @@ internal sealed partial class TaskOrchestrator
 	{
 		if (texte != null && texte.Length > 0)
 		{
-			return TextFormatter.A(string.Join(StringResources.GetString197(), texte.Replace(StringResources.GetString324(), StringResources.GetString138())
+			return TextFormatter.Truncate(string.Join(StringResources.GetString197(), texte.Replace(StringResources.GetString324(), StringResources.GetString138())
 				.Split('\n')
 				.Select(ligne => ligne.Trim().TrimStart('-', '*', '•').Trim())
 				.Where(ligne => ligne.Length > 0)
@@ -314,7 +314,7 @@ internal sealed partial class TaskOrchestrator
 				Echec = tache.Statut == JobState.Echec,
 			};
 		}
-		return $"{projet.Nom}{StringResources.acc()}{TextFormatter.A(propre.Titre, 60)}{StringResources.BLK()}{TaskSummary.BuildSummary(separees, etats).Phrase}";
+		return $"{projet.Nom}{StringResources.acc()}{TextFormatter.Truncate(propre.Titre, 60)}{StringResources.BLK()}{TaskSummary.BuildSummary(separees, etats).Phrase}";
 	}
 
 	private void LogAndNotify(Project projet, Config2 tache, string texte)

@@ -120,26 +120,21 @@ static class TextFormatter
 
     // ---- the same four formatters under the names their callers use ----
 
-    public static string A(string aa, int ab) => Truncate(aa, ab);
-    public static string a(string aa, int ab) => Truncate(aa, ab);
     public static string Abbreviate(string aa, int ab) => Truncate(aa, ab);
     public static string Abreger(string aa, int ab) => Truncate(aa, ab);
     public static string Tronquer(string aa, int ab) => Truncate(aa, ab);
     public static string Prolonger(string aa, int ab) => Truncate(aa, ab);
     public static string Shorten(string aa, int ab) => Truncate(aa, ab);
 
-    public static string A(int aa, string ab) => FormatCount(aa, ab);
     public static string Format(int aa, string ab) => FormatCount(aa, ab);
     public static string Plural(int aa, string ab) => FormatCount(aa, ab);
     public static string Pluralize(int aa, string ab) => FormatCount(aa, ab);
     public static string CountLabel(int aa, string ab) => FormatCount(aa, ab);
 
-    public static string A(TimeSpan aa) => FormatDuration(aa);
     public static string Format(TimeSpan aa) => FormatDuration(aa);
     public static string Duree(TimeSpan aa) => FormatDuration(aa);
     public static string FormatDelay(TimeSpan aa) => FormatDuration(aa);
 
-    public static string A(DateTimeOffset aa) => FormatTimestamp(aa);
     public static string Format(DateTimeOffset aa) => FormatTimestamp(aa);
     public static string FormatDate(DateTimeOffset aa) => FormatTimestamp(aa);
     public static string FormatTime(DateTimeOffset aa) => FormatTimestamp(aa);
