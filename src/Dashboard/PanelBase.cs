@@ -195,7 +195,7 @@ internal abstract class PanelBase : Panel
     // ---- mesures ----
 
     /// <summary>Largeur d'un texte sur une ligne.</summary>
-    public static int A(string texte, Font police) =>
+    public static int MeasureWidth(string texte, Font police) =>
         TextRenderer.MeasureText(Translator.Translate(texte), police, Size.Empty, UneLigne).Width;
 
     /// <summary>Hauteur d'une ligne de cette police.</summary>
@@ -208,7 +208,7 @@ internal abstract class PanelBase : Panel
         if (texte.Length == 0) return new Size(0, Fonts.LineHeight(police));
         return envelopper
             ? TextRenderer.MeasureText(texte, police, new Size(Math.Max(1, largeur), int.MaxValue), Enveloppe)
-            : new Size(Math.Min(largeur, A(texte, police)), Fonts.LineHeight(police));
+            : new Size(Math.Min(largeur, MeasureWidth(texte, police)), Fonts.LineHeight(police));
     }
 
     // ---- texte ----
@@ -338,7 +338,7 @@ internal abstract class PanelBase : Panel
     protected int A(string texte, Color couleur, int x, int y, bool pleine, Color? fond = null)
     {
         texte = Translator.Translate(texte);
-        int largeur = A(texte, Fonts.PetiteGras) + 16;
+        int largeur = MeasureWidth(texte, Fonts.PetiteGras) + 16;
         var zone = new Rectangle(x, y, largeur, HauteurPuce);
         A(zone, fond ?? (pleine ? couleur : Color.FromArgb(40, couleur)), HauteurPuce / 2);
         A(texte, Fonts.PetiteGras, pleine ? Palette2.Fond : couleur, x + 8, y + (HauteurPuce - A(Fonts.PetiteGras)) / 2, largeur - 14, false);
@@ -349,7 +349,7 @@ internal abstract class PanelBase : Panel
     protected int A(string texte, int droite, int y, Action action, Color? couleur)
     {
         texte = Translator.Translate(texte);
-        int largeur = A(texte, Fonts.Lien) + 2;
+        int largeur = MeasureWidth(texte, Fonts.Lien) + 2;
         var zone = new Rectangle(droite - largeur, y, largeur, A(Fonts.Lien));
         A(texte, Fonts.Lien, couleur ?? Palette2.Bleu, zone.X, y, largeur + 2, false);
         A(zone, action, null, null);
@@ -365,7 +365,7 @@ internal abstract class PanelBase : Panel
     private int A(string texte, int droite, int y, Action action, Color couleur, bool bouton)
     {
         texte = Translator.Translate(texte);
-        int largeur = A(texte, Fonts.PetiteGras) + 20;
+        int largeur = MeasureWidth(texte, Fonts.PetiteGras) + 20;
         var zone = new Rectangle(droite - largeur, y, largeur, HauteurPuce);
         A(zone, Palette2.FondBloc, HauteurPuce / 2);
         A(zone, Palette2.Gris, 1f, HauteurPuce / 2);
@@ -625,13 +625,13 @@ internal abstract class PanelBase : Panel
             int fin = debut, coupe = -1;
             while (fin < texte.Length && texte[fin] != '\n')
             {
-                if (A(texte[debut..(fin + 1)].TrimEnd(), police) > largeur && fin > debut) break;
+                if (MeasureWidth(texte[debut..(fin + 1)].TrimEnd(), police) > largeur && fin > debut) break;
                 if (char.IsWhiteSpace(texte[fin])) coupe = fin + 1;
                 fin++;
             }
             if (fin < texte.Length && texte[fin] == '\n') fin++;
             else if (fin < texte.Length && coupe > debut) fin = coupe;
-            lignes.Add((texte[debut..fin], A(texte[debut..fin].TrimEnd(), police)));
+            lignes.Add((texte[debut..fin], MeasureWidth(texte[debut..fin].TrimEnd(), police)));
             debut = fin;
         }
         return lignes;
@@ -639,10 +639,9 @@ internal abstract class PanelBase : Panel
 
     // ---- les mêmes primitives sous les noms de leurs appelants ----
 
-    public static int MeasureWidth(string texte, Font police) => A(texte, police);
-    public static int TextWidth(string texte, Font police) => A(texte, police);
-    public static int LargeurTexte(string texte, Font police) => A(texte, police);
-    public static int Largeur(string texte, Font police) => A(texte, police);
+    public static int TextWidth(string texte, Font police) => MeasureWidth(texte, police);
+    public static int LargeurTexte(string texte, Font police) => MeasureWidth(texte, police);
+    public static int Largeur(string texte, Font police) => MeasureWidth(texte, police);
     public static int LineHeight(Font police) => A(police);
     public static int HauteurLigne(Font police) => A(police);
     public static int Hauteur(Font police) => A(police);

@@ -45,8 +45,8 @@ sealed partial class UsageForm
 		/// <summary>
 		/// Centres the text both ways inside zone. The drawn width is the measured width plus 4 px.
 		/// </summary>
-		private void DrawCentered(string texte, Font police, Color couleur, Rectangle zone) => base.A(texte, police, couleur, zone.X + (zone.Width - PanelBase.A(texte, police)) / 2, zone.Y + (zone.Height - PanelBase.A(police)) / 2, PanelBase.A(texte, police) + 4, false);
-		private void DrawRightAligned(string texte, Font police, Color couleur, int droite, int y) => base.A(texte, police, couleur, droite - PanelBase.A(texte, police), y, PanelBase.A(texte, police) + 4, false);
+		private void DrawCentered(string texte, Font police, Color couleur, Rectangle zone) => base.A(texte, police, couleur, zone.X + (zone.Width - PanelBase.MeasureWidth(texte, police)) / 2, zone.Y + (zone.Height - PanelBase.A(police)) / 2, PanelBase.MeasureWidth(texte, police) + 4, false);
+		private void DrawRightAligned(string texte, Font police, Color couleur, int droite, int y) => base.A(texte, police, couleur, droite - PanelBase.MeasureWidth(texte, police), y, PanelBase.MeasureWidth(texte, police) + 4, false);
 
 		private void DrawLogo(int x, int y, int taille, Color couleur)
 		{
@@ -66,14 +66,14 @@ sealed partial class UsageForm
 			int hauteurEntete = PanelBase.A(Fonts.Entete);
 			DrawLogo(marge, y + ((hauteurEntete - Px(16)) / 2), Px(16), Palette2.Bleu);
 			string titre = Translator.Translate(StringResources.aII());
-			base.A(titre, Fonts.Entete, Palette2.Texte, marge + Px(26), y, PanelBase.A(titre, Fonts.Entete) + 4, false);
+			base.A(titre, Fonts.Entete, Palette2.Texte, marge + Px(26), y, PanelBase.MeasureWidth(titre, Fonts.Entete) + 4, false);
 			// The 26 px close square is pushed 6 px into the right margin.
 			Rectangle fermer = new(largeur - marge - Px(26) + Px(6), y + ((hauteurEntete - Px(26)) / 2), Px(26), Px(26));
 			A(fermer, form.Close);
 			DrawCentered(StringResources.GetString250(), Fonts.Gras, Palette2.TexteDiscret, fermer);
 			// The subtitle is cut to 40 characters.
 			string sousTitre = TextFormatter.Truncate(StringResources.uW() + form.projet.Nom + StringResources.fV(), 40);
-			int xSousTitre = marge + Px(26) + PanelBase.A(titre, Fonts.Entete) + Px(10);
+			int xSousTitre = marge + Px(26) + PanelBase.MeasureWidth(titre, Fonts.Entete) + Px(10);
 			// The subtitle stops 8 px before the close button, with a minimum width of 10.
 			base.A(sousTitre, Fonts.Petite, Palette2.TexteDiscret, xSousTitre, y + hauteurEntete - PanelBase.A(Fonts.Petite) - Px(2), Math.Max(10, fermer.X - Px(8) - xSousTitre), false);
 			y += hauteurEntete + Px(14);
@@ -133,11 +133,11 @@ sealed partial class UsageForm
 				// Cost per model, highest first. Only the top five rows are drawn.
 				var parModele = form.montres.GroupBy(r => r.Modele).Select(g => (Modele: g.Key, Cout: g.Sum(r => r.Cout))).OrderByDescending(m => m.Cout).ToList();
 				y += DrawSectionTitle(Translator.Translate(StringResources.bOW()), x, y, largeurBloc);
-				int hauteurLigne = PanelBase.A(Fonts.Normale) + Px(8), xMontant = x + largeurBloc - PanelBase.A(StringResources.BQF(), Fonts.PetiteGras) - Px(14);
-				int largeurMontant = parModele.Take(5).Max(m => PanelBase.A(ClaudeUsage.FormatPercentOfSession(m.Cout / dollars), Fonts.Normale));
+				int hauteurLigne = PanelBase.A(Fonts.Normale) + Px(8), xMontant = x + largeurBloc - PanelBase.MeasureWidth(StringResources.BQF(), Fonts.PetiteGras) - Px(14);
+				int largeurMontant = parModele.Take(5).Max(m => PanelBase.MeasureWidth(ClaudeUsage.FormatPercentOfSession(m.Cout / dollars), Fonts.Normale));
 				// Bars start after the widest model name plus 26 px, clamped between 78 px and a
 				// third of the block.
-				int xBarre = x + Math.Clamp(parModele.Take(5).Max(m => PanelBase.A(Capitalize(m.Modele), Fonts.Normale)) + Px(26), Px(78), largeurBloc / 3);
+				int xBarre = x + Math.Clamp(parModele.Take(5).Max(m => PanelBase.MeasureWidth(Capitalize(m.Modele), Fonts.Normale)) + Px(26), Px(78), largeurBloc / 3);
 				int finBarre = xMontant - largeurMontant - Px(14);
 				foreach ((string modele, double cout) in parModele.Take(5))
 				{
@@ -163,7 +163,7 @@ sealed partial class UsageForm
 					y += Px(10);
 					string enteteJetons = Translator.Translate(StringResources.bOw());
 					// The token column only takes width in the extended view.
-					int largeurJetons = detail ? Math.Max(PanelBase.A(enteteJetons, Fonts.PetiteGras), parTache.Max(t => t.Jetons is { } nb ? PanelBase.A(ProviderGateway.FormatCost(nb), Fonts.Normale) : 0)) : 0;
+					int largeurJetons = detail ? Math.Max(PanelBase.MeasureWidth(enteteJetons, Fonts.PetiteGras), parTache.Max(t => t.Jetons is { } nb ? PanelBase.MeasureWidth(ProviderGateway.FormatCost(nb), Fonts.Normale) : 0)) : 0;
 					int xJetons = x + largeurBloc, xCout = detail ? xJetons - largeurJetons - Px(16) : x + largeurBloc;
 					int hauteurTitre = DrawSectionTitle(Translator.Translate(StringResources.bOX()), x, y, xCout - x);
 					if (detail) DrawRightAligned(enteteJetons, Fonts.PetiteGras, Palette2.TexteDiscret, xJetons, y);
@@ -172,7 +172,7 @@ sealed partial class UsageForm
 					foreach ((string titreTache, double coutTache, double? jetons) in parTache)
 					{
 						string montant = ClaudeUsage.FormatPercentOfSession(coutTache / dollars);
-						int largeurTitre = xCout - x - PanelBase.A(montant, Fonts.Normale) - Px(16);
+						int largeurTitre = xCout - x - PanelBase.MeasureWidth(montant, Fonts.Normale) - Px(16);
 						// An empty title gets a placeholder label. Any other title is quoted and
 						// cut to fit the width.
 						string libelle = titreTache.Trim() == StringResources.GetString138() ? Translator.Translate(StringResources.bOx()) : QuoteFitting(titreTache.Trim(), Fonts.Normale, largeurTitre - Px(4));
@@ -189,18 +189,18 @@ sealed partial class UsageForm
 				if (form.montres.Any(r => r.Jetons.HasValue))
 				{
 					string libelleJetons = Translator.Translate(StringResources.bOY()), totalJetons = ProviderGateway.FormatCost(form.montres.Sum(r => r.Jetons.GetValueOrDefault()));
-					base.A(libelleJetons, Fonts.Normale, Palette2.Texte, x, y, largeurBloc - PanelBase.A(totalJetons, Fonts.Gras) - Px(12), false);
+					base.A(libelleJetons, Fonts.Normale, Palette2.Texte, x, y, largeurBloc - PanelBase.MeasureWidth(totalJetons, Fonts.Gras) - Px(12), false);
 					DrawRightAligned(totalJetons, Fonts.Gras, Color.White, x + largeurBloc, y);
 					y += PanelBase.A(Fonts.Normale) + Px(10);
 				}
 				string libelleEquivalent = Translator.Translate(StringResources.bOy()) + StringResources.GetString262() + Autonomy.PickFormula(form.config).Nom + StringResources.di();
 				string equivalent = StringResources.EU() + UsageStatistics.GetPercentCost(sessions, form.config).ToString(StringResources.lf()) + StringResources.lG();
-				base.A(libelleEquivalent, Fonts.Normale, Palette2.Texte, x, y, largeurBloc - PanelBase.A(equivalent, Fonts.Gras) - Px(12), false);
+				base.A(libelleEquivalent, Fonts.Normale, Palette2.Texte, x, y, largeurBloc - PanelBase.MeasureWidth(equivalent, Fonts.Gras) - Px(12), false);
 				DrawRightAligned(equivalent, Fonts.Gras, Color.White, x + largeurBloc, y);
 				y += PanelBase.A(Fonts.Normale) + Px(2);
 				y += base.A(UsageStatistics.FormatCostSummary(form.config), Fonts.Petite, Palette2.TexteDiscret, x, y, largeurBloc, false) + Px(8);
 				string libelleCout = Translator.Translate(StringResources.bOZ()), coutTotal = total.ToString(StringResources.lf()) + StringResources.lG();
-				base.A(libelleCout, Fonts.Petite, Palette2.TexteDiscret, x, y, largeurBloc - PanelBase.A(coutTotal, Fonts.Petite) - Px(12), false);
+				base.A(libelleCout, Fonts.Petite, Palette2.TexteDiscret, x, y, largeurBloc - PanelBase.MeasureWidth(coutTotal, Fonts.Petite) - Px(12), false);
 				DrawRightAligned(coutTotal, Fonts.PetiteGras, Palette2.TexteDiscret, x + largeurBloc, y);
 				y += PanelBase.A(Fonts.Petite);
 				y += DrawCalculation(x, y, largeurBloc, dollars);
@@ -244,7 +244,7 @@ sealed partial class UsageForm
                 {
 					y += base.A(conseiller == AiProvider.Claude ? Translator.Translate(StringResources.bob()) : string.Format(Translator.Translate(StringResources.boB()), nomConseiller), Fonts.Petite, Palette2.TexteDiscret, marge, y, interieur, false) + Px(10);
 					string bouton = conseiller == AiProvider.Claude ? Translator.Translate(StringResources.boc()) : string.Format(Translator.Translate(StringResources.boC()), nomConseiller);
-					var zone = new Rectangle(marge, y, PanelBase.A(bouton, Fonts.Gras) + Px(36), Px(34));
+					var zone = new Rectangle(marge, y, PanelBase.MeasureWidth(bouton, Fonts.Gras) + Px(36), Px(34));
 					A(zone, Color.FromArgb(30, 50, 86), Px(8), null);
 					base.A(zone, Palette2.Bleu, 1f, Px(8));
 					A(zone, form.RequestAdvice);
@@ -317,15 +317,15 @@ sealed partial class UsageForm
 				{
 					double? montre = fenetre.Montre;
 					string nom = Translator.Translate(fenetre.Nom);
-					base.A(nom, Fonts.Normale, Palette2.TexteDiscret, x, y, PanelBase.A(nom, Fonts.Normale) + 4, false);
+					base.A(nom, Fonts.Normale, Palette2.TexteDiscret, x, y, PanelBase.MeasureWidth(nom, Fonts.Normale) + 4, false);
 					string valeur = montre is { } pct ? string.Format(Translator.Translate(StringResources.Btm()), pct.ToString(StringResources.GetString236())) : StringResources.Jc();
 					// Red from 95 and orange from 80, but only when the data is up to date. Stale
 					// data is greyed out.
 					Color couleurValeur = montre is { } part && aJour
 						? part >= 95 ? Palette2.Rouge : part >= 80 ? Palette2.Orange : couleur
 						: Palette2.TexteDiscret;
-					int xValeur = x + Math.Max(Px(78), PanelBase.A(nom, Fonts.Normale) + Px(10));
-					base.A(valeur, Fonts.Gras, couleurValeur, xValeur, y, PanelBase.A(valeur, Fonts.Gras) + 4, false);
+					int xValeur = x + Math.Max(Px(78), PanelBase.MeasureWidth(nom, Fonts.Normale) + Px(10));
+					base.A(valeur, Fonts.Gras, couleurValeur, xValeur, y, PanelBase.MeasureWidth(valeur, Fonts.Gras) + 4, false);
 					// The reset time is shown only when a value exists.
 					if (montre.HasValue && fenetre.Recharge is { } recharge) DrawRightAligned(QuotaService.FormatResetTime(recharge), Fonts.Petite, Palette2.TexteDiscret, x + largeurBloc, y + ((hauteurLigne - PanelBase.A(Fonts.Petite)) / 2));
 					y += hauteurLigne + Px(6);
@@ -345,7 +345,7 @@ sealed partial class UsageForm
 					y += base.A(message, Fonts.Petite, Palette2.TexteDiscret, x, y, largeurBloc, true) + Px(6);
 			}
 			string commande = Translator.Translate(QuotaService.GetLoginCommandLabel(ia));
-			int largeurCommande = PanelBase.A(commande, Fonts.Petite);
+			int largeurCommande = PanelBase.MeasureWidth(commande, Fonts.Petite);
 			// The reading line needs both percentages and a timestamp. A stale reading is prefixed
 			// and shown as a relative time.
 			string releve = quota.AvecPourcentages && quota.LastUpdate is { } le
@@ -395,10 +395,10 @@ sealed partial class UsageForm
 			int debut = y;
 			int hauteurNormale = PanelBase.A(Fonts.Normale);
 			int yPetit = y + ((hauteurNormale - PanelBase.A(Fonts.Petite)) / 2);
-			base.A(libelle, Fonts.Normale, Palette2.Texte, x, y, PanelBase.A(libelle, Fonts.Normale) + 4, false);
+			base.A(libelle, Fonts.Normale, Palette2.Texte, x, y, PanelBase.MeasureWidth(libelle, Fonts.Normale) + 4, false);
 			string regler = Translator.Translate(StringResources.boe());
-			int xRegler = x + PanelBase.A(libelle, Fonts.Normale) + Px(10);
-			int largeurRegler = PanelBase.A(regler, Fonts.Petite);
+			int xRegler = x + PanelBase.MeasureWidth(libelle, Fonts.Normale) + Px(10);
+			int largeurRegler = PanelBase.MeasureWidth(regler, Fonts.Petite);
 			A(new Rectangle(xRegler - Px(4), y - Px(2), largeurRegler + Px(8), hauteurNormale + Px(4)), () => form.ShowQuotaMenu(quotaGlobal));
 			base.A(regler, Fonts.Petite, Palette2.Bleu, xRegler, yPetit, largeurRegler + 4, false);
 			// With no cap the share is 0, so there is no division by zero.
@@ -446,8 +446,8 @@ sealed partial class UsageForm
 			y += Px(10);
 			string bascule = (form.calculDeplie ? StringResources.bOQ() : StringResources.bOp()) + Translator.Translate(StringResources.bOq());
 			int hauteur = PanelBase.A(Fonts.Petite);
-			A(new Rectangle(x - Px(4), y - Px(2), PanelBase.A(bascule, Fonts.Petite) + Px(12), hauteur + Px(4)), ToggleCalculation);
-			base.A(bascule, Fonts.Petite, Palette2.Bleu, x, y, PanelBase.A(bascule, Fonts.Petite) + 4, false);
+			A(new Rectangle(x - Px(4), y - Px(2), PanelBase.MeasureWidth(bascule, Fonts.Petite) + Px(12), hauteur + Px(4)), ToggleCalculation);
+			base.A(bascule, Fonts.Petite, Palette2.Bleu, x, y, PanelBase.MeasureWidth(bascule, Fonts.Petite) + 4, false);
 			y += hauteur;
 			if (!form.calculDeplie) return y - debut;
 			y += Px(6);
@@ -469,8 +469,8 @@ sealed partial class UsageForm
 			string valeur = fraction < 0.995 ? (fraction * 100).ToString(StringResources.GetString236()) + StringResources.dj() : ClaudeUsage.FormatNumber(fraction);
 			string unite = Translator.Translate(sousUne ? StringResources.bOr() : fraction < 1.95 ? StringResources.Bzk() : StringResources.bOR());
 			int hauteurGeante = PanelBase.A(Fonts.Geante);
-			base.A(valeur, Fonts.Geante, Color.White, x, y, PanelBase.A(valeur, Fonts.Geante) + 4, false);
-			base.A(unite, Fonts.Normale, Palette2.TexteDiscret, x + PanelBase.A(valeur, Fonts.Geante) + Px(8), y + hauteurGeante - PanelBase.A(Fonts.Normale) - Px(3), PanelBase.A(unite, Fonts.Normale) + 4, false);
+			base.A(valeur, Fonts.Geante, Color.White, x, y, PanelBase.MeasureWidth(valeur, Fonts.Geante) + 4, false);
+			base.A(unite, Fonts.Normale, Palette2.TexteDiscret, x + PanelBase.MeasureWidth(valeur, Fonts.Geante) + Px(8), y + hauteurGeante - PanelBase.A(Fonts.Normale) - Px(3), PanelBase.MeasureWidth(unite, Fonts.Normale) + 4, false);
 			int taches = form.montres.Select(r => r.Tache).Distinct().Count();
 			A(string.Format(Translator.Translate(taches < 2 ? StringResources.bOs() : StringResources.bOS()), taches), Palette2.TexteDiscret, x + largeur, y + (hauteurGeante - HauteurPuce) / 2, true, null);
 			y += hauteurGeante + Px(12);
@@ -484,7 +484,7 @@ sealed partial class UsageForm
 				string libelle = ClaudeUsage.FormatSessionFraction(fraction, false);
 				string detail = string.Format(Translator.Translate(StringResources.bOT()), ClaudeUsage.FormatNumber(fraction), semaines.ToString(StringResources.GetString236()));
 				int hauteurNormale = PanelBase.A(Fonts.Normale);
-				base.A(libelle, Fonts.Gras, partSemaine >= 0.8 ? ClaudeUsage.ColorForUsage(partSemaine) : Palette2.Texte, x, y, PanelBase.A(libelle, Fonts.Gras) + 4, false);
+				base.A(libelle, Fonts.Gras, partSemaine >= 0.8 ? ClaudeUsage.ColorForUsage(partSemaine) : Palette2.Texte, x, y, PanelBase.MeasureWidth(libelle, Fonts.Gras) + 4, false);
 				DrawRightAligned(detail, Fonts.PetiteGras, Palette2.TexteDiscret, x + largeur, y + (hauteurNormale - PanelBase.A(Fonts.PetiteGras)) / 2);
 				y += hauteurNormale + Px(6);
 				DrawBar(x, y, largeur, Px(8), partSemaine, ClaudeUsage.ColorForUsage(partSemaine));
@@ -529,11 +529,11 @@ sealed partial class UsageForm
 		private string QuoteFitting(string texte, Font police, int largeur)
 		{
 			string complet = StringResources.uW() + texte + StringResources.fV();
-			if (PanelBase.A(complet, police) <= largeur) return complet;
+			if (PanelBase.MeasureWidth(complet, police) <= largeur) return complet;
 			int longueur = texte.Length;
 			// Each step cuts about a twelfth of the length, at least one character, and never
 			// below 4. For example: 60, 55, 51.
-			while (longueur > 4 && PanelBase.A(StringResources.uW() + texte.Substring(0, longueur).TrimEnd() + StringResources.bOu(), police) > largeur)
+			while (longueur > 4 && PanelBase.MeasureWidth(StringResources.uW() + texte.Substring(0, longueur).TrimEnd() + StringResources.bOu(), police) > largeur)
 				longueur -= Math.Max(1, longueur / 12);
 			return StringResources.uW() + texte.Substring(0, longueur).TrimEnd() + StringResources.bOu();
 		}

@@ -225,7 +225,7 @@ internal sealed partial class ActivityTimeline : PanelBase
         // The label is centred, with one line segment on each side. For example, with largeur 400
         // and a label 100 wide, each segment is 400−100 = 300, halved to 150, minus 8 for spacing,
         // giving 142.
-        int libelleLargeur = PanelBase.A(libelle, Fonts.Section) + 6;
+        int libelleLargeur = PanelBase.MeasureWidth(libelle, Fonts.Section) + 6;
         A(marge, y + ZoomState.ScaleValue(7), (largeur - libelleLargeur) / 2 - 8, Palette2.Piste);
         A(libelle, Fonts.Section, Palette2.TexteDiscret, marge + (largeur - libelleLargeur) / 2, y, libelleLargeur + 8, true);
         A(marge + (largeur + libelleLargeur) / 2 + 8, y + ZoomState.ScaleValue(7), (largeur - libelleLargeur) / 2 - 8, Palette2.Piste);
@@ -385,7 +385,7 @@ internal sealed partial class ActivityTimeline : PanelBase
         string temps = transfert is null
             ? $"{(recit?.Valeur ?? 0) * 100:0}{StringResources.GetText5046()}{recit?.PasseEtReste ?? TextFormatter.FormatDuration(TaskEstimator.GetTotalWorkTime(tache)) + StringResources.GetText6984()}"
             : "Réponse reçue";
-        int dureeLargeur = PanelBase.A(temps, Fonts.PetiteGras) + 4;
+        int dureeLargeur = PanelBase.MeasureWidth(temps, Fonts.PetiteGras) + 4;
         A(temps, Fonts.PetiteGras, Palette2.Bleu, contenu + largeurUtile - dureeLargeur, y + 1, dureeLargeur, true);
 
         double usage = UsageTracker.TaskSessionShare(tache);
@@ -395,7 +395,7 @@ internal sealed partial class ActivityTimeline : PanelBase
         {
             string part = $"{usage:0}{StringResources.GetText4769()}";
             // The width is measured on the translated text because that is what gets drawn.
-            int partLargeur = PanelBase.A(Translator.Translate(part), Fonts.PetiteGras) + 4;
+            int partLargeur = PanelBase.MeasureWidth(Translator.Translate(part), Fonts.PetiteGras) + 4;
             A(part, Fonts.PetiteGras, usage >= 60 ? Palette2.Rouge : usage >= 30 ? Palette2.Orange : Palette2.TexteDiscret,
               contenu + largeurUtile - partLargeur, y + 1 + PanelBase.A(Fonts.PetiteGras), partLargeur, true);
         }
@@ -440,7 +440,7 @@ internal sealed partial class ActivityTimeline : PanelBase
         // the response text replaces them.
         string temps = verification.EndedAt is null ? $"{verification.Valeur * 100:0}{StringResources.GetText9594()}{TextFormatter.FormatDuration(DateTimeOffset.Now - verification.Debut)}"
             : "Réponse reçue";
-        int dureeLargeur = PanelBase.A(temps, Fonts.PetiteGras) + 4;
+        int dureeLargeur = PanelBase.MeasureWidth(temps, Fonts.PetiteGras) + 4;
         A(temps, Fonts.PetiteGras, Palette2.Vert, contenu + largeurUtile - dureeLargeur, y + 1, dureeLargeur, true);
 
         y += A($"{verification.Projet.Nom} · {Feedback.ProjectSiteName(verification.Projet)}",
@@ -474,7 +474,7 @@ internal sealed partial class ActivityTimeline : PanelBase
         // beyond that it switches to the formatted duration.
         TimeSpan dure = DateTime.Now - creation.Debut;
         string temps = "Réponse en cours · " + (dure.TotalSeconds < 60 ? $"{(int)dure.TotalSeconds} s" : TextFormatter.FormatDuration(dure));
-        int dureeLargeur = PanelBase.A(Translator.Translate(temps), Fonts.PetiteGras) + 4;
+        int dureeLargeur = PanelBase.MeasureWidth(Translator.Translate(temps), Fonts.PetiteGras) + 4;
         A(temps, Fonts.PetiteGras, Palette2.Orange, contenu + largeurUtile - dureeLargeur, y + 1, dureeLargeur, true);
 
         y += A(StringResources.GetText10006() + creation.Genre + StringResources.GetText6071(), Fonts.Gras, Palette2.Orange, contenu, y, largeurUtile - dureeLargeur - 10, true) + 1;

@@ -358,7 +358,7 @@ internal sealed class IdeaBoardPanel : PanelBase
         foreach (var idee in idees.Take(4))
         {
             var texte = TextFormatter.Truncate(idee.Titre, 26);
-            var largeur = PanelBase.A(texte, Fonts.PetiteGras) + 16;
+            var largeur = PanelBase.MeasureWidth(texte, Fonts.PetiteGras) + 16;
             // The first chip on a row never wraps, so an over-wide chip still gets a place.
             if (x > rect.X + 12 && x + largeur > rect.Right - 10)
             {
@@ -386,7 +386,7 @@ internal sealed class IdeaBoardPanel : PanelBase
             return;
         }
 
-        A("✎", Fonts.Titre, encres.Principale, rect.X + (rect.Width - PanelBase.A("✎", Fonts.Titre)) / 2,
+        A("✎", Fonts.Titre, encres.Principale, rect.X + (rect.Width - PanelBase.MeasureWidth("✎", Fonts.Titre)) / 2,
             rect.Y + (rect.Height - Fonts.Titre.Height) / 2 - 1, rect.Width, true);
         A(rect, action, null, null);
     }
@@ -395,7 +395,7 @@ internal sealed class IdeaBoardPanel : PanelBase
     int TexteCentre(string texte, Font police, Color couleur, int x, int y, int largeur)
     {
         // The width is capped at largeur, so overlong text stays inside the given area.
-        var utile = Math.Min(largeur, PanelBase.A(texte, police) + 4);
+        var utile = Math.Min(largeur, PanelBase.MeasureWidth(texte, police) + 4);
         return A(texte, police, couleur, x + (largeur - utile) / 2, y, utile, true);
     }
 
@@ -452,7 +452,7 @@ internal sealed class IdeaBoardPanel : PanelBase
 
             void Puce(string texte, bool choisi, Action action)
             {
-                var largeur = PanelBase.A(texte, Fonts.PetiteGras) + 16;
+                var largeur = PanelBase.MeasureWidth(texte, Fonts.PetiteGras) + 16;
                 if (px > x + 16 && px + largeur > x + l - 16)
                 {
                     px = x + 16;
@@ -624,7 +624,7 @@ internal sealed class IdeaBoardPanel : PanelBase
         A(Rectangle.Inflate(rect, 1, 1), Color.White, rect.Height, null);
         A(rect, favorable ? Color.FromArgb(46, 160, 67) : Color.FromArgb(214, 48, 49), rect.Height, null);
         var libelle = favorable ? StringResources.aNt() : StringResources.vn();
-        A(libelle, Fonts.PetiteGras, Color.White, rect.X + (rect.Width - PanelBase.A(libelle, Fonts.PetiteGras)) / 2,
+        A(libelle, Fonts.PetiteGras, Color.White, rect.X + (rect.Width - PanelBase.MeasureWidth(libelle, Fonts.PetiteGras)) / 2,
             rect.Y + (rect.Height - Fonts.PetiteGras.Height) / 2, rect.Width, true);
     }
 

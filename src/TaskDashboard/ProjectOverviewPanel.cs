@@ -199,7 +199,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
         {
             // With 9 results, the folded link names the 3 hidden ones (9 - 6).
             string text = (deplie ? StringResources.bJN() : (StringResources.CAs() + (resultats.Count - 6) + StringResources.CAT()));
-            A(text, 2 + PanelBase.A(Translator.Translate(text), Fonts.Lien) + 2, y, delegate
+            A(text, 2 + PanelBase.MeasureWidth(Translator.Translate(text), Fonts.Lien) + 2, y, delegate
             {
                 filDeplie = !filDeplie;
                 // The toggle only flips the flag. The calls that follow make the panel measure and
@@ -357,7 +357,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
             conseillee = null;
         }
         string text3 = Translator.Translate(StringResources.Caa());
-        int largeurLien = PanelBase.A(text3, Fonts.Lien) + 4;
+        int largeurLien = PanelBase.MeasureWidth(text3, Fonts.Lien) + 4;
         int cursorX = x;
         int hauteurBouton = PanelBase.A(Fonts.Petite) + ZoomState.ScaleValue(12);
         foreach (BoutonClaude bouton in list)
@@ -409,7 +409,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
         {
             libelle = TextFormatter.Truncate(libelle, 42);
             // The width is capped so that a button never overlaps the open link on the right.
-            int largeurBouton = Math.Min(l - largeurLien - 12, PanelBase.A(libelle, Fonts.Petite) + ZoomState.ScaleValue(24));
+            int largeurBouton = Math.Min(l - largeurLien - 12, PanelBase.MeasureWidth(libelle, Fonts.Petite) + ZoomState.ScaleValue(24));
             // The button wraps to a new row only when it is not first on its row. This way a
             // button that is too wide still gets drawn rather than wrapping forever.
             if (cursorX > x && cursorX + largeurBouton > x + l - largeurLien - 12)

@@ -114,7 +114,7 @@ internal sealed partial class ProjectScreen : UserControl
             if (cache > 0)
             {
                 string libelle = Translator.Translate(StringResources.bvy() + cache + StringResources.bvZ());
-                Rectangle bouton = new Rectangle((largeurChat - PanelBase.A(libelle, Fonts.Petite) - 24) / 2, Y, PanelBase.A(libelle, Fonts.Petite) + 24, PanelBase.A(Fonts.Petite) + 10);
+                Rectangle bouton = new Rectangle((largeurChat - PanelBase.MeasureWidth(libelle, Fonts.Petite) - 24) / 2, Y, PanelBase.MeasureWidth(libelle, Fonts.Petite) + 24, PanelBase.A(Fonts.Petite) + 10);
                 A(libelle, Fonts.Petite, Palette2.TexteDiscret, bouton.X + 12, bouton.Y + 5, bouton.Width);
                 A(bouton, ShowAllParts);
                 Y += bouton.Height + 10;

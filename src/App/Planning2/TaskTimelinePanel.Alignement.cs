@@ -16,7 +16,7 @@ internal sealed partial class TaskTimelinePanel
             return 0;
         string texte = boucle.TexteScore + " · " + boucle.TexteTour;
         Color couleur = PanelBase.AlignmentState(orchestrateur, tache) ? Palette2.Vert : Palette2.Orange;
-        int largeur = A(texte, Fonts.PetiteGras) + 16;
+        int largeur = MeasureWidth(texte, Fonts.PetiteGras) + 16;
         return A(texte, couleur, droite - largeur, y, false);
     }
 

@@ -191,7 +191,7 @@ internal sealed class DeskPresetPanel : PanelBase
         A((surProjet ? StringResources.bZy() + page + StringResources.fV() : StringResources.bZy() + page + StringResources.BLK() + bureau), Fonts.Normale, Palette2.Bleu, 16, X, contenu - 40, true);
         Rectangle aide = new Rectangle(16 + contenu - 22, X - 1, 22, 22);
         A(aide, Color.FromArgb(52, 52, 58), 11);
-        A(StringResources.KF(), Fonts.PetiteGras, Palette2.Texte, aide.X + (aide.Width - PanelBase.A(StringResources.KF(), Fonts.PetiteGras)) / 2, aide.Y + (aide.Height - PanelBase.A(Fonts.PetiteGras)) / 2, 14, true);
+        A(StringResources.KF(), Fonts.PetiteGras, Palette2.Texte, aide.X + (aide.Width - PanelBase.MeasureWidth(StringResources.KF(), Fonts.PetiteGras)) / 2, aide.Y + (aide.Height - PanelBase.A(Fonts.PetiteGras)) / 2, 14, true);
         A(aide, () => MessageDialog.Ask(FindForm()!, surProjet ? StringResources.bZz() : StringResources.bZZ(), StringResources.GetText11760()), surProjet ? StringResources.bZz() : StringResources.bZZ(), null);
         X += PanelBase.A(Fonts.Normale) + 14;
 
@@ -234,7 +234,7 @@ internal sealed class DeskPresetPanel : PanelBase
             for (int j = 0; j < lignesTuile.Count; j++)
             {
                 // Le libellé centré, clippé à la tuile.
-                int logueur = Math.Min(bidule.Width - 12, PanelBase.A(lignesTuile[j], Fonts.Gras) + 4);
+                int logueur = Math.Min(bidule.Width - 12, PanelBase.MeasureWidth(lignesTuile[j], Fonts.Gras) + 4);
                 A(lignesTuile[j], Fonts.Gras, choisi ? Palette2.Vert : Palette2.Texte, bidule.X + ((bidule.Width - logueur) / 2), premiere + (j * ligne), logueur, false);
             }
             // A left click applies the preset. A right click opens the menu for that preset only.
@@ -334,7 +334,7 @@ internal sealed class DeskPresetPanel : PanelBase
         {
             Y_originel += A(StringResources.bzd() + recherche + StringResources.GetString294(), Fonts.Normale, Palette2.TexteDiscret, 16, Y_originel, contenu, true) + 6;
             string creer = Translator.Translate(StringResources.bzE());
-            A(creer, 16 + PanelBase.A(creer, Fonts.Lien) + 2, Y_originel, actions.Creer, Palette2.Vert);
+            A(creer, 16 + PanelBase.MeasureWidth(creer, Fonts.Lien) + 2, Y_originel, actions.Creer, Palette2.Vert);
             A(StringResources.bze(), 16 + contenu, Y_originel, () => champ.Clear(), Palette2.TexteDiscret);
             Y_originel += PanelBase.A(Fonts.Lien) + 16;
         }
@@ -374,7 +374,7 @@ internal sealed class DeskPresetPanel : PanelBase
         {
             Rectangle case1 = new Rectangle(ai.Right - 8 - 20, ai.Y + ((ai.Height - 20) / 2), 20, 20);
             A(case1, Color.FromArgb(62, 62, 70), 10);
-            A(StringResources.Ye(), Fonts.Gras, Palette2.Texte, case1.X + ((case1.Width - PanelBase.A(StringResources.Ye(), Fonts.Gras)) / 2), case1.Y + ((case1.Height - PanelBase.A(Fonts.Gras)) / 2), 16, false);
+            A(StringResources.Ye(), Fonts.Gras, Palette2.Texte, case1.X + ((case1.Width - PanelBase.MeasureWidth(StringResources.Ye(), Fonts.Gras)) / 2), case1.Y + ((case1.Height - PanelBase.A(Fonts.Gras)) / 2), 16, false);
             A(case1, () =>
             {
                 champ.Clear();
@@ -400,9 +400,9 @@ internal sealed class DeskPresetPanel : PanelBase
     private int DrawSectionHeader(string libelle, string section, int nombre, bool repliee, string? tri, int x, int y, int largeur)
     {
         string fleche = repliee ? StringResources.bvE() : StringResources.bzH();
-        int largeurFleche = PanelBase.A(fleche, Fonts.Section) + 8;
+        int largeurFleche = PanelBase.MeasureWidth(fleche, Fonts.Section) + 8;
         string titre = Translator.Translate(libelle) + StringResources.aCZ() + nombre + StringResources.di();
-        int largeurTitre = largeurFleche + PanelBase.A(titre, Fonts.PetiteGras) + 8;
+        int largeurTitre = largeurFleche + PanelBase.MeasureWidth(titre, Fonts.PetiteGras) + 8;
         int hauteur = Math.Max(PanelBase.A(Fonts.Section), PanelBase.A(Fonts.PetiteGras));
         A(fleche, Fonts.Section, repliee ? Palette2.TexteDiscret : Palette2.Vert, x, y, largeurFleche, true);
         A(titre, Fonts.PetiteGras, repliee ? Palette2.TexteDiscret : Palette2.Texte, x + largeurFleche, y + (hauteur - PanelBase.A(Fonts.PetiteGras)) / 2, largeurTitre, true);
