@@ -199,7 +199,7 @@ internal abstract class PanelBase : Panel
         TextRenderer.MeasureText(Translator.Translate(texte), police, Size.Empty, UneLigne).Width;
 
     /// <summary>Hauteur d'une ligne de cette police.</summary>
-    public static int A(Font police) => Fonts.LineHeight(police);
+    public static int LineHeight(Font police) => Fonts.LineHeight(police);
 
     /// <summary>Taille d'un texte dans cette largeur, enveloppé ou sur une ligne.</summary>
     public static Size A(string texte, Font police, int largeur, bool envelopper)
@@ -341,7 +341,7 @@ internal abstract class PanelBase : Panel
         int largeur = MeasureWidth(texte, Fonts.PetiteGras) + 16;
         var zone = new Rectangle(x, y, largeur, HauteurPuce);
         A(zone, fond ?? (pleine ? couleur : Color.FromArgb(40, couleur)), HauteurPuce / 2);
-        A(texte, Fonts.PetiteGras, pleine ? Palette2.Fond : couleur, x + 8, y + (HauteurPuce - A(Fonts.PetiteGras)) / 2, largeur - 14, false);
+        A(texte, Fonts.PetiteGras, pleine ? Palette2.Fond : couleur, x + 8, y + (HauteurPuce - LineHeight(Fonts.PetiteGras)) / 2, largeur - 14, false);
         return largeur;
     }
 
@@ -350,7 +350,7 @@ internal abstract class PanelBase : Panel
     {
         texte = Translator.Translate(texte);
         int largeur = MeasureWidth(texte, Fonts.Lien) + 2;
-        var zone = new Rectangle(droite - largeur, y, largeur, A(Fonts.Lien));
+        var zone = new Rectangle(droite - largeur, y, largeur, LineHeight(Fonts.Lien));
         A(texte, Fonts.Lien, couleur ?? Palette2.Bleu, zone.X, y, largeur + 2, false);
         A(zone, action, null, null);
         return largeur;
@@ -369,7 +369,7 @@ internal abstract class PanelBase : Panel
         var zone = new Rectangle(droite - largeur, y, largeur, HauteurPuce);
         A(zone, Palette2.FondBloc, HauteurPuce / 2);
         A(zone, Palette2.Gris, 1f, HauteurPuce / 2);
-        A(texte, Fonts.PetiteGras, couleur, zone.X + 10, y + (HauteurPuce - A(Fonts.PetiteGras)) / 2, largeur - 18, false);
+        A(texte, Fonts.PetiteGras, couleur, zone.X + 10, y + (HauteurPuce - LineHeight(Fonts.PetiteGras)) / 2, largeur - 18, false);
         A(zone, action, null, null);
         return largeur;
     }
@@ -642,9 +642,8 @@ internal abstract class PanelBase : Panel
     public static int TextWidth(string texte, Font police) => MeasureWidth(texte, police);
     public static int LargeurTexte(string texte, Font police) => MeasureWidth(texte, police);
     public static int Largeur(string texte, Font police) => MeasureWidth(texte, police);
-    public static int LineHeight(Font police) => A(police);
-    public static int HauteurLigne(Font police) => A(police);
-    public static int Hauteur(Font police) => A(police);
+    public static int HauteurLigne(Font police) => LineHeight(police);
+    public static int Hauteur(Font police) => LineHeight(police);
     public static Size MeasureText(string texte, Font police, int largeur, bool envelopper) => A(texte, police, largeur, envelopper);
 
     protected int DrawText(string texte, Font police, Color couleur, int x, int y, int largeur, bool envelopper = true) => A(texte, police, couleur, x, y, largeur, envelopper);

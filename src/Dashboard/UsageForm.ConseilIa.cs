@@ -45,7 +45,7 @@ sealed partial class UsageForm
 		/// <summary>
 		/// Centres the text both ways inside zone. The drawn width is the measured width plus 4 px.
 		/// </summary>
-		private void DrawCentered(string texte, Font police, Color couleur, Rectangle zone) => base.A(texte, police, couleur, zone.X + (zone.Width - PanelBase.MeasureWidth(texte, police)) / 2, zone.Y + (zone.Height - PanelBase.A(police)) / 2, PanelBase.MeasureWidth(texte, police) + 4, false);
+		private void DrawCentered(string texte, Font police, Color couleur, Rectangle zone) => base.A(texte, police, couleur, zone.X + (zone.Width - PanelBase.MeasureWidth(texte, police)) / 2, zone.Y + (zone.Height - PanelBase.LineHeight(police)) / 2, PanelBase.MeasureWidth(texte, police) + 4, false);
 		private void DrawRightAligned(string texte, Font police, Color couleur, int droite, int y) => base.A(texte, police, couleur, droite - PanelBase.MeasureWidth(texte, police), y, PanelBase.MeasureWidth(texte, police) + 4, false);
 
 		private void DrawLogo(int x, int y, int taille, Color couleur)
@@ -63,7 +63,7 @@ sealed partial class UsageForm
 			int marge = Px(18);
 			int interieur = largeur - (2 * marge);
 			int y = Px(14);
-			int hauteurEntete = PanelBase.A(Fonts.Entete);
+			int hauteurEntete = PanelBase.LineHeight(Fonts.Entete);
 			DrawLogo(marge, y + ((hauteurEntete - Px(16)) / 2), Px(16), Palette2.Bleu);
 			string titre = Translator.Translate(StringResources.aII());
 			base.A(titre, Fonts.Entete, Palette2.Texte, marge + Px(26), y, PanelBase.MeasureWidth(titre, Fonts.Entete) + 4, false);
@@ -75,7 +75,7 @@ sealed partial class UsageForm
 			string sousTitre = TextFormatter.Truncate(StringResources.uW() + form.projet.Nom + StringResources.fV(), 40);
 			int xSousTitre = marge + Px(26) + PanelBase.MeasureWidth(titre, Fonts.Entete) + Px(10);
 			// The subtitle stops 8 px before the close button, with a minimum width of 10.
-			base.A(sousTitre, Fonts.Petite, Palette2.TexteDiscret, xSousTitre, y + hauteurEntete - PanelBase.A(Fonts.Petite) - Px(2), Math.Max(10, fermer.X - Px(8) - xSousTitre), false);
+			base.A(sousTitre, Fonts.Petite, Palette2.TexteDiscret, xSousTitre, y + hauteurEntete - PanelBase.LineHeight(Fonts.Petite) - Px(2), Math.Max(10, fermer.X - Px(8) - xSousTitre), false);
 			y += hauteurEntete + Px(14);
 			// A null principal means no provider card stands for this project, so the cap section
 			// is drawn further down.
@@ -133,7 +133,7 @@ sealed partial class UsageForm
 				// Cost per model, highest first. Only the top five rows are drawn.
 				var parModele = form.montres.GroupBy(r => r.Modele).Select(g => (Modele: g.Key, Cout: g.Sum(r => r.Cout))).OrderByDescending(m => m.Cout).ToList();
 				y += DrawSectionTitle(Translator.Translate(StringResources.bOW()), x, y, largeurBloc);
-				int hauteurLigne = PanelBase.A(Fonts.Normale) + Px(8), xMontant = x + largeurBloc - PanelBase.MeasureWidth(StringResources.BQF(), Fonts.PetiteGras) - Px(14);
+				int hauteurLigne = PanelBase.LineHeight(Fonts.Normale) + Px(8), xMontant = x + largeurBloc - PanelBase.MeasureWidth(StringResources.BQF(), Fonts.PetiteGras) - Px(14);
 				int largeurMontant = parModele.Take(5).Max(m => PanelBase.MeasureWidth(ClaudeUsage.FormatPercentOfSession(m.Cout / dollars), Fonts.Normale));
 				// Bars start after the widest model name plus 26 px, clamped between 78 px and a
 				// third of the block.
@@ -141,14 +141,14 @@ sealed partial class UsageForm
 				int finBarre = xMontant - largeurMontant - Px(14);
 				foreach ((string modele, double cout) in parModele.Take(5))
 				{
-					int yTexte = y + ((hauteurLigne - PanelBase.A(Fonts.Normale)) / 2), pastille = Px(10);
+					int yTexte = y + ((hauteurLigne - PanelBase.LineHeight(Fonts.Normale)) / 2), pastille = Px(10);
 					base.A(new Rectangle(x, y + ((hauteurLigne - pastille) / 2), pastille, pastille), ColorForModel(modele), false);
 					base.A(Capitalize(modele), Fonts.Normale, Palette2.Texte, x + Px(18), yTexte, xBarre - x - Px(22), false);
 					// The bar is left out when it would have 30 px or less of room.
 					if (finBarre - xBarre > Px(30)) DrawBar(xBarre, y + ((hauteurLigne - Px(6)) / 2), finBarre - xBarre, Px(6), cout / total, ColorForModel(modele));
 					DrawRightAligned(ClaudeUsage.FormatPercentOfSession(cout / dollars), Fonts.Normale, Palette2.Texte, xMontant, yTexte);
 					// The model's share of the period total, in percent.
-					DrawRightAligned((cout * 100.0 / total).ToString(StringResources.GetString236()) + StringResources.dj(), Fonts.PetiteGras, Palette2.TexteDiscret, x + largeurBloc, yTexte + ((PanelBase.A(Fonts.Normale) - PanelBase.A(Fonts.PetiteGras)) / 2));
+					DrawRightAligned((cout * 100.0 / total).ToString(StringResources.GetString236()) + StringResources.dj(), Fonts.PetiteGras, Palette2.TexteDiscret, x + largeurBloc, yTexte + ((PanelBase.LineHeight(Fonts.Normale) - PanelBase.LineHeight(Fonts.PetiteGras)) / 2));
 					y += hauteurLigne;
 				}
 				bool detail = form.HasExtendedUsage();
@@ -168,7 +168,7 @@ sealed partial class UsageForm
 					int hauteurTitre = DrawSectionTitle(Translator.Translate(StringResources.bOX()), x, y, xCout - x);
 					if (detail) DrawRightAligned(enteteJetons, Fonts.PetiteGras, Palette2.TexteDiscret, xJetons, y);
 					y += hauteurTitre;
-					int pas = PanelBase.A(Fonts.Normale) + Px(6);
+					int pas = PanelBase.LineHeight(Fonts.Normale) + Px(6);
 					foreach ((string titreTache, double coutTache, double? jetons) in parTache)
 					{
 						string montant = ClaudeUsage.FormatPercentOfSession(coutTache / dollars);
@@ -191,18 +191,18 @@ sealed partial class UsageForm
 					string libelleJetons = Translator.Translate(StringResources.bOY()), totalJetons = ProviderGateway.FormatCost(form.montres.Sum(r => r.Jetons.GetValueOrDefault()));
 					base.A(libelleJetons, Fonts.Normale, Palette2.Texte, x, y, largeurBloc - PanelBase.MeasureWidth(totalJetons, Fonts.Gras) - Px(12), false);
 					DrawRightAligned(totalJetons, Fonts.Gras, Color.White, x + largeurBloc, y);
-					y += PanelBase.A(Fonts.Normale) + Px(10);
+					y += PanelBase.LineHeight(Fonts.Normale) + Px(10);
 				}
 				string libelleEquivalent = Translator.Translate(StringResources.bOy()) + StringResources.GetString262() + Autonomy.PickFormula(form.config).Nom + StringResources.di();
 				string equivalent = StringResources.EU() + UsageStatistics.GetPercentCost(sessions, form.config).ToString(StringResources.lf()) + StringResources.lG();
 				base.A(libelleEquivalent, Fonts.Normale, Palette2.Texte, x, y, largeurBloc - PanelBase.MeasureWidth(equivalent, Fonts.Gras) - Px(12), false);
 				DrawRightAligned(equivalent, Fonts.Gras, Color.White, x + largeurBloc, y);
-				y += PanelBase.A(Fonts.Normale) + Px(2);
+				y += PanelBase.LineHeight(Fonts.Normale) + Px(2);
 				y += base.A(UsageStatistics.FormatCostSummary(form.config), Fonts.Petite, Palette2.TexteDiscret, x, y, largeurBloc, false) + Px(8);
 				string libelleCout = Translator.Translate(StringResources.bOZ()), coutTotal = total.ToString(StringResources.lf()) + StringResources.lG();
 				base.A(libelleCout, Fonts.Petite, Palette2.TexteDiscret, x, y, largeurBloc - PanelBase.MeasureWidth(coutTotal, Fonts.Petite) - Px(12), false);
 				DrawRightAligned(coutTotal, Fonts.PetiteGras, Palette2.TexteDiscret, x + largeurBloc, y);
-				y += PanelBase.A(Fonts.Petite);
+				y += PanelBase.LineHeight(Fonts.Petite);
 				y += DrawCalculation(x, y, largeurBloc, dollars);
 			}
 			y += retrait;
@@ -218,7 +218,7 @@ sealed partial class UsageForm
 			if (form.montres.Count > 0)
 			{
 				base.A(StringResources.ags() + string.Format(Translator.Translate(StringResources.bOz()), nomConseiller), Fonts.Gras, Palette2.Texte, marge, y, interieur, false);
-				y += PanelBase.A(Fonts.Gras) + Px(8);
+				y += PanelBase.LineHeight(Fonts.Gras) + Px(8);
 				string avis = Avis.GetValueOrDefault(form.AdviceKey(), StringResources.GetString138());
 				if (avis != StringResources.GetString138())
 				{
@@ -235,7 +235,7 @@ sealed partial class UsageForm
 				}
 				else if (form.avisEnCours)
 				{
-                    int taille = PanelBase.A(Fonts.Normale);
+                    int taille = PanelBase.LineHeight(Fonts.Normale);
 					a(new Rectangle(marge + Px(2), y, taille, taille), Palette2.Bleu);
 					base.A(conseiller == AiProvider.Claude ? Translator.Translate(StringResources.boa()) : string.Format(Translator.Translate(StringResources.boA()), nomConseiller), Fonts.Normale, Palette2.TexteDiscret, marge + taille + Px(10), y, interieur - taille - Px(10), false);
                     y += taille;
@@ -266,7 +266,7 @@ sealed partial class UsageForm
 		protected override void OnMouseDown(MouseEventArgs e)
 		{
 			// The drag band covers the title row and stops before the close button.
-			int limite = Px(14) + PanelBase.A(Fonts.Entete) + Px(8);
+			int limite = Px(14) + PanelBase.LineHeight(Fonts.Entete) + Px(8);
 			// Releasing capture and then sending the Win32 non-client button-down with HTCAPTION
 			// (2) lets Windows drag the borderless form.
 			if (e.Button == MouseButtons.Left && e.Y < limite && e.X < Width - Px(18) - Px(26) && form.IsHandleCreated) { ReleaseCapture(); SendMessage(form.Handle, 0xA1, 2, 0); return; }
@@ -285,7 +285,7 @@ sealed partial class UsageForm
 			string? plan = quota.Plan;
 			string titre = entete + (plan != null ? StringResources.GetString314() + plan : StringResources.GetString138()) + (mention == null ? StringResources.GetString138() : StringResources.GetString314() + Translator.Translate(mention));
 			base.A(titre, Fonts.Gras, Palette2.Texte, x0, y, largeur, false);
-			y += PanelBase.A(Fonts.Gras) + Px(8);
+			y += PanelBase.LineHeight(Fonts.Gras) + Px(8);
 			int debutBloc = y;
 			int? fond = PositionFond;
 			int retrait = Px(14), x = x0 + retrait, largeurBloc = largeur - (2 * retrait);
@@ -312,7 +312,7 @@ sealed partial class UsageForm
 			else
 			{
 				bool aJour = quota.Etat == FileStatus.AJour;
-				int hauteurLigne = PanelBase.A(Fonts.Normale);
+				int hauteurLigne = PanelBase.LineHeight(Fonts.Normale);
 				foreach (FenetreQuota fenetre in quota.Fenetres)
 				{
 					double? montre = fenetre.Montre;
@@ -327,7 +327,7 @@ sealed partial class UsageForm
 					int xValeur = x + Math.Max(Px(78), PanelBase.MeasureWidth(nom, Fonts.Normale) + Px(10));
 					base.A(valeur, Fonts.Gras, couleurValeur, xValeur, y, PanelBase.MeasureWidth(valeur, Fonts.Gras) + 4, false);
 					// The reset time is shown only when a value exists.
-					if (montre.HasValue && fenetre.Recharge is { } recharge) DrawRightAligned(QuotaService.FormatResetTime(recharge), Fonts.Petite, Palette2.TexteDiscret, x + largeurBloc, y + ((hauteurLigne - PanelBase.A(Fonts.Petite)) / 2));
+					if (montre.HasValue && fenetre.Recharge is { } recharge) DrawRightAligned(QuotaService.FormatResetTime(recharge), Fonts.Petite, Palette2.TexteDiscret, x + largeurBloc, y + ((hauteurLigne - PanelBase.LineHeight(Fonts.Petite)) / 2));
 					y += hauteurLigne + Px(6);
 					Color couleurBarre = aJour ? montre >= 95 ? Palette2.Rouge : montre >= 80 ? Palette2.Orange : couleur : Palette2.Gris;
 					// A missing value draws an empty bar.
@@ -354,10 +354,10 @@ sealed partial class UsageForm
 					: string.Format(Translator.Translate(StringResources.Btj()), le.ToLocalTime().ToString(StringResources.FZ()))
 				: StringResources.GetString138();
 			if (releve != StringResources.GetString138()) base.A(releve, Fonts.Petite, Palette2.TexteDiscret, x, y, Math.Max(10, largeurBloc - largeurCommande - Px(12)), false);
-			Rectangle zone = new(x + largeurBloc - largeurCommande - Px(4), y - Px(2), largeurCommande + Px(8), PanelBase.A(Fonts.Petite) + Px(4));
+			Rectangle zone = new(x + largeurBloc - largeurCommande - Px(4), y - Px(2), largeurCommande + Px(8), PanelBase.LineHeight(Fonts.Petite) + Px(4));
 			A(zone, () => QuotaService.OpenLoginProcess(form.config, ia));
 			base.A(commande, Fonts.Petite, Color.FromArgb(125, 165, 235), x + largeurBloc - largeurCommande, y, largeurCommande + 4, false);
-			y += PanelBase.A(Fonts.Petite);
+			y += PanelBase.LineHeight(Fonts.Petite);
 			y += retrait;
 			A(new Rectangle(x0, debutBloc, largeur, y - debutBloc), Palette2.FondBloc, Px(10), fond);
 			A(new Rectangle(x0, debutBloc + Px(8), Px(3), y - debutBloc - Px(16)), couleur);
@@ -369,7 +369,7 @@ sealed partial class UsageForm
 		{
 			int debut = y;
 			base.A(Translator.Translate(StringResources.bod()), Fonts.Gras, Palette2.Texte, x0, y, largeur, false);
-			y += PanelBase.A(Fonts.Gras) + Px(8);
+			y += PanelBase.LineHeight(Fonts.Gras) + Px(8);
 			int debutBloc = y;
 			int? fond = PositionFond;
 			int retrait = Px(14), x = x0 + retrait, largeurBloc = largeur - (2 * retrait);
@@ -393,8 +393,8 @@ sealed partial class UsageForm
 		private int DrawCapLine(string libelle, double utilise, double quota, bool quotaGlobal, int x, int y, int largeur)
 		{
 			int debut = y;
-			int hauteurNormale = PanelBase.A(Fonts.Normale);
-			int yPetit = y + ((hauteurNormale - PanelBase.A(Fonts.Petite)) / 2);
+			int hauteurNormale = PanelBase.LineHeight(Fonts.Normale);
+			int yPetit = y + ((hauteurNormale - PanelBase.LineHeight(Fonts.Petite)) / 2);
 			base.A(libelle, Fonts.Normale, Palette2.Texte, x, y, PanelBase.MeasureWidth(libelle, Fonts.Normale) + 4, false);
 			string regler = Translator.Translate(StringResources.boe());
 			int xRegler = x + PanelBase.MeasureWidth(libelle, Fonts.Normale) + Px(10);
@@ -427,7 +427,7 @@ sealed partial class UsageForm
 			if (form.parProjet.Count == 0) return 0;
 			int debut = y;
 			y += Px(12);
-			int pas = PanelBase.A(Fonts.Petite) + Px(6);
+			int pas = PanelBase.LineHeight(Fonts.Petite) + Px(6);
 			foreach ((Project p, double utilise, double quota) in form.parProjet.Take(5))
 			{
 				int taille = Px(8);
@@ -445,7 +445,7 @@ sealed partial class UsageForm
 			int debut = y;
 			y += Px(10);
 			string bascule = (form.calculDeplie ? StringResources.bOQ() : StringResources.bOp()) + Translator.Translate(StringResources.bOq());
-			int hauteur = PanelBase.A(Fonts.Petite);
+			int hauteur = PanelBase.LineHeight(Fonts.Petite);
 			A(new Rectangle(x - Px(4), y - Px(2), PanelBase.MeasureWidth(bascule, Fonts.Petite) + Px(12), hauteur + Px(4)), ToggleCalculation);
 			base.A(bascule, Fonts.Petite, Palette2.Bleu, x, y, PanelBase.MeasureWidth(bascule, Fonts.Petite) + 4, false);
 			y += hauteur;
@@ -468,9 +468,9 @@ sealed partial class UsageForm
 			bool sousUne = fraction < 0.995;
 			string valeur = fraction < 0.995 ? (fraction * 100).ToString(StringResources.GetString236()) + StringResources.dj() : ClaudeUsage.FormatNumber(fraction);
 			string unite = Translator.Translate(sousUne ? StringResources.bOr() : fraction < 1.95 ? StringResources.Bzk() : StringResources.bOR());
-			int hauteurGeante = PanelBase.A(Fonts.Geante);
+			int hauteurGeante = PanelBase.LineHeight(Fonts.Geante);
 			base.A(valeur, Fonts.Geante, Color.White, x, y, PanelBase.MeasureWidth(valeur, Fonts.Geante) + 4, false);
-			base.A(unite, Fonts.Normale, Palette2.TexteDiscret, x + PanelBase.MeasureWidth(valeur, Fonts.Geante) + Px(8), y + hauteurGeante - PanelBase.A(Fonts.Normale) - Px(3), PanelBase.MeasureWidth(unite, Fonts.Normale) + 4, false);
+			base.A(unite, Fonts.Normale, Palette2.TexteDiscret, x + PanelBase.MeasureWidth(valeur, Fonts.Geante) + Px(8), y + hauteurGeante - PanelBase.LineHeight(Fonts.Normale) - Px(3), PanelBase.MeasureWidth(unite, Fonts.Normale) + 4, false);
 			int taches = form.montres.Select(r => r.Tache).Distinct().Count();
 			A(string.Format(Translator.Translate(taches < 2 ? StringResources.bOs() : StringResources.bOS()), taches), Palette2.TexteDiscret, x + largeur, y + (hauteurGeante - HauteurPuce) / 2, true, null);
 			y += hauteurGeante + Px(12);
@@ -483,9 +483,9 @@ sealed partial class UsageForm
 				double partSemaine = ClaudeUsage.ToSessionFraction(fraction);
 				string libelle = ClaudeUsage.FormatSessionFraction(fraction, false);
 				string detail = string.Format(Translator.Translate(StringResources.bOT()), ClaudeUsage.FormatNumber(fraction), semaines.ToString(StringResources.GetString236()));
-				int hauteurNormale = PanelBase.A(Fonts.Normale);
+				int hauteurNormale = PanelBase.LineHeight(Fonts.Normale);
 				base.A(libelle, Fonts.Gras, partSemaine >= 0.8 ? ClaudeUsage.ColorForUsage(partSemaine) : Palette2.Texte, x, y, PanelBase.MeasureWidth(libelle, Fonts.Gras) + 4, false);
-				DrawRightAligned(detail, Fonts.PetiteGras, Palette2.TexteDiscret, x + largeur, y + (hauteurNormale - PanelBase.A(Fonts.PetiteGras)) / 2);
+				DrawRightAligned(detail, Fonts.PetiteGras, Palette2.TexteDiscret, x + largeur, y + (hauteurNormale - PanelBase.LineHeight(Fonts.PetiteGras)) / 2);
 				y += hauteurNormale + Px(6);
 				DrawBar(x, y, largeur, Px(8), partSemaine, ClaudeUsage.ColorForUsage(partSemaine));
 				y += Px(8) + Px(6);
@@ -503,7 +503,7 @@ sealed partial class UsageForm
 		private int DrawSectionTitle(string texte, int x, int y, int largeur)
 		{
 			base.A(texte, Fonts.PetiteGras, Palette2.TexteDiscret, x, y, largeur, false);
-			return PanelBase.A(Fonts.PetiteGras) + Px(4);
+			return PanelBase.LineHeight(Fonts.PetiteGras) + Px(4);
 		}
 
 		private void DrawBar(int x, int y, int largeur, int hauteur, double part, Color couleur)

@@ -397,7 +397,7 @@ internal sealed partial class ActivityTimeline : PanelBase
             // The width is measured on the translated text because that is what gets drawn.
             int partLargeur = PanelBase.MeasureWidth(Translator.Translate(part), Fonts.PetiteGras) + 4;
             A(part, Fonts.PetiteGras, usage >= 60 ? Palette2.Rouge : usage >= 30 ? Palette2.Orange : Palette2.TexteDiscret,
-              contenu + largeurUtile - partLargeur, y + 1 + PanelBase.A(Fonts.PetiteGras), partLargeur, true);
+              contenu + largeurUtile - partLargeur, y + 1 + PanelBase.LineHeight(Fonts.PetiteGras), partLargeur, true);
         }
 
         y += A(projet.Nom + " · " + (transfert is null ? StringResources.GetString369() : StringResources.GetText10903()),

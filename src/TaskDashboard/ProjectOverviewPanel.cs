@@ -359,7 +359,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
         string text3 = Translator.Translate(StringResources.Caa());
         int largeurLien = PanelBase.MeasureWidth(text3, Fonts.Lien) + 4;
         int cursorX = x;
-        int hauteurBouton = PanelBase.A(Fonts.Petite) + ZoomState.ScaleValue(12);
+        int hauteurBouton = PanelBase.LineHeight(Fonts.Petite) + ZoomState.ScaleValue(12);
         foreach (BoutonClaude bouton in list)
         {
             (Color Fond, Color Cadre) parms = ((bouton.Libelle?.StartsWith('★') ?? false) || bouton.Type == StringResources.fF())

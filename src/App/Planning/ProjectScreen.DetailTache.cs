@@ -50,7 +50,7 @@ internal sealed partial class ProjectScreen : UserControl
             // 200 px chat still gets 220. With a 600 px chat the limit is 480.
             int max = Math.Max(220, (int)(largeurChat * 0.8));
             Size mesure = PanelBase.A(texte, ligne, max - 28, false);
-            int enTete = auteur == null ? 0 : PanelBase.A(Fonts.PetiteGras) + 4;
+            int enTete = auteur == null ? 0 : PanelBase.LineHeight(Fonts.PetiteGras) + 4;
             // Width is the text plus 28 of padding and 4, at least 140 when an author line is
             // shown, and never above max. For example, 100 px of text with an author gives 140.
             int large = Math.Min(max, Math.Max(mesure.Width + 28 + 4, auteur == null ? 0 : 140));
@@ -114,7 +114,7 @@ internal sealed partial class ProjectScreen : UserControl
             if (cache > 0)
             {
                 string libelle = Translator.Translate(StringResources.bvy() + cache + StringResources.bvZ());
-                Rectangle bouton = new Rectangle((largeurChat - PanelBase.MeasureWidth(libelle, Fonts.Petite) - 24) / 2, Y, PanelBase.MeasureWidth(libelle, Fonts.Petite) + 24, PanelBase.A(Fonts.Petite) + 10);
+                Rectangle bouton = new Rectangle((largeurChat - PanelBase.MeasureWidth(libelle, Fonts.Petite) - 24) / 2, Y, PanelBase.MeasureWidth(libelle, Fonts.Petite) + 24, PanelBase.LineHeight(Fonts.Petite) + 10);
                 A(libelle, Fonts.Petite, Palette2.TexteDiscret, bouton.X + 12, bouton.Y + 5, bouton.Width);
                 A(bouton, ShowAllParts);
                 Y += bouton.Height + 10;

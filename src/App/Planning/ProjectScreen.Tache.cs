@@ -404,7 +404,7 @@ internal sealed partial class ProjectScreen : UserControl
                 string texte = proposition.TrimStart('★', ' ');
                 x = A(TextFormatter.Truncate(texte, 40), x, Y, Palette2.Bleu, () => IntentionDemandee?.Invoke(texte)) - 8;
             }
-            return Y + PanelBase.A(Fonts.Normale) + 16;
+            return Y + PanelBase.LineHeight(Fonts.Normale) + 16;
         }
 
         // ---- cartes d'état ----
@@ -461,7 +461,7 @@ internal sealed partial class ProjectScreen : UserControl
         private int A(int x, int Y, int largeurChat, Action envoyer)
         {
             A(StringResources.BLl() + Translator.Translate(StringResources.SendButtonText()), largeurChat - 8, Y, Palette2.Bleu, envoyer);
-            return Y + PanelBase.A(Fonts.Normale) + 16;
+            return Y + PanelBase.LineHeight(Fonts.Normale) + 16;
         }
 
         /// <summary>Vrai quand la tâche et toutes ses parties sont finies.</summary>

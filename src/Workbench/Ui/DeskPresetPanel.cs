@@ -191,9 +191,9 @@ internal sealed class DeskPresetPanel : PanelBase
         A((surProjet ? StringResources.bZy() + page + StringResources.fV() : StringResources.bZy() + page + StringResources.BLK() + bureau), Fonts.Normale, Palette2.Bleu, 16, X, contenu - 40, true);
         Rectangle aide = new Rectangle(16 + contenu - 22, X - 1, 22, 22);
         A(aide, Color.FromArgb(52, 52, 58), 11);
-        A(StringResources.KF(), Fonts.PetiteGras, Palette2.Texte, aide.X + (aide.Width - PanelBase.MeasureWidth(StringResources.KF(), Fonts.PetiteGras)) / 2, aide.Y + (aide.Height - PanelBase.A(Fonts.PetiteGras)) / 2, 14, true);
+        A(StringResources.KF(), Fonts.PetiteGras, Palette2.Texte, aide.X + (aide.Width - PanelBase.MeasureWidth(StringResources.KF(), Fonts.PetiteGras)) / 2, aide.Y + (aide.Height - PanelBase.LineHeight(Fonts.PetiteGras)) / 2, 14, true);
         A(aide, () => MessageDialog.Ask(FindForm()!, surProjet ? StringResources.bZz() : StringResources.bZZ(), StringResources.GetText11760()), surProjet ? StringResources.bZz() : StringResources.bZZ(), null);
-        X += PanelBase.A(Fonts.Normale) + 14;
+        X += PanelBase.LineHeight(Fonts.Normale) + 14;
 
         WorkspaceSettings? actuel = FindCurrentPreset();
         List<WorkspaceSettings> tuilesVisibles = VisiblePresets();
@@ -202,7 +202,7 @@ internal sealed class DeskPresetPanel : PanelBase
         // The 8 px gaps between columns come off first, then the rest is split. At contenu = 300
         // with 3 columns: (300 - 16) / 3 = 94 px per tile.
         int largeurTuile = (contenu - (8 * (colonnes - 1))) / colonnes;
-        int ligne = PanelBase.A(Fonts.Gras);
+        int ligne = PanelBase.LineHeight(Fonts.Gras);
         // Labels are wrapped here, once per preset, before any tile is placed. Row heights and the
         // vertical centring below both rely on these same line lists. The current preset gets a
         // prefix, so its label may wrap onto more lines than the others.
@@ -244,7 +244,7 @@ internal sealed class DeskPresetPanel : PanelBase
         // before the action row.
         Y_originel = X + hauteurDeLigne.Sum() + (lignes * 8) + 8;
 
-        int actionChampId = PanelBase.A(Fonts.Normale) + 12, largeurLien = PanelBase.A(Fonts.Lien);
+        int actionChampId = PanelBase.LineHeight(Fonts.Normale) + 12, largeurLien = PanelBase.LineHeight(Fonts.Lien);
         int columnX_restant = 16 + contenu;
         columnX_restant -= A(StringResources.bza(), columnX_restant, Y_originel, ShowManageMenu, Palette2.TexteDiscret) + 16;
         columnX_restant -= A(StringResources.bzB(), columnX_restant, Y_originel, CreatePreset, Palette2.Vert) + 16;
@@ -336,7 +336,7 @@ internal sealed class DeskPresetPanel : PanelBase
             string creer = Translator.Translate(StringResources.bzE());
             A(creer, 16 + PanelBase.MeasureWidth(creer, Fonts.Lien) + 2, Y_originel, actions.Creer, Palette2.Vert);
             A(StringResources.bze(), 16 + contenu, Y_originel, () => champ.Clear(), Palette2.TexteDiscret);
-            Y_originel += PanelBase.A(Fonts.Lien) + 16;
+            Y_originel += PanelBase.LineHeight(Fonts.Lien) + 16;
         }
         Y_originel += 6;
         int premiereDuChoix = Y_originel;
@@ -367,14 +367,14 @@ internal sealed class DeskPresetPanel : PanelBase
         A(ai, FondChamp, coinMaximale);
         A(ai, champ.Focused ? Palette2.Bleu : recherche == StringResources.GetString138() ? Color.FromArgb(72, 72, 80) : Color.FromArgb(150, Palette2.Bleu), champ.Focused ? 1.5f : 1f, coinMaximale);
         Font police = Fonts.Normale;
-        A(StringResources.asp(), police, recherche == StringResources.GetString138() ? Palette2.TexteDiscret : Palette2.Bleu, ai.X + 11, ai.Y + (ai.Height - PanelBase.A(police)) / 2, 24, false);
+        A(StringResources.asp(), police, recherche == StringResources.GetString138() ? Palette2.TexteDiscret : Palette2.Bleu, ai.X + 11, ai.Y + (ai.Height - PanelBase.LineHeight(police)) / 2, 24, false);
         A(new Rectangle(ai.X, ai.Y, 34, ai.Height), () => champ.Focus(), StringResources.bzG(), null);
         int droit = ai.Right - (coinMaximale / 2);
         if (recherche != StringResources.GetString138())
         {
             Rectangle case1 = new Rectangle(ai.Right - 8 - 20, ai.Y + ((ai.Height - 20) / 2), 20, 20);
             A(case1, Color.FromArgb(62, 62, 70), 10);
-            A(StringResources.Ye(), Fonts.Gras, Palette2.Texte, case1.X + ((case1.Width - PanelBase.MeasureWidth(StringResources.Ye(), Fonts.Gras)) / 2), case1.Y + ((case1.Height - PanelBase.A(Fonts.Gras)) / 2), 16, false);
+            A(StringResources.Ye(), Fonts.Gras, Palette2.Texte, case1.X + ((case1.Width - PanelBase.MeasureWidth(StringResources.Ye(), Fonts.Gras)) / 2), case1.Y + ((case1.Height - PanelBase.LineHeight(Fonts.Gras)) / 2), 16, false);
             A(case1, () =>
             {
                 champ.Clear();
@@ -403,9 +403,9 @@ internal sealed class DeskPresetPanel : PanelBase
         int largeurFleche = PanelBase.MeasureWidth(fleche, Fonts.Section) + 8;
         string titre = Translator.Translate(libelle) + StringResources.aCZ() + nombre + StringResources.di();
         int largeurTitre = largeurFleche + PanelBase.MeasureWidth(titre, Fonts.PetiteGras) + 8;
-        int hauteur = Math.Max(PanelBase.A(Fonts.Section), PanelBase.A(Fonts.PetiteGras));
+        int hauteur = Math.Max(PanelBase.LineHeight(Fonts.Section), PanelBase.LineHeight(Fonts.PetiteGras));
         A(fleche, Fonts.Section, repliee ? Palette2.TexteDiscret : Palette2.Vert, x, y, largeurFleche, true);
-        A(titre, Fonts.PetiteGras, repliee ? Palette2.TexteDiscret : Palette2.Texte, x + largeurFleche, y + (hauteur - PanelBase.A(Fonts.PetiteGras)) / 2, largeurTitre, true);
+        A(titre, Fonts.PetiteGras, repliee ? Palette2.TexteDiscret : Palette2.Texte, x + largeurFleche, y + (hauteur - PanelBase.LineHeight(Fonts.PetiteGras)) / 2, largeurTitre, true);
         A(new Rectangle(x - 4, y - 3, largeurTitre + 8, hauteur + 6), () =>
         {
             actions.ReglerRepliee(section, !repliee);
@@ -483,8 +483,8 @@ internal sealed class DeskPresetPanel : PanelBase
         // the text fits inside the frame.
         int hauteur = 12 + PanelBase.A(titre, Fonts.Gras, largeurTexte - 80, true).Height + 4
             + PanelBase.A(fenetre.Description, Fonts.Petite, largeurTexte, true).Height + 8
-            + lignesLieu * (PanelBase.A(Fonts.Lien) + 4)
-            + (avecActions ? PanelBase.A(Fonts.Lien) + 4 : 0) + 12;
+            + lignesLieu * (PanelBase.LineHeight(Fonts.Lien) + 4)
+            + (avecActions ? PanelBase.LineHeight(Fonts.Lien) + 4 : 0) + 12;
         Rectangle carte = new Rectangle(x, y, largeur, hauteur);
         bool ici = toutes.Any(exemplaire => exemplaire.Lieu == ShareScope.Ici) && actif;
         // Only active cards can be dragged by the key.
@@ -514,7 +514,7 @@ internal sealed class DeskPresetPanel : PanelBase
                 droite -= A(StringResources.bzk(), droite, lieuY, () => actions.Regler(coupe, true), Palette2.Vert) + 14;
             }
             A(fenetre.Perso?.TropRecent == true ? StringResources.bzl() : StringResources.bzL(), Fonts.Petite, Palette2.TexteDiscret, gauche, lieuY, Math.Max(60, droite - gauche - 4), true);
-            lieuY += PanelBase.A(Fonts.Lien) + 4;
+            lieuY += PanelBase.LineHeight(Fonts.Lien) + 4;
         }
         else
         {
@@ -547,7 +547,7 @@ internal sealed class DeskPresetPanel : PanelBase
                     }
                 }
                 A(texte, Fonts.Petite, couleur, gauche, lieuY, Math.Max(60, droite - gauche - 4), true);
-                lieuY += PanelBase.A(Fonts.Lien) + 4;
+                lieuY += PanelBase.LineHeight(Fonts.Lien) + 4;
             }
         }
         if (avecActions)
