@@ -202,7 +202,7 @@ internal abstract class PanelBase : Panel
     public static int LineHeight(Font police) => Fonts.LineHeight(police);
 
     /// <summary>Taille d'un texte dans cette largeur, enveloppé ou sur une ligne.</summary>
-    public static Size A(string texte, Font police, int largeur, bool envelopper)
+    public static Size MeasureText(string texte, Font police, int largeur, bool envelopper)
     {
         texte = Translator.Translate(texte);
         if (texte.Length == 0) return new Size(0, Fonts.LineHeight(police));
@@ -218,7 +218,7 @@ internal abstract class PanelBase : Panel
     {
         texte = Translator.Translate(texte ?? "");
         if (texte.Length == 0 || largeur <= 0) return 0;
-        int hauteur = A(texte, police, largeur, envelopper).Height;
+        int hauteur = MeasureText(texte, police, largeur, envelopper).Height;
         var zone = new Rectangle(x, y, largeur, hauteur);
         var flags = envelopper ? Enveloppe : UneLigne;
         Ajouter(g => TextRenderer.DrawText(g, texte, police, zone, couleur, flags));
@@ -644,7 +644,6 @@ internal abstract class PanelBase : Panel
     public static int Largeur(string texte, Font police) => MeasureWidth(texte, police);
     public static int HauteurLigne(Font police) => LineHeight(police);
     public static int Hauteur(Font police) => LineHeight(police);
-    public static Size MeasureText(string texte, Font police, int largeur, bool envelopper) => A(texte, police, largeur, envelopper);
 
     protected int DrawText(string texte, Font police, Color couleur, int x, int y, int largeur, bool envelopper = true) => A(texte, police, couleur, x, y, largeur, envelopper);
     protected int DessinerTexte(string texte, Font police, Color couleur, int x, int y, int largeur, bool envelopper = true) => A(texte, police, couleur, x, y, largeur, envelopper);

@@ -49,7 +49,7 @@ internal sealed partial class ProjectScreen : UserControl
             // The bubble is never narrower than 220 px, even when 80 % of the chat is less, so a
             // 200 px chat still gets 220. With a 600 px chat the limit is 480.
             int max = Math.Max(220, (int)(largeurChat * 0.8));
-            Size mesure = PanelBase.A(texte, ligne, max - 28, false);
+            Size mesure = PanelBase.MeasureText(texte, ligne, max - 28, false);
             int enTete = auteur == null ? 0 : PanelBase.LineHeight(Fonts.PetiteGras) + 4;
             // Width is the text plus 28 of padding and 4, at least 140 when an author line is
             // shown, and never above max. For example, 100 px of text with an author gives 140.

@@ -481,8 +481,8 @@ internal sealed class DeskPresetPanel : PanelBase
         int lignesLieu = actif ? toutes.Count : 1;
         // The height is measured ahead with the same widths and fonts used below for drawing, so
         // the text fits inside the frame.
-        int hauteur = 12 + PanelBase.A(titre, Fonts.Gras, largeurTexte - 80, true).Height + 4
-            + PanelBase.A(fenetre.Description, Fonts.Petite, largeurTexte, true).Height + 8
+        int hauteur = 12 + PanelBase.MeasureText(titre, Fonts.Gras, largeurTexte - 80, true).Height + 4
+            + PanelBase.MeasureText(fenetre.Description, Fonts.Petite, largeurTexte, true).Height + 8
             + lignesLieu * (PanelBase.LineHeight(Fonts.Lien) + 4)
             + (avecActions ? PanelBase.LineHeight(Fonts.Lien) + 4 : 0) + 12;
         Rectangle carte = new Rectangle(x, y, largeur, hauteur);
@@ -572,7 +572,7 @@ internal sealed class DeskPresetPanel : PanelBase
     private int DrawCreateCard(int x, int y, int largeur)
     {
         int largeurTexte = largeur - 24 - 6;
-        int hauteur = 12 + PanelBase.A(StringResources.bzr(), Fonts.Gras, largeurTexte, true).Height + 4 + PanelBase.A(StringResources.bzS(), Fonts.Petite, largeurTexte, true).Height + 12;
+        int hauteur = 12 + PanelBase.MeasureText(StringResources.bzr(), Fonts.Gras, largeurTexte, true).Height + 4 + PanelBase.MeasureText(StringResources.bzS(), Fonts.Petite, largeurTexte, true).Height + 12;
         Rectangle carte = new Rectangle(x, y, largeur, hauteur);
         A(carte, Color.FromArgb(38, 44, 38), 10);
         A(carte, Color.FromArgb(160, Palette2.Vert), 1.5f, 10);
