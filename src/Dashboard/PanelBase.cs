@@ -214,7 +214,7 @@ internal abstract class PanelBase : Panel
     // ---- texte ----
 
     /// <summary>Écrit un texte (traduit) à partir de (x, y) dans la largeur donnée ; rend la hauteur occupée.</summary>
-    protected int A(string texte, Font police, Color couleur, int x, int y, int largeur, bool envelopper = true)
+    protected int DrawText(string texte, Font police, Color couleur, int x, int y, int largeur, bool envelopper = true)
     {
         texte = Translator.Translate(texte ?? "");
         if (texte.Length == 0 || largeur <= 0) return 0;
@@ -341,7 +341,7 @@ internal abstract class PanelBase : Panel
         int largeur = MeasureWidth(texte, Fonts.PetiteGras) + 16;
         var zone = new Rectangle(x, y, largeur, HauteurPuce);
         A(zone, fond ?? (pleine ? couleur : Color.FromArgb(40, couleur)), HauteurPuce / 2);
-        A(texte, Fonts.PetiteGras, pleine ? Palette2.Fond : couleur, x + 8, y + (HauteurPuce - LineHeight(Fonts.PetiteGras)) / 2, largeur - 14, false);
+        DrawText(texte, Fonts.PetiteGras, pleine ? Palette2.Fond : couleur, x + 8, y + (HauteurPuce - LineHeight(Fonts.PetiteGras)) / 2, largeur - 14, false);
         return largeur;
     }
 
@@ -351,7 +351,7 @@ internal abstract class PanelBase : Panel
         texte = Translator.Translate(texte);
         int largeur = MeasureWidth(texte, Fonts.Lien) + 2;
         var zone = new Rectangle(droite - largeur, y, largeur, LineHeight(Fonts.Lien));
-        A(texte, Fonts.Lien, couleur ?? Palette2.Bleu, zone.X, y, largeur + 2, false);
+        DrawText(texte, Fonts.Lien, couleur ?? Palette2.Bleu, zone.X, y, largeur + 2, false);
         A(zone, action, null, null);
         return largeur;
     }
@@ -369,7 +369,7 @@ internal abstract class PanelBase : Panel
         var zone = new Rectangle(droite - largeur, y, largeur, HauteurPuce);
         A(zone, Palette2.FondBloc, HauteurPuce / 2);
         A(zone, Palette2.Gris, 1f, HauteurPuce / 2);
-        A(texte, Fonts.PetiteGras, couleur, zone.X + 10, y + (HauteurPuce - LineHeight(Fonts.PetiteGras)) / 2, largeur - 18, false);
+        DrawText(texte, Fonts.PetiteGras, couleur, zone.X + 10, y + (HauteurPuce - LineHeight(Fonts.PetiteGras)) / 2, largeur - 18, false);
         A(zone, action, null, null);
         return largeur;
     }
@@ -645,11 +645,10 @@ internal abstract class PanelBase : Panel
     public static int HauteurLigne(Font police) => LineHeight(police);
     public static int Hauteur(Font police) => LineHeight(police);
 
-    protected int DrawText(string texte, Font police, Color couleur, int x, int y, int largeur, bool envelopper = true) => A(texte, police, couleur, x, y, largeur, envelopper);
-    protected int DessinerTexte(string texte, Font police, Color couleur, int x, int y, int largeur, bool envelopper = true) => A(texte, police, couleur, x, y, largeur, envelopper);
-    protected int Dessiner(string texte, Font police, Color couleur, int x, int y, int largeur, bool envelopper = true) => A(texte, police, couleur, x, y, largeur, envelopper);
-    protected int TexteLigne(string texte, Font police, Color couleur, int x, int y, int largeur, bool envelopper = true) => A(texte, police, couleur, x, y, largeur, envelopper);
-    protected int Ecrire(string texte, Font police, Color couleur, int x, int y, int largeur, bool envelopper = true) => A(texte, police, couleur, x, y, largeur, envelopper);
+    protected int DessinerTexte(string texte, Font police, Color couleur, int x, int y, int largeur, bool envelopper = true) => DrawText(texte, police, couleur, x, y, largeur, envelopper);
+    protected int Dessiner(string texte, Font police, Color couleur, int x, int y, int largeur, bool envelopper = true) => DrawText(texte, police, couleur, x, y, largeur, envelopper);
+    protected int TexteLigne(string texte, Font police, Color couleur, int x, int y, int largeur, bool envelopper = true) => DrawText(texte, police, couleur, x, y, largeur, envelopper);
+    protected int Ecrire(string texte, Font police, Color couleur, int x, int y, int largeur, bool envelopper = true) => DrawText(texte, police, couleur, x, y, largeur, envelopper);
 
     protected void FillRect(Rectangle zone, Color couleur) => A(zone, couleur);
     protected void Remplir(Rectangle zone, Color couleur) => A(zone, couleur);

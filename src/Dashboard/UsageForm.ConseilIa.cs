@@ -45,8 +45,8 @@ sealed partial class UsageForm
 		/// <summary>
 		/// Centres the text both ways inside zone. The drawn width is the measured width plus 4 px.
 		/// </summary>
-		private void DrawCentered(string texte, Font police, Color couleur, Rectangle zone) => base.A(texte, police, couleur, zone.X + (zone.Width - PanelBase.MeasureWidth(texte, police)) / 2, zone.Y + (zone.Height - PanelBase.LineHeight(police)) / 2, PanelBase.MeasureWidth(texte, police) + 4, false);
-		private void DrawRightAligned(string texte, Font police, Color couleur, int droite, int y) => base.A(texte, police, couleur, droite - PanelBase.MeasureWidth(texte, police), y, PanelBase.MeasureWidth(texte, police) + 4, false);
+		private void DrawCentered(string texte, Font police, Color couleur, Rectangle zone) => base.DrawText(texte, police, couleur, zone.X + (zone.Width - PanelBase.MeasureWidth(texte, police)) / 2, zone.Y + (zone.Height - PanelBase.LineHeight(police)) / 2, PanelBase.MeasureWidth(texte, police) + 4, false);
+		private void DrawRightAligned(string texte, Font police, Color couleur, int droite, int y) => base.DrawText(texte, police, couleur, droite - PanelBase.MeasureWidth(texte, police), y, PanelBase.MeasureWidth(texte, police) + 4, false);
 
 		private void DrawLogo(int x, int y, int taille, Color couleur)
 		{
@@ -66,7 +66,7 @@ sealed partial class UsageForm
 			int hauteurEntete = PanelBase.LineHeight(Fonts.Entete);
 			DrawLogo(marge, y + ((hauteurEntete - Px(16)) / 2), Px(16), Palette2.Bleu);
 			string titre = Translator.Translate(StringResources.aII());
-			base.A(titre, Fonts.Entete, Palette2.Texte, marge + Px(26), y, PanelBase.MeasureWidth(titre, Fonts.Entete) + 4, false);
+			base.DrawText(titre, Fonts.Entete, Palette2.Texte, marge + Px(26), y, PanelBase.MeasureWidth(titre, Fonts.Entete) + 4, false);
 			// The 26 px close square is pushed 6 px into the right margin.
 			Rectangle fermer = new(largeur - marge - Px(26) + Px(6), y + ((hauteurEntete - Px(26)) / 2), Px(26), Px(26));
 			A(fermer, form.Close);
@@ -75,7 +75,7 @@ sealed partial class UsageForm
 			string sousTitre = TextFormatter.Truncate(StringResources.uW() + form.projet.Nom + StringResources.fV(), 40);
 			int xSousTitre = marge + Px(26) + PanelBase.MeasureWidth(titre, Fonts.Entete) + Px(10);
 			// The subtitle stops 8 px before the close button, with a minimum width of 10.
-			base.A(sousTitre, Fonts.Petite, Palette2.TexteDiscret, xSousTitre, y + hauteurEntete - PanelBase.LineHeight(Fonts.Petite) - Px(2), Math.Max(10, fermer.X - Px(8) - xSousTitre), false);
+			base.DrawText(sousTitre, Fonts.Petite, Palette2.TexteDiscret, xSousTitre, y + hauteurEntete - PanelBase.LineHeight(Fonts.Petite) - Px(2), Math.Max(10, fermer.X - Px(8) - xSousTitre), false);
 			y += hauteurEntete + Px(14);
 			// A null principal means no provider card stands for this project, so the cap section
 			// is drawn further down.
@@ -118,8 +118,8 @@ sealed partial class UsageForm
 			{
 				int avant = y;
 				int hauteur = principal is { } fournisseur
-					? base.A(string.Format(Translator.Translate(StringResources.bOv()), ModelRouter.ProviderDisplayName(fournisseur)), Fonts.Normale, Palette2.TexteDiscret, x, y, largeurBloc, false)
-					: base.A(StringResources.bOV(), Fonts.Normale, Palette2.TexteDiscret, x, y, largeurBloc, true);
+					? base.DrawText(string.Format(Translator.Translate(StringResources.bOv()), ModelRouter.ProviderDisplayName(fournisseur)), Fonts.Normale, Palette2.TexteDiscret, x, y, largeurBloc, false)
+					: base.DrawText(StringResources.bOV(), Fonts.Normale, Palette2.TexteDiscret, x, y, largeurBloc, true);
 				y = avant + hauteur;
 			}
 			else
@@ -143,7 +143,7 @@ sealed partial class UsageForm
 				{
 					int yTexte = y + ((hauteurLigne - PanelBase.LineHeight(Fonts.Normale)) / 2), pastille = Px(10);
 					base.A(new Rectangle(x, y + ((hauteurLigne - pastille) / 2), pastille, pastille), ColorForModel(modele), false);
-					base.A(Capitalize(modele), Fonts.Normale, Palette2.Texte, x + Px(18), yTexte, xBarre - x - Px(22), false);
+					base.DrawText(Capitalize(modele), Fonts.Normale, Palette2.Texte, x + Px(18), yTexte, xBarre - x - Px(22), false);
 					// The bar is left out when it would have 30 px or less of room.
 					if (finBarre - xBarre > Px(30)) DrawBar(xBarre, y + ((hauteurLigne - Px(6)) / 2), finBarre - xBarre, Px(6), cout / total, ColorForModel(modele));
 					DrawRightAligned(ClaudeUsage.FormatPercentOfSession(cout / dollars), Fonts.Normale, Palette2.Texte, xMontant, yTexte);
@@ -176,7 +176,7 @@ sealed partial class UsageForm
 						// An empty title gets a placeholder label. Any other title is quoted and
 						// cut to fit the width.
 						string libelle = titreTache.Trim() == StringResources.GetString138() ? Translator.Translate(StringResources.bOx()) : QuoteFitting(titreTache.Trim(), Fonts.Normale, largeurTitre - Px(4));
-						base.A(libelle, Fonts.Normale, Color.FromArgb(200, 204, 210), x, y + Px(3), largeurTitre, false);
+						base.DrawText(libelle, Fonts.Normale, Color.FromArgb(200, 204, 210), x, y + Px(3), largeurTitre, false);
 						DrawRightAligned(montant, Fonts.Normale, Palette2.Texte, xCout, y + Px(3));
 						if (detail && jetons is { } valeurJetons) DrawRightAligned(ProviderGateway.FormatCost(valeurJetons), Fonts.Normale, Color.White, xJetons, y + Px(3));
 						y += pas;
@@ -189,18 +189,18 @@ sealed partial class UsageForm
 				if (form.montres.Any(r => r.Jetons.HasValue))
 				{
 					string libelleJetons = Translator.Translate(StringResources.bOY()), totalJetons = ProviderGateway.FormatCost(form.montres.Sum(r => r.Jetons.GetValueOrDefault()));
-					base.A(libelleJetons, Fonts.Normale, Palette2.Texte, x, y, largeurBloc - PanelBase.MeasureWidth(totalJetons, Fonts.Gras) - Px(12), false);
+					base.DrawText(libelleJetons, Fonts.Normale, Palette2.Texte, x, y, largeurBloc - PanelBase.MeasureWidth(totalJetons, Fonts.Gras) - Px(12), false);
 					DrawRightAligned(totalJetons, Fonts.Gras, Color.White, x + largeurBloc, y);
 					y += PanelBase.LineHeight(Fonts.Normale) + Px(10);
 				}
 				string libelleEquivalent = Translator.Translate(StringResources.bOy()) + StringResources.GetString262() + Autonomy.PickFormula(form.config).Nom + StringResources.di();
 				string equivalent = StringResources.EU() + UsageStatistics.GetPercentCost(sessions, form.config).ToString(StringResources.lf()) + StringResources.lG();
-				base.A(libelleEquivalent, Fonts.Normale, Palette2.Texte, x, y, largeurBloc - PanelBase.MeasureWidth(equivalent, Fonts.Gras) - Px(12), false);
+				base.DrawText(libelleEquivalent, Fonts.Normale, Palette2.Texte, x, y, largeurBloc - PanelBase.MeasureWidth(equivalent, Fonts.Gras) - Px(12), false);
 				DrawRightAligned(equivalent, Fonts.Gras, Color.White, x + largeurBloc, y);
 				y += PanelBase.LineHeight(Fonts.Normale) + Px(2);
-				y += base.A(UsageStatistics.FormatCostSummary(form.config), Fonts.Petite, Palette2.TexteDiscret, x, y, largeurBloc, false) + Px(8);
+				y += base.DrawText(UsageStatistics.FormatCostSummary(form.config), Fonts.Petite, Palette2.TexteDiscret, x, y, largeurBloc, false) + Px(8);
 				string libelleCout = Translator.Translate(StringResources.bOZ()), coutTotal = total.ToString(StringResources.lf()) + StringResources.lG();
-				base.A(libelleCout, Fonts.Petite, Palette2.TexteDiscret, x, y, largeurBloc - PanelBase.MeasureWidth(coutTotal, Fonts.Petite) - Px(12), false);
+				base.DrawText(libelleCout, Fonts.Petite, Palette2.TexteDiscret, x, y, largeurBloc - PanelBase.MeasureWidth(coutTotal, Fonts.Petite) - Px(12), false);
 				DrawRightAligned(coutTotal, Fonts.PetiteGras, Palette2.TexteDiscret, x + largeurBloc, y);
 				y += PanelBase.LineHeight(Fonts.Petite);
 				y += DrawCalculation(x, y, largeurBloc, dollars);
@@ -217,7 +217,7 @@ sealed partial class UsageForm
 			// The advice area appears only when the period has records.
 			if (form.montres.Count > 0)
 			{
-				base.A(StringResources.ags() + string.Format(Translator.Translate(StringResources.bOz()), nomConseiller), Fonts.Gras, Palette2.Texte, marge, y, interieur, false);
+				base.DrawText(StringResources.ags() + string.Format(Translator.Translate(StringResources.bOz()), nomConseiller), Fonts.Gras, Palette2.Texte, marge, y, interieur, false);
 				y += PanelBase.LineHeight(Fonts.Gras) + Px(8);
 				string avis = Avis.GetValueOrDefault(form.AdviceKey(), StringResources.GetString138());
 				if (avis != StringResources.GetString138())
@@ -228,7 +228,7 @@ sealed partial class UsageForm
 					// Cleans the advice for display: trims trailing spaces, strips leading '#' and
 					// spaces from each line, and drops empty lines.
 					string texte = string.Join(StringResources.GetString242(), avis.Replace(StringResources.GetString324(), StringResources.GetString138()).Split('\n').Select(l => l.TrimEnd().TrimStart('#', ' ').Replace(StringResources.kQ(), StringResources.GetString138()).Replace(StringResources.mg(), StringResources.GetString138())).Where(l => l.Length > 0));
-					y += base.A(texte, Fonts.Normale, Color.FromArgb(214, 218, 222), marge + Px(18), y, interieur - Px(32), false);
+					y += base.DrawText(texte, Fonts.Normale, Color.FromArgb(214, 218, 222), marge + Px(18), y, interieur - Px(32), false);
 					y += Px(12);
 					A(new Rectangle(marge, debutAvis, interieur, y - debutAvis), Color.FromArgb(36, 40, 48), Px(10), fondAvis);
 					A(new Rectangle(marge, debutAvis + Px(8), Px(3), y - debutAvis - Px(16)), Palette2.Bleu);
@@ -237,12 +237,12 @@ sealed partial class UsageForm
 				{
                     int taille = PanelBase.LineHeight(Fonts.Normale);
 					a(new Rectangle(marge + Px(2), y, taille, taille), Palette2.Bleu);
-					base.A(conseiller == AiProvider.Claude ? Translator.Translate(StringResources.boa()) : string.Format(Translator.Translate(StringResources.boA()), nomConseiller), Fonts.Normale, Palette2.TexteDiscret, marge + taille + Px(10), y, interieur - taille - Px(10), false);
+					base.DrawText(conseiller == AiProvider.Claude ? Translator.Translate(StringResources.boa()) : string.Format(Translator.Translate(StringResources.boA()), nomConseiller), Fonts.Normale, Palette2.TexteDiscret, marge + taille + Px(10), y, interieur - taille - Px(10), false);
                     y += taille;
                 }
                 else
                 {
-					y += base.A(conseiller == AiProvider.Claude ? Translator.Translate(StringResources.bob()) : string.Format(Translator.Translate(StringResources.boB()), nomConseiller), Fonts.Petite, Palette2.TexteDiscret, marge, y, interieur, false) + Px(10);
+					y += base.DrawText(conseiller == AiProvider.Claude ? Translator.Translate(StringResources.bob()) : string.Format(Translator.Translate(StringResources.boB()), nomConseiller), Fonts.Petite, Palette2.TexteDiscret, marge, y, interieur, false) + Px(10);
 					string bouton = conseiller == AiProvider.Claude ? Translator.Translate(StringResources.boc()) : string.Format(Translator.Translate(StringResources.boC()), nomConseiller);
 					var zone = new Rectangle(marge, y, PanelBase.MeasureWidth(bouton, Fonts.Gras) + Px(36), Px(34));
 					A(zone, Color.FromArgb(30, 50, 86), Px(8), null);
@@ -284,7 +284,7 @@ sealed partial class UsageForm
 			string entete = string.Format(Translator.Translate(StringResources.boD()), ModelRouter.ProviderDisplayName(ia));
 			string? plan = quota.Plan;
 			string titre = entete + (plan != null ? StringResources.GetString314() + plan : StringResources.GetString138()) + (mention == null ? StringResources.GetString138() : StringResources.GetString314() + Translator.Translate(mention));
-			base.A(titre, Fonts.Gras, Palette2.Texte, x0, y, largeur, false);
+			base.DrawText(titre, Fonts.Gras, Palette2.Texte, x0, y, largeur, false);
 			y += PanelBase.LineHeight(Fonts.Gras) + Px(8);
 			int debutBloc = y;
 			int? fond = PositionFond;
@@ -293,20 +293,20 @@ sealed partial class UsageForm
 			// Gemini without percentages shows a status text instead of bars.
 			if (ia == AiProvider.Gemini && !quota.AvecPourcentages)
 			{
-				y += base.A(QuotaService.GetStatusMessage(quota), Fonts.Normale, Palette2.Texte, x, y, largeurBloc, true) + Px(6);
+				y += base.DrawText(QuotaService.GetStatusMessage(quota), Fonts.Normale, Palette2.Texte, x, y, largeurBloc, true) + Px(6);
 				int avant = y;
 				int hauteur;
 				if (!quota.EstAtteint)
-					hauteur = base.A(StringResources.BtM(), Fonts.Petite, Palette2.TexteDiscret, x, y, largeurBloc, true);
+					hauteur = base.DrawText(StringResources.BtM(), Fonts.Petite, Palette2.TexteDiscret, x, y, largeurBloc, true);
 				else
 				{
 					string limite = quota.AtteintJusqua is { } jusqua
 						? string.Format(Translator.Translate(StringResources.Btl()), TextFormatter.FormatTimestamp(jusqua))
 						: string.Format(Translator.Translate(StringResources.BtL()), (quota.LastUpdate ?? DateTimeOffset.Now).ToLocalTime().ToString(StringResources.FZ()));
-					hauteur = base.A(limite, Fonts.Gras, Palette2.Rouge, x, y, largeurBloc, false);
+					hauteur = base.DrawText(limite, Fonts.Gras, Palette2.Rouge, x, y, largeurBloc, false);
 				}
 				y = avant + hauteur;
-				if (quota.Credits is { } credits) y += Px(4) + base.A(credits, Fonts.Petite, Palette2.Orange, x, y + Px(4), largeurBloc, true);
+				if (quota.Credits is { } credits) y += Px(4) + base.DrawText(credits, Fonts.Petite, Palette2.Orange, x, y + Px(4), largeurBloc, true);
 				y += Px(8);
 			}
 			else
@@ -317,7 +317,7 @@ sealed partial class UsageForm
 				{
 					double? montre = fenetre.Montre;
 					string nom = Translator.Translate(fenetre.Nom);
-					base.A(nom, Fonts.Normale, Palette2.TexteDiscret, x, y, PanelBase.MeasureWidth(nom, Fonts.Normale) + 4, false);
+					base.DrawText(nom, Fonts.Normale, Palette2.TexteDiscret, x, y, PanelBase.MeasureWidth(nom, Fonts.Normale) + 4, false);
 					string valeur = montre is { } pct ? string.Format(Translator.Translate(StringResources.Btm()), pct.ToString(StringResources.GetString236())) : StringResources.Jc();
 					// Red from 95 and orange from 80, but only when the data is up to date. Stale
 					// data is greyed out.
@@ -325,7 +325,7 @@ sealed partial class UsageForm
 						? part >= 95 ? Palette2.Rouge : part >= 80 ? Palette2.Orange : couleur
 						: Palette2.TexteDiscret;
 					int xValeur = x + Math.Max(Px(78), PanelBase.MeasureWidth(nom, Fonts.Normale) + Px(10));
-					base.A(valeur, Fonts.Gras, couleurValeur, xValeur, y, PanelBase.MeasureWidth(valeur, Fonts.Gras) + 4, false);
+					base.DrawText(valeur, Fonts.Gras, couleurValeur, xValeur, y, PanelBase.MeasureWidth(valeur, Fonts.Gras) + 4, false);
 					// The reset time is shown only when a value exists.
 					if (montre.HasValue && fenetre.Recharge is { } recharge) DrawRightAligned(QuotaService.FormatResetTime(recharge), Fonts.Petite, Palette2.TexteDiscret, x + largeurBloc, y + ((hauteurLigne - PanelBase.LineHeight(Fonts.Petite)) / 2));
 					y += hauteurLigne + Px(6);
@@ -335,14 +335,14 @@ sealed partial class UsageForm
 					y += Px(8) + Px(12);
 				}
 				if (quota.Credits is { } credits)
-					y += base.A(Translator.Translate(StringResources.BtN()) + StringResources.GetString235() + Translator.Translate(credits), Fonts.Normale, Palette2.Texte, x, y, largeurBloc, false)
+					y += base.DrawText(Translator.Translate(StringResources.BtN()) + StringResources.GetString235() + Translator.Translate(credits), Fonts.Normale, Palette2.Texte, x, y, largeurBloc, false)
 					      + Px(6);
 				if (quota.EstAtteint && quota.AtteintJusqua is { } jusqua)
-					y += base.A(string.Format(Translator.Translate(StringResources.Btn()), TextFormatter.FormatTimestamp(jusqua)), Fonts.Gras, Palette2.Rouge, x, y, largeurBloc, false)
+					y += base.DrawText(string.Format(Translator.Translate(StringResources.Btn()), TextFormatter.FormatTimestamp(jusqua)), Fonts.Gras, Palette2.Rouge, x, y, largeurBloc, false)
 					      + Px(6);
 				// The message is shown only when the status is not up to date.
 				if (quota.Message is { } message && !aJour)
-					y += base.A(message, Fonts.Petite, Palette2.TexteDiscret, x, y, largeurBloc, true) + Px(6);
+					y += base.DrawText(message, Fonts.Petite, Palette2.TexteDiscret, x, y, largeurBloc, true) + Px(6);
 			}
 			string commande = Translator.Translate(QuotaService.GetLoginCommandLabel(ia));
 			int largeurCommande = PanelBase.MeasureWidth(commande, Fonts.Petite);
@@ -353,10 +353,10 @@ sealed partial class UsageForm
 					? Translator.Translate(StringResources.BtJ()) + StringResources.GetString314() + string.Format(Translator.Translate(StringResources.Btj()), TextFormatter.FormatTimestamp(le))
 					: string.Format(Translator.Translate(StringResources.Btj()), le.ToLocalTime().ToString(StringResources.FZ()))
 				: StringResources.GetString138();
-			if (releve != StringResources.GetString138()) base.A(releve, Fonts.Petite, Palette2.TexteDiscret, x, y, Math.Max(10, largeurBloc - largeurCommande - Px(12)), false);
+			if (releve != StringResources.GetString138()) base.DrawText(releve, Fonts.Petite, Palette2.TexteDiscret, x, y, Math.Max(10, largeurBloc - largeurCommande - Px(12)), false);
 			Rectangle zone = new(x + largeurBloc - largeurCommande - Px(4), y - Px(2), largeurCommande + Px(8), PanelBase.LineHeight(Fonts.Petite) + Px(4));
 			A(zone, () => QuotaService.OpenLoginProcess(form.config, ia));
-			base.A(commande, Fonts.Petite, Color.FromArgb(125, 165, 235), x + largeurBloc - largeurCommande, y, largeurCommande + 4, false);
+			base.DrawText(commande, Fonts.Petite, Color.FromArgb(125, 165, 235), x + largeurBloc - largeurCommande, y, largeurCommande + 4, false);
 			y += PanelBase.LineHeight(Fonts.Petite);
 			y += retrait;
 			A(new Rectangle(x0, debutBloc, largeur, y - debutBloc), Palette2.FondBloc, Px(10), fond);
@@ -368,7 +368,7 @@ sealed partial class UsageForm
 		private int DrawCapSection(int x0, int y, int largeur)
 		{
 			int debut = y;
-			base.A(Translator.Translate(StringResources.bod()), Fonts.Gras, Palette2.Texte, x0, y, largeur, false);
+			base.DrawText(Translator.Translate(StringResources.bod()), Fonts.Gras, Palette2.Texte, x0, y, largeur, false);
 			y += PanelBase.LineHeight(Fonts.Gras) + Px(8);
 			int debutBloc = y;
 			int? fond = PositionFond;
@@ -384,7 +384,7 @@ sealed partial class UsageForm
 			y += DrawCapLine(Translator.Translate(StringResources.aIi()), form.WeekSessionsAll(), form.reglages.QuotaGlobalSessions, true, x, y, largeurBloc);
 			if (form.TousLesProjets) y += DrawProjectShares(x, y, largeurBloc);
 			y += Px(10);
-			y += base.A(Translator.Translate(StringResources.boE()), Fonts.Petite, Palette2.TexteDiscret, x, y, largeurBloc, false);
+			y += base.DrawText(Translator.Translate(StringResources.boE()), Fonts.Petite, Palette2.TexteDiscret, x, y, largeurBloc, false);
 			y += retrait;
 			A(new Rectangle(x0, debutBloc, largeur, y - debutBloc), Palette2.FondBloc, Px(10), fond);
 			return y - debut + Px(16);
@@ -395,12 +395,12 @@ sealed partial class UsageForm
 			int debut = y;
 			int hauteurNormale = PanelBase.LineHeight(Fonts.Normale);
 			int yPetit = y + ((hauteurNormale - PanelBase.LineHeight(Fonts.Petite)) / 2);
-			base.A(libelle, Fonts.Normale, Palette2.Texte, x, y, PanelBase.MeasureWidth(libelle, Fonts.Normale) + 4, false);
+			base.DrawText(libelle, Fonts.Normale, Palette2.Texte, x, y, PanelBase.MeasureWidth(libelle, Fonts.Normale) + 4, false);
 			string regler = Translator.Translate(StringResources.boe());
 			int xRegler = x + PanelBase.MeasureWidth(libelle, Fonts.Normale) + Px(10);
 			int largeurRegler = PanelBase.MeasureWidth(regler, Fonts.Petite);
 			A(new Rectangle(xRegler - Px(4), y - Px(2), largeurRegler + Px(8), hauteurNormale + Px(4)), () => form.ShowQuotaMenu(quotaGlobal));
-			base.A(regler, Fonts.Petite, Palette2.Bleu, xRegler, yPetit, largeurRegler + 4, false);
+			base.DrawText(regler, Fonts.Petite, Palette2.Bleu, xRegler, yPetit, largeurRegler + 4, false);
 			// With no cap the share is 0, so there is no division by zero.
 			double part = quota > 0 ? utilise / quota : 0;
 			string resume = quota > 0 ? string.Format(Translator.Translate(StringResources.bof()), ClaudeUsage.FormatNumber(utilise), ClaudeUsage.FormatNumber(quota), part * 100) : string.Format(Translator.Translate(StringResources.boF()), ClaudeUsage.FormatNumber(utilise));
@@ -432,7 +432,7 @@ sealed partial class UsageForm
 			{
 				int taille = Px(8);
 				base.A(new Rectangle(x, y + ((pas - taille) / 2), taille, taille), quota > 0 ? ClaudeUsage.ColorForUsage(utilise / quota) : Palette2.Gris, false);
-				base.A(TextFormatter.Truncate(p.Nom, 36), Fonts.Petite, Palette2.Texte, x + Px(16), y + Px(3), largeur * 3 / 5, false);
+				base.DrawText(TextFormatter.Truncate(p.Nom, 36), Fonts.Petite, Palette2.Texte, x + Px(16), y + Px(3), largeur * 3 / 5, false);
 				string montant = quota > 0 ? ClaudeUsage.FormatNumber(utilise) + StringResources.ED() + ClaudeUsage.FormatNumber(quota) : ClaudeUsage.FormatNumber(utilise);
 				DrawRightAligned(montant, Fonts.PetiteGras, Palette2.TexteDiscret, x + largeur, y + Px(3));
 				y += pas;
@@ -447,15 +447,15 @@ sealed partial class UsageForm
 			string bascule = (form.calculDeplie ? StringResources.bOQ() : StringResources.bOp()) + Translator.Translate(StringResources.bOq());
 			int hauteur = PanelBase.LineHeight(Fonts.Petite);
 			A(new Rectangle(x - Px(4), y - Px(2), PanelBase.MeasureWidth(bascule, Fonts.Petite) + Px(12), hauteur + Px(4)), ToggleCalculation);
-			base.A(bascule, Fonts.Petite, Palette2.Bleu, x, y, PanelBase.MeasureWidth(bascule, Fonts.Petite) + 4, false);
+			base.DrawText(bascule, Fonts.Petite, Palette2.Bleu, x, y, PanelBase.MeasureWidth(bascule, Fonts.Petite) + 4, false);
 			y += hauteur;
 			if (!form.calculDeplie) return y - debut;
 			y += Px(6);
 			int retrait = Px(14);
 			foreach (string ligne in FormulaLines(dollars, Autonomy.PickFormula(form.config).Nom))
 			{
-				base.A(StringResources.ayt(), Fonts.Petite, Palette2.TexteDiscret, x, y, retrait, false);
-				y += base.A(ligne, Fonts.Petite, Color.FromArgb(190, 194, 200), x + retrait, y, largeur - retrait, false) + Px(4);
+				base.DrawText(StringResources.ayt(), Fonts.Petite, Palette2.TexteDiscret, x, y, retrait, false);
+				y += base.DrawText(ligne, Fonts.Petite, Color.FromArgb(190, 194, 200), x + retrait, y, largeur - retrait, false) + Px(4);
 			}
 			return y - debut;
 		}
@@ -469,8 +469,8 @@ sealed partial class UsageForm
 			string valeur = fraction < 0.995 ? (fraction * 100).ToString(StringResources.GetString236()) + StringResources.dj() : ClaudeUsage.FormatNumber(fraction);
 			string unite = Translator.Translate(sousUne ? StringResources.bOr() : fraction < 1.95 ? StringResources.Bzk() : StringResources.bOR());
 			int hauteurGeante = PanelBase.LineHeight(Fonts.Geante);
-			base.A(valeur, Fonts.Geante, Color.White, x, y, PanelBase.MeasureWidth(valeur, Fonts.Geante) + 4, false);
-			base.A(unite, Fonts.Normale, Palette2.TexteDiscret, x + PanelBase.MeasureWidth(valeur, Fonts.Geante) + Px(8), y + hauteurGeante - PanelBase.LineHeight(Fonts.Normale) - Px(3), PanelBase.MeasureWidth(unite, Fonts.Normale) + 4, false);
+			base.DrawText(valeur, Fonts.Geante, Color.White, x, y, PanelBase.MeasureWidth(valeur, Fonts.Geante) + 4, false);
+			base.DrawText(unite, Fonts.Normale, Palette2.TexteDiscret, x + PanelBase.MeasureWidth(valeur, Fonts.Geante) + Px(8), y + hauteurGeante - PanelBase.LineHeight(Fonts.Normale) - Px(3), PanelBase.MeasureWidth(unite, Fonts.Normale) + 4, false);
 			int taches = form.montres.Select(r => r.Tache).Distinct().Count();
 			A(string.Format(Translator.Translate(taches < 2 ? StringResources.bOs() : StringResources.bOS()), taches), Palette2.TexteDiscret, x + largeur, y + (hauteurGeante - HauteurPuce) / 2, true, null);
 			y += hauteurGeante + Px(12);
@@ -484,25 +484,25 @@ sealed partial class UsageForm
 				string libelle = ClaudeUsage.FormatSessionFraction(fraction, false);
 				string detail = string.Format(Translator.Translate(StringResources.bOT()), ClaudeUsage.FormatNumber(fraction), semaines.ToString(StringResources.GetString236()));
 				int hauteurNormale = PanelBase.LineHeight(Fonts.Normale);
-				base.A(libelle, Fonts.Gras, partSemaine >= 0.8 ? ClaudeUsage.ColorForUsage(partSemaine) : Palette2.Texte, x, y, PanelBase.MeasureWidth(libelle, Fonts.Gras) + 4, false);
+				base.DrawText(libelle, Fonts.Gras, partSemaine >= 0.8 ? ClaudeUsage.ColorForUsage(partSemaine) : Palette2.Texte, x, y, PanelBase.MeasureWidth(libelle, Fonts.Gras) + 4, false);
 				DrawRightAligned(detail, Fonts.PetiteGras, Palette2.TexteDiscret, x + largeur, y + (hauteurNormale - PanelBase.LineHeight(Fonts.PetiteGras)) / 2);
 				y += hauteurNormale + Px(6);
 				DrawBar(x, y, largeur, Px(8), partSemaine, ClaudeUsage.ColorForUsage(partSemaine));
 				y += Px(8) + Px(6);
-				y += base.A(string.Format(Translator.Translate(StringResources.bOt()), formule, semaines.ToString(StringResources.GetString236())), Fonts.Petite, Palette2.TexteDiscret, x, y, largeur, false);
+				y += base.DrawText(string.Format(Translator.Translate(StringResources.bOt()), formule, semaines.ToString(StringResources.GetString236())), Fonts.Petite, Palette2.TexteDiscret, x, y, largeur, false);
 			}
 			else
 			{
 				// There is always at least one record here, because the total cost is positive.
 				string depuis = form.montres.Min(r => r.Le).LocalDateTime.ToString(StringResources.FC(), Translator.Culture);
-				y += base.A(string.Format(Translator.Translate(StringResources.bOU()), ClaudeUsage.FormatSessionFraction(fraction, true), depuis, semaines.ToString(StringResources.GetString236()), formule), Fonts.Petite, Palette2.TexteDiscret, x, y, largeur, false);
+				y += base.DrawText(string.Format(Translator.Translate(StringResources.bOU()), ClaudeUsage.FormatSessionFraction(fraction, true), depuis, semaines.ToString(StringResources.GetString236()), formule), Fonts.Petite, Palette2.TexteDiscret, x, y, largeur, false);
 			}
 			return y - debut + Px(16);
 		}
 
 		private int DrawSectionTitle(string texte, int x, int y, int largeur)
 		{
-			base.A(texte, Fonts.PetiteGras, Palette2.TexteDiscret, x, y, largeur, false);
+			base.DrawText(texte, Fonts.PetiteGras, Palette2.TexteDiscret, x, y, largeur, false);
 			return PanelBase.LineHeight(Fonts.PetiteGras) + Px(4);
 		}
 

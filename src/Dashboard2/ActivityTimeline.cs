@@ -140,7 +140,7 @@ internal sealed partial class ActivityTimeline : PanelBase
         // cards.
         if (fil.Count == 0)
         {
-            y += A("Rien dans le fil pour l'instant : les demandes à Claude et ses réponses s'y retrouvent.", Fonts.Normale, Palette2.TexteDiscret, 12, y,
+            y += DrawText("Rien dans le fil pour l'instant : les demandes à Claude et ses réponses s'y retrouvent.", Fonts.Normale, Palette2.TexteDiscret, 12, y,
                       largeur, true) + 10;
         }
 
@@ -197,14 +197,14 @@ internal sealed partial class ActivityTimeline : PanelBase
 
         if (enCours.Count == 0 && suspendus > 0)
         {
-            y += A(TextFormatter.FormatCount(suspendus, StringResources.GetText4099()) + " dans les projets"
+            y += DrawText(TextFormatter.FormatCount(suspendus, StringResources.GetText4099()) + " dans les projets"
                       + (blocage() is { } motif ? $" — {motif}" + StringResources.GetString381() : "") + ", elles repartiront à leur heure.",
                       Fonts.Petite, Palette2.Orange, marge + ZoomState.ScaleValue(60), y, largeur - ZoomState.ScaleValue(60), true) + 10;
         }
 
         if (reflechit())
         {
-            y += A("Relance…", Fonts.PetiteGras, Palette2.Vert, marge + ZoomState.ScaleValue(60), y, largeur - ZoomState.ScaleValue(60), true) + 4;
+            y += DrawText("Relance…", Fonts.PetiteGras, Palette2.Vert, marge + ZoomState.ScaleValue(60), y, largeur - ZoomState.ScaleValue(60), true) + 4;
             // The restart bar is capped at 220 pixels, so it stays short on a wide panel.
             A(new Rectangle(marge + ZoomState.ScaleValue(60), y, Math.Min(largeur - ZoomState.ScaleValue(60), 220), 6),
                   StringResources.GetString825(), 0.9, Palette2.Vert);
@@ -227,7 +227,7 @@ internal sealed partial class ActivityTimeline : PanelBase
         // giving 142.
         int libelleLargeur = PanelBase.MeasureWidth(libelle, Fonts.Section) + 6;
         A(marge, y + ZoomState.ScaleValue(7), (largeur - libelleLargeur) / 2 - 8, Palette2.Piste);
-        A(libelle, Fonts.Section, Palette2.TexteDiscret, marge + (largeur - libelleLargeur) / 2, y, libelleLargeur + 8, true);
+        DrawText(libelle, Fonts.Section, Palette2.TexteDiscret, marge + (largeur - libelleLargeur) / 2, y, libelleLargeur + 8, true);
         A(marge + (largeur + libelleLargeur) / 2 + 8, y + ZoomState.ScaleValue(7), (largeur - libelleLargeur) / 2 - 8, Palette2.Piste);
 
         return y + ZoomState.ScaleValue(22);
@@ -249,20 +249,20 @@ internal sealed partial class ActivityTimeline : PanelBase
         int largeurUtile = largeur - ZoomState.ScaleValue(60);
 
         // À gauche : l'heure et le point de couleur.
-        A(tache.FinLe!.Value.ToLocalTime().ToString("HH:mm"), Fonts.Petite, Palette2.TexteDiscret, marge, y + 1, ZoomState.ScaleValue(44), true);
+        DrawText(tache.FinLe!.Value.ToLocalTime().ToString("HH:mm"), Fonts.Petite, Palette2.TexteDiscret, marge, y + 1, ZoomState.ScaleValue(44), true);
         // The dot sits just after the 44-pixel time column.
         A(new Rectangle(marge + ZoomState.ScaleValue(44), y + ZoomState.ScaleValue(5), 9, 9), couleur, false);
 
-        y += A(projet.Nom + (tache.VersionLivree is null ? "" : " · " + tache.VersionLivree) + " · " + etat,
+        y += DrawText(projet.Nom + (tache.VersionLivree is null ? "" : " · " + tache.VersionLivree) + " · " + etat,
                    Fonts.Gras, couleur, contenu, y, largeurUtile, true) + 1;
 
-        y += A(tache.Titre, Fonts.Petite, Palette2.TexteDiscret, contenu, y, largeurUtile, true) + 2;
+        y += DrawText(tache.Titre, Fonts.Petite, Palette2.TexteDiscret, contenu, y, largeurUtile, true) + 2;
 
         // A failure shows its error and any other state shows its response. When that value is
         // null, no text is drawn.
         if ((tache.Statut == JobState.Echec ? tache.Erreur : tache.Bilan) is string reponse)
         {
-            y += A(reponse.ReplaceLineEndings("\n"), Fonts.Normale, Palette2.Texte, contenu, y, largeurUtile, true);
+            y += DrawText(reponse.ReplaceLineEndings("\n"), Fonts.Normale, Palette2.Texte, contenu, y, largeurUtile, true);
         }
 
         // La bulle entière ouvre la demande.
@@ -283,9 +283,9 @@ internal sealed partial class ActivityTimeline : PanelBase
         // through the link below.
         bool allongee = texte.Length > LongueurMax;
 
-        A(message.Le.ToLocalTime().ToString("HH:mm"), Fonts.Petite, Palette2.TexteDiscret, marge, y + 1, ZoomState.ScaleValue(44), true);
-        y += A(toi ? "Toi" : "Claude", Fonts.PetiteGras, toi ? Palette2.Bleu : Palette2.Vert, contenu, y, largeurUtile, true) + 1;
-        y += A(allongee ? texte[..LongueurMax].TrimEnd() + " [...]" : texte, Fonts.Normale, Palette2.Texte, contenu, y, largeurUtile, true);
+        DrawText(message.Le.ToLocalTime().ToString("HH:mm"), Fonts.Petite, Palette2.TexteDiscret, marge, y + 1, ZoomState.ScaleValue(44), true);
+        y += DrawText(toi ? "Toi" : "Claude", Fonts.PetiteGras, toi ? Palette2.Bleu : Palette2.Vert, contenu, y, largeurUtile, true) + 1;
+        y += DrawText(allongee ? texte[..LongueurMax].TrimEnd() + " [...]" : texte, Fonts.Normale, Palette2.Texte, contenu, y, largeurUtile, true);
         if (message.Pieces is { Count: > 0 } pieces)
         {
             y = Pieces(pieces, contenu, y + 4, largeurUtile);
@@ -337,7 +337,7 @@ internal sealed partial class ActivityTimeline : PanelBase
         }
         if (autres.Count > 0)
         {
-            y += A("Aussi joint : " + string.Join(" · ", autres), Fonts.Petite, Palette2.TexteDiscret, marge, y, largeur, true);
+            y += DrawText("Aussi joint : " + string.Join(" · ", autres), Fonts.Petite, Palette2.TexteDiscret, marge, y, largeur, true);
         }
         return y;
     }
@@ -360,10 +360,10 @@ internal sealed partial class ActivityTimeline : PanelBase
         Color? couleur = evenement.StartsWith("Erreur", StringComparison.Ordinal) ? Palette2.Rouge
             : evenement.StartsWith("Pause", StringComparison.Ordinal) ? Palette2.Orange : null;
 
-        A(le.ToLocalTime().ToString("HH:mm"), Fonts.Petite, Palette2.TexteDiscret, marge, y, ZoomState.ScaleValue(44), true);
+        DrawText(le.ToLocalTime().ToString("HH:mm"), Fonts.Petite, Palette2.TexteDiscret, marge, y, ZoomState.ScaleValue(44), true);
         A(new Rectangle(marge + ZoomState.ScaleValue(46), y + ZoomState.ScaleValue(5), couleur is null ? 5 : 8, couleur is null ? 5 : 8), couleur ?? Palette2.Gris, false);
 
-        return y + A(evenement, couleur is null ? Fonts.Petite : Fonts.PetiteGras, couleur ?? PanelBase.TexteDetail,
+        return y + DrawText(evenement, couleur is null ? Fonts.Petite : Fonts.PetiteGras, couleur ?? PanelBase.TexteDetail,
                          marge + ZoomState.ScaleValue(60), y, largeur - ZoomState.ScaleValue(60), true);
     }
 
@@ -386,7 +386,7 @@ internal sealed partial class ActivityTimeline : PanelBase
             ? $"{(recit?.Valeur ?? 0) * 100:0}{StringResources.GetText5046()}{recit?.PasseEtReste ?? TextFormatter.FormatDuration(TaskEstimator.GetTotalWorkTime(tache)) + StringResources.GetText6984()}"
             : "Réponse reçue";
         int dureeLargeur = PanelBase.MeasureWidth(temps, Fonts.PetiteGras) + 4;
-        A(temps, Fonts.PetiteGras, Palette2.Bleu, contenu + largeurUtile - dureeLargeur, y + 1, dureeLargeur, true);
+        DrawText(temps, Fonts.PetiteGras, Palette2.Bleu, contenu + largeurUtile - dureeLargeur, y + 1, dureeLargeur, true);
 
         double usage = UsageTracker.TaskSessionShare(tache);
 
@@ -396,25 +396,25 @@ internal sealed partial class ActivityTimeline : PanelBase
             string part = $"{usage:0}{StringResources.GetText4769()}";
             // The width is measured on the translated text because that is what gets drawn.
             int partLargeur = PanelBase.MeasureWidth(Translator.Translate(part), Fonts.PetiteGras) + 4;
-            A(part, Fonts.PetiteGras, usage >= 60 ? Palette2.Rouge : usage >= 30 ? Palette2.Orange : Palette2.TexteDiscret,
+            DrawText(part, Fonts.PetiteGras, usage >= 60 ? Palette2.Rouge : usage >= 30 ? Palette2.Orange : Palette2.TexteDiscret,
               contenu + largeurUtile - partLargeur, y + 1 + PanelBase.LineHeight(Fonts.PetiteGras), partLargeur, true);
         }
 
-        y += A(projet.Nom + " · " + (transfert is null ? StringResources.GetString369() : StringResources.GetText10903()),
+        y += DrawText(projet.Nom + " · " + (transfert is null ? StringResources.GetString369() : StringResources.GetText10903()),
                Fonts.Gras, Palette2.Bleu, contenu, y, largeurUtile - dureeLargeur - 10, true) + 1;
-        y += A(StringResources.GetString2176() + tache.Titre + StringResources.GetString614(), Fonts.Normale, Palette2.Texte, contenu, y, largeurUtile, true) + 6;
+        y += DrawText(StringResources.GetString2176() + tache.Titre + StringResources.GetString614(), Fonts.Normale, Palette2.Texte, contenu, y, largeurUtile, true) + 6;
 
         // With no estimator, the bar shows 0.02 instead of being empty.
         A(new Rectangle(contenu, y, largeurUtile, PanelBase.HauteurTransfert), tache.Id, recit?.Valeur ?? 0.02, Palette2.Bleu,
           tache.DebutLe, null, transfert);
         y += PanelBase.HauteurTransfert + 6;
 
-        y += A(transfert is null ? recit?.Libelle ?? StringResources.GetString988() : StringResources.GetText9051(),
+        y += DrawText(transfert is null ? recit?.Libelle ?? StringResources.GetString988() : StringResources.GetText9051(),
                Fonts.PetiteGras, PanelBase.TexteDetail, contenu, y, largeurUtile, true) + 1;
 
         if (recit?.DerniereAction is string action)
         {
-            y += A(TextFormatter.Truncate(JournalParser.DescribeCommand(action).ReplaceLineEndings("\n"), 140), Fonts.Petite, Palette2.TexteDiscret, contenu, y, largeurUtile, true);
+            y += DrawText(TextFormatter.Truncate(JournalParser.DescribeCommand(action).ReplaceLineEndings("\n"), 140), Fonts.Petite, Palette2.TexteDiscret, contenu, y, largeurUtile, true);
         }
 
         y += 10;
@@ -441,9 +441,9 @@ internal sealed partial class ActivityTimeline : PanelBase
         string temps = verification.EndedAt is null ? $"{verification.Valeur * 100:0}{StringResources.GetText9594()}{TextFormatter.FormatDuration(DateTimeOffset.Now - verification.Debut)}"
             : "Réponse reçue";
         int dureeLargeur = PanelBase.MeasureWidth(temps, Fonts.PetiteGras) + 4;
-        A(temps, Fonts.PetiteGras, Palette2.Vert, contenu + largeurUtile - dureeLargeur, y + 1, dureeLargeur, true);
+        DrawText(temps, Fonts.PetiteGras, Palette2.Vert, contenu + largeurUtile - dureeLargeur, y + 1, dureeLargeur, true);
 
-        y += A($"{verification.Projet.Nom} · {Feedback.ProjectSiteName(verification.Projet)}",
+        y += DrawText($"{verification.Projet.Nom} · {Feedback.ProjectSiteName(verification.Projet)}",
                    Fonts.Gras, Palette2.Vert, contenu, y, largeurUtile - dureeLargeur - 10, true) + 6;
 
         // The bar key is built from the project name, so one project has only one check bar.
@@ -451,7 +451,7 @@ internal sealed partial class ActivityTimeline : PanelBase
                    verification.Valeur, Palette2.Vert, verification.Debut, PanelBase.EncresVertes, verification.EndedAt);
         y += PanelBase.HauteurTransfert + 6;
 
-        y += A(verification.Etape, Fonts.PetiteGras, PanelBase.TexteDetail, contenu, y, largeurUtile, true) + 1;
+        y += DrawText(verification.Etape, Fonts.PetiteGras, PanelBase.TexteDetail, contenu, y, largeurUtile, true) + 1;
 
         y += 10;
         A(new Rectangle(marge, debut, largeur, y - debut), Palette2.Fond, 8);
@@ -475,10 +475,10 @@ internal sealed partial class ActivityTimeline : PanelBase
         TimeSpan dure = DateTime.Now - creation.Debut;
         string temps = "Réponse en cours · " + (dure.TotalSeconds < 60 ? $"{(int)dure.TotalSeconds} s" : TextFormatter.FormatDuration(dure));
         int dureeLargeur = PanelBase.MeasureWidth(Translator.Translate(temps), Fonts.PetiteGras) + 4;
-        A(temps, Fonts.PetiteGras, Palette2.Orange, contenu + largeurUtile - dureeLargeur, y + 1, dureeLargeur, true);
+        DrawText(temps, Fonts.PetiteGras, Palette2.Orange, contenu + largeurUtile - dureeLargeur, y + 1, dureeLargeur, true);
 
-        y += A(StringResources.GetText10006() + creation.Genre + StringResources.GetText6071(), Fonts.Gras, Palette2.Orange, contenu, y, largeurUtile - dureeLargeur - 10, true) + 1;
-        y += A(StringResources.GetString2176() + creation.Titre + StringResources.GetString614(), Fonts.Normale, Palette2.Texte, contenu, y, largeurUtile, true) + 6;
+        y += DrawText(StringResources.GetText10006() + creation.Genre + StringResources.GetText6071(), Fonts.Gras, Palette2.Orange, contenu, y, largeurUtile - dureeLargeur - 10, true) + 1;
+        y += DrawText(StringResources.GetString2176() + creation.Titre + StringResources.GetString614(), Fonts.Normale, Palette2.Texte, contenu, y, largeurUtile, true) + 6;
 
         // Une barre franchement indéterminée, comme pour les autres attentes de
         // l'aire : on ne sait pas combien de secondes il lui faudra.
@@ -492,7 +492,7 @@ internal sealed partial class ActivityTimeline : PanelBase
         // An empty step adds no line and no height.
         if (creation.Etape != "")
         {
-            y += A(TextFormatter.Truncate(creation.Etape.ReplaceLineEndings("\n"), 140), Fonts.Petite, Palette2.TexteDiscret, contenu, y, largeurUtile, true);
+            y += DrawText(TextFormatter.Truncate(creation.Etape.ReplaceLineEndings("\n"), 140), Fonts.Petite, Palette2.TexteDiscret, contenu, y, largeurUtile, true);
         }
 
         y += 10;

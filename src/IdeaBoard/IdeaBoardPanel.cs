@@ -287,14 +287,14 @@ internal sealed class IdeaBoardPanel : PanelBase
         var Y = 10;
         zonesIdees.Clear();
         if (Message != null)
-            Y += A(Message, Fonts.PetiteGras, Palette2.Orange, 10, Y, Large, true) + 8;
+            Y += DrawText(Message, Fonts.PetiteGras, Palette2.Orange, 10, Y, Large, true) + 8;
 
         var Tous = projets.Where(CategorieVisible).Where(EstVisible).ToList();
         // Tout est masqué par les catégories décochées
         if (Tous.Count == 0 && CategoriesCachees.Count > 0)
-            return Y + A(StringResources.bfi(), Fonts.Normale, Palette2.TexteDiscret, 10, Y, Large, true) + 12;
+            return Y + DrawText(StringResources.bfi(), Fonts.Normale, Palette2.TexteDiscret, 10, Y, Large, true) + 12;
         if (Tous.Count == 0)
-            return Y + A(StringResources.bfJ(), Fonts.Normale, Palette2.TexteDiscret, 10, Y, Large, true) + 12;
+            return Y + DrawText(StringResources.bfJ(), Fonts.Normale, Palette2.TexteDiscret, 10, Y, Large, true) + 12;
 
         // Sous 560 px, deux colonnes seulement
         var Colonnes = Large >= 560 ? 3 : 2;
@@ -348,12 +348,12 @@ internal sealed class IdeaBoardPanel : PanelBase
         var tourne = IdeaService.EnCours.Contains(projet.Dossier);
         if (tourne) a(new Rectangle(rect.Right - 28, rect.Y + 12, 16, 16), encres.Principale);
         // The name gives up 22 px when the progress mark is drawn beside it.
-        A(projet.Nom, Fonts.Bulle, encres.Principale, rect.X + 14, rect.Y + 10, rect.Width - 28 - (tourne ? 22 : 0), true);
+        DrawText(projet.Nom, Fonts.Bulle, encres.Principale, rect.X + 14, rect.Y + 10, rect.Width - 28 - (tourne ? 22 : 0), true);
         var idees = IdeaService.FindProject(projet)?.Idees ?? [];
         var x = rect.X + 12;
         var y = rect.Y + ZoomState.ScaleValue(44);
         if (idees.Count == 0)
-            A(tourne ? StringResources.bfK() : StringResources.bfj(), Fonts.Petite, encres.Douce, rect.X + 14, y + 2, rect.Width - 28, true);
+            DrawText(tourne ? StringResources.bfK() : StringResources.bfj(), Fonts.Petite, encres.Douce, rect.X + 14, y + 2, rect.Width - 28, true);
         // At most four idea chips. The loop stops once a new row would pass the bubble's bottom.
         foreach (var idee in idees.Take(4))
         {
@@ -386,7 +386,7 @@ internal sealed class IdeaBoardPanel : PanelBase
             return;
         }
 
-        A("✎", Fonts.Titre, encres.Principale, rect.X + (rect.Width - PanelBase.MeasureWidth("✎", Fonts.Titre)) / 2,
+        DrawText("✎", Fonts.Titre, encres.Principale, rect.X + (rect.Width - PanelBase.MeasureWidth("✎", Fonts.Titre)) / 2,
             rect.Y + (rect.Height - Fonts.Titre.Height) / 2 - 1, rect.Width, true);
         A(rect, action, null, null);
     }
@@ -396,7 +396,7 @@ internal sealed class IdeaBoardPanel : PanelBase
     {
         // The width is capped at largeur, so overlong text stays inside the given area.
         var utile = Math.Min(largeur, PanelBase.MeasureWidth(texte, police) + 4);
-        return A(texte, police, couleur, x + (largeur - utile) / 2, y, utile, true);
+        return DrawText(texte, police, couleur, x + (largeur - utile) / 2, y, utile, true);
     }
 
     /// <summary>Détails du projet choisi : ses sujets, puis ses idées.</summary>
@@ -470,7 +470,7 @@ internal sealed class IdeaBoardPanel : PanelBase
         }
 
         if (IdeaService.Erreurs.TryGetValue(adresse, out var erreur))
-            y += A(StringResources.bfO() + erreur, Fonts.Petite, n.Principale, x + 18, y, l - 36, true) + 8;
+            y += DrawText(StringResources.bfO() + erreur, Fonts.Petite, n.Principale, x + 18, y, l - 36, true) + 8;
         var idees = IdeaService.GetIdeas(p);
         if (idees.Count == 0)
         {
@@ -527,9 +527,9 @@ internal sealed class IdeaBoardPanel : PanelBase
         // Clicking the title card hands over the idea's own instruction.
         A(rectTitre, () => ConsigneChoisie?.Invoke(p, idee.Consigne));
         r = rectTitre.Bottom + 14;
-        r += A(StringResources.bfs(), Fonts.Section, n.Douce, x + 18, r, l - 36, true) + 8;
+        r += DrawText(StringResources.bfs(), Fonts.Section, n.Douce, x + 18, r, l - 36, true) + 8;
         if (IdeaService.Erreurs.TryGetValue(idee.Id, out var erreur))
-            r += A(StringResources.bfT() + erreur, Fonts.Petite, n.Principale, x + 18, r, l - 36, true) + 8;
+            r += DrawText(StringResources.bfT() + erreur, Fonts.Petite, n.Principale, x + 18, r, l - 36, true) + 8;
         var sousIdees = idee.Sous;
         // While a request runs, existing sub-ideas give way to the progress message.
         if (sousIdees == null || sousIdees.Count == 0 || enCours)
@@ -595,10 +595,10 @@ internal sealed class IdeaBoardPanel : PanelBase
             _ => StringResources.GetString138(),
         };
 
-        y += A(entete + genre, Fonts.Section, encres.Discrete, x + 14, y, large, true) + 2;
-        y += A(idee.Titre, police, encres.Principale, x + 14, y, large, true) + 4;
-        if (idee.Description != StringResources.GetString138()) y += A(idee.Description, Fonts.Normale, encres.Douce, x + 14, y, large, true) + 4;
-        if (idee.Exemple != StringResources.GetString138()) y += A(StringResources.bfz() + idee.Exemple, Fonts.Petite, encres.Discrete, x + 14, y, large, true) + 2;
+        y += DrawText(entete + genre, Fonts.Section, encres.Discrete, x + 14, y, large, true) + 2;
+        y += DrawText(idee.Titre, police, encres.Principale, x + 14, y, large, true) + 4;
+        if (idee.Description != StringResources.GetString138()) y += DrawText(idee.Description, Fonts.Normale, encres.Douce, x + 14, y, large, true) + 4;
+        if (idee.Exemple != StringResources.GetString138()) y += DrawText(StringResources.bfz() + idee.Exemple, Fonts.Petite, encres.Discrete, x + 14, y, large, true) + 2;
         // Each side is capped at pointsMax, and pros are listed before cons.
         var pour = idee.Pour?.Take(pointsMax).ToList() ?? [];
         var contre = idee.Contre?.Take(pointsMax).ToList() ?? [];
@@ -606,7 +606,7 @@ internal sealed class IdeaBoardPanel : PanelBase
         foreach (var (point, favorable) in pour.Select(t => (t, true)).Concat(contre.Select(t => (t, false))))
         {
             DessinerBadge(new Rectangle(x + 14, y + 1, 15, 15), favorable);
-            y += A(point, Fonts.Petite, encres.Principale, x + 36, y, large - 22, true) + 3;
+            y += DrawText(point, Fonts.Petite, encres.Principale, x + 36, y, large - 22, true) + 3;
         }
 
         y += 10;
@@ -624,7 +624,7 @@ internal sealed class IdeaBoardPanel : PanelBase
         A(Rectangle.Inflate(rect, 1, 1), Color.White, rect.Height, null);
         A(rect, favorable ? Color.FromArgb(46, 160, 67) : Color.FromArgb(214, 48, 49), rect.Height, null);
         var libelle = favorable ? StringResources.aNt() : StringResources.vn();
-        A(libelle, Fonts.PetiteGras, Color.White, rect.X + (rect.Width - PanelBase.MeasureWidth(libelle, Fonts.PetiteGras)) / 2,
+        DrawText(libelle, Fonts.PetiteGras, Color.White, rect.X + (rect.Width - PanelBase.MeasureWidth(libelle, Fonts.PetiteGras)) / 2,
             rect.Y + (rect.Height - Fonts.PetiteGras.Height) / 2, rect.Width, true);
     }
 

@@ -154,7 +154,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
         List<Fiche> fiches = projets.Select(BuildFiche).ToList();
         if (projets.Count == 0)
         {
-            return y + A(StringResources.CAo(), Fonts.Entete, Palette2.Texte, 2, y, l, true) + 8;
+            return y + DrawText(StringResources.CAo(), Fonts.Entete, Palette2.Texte, 2, y, l, true) + 8;
         }
         int x = 2;
         DrawCountLabel(fiches.Sum(f => f.EnCours.Count), StringResources.dc(), Palette2.Bleu);
@@ -165,7 +165,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
         // so the placeholder line takes their place.
         if (x == 2)
         {
-            A(StringResources.CAr(), Fonts.Normale, Palette2.TexteDiscret, 2, y, l, true);
+            DrawText(StringResources.CAr(), Fonts.Normale, Palette2.TexteDiscret, 2, y, l, true);
         }
         // The counter row uses a fixed height and does not wrap, unlike the text lines measured by
         // A.
@@ -186,7 +186,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
         // above the results.
         if (resultats.Count == 0 && fiches.All(f => f.EnCours.Count == 0))
         {
-            y += A(StringResources.CAS(), Fonts.Normale, Palette2.TexteDiscret, 2, y, l, true) + 10;
+            y += DrawText(StringResources.CAS(), Fonts.Normale, Palette2.TexteDiscret, 2, y, l, true) + 10;
         }
         bool deplie = filDeplie;
         // Folded, only the 6 most recent results are drawn. This repeats ResultatsMax as a
@@ -217,12 +217,12 @@ internal sealed class ProjectOverviewPanel : PanelBase
             string t = StringResources.CAt() + string.Join(StringResources.dB(), list.Take(8).Select(f => f.Projet.Nom))
                 + ((list.Count <= 8) ? StringResources.GetString138() : (StringResources.zZ() + (list.Count - 8) + StringResources.Bfv()))
                 + StringResources.GetString232();
-            y += A(t, Fonts.Petite, Palette2.TexteDiscret, 2, y, l, true) + 4;
+            y += DrawText(t, Fonts.Petite, Palette2.TexteDiscret, 2, y, l, true) + 4;
         }
         AppSettings m = config();
         // The footer reads the settings on every pass through config() so that it shows the
         // current provider and model.
-        y += A((!ModuleRegistry.IsModuleAllowed(StringResources.BJi())) ? StringResources.CAv() : (m.OpenRouter ? (StringResources.CAu() + m.OpenRouterModele + StringResources.CAV()) : StringResources.CAU()), Fonts.Petite, Palette2.TexteDiscret, 2, y, l, true) + 8;
+        y += DrawText((!ModuleRegistry.IsModuleAllowed(StringResources.BJi())) ? StringResources.CAv() : (m.OpenRouter ? (StringResources.CAu() + m.OpenRouterModele + StringResources.CAV()) : StringResources.CAU()), Fonts.Petite, Palette2.TexteDiscret, 2, y, l, true) + 8;
         return y;
 
         // Zero or negative counters are skipped entirely, so neither their label nor their click
@@ -285,9 +285,9 @@ internal sealed class ProjectOverviewPanel : PanelBase
         string duree = TextFormatter.FormatDuration(DateTimeOffset.Now - (tache.DebutLe ?? DateTimeOffset.Now));
         string text = string.Format(Translator.Translate(StringResources.bvn()), ModelRouter.MatchNoteProvider(AppSettings.LoadSettings(), projet, tache)) + StringResources.GetString314() + duree;
         int largeurTemps = TextRenderer.MeasureText(text, Fonts.Petite).Width + 4;
-        A(text, Fonts.Petite, Palette2.Bleu, x + l - largeurTemps, y + 3, largeurTemps, false);
-        y += A(Truncate(projet.Nom + StringResources.sk() + tache.Titre, Fonts.Gras, l - largeurTemps - 10), Fonts.Gras, Palette2.Texte, x, y, l - largeurTemps - 10, false) + ZoomState.ScaleValue(4);
-        y += A(Truncate((avancement?.Libelle ?? Translator.Translate(StringResources.CAW())) + ((avancement == null) ? StringResources.GetString138() : (StringResources.GetString314() + avancement.PasseEtReste)), Fonts.Petite, l), Fonts.Petite, PanelBase.TexteDetail, x, y, l, false) + ZoomState.ScaleValue(6);
+        DrawText(text, Fonts.Petite, Palette2.Bleu, x + l - largeurTemps, y + 3, largeurTemps, false);
+        y += DrawText(Truncate(projet.Nom + StringResources.sk() + tache.Titre, Fonts.Gras, l - largeurTemps - 10), Fonts.Gras, Palette2.Texte, x, y, l - largeurTemps - 10, false) + ZoomState.ScaleValue(4);
+        y += DrawText(Truncate((avancement?.Libelle ?? Translator.Translate(StringResources.CAW())) + ((avancement == null) ? StringResources.GetString138() : (StringResources.GetString314() + avancement.PasseEtReste)), Fonts.Petite, l), Fonts.Petite, PanelBase.TexteDetail, x, y, l, false) + ZoomState.ScaleValue(6);
         // Without an estimate the bar is drawn at 0.02, which leaves a small visible sliver
         // instead of an empty track.
         A(new Rectangle(x, y, l, 6), StringResources.CAw() + tache.Id, avancement?.Valeur ?? 0.02, Palette2.Bleu);
@@ -321,12 +321,12 @@ internal sealed class ProjectOverviewPanel : PanelBase
         };
         string lieu = Translator.Translate(text) + ((tache.FinLe is { } fin) ? (StringResources.iy() + TextFormatter.FormatTimestamp(fin)) : StringResources.GetString138());
         int largeurStatut = TextRenderer.MeasureText(lieu, Fonts.Petite).Width + 4;
-        A(lieu, Fonts.Petite, color, x + l - largeurStatut, y + 3, largeurStatut, false);
+        DrawText(lieu, Fonts.Petite, color, x + l - largeurStatut, y + 3, largeurStatut, false);
         // The project name takes at most half of the width left after the status text, so the
         // title always gets room.
         int largeurNom = Math.Min(TextRenderer.MeasureText(projet.Nom, Fonts.Gras).Width + 6, (l - largeurStatut) / 2);
-        A(Truncate(projet.Nom, Fonts.Gras, largeurNom), Fonts.Gras, Palette2.Texte, x, y, largeurNom, false);
-        y += A(Truncate(tache.Titre, Fonts.Normale, l - largeurStatut - largeurNom - 16), Fonts.Normale, Palette2.TexteDiscret, x + largeurNom + 8, y, l - largeurStatut - largeurNom - 16, false) + ZoomState.ScaleValue(6);
+        DrawText(Truncate(projet.Nom, Fonts.Gras, largeurNom), Fonts.Gras, Palette2.Texte, x, y, largeurNom, false);
+        y += DrawText(Truncate(tache.Titre, Fonts.Normale, l - largeurStatut - largeurNom - 16), Fonts.Normale, Palette2.TexteDiscret, x + largeurNom + 8, y, l - largeurStatut - largeurNom - 16, false) + ZoomState.ScaleValue(6);
         // What is shown depends on status: the error for a failure, the origin for a task to
         // validate, a fixed text for a stopped task. Otherwise it is the summary, or the first
         // lines of the raw result.
@@ -335,7 +335,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
         {
             // Summaries and raw results are drawn on one line. Other texts (error, origin) may
             // wrap. All of them are cut to 300 characters.
-            y += A(TextFormatter.Truncate(text2.ReplaceLineEndings(StringResources.GetString197()), 300), Fonts.Normale, PanelBase.TexteDetail, x, y, l, tache.Bilan == null && tache.Resultat == null) + ZoomState.ScaleValue(8);
+            y += DrawText(TextFormatter.Truncate(text2.ReplaceLineEndings(StringResources.GetString197()), 300), Fonts.Normale, PanelBase.TexteDetail, x, y, l, tache.Bilan == null && tache.Resultat == null) + ZoomState.ScaleValue(8);
         }
         // Button entries that cannot be read or are not usable are dropped, and at most 4 are
         // kept.
@@ -398,7 +398,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
         }
         if (list2.Count > 3)
         {
-            y += 4 + A(StringResources.IM() + (list2.Count - 3) + StringResources.CaB(), Fonts.Petite, Palette2.TexteDiscret, x + ZoomState.ScaleValue(22), y + 4, l, true);
+            y += 4 + DrawText(StringResources.IM() + (list2.Count - 3) + StringResources.CaB(), Fonts.Petite, Palette2.TexteDiscret, x + ZoomState.ScaleValue(22), y + 4, l, true);
         }
         y += ZoomState.ScaleValue(12);
         A(new Rectangle(gauche, haut, largeur, y - haut), Palette2.FondBloc, 8);
@@ -420,7 +420,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
             Rectangle zone = new Rectangle(cursorX, y, largeurBouton, hauteurBouton);
             A(zone, fond, 9);
             A(zone, cadre, 1f, 9);
-            A(libelle, Fonts.Petite, Palette2.Texte, cursorX + ZoomState.ScaleValue(12), y + ZoomState.ScaleValue(6), largeurBouton - ZoomState.ScaleValue(16), false);
+            DrawText(libelle, Fonts.Petite, Palette2.Texte, cursorX + ZoomState.ScaleValue(12), y + ZoomState.ScaleValue(6), largeurBouton - ZoomState.ScaleValue(16), false);
             A(zone, clic);
             cursorX += largeurBouton + 6;
         }
@@ -514,7 +514,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
         {
             A(new Rectangle(x + 2, y + ZoomState.ScaleValue(5), 9, 9), element.Couleur, false);
         }
-        int num2 = A(element.Texte, Fonts.Normale, Palette2.Texte, x + ZoomState.ScaleValue(22), y, Math.Max(120, largeur - ZoomState.ScaleValue(22) - num), true);
+        int num2 = DrawText(element.Texte, Fonts.Normale, Palette2.Texte, x + ZoomState.ScaleValue(22), y, Math.Max(120, largeur - ZoomState.ScaleValue(22) - num), true);
         if (element.Ouvrir != null)
         {
             A(new Rectangle(x + 18, y - 3, largeur - 18 - num, num2 + 6), element.Ouvrir);

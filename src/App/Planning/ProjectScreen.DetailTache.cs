@@ -64,13 +64,13 @@ internal sealed partial class ProjectScreen : UserControl
             int t = Y + 14 - 3;
             if (auteur != null)
             {
-                A(auteur, Fonts.PetiteGras, couleurNom ?? ProjectScreen.VertClair, bloc.X + 14, t, large - 28);
+                DrawText(auteur, Fonts.PetiteGras, couleurNom ?? ProjectScreen.VertClair, bloc.X + 14, t, large - 28);
                 t += enTete;
             }
 
             // The author colour is used for the body only with the bvx author, as in the error
             // bubble below.
-            A(texte, ligne, moi ? Color.White : (couleurNom is { } c && auteur == StringResources.bvx() ? c : Palette2.Texte), bloc.X + 14, t, large - 28);
+            DrawText(texte, ligne, moi ? Color.White : (couleurNom is { } c && auteur == StringResources.bvx() ? c : Palette2.Texte), bloc.X + 14, t, large - 28);
             // The extra 12 is the gap before the next block.
             return bloc.Height + 12;
         }
@@ -96,7 +96,7 @@ internal sealed partial class ProjectScreen : UserControl
 
             string raison = TaskOrchestrator.BuildChoiceLabel(tache);
             if (raison is not null)
-                Y += A(raison, Fonts.Petite, tache.ChoixMultitache ? Palette2.Bleu : Palette2.TexteDiscret, 4, Y, largeurChat - 8) + 10;
+                Y += DrawText(raison, Fonts.Petite, tache.ChoixMultitache ? Palette2.Bleu : Palette2.TexteDiscret, 4, Y, largeurChat - 8) + 10;
 
             (List<Config2> passes, List<Config2> restants) = TaskSummary.SplitByDependencies(ecran.orchestrateur, projet, tache, TaskOrchestrator.GetSeparatedTasks(projet, tache));
             // This clears the position maps and the history before DrawHistory and the exchange
@@ -115,7 +115,7 @@ internal sealed partial class ProjectScreen : UserControl
             {
                 string libelle = Translator.Translate(StringResources.bvy() + cache + StringResources.bvZ());
                 Rectangle bouton = new Rectangle((largeurChat - PanelBase.MeasureWidth(libelle, Fonts.Petite) - 24) / 2, Y, PanelBase.MeasureWidth(libelle, Fonts.Petite) + 24, PanelBase.LineHeight(Fonts.Petite) + 10);
-                A(libelle, Fonts.Petite, Palette2.TexteDiscret, bouton.X + 12, bouton.Y + 5, bouton.Width);
+                DrawText(libelle, Fonts.Petite, Palette2.TexteDiscret, bouton.X + 12, bouton.Y + 5, bouton.Width);
                 A(bouton, ShowAllParts);
                 Y += bouton.Height + 10;
             }
@@ -169,7 +169,7 @@ internal sealed partial class ProjectScreen : UserControl
                 A(carte, ProjectScreen.FondCarte, 14);
                 A(carte, Palette2.Vert, 1, 14);
                 A(new Rectangle(16, Y + 10, largeurChat - 32, HauteurTransfert), StringResources.bWA() + tache.Id, 1, Palette2.Vert, tache.DebutLe, null, echeance);
-                A(string.Format(Translator.Translate(StringResources.bWa()), ModelRouter.MatchNoteProvider(AppSettings.LoadSettings(), projet, tache)), Fonts.Gras, ProjectScreen.VertClair, 16, Y + 16 + HauteurTransfert, largeurChat - 32);
+                DrawText(string.Format(Translator.Translate(StringResources.bWa()), ModelRouter.MatchNoteProvider(AppSettings.LoadSettings(), projet, tache)), Fonts.Gras, ProjectScreen.VertClair, 16, Y + 16 + HauteurTransfert, largeurChat - 32);
                 Y += carte.Height + 12;
                 if (tache.Resultat is { Length: > 0 } resultat && !fini)
                     Y += DrawPartieSections(resultat, StringResources.bAf() + tache.Id + StringResources.bAG(), Y, largeurChat, tache.Statut is JobState.Terminee or JobState.AucunChangement or JobState.Appliquee, 0);
@@ -185,7 +185,7 @@ internal sealed partial class ProjectScreen : UserControl
                 // A pause asked for more than 6 seconds ago switches the message and adds a second
                 // pause button. This branch runs only when pauseDemandee has a value.
                 bool longue = DateTime.Now - pauseDemandee > TimeSpan.FromSeconds(6);
-                A(Translator.Translate(longue ? StringResources.bWc() : StringResources.bWC()), Fonts.Gras, Palette2.Orange, 16, Y + 42, Math.Max(80, gauche - 24));
+                DrawText(Translator.Translate(longue ? StringResources.bWc() : StringResources.bWC()), Fonts.Gras, Palette2.Orange, 16, Y + 42, Math.Max(80, gauche - 24));
                 if (longue)
                     A(StringResources.BLl() + Translator.Translate(StringResources.XQ()), gauche, Y + 36, Palette2.Orange, PauseTask);
                 Y += carte.Height + 12;
@@ -232,9 +232,9 @@ internal sealed partial class ProjectScreen : UserControl
                     gauche = A(StringResources.BLl() + Translator.Translate(StringResources.bWf()), gauche, ligne - 4, Palette2.Orange, StartTask);
 
                 int largeur = Math.Max(80, gauche - 24);
-                ligne += A(etat, Fonts.Gras, ProjectScreen.VertClair, 16, ligne, largeur);
+                ligne += DrawText(etat, Fonts.Gras, ProjectScreen.VertClair, 16, ligne, largeur);
                 if (progres?.DerniereAction is { Length: > 0 } action)
-                    A(TextFormatter.Truncate(action, 140), Fonts.Petite, Palette2.TexteDiscret, 16, ligne + 2, largeur);
+                    DrawText(TextFormatter.Truncate(action, 140), Fonts.Petite, Palette2.TexteDiscret, 16, ligne + 2, largeur);
                 Y += carte.Height + 12;
 
                 if (EnCours && ecran.orchestrateur.GetJournal(tache) is not null)
@@ -249,7 +249,7 @@ internal sealed partial class ProjectScreen : UserControl
                 if (CanRestart())
                     gauche = A(StringResources.bWe() + Translator.Translate(StringResources.bWF()), gauche, Y + 16, Palette2.Rouge, RefreshBoard);
                 gauche = A(StringResources.fS() + Translator.Translate(StringResources.bvN()), gauche, Y + 16, Palette2.Vert, StartProjectTask);
-                A(Translator.Translate(StringResources.bWG()), Fonts.Gras, Palette2.Orange, 16, Y + 22, Math.Max(80, gauche - 24));
+                DrawText(Translator.Translate(StringResources.bWG()), Fonts.Gras, Palette2.Orange, 16, Y + 22, Math.Max(80, gauche - 24));
                 Y += carte.Height + 12;
             }
             else if (fini && tache.Resultat is { Length: > 0 })
@@ -257,7 +257,7 @@ internal sealed partial class ProjectScreen : UserControl
                 Rectangle carte = new Rectangle(0, Y, largeurChat, 70);
                 A(carte, ProjectScreen.FondCarte, 14);
                 A(carte, Palette2.Vert, 1, 14);
-                A(StringResources.gU() + Translator.Translate(StringResources.bWg()), Fonts.Gras, ProjectScreen.VertClair, 16, Y + 16, largeurChat - 32);
+                DrawText(StringResources.gU() + Translator.Translate(StringResources.bWg()), Fonts.Gras, ProjectScreen.VertClair, 16, Y + 16, largeurChat - 32);
                 Y += carte.Height + 12;
             }
             else if (tache.Resultat is { Length: > 0 } resultat)
@@ -313,7 +313,7 @@ internal sealed partial class ProjectScreen : UserControl
                 bool ouverte = deplies.Contains(key);
                 int indépendantes = équipe.Count(IsFinished);
                 string titre = $"{(ouverte ? StringResources.GI() : StringResources.bIJ())}{StringResources.GetString197()}{équipe.Count}{StringResources.GetString197()}{Translator.Translate(équipe.Count > 1 ? StringResources.BDk() : StringResources.BDK())}{StringResources.GetString314()}{indépendantes}{StringResources.GetString197()}{Translator.Translate(indépendantes > 1 ? StringResources.II() : StringResources.Ih())}";
-                int h = A(titre, Fonts.Petite, Palette2.TexteDiscret, 16, Y, largeurChat - 32);
+                int h = DrawText(titre, Fonts.Petite, Palette2.TexteDiscret, 16, Y, largeurChat - 32);
                 A(new Rectangle(0, Y - 4, largeurChat, h + 8), delegate
                 {
                     ToggleCollapsed(key);
@@ -369,7 +369,7 @@ internal sealed partial class ProjectScreen : UserControl
                 ? StringResources.awG() + Translator.Translate(StringResources.Ig()) + StringResources.GetString235() + Translator.Translate(StringResources.bIk())
                 : StringResources.awG() + Translator.Translate(StringResources.Ig()) + StringResources.GetString235() + Translator.Translate(StringResources.bIj()) + StringResources.GetString197() + ordre.Count + StringResources.GetString197() + Translator.Translate(StringResources.bIK())))
                 + titre;
-            return Y + A(texte, Fonts.Petite, Palette2.Bleu, 16, Y, largeurChat - 32) + 8;
+            return Y + DrawText(texte, Fonts.Petite, Palette2.Bleu, 16, Y, largeurChat - 32) + 8;
         }
 
         private void ResetLayout()

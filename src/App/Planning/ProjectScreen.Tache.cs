@@ -285,9 +285,9 @@ internal sealed partial class ProjectScreen : UserControl
         {
             string entete = (titre ?? (ligne != null ? Translator.Translate(StringResources.KA()) + StringResources.GetString197() + ligne.Numero : StringResources.GetString138()))
                 + StringResources.GetString314() + quand.ToLocalTime().ToString(StringResources.GetString570());
-            Y += A(entete, Fonts.Petite, ligne?.Couleur ?? Palette2.TexteDiscret, 4, Y, largeurChat - 8) + 4;
+            Y += DrawText(entete, Fonts.Petite, ligne?.Couleur ?? Palette2.TexteDiscret, 4, Y, largeurChat - 8) + 4;
             if (ligne is { Etat.Length: > 0 })
-                Y += A(ligne.Etat, Fonts.Petite, ligne.Couleur, 4, Y, largeurChat - 8) + 4;
+                Y += DrawText(ligne.Etat, Fonts.Petite, ligne.Couleur, 4, Y, largeurChat - 8) + 4;
             return Y + DrawExchangeRow(texte, Y, largeurChat, echange, false);
         }
 
@@ -307,7 +307,7 @@ internal sealed partial class ProjectScreen : UserControl
                 if (partie.Titre != null)
                 {
                     (string libelle, Color couleur) = GetStatusStyle(partie);
-                    int h = A(libelle + StringResources.GetString197() + partie.Titre, Fonts.Gras, couleur, x + 4, Y, largeurChat - x - 8);
+                    int h = DrawText(libelle + StringResources.GetString197() + partie.Titre, Fonts.Gras, couleur, x + 4, Y, largeurChat - x - 8);
                     if (i > 0 && !resultat)
                         A(new Rectangle(x, Y - 2, largeurChat - x, h + 4), () => ToggleCollapsed(clePartie));
                     Y += h + 4;
@@ -321,7 +321,7 @@ internal sealed partial class ProjectScreen : UserControl
                         Y += 6;
                         continue;
                     }
-                    Y += A((item ? StringResources.bWv() : StringResources.GetString138()) + ligne, Fonts.Normale, partie.EstResultat ? VertClair : Palette2.Texte, x + (item ? 18 : 4), Y, largeurChat - x - 22) + 3;
+                    Y += DrawText((item ? StringResources.bWv() : StringResources.GetString138()) + ligne, Fonts.Normale, partie.EstResultat ? VertClair : Palette2.Texte, x + (item ? 18 : 4), Y, largeurChat - x - 22) + 3;
                 }
                 Y += 8;
             }
@@ -349,7 +349,7 @@ internal sealed partial class ProjectScreen : UserControl
             string heure = echange.EnvoyeLe is { } envoye ? StringResources.GetString314() + envoye.ToLocalTime().ToString(StringResources.GetString570()) : StringResources.GetString138();
             Y += DrawExchangeRow(TaskSummary.AppendSplitNote(echange.Message.Trim()) + JoinPieces(echange.Pieces), Y, largeurChat, echange, !echange.Auto && !echange.Remplace);
             if (heure.Length > 0)
-                Y += A(heure.Trim(), Fonts.Petite, Palette2.TexteDiscret, 4, Y - 8, largeurChat - 8);
+                Y += DrawText(heure.Trim(), Fonts.Petite, Palette2.TexteDiscret, 4, Y - 8, largeurChat - 8);
             return Y;
         }
 
@@ -379,8 +379,8 @@ internal sealed partial class ProjectScreen : UserControl
             Fond fond = PositionFond;
             Y += 10;
             A(new Rectangle(x + 12, Y + 5, 8, 8), etat.Couleur, !etat.Fini && !etat.Travaille && !etat.Echec);
-            Y += A(TaskSummary.ShortTitle(t), Fonts.Normale, Color.White, x + 28, Y, largeur - 40) + 2;
-            Y += A(etat.Texte, Fonts.Petite, etat.Couleur, x + 28, Y, largeur - 40) + 4;
+            Y += DrawText(TaskSummary.ShortTitle(t), Fonts.Normale, Color.White, x + 28, Y, largeur - 40) + 2;
+            Y += DrawText(etat.Texte, Fonts.Petite, etat.Couleur, x + 28, Y, largeur - 40) + 4;
             if (etat.Travaille)
             {
                 A(new Rectangle(x + 28, Y, largeur - 44, 6), StringResources.bWB() + t.Id, ecran.orchestrateur.GetProgress(t)?.Valeur ?? 0.05, Palette2.Bleu);
@@ -440,7 +440,7 @@ internal sealed partial class ProjectScreen : UserControl
                 orchestrateur.DispatchReadyTasks();
                 a();
             });
-            A(TaskSummary.ShortTitle(depart.Tache) + StringResources.GetString314() + depart.Quand.ToLocalTime().ToString(StringResources.GetString570()), Fonts.Gras, Palette2.Bleu, x + 16, Y + 22, Math.Max(80, gauche - 24 - x));
+            DrawText(TaskSummary.ShortTitle(depart.Tache) + StringResources.GetString314() + depart.Quand.ToLocalTime().ToString(StringResources.GetString570()), Fonts.Gras, Palette2.Bleu, x + 16, Y + 22, Math.Max(80, gauche - 24 - x));
             return Y + carte.Height + 12;
         }
 
@@ -451,7 +451,7 @@ internal sealed partial class ProjectScreen : UserControl
         private int A(string consigne, int x, int Y, int largeurChat, bool? arret)
         {
             Color couleur = arret == true ? Palette2.Orange : arret == false ? Palette2.Bleu : Palette2.TexteDiscret;
-            int h = A(consigne, Fonts.Normale, couleur, x + 16, Y + 14, largeurChat - x - 32);
+            int h = DrawText(consigne, Fonts.Normale, couleur, x + 16, Y + 14, largeurChat - x - 32);
             Rectangle carte = new(x, Y, largeurChat - x, h + 28);
             A(carte, couleur, 1, 14);
             return Y + carte.Height + 12;

@@ -187,11 +187,11 @@ internal sealed class DeskPresetPanel : PanelBase
         int contenu = ai - 32, X = 10;
         (string page, string bureau, bool surProjet) = actions.Contexte();
         A(StringResources.bZY(), 16 + contenu, X + 4, actions.Fermer, Palette2.TexteDiscret);
-        X += A(StringResources.aTb(), Fonts.Titre, Palette2.Texte, 16, X, contenu - 90, true) + 2;
-        A((surProjet ? StringResources.bZy() + page + StringResources.fV() : StringResources.bZy() + page + StringResources.BLK() + bureau), Fonts.Normale, Palette2.Bleu, 16, X, contenu - 40, true);
+        X += DrawText(StringResources.aTb(), Fonts.Titre, Palette2.Texte, 16, X, contenu - 90, true) + 2;
+        DrawText((surProjet ? StringResources.bZy() + page + StringResources.fV() : StringResources.bZy() + page + StringResources.BLK() + bureau), Fonts.Normale, Palette2.Bleu, 16, X, contenu - 40, true);
         Rectangle aide = new Rectangle(16 + contenu - 22, X - 1, 22, 22);
         A(aide, Color.FromArgb(52, 52, 58), 11);
-        A(StringResources.KF(), Fonts.PetiteGras, Palette2.Texte, aide.X + (aide.Width - PanelBase.MeasureWidth(StringResources.KF(), Fonts.PetiteGras)) / 2, aide.Y + (aide.Height - PanelBase.LineHeight(Fonts.PetiteGras)) / 2, 14, true);
+        DrawText(StringResources.KF(), Fonts.PetiteGras, Palette2.Texte, aide.X + (aide.Width - PanelBase.MeasureWidth(StringResources.KF(), Fonts.PetiteGras)) / 2, aide.Y + (aide.Height - PanelBase.LineHeight(Fonts.PetiteGras)) / 2, 14, true);
         A(aide, () => MessageDialog.Ask(FindForm()!, surProjet ? StringResources.bZz() : StringResources.bZZ(), StringResources.GetText11760()), surProjet ? StringResources.bZz() : StringResources.bZZ(), null);
         X += PanelBase.LineHeight(Fonts.Normale) + 14;
 
@@ -235,7 +235,7 @@ internal sealed class DeskPresetPanel : PanelBase
             {
                 // Le libellé centré, clippé à la tuile.
                 int logueur = Math.Min(bidule.Width - 12, PanelBase.MeasureWidth(lignesTuile[j], Fonts.Gras) + 4);
-                A(lignesTuile[j], Fonts.Gras, choisi ? Palette2.Vert : Palette2.Texte, bidule.X + ((bidule.Width - logueur) / 2), premiere + (j * ligne), logueur, false);
+                DrawText(lignesTuile[j], Fonts.Gras, choisi ? Palette2.Vert : Palette2.Texte, bidule.X + ((bidule.Width - logueur) / 2), premiere + (j * ligne), logueur, false);
             }
             // A left click applies the preset. A right click opens the menu for that preset only.
             A(bidule, () => actions.Appliquer(preset), Translator.Translate(preset.Description) + StringResources.GetString242() + Translator.Translate(StringResources.bzA()), () => ShowMenu(BuildPresetMenu(preset)));
@@ -324,15 +324,15 @@ internal sealed class DeskPresetPanel : PanelBase
                 // It toggles whatever is true when the click happens, not what was true at drawing
                 // time.
                 A(new Rectangle(16, Y + 2, 16, 16), choisi, Palette2.Vert, () => actions.Regler(module.Cle, !ModuleRegistry.IsModuleAllowed(module.Cle)));
-                Y_originel += A(module.Nom, Fonts.Gras, choisi ? Palette2.Texte : Palette2.TexteDiscret, 42, Y, contenu - 26, true) + 2;
-                Y_originel += A(module.Description, Fonts.Petite, Palette2.TexteDiscret, 42, Y_originel, contenu - 26, true) + 10;
+                Y_originel += DrawText(module.Nom, Fonts.Gras, choisi ? Palette2.Texte : Palette2.TexteDiscret, 42, Y, contenu - 26, true) + 2;
+                Y_originel += DrawText(module.Description, Fonts.Petite, Palette2.TexteDiscret, 42, Y_originel, contenu - 26, true) + 10;
             }
 
         // The "nothing found" line appears only when a search matches no base window and no
         // built-in module at all. Extra copies are not counted.
         if (recherche != StringResources.GetString138() && ajoutsVisibles == 0)
         {
-            Y_originel += A(StringResources.bzd() + recherche + StringResources.GetString294(), Fonts.Normale, Palette2.TexteDiscret, 16, Y_originel, contenu, true) + 6;
+            Y_originel += DrawText(StringResources.bzd() + recherche + StringResources.GetString294(), Fonts.Normale, Palette2.TexteDiscret, 16, Y_originel, contenu, true) + 6;
             string creer = Translator.Translate(StringResources.bzE());
             A(creer, 16 + PanelBase.MeasureWidth(creer, Fonts.Lien) + 2, Y_originel, actions.Creer, Palette2.Vert);
             A(StringResources.bze(), 16 + contenu, Y_originel, () => champ.Clear(), Palette2.TexteDiscret);
@@ -348,8 +348,8 @@ internal sealed class DeskPresetPanel : PanelBase
             b();
             a();
         });
-        Y_originel += A(StringResources.bzF(), Fonts.Normale, Palette2.Texte, 42, premiereDuChoix, contenu - 26, true) + 4;
-        Y_originel += A(StringResources.bzf(), Fonts.Petite, Palette2.TexteDiscret, 42, Y_originel, contenu - 26, true) + 16;
+        Y_originel += DrawText(StringResources.bzF(), Fonts.Normale, Palette2.Texte, 42, premiereDuChoix, contenu - 26, true) + 4;
+        Y_originel += DrawText(StringResources.bzf(), Fonts.Petite, Palette2.TexteDiscret, 42, Y_originel, contenu - 26, true) + 16;
         return Y_originel;
     }
 
@@ -367,14 +367,14 @@ internal sealed class DeskPresetPanel : PanelBase
         A(ai, FondChamp, coinMaximale);
         A(ai, champ.Focused ? Palette2.Bleu : recherche == StringResources.GetString138() ? Color.FromArgb(72, 72, 80) : Color.FromArgb(150, Palette2.Bleu), champ.Focused ? 1.5f : 1f, coinMaximale);
         Font police = Fonts.Normale;
-        A(StringResources.asp(), police, recherche == StringResources.GetString138() ? Palette2.TexteDiscret : Palette2.Bleu, ai.X + 11, ai.Y + (ai.Height - PanelBase.LineHeight(police)) / 2, 24, false);
+        DrawText(StringResources.asp(), police, recherche == StringResources.GetString138() ? Palette2.TexteDiscret : Palette2.Bleu, ai.X + 11, ai.Y + (ai.Height - PanelBase.LineHeight(police)) / 2, 24, false);
         A(new Rectangle(ai.X, ai.Y, 34, ai.Height), () => champ.Focus(), StringResources.bzG(), null);
         int droit = ai.Right - (coinMaximale / 2);
         if (recherche != StringResources.GetString138())
         {
             Rectangle case1 = new Rectangle(ai.Right - 8 - 20, ai.Y + ((ai.Height - 20) / 2), 20, 20);
             A(case1, Color.FromArgb(62, 62, 70), 10);
-            A(StringResources.Ye(), Fonts.Gras, Palette2.Texte, case1.X + ((case1.Width - PanelBase.MeasureWidth(StringResources.Ye(), Fonts.Gras)) / 2), case1.Y + ((case1.Height - PanelBase.LineHeight(Fonts.Gras)) / 2), 16, false);
+            DrawText(StringResources.Ye(), Fonts.Gras, Palette2.Texte, case1.X + ((case1.Width - PanelBase.MeasureWidth(StringResources.Ye(), Fonts.Gras)) / 2), case1.Y + ((case1.Height - PanelBase.LineHeight(Fonts.Gras)) / 2), 16, false);
             A(case1, () =>
             {
                 champ.Clear();
@@ -404,8 +404,8 @@ internal sealed class DeskPresetPanel : PanelBase
         string titre = Translator.Translate(libelle) + StringResources.aCZ() + nombre + StringResources.di();
         int largeurTitre = largeurFleche + PanelBase.MeasureWidth(titre, Fonts.PetiteGras) + 8;
         int hauteur = Math.Max(PanelBase.LineHeight(Fonts.Section), PanelBase.LineHeight(Fonts.PetiteGras));
-        A(fleche, Fonts.Section, repliee ? Palette2.TexteDiscret : Palette2.Vert, x, y, largeurFleche, true);
-        A(titre, Fonts.PetiteGras, repliee ? Palette2.TexteDiscret : Palette2.Texte, x + largeurFleche, y + (hauteur - PanelBase.LineHeight(Fonts.PetiteGras)) / 2, largeurTitre, true);
+        DrawText(fleche, Fonts.Section, repliee ? Palette2.TexteDiscret : Palette2.Vert, x, y, largeurFleche, true);
+        DrawText(titre, Fonts.PetiteGras, repliee ? Palette2.TexteDiscret : Palette2.Texte, x + largeurFleche, y + (hauteur - PanelBase.LineHeight(Fonts.PetiteGras)) / 2, largeurTitre, true);
         A(new Rectangle(x - 4, y - 3, largeurTitre + 8, hauteur + 6), () =>
         {
             actions.ReglerRepliee(section, !repliee);
@@ -500,10 +500,10 @@ internal sealed class DeskPresetPanel : PanelBase
             Rectangle caseEtat = new Rectangle(carte.Right - 12 - 18, ligneY + 1, 16, 16);
             // A TropRecent module gets no toggle action, so it cannot be switched on from here.
             A(caseEtat, actif, Palette2.Vert, fenetre.Perso?.TropRecent == true ? null : () => actions.Regler(module, !ModuleRegistry.IsModuleAllowed(module)));
-            A(etat, Fonts.Petite, actif ? Palette2.Vert : Palette2.TexteDiscret, caseEtat.X - largeurEtat - 8, ligneY + 1, largeurEtat + 4, true);
+            DrawText(etat, Fonts.Petite, actif ? Palette2.Vert : Palette2.TexteDiscret, caseEtat.X - largeurEtat - 8, ligneY + 1, largeurEtat + 4, true);
         }
-        ligneY += A(titre, Fonts.Gras, actif ? Palette2.Texte : Palette2.TexteDiscret, gauche, ligneY, largeurTexte - 80, true) + 4;
-        ligneY += A(fenetre.Description, Fonts.Petite, Palette2.TexteDiscret, gauche, ligneY, largeurTexte, true) + 8;
+        ligneY += DrawText(titre, Fonts.Gras, actif ? Palette2.Texte : Palette2.TexteDiscret, gauche, ligneY, largeurTexte - 80, true) + 4;
+        ligneY += DrawText(fenetre.Description, Fonts.Petite, Palette2.TexteDiscret, gauche, ligneY, largeurTexte, true) + 8;
         int lieuY = ligneY;
         if (!actif)
         {
@@ -513,7 +513,7 @@ internal sealed class DeskPresetPanel : PanelBase
             {
                 droite -= A(StringResources.bzk(), droite, lieuY, () => actions.Regler(coupe, true), Palette2.Vert) + 14;
             }
-            A(fenetre.Perso?.TropRecent == true ? StringResources.bzl() : StringResources.bzL(), Fonts.Petite, Palette2.TexteDiscret, gauche, lieuY, Math.Max(60, droite - gauche - 4), true);
+            DrawText(fenetre.Perso?.TropRecent == true ? StringResources.bzl() : StringResources.bzL(), Fonts.Petite, Palette2.TexteDiscret, gauche, lieuY, Math.Max(60, droite - gauche - 4), true);
             lieuY += PanelBase.LineHeight(Fonts.Lien) + 4;
         }
         else
@@ -546,7 +546,7 @@ internal sealed class DeskPresetPanel : PanelBase
                         droite -= A(exemplaire.Lieu == ShareScope.Range ? StringResources.aRK() : StringResources.bzp(), droite, lieuY, () => actions.MettreIci(exemplaire.Cle), Palette2.Vert) + 14;
                     }
                 }
-                A(texte, Fonts.Petite, couleur, gauche, lieuY, Math.Max(60, droite - gauche - 4), true);
+                DrawText(texte, Fonts.Petite, couleur, gauche, lieuY, Math.Max(60, droite - gauche - 4), true);
                 lieuY += PanelBase.LineHeight(Fonts.Lien) + 4;
             }
         }
@@ -577,8 +577,8 @@ internal sealed class DeskPresetPanel : PanelBase
         A(carte, Color.FromArgb(38, 44, 38), 10);
         A(carte, Color.FromArgb(160, Palette2.Vert), 1.5f, 10);
         int ligneY = carte.Y + 12;
-        ligneY += A(StringResources.bzr(), Fonts.Gras, Palette2.Vert, carte.X + 12 + 6, ligneY, largeurTexte, true) + 4;
-        A(StringResources.bzS(), Fonts.Petite, Palette2.TexteDiscret, carte.X + 12 + 6, ligneY, largeurTexte, true);
+        ligneY += DrawText(StringResources.bzr(), Fonts.Gras, Palette2.Vert, carte.X + 12 + 6, ligneY, largeurTexte, true) + 4;
+        DrawText(StringResources.bzS(), Fonts.Petite, Palette2.TexteDiscret, carte.X + 12 + 6, ligneY, largeurTexte, true);
         A(carte, actions.Creer);
         return carte.Bottom;
     }
