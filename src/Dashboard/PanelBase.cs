@@ -229,7 +229,7 @@ internal abstract class PanelBase : Panel
     // ---- formes ----
 
     /// <summary>Remplit un rectangle.</summary>
-    protected void A(Rectangle zone, Color couleur) =>
+    protected void FillRect(Rectangle zone, Color couleur) =>
         Ajouter(g => { using var pinceau = new SolidBrush(couleur); g.FillRectangle(pinceau, zone); });
 
     /// <summary>Remplit un rectangle arrondi.</summary>
@@ -288,7 +288,7 @@ internal abstract class PanelBase : Panel
         });
 
     /// <summary>Un trait horizontal d'un pixel.</summary>
-    protected void A(int x, int y, int largeur, Color couleur) => A(new Rectangle(x, y, largeur, 1), couleur);
+    protected void A(int x, int y, int largeur, Color couleur) => FillRect(new Rectangle(x, y, largeur, 1), couleur);
 
     /// <summary>Un sablier qui tourne tant que la demande travaille.</summary>
     protected void a(Rectangle zone, Color couleur)
@@ -650,8 +650,7 @@ internal abstract class PanelBase : Panel
     protected int TexteLigne(string texte, Font police, Color couleur, int x, int y, int largeur, bool envelopper = true) => DrawText(texte, police, couleur, x, y, largeur, envelopper);
     protected int Ecrire(string texte, Font police, Color couleur, int x, int y, int largeur, bool envelopper = true) => DrawText(texte, police, couleur, x, y, largeur, envelopper);
 
-    protected void FillRect(Rectangle zone, Color couleur) => A(zone, couleur);
-    protected void Remplir(Rectangle zone, Color couleur) => A(zone, couleur);
+    protected void Remplir(Rectangle zone, Color couleur) => FillRect(zone, couleur);
     protected void Remplir(Rectangle zone, Color couleur, int rayon) => Remplir(zone, couleur, rayon, null);
     protected void FillRounded(Rectangle zone, Color couleur, int rayon) => Remplir(zone, couleur, rayon, null);
     protected void Teindre(Rectangle zone, Color couleur, int rayon, int? position) => Remplir(zone, couleur, rayon, position);

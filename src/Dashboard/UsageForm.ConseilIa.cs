@@ -231,7 +231,7 @@ sealed partial class UsageForm
 					y += base.DrawText(texte, Fonts.Normale, Color.FromArgb(214, 218, 222), marge + Px(18), y, interieur - Px(32), false);
 					y += Px(12);
 					A(new Rectangle(marge, debutAvis, interieur, y - debutAvis), Color.FromArgb(36, 40, 48), Px(10), fondAvis);
-					A(new Rectangle(marge, debutAvis + Px(8), Px(3), y - debutAvis - Px(16)), Palette2.Bleu);
+					FillRect(new Rectangle(marge, debutAvis + Px(8), Px(3), y - debutAvis - Px(16)), Palette2.Bleu);
 				}
 				else if (form.avisEnCours)
 				{
@@ -360,7 +360,7 @@ sealed partial class UsageForm
 			y += PanelBase.LineHeight(Fonts.Petite);
 			y += retrait;
 			A(new Rectangle(x0, debutBloc, largeur, y - debutBloc), Palette2.FondBloc, Px(10), fond);
-			A(new Rectangle(x0, debutBloc + Px(8), Px(3), y - debutBloc - Px(16)), couleur);
+			FillRect(new Rectangle(x0, debutBloc + Px(8), Px(3), y - debutBloc - Px(16)), couleur);
 			// The returned height includes a 16 px gap below the card.
 			return y - debut + Px(16);
 		}

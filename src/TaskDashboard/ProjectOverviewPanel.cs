@@ -295,7 +295,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
         // The background and the accent bar are drawn after the content, once the final height is
         // known.
         A(new Rectangle(gauche, haut, largeur, y - haut), Palette2.FondBloc, 8);
-        A(new Rectangle(gauche + 6, haut + 10, 4, y - haut - 20), Palette2.Bleu);
+        FillRect(new Rectangle(gauche + 6, haut + 10, 4, y - haut - 20), Palette2.Bleu);
         // The whole card is one click area that opens the task.
         A(new Rectangle(gauche, haut, largeur, y - haut), delegate
         {
@@ -402,7 +402,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
         }
         y += ZoomState.ScaleValue(12);
         A(new Rectangle(gauche, haut, largeur, y - haut), Palette2.FondBloc, 8);
-        A(new Rectangle(gauche + 6, haut + 10, 4, y - haut - 20), color);
+        FillRect(new Rectangle(gauche + 6, haut + 10, 4, y - haut - 20), color);
         return y;
 
         void DrawActionButton(string libelle, Color fond, Color cadre, Action clic)

@@ -490,7 +490,7 @@ internal sealed class DeskPresetPanel : PanelBase
         // Only active cards can be dragged by the key.
         if (actif) A(carte, fenetre.Cle);
         A(carte, ici ? Color.FromArgb(44, 52, 46) : actif ? Color.FromArgb(48, 48, 53) : Color.FromArgb(40, 40, 42), 10);
-        A(new Rectangle(carte.X, carte.Y + 10, 4, carte.Height - 20), actif ? teinte : Palette2.Gris);
+        FillRect(new Rectangle(carte.X, carte.Y + 10, 4, carte.Height - 20), actif ? teinte : Palette2.Gris);
         int ligneY = carte.Y + 12;
         string? module = fenetre.Module;
         if (module != null && !fenetre.EnPlus)
