@@ -263,7 +263,7 @@ internal abstract class PanelBase : Panel
         }, position);
 
     /// <summary>Trace le bord d'un rectangle arrondi.</summary>
-    protected void A(Rectangle zone, Color couleur, float epaisseur, int rayon) =>
+    protected void DrawRoundedBorder(Rectangle zone, Color couleur, float epaisseur, int rayon) =>
         Ajouter(g =>
         {
             using var plume = new Pen(couleur, epaisseur);
@@ -368,7 +368,7 @@ internal abstract class PanelBase : Panel
         int largeur = MeasureWidth(texte, Fonts.PetiteGras) + 20;
         var zone = new Rectangle(droite - largeur, y, largeur, HauteurPuce);
         A(zone, Palette2.FondBloc, HauteurPuce / 2);
-        A(zone, Palette2.Gris, 1f, HauteurPuce / 2);
+        DrawRoundedBorder(zone, Palette2.Gris, 1f, HauteurPuce / 2);
         DrawText(texte, Fonts.PetiteGras, couleur, zone.X + 10, y + (HauteurPuce - LineHeight(Fonts.PetiteGras)) / 2, largeur - 18, false);
         A(zone, action, null, null);
         return largeur;
@@ -655,14 +655,13 @@ internal abstract class PanelBase : Panel
     protected void FillRounded(Rectangle zone, Color couleur, int rayon) => Remplir(zone, couleur, rayon, null);
     protected void Teindre(Rectangle zone, Color couleur, int rayon, int? position) => Remplir(zone, couleur, rayon, position);
     protected void RoundRect(Rectangle zone, Color couleur, int rayon, int? position) => Remplir(zone, couleur, rayon, position);
-    protected void DrawRoundedBorder(Rectangle zone, Color couleur, float epaisseur, int rayon) => A(zone, couleur, epaisseur, rayon);
-    protected void Tracer(Rectangle zone, Color couleur, float epaisseur, int rayon) => A(zone, couleur, epaisseur, rayon);
-    protected void Bord(Rectangle zone, Color couleur, float epaisseur, int rayon) => A(zone, couleur, epaisseur, rayon);
+    protected void Tracer(Rectangle zone, Color couleur, float epaisseur, int rayon) => DrawRoundedBorder(zone, couleur, epaisseur, rayon);
+    protected void Bord(Rectangle zone, Color couleur, float epaisseur, int rayon) => DrawRoundedBorder(zone, couleur, epaisseur, rayon);
     protected void Teindre(Rectangle zone, Color couleur, bool creuse) => A(zone, couleur, creuse);
     protected void DessinerBulle(Rectangle zone, Color couleur, bool creuse) => A(zone, couleur, creuse);
     protected void Teindre(int x, int y, int largeur, Color couleur) => A(x, y, largeur, couleur);
     protected void Cadre(int x, int y, int largeur, Color couleur) => A(x, y, largeur, couleur);
-    protected void Cadre(Rectangle zone, Color couleur, float epaisseur, int rayon) => A(zone, couleur, epaisseur, rayon);
+    protected void Cadre(Rectangle zone, Color couleur, float epaisseur, int rayon) => DrawRoundedBorder(zone, couleur, epaisseur, rayon);
     protected void TracerLigne(int x, int y, int largeur, Color couleur) => A(x, y, largeur, couleur);
 
     protected void ZoneClic(Rectangle zone, Action action, string? aide = null, Action? clicDroit = null) => A(zone, action, aide, clicDroit);

@@ -246,7 +246,7 @@ sealed partial class UsageForm
 					string bouton = conseiller == AiProvider.Claude ? Translator.Translate(StringResources.boc()) : string.Format(Translator.Translate(StringResources.boC()), nomConseiller);
 					var zone = new Rectangle(marge, y, PanelBase.MeasureWidth(bouton, Fonts.Gras) + Px(36), Px(34));
 					A(zone, Color.FromArgb(30, 50, 86), Px(8), null);
-					base.A(zone, Palette2.Bleu, 1f, Px(8));
+					base.DrawRoundedBorder(zone, Palette2.Bleu, 1f, Px(8));
 					A(zone, form.RequestAdvice);
 					DrawCentered(bouton, Fonts.Gras, Palette2.Texte, zone);
 					y += zone.Height;

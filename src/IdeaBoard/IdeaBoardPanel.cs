@@ -371,7 +371,7 @@ internal sealed class IdeaBoardPanel : PanelBase
         }
 
         A(rect, haut, bas, 16, position);
-        if (depuis) A(rect, encres.Principale, 2.5f, 16);
+        if (depuis) DrawRoundedBorder(rect, encres.Principale, 2.5f, 16);
         A(rect, () => BasculerProjet(projet));
         zonesIdees.Add((rect, projet, null, null));
     }
@@ -613,7 +613,7 @@ internal sealed class IdeaBoardPanel : PanelBase
         var rect = new Rectangle(x, yTop, l, y - yTop);
         // A chosen card gets a denser veil and an outline.
         A(rect, encres.Voile(choisi ? 72 : 38), 14, position);
-        if (choisi) A(rect, encres.Principale, 1.5f, 14);
+        if (choisi) DrawRoundedBorder(rect, encres.Principale, 1.5f, 14);
         return rect;
     }
 

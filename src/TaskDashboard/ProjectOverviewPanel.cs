@@ -419,7 +419,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
             }
             Rectangle zone = new Rectangle(cursorX, y, largeurBouton, hauteurBouton);
             A(zone, fond, 9);
-            A(zone, cadre, 1f, 9);
+            DrawRoundedBorder(zone, cadre, 1f, 9);
             DrawText(libelle, Fonts.Petite, Palette2.Texte, cursorX + ZoomState.ScaleValue(12), y + ZoomState.ScaleValue(6), largeurBouton - ZoomState.ScaleValue(16), false);
             A(zone, clic);
             cursorX += largeurBouton + 6;

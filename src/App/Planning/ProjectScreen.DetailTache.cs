@@ -60,7 +60,7 @@ internal sealed partial class ProjectScreen : UserControl
             derniereBulle = bloc;
 
             A(bloc, moi ? ProjectScreen.VertFonce : Palette2.FondBloc, 14);
-            A(bloc, moi ? Color.FromArgb(52, 96, 58) : ProjectScreen.Contour, 1, 14);
+            DrawRoundedBorder(bloc, moi ? Color.FromArgb(52, 96, 58) : ProjectScreen.Contour, 1, 14);
             int t = Y + 14 - 3;
             if (auteur != null)
             {
@@ -167,7 +167,7 @@ internal sealed partial class ProjectScreen : UserControl
             {
                 Rectangle carte = new Rectangle(0, Y, largeurChat, HauteurTransfert + 46);
                 A(carte, ProjectScreen.FondCarte, 14);
-                A(carte, Palette2.Vert, 1, 14);
+                DrawRoundedBorder(carte, Palette2.Vert, 1, 14);
                 A(new Rectangle(16, Y + 10, largeurChat - 32, HauteurTransfert), StringResources.bWA() + tache.Id, 1, Palette2.Vert, tache.DebutLe, null, echeance);
                 DrawText(string.Format(Translator.Translate(StringResources.bWa()), ModelRouter.MatchNoteProvider(AppSettings.LoadSettings(), projet, tache)), Fonts.Gras, ProjectScreen.VertClair, 16, Y + 16 + HauteurTransfert, largeurChat - 32);
                 Y += carte.Height + 12;
@@ -179,7 +179,7 @@ internal sealed partial class ProjectScreen : UserControl
                 ProgressEstimator2 progres = ecran.orchestrateur.GetProgress(tache);
                 Rectangle carte = new Rectangle(0, Y, largeurChat, 78);
                 A(carte, ProjectScreen.FondCarte, 14);
-                A(carte, Palette2.Orange, 1.4f, 14);
+                DrawRoundedBorder(carte, Palette2.Orange, 1.4f, 14);
                 A(new Rectangle(16, Y + 18, largeurChat - 32, 6), StringResources.bWB() + tache.Id, progres?.Valeur ?? 0.05, Palette2.Orange);
                 int gauche = A(StringResources.bWb() + Translator.Translate(StringResources.Pv()), largeurChat - 16, Y + 36, Palette2.Rouge, OpenTask);
                 // A pause asked for more than 6 seconds ago switches the message and adds a second
@@ -202,7 +202,7 @@ internal sealed partial class ProjectScreen : UserControl
                 int transfert = sansTransfert ? 0 : HauteurTransfert;
                 Rectangle carte = new Rectangle(0, Y, largeurChat, transfert + 70);
                 A(carte, ProjectScreen.FondCarte, 14);
-                A(carte, ProjectScreen.Contour, 1, 14);
+                DrawRoundedBorder(carte, ProjectScreen.Contour, 1, 14);
                 if (!sansTransfert && EnCours && SceneRenderer2.ChargementEnBriques)
                     A(new Rectangle(16, Y + 10, largeurChat - 32, HauteurTransfert), tache.Id, avance, tache.DebutLe, true);
                 else if (!sansTransfert)
@@ -244,7 +244,7 @@ internal sealed partial class ProjectScreen : UserControl
             {
                 Rectangle carte = new Rectangle(0, Y, largeurChat, 64);
                 A(carte, ProjectScreen.FondCarte, 14);
-                A(carte, Palette2.Orange, 1, 14);
+                DrawRoundedBorder(carte, Palette2.Orange, 1, 14);
                 int gauche = A(StringResources.bWb() + Translator.Translate(StringResources.Pv()), largeurChat - 16, Y + 16, Palette2.Rouge, OpenTaskView);
                 if (CanRestart())
                     gauche = A(StringResources.bWe() + Translator.Translate(StringResources.bWF()), gauche, Y + 16, Palette2.Rouge, RefreshBoard);
@@ -256,7 +256,7 @@ internal sealed partial class ProjectScreen : UserControl
             {
                 Rectangle carte = new Rectangle(0, Y, largeurChat, 70);
                 A(carte, ProjectScreen.FondCarte, 14);
-                A(carte, Palette2.Vert, 1, 14);
+                DrawRoundedBorder(carte, Palette2.Vert, 1, 14);
                 DrawText(StringResources.gU() + Translator.Translate(StringResources.bWg()), Fonts.Gras, ProjectScreen.VertClair, 16, Y + 16, largeurChat - 32);
                 Y += carte.Height + 12;
             }

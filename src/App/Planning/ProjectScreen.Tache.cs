@@ -250,7 +250,7 @@ internal sealed partial class ProjectScreen : UserControl
             int hauteur = DrawBubble(texte, true, Y, largeurChat);
             bool enCorrection = echange != null ? ReferenceEquals(EnModification, echange) : ReferenceEquals(EnModification, tache);
             if (enCorrection)
-                A(derniereBulle, Palette2.Orange, 1.5f, 14);
+                DrawRoundedBorder(derniereBulle, Palette2.Orange, 1.5f, 14);
             if (modifiable)
                 A(derniereBulle, () => ModificationDemandee?.Invoke(echange), Translator.Translate(StringResources.EditButtonTip()));
             return hauteur;
@@ -433,7 +433,7 @@ internal sealed partial class ProjectScreen : UserControl
         {
             Rectangle carte = new(x, Y, largeurChat - x, 64);
             A(carte, FondCarte, 14);
-            A(carte, Palette2.Bleu, 1, 14);
+            DrawRoundedBorder(carte, Palette2.Bleu, 1, 14);
             int gauche = A(StringResources.fS() + Translator.Translate(StringResources.bvN()), largeurChat - 16, Y + 16, Palette2.Vert, () =>
             {
                 depart.Tache.PasAvant = null;
@@ -453,7 +453,7 @@ internal sealed partial class ProjectScreen : UserControl
             Color couleur = arret == true ? Palette2.Orange : arret == false ? Palette2.Bleu : Palette2.TexteDiscret;
             int h = DrawText(consigne, Fonts.Normale, couleur, x + 16, Y + 14, largeurChat - x - 32);
             Rectangle carte = new(x, Y, largeurChat - x, h + 28);
-            A(carte, couleur, 1, 14);
+            DrawRoundedBorder(carte, couleur, 1, 14);
             return Y + carte.Height + 12;
         }
 

@@ -24,6 +24,6 @@ internal sealed partial class TaskTimelinePanel
     private void PointerCertificat(Rectangle carte, Config2 tache, bool aligne)
     {
         if (aligne)
-            A(carte, Palette2.Vert, 2f, 8);
+            DrawRoundedBorder(carte, Palette2.Vert, 2f, 8);
     }
 }

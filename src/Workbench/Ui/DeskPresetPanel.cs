@@ -226,7 +226,7 @@ internal sealed class DeskPresetPanel : PanelBase
             // the total that is added once the loop ends.
             Rectangle bidule = new Rectangle(16 + (i % colonnes) * (largeurTuile + 8), Y_originel + hauteurDeLigne.Take(rangee).Sum() + (rangee * 8), largeurTuile, hauteurDeLigne[rangee]);
             A(bidule, choisi ? Color.FromArgb(34, 64, 40) : Color.FromArgb(40, 52, 74), 12);
-            A(bidule, choisi ? Palette2.Vert : Color.FromArgb(80, 110, 160), choisi ? 2f : 1f, 12);
+            DrawRoundedBorder(bidule, choisi ? Palette2.Vert : Color.FromArgb(80, 110, 160), choisi ? 2f : 1f, 12);
             List<string> lignesTuile = lignesDe[i];
             // Centres the tile's own lines vertically. A tile with fewer lines than the tallest in
             // its row gets space above and below.
@@ -365,7 +365,7 @@ internal sealed class DeskPresetPanel : PanelBase
         // A corner radius of half the height makes fully rounded ends.
         int coinMaximale = ai.Height / 2;
         A(ai, FondChamp, coinMaximale);
-        A(ai, champ.Focused ? Palette2.Bleu : recherche == StringResources.GetString138() ? Color.FromArgb(72, 72, 80) : Color.FromArgb(150, Palette2.Bleu), champ.Focused ? 1.5f : 1f, coinMaximale);
+        DrawRoundedBorder(ai, champ.Focused ? Palette2.Bleu : recherche == StringResources.GetString138() ? Color.FromArgb(72, 72, 80) : Color.FromArgb(150, Palette2.Bleu), champ.Focused ? 1.5f : 1f, coinMaximale);
         Font police = Fonts.Normale;
         DrawText(StringResources.asp(), police, recherche == StringResources.GetString138() ? Palette2.TexteDiscret : Palette2.Bleu, ai.X + 11, ai.Y + (ai.Height - PanelBase.LineHeight(police)) / 2, 24, false);
         A(new Rectangle(ai.X, ai.Y, 34, ai.Height), () => champ.Focus(), StringResources.bzG(), null);
@@ -575,7 +575,7 @@ internal sealed class DeskPresetPanel : PanelBase
         int hauteur = 12 + PanelBase.MeasureText(StringResources.bzr(), Fonts.Gras, largeurTexte, true).Height + 4 + PanelBase.MeasureText(StringResources.bzS(), Fonts.Petite, largeurTexte, true).Height + 12;
         Rectangle carte = new Rectangle(x, y, largeur, hauteur);
         A(carte, Color.FromArgb(38, 44, 38), 10);
-        A(carte, Color.FromArgb(160, Palette2.Vert), 1.5f, 10);
+        DrawRoundedBorder(carte, Color.FromArgb(160, Palette2.Vert), 1.5f, 10);
         int ligneY = carte.Y + 12;
         ligneY += DrawText(StringResources.bzr(), Fonts.Gras, Palette2.Vert, carte.X + 12 + 6, ligneY, largeurTexte, true) + 4;
         DrawText(StringResources.bzS(), Fonts.Petite, Palette2.TexteDiscret, carte.X + 12 + 6, ligneY, largeurTexte, true);
