@@ -232,9 +232,6 @@ internal abstract class PanelBase : Panel
     protected void FillRect(Rectangle zone, Color couleur) =>
         Ajouter(g => { using var pinceau = new SolidBrush(couleur); g.FillRectangle(pinceau, zone); });
 
-    /// <summary>Remplit un rectangle arrondi.</summary>
-    protected void A(Rectangle zone, Color couleur, int rayon) => Remplir(zone, couleur, rayon, null);
-
     /// <summary>Remplit un rectangle arrondi, glissé sous ce qui a été posé depuis <paramref name="position"/> (voir <see cref="PositionFond"/>).</summary>
     protected void A(Rectangle zone, Color couleur, int rayon, Fond position) => Remplir(zone, couleur, rayon, position.Rang);
 
@@ -340,7 +337,7 @@ internal abstract class PanelBase : Panel
         texte = Translator.Translate(texte);
         int largeur = MeasureWidth(texte, Fonts.PetiteGras) + 16;
         var zone = new Rectangle(x, y, largeur, HauteurPuce);
-        A(zone, fond ?? (pleine ? couleur : Color.FromArgb(40, couleur)), HauteurPuce / 2);
+        Remplir(zone, fond ?? (pleine ? couleur : Color.FromArgb(40, couleur)), HauteurPuce / 2);
         DrawText(texte, Fonts.PetiteGras, pleine ? Palette2.Fond : couleur, x + 8, y + (HauteurPuce - LineHeight(Fonts.PetiteGras)) / 2, largeur - 14, false);
         return largeur;
     }
@@ -367,7 +364,7 @@ internal abstract class PanelBase : Panel
         texte = Translator.Translate(texte);
         int largeur = MeasureWidth(texte, Fonts.PetiteGras) + 20;
         var zone = new Rectangle(droite - largeur, y, largeur, HauteurPuce);
-        A(zone, Palette2.FondBloc, HauteurPuce / 2);
+        Remplir(zone, Palette2.FondBloc, HauteurPuce / 2);
         DrawRoundedBorder(zone, Palette2.Gris, 1f, HauteurPuce / 2);
         DrawText(texte, Fonts.PetiteGras, couleur, zone.X + 10, y + (HauteurPuce - LineHeight(Fonts.PetiteGras)) / 2, largeur - 18, false);
         A(zone, action, null, null);

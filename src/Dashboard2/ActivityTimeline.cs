@@ -300,7 +300,7 @@ internal sealed partial class ActivityTimeline : PanelBase
         {
             // The background is drawn last because its height comes from y − debut. It surrounds
             // only the user's own messages.
-            A(new Rectangle(contenu - 8, debut - 4, largeurUtile + 16, y - debut + 8), Color.FromArgb(34, Palette2.Bleu), 6);
+            Remplir(new Rectangle(contenu - 8, debut - 4, largeurUtile + 16, y - debut + 8), Color.FromArgb(34, Palette2.Bleu), 6);
         }
         return y + (toi ? 4 : 0);
     }
@@ -420,7 +420,7 @@ internal sealed partial class ActivityTimeline : PanelBase
         y += 10;
         // The background comes after the contents, once the card height is known. The click area
         // covers the whole card.
-        A(new Rectangle(marge, debut, largeur, y - debut), Palette2.Fond, 8);
+        Remplir(new Rectangle(marge, debut, largeur, y - debut), Palette2.Fond, 8);
         A(new Rectangle(marge, debut, largeur, y - debut), () => OuvertureDemandee?.Invoke(projet, tache));
         return y;
     }
@@ -454,7 +454,7 @@ internal sealed partial class ActivityTimeline : PanelBase
         y += DrawText(verification.Etape, Fonts.PetiteGras, PanelBase.TexteDetail, contenu, y, largeurUtile, true) + 1;
 
         y += 10;
-        A(new Rectangle(marge, debut, largeur, y - debut), Palette2.Fond, 8);
+        Remplir(new Rectangle(marge, debut, largeur, y - debut), Palette2.Fond, 8);
         A(new Rectangle(marge, debut, largeur, y - debut), () => CommunauteDemandee?.Invoke(verification.Projet));
         return y;
     }
@@ -496,7 +496,7 @@ internal sealed partial class ActivityTimeline : PanelBase
         }
 
         y += 10;
-        A(new Rectangle(marge, debut, largeur, y - debut), Palette2.Fond, 8);
+        Remplir(new Rectangle(marge, debut, largeur, y - debut), Palette2.Fond, 8);
         A(new Rectangle(marge, debut, largeur, y - debut), () =>
         {
             // The window may already be closed. In that case the click does nothing.

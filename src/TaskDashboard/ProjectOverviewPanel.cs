@@ -294,7 +294,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
         y += ZoomState.ScaleValue(16);
         // The background and the accent bar are drawn after the content, once the final height is
         // known.
-        A(new Rectangle(gauche, haut, largeur, y - haut), Palette2.FondBloc, 8);
+        Remplir(new Rectangle(gauche, haut, largeur, y - haut), Palette2.FondBloc, 8);
         FillRect(new Rectangle(gauche + 6, haut + 10, 4, y - haut - 20), Palette2.Bleu);
         // The whole card is one click area that opens the task.
         A(new Rectangle(gauche, haut, largeur, y - haut), delegate
@@ -401,7 +401,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
             y += 4 + DrawText(StringResources.IM() + (list2.Count - 3) + StringResources.CaB(), Fonts.Petite, Palette2.TexteDiscret, x + ZoomState.ScaleValue(22), y + 4, l, true);
         }
         y += ZoomState.ScaleValue(12);
-        A(new Rectangle(gauche, haut, largeur, y - haut), Palette2.FondBloc, 8);
+        Remplir(new Rectangle(gauche, haut, largeur, y - haut), Palette2.FondBloc, 8);
         FillRect(new Rectangle(gauche + 6, haut + 10, 4, y - haut - 20), color);
         return y;
 
@@ -418,7 +418,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
                 y += hauteurBouton + 6;
             }
             Rectangle zone = new Rectangle(cursorX, y, largeurBouton, hauteurBouton);
-            A(zone, fond, 9);
+            Remplir(zone, fond, 9);
             DrawRoundedBorder(zone, cadre, 1f, 9);
             DrawText(libelle, Fonts.Petite, Palette2.Texte, cursorX + ZoomState.ScaleValue(12), y + ZoomState.ScaleValue(6), largeurBouton - ZoomState.ScaleValue(16), false);
             A(zone, clic);

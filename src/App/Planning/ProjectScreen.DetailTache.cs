@@ -59,7 +59,7 @@ internal sealed partial class ProjectScreen : UserControl
             Rectangle bloc = new Rectangle(moi ? largeurChat - large : 0, Y, large, mesure.Height + 28 - 6 + enTete);
             derniereBulle = bloc;
 
-            A(bloc, moi ? ProjectScreen.VertFonce : Palette2.FondBloc, 14);
+            Remplir(bloc, moi ? ProjectScreen.VertFonce : Palette2.FondBloc, 14);
             DrawRoundedBorder(bloc, moi ? Color.FromArgb(52, 96, 58) : ProjectScreen.Contour, 1, 14);
             int t = Y + 14 - 3;
             if (auteur != null)
@@ -166,7 +166,7 @@ internal sealed partial class ProjectScreen : UserControl
             if (echeance.HasValue && !EnCours)
             {
                 Rectangle carte = new Rectangle(0, Y, largeurChat, HauteurTransfert + 46);
-                A(carte, ProjectScreen.FondCarte, 14);
+                Remplir(carte, ProjectScreen.FondCarte, 14);
                 DrawRoundedBorder(carte, Palette2.Vert, 1, 14);
                 A(new Rectangle(16, Y + 10, largeurChat - 32, HauteurTransfert), StringResources.bWA() + tache.Id, 1, Palette2.Vert, tache.DebutLe, null, echeance);
                 DrawText(string.Format(Translator.Translate(StringResources.bWa()), ModelRouter.MatchNoteProvider(AppSettings.LoadSettings(), projet, tache)), Fonts.Gras, ProjectScreen.VertClair, 16, Y + 16 + HauteurTransfert, largeurChat - 32);
@@ -178,7 +178,7 @@ internal sealed partial class ProjectScreen : UserControl
             {
                 ProgressEstimator2 progres = ecran.orchestrateur.GetProgress(tache);
                 Rectangle carte = new Rectangle(0, Y, largeurChat, 78);
-                A(carte, ProjectScreen.FondCarte, 14);
+                Remplir(carte, ProjectScreen.FondCarte, 14);
                 DrawRoundedBorder(carte, Palette2.Orange, 1.4f, 14);
                 A(new Rectangle(16, Y + 18, largeurChat - 32, 6), StringResources.bWB() + tache.Id, progres?.Valeur ?? 0.05, Palette2.Orange);
                 int gauche = A(StringResources.bWb() + Translator.Translate(StringResources.Pv()), largeurChat - 16, Y + 36, Palette2.Rouge, OpenTask);
@@ -201,7 +201,7 @@ internal sealed partial class ProjectScreen : UserControl
                 double avance = progres?.Valeur ?? (tache.MinutesPrevues is double prevues && prevues > 0 ? Math.Min(0.95, minutes / prevues) : 0.04);
                 int transfert = sansTransfert ? 0 : HauteurTransfert;
                 Rectangle carte = new Rectangle(0, Y, largeurChat, transfert + 70);
-                A(carte, ProjectScreen.FondCarte, 14);
+                Remplir(carte, ProjectScreen.FondCarte, 14);
                 DrawRoundedBorder(carte, ProjectScreen.Contour, 1, 14);
                 if (!sansTransfert && EnCours && SceneRenderer2.ChargementEnBriques)
                     A(new Rectangle(16, Y + 10, largeurChat - 32, HauteurTransfert), tache.Id, avance, tache.DebutLe, true);
@@ -243,7 +243,7 @@ internal sealed partial class ProjectScreen : UserControl
             else if (tache.Statut == JobState.Arretee && tache.Resultat is not { Length: > 0 })
             {
                 Rectangle carte = new Rectangle(0, Y, largeurChat, 64);
-                A(carte, ProjectScreen.FondCarte, 14);
+                Remplir(carte, ProjectScreen.FondCarte, 14);
                 DrawRoundedBorder(carte, Palette2.Orange, 1, 14);
                 int gauche = A(StringResources.bWb() + Translator.Translate(StringResources.Pv()), largeurChat - 16, Y + 16, Palette2.Rouge, OpenTaskView);
                 if (CanRestart())
@@ -255,7 +255,7 @@ internal sealed partial class ProjectScreen : UserControl
             else if (fini && tache.Resultat is { Length: > 0 })
             {
                 Rectangle carte = new Rectangle(0, Y, largeurChat, 70);
-                A(carte, ProjectScreen.FondCarte, 14);
+                Remplir(carte, ProjectScreen.FondCarte, 14);
                 DrawRoundedBorder(carte, Palette2.Vert, 1, 14);
                 DrawText(StringResources.gU() + Translator.Translate(StringResources.bWg()), Fonts.Gras, ProjectScreen.VertClair, 16, Y + 16, largeurChat - 32);
                 Y += carte.Height + 12;

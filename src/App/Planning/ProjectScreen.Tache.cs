@@ -432,7 +432,7 @@ internal sealed partial class ProjectScreen : UserControl
         private int A(TaskOrchestrator orchestrateur, DepartVu depart, int x, int Y, int largeurChat)
         {
             Rectangle carte = new(x, Y, largeurChat - x, 64);
-            A(carte, FondCarte, 14);
+            Remplir(carte, FondCarte, 14);
             DrawRoundedBorder(carte, Palette2.Bleu, 1, 14);
             int gauche = A(StringResources.fS() + Translator.Translate(StringResources.bvN()), largeurChat - 16, Y + 16, Palette2.Vert, () =>
             {

@@ -190,7 +190,7 @@ internal sealed class DeskPresetPanel : PanelBase
         X += DrawText(StringResources.aTb(), Fonts.Titre, Palette2.Texte, 16, X, contenu - 90, true) + 2;
         DrawText((surProjet ? StringResources.bZy() + page + StringResources.fV() : StringResources.bZy() + page + StringResources.BLK() + bureau), Fonts.Normale, Palette2.Bleu, 16, X, contenu - 40, true);
         Rectangle aide = new Rectangle(16 + contenu - 22, X - 1, 22, 22);
-        A(aide, Color.FromArgb(52, 52, 58), 11);
+        Remplir(aide, Color.FromArgb(52, 52, 58), 11);
         DrawText(StringResources.KF(), Fonts.PetiteGras, Palette2.Texte, aide.X + (aide.Width - PanelBase.MeasureWidth(StringResources.KF(), Fonts.PetiteGras)) / 2, aide.Y + (aide.Height - PanelBase.LineHeight(Fonts.PetiteGras)) / 2, 14, true);
         A(aide, () => MessageDialog.Ask(FindForm()!, surProjet ? StringResources.bZz() : StringResources.bZZ(), StringResources.GetText11760()), surProjet ? StringResources.bZz() : StringResources.bZZ(), null);
         X += PanelBase.LineHeight(Fonts.Normale) + 14;
@@ -225,7 +225,7 @@ internal sealed class DeskPresetPanel : PanelBase
             // Y adds up the heights of the earlier rows plus 8 px for each row gap. This matches
             // the total that is added once the loop ends.
             Rectangle bidule = new Rectangle(16 + (i % colonnes) * (largeurTuile + 8), Y_originel + hauteurDeLigne.Take(rangee).Sum() + (rangee * 8), largeurTuile, hauteurDeLigne[rangee]);
-            A(bidule, choisi ? Color.FromArgb(34, 64, 40) : Color.FromArgb(40, 52, 74), 12);
+            Remplir(bidule, choisi ? Color.FromArgb(34, 64, 40) : Color.FromArgb(40, 52, 74), 12);
             DrawRoundedBorder(bidule, choisi ? Palette2.Vert : Color.FromArgb(80, 110, 160), choisi ? 2f : 1f, 12);
             List<string> lignesTuile = lignesDe[i];
             // Centres the tile's own lines vertically. A tile with fewer lines than the tallest in
@@ -364,7 +364,7 @@ internal sealed class DeskPresetPanel : PanelBase
     {
         // A corner radius of half the height makes fully rounded ends.
         int coinMaximale = ai.Height / 2;
-        A(ai, FondChamp, coinMaximale);
+        Remplir(ai, FondChamp, coinMaximale);
         DrawRoundedBorder(ai, champ.Focused ? Palette2.Bleu : recherche == StringResources.GetString138() ? Color.FromArgb(72, 72, 80) : Color.FromArgb(150, Palette2.Bleu), champ.Focused ? 1.5f : 1f, coinMaximale);
         Font police = Fonts.Normale;
         DrawText(StringResources.asp(), police, recherche == StringResources.GetString138() ? Palette2.TexteDiscret : Palette2.Bleu, ai.X + 11, ai.Y + (ai.Height - PanelBase.LineHeight(police)) / 2, 24, false);
@@ -373,7 +373,7 @@ internal sealed class DeskPresetPanel : PanelBase
         if (recherche != StringResources.GetString138())
         {
             Rectangle case1 = new Rectangle(ai.Right - 8 - 20, ai.Y + ((ai.Height - 20) / 2), 20, 20);
-            A(case1, Color.FromArgb(62, 62, 70), 10);
+            Remplir(case1, Color.FromArgb(62, 62, 70), 10);
             DrawText(StringResources.Ye(), Fonts.Gras, Palette2.Texte, case1.X + ((case1.Width - PanelBase.MeasureWidth(StringResources.Ye(), Fonts.Gras)) / 2), case1.Y + ((case1.Height - PanelBase.LineHeight(Fonts.Gras)) / 2), 16, false);
             A(case1, () =>
             {
@@ -489,7 +489,7 @@ internal sealed class DeskPresetPanel : PanelBase
         bool ici = toutes.Any(exemplaire => exemplaire.Lieu == ShareScope.Ici) && actif;
         // Only active cards can be dragged by the key.
         if (actif) A(carte, fenetre.Cle);
-        A(carte, ici ? Color.FromArgb(44, 52, 46) : actif ? Color.FromArgb(48, 48, 53) : Color.FromArgb(40, 40, 42), 10);
+        Remplir(carte, ici ? Color.FromArgb(44, 52, 46) : actif ? Color.FromArgb(48, 48, 53) : Color.FromArgb(40, 40, 42), 10);
         FillRect(new Rectangle(carte.X, carte.Y + 10, 4, carte.Height - 20), actif ? teinte : Palette2.Gris);
         int ligneY = carte.Y + 12;
         string? module = fenetre.Module;
@@ -574,7 +574,7 @@ internal sealed class DeskPresetPanel : PanelBase
         int largeurTexte = largeur - 24 - 6;
         int hauteur = 12 + PanelBase.MeasureText(StringResources.bzr(), Fonts.Gras, largeurTexte, true).Height + 4 + PanelBase.MeasureText(StringResources.bzS(), Fonts.Petite, largeurTexte, true).Height + 12;
         Rectangle carte = new Rectangle(x, y, largeur, hauteur);
-        A(carte, Color.FromArgb(38, 44, 38), 10);
+        Remplir(carte, Color.FromArgb(38, 44, 38), 10);
         DrawRoundedBorder(carte, Color.FromArgb(160, Palette2.Vert), 1.5f, 10);
         int ligneY = carte.Y + 12;
         ligneY += DrawText(StringResources.bzr(), Fonts.Gras, Palette2.Vert, carte.X + 12 + 6, ligneY, largeurTexte, true) + 4;
