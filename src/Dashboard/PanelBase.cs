@@ -269,7 +269,7 @@ internal abstract class PanelBase : Panel
         });
 
     /// <summary>Une pastille ronde, pleine ou seulement cerclée.</summary>
-    protected void A(Rectangle zone, Color couleur, bool creuse) =>
+    protected void DessinerBulle(Rectangle zone, Color couleur, bool creuse) =>
         Ajouter(g =>
         {
             if (creuse)
@@ -654,8 +654,7 @@ internal abstract class PanelBase : Panel
     protected void RoundRect(Rectangle zone, Color couleur, int rayon, int? position) => Remplir(zone, couleur, rayon, position);
     protected void Tracer(Rectangle zone, Color couleur, float epaisseur, int rayon) => DrawRoundedBorder(zone, couleur, epaisseur, rayon);
     protected void Bord(Rectangle zone, Color couleur, float epaisseur, int rayon) => DrawRoundedBorder(zone, couleur, epaisseur, rayon);
-    protected void Teindre(Rectangle zone, Color couleur, bool creuse) => A(zone, couleur, creuse);
-    protected void DessinerBulle(Rectangle zone, Color couleur, bool creuse) => A(zone, couleur, creuse);
+    protected void Teindre(Rectangle zone, Color couleur, bool creuse) => DessinerBulle(zone, couleur, creuse);
     protected void Teindre(int x, int y, int largeur, Color couleur) => A(x, y, largeur, couleur);
     protected void Cadre(int x, int y, int largeur, Color couleur) => A(x, y, largeur, couleur);
     protected void Cadre(Rectangle zone, Color couleur, float epaisseur, int rayon) => DrawRoundedBorder(zone, couleur, epaisseur, rayon);

@@ -142,7 +142,7 @@ sealed partial class UsageForm
 				foreach ((string modele, double cout) in parModele.Take(5))
 				{
 					int yTexte = y + ((hauteurLigne - PanelBase.LineHeight(Fonts.Normale)) / 2), pastille = Px(10);
-					base.A(new Rectangle(x, y + ((hauteurLigne - pastille) / 2), pastille, pastille), ColorForModel(modele), false);
+					base.DessinerBulle(new Rectangle(x, y + ((hauteurLigne - pastille) / 2), pastille, pastille), ColorForModel(modele), false);
 					base.DrawText(Capitalize(modele), Fonts.Normale, Palette2.Texte, x + Px(18), yTexte, xBarre - x - Px(22), false);
 					// The bar is left out when it would have 30 px or less of room.
 					if (finBarre - xBarre > Px(30)) DrawBar(xBarre, y + ((hauteurLigne - Px(6)) / 2), finBarre - xBarre, Px(6), cout / total, ColorForModel(modele));
@@ -431,7 +431,7 @@ sealed partial class UsageForm
 			foreach ((Project p, double utilise, double quota) in form.parProjet.Take(5))
 			{
 				int taille = Px(8);
-				base.A(new Rectangle(x, y + ((pas - taille) / 2), taille, taille), quota > 0 ? ClaudeUsage.ColorForUsage(utilise / quota) : Palette2.Gris, false);
+				base.DessinerBulle(new Rectangle(x, y + ((pas - taille) / 2), taille, taille), quota > 0 ? ClaudeUsage.ColorForUsage(utilise / quota) : Palette2.Gris, false);
 				base.DrawText(TextFormatter.Truncate(p.Nom, 36), Fonts.Petite, Palette2.Texte, x + Px(16), y + Px(3), largeur * 3 / 5, false);
 				string montant = quota > 0 ? ClaudeUsage.FormatNumber(utilise) + StringResources.ED() + ClaudeUsage.FormatNumber(quota) : ClaudeUsage.FormatNumber(utilise);
 				DrawRightAligned(montant, Fonts.PetiteGras, Palette2.TexteDiscret, x + largeur, y + Px(3));

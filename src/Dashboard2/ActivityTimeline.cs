@@ -251,7 +251,7 @@ internal sealed partial class ActivityTimeline : PanelBase
         // À gauche : l'heure et le point de couleur.
         DrawText(tache.FinLe!.Value.ToLocalTime().ToString("HH:mm"), Fonts.Petite, Palette2.TexteDiscret, marge, y + 1, ZoomState.ScaleValue(44), true);
         // The dot sits just after the 44-pixel time column.
-        A(new Rectangle(marge + ZoomState.ScaleValue(44), y + ZoomState.ScaleValue(5), 9, 9), couleur, false);
+        DessinerBulle(new Rectangle(marge + ZoomState.ScaleValue(44), y + ZoomState.ScaleValue(5), 9, 9), couleur, false);
 
         y += DrawText(projet.Nom + (tache.VersionLivree is null ? "" : " · " + tache.VersionLivree) + " · " + etat,
                    Fonts.Gras, couleur, contenu, y, largeurUtile, true) + 1;
@@ -361,7 +361,7 @@ internal sealed partial class ActivityTimeline : PanelBase
             : evenement.StartsWith("Pause", StringComparison.Ordinal) ? Palette2.Orange : null;
 
         DrawText(le.ToLocalTime().ToString("HH:mm"), Fonts.Petite, Palette2.TexteDiscret, marge, y, ZoomState.ScaleValue(44), true);
-        A(new Rectangle(marge + ZoomState.ScaleValue(46), y + ZoomState.ScaleValue(5), couleur is null ? 5 : 8, couleur is null ? 5 : 8), couleur ?? Palette2.Gris, false);
+        DessinerBulle(new Rectangle(marge + ZoomState.ScaleValue(46), y + ZoomState.ScaleValue(5), couleur is null ? 5 : 8, couleur is null ? 5 : 8), couleur ?? Palette2.Gris, false);
 
         return y + DrawText(evenement, couleur is null ? Fonts.Petite : Fonts.PetiteGras, couleur ?? PanelBase.TexteDetail,
                          marge + ZoomState.ScaleValue(60), y, largeur - ZoomState.ScaleValue(60), true);

@@ -512,7 +512,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
         }
         else
         {
-            A(new Rectangle(x + 2, y + ZoomState.ScaleValue(5), 9, 9), element.Couleur, false);
+            DessinerBulle(new Rectangle(x + 2, y + ZoomState.ScaleValue(5), 9, 9), element.Couleur, false);
         }
         int num2 = DrawText(element.Texte, Fonts.Normale, Palette2.Texte, x + ZoomState.ScaleValue(22), y, Math.Max(120, largeur - ZoomState.ScaleValue(22) - num), true);
         if (element.Ouvrir != null)

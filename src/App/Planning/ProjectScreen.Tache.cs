@@ -378,7 +378,7 @@ internal sealed partial class ProjectScreen : UserControl
             int debut = Y;
             Fond fond = PositionFond;
             Y += 10;
-            A(new Rectangle(x + 12, Y + 5, 8, 8), etat.Couleur, !etat.Fini && !etat.Travaille && !etat.Echec);
+            DessinerBulle(new Rectangle(x + 12, Y + 5, 8, 8), etat.Couleur, !etat.Fini && !etat.Travaille && !etat.Echec);
             Y += DrawText(TaskSummary.ShortTitle(t), Fonts.Normale, Color.White, x + 28, Y, largeur - 40) + 2;
             Y += DrawText(etat.Texte, Fonts.Petite, etat.Couleur, x + 28, Y, largeur - 40) + 4;
             if (etat.Travaille)
