@@ -285,7 +285,7 @@ internal abstract class PanelBase : Panel
         });
 
     /// <summary>Un trait horizontal d'un pixel.</summary>
-    protected void A(int x, int y, int largeur, Color couleur) => FillRect(new Rectangle(x, y, largeur, 1), couleur);
+    protected void TracerLigne(int x, int y, int largeur, Color couleur) => FillRect(new Rectangle(x, y, largeur, 1), couleur);
 
     /// <summary>Un sablier qui tourne tant que la demande travaille.</summary>
     protected void a(Rectangle zone, Color couleur)
@@ -655,10 +655,9 @@ internal abstract class PanelBase : Panel
     protected void Tracer(Rectangle zone, Color couleur, float epaisseur, int rayon) => DrawRoundedBorder(zone, couleur, epaisseur, rayon);
     protected void Bord(Rectangle zone, Color couleur, float epaisseur, int rayon) => DrawRoundedBorder(zone, couleur, epaisseur, rayon);
     protected void Teindre(Rectangle zone, Color couleur, bool creuse) => DessinerBulle(zone, couleur, creuse);
-    protected void Teindre(int x, int y, int largeur, Color couleur) => A(x, y, largeur, couleur);
-    protected void Cadre(int x, int y, int largeur, Color couleur) => A(x, y, largeur, couleur);
+    protected void Teindre(int x, int y, int largeur, Color couleur) => TracerLigne(x, y, largeur, couleur);
+    protected void Cadre(int x, int y, int largeur, Color couleur) => TracerLigne(x, y, largeur, couleur);
     protected void Cadre(Rectangle zone, Color couleur, float epaisseur, int rayon) => DrawRoundedBorder(zone, couleur, epaisseur, rayon);
-    protected void TracerLigne(int x, int y, int largeur, Color couleur) => A(x, y, largeur, couleur);
 
     protected void ZoneClic(Rectangle zone, Action action, string? aide = null, Action? clicDroit = null) => A(zone, action, aide, clicDroit);
     protected void AddClickZone(Rectangle zone, Action action) => A(zone, action, null, null);

@@ -183,7 +183,7 @@ sealed partial class UsageForm
 					}
 				}
 				y += Px(8);
-				base.A(x, y, largeurBloc, Color.FromArgb(56, 56, 60));
+				base.TracerLigne(x, y, largeurBloc, Color.FromArgb(56, 56, 60));
 				y += Px(12);
 				// The token total is shown only when at least one record carries tokens.
 				if (form.montres.Any(r => r.Jetons.HasValue))

@@ -226,9 +226,9 @@ internal sealed partial class ActivityTimeline : PanelBase
         // and a label 100 wide, each segment is 400−100 = 300, halved to 150, minus 8 for spacing,
         // giving 142.
         int libelleLargeur = PanelBase.MeasureWidth(libelle, Fonts.Section) + 6;
-        A(marge, y + ZoomState.ScaleValue(7), (largeur - libelleLargeur) / 2 - 8, Palette2.Piste);
+        TracerLigne(marge, y + ZoomState.ScaleValue(7), (largeur - libelleLargeur) / 2 - 8, Palette2.Piste);
         DrawText(libelle, Fonts.Section, Palette2.TexteDiscret, marge + (largeur - libelleLargeur) / 2, y, libelleLargeur + 8, true);
-        A(marge + (largeur + libelleLargeur) / 2 + 8, y + ZoomState.ScaleValue(7), (largeur - libelleLargeur) / 2 - 8, Palette2.Piste);
+        TracerLigne(marge + (largeur + libelleLargeur) / 2 + 8, y + ZoomState.ScaleValue(7), (largeur - libelleLargeur) / 2 - 8, Palette2.Piste);
 
         return y + ZoomState.ScaleValue(22);
     }
