@@ -332,7 +332,7 @@ internal abstract class PanelBase : Panel
     // ---- puces et liens ----
 
     /// <summary>Une puce de texte à (x, y) ; rend sa largeur. Avec <paramref name="pleine"/> le fond est la couleur même.</summary>
-    protected int A(string texte, Color couleur, int x, int y, bool pleine, Color? fond = null)
+    protected int DrawBadge(string texte, Color couleur, int x, int y, bool pleine, Color? fond = null)
     {
         texte = Translator.Translate(texte);
         int largeur = MeasureWidth(texte, Fonts.PetiteGras) + 16;
@@ -672,9 +672,8 @@ internal abstract class PanelBase : Panel
     protected int TexteIcone(string texte, int droite, int y, Action action, Color? couleur) => A(texte, droite, y, action, couleur);
     protected int DrawLinkButton(string texte, int droite, int y, Action action) => A(texte, droite, y, action);
     protected int DrawLinkButton(string texte, int droite, int y, Action action, Color couleur) => A(texte, droite, y, action, couleur, true);
-    protected int Puce(string texte, Color couleur, int x, int y, bool pleine, Color? fond) => A(texte, couleur, x, y, pleine, fond);
-    protected int DessinerPuce(string texte, Color couleur, int x, int y, bool pleine, Color? fond) => A(texte, couleur, x, y, pleine, fond);
-    protected int DrawBadge(string texte, Color couleur, int x, int y, bool pleine, Color? fond = null) => A(texte, couleur, x, y, pleine, fond);
+    protected int Puce(string texte, Color couleur, int x, int y, bool pleine, Color? fond) => DrawBadge(texte, couleur, x, y, pleine, fond);
+    protected int DessinerPuce(string texte, Color couleur, int x, int y, bool pleine, Color? fond) => DrawBadge(texte, couleur, x, y, pleine, fond);
     protected void DessinerCase(Rectangle zone, bool cochee, Color couleur, Action? action) => A(zone, cochee, couleur, action);
 
     protected void DrawProgress(Rectangle zone, string cle, double avance, Color couleur, DateTimeOffset? debut, Color[]? encres, DateTimeOffset? fin) => A(zone, cle, avance, couleur, debut, encres, fin);

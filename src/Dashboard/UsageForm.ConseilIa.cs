@@ -472,7 +472,7 @@ sealed partial class UsageForm
 			base.DrawText(valeur, Fonts.Geante, Color.White, x, y, PanelBase.MeasureWidth(valeur, Fonts.Geante) + 4, false);
 			base.DrawText(unite, Fonts.Normale, Palette2.TexteDiscret, x + PanelBase.MeasureWidth(valeur, Fonts.Geante) + Px(8), y + hauteurGeante - PanelBase.LineHeight(Fonts.Normale) - Px(3), PanelBase.MeasureWidth(unite, Fonts.Normale) + 4, false);
 			int taches = form.montres.Select(r => r.Tache).Distinct().Count();
-			A(string.Format(Translator.Translate(taches < 2 ? StringResources.bOs() : StringResources.bOS()), taches), Palette2.TexteDiscret, x + largeur, y + (hauteurGeante - HauteurPuce) / 2, true, null);
+			DrawBadge(string.Format(Translator.Translate(taches < 2 ? StringResources.bOs() : StringResources.bOS()), taches), Palette2.TexteDiscret, x + largeur, y + (hauteurGeante - HauteurPuce) / 2, true, null);
 			y += hauteurGeante + Px(12);
 			double semaines = UsageStatistics.GetWeeklySessions();
 			string formule = Autonomy.PickFormula(form.config).Nom;

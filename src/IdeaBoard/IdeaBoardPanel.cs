@@ -367,7 +367,7 @@ internal sealed class IdeaBoardPanel : PanelBase
                 if (y + PanelBase.HauteurPuce > rect.Bottom - 6) break;
             }
 
-            x += A(texte, encres.Principale, x, y, false, encres.Voile(60)) + 5;
+            x += DrawBadge(texte, encres.Principale, x, y, false, encres.Voile(60)) + 5;
         }
 
         A(rect, haut, bas, 16, position);
@@ -462,7 +462,7 @@ internal sealed class IdeaBoardPanel : PanelBase
                 var zone = new Rectangle(px, y, largeur, PanelBase.HauteurPuce);
                 // A chosen chip is inverted: its fill takes the ink colour and its text the
                 // opposite ink.
-                A(texte, choisi ? encres() == Color.White ? EncreSombre : Color.White : encres(), px, y, false,
+                DrawBadge(texte, choisi ? encres() == Color.White ? EncreSombre : Color.White : encres(), px, y, false,
                     choisi ? encres() == Color.White ? Color.White : EncreSombre : n.Voile(50));
                 A(zone, action, null, null);
                 px += largeur + 6;

@@ -233,7 +233,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
             {
                 return;
             }
-            int largeurLabel = A(nombre + StringResources.GetString197() + mot, couleur, x, y, false);
+            int largeurLabel = DrawBadge(nombre + StringResources.GetString197() + mot, couleur, x, y, false);
             if (clic != null)
             {
                 A(new Rectangle(x, y, largeurLabel, PanelBase.HauteurPuce), clic, infobulle);

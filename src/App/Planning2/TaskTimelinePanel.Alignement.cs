@@ -17,7 +17,7 @@ internal sealed partial class TaskTimelinePanel
         string texte = boucle.TexteScore + " · " + boucle.TexteTour;
         Color couleur = PanelBase.AlignmentState(orchestrateur, tache) ? Palette2.Vert : Palette2.Orange;
         int largeur = MeasureWidth(texte, Fonts.PetiteGras) + 16;
-        return A(texte, couleur, droite - largeur, y, false);
+        return DrawBadge(texte, couleur, droite - largeur, y, false);
     }
 
     /// <summary>A certified (aligned) task's card gets a green frame; otherwise nothing is drawn.</summary>
