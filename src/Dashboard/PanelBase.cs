@@ -343,7 +343,7 @@ internal abstract class PanelBase : Panel
     }
 
     /// <summary>Un lien aligné à droite sur <paramref name="droite"/> ; rend sa largeur.</summary>
-    protected int A(string texte, int droite, int y, Action action, Color? couleur)
+    protected int DrawLink(string texte, int droite, int y, Action action, Color? couleur)
     {
         texte = Translator.Translate(texte);
         int largeur = MeasureWidth(texte, Fonts.Lien) + 2;
@@ -354,7 +354,7 @@ internal abstract class PanelBase : Panel
     }
 
     /// <inheritdoc cref="A(string, int, int, Action, Color)"/>
-    protected int A(string texte, int droite, int y, Color couleur, Action action) => A(texte, droite, y, action, (Color?)couleur);
+    protected int A(string texte, int droite, int y, Color couleur, Action action) => DrawLink(texte, droite, y, action, (Color?)couleur);
 
     /// <summary>Un petit bouton cerclé aligné à droite sur <paramref name="droite"/> ; rend sa largeur.</summary>
     protected int A(string texte, int droite, int y, Action action) => A(texte, droite, y, action, Palette2.Texte, true);
@@ -666,10 +666,9 @@ internal abstract class PanelBase : Panel
     protected void Infobulle(Rectangle zone, string aide, Action? action) => A(zone, action, aide, null);
     protected void ZoneMenu(Rectangle zone, string entree, Action action) => Menu(zone, entree, action);
 
-    protected int Hyperlien(string texte, int droite, int y, Action action, Color? couleur) => A(texte, droite, y, action, couleur);
-    protected int DrawLink(string texte, int droite, int y, Action action, Color? couleur) => A(texte, droite, y, action, couleur);
-    protected int Lien(string texte, int droite, int y, Action action, Color? couleur) => A(texte, droite, y, action, couleur);
-    protected int TexteIcone(string texte, int droite, int y, Action action, Color? couleur) => A(texte, droite, y, action, couleur);
+    protected int Hyperlien(string texte, int droite, int y, Action action, Color? couleur) => DrawLink(texte, droite, y, action, couleur);
+    protected int Lien(string texte, int droite, int y, Action action, Color? couleur) => DrawLink(texte, droite, y, action, couleur);
+    protected int TexteIcone(string texte, int droite, int y, Action action, Color? couleur) => DrawLink(texte, droite, y, action, couleur);
     protected int DrawLinkButton(string texte, int droite, int y, Action action) => A(texte, droite, y, action);
     protected int DrawLinkButton(string texte, int droite, int y, Action action, Color couleur) => A(texte, droite, y, action, couleur, true);
     protected int Puce(string texte, Color couleur, int x, int y, bool pleine, Color? fond) => DrawBadge(texte, couleur, x, y, pleine, fond);

@@ -427,7 +427,7 @@ internal sealed class IdeaBoardPanel : PanelBase
             TriDemande?.Invoke(p);
         });
 
-        if (sujet != null) A(StringResources.bfk(), x + l - 14, y + 6, () =>
+        if (sujet != null) DrawLink(StringResources.bfk(), x + l - 14, y + 6, () =>
         {
             IdeaService.RemoveSubject(p, sujet);
             b();
@@ -515,7 +515,7 @@ internal sealed class IdeaBoardPanel : PanelBase
         r += 14;
         DessinerPastille(new Rectangle(x + 14, r, 30, 30), enCours, n, () => PrecisionDemandee?.Invoke(p, idee));
 
-        A(StringResources.bfR(), x + l - 14, r + 6, () =>
+        DrawLink(StringResources.bfR(), x + l - 14, r + 6, () =>
         {
             IdeaService.DiscardIdea(p, idee);
             b();

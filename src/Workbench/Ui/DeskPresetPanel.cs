@@ -186,7 +186,7 @@ internal sealed class DeskPresetPanel : PanelBase
     {
         int contenu = ai - 32, X = 10;
         (string page, string bureau, bool surProjet) = actions.Contexte();
-        A(StringResources.bZY(), 16 + contenu, X + 4, actions.Fermer, Palette2.TexteDiscret);
+        DrawLink(StringResources.bZY(), 16 + contenu, X + 4, actions.Fermer, Palette2.TexteDiscret);
         X += DrawText(StringResources.aTb(), Fonts.Titre, Palette2.Texte, 16, X, contenu - 90, true) + 2;
         DrawText((surProjet ? StringResources.bZy() + page + StringResources.fV() : StringResources.bZy() + page + StringResources.BLK() + bureau), Fonts.Normale, Palette2.Bleu, 16, X, contenu - 40, true);
         Rectangle aide = new Rectangle(16 + contenu - 22, X - 1, 22, 22);
@@ -246,8 +246,8 @@ internal sealed class DeskPresetPanel : PanelBase
 
         int actionChampId = PanelBase.LineHeight(Fonts.Normale) + 12, largeurLien = PanelBase.LineHeight(Fonts.Lien);
         int columnX_restant = 16 + contenu;
-        columnX_restant -= A(StringResources.bza(), columnX_restant, Y_originel, ShowManageMenu, Palette2.TexteDiscret) + 16;
-        columnX_restant -= A(StringResources.bzB(), columnX_restant, Y_originel, CreatePreset, Palette2.Vert) + 16;
+        columnX_restant -= DrawLink(StringResources.bza(), columnX_restant, Y_originel, ShowManageMenu, Palette2.TexteDiscret) + 16;
+        columnX_restant -= DrawLink(StringResources.bzB(), columnX_restant, Y_originel, CreatePreset, Palette2.Vert) + 16;
         // The search field shares the row with the links only if at least 150 px are left.
         // Otherwise it moves to a full-width line of its own below them.
         if (columnX_restant - 16 >= 150)
@@ -334,8 +334,8 @@ internal sealed class DeskPresetPanel : PanelBase
         {
             Y_originel += DrawText(StringResources.bzd() + recherche + StringResources.GetString294(), Fonts.Normale, Palette2.TexteDiscret, 16, Y_originel, contenu, true) + 6;
             string creer = Translator.Translate(StringResources.bzE());
-            A(creer, 16 + PanelBase.MeasureWidth(creer, Fonts.Lien) + 2, Y_originel, actions.Creer, Palette2.Vert);
-            A(StringResources.bze(), 16 + contenu, Y_originel, () => champ.Clear(), Palette2.TexteDiscret);
+            DrawLink(creer, 16 + PanelBase.MeasureWidth(creer, Fonts.Lien) + 2, Y_originel, actions.Creer, Palette2.Vert);
+            DrawLink(StringResources.bze(), 16 + contenu, Y_originel, () => champ.Clear(), Palette2.TexteDiscret);
             Y_originel += PanelBase.LineHeight(Fonts.Lien) + 16;
         }
         Y_originel += 6;
@@ -429,7 +429,7 @@ internal sealed class DeskPresetPanel : PanelBase
                 lien = StringResources.bzJ();
                 suivant = StringResources.oW();
             }
-            droite -= A(lien, droite, y, () =>
+            droite -= DrawLink(lien, droite, y, () =>
             {
                 actions.ReglerTri(suivant);
                 b();
@@ -439,7 +439,7 @@ internal sealed class DeskPresetPanel : PanelBase
         // The import link sits at whatever right edge is left after the sort link.
         if (section == StringResources.om())
         {
-            A(StringResources.aQM(), droite, y, actions.Importer, null);
+            DrawLink(StringResources.aQM(), droite, y, actions.Importer, null);
         }
         return y + hauteur + 8;
     }
@@ -511,7 +511,7 @@ internal sealed class DeskPresetPanel : PanelBase
             string? coupe = fenetre.Module;
             if (coupe != null && fenetre.Perso?.TropRecent != true)
             {
-                droite -= A(StringResources.bzk(), droite, lieuY, () => actions.Regler(coupe, true), Palette2.Vert) + 14;
+                droite -= DrawLink(StringResources.bzk(), droite, lieuY, () => actions.Regler(coupe, true), Palette2.Vert) + 14;
             }
             DrawText(fenetre.Perso?.TropRecent == true ? StringResources.bzl() : StringResources.bzL(), Fonts.Petite, Palette2.TexteDiscret, gauche, lieuY, Math.Max(60, droite - gauche - 4), true);
             lieuY += PanelBase.LineHeight(Fonts.Lien) + 4;
@@ -530,20 +530,20 @@ internal sealed class DeskPresetPanel : PanelBase
                 };
                 if (exemplaire.Lieu == ShareScope.Ici)
                 {
-                    droite -= A(StringResources.bzO(), droite, lieuY, () => ShowWindowMenu(exemplaire), null) + 14;
-                    droite -= A(exemplaire.EnPlus ? StringResources.bzo() : StringResources.bEM(), droite, lieuY, () => actions.Ranger(exemplaire.Cle), null) + 14;
+                    droite -= DrawLink(StringResources.bzO(), droite, lieuY, () => ShowWindowMenu(exemplaire), null) + 14;
+                    droite -= DrawLink(exemplaire.EnPlus ? StringResources.bzo() : StringResources.bEM(), droite, lieuY, () => actions.Ranger(exemplaire.Cle), null) + 14;
                 }
                 else
                 {
                     if (exemplaire.Lieu != ShareScope.Range)
                     {
-                        droite -= A(StringResources.bzP(), droite, lieuY, () => actions.Aller(exemplaire.Cle), null) + 14;
+                        droite -= DrawLink(StringResources.bzP(), droite, lieuY, () => actions.Aller(exemplaire.Cle), null) + 14;
                     }
                     // Single-instance windows offer "put here". Multi-instance windows add a new
                     // copy instead.
                     if (!fenetre.Multiple)
                     {
-                        droite -= A(exemplaire.Lieu == ShareScope.Range ? StringResources.aRK() : StringResources.bzp(), droite, lieuY, () => actions.MettreIci(exemplaire.Cle), Palette2.Vert) + 14;
+                        droite -= DrawLink(exemplaire.Lieu == ShareScope.Range ? StringResources.aRK() : StringResources.bzp(), droite, lieuY, () => actions.MettreIci(exemplaire.Cle), Palette2.Vert) + 14;
                     }
                 }
                 DrawText(texte, Fonts.Petite, couleur, gauche, lieuY, Math.Max(60, droite - gauche - 4), true);
@@ -556,14 +556,14 @@ internal sealed class DeskPresetPanel : PanelBase
             ModuleManifest? perso = fenetre.Perso;
             if (perso != null)
             {
-                droite -= A(StringResources.Pv(), droite, lieuY, () => actions.Supprimer(perso), Palette2.Rouge) + 14;
-                droite -= A(StringResources.bzQ(), droite, lieuY, () => actions.Partager(perso), null) + 14;
-                droite -= A(StringResources.bzq(), droite, lieuY, () => actions.Retoucher(perso), null) + 14;
+                droite -= DrawLink(StringResources.Pv(), droite, lieuY, () => actions.Supprimer(perso), Palette2.Rouge) + 14;
+                droite -= DrawLink(StringResources.bzQ(), droite, lieuY, () => actions.Partager(perso), null) + 14;
+                droite -= DrawLink(StringResources.bzq(), droite, lieuY, () => actions.Retoucher(perso), null) + 14;
             }
             if (fenetre.Multiple && actif)
             {
                 // A new copy is keyed on the base key, without its '~' suffix.
-                A(StringResources.bzR(), droite, lieuY, () => actions.Ajouter(ParentKey(fenetre.Cle)), Palette2.Vert);
+                DrawLink(StringResources.bzR(), droite, lieuY, () => actions.Ajouter(ParentKey(fenetre.Cle)), Palette2.Vert);
             }
         }
         return carte.Bottom;
