@@ -353,8 +353,8 @@ internal abstract class PanelBase : Panel
         return largeur;
     }
 
-    /// <inheritdoc cref="A(string, int, int, Action, Color)"/>
-    protected int A(string texte, int droite, int y, Color couleur, Action action) => DrawLink(texte, droite, y, action, (Color?)couleur);
+    /// <inheritdoc cref="DrawLink(string, int, int, Action, Color)"/>
+    protected int DrawLink(string texte, int droite, int y, Color couleur, Action action) => DrawLink(texte, droite, y, action, (Color?)couleur);
 
     /// <summary>Un petit bouton cerclé aligné à droite sur <paramref name="droite"/> ; rend sa largeur.</summary>
     protected int A(string texte, int droite, int y, Action action) => A(texte, droite, y, action, Palette2.Texte, true);

@@ -181,13 +181,13 @@ internal sealed partial class ProjectScreen : UserControl
                 Remplir(carte, ProjectScreen.FondCarte, 14);
                 DrawRoundedBorder(carte, Palette2.Orange, 1.4f, 14);
                 A(new Rectangle(16, Y + 18, largeurChat - 32, 6), StringResources.bWB() + tache.Id, progres?.Valeur ?? 0.05, Palette2.Orange);
-                int gauche = A(StringResources.bWb() + Translator.Translate(StringResources.Pv()), largeurChat - 16, Y + 36, Palette2.Rouge, OpenTask);
+                int gauche = DrawLink(StringResources.bWb() + Translator.Translate(StringResources.Pv()), largeurChat - 16, Y + 36, Palette2.Rouge, OpenTask);
                 // A pause asked for more than 6 seconds ago switches the message and adds a second
                 // pause button. This branch runs only when pauseDemandee has a value.
                 bool longue = DateTime.Now - pauseDemandee > TimeSpan.FromSeconds(6);
                 DrawText(Translator.Translate(longue ? StringResources.bWc() : StringResources.bWC()), Fonts.Gras, Palette2.Orange, 16, Y + 42, Math.Max(80, gauche - 24));
                 if (longue)
-                    A(StringResources.BLl() + Translator.Translate(StringResources.XQ()), gauche, Y + 36, Palette2.Orange, PauseTask);
+                    DrawLink(StringResources.BLl() + Translator.Translate(StringResources.XQ()), gauche, Y + 36, Palette2.Orange, PauseTask);
                 Y += carte.Height + 12;
             }
             else if (EnCours || tache.Statut == JobState.EnAttente && tache.DebutLe is null)
@@ -222,14 +222,14 @@ internal sealed partial class ProjectScreen : UserControl
 
                 // Buttons are laid out right to left. Each call returns the new left edge, and the
                 // status text gets the space up to that edge minus 24, never less than 80.
-                int gauche = A(StringResources.bWb() + Translator.Translate(StringResources.Pv()), largeurChat - 16, ligne - 4, Palette2.Rouge, ReopenTask);
+                int gauche = DrawLink(StringResources.bWb() + Translator.Translate(StringResources.Pv()), largeurChat - 16, ligne - 4, Palette2.Rouge, ReopenTask);
                 bool relance = CanRestart();
                 if (relance)
-                    gauche = A(StringResources.bWe() + Translator.Translate(StringResources.bWF()), gauche, ligne - 4, Palette2.Rouge, RefreshView);
+                    gauche = DrawLink(StringResources.bWe() + Translator.Translate(StringResources.bWF()), gauche, ligne - 4, Palette2.Rouge, RefreshView);
                 if (EnCours)
-                    gauche = A(StringResources.BLl() + Translator.Translate(StringResources.bWf()), gauche, ligne - 4, Palette2.Orange, PauseTaskNow);
+                    gauche = DrawLink(StringResources.BLl() + Translator.Translate(StringResources.bWf()), gauche, ligne - 4, Palette2.Orange, PauseTaskNow);
                 else if (relance)
-                    gauche = A(StringResources.BLl() + Translator.Translate(StringResources.bWf()), gauche, ligne - 4, Palette2.Orange, StartTask);
+                    gauche = DrawLink(StringResources.BLl() + Translator.Translate(StringResources.bWf()), gauche, ligne - 4, Palette2.Orange, StartTask);
 
                 int largeur = Math.Max(80, gauche - 24);
                 ligne += DrawText(etat, Fonts.Gras, ProjectScreen.VertClair, 16, ligne, largeur);
@@ -245,10 +245,10 @@ internal sealed partial class ProjectScreen : UserControl
                 Rectangle carte = new Rectangle(0, Y, largeurChat, 64);
                 Remplir(carte, ProjectScreen.FondCarte, 14);
                 DrawRoundedBorder(carte, Palette2.Orange, 1, 14);
-                int gauche = A(StringResources.bWb() + Translator.Translate(StringResources.Pv()), largeurChat - 16, Y + 16, Palette2.Rouge, OpenTaskView);
+                int gauche = DrawLink(StringResources.bWb() + Translator.Translate(StringResources.Pv()), largeurChat - 16, Y + 16, Palette2.Rouge, OpenTaskView);
                 if (CanRestart())
-                    gauche = A(StringResources.bWe() + Translator.Translate(StringResources.bWF()), gauche, Y + 16, Palette2.Rouge, RefreshBoard);
-                gauche = A(StringResources.fS() + Translator.Translate(StringResources.bvN()), gauche, Y + 16, Palette2.Vert, StartProjectTask);
+                    gauche = DrawLink(StringResources.bWe() + Translator.Translate(StringResources.bWF()), gauche, Y + 16, Palette2.Rouge, RefreshBoard);
+                gauche = DrawLink(StringResources.fS() + Translator.Translate(StringResources.bvN()), gauche, Y + 16, Palette2.Vert, StartProjectTask);
                 DrawText(Translator.Translate(StringResources.bWG()), Fonts.Gras, Palette2.Orange, 16, Y + 22, Math.Max(80, gauche - 24));
                 Y += carte.Height + 12;
             }
@@ -265,7 +265,7 @@ internal sealed partial class ProjectScreen : UserControl
             else if (tache.Erreur is { Length: > 0 } erreur && tache.Statut == JobState.Echec)
             {
                 Y += DrawBubble(TextNormalizer.Normalize(erreur), false, Y, largeurChat, StringResources.bvx(), Palette2.Rouge);
-                A(StringResources.bWH() + Translator.Translate(StringResources.bWh()), largeurChat - 8, Y, Palette2.Vert, ResumeTask);
+                DrawLink(StringResources.bWH() + Translator.Translate(StringResources.bWh()), largeurChat - 8, Y, Palette2.Vert, ResumeTask);
                 // Fixed room for the resume button drawn under the error bubble.
                 Y += 44;
             }

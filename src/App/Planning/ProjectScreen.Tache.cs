@@ -402,7 +402,7 @@ internal sealed partial class ProjectScreen : UserControl
             foreach (string proposition in tache.Propositions.Take(3).Reverse())
             {
                 string texte = proposition.TrimStart('★', ' ');
-                x = A(TextFormatter.Truncate(texte, 40), x, Y, Palette2.Bleu, () => IntentionDemandee?.Invoke(texte)) - 8;
+                x = DrawLink(TextFormatter.Truncate(texte, 40), x, Y, Palette2.Bleu, () => IntentionDemandee?.Invoke(texte)) - 8;
             }
             return Y + PanelBase.LineHeight(Fonts.Normale) + 16;
         }
@@ -434,7 +434,7 @@ internal sealed partial class ProjectScreen : UserControl
             Rectangle carte = new(x, Y, largeurChat - x, 64);
             Remplir(carte, FondCarte, 14);
             DrawRoundedBorder(carte, Palette2.Bleu, 1, 14);
-            int gauche = A(StringResources.fS() + Translator.Translate(StringResources.bvN()), largeurChat - 16, Y + 16, Palette2.Vert, () =>
+            int gauche = DrawLink(StringResources.fS() + Translator.Translate(StringResources.bvN()), largeurChat - 16, Y + 16, Palette2.Vert, () =>
             {
                 depart.Tache.PasAvant = null;
                 orchestrateur.DispatchReadyTasks();
@@ -460,7 +460,7 @@ internal sealed partial class ProjectScreen : UserControl
         /// <summary>Sous les messages en attente de tri : « envoyer maintenant ».</summary>
         private int A(int x, int Y, int largeurChat, Action envoyer)
         {
-            A(StringResources.BLl() + Translator.Translate(StringResources.SendButtonText()), largeurChat - 8, Y, Palette2.Bleu, envoyer);
+            DrawLink(StringResources.BLl() + Translator.Translate(StringResources.SendButtonText()), largeurChat - 8, Y, Palette2.Bleu, envoyer);
             return Y + PanelBase.LineHeight(Fonts.Normale) + 16;
         }
 
