@@ -293,7 +293,7 @@ internal sealed partial class ActivityTimeline : PanelBase
         if (allongee)
         {
             y += 4;
-            A("tout voir dans la fenêtre", contenu + largeurUtile, y, () => LectureDemandee?.Invoke($"{(toi ? "Toi" : "Claude")} · {message.Le.ToLocalTime():g}", message.Texte));
+            DrawLinkButton("tout voir dans la fenêtre", contenu + largeurUtile, y, () => LectureDemandee?.Invoke($"{(toi ? "Toi" : "Claude")} · {message.Le.ToLocalTime():g}", message.Texte));
             y += ZoomState.ScaleValue(18);
         }
         if (toi)

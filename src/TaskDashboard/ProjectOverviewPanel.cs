@@ -199,7 +199,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
         {
             // With 9 results, the folded link names the 3 hidden ones (9 - 6).
             string text = (deplie ? StringResources.bJN() : (StringResources.CAs() + (resultats.Count - 6) + StringResources.CAT()));
-            A(text, 2 + PanelBase.MeasureWidth(Translator.Translate(text), Fonts.Lien) + 2, y, delegate
+            DrawLinkButton(text, 2 + PanelBase.MeasureWidth(Translator.Translate(text), Fonts.Lien) + 2, y, delegate
             {
                 filDeplie = !filDeplie;
                 // The toggle only flips the flag. The calls that follow make the panel measure and
@@ -381,7 +381,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
         }
         // The open link is shifted down by a few pixels when a row of buttons sits beside it, to
         // line up with the button text.
-        A(text3, x + l, y + ((list.Count + ((conseillee != null) ? 1 : 0) > 0) ? ZoomState.ScaleValue(5) : 0), delegate
+        DrawLinkButton(text3, x + l, y + ((list.Count + ((conseillee != null) ? 1 : 0) > 0) ? ZoomState.ScaleValue(5) : 0), delegate
         {
             OuvertureDemandee?.Invoke(projet, tache);
         });
@@ -505,7 +505,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
     {
         // A link, when present, reserves its width plus 12 px on the right. The text never gets
         // narrower than 120 px.
-        int num = ((element.Lien != null) ? (A(element.Lien, x + largeur, y, element.Clic) + 12) : 0);
+        int num = ((element.Lien != null) ? (DrawLinkButton(element.Lien, x + largeur, y, element.Clic) + 12) : 0);
         if (element.ACocher)
         {
             A(new Rectangle(x, y + ZoomState.ScaleValue(3), ZoomState.ScaleValue(13), ZoomState.ScaleValue(13)), false, element.Couleur, element.Clic);
