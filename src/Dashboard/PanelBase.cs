@@ -357,9 +357,9 @@ internal abstract class PanelBase : Panel
     protected int DrawLink(string texte, int droite, int y, Color couleur, Action action) => DrawLink(texte, droite, y, action, (Color?)couleur);
 
     /// <summary>Un petit bouton cerclé aligné à droite sur <paramref name="droite"/> ; rend sa largeur.</summary>
-    protected int DrawLinkButton(string texte, int droite, int y, Action action) => A(texte, droite, y, action, Palette2.Texte, true);
+    protected int DrawLinkButton(string texte, int droite, int y, Action action) => DrawLinkButton(texte, droite, y, action, Palette2.Texte, true);
 
-    private int A(string texte, int droite, int y, Action action, Color couleur, bool bouton)
+    private int DrawLinkButton(string texte, int droite, int y, Action action, Color couleur, bool bouton)
     {
         texte = Translator.Translate(texte);
         int largeur = MeasureWidth(texte, Fonts.PetiteGras) + 20;
@@ -669,7 +669,7 @@ internal abstract class PanelBase : Panel
     protected int Hyperlien(string texte, int droite, int y, Action action, Color? couleur) => DrawLink(texte, droite, y, action, couleur);
     protected int Lien(string texte, int droite, int y, Action action, Color? couleur) => DrawLink(texte, droite, y, action, couleur);
     protected int TexteIcone(string texte, int droite, int y, Action action, Color? couleur) => DrawLink(texte, droite, y, action, couleur);
-    protected int DrawLinkButton(string texte, int droite, int y, Action action, Color couleur) => A(texte, droite, y, action, couleur, true);
+    protected int DrawLinkButton(string texte, int droite, int y, Action action, Color couleur) => DrawLinkButton(texte, droite, y, action, couleur, true);
     protected int Puce(string texte, Color couleur, int x, int y, bool pleine, Color? fond) => DrawBadge(texte, couleur, x, y, pleine, fond);
     protected int DessinerPuce(string texte, Color couleur, int x, int y, bool pleine, Color? fond) => DrawBadge(texte, couleur, x, y, pleine, fond);
     protected void DessinerCase(Rectangle zone, bool cochee, Color couleur, Action? action) => A(zone, cochee, couleur, action);
