@@ -372,7 +372,7 @@ internal abstract class PanelBase : Panel
     }
 
     /// <summary>Une case à cocher ; cliquable quand une action est donnée.</summary>
-    protected void A(Rectangle zone, bool cochee, Color couleur, Action? action)
+    protected void DessinerCase(Rectangle zone, bool cochee, Color couleur, Action? action)
     {
         Ajouter(g =>
         {
@@ -672,7 +672,6 @@ internal abstract class PanelBase : Panel
     protected int DrawLinkButton(string texte, int droite, int y, Action action, Color couleur) => DrawLinkButton(texte, droite, y, action, couleur, true);
     protected int Puce(string texte, Color couleur, int x, int y, bool pleine, Color? fond) => DrawBadge(texte, couleur, x, y, pleine, fond);
     protected int DessinerPuce(string texte, Color couleur, int x, int y, bool pleine, Color? fond) => DrawBadge(texte, couleur, x, y, pleine, fond);
-    protected void DessinerCase(Rectangle zone, bool cochee, Color couleur, Action? action) => A(zone, cochee, couleur, action);
 
     protected void DrawProgress(Rectangle zone, string cle, double avance, Color couleur, DateTimeOffset? debut, Color[]? encres, DateTimeOffset? fin) => A(zone, cle, avance, couleur, debut, encres, fin);
     protected void DrawScene(Rectangle zone, string cle, double avance, Color couleur, DateTimeOffset? debut, Color[]? encres, DateTimeOffset? fin) => A(zone, cle, avance, couleur, debut, encres, fin);

@@ -508,7 +508,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
         int num = ((element.Lien != null) ? (DrawLinkButton(element.Lien, x + largeur, y, element.Clic) + 12) : 0);
         if (element.ACocher)
         {
-            A(new Rectangle(x, y + ZoomState.ScaleValue(3), ZoomState.ScaleValue(13), ZoomState.ScaleValue(13)), false, element.Couleur, element.Clic);
+            DessinerCase(new Rectangle(x, y + ZoomState.ScaleValue(3), ZoomState.ScaleValue(13), ZoomState.ScaleValue(13)), false, element.Couleur, element.Clic);
         }
         else
         {

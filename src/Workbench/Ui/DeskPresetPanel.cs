@@ -323,7 +323,7 @@ internal sealed class DeskPresetPanel : PanelBase
                 // The click reads the allowed state again rather than using the captured choisi.
                 // It toggles whatever is true when the click happens, not what was true at drawing
                 // time.
-                A(new Rectangle(16, Y + 2, 16, 16), choisi, Palette2.Vert, () => actions.Regler(module.Cle, !ModuleRegistry.IsModuleAllowed(module.Cle)));
+                DessinerCase(new Rectangle(16, Y + 2, 16, 16), choisi, Palette2.Vert, () => actions.Regler(module.Cle, !ModuleRegistry.IsModuleAllowed(module.Cle)));
                 Y_originel += DrawText(module.Nom, Fonts.Gras, choisi ? Palette2.Texte : Palette2.TexteDiscret, 42, Y, contenu - 26, true) + 2;
                 Y_originel += DrawText(module.Description, Fonts.Petite, Palette2.TexteDiscret, 42, Y_originel, contenu - 26, true) + 10;
             }
@@ -342,7 +342,7 @@ internal sealed class DeskPresetPanel : PanelBase
         int premiereDuChoix = Y_originel;
         // A toggle changes no input the panel watches, so it recomputes its state and redraws
         // itself (b, then a).
-        A(new Rectangle(16, premiereDuChoix + 2, 16, 16), actions.NouveauxActifs(), Palette2.Vert, () =>
+        DessinerCase(new Rectangle(16, premiereDuChoix + 2, 16, 16), actions.NouveauxActifs(), Palette2.Vert, () =>
         {
             actions.ReglerNouveaux(!actions.NouveauxActifs());
             b();
@@ -499,7 +499,7 @@ internal sealed class DeskPresetPanel : PanelBase
             int largeurEtat = TextRenderer.MeasureText(Translator.Translate(etat), Fonts.Petite).Width;
             Rectangle caseEtat = new Rectangle(carte.Right - 12 - 18, ligneY + 1, 16, 16);
             // A TropRecent module gets no toggle action, so it cannot be switched on from here.
-            A(caseEtat, actif, Palette2.Vert, fenetre.Perso?.TropRecent == true ? null : () => actions.Regler(module, !ModuleRegistry.IsModuleAllowed(module)));
+            DessinerCase(caseEtat, actif, Palette2.Vert, fenetre.Perso?.TropRecent == true ? null : () => actions.Regler(module, !ModuleRegistry.IsModuleAllowed(module)));
             DrawText(etat, Fonts.Petite, actif ? Palette2.Vert : Palette2.TexteDiscret, caseEtat.X - largeurEtat - 8, ligneY + 1, largeurEtat + 4, true);
         }
         ligneY += DrawText(titre, Fonts.Gras, actif ? Palette2.Texte : Palette2.TexteDiscret, gauche, ligneY, largeurTexte - 80, true) + 4;
