@@ -349,7 +349,7 @@ internal abstract class PanelBase : Panel
         int largeur = MeasureWidth(texte, Fonts.Lien) + 2;
         var zone = new Rectangle(droite - largeur, y, largeur, LineHeight(Fonts.Lien));
         DrawText(texte, Fonts.Lien, couleur ?? Palette2.Bleu, zone.X, y, largeur + 2, false);
-        A(zone, action, null, null);
+        ZoneClic(zone, action, null, null);
         return largeur;
     }
 
@@ -367,7 +367,7 @@ internal abstract class PanelBase : Panel
         Remplir(zone, Palette2.FondBloc, HauteurPuce / 2);
         DrawRoundedBorder(zone, Palette2.Gris, 1f, HauteurPuce / 2);
         DrawText(texte, Fonts.PetiteGras, couleur, zone.X + 10, y + (HauteurPuce - LineHeight(Fonts.PetiteGras)) / 2, largeur - 18, false);
-        A(zone, action, null, null);
+        ZoneClic(zone, action, null, null);
         return largeur;
     }
 
@@ -386,24 +386,24 @@ internal abstract class PanelBase : Panel
             }
             else g.DrawRectangle(plume, zone);
         });
-        if (action is not null) A(Rectangle.Inflate(zone, 3, 3), action, null, null);
+        if (action is not null) ZoneClic(Rectangle.Inflate(zone, 3, 3), action, null, null);
     }
 
     // ---- zones ----
 
     /// <summary>Une zone cliquable.</summary>
-    protected void A(Rectangle zone, Action action) => A(zone, action, null, null);
+    protected void ZoneClic(Rectangle zone, Action action) => ZoneClic(zone, action, null, null);
 
     /// <summary>Une zone cliquable avec sa bulle d'aide.</summary>
-    protected void A(Rectangle zone, Action? action, string? aide) => A(zone, action, aide, null);
+    protected void ZoneClic(Rectangle zone, Action? action, string? aide) => ZoneClic(zone, action, aide, null);
 
     /// <summary>Une zone cliquable avec sa bulle d'aide et ce que fait un clic droit.</summary>
-    protected void A(Rectangle zone, Action? action, string? aide, Action? clicDroit) =>
+    protected void ZoneClic(Rectangle zone, Action? action, string? aide, Action? clicDroit) =>
         zones.Add(new Zone(zone, action, aide is null ? null : Translator.Translate(aide), clicDroit));
 
     /// <summary>Un menu d'une entrée ouvert par un clic droit sur la zone.</summary>
     private void Menu(Rectangle zone, string entree, Action action) =>
-        A(zone, null, null, () =>
+        ZoneClic(zone, null, null, () =>
         {
             var menu = new ContextMenuStrip();
             menu.Items.Add(Translator.Translate(entree), null, delegate { action(); });
@@ -659,11 +659,10 @@ internal abstract class PanelBase : Panel
     protected void Cadre(int x, int y, int largeur, Color couleur) => TracerLigne(x, y, largeur, couleur);
     protected void Cadre(Rectangle zone, Color couleur, float epaisseur, int rayon) => DrawRoundedBorder(zone, couleur, epaisseur, rayon);
 
-    protected void ZoneClic(Rectangle zone, Action action, string? aide = null, Action? clicDroit = null) => A(zone, action, aide, clicDroit);
-    protected void AddClickZone(Rectangle zone, Action action) => A(zone, action, null, null);
-    protected void ZoneCliquable(Rectangle zone, Action action) => A(zone, action, null, null);
-    protected void Cliquable(Rectangle zone, Action action, string? aide = null, Action? clicDroit = null) => A(zone, action, aide, clicDroit);
-    protected void Infobulle(Rectangle zone, string aide, Action? action) => A(zone, action, aide, null);
+    protected void AddClickZone(Rectangle zone, Action action) => ZoneClic(zone, action, null, null);
+    protected void ZoneCliquable(Rectangle zone, Action action) => ZoneClic(zone, action, null, null);
+    protected void Cliquable(Rectangle zone, Action action, string? aide = null, Action? clicDroit = null) => ZoneClic(zone, action, aide, clicDroit);
+    protected void Infobulle(Rectangle zone, string aide, Action? action) => ZoneClic(zone, action, aide, null);
     protected void ZoneMenu(Rectangle zone, string entree, Action action) => Menu(zone, entree, action);
 
     protected int Hyperlien(string texte, int droite, int y, Action action, Color? couleur) => DrawLink(texte, droite, y, action, couleur);

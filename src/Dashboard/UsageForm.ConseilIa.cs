@@ -69,7 +69,7 @@ sealed partial class UsageForm
 			base.DrawText(titre, Fonts.Entete, Palette2.Texte, marge + Px(26), y, PanelBase.MeasureWidth(titre, Fonts.Entete) + 4, false);
 			// The 26 px close square is pushed 6 px into the right margin.
 			Rectangle fermer = new(largeur - marge - Px(26) + Px(6), y + ((hauteurEntete - Px(26)) / 2), Px(26), Px(26));
-			A(fermer, form.Close);
+			ZoneClic(fermer, form.Close);
 			DrawCentered(StringResources.GetString250(), Fonts.Gras, Palette2.TexteDiscret, fermer);
 			// The subtitle is cut to 40 characters.
 			string sousTitre = TextFormatter.Truncate(StringResources.uW() + form.projet.Nom + StringResources.fV(), 40);
@@ -101,7 +101,7 @@ sealed partial class UsageForm
 					A(new Rectangle(onglet.X + onglet.Width / 2 - Px(12), onglet.Bottom - Px(2), Px(24), Px(2)), Palette2.Vert, 1, null);
 				}
 				else
-					A(onglet, () => form.SelectPeriod(index));
+					ZoneClic(onglet, () => form.SelectPeriod(index));
 				DrawCentered(Translator.Translate(NomsPeriodes[n]), actif ? Fonts.Gras : Fonts.Normale, actif ? Palette2.Texte : Palette2.TexteDiscret, onglet);
 			}
 			y += hauteurOnglets + Px(14);
@@ -247,7 +247,7 @@ sealed partial class UsageForm
 					var zone = new Rectangle(marge, y, PanelBase.MeasureWidth(bouton, Fonts.Gras) + Px(36), Px(34));
 					A(zone, Color.FromArgb(30, 50, 86), Px(8), null);
 					base.DrawRoundedBorder(zone, Palette2.Bleu, 1f, Px(8));
-					A(zone, form.RequestAdvice);
+					ZoneClic(zone, form.RequestAdvice);
 					DrawCentered(bouton, Fonts.Gras, Palette2.Texte, zone);
 					y += zone.Height;
 				}
@@ -355,7 +355,7 @@ sealed partial class UsageForm
 				: StringResources.GetString138();
 			if (releve != StringResources.GetString138()) base.DrawText(releve, Fonts.Petite, Palette2.TexteDiscret, x, y, Math.Max(10, largeurBloc - largeurCommande - Px(12)), false);
 			Rectangle zone = new(x + largeurBloc - largeurCommande - Px(4), y - Px(2), largeurCommande + Px(8), PanelBase.LineHeight(Fonts.Petite) + Px(4));
-			A(zone, () => QuotaService.OpenLoginProcess(form.config, ia));
+			ZoneClic(zone, () => QuotaService.OpenLoginProcess(form.config, ia));
 			base.DrawText(commande, Fonts.Petite, Color.FromArgb(125, 165, 235), x + largeurBloc - largeurCommande, y, largeurCommande + 4, false);
 			y += PanelBase.LineHeight(Fonts.Petite);
 			y += retrait;
@@ -399,7 +399,7 @@ sealed partial class UsageForm
 			string regler = Translator.Translate(StringResources.boe());
 			int xRegler = x + PanelBase.MeasureWidth(libelle, Fonts.Normale) + Px(10);
 			int largeurRegler = PanelBase.MeasureWidth(regler, Fonts.Petite);
-			A(new Rectangle(xRegler - Px(4), y - Px(2), largeurRegler + Px(8), hauteurNormale + Px(4)), () => form.ShowQuotaMenu(quotaGlobal));
+			ZoneClic(new Rectangle(xRegler - Px(4), y - Px(2), largeurRegler + Px(8), hauteurNormale + Px(4)), () => form.ShowQuotaMenu(quotaGlobal));
 			base.DrawText(regler, Fonts.Petite, Palette2.Bleu, xRegler, yPetit, largeurRegler + 4, false);
 			// With no cap the share is 0, so there is no division by zero.
 			double part = quota > 0 ? utilise / quota : 0;
@@ -446,7 +446,7 @@ sealed partial class UsageForm
 			y += Px(10);
 			string bascule = (form.calculDeplie ? StringResources.bOQ() : StringResources.bOp()) + Translator.Translate(StringResources.bOq());
 			int hauteur = PanelBase.LineHeight(Fonts.Petite);
-			A(new Rectangle(x - Px(4), y - Px(2), PanelBase.MeasureWidth(bascule, Fonts.Petite) + Px(12), hauteur + Px(4)), ToggleCalculation);
+			ZoneClic(new Rectangle(x - Px(4), y - Px(2), PanelBase.MeasureWidth(bascule, Fonts.Petite) + Px(12), hauteur + Px(4)), ToggleCalculation);
 			base.DrawText(bascule, Fonts.Petite, Palette2.Bleu, x, y, PanelBase.MeasureWidth(bascule, Fonts.Petite) + 4, false);
 			y += hauteur;
 			if (!form.calculDeplie) return y - debut;

@@ -266,7 +266,7 @@ internal sealed partial class ActivityTimeline : PanelBase
         }
 
         // La bulle entière ouvre la demande.
-        A(new Rectangle(marge - 6, debut - 3, largeur + 12, y - debut + 6),
+        ZoneClic(new Rectangle(marge - 6, debut - 3, largeur + 12, y - debut + 6),
                          () => OuvertureDemandee?.Invoke(projet, tache));
         return y;
     }
@@ -321,7 +321,7 @@ internal sealed partial class ActivityTimeline : PanelBase
             // to the list of names.
             if (AttachmentHelper.IsImageFile(piece) && x + 72 <= marge + largeur && a(vignette, piece))
             {
-                A(vignette, () => Apercu(piece), null, null);
+                ZoneClic(vignette, () => Apercu(piece), null, null);
                 x += 80;
             }
             else
@@ -421,7 +421,7 @@ internal sealed partial class ActivityTimeline : PanelBase
         // The background comes after the contents, once the card height is known. The click area
         // covers the whole card.
         Remplir(new Rectangle(marge, debut, largeur, y - debut), Palette2.Fond, 8);
-        A(new Rectangle(marge, debut, largeur, y - debut), () => OuvertureDemandee?.Invoke(projet, tache));
+        ZoneClic(new Rectangle(marge, debut, largeur, y - debut), () => OuvertureDemandee?.Invoke(projet, tache));
         return y;
     }
 
@@ -455,7 +455,7 @@ internal sealed partial class ActivityTimeline : PanelBase
 
         y += 10;
         Remplir(new Rectangle(marge, debut, largeur, y - debut), Palette2.Fond, 8);
-        A(new Rectangle(marge, debut, largeur, y - debut), () => CommunauteDemandee?.Invoke(verification.Projet));
+        ZoneClic(new Rectangle(marge, debut, largeur, y - debut), () => CommunauteDemandee?.Invoke(verification.Projet));
         return y;
     }
 
@@ -497,7 +497,7 @@ internal sealed partial class ActivityTimeline : PanelBase
 
         y += 10;
         Remplir(new Rectangle(marge, debut, largeur, y - debut), Palette2.Fond, 8);
-        A(new Rectangle(marge, debut, largeur, y - debut), () =>
+        ZoneClic(new Rectangle(marge, debut, largeur, y - debut), () =>
         {
             // The window may already be closed. In that case the click does nothing.
             Form? fenetre = creation.Fenetre;

@@ -372,7 +372,7 @@ internal sealed class IdeaBoardPanel : PanelBase
 
         A(rect, haut, bas, 16, position);
         if (depuis) DrawRoundedBorder(rect, encres.Principale, 2.5f, 16);
-        A(rect, () => BasculerProjet(projet));
+        ZoneClic(rect, () => BasculerProjet(projet));
         zonesIdees.Add((rect, projet, null, null));
     }
 
@@ -388,7 +388,7 @@ internal sealed class IdeaBoardPanel : PanelBase
 
         DrawText("✎", Fonts.Titre, encres.Principale, rect.X + (rect.Width - PanelBase.MeasureWidth("✎", Fonts.Titre)) / 2,
             rect.Y + (rect.Height - Fonts.Titre.Height) / 2 - 1, rect.Width, true);
-        A(rect, action, null, null);
+        ZoneClic(rect, action, null, null);
     }
 
     /// <summary>Texte centré dans la largeur donnée.</summary>
@@ -464,7 +464,7 @@ internal sealed class IdeaBoardPanel : PanelBase
                 // opposite ink.
                 DrawBadge(texte, choisi ? encres() == Color.White ? EncreSombre : Color.White : encres(), px, y, false,
                     choisi ? encres() == Color.White ? Color.White : EncreSombre : n.Voile(50));
-                A(zone, action, null, null);
+                ZoneClic(zone, action, null, null);
                 px += largeur + 6;
             }
         }
@@ -525,7 +525,7 @@ internal sealed class IdeaBoardPanel : PanelBase
         r = yGang + TexteCentre(p.Nom.ToUpperInvariant() + StringResources.bfr() + ne, Fonts.Section, n.Douce, x + 50, r + 8, l - 100) + 14;
         var rectTitre = DessinerCarte(idee, StringResources.bfS(), x + 14, r, l - 28, true, Fonts.Bulle, n, 3);
         // Clicking the title card hands over the idea's own instruction.
-        A(rectTitre, () => ConsigneChoisie?.Invoke(p, idee.Consigne));
+        ZoneClic(rectTitre, () => ConsigneChoisie?.Invoke(p, idee.Consigne));
         r = rectTitre.Bottom + 14;
         r += DrawText(StringResources.bfs(), Fonts.Section, n.Douce, x + 18, r, l - 36, true) + 8;
         if (IdeaService.Erreurs.TryGetValue(idee.Id, out var erreur))
@@ -570,7 +570,7 @@ internal sealed class IdeaBoardPanel : PanelBase
             var colonne = colonnes && haut[1] < haut[0] ? 1 : 0;
             var (entete, choisi, action) = details(tous[i], i + 1);
             var rangee = DessinerCarte(tous[i], entete, x + colonne * (demi + 12), haut[colonne], demi, choisi, Fonts.Titre, encres, pointsMax);
-            A(rangee, action);
+            ZoneClic(rangee, action);
             haut[colonne] = rangee.Bottom + 12;
         }
 

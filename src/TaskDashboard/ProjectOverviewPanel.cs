@@ -236,7 +236,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
             int largeurLabel = DrawBadge(nombre + StringResources.GetString197() + mot, couleur, x, y, false);
             if (clic != null)
             {
-                A(new Rectangle(x, y, largeurLabel, PanelBase.HauteurPuce), clic, infobulle);
+                ZoneClic(new Rectangle(x, y, largeurLabel, PanelBase.HauteurPuce), clic, infobulle);
             }
             // Each drawn counter moves x along by its width plus a 6 px gap.
             x += largeurLabel + 6;
@@ -297,7 +297,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
         Remplir(new Rectangle(gauche, haut, largeur, y - haut), Palette2.FondBloc, 8);
         FillRect(new Rectangle(gauche + 6, haut + 10, 4, y - haut - 20), Palette2.Bleu);
         // The whole card is one click area that opens the task.
-        A(new Rectangle(gauche, haut, largeur, y - haut), delegate
+        ZoneClic(new Rectangle(gauche, haut, largeur, y - haut), delegate
         {
             OuvertureDemandee?.Invoke(projet, tache);
         });
@@ -421,7 +421,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
             Remplir(zone, fond, 9);
             DrawRoundedBorder(zone, cadre, 1f, 9);
             DrawText(libelle, Fonts.Petite, Palette2.Texte, cursorX + ZoomState.ScaleValue(12), y + ZoomState.ScaleValue(6), largeurBouton - ZoomState.ScaleValue(16), false);
-            A(zone, clic);
+            ZoneClic(zone, clic);
             cursorX += largeurBouton + 6;
         }
     }
@@ -517,7 +517,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
         int num2 = DrawText(element.Texte, Fonts.Normale, Palette2.Texte, x + ZoomState.ScaleValue(22), y, Math.Max(120, largeur - ZoomState.ScaleValue(22) - num), true);
         if (element.Ouvrir != null)
         {
-            A(new Rectangle(x + 18, y - 3, largeur - 18 - num, num2 + 6), element.Ouvrir);
+            ZoneClic(new Rectangle(x + 18, y - 3, largeur - 18 - num, num2 + 6), element.Ouvrir);
         }
         return y + num2;
     }

@@ -116,7 +116,7 @@ internal sealed partial class ProjectScreen : UserControl
                 string libelle = Translator.Translate(StringResources.bvy() + cache + StringResources.bvZ());
                 Rectangle bouton = new Rectangle((largeurChat - PanelBase.MeasureWidth(libelle, Fonts.Petite) - 24) / 2, Y, PanelBase.MeasureWidth(libelle, Fonts.Petite) + 24, PanelBase.LineHeight(Fonts.Petite) + 10);
                 DrawText(libelle, Fonts.Petite, Palette2.TexteDiscret, bouton.X + 12, bouton.Y + 5, bouton.Width);
-                A(bouton, ShowAllParts);
+                ZoneClic(bouton, ShowAllParts);
                 Y += bouton.Height + 10;
             }
 
@@ -314,7 +314,7 @@ internal sealed partial class ProjectScreen : UserControl
                 int indépendantes = équipe.Count(IsFinished);
                 string titre = $"{(ouverte ? StringResources.GI() : StringResources.bIJ())}{StringResources.GetString197()}{équipe.Count}{StringResources.GetString197()}{Translator.Translate(équipe.Count > 1 ? StringResources.BDk() : StringResources.BDK())}{StringResources.GetString314()}{indépendantes}{StringResources.GetString197()}{Translator.Translate(indépendantes > 1 ? StringResources.II() : StringResources.Ih())}";
                 int h = DrawText(titre, Fonts.Petite, Palette2.TexteDiscret, 16, Y, largeurChat - 32);
-                A(new Rectangle(0, Y - 4, largeurChat, h + 8), delegate
+                ZoneClic(new Rectangle(0, Y - 4, largeurChat, h + 8), delegate
                 {
                     ToggleCollapsed(key);
                 });

@@ -252,7 +252,7 @@ internal sealed partial class ProjectScreen : UserControl
             if (enCorrection)
                 DrawRoundedBorder(derniereBulle, Palette2.Orange, 1.5f, 14);
             if (modifiable)
-                A(derniereBulle, () => ModificationDemandee?.Invoke(echange), Translator.Translate(StringResources.EditButtonTip()));
+                ZoneClic(derniereBulle, () => ModificationDemandee?.Invoke(echange), Translator.Translate(StringResources.EditButtonTip()));
             return hauteur;
         }
 
@@ -309,7 +309,7 @@ internal sealed partial class ProjectScreen : UserControl
                     (string libelle, Color couleur) = GetStatusStyle(partie);
                     int h = DrawText(libelle + StringResources.GetString197() + partie.Titre, Fonts.Gras, couleur, x + 4, Y, largeurChat - x - 8);
                     if (i > 0 && !resultat)
-                        A(new Rectangle(x, Y - 2, largeurChat - x, h + 4), () => ToggleCollapsed(clePartie));
+                        ZoneClic(new Rectangle(x, Y - 2, largeurChat - x, h + 4), () => ToggleCollapsed(clePartie));
                     Y += h + 4;
                 }
                 if (!ouverte)
@@ -389,7 +389,7 @@ internal sealed partial class ProjectScreen : UserControl
             Y += 6;
             Rectangle carte = new(x, debut, largeur, Y - debut);
             A(carte, FondCarte, 10, fond);
-            A(carte, () => ecran.OpenTask(projet, t));
+            ZoneClic(carte, () => ecran.OpenTask(projet, t));
             return Y + 6;
         }
 

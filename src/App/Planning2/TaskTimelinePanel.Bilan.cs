@@ -150,7 +150,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
       string cle = O.Passage + aide;
       this.glissoires[cle] = (glisser, lacher);
       this.A(zone, cle);
-      this.A(zone, null, aide, forcer);
+      this.ZoneClic(zone, null, aide, forcer);
    }
 
    protected override void OnWindowDrag(string cle, Point ecran)

@@ -794,7 +794,7 @@ internal sealed class TaskDetailPanel : PanelBase
         string cle = O.Passage + aide;
         glissoires[cle] = (glisser, lacher);
         A(zone, cle);
-        A(zone, null, aide, forcer);
+        ZoneClic(zone, null, aide, forcer);
     }
 
     protected override void OnWindowDrag(string cle, Point ecran)

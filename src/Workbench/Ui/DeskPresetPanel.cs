@@ -192,7 +192,7 @@ internal sealed class DeskPresetPanel : PanelBase
         Rectangle aide = new Rectangle(16 + contenu - 22, X - 1, 22, 22);
         Remplir(aide, Color.FromArgb(52, 52, 58), 11);
         DrawText(StringResources.KF(), Fonts.PetiteGras, Palette2.Texte, aide.X + (aide.Width - PanelBase.MeasureWidth(StringResources.KF(), Fonts.PetiteGras)) / 2, aide.Y + (aide.Height - PanelBase.LineHeight(Fonts.PetiteGras)) / 2, 14, true);
-        A(aide, () => MessageDialog.Ask(FindForm()!, surProjet ? StringResources.bZz() : StringResources.bZZ(), StringResources.GetText11760()), surProjet ? StringResources.bZz() : StringResources.bZZ(), null);
+        ZoneClic(aide, () => MessageDialog.Ask(FindForm()!, surProjet ? StringResources.bZz() : StringResources.bZZ(), StringResources.GetText11760()), surProjet ? StringResources.bZz() : StringResources.bZZ(), null);
         X += PanelBase.LineHeight(Fonts.Normale) + 14;
 
         WorkspaceSettings? actuel = FindCurrentPreset();
@@ -238,7 +238,7 @@ internal sealed class DeskPresetPanel : PanelBase
                 DrawText(lignesTuile[j], Fonts.Gras, choisi ? Palette2.Vert : Palette2.Texte, bidule.X + ((bidule.Width - logueur) / 2), premiere + (j * ligne), logueur, false);
             }
             // A left click applies the preset. A right click opens the menu for that preset only.
-            A(bidule, () => actions.Appliquer(preset), Translator.Translate(preset.Description) + StringResources.GetString242() + Translator.Translate(StringResources.bzA()), () => ShowMenu(BuildPresetMenu(preset)));
+            ZoneClic(bidule, () => actions.Appliquer(preset), Translator.Translate(preset.Description) + StringResources.GetString242() + Translator.Translate(StringResources.bzA()), () => ShowMenu(BuildPresetMenu(preset)));
         }
         // Moves past the whole tile grid: every row height, an 8 px gap per row, and 8 px more
         // before the action row.
@@ -368,14 +368,14 @@ internal sealed class DeskPresetPanel : PanelBase
         DrawRoundedBorder(ai, champ.Focused ? Palette2.Bleu : recherche == StringResources.GetString138() ? Color.FromArgb(72, 72, 80) : Color.FromArgb(150, Palette2.Bleu), champ.Focused ? 1.5f : 1f, coinMaximale);
         Font police = Fonts.Normale;
         DrawText(StringResources.asp(), police, recherche == StringResources.GetString138() ? Palette2.TexteDiscret : Palette2.Bleu, ai.X + 11, ai.Y + (ai.Height - PanelBase.LineHeight(police)) / 2, 24, false);
-        A(new Rectangle(ai.X, ai.Y, 34, ai.Height), () => champ.Focus(), StringResources.bzG(), null);
+        ZoneClic(new Rectangle(ai.X, ai.Y, 34, ai.Height), () => champ.Focus(), StringResources.bzG(), null);
         int droit = ai.Right - (coinMaximale / 2);
         if (recherche != StringResources.GetString138())
         {
             Rectangle case1 = new Rectangle(ai.Right - 8 - 20, ai.Y + ((ai.Height - 20) / 2), 20, 20);
             Remplir(case1, Color.FromArgb(62, 62, 70), 10);
             DrawText(StringResources.Ye(), Fonts.Gras, Palette2.Texte, case1.X + ((case1.Width - PanelBase.MeasureWidth(StringResources.Ye(), Fonts.Gras)) / 2), case1.Y + ((case1.Height - PanelBase.LineHeight(Fonts.Gras)) / 2), 16, false);
-            A(case1, () =>
+            ZoneClic(case1, () =>
             {
                 champ.Clear();
                 champ.Focus();
@@ -406,7 +406,7 @@ internal sealed class DeskPresetPanel : PanelBase
         int hauteur = Math.Max(PanelBase.LineHeight(Fonts.Section), PanelBase.LineHeight(Fonts.PetiteGras));
         DrawText(fleche, Fonts.Section, repliee ? Palette2.TexteDiscret : Palette2.Vert, x, y, largeurFleche, true);
         DrawText(titre, Fonts.PetiteGras, repliee ? Palette2.TexteDiscret : Palette2.Texte, x + largeurFleche, y + (hauteur - PanelBase.LineHeight(Fonts.PetiteGras)) / 2, largeurTitre, true);
-        A(new Rectangle(x - 4, y - 3, largeurTitre + 8, hauteur + 6), () =>
+        ZoneClic(new Rectangle(x - 4, y - 3, largeurTitre + 8, hauteur + 6), () =>
         {
             actions.ReglerRepliee(section, !repliee);
             b();
@@ -579,7 +579,7 @@ internal sealed class DeskPresetPanel : PanelBase
         int ligneY = carte.Y + 12;
         ligneY += DrawText(StringResources.bzr(), Fonts.Gras, Palette2.Vert, carte.X + 12 + 6, ligneY, largeurTexte, true) + 4;
         DrawText(StringResources.bzS(), Fonts.Petite, Palette2.TexteDiscret, carte.X + 12 + 6, ligneY, largeurTexte, true);
-        A(carte, actions.Creer);
+        ZoneClic(carte, actions.Creer);
         return carte.Bottom;
     }
 
