@@ -549,13 +549,13 @@ internal abstract class PanelBase : Panel
     }
 
     /// <summary>Une fine barre d'avancement.</summary>
-    protected void A(Rectangle zone, string cle, double avance, Color couleur) => A(zone, cle, avance, couleur, null, null, null);
+    protected void DrawProgress(Rectangle zone, string cle, double avance, Color couleur) => DrawProgress(zone, cle, avance, couleur, null, null, null);
 
     /// <summary>
     /// La bande d'un transfert en cours depuis <paramref name="debut"/>. Avec une fin passée la bande
     /// est pleine et immobile ; avec une fin à venir (une échéance), elle avance avec le temps.
     /// </summary>
-    protected void A(Rectangle zone, string cle, double avance, Color couleur, DateTimeOffset? debut, Color[]? encres, DateTimeOffset? fin)
+    protected void DrawProgress(Rectangle zone, string cle, double avance, Color couleur, DateTimeOffset? debut, Color[]? encres, DateTimeOffset? fin)
     {
         var depuis = debut ?? DateTimeOffset.Now;
         bool finie = fin is { } f && f <= DateTimeOffset.Now;
@@ -672,8 +672,7 @@ internal abstract class PanelBase : Panel
     protected int Puce(string texte, Color couleur, int x, int y, bool pleine, Color? fond) => DrawBadge(texte, couleur, x, y, pleine, fond);
     protected int DessinerPuce(string texte, Color couleur, int x, int y, bool pleine, Color? fond) => DrawBadge(texte, couleur, x, y, pleine, fond);
 
-    protected void DrawProgress(Rectangle zone, string cle, double avance, Color couleur, DateTimeOffset? debut, Color[]? encres, DateTimeOffset? fin) => A(zone, cle, avance, couleur, debut, encres, fin);
-    protected void DrawScene(Rectangle zone, string cle, double avance, Color couleur, DateTimeOffset? debut, Color[]? encres, DateTimeOffset? fin) => A(zone, cle, avance, couleur, debut, encres, fin);
+    protected void DrawScene(Rectangle zone, string cle, double avance, Color couleur, DateTimeOffset? debut, Color[]? encres, DateTimeOffset? fin) => DrawProgress(zone, cle, avance, couleur, debut, encres, fin);
     protected void DrawScene(Rectangle zone, string cle, double avance, DateTimeOffset? debut, bool briques) => A(zone, cle, avance, debut, briques);
     protected void DrawSceneMark(Rectangle zone, string cle, int decalage) => A(zone, cle, decalage);
 

@@ -206,7 +206,7 @@ internal sealed partial class ActivityTimeline : PanelBase
         {
             y += DrawText("Relance…", Fonts.PetiteGras, Palette2.Vert, marge + ZoomState.ScaleValue(60), y, largeur - ZoomState.ScaleValue(60), true) + 4;
             // The restart bar is capped at 220 pixels, so it stays short on a wide panel.
-            A(new Rectangle(marge + ZoomState.ScaleValue(60), y, Math.Min(largeur - ZoomState.ScaleValue(60), 220), 6),
+            DrawProgress(new Rectangle(marge + ZoomState.ScaleValue(60), y, Math.Min(largeur - ZoomState.ScaleValue(60), 220), 6),
                   StringResources.GetString825(), 0.9, Palette2.Vert);
             y += 16;
         }
@@ -405,7 +405,7 @@ internal sealed partial class ActivityTimeline : PanelBase
         y += DrawText(StringResources.GetString2176() + tache.Titre + StringResources.GetString614(), Fonts.Normale, Palette2.Texte, contenu, y, largeurUtile, true) + 6;
 
         // With no estimator, the bar shows 0.02 instead of being empty.
-        A(new Rectangle(contenu, y, largeurUtile, PanelBase.HauteurTransfert), tache.Id, recit?.Valeur ?? 0.02, Palette2.Bleu,
+        DrawProgress(new Rectangle(contenu, y, largeurUtile, PanelBase.HauteurTransfert), tache.Id, recit?.Valeur ?? 0.02, Palette2.Bleu,
           tache.DebutLe, null, transfert);
         y += PanelBase.HauteurTransfert + 6;
 
@@ -447,7 +447,7 @@ internal sealed partial class ActivityTimeline : PanelBase
                    Fonts.Gras, Palette2.Vert, contenu, y, largeurUtile - dureeLargeur - 10, true) + 6;
 
         // The bar key is built from the project name, so one project has only one check bar.
-        A(new Rectangle(contenu, y, largeurUtile, PanelBase.HauteurTransfert), "verif-" + verification.Projet.Nom,
+        DrawProgress(new Rectangle(contenu, y, largeurUtile, PanelBase.HauteurTransfert), "verif-" + verification.Projet.Nom,
                    verification.Valeur, Palette2.Vert, verification.Debut, PanelBase.EncresVertes, verification.EndedAt);
         y += PanelBase.HauteurTransfert + 6;
 
@@ -485,7 +485,7 @@ internal sealed partial class ActivityTimeline : PanelBase
         double pseudo = Math.Min(0.95, 1 - Math.Exp(-dure.TotalSeconds / 65));
         // A curve that rises and then levels off. At 65 s it reaches 1 − e⁻¹ ≈ 0.63. The 0.95
         // ceiling is reached near 195 s (1 − e⁻³ ≈ 0.95), so the bar never shows completion.
-        A(new Rectangle(contenu, y, largeurUtile, PanelBase.HauteurTransfert), "creation-" + creation.Debut.Ticks, pseudo,
+        DrawProgress(new Rectangle(contenu, y, largeurUtile, PanelBase.HauteurTransfert), "creation-" + creation.Debut.Ticks, pseudo,
                    Palette2.Orange, new DateTimeOffset(creation.Debut), PanelBase.EncresOranges, null);
         y += PanelBase.HauteurTransfert + 6;
 

@@ -478,7 +478,7 @@ internal sealed class IdeaBoardPanel : PanelBase
                 ? StringResources.bfP() + sujet.Titre + StringResources.Jq()
                 : StringResources.bfo();
             y += TexteCentre(enCours ? message : StringResources.bfp(), Fonts.Normale, n.Douce, x, y, l) + 8;
-            if (enCours) A(new Rectangle(x + l / 4, y, l / 2, 6), StringResources.bfQ() + adresse, 0.85,
+            if (enCours) DrawProgress(new Rectangle(x + l / 4, y, l / 2, 6), StringResources.bfQ() + adresse, 0.85,
                 n.Principale);
             y += 18;
         }
@@ -535,7 +535,7 @@ internal sealed class IdeaBoardPanel : PanelBase
         if (sousIdees == null || sousIdees.Count == 0 || enCours)
         {
             r += TexteCentre(enCours ? StringResources.bfU() : StringResources.bft(), Fonts.Normale, n.Douce, x, r, l) + 8;
-            if (enCours) A(new Rectangle(x + l / 4, r, l / 2, 6), StringResources.bfu() + idee.Id, 0.85,
+            if (enCours) DrawProgress(new Rectangle(x + l / 4, r, l / 2, 6), StringResources.bfu() + idee.Id, 0.85,
                 n.Principale);
             r += 18;
         }

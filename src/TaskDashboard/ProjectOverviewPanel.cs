@@ -290,7 +290,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
         y += DrawText(Truncate((avancement?.Libelle ?? Translator.Translate(StringResources.CAW())) + ((avancement == null) ? StringResources.GetString138() : (StringResources.GetString314() + avancement.PasseEtReste)), Fonts.Petite, l), Fonts.Petite, PanelBase.TexteDetail, x, y, l, false) + ZoomState.ScaleValue(6);
         // Without an estimate the bar is drawn at 0.02, which leaves a small visible sliver
         // instead of an empty track.
-        A(new Rectangle(x, y, l, 6), StringResources.CAw() + tache.Id, avancement?.Valeur ?? 0.02, Palette2.Bleu);
+        DrawProgress(new Rectangle(x, y, l, 6), StringResources.CAw() + tache.Id, avancement?.Valeur ?? 0.02, Palette2.Bleu);
         y += ZoomState.ScaleValue(16);
         // The background and the accent bar are drawn after the content, once the final height is
         // known.

@@ -168,7 +168,7 @@ internal sealed partial class ProjectScreen : UserControl
                 Rectangle carte = new Rectangle(0, Y, largeurChat, HauteurTransfert + 46);
                 Remplir(carte, ProjectScreen.FondCarte, 14);
                 DrawRoundedBorder(carte, Palette2.Vert, 1, 14);
-                A(new Rectangle(16, Y + 10, largeurChat - 32, HauteurTransfert), StringResources.bWA() + tache.Id, 1, Palette2.Vert, tache.DebutLe, null, echeance);
+                DrawProgress(new Rectangle(16, Y + 10, largeurChat - 32, HauteurTransfert), StringResources.bWA() + tache.Id, 1, Palette2.Vert, tache.DebutLe, null, echeance);
                 DrawText(string.Format(Translator.Translate(StringResources.bWa()), ModelRouter.MatchNoteProvider(AppSettings.LoadSettings(), projet, tache)), Fonts.Gras, ProjectScreen.VertClair, 16, Y + 16 + HauteurTransfert, largeurChat - 32);
                 Y += carte.Height + 12;
                 if (tache.Resultat is { Length: > 0 } resultat && !fini)
@@ -180,7 +180,7 @@ internal sealed partial class ProjectScreen : UserControl
                 Rectangle carte = new Rectangle(0, Y, largeurChat, 78);
                 Remplir(carte, ProjectScreen.FondCarte, 14);
                 DrawRoundedBorder(carte, Palette2.Orange, 1.4f, 14);
-                A(new Rectangle(16, Y + 18, largeurChat - 32, 6), StringResources.bWB() + tache.Id, progres?.Valeur ?? 0.05, Palette2.Orange);
+                DrawProgress(new Rectangle(16, Y + 18, largeurChat - 32, 6), StringResources.bWB() + tache.Id, progres?.Valeur ?? 0.05, Palette2.Orange);
                 int gauche = DrawLink(StringResources.bWb() + Translator.Translate(StringResources.Pv()), largeurChat - 16, Y + 36, Palette2.Rouge, OpenTask);
                 // A pause asked for more than 6 seconds ago switches the message and adds a second
                 // pause button. This branch runs only when pauseDemandee has a value.
@@ -206,7 +206,7 @@ internal sealed partial class ProjectScreen : UserControl
                 if (!sansTransfert && EnCours && SceneRenderer2.ChargementEnBriques)
                     A(new Rectangle(16, Y + 10, largeurChat - 32, HauteurTransfert), tache.Id, avance, tache.DebutLe, true);
                 else if (!sansTransfert)
-                    A(new Rectangle(16, Y + 10, largeurChat - 32, HauteurTransfert), StringResources.bWA() + tache.Id, avance, Palette2.Vert, tache.DebutLe, null, null);
+                    DrawProgress(new Rectangle(16, Y + 10, largeurChat - 32, HauteurTransfert), StringResources.bWA() + tache.Id, avance, Palette2.Vert, tache.DebutLe, null, null);
                 if (!sansTransfert && SceneRenderer2.WasDepartureFinished(tache.Id))
                     A(new Rectangle(16, Y + 10, largeurChat - 32, HauteurTransfert), StringResources.bJC() + tache.Id, 0);
 

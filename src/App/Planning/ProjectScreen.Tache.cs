@@ -383,7 +383,7 @@ internal sealed partial class ProjectScreen : UserControl
             Y += DrawText(etat.Texte, Fonts.Petite, etat.Couleur, x + 28, Y, largeur - 40) + 4;
             if (etat.Travaille)
             {
-                A(new Rectangle(x + 28, Y, largeur - 44, 6), StringResources.bWB() + t.Id, ecran.orchestrateur.GetProgress(t)?.Valeur ?? 0.05, Palette2.Bleu);
+                DrawProgress(new Rectangle(x + 28, Y, largeur - 44, 6), StringResources.bWB() + t.Id, ecran.orchestrateur.GetProgress(t)?.Valeur ?? 0.05, Palette2.Bleu);
                 Y += 12;
             }
             Y += 6;
