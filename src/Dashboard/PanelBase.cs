@@ -570,7 +570,7 @@ internal abstract class PanelBase : Panel
     }
 
     /// <summary>La scène de l'équipe qui travaille sur la tâche <paramref name="cle"/>.</summary>
-    protected void A(Rectangle zone, string cle, double avance, DateTimeOffset? debut, bool briques)
+    protected void DrawScene(Rectangle zone, string cle, double avance, DateTimeOffset? debut, bool briques)
     {
         animations = true;
         var depuis = debut ?? DateTimeOffset.Now;
@@ -673,7 +673,6 @@ internal abstract class PanelBase : Panel
     protected int DessinerPuce(string texte, Color couleur, int x, int y, bool pleine, Color? fond) => DrawBadge(texte, couleur, x, y, pleine, fond);
 
     protected void DrawScene(Rectangle zone, string cle, double avance, Color couleur, DateTimeOffset? debut, Color[]? encres, DateTimeOffset? fin) => DrawProgress(zone, cle, avance, couleur, debut, encres, fin);
-    protected void DrawScene(Rectangle zone, string cle, double avance, DateTimeOffset? debut, bool briques) => A(zone, cle, avance, debut, briques);
     protected void DrawSceneMark(Rectangle zone, string cle, int decalage) => A(zone, cle, decalage);
 
     protected void Invalider() => a();

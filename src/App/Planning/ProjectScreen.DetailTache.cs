@@ -204,7 +204,7 @@ internal sealed partial class ProjectScreen : UserControl
                 Remplir(carte, ProjectScreen.FondCarte, 14);
                 DrawRoundedBorder(carte, ProjectScreen.Contour, 1, 14);
                 if (!sansTransfert && EnCours && SceneRenderer2.ChargementEnBriques)
-                    A(new Rectangle(16, Y + 10, largeurChat - 32, HauteurTransfert), tache.Id, avance, tache.DebutLe, true);
+                    DrawScene(new Rectangle(16, Y + 10, largeurChat - 32, HauteurTransfert), tache.Id, avance, tache.DebutLe, true);
                 else if (!sansTransfert)
                     DrawProgress(new Rectangle(16, Y + 10, largeurChat - 32, HauteurTransfert), StringResources.bWA() + tache.Id, avance, Palette2.Vert, tache.DebutLe, null, null);
                 if (!sansTransfert && SceneRenderer2.WasDepartureFinished(tache.Id))
