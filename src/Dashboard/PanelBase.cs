@@ -585,7 +585,7 @@ internal abstract class PanelBase : Panel
     }
 
     /// <summary>La marque d'un départ terminé, au bout droit de la bande.</summary>
-    protected void A(Rectangle zone, string cle, int decalage)
+    protected void DrawSceneMark(Rectangle zone, string cle, int decalage)
     {
         float rayon = Math.Min(10, zone.Height / 3f);
         Ajouter(g => ClaudeRunner.ProviderIcons2.DrawBadge(g, new PointF(zone.Right - rayon - 4 - decalage, zone.Y + zone.Height / 2f), rayon, Palette2.Vert));
@@ -673,7 +673,6 @@ internal abstract class PanelBase : Panel
     protected int DessinerPuce(string texte, Color couleur, int x, int y, bool pleine, Color? fond) => DrawBadge(texte, couleur, x, y, pleine, fond);
 
     protected void DrawScene(Rectangle zone, string cle, double avance, Color couleur, DateTimeOffset? debut, Color[]? encres, DateTimeOffset? fin) => DrawProgress(zone, cle, avance, couleur, debut, encres, fin);
-    protected void DrawSceneMark(Rectangle zone, string cle, int decalage) => A(zone, cle, decalage);
 
     protected void Invalider() => a();
     protected void Redessiner() => a();

@@ -495,7 +495,7 @@ internal sealed class IdeaBoardPanel : PanelBase
         // The height is known only once the contents are laid out, so the background comes last.
         var rect = new Rectangle(x, yTop, l, y - yTop);
         A(rect, haut, bas, 22, position);
-        A(rect, StringResources.bfq() + adresse, 0);
+        DrawSceneMark(rect, StringResources.bfq() + adresse, 0);
         zonesIdees.Add((rect, p, sujet, null));
         return y;
 
@@ -551,7 +551,7 @@ internal sealed class IdeaBoardPanel : PanelBase
 
         var rect = new Rectangle(x, yTop, l, r - yTop);
         A(rect, haut, bas, 22, position);
-        A(rect, StringResources.bfW() + idee.Id, 0);
+        DrawSceneMark(rect, StringResources.bfW() + idee.Id, 0);
         zonesIdees.Add((rect, p, null, idee));
         return r;
     }

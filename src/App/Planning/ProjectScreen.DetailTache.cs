@@ -208,7 +208,7 @@ internal sealed partial class ProjectScreen : UserControl
                 else if (!sansTransfert)
                     DrawProgress(new Rectangle(16, Y + 10, largeurChat - 32, HauteurTransfert), StringResources.bWA() + tache.Id, avance, Palette2.Vert, tache.DebutLe, null, null);
                 if (!sansTransfert && SceneRenderer2.WasDepartureFinished(tache.Id))
-                    A(new Rectangle(16, Y + 10, largeurChat - 32, HauteurTransfert), StringResources.bJC() + tache.Id, 0);
+                    DrawSceneMark(new Rectangle(16, Y + 10, largeurChat - 32, HauteurTransfert), StringResources.bJC() + tache.Id, 0);
 
                 int ligne = Y + 16 + transfert;
                 string modele = ModelRouter.MatchNoteProvider(AppSettings.LoadSettings(), projet, tache);
