@@ -6,7 +6,7 @@ namespace App.Planning;
 /// <summary>
 /// Panneau dessiné à la main. Une sous-classe donne deux choses :
 /// <list type="bullet">
-/// <item><see cref="A()"/>, l'empreinte de tout ce que le dessin lit : le panneau se redessine dès
+/// <item><see cref="LireEmpreinte()"/>, l'empreinte de tout ce que le dessin lit : le panneau se redessine dès
 /// qu'elle change (relue chaque seconde, ou tout de suite par <see cref="a()"/>) ;</item>
 /// <item><see cref="A(int)"/>, qui pose le contenu pour une largeur donnée avec les primitives
 /// ci-dessous et rend sa hauteur.</item>
@@ -73,7 +73,7 @@ internal abstract class PanelBase : Panel
     }
 
     /// <summary>L'empreinte de ce que le dessin lit : quand elle change, le panneau se redessine.</summary>
-    protected abstract string A();
+    protected abstract string LireEmpreinte();
 
     /// <summary>Pose le contenu pour cette largeur (primitives ci-dessous) et rend sa hauteur.</summary>
     protected abstract int A(int largeur);
@@ -125,7 +125,7 @@ internal abstract class PanelBase : Panel
     private void Relire()
     {
         if (IsDisposed) return;
-        string nouvelle = A();
+        string nouvelle = LireEmpreinte();
         if (nouvelle == empreinte && largeurPosee == ClientSize.Width) return;
         empreinte = nouvelle;
         Poser();
@@ -157,7 +157,7 @@ internal abstract class PanelBase : Panel
     /// <summary>Redessine tout de suite (l'empreinte est relue).</summary>
     public void a()
     {
-        empreinte = A();
+        empreinte = LireEmpreinte();
         Poser();
     }
 

@@ -38,7 +38,7 @@ sealed partial class UsageForm
 		/// Combines every piece of form state the layout reads, including the zoom percentage and
 		/// the providers key.
 		/// </summary>
-		protected override string A() => $"{form.periode}{StringResources.GetString296()}{form.montres.Count}{StringResources.GetString296()}{form.avisEnCours}{StringResources.GetString296()}{Avis.GetValueOrDefault(form.AdviceKey(), StringResources.GetString138()).Length}{StringResources.GetString296()}{form.calculDeplie}{StringResources.GetString296()}{form.QuotasKey()}{StringResources.GetString296()}{form.HasExtendedUsage()}{StringResources.GetString296()}{form.ProvidersKey()}{StringResources.GetString296()}{ZoomState.Pourcentage}";
+		protected override string LireEmpreinte() => $"{form.periode}{StringResources.GetString296()}{form.montres.Count}{StringResources.GetString296()}{form.avisEnCours}{StringResources.GetString296()}{Avis.GetValueOrDefault(form.AdviceKey(), StringResources.GetString138()).Length}{StringResources.GetString296()}{form.calculDeplie}{StringResources.GetString296()}{form.QuotasKey()}{StringResources.GetString296()}{form.HasExtendedUsage()}{StringResources.GetString296()}{form.ProvidersKey()}{StringResources.GetString296()}{ZoomState.Pourcentage}";
 
 		private int Px(int valeur) => form.Px(valeur);
 

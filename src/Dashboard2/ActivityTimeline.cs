@@ -58,7 +58,7 @@ internal sealed partial class ActivityTimeline : PanelBase
     private IEnumerable<(Project Projet, Config2 Tache)> Taches()
         => projets.SelectMany(TachesEnCours);
 
-    protected override string A()
+    protected override string LireEmpreinte()
     {
         // This signature decides when the panel redraws, so every value the drawing reads must
         // appear here. It includes the clock minute, so the "today/yesterday" labels and durations

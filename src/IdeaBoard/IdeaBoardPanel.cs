@@ -161,7 +161,7 @@ internal sealed class IdeaBoardPanel : PanelBase
     }
 
     /// <summary>Clé d'état : message, catégories, choix retenus, ce qui s'exécute et le contenu des projets.</summary>
-    protected override string A() => GetStateKey();
+    protected override string LireEmpreinte() => GetStateKey();
 
     private string GetStateKey()
     {

@@ -50,7 +50,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
     public event Action<Project, Config2?>? OuvertureDemandee;
     public event Action<Project>? CommunauteDemandee;
     public event Action? ProjetsModifies;
-    protected override string A() => BuildSummaryText();
+    protected override string LireEmpreinte() => BuildSummaryText();
 
     private string BuildSummaryText()
     {

@@ -27,7 +27,7 @@ namespace TransferRows
         public static int Hauteur
             => PanelBase.HauteurTransfert + ZoomState.ScaleValue(36);
 
-        protected override string A()
+        protected override string LireEmpreinte()
         {
             ProjectRun t = verification;
             return t == null

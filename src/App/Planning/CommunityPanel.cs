@@ -34,7 +34,7 @@ internal sealed class CommunityPanel : PanelBase
         ContextMenuStrip = new ContextMenuStrip();
     }
 
-    protected override string A()
+    protected override string LireEmpreinte()
     {
         Project p = projet();
         string s = StringResources.GetString296();

@@ -204,7 +204,7 @@ internal sealed partial class ProjectScreen : UserControl
         }
 
         /// <summary>La clé d'état : le fil se repose quand elle change.</summary>
-        protected override string A() => BuildStateKey(tache);
+        protected override string LireEmpreinte() => BuildStateKey(tache);
 
         /// <summary>Vrai tant que la tâche attend son tour sans tourner : rien à arrêter.</summary>
         internal static bool IsPendingTask(TaskOrchestrator orchestrateur, Config2 tache) =>

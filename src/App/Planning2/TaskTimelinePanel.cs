@@ -182,7 +182,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
         return lignesFichier;
     }
 
-    protected override string A()
+    protected override string LireEmpreinte()
     {
         Config2? t = tache;
         if (t is null)

@@ -89,7 +89,7 @@ internal sealed class TaskDetailPanel : PanelBase
         Invalider();
     }
 
-    protected override string A()
+    protected override string LireEmpreinte()
     {
         Config2? tc = tache;
         // Every field that changes the drawing goes into the fingerprint. The current time to the

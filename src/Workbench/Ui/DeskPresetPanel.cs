@@ -131,7 +131,7 @@ internal sealed class DeskPresetPanel : PanelBase
         return Normalize(recherche).Split(' ', StringSplitOptions.RemoveEmptyEntries).All(bidule.Contains);
     }
 
-    protected override string A() => ComputeStateKey();
+    protected override string LireEmpreinte() => ComputeStateKey();
 
     private string ComputeStateKey()
     {
