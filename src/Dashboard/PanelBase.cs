@@ -8,7 +8,7 @@ namespace App.Planning;
 /// <list type="bullet">
 /// <item><see cref="LireEmpreinte()"/>, l'empreinte de tout ce que le dessin lit : le panneau se redessine dès
 /// qu'elle change (relue chaque seconde, ou tout de suite par <see cref="a()"/>) ;</item>
-/// <item><see cref="A(int)"/>, qui pose le contenu pour une largeur donnée avec les primitives
+/// <item><see cref="PoserContenu(int)"/>, qui pose le contenu pour une largeur donnée avec les primitives
 /// ci-dessous et rend sa hauteur.</item>
 /// </list>
 /// Les primitives enregistrent leurs ordres de dessin ; <see cref="PositionFond"/> marque une place
@@ -76,7 +76,7 @@ internal abstract class PanelBase : Panel
     protected abstract string LireEmpreinte();
 
     /// <summary>Pose le contenu pour cette largeur (primitives ci-dessous) et rend sa hauteur.</summary>
-    protected abstract int A(int largeur);
+    protected abstract int PoserContenu(int largeur);
 
     /// <summary>Le panneau reste en bas quand le contenu grandit (un fil de discussion).</summary>
     public bool SuivreLeBas { get; set; }
@@ -145,7 +145,7 @@ internal abstract class PanelBase : Panel
         positions.Clear();
         animations = false;
         largeurPosee = largeur;
-        hauteurContenu = Math.Max(0, A(largeur));
+        hauteurContenu = Math.Max(0, PoserContenu(largeur));
         if (AutoScroll)
         {
             if (AutoScrollMinSize.Height != hauteurContenu) AutoScrollMinSize = new Size(0, hauteurContenu);

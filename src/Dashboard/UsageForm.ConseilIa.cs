@@ -58,7 +58,7 @@ sealed partial class UsageForm
 				A(new Rectangle(x + i * (largeurBarre + (largeurBarre / 2) + 1), y + taille - hauteurs[i], largeurBarre, hauteurs[i]), couleur, 1, null);
 		}
 
-		protected override int A(int largeur)
+		protected override int PoserContenu(int largeur)
 		{
 			int marge = Px(18);
 			int interieur = largeur - (2 * marge);

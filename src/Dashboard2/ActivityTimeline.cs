@@ -112,7 +112,7 @@ internal sealed partial class ActivityTimeline : PanelBase
         return signature.ToString();
     }
 
-    protected override int A(int largeurTotale)
+    protected override int PoserContenu(int largeurTotale)
     {
         const int marge = 12;
         // 24 is twice the 12-pixel margin, one on each side.

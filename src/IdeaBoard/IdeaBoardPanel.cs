@@ -278,7 +278,7 @@ internal sealed class IdeaBoardPanel : PanelBase
     /// <summary>Cible du prochain défilement : 2 vise le projet choisi, 3 l'idée retenue, -1 rien.</summary>
     int defilerVers = -1;
 
-    protected override int A(int largeur) => ArrangeContent(largeur);
+    protected override int PoserContenu(int largeur) => ArrangeContent(largeur);
 
     private int ArrangeContent(int largeur)
     {

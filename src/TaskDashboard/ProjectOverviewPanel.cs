@@ -145,7 +145,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
         return new Fiche(projet, enCours, faites, points, faites.Count(t => t.ARelire), faites.Sum(t => t.PourToi.Count(p => !p.Fait)), actions, attente, latest);
     }
 
-    protected override int A(int largeur) => ComputeContentHeight(largeur);
+    protected override int PoserContenu(int largeur) => ComputeContentHeight(largeur);
 
     private int ComputeContentHeight(int largeur)
     {

@@ -35,7 +35,7 @@ namespace TransferRows
                 : $"{t.Valeur:0.000}{StringResources.GetString296()}{t.Etape}{StringResources.GetString296()}{t.EndedAt}{StringResources.GetString296()}{DateTime.Now:HH:mm:ss}";
         }
 
-        protected override int A(int n)
+        protected override int PoserContenu(int n)
         {
             ProjectRun r = verification;
             if (r == null)

@@ -42,7 +42,7 @@ internal sealed class CommunityPanel : PanelBase
             + string.Join(s, p.Communaute.Select(c => $"{c.Cle}{s}{c.Etat}{s}{c.TacheId}{s}{c.Reponses}{s}{c.VuLe.Ticks}"));
     }
 
-    protected override int A(int largeur)
+    protected override int PoserContenu(int largeur)
     {
         Project p = projet();
         const int x = 12;

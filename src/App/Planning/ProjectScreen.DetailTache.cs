@@ -78,7 +78,7 @@ internal sealed partial class ProjectScreen : UserControl
         private static string JoinPieces(IReadOnlyList<string> pieces) =>
             pieces.Count == 0 ? StringResources.GetString138() : StringResources.bvY() + AttachmentHelper.JoinFileNames(pieces);
 
-        protected override int A(int largeurChat)
+        protected override int PoserContenu(int largeurChat)
         {
             int Y = 18;
 

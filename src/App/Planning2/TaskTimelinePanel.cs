@@ -280,7 +280,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
     /// Pose le fil : sans tâche ouverte, l'accueil et ses suggestions ; sinon la fiche détaillée
     /// de la tâche, avec ses équipes et les tâches réunies en elle.
     /// </summary>
-    protected override int A(int largeur)
+    protected override int PoserContenu(int largeur)
     {
         const int marge = 16;
         Config2? t = tache;

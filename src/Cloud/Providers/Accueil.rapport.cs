@@ -100,7 +100,7 @@ internal sealed class TaskDetailPanel : PanelBase
             : $"{tc.Id}\u241f{tc.Titre}\u241f{apparence(tc).Libelle}\u241f{tc.Version}\u241f{tc.VersionLivree}\u241f{tc.Ia}\u241f{tc.Cran}\u241f{tc.FinLe}\u241f{tc.MinutesTravail.ToString(StringResources.GetString236())}\u241f{DateTime.Now:yyyy-MM-dd HH:mm}\u241f{tc.Resultat is null}\u241f{tc.ConclusionAvant}\u241f{tc.BoutonsAvant.Count}\u241f{tc.Echanges.Count}\u241f{ouvert}\u241f{rang}\u241f{hauteurTexte}\u241f{tc.Apres}\u241f{tc.Statut}\u241f{tc.Finie}\u241f{EclatPas}\u241f{deroule}\u241f{glisseFrise}\u241f{survolFrise}\u241f{survolConso}";
     }
 
-    protected override int A(int largeur)
+    protected override int PoserContenu(int largeur)
     {
         Config2? tc = tache;
         // Returning 0 with no task keeps the panel at no height while it is hidden.

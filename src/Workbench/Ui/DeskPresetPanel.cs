@@ -180,7 +180,7 @@ internal sealed class DeskPresetPanel : PanelBase
     protected override void OnWindowDrop(string ai, Point aj) => actions.Lacher(ai, aj);
 
     /// Rangée à deux ou trois colonnes, décidée par la largeur du panneau.
-    protected override int A(int ai) => LayoutContent(ai);
+    protected override int PoserContenu(int ai) => LayoutContent(ai);
 
     private int LayoutContent(int ai)
     {
