@@ -202,7 +202,7 @@ internal sealed partial class MainForm : Form
          liste.RebuildTaskList(statut ?? GetProjectStatus(liste.Projet));
 
       RefreshHistories();
-      bulles.a();
+      ((PanelBase)bulles).RefreshContent();
       RefreshTabs();
       UpdateAccountTab();
 
@@ -219,7 +219,7 @@ internal sealed partial class MainForm : Form
 
       foreach ((ProjectOverviewPanel vue, Label libelle) in projetsVues)
       {
-         vue.a();
+         vue.RefreshContent();
          libelle.Text = texte;
          libelle.ForeColor = alerte ? Palette2.Orange : Palette2.Texte;
       }

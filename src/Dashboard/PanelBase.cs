@@ -7,7 +7,7 @@ namespace App.Planning;
 /// Panneau dessiné à la main. Une sous-classe donne deux choses :
 /// <list type="bullet">
 /// <item><see cref="LireEmpreinte()"/>, l'empreinte de tout ce que le dessin lit : le panneau se redessine dès
-/// qu'elle change (relue chaque seconde, ou tout de suite par <see cref="a()"/>) ;</item>
+/// qu'elle change (relue chaque seconde, ou tout de suite par <see cref="RefreshContent()"/>) ;</item>
 /// <item><see cref="PoserContenu(int)"/>, qui pose le contenu pour une largeur donnée avec les primitives
 /// ci-dessous et rend sa hauteur.</item>
 /// </list>
@@ -155,7 +155,7 @@ internal abstract class PanelBase : Panel
     }
 
     /// <summary>Redessine tout de suite (l'empreinte est relue).</summary>
-    public void a()
+    public void RefreshContent()
     {
         empreinte = LireEmpreinte();
         Poser();
@@ -674,19 +674,16 @@ internal abstract class PanelBase : Panel
 
     protected void DrawScene(Rectangle zone, string cle, double avance, Color couleur, DateTimeOffset? debut, Color[]? encres, DateTimeOffset? fin) => DrawProgress(zone, cle, avance, couleur, debut, encres, fin);
 
-    protected void Invalider() => a();
-    protected void Redessiner() => a();
-    protected void RequestRedraw() => a();
-    protected void Repaint() => a();
-    protected void RefreshLayout() => a();
-    protected void RefreshView() => a();
+    protected void Invalider() => RefreshContent();
+    protected void Redessiner() => RefreshContent();
+    protected void RequestRedraw() => RefreshContent();
+    protected void Repaint() => RefreshContent();
+    protected void RefreshLayout() => RefreshContent();
+    protected void RefreshView() => RefreshContent();
     protected void RecomputeLayout() => b();
     protected void RebuildContent() => b();
     protected void DefilerVers(int y) => a(y);
     protected void ScrollToBottom() => a(int.MaxValue);
-
-    /// <summary>Repose le contenu tout de suite (pour la fenêtre qui montre le panneau).</summary>
-    public void RefreshContent() => a();
 
     // ---- recherche ----
 

@@ -80,7 +80,7 @@ namespace Dashboard
                     mainForm.ApplyDisposition(disposition);
                 }
                 mainForm.SaveBureaux();
-                if (mainForm.pageModules != null) mainForm.pageModules.a();
+                if (mainForm.pageModules != null) mainForm.pageModules.RefreshContent();
             }
         }
 

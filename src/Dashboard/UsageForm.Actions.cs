@@ -28,7 +28,7 @@ sealed partial class UsageForm
 			// The advisor is chosen again for each request, keeping the previous one as a
 			// fallback.
 			conseiller = ContextResolver.ChooseBest(config, projet)?.Provider ?? conseiller;
-			contenu.a();
+			contenu.RefreshContent();
 			try
 			{
 				string[] consignes = [StringResources.boG(), StringResources.bog(), StringResources.boH()];
@@ -40,7 +40,7 @@ sealed partial class UsageForm
 				if (avis != StringResources.GetString138()) Avis[cle] = avis;
 			}
 			catch (Exception erreurAvis) { ErrorReporter.Report(erreurAvis, true); }
-			finally { avisEnCours = false; if (!IsDisposed) contenu.a(); }
+			finally { avisEnCours = false; if (!IsDisposed) contenu.RefreshContent(); }
 		}
 	}
 

@@ -541,7 +541,7 @@ sealed partial class UsageForm
 		private void ToggleCalculation()
 		{
 			form.calculDeplie = !form.calculDeplie;
-			a();
+			RefreshContent();
 		}
 
 		/// <summary>

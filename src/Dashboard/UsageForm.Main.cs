@@ -116,7 +116,7 @@ sealed partial class UsageForm : Form
 		if (ancre?.FindForm() is { } proprietaire) fenetre.Show(proprietaire); else fenetre.Show();
 		// One layout pass runs first, because HauteurVoulue is only known after the content has
 		// been drawn.
-		fenetre.contenu.a();
+		fenetre.contenu.RefreshContent();
 		fenetre.FitHeight(fenetre.contenu.HauteurVoulue);
 		int largeur = fenetre.Width, hauteur = fenetre.Height;
 		// When anchored, the right edges line up and the panel sits 6 px below the anchor.
@@ -181,7 +181,7 @@ sealed partial class UsageForm : Form
 		// has no lower bound.
 		DateTime debut = choix switch { 0 => DateTimeOffset.Now.Date, 1 => DateTimeOffset.Now.Date.AddDays(-6), _ => DateTime.MinValue };
 		// Records are compared in local time, so day boundaries follow the user's clock.
-		montres = [.. tous.Where(r => r.Le.LocalDateTime >= debut)]; contenu.a();
+		montres = [.. tous.Where(r => r.Le.LocalDateTime >= debut)]; contenu.RefreshContent();
 	}
 	/// <summary>
 	/// The record count is in the key, so new records in the period make any earlier advice

@@ -72,6 +72,6 @@ sealed partial class UsageForm
 		{
 			ErrorReporter.Report(erreur, true);
 		}
-		if (!IsDisposed) contenu.a();
+		if (!IsDisposed) contenu.RefreshContent();
 	}
 }

@@ -205,7 +205,7 @@ internal sealed class IdeaBoardPanel : PanelBase
         // where it is.
         defilerVers = deja ? -1 : 2;
         b();
-        a();
+        RefreshContent();
     }
 
     /// <summary>Mémorise le sujet retenu, ou remet toutes les idées à plat.</summary>
@@ -215,7 +215,7 @@ internal sealed class IdeaBoardPanel : PanelBase
         IdeaService.Etat.IdeeChoisie = null;
         IdeaService.SaveState();
         b();
-        a();
+        RefreshContent();
     }
 
     /// <summary>Retient ou relâche l'idée, puis demande la précision s'il en manque.</summary>
@@ -230,7 +230,7 @@ internal sealed class IdeaBoardPanel : PanelBase
                 PrecisionDemandee?.Invoke(projet, idee);
         defilerVers = retiree ? -1 : 3;
         b();
-        a();
+        RefreshContent();
     }
 
     /// <summary>Projets, sujets et idées dont la zone est visible à l'écran, sans doublons.</summary>
@@ -259,7 +259,7 @@ internal sealed class IdeaBoardPanel : PanelBase
         Message = null;
         defilerVers = 2;
         b();
-        a();
+        RefreshContent();
     }
 
     /// <summary>Un sujet vient d'être soumis : la vue revient au projet choisi, sans l'ancien message.</summary>
@@ -431,7 +431,7 @@ internal sealed class IdeaBoardPanel : PanelBase
         {
             IdeaService.RemoveSubject(p, sujet);
             b();
-            a();
+            RefreshContent();
         }, n.Discrete);
         // Le nom en grand, le sous-titre en petit dessous
         y += TexteCentre(p.Nom.ToUpperInvariant(), Fonts.Geante, n.Principale, x + 50, y, l - 100) + 2;
@@ -519,7 +519,7 @@ internal sealed class IdeaBoardPanel : PanelBase
         {
             IdeaService.DiscardIdea(p, idee);
             b();
-            a();
+            RefreshContent();
         }, n.Discrete);
         var yGang = r;
         r = yGang + TexteCentre(p.Nom.ToUpperInvariant() + StringResources.bfr() + ne, Fonts.Section, n.Douce, x + 50, r + 8, l - 100) + 14;

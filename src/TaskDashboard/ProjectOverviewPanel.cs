@@ -205,7 +205,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
                 // The toggle only flips the flag. The calls that follow make the panel measure and
                 // paint again, because the height depends on filDeplie.
                 b();
-                a();
+                RefreshContent();
             });
             y += Fonts.Lien.Height + 10;
         }

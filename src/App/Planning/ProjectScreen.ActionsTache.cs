@@ -94,7 +94,7 @@ internal sealed partial class ProjectScreen : UserControl
             // The reading is cleared first so later ticks do not redraw again for the same change.
             this.releveVue = null;
             base.b();
-            base.a();
+            base.RefreshContent();
         }
         private void OnReadingDisposing(object sender, EventArgs e)
         {
@@ -104,7 +104,7 @@ internal sealed partial class ProjectScreen : UserControl
         {
             // The flag is set before the redraw so that redraw shows every part.
             this.toutVoir = true;
-            base.a();
+            base.RefreshContent();
         }
         private bool IsRunnable(Config2 task)
         {
@@ -119,7 +119,7 @@ internal sealed partial class ProjectScreen : UserControl
             // The pause time is recorded before the stop is requested.
             this.pauseDemandee = new DateTime?(DateTime.Now);
             this.ecran.orchestrateur.StopTask(this.tache);
-            base.a();
+            base.RefreshContent();
         }
         private void ReopenTask()
         {
@@ -133,12 +133,12 @@ internal sealed partial class ProjectScreen : UserControl
         {
             this.pauseDemandee = new DateTime?(DateTime.Now);
             this.ecran.orchestrateur.StopTask(this.tache);
-            base.a();
+            base.RefreshContent();
         }
         private void StartTask()
         {
             TaskControl.IsPaused(this.ecran.orchestrateur, this.tache);
-            base.a();
+            base.RefreshContent();
         }
         private void OpenTaskView()
         {
@@ -151,12 +151,12 @@ internal sealed partial class ProjectScreen : UserControl
         private void StartProjectTask()
         {
             TaskControl.StopTaskInProject(this.ecran.orchestrateur, this.projet, this.tache);
-            base.a();
+            base.RefreshContent();
         }
         private void ResumeTask()
         {
             this.ecran.orchestrateur.RetryTaskAsync(this.projet, this.tache);
-            base.a();
+            base.RefreshContent();
         }
         private void StopTask()
         {
@@ -228,7 +228,7 @@ internal sealed partial class ProjectScreen : UserControl
             this.reponse.Focus();
             // The caret goes to the end of the restored text.
             this.reponse.SelectionStart = this.reponse.TextLength;
-            this.feed.a();
+            this.feed.RefreshContent();
         }
         private void EndEdit(bool restore)
         {
@@ -247,7 +247,7 @@ internal sealed partial class ProjectScreen : UserControl
             this.repris = null;
             this.feed.EnModification = null;
             this.bandeau.Visible = false;
-            this.feed.a();
+            this.feed.RefreshContent();
         }
     }
 }

@@ -24,7 +24,7 @@ internal sealed partial class ProjectScreen : UserControl
                 arreter.Visible = !TaskDetailView.IsPendingTask(ecran.orchestrateur, tache);
             }
             UpdateStatusText();
-            feed.a();
+            feed.RefreshContent();
             bool enCours = ecran.orchestrateur.IsRunning(tache);
             // A result path is offered only once the task is no longer running.
             string resultat = (enCours ? null : FindPathInText(tache.Resultat));
@@ -251,7 +251,7 @@ internal sealed partial class ProjectScreen : UserControl
         {
             // Runs the refresh actions stored in the Tag of these two controls when they hold an
             // Action.
-            feed.a();
+            feed.RefreshContent();
             (potard?.Tag as Action)?.Invoke();
             (boutonIa?.Tag as Action)?.Invoke();
             bool enCours = ecran.orchestrateur.IsRunning(tache);

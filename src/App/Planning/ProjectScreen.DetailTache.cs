@@ -402,7 +402,7 @@ internal sealed partial class ProjectScreen : UserControl
             {
                 toutVoir = true;
                 base.b();
-                base.a();
+                base.RefreshContent();
             }
             if (positionsPassages.TryGetValue(question, out int Y))
                 ScrollToOffset(Y - 8);

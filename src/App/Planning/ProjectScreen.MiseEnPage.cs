@@ -38,7 +38,7 @@ namespace App.Planning
                 internal Config2 ResolveTask(string text)
                 {
                     Config2 result = ecran.CreateTask(projet, text);
-                    Card.feed.a();
+                    Card.feed.RefreshContent();
                     return result;
                 }
 

@@ -216,7 +216,7 @@ internal sealed partial class ProjectScreen : UserControl
         private async void RefreshAsync()
         {
             await ecran.orchestrateur.RetryTaskAsync(projet, tache);
-            a();
+            RefreshContent();
         }
 
         private void ToggleCollapsed(string cle)
@@ -224,7 +224,7 @@ internal sealed partial class ProjectScreen : UserControl
             if (!deplies.Remove(cle))
                 deplies.Add(cle);
             b();
-            a();
+            RefreshContent();
         }
 
         // ---- les morceaux du fil ----
@@ -438,7 +438,7 @@ internal sealed partial class ProjectScreen : UserControl
             {
                 depart.Tache.PasAvant = null;
                 orchestrateur.DispatchReadyTasks();
-                a();
+                RefreshContent();
             });
             DrawText(TaskSummary.ShortTitle(depart.Tache) + StringResources.GetString314() + depart.Quand.ToLocalTime().ToString(StringResources.GetString570()), Fonts.Gras, Palette2.Bleu, x + 16, Y + 22, Math.Max(80, gauche - 24 - x));
             return Y + carte.Height + 12;

@@ -102,7 +102,7 @@ internal sealed class DeskPresetPanel : PanelBase
     {
         recherche = champ.Text.Trim();
         b();
-        a();
+        RefreshContent();
     }
 
     private void OnSearchKeyDown(object? ai, KeyEventArgs aj)
@@ -117,8 +117,8 @@ internal sealed class DeskPresetPanel : PanelBase
     /// <summary>
     /// Focus changes the frame colour, and focus is part of the state key, so the panel redraws.
     /// </summary>
-    private void OnSearchGotFocus(object? ai, EventArgs aj) => a();
-    private void OnSearchLostFocus(object? ai, EventArgs aj) => a();
+    private void OnSearchGotFocus(object? ai, EventArgs aj) => RefreshContent();
+    private void OnSearchLostFocus(object? ai, EventArgs aj) => RefreshContent();
 
     /// Fenêtre qui correspond, par son nom ou le texte qui l'anime.
     private bool Matches(string ai, string aj)
@@ -346,7 +346,7 @@ internal sealed class DeskPresetPanel : PanelBase
         {
             actions.ReglerNouveaux(!actions.NouveauxActifs());
             b();
-            a();
+            RefreshContent();
         });
         Y_originel += DrawText(StringResources.bzF(), Fonts.Normale, Palette2.Texte, 42, premiereDuChoix, contenu - 26, true) + 4;
         Y_originel += DrawText(StringResources.bzf(), Fonts.Petite, Palette2.TexteDiscret, 42, Y_originel, contenu - 26, true) + 16;
@@ -410,7 +410,7 @@ internal sealed class DeskPresetPanel : PanelBase
         {
             actions.ReglerRepliee(section, !repliee);
             b();
-            a();
+            RefreshContent();
         }, repliee ? StringResources.bzI() : StringResources.bzh(), null);
         int droite = x + largeur;
         if (tri != null && !repliee)
@@ -433,7 +433,7 @@ internal sealed class DeskPresetPanel : PanelBase
             {
                 actions.ReglerTri(suivant);
                 b();
-                a();
+                RefreshContent();
             }, Palette2.TexteDiscret) + 14;
         }
         // The import link sits at whatever right edge is left after the sort link.
@@ -725,7 +725,7 @@ internal sealed class DeskPresetPanel : PanelBase
     {
         presets = DeskPresets.LoadPresets();
         b();
-        a();
+        RefreshContent();
     }
 
     /// <summary>Repose le panneau : les fenêtres, les bureaux ou les modules de l'hôte ont changé.</summary>
