@@ -162,7 +162,7 @@ internal abstract class PanelBase : Panel
     }
 
     /// <summary>Oublie l'empreinte : la prochaine relecture repose le contenu même inchangé.</summary>
-    public void b() => empreinte = null;
+    public void RecomputeLayout() => empreinte = null;
 
     /// <summary>Fait défiler jusqu'à cette hauteur du contenu.</summary>
     public void a(int y)
@@ -680,8 +680,7 @@ internal abstract class PanelBase : Panel
     protected void Repaint() => RefreshContent();
     protected void RefreshLayout() => RefreshContent();
     protected void RefreshView() => RefreshContent();
-    protected void RecomputeLayout() => b();
-    protected void RebuildContent() => b();
+    protected void RebuildContent() => RecomputeLayout();
     protected void DefilerVers(int y) => a(y);
     protected void ScrollToBottom() => a(int.MaxValue);
 

@@ -204,7 +204,7 @@ internal sealed class IdeaBoardPanel : PanelBase
         // The next ArrangeContent reads this value and resets it. A release leaves the scroll
         // where it is.
         defilerVers = deja ? -1 : 2;
-        b();
+        RecomputeLayout();
         RefreshContent();
     }
 
@@ -214,7 +214,7 @@ internal sealed class IdeaBoardPanel : PanelBase
         IdeaService.Etat.SujetChoisi = sujet?.Id;
         IdeaService.Etat.IdeeChoisie = null;
         IdeaService.SaveState();
-        b();
+        RecomputeLayout();
         RefreshContent();
     }
 
@@ -229,7 +229,7 @@ internal sealed class IdeaBoardPanel : PanelBase
             if (idee.Sous == null || idee.Sous.Any(i => i.Pour == null))
                 PrecisionDemandee?.Invoke(projet, idee);
         defilerVers = retiree ? -1 : 3;
-        b();
+        RecomputeLayout();
         RefreshContent();
     }
 
@@ -258,7 +258,7 @@ internal sealed class IdeaBoardPanel : PanelBase
     {
         Message = null;
         defilerVers = 2;
-        b();
+        RecomputeLayout();
         RefreshContent();
     }
 
@@ -430,7 +430,7 @@ internal sealed class IdeaBoardPanel : PanelBase
         if (sujet != null) DrawLink(StringResources.bfk(), x + l - 14, y + 6, () =>
         {
             IdeaService.RemoveSubject(p, sujet);
-            b();
+            RecomputeLayout();
             RefreshContent();
         }, n.Discrete);
         // Le nom en grand, le sous-titre en petit dessous
@@ -518,7 +518,7 @@ internal sealed class IdeaBoardPanel : PanelBase
         DrawLink(StringResources.bfR(), x + l - 14, r + 6, () =>
         {
             IdeaService.DiscardIdea(p, idee);
-            b();
+            RecomputeLayout();
             RefreshContent();
         }, n.Discrete);
         var yGang = r;

@@ -204,7 +204,7 @@ internal sealed class ProjectOverviewPanel : PanelBase
                 filDeplie = !filDeplie;
                 // The toggle only flips the flag. The calls that follow make the panel measure and
                 // paint again, because the height depends on filDeplie.
-                b();
+                RecomputeLayout();
                 RefreshContent();
             });
             y += Fonts.Lien.Height + 10;

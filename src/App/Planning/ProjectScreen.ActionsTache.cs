@@ -93,7 +93,7 @@ internal sealed partial class ProjectScreen : UserControl
             }
             // The reading is cleared first so later ticks do not redraw again for the same change.
             this.releveVue = null;
-            base.b();
+            base.RecomputeLayout();
             base.RefreshContent();
         }
         private void OnReadingDisposing(object sender, EventArgs e)

@@ -401,7 +401,7 @@ internal sealed partial class ProjectScreen : UserControl
             if (!positionsPassages.ContainsKey(question) && !toutVoir)
             {
                 toutVoir = true;
-                base.b();
+                base.RecomputeLayout();
                 base.RefreshContent();
             }
             if (positionsPassages.TryGetValue(question, out int Y))

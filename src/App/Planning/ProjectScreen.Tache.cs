@@ -223,7 +223,7 @@ internal sealed partial class ProjectScreen : UserControl
         {
             if (!deplies.Remove(cle))
                 deplies.Add(cle);
-            b();
+            RecomputeLayout();
             RefreshContent();
         }
 

@@ -101,7 +101,7 @@ internal sealed class DeskPresetPanel : PanelBase
     private void OnSearchTextChanged(object? ai, EventArgs aj)
     {
         recherche = champ.Text.Trim();
-        b();
+        RecomputeLayout();
         RefreshContent();
     }
 
@@ -345,7 +345,7 @@ internal sealed class DeskPresetPanel : PanelBase
         DessinerCase(new Rectangle(16, premiereDuChoix + 2, 16, 16), actions.NouveauxActifs(), Palette2.Vert, () =>
         {
             actions.ReglerNouveaux(!actions.NouveauxActifs());
-            b();
+            RecomputeLayout();
             RefreshContent();
         });
         Y_originel += DrawText(StringResources.bzF(), Fonts.Normale, Palette2.Texte, 42, premiereDuChoix, contenu - 26, true) + 4;
@@ -409,7 +409,7 @@ internal sealed class DeskPresetPanel : PanelBase
         ZoneClic(new Rectangle(x - 4, y - 3, largeurTitre + 8, hauteur + 6), () =>
         {
             actions.ReglerRepliee(section, !repliee);
-            b();
+            RecomputeLayout();
             RefreshContent();
         }, repliee ? StringResources.bzI() : StringResources.bzh(), null);
         int droite = x + largeur;
@@ -432,7 +432,7 @@ internal sealed class DeskPresetPanel : PanelBase
             droite -= DrawLink(lien, droite, y, () =>
             {
                 actions.ReglerTri(suivant);
-                b();
+                RecomputeLayout();
                 RefreshContent();
             }, Palette2.TexteDiscret) + 14;
         }
@@ -724,7 +724,7 @@ internal sealed class DeskPresetPanel : PanelBase
     public void Reload()
     {
         presets = DeskPresets.LoadPresets();
-        b();
+        RecomputeLayout();
         RefreshContent();
     }
 
