@@ -165,7 +165,7 @@ internal abstract class PanelBase : Panel
     public void RecomputeLayout() => empreinte = null;
 
     /// <summary>Fait défiler jusqu'à cette hauteur du contenu.</summary>
-    public void a(int y)
+    public void DefilerVers(int y)
     {
         if (!AutoScroll) return;
         AutoScrollPosition = new Point(0, Math.Max(0, Math.Min(y, hauteurContenu - ClientSize.Height)));
@@ -173,7 +173,7 @@ internal abstract class PanelBase : Panel
     }
 
     /// <inheritdoc cref="a(int)"/>
-    protected void b(int y) => a(y);
+    protected void b(int y) => DefilerVers(y);
 
     protected override void OnPaint(PaintEventArgs e)
     {
@@ -681,8 +681,7 @@ internal abstract class PanelBase : Panel
     protected void RefreshLayout() => RefreshContent();
     protected void RefreshView() => RefreshContent();
     protected void RebuildContent() => RecomputeLayout();
-    protected void DefilerVers(int y) => a(y);
-    protected void ScrollToBottom() => a(int.MaxValue);
+    protected void ScrollToBottom() => DefilerVers(int.MaxValue);
 
     // ---- recherche ----
 

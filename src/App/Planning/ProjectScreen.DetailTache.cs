@@ -389,7 +389,7 @@ internal sealed partial class ProjectScreen : UserControl
             Y = Math.Max(0, Y);
             if (!Focused && CanFocus)
                 Focus();
-            base.a(Y);
+            base.DefilerVers(Y);
             // EndScroll is raised so scroll listeners see the programmatic move.
             OnScroll(new ScrollEventArgs(ScrollEventType.EndScroll, Y));
         }
