@@ -172,9 +172,6 @@ internal abstract class PanelBase : Panel
         Invalidate();
     }
 
-    /// <inheritdoc cref="a(int)"/>
-    protected void b(int y) => DefilerVers(y);
-
     protected override void OnPaint(PaintEventArgs e)
     {
         base.OnPaint(e);

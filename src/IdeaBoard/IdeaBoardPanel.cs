@@ -329,9 +329,9 @@ internal sealed class IdeaBoardPanel : PanelBase
         // A target that was not drawn leaves y or yi at -1, so that scroll request is dropped for
         // good.
         if (defilerVers == 2 && y >= 0)
-            b(y);
+            DefilerVers(y);
         if (defilerVers == 3 && yi >= 0)
-            b(yi);
+            DefilerVers(yi);
         defilerVers = -1;
         return Y;
     }
