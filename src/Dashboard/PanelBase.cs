@@ -709,9 +709,6 @@ internal abstract class PanelBase : Panel
     /// <summary>La tâche peut être libérée : elle appartient au projet et n'est pas finie.</summary>
     public static bool PeutLiberer(Domain.Project projet, Domain.Config2 tache) => !tache.Finie && projet.Taches.Contains(tache);
 
-    /// <inheritdoc cref="PeutLiberer"/>
-    public static bool a(Domain.Project projet, Domain.Config2 tache) => PeutLiberer(projet, tache);
-
     /// <summary>
     /// L'alignement d'une tâche sur son référentiel se montre tant qu'elle est dans une boucle
     /// d'amélioration : chaque version y reçoit une note sur 100.

@@ -151,7 +151,7 @@ internal sealed partial class ProjectScreen : UserControl
             }
 
             string consigne = ecran.orchestrateur.DescribeTaskTime(tache);
-            bool travail = PanelBase.a(projet, tache) && ecran.orchestrateur.IsRunning(tache);
+            bool travail = PanelBase.PeutLiberer(projet, tache) && ecran.orchestrateur.IsRunning(tache);
             bool plan = passes.Any(IsRunnable);
             bool arretee = (travail || plan) && IsStopRequested(passes);
             DepartVu depart = A(ecran.orchestrateur, tache, passes, consigne is not null && !arretee && !travail && !plan, arretee);
