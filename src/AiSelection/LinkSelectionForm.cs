@@ -126,7 +126,7 @@ internal sealed class LinkSelectionForm : Form
             }
             flux.Controls.Add(grid);
         }
-        Button ok = Palette2.A(Translator.Translate(StringResources.GetString209()), 130, (_, _) =>
+        Button ok = Palette2.CreateBarButton(Translator.Translate(StringResources.GetString209()), 130, (_, _) =>
         {
             // Every shown project is written, including unchanged ones. SetLink is idempotent, so
             // that is harmless.
@@ -138,7 +138,7 @@ internal sealed class LinkSelectionForm : Form
         ok.BackColor = Palette2.Bleu;
         ok.FlatAppearance.BorderColor = Palette2.Bleu;
         ok.Location = new Point(408, 428);
-        Button annuler = Palette2.A(Translator.Translate(StringResources.GetString210()), 110,
+        Button annuler = Palette2.CreateBarButton(Translator.Translate(StringResources.GetString210()), 110,
             (_, _) => DialogResult = DialogResult.Cancel);
         annuler.Location = new Point(290, 428);
         Controls.AddRange([titre, sousTitre, flux, ok, annuler]);

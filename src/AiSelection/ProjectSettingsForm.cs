@@ -54,10 +54,10 @@ internal sealed class ProjectSettingsForm : Form
         }
 
         var boutons = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0, 12, 0, 0) };
-        boutons.Controls.Add(Palette2.A(Translator.Translate(StringResources.ProjectAiReset()), 0, (_, _) => Appliquer(AiSelector.ResetProvider(projet))));
+        boutons.Controls.Add(Palette2.CreateBarButton(Translator.Translate(StringResources.ProjectAiReset()), 0, (_, _) => Appliquer(AiSelector.ResetProvider(projet))));
         if (regler != null)
-            boutons.Controls.Add(Palette2.A(Translator.Translate(StringResources.ProjectAiSettings()), 0, (_, _) => { regler(); Remplir(); }));
-        var fermer = Palette2.A(StringResources.PY(), 110, (_, _) => DialogResult = DialogResult.OK);
+            boutons.Controls.Add(Palette2.CreateBarButton(Translator.Translate(StringResources.ProjectAiSettings()), 0, (_, _) => { regler(); Remplir(); }));
+        var fermer = Palette2.CreateBarButton(StringResources.PY(), 110, (_, _) => DialogResult = DialogResult.OK);
         boutons.Controls.Add(fermer);
         foreach (Control bouton in boutons.Controls)
             if (bouton is Button b && b != fermer)

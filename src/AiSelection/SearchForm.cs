@@ -330,7 +330,7 @@ internal sealed class SearchForm : Form
     {
         // Scope buttons get an empty click handler here; the constructor attaches the real
         // handlers.
-        var bouton = Palette2.A(texte, 0, (_, _) => { });
+        var bouton = Palette2.CreateBarButton(texte, 0, (_, _) => { });
         bouton.AutoSize = true;
         bouton.MinimumSize = new Size(0, 32);
         bouton.Margin = new Padding(0, 8, 8, 0);
@@ -339,7 +339,7 @@ internal sealed class SearchForm : Form
 
     private Button BoutonOnglet(string texte, bool projet)
     {
-        var bouton = Palette2.A(texte, 0, (_, _) => ChoisirMode(projet));
+        var bouton = Palette2.CreateBarButton(texte, 0, (_, _) => ChoisirMode(projet));
         bouton.AutoSize = true;
         bouton.MinimumSize = new Size(0, 32);
         bouton.Margin = new Padding(0, 0, 8, 10);

@@ -63,15 +63,15 @@ namespace AiSelection
       resume.MaximumSize = new System.Drawing.Size(640, 0);
       resume.Font = new System.Drawing.Font(Resources.StringResources.GetString164(), 10.0f);
       resume.Margin = new System.Windows.Forms.Padding(0, 0, 0, 10);
-      toutInstaller = global::App.Planning.Palette2.A(Resources.StringResources.BsH(), 140, OnInstallAllClick);
+      toutInstaller = global::App.Planning.Palette2.CreateBarButton(Resources.StringResources.BsH(), 140, OnInstallAllClick);
       toutInstaller.BackColor = System.Drawing.Color.FromArgb(30, 52, 34);
       toutInstaller.FlatAppearance.BorderColor = global::App.Planning.Palette2.Vert;
-      reverifier = global::App.Planning.Palette2.A(Resources.StringResources.Bsh(), 120, OnRecheckClick);
-      continuer = global::App.Planning.Palette2.A(Resources.StringResources.GetString172(), 120, OnContinueClick);
+      reverifier = global::App.Planning.Palette2.CreateBarButton(Resources.StringResources.Bsh(), 120, OnRecheckClick);
+      continuer = global::App.Planning.Palette2.CreateBarButton(Resources.StringResources.GetString172(), 120, OnContinueClick);
       continuer.BackColor = System.Drawing.Color.FromArgb(30, 52, 34);
       continuer.FlatAppearance.BorderColor = global::App.Planning.Palette2.Vert;
       // The close button's caption depends on whether this is the startup check.
-      fermer = global::App.Planning.Palette2.A(auDemarrage ? Resources.StringResources.GetString173() : Resources.StringResources.GetString246(), 110, OnCloseClick);
+      fermer = global::App.Planning.Palette2.CreateBarButton(auDemarrage ? Resources.StringResources.GetString173() : Resources.StringResources.GetString246(), 110, OnCloseClick);
       var buttons = new System.Windows.Forms.FlowLayoutPanel {
         AutoSize = true,
         Margin = new System.Windows.Forms.Padding(0, 8, 0, 0)
@@ -250,7 +250,7 @@ namespace AiSelection
       };
       textPanel.Controls.AddRange(new System.Windows.Forms.Control[] {nameLabel, reasonLabel});
       // The tool's page opens through the shell so the system picks the handler for Outil.Page.
-      var pageButton = global::App.Planning.Palette2.A(Resources.StringResources.Bsm(), 80,
+      var pageButton = global::App.Planning.Palette2.CreateBarButton(Resources.StringResources.Bsm(), 80,
         (sender, e) =>
         {
           System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(outil.Page) {UseShellExecute = true});
@@ -262,7 +262,7 @@ namespace AiSelection
       // Install button only for a missing tool that has an Installation entry.
       if (!outil.Present && outil.Installation != null)
       {
-        var installButton = global::App.Planning.Palette2.A(Resources.StringResources.afo(), 100,
+        var installButton = global::App.Planning.Palette2.CreateBarButton(Resources.StringResources.afo(), 100,
           async (sender, e) =>
           {
             await InstallAsync(new System.Collections.Generic.List<SuiviClaude.Outil>(1) {outil});

@@ -201,7 +201,7 @@ internal sealed partial class ChatPanel : Panel
 		entete.MouseLeave += OnModelMouseLeave;
 		entete.MouseUp += OnModelRightClick;
 
-		effacer = Palette2.A(StringResources.GH(), 0, OnResetRequested2);
+		effacer = Palette2.CreateBarButton(StringResources.GH(), 0, OnResetRequested2);
 		effacer.AutoSize = true;
 		effacer.Height = Scale(26);
 		effacer.Font = new Font(StringResources.GetString162(), 8.5f);
@@ -209,7 +209,7 @@ internal sealed partial class ChatPanel : Panel
 		effacer.Margin = new Padding(0, Scale(2), Scale(6), 0);
 		bulles.SetToolTip(effacer, Translator.Translate(StringResources.Gh()));
 
-		reduire = Palette2.A(StringResources.GI(), Scale(30), OnLinkedButtonClick);
+		reduire = Palette2.CreateBarButton(StringResources.GI(), Scale(30), OnLinkedButtonClick);
 		reduire.Height = Scale(26);
 		reduire.Margin = new Padding(0, Scale(2), 0, 0);
 		bulles.SetToolTip(reduire, Translator.Translate(StringResources.Gi()));
@@ -249,7 +249,7 @@ internal sealed partial class ChatPanel : Panel
 		proposition.Leave += OnClearClicked;
 		proposition.TextChanged += OnPromptChanged;
 
-		lancerTache = Palette2.A(StringResources.Gk(), 0, OnPendingRetry);
+		lancerTache = Palette2.CreateBarButton(StringResources.Gk(), 0, OnPendingRetry);
 		lancerTache.AutoSize = true;
 		lancerTache.BackColor = Color.FromArgb(34, 84, 38);
 		lancerTache.FlatAppearance.BorderColor = Palette2.Vert;
@@ -257,7 +257,7 @@ internal sealed partial class ChatPanel : Panel
 		lancerTache.Visible = lancer != null;
 		lancerTache.Margin = new Padding(0, 0, Scale(8), 0);
 
-		refuserTache = Palette2.A(StringResources.GL(), 0, OnFormRefresh);
+		refuserTache = Palette2.CreateBarButton(StringResources.GL(), 0, OnFormRefresh);
 		refuserTache.AutoSize = true;
 		refuserTache.Margin = Padding.Empty;
 		bulles.SetToolTip(refuserTache, Translator.Translate(StringResources.Gl()));
@@ -295,7 +295,7 @@ internal sealed partial class ChatPanel : Panel
 		cadreProposition.Visible = false;
 		glisseCadre.Tick += OnDisplayUpdate;
 
-		micro = Palette2.A(StringResources.Gm(), Scale(44), OnStartShutdownAsync);
+		micro = Palette2.CreateBarButton(StringResources.Gm(), Scale(44), OnStartShutdownAsync);
 		micro.Font = new Font(StringResources.GN(), 11f);
 		micro.Margin = new Padding(0, 0, Scale(8), 0);
 		micro.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
@@ -313,7 +313,7 @@ internal sealed partial class ChatPanel : Panel
 		joindre.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
 		joindre.Height = Scale(44);
 
-		generer = Palette2.A(StringResources.eX(), Scale(40), OnOpenDialog);
+		generer = Palette2.CreateBarButton(StringResources.eX(), Scale(40), OnOpenDialog);
 		generer.Font = new Font(StringResources.GN(), 10f);
 		generer.Margin = new Padding(0, 0, Scale(8), 0);
 		generer.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;

@@ -103,11 +103,11 @@ internal sealed class ElevationDialog : Form
         });
         flowLayoutPanel.Controls.Add(etat);
 
-        Button button = Palette2.A(Translator.Translate(StringResources.GetString209()), 140, OnOkClick);
+        Button button = Palette2.CreateBarButton(Translator.Translate(StringResources.GetString209()), 140, OnOkClick);
         button.BackColor = Color.FromArgb(56, 142, 60);
         button.ForeColor = Color.White;
         button.FlatAppearance.BorderColor = Vert;
-        Button button2 = Palette2.A(Translator.Translate(StringResources.GetString210()), 110, OnCancelClick);
+        Button button2 = Palette2.CreateBarButton(Translator.Translate(StringResources.GetString210()), 110, OnCancelClick);
         FlowLayoutPanel flowLayoutPanel2 = new()
         {
             AutoSize = true,

@@ -30,9 +30,9 @@ internal sealed class DictationInstallPanel : Panel
         Padding = new Padding(16);
         BackColor = BubblePainter.Fond;
         Font = new Font(StringResources.GetString162(), 10f);
-        installer = Palette2.A(StringResources.DictationPackageInstall(), 0, (_, _) => Installer());
-        plusTard = Palette2.A(StringResources.DictationPackageLater(), 0, (_, _) => Fini?.Invoke(false));
-        jamais = Palette2.A(StringResources.DictationPackageNever(), 0, (_, _) => Refuser());
+        installer = Palette2.CreateBarButton(StringResources.DictationPackageInstall(), 0, (_, _) => Installer());
+        plusTard = Palette2.CreateBarButton(StringResources.DictationPackageLater(), 0, (_, _) => Fini?.Invoke(false));
+        jamais = Palette2.CreateBarButton(StringResources.DictationPackageNever(), 0, (_, _) => Refuser());
         foreach (Button bouton in new[] { installer, plusTard, jamais })
         {
             bouton.AutoSize = true;

@@ -51,8 +51,8 @@ internal sealed partial class InputDialog : Form
             ForeColor = Color.IndianRed, Margin = new Padding(0, 0, 0, 12), Visible = !string.IsNullOrEmpty(messageErreur),
         };
 
-        ok = Palette2.A(StringResources.PY(), 110, async (s, e) => await ValiderAsync());
-        var annuler = Palette2.A(StringResources.GetString210(), 110, (s, e) => DialogResult = DialogResult.Cancel);
+        ok = Palette2.CreateBarButton(StringResources.PY(), 110, async (s, e) => await ValiderAsync());
+        var annuler = Palette2.CreateBarButton(StringResources.GetString210(), 110, (s, e) => DialogResult = DialogResult.Cancel);
         var boutons = new FlowLayoutPanel { AutoSize = true, Margin = Padding.Empty };
         boutons.Controls.AddRange(new Control[] { ok, annuler });
 

@@ -54,8 +54,8 @@ internal sealed class ReportForm : Form
             Padding = new Padding(12, 8, 12, 10),
             BackColor = Palette2.Fond,
         };
-        barre.Controls.Add(Palette2.A(global::Resources.StringResources.FN(), 120, (_, _) => Rafraichir()));
-        barre.Controls.Add(Palette2.A(global::Resources.StringResources.Fn(), 170, (_, _) =>
+        barre.Controls.Add(Palette2.CreateBarButton(global::Resources.StringResources.FN(), 120, (_, _) => Rafraichir()));
+        barre.Controls.Add(Palette2.CreateBarButton(global::Resources.StringResources.Fn(), 170, (_, _) =>
         {
             // Throws if the clipboard is held by another process; nothing here catches that.
             Clipboard.SetText(texte.Text);
@@ -64,18 +64,18 @@ internal sealed class ReportForm : Form
         }));
         if (signaler != null)
         {
-            var signalement = Palette2.A(Translator.Translate(global::Resources.StringResources.FO()), 210,
+            var signalement = Palette2.CreateBarButton(Translator.Translate(global::Resources.StringResources.FO()), 210,
                 (_, _) => signaler());
             signalement.FlatAppearance.BorderColor = Palette2.Orange;
             barre.Controls.Add(signalement);
         }
         // The folder button is shown only in the default variant. The log button below falls back
         // to the folder when no log exists yet.
-        if (propre) barre.Controls.Add(Palette2.A(global::Resources.StringResources.Fo(), 190, (_, _) =>
+        if (propre) barre.Controls.Add(Palette2.CreateBarButton(global::Resources.StringResources.Fo(), 190, (_, _) =>
                 Ouvrir(AppPaths.Dossier)));
-        barre.Controls.Add(Palette2.A(global::Resources.StringResources.FP(), 110, (_, _) =>
+        barre.Controls.Add(Palette2.CreateBarButton(global::Resources.StringResources.FP(), 110, (_, _) =>
             Ouvrir(File.Exists(ErrorLog.Chemin) ? ErrorLog.Chemin : AppPaths.Dossier)));
-        barre.Controls.Add(Palette2.A(global::Resources.StringResources.GetString246(), 90, (_, _) => Close()));
+        barre.Controls.Add(Palette2.CreateBarButton(global::Resources.StringResources.GetString246(), 90, (_, _) => Close()));
         var corps = new Panel
         {
             Dock = DockStyle.Fill,

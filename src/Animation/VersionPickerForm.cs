@@ -62,7 +62,7 @@ internal sealed class VersionPickerForm : Form
         ShowInTaskbar = false;
         MinimizeBox = false;
 
-        var retour = Palette2.A(global::Resources.StringResources.Fh(), 110, (_, _) => Close());
+        var retour = Palette2.CreateBarButton(global::Resources.StringResources.Fh(), 110, (_, _) => Close());
         retour.Margin = new Padding(0, 0, 14, 0);
         var titre = new Label
         {
@@ -229,7 +229,7 @@ internal sealed class VersionPickerForm : Form
             Margin = new Padding(0, 3, 0, 0),
         };
         // The label depends on whether the version is older or newer than the running one.
-        var bouton = Palette2.A(actuelle ? global::Resources.StringResources.Fl() : p.Numero < global::App.Planning.UpdateService.Actuelle
+        var bouton = Palette2.CreateBarButton(actuelle ? global::Resources.StringResources.Fl() : p.Numero < global::App.Planning.UpdateService.Actuelle
             ? global::Resources.StringResources.FL()
             : global::Resources.StringResources.Fk(),
             0,

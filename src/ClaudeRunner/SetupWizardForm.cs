@@ -256,8 +256,8 @@ internal sealed class SetupWizardForm : Form
 		etapeOutil.Lien.LinkClicked += OnToolLinkClick;
 		etapeConnexion.Bouton.Click += OnConnectClick;
 		etapeEssai.Bouton.Click += OnTestClick;
-		retour = Palette2.A(StringResources.GetString138(), 120, OnBackClick);
-		suivant = Palette2.A(StringResources.GetString138(), 180, OnNextClick);
+		retour = Palette2.CreateBarButton(StringResources.GetString138(), 120, OnBackClick);
+		suivant = Palette2.CreateBarButton(StringResources.GetString138(), 180, OnNextClick);
 		suivant.BackColor = VertFonce;
 		suivant.ForeColor = Color.White;
 		suivant.Font = new Font(StringResources.GetString162(), 10.5f, FontStyle.Bold);

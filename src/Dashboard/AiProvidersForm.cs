@@ -113,18 +113,18 @@ internal sealed class AiProvidersForm : Form
             }
         }
         forces.Bascule += OnChoiceBarToggled;
-        boutonCle = Palette2.A(StringResources.GetString138(), 170, OnKeyButtonClick);
+        boutonCle = Palette2.CreateBarButton(StringResources.GetString138(), 170, OnKeyButtonClick);
         limite.Elements = Limites.Select(FormatLimit).ToArray();
         limite.Choisi += OnLimitChosen;
         aideAvance.Text = Translator.Translate(StringResources.GetString3909());
         zone.Controls.AddRange([.. lignes, notePuissance, forces, titreJetons, aideAvance, etatCle, boutonCle, texteLimite, limite, aideJetons]);
         if (project is not null)
         {
-            boutonProjet = Palette2.A(Translator.Translate(StringResources.GetString3910()), 170, OnProjectButtonClick);
+            boutonProjet = Palette2.CreateBarButton(Translator.Translate(StringResources.GetString3910()), 170, OnProjectButtonClick);
             barre.Controls.Add(boutonProjet);
         }
-        avance = Palette2.A(Translator.Translate(StringResources.GetString3911()), 130, OnAdvancedClick);
-        fermer = Palette2.A(Translator.Translate(StringResources.GetString246()), 130, OnCloseClick);
+        avance = Palette2.CreateBarButton(Translator.Translate(StringResources.GetString3911()), 130, OnAdvancedClick);
+        fermer = Palette2.CreateBarButton(Translator.Translate(StringResources.GetString246()), 130, OnCloseClick);
         fermer.BackColor = VertFonce;
         fermer.ForeColor = Color.White;
         fermer.Font = new Font(StringResources.GetString162(), 10.5f, FontStyle.Bold);

@@ -148,10 +148,10 @@ namespace Dashboard {
       Panel zone = DictationToolbar.WrapInTextFrame(texte);
       zone.Width = Largeur;
       panneau.Controls.Add(zone);
-      completer = Palette2.A(string.Format(
+      completer = Palette2.CreateBarButton(string.Format(
         Translator.Translate(StringResources.GetString3517()), ia), 0,
         async (_, _) => await CompleteAnswerAsync());
-      Button analyser = Palette2.A(StringResources.GetString3518(), 0,
+      Button analyser = Palette2.CreateBarButton(StringResources.GetString3518(), 0,
         (_, _) => EditTemplate());
       foreach (Button bouton in new[] { completer, analyser }) {
         bouton.AutoSize = true;
@@ -186,9 +186,9 @@ namespace Dashboard {
       suggestion.BackColor = Color.Transparent;
       suggestion.Margin = new Padding(0, 2, 0, 8);
       conseils.Controls.Add(suggestion);
-      utiliser = Palette2.A(StringResources.GetString3522(), 0,
+      utiliser = Palette2.CreateBarButton(StringResources.GetString3522(), 0,
         (_, _) => PasteSuggestion());
-      autre = Palette2.A(StringResources.GetString3523(), 0,
+      autre = Palette2.CreateBarButton(StringResources.GetString3523(), 0,
         async (_, _) => await RefreshSuggestionAsync(true));
       foreach (Button bouton in new[] { utiliser, autre }) {
         bouton.AutoSize = true;
@@ -207,9 +207,9 @@ namespace Dashboard {
       panneau.Controls.Add(conseils);
 
       panneau.Controls.Add(fait);
-      Button annuler = Palette2.A(StringResources.GetString246(), 110,
+      Button annuler = Palette2.CreateBarButton(StringResources.GetString246(), 110,
         (_, _) => Close());
-      Button copier2 = Palette2.A(Feedback.GetFeedbackLink(projet, ab) == null
+      Button copier2 = Palette2.CreateBarButton(Feedback.GetFeedbackLink(projet, ab) == null
         ? StringResources.GetString3525() : StringResources.GetString3524(), 0,
         (_, _) => ValidateAnswer());
       copier2.AutoSize = true;

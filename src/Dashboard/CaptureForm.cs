@@ -90,8 +90,8 @@ internal sealed class CaptureForm : System.Windows.Forms.Form
         message.PlaceholderText = Translator.Translate(StringResources.GetString5221());
         message.TextChanged += MessageModifie;
 
-        capturer = Palette2.A(Translator.Translate(StringResources.GetString5222()), 170, CapturerClic);
-        ajouter = Palette2.A(Translator.Translate(StringResources.GetString5223()), 180, AjouterClic);
+        capturer = Palette2.CreateBarButton(Translator.Translate(StringResources.GetString5222()), 170, CapturerClic);
+        ajouter = Palette2.CreateBarButton(Translator.Translate(StringResources.GetString5223()), 180, AjouterClic);
         System.Windows.Forms.Label billet = CreateCaptionLabel(StringResources.GetString5224());
         billet.Margin = new(2, 9, 0, 0);
         System.Windows.Forms.FlowLayoutPanel galerie = new()
@@ -173,9 +173,9 @@ internal sealed class CaptureForm : System.Windows.Forms.Form
         };
         defilement.Controls.Add(contenu);
 
-        envoyer = Palette2.A(Translator.Translate(StringResources.GetString2329()), 120, EnvoyerClic);
+        envoyer = Palette2.CreateBarButton(Translator.Translate(StringResources.GetString2329()), 120, EnvoyerClic);
         envoyer.FlatAppearance.BorderColor = Palette2.Vert;
-        annuler = Palette2.A(Translator.Translate(StringResources.GetString210()), 110, AnnulerClic);
+        annuler = Palette2.CreateBarButton(Translator.Translate(StringResources.GetString210()), 110, AnnulerClic);
         annuler.Margin = System.Windows.Forms.Padding.Empty;
         CancelButton = annuler;
         System.Windows.Forms.TableLayoutPanel pied = new()

@@ -49,8 +49,8 @@ internal sealed class CommunityPanel : UserControl
         liste.Columns.Add(string.Empty, 120);
         liste.Columns.Add(string.Empty, 140);
         liste.ItemActivate += (_, _) => OuvrirChoisi();
-        boutonVerifier = Palette2.A(Translator.Translate("Vérifier maintenant"), 180, (_, _) => { if (!analyse) this.verifier(); });
-        boutonConfier = Palette2.A(Translator.Translate("Tout confier"), 180, (_, _) => ConfierTout());
+        boutonVerifier = Palette2.CreateBarButton(Translator.Translate("Vérifier maintenant"), 180, (_, _) => { if (!analyse) this.verifier(); });
+        boutonConfier = Palette2.CreateBarButton(Translator.Translate("Tout confier"), 180, (_, _) => ConfierTout());
         var barre = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(0, 0, 0, 8), BackColor = Palette2.Fond };
         barre.Controls.Add(boutonVerifier);
         barre.Controls.Add(boutonConfier);

@@ -165,7 +165,7 @@ internal sealed class ConnectionForm : W.Form
             BackColor = Fond
         };
 
-        var bouton = Palette2.A(Translator.Translate(StringResources.GetString246()), 120, Quitter);
+        var bouton = Palette2.CreateBarButton(Translator.Translate(StringResources.GetString246()), 120, Quitter);
         var barre = new W.FlowLayoutPanel
         {
             Dock = W.DockStyle.Bottom,
@@ -219,7 +219,7 @@ internal sealed class ConnectionForm : W.Form
 
     private W.Button Bouton(string texte, EventHandler clic, bool standard = false)
     {
-        var bouton = Palette2.A(texte, 0, clic);
+        var bouton = Palette2.CreateBarButton(texte, 0, clic);
         bouton.AutoSize = true;
         bouton.Height = 30;
         bouton.Padding = new W.Padding(8, 0, 8, 0);

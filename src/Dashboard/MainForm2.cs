@@ -126,7 +126,7 @@ internal sealed partial class MainForm2 : Form
         {
             Text = Translator.Translate(StringResources.GetString5320())
         }, 10.0F, Palette2.TexteDiscret, FontStyle.Regular, 16));
-        interrupteur = Palette2.A(StringResources.GetString138(), 430, OnToggleClick);
+        interrupteur = Palette2.CreateBarButton(StringResources.GetString138(), 430, OnToggleClick);
         interrupteur.Height = 48;
         interrupteur.Font = new(StringResources.GetString164(), 12.0F);
         interrupteur.Margin = new(0, 0, 0, 14);
@@ -163,7 +163,7 @@ internal sealed partial class MainForm2 : Form
             label
         });
         flowLayoutPanel2.Controls.Add(rappelTailscale);
-        boutonAction = Palette2.A(StringResources.GetString138(), 300, OnActionClick);
+        boutonAction = Palette2.CreateBarButton(StringResources.GetString138(), 300, OnActionClick);
         boutonAction.BackColor = Palette2.Bleu;
         boutonAction.FlatAppearance.BorderColor = Palette2.Bleu;
         boutonAction.Height = 40;
@@ -213,9 +213,9 @@ internal sealed partial class MainForm2 : Form
             MaximumSize = new(440, 0),
             Margin = new(0, 0, 0, 8)
         };
-        boutonCopier = Palette2.A(Translator.Translate(StringResources.GetString5324()), 128, OnCopyClick);
-        boutonEssayer = Palette2.A(Translator.Translate(StringResources.GetString5325()), 128, OnTryClick);
-        boutonCode = Palette2.A(Translator.Translate(StringResources.GetString5326()), 150, OnNewCodeClick);
+        boutonCopier = Palette2.CreateBarButton(Translator.Translate(StringResources.GetString5324()), 128, OnCopyClick);
+        boutonEssayer = Palette2.CreateBarButton(Translator.Translate(StringResources.GetString5325()), 128, OnTryClick);
+        boutonCode = Palette2.CreateBarButton(Translator.Translate(StringResources.GetString5326()), 150, OnNewCodeClick);
         flowLayoutPanel3.Controls.AddRange(new Control[]
         {
             boutonCopier,

@@ -316,7 +316,7 @@ sealed class SkillsForm : Form
 
     Button ActionButton(string name, bool filled, Action clic)
     {
-        Button button = Palette2.A(Translator.Translate(name), 0, (_, _) => clic());
+        Button button = Palette2.CreateBarButton(Translator.Translate(name), 0, (_, _) => clic());
         button.AutoSize = true;
         button.MinimumSize = new Size(0, 34);
         button.Padding = new Padding(10, 0, 10, 0);

@@ -67,9 +67,9 @@ internal sealed class SpacesDialog : Form
                                                         Padding = new Padding(22, 10, 22, 12), BackColor = Palette2.Barre };
         barre.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100.0F));
         barre.ColumnStyles.Add(new ColumnStyle());
-        Button importer = Palette2.A(Translator.Translate(StringResources.aIO()), 0, Importer);
+        Button importer = Palette2.CreateBarButton(Translator.Translate(StringResources.aIO()), 0, Importer);
         importer.AutoSize = true; importer.Padding = new Padding(8, 0, 8, 0); importer.Anchor = AnchorStyles.Left;
-        Button fermer = Palette2.A(Translator.Translate(StringResources.GetString246()), 120, delegate { Close(); });
+        Button fermer = Palette2.CreateBarButton(Translator.Translate(StringResources.GetString246()), 120, delegate { Close(); });
         fermer.BackColor = Palette2.Bleu; fermer.FlatAppearance.BorderColor = Palette2.Bleu;
         fermer.ForeColor = Color.White; fermer.Margin = Padding.Empty;
         barre.Controls.Add(importer, 0, 0); barre.Controls.Add(fermer, 1, 0);
@@ -163,7 +163,7 @@ internal sealed class SpacesDialog : Form
             {
                 // The click handler captures this local copy of the detected space.
                 ProviderInfo autre = detecte;
-                Button lier = Palette2.A(StringResources.Yt() + autre.DisplayName + StringResources.GetString314() + autre.Racine, 0, delegate
+                Button lier = Palette2.CreateBarButton(StringResources.Yt() + autre.DisplayName + StringResources.GetString314() + autre.Racine, 0, delegate
                 {
                     List<string> avertissements = CloudPaths.LinkDetectedSpaces(projet, new DescendantSource<ProviderInfo>(autre));
                     if (avertissements.Count > 0)
@@ -214,7 +214,7 @@ internal sealed class SpacesDialog : Form
             // The button is declared before assignment so its own async handler can reference it
             // to disable itself and change its text.
             Button? lier = null;
-            lier = Palette2.A(StringResources.Yt() + nom, 0, async delegate
+            lier = Palette2.CreateBarButton(StringResources.Yt() + nom, 0, async delegate
             {
                 // Disabling the button blocks a second link attempt on the same account while the
                 // first call is still pending.
@@ -245,7 +245,7 @@ internal sealed class SpacesDialog : Form
         // A separate query decides whether the add button is emphasised in blue, which happens
         // when that account list is empty.
         bool aucunCompte = AccountService.GetAccounts(StringResources.aaL()).Count == 0;
-        Button ajouter = Palette2.A(aucunCompte ? Translator.Translate(StringResources.aIs()) : Translator.Translate(StringResources.aIS()), 0, Connecter);
+        Button ajouter = Palette2.CreateBarButton(aucunCompte ? Translator.Translate(StringResources.aIs()) : Translator.Translate(StringResources.aIS()), 0, Connecter);
         ajouter.AutoSize = true; ajouter.Padding = new Padding(8, 0, 8, 0); ajouter.Margin = new Padding(0, 2, 0, 6);
         if (aucunCompte) { ajouter.BackColor = Palette2.Bleu; ajouter.FlatAppearance.BorderColor = Palette2.Bleu; ajouter.ForeColor = Color.White; }
         contenu.Controls.Add(ajouter);
@@ -302,7 +302,7 @@ internal sealed class SpacesDialog : Form
         // or the account is gone.
         if (etat is ConnectionState.JetonExpire or ConnectionState.Erreur || compte == null)
         {
-            Button reconnecter = Palette2.A(Translator.Translate(StringResources.aIx()), 0, delegate { ConnectionForm.Open(this); Remplir(false); });
+            Button reconnecter = Palette2.CreateBarButton(Translator.Translate(StringResources.aIx()), 0, delegate { ConnectionForm.Open(this); Remplir(false); });
             reconnecter.AutoSize = true; reconnecter.Padding = new Padding(8, 0, 8, 0);
             reconnecter.Margin = new Padding(0, 4, 0, 2);
             encadre.Controls.Add(reconnecter);

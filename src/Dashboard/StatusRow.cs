@@ -73,7 +73,7 @@ internal sealed class StatusRow : Control
         this.numero = numero;
         base.SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.SupportsTransparentBackColor | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
         BackColor = Palette2.Fond;
-        Bouton = Palette2.A(StringResources.GetString138(), 140, delegate { });
+        Bouton = Palette2.CreateBarButton(StringResources.GetString138(), 140, delegate { });
         Bouton.Margin = Padding.Empty;
         Lien = new LinkLabel
         {

@@ -38,12 +38,12 @@ internal sealed class WelcomeForm : Form
         { Width = Largeur, Margin = new Padding(0, 0, 0, 10) });
         flux.Controls.Add(CreateLabel(StringResources.ahL(), 9f, Palette2.TexteDiscret, dessous: 18));
 
-        var ouvrir = Palette2.A(Translator.Translate(StringResources.ahl()), 270, Confirmer);
+        var ouvrir = Palette2.CreateBarButton(Translator.Translate(StringResources.ahl()), 270, Confirmer);
         ouvrir.BackColor = Palette2.Bleu; ouvrir.FlatAppearance.BorderColor = Palette2.Bleu;
         ouvrir.ForeColor = Color.White; ouvrir.Height = 40; ouvrir.Margin = new Padding(0, 0, 10, 0);
         // The link opens through the shell. A failure is passed to the error reporter instead of
         // escaping the click handler.
-        var local = Palette2.A(Translator.Translate(StringResources.ahM()), 190, delegate { try { Process.Start(new ProcessStartInfo(StringResources.bNz()) { UseShellExecute = true }); } catch (Exception ex) { ErrorReporter.Report(ex, true); } });
+        var local = Palette2.CreateBarButton(Translator.Translate(StringResources.ahM()), 190, delegate { try { Process.Start(new ProcessStartInfo(StringResources.bNz()) { UseShellExecute = true }); } catch (Exception ex) { ErrorReporter.Report(ex, true); } });
         local.Height = 40; local.Margin = System.Windows.Forms.Padding.Empty;
         var actions = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = System.Windows.Forms.Padding.Empty };
         actions.Controls.AddRange([ouvrir, local]);

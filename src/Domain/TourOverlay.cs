@@ -56,13 +56,13 @@ internal sealed partial class TourOverlay : IDisposable
         texte.MaximumSize = new(360, 0);
         texte.ForeColor = Color.FromArgb(215, 215, 215);
         texte.Margin = new Padding(0, 0, 0, 14);
-        precedent = Palette2.A(StringResources.FG(), 40, (_, _) => GoToStep(rang - 1));
+        precedent = Palette2.CreateBarButton(StringResources.FG(), 40, (_, _) => GoToStep(rang - 1));
         precedent.Margin = new Padding(0, 0, 6, 0);
         precedent.Height = 36;
         precedent.BackColor = Color.FromArgb(50, 50, 50);
         precedent.ForeColor = Color.White;
         precedent.FlatAppearance.BorderColor = Color.FromArgb(112, 112, 112);
-        suivant = Palette2.A(StringResources.bCk(), 120, (_, _) => GoToStep(rang + 1));
+        suivant = Palette2.CreateBarButton(StringResources.bCk(), 120, (_, _) => GoToStep(rang + 1));
         suivant.BackColor = Color.FromArgb(56, 142, 60);
         suivant.ForeColor = Color.White;
         suivant.Font = new(StringResources.GetString164(), 10f);

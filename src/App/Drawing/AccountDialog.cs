@@ -42,9 +42,9 @@ sealed class AccountDialog : Form
     comptes.AutoSize = aide.AutoSize = true;
     comptes.MaximumSize = new Size(560, 0); comptes.Margin = new Padding(0, 0, 0, 12);
     aide.MaximumSize = new Size(560, 0); aide.ForeColor = Palette2.Orange; aide.Margin = new Padding(0, 0, 0, 8);
-    connecter = Palette2.A(StringResources.MT(), 230, async (_a, _b) => await Connect());
-    deconnecter = Palette2.A(StringResources.mE(), 150, async (_a, _b) => await Disconnect());
-    var close = Palette2.A(StringResources.GetString246(), 110, (_a, _b) => Close());
+    connecter = Palette2.CreateBarButton(StringResources.MT(), 230, async (_a, _b) => await Connect());
+    deconnecter = Palette2.CreateBarButton(StringResources.mE(), 150, async (_a, _b) => await Disconnect());
+    var close = Palette2.CreateBarButton(StringResources.GetString246(), 110, (_a, _b) => Close());
     close.Margin = Padding.Empty;
     var boutons = new FlowLayoutPanel {AutoSize = true, WrapContents = false, Margin = Padding.Empty};
     boutons.Controls.AddRange([connecter, deconnecter, close]); CancelButton = close;

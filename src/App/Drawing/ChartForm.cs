@@ -122,7 +122,7 @@ internal sealed class ChartForm:Form
 		});
 		zone.Controls.Add(graphique);
 		aide.Text=Translator.Translate(StringResources.Mb());
-		fermer=Palette2.A(Translator.Translate(StringResources.GetString246()),130,OnCloseClicked);
+		fermer=Palette2.CreateBarButton(Translator.Translate(StringResources.GetString246()),130,OnCloseClicked);
 		fermer.BackColor=Color.FromArgb(56,142,60);
 		fermer.ForeColor=Color.White;
 		fermer.Font=new Font(StringResources.GetString162(),10.5f,FontStyle.Bold);

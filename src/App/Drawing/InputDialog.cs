@@ -40,8 +40,8 @@ internal sealed partial class InputDialog : System.Windows.Forms.Form
             }
 
             // Each button sets DialogResult, which closes the modal window and ends ShowDialog.
-            var ok = global::App.Planning.Palette2.A(global::Resources.StringResources.PY(), 110, (s, e) => fenetre.DialogResult = System.Windows.Forms.DialogResult.OK);
-            var annuler = global::App.Planning.Palette2.A(global::Resources.StringResources.GetString210(), 110, (s, e) => fenetre.DialogResult = System.Windows.Forms.DialogResult.Cancel);
+            var ok = global::App.Planning.Palette2.CreateBarButton(global::Resources.StringResources.PY(), 110, (s, e) => fenetre.DialogResult = System.Windows.Forms.DialogResult.OK);
+            var annuler = global::App.Planning.Palette2.CreateBarButton(global::Resources.StringResources.GetString210(), 110, (s, e) => fenetre.DialogResult = System.Windows.Forms.DialogResult.Cancel);
             var boutons = new System.Windows.Forms.FlowLayoutPanel { AutoSize = true, Margin = System.Windows.Forms.Padding.Empty };
             boutons.Controls.AddRange(new System.Windows.Forms.Control[] { ok, annuler });
 

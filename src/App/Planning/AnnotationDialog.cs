@@ -42,7 +42,7 @@ sealed class AnnotationDialog : Form
 		// prompt.
 		panneau.EchapSansEffet += Close;
 
-		var encadrer = Palette2.A("Utiliser l'image annotée", 190, (_, _) =>
+		var encadrer = Palette2.CreateBarButton("Utiliser l'image annotée", 190, (_, _) =>
 		{
 			var bitmap = panneau.CaptureBoard();
 			if (bitmap is null) return;
@@ -57,7 +57,7 @@ sealed class AnnotationDialog : Form
 		if (pleitePage is not null && ModuleRegistry.IsModuleAllowed("Expression"))
 		{
 			// Même feuille transmise telle quelle : aucune seconde capture.
-			var bouton = Palette2.A("Annoter plein écran", 130, delegate
+			var bouton = Palette2.CreateBarButton("Annoter plein écran", 130, delegate
 			{
 				panneau.Toile.CommitFloating();
 				// A copy is taken because the dialog and its sheet are disposed on close, before
@@ -74,9 +74,9 @@ sealed class AnnotationDialog : Form
 		}
 		panneau.BottomBar.Controls.AddRange(
 		[
-			Palette2.A("Copier", 130, (_, _) => panneau.CopyToClipboard()),
-			Palette2.A("Enregistrer", 120, (_, _) => panneau.SaveImage()),
-			Palette2.A("Fermer", 100, (_, _) => Close()),
+			Palette2.CreateBarButton("Copier", 130, (_, _) => panneau.CopyToClipboard()),
+			Palette2.CreateBarButton("Enregistrer", 120, (_, _) => panneau.SaveImage()),
+			Palette2.CreateBarButton("Fermer", 100, (_, _) => Close()),
 			panneau.CreateHintLabel()
 		]);
 		// Wrapping is turned off after the buttons are added so the bar stays on a single row.

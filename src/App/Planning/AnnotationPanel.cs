@@ -262,7 +262,7 @@ sealed class AnnotationPanel : UserControl
 	public static Button CreateToolbarButton(string libelle, EventHandler? clic)
 	{
 		// Width 0 is passed and AutoSize then sizes the button to its label.
-		var bouton = Palette2.A(libelle, 0, clic);
+		var bouton = Palette2.CreateBarButton(libelle, 0, clic);
 		bouton.AutoSize = true;
 		bouton.Height = 30;
 		bouton.MinimumSize = new(0, 30);

@@ -56,7 +56,6 @@ static class Palette2
     // ---- the same helpers under the names their callers use ----
 
     public static Color ColorFor(double aa) => GaugeColor(aa);
-    public static Button A(string aa, int ab, EventHandler ac) => CreateBarButton(aa, ab, ac);
     public static Button CreateButton(string aa, int ab, EventHandler ac) => CreateBarButton(aa, ab, ac);
     public static Button Bouton(string aa, int ab, EventHandler ac) => CreateBarButton(aa, ab, ac);
     public static Button CreerBouton(string aa, int ab, EventHandler ac) => CreateBarButton(aa, ab, ac);

@@ -265,7 +265,7 @@ sealed partial class ProjectScreen : UserControl
 
     private static Button CreateTextButton(string texte, EventHandler clic)
     {
-        Button bouton = Palette2.A(texte, 0, clic);
+        Button bouton = Palette2.CreateBarButton(texte, 0, clic);
         bouton.AutoSize = true;
         bouton.Height = 34;
         bouton.Padding = new Padding(10, 0, 10, 0);
@@ -299,7 +299,7 @@ sealed partial class ProjectScreen : UserControl
 
     private static Button CreatePrimaryButton(string texte, EventHandler clic)
     {
-        Button bouton = Palette2.A(texte, 0, clic);
+        Button bouton = Palette2.CreateBarButton(texte, 0, clic);
         bouton.AutoSize = true;
         bouton.Height = 40;
         bouton.Padding = new Padding(14, 0, 14, 0);
@@ -314,7 +314,7 @@ sealed partial class ProjectScreen : UserControl
 
     private static Button CreateStyledButton(string texte, StartupMode mode, EventHandler clic)
     {
-        Button bouton = Palette2.A(texte, 0, clic);
+        Button bouton = Palette2.CreateBarButton(texte, 0, clic);
         bouton.AutoSize = true;
         bouton.MinimumSize = new Size(0, 40);
         bouton.Height = 40;

@@ -96,7 +96,7 @@ namespace App.Planning
             };
             // Width 200 is fixed; its text is filled in later, since the initial string is the
             // same one used for the thread signature.
-            boutonFile = Palette2.A(StringResources.GetString138(), 200, rappels.OnRefreshRequested);
+            boutonFile = Palette2.CreateBarButton(StringResources.GetString138(), 200, rappels.OnRefreshRequested);
             boutonFile.ForeColor = Color.White;
             boutonFile.FlatAppearance.BorderSize = 0;
             boutonDossier = CreateButton(StringResources.aXE(), rappels.OnOpenFolder);
@@ -126,7 +126,7 @@ namespace App.Planning
             menu.outils.Controls.Add(boutonIa);
             menu.outils.Controls.Add(boutonAuto);
             menu.outils.Controls.Add(boutonEconome);
-            boutonAmelioration = Palette2.A(StringResources.vP(), 0, rappels.OnDeferredStart);
+            boutonAmelioration = Palette2.CreateBarButton(StringResources.vP(), 0, rappels.OnDeferredStart);
             boutonAmelioration.AutoSize = true;
             boutonAmelioration.MinimumSize = new Size(175, 34);
             boutonAmelioration.Padding = new Padding(8, 0, 8, 0);
@@ -138,7 +138,7 @@ namespace App.Planning
             menu.outils.Controls.Add(boutonAmelioration);
             menu.outils.Controls.Add(boutonFile);
             // Communauté à droite du bouton de file, collé à la suite.
-            boutonCommunaute = Palette2.A(StringResources.BOK(), 0, rappels.OnCommunityRequested);
+            boutonCommunaute = Palette2.CreateBarButton(StringResources.BOK(), 0, rappels.OnCommunityRequested);
             boutonCommunaute.AutoSize = true;
             boutonCommunaute.MinimumSize = new Size(0, 34);
             boutonCommunaute.Padding = new Padding(6, 0, 6, 0);
@@ -205,7 +205,7 @@ namespace App.Planning
             // Header resizes go back to the menu so the title and toolbar can adapt their layout.
             menu.entete.Resize += menu.OnLayoutChanged;
 
-            boutonNouvelleTache = Palette2.A(StringResources.BOn(), 0, rappels.OnRebuildView);
+            boutonNouvelleTache = Palette2.CreateBarButton(StringResources.BOn(), 0, rappels.OnRebuildView);
             boutonNouvelleTache.Dock = DockStyle.Fill;
             boutonNouvelleTache.Height = 36;
             boutonNouvelleTache.Margin = new Padding(0, 0, 0, 6);
@@ -417,29 +417,29 @@ namespace App.Planning
             detail.ForcageDemande += rappels.ShowErrorDialog;
             detail.FileDemandee += rappels.OnFileInactive;
 
-            boutonArreter = Palette2.A(StringResources.BoA(), 0, rappels.OnStopRequested);
+            boutonArreter = Palette2.CreateBarButton(StringResources.BoA(), 0, rappels.OnStopRequested);
             bulleInfos.SetToolTip(boutonArreter, Translator.Translate(StringResources.Boa()));
-            boutonReprendre = Palette2.A(StringResources.BoB(), 0, rappels.OnResumeRequested);
+            boutonReprendre = Palette2.CreateBarButton(StringResources.BoB(), 0, rappels.OnResumeRequested);
             bulleInfos.SetToolTip(boutonReprendre, Translator.Translate(StringResources.Bob()));
-            boutonVoir = Palette2.A(StringResources.BoC(), 0, rappels.OnValidateRequested);
-            boutonAppliquer = Palette2.A(StringResources.Boc(), 0, rappels.OnApplyRequested);
-            boutonPlus = Palette2.A(StringResources.Yd(), 0, rappels.OnFinishRequested);
-            boutonPatch = Palette2.A(StringResources.BoD(), 0, rappels.OnPatchRequested);
+            boutonVoir = Palette2.CreateBarButton(StringResources.BoC(), 0, rappels.OnValidateRequested);
+            boutonAppliquer = Palette2.CreateBarButton(StringResources.Boc(), 0, rappels.OnApplyRequested);
+            boutonPlus = Palette2.CreateBarButton(StringResources.Yd(), 0, rappels.OnFinishRequested);
+            boutonPatch = Palette2.CreateBarButton(StringResources.BoD(), 0, rappels.OnPatchRequested);
             boutonPatch.ForeColor = Palette2.Vert;
             boutonPatch.FlatAppearance.BorderColor = Palette2.Vert;
             new ToolTip().SetToolTip(boutonPatch, Translator.Translate(StringResources.Bod()));
-            boutonFinir = Palette2.A(StringResources.BOs(), 0, rappels.OnRetryRequested);
+            boutonFinir = Palette2.CreateBarButton(StringResources.BOs(), 0, rappels.OnRetryRequested);
             boutonFinir.ForeColor = Palette2.Vert;
             boutonFinir.FlatAppearance.BorderColor = Palette2.Vert;
             bulleInfos.SetToolTip(boutonFinir, Translator.Translate(StringResources.BoE()));
-            boutonLire = Palette2.A(StringResources.Boe(), 0, rappels.OnShowResult);
+            boutonLire = Palette2.CreateBarButton(StringResources.Boe(), 0, rappels.OnShowResult);
             bulleInfos.SetToolTip(boutonLire, Translator.Translate(StringResources.BoF()));
             detail.DebloquageDemande += rappels.AuthorizeTask;
-            boutonDebloquer = Palette2.A(StringResources.Bof(), 0, rappels.OnAuthorizeClicked);
+            boutonDebloquer = Palette2.CreateBarButton(StringResources.Bof(), 0, rappels.OnAuthorizeClicked);
             boutonDebloquer.ForeColor = Palette2.Orange;
             boutonDebloquer.FlatAppearance.BorderColor = Palette2.Orange;
             bulleInfos.SetToolTip(boutonDebloquer, Translator.Translate(StringResources.BoG()));
-            boutonDefaire = Palette2.A(StringResources.BOV(), 0, rappels.OnPreviewClicked);
+            boutonDefaire = Palette2.CreateBarButton(StringResources.BOV(), 0, rappels.OnPreviewClicked);
             boutonDefaire.ForeColor = global::Animation.r.Accent;
             boutonDefaire.FlatAppearance.BorderColor = global::Animation.r.Accent;
             bulleInfos.SetToolTip(boutonDefaire, Translator.Translate(StringResources.BOv()));
