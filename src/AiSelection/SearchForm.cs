@@ -254,7 +254,7 @@ internal sealed class SearchForm : Form
         {
             using (var fond = new SolidBrush(Palette2.Fond))
                 e.Graphics.FillRectangle(fond, e.Bounds);
-            TextCapture.A(e.Graphics, groupe, Fonts.PetiteGras, new Rectangle(e.Bounds.X + 6, e.Bounds.Y, e.Bounds.Width - 12, e.Bounds.Height), Palette2.TexteDiscret,
+            TextCapture.DrawText(e.Graphics, groupe, Fonts.PetiteGras, new Rectangle(e.Bounds.X + 6, e.Bounds.Y, e.Bounds.Width - 12, e.Bounds.Height), Palette2.TexteDiscret,
                 TextFormatFlags.Bottom | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
             return;
         }
@@ -263,7 +263,7 @@ internal sealed class SearchForm : Form
         {
             using (var fond = new SolidBrush((e.State & DrawItemState.Selected) != 0 ? Color.FromArgb(40, 52, 72) : Palette2.Fond))
                 e.Graphics.FillRectangle(fond, e.Bounds);
-            TextCapture.A(e.Graphics, StringResources.BGX() + onglet.Nom + (onglet.OngletFerme ? StringResources.iy() + Translator.Translate(StringResources.BGz()) : StringResources.GetString138()),
+            TextCapture.DrawText(e.Graphics, StringResources.BGX() + onglet.Nom + (onglet.OngletFerme ? StringResources.iy() + Translator.Translate(StringResources.BGz()) : StringResources.GetString138()),
                 Fonts.Normale, new Rectangle(e.Bounds.X + 20, e.Bounds.Y, e.Bounds.Width - 28, e.Bounds.Height),
                 onglet.OngletFerme ? Palette2.TexteDiscret : Palette2.Texte,
                 TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
@@ -284,8 +284,8 @@ internal sealed class SearchForm : Form
         // The right-hand "where and when" text is measured first, so the bold title gets only the
         // width left over.
         var qLarg = TextRenderer.MeasureText(qui, Fonts.Petite).Width + 4;
-        TextCapture.A(g, autorite, Fonts.Gras, new Rectangle(ligne.X, ligne.Y, ligne.Width - qLarg - 8, ligne.Height), Palette2.Texte, UneLigne);
-        TextCapture.A(g, qui, Fonts.Petite, new Rectangle(ligne.Right - qLarg, ligne.Y + 2, qLarg, ligne.Height), Palette2.TexteDiscret, UneLigne);
+        TextCapture.DrawText(g, autorite, Fonts.Gras, new Rectangle(ligne.X, ligne.Y, ligne.Width - qLarg - 8, ligne.Height), Palette2.Texte, UneLigne);
+        TextCapture.DrawText(g, qui, Fonts.Petite, new Rectangle(ligne.Right - qLarg, ligne.Y + 2, qLarg, ligne.Height), Palette2.TexteDiscret, UneLigne);
         var y = ligne.Bottom + 3;
         // Clamp the split of the excerpt so Debut and Longueur past its end cannot throw. With an
         // excerpt of length 10, Debut 8 and Longueur 5, this gives "before" as 8 characters, the
@@ -310,12 +310,12 @@ internal sealed class SearchForm : Form
         var motLarg = larg(mot);
         // Draw in three runs (before, match, after) measured with the same font and flags, so the
         // highlight rectangle sits exactly under the matched text.
-        TextCapture.A(g, debut, police, new Point(x, y), Color.FromArgb(190, 190, 196), suite);
+        TextCapture.DrawText(g, debut, police, new Point(x, y), Color.FromArgb(190, 190, 196), suite);
         using (var surl = new SolidBrush(Color.FromArgb(150, 255, 176, 32)))
             g.FillRectangle(surl, x + debutLarg, y, motLarg, police.Height);
-        TextCapture.A(g, mot, police, new Point(x + debutLarg, y), Color.White, suite);
+        TextCapture.DrawText(g, mot, police, new Point(x + debutLarg, y), Color.White, suite);
         // The width is floored at 0 because before plus match can be wider than the row.
-        TextCapture.A(g, fin, police, new Rectangle(x + debutLarg + motLarg, y, Math.Max(0, largMax - debutLarg - motLarg), police.Height + 2),
+        TextCapture.DrawText(g, fin, police, new Rectangle(x + debutLarg + motLarg, y, Math.Max(0, largMax - debutLarg - motLarg), police.Height + 2),
             Color.FromArgb(190, 190, 196), suite);
     }
 

@@ -144,7 +144,7 @@ internal sealed class ToggleSwitch : Control
                 using (SolidBrush pastille = new(couleur))
             g.FillEllipse(pastille, 14, Height / 2F - 5, 10, 10);
 
-                TextCapture.A(g, Text, Font,
+                TextCapture.DrawText(g, Text, Font,
             new Rectangle(32, 0, Width - 70, Height),
             Color.FromArgb(235, 235, 235),
             TextFormatFlags.VerticalCenter |

@@ -327,7 +327,7 @@ internal sealed class ChoiceCard : Control
         }
 
         using Font font = new(StringResources.GetString164(), 11.5f);
-        TextCapture.A(graphics, titre, font, new Point(48, 12), choisie ? Color.White : Palette2.Texte, TextFormatFlags.NoPrefix);
-        TextCapture.A(graphics, texte, Font, new Rectangle(48, 36, Width - 64, Height - 44), Palette2.TexteDiscret, TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix);
+        TextCapture.DrawText(graphics, titre, font, new Point(48, 12), choisie ? Color.White : Palette2.Texte, TextFormatFlags.NoPrefix);
+        TextCapture.DrawText(graphics, texte, Font, new Rectangle(48, 36, Width - 64, Height - 44), Palette2.TexteDiscret, TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix);
     }
 }

@@ -860,7 +860,7 @@ internal sealed class SlidingTabPanel : Panel
         if (etiquette != StringResources.GetString138() && etiquetteOpacite.Valeur > 0.01)
         {
             int niveau = (int)(200 * Math.Clamp(etiquetteOpacite.Valeur, 0, 1));
-            TextCapture.A(g, etiquette, PoliceEtiquette, new Point((int)etiquetteX.Valeur, (Height - 1 - PoliceEtiquette.Height) / 2), Melanger(teinteEtiquette, BackColor, niveau / 255d), TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix);
+            TextCapture.DrawText(g, etiquette, PoliceEtiquette, new Point((int)etiquetteX.Valeur, (Height - 1 - PoliceEtiquette.Height) / 2), Melanger(teinteEtiquette, BackColor, niveau / 255d), TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix);
         }
 
         double apparition = Math.Clamp(tiroirOpacite.Valeur, 0, 1);

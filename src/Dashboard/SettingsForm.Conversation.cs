@@ -139,7 +139,7 @@ internal sealed partial class SettingsForm : Form
             }
 
             using Font police = new(StringResources.GN(), 10f);
-            TextCapture.A(g, StringResources.asp(), police,
+            TextCapture.DrawText(g, StringResources.asp(), police,
                 new Rectangle((int)(8f * echelle), 0, (int)(24f * echelle), champ.Height),
                 Palette2.TexteDiscret, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }

@@ -1060,7 +1060,7 @@ sealed class SkillsForm : Form
             {
                 g.FillEllipse(rond, icone);
             }
-            TextCapture.A(g, Icone, PolicePastille, Rectangle.Round(icone), eclat > 0.3f ? Color.White : Accent, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+            TextCapture.DrawText(g, Icone, PolicePastille, Rectangle.Round(icone), eclat > 0.3f ? Color.White : Accent, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
 
             float droiteTexte = Width - 14 * hdpi;
             if (Genre == TileKind.Interrupteur)
@@ -1084,7 +1084,7 @@ sealed class SkillsForm : Form
                 // The label sits left of the rail, and droiteTexte moves left so that the title
                 // and description stop before it.
                 droiteTexte = rail.X - 8 * hdpi - etiquette.Width;
-                TextCapture.A(g, texte, PoliceBouton, new Point((int)droiteTexte, (Height - etiquette.Height) / 2), Allume ? Accent : Palette2.TexteDiscret);
+                TextCapture.DrawText(g, texte, PoliceBouton, new Point((int)droiteTexte, (Height - etiquette.Height) / 2), Allume ? Accent : Palette2.TexteDiscret);
                 droiteTexte -= 10 * hdpi;
             }
             else if (Genre == TileKind.Bouton && TexteBouton != StringResources.GetString138())
@@ -1099,7 +1099,7 @@ sealed class SkillsForm : Form
                     g.FillPath(brosse, chemin);
                     g.DrawPath(trait, chemin);
                 }
-                TextCapture.A(g, TexteBouton, PoliceBouton, Rectangle.Round(bouton), survol ? Color.White : Accent,
+                TextCapture.DrawText(g, TexteBouton, PoliceBouton, Rectangle.Round(bouton), survol ? Color.White : Accent,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
                 droiteTexte = bouton.X - 10 * hdpi;
             }
@@ -1122,13 +1122,13 @@ sealed class SkillsForm : Form
                 {
                     g.FillPath(brosse, chemin);
                 }
-                TextCapture.A(g, Pastille, PoliceTexte, Rectangle.Round(cadre), Palette2.Orange,
+                TextCapture.DrawText(g, Pastille, PoliceTexte, Rectangle.Round(cadre), Palette2.Orange,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix);
             }
 
-            TextCapture.A(g, Titre, PoliceTitre, new Rectangle((int)gauche, (int)(10 * hdpi), largeurTitre, (int)(22 * hdpi)),
+            TextCapture.DrawText(g, Titre, PoliceTitre, new Rectangle((int)gauche, (int)(10 * hdpi), largeurTitre, (int)(22 * hdpi)),
                 Color.White, TextFormatFlags.Top | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
-            TextCapture.A(g, Description.ReplaceLineEndings(StringResources.GetString197()), PoliceTexte,
+            TextCapture.DrawText(g, Description.ReplaceLineEndings(StringResources.GetString197()), PoliceTexte,
                 new Rectangle((int)gauche, (int)(31 * hdpi), largeur, Height - (int)(35 * hdpi)), Palette2.TexteDiscret,
                 TextFormatFlags.Top | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl);
         }
@@ -1271,13 +1271,13 @@ sealed class SkillsForm : Form
             // Survolé, le logo descend un peu.
             float arc = Survolee ? 6 * hdpi : 0;
             string logo = eclat > 0 ? StringResources.GetString2199() : StringResources.GetString9891();
-            TextCapture.A(g, logo, PoliceIcone,
+            TextCapture.DrawText(g, logo, PoliceIcone,
                 new Rectangle(0, (int)(22 * hdpi + arc), Width, (int)(52 * hdpi)), eclat > 0 | porte ? Vert : Palette2.TexteDiscret,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
             string titre = eclat > 0 ? Translator.Translate(StringResources.GetString9894()) : Survolee ? Translator.Translate(StringResources.GetString9893()) : Translator.Translate(StringResources.GetString9892());
-            TextCapture.A(g, titre, PoliceTitre, new Rectangle(0, (int)(84 * hdpi), Width, (int)(26 * hdpi)), Color.White,
+            TextCapture.DrawText(g, titre, PoliceTitre, new Rectangle(0, (int)(84 * hdpi), Width, (int)(26 * hdpi)), Color.White,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix);
-            TextCapture.A(g, Translator.Translate(StringResources.GetString9895()), PoliceTexte, new Rectangle(0, (int)(114 * hdpi), Width, (int)(22 * hdpi)), Palette2.TexteDiscret,
+            TextCapture.DrawText(g, Translator.Translate(StringResources.GetString9895()), PoliceTexte, new Rectangle(0, (int)(114 * hdpi), Width, (int)(22 * hdpi)), Palette2.TexteDiscret,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
         }
 

@@ -118,10 +118,10 @@ internal sealed class WelcomeForm : Form
             }
             using (var pastille = new SolidBrush(Orange)) g.FillEllipse(pastille, 16, 16, 28, 28);
             using (var policeIcone = new Font(StringResources.fD(), 13f))
-                TextCapture.A(g, StringResources.FW(), policeIcone, new Rectangle(16, 16, 28, 28), Color.FromArgb(40, 24, 16), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                TextCapture.DrawText(g, StringResources.FW(), policeIcone, new Rectangle(16, 16, 28, 28), Color.FromArgb(40, 24, 16), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             var h = TextRenderer.MeasureText(titre, PoliceTitre, new Size(Width - 70, 0), TextFormatFlags.WordBreak).Height;
-            TextCapture.A(g, titre, PoliceTitre, new Rectangle(58, 16, Width - 70, h), Color.FromArgb(255, 214, 186), TextFormatFlags.WordBreak);
-            TextCapture.A(g, detail, PoliceDetail, new Rectangle(58, 18 + h, Width - 70, Height), Color.FromArgb(225, 214, 206), TextFormatFlags.WordBreak);
+            TextCapture.DrawText(g, titre, PoliceTitre, new Rectangle(58, 16, Width - 70, h), Color.FromArgb(255, 214, 186), TextFormatFlags.WordBreak);
+            TextCapture.DrawText(g, detail, PoliceDetail, new Rectangle(58, 18 + h, Width - 70, Height), Color.FromArgb(225, 214, 206), TextFormatFlags.WordBreak);
         }
     }
 
@@ -170,10 +170,10 @@ internal sealed class WelcomeForm : Form
                 if (i < etapes.Length - 1) using (var trait = new Pen(Color.FromArgb(70, Palette2.Bleu), 2f)) g.DrawLine(trait, 14, y + 30, 14, y + bloc + 2);
                 // The first step's circle is fully opaque and later ones are faded.
                 using (var cercle = new SolidBrush(Color.FromArgb(i == 0 ? 255 : 170, Palette2.Bleu))) g.FillEllipse(cercle, 1, y + 2, 26, 26);
-                TextCapture.A(g, (i + 1).ToString(), PoliceNumero, new Rectangle(1, y + 2, 26, 26), Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                TextCapture.DrawText(g, (i + 1).ToString(), PoliceNumero, new Rectangle(1, y + 2, 26, 26), Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 var h = TextRenderer.MeasureText(etapes[i].Titre, PoliceTitre, new Size(Width - 50, 0), TextFormatFlags.WordBreak).Height;
-                TextCapture.A(g, etapes[i].Titre, PoliceTitre, new Rectangle(42, y + 4, Width - 50, h), Color.White, TextFormatFlags.WordBreak);
-                TextCapture.A(g, etapes[i].Detail, PoliceDetail, new Rectangle(42, y + 6 + h, Width - 50, bloc), Palette2.TexteDiscret, TextFormatFlags.WordBreak);
+                TextCapture.DrawText(g, etapes[i].Titre, PoliceTitre, new Rectangle(42, y + 4, Width - 50, h), Color.White, TextFormatFlags.WordBreak);
+                TextCapture.DrawText(g, etapes[i].Detail, PoliceDetail, new Rectangle(42, y + 6 + h, Width - 50, bloc), Palette2.TexteDiscret, TextFormatFlags.WordBreak);
                 y += bloc;
             }
         }

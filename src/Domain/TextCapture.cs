@@ -8,37 +8,37 @@ namespace Domain;
 /// </summary>
 internal static class TextCapture
 {
-    public static void A(IDeviceContext g, string? texte, Font police, Point point, Color couleur) =>
-        A(g, texte, police, point, couleur, TextFormatFlags.Default);
+    public static void DrawText(IDeviceContext g, string? texte, Font police, Point point, Color couleur) =>
+        DrawText(g, texte, police, point, couleur, TextFormatFlags.Default);
 
-    public static void A(IDeviceContext g, string? texte, Font police, Point point, Color couleur, TextFormatFlags options)
+    public static void DrawText(IDeviceContext g, string? texte, Font police, Point point, Color couleur, TextFormatFlags options)
     {
         if (string.IsNullOrEmpty(texte)) return;
         TextRenderer.DrawText(g, texte, police, point, couleur, options);
     }
 
-    public static void A(IDeviceContext g, string? texte, Font police, Point point, Color couleur, Color fond) =>
-        A(g, texte, police, point, couleur, fond, TextFormatFlags.Default);
+    public static void DrawText(IDeviceContext g, string? texte, Font police, Point point, Color couleur, Color fond) =>
+        DrawText(g, texte, police, point, couleur, fond, TextFormatFlags.Default);
 
-    public static void A(IDeviceContext g, string? texte, Font police, Point point, Color couleur, Color fond, TextFormatFlags options)
+    public static void DrawText(IDeviceContext g, string? texte, Font police, Point point, Color couleur, Color fond, TextFormatFlags options)
     {
         if (string.IsNullOrEmpty(texte)) return;
         TextRenderer.DrawText(g, texte, police, point, couleur, fond, options);
     }
 
-    public static void A(IDeviceContext g, string? texte, Font police, Rectangle zone, Color couleur) =>
-        A(g, texte, police, zone, couleur, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+    public static void DrawText(IDeviceContext g, string? texte, Font police, Rectangle zone, Color couleur) =>
+        DrawText(g, texte, police, zone, couleur, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
 
-    public static void A(IDeviceContext g, string? texte, Font police, Rectangle zone, Color couleur, TextFormatFlags options)
+    public static void DrawText(IDeviceContext g, string? texte, Font police, Rectangle zone, Color couleur, TextFormatFlags options)
     {
         if (string.IsNullOrEmpty(texte) || zone.Width <= 0 || zone.Height <= 0) return;
         TextRenderer.DrawText(g, texte, police, zone, couleur, options);
     }
 
-    public static void A(IDeviceContext g, string? texte, Font police, Rectangle zone, Color couleur, Color fond) =>
-        A(g, texte, police, zone, couleur, fond, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+    public static void DrawText(IDeviceContext g, string? texte, Font police, Rectangle zone, Color couleur, Color fond) =>
+        DrawText(g, texte, police, zone, couleur, fond, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
 
-    public static void A(IDeviceContext g, string? texte, Font police, Rectangle zone, Color couleur, Color fond, TextFormatFlags options)
+    public static void DrawText(IDeviceContext g, string? texte, Font police, Rectangle zone, Color couleur, Color fond, TextFormatFlags options)
     {
         if (string.IsNullOrEmpty(texte) || zone.Width <= 0 || zone.Height <= 0) return;
         TextRenderer.DrawText(g, texte, police, zone, couleur, fond, options);
@@ -51,12 +51,4 @@ internal static class TextCapture
 
     public static void A(Graphics g, string? texte, Font police, Brush pinceau, RectangleF zone) => g.DrawString(texte, police, pinceau, zone);
 
-    public static void DrawText(IDeviceContext g, string? texte, Font police, Point point, Color couleur) => A(g, texte, police, point, couleur);
-    public static void DrawText(IDeviceContext g, string? texte, Font police, Point point, Color couleur, TextFormatFlags options) => A(g, texte, police, point, couleur, options);
-    public static void DrawText(IDeviceContext g, string? texte, Font police, Point point, Color couleur, Color fond) => A(g, texte, police, point, couleur, fond);
-    public static void DrawText(IDeviceContext g, string? texte, Font police, Point point, Color couleur, Color fond, TextFormatFlags options) => A(g, texte, police, point, couleur, fond, options);
-    public static void DrawText(IDeviceContext g, string? texte, Font police, Rectangle zone, Color couleur) => A(g, texte, police, zone, couleur);
-    public static void DrawText(IDeviceContext g, string? texte, Font police, Rectangle zone, Color couleur, TextFormatFlags options) => A(g, texte, police, zone, couleur, options);
-    public static void DrawText(IDeviceContext g, string? texte, Font police, Rectangle zone, Color couleur, Color fond) => A(g, texte, police, zone, couleur, fond);
-    public static void DrawText(IDeviceContext g, string? texte, Font police, Rectangle zone, Color couleur, Color fond, TextFormatFlags options) => A(g, texte, police, zone, couleur, fond, options);
 }

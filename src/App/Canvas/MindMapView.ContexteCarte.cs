@@ -34,7 +34,7 @@ internal sealed partial class MindMapView : Control, IPaintable
 				{
 					Graphics.FillEllipse(pinceau, Left + ZoomState.ScaleValue(2), Top + hauteur / 2 - ZoomState.ScaleValue(3), ZoomState.ScaleValue(6), ZoomState.ScaleValue(6));
 				}
-				TextCapture.A(Graphics, texte, policeTexte, new Rectangle(Left + ZoomState.ScaleValue(14), Top, Width - ZoomState.ScaleValue(14), hauteur), BlendColors(Color.FromArgb(215, 215, 220), Color.White, survol), TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+				TextCapture.DrawText(Graphics, texte, policeTexte, new Rectangle(Left + ZoomState.ScaleValue(14), Top, Width - ZoomState.ScaleValue(14), hauteur), BlendColors(Color.FromArgb(215, 215, 220), Color.White, survol), TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
 			}
 			// The hit zone is registered even when no Graphics is available, so a measuring pass
 			// still produces clickable areas with the same height.
@@ -461,13 +461,13 @@ internal sealed partial class MindMapView : Control, IPaintable
 		{
 			// An empty remaining list tints the title green to show nothing is left in the
 			// section.
-			TextCapture.A(Graphics, titre, policeTitre, new Rectangle(Left, yTitre, droite - Left, hTitre), restent.Count == 0 ? Color.FromArgb(170, Palette2.Vert) : Palette2.Texte, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+			TextCapture.DrawText(Graphics, titre, policeTitre, new Rectangle(Left, yTitre, droite - Left, hTitre), restent.Count == 0 ? Color.FromArgb(170, Palette2.Vert) : Palette2.Texte, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
 			int x = Left + TextRenderer.MeasureText(titre, policeTitre).Width + Planning.ScaleValue(14f);
 			foreach ((string etat, string libelle) in comptes)
 			{
 				DrawStatusMarker(Graphics, etat, x + Planning.ScaleValue(3.5f), yTitre + hTitre / 2f, Planning.ScaleValue(3.5f));
 				int largeur = TextRenderer.MeasureText(libelle, Fonts.Petite).Width;
-				TextCapture.A(Graphics, libelle, Fonts.Petite, new Rectangle(x + Planning.ScaleValue(10f), yTitre, largeur + 4, hTitre), Palette2.TexteDiscret, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+				TextCapture.DrawText(Graphics, libelle, Fonts.Petite, new Rectangle(x + Planning.ScaleValue(10f), yTitre, largeur + 4, hTitre), Palette2.TexteDiscret, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
 				// Each counter takes the marker width, the measured label and a 14-unit gap, so
 				// counters sit side by side after the title.
 				x += Planning.ScaleValue(10f) + largeur + Planning.ScaleValue(14f);
@@ -575,13 +575,13 @@ internal sealed partial class MindMapView : Control, IPaintable
 			// The title width is limited to what remains after the dot, the branch label and a
 			// ten-unit gap, so a long title is ellipsised instead of overlapping the branch name.
 			int largeurTitre = Math.Min(zone.Right - Section.Left - planning.ScaleValue(16f) - largeurBranche - planning.ScaleValue(10f), TextRenderer.MeasureText(idee.Titre, Section.policeIdee).Width + 4);
-			TextCapture.A(Section.Graphics, idee.Titre, Section.policeIdee, new Rectangle(Section.Left + planning.ScaleValue(14f), Top, largeurTitre, Height), BlendColors(Color.FromArgb(220, 220, 224), Color.White, survol * 0.3f), TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+			TextCapture.DrawText(Section.Graphics, idee.Titre, Section.policeIdee, new Rectangle(Section.Left + planning.ScaleValue(14f), Top, largeurTitre, Height), BlendColors(Color.FromArgb(220, 220, 224), Color.White, survol * 0.3f), TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
 			if (nomBranche != StringResources.GetString138())
-				TextCapture.A(Section.Graphics, nomBranche, Fonts.Petite, new Rectangle(Section.Left + planning.ScaleValue(14f) + largeurTitre + planning.ScaleValue(10f), Top, largeurBranche, Height), Color.FromArgb(125, 125, 135), TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+				TextCapture.DrawText(Section.Graphics, nomBranche, Fonts.Petite, new Rectangle(Section.Left + planning.ScaleValue(14f) + largeurTitre + planning.ScaleValue(10f), Top, largeurBranche, Height), Color.FromArgb(125, 125, 135), TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
 			if (!action)
 				return;
 			DrawRoundedRect(Section.Graphics, zonePastille, reprendre ? Color.FromArgb(38, 60, 92) : Color.FromArgb(36, 70, 44), reprendre ? Color.FromArgb(150, Palette2.Bleu) : Color.FromArgb(150, Palette2.Vert));
-			TextCapture.A(Section.Graphics, libelle, Fonts.Petite, zonePastille, Color.White, TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter);
+			TextCapture.DrawText(Section.Graphics, libelle, Fonts.Petite, zonePastille, Color.White, TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter);
 		}
 
 		internal void Run()
@@ -610,7 +610,7 @@ internal sealed partial class MindMapView : Control, IPaintable
 				DrawRoundedRect(Section.Graphics, zone, Color.FromArgb((int)(30f * survol), Color.White), null);
 			Rectangle zoneTexte = zone;
 			zoneTexte.X = zone.X + Section.Planning.ScaleValue(6f);
-			TextCapture.A(Section.Graphics, texte, Fonts.Petite, zoneTexte, BlendColors(Palette2.TexteDiscret, Color.White, survol * 0.5f), TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+			TextCapture.DrawText(Section.Graphics, texte, Fonts.Petite, zoneTexte, BlendColors(Palette2.TexteDiscret, Color.White, survol * 0.5f), TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
 		}
 	}
 
@@ -664,8 +664,8 @@ internal sealed partial class MindMapView : Control, IPaintable
 			if (survol > 0.01f)
 				DrawRoundedRect(Graphics, zoneTitre, Color.FromArgb((int)(28f * survol), Color.White), null);
 			Planning.DrawNodeLabel(Graphics, branche, etat, Left + Planning.ScaleValue(2f), yTitre + hTitre / 2f, Planning.ScaleValue(5f));
-			TextCapture.A(Graphics, titre, police, new Rectangle(Left + Planning.ScaleValue(12f), yTitre, placeTitre, hTitre), BlendColors(fini ? Palette2.TexteDiscret : Palette2.Texte, Color.White, survol * 0.3f), TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
-			TextCapture.A(Graphics, compte, Fonts.Petite, new Rectangle(droite - largeurCompte, yTitre, largeurCompte, hTitre), fini ? Color.FromArgb(160, Palette2.Vert) : Palette2.TexteDiscret, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+			TextCapture.DrawText(Graphics, titre, police, new Rectangle(Left + Planning.ScaleValue(12f), yTitre, placeTitre, hTitre), BlendColors(fini ? Palette2.TexteDiscret : Palette2.Texte, Color.White, survol * 0.3f), TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+			TextCapture.DrawText(Graphics, compte, Fonts.Petite, new Rectangle(droite - largeurCompte, yTitre, largeurCompte, hTitre), fini ? Color.FromArgb(160, Palette2.Vert) : Palette2.TexteDiscret, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
 		}
 
 		internal void DrawResume(TaskNode idee, int gauche)

@@ -230,7 +230,7 @@ internal sealed class TaskProgress : Control
             }
 
             using Font font = new Font(Font, flag ? FontStyle.Bold : FontStyle.Regular);
-            TextCapture.A(graphics, Translator.Translate((i == 0) ? StringResources.BiL() : StringResources.Bil()), font,
+            TextCapture.DrawText(graphics, Translator.Translate((i == 0) ? StringResources.BiL() : StringResources.Bil()), font,
                 Rectangle.Round(array[i]),
                 (flag ? Color.White : Palette2.TexteDiscret),
                 TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter);
@@ -500,7 +500,7 @@ internal sealed class ExpandButton : Control
             }
             else
             {
-                TextCapture.A(graphics, icone, policeIcone,
+                TextCapture.DrawText(graphics, icone, policeIcone,
                     new Rectangle((int)(centerX - 16f), 0, Taille, (int)(centerY * 2f)), color,
                     TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter);
             }
@@ -561,7 +561,7 @@ internal sealed class ExpandButton : Control
         try
         {
             graphics.Clip = region;
-            TextCapture.A(graphics, texte, Font,
+            TextCapture.DrawText(graphics, texte, Font,
                 new Rectangle(0, 0, width - Taille + 4, height),
                 Blend(Color.FromArgb(38, 66, 42), Color.White, num),
                 TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.Right);

@@ -20,7 +20,7 @@ internal sealed partial class ProjectScreen : UserControl
             droits.Clear();
             var sections = GroupProjects(ecran);
 
-            global::Domain.TextCapture.A(g,
+            global::Domain.TextCapture.DrawText(g,
                 global::IdeaBoard2.Translator.Translate(global::Resources.StringResources.arC()),
                 section, new Point(0, 0), Palette2.Texte, TextFormatFlags.NoPrefix);
 
@@ -42,7 +42,7 @@ internal sealed partial class ProjectScreen : UserControl
                     g.FillPath(fond, tracee);
                 }
             }
-            global::Domain.TextCapture.A(g, accueil, police, new Point(xx, EnteteSection + 5),
+            global::Domain.TextCapture.DrawText(g, accueil, police, new Point(xx, EnteteSection + 5),
                 Choisi is null ? Color.White : ProjectScreen.VertClair, TextFormatFlags.NoPrefix);
             // The home zone is added first, and left clicks take the first matching zone, so it
             // wins over anything that overlaps it.
@@ -65,7 +65,7 @@ internal sealed partial class ProjectScreen : UserControl
                     using var f = new SolidBrush(Color.FromArgb(36, 36, 36));
                     g.FillPath(f, c);
                 }
-                global::Domain.TextCapture.A(g, nom, police, new Point(x, rr.Y + 5),
+                global::Domain.TextCapture.DrawText(g, nom, police, new Point(x, rr.Y + 5),
                     ouvert || survol ? Color.White : Palette2.TexteDiscret, TextFormatFlags.NoPrefix);
                 if (ouvert)
                 {
@@ -119,7 +119,7 @@ internal sealed partial class ProjectScreen : UserControl
                     g.FillEllipse(f, tx, r.Y + 14 - hh, 7, 7);
                     tx += 14;
                 }
-                global::Domain.TextCapture.A(g, p.Nom, pastille, new Rectangle(tx, r.Y,
+                global::Domain.TextCapture.DrawText(g, p.Nom, pastille, new Rectangle(tx, r.Y,
                     r.Right - tx - 8, r.Height),
                     survol || actif ? Color.White : Palette2.Texte,
                     TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis |
