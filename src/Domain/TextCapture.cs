@@ -47,8 +47,8 @@ internal static class TextCapture
     // ---- the same under the name most of its callers use ----
 
     /// <summary>Le même texte tracé par GDI+ avec un pinceau, à un point ou dans une zone.</summary>
-    public static void A(Graphics g, string? texte, Font police, Brush pinceau, float x, float y) => g.DrawString(texte, police, pinceau, x, y);
+    public static void DrawString(Graphics g, string? texte, Font police, Brush pinceau, float x, float y) => g.DrawString(texte, police, pinceau, x, y);
 
-    public static void A(Graphics g, string? texte, Font police, Brush pinceau, RectangleF zone) => g.DrawString(texte, police, pinceau, zone);
+    public static void DrawString(Graphics g, string? texte, Font police, Brush pinceau, RectangleF zone) => g.DrawString(texte, police, pinceau, zone);
 
 }

@@ -369,7 +369,7 @@ internal sealed class ActivityPanel : Panel
     private static void Texte(Graphics g, string texte, Font police, Color couleur, float x, float y)
     {
         using SolidBrush pinceau = new(couleur);
-        TextCapture.A(g, texte, police, pinceau, x, y);
+        TextCapture.DrawString(g, texte, police, pinceau, x, y);
     }
 
     private static float Taille(Graphics g, string texte, Font police, Color couleur, float x, float y, float largeur)
@@ -377,7 +377,7 @@ internal sealed class ActivityPanel : Panel
         SizeF taille = g.MeasureString(texte, police, (int)largeur);
         using (SolidBrush pinceau = new(couleur))
         {
-            TextCapture.A(g, texte, police, pinceau, new RectangleF(x, y, largeur, taille.Height + 2));
+            TextCapture.DrawString(g, texte, police, pinceau, new RectangleF(x, y, largeur, taille.Height + 2));
         }
 
         return taille.Height;
