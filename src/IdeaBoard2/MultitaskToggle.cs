@@ -95,7 +95,7 @@ internal sealed class MultitaskToggle : Control
     }
 
     /// <summary>La police de l'état, à côté du nom.</summary>
-    private static Font PoliceEtat => Fonts.A(StringResources.GetString162(), 8f, FontStyle.Regular);
+    private static Font PoliceEtat => Fonts.Get(StringResources.GetString162(), 8f, FontStyle.Regular);
 
     private string TexteEtat => Translator.Translate(Actif ? StringResources.BEB() : StringResources.vM());
 

@@ -347,8 +347,8 @@ sealed class ChatView : UserControl
         else
             boutonRecus.Teinte = n > 0 ? Palette2.Bleu : null;
         boutonRecus.Font = n > 0
-            ? Fonts.A(StringResources.GetString164(), 9F, FontStyle.Regular)
-            : Fonts.A(StringResources.GetString162(), 9F, FontStyle.Regular);
+            ? Fonts.Get(StringResources.GetString164(), 9F, FontStyle.Regular)
+            : Fonts.Get(StringResources.GetString162(), 9F, FontStyle.Regular);
         boutonRecus.Invalidate();
 
         var projet = Contexte?.Invoke();

@@ -137,7 +137,7 @@ internal static partial class SceneRenderer2
                                 bandeaux.TryGetValue(equipe, out var precedent) && precedent.Item2 == Palette2.Bleu ? precedent.Item3 : maintenant + 1d,
                                 maintenant + AbymeSortie);
         Rectangle[] cases = ComputeSlots(salle, taches.Count, style);
-        Font petite = Fonts.A(StringResources.GetString164(), 7f, FontStyle.Regular);
+        Font petite = Fonts.Get(StringResources.GetString164(), 7f, FontStyle.Regular);
         for (int i = 0; i < taches.Count && i < cases.Length; i++)
         {
             string id = taches[i].Id;
@@ -171,7 +171,7 @@ internal static partial class SceneRenderer2
         if (maintenant < banniere.Item3) return;
         // Fades in over 0.3 s from the start time and fades out over the 0.5 s grace period.
         double opacite = Math.Min(Math.Min(1d, (maintenant - banniere.Item3) / 0.3), Math.Min(1d, (banniere.Item4 + 0.5 - maintenant) / 0.5));
-        Font police = Fonts.A(StringResources.GetString164(), 8f, FontStyle.Regular);
+        Font police = Fonts.Get(StringResources.GetString164(), 8f, FontStyle.Regular);
         Size mesure = TextRenderer.MeasureText(banniere.Item1, police);
         // The banner is never wider than the strip minus 8 px on each side. Longer text is cut
         // with an ellipsis by DrawCaption.
@@ -306,7 +306,7 @@ internal static partial class SceneRenderer2
         contexte.graphics = g;
         contexte.time = t;
         Rectangle[] cases = ComputeSlots(zone, taches.Count);
-        contexte.petite = Fonts.A(StringResources.GetString162(), 8f, FontStyle.Regular);
+        contexte.petite = Fonts.Get(StringResources.GetString162(), 8f, FontStyle.Regular);
         contexte.animes = 0;
         for (contexte.index = 0; contexte.index < taches.Count; contexte.index++)
         {

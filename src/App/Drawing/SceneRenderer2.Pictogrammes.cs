@@ -145,8 +145,8 @@ internal static partial class SceneRenderer2
 
     private static void DrawLabelPair(System.Drawing.Graphics aj, System.Drawing.RectangleF ak, string al, System.Drawing.Color am, string an, System.Drawing.Color ao, float ap)
     {
-        System.Drawing.Font font = global::App.Planning.Fonts.A(global::Resources.StringResources.GetString164(), 7f, System.Drawing.FontStyle.Regular);
-        System.Drawing.Font value = global::App.Planning.Fonts.A(global::Resources.StringResources.GetString162(), 7f, System.Drawing.FontStyle.Regular);
+        System.Drawing.Font font = global::App.Planning.Fonts.Get(global::Resources.StringResources.GetString164(), 7f, System.Drawing.FontStyle.Regular);
+        System.Drawing.Font value = global::App.Planning.Fonts.Get(global::Resources.StringResources.GetString162(), 7f, System.Drawing.FontStyle.Regular);
         System.Drawing.Rectangle rectangle = System.Drawing.Rectangle.Round(ak);
         // The first label is measured and capped to the rectangle width; the +1 absorbs rounding
         // in the measurement. The second label gets what is left.

@@ -336,7 +336,7 @@ internal static partial class SceneRenderer2 {
 		using (Pen outline = new Pen(Color.FromArgb(90, Palette2.Bleu), 1f) { DashStyle = DashStyle.Dot }) {
 			g.DrawRectangle(outline, plot.X, plot.Y, plot.Width, plot.Height);
 		}
-		TextRenderer.DrawText(g, (index + 1).ToString(), Fonts.A(StringResources.GetString164(), 9f, FontStyle.Regular), Rectangle.Round(plot), Color.FromArgb(120, Palette2.Bleu), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
+		TextRenderer.DrawText(g, (index + 1).ToString(), Fonts.Get(StringResources.GetString164(), 9f, FontStyle.Regular), Rectangle.Round(plot), Color.FromArgb(120, Palette2.Bleu), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
 	}
 
 	private static void DrawCaption(Graphics g, float centerX, float width, float ground, SceneStyle style) {

@@ -208,7 +208,7 @@ internal static partial class SceneRenderer2
         load.porteurs = Math.Min(2, actives.Count);
 
         using (var brush = new SolidBrush(Bois)) g.FillRectangle(brush, stackX - LBloc, groundY - 3f, 20f, 3f);
-        TextRenderer.DrawText(g, Translator.Translate(StringResources.IK()), Fonts.A(StringResources.GetString162(), 7f, FontStyle.Regular),
+        TextRenderer.DrawText(g, Translator.Translate(StringResources.IK()), Fonts.Get(StringResources.GetString162(), 7f, FontStyle.Regular),
             new Rectangle((int)folderX - 8, (int)groundY + 1, 46, 14), Discret,
             TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.HorizontalCenter);
 

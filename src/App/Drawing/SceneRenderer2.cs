@@ -238,7 +238,7 @@ namespace App.Drawing {
                 // 0.725 gives alpha 0.5.
                 if (zoom__ > 0.55f) { float alpha = (float)Math.Clamp((zoom__ - 0.55) / 0.35, 0, 1);
                     using (var pinceau = new Pen(WithAlpha(Coque, alpha), 5)) aj.DrawRectangle(pinceau, dans_.X + 1, dans_.Y + 1, dans_.Width - 2, dans_.Height - 2);
-                    TextRenderer.DrawText(aj, chef_.Nom, Fonts.A(StringResources.GetString164(), 9, FontStyle.Regular), new Rectangle((int)dans_.X + 14, (int)dans_.Y + 8, (int)dans_.Width - 28, 18), WithAlpha(Palette2.Bleu, alpha), TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
+                    TextRenderer.DrawText(aj, chef_.Nom, Fonts.Get(StringResources.GetString164(), 9, FontStyle.Regular), new Rectangle((int)dans_.X + 14, (int)dans_.Y + 8, (int)dans_.Width - 28, 18), WithAlpha(Palette2.Bleu, alpha), TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
                 }
             }
             else { DrawScene(aj, ak, al, am, an); }
@@ -310,7 +310,7 @@ namespace App.Drawing {
             rood.time = Animations ? Temps : 0;
             var temps = GetSoloElapsed(al);
             using (var contour = CreateRoundedPath(rood.zone, 12)) { using (var fond = new SolidBrush(Fond)) rood.graphics.FillPath(fond, contour); using (var pinceau = new Pen(Bord)) rood.graphics.DrawPath(pinceau, contour); }
-            var titre = Fonts.A(StringResources.GetString164(), 10, FontStyle.Regular); var sous = Fonts.A(StringResources.GetString162(), 8, FontStyle.Regular);
+            var titre = Fonts.Get(StringResources.GetString164(), 10, FontStyle.Regular); var sous = Fonts.Get(StringResources.GetString162(), 8, FontStyle.Regular);
             var nom = StringResources.hU() + Translator.Translate(StringResources.hu());
             TextRenderer.DrawText(rood.graphics, nom, titre, new Point(rood.zone.X + 14, rood.zone.Y + 8), Palette2.Orange, TextFormatFlags.NoPrefix);
             int x = rood.zone.X + 14 + TextRenderer.MeasureText(nom, titre).Width;

@@ -219,7 +219,7 @@ internal sealed partial class TaskListPanel : Panel
         if (IsChainStart(visibles, index))
         {
             string libelle = GetTimeLabel(visibles, GetGroupAt(visibles, index));
-            TextRenderer.DrawText(graphics, libelle, Fonts.A(StringResources.GetString164(), 8.5f, FontStyle.Regular),
+            TextRenderer.DrawText(graphics, libelle, Fonts.Get(StringResources.GetString164(), 8.5f, FontStyle.Regular),
                 new Point(GetLastColumnX(zone) + ZoomState.ScaleValue(14), zone.Y + ZoomState.ScaleValue(6)), Palette2.TexteDiscret,
                 TextFormatFlags.NoPrefix | TextFormatFlags.PreserveGraphicsTranslateTransform);
         }
@@ -364,8 +364,8 @@ internal sealed partial class TaskListPanel : Panel
 
         // -------------------------------------------------- Le contenu d'un bloc
 
-        var gras = Fonts.A(StringResources.GetString162(), 9.5f, FontStyle.Regular);
-        var fin = Fonts.A(StringResources.GetString162(), 8f, FontStyle.Regular);
+        var gras = Fonts.Get(StringResources.GetString162(), 9.5f, FontStyle.Regular);
+        var fin = Fonts.Get(StringResources.GetString162(), 8f, FontStyle.Regular);
         string quand = GetAgeLabel(t);
         // An empty relative time takes no width, so the title can use the whole line.
         int largeurQuand = quand == StringResources.GetString138() ? 0

@@ -215,7 +215,7 @@ namespace App.Planning
             // only the scaled default.
             liste.DrawMode = DrawMode.OwnerDrawVariable;
             liste.MeasureItem += rappels.OnMeasureItem;
-            liste.Font = Fonts.A(StringResources.GetString162(), 10f, FontStyle.Regular);
+            liste.Font = Fonts.Get(StringResources.GetString162(), 10f, FontStyle.Regular);
             // Scaled to the current zoom, so 60 becomes larger when the zoom is above 100 %.
             liste.ItemHeight = ZoomState.ScaleValue(60);
             // Hauteur en pixels précis ; IntegralHeight retiré.
