@@ -6,7 +6,7 @@ namespace App.Planning2;
 /// Les textes du fil d'une tâche : libellés, raisons d'attente, clés de position et format de
 /// l'heure, lus dans le bloc de textes.
 /// </summary>
-internal static class O
+internal static class TimelineTexts
 {
     /// <summary>Texte vide, pour une partie qui ne montre rien.</summary>
     public static string Vide => "";

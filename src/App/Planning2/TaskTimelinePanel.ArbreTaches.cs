@@ -131,9 +131,9 @@ internal sealed partial class TaskTimelinePanel : PanelBase
       {
          // The history key is built from the first card's Id, so aj must not be empty here; the
          // caller returns earlier when it is.
-         string cleHistorique = O.Historique + ":" + aj[0].Id;
+         string cleHistorique = TimelineTexts.Historique + ":" + aj[0].Id;
          bool historiqueOuvert = this.deplies.Contains(cleHistorique);
-         string texteBascule = (historiqueOuvert ? "▾" : "▸") + " " + Translator.Translate(historiqueOuvert ? O.HistoriqueHair : O.HistoriqueVoir) + " " + aj.Count + " " + Translator.Translate(aj.Count > 1 ? "passages" : "passage");
+         string texteBascule = (historiqueOuvert ? "▾" : "▸") + " " + Translator.Translate(historiqueOuvert ? TimelineTexts.HistoriqueHair : TimelineTexts.HistoriqueVoir) + " " + aj.Count + " " + Translator.Translate(aj.Count > 1 ? "passages" : "passage");
          int hauteurBascule = Dessiner(texteBascule, Fonts.Petite, Palette2.TexteDiscret, al + 16, il, an - 32, false);
          Cliquable(new Rectangle(al + 8, il - 4, an - 16, hauteurBascule + 8), () => ToggleExpanded(cleHistorique));
          il += hauteurBascule + 2;
@@ -158,7 +158,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
          }
 
          am = cadre.Bottom + 14;
-         am += Dessiner(O.HistoriqueTitre, Fonts.Section, Palette2.TexteDiscret, al, am, an, true) + 4;
+         am += Dessiner(TimelineTexts.HistoriqueTitre, Fonts.Section, Palette2.TexteDiscret, al, am, an, true) + 4;
 
          // Each time window of cards gets one resume line, in the order GroupByTimeWindow returns
          // them.
@@ -187,7 +187,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
       if (bilan.PourToi.Count > 0)
       {
          il += 10;
-         il += Dessiner(Translator.Translate(O.BilanToi), Fonts.Gras, Palette2.Orange, al + 16, il, an - 32, false) + 4;
+         il += Dessiner(Translator.Translate(TimelineTexts.BilanToi), Fonts.Gras, Palette2.Orange, al + 16, il, an - 32, false) + 4;
 
          foreach (string piste in bilan.PourToi)
          {
@@ -206,7 +206,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
       // The whole frame is recorded only for a limited block, keyed by the first card's Id.
       if (ao != null)
       {
-         this.MarquerPosition(cadreBranche, O.Passage + aj[0].Id, 0);
+         this.MarquerPosition(cadreBranche, TimelineTexts.Passage + aj[0].Id, 0);
       }
 
       this.Chevron(cadreBranche, ai, aj, ak);
@@ -216,7 +216,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
 
    private int DrawTaskRow(Config2 t, TaskSummary.TaskState bilan, int al, int am, int an)
    {
-      string cle = O.Fiche + ":" + t.Id;
+      string cle = TimelineTexts.Fiche + ":" + t.Id;
 
       bool depliee = this.deplies.Contains(cle);
       int debut = am;
@@ -288,7 +288,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
 
       foreach (Exchange2 hop in derniersMessages)
       {
-         am += Dessiner("↳ " + Translator.Translate(O.HistoriqueHeure) + O.HistoriqueMenu +
+         am += Dessiner("↳ " + Translator.Translate(TimelineTexts.HistoriqueHeure) + TimelineTexts.HistoriqueMenu +
         TextFormatter.Truncate(hop.Message.Trim().ReplaceLineEndings(" "), 160), Fonts.Petite, Palette2.TexteDiscret, al + 26,
         am, an - 40, false) + 2;
       }
@@ -322,7 +322,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
          // else falls back to a text line.
          if (AttachmentHelper.IsImageFile(piece) && File.Exists(piece) && this.a(zoneImage, piece))
          {
-            Cliquable(zoneImage, () => this.Ouvrir?.Invoke(piece), Translator.Translate(O.Grandir), null);
+            Cliquable(zoneImage, () => this.Ouvrir?.Invoke(piece), Translator.Translate(TimelineTexts.Grandir), null);
             Dessiner(AttachmentHelper.StripTimestampPrefix(piece), Fonts.Petite, Palette2.TexteDiscret, zoneImage.Right + 10, ak + 26, al - zoneImage.Width - 40, true);
             ak += zoneImage.Height;
          }
@@ -330,9 +330,9 @@ internal sealed partial class TaskTimelinePanel : PanelBase
          {
             // The open link is offered only when the file exists; the link width is then kept free
             // on the right of the text.
-            int hauteurOuvrir = File.Exists(piece) ? Hyperlien(O.Ouvrir, aj + al - 12, ak, () => this.Ouvrir?.Invoke(piece), null) : 0;
+            int hauteurOuvrir = File.Exists(piece) ? Hyperlien(TimelineTexts.Ouvrir, aj + al - 12, ak, () => this.Ouvrir?.Invoke(piece), null) : 0;
 
-            ak += Dessiner(O.Piece + AttachmentHelper.StripTimestampPrefix(piece) + (File.Exists(piece) ? O.Vide : O.Manquant), Fonts.Petite, Palette2.TexteDiscret, aj + 12, ak, al - 24 - hauteurOuvrir - 10, true);
+            ak += Dessiner(TimelineTexts.Piece + AttachmentHelper.StripTimestampPrefix(piece) + (File.Exists(piece) ? TimelineTexts.Vide : TimelineTexts.Manquant), Fonts.Petite, Palette2.TexteDiscret, aj + 12, ak, al - 24 - hauteurOuvrir - 10, true);
          }
       }
       return ak;
@@ -368,20 +368,20 @@ internal sealed partial class TaskTimelinePanel : PanelBase
       // The header checks run in a fixed order: automatic pause, work, replaced, resend,
       // correction, expected reply, sent during work, plain.
       string expediteur = TaskOrchestrator.IsAutoMessage(ai) ? "Pause — reprise quand ajoutée : "
-      + ai.Timestamp.ToLocalTime().ToString(O.JourHeure) : ai.Auto ? "Travail · "
-      + ai.Timestamp.ToLocalTime().ToString(O.JourHeure) + O.SuffixeTravail : ai.Remplace ? "Envoi · "
-      + ai.Timestamp.ToLocalTime().ToString(O.JourHeure) + " — dernier message" :
+      + ai.Timestamp.ToLocalTime().ToString(TimelineTexts.JourHeure) : ai.Auto ? "Travail · "
+      + ai.Timestamp.ToLocalTime().ToString(TimelineTexts.JourHeure) + TimelineTexts.SuffixeTravail : ai.Remplace ? "Envoi · "
+      + ai.Timestamp.ToLocalTime().ToString(TimelineTexts.JourHeure) + " — dernier message" :
       am
       ? ai.Corrige != null
       ? " · corrige l’envoi renvoyé ici — renvoi en préparation"
       : " — envoi en préparation"
       : ai.Corrige != null
-      ? " · " + ai.Timestamp.ToLocalTime().ToString(O.JourHeure) + " · corrige le retour reçu ici — renvoi"
+      ? " · " + ai.Timestamp.ToLocalTime().ToString(TimelineTexts.JourHeure) + " · corrige le retour reçu ici — renvoi"
       : retourAttendu
-      ? " · " + ai.Timestamp.ToLocalTime().ToString(O.JourHeure) + " — envoi demandé"
+      ? " · " + ai.Timestamp.ToLocalTime().ToString(TimelineTexts.JourHeure) + " — envoi demandé"
       : ai.PendantTravail
-      ? "Envoi · " + ai.Timestamp.ToLocalTime().ToString(O.JourHeure) + O.SuffixePendantTravail
-      : " · " + ai.Timestamp.ToLocalTime().ToString(O.JourHeure);
+      ? "Envoi · " + ai.Timestamp.ToLocalTime().ToString(TimelineTexts.JourHeure) + TimelineTexts.SuffixePendantTravail
+      : " · " + ai.Timestamp.ToLocalTime().ToString(TimelineTexts.JourHeure);
 
       int hauteur = Dessiner(expediteur, Fonts.Section, ai.Auto
       ? Palette2.Vert
@@ -403,7 +403,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
 
       if (renvoi)
       {
-         string effet = Translator.Translate(this.pourquoiOuvert ? O.PourquoiNon : O.Pourquoi);
+         string effet = Translator.Translate(this.pourquoiOuvert ? TimelineTexts.PourquoiNon : TimelineTexts.Pourquoi);
 
          // The toggle is placed right after the measured header text, so it follows the translated
          // header width.
@@ -445,7 +445,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
       {
          // The tooltip area reaches back up over the header, so its height adds the header height
          // and gap.
-         this.Infobulle(new Rectangle(aj, deb - hauteur - 6, al, ak - deb + hauteur + 6), O.PourquoiLien, () => this.ModificationDemandee?.Invoke(t!, ai));
+         this.Infobulle(new Rectangle(aj, deb - hauteur - 6, al, ak - deb + hauteur + 6), TimelineTexts.PourquoiLien, () => this.ModificationDemandee?.Invoke(t!, ai));
       }
 
       return ak;
@@ -455,7 +455,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
    {
       if (this.orchestrateur.IsRunning(ai))
       {
-         return O.PourquoiBiblio;
+         return TimelineTexts.PourquoiBiblio;
       }
 
       // A non-priority task shows its blocking reason if any, plus a release note when it can
@@ -465,18 +465,18 @@ internal sealed partial class TaskTimelinePanel : PanelBase
          string? pendant = this.orchestrateur.GetBlockingReason(this.projet, ai);
 
          return pendant is null
-         ? O.PourquoiSeul
-         : O.PourquoiPendant + pendant + O.PremierReleve + (this.orchestrateur.CanStart(this.projet, ai) ? O.PourquoiLiberee : O.Vide);
+         ? TimelineTexts.PourquoiSeul
+         : TimelineTexts.PourquoiPendant + pendant + TimelineTexts.PremierReleve + (this.orchestrateur.CanStart(this.projet, ai) ? TimelineTexts.PourquoiLiberee : TimelineTexts.Vide);
       }
 
-      return O.PourquoiFile;
+      return TimelineTexts.PourquoiFile;
    }
 
    private int DrawJournalEntry(SuiviClaude.EntreeJournal ai, int aj, int ak, int al)
    {
       int gauche = ZoomState.ScaleValue(46);
 
-      if (ai.Type == O.TypeSeparateur)
+      if (ai.Type == TimelineTexts.TypeSeparateur)
       {
          // The separator text is centred and a rule is drawn on each side, each (width - text)/2 -
          // 8 long; for 300 and 100 that is 92.
@@ -490,24 +490,24 @@ internal sealed partial class TaskTimelinePanel : PanelBase
 
       // Exchange lines use the normal font and a 2 pixel gap; info lines are orange; every other
       // type falls to the grey dot style.
-      if (ai.Type == O.TypeEchange)
+      if (ai.Type == TimelineTexts.TypeEchange)
       {
-         string? valeur = ai.Heure ?? O.Vide;
+         string? valeur = ai.Heure ?? TimelineTexts.Vide;
          this.Dessiner(valeur, Fonts.Petite, Palette2.TexteDiscret, aj, ak + 1, gauche, true);
 
          return ak + 2 + this.Dessiner(ai.Texte, Fonts.Normale, Palette2.Texte, aj + gauche, ak,
          al - gauche, true);
       }
 
-      if (ai.Type == O.TypeInfo)
+      if (ai.Type == TimelineTexts.TypeInfo)
       {
-         this.Dessiner(ai.Heure ?? O.Vide, Fonts.Petite, Palette2.TexteDiscret, aj, ak, gauche, true);
+         this.Dessiner(ai.Heure ?? TimelineTexts.Vide, Fonts.Petite, Palette2.TexteDiscret, aj, ak, gauche, true);
 
-         return ak + this.Dessiner(O.JournalInfo + ai.Texte, Fonts.Petite, Palette2.Orange, aj + gauche, ak,
+         return ak + this.Dessiner(TimelineTexts.JournalInfo + ai.Texte, Fonts.Petite, Palette2.Orange, aj + gauche, ak,
          al - gauche, true);
       }
 
-      this.Dessiner(ai.Heure ?? O.Vide, Fonts.Petite, Palette2.TexteDiscret, aj, ak, gauche, true);
+      this.Dessiner(ai.Heure ?? TimelineTexts.Vide, Fonts.Petite, Palette2.TexteDiscret, aj, ak, gauche, true);
       Teindre(new Rectangle(aj + gauche + 1, ak + ZoomState.ScaleValue(5), 5, 5), Palette2.Gris, false);
 
       return ak + this.Dessiner(ai.Texte, Fonts.Petite, Palette2.TexteDiscret, aj + gauche + 12,

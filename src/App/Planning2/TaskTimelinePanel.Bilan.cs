@@ -31,7 +31,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
 
       int hauteur = Math.Max(12, (int)Math.Round(PanelBase.HauteurTransfert * echelle));
       DateTimeOffset? debut = rendues.Where(r => r.Debut.HasValue).Select(r => r.Debut).DefaultIfEmpty().Min();
-      this.DrawScene(new Rectangle(x, y, w, hauteur), O.Passage + (rendues[0].Equipe ?? rendues[0].Id), SceneRenderer2.OverallProgress(rendues), debut, SceneRenderer2.ChargementEnBriques);
+      this.DrawScene(new Rectangle(x, y, w, hauteur), TimelineTexts.Passage + (rendues[0].Equipe ?? rendues[0].Id), SceneRenderer2.OverallProgress(rendues), debut, SceneRenderer2.ChargementEnBriques);
       y += hauteur + 6;
 
       // One pip per card, in the order given; a pip is as wide as its share of the strip, 40 px at most.
@@ -147,7 +147,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
    /// </summary>
    private void Glissoire(Rectangle zone, Action<int> glisser, Action lacher, Action forcer, string aide)
    {
-      string cle = O.Passage + aide;
+      string cle = TimelineTexts.Passage + aide;
       this.glissoires[cle] = (glisser, lacher);
       this.A(zone, cle);
       this.ZoneClic(zone, null, aide, forcer);

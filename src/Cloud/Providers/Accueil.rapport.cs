@@ -791,7 +791,7 @@ internal sealed class TaskDetailPanel : PanelBase
     /// </summary>
     private void ZoneGlisser(Rectangle zone, Action<int> glisser, Action lacher, Action forcer, string aide)
     {
-        string cle = O.Passage + aide;
+        string cle = TimelineTexts.Passage + aide;
         glissoires[cle] = (glisser, lacher);
         A(zone, cle);
         ZoneClic(zone, null, aide, forcer);
