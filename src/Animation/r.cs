@@ -4,7 +4,7 @@ using App.Planning;
 namespace Animation;
 
 /// <summary>The accent colour that the task page's undo button takes.</summary>
-internal static class r
+internal static class UndoButtonColors
 {
     public static readonly Color Accent = Palette2.Bleu;
 }

@@ -440,8 +440,8 @@ namespace App.Planning
             boutonDebloquer.FlatAppearance.BorderColor = Palette2.Orange;
             bulleInfos.SetToolTip(boutonDebloquer, Translator.Translate(StringResources.BoG()));
             boutonDefaire = Palette2.CreateBarButton(StringResources.BOV(), 0, rappels.OnPreviewClicked);
-            boutonDefaire.ForeColor = global::Animation.r.Accent;
-            boutonDefaire.FlatAppearance.BorderColor = global::Animation.r.Accent;
+            boutonDefaire.ForeColor = global::Animation.UndoButtonColors.Accent;
+            boutonDefaire.FlatAppearance.BorderColor = global::Animation.UndoButtonColors.Accent;
             bulleInfos.SetToolTip(boutonDefaire, Translator.Translate(StringResources.BOv()));
             // The order of this array is the order the buttons appear in the wrapping action row.
             foreach (var bouton in new Button[] { boutonDebloquer, boutonPatch, boutonAppliquer, boutonFinir, boutonDefaire, boutonLire, boutonVoir, boutonArreter, boutonReprendre, boutonPlus })
