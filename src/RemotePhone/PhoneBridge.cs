@@ -208,7 +208,7 @@ internal sealed partial class PhoneBridge : ITelephoneService
         orchestrateur.MesureRecue += OnMeasure;
         orchestrateur.TacheFinie += OnTaskFinished;
         MultitaskToggle.Change += OnMultitaskChanged;
-        Animation.Q.Relu += OnChanged;
+        Animation.StartupChoice.Relu += OnChanged;
         ConversationHelper.Changee += OnConversationChanged;
     }
 
@@ -219,7 +219,7 @@ internal sealed partial class PhoneBridge : ITelephoneService
         orchestrateur.MesureRecue -= OnMeasure;
         orchestrateur.TacheFinie -= OnTaskFinished;
         MultitaskToggle.Change -= OnMultitaskChanged;
-        Animation.Q.Relu -= OnChanged;
+        Animation.StartupChoice.Relu -= OnChanged;
         ConversationHelper.Changee -= OnConversationChanged;
     }
 

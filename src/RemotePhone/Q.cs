@@ -7,7 +7,7 @@ namespace Animation;
 /// Le mode de départ des tâches en vigueur (un des choix de StartupOptions) ; prévient quand il a
 /// été changé et relu.
 /// </summary>
-internal static class Q
+internal static class StartupChoice
 {
     public static event Action? Relu;
 

@@ -73,7 +73,7 @@ internal sealed partial class PhoneBridge
                         return new ReponseTelephone(true, Txt.GetString138(), null, null);
                     }).ConfigureAwait(false);
                 case "depart":
-                    return Q.Choisir(Texte("cle"))
+                    return StartupChoice.Choisir(Texte("cle"))
                         ? new ReponseTelephone(true, Txt.GetString138(), null, null)
                         : new ReponseTelephone(false, Texte("cle"), null, null);
                 default:

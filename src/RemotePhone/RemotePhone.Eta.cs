@@ -135,7 +135,7 @@ internal sealed partial class PhoneBridge
     {
         x.WriteStartObject(Txt.awd());
         x.WriteBoolean(Txt.aZz(), MultitaskToggle.IsMultitask(projet));
-        x.WriteString(Txt.BiA(), Animation.Q.CleActuelle);
+        x.WriteString(Txt.BiA(), Animation.StartupChoice.CleActuelle);
         x.WriteStartArray(Txt.bTZ());
         foreach (StartupOptions.Option option in StartupOptions.Choix)
         {
