@@ -22,7 +22,7 @@ public class AnimationTests
 {
     static AnimationTests() => TestData.UseTempFolder();
 
-    // ── Licence (job 9) ──
+    // ── Licence ──
 
     [Theory]
     [InlineData("abcde-fghij-klmno-pqrst", true, "ABCDE-FGHIJ-KLMNO-PQRST")]
@@ -35,7 +35,7 @@ public class AnimationTests
         Assert.Equal(affichee, LicenseGate.FormatKeyForDisplay(saisie));
     }
 
-    // ── Pause and stop throttle (job 25) ──
+    // ── Pause and stop throttle ──
 
     [Fact]
     public void PausedTaskRampsUpAndReleaseClearsIt()
@@ -72,7 +72,7 @@ public class AnimationTests
         Assert.Null(ActionThrottle.Combine([(ActionThrottle.Impulse?)null]));
     }
 
-    // ── Conversation (job 52) ──
+    // ── Conversation ──
 
     [Fact]
     public void RefusedInstructionBringsBackTheOldestSetAside()
@@ -104,7 +104,7 @@ public class AnimationTests
         Assert.Equal(new[] { "ancienne" }, conversation.DeCote);
     }
 
-    // ── Block-wise update download (jobs 1 and 59) ──
+    // ── Block-wise update download ──
 
     private sealed class BlockServer(string manifeste, byte[] contenu, bool ignoreRange) : HttpMessageHandler
     {
@@ -186,7 +186,7 @@ public class AnimationTests
             Path.Combine(dossier, "cible.exe"), new Progress<(long, long)>(), CancellationToken.None));
     }
 
-    // ── Phone server (job 56) ──
+    // ── Phone server ──
 
     private sealed class FakePhone : ITelephoneService
     {
@@ -297,7 +297,7 @@ public class AnimationTests
         Assert.Equal("lancer", telephone.Derniere);
     }
 
-    // ── Research agent (job 52) ──
+    // ── Research agent ──
 
     [Fact]
     public async Task ResearchWithoutProjectAsksTheAgentAndRecordsWhatItFound()
@@ -321,7 +321,7 @@ public class AnimationTests
         }
     }
 
-    // ── AI calls through the command-line tool (jobs 34 and 36) ──
+    // ── AI calls through the command-line tool ──
 
     [Fact]
     public async Task ClaudeCodeAnswerStreamsAndEndsWithTheResult()
@@ -343,7 +343,7 @@ public class AnimationTests
         }
     }
 
-    // ── AI calls with provider fallback (jobs 34 and 36) ──
+    // ── AI calls with provider fallback ──
 
     [Fact]
     public async Task OutOfQuotaProviderIsMarkedAndTheNextOneAnswers()

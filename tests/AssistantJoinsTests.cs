@@ -13,9 +13,9 @@ using Xunit;
 namespace Tests;
 
 /// <summary>
-/// Calls put back under the names the first commit gives them: pausing a task (job 25), the news
-/// saved as seen (job 21), the settings' notes (job 43) and the timer's dated copies (job 37); and
-/// the pilot chat's tasks (job 34) with the stand-in as the AI tool.
+/// Calls put back under the names the first commit gives them: pausing a task, the news
+/// saved as seen, the settings' notes and the timer's dated copies; and
+/// the pilot chat's tasks with the stand-in as the AI tool.
 /// </summary>
 public class AssistantJoinsTests
 {

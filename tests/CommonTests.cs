@@ -6,7 +6,7 @@ using Resources;
 namespace Tests;
 
 /// <summary>
-/// The common pieces every folder calls: error capture (the error file and the log, job 13), the
+/// The common pieces every folder calls: error capture (the error file and the log), the
 /// log's duplicate filter and size cap, the classification of download failures, the shared text
 /// formatting, the gauge colours and the message box answered by a callback.
 /// </summary>
@@ -18,7 +18,7 @@ public class CommonTests
 
     private static string LireJournal() => File.Exists(ErrorLog.Chemin) ? File.ReadAllText(ErrorLog.Chemin) : "";
 
-    // ----- Error capture (job 13) -----
+    // ----- Error capture -----
 
     [Fact]
     public void ReportedErrorGoesToTheErrorFileAndToTheLogWithItsPlainCause()

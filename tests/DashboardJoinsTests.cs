@@ -12,8 +12,8 @@ namespace Tests;
 
 /// <summary>
 /// Jobs of the main window whose calls were joined again to the members the first commit names:
-/// the account list of the sign-in dialog (job 12), a preset that names the usage desk (job 15),
-/// the second chat box (job 34) and a project pause that comes due (job 38). Each goes through the window the program creates.
+/// the account list of the sign-in dialog, a preset that names the usage desk,
+/// the second chat box and a project pause that comes due. Each goes through the window the program creates.
 /// </summary>
 public class DashboardJoinsTests
 {

@@ -29,7 +29,7 @@ public class DomainTests
         return dossier;
     }
 
-    // ----- Projects file (job 22) -----
+    // ----- Projects file -----
 
     [Fact]
     public void SavedProjectsReloadWithRunningTasksRequeuedAndSameFolderProjectsMerged()
@@ -50,7 +50,7 @@ public class DomainTests
         Assert.All(garde.Taches, t => Assert.Equal(JobState.EnAttente, t.Statut));
     }
 
-    // ----- Local storage account (jobs 57 and 58) -----
+    // ----- Local storage account -----
 
     private static async Task<IAccountService> OpenLocalSpace(string dossier)
     {
@@ -176,7 +176,7 @@ public class DomainTests
         Assert.Equal(genre, DriveProvider.BuildHttpError((HttpStatusCode)statut, "<html>").Genre.ToString());
     }
 
-    // ----- Improvement loops (job 29) -----
+    // ----- Improvement loops -----
 
     [Fact]
     public void ImprovementKeepsTheBestRatedVersionAndStopsCountingPastItsRounds()
@@ -216,7 +216,7 @@ public class DomainTests
         Assert.Equal((public_, public_ ? Dashboard.ProjectAnalyzer.ScorePublic : Dashboard.ProjectAnalyzer.ScorePrive), (analyse.Public, analyse.Score));
     }
 
-    // ----- Quota tracking and displays (jobs 37 and 39) -----
+    // ----- Quota tracking and displays -----
 
     [Theory]
     [InlineData(300, "GetString4524", "GetString2321")]
@@ -253,7 +253,7 @@ public class DomainTests
         Assert.False((quota with { LastUpdate = maintenant.AddHours(-6) }).EstAtteint);
     }
 
-    // ----- Task split note (job 26) -----
+    // ----- Task split note -----
 
     [Fact]
     public void SplitNoteBecomesAShortReminderWithCountAndOwnInstruction()
@@ -268,7 +268,7 @@ public class DomainTests
         Assert.Equal("Un brief sans note", TaskSummary.AppendSplitNote("Un brief sans note"));
     }
 
-    // ----- AI account files (job 10) -----
+    // ----- AI account files -----
 
     [Fact]
     public void SignedInAccountsAreReadFromTheToolsOwnFiles()
@@ -289,7 +289,7 @@ public class DomainTests
         Assert.Equal("plus", AiAuthReader.LoadChatGptPlan());
     }
 
-    // ----- Own AI served over the OpenAI protocol (job 10) -----
+    // ----- Own AI served over the OpenAI protocol -----
 
     [Theory]
     [InlineData("", "")]
@@ -314,7 +314,7 @@ public class DomainTests
         Assert.Same(ClaudeProbe.Departs[^1], ClaudeProbe.FindDeparture("inconnue"));
     }
 
-    // ----- Dictation hotkeys and noise filter (job 50) -----
+    // ----- Dictation hotkeys and noise filter -----
 
     [Theory]
     [InlineData("{alt}+K", Keys.Alt | Keys.K)]

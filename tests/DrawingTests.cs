@@ -15,7 +15,7 @@ public class DrawingTests
 {
     static DrawingTests() => TestData.UseTempFolder();
 
-    // ----- Settings file (job 43) -----
+    // ----- Settings file -----
 
     [Theory]
     [InlineData("30", 30)]
@@ -33,7 +33,7 @@ public class DrawingTests
         Assert.Contains(note, File.ReadAllLines(App.Planning.AppPaths.Config));
     }
 
-    // ----- Claude usage records (job 37) -----
+    // ----- Claude usage records -----
 
     [Fact]
     public void ProjectRecordsAddUnloggedTasksWithoutCountingLoggedOnesTwice()
@@ -62,7 +62,7 @@ public class DrawingTests
         Assert.Equal(famille, ClaudeUsage.GetModelFamily(modele));
     }
 
-    // ----- AI comparison schedule (job 41) -----
+    // ----- AI comparison schedule -----
 
     [Theory]
     [InlineData("2026-12-15 08:00", "2026-12-15 07:00")]
@@ -75,7 +75,7 @@ public class DrawingTests
         Assert.Equal(DateTime.Parse(debut, culture), AiBenchmarkSync.GetMondayMorning(DateTime.Parse(maintenant, culture)));
     }
 
-    // ----- Conversation library of the embedded site (job 35) -----
+    // ----- Conversation library of the embedded site -----
 
     [Fact]
     public void ImportAddsNewConversationsReplacesChangedOnesAndKeepsLocalEdits()
@@ -118,7 +118,7 @@ public class DrawingTests
         return chemin;
     }
 
-    // ----- Voice activity detection (job 50) -----
+    // ----- Voice activity detection -----
 
     private static VoiceActivityDetector Calm()
     {
@@ -162,7 +162,7 @@ public class DrawingTests
         Assert.True(detecteur.Seuil > 0.2f);
     }
 
-    // ----- Voice conversation: reading the model's reply (job 52) -----
+    // ----- Voice conversation: reading the model's reply -----
 
     [Theory]
     [InlineData(true, true, true)]
@@ -214,7 +214,7 @@ public class DrawingTests
         Assert.Equal(titre, ResponseParser.ExtractTitle(entete));
     }
 
-    // ----- Animated team scenes (job 68) -----
+    // ----- Animated team scenes -----
 
     [Theory]
     [InlineData(true)]

@@ -10,7 +10,7 @@ using Resources;
 namespace Tests;
 
 /// <summary>
-/// The task detail (job 26) where a value was read that nothing set: the files listed as produced
+/// The task detail where a value was read that nothing set: the files listed as produced
 /// since the last message typed to the task.
 /// </summary>
 public class FoldersReviewTests

@@ -114,7 +114,7 @@ public class HostJobsTests : IDisposable
         projet.EspacesLies.Add(await CloudPaths.OpenProjectAsync(compte, projet.Nom, CancellationToken.None));
         List<SpaceEntry> espaces = CloudPaths.LoadSpaceEntries(CloudPaths.WriteRulesFile(projet));
 
-        // The tool's calls as the program's tool server runs them (job 58): a write into the space's
+        // The tool's calls as the program's tool server runs them: a write into the space's
         // write folder, a search, then the address that the search prints.
         string Outil(string nom, string adresse) => CloudPaths.CallTool(espaces, nom, p => p == "adresse" ? adresse : p == "requete" ? "note" : "bonjour");
         Outil("ecrire", espaces[0].MatchKey + StringResources.GetString297() + "note.txt");

@@ -15,8 +15,8 @@ using static Tests.TestData;
 namespace Tests;
 
 /// <summary>
-/// The idea board's own sending of what is pending (job 48) and the activation ping of the
-/// 30-second tick (job 37), each through the class the program creates.
+/// The idea board's own sending of what is pending and the activation ping of the
+/// 30-second tick, each through the class the program creates.
 /// </summary>
 public class IdeaBoardTests
 {

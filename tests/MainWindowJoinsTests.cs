@@ -12,11 +12,11 @@ using static Tests.TestData;
 namespace Tests;
 
 /// <summary>
-/// Parts of the main window that nothing created, opened or read, and two slips (issue 17): the
-/// categories button (job 23), a click on a usage card (job 39), the end of a task (job 54), the
-/// permission mode of the tasks (job 44), the usage report's size (job 40) and the connection poll
-/// (job 37); and (issue 22) the project tabs and arrows of a project page (job 14), the engine's
-/// events (jobs 16, 20, 27) and its cuts (jobs 27, 38). Each goes through the window the program creates.
+/// Parts of the main window that nothing created, opened or read, and two slips: the
+/// categories button, a click on a usage card, the end of a task, the
+/// permission mode of the tasks, the usage report's size and the connection poll;
+/// and the project tabs and arrows of a project page, the engine's
+/// events and its cuts. Each goes through the window the program creates.
 /// </summary>
 public class MainWindowJoinsTests
 {

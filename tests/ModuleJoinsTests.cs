@@ -15,8 +15,8 @@ using static Tests.TestData;
 namespace Tests;
 
 /// <summary>
-/// A module page's call to the host (job 45), the "create a module" card (job 46), the idea board's
-/// subject bar (job 48) and the big tree asked from a project page (job 49), each through the main
+/// A module page's call to the host, the "create a module" card, the idea board's
+/// subject bar and the big tree asked from a project page, each through the main
 /// window the program creates.
 /// </summary>
 public class ModuleJoinsTests

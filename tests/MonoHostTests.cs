@@ -11,8 +11,8 @@ namespace Tests;
 
 /// <summary>
 /// Jobs that ran into the Windows stand-in or into Mono's COM activation: the tours after the
-/// welcome (21), the quota read of the 30-second timer (37, 38), the install with a shortcut (4), the
-/// mind map (49), the voice settings (53) and dictation up to the model download (50, 52).
+/// welcome, the quota read of the 30-second timer, the install with a shortcut, the
+/// mind map, the voice settings and dictation up to the model download.
 /// </summary>
 public class MonoHostTests
 {

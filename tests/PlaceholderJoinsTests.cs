@@ -50,7 +50,7 @@ public class PlaceholderJoinsTests : IDisposable
         return dossier;
     }
 
-    // ── Settings written by one part, read at the next start (jobs 10, 21, 22, 28, 42, 51, 53, 62) ──
+    // ── Settings written by one part, read at the next start ──
 
     [Fact]
     public void WizardChoiceIsReadBackSoTheWizardDoesNotOpenAgain()
@@ -105,7 +105,7 @@ public class PlaceholderJoinsTests : IDisposable
         Assert.Equal(UpdateService.Actuelle.ToString(3), AppSettings.LoadSettings().DerniereVersion);
     }
 
-    // ── Data folder: a copy found elsewhere, a move (jobs 7, 8) ──
+    // ── Data folder: a copy found elsewhere, a move ──
 
     [Fact]
     public void CopyOfTheDataFolderIsFoundAndAMoveTakesItsParts()
@@ -126,7 +126,7 @@ public class PlaceholderJoinsTests : IDisposable
         Assert.True(File.Exists(Path.Combine(cible, "Espaces", "liens.json")));
     }
 
-    // ── Update: the block manifest and the product name (jobs 59–61) ──
+    // ── Update: the block manifest and the product name ──
 
     [Fact]
     public void BlockManifestOfTheCommandIsReadAndTheExeIsThisProduct()
@@ -143,7 +143,7 @@ public class PlaceholderJoinsTests : IDisposable
         Assert.Equal(UpdateService.Actuelle.ToString(3), UpdateService.GetFileVersion(typeof(AiSelection.Program).Assembly.Location)?.ToString(3));
     }
 
-    // ── A module's export (job 47) ──
+    // ── A module's export ──
 
     [Fact]
     public void ProgramNamedInAModuleDescriptionGoesWithItsExport()
@@ -152,7 +152,7 @@ public class PlaceholderJoinsTests : IDisposable
         Assert.Equal(["FFmpeg"], ModuleStore.FindMentionedSoftware(module).Select(l => l.DisplayName));
     }
 
-    // ── Restart after a crash (job 13) ──
+    // ── Restart after a crash ──
 
     [Fact]
     public void RestartedProgramKnowsItWasRestartedAndItsCount()
@@ -168,7 +168,7 @@ public class PlaceholderJoinsTests : IDisposable
         Assert.Equal(1, typeof(RestartWatchdog).GetField("compteur", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null));
     }
 
-    // ── End-of-task sound (jobs 43, 54) ──
+    // ── End-of-task sound ──
 
     [Fact]
     public void BuiltInSoundIsTakenOutOfTheProgram()
@@ -177,7 +177,7 @@ public class PlaceholderJoinsTests : IDisposable
         Assert.True(new FileInfo(son).Exists);
     }
 
-    // ── Skills (job 31) ──
+    // ── Skills ──
 
     [Fact]
     public void SkillFileOfAProjectIsReadWithItsNameAndDescription()
@@ -192,7 +192,7 @@ public class PlaceholderJoinsTests : IDisposable
         Assert.Equal("Relit un texte", lu.Description);
     }
 
-    // ── The AI tool's guard on linked spaces (job 58) ──
+    // ── The AI tool's guard on linked spaces ──
 
     [Fact]
     public void GuardRefusesAWriteIntoAReadOnlySpaceAndNamesItsWriteFolder()
@@ -220,7 +220,7 @@ public class PlaceholderJoinsTests : IDisposable
         Assert.Equal(0, CloudPaths.RunToolCheck(regles, new StringReader(demande.Replace("note.txt", "ecriture/note.txt")), new StringWriter()));
     }
 
-    // ── Phone page and server (jobs 55, 56) ──
+    // ── Phone page and server ──
 
     private sealed class Telephone : ITelephoneService
     {
@@ -270,7 +270,7 @@ public class PlaceholderJoinsTests : IDisposable
         Assert.True(JsonDocument.Parse(await commande.Content.ReadAsStringAsync()).RootElement.GetProperty(k["ok"]).GetBoolean());
     }
 
-    // ── Desks of the main window (jobs 15, 39, 45, 47, 48, 65) ──
+    // ── Desks of the main window ──
 
     private static object? Member(object o, string nom, params object?[] args)
     {
@@ -335,7 +335,7 @@ public class PlaceholderJoinsTests : IDisposable
         });
     }
 
-    // ── Usage report: the global cap (job 40) ──
+    // ── Usage report: the global cap ──
 
     [Fact]
     public void GlobalCapChosenInTheUsageReportIsReadBack()
@@ -347,7 +347,7 @@ public class PlaceholderJoinsTests : IDisposable
         Assert.Equal(10d, AppSettings.LoadSettings().QuotaGlobalSessions);
     }
 
-    // ── Improvement loop: the score of a version (job 29) ──
+    // ── Improvement loop: the score of a version ──
 
     [Fact]
     public async Task ScoreInTheFormTheRetryAsksIsTheVersionsScore()

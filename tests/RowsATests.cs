@@ -13,8 +13,8 @@ using TaskDashboard;
 namespace Tests;
 
 /// <summary>
-/// Quota checks (job 38) are timed while a project is open, whatever AI answers it. Tasks that ended
-/// with no change (issue 22): every reader of an ended, abandoned or question-asking task tests the
+/// Quota checks are timed while a project is open, whatever AI answers it. Tasks that ended
+/// with no change: every reader of an ended, abandoned or question-asking task tests the
 /// state the engine sets, AucunChangement.
 /// </summary>
 public class RowsATests

@@ -15,8 +15,8 @@ using static Tests.TestData;
 namespace Tests;
 
 /// <summary>
-/// Issue 17: the global analysis from the analysis entry (job 36), the task's spending limit handed
-/// to the AI tool (job 27), and the phone server's authorization and played-file route (job 56).
+/// The global analysis from the analysis entry, the task's spending limit handed
+/// to the AI tool, and the phone server's authorization and played-file route.
 /// </summary>
 public class RunnerJoinsTests
 {

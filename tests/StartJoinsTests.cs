@@ -13,9 +13,9 @@ using static Tests.TestData;
 namespace Tests;
 
 /// <summary>
-/// Start, backups and updates: the launch mode chosen from the Options (job 5), a copy accepted at
-/// launch taken over (8), the notices after an automatic restart (13) or an update (3), and the
-/// projects read back from the rolling backups (62).
+/// Start, backups and updates: the launch mode chosen from the Options, a copy accepted at
+/// launch taken over, the notices after an automatic restart or an update, and the
+/// projects read back from the rolling backups.
 /// </summary>
 public class StartJoinsTests
 {

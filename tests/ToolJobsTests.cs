@@ -9,8 +9,8 @@ using SuiviClaude;
 namespace Tests;
 
 /// <summary>
-/// Jobs that rest on the AI tool's answers: signing in opens writing (job 12), applying a task's
-/// branch (job 27), and a project made on a folder that is not yet a repository (job 23).
+/// Jobs that rest on the AI tool's answers: signing in opens writing, applying a task's
+/// branch, and a project made on a folder that is not yet a repository.
 /// </summary>
 public class ToolJobsTests
 {
@@ -62,7 +62,7 @@ public class ToolJobsTests
 
     /// <summary>
     /// A project made on a chosen folder that is not a git repository gets one, as a new folder does,
-    /// and its first task runs; a folder that is a repository keeps its history (jobs 23 and 27).
+    /// and its first task runs; a folder that is a repository keeps its history.
     /// </summary>
     [Fact]
     public async Task ProjectOnAPlainFolderRunsItsFirstTaskAndARepositoryKeepsItsHistory()

@@ -4,7 +4,7 @@ using Resources;
 
 namespace Tests;
 
-/// <summary>Job 3: a downloaded update, started as the restart starts it, replaces the program.</summary>
+/// <summary>A downloaded update, started as the restart starts it, replaces the program.</summary>
 public class UpdateApplyTests
 {
     [Fact]
