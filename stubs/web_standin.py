@@ -1,21 +1,21 @@
 #!/usr/bin/env python3
 """Stand-in for the web hosts that the program's jobs reach (one small server for all of them):
 
-- the Google Drive API and its OAuth 2.0 sign-in (job 57, ClaudeRunner/OAuthAuthorizer.cs,
+- the Google Drive API and its OAuth 2.0 sign-in (ClaudeRunner/OAuthAuthorizer.cs,
   Storage/GoogleDrive/DriveProvider.cs): an authorize page that sends the browser back to the
   program's loopback listener with a code, the token exchange (the PKCE verifier is checked against
   the challenge given at the authorize step), token refresh and revocation, the account call and
   the file calls (list and search, read, download, create folder, upload, replace, rename, move,
   trash); the drive is the folder FOLDER/drive (sub-folders are Drive folders);
-- the update site (jobs 59-61, App/Planning/App.Planning.Miseajour.cs): the release description of
+- the update site (App/Planning/App.Planning.Miseajour.cs): the release description of
   the newest release (/releases/latest) and the list of all (/releases), made from the folders
   FOLDER/releases/<version>/, each holding the exe, its block manifest and an optional notes.txt;
   the files themselves, with byte ranges for the block download (Animation/ChunkedDownloader.cs);
-- the reader service of community feedback (job 32, App/Drawing/Feedback.cs): /read/<page address>
+- the reader service of community feedback (App/Drawing/Feedback.cs): /read/<page address>
   answers the text of that page, kept as FOLDER/pages/<host>/<path> (".md" or ".txt" may end it);
 - the chat page that some commands open with a question (/chat?q=...): a page holding the question;
 - any other file of FOLDER by its path, e.g. the AI comparison file that CREWMON_COMPARATIF_URL
-  names (job 41, App/Drawing/AiBenchmarkSync.cs): FOLDER/media/comparatif/benchmarks-ia-v2.json.
+  names (App/Drawing/AiBenchmarkSync.cs): FOLDER/media/comparatif/benchmarks-ia-v2.json.
 
 Usage: python3 web_standin.py PORT FOLDER
 """
