@@ -11,7 +11,7 @@ using Domain;
 namespace Tests;
 
 /// <summary>
-/// Planning mends: the usage history kept when its first read fails, and an unfolded
+/// The usage history kept when its first read fails, and an unfolded
 /// message shown whole in the task's detail.
 /// </summary>
 public class UsageTimelineTests
