@@ -25,7 +25,7 @@ internal static class ErrorLog
     /// <summary>JOURNALISATION : journal unique et bloc d'en-tête détaillé à chaque lancement.</summary>
     public static void ReportBuildInfo()
     {
-        B(Translator.Translate($"Crew Workbench v{Application.ProductVersion}  —  {Translator.Code}\r\nWindows {Environment.OSVersion.Version}  —  dossier des réglages : {AppPaths.Dossier}\r\n\r\n"));
+        AppendToLog(Translator.Translate($"Crew Workbench v{Application.ProductVersion}  —  {Translator.Code}\r\nWindows {Environment.OSVersion.Version}  —  dossier des réglages : {AppPaths.Dossier}\r\n\r\n"));
     }
 
     private static readonly object Verrou = new();
@@ -48,21 +48,21 @@ internal static class ErrorLog
 
         var ad = new StringBuilder($"{DateTime.Now:HH:mm:ss}    {Translator.Translate(quoi)}");
 
-        if (!string.IsNullOrWhiteSpace(aa)) ad.Append($"{Environment.NewLine}{Retrait}{Translator.Translate("Détail")} {Translator.Translate(a(aa))}");
+        if (!string.IsNullOrWhiteSpace(aa)) ad.Append($"{Environment.NewLine}{Retrait}{Translator.Translate("Détail")} {Translator.Translate(Shorten(aa))}");
 
         if (!string.IsNullOrWhiteSpace(ab)) ad.Append($"{Environment.NewLine}{Retrait}{Translator.Translate("Conseil")} {Translator.Translate(ab)}");
-        B(ad.ToString());
+        AppendToLog(ad.ToString());
     }
 
     /// <summary>JOURNALISATION : une exception (racine la plus parlante, jamais de trace complète).</summary>
     public static void ReportException(Exception aa)
     {
-        var (ab, ac) = B(aa);
-        WriteLog(a(aa) is { } ad ? $"Une fonction ({ad}) n'a pas pu aboutir." : "Une fonction n'a pas pu aboutir.", ab, ac);
+        var (ab, ac) = DescribeException(aa);
+        WriteLog(FindFailingMethod(aa) is { } ad ? $"Une fonction ({ad}) n'a pas pu aboutir." : "Une fonction n'a pas pu aboutir.", ab, ac);
     }
 
     /// <summary>Le premier élément de la pile de l'appli : la méthode où l'anomalie a vraiment eu lieu.</summary>
-    private static string? a(Exception aa)
+    private static string? FindFailingMethod(Exception aa)
     {
         var ab = typeof(ErrorLog).Assembly;
         foreach (var ak in new StackTrace(aa).GetFrames() ?? [])
@@ -76,7 +76,7 @@ internal static class ErrorLog
             while (ag.Name.StartsWith('<') && ag.DeclaringType is { } ai) ag = ai;
             // For a compiler-made name like "<A>b__0" the name between the brackets is used.
             // IndexOf > 1 requires at least one character inside them.
-            var ah = af.Name.StartsWith('<') && af.Name.IndexOf('>') > 1 ? b(af.Name) : b(ae.Name);
+            var ah = af.Name.StartsWith('<') && af.Name.IndexOf('>') > 1 ? ReadableName(af.Name) : ReadableName(ae.Name);
             return ag.Name + "." + ah;
         }
         return null;
@@ -87,7 +87,7 @@ internal static class ErrorLog
     /// before it, and TaskCanceledException must come before InvalidOperationException's general
     /// cases.
     /// </summary>
-    private static (string, string) B(Exception aa) => aa switch
+    private static (string, string) DescribeException(Exception aa) => aa switch
     {
         HttpRequestException => ("Le poste n'a pas joint le serveur : " + aa.Message + ".", "Cela revient aussitôt tout seul, ou une fois OpenVPN relié."),
         TaskCanceledException or TimeoutException => ("Le délai d'attente a expiré pour joindre le serveur.", "Cela est revenu tout seul : on devait attendre la réponse du SERVEUR."),
@@ -116,18 +116,18 @@ internal static class ErrorLog
         if (MatchesAny(StringResources.zG(), StringResources.pr(), StringResources.zg(), StringResources.zH()))
             return (StringResources.Bem(), StringResources.BeN());
         if (MatchesAny(StringResources.Ben(), StringResources.adt(), StringResources.BeO(), StringResources.Beo()))
-            return (StringResources.BeP() + a(t) + ".", StringResources.Bep());
+            return (StringResources.BeP() + Shorten(t) + ".", StringResources.Bep());
         // Text that is empty or only whitespace gets a generic interruption message instead of an
         // empty detail.
-        return (t.Trim() == "" ? "L'internet s'est interrompu en plein téléchargement." : "Le téléchargement du listing s'est mal passé : " + a(t), "Cela revient aussitôt tout seul.");
+        return (t.Trim() == "" ? "L'internet s'est interrompu en plein téléchargement." : "Le téléchargement du listing s'est mal passé : " + Shorten(t), "Cela revient aussitôt tout seul.");
     }
 
     /// <summary>
     /// Cuts to 400 characters on one line so a huge server message cannot bloat the log.
     /// </summary>
-    private static string a(string aa) => TextFormatter.Truncate(aa.ReplaceLineEndings(" ").Trim(), 400);
+    private static string Shorten(string aa) => TextFormatter.Truncate(aa.ReplaceLineEndings(" ").Trim(), 400);
 
-    private static void B(string aa)
+    private static void AppendToLog(string aa)
     {
         // Shares Verrou with the duplicate filter so that rotation and append from several threads
         // do not interleave.
@@ -160,7 +160,7 @@ internal static class ErrorLog
 
     /// <summary>Le plus parlant des noms : pour un nom compilé comme <c>&lt;A&gt;b__0</c>, le nom
     /// écrit entre les chevrons.</summary>
-    internal static string b(string aa)
+    internal static string ReadableName(string aa)
     {
         // "<A>b__0" gives "A". A name with no closing bracket, or with nothing inside, is returned
         // as is.
