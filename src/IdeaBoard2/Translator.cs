@@ -203,7 +203,7 @@ internal static class Translator
     // Partie masquée d'un texte (zone de dates, numéro de vol) : « {V1} », « {V2} »…
     private static readonly Regex Trou = new(@"(?:\{|\\\{)(V\d+)(?:\}|\\\})");
 
-    private static void A()
+    private static void LoadTable()
     {
         charge = true;
 
@@ -216,7 +216,7 @@ internal static class Translator
             {
                 var c = ligne.Split('\t');
                 if (c.Length < 2 || c[0] == "" || c[1] == "") continue;
-                var fr2 = a(c[0]); var en2 = a(c[1]);
+                var fr2 = UnescapeLineBreaks(c[0]); var en2 = UnescapeLineBreaks(c[1]);
                 if (!Trou.IsMatch(fr2))
                 {
                     // The same substitutions are applied to keys here and to the literal parts of
@@ -256,7 +256,7 @@ internal static class Translator
     }
 
     /// <summary>Le retour à la ligne écrit dans la table (« \n » ou « /n ») devient un vrai retour à la ligne.</summary>
-    private static string a(string aa) => aa.Replace("\\n", "\n").Replace("/n", "\n");
+    private static string UnescapeLineBreaks(string aa) => aa.Replace("\\n", "\n").Replace("/n", "\n");
 
     /// <summary>Le texte français du programme, dans la langue affichée.</summary>
     public static string Translate(string? texte)
@@ -266,10 +266,10 @@ internal static class Translator
 
         // The table loads once, lazily, on the first English request. charge is set before
         // reading, so a missing or failing resource is never retried.
-        if (!charge) A();
+        if (!charge) LoadTable();
         if (Cache.TryGetValue(texte, out var memo)) return memo;
 
-        string resultat = A(texte, 0);
+        string resultat = TranslateCore(texte, 0);
 
         // S'il reste du français, on applique les fragments au texte d'origine et on ne garde
         // ce remplacement que s'il en laisse moins.
@@ -288,9 +288,9 @@ internal static class Translator
         // bounds memory for texts carrying changing dates or numbers.
         if (Cache.Count > 20000) Cache.Clear();
         Cache[texte] = resultat;
-        // An unchanged text is passed on to b(), which records it only if it looks like a sentence
+        // An unchanged text is passed on to RecordMissing(), which records it only if it looks like a sentence
         // and is at most 300 characters.
-        if (resultat == texte) b(texte);
+        if (resultat == texte) RecordMissing(texte);
         return resultat;
     }
 
@@ -298,7 +298,7 @@ internal static class Translator
     private static readonly HashSet<string> Manques = new();
 
     /// <summary>Note une seule fois chaque texte resté en français, pour compléter la table.</summary>
-    private static void b(string aa)
+    private static void RecordMissing(string aa)
     {
         if (aa.Length > 300 || !AirFrancais.IsMatch(aa)) return;
         // Manques lives only for the process, so each missing text is appended once per run, but
@@ -308,7 +308,7 @@ internal static class Translator
         catch (IOException) { }
     }
 
-    private static string A(string aa, int profondeur)
+    private static string TranslateCore(string aa, int profondeur)
     {
         // Recursion stops past depth 4, and blank text comes back unchanged, so splitting and case
         // retries cannot loop forever.
@@ -325,13 +325,13 @@ internal static class Translator
 
         // The whole-text model is tried before splitting on newlines, "·" or spaces, because a
         // split would break a template such as "Du {V1} au {V2}" into untranslatable words.
-        if (A(aa, profondeur, vulgaire: true) is { } vite) return vite;   // d'abord le modèle entier (avec ses dates)
+        if (MatchModel(aa, profondeur, vulgaire: true) is { } vite) return vite;   // d'abord le modèle entier (avec ses dates)
 
         // Une majuscule initiale : on cherche la forme en minuscule.
         if (coupe.Length > 1 && char.IsUpper(coupe[0]) && coupe == aa)
         {
             string votre = char.ToLowerInvariant(coupe[0]) + coupe[1..];
-            string ton = Exacts.TryGetValue(votre, out var direct4) ? direct4 : A(votre, profondeur, true);
+            string ton = Exacts.TryGetValue(votre, out var direct4) ? direct4 : MatchModel(votre, profondeur, true);
             if (ton is { Length: > 0 })
                 return char.ToUpperInvariant(ton[0]) + ton[1..];
         }
@@ -340,20 +340,20 @@ internal static class Translator
             if (aa.Contains(sep))
             {
                 var morceaux = aa.Split(sep);
-                var une = morceaux.Select(ry => A(ry, profondeur + 1)).ToArray();
+                var une = morceaux.Select(ry => TranslateCore(ry, profondeur + 1)).ToArray();
                 // A split is kept only when at least one piece changed; otherwise the next
                 // separator is tried, then the models of fewer than three letters.
                 if (!une.SequenceEqual(morceaux)) return string.Join(sep, une);
             }
 
-        if (A(aa, profondeur, vulgaire: false) is { } plus) return plus;
+        if (MatchModel(aa, profondeur, vulgaire: false) is { } plus) return plus;
 
         // The text is all-caps-excluded here so "HAUTE" goes to the upper-case branch below
         // instead.
         if (coupe.Length > 1 && char.IsUpper(coupe[0]) && coupe != coupe.ToUpperInvariant())
         {
             string votre = char.ToLowerInvariant(coupe[0]) + coupe[1..];
-            string ton = A(votre, profondeur + 1);
+            string ton = TranslateCore(votre, profondeur + 1);
             if (ton != votre && ton is { Length: > 0 })
                 return aa.Replace(coupe, char.ToUpperInvariant(ton[0]) + ton[1..]);
         }
@@ -363,12 +363,12 @@ internal static class Translator
         {
             // "MARCHÉ" is looked up as "Marché" and the result is raised back to capitals.
             string votre = char.ToUpperInvariant(coupe[0]) + coupe[1..].ToLowerInvariant();
-            string ton = A(votre, profondeur + 1);
+            string ton = TranslateCore(votre, profondeur + 1);
             if (ton != votre)
                 return aa.Replace(coupe, ton.ToUpperInvariant());
         }
 
-        // Fragments are applied longest first (sorted in A()), so a long phrase is replaced before
+        // Fragments are applied longest first (sorted in LoadTable()), so a long phrase is replaced before
         // a shorter phrase it contains.
         string u = aa;
         foreach (var (fr, en) in Fragments)
@@ -380,7 +380,7 @@ internal static class Translator
     /// <summary>
     /// Le premier modèle qui reconnaît le texte ; ses trous sont traduits à leur tour.
     /// </summary>
-    private static string? A(string aa, int profondeur, bool vulgaire)
+    private static string? MatchModel(string aa, int profondeur, bool vulgaire)
     {
         foreach (var (modele, gabarit, _, lettres) in Modeles)
         {
@@ -395,7 +395,7 @@ internal static class Translator
                     var g = m.Groups["V" + t.Groups[1].Value];
                     // A hole that is missing from the regex or did not capture keeps its "{Vn}"
                     // marker in the output rather than throwing.
-                    return g is not null && g.Success ? A(g.Value, profondeur + 1) : t.Value;
+                    return g is not null && g.Success ? TranslateCore(g.Value, profondeur + 1) : t.Value;
                 });
         }
         // Returns null, not the input, when no model matches, so callers can fall through to their
@@ -424,10 +424,10 @@ internal static class Translator
             return;
         }
 
-        B(aa);
-        // Re-translating on TextChanged does not loop, because B(Control) writes only when the
+        TranslateText(aa);
+        // Re-translating on TextChanged does not loop, because TranslateText(Control) writes only when the
         // translation differs, and a translated text normally maps to itself.
-        aa.TextChanged += delegate { B(aa); };
+        aa.TextChanged += delegate { TranslateText(aa); };
     }
 
     /// <summary>Toutes les étiquettes d'un formulaire et de ses contrôles enfants.</summary>
@@ -438,7 +438,7 @@ internal static class Translator
             TranslateControlTree(bb);
     }
 
-    private static void B(System.Windows.Forms.Control aa)
+    private static void TranslateText(System.Windows.Forms.Control aa)
     {
         string pta = aa.Text;
         if (pta.Length == 0) return;
