@@ -17,11 +17,11 @@ namespace Dashboard
         private sealed class SurfaceActivator
         {
             public MainForm mainForm;
-            public WindowSlot surface3;
+            public WindowSlot surface;
 
             internal void ActivateSurface(object sender, EventArgs e)
             {
-                mainForm.AddBureau(surface3);
+                mainForm.AddBureau(surface);
             }
         }
 
@@ -43,41 +43,41 @@ namespace Dashboard
             internal void OpenBureauOnMiddleClick(object sender, MouseEventArgs e)
             {
                 // Despite the name, only the right button opens the desk menu.
-                if (e.Button == MouseButtons.Right) parent.mainForm.ShowBureauMenu(parent.surface3, bureau, bouton);
+                if (e.Button == MouseButtons.Right) parent.mainForm.ShowBureauMenu(parent.surface, bureau, bouton);
             }
         }
 
         private sealed class BureauContextMenuHandlers
         {
             public MainForm mainForm;
-            public WindowSlot surface4;
+            public WindowSlot surface;
             public Workspace bureau;
             public ContextMenuStrip menu;
 
             internal void ToggleBureau(object sender, EventArgs e)
             {
-                mainForm.RenameBureau(surface4, bureau);
+                mainForm.RenameBureau(surface, bureau);
             }
 
             internal void MoveBureauBackward(object sender, EventArgs e)
             {
                 // -1 moves the desk one place back and +1 moves it one place forward.
-                mainForm.MoveBureau(surface4, bureau, -1);
+                mainForm.MoveBureau(surface, bureau, -1);
             }
 
             internal void MoveBureauForward(object sender, EventArgs e)
             {
-                mainForm.MoveBureau(surface4, bureau, 1);
+                mainForm.MoveBureau(surface, bureau, 1);
             }
 
             internal void CloseSurface(object sender, EventArgs e)
             {
-                mainForm.AddBureau(surface4);
+                mainForm.AddBureau(surface);
             }
 
             internal void CloseBureau(object sender, EventArgs e)
             {
-                mainForm.CloseBureau(surface4, bureau);
+                mainForm.CloseBureau(surface, bureau);
             }
 
             internal void DisposeBureauMenuOnClosed(object sender, ToolStripDropDownClosedEventArgs e)
@@ -100,7 +100,7 @@ namespace Dashboard
         {
             public Workspace bureau;
             public MainForm mainForm;
-            public WindowSlot surface5;
+            public WindowSlot surface;
             public string libre;
             public DockLayoutPanel.Anchor? auCentre;
             public Point ecranClic;
@@ -116,12 +116,12 @@ namespace Dashboard
 
             internal void OpenSurfaceMenu(object sender, EventArgs e)
             {
-                mainForm.AddBureau(surface5);
+                mainForm.AddBureau(surface);
             }
 
             internal void OpenBureauMenu(object sender, EventArgs e)
             {
-                mainForm.RenameBureau(surface5, bureau);
+                mainForm.RenameBureau(surface, bureau);
             }
 
             internal void OpenLayoutMenu(object sender, EventArgs e)
@@ -153,10 +153,10 @@ namespace Dashboard
                 // is moved onto the desk, with the optional anchor.
                 if (copie)
                 {
-                    handlers.mainForm.OpenBloc(cleCopie, handlers.surface5, handlers.bureau, handlers.libre);
+                    handlers.mainForm.OpenBloc(cleCopie, handlers.surface, handlers.bureau, handlers.libre);
                     return;
                 }
-                handlers.mainForm.PlaceBloc(bloc, handlers.surface5, handlers.bureau, handlers.libre, handlers.auCentre, true);
+                handlers.mainForm.PlaceBloc(bloc, handlers.surface, handlers.bureau, handlers.libre, handlers.auCentre, true);
             }
         }
 
@@ -167,7 +167,7 @@ namespace Dashboard
 
             internal void OpenCopyByKey(object sender, EventArgs e)
             {
-                handlers.mainForm.OpenBloc(cle, handlers.surface5, handlers.bureau, handlers.libre);
+                handlers.mainForm.OpenBloc(cle, handlers.surface, handlers.bureau, handlers.libre);
             }
         }
     }

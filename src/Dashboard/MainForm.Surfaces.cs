@@ -827,19 +827,19 @@ internal sealed partial class MainForm : Form
     {
         SurfaceActivator activator = new SurfaceActivator();
         activator.mainForm = this;
-        activator.surface3 = surfaceWorkspace;
+        activator.surface = surfaceWorkspace;
         bool actif = pageVisible == pageWorkspace;
         List<PillButton> list = new List<PillButton>();
-        for (int i = 0; i < activator.surface3.Bureaux.Count; i++)
+        for (int i = 0; i < activator.surface.Bureaux.Count; i++)
         {
             BureauButtonHandlers handlers = new BureauButtonHandlers();
             handlers.parent = activator;
-            handlers.bureau = handlers.parent.surface3.Bureaux[i];
+            handlers.bureau = handlers.parent.surface.Bureaux[i];
             handlers.index = i;
-            handlers.bouton = CreateTabButton(BureauDisplayName(handlers.parent.surface3, handlers.bureau), handlers.SelectBureauByKeyboard);
+            handlers.bouton = CreateTabButton(BureauDisplayName(handlers.parent.surface, handlers.bureau), handlers.SelectBureauByKeyboard);
             handlers.bouton.Tag = handlers.bureau;
             handlers.bouton.Teinte = Palette2.Vert;
-            handlers.bouton.Actif = actif && i == handlers.parent.surface3.Actif;
+            handlers.bouton.Actif = actif && i == handlers.parent.surface.Actif;
             handlers.bouton.MouseUp += handlers.OpenBureauOnMiddleClick;
             int value = handlers.bureau.Disposition.Blocs.Count((CollapsiblePanel panel) => !(panel is ChatView));
             bullesOnglets.SetToolTip(handlers.bouton, Translator.Translate($"{TextFormatter.Plural(value, StringResources.GetString4474())}{StringResources.GetString4475()}"));
