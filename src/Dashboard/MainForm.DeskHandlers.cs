@@ -40,9 +40,8 @@ namespace Dashboard
                 parent.mainForm.SelectBureauAt(index);
             }
 
-            internal void OpenBureauOnMiddleClick(object sender, MouseEventArgs e)
+            internal void OpenBureauMenuOnRightClick(object sender, MouseEventArgs e)
             {
-                // Despite the name, only the right button opens the desk menu.
                 if (e.Button == MouseButtons.Right) parent.mainForm.ShowBureauMenu(parent.surface, bureau, bouton);
             }
         }

@@ -840,7 +840,7 @@ internal sealed partial class MainForm : Form
             handlers.bouton.Tag = handlers.bureau;
             handlers.bouton.Teinte = Palette2.Vert;
             handlers.bouton.Actif = actif && i == handlers.parent.surface.Actif;
-            handlers.bouton.MouseUp += handlers.OpenBureauOnMiddleClick;
+            handlers.bouton.MouseUp += handlers.OpenBureauMenuOnRightClick;
             int value = handlers.bureau.Disposition.Blocs.Count((CollapsiblePanel panel) => !(panel is ChatView));
             bullesOnglets.SetToolTip(handlers.bouton, Translator.Translate($"{TextFormatter.Plural(value, StringResources.GetString4474())}{StringResources.GetString4475()}"));
             list.Add(handlers.bouton);
