@@ -159,7 +159,7 @@ internal sealed partial class ProjectScreen : UserControl
             // when there is a time description and no work, or when there is a departure view.
             bool sansTransfert = arretee || consigne is not null && !travail || depart is not null;
             bool fini = a(ecran.orchestrateur, projet, tache, passes);
-            DateTimeOffset? echeance = TaskDeadline.a(tache);
+            DateTimeOffset? echeance = TaskDeadline.GetDeadline(tache);
 
             // Only the first matching card is drawn. The deadline card comes before pause,
             // running, stopped, finished, result and error.

@@ -23,9 +23,6 @@ internal static class TaskDeadline
         return fin + Duree;
     }
 
-    /// <inheritdoc cref="GetDeadline"/>
-    public static DateTimeOffset? a(Config2 tache) => GetDeadline(tache);
-
     /// <summary>Une échéance montrée est passée depuis le dernier appel : l'affichage doit se rafraîchir.</summary>
     public static bool IsDue()
     {
