@@ -452,8 +452,6 @@ internal sealed partial class ProjectScreen : UserControl
         return bouton;
     }
 
-    private static Button a(string texte, EventHandler clic) => CreateLinkButton(texte, clic);
-
     private static Button CreateSecondaryButton(string texte, EventHandler clic) => CreateStyledButton(texte, StartupMode.Secondaire, clic);
 
     /// <summary>Lance l'action rangée dans le Tag d'un contrôle, avec la largeur qu'il peut prendre.</summary>

@@ -626,7 +626,7 @@ namespace App.Planning
                 ecran = screen;
                 Dock = DockStyle.Fill;
                 BackColor = Palette2.Fond;
-                Button button = ProjectScreen.a(StringResources.Fh(), context.HandleDismiss);
+                Button button = ProjectScreen.CreateLinkButton(StringResources.Fh(), context.HandleDismiss);
                 button.Margin = new Padding(0, 0, 14, 0);
                 button.Anchor = AnchorStyles.Left;
                 Label label = new Label
