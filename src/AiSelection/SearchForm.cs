@@ -165,12 +165,12 @@ internal sealed class SearchForm : Form
     /// Les onglets fermés restent listés, signalés.</summary>
     private void ListerProjets(string saisi)
     {
-        var cherche = PanelBase.F(saisi);
+        var cherche = PanelBase.NormalizeFilter(saisi);
         var ordre = ModListStore.LoadOrCreateMods(projets()).Select(m => m.Nom).ToList();
         // The empty-value comparison makes an empty filter list every project.
         var trouves = projets().Where(p => cherche == StringResources.GetString138()
-            || PanelBase.F(p.Nom).Contains(cherche, StringComparison.OrdinalIgnoreCase)
-            || PanelBase.F(p.NomGroupe).Contains(cherche, StringComparison.OrdinalIgnoreCase)).ToList();
+            || PanelBase.NormalizeFilter(p.Nom).Contains(cherche, StringComparison.OrdinalIgnoreCase)
+            || PanelBase.NormalizeFilter(p.NomGroupe).Contains(cherche, StringComparison.OrdinalIgnoreCase)).ToList();
         // Groups follow their position in the stored mod list. A group absent from it gets
         // int.MaxValue and sorts after all known groups.
         foreach (var g in trouves.GroupBy(p => p.NomGroupe, StringComparer.OrdinalIgnoreCase)

@@ -171,7 +171,7 @@ internal sealed partial class MainForm : Form
          return;
 
       // A page whose scenes are still playing holds the music open.
-      bool verrouille = PanelBase.A(page);
+      bool verrouille = PanelBase.IsAnimating(page);
       bool auRepos = orchestrateur.NombreEnCours == 0 && veillesEnCours.Count == 0;
       // The gate stays open while the page is locked. Otherwise it opens only when nothing is
       // running or watching and the visible page is still the one music started on.

@@ -238,7 +238,7 @@ internal abstract class PanelBase : Panel
     protected void A(Rectangle zone, Color couleur, float rayon, int? position) => Remplir(zone, couleur, (int)rayon, position);
 
     /// <summary>Remplit un rectangle arrondi d'un dégradé du haut vers le bas, glissé à <paramref name="position"/>.</summary>
-    protected void A(Rectangle zone, Color haut, Color bas, int rayon, Fond? position) =>
+    protected void FillGradient(Rectangle zone, Color haut, Color bas, int rayon, Fond? position) =>
         Ajouter(g =>
         {
             if (zone.Width <= 0 || zone.Height <= 0) return;
@@ -285,7 +285,7 @@ internal abstract class PanelBase : Panel
     protected void TracerLigne(int x, int y, int largeur, Color couleur) => FillRect(new Rectangle(x, y, largeur, 1), couleur);
 
     /// <summary>Un sablier qui tourne tant que la demande travaille.</summary>
-    protected void a(Rectangle zone, Color couleur)
+    protected void DrawSpinner(Rectangle zone, Color couleur)
     {
         animations = true;
         Ajouter(g =>
@@ -297,7 +297,7 @@ internal abstract class PanelBase : Panel
     }
 
     /// <summary>La vignette d'une image jointe ; faux si l'image ne se lit pas.</summary>
-    protected bool a(Rectangle zone, string chemin)
+    protected bool DrawThumbnail(Rectangle zone, string chemin)
     {
         Image? image = Vignette(chemin);
         if (image is null) return false;
@@ -410,7 +410,7 @@ internal abstract class PanelBase : Panel
         });
 
     /// <summary>Une carte qu'on peut glisser par sa clé (voir <see cref="OnWindowDrag"/>).</summary>
-    protected void A(Rectangle zone, string cle) => glissables.Add((zone, cle));
+    protected void AddDraggable(Rectangle zone, string cle) => glissables.Add((zone, cle));
 
     /// <summary>Une carte est glissée : position de la souris à l'écran.</summary>
     protected virtual void OnWindowDrag(string cle, Point ecran) { }
@@ -510,9 +510,9 @@ internal abstract class PanelBase : Panel
     /// avance depuis <paramref name="debut"/>. Faux quand la zone est trop petite pour la dessiner.
     /// </summary>
     /// <summary>Vrai quand le contrôle est un panneau dont une scène ou une barre s'anime en ce moment.</summary>
-    public static bool A(Control page) => page is PanelBase { animations: true };
+    public static bool IsAnimating(Control page) => page is PanelBase { animations: true };
 
-    public static bool A(Graphics g, RectangleF zone, double avance, DateTimeOffset debut, Color fond, Color[]? encres)
+    public static bool DrawTransferBand(Graphics g, RectangleF zone, double avance, DateTimeOffset debut, Color fond, Color[]? encres)
     {
         if (zone.Width < 24 || zone.Height < 4) return false;
         encres = encres is { Length: > 0 } ? encres : [Palette2.Bleu];
@@ -562,7 +562,7 @@ internal abstract class PanelBase : Panel
             double part = finie ? 1 : fin is { } echeance && echeance > depuis
                 ? Math.Max(avance < 1 ? 0 : avance, (DateTimeOffset.Now - depuis).TotalSeconds / (echeance - depuis).TotalSeconds)
                 : avance;
-            A(g, zone, part, depuis, BackColor, encres ?? [couleur]);
+            DrawTransferBand(g, zone, part, depuis, BackColor, encres ?? [couleur]);
         });
     }
 
@@ -576,7 +576,7 @@ internal abstract class PanelBase : Panel
             var etat = g.Save();
             g.SetClip(zone);
             if (briques || zone.Width >= 180 && zone.Height >= 50) App.Drawing.SceneRenderer2.DrawTimelineLabeled(g, zone, avance, depuis, cle);
-            else A(g, zone, avance, depuis, BackColor, null);
+            else DrawTransferBand(g, zone, avance, depuis, BackColor, null);
             g.Restore(etat);
         });
     }
@@ -607,10 +607,7 @@ internal abstract class PanelBase : Panel
     /// Coupe un texte en lignes qui tiennent dans la largeur, aux espaces quand c'est possible.
     /// Chaque ligne garde ses espaces de fin, de sorte que leur suite redonne le texte.
     /// </summary>
-    public static List<(string Ligne, int Largeur)> WrapLines(string texte, Font police, int largeur) => A(texte, police, largeur);
-
-    /// <inheritdoc cref="WrapLines"/>
-    public static List<(string Ligne, int Largeur)> A(string texte, Font police, int largeur)
+    public static List<(string Ligne, int Largeur)> WrapLines(string texte, Font police, int largeur)
     {
         var lignes = new List<(string, int)>();
         int debut = 0;
@@ -698,10 +695,10 @@ internal abstract class PanelBase : Panel
     }
 
     /// <summary>Forme de comparaison d'une saisie de filtre : sans espaces autour, minuscules, sans accents.</summary>
-    public static string F(string? texte) => Sans((texte ?? "").Trim());
+    public static string NormalizeFilter(string? texte) => Sans((texte ?? "").Trim());
 
     /// <summary>Le temps qui reste au départ animé de la tâche racine <paramref name="id"/>, s'il y en a un.</summary>
-    public static TimeSpan? G(string id) =>
+    public static TimeSpan? GetRemainingSoloTime(string id) =>
         App.Drawing.SceneRenderer2.GetRemainingSoloTime(id) is double secondes ? TimeSpan.FromSeconds(Math.Max(0, secondes)) : null;
 
     // ---- tâches ----

@@ -236,7 +236,7 @@ sealed partial class UsageForm
 				else if (form.avisEnCours)
 				{
                     int taille = PanelBase.LineHeight(Fonts.Normale);
-					a(new Rectangle(marge + Px(2), y, taille, taille), Palette2.Bleu);
+					DrawSpinner(new Rectangle(marge + Px(2), y, taille, taille), Palette2.Bleu);
 					base.DrawText(conseiller == AiProvider.Claude ? Translator.Translate(StringResources.boa()) : string.Format(Translator.Translate(StringResources.boA()), nomConseiller), Fonts.Normale, Palette2.TexteDiscret, marge + taille + Px(10), y, interieur - taille - Px(10), false);
                     y += taille;
                 }

@@ -319,7 +319,7 @@ internal sealed partial class ActivityTimeline : PanelBase
 
             // An image that no longer fits on the single row, or that a() cannot draw, falls back
             // to the list of names.
-            if (AttachmentHelper.IsImageFile(piece) && x + 72 <= marge + largeur && a(vignette, piece))
+            if (AttachmentHelper.IsImageFile(piece) && x + 72 <= marge + largeur && DrawThumbnail(vignette, piece))
             {
                 ZoneClic(vignette, () => Apercu(piece), null, null);
                 x += 80;

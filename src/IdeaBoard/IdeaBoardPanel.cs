@@ -346,7 +346,7 @@ internal sealed class IdeaBoardPanel : PanelBase
         var position = PositionFond;
 
         var tourne = IdeaService.EnCours.Contains(projet.Dossier);
-        if (tourne) a(new Rectangle(rect.Right - 28, rect.Y + 12, 16, 16), encres.Principale);
+        if (tourne) DrawSpinner(new Rectangle(rect.Right - 28, rect.Y + 12, 16, 16), encres.Principale);
         // The name gives up 22 px when the progress mark is drawn beside it.
         DrawText(projet.Nom, Fonts.Bulle, encres.Principale, rect.X + 14, rect.Y + 10, rect.Width - 28 - (tourne ? 22 : 0), true);
         var idees = IdeaService.FindProject(projet)?.Idees ?? [];
@@ -370,7 +370,7 @@ internal sealed class IdeaBoardPanel : PanelBase
             x += DrawBadge(texte, encres.Principale, x, y, false, encres.Voile(60)) + 5;
         }
 
-        A(rect, haut, bas, 16, position);
+        FillGradient(rect, haut, bas, 16, position);
         if (depuis) DrawRoundedBorder(rect, encres.Principale, 2.5f, 16);
         ZoneClic(rect, () => BasculerProjet(projet));
         zonesIdees.Add((rect, projet, null, null));
@@ -382,7 +382,7 @@ internal sealed class IdeaBoardPanel : PanelBase
         A(rect, encres.Voile(60), rect.Height / 2, null);
         if (enCours)
         {
-            a(Rectangle.Inflate(rect, -5, -5), encres.Principale);
+            DrawSpinner(Rectangle.Inflate(rect, -5, -5), encres.Principale);
             return;
         }
 
@@ -494,7 +494,7 @@ internal sealed class IdeaBoardPanel : PanelBase
         y += 14;
         // The height is known only once the contents are laid out, so the background comes last.
         var rect = new Rectangle(x, yTop, l, y - yTop);
-        A(rect, haut, bas, 22, position);
+        FillGradient(rect, haut, bas, 22, position);
         DrawSceneMark(rect, StringResources.bfq() + adresse, 0);
         zonesIdees.Add((rect, p, sujet, null));
         return y;
@@ -550,7 +550,7 @@ internal sealed class IdeaBoardPanel : PanelBase
         r += TexteCentre(StringResources.bfV() + p.Nom + StringResources.bfv(), Fonts.Petite, n.Douce, x + 14, r, l - 28) + 14;
 
         var rect = new Rectangle(x, yTop, l, r - yTop);
-        A(rect, haut, bas, 22, position);
+        FillGradient(rect, haut, bas, 22, position);
         DrawSceneMark(rect, StringResources.bfW() + idee.Id, 0);
         zonesIdees.Add((rect, p, null, idee));
         return r;

@@ -275,7 +275,7 @@ internal sealed partial class PhoneBridge : ITelephoneService
             TimeSpan? reste;
             try
             {
-                reste = await OnUi(() => PanelBase.G(TaskOrchestrator.FindRoot(projet, tache).Id)).ConfigureAwait(false);
+                reste = await OnUi(() => PanelBase.GetRemainingSoloTime(TaskOrchestrator.FindRoot(projet, tache).Id)).ConfigureAwait(false);
             } catch (InvalidOperationException)
             {
                 reste = TimeSpan.Zero;

@@ -157,12 +157,12 @@ namespace App.Drawing
                 interieur(aj, new Rectangle(0, 0, ak.Width, ak.Height));
                 aj.Restore(be);
             }
-            else if (!PanelBase.A(aj, @as, am, an, Fond, null))
+            else if (!PanelBase.DrawTransferBand(aj, @as, am, an, Fond, null))
             {
                 // Trois lignes qui se remplissent en attendant le contenu.
                 float gauche = @as.Height / 5f;
                 // These three placeholder lines are drawn only when there is no interior callback
-                // and PanelBase.A returns false.
+                // and PanelBase.DrawTransferBand returns false.
                 for (int au2 = 0; au2 < 3; au2++)
                 {
                     // Each line's fill cycles every 1.4 / 0.9 units of Temps, and each line is

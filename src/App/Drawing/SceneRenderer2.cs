@@ -231,9 +231,9 @@ namespace App.Drawing {
                 var chef_ = al[i]; var encres_ = new[] { EncresEquipe[(i * 2) % EncresEquipe.Length], EncresEquipe[(i * 2 + 1) % EncresEquipe.Length], EncresEquipe[(i * 2 + 2) % EncresEquipe.Length] };
                 using (var brosse = new SolidBrush(FondEcran)) aj.FillRectangle(brosse, dans_);
                 // Each member's start time is moved back by 1.7 s per index so neighbouring panels
-                // are out of step. When PanelBase.A returns false, a plain progress bar is drawn
+                // are out of step. When PanelBase.DrawTransferBand returns false, a plain progress bar is drawn
                 // instead.
-                if (!PanelBase.A(aj, dans_, chef_.Avance, GetStartTime(chef_).AddSeconds(-i * 1.7), FondEcran, encres_)) DrawProgressBar(aj, dans_, chef_.Avance, Temps);
+                if (!PanelBase.DrawTransferBand(aj, dans_, chef_.Avance, GetStartTime(chef_).AddSeconds(-i * 1.7), FondEcran, encres_)) DrawProgressBar(aj, dans_, chef_.Avance, Temps);
                 // The frame and name fade in as the zoom goes from 0.55 to 0.9. For example, zoom
                 // 0.725 gives alpha 0.5.
                 if (zoom__ > 0.55f) { float alpha = (float)Math.Clamp((zoom__ - 0.55) / 0.35, 0, 1);
@@ -328,7 +328,7 @@ namespace App.Drawing {
         internal static void DrawScene(Graphics aj, Rectangle ak, double al, double am, DateTimeOffset an) {
             aj.SmoothingMode = SmoothingMode.AntiAlias;
             // Areas under 180 × 50 skip the scene and draw only the panel.
-            if (ak.Width < 180 || ak.Height < 50) { PanelBase.A(aj, ak, am, an, Fond, null); return; }
+            if (ak.Width < 180 || ak.Height < 50) { PanelBase.DrawTransferBand(aj, ak, am, an, Fond, null); return; }
             try { DrawSceneLayers(aj, ak, al, am, an); }
             catch (Exception e) when (e is ArgumentException || e is InvalidOperationException || e is ExternalException) { }
         }
@@ -337,7 +337,7 @@ namespace App.Drawing {
         /// Graphics state is restored before every return, because the clip was narrowed to the
         /// rounded rectangle.
         /// </summary>
-        private static void DrawSceneLayers(Graphics aj, Rectangle ak, double al, double am, DateTimeOffset an) { var zv = aj.Save(); using (var corne = CreateRoundedPath(ak, 8)) aj.SetClip(corne, CombineMode.Intersect); if (al >= DsDebutFin) { var zd = new Rectangle(0, 0, ak.Width, ak.Height); EnsureBitmap(ref imageDepartFin, zd); using (var v = Graphics.FromImage(imageDepartFin)) { v.SmoothingMode = SmoothingMode.AntiAlias; using (var dos = new SolidBrush(FondEcran)) v.FillRectangle(dos, zd); PanelBase.A(v, zd, am, an, FondEcran, null); } DrawBlurredPanel(aj, ak, imageDepartFin!, Math.Clamp((al - DsDebutFin) / DsFin, 0, 1)); aj.Restore(zv); return; }
+        private static void DrawSceneLayers(Graphics aj, Rectangle ak, double al, double am, DateTimeOffset an) { var zv = aj.Save(); using (var corne = CreateRoundedPath(ak, 8)) aj.SetClip(corne, CombineMode.Intersect); if (al >= DsDebutFin) { var zd = new Rectangle(0, 0, ak.Width, ak.Height); EnsureBitmap(ref imageDepartFin, zd); using (var v = Graphics.FromImage(imageDepartFin)) { v.SmoothingMode = SmoothingMode.AntiAlias; using (var dos = new SolidBrush(FondEcran)) v.FillRectangle(dos, zd); PanelBase.DrawTransferBand(v, zd, am, an, FondEcran, null); } DrawBlurredPanel(aj, ak, imageDepartFin!, Math.Clamp((al - DsDebutFin) / DsFin, 0, 1)); aj.Restore(zv); return; }
             // With no zoom yet, the runner scene is drawn untransformed.
             float d = (float)Ease(Math.Clamp((al - DsDebutZoom) / DsZoom, 0, 1)); if (d <= 0) { DrawRunnerScene(aj, ak, al, true); aj.Restore(zv); return; }
             var dz = ComputeProgressBarLayout(ak).dossier;
@@ -374,7 +374,7 @@ namespace App.Drawing {
             using (var brosse = new SolidBrush(FondEcran)) aj.FillRectangle(brosse, ak);
             // When the panel is drawn, the veil fades as the height grows from 20 to 46 px. For
             // example, 33 px gives 0.5. With no panel, the veil stays full.
-            float voile = PanelBase.A(aj, ak, an, ao, FondEcran, encres) ? 1 - Math.Clamp((ak.Height - 20) / 26, 0, 1) : 1;
+            float voile = PanelBase.DrawTransferBand(aj, ak, an, ao, FondEcran, encres) ? 1 - Math.Clamp((ak.Height - 20) / 26, 0, 1) : 1;
             if (voile <= 0.02) return;
             using (var o = new SolidBrush(WithAlpha(System.Drawing.Color.FromArgb(24, 25, 30), voile))) aj.FillRectangle(o, ak);
             using (var om = new SolidBrush(WithAlpha(System.Drawing.Color.FromArgb(150, 40, 70, 130), voile))) aj.FillRectangle(om, ak);

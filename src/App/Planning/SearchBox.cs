@@ -67,7 +67,7 @@ internal sealed class SearchBox : Panel
 
     private void Chercher(int rang)
     {
-        string motif = PanelBase.F(saisie.Text);
+        string motif = PanelBase.NormalizeFilter(saisie.Text);
         trouves = motif.Length == 0
             ? []
             : panneau.Textes.Where(t => PanelBase.Sans(t.Texte).Contains(motif)).Select(t => t.Zone).Distinct().OrderBy(z => z.Y).ThenBy(z => z.X).ToList();

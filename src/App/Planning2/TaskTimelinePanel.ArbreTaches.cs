@@ -320,7 +320,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
 
          // The preview is used only for an existing image file that actually rendered; anything
          // else falls back to a text line.
-         if (AttachmentHelper.IsImageFile(piece) && File.Exists(piece) && this.a(zoneImage, piece))
+         if (AttachmentHelper.IsImageFile(piece) && File.Exists(piece) && this.DrawThumbnail(zoneImage, piece))
          {
             Cliquable(zoneImage, () => this.Ouvrir?.Invoke(piece), Translator.Translate(TimelineTexts.Grandir), null);
             Dessiner(AttachmentHelper.StripTimestampPrefix(piece), Fonts.Petite, Palette2.TexteDiscret, zoneImage.Right + 10, ak + 26, al - zoneImage.Width - 40, true);

@@ -149,7 +149,7 @@ internal sealed partial class TaskTimelinePanel : PanelBase
    {
       string cle = TimelineTexts.Passage + aide;
       this.glissoires[cle] = (glisser, lacher);
-      this.A(zone, cle);
+      this.AddDraggable(zone, cle);
       this.ZoneClic(zone, null, aide, forcer);
    }
 

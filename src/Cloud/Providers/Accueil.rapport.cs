@@ -793,7 +793,7 @@ internal sealed class TaskDetailPanel : PanelBase
     {
         string cle = TimelineTexts.Passage + aide;
         glissoires[cle] = (glisser, lacher);
-        A(zone, cle);
+        AddDraggable(zone, cle);
         ZoneClic(zone, null, aide, forcer);
     }
 

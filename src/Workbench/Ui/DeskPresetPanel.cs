@@ -206,7 +206,7 @@ internal sealed class DeskPresetPanel : PanelBase
         // Labels are wrapped here, once per preset, before any tile is placed. Row heights and the
         // vertical centring below both rely on these same line lists. The current preset gets a
         // prefix, so its label may wrap onto more lines than the others.
-        List<List<string>> lignesDe = tuilesVisibles.Select(preset => PanelBase.A((preset == actuel ? StringResources.gU() : StringResources.GetString138()) + Translator.Translate(preset.Nom), Fonts.Gras, largeurTuile - 16).Select(morceau => morceau.Item1).ToList()).ToList();
+        List<List<string>> lignesDe = tuilesVisibles.Select(preset => PanelBase.WrapLines((preset == actuel ? StringResources.gU() : StringResources.GetString138()) + Translator.Translate(preset.Nom), Fonts.Gras, largeurTuile - 16).Select(morceau => morceau.Item1).ToList()).ToList();
         // Ceiling division: 7 presets over 3 columns gives (7 + 2) / 3 = 3 rows. No presets gives
         // 0 rows, so no tile and no height are added.
         int lignes = (tuilesVisibles.Count + colonnes - 1) / colonnes;
@@ -488,7 +488,7 @@ internal sealed class DeskPresetPanel : PanelBase
         Rectangle carte = new Rectangle(x, y, largeur, hauteur);
         bool ici = toutes.Any(exemplaire => exemplaire.Lieu == ShareScope.Ici) && actif;
         // Only active cards can be dragged by the key.
-        if (actif) A(carte, fenetre.Cle);
+        if (actif) AddDraggable(carte, fenetre.Cle);
         Remplir(carte, ici ? Color.FromArgb(44, 52, 46) : actif ? Color.FromArgb(48, 48, 53) : Color.FromArgb(40, 40, 42), 10);
         FillRect(new Rectangle(carte.X, carte.Y + 10, 4, carte.Height - 20), actif ? teinte : Palette2.Gris);
         int ligneY = carte.Y + 12;
