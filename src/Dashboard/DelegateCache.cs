@@ -31,29 +31,29 @@ internal sealed class DelegateCache
     // ---- onglets, pages et groupes ----
 
     /// <summary>L'onglet actif.</summary>
-    public bool A(PillButton onglet) => onglet.Actif;
+    public bool IsActiveTab(PillButton onglet) => onglet.Actif;
 
     /// <summary>Le nom d'un groupe de projets.</summary>
-    public string A(ModEntry groupe) => groupe.Nom;
+    public string GroupName(ModEntry groupe) => groupe.Nom;
 
-    public string a(ModEntry groupe) => groupe.Nom;
+    public string CategoryName(ModEntry groupe) => groupe.Nom;
 
     /// <summary>Une page dont l'onglet est ouvert.</summary>
-    public bool a(TaskListPanel page) => !page.Projet.OngletFerme;
+    public bool IsTabOpen(TaskListPanel page) => !page.Projet.OngletFerme;
 
     /// <summary>Une page dont l'onglet est fermé.</summary>
-    public bool B(TaskListPanel page) => page.Projet.OngletFerme;
+    public bool IsTabClosed(TaskListPanel page) => page.Projet.OngletFerme;
 
     /// <summary>Une tâche qui attend son tour.</summary>
-    public bool b(Config2 tache) => tache.Statut == JobState.EnAttente && !tache.Finie && !tache.Retiree;
+    public bool IsWaiting(Config2 tache) => tache.Statut == JobState.EnAttente && !tache.Finie && !tache.Retiree;
 
     /// <summary>Une tâche finie.</summary>
-    public bool C(Config2 tache) => tache.Finie;
+    public bool IsCompleted(Config2 tache) => tache.Finie;
 
     /// <summary>Un nom qui n'est pas vide.</summary>
-    public bool C(string nom) => !string.IsNullOrWhiteSpace(nom);
+    public bool IsNotBlank(string nom) => !string.IsNullOrWhiteSpace(nom);
 
-    public bool c(string nom) => !string.IsNullOrWhiteSpace(nom);
+    public bool HasText(string nom) => !string.IsNullOrWhiteSpace(nom);
 
     /// <summary>Un projet ouvert où une tâche travaille.</summary>
     public bool HasActivity(Project projet) => projet.Taches.Any(t => t.Statut == JobState.EnCours);

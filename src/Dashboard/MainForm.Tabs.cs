@@ -207,8 +207,8 @@ internal sealed partial class MainForm : Form
       UpdateAccountTab();
 
       var taches = ouverts.SelectMany(p => p.Taches).ToList();
-      int enAttente = taches.Count(DelegateCache.ino.b);
-      int terminees = taches.Count(DelegateCache.ino.C);
+      int enAttente = taches.Count(DelegateCache.ino.IsWaiting);
+      int terminees = taches.Count(DelegateCache.ino.IsCompleted);
       // The orange alert shows only when a status text exists and at least one task is waiting.
       bool alerte = statut != null && enAttente > 0;
 
@@ -365,7 +365,7 @@ internal sealed partial class MainForm : Form
 
    private void EnsureTabVisible()
    {
-      PillButton actif = barreOnglets.Controls.OfType<PillButton>().FirstOrDefault(DelegateCache.ino.A);
+      PillButton actif = barreOnglets.Controls.OfType<PillButton>().FirstOrDefault(DelegateCache.ino.IsActiveTab);
 
       if (actif == null)
          return;
@@ -403,7 +403,7 @@ internal sealed partial class MainForm : Form
       foreach (ModEntry categorie in GetProjects())
       {
          // Categories with no matching pages are skipped, so no empty titles appear in the menu.
-         List<TaskListPanel> pages = GetPagesInGroup(categorie.Nom).Where(DelegateCache.ino.a).ToList();
+         List<TaskListPanel> pages = GetPagesInGroup(categorie.Nom).Where(DelegateCache.ino.IsTabOpen).ToList();
 
          if (pages.Count == 0)
             continue;
@@ -435,7 +435,7 @@ internal sealed partial class MainForm : Form
          }
       }
 
-      List<TaskListPanel> fermees = pagesProjets.Where(DelegateCache.ino.B).ToList();
+      List<TaskListPanel> fermees = pagesProjets.Where(DelegateCache.ino.IsTabClosed).ToList();
 
       if (fermees.Count > 0)
       {
@@ -484,7 +484,7 @@ internal sealed partial class MainForm : Form
       foreach (Control ancien in barreOnglets.Controls.Cast<Control>().ToList())
          ancien.Dispose();
 
-      foreach (string groupe in GetProjects().Select(DelegateCache.ino.A).Where(DelegateCache.ino.C))
+      foreach (string groupe in GetProjects().Select(DelegateCache.ino.GroupName).Where(DelegateCache.ino.IsNotBlank))
       {
          var menuGroupe = new GroupMenuHandler();
          menuGroupe.window = this;
@@ -545,7 +545,7 @@ internal sealed partial class MainForm : Form
 
       // Without a saved color, the group's position picks a palette color, wrapping around the
       // palette. An unknown group, index -1, takes the first color.
-      int rang = categories.Select(DelegateCache.ino.a).Where(DelegateCache.ino.c).ToList().FindIndex(filtre.MatchesGroupName);
+      int rang = categories.Select(DelegateCache.ino.CategoryName).Where(DelegateCache.ino.HasText).ToList().FindIndex(filtre.MatchesGroupName);
       return LanguageIcons.Palette[Math.Max(0, rang) % LanguageIcons.Palette.Length].Item3;
    }
 
