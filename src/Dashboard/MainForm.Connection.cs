@@ -42,11 +42,11 @@ internal sealed partial class MainForm : Form
 		{
 			if (WriteGate.AucuneIa)
 			{
-				boutonConnexion.A();
+				boutonConnexion.ShowAlert();
 			}
 			else
 			{
-				boutonConnexion.a();
+				boutonConnexion.ClearAlert();
 			}
 			UpdateAccountTab();
 		}

@@ -7,7 +7,7 @@ namespace Dashboard;
 
 /// <summary>
 /// Petit bouton d'état de la barre du haut (connexion des IA, mise à jour disponible) :
-/// <see cref="A()"/> le met en alerte, <see cref="a()"/> le remet au calme, et
+/// <see cref="ShowAlert()"/> le met en alerte, <see cref="ClearAlert()"/> le remet au calme, et
 /// <see cref="ShowMessage"/> l'affiche avec un texte (le numéro d'une version annoncée).
 /// </summary>
 internal sealed class StatusBadge : Button
@@ -29,7 +29,7 @@ internal sealed class StatusBadge : Button
     }
 
     /// <summary>Met le bouton en alerte (orange) et le rend visible.</summary>
-    public void A()
+    public void ShowAlert()
     {
         alerte = true;
         ForeColor = Palette2.Orange;
@@ -37,7 +37,7 @@ internal sealed class StatusBadge : Button
     }
 
     /// <summary>Retire l'alerte : le bouton reprend sa couleur discrète.</summary>
-    public void a()
+    public void ClearAlert()
     {
         alerte = false;
         ForeColor = Palette2.TexteDiscret;
