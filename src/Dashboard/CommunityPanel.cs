@@ -73,7 +73,7 @@ internal sealed class CommunityPanel : UserControl
     }
 
     /// <summary>Fills the list again from the project's posts (PanelBase-style refresh name).</summary>
-    public void a() => Remplir();
+    public void RefreshContent() => Remplir();
 
     private void Remplir()
     {

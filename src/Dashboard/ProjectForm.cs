@@ -58,7 +58,7 @@ internal sealed class ProjectForm : Form
         scene.ShowItem(analyse);
         // The panel is busy only while a run exists and has not ended.
         panneau.Analyse = analyse != null && !analyse.EndedAt.HasValue;
-        panneau.a();
+        panneau.RefreshContent();
     }
 
     private async Task VerifierAsync()
