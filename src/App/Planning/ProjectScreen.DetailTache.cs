@@ -154,11 +154,11 @@ internal sealed partial class ProjectScreen : UserControl
             bool travail = PanelBase.PeutLiberer(projet, tache) && ecran.orchestrateur.IsRunning(tache);
             bool plan = passes.Any(IsRunnable);
             bool arretee = (travail || plan) && IsStopRequested(passes);
-            DepartVu depart = A(ecran.orchestrateur, tache, passes, consigne is not null && !arretee && !travail && !plan, arretee);
+            DepartVu depart = FindNextDeparture(ecran.orchestrateur, tache, passes, consigne is not null && !arretee && !travail && !plan, arretee);
             // && binds tighter than ||. The transfer strip is hidden when the task is stopped,
             // when there is a time description and no work, or when there is a departure view.
             bool sansTransfert = arretee || consigne is not null && !travail || depart is not null;
-            bool fini = a(ecran.orchestrateur, projet, tache, passes);
+            bool fini = AreAllFinished(ecran.orchestrateur, projet, tache, passes);
             DateTimeOffset? echeance = TaskDeadline.GetDeadline(tache);
 
             // Only the first matching card is drawn. The deadline card comes before pause,
@@ -283,15 +283,15 @@ internal sealed partial class ProjectScreen : UserControl
             }
 
             if (consigne is not null)
-                Y = arretee ? A(consigne, 0, Y, largeurChat, true) : travail || plan ? A(consigne, 0, Y, largeurChat, false) : A(consigne, 0, Y, largeurChat, null);
+                Y = arretee ? DrawWaitCard(consigne, 0, Y, largeurChat, true) : travail || plan ? DrawWaitCard(consigne, 0, Y, largeurChat, false) : DrawWaitCard(consigne, 0, Y, largeurChat, null);
             else if (depart is not null)
-                Y = A(ecran.orchestrateur, depart, 0, Y, largeurChat);
+                Y = DrawDepartureCard(ecran.orchestrateur, depart, 0, Y, largeurChat);
 
             if (messages.Count > 0)
-                Y = A(0, Y, largeurChat, StopTask);
+                Y = DrawSendNowLink(0, Y, largeurChat, StopTask);
 
             // Subtasks and groups are drawn only when this check returns false.
-            if (!A(passes, consigne is not null && !arretee && !travail && !plan || depart is not null))
+            if (!ArePartsHidden(passes, consigne is not null && !arretee && !travail && !plan || depart is not null))
             {
                 Y = DrawTaskList(passes, Y, largeurChat, true);
                 Y = DrawGroups(passes, Y, largeurChat);

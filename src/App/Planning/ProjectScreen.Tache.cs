@@ -417,7 +417,7 @@ internal sealed partial class ProjectScreen : UserControl
         private sealed record DepartVu(Config2 Tache, DateTimeOffset Quand);
 
         /// <summary>Le départ repoussé le plus proche, sauf quand <paramref name="cache"/> ou <paramref name="arretee"/>.</summary>
-        private DepartVu? A(TaskOrchestrator orchestrateur, Config2 t, List<Config2> passes, bool cache, bool arretee)
+        private DepartVu? FindNextDeparture(TaskOrchestrator orchestrateur, Config2 t, List<Config2> passes, bool cache, bool arretee)
         {
             if (cache || arretee)
                 return null;
@@ -429,7 +429,7 @@ internal sealed partial class ProjectScreen : UserControl
         }
 
         /// <summary>La carte d'un départ repoussé : l'heure, et « lancer maintenant ».</summary>
-        private int A(TaskOrchestrator orchestrateur, DepartVu depart, int x, int Y, int largeurChat)
+        private int DrawDepartureCard(TaskOrchestrator orchestrateur, DepartVu depart, int x, int Y, int largeurChat)
         {
             Rectangle carte = new(x, Y, largeurChat - x, 64);
             Remplir(carte, FondCarte, 14);
@@ -448,7 +448,7 @@ internal sealed partial class ProjectScreen : UserControl
         /// La carte du temps d'attente de la tâche ; orange quand elle s'arrête (<paramref name="arret"/> vrai),
         /// bleue quand elle travaille (faux), discrète sinon (null).
         /// </summary>
-        private int A(string consigne, int x, int Y, int largeurChat, bool? arret)
+        private int DrawWaitCard(string consigne, int x, int Y, int largeurChat, bool? arret)
         {
             Color couleur = arret == true ? Palette2.Orange : arret == false ? Palette2.Bleu : Palette2.TexteDiscret;
             int h = DrawText(consigne, Fonts.Normale, couleur, x + 16, Y + 14, largeurChat - x - 32);
@@ -458,21 +458,21 @@ internal sealed partial class ProjectScreen : UserControl
         }
 
         /// <summary>Sous les messages en attente de tri : « envoyer maintenant ».</summary>
-        private int A(int x, int Y, int largeurChat, Action envoyer)
+        private int DrawSendNowLink(int x, int Y, int largeurChat, Action envoyer)
         {
             DrawLink(StringResources.BLl() + Translator.Translate(StringResources.SendButtonText()), largeurChat - 8, Y, Palette2.Bleu, envoyer);
             return Y + PanelBase.LineHeight(Fonts.Normale) + 16;
         }
 
         /// <summary>Vrai quand la tâche et toutes ses parties sont finies.</summary>
-        private bool a(TaskOrchestrator orchestrateur, Project p, Config2 t, List<Config2> passes) =>
+        private bool AreAllFinished(TaskOrchestrator orchestrateur, Project p, Config2 t, List<Config2> passes) =>
             TaskSummary.BuildTaskState(orchestrateur, p, t).Fini && passes.All(IsFinished);
 
         /// <summary>La tâche peut encore être relancée ou libérée : elle n'est pas finie.</summary>
         private bool CanRestart() => PanelBase.PeutLiberer(projet, tache);
 
         /// <summary>Vrai quand les parties n'ont pas à être listées : aucune, ou déjà montrées par une carte d'attente.</summary>
-        private bool A(List<Config2> passes, bool dejaMontrees) => passes.Count == 0 || dejaMontrees;
+        private bool ArePartsHidden(List<Config2> passes, bool dejaMontrees) => passes.Count == 0 || dejaMontrees;
     }
 
     // ---- la consommation ----
