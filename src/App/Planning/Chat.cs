@@ -96,7 +96,7 @@ internal sealed partial class ProjectScreen : UserControl
             }
 
             orchestrateur.RefreshAll();
-            CurrentView?.a();
+            CurrentView?.RebuildCard();
             return;
         }
 

@@ -38,7 +38,7 @@ internal sealed partial class ProjectScreen : UserControl
         public void Reload(string mot) => ShowSearch(mot);
 
         /// <summary>Reconstruit la carte entière, même si rien ne semble avoir changé.</summary>
-        public void a()
+        public void RebuildCard()
         {
             signature = StringResources.GetString138();
             RefreshCard();
