@@ -33,7 +33,7 @@ internal sealed class ZoomMessageFilter : System.Windows.Forms.IMessageFilter
             // across messages. Example: 60 then 60 gives one step of ten.
             int v = reste / Cran;
             reste -= v * Cran;
-            if (v != 0) A(ZoomState.Pourcentage + v * ZoomState.Step, u);
+            if (v != 0) ApplyZoom(ZoomState.Pourcentage + v * ZoomState.Step, u);
             return true;
         }
 
@@ -41,11 +41,11 @@ internal sealed class ZoomMessageFilter : System.Windows.Forms.IMessageFilter
             && ((System.Windows.Forms.Keys)(int)r.WParam == System.Windows.Forms.Keys.D0 || (System.Windows.Forms.Keys)(int)r.WParam == System.Windows.Forms.Keys.NumPad0);
         // Ctrl must be the only modifier held; Ctrl+Shift+0 or Ctrl+Alt+0 is left to the control.
         if (!x || System.Windows.Forms.Control.ModifierKeys != System.Windows.Forms.Keys.Control) return false;
-        A(100, System.Windows.Forms.Control.FromChildHandle(r.HWnd));
+        ApplyZoom(100, System.Windows.Forms.Control.FromChildHandle(r.HWnd));
         return true;
     }
 
-    private void A(int r, System.Windows.Forms.Control s)
+    private void ApplyZoom(int r, System.Windows.Forms.Control s)
     {
         ZoomState.ChangePercentage(r);
         var u = s?.FindForm();
