@@ -80,7 +80,7 @@ internal static partial class ChunkedDownloader {
     public static async Task<bool> DownloadAsync(HttpClient http, string urlBlocs, string url, string ancien, string cible, IProgress<(long Fait, long Total)> avancement, CancellationToken annulation) {
         string json = await http.GetStringAsync(urlBlocs, annulation);
         Manifeste manifeste = LireManifeste(json);
-        (byte[] ancienOctets, long[] source) = await Task.Run(() => { byte[] octets = LireFichier(ancien); return (octets, A(octets, manifeste)); }, annulation);
+        (byte[] ancienOctets, long[] source) = await Task.Run(() => { byte[] octets = LireFichier(ancien); return (octets, LocaliserBlocs(octets, manifeste)); }, annulation);
         List<(int D, int F)> plages = RegrouperManquants(source);
         long total = plages.Sum(plage => {
             long debut = (long)plage.D * manifeste.Bloc;
@@ -138,7 +138,7 @@ internal static partial class ChunkedDownloader {
     /// La fenêtre glisse d'un octet à la fois sur l'ancienne copie ; la somme faible, passée par un
     /// filtre de 2^BitsFiltre bits, ne laisse calculer le SHA-256 que pour un candidat.
     /// </summary>
-    private static long[] A(byte[] ancien, Manifeste manifeste) {
+    private static long[] LocaliserBlocs(byte[] ancien, Manifeste manifeste) {
         long[] source = Enumerable.Repeat(-1L, manifeste.Nombre).ToArray();
         int masque = (1 << BitsFiltre) - 1;
         // Blocks are grouped by length (the last one may be shorter), then by weak hash.
