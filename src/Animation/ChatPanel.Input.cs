@@ -197,7 +197,7 @@ void FocusAfterOpen(){
  if(cartePaquet.Visible){cartePaquet.Focus();return;}
  if(etape==ChatState.Pret){ProcessVoiceAsync(null);return;}
  saisie.Focus();}
-void SetCardVisible(bool afficher){if(afficher)cartePaquet.A();cartePaquet.Visible=afficher;fil.Visible=!afficher;}
+void SetCardVisible(bool afficher){if(afficher)cartePaquet.Actualiser();cartePaquet.Visible=afficher;fil.Visible=!afficher;}
 void HandleDictationToggle(bool afficher){
  SetCardVisible(false);fil.ScrollToBottom();
  if(!afficher){if(base.Visible)saisie.Focus();return;}

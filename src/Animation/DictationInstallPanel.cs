@@ -43,11 +43,11 @@ internal sealed class DictationInstallPanel : Panel
         Controls.Add(avancement);
         Controls.Add(boutons);
         Controls.Add(message);
-        suivi.Tick += (_, _) => A();
+        suivi.Tick += (_, _) => Actualiser();
     }
 
     /// <summary>Met la carte à jour : le texte, les boutons, et l'avancement d'une préparation en cours.</summary>
-    public void A()
+    public void Actualiser()
     {
         message.Text = Translator.Translate(StringResources.DictationPackageText());
         bool enCours = VoiceModelManager.EnCours;
@@ -62,7 +62,7 @@ internal sealed class DictationInstallPanel : Panel
     private async void Installer()
     {
         Task preparation = VoiceModelManager.StartDownload();
-        A();
+        Actualiser();
         try
         {
             await preparation;
@@ -72,7 +72,7 @@ internal sealed class DictationInstallPanel : Panel
             suivi.Enabled = false;
             if (IsDisposed)
                 return;
-            A();
+            Actualiser();
             // A cancelled preparation leaves the card as it was; any other failure is explained.
             if (!VoiceModelManager.Annulee)
                 avancement.Text = VoiceModelManager.ClassifyError(erreur).Item2;
