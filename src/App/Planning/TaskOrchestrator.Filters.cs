@@ -421,7 +421,7 @@ internal sealed partial class TaskOrchestrator
                 string corps = session == null
                     ? BuildRetryPrompt(Reporter.tache, reponses)
                     : string.Join(StringResources.GetString274(), reponses.Select(r => FormatReply(r)));
-                List<string> pieces = reponses.SelectMany(r => Lookups.Instance.h(r)).ToList();
+                List<string> pieces = reponses.SelectMany(r => Lookups.Instance.GetReplyPieces(r)).ToList();
                 return corps + AttachmentHelper.BuildAttachmentHeader(pieces) + noteParties;
             }
             if (session == null || !CurrentStep.EtapeCommencee)

@@ -21,7 +21,7 @@ internal sealed partial class TaskOrchestrator
     {
         internal static readonly Lookups Instance = new();
 
-        internal IEnumerable<string> h(Exchange2 exchange) => exchange.Pieces;
+        internal IEnumerable<string> GetReplyPieces(Exchange2 exchange) => exchange.Pieces;
 
         internal bool IsPendingManual(Exchange2 exchange) => !exchange.Auto && exchange.EnvoyeLe == null;
 
