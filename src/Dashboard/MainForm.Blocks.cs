@@ -243,8 +243,8 @@ internal sealed partial class MainForm : Form
         else if (cleBase == StringResources.MK())
         {
             var historique = CreateHistoryPanel();
-            nettoyer = ((PanelBase)historique).RefreshContent;
-            exécuterAprèsAjout = ((PanelBase)historique).RefreshContent;
+            nettoyer = historique.RefreshContent;
+            exécuterAprèsAjout = historique.RefreshContent;
             blocCree = new CollapsiblePanel(cle, StringResources.arc(), historique, remplit: true, 0.42, null, false);
         }
         else if (cleBase == StringResources.Jp())
@@ -281,7 +281,7 @@ internal sealed partial class MainForm : Form
             copieMinuterieOuvertures.Tick += new BubbleUpdater { copie = copieOuvertures, Owner = new QuotaBlocContext { Owner = new BlocCreationContext { Owner = this } } }.OnTick;
             copieMinuterieOuvertures.Start();
             nettoyer = delegate { copieMinuterieOuvertures.Dispose(); zoneIdees = [.. zoneIdees!.Where(z => z != copieOuvertures)]; };
-            exécuterAprèsAjout = ((PanelBase)copieOuvertures).RefreshContent;
+            exécuterAprèsAjout = copieOuvertures.RefreshContent;
             // The subject bar sits beside the board's title, as the quota and project blocks' labels do.
             UpdateSubjectPlaceholder();
             blocCree = new CollapsiblePanel(cle, StringResources.arD(), copieOuvertures, remplit: true, 0.58, barreSujet, false);

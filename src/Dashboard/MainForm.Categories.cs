@@ -359,7 +359,7 @@ internal sealed partial class MainForm
         {
             categorieOuverte = categorie; RebuildTabs2();
         }
-        if (bureauxCharges) { RebuildBureauButtons(); ((PanelBase)pageModules).RefreshContent(); }
+        if (bureauxCharges) { RebuildBureauButtons(); pageModules.RefreshContent(); }
         RefreshStatus();
         EnsureTabVisible();
         if (page is TaskListPanel)

@@ -202,7 +202,7 @@ internal sealed partial class MainForm : Form
          liste.RebuildTaskList(statut ?? GetProjectStatus(liste.Projet));
 
       RefreshHistories();
-      ((PanelBase)bulles).RefreshContent();
+      bulles.RefreshContent();
       RefreshTabs();
       UpdateAccountTab();
 
