@@ -1,11 +1,14 @@
 /*
- * Stand-in for the Windows system libraries (user32, kernel32, gdi32, shell32, uxtheme, winmm) that the
+ * Stand-in for the Windows system libraries (user32, kernel32, gdi32, shell32, uxtheme, winmm, ole32) that the
  * program calls through DllImport. Under Mono on Linux there is no Windows desktop behind the program's
  * windows, so this plain stand-in answers as a desktop with no other window would: no window is found,
  * no message is delivered, no hook is set, no sound device opens. Only the calls that need no window
  * do their work here: window message names are registered, the current thread has its id, a short path
  * is the path itself. Program.exe.config maps the DLL names onto this library (dllmap), and
- * NAudio.WinMM.dll.config maps NAudio's winmm.dll the same way.
+ * NAudio.WinMM.dll.config maps NAudio's winmm.dll the same way. Mono's own COM activation (mscorlib's
+ * ole32 calls) can't be mapped from a program's config: the build links this library as libole32.so
+ * too, which Mono finds on LD_LIBRARY_PATH; the one COM class the program makes, the taskbar list, is
+ * a taskbar with nothing on it.
  */
 #define _GNU_SOURCE
 #include <stdint.h>
@@ -103,4 +106,35 @@ int SHCreateItemFromParsingName(const wchar16 *path, intptr_t context, void *iid
 {
     if (item) *item = 0;
     return (int)0x80004001u;
+}
+
+/* ole32: the taskbar list (CLSID 56FDF344-FD6D-11d0-958A-006097C9A090) as a desktop with no taskbar has
+   it: it answers for IUnknown and ITaskbarList, 2 and 3, and each of its calls succeeds and shows nothing.
+   Any other class is not registered (REGDB_E_CLASSNOTREG). */
+typedef struct { uint32_t a; uint16_t b, c; uint8_t d[8]; } guid;
+static const guid taskbar_class = { 0x56FDF344, 0xFD6D, 0x11d0, { 0x95, 0x8A, 0x00, 0x60, 0x97, 0xC9, 0xA0, 0x90 } };
+static const guid taskbar_interfaces[] = {
+    { 0x00000000, 0x0000, 0x0000, { 0xC0, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x46 } },
+    { 0x56FDF342, 0xFD6D, 0x11d0, { 0x95, 0x8A, 0x00, 0x60, 0x97, 0xC9, 0xA0, 0x90 } },
+    { 0x602D4995, 0xB13A, 0x429b, { 0xA6, 0x6E, 0x19, 0x35, 0xE4, 0x4F, 0x43, 0x17 } },
+    { 0xea1afb91, 0x9e28, 0x4b86, { 0x90, 0xE9, 0x9e, 0x9f, 0x8a, 0x5e, 0xef, 0xaf } },
+};
+static int taskbar_query(void *self, const guid *iid, void **object)
+{
+    for (size_t i = 0; i < sizeof taskbar_interfaces / sizeof taskbar_interfaces[0]; i++)
+        if (!memcmp(iid, &taskbar_interfaces[i], sizeof(guid))) { *object = self; return 0; }
+    *object = 0;
+    return (int)0x80004002u;
+}
+static intptr_t taskbar_nothing(void *self) { return 0; }
+/* IUnknown's three calls, then ITaskbarList's five, ITaskbarList2's one and ITaskbarList3's twelve. */
+static void *taskbar_calls[21];
+static struct { void **calls; } taskbar = { taskbar_calls };
+
+int CoCreateInstance(const guid *clsid, void *outer, uint32_t context, const guid *iid, void **object)
+{
+    if (memcmp(clsid, &taskbar_class, sizeof(guid))) { *object = 0; return (int)0x80040154u; }
+    taskbar_calls[0] = (void *)taskbar_query;
+    for (size_t i = 1; i < sizeof taskbar_calls / sizeof taskbar_calls[0]; i++) taskbar_calls[i] = (void *)taskbar_nothing;
+    return taskbar_query(&taskbar, iid, object);
 }
