@@ -1,6 +1,7 @@
 using AiSelection;
 using App.Drawing;
 using App.Planning;
+using IdeaBoard2;
 using Resources;
 
 namespace Tests;
@@ -77,5 +78,19 @@ public class AiSelectionTests : IDisposable
             PushService.Unsubscribe(point);
             PushService.Fichier = avant;
         }
+    }
+
+    [Fact]
+    public void TokenBilledProviderGetsTheRankedSummary()
+    {
+        Directory.CreateDirectory(AppPaths.Donnees);
+        AppSettings.SaveOverrides(new Dictionary<string, string> { [StringResources.GetString1397()] = StringResources.GetString1535() });
+        AppSettings config = AppSettings.LoadSettings();
+
+        string resume = RankingEngine.BuildSummary(config, AiProvider.ChatGpt);
+
+        // Token billing goes through OpenRouter: the line is the provider's own offer, not a local one.
+        Assert.True(ModelRouter.HasAccess(config, AiProvider.ChatGpt));
+        Assert.StartsWith(ModelRouter.ProviderDisplayName(AiProvider.ChatGpt) + " · ", resume);
     }
 }

@@ -92,7 +92,6 @@ internal static class RankingEngine
     {
         string se = ModelRouter.ProviderDisplayName(ia);
         if (ia == AiProvider.Perso) return Translator.Translate("Mon API · au compteur, selon vos lectures");
-        if (ModelRouter.HasAccess(parametres, ia)) return Translator.Translate("Sur votre ordinateur · gratuit, sans envoi à internet");
         RangsModeles m = RankModels(parametres, ia);
         // Called on each summary so that a change of the recommended default is recorded before
         // RecentChange reads it below.
