@@ -60,4 +60,12 @@ public class ClaudeRunnerDashboardTests
 
         Assert.Same(dialogue, TestData.Field<Button>(dialogue, "analyser").FindForm());
     }
+
+    [Fact]
+    public void ADriveRootAsMoveTargetGetsTheFolderAtItsRoot()
+    {
+        string racine = Path.GetPathRoot(Path.GetTempPath())!;
+
+        Assert.Equal(Path.Combine(racine, StringResources.GetString161()), FolderRelocator.ResolveFolderPath(racine));
+    }
 }

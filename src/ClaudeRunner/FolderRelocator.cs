@@ -24,7 +24,7 @@ internal static class FolderRelocator
     /// s'il n'y figure pas déjà.
     /// </summary>
     public static string ResolveFolderPath(string path) {
-        path = System.IO.Path.GetFullPath(path).TrimEnd(System.IO.Path.DirectorySeparatorChar);
+        path = System.IO.Path.TrimEndingDirectorySeparator(System.IO.Path.GetFullPath(path));
         if (!System.IO.Path.GetFileName(path).Equals(StringResources.GetString161(), System.StringComparison.OrdinalIgnoreCase)) {
             return System.IO.Path.Combine(path, StringResources.GetString161());
         }
