@@ -438,6 +438,25 @@ public class PlanningTests
         Assert.Equal(decoupee ? 3 : 1, projet.Taches.Count);
     }
 
+    [Fact]
+    public void ANewTaskGoesIntoTheEmptyActiveTabAndLeavesTheLastTabAlone()
+    {
+        Config2 autre = new() { Consigne = "autre tâche" };
+        Project projet = Projet(autre);
+        WorkTab.Save([new WorkTab(), new WorkTab { Dossier = projet.Dossier, TacheId = autre.Id }], 0);
+        using var ecran = new ProjectScreen([projet], Orchestrateur(projet), _ => Task.FromResult<Project?>(null),
+            () => ("quota", System.Drawing.Color.Empty), () => "compte", () => null, () => new AppSettings());
+
+        typeof(ProjectScreen).GetMethod("StartNewTask", BindingFlags.Instance | BindingFlags.NonPublic, null, [typeof(Project)], null)!
+            .Invoke(ecran, [projet]);
+
+        List<WorkTab> onglets = WorkTab.Load();
+        Assert.Equal(2, onglets.Count);
+        Assert.Equal(projet.Taches.Single(t => t != autre).Id, onglets[0].TacheId);
+        Assert.Equal(autre.Id, onglets[1].TacheId);
+        Assert.Equal(0, WorkTab.ActifEnregistre);
+    }
+
     private static object Champ(object o, string nom)
     {
         for (Type? t = o.GetType(); t != null; t = t.BaseType)

@@ -476,14 +476,14 @@ sealed partial class ProjectScreen : UserControl
     /// <summary>Ouvre une tâche en attente pour <paramref name="projet"/>, dans un onglet libre.</summary>
     private void StartNewTask(Project projet)
     {
-        // The active tab is reused when it has no task; otherwise a blank tab is appended. In
-        // either case the new task goes into the last tab.
+        // The active tab is reused when it has no task; otherwise a blank tab is appended and
+        // the new task goes into it.
         if (onglets[actif].TacheId != null)
         {
             onglets.Add(new WorkTab());
+            actif = onglets.Count - 1;
         }
 
-        actif = onglets.Count - 1;
         // The queue is enabled before the task is created, and dispatch follows so the waiting
         // task is picked up at once.
         orchestrateur.EnableQueue(projet);
