@@ -457,6 +457,19 @@ public class PlanningTests
         Assert.Equal(0, WorkTab.ActifEnregistre);
     }
 
+    [Fact]
+    public void TheSimpleScreenListsTopLevelTasksAndNotTheirParts()
+    {
+        Config2 partie = new() { Consigne = "partie" }, seule = new() { Consigne = "seule" };
+        Config2 racine = new() { Consigne = "racine", Separees = [partie.Id] };
+        Project projet = Projet(racine, partie, seule);
+
+        var visibles = (IEnumerable<Config2>)typeof(ProjectScreen).GetNestedType("TaskListPanel", BindingFlags.NonPublic)!
+            .GetMethod("GetVisibleTasks", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [projet])!;
+
+        Assert.Equal(new[] { racine, seule }, visibles);
+    }
+
     private static object Champ(object o, string nom)
     {
         for (Type? t = o.GetType(); t != null; t = t.BaseType)

@@ -227,11 +227,11 @@ internal sealed partial class ProjectScreen : UserControl
 
         private static IEnumerable<global::Domain.Config2> GetVisibleTasks(global::Domain.Project aa)
         {
-            // If no task has parts, every task is listed. Otherwise only tasks whose Uid appears
-            // among the parts are listed.
+            // If no task has parts, every task is listed. Otherwise tasks whose Uid appears
+            // among the parts are left out, so only top-level tasks are listed.
             var parties = aa.Taches.SelectMany(t => t.Separees).ToHashSet();
             if (parties.Count == 0) return aa.Taches;
-            return aa.Taches.Where(t => parties.Contains(t.Id));
+            return aa.Taches.Where(t => !parties.Contains(t.Id));
         }
 
         private void RefreshTasks()
