@@ -183,13 +183,18 @@ namespace ClaudeRunner {
 		private static readonly object verrouUsine = new();
 		private static Whisper.net.WhisperFactory? usine;
 		private static string? cheminUsine;
+		/// <summary>Nombre de reconnaissances en cours sur chaque fabrique ; une fabrique remplacée pendant
+		/// l'une d'elles n'est libérée qu'à la fin de la dernière.</summary>
+		private static readonly Dictionary<Whisper.net.WhisperFactory, int> utilisations = new();
 		/// <summary>Rend la fabrique du modèle à ce chemin, en remplaçant la précédente au besoin.</summary>
 		private static Whisper.net.WhisperFactory GetFactory(string aa) {
 			lock (verrouUsine) {
 				if (usine is null || cheminUsine != aa) {
 					// The previous factory is disposed before the model at the new path is loaded,
-					// so only one model stays in memory.
-					usine?.Dispose();
+					// so only one model stays in memory, unless a recognition still runs on it: the
+					// last one to end then disposes it.
+					if (usine is not null && !utilisations.ContainsKey(usine))
+						usine.Dispose();
 					usine = Whisper.net.WhisperFactory.FromPath(aa);
 					cheminUsine = aa;
 				}
@@ -208,40 +213,51 @@ namespace ClaudeRunner {
 		private static async Task<string> TranscribeCoreAsync(byte[] wav, string precision, CancellationToken annulation, bool court, string? contexte) {
 			string chemin = await StartPreparationAsync(precision).WaitAsync(annulation);
 			return await Task.Run(async () => {
-				WhisperProcessorBuilder constructeur = GetFactory(chemin).CreateBuilder()
-					.WithLanguage(Translator.Anglais ? StringResources.GetString339() : StringResources.ov())
-					.WithThreads(Math.Clamp(Environment.ProcessorCount / 2, 2, 8));
-				if (!string.IsNullOrWhiteSpace(contexte)) {
-					string invite = contexte.Trim();
-					if (invite.Length > 150) {
-						// Keeps only the last 150 characters of context, starting after the first
-						// space in that span so no word is cut. With no such space, it keeps
-						// exactly 150 characters.
-						int espace = invite.IndexOf(' ', invite.Length - 150);
-						invite = invite.Substring(espace >= 0 ? espace + 1 : invite.Length - 150);
+				Whisper.net.WhisperFactory usineUtilisee;
+				lock (verrouUsine) {
+					usineUtilisee = GetFactory(chemin);
+					utilisations[usineUtilisee] = utilisations.TryGetValue(usineUtilisee, out int nombre) ? nombre + 1 : 1;
+				}
+				try {
+					WhisperProcessorBuilder constructeur = usineUtilisee.CreateBuilder()
+						.WithLanguage(Translator.Anglais ? StringResources.GetString339() : StringResources.ov())
+						.WithThreads(Math.Clamp(Environment.ProcessorCount / 2, 2, 8));
+					if (!string.IsNullOrWhiteSpace(contexte)) {
+						string invite = contexte.Trim();
+						if (invite.Length > 150) {
+							// Keeps only the last 150 characters of context, starting after the first
+							// space in that span so no word is cut. With no such space, it keeps
+							// exactly 150 characters.
+							int espace = invite.IndexOf(' ', invite.Length - 150);
+							invite = invite.Substring(espace >= 0 ? espace + 1 : invite.Length - 150);
+						}
+						constructeur = constructeur.WithPrompt(invite);
 					}
-					constructeur = constructeur.WithPrompt(invite);
+					// The WAV header takes 44 bytes and 16 kHz mono 16-bit audio runs at 32000 bytes
+					// per second, so a 320044-byte buffer gives 10 seconds. Shorter buffers give zero
+					// rather than a negative value.
+					double duree = Math.Max(0, wav.Length - 44) / 32000d;
+					if (court && duree < 25d) {
+						// The model reads about 50 audio-context frames per second, and 1.5 seconds is
+						// added as margin. For 10 seconds that is ceil(11.5 × 50) = 575 frames, capped
+						// at 1500 (30 seconds), with 10 × 12 + 16 = 136 tokens per segment. Only
+						// dictations under 25 seconds get these limits.
+						constructeur = constructeur.WithAudioContextSize(Math.Min(1500, (int)Math.Ceiling((duree + 1.5) * 50d))).WithTemperatureInc(0f).WithNoContext().WithMaxTokensPerSegment((int)(duree * 12d) + 16);
+					}
+					await using WhisperProcessor processeur = constructeur.Build();
+					using MemoryStream flux = new(wav);
+					StringBuilder texte = new();
+					await foreach (SegmentData segment in processeur.ProcessAsync(flux, annulation)) {
+						string morceau = segment.Text.Trim();
+						if (morceau != StringResources.GetString138() && !IsSpuriousSegment(morceau))
+							texte.Append(texte.Length > 0 ? " " : StringResources.GetString138()).Append(morceau);
+					}
+					return CollapseRepeats(texte.ToString().Trim());
+				} finally {
+					lock (verrouUsine)
+						if (--utilisations[usineUtilisee] == 0 && utilisations.Remove(usineUtilisee) && usineUtilisee != usine)
+							usineUtilisee.Dispose();
 				}
-				// The WAV header takes 44 bytes and 16 kHz mono 16-bit audio runs at 32000 bytes
-				// per second, so a 320044-byte buffer gives 10 seconds. Shorter buffers give zero
-				// rather than a negative value.
-				double duree = Math.Max(0, wav.Length - 44) / 32000d;
-				if (court && duree < 25d) {
-					// The model reads about 50 audio-context frames per second, and 1.5 seconds is
-					// added as margin. For 10 seconds that is ceil(11.5 × 50) = 575 frames, capped
-					// at 1500 (30 seconds), with 10 × 12 + 16 = 136 tokens per segment. Only
-					// dictations under 25 seconds get these limits.
-					constructeur = constructeur.WithAudioContextSize(Math.Min(1500, (int)Math.Ceiling((duree + 1.5) * 50d))).WithTemperatureInc(0f).WithNoContext().WithMaxTokensPerSegment((int)(duree * 12d) + 16);
-				}
-				await using WhisperProcessor processeur = constructeur.Build();
-				using MemoryStream flux = new(wav);
-				StringBuilder texte = new();
-				await foreach (SegmentData segment in processeur.ProcessAsync(flux, annulation)) {
-					string morceau = segment.Text.Trim();
-					if (morceau != StringResources.GetString138() && !IsSpuriousSegment(morceau))
-						texte.Append(texte.Length > 0 ? " " : StringResources.GetString138()).Append(morceau);
-				}
-				return CollapseRepeats(texte.ToString().Trim());
 			}, annulation);
 		}
 		/// <summary>Vrai quand la fabrique du modèle de la précision donnée est déjà chargée.</summary>
