@@ -239,4 +239,22 @@ public class MainWindowJoinsTests
             Assert.StartsWith(StringResources.aSH(), Field<List<(DateTime qui, string texte)>>(fenetre, "evenements")[0].texte);
         });
     }
+
+    [Fact]
+    public void AFileAttachedToTheChatByItsPathIsThatFile()
+    {
+        WithMainWindow(fenetre =>
+        {
+            using var fermeDialogues = CloseDialogsOver(fenetre);
+            string fichier = Path.Combine(Path.GetTempPath(), "joint-" + Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllText(fichier, "contenu");
+            try
+            {
+                Call(fenetre, "AttachFile", fichier);
+
+                Assert.Contains(fichier, Field<SpellCheckTextBox>(fenetre, "saisieChat").Pieces.Chemins);
+            }
+            finally { File.Delete(fichier); }
+        });
+    }
 }

@@ -151,9 +151,9 @@ internal sealed partial class MainForm : Form
     private void AttachFile(string chemin)
     {
         var fichier = chemin;
-        // Here the temp file is written lazily each time the source is evaluated, unlike in
-        // InsertChatText.
-        saisieChat.Pieces.AddPaths(new DescendantSource<Func<string>>(() => AttachmentHelper.SaveTextToTemp(fichier, StringResources.GetString5041())));
+        // The chosen file itself is attached by its path; unlike in InsertChatText, no temp file
+        // is written.
+        saisieChat.Pieces.AddPaths(new DescendantSource<Func<string>>(() => fichier));
         this.LogEvent(StringResources.GetString2176() + Path.GetFileName(fichier) + StringResources.GetString5045());
     }
 
