@@ -256,6 +256,14 @@ internal sealed partial class MainForm : Form
                 ? Texts.GetString4774() + module.Nom + Texts.GetString4775()
                 : Texts.GetString4774() + module.Nom + Texts.GetString4776());
         ModuleRegistry.ApplyConfig(config);
+        // Tracking state is saved only when it changed, which avoids a write on every OK.
+        if (etat.Actif != choix.SuiviActif)
+        {
+            etat.Actif = choix.SuiviActif;
+            etat.Save();
+        }
+        if (IsAutoStartEnabled() != choix.Demarrage)
+            SetAutoStart(choix.Demarrage);
         if (config.Langue != langueAvant)
         {
             // The new language is applied only long enough to read its code, then the old one is
@@ -272,14 +280,6 @@ internal sealed partial class MainForm : Form
                 return;
             }
         }
-        // Tracking state is saved only when it changed, which avoids a write on every OK.
-        if (etat.Actif != choix.SuiviActif)
-        {
-            etat.Actif = choix.SuiviActif;
-            etat.Save();
-        }
-        if (IsAutoStartEnabled() != choix.Demarrage)
-            SetAutoStart(choix.Demarrage);
         MusicPlayer.SetVolume(config.VolumeMusiqueEffectif);
         WindowShaker.AvecMusique = config.VibrationMusique;
         UpdateBetaVisibility();
