@@ -128,13 +128,11 @@ static int taskbar_query(void *self, const guid *iid, void **object)
 }
 static intptr_t taskbar_nothing(void *self) { return 0; }
 /* IUnknown's three calls, then ITaskbarList's five, ITaskbarList2's one and ITaskbarList3's twelve. */
-static void *taskbar_calls[21];
+static void *taskbar_calls[21] = { (void *)taskbar_query, [1 ... 20] = (void *)taskbar_nothing };
 static struct { void **calls; } taskbar = { taskbar_calls };
 
 int CoCreateInstance(const guid *clsid, void *outer, uint32_t context, const guid *iid, void **object)
 {
     if (memcmp(clsid, &taskbar_class, sizeof(guid))) { *object = 0; return (int)0x80040154u; }
-    taskbar_calls[0] = (void *)taskbar_query;
-    for (size_t i = 1; i < sizeof taskbar_calls / sizeof taskbar_calls[0]; i++) taskbar_calls[i] = (void *)taskbar_nothing;
     return taskbar_query(&taskbar, iid, object);
 }
